@@ -1,0 +1,4 @@
+namespace Evsaria.ReceivableServer.Api;
+
+// Code d'activation de la licence.
+public sealed record LicenceActivation(string Code);

@@ -1,0 +1,89 @@
+using Evsaria.Core;
+using System.Runtime.CompilerServices;
+namespace Evsaria.Application;
+
+public sealed partial class Commerce
+{
+    public async Task<(InterfaceAdmin Doc, Guid DefinitionId)> SetInterfaceAsync(Scope scope, Guid id, string json, CancellationToken ct = default)
+    {
+        await using IUnitOfWork tx = await uow.BeginAsync(ct);
+        (string def, Dictionary<Guid, string> fields, int version) = await UiWriteAsync(tx, scope, builtIns,
+            doc => doc.Def = json, ct);
+        return (new InterfaceAdmin(def, fields, version), UiId);
+    }
+
+    public async Task<(SupplierReturn SupplierReturn, Guid Id)> PostSupplierReturnWithLotsAsync(
+        Scope scope, PostSupplierReturnWithLots request, CancellationToken ct = default)
+    {
+        // An empty or missing lot list is rejected before a unit of work is opened.
+        if (request.Lots is null || request.Lots.Count == 0)
+            throw new RuleException("MISSING_LINES", "Le retour fournisseur a besoin de lignes. / مردود المورد يحتاج إلى أسطر.", 422);
+        await using IUnitOfWork tx = await uow.BeginAsync(ct);
+        // Lot picks are grouped by return line; several picks for one line keep their order.
+        Dictionary<Guid, List<(Guid Lot, long Qty)>> byReturn = [];
+        foreach (ReturnLot l in request.Lots)
+            (byReturn.TryGetValue(l.ReturnLineId, out List<(Guid, long)>? lst) ? lst : (byReturn[l.ReturnLineId] = [])).Add((l.LotId, PublicRules.Stock(l.Quantity)));
+        List<SupplierReturnLine> lines = [];
+        foreach (SupplierReturnLines item in request.Lines)
+        {
+            List<LotChoice> choices = [];
+            // A return line with no lot picks gets an empty choice list rather than failing here.
+            foreach ((Guid lotId, long qty) in byReturn.TryGetValue(item.Id, out List<(Guid, long)>? v) ? v : [])
+            {
+                Lot? lot = await tx.LotAsync(lotId, ct);
+                // Any unknown lot aborts the whole return before anything is posted.
+                if (lot is null) throw new RuleException("NOT_FOUND",
+                    "Lot introuvable. / الحصة غير موجودة.", 404);
+                choices.Add(new LotChoice(lot.Id, lot.Number, lot.ExpiryDate, qty));
+            }
+            lines.Add(new SupplierReturnLine(item.ProductId, choices, item.UnitCost));
+        }
+        SupplierReturn created = await PostSupplierReturnCoreAsync(tx, scope, new SupplierReturn(request.SupplierId, lines, request.Date, request.Reason), true, ct);
+        return (created, created.Id);
+    }
+
+    public async Task<(ReceiptWithLots Doc, Guid Id)> ReceiveWithLotsAsync(Scope scope, ReceivePurchaseWithLots request, CancellationToken ct = default)
+    {
+        await using IUnitOfWork tx = await uow.BeginAsync(ct);
+        ReceiptWithLots receipt = await ReceiveWithLotsCoreAsync(tx, scope, request, ct);
+        return (receipt, receipt.Id);
+    }
+
+    public async Task<(InvoiceCorrectionResult Result, Guid SaleId)> CorrectInvoiceAsync(Scope scope, CorrectInvoice request, CancellationToken ct = default)
+    {
+        await using IUnitOfWork tx = await uow.BeginAsync(ct);
+        InvoiceCorrectionResult result = await CorrectInvoiceCoreAsync(tx, scope, request, true, ct);
+        return (result, request.SaleId);
+    }
+
+    public async Task<(Lot Lot, Guid Id)> UpdateLotAsync(Scope scope, UpdateLot request, CancellationToken ct = default)
+    {
+        await using IUnitOfWork tx = await uow.BeginAsync(ct);
+        // Lot support must be available before any lot is read.
+        await RequireLotsAsync(tx, ct);
+        Lot lot = await tx.LotAsync(request.Id, ct) ?? throw new RuleException("NOT_FOUND", "Lot introuvable. / الحصة غير موجودة.", 404);
+        _ = await tx.ProductAsync(lot.ProductId, true, ct);
+        // The lot is read again after the article load so the version check and edit use the
+        // latest stored state rather than the first read.
+        lot = await tx.LotAsync(request.Id, ct) ?? throw new RuleException("NOT_FOUND", "Lot introuvable. / الحصة غير موجودة.", 404);
+        // Optimistic concurrency: a stale ExpectedVersion fails with 409 instead of overwriting
+        // another edit.
+        if (lot.Version != request.ExpectedVersion)
+            throw new RuleException("VERSION_CONFLICT", "Le lot a changé. Rechargez-le. / تغيرت الحصة. أعد تحميلها.", 409);
+        string reason = Rules.Text(request.Reason, "Motif de la correction", 240);
+        string number = LotRules.Number(request.Number);
+        // a lot number is unique per article
+        if (number != lot.Number && (await tx.LotsAsync(lot.ProductId, ct)).Any(l => l.Number == number))
+            throw new RuleException("DUPLICATE_LOT", "Ce numéro de lot existe déjà pour cet article. / رقم الحصة هذا موجود مسبقا لهذه المادة.", 409);
+        DateTimeOffset now = clock.GetUtcNow();
+        Lot edited = lot with
+        {
+            Number = number,
+            ExpiryDate = LotRules.Expiry(request.ExpiryDate), Note = HrRules.Optional(request.Note, "Note", 240),
+            Version = lot.Version + 1,
+            History = [.. lot.History, new("Update", scope.UserId, now, reason + $" (avant : {lot.Number}, {lot.ExpiryDate?.ToString("dd/MM/yyyy") ?? "sans date"})")]
+        };
+        await tx.SaveLotAsync(edited, ct);
+        return (edited, edited.Id);
+    }
+}

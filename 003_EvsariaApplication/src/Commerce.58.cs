@@ -1,0 +1,293 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Evsaria.Core;
+using static Evsaria.Core.Jr;
+
+namespace Evsaria.Application;
+
+public sealed partial class Commerce
+{
+    /// <summary>
+    /// Permission is demanded before the transaction opens, so an unauthorised caller never takes
+    /// the locks below.
+    /// </summary>
+    public async Task<RestaurantOrderView> RestaurantOrderAsync(Scope scope, Guid id, CancellationToken ct = default)
+    {
+        scope.Demand(Permission.Sales);
+        await using var tx = await coj.BeginAsync(scope, ct);
+        await RequireTradeDocsAsync(tx, ct);
+        // Every restaurant command takes "restaurant-orders" before "draft:<id>". Keeping this
+        // order the same everywhere stops two commands from each holding the lock the other needs.
+        await tx.LockAsync("restaurant-orders", ct);
+        await tx.LockAsync("draft:" + id, ct);
+        var order = await DocAsync<RestaurantOrder>(tx, RestaurantOrderKind, id, false, ct) ??
+            throw new RuleException("NOT_FOUND", "Commande introuvable. / الطلب غير موجود.", 404);
+        // A paid order billed as one sale, with no split and no bill, is shown with every line
+        // fully invoiced. This copy is only returned to the caller and is not stored.
+        if (order.Status == "Paid" && order.Parts is null && order.Bill is null && order.SaleId is not null)
+            order = order with { Lines = order.Lines.Select(l => l with { InvoicedMilli = l.QuantityMilli }).ToArray() };
+        var part = order.ActivePartId is { } partId ? await DocAsync<RestaurantPart>(tx, RestaurantPartKind, partId, false, ct) : null;
+        var sales = new List<RestaurantPartSale>();
+        // Sales linked from split parts and the whole-order sale are merged. Distinct stops a
+        // shared sale from being read twice, and a sale that no longer loads is left out of the
+        // list.
+        foreach (var saleId in (order.Parts ?? []).Select(x => x.SaleId).Concat(order.SaleId is { } billId ? [billId] : []).Distinct())
+        {
+            var sale = await tx.SaleAsync(saleId, false, ct);
+            if (sale is not null) sales.Add(new(sale.Id, sale.Number, sale.Status, sale.Totals.TotalMinor));
+        }
+        // While a split part is active, the cart shown is the part's draft, not the order's own
+        // draft.
+        return new(order, await tx.DraftAsync(part?.Id ?? id, false, ct), part, sales);
+    }
+
+    public Task<RestaurantOrder> SaveRestaurantOrderAsync(Scope scope, Guid commandId, SaveRestaurantOrder request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.Sales, commandId, "restaurant.order.saved", request, async tx =>
+        {
+            await RequireTradeDocsAsync(tx, ct);
+            await tx.LockAsync("restaurant-orders", ct);
+            await tx.LockAsync("draft:" + request.Id, ct);
+            var current = await DocAsync<RestaurantOrder>(tx, RestaurantOrderKind, request.Id, false, ct);
+            NormalizeRestaurantOrder(request, current);
+            if (current is not null)
+            {
+                RestaurantVersion(current, request.ExpectedVersion);
+                // Saving is refused while a split part is open, so the lines cannot change under a
+                // part being paid.
+                if (current.ActivePartId is { } activePartId)
+                    throw RestaurantPartLocked();
+            }
+            // Only "Draft" and "Deleted" can be set here. Sending and cancelling go through their
+            // own actions.
+            if (request.Status is not ("Draft" or "Deleted")) throw new RuleException("RESTAURANT_STATUS_INVALID", "Utilisez les actions d’envoi cuisine ou d’annulation pour faire évoluer une commande.", 409);
+            var sell = new Checkout(CheckoutMode.Sell, request.Id, [new CheckoutLine(request.Id, 1, request.Label)], 0);
+            await Validate(tx, sell, ct);
+            var draft = await tx.DraftAsync(request.Id, true, ct) ?? throw new RuleException("NOT_FOUND", "Commande introuvable.", 404);
+            var deleted = request.Status == "Deleted";
+            // The draft version this save expects: 0 for a new order, the order version for a
+            // deletion, and otherwise the draft version recorded on the order.
+            var expectedDraft = current is null ? 0 : deleted ? current.Version : current.DraftVersion;
+            if (draft.Status != "Draft" || draft.Version != expectedDraft)
+                throw new RuleException("RESTAURANT_ORDER_LOCKED", "Cette commande a changé depuis son ouverture. Rechargez avant d’enregistrer. / تغيّر هذا الطلب منذ فتحه. أعد تحميله قبل الحفظ.", 409);
+            // An invoiced order cannot be deleted. It has to be corrected with a credit note.
+            if (deleted && current?.SaleId is not null)
+                throw new RuleException("RESTAURANT_SOLD_ONLY", "Cette commande est facturée : corrigez-la avec un avoir. / هذا الطلب مفوتر: عدله بإشعار دائن.", 409);
+            var next = (current ?? new RestaurantOrder()) with
+            {
+                Version = (current?.Version ?? 0) + 1,
+                UpdatedAt = cok.GetUtcNow(),
+                Status = request.Status,
+                Number = request.Number,
+                OrderType = request.OrderType,
+                TableNumber = request.TableNumber,
+                CustomerName = request.CustomerName,
+                CustomerPhone = request.CustomerPhone,
+                DeliveryFeeMinor = request.DeliveryFeeMinor,
+                ExpectedAt = request.ExpectedAt,
+                Notes = request.Notes,
+                Lines = request.Lines,
+                DraftVersion = deleted ? 0 : draft.Version + 1
+            };
+            // The cart is reset to a walk-in customer with no payments every time the order is
+            // saved.
+            await tx.SaveDraftAsync(draft with
+            {
+                Version = draft.Version + 1,
+                Status = deleted ? "Deleted" : "Draft",
+                CustomerId = null,
+                CustomerName = "Hors compte",
+                Payments = Array.Empty<PaymentIntent>(),
+                Notes = ""
+            }, ct);
+            // -1 means the order must not exist yet when it is created.
+            await RestaurantStoreAsync(tx, next, current?.Version ?? -1, ct);
+            return (next, next.Id);
+        }, ct);
+
+    public Task<RestaurantOrder> SendRestaurantKitchenAsync(Scope scope, Guid commandId, RestaurantAction request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.Sales, commandId, "restaurant.kitchen.sent", request, async tx =>
+        {
+            await RequireTradeDocsAsync(tx, ct);
+            await tx.LockAsync("restaurant-orders", ct);
+            await tx.LockAsync("draft:" + request.Id, ct);
+            var order = await DocAsync<RestaurantOrder>(tx, RestaurantOrderKind, request.Id, false, ct) ??
+                throw new RuleException("NOT_FOUND", "Commande introuvable.", 404);
+            if (order.Status == "Paid")
+                throw new RuleException("RESTAURANT_ORDER_ALREADY_PAID", "Cette commande a déjà été encaissée. / تم تحصيل هذا الطلب مسبقا.", 409);
+            if (order.Status == "Cancelled")
+                throw new RuleException("RESTAURANT_ORDER_CANCELLED", "Cette commande est annulée. / هذا الطلب ملغى.", 409);
+            var openLines = order.Lines.Where(line => line.QuantityMilli > line.InvoicedMilli).ToArray();
+            // This handles a retry of the same command. If the order is already one version past
+            // what the caller expected and carries this command id, the earlier ticket hash is
+            // returned and no second ticket is created. It runs before the version check, which
+            // would otherwise reject the retry.
+            if (order.Status == "Sent" && request.ExpectedVersion == order.Version - 1 &&
+                order.LastKitchenCommandId == commandId && order.KitchenDocHash is { } previousHash)
+            {
+                return (order, previousHash);
+            }
+            RestaurantVersion(order, request.ExpectedVersion);
+            // Only lines with quantity not yet invoiced are sent. If none remain, the send is
+            // refused.
+            if (openLines.Length == 0)
+                throw new RuleException("RESTAURANT_QUANTITY_INVALID", "Merci d’indiquer au moins une quantité à envoyer. / أدخل كمية واحدة على الأقل.", 422);
+            var sentAt = cok.GetUtcNow();
+            // On the first send there is no earlier send time, so the creation time is used as the
+            // starting point.
+            var previousKitchen = order.LastKitchenSentAt ?? order.CreatedAt;
+            var kitchen = await KitchenDocumentAsync(tx, order with
+            {
+                Lines = openLines,
+                LastKitchenSentAt = sentAt
+            }, previousKitchen, ct);
+            var next = order with
+            {
+                Version = order.Version + 1,
+                UpdatedAt = sentAt,
+                Status = "Sent",
+                KitchenRevision = kitchen.Revision,
+                LastKitchenSentAt = sentAt,
+                KitchenDocHash = kitchen.DocHash,
+                LastKitchenCommandId = commandId,
+                OpenKitchenTickets = (order.OpenKitchenTickets ?? Array.Empty<OpenKitchenTicket>())
+                    .Append(new OpenKitchenTicket(kitchen.DocHash, sentAt))
+                    .ToArray()
+            };
+            await RestaurantStoreAsync(tx, next, order.Version, ct);
+            return (next, kitchen.DocHash);
+        }, ct);
+
+    public Task<RestaurantOrder> CancelRestaurantOrderAsync(Scope scope, Guid commandId, RestaurantAction request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.Sales, commandId, "restaurant.order.cancelled", request, async tx =>
+        {
+            await RequireTradeDocsAsync(tx, ct);
+            await tx.LockAsync("restaurant-orders", ct);
+            await tx.LockAsync("draft:" + request.Id, ct);
+            var order = await DocAsync<RestaurantOrder>(tx, RestaurantOrderKind, request.Id, false, ct) ??
+                throw new RuleException("NOT_FOUND", "Commande introuvable. / الطلب غير موجود.", 404);
+            RestaurantVersion(order, request.ExpectedVersion);
+            if (order.ActivePartId is { })
+                throw RestaurantPartLocked();
+            // The reason is trimmed before its length is checked, so padding with spaces does not
+            // count toward the 5 to 240 characters.
+            var reason = (request.Reason ?? "").Trim();
+            if (reason is not { Length: >= 5 and <= 240 })
+                throw new RuleException("REASON_REQUIRED", "Indiquez un motif d’annulation (5 à 240 caractères). / أدخل سبب الإلغاء (5 إلى 240 حرفا).", 422);
+            var draft = await tx.DraftAsync(request.Id, true, ct) ?? throw new RuleException("NOT_FOUND", "Panier introuvable. / السلة غير موجودة.", 404);
+            // The cart must still be a draft at the version the order recorded. Otherwise it
+            // changed after the order was last saved.
+            if (draft.Status != "Draft" || draft.Version != order.DraftVersion)
+                throw RestaurantLocked();
+            await tx.SaveDraftAsync(draft with { Version = draft.Version + 1, Status = "Cancelled" }, ct);
+            var next = order with { Version = order.Version + 1, UpdatedAt = cok.GetUtcNow(), Status = "Cancelled", CancelReason = reason };
+            await RestaurantStoreAsync(tx, next, order.Version, ct);
+            return (next, next.Id);
+        }, ct);
+
+    private async Task<RestaurantCheckoutState?> RestaurantBeforeCheckoutAsync(IUnitOfWork tx, Checkout request, Draft draft, CancellationToken ct)
+    {
+        // Before trade documents are ready, a plain checkout continues unchanged, but a checkout
+        // that names a restaurant order is refused.
+        if (!await tx.TradeDocsReadyAsync(ct))
+            return request.Restaurant is null ? null : throw RestaurantLocked();
+        var part = await DocAsync<RestaurantPart>(tx, RestaurantPartKind, draft.Id, false, ct);
+        // The draft id may be a split part id. In that case the order is found through the part,
+        // and otherwise the draft id is the order id.
+        var order = await DocAsync<RestaurantOrder>(tx, RestaurantOrderKind, part?.OrderId ?? draft.Id, false, ct);
+        if (order is null)
+            return request.Restaurant is null && part is null ? null : throw RestaurantLocked();
+        if (request.Restaurant is null)
+            throw RestaurantLocked();
+        await tx.LockAsync("restaurant-orders", ct);
+        RestaurantVersion(order, request.Restaurant.ExpectedVersion);
+        if (request.Restaurant.OrderId != order.Id)
+            throw RestaurantLocked();
+        // A whole-order checkout needs no bill, no active part and a matching draft version. A
+        // part checkout needs a prepared part that is the order's active part, a matching draft
+        // version, and an existing bill.
+        if (part is null
+            ? order.Bill is not null || order.ActivePartId is not null || order.DraftVersion != draft.Version
+            : part.Status != "Prepared" || part.DraftVersion != draft.Version || order.ActivePartId != draft.Id || order.Bill is null)
+        {
+            throw RestaurantPartLocked();
+        }
+        if (part is not null)
+        {
+            // A part can only be settled by direct payment. Points and vouchers are refused.
+            if (request.RedeemPoints != 0 || request.VoucherMinor != 0 || request.VoucherNumber is not null)
+                throw new RuleException("RESTAURANT_PART_PAYMENT", "Réglez cette part en espèces, carte, virement ou chèque. / سدد الجزء نقدا أو بالبطاقة أو التحويل أو الصك.", 409);
+            // Part quantities are summed per product, in order of first appearance. Single throws
+            // if a part line refers to an order line that is missing or duplicated.
+            var expected = part.Lines
+                .Select(q => (ProductId: order.Lines.Single(l => l.Id == q.LineId).ProductId, Quantity: q.QuantityMilli))
+                .GroupBy(x => x.ProductId)
+                .Select(g => (g.Key, g.Sum(x => x.Quantity)))
+                .ToArray();
+            // Draft lines are compared by position, so the cart must list products in the same
+            // order as the part. For example, the part A 1000, B 500, A 500 expects the cart A
+            // 1500, B 500.
+            if (draft.Lines.Count != expected.Length || draft.Lines.Where((l, i) => l.ProductId != expected[i].Item1 || l.QuantityMilli != expected[i].Item2).Any())
+                throw RestaurantPartLocked();
+        }
+        return new(order, part);
+    }
+
+    public Task<RestaurantTable> AddRestaurantTableAsync(Scope scope, Guid commandId, AddRestaurantTable request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.Activities, commandId, "restaurant.table.added", request, async tx =>
+        {
+            await RequireTradeDocsAsync(tx, ct);
+            using var _ = TdBegin(scope, false);
+            await TdLocksAsync(tx, ["rs.plan"], ct);
+            var label = (request.Label ?? "").Trim();
+            // The label is trimmed before the 1 to 5 character check. Seats must be from 1 to 20.
+            if (label is not { Length: >= 1 and <= 5 } || request.Seats is < 1 or > 20) throw new RuleException("INVALID_REQUEST", "Table : numéro de 1 à 5 caractères et 1 à 20 places. / الطاولة: رقم من 1 إلى 5 حروف ومن 1 إلى 20 مقعدا.", 422);
+            // With no stored plan, a default plan is used, with one zone "salle" and no tables.
+            var doc = await DocAsync<TdItem>(tx, "rs.plan", SingleId, false, ct); var root = doc?.Data.Get("v") is { } e ? JsonNode.Parse(e.GetRawText())!.AsObject() : new JsonObject { ["zones"] = new JsonArray(new JsonObject { ["id"] = "salle", ["name"] = "Salle", ["ar"] = "القاعة", ["prefix"] = "", ["fx"] = new JsonArray() }), ["tables"] = new JsonArray() };
+            var all = root["tables"]!.AsArray();
+            if (all.Any(t => t?["n"]?.GetValue<string>() == label)) throw new RuleException("DUPLICATE_TABLE", "Ce numéro de table existe déjà. / رقم الطاولة موجود بالفعل.", 409);
+            // New tables always go in the first zone.
+            var zone = root["zones"]!.AsArray()[0]!["id"]!.GetValue<string>(); var id = Guid.NewGuid(); var key = id.ToString("N"); JsonObject? placed = null;
+            // Free spots are tried row by row: y from 0 to 12 and x from 0 to 22, in steps of 2.
+            // That gives 7 × 12 = 84 spots, each holding a 2×2 table. Each candidate is added and
+            // the whole plan is validated, and it is removed only when the failure is an overlap.
+            for (var y = 0; y <= 12 && placed == null; y += 2) for (var x = 0; x <= 22 && placed == null; x += 2)
+            {
+                var t = new JsonObject { ["id"] = key, ["n"] = label, ["zone"] = zone, ["seats"] = request.Seats, ["x"] = x, ["y"] = y, ["w"] = 2, ["h"] = 2 };
+                all.Add(t);
+                try { RsPlan(TdEl(root)); placed = t; } catch (RuleException ex) when (ex.Code == "TABLE_OVERLAP") { all.Remove(t); }
+            }
+            if (placed == null) throw new RuleException("RESTAURANT_PLAN_FULL", "Le plan est plein : aménagez-le dans Activités > Plan de salle. / المخطط ممتلئ: عدله في الأنشطة > مخطط القاعة.", 409);
+            // Version 0 is expected when the plan is being created for the first time.
+            await TdApplyAsync(tx, scope, [new TdOp("rs.plan", SingleId, doc?.Version ?? 0, TdEl(new JsonObject { ["v"] = root }), false)], ct);
+            return (new RestaurantTable(key, label, request.Seats, zone), id);
+        }, ct);
+
+    private static RuleException RestaurantPartLocked() => new(
+        "RESTAURANT_PART_LOCKED",
+        "Une part est préparée ou déjà encaissée. Continuez les règlements de cette addition. / يوجد جزء معد أو محصل. تابع تسديد هذه الفاتورة.",
+        409);
+
+    private static async Task StoreRestaurantPartAsync(IUnitOfWork tx, RestaurantPart part, int expected, CancellationToken ct) =>
+        await tx.SaveTradeDocAsync(RestaurantPartKind, part.Id, part.Version, JsonSerializer.Serialize(part, Wire.Json), expected, ct);
+
+    private static void RestaurantRequireProductSnapshot(RestaurantOrder order, Product product)
+    {
+        // This needs a bill. A product missing from the bill's price snapshot is treated as a
+        // locked part.
+        var line = order.Bill!.Price.Lines.FirstOrDefault(l => l.ProductId == product.Id) ?? throw RestaurantPartLocked();
+        if (line.Unit != product.Unit || line.TrackStock != product.TrackStock)
+            throw new RuleException("RESTAURANT_ARTICLE_CHANGED", "La nature ou l’unité d’un article a changé depuis le partage. Rétablissez sa fiche ou annulez le reste avec un motif. / تغير نوع مادة أو وحدتها منذ التقسيم. أعد البطاقة أو ألغ الباقي مع سبب.", 409);
+    }
+
+    /// <summary>
+    /// The multiplication is done in decimal, so value × quantity cannot overflow a long. For
+    /// example, 1000 × 1500 / 3000 = 500. A zero whole throws.
+    /// </summary>
+    private static long Portion(long value, long quantity, long whole) => Rules.Round((decimal)value * quantity / whole);
+}

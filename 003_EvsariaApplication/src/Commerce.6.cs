@@ -1,0 +1,340 @@
+using Evsaria.Core;
+using System;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Evsaria.Application;
+
+public sealed partial class Commerce
+{
+    private async Task<List<GrosClientRow>> GrosClientsAsync(IUnitOfWork tx, CancellationToken ct)
+    {
+        var credit = await tx.WholesaleReadyAsync(ct);
+        var clients = new List<GrosClientRow>();
+        foreach (var c in await tx.CustomersAsync(ct))
+        {
+            // Archived and walk-in customers never appear in the client list.
+            if (c.Archived || WalkInRules.Is(c)) continue;
+            var d = c.Details;
+            // Credit limits are read only once the wholesale storage is ready. Otherwise the limit
+            // is null and its version is 0.
+            var limit = credit ? await tx.CreditLimitAsync(c.Id, ct) : null;
+            clients.Add(new GrosClientRow(c.Id, c.Code, c.Name, d?.NameAr,
+                d?.Activity, d?.City, d?.Phone, d?.TaxId,
+                c.PreferredTariffName, limit?.LimitMinor, c.Version, limit?.Version ?? 0));
+        }
+        // Names are sorted by the current culture and case is ignored.
+        return [.. clients.OrderBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase)];
+    }
+
+    private DateOnly Today() => PromotionRules.Today(cok.GetUtcNow());
+
+    public async Task<GrosLogisticsData> GrosLogisticsAsync(Scope scope, CancellationToken ct = default)
+    {
+        scope.Demand(Permission.CatalogView);
+        await using var tx = await coj.BeginReadAsync(scope, ct);
+        var today = Today();
+        // Without logistics, empty lists come back with the flag off instead of an error.
+        if (!await tx.LogisticsReadyAsync(ct))
+        {
+            // The catalogue part must NOT depend on logistics migrations.
+            return new GrosLogisticsData(false, NoLogistics,
+                Array.Empty<GrosOrderRow>(), Array.Empty<DeliveryTour>(), Array.Empty<GrosProductInfo>(), Array.Empty<GrosClientRow>(), today);
+        }
+        var costs = scope.Can(Permission.CostsView);
+        var credit = await tx.WholesaleReadyAsync(ct);
+        var rows = new List<GrosOrderRow>();
+        // Only orders from the last 14 days are listed. An order id with no order behind it is
+        // skipped.
+        foreach (var l in await tx.OrderLogisticsListAsync(today.AddDays(-14), ct))
+        {
+            var o = await tx.CustomerOrderAsync(l.OrderId, false, ct);
+            if (o is null) continue;
+            var cust = await tx.CustomerAsync(o.CustomerId, ct);
+            rows.Add(new GrosOrderRow(o, l, cust?.Details?.City,
+                credit ? (await tx.CreditLimitAsync(o.CustomerId, ct))?.LimitMinor : null));
+        }
+        // The products that ship wholesale, with their tariffs.
+        var settings = await tx.CatalogueGrosReadyAsync(ct) ? await GrosSettingsAsync(tx, ct) : null;
+        // Each item pairs a product with its wholesale info, which may be null. Fields read from
+        // it then come out null.
+        var raw = await tx.BoGrosProductsAsync(ct);
+        var products = raw.Select(x =>
+        {
+            var (p, w) = x;
+            // The base price goes first as a tier with an empty name, so the list is never empty,
+            // even for a product with no tariffs.
+            var all = new List<GrosTierPrice> { new("", p.PriceMinor) };
+            all.AddRange((p.Tariffs ?? []).Select(t => new GrosTierPrice(t.Name, t.PriceMinor)));
+            return new GrosProductInfo(p.Id, p.Reference, p.Name, w?.NameAr, p.Unit, w?.Location,
+                w?.WeightGrams, w?.VolumeCm3,
+                costs ? p.CostMinor : 0L /* The cost is never sent without the right. */,
+                p.Version, all, p.Classification?.Family);
+        }).ToArray();
+        var l0 = await tx.LogisticsAsync(false, ct);
+        return new GrosLogisticsData(true, l0 ?? NoLogistics, rows,
+            await tx.ToursAsync(today.AddDays(-14), ct), products, await GrosClientsAsync(tx, ct), today);
+    }
+
+    // ----------------------------------------------------------------------
+    // Settings and catalogue.
+    // ----------------------------------------------------------------------
+    public Task<Logistics> SaveLogisticsAsync(
+        Scope scope, Guid commandId, SaveLogistics request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "logistics.saved", request, async tx =>
+        {
+            await RequireLogisticsAsync(tx, ct);
+            var current = await tx.LogisticsAsync(true, ct);
+            // Missing settings count as version 0, so the first save must send 0.
+            if ((current?.Version ?? 0) != request.ExpectedVersion)
+                throw new RuleException(
+                    "VERSION_CONFLICT",
+                    "La logistique a changé entre-temps. Rechargez la page. / تغير تسيير التوزيع في الأثناء. أعد تحميل الصفحة.",
+                    409);
+            var today = Today();
+            var next = GrosLogisticsRules.Validate(request, today);
+            // Nothing still used by a tour that is not closed is removed.
+            var loadedTours = (await tx.ToursAsync(today.AddDays(-400), ct))
+                .Where(t => t.Status != "close").ToArray();
+            foreach (var t in current?.Trucks ?? [])
+                if (!next.Trucks.Any(x => x.Id == t.Id) && loadedTours.Any(tr => tr.TruckId == t.Id))
+                    throw new RuleException("TRUCK_IN_USE", "Camion utilisé par une tournée en cours ou planifiée. / الشاحنة مستعملة في جولة توزيع جارية أو مبرمجة.", 409);
+            foreach (var d in current?.Drivers ?? [])
+                if (!next.Drivers.Any(x => x.Id == d.Id) && loadedTours.Any(tr => tr.DriverId == d.Id))
+                    throw new RuleException("DRIVER_IN_USE", "Chauffeur prévu sur une tournée en cours ou planifiée. / السائق مبرمج في جولة توزيع جارية أو مبرمجة.", 409);
+            foreach (var z in current?.Zones ?? [])
+                if (!next.Zones.Any(x => x.Id == z.Id) && loadedTours.Any(tr => tr.ZoneId == z.Id))
+                    throw new RuleException("ZONE_IN_USE", "Zone utilisée par une tournée en cours ou planifiée. / المنطقة مستعملة في جولة توزيع جارية أو مبرمجة.", 409);
+
+            // A picker still attached to an open preparation is not taken away either.
+            var rows = await tx.OrderLogisticsListAsync(today.AddDays(-1), ct);
+            foreach (var p in current?.Pickers ?? [])
+                if (!next.Pickers.Any(x => x.Id == p.Id))
+                {
+                    var held = rows.Count(o => o.Delivery == "wait" && o.PickerId == p.Id && (o.Prep is "todo" or "prep"));
+                    if (held > 0) throw new RuleException("PICKER_IN_USE", $"{held} commande(s) à réaffecter d’abord. / {held} طلبية يجب إسنادها لمحضّر آخر أولا.", 409);
+                }
+            await tx.SaveLogisticsAsync(next, request.ExpectedVersion, ct);
+            // The settings have no entity id, so an empty Guid is returned with them.
+            return (next, Guid.Empty);
+        }, ct);
+
+    private static IReadOnlyList<OrderPick> FreshPicks(CustomerOrder o)
+        => [.. o.Lines.Select(l => new OrderPick(l.ProductId, null))];
+
+    // ----------------------------------------------------------------------
+    // Wholesale orders, preparation, tours.
+    // ----------------------------------------------------------------------
+    public Task<GrosOrderRow> SaveGrosOrderAsync(
+        Scope scope, Guid commandId, SaveGrosOrder request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.order.saved", request, async tx =>
+        {
+            await RequireLogisticsAsync(tx, ct);
+            // Every product a commerce line was built over must still be wholesale. A revision
+            // needs the order's cost to equal the lines kept; a brand-new order starts at zero.
+            var costKeeping = request.ExpectedVersion > 0;
+            var priced = await tx.CustomerOrderAsync(request.Id, false, ct);
+            if (costKeeping) AssertUnchangedCost(priced, request.Commerce);
+            // A new order keeps no earlier lines, even if an order with this id already exists.
+            var kept = costKeeping ? priced?.Lines ?? [] : Array.Empty<SaleLine>();
+            await ValidateSaleLinesAsync(tx, request.Commerce, request.ExpectedVersion, kept, ct);
+
+            var info = await tx.WholesaleInfoAsync(tx.Actor.Id, ct);
+            var profile = await tx.CommerceProfileAsync(ct) ?? new CommerceProfile(CommerceRules.DefaultWarehouseId);
+            var sale = CommerceRules.CreateSale(request.Id, request.ExpectedVersion, request.Commerce,
+                request.Reference, request.Date, request.ExpectedVersion == 0, tx.Actor, info,
+                profile, cok.GetUtcNow());
+            if (CommerceRules.IsPaid(request.Commerce.Mode))
+            {
+                // Paid modes fail without a payment. Other modes ignore Pay.
+                var pay = request.Pay ?? throw new RuleException("BO_PAY_REQUIRED", "Versement manquant.");
+                sale = CommerceRules.ApplyPayment(sale, pay.Amount, pay.Date, pay.Treasury, pay.Reference);
+            }
+            // The customer is ensured before the order is saved, so the order never points to an
+            // absent customer.
+            await EnsureCustomerExistsAsync(tx, sale.CustomerId, ct);
+            await tx.SaveOrderAsync(sale, request.ExpectedVersion, ct);
+
+            var todayAfter = Today();
+            var line = await tx.OrderLogisticsAsync(sale.Id, true, ct);
+            // If the checker was with it, its work goes back in the same move. The whole order is
+            // covered, the products included: the ones already done and the ones changed after.
+            await tx.SaveOrderLogisticsAsync(line is null
+                ? new OrderLogistics(sale.Id, null, Enumerable.Range(0, request.Snapshot.Length).Select(i => GrosPrepIndex(i, sale.Lines.Count)).Distinct().OrderBy(i => i).ToArray(), null, "todo", LocalRules.LocalDate(cok.GetUtcNow()), todayAfter, null, null, [], null, null, 0)
+                : GrosLogisticsRules.ApplyStability(line, request.Snapshot, sale.Lines.Count, GrosOperators(sale)).Line, 0, ct);
+            return (new GrosOrderRow(sale, null, info?.City), sale.Id);
+        }, ct);
+
+    public Task<GrosOrderRow> CancelGrosOrderAsync(
+        Scope scope, Guid commandId, GrosPrepAction request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.order.cancelled", request, async tx =>
+        {
+            await RequireLogisticsAsync(tx, ct);
+            var o = CommerceRules.Require(await tx.CustomerOrderAsync(request.OrderId, true, ct));
+            // Only active, non-pro-forma sales with credit kind "out" count as wholesale orders
+            // that can be cancelled.
+            if (o.IsProForma || !o.IsActive || o.MovementType != MovementType.Sale || o.CreditKind != "out")
+                throw new RuleException(
+                    "BO_ORDER_NOT_WHOLESALE",
+                    "Cette commande n'est pas une commande gros en cours. / هذه الطلبية ليست طلبية جملة جارية.",
+                    409);
+            await tx.CancelOrderAsync(request.OrderId, tx.Actor, ct);
+            // The returned row is patched in memory and carries no logistics or city.
+            return (new GrosOrderRow(o with { Status = "cancelled", CancelledBy = tx.Actor.Id }, null, null), request.OrderId);
+        }, ct);
+
+    private static async Task<Picker> PickerAsync(IUnitOfWork tx, Guid id, CancellationToken ct)
+        => (await tx.LogisticsAsync(false, ct) ?? NoLogistics).Pickers.FirstOrDefault(p => p.Id == id)
+           ?? throw new RuleException("PICKER_NOT_FOUND", "Préparateur introuvable. / المحضّر غير موجود.", 404);
+
+    public Task<OrderLogistics> GrosPrepAsync(
+        Scope scope, Guid commandId, GrosPrepAction request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.prep." + request.Action, request, async tx =>
+        {
+            await RequireLogisticsAsync(tx, ct);
+            // This is the same lock key that assignment takes, so preparation changes and
+            // assignment on one order run one after the other.
+            await tx.LockAsync("gros-order:" + request.OrderId, ct);
+            var line = await tx.OrderLogisticsAsync(request.OrderId, true, ct) ?? throw new RuleException(
+                "NOT_FOUND", "Commande introuvable. / الطلبية غير موجودة.", 404);
+            if (line.Delivery != "wait" || line.Prep is "todo" or "prep")
+                throw new RuleException(
+                    "PREP_STATE",
+                    request.Action == "accept"
+                        ? "Cette commande n’attend pas de préparation. / هذه الطلبية لا تنتظر تحضيرا."
+                        : "Cette commande a changé de préparation. / تغيرت تحضيرات هذه الطلبية.",
+                    409);
+            var next = request.Action == "accept"
+                ? GrosLogisticsRules.Accept(line, await PickerAsync(tx, request.PickerId, ct), request.Today, tx.Actor.Id, request.At)
+                : GrosLogisticsRules.Refuse(line, await PickerAsync(tx, request.PickerId, ct), request.Today, tx.Actor.Id, request.At);
+            await tx.SaveOrderLogisticsAsync(next, line.Version, ct);
+            return (next, request.OrderId);
+        }, ct);
+
+    public Task<int> GrosAssignAsync(
+        Scope scope, Guid commandId, GrosAssign request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.prep.assign", request, async tx =>
+        {
+            await RequireLogisticsAsync(tx, ct);
+            // Work is not assigned to a picker who is away that day.
+            var picker = await PickerAsync(tx, request.PickerId, ct);
+            // The picker must exist (404) and be active before the orders are looked at.
+            if (!picker.Active) throw new RuleException("PICKER_ABSENT", "Ce préparateur est absent aujourd’hui. / هذا المحضّر غائب اليوم.", 409);
+            // The request must hold between 1 and HaLinksMax entries, counted before duplicates
+            // are removed.
+            if (request.Orders is null or { Count: < 1 } or { Count: > HaLinksMax })
+                throw new RuleException("INVALID_REQUEST", "Cochez au moins une commande. / حدد طلبية واحدة على الأقل.", 422);
+            var count = 0;
+            // Duplicates are removed, so each order is locked and saved once and the count is the
+            // number of distinct orders.
+            foreach (var id in request.Orders.Distinct())
+            {
+                await tx.LockAsync("gros-order:" + id, ct);
+                var line = await tx.OrderLogisticsAsync(id, true, ct)
+                    ?? throw new RuleException("NOT_FOUND", "Commande introuvable. / الطلبية غير موجودة.", 404);
+                if (line.Delivery != "wait" || line.Prep is not ("todo" or "prep"))
+                    throw new RuleException("PREP_STATE", "Une commande cochée est déjà prête. / إحدى الطلبيات المحددة جاهزة مسبقا.", 409);
+                await tx.SaveOrderLogisticsAsync(line with
+                {
+                    Version = line.Version + 1, PickerId = picker.Id,
+                    Prep = request.Start && line.Prep == "todo" ? "prep" : line.Prep,
+                }, line.Version, ct);
+                count++;
+            }
+            return (count, request.PickerId);
+        }, ct);
+
+    /// <summary>What a set of stops weighs and occupies, by reading each order as planned: a line
+    /// that is already ready travels at the quantity the picker actually gathered.</summary>
+    private static async Task<(long Weight, long Volume)> LoadOfAsync(
+        IUnitOfWork tx, IReadOnlyList<Guid> stops, CancellationToken ct)
+    {
+        long weight = 0, volume = 0;
+        var infos = new Dictionary<Guid, WholesaleInfo?>();
+        foreach (var id in stops)
+        {
+            var line = await tx.OrderLogisticsAsync(id, false, ct);
+            var order = await tx.CustomerOrderAsync(id, false, ct);
+            // A stop whose order or logistics line is missing adds nothing to the load rather than
+            // failing.
+            if (line is null || order is null) continue;
+            foreach (var l in order.Lines)
+            {
+                // Lookups are cached per product across all stops. A missing info is cached as
+                // null and then counts as zero weight and volume.
+                if (!infos.TryGetValue(l.ProductId, out var p))
+                    infos[l.ProductId] = p = await tx.WholesaleInfoAsync(l.ProductId, ct);
+                // Once an order is ready or loaded, the gathered quantity counts. A product with
+                // no pick, or a pick with no quantity, falls back to the ordered quantity.
+                var q = line.Prep is "ready" or "loaded"
+                    ? line.Picks.FirstOrDefault(k => k.ProductId == l.ProductId)?.PickedMilli ?? l.QuantityMilli
+                    : l.QuantityMilli;
+                // Quantities are in thousandths of a unit and weights in grams per unit. For
+                // example, 2500 (2.5 units) at 400 g adds 1000 g. Each line is rounded on its own,
+                // so the total can drift from one rounded sum by a gram or cm³ per line.
+                weight += (long)Math.Round(q * (decimal)(p?.WeightGrams ?? 0) / 1000);
+                volume += (long)Math.Round(q * (decimal)(p?.VolumeCm3 ?? 0) / 1000);
+            }
+        }
+        return (weight, volume);
+    }
+
+    public Task<DeliveryTour> SaveGrosTourAsync(
+        Scope scope, Guid commandId, SaveGrosTour request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.tour.saved", request, async tx =>
+        {
+            await RequireLogisticsAsync(tx, ct);
+            var logic = await tx.LogisticsAsync(ct: ct) ?? NoLogistics;
+            var today = Today();
+            // What the vehicle can carry is computed here, from the stops' own volume and weight.
+            var (weight, volume) = await LoadOfAsync(tx, request.Draft.Stops, ct);
+            var tour = GrosLogisticsRules.ToTour(request.Draft, today, logic, weight, volume);
+            // An empty id marks a new tour. Only creation is capped.
+            if (tour.Id == Guid.Empty)
+            {
+                var open = Filters.TourDate(today);
+                // Creation is refused once more than 14 non-closed tours match today's filter,
+                // that is from the 15th on. Edits of an existing tour skip this check.
+                if ((await tx.ToursAsync(open, ct)).Count(t => t.Status != "close") > 14)
+                    throw new RuleException("BO_TOUR_CREATION_DISABLED", "Encore 14 tournées sont actives aujourd'hui. Clôturez des tournées de plus de 24 heures ou modifiez les permissions réservées ; la création s'ouvre automatiquement sous 14 actives.");
+            }
+            var prepDependent = tour.Stops.Where(s => !s.Deleted);
+            var stops = prepDependent.Select(s => s.OrderId).ToArray();
+            // A tour with no live stops skips the order check. Deleted stops are never checked.
+            if (stops.Length > 0)
+                await tx.RequireOrderLogisticsAsync(stops, ct);
+            await tx.SaveToursAsync([tour], [request.Expected], ct);
+            return (tour, tour.Id);
+        }, ct);
+
+    public Task<DeliveryTour> GrosTourActionAsync(
+        Scope scope, Guid commandId, GrosTourAction request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.tour." + request.Action, request, async tx =>
+        {
+            await RequireLogisticsAsync(tx, ct);
+            var current = await tx.ToursAsync(ct: ct);
+            var tours = current.Where(t => t.Id == request.TourId).ToArray();
+            // Exactly one tour must match the id. Zero or several is a 404.
+            if (tours.Length != 1) throw new RuleException("NOT_FOUND", "Tournée introuvable. / الجولة غير موجودة.", 404);
+            var today = Today();
+            var logic = await tx.LogisticsAsync(ct: ct) ?? NoLogistics;
+            var tour = request.Action switch
+            {
+                "load" => GrosLogisticsRules.LoadTour(tours[0], request.Expected, today, logic, tx.Actor.Id, request.At),
+                "depart" => GrosLogisticsRules.Depart(tours[0], today, logic, tx.Actor.Id, request.At),
+                "unload" => GrosLogisticsRules.Unload(tours[0], request.Stops!, request.Expected, today, logic, tx.Actor.Id, request.At),
+                _ => GrosLogisticsRules.Return(tours[0], request.Trays!.Value, request.Expected, today, logic, tx.Actor.Id, request.At)
+            };
+            // Leaving or returning with doubts needs the approval of the patron.
+            if (request.Doubts)
+                foreach (var q in GrosLogisticsRules.TourQuestions(tours[0], tour, logic, false))
+                    await tx.AddQuestionAsync(q, ct);
+            await tx.SaveToursAsync([tour], [request.Expected], ct);
+            return (tour, tour.Id);
+        }, ct);
+}

@@ -1,0 +1,239 @@
+using Evsaria.Core;
+
+namespace Evsaria.Application;
+
+public sealed partial class Commerce
+{
+  public async Task<ContainerPage> StockContainersAsync(Scope scope, Guid productId, int offset=0, int limit=50, string search=null, string status=null, CancellationToken ct=default)
+  {
+    scope.Demand(Permission.SaleRead);
+    // Pages stop at offset 10000 and 100 rows, and search text is capped at 100 characters, which
+    // bounds the in-memory filtering below.
+    if (offset<0 || offset>10000 || limit<1 || limit>100 || search?.Length>100 || status is not (null or ""or "all"or"opened"or"sealed"or"empty")) throw ContainerRules.Invalid();
+    await using var tx=await coj.BeginReadAsync(scope,ct);
+    var (product,balance,containers,free)=await ContainerStateAsync(tx,productId,false,ct);
+    var q=Rules.Normalize(search??"");
+    // Status filter: empty means nothing remains, opened and sealed both require a positive
+    // remainder; null, blank or all keeps everything.
+    var matches=containers.Where(x=>(q.Length==0||Rules.Normalize(x.Label).Contains(q,StringComparison.Ordinal)) && (status is null or "" or "all" || status=="empty"&&x.RemainingMilli==0 || status=="opened"&&x.RemainingMilli>0&&x.Opened || status=="sealed"&&x.RemainingMilli>0&&!x.Opened))
+      .OrderBy(x=>x.RemainingMilli==0?2:x.Opened?0:1).ThenBy(x=>x.RemainingMilli).ThenBy(x=>x.Label).ThenBy(x=>x.Id).ToArray();
+    return new(
+      new(product.Id,product.Reference,product.Name,product.Unit,product.Version,[.. (product.Packagings??[]).Select(x=>new StockIssuePackaging(x.Name,x.QuantityMilli))]),
+      StockRules.Snapshot(product,balance),[.. matches.Skip(offset).Take(limit)],matches.Length,offset,limit,
+      containers.Count(x=>x.RemainingMilli>0&&x.Opened),containers.Count(x=>x.RemainingMilli>0&&!x.Opened),containers.Count(x=>x.RemainingMilli==0),
+      balance.QuantityMilli-free,free);
+  }
+
+  public async Task<ContainerPlan> PreviewContainersAsync(Scope scope, Guid productId, long quantityMilli, CancellationToken ct=default, ContainerPreference preference=null)
+  {
+    scope.Demand(Permission.SaleRead);
+    Rules.Quantity(quantityMilli);
+    await using var tx=await coj.BeginReadAsync(scope,ct);
+    var (product,balance,containers,_)=await ContainerStateAsync(tx,productId,false,ct);
+    return ContainerRules.Plan(product,containers,quantityMilli,preference);
+  }
+
+  public async Task<ContainerHistory> ContainerHistoryAsync(Scope scope, Guid productId, int offset=0, int limit=20, CancellationToken ct=default)
+  {
+    scope.Demand(Permission.SaleRead);
+    if (offset<0 || offset>1000000 || limit<1 || limit>50) throw ContainerRules.Invalid();
+    await using var tx=await coj.BeginReadAsync(scope,ct);
+    // Called only for its checks on the product; the state it returns is not used.
+    await ContainerStateAsync(tx,productId,false,ct);
+    return await tx.ContainerHistoryAsync(productId,offset,limit,ct);
+  }
+
+  public async Task<IReadOnlyList<ContainerMovement>> SaleContainersAsync(Scope scope, Guid saleId, CancellationToken ct=default)
+  {
+    scope.Demand(Permission.SaleRead);
+    await using var tx=await coj.BeginReadAsync(scope,ct);
+    var sale=await tx.SaleAsync(saleId,false,ct)??throw new RuleException("NOT_FOUND","Vente introuvable. / البيع غير موجود.",404);
+    return await SaleContainerSourcesAsync(tx,sale,ct);
+  }
+
+  private static async Task<IReadOnlyList<ContainerMovement>> SaleContainerSourcesAsync(IUnitOfWork tx, Sale sale, CancellationToken ct)
+  {
+    var sources=new HashSet<Guid>{sale.Id};
+    // Allocations may be recorded against the sale, its delivery, the deliveries of its recap, or
+    // the order's sources; only one of the last three branches applies, in that order of
+    // precedence.
+    if (sale.CustomerDeliveryId is {} delivery) sources.Add(delivery);
+    else if (await tx.RecapAsync(sale.Id,ct) is {} recap) foreach (var item in recap.Deliveries) sources.Add(item.DeliveryId);
+    else if (sale.CustomerOrderId is {} order) foreach (var id in await tx.ContainerOrderSourcesAsync(order,sale.Status!="Posted",ct)) sources.Add(id);
+    var movements=await tx.ContainerSourceAsync([.. sources],ct);
+    // A source with any CorrectionSuperseded movement marks all its remaining allocations as
+    // superseded, so the caller can show them as replaced rather than current.
+    var replaced=movements.Where(static x=>x.Kind=="CorrectionSuperseded").Select(static x=>x.SourceId).ToHashSet();
+    // Only movements that actually allocate a positive quantity are returned; declarations and
+    // remainder edits drop out here.
+    return [.. movements.Where(static x=>ContainerRules.Allocated(x)>0).Select(x=>x with{Superseded=replaced.Contains(x.SourceId)})];
+  }
+
+  public async Task<ContainerServiceDocument> ContainerServiceDocumentAsync(Scope scope, string kind, Guid id, CancellationToken ct=default)
+  {
+    scope.Demand(Permission.SaleRead);
+    if (id==Guid.Empty || kind is not("Sale"or"Delivery")) throw new RuleException("INVALID_REQUEST","Document de vente ou livraison requis. / مطلوب وثيقة بيع أو تسليم.",400);
+    await using var tx=await coj.BeginReadAsync(scope,ct);
+    if (kind=="Sale")
+    {
+      var sale=await tx.SaleAsync(id,false,ct)??throw new RuleException("NOT_FOUND","Vente introuvable. / البيع غير موجود.",404);
+      var allocations=await SaleContainerSourcesAsync(tx,sale,ct);
+      // A non-posted sale keeps its own status; a posted one shows Replaced as soon as any
+      // allocation was superseded.
+      return new(kind,sale.Id,sale.Number,sale.Status!="Posted"?sale.Status:allocations.Any(x=>x.Superseded)?"Replaced":"Posted",allocations);
+    }
+    var delivery=await tx.CustomerDeliveryAsync(id,ct)??throw new RuleException("NOT_FOUND","Livraison introuvable. / التسليم غير موجود.",404);
+    var raw=await tx.ContainerSourceAsync(new[]{delivery.Id},ct);
+    var replaced=raw.Any(x=>x.Kind=="CorrectionSuperseded");
+    var allocations2=raw.Where(x=>ContainerRules.Allocated(x)>0).Select(x=>x with{Superseded=replaced}).ToArray();
+    // A recorded cancellation wins over replacement, so a cancelled delivery reads Cancelled even
+    // if it was also corrected.
+    var status=await tx.SalesCancellationAsync("Delivery",id,ct)is null?replaced?"Replaced":"Posted":"Cancelled";
+    return new(kind,delivery.Id,delivery.Number,status,allocations2);
+  }
+
+  public Task<ContainerChangeResult> DeclareStockContainersAsync(Scope scope, Guid commandId, DeclareStockContainers request, CancellationToken ct=default)=>ExecuteAsync(scope,Permission.StockAdjust,commandId,"container.declared",request,async tx=>
+  {
+    if (request is null || request.Items is null || request.Items.Count<1 ||request.Items.Count>100||request.Items.Any(x=>x is null)) throw ContainerRules.Invalid();
+    var reason=Rules.Text(request.Reason,"Motif",220);
+    foreach (var item in request.Items) ContainerRules.Entry(item);
+    // Both ids and normalized labels must be unique within one request, so two entries differing
+    // only in case or spacing are rejected.
+    if (request.Items.Select(x=>x.Id).Distinct().Count()!=request.Items.Count || request.Items.Select(x=>Rules.Normalize(x.Label)).Distinct().Count()!=request.Items.Count) throw ContainerRules.Invalid();
+    await tx.LockAsync("warehouses",ct);
+    var (product,balance,all,free)=await ContainerStateAsync(tx,request.ProductId,true,ct);
+    ContainerMatch(product,balance,request.ExpectedProductVersion,request.ExpectedRevision);
+    await RequireContainerCompatibilityAsync(tx,product.Id,ct);
+    // Declaring only moves stock that no container holds yet; the caller's expected free amount
+    // must match exactly, the new remainders must fit in it, and a product may hold at most 10000
+    // containers.
+    if (free!=request.ExpectedUnassignedMilli || request.Items.Sum(x=>x.RemainingMilli)>free || all.Count+request.Items.Count>10000) throw ContainerRules.Changed();
+    var at=cok.GetUtcNow();
+    var created=new List<StockContainer>();
+    foreach (var item in request.Items){
+      // A container declared with less than its capacity counts as opened even if the caller did
+      // not mark it.
+      bool opened=item.Opened||item.RemainingMilli<item.CapacityMilli;
+      var container=new StockContainer(item.Id,product.Id,Rules.Text(item.Label,"Repère",60),item.Kind,product.Unit,item.CapacityMilli,item.RemainingMilli,opened,1,at,opened?at:null);
+      await tx.SaveStockContainerAsync(container,null,ct);
+      await tx.AddContainerMovementAsync(new(Guid.NewGuid(),container.Id,product.Id,commandId,commandId,null,"Declaration",at,scope.UserId,product.Reference,product.Name,container.Label,container.Kind,container.Unit,container.CapacityMilli,0,container.RemainingMilli,reason,null,null,false,false),ct);
+      created.Add(container);
+      // Fault hook between items; the whole command runs in one unit of work, so a failure here
+      // leaves no partial declaration once the transaction is not committed.
+      _faults.Hit("after-container-declaration-item");
+    }
+    return (new ContainerChangeResult(product.Id,created,commandId,false),product.Id);
+  },ct);
+
+  public Task<ContainerChangeResult> ChangeContainerRemainderAsync(Scope scope, Guid commandId, ChangeContainerRemainder request, CancellationToken ct=default)=>ExecuteAsync(scope,Permission.StockAdjust,commandId,"container.remainder.changed",request,async tx=>
+  {
+    Rules.Count(request?.ExpectedRevision??0);
+    Rules.Quantity(request!.NewRemainingMilli);
+    var reason=Rules.Text(request.Reason,"Motif",220);
+    await tx.LockAsync("warehouses",ct);
+    var original=await tx.StockContainerAsync(request.Id,request.ExpectedProductVersion,true,ct)??throw new RuleException("CONTAINER_NOT_FOUND","Contenant introuvable. / الوعاء غير موجود.",404);
+    ContainerMatch(original.Product,original.Balance,request.ExpectedProductVersion,request.ExpectedRevision);
+    await RequireContainerCompatibilityAsync(tx,original.Product.Id,ct);
+    var c=original.Container;
+    if (request.NewRemainingMilli>c.CapacityMilli) throw new RuleException("CONTAINER_CAPACITY_EXCEEDED","Restant supérieur à la capacité. / المتبقي أكبر من السعة.",409);
+    long free=await tx.UnassignedMilliAsync(c.ProductId,ct);
+    // A positive delta draws from unassigned stock and must fit in it; a negative delta releases
+    // stock back and is never refused here.
+    long delta=request.NewRemainingMilli-c.RemainingMilli;
+    if (free<delta) throw ContainerRules.Changed();
+    // Once opened a container stays opened, and its first opening time is kept.
+    var at=cok.GetUtcNow();bool nowOpened=c.Opened||request.NewRemainingMilli<c.CapacityMilli;
+    var updated=c with{RemainingMilli=request.NewRemainingMilli,Opened=nowOpened,OpenedAt=nowOpened?c.OpenedAt??at:null,Revision=c.Revision+1,UpdatedAt=at};
+    // Saving against the old revision makes a concurrent edit of the same container fail instead
+    // of being overwritten.
+    await tx.SaveStockContainerAsync(updated,c.Revision,ct);
+    await tx.AddContainerMovementAsync(new(Guid.NewGuid(),updated.Id,c.ProductId,commandId,commandId,null,"Remainder",at,scope.UserId,original.Product.Reference,original.Product.Name,c.Label,c.Kind,c.Unit,c.CapacityMilli,delta,request.NewRemainingMilli,reason,null,null,false,nowOpened),ct);
+    return (new ContainerChangeResult(c.ProductId,[updated],commandId,false),c.ProductId);
+  },ct);
+
+  private static RuleException StockIssueChanged(string fr,string ar)=>new("STOCK_ISSUE_CHANGED",fr+" / "+ar,409);
+
+  public async Task<StockIssueHistory> StockIssueHistoryAsync(Scope scope,Guid productId,int offset=0,int limit=20,CancellationToken ct=default)
+  {
+    scope.Demand(Permission.StockAdjust);
+    if(offset<0||offset>1000000||limit<1||limit>50)throw new RuleException("INVALID_REQUEST","Pagination invalide. / ترقيم الصفحات غير صالح.",400);
+    await using var tx=await coj.BeginReadAsync(scope,ct);
+    if(await tx.ProductAsync(productId,false,ct)is null)throw new RuleException("ARTICLE_NOT_FOUND","Article introuvable. / المادة غير موجودة.",404);
+    var(items,total)=await tx.StockIssueHistoryAsync(productId,offset,limit,ct);
+    return new(items,total,offset,limit);
+  }
+
+  public async Task<StockIssueReversalContext> StockIssueReversalContextAsync(Scope scope,Guid id,CancellationToken ct=default)
+  {
+    scope.Demand(Permission.StockAdjust);
+    await using var tx=await coj.BeginReadAsync(scope,ct);
+    var doc=await Pcu(tx).StockDocumentAsync(id,false,ct)??throw new RuleException("NOT_FOUND","Sortie introuvable. / الإخراج غير موجود.",404);
+    var plan=await StockIssueRestorePlanAsync(tx,doc,false,ct);
+    return plan.View;
+  }
+
+  public Task<PurchaseStockCancellation> ReverseStockIssueAsync(Scope scope,Guid commandId,ReverseStockIssue request,string? who=null,CancellationToken ct=default)
+  {
+    if(request is null)throw new RuleException("INVALID_REQUEST","Demande requise. / الطلب مطلوب.",400);
+    return ExecuteAsync(scope,Permission.StockAdjust,commandId,"serial.stock.issue.reversed",request,async tx=>
+    {
+      // Taking the warehouse lock before reading the document and plan keeps every stock,
+      // container and lot read here consistent with the writes that follow.
+      await tx.LockAsync("warehouses",ct);
+      var doc=await tx.StockDocumentAsync(request.StockDocumentId,true,ct)??throw new RuleException("NOT_FOUND","Sortie introuvable. / الإخراج غير موجود.",404);
+      var plan=await StockIssueRestorePlanAsync(tx,doc,true,ct);
+      var v=plan.View;
+      // The checks against the caller's expected number, status, reference, revision and valuation
+      // make the reversal apply only to the exact state the user reviewed; any drift asks for a
+      // reload instead of guessing.
+      if(doc.Number!=request.ExpectedNumber)throw StockIssueChanged("Numéro déjà modifié; rechargez les données.","الرقم تغيّر; أعد تحميل البيانات.");
+      if(v.Status!=request.ExpectedStatus)throw StockIssueChanged("État déjà modifié; rechargez les données.","الحالة تغيّرت; أعد تحميل البيانات.");
+      if(doc.Reference!=request.ExpectedReference)throw StockIssueChanged("Référence déjà modifiée; rechargez les données.","المرجع تغيّر; أعد تحميل البيانات.");
+      if((request.ExpectedUpdatedAt!=null&&doc.UpdatedAt!=request.ExpectedUpdatedAt)||doc.Revision!=request.ExpectedRevision)throw StockIssueChanged("Sortie déjà modifiée; vérifiez la version actuelle.","الإخراج تغيّر; تحقق من النسخة الحالية.");
+      if(v.ReferenceLength!=request.ExpectedReferenceLength||v.Valuation!=request.ExpectedValuation)throw StockIssueChanged("Référence ou valorisation déjà modifiée; rechargez les données.","تغيّر المرجع أو التقييم; أعد تحميل البيانات.");
+      // Reversal is refused unless the document is still a posted issue, is dated no earlier than
+      // three days before the current shop calendar date, and its plan found at least one
+      // controlled lot.
+      if(doc.Kind!=StockDocumentRules.Issue||doc.Status!=StockDocumentRules.Posted||doc.DocumentDate<purchase_now_calendar(cok.GetUtcNow()).AddUtcOffset(TimeSpan.FromDays(-3))||v.ControlledLots<1)throw StockIssueChanged("Annulation impossible: contrôle obsolète.","الإلغاء غير ممكن: التحقق أصبح قديماً.");
+      var product=await tx.ProductAsync(doc.ProductId,true,ct)??throw new NotSupportedException();if(!product.Controlled)throw StockIssueChanged("Annulation impossible: l’article n’est pas contrôlé.","الإلغاء غير ممكن: المادة غير مراقبة.");
+      await RequireContainerCompatibilityAsync(tx,product.Id,ct);
+      var lots=plan.Lots;
+      var balance=await tx.BalanceAsync(doc.ProductId,true,ct)??throw new NotSupportedException();
+      var at=cok.GetUtcNow();
+      var restored=new List<StockContainer>();
+      foreach(var m in plan.Containers){
+        var c=m.Container;
+        var updated=c with{RemainingMilli=c.RemainingMilli+m.QuantityMilli,Revision=c.Revision+1,UpdatedAt=at};
+        await tx.SaveStockContainerAsync(updated,c.Revision,ct);
+        restored.Add(updated);
+      }
+      // Serial lines are skipped here; their stock comes back through the per-lot movements below,
+      // so handling them in both places would count the quantity twice.
+      foreach(var line in doc.Lines)if(!line.Serial){
+        var after=StockRules.ApplyValued(balance,line.QuantityMilli,line.UnitCostMicros,line.CostResidualMicros);
+        await tx.SaveBalanceAsync(after,ct);
+        await tx.AddMovementAsync(new StockMovement(Guid.NewGuid(),doc.ProductId,StockDocumentRules.Issue,line.QuantityMilli,line.QuantityMilli,after.QuantityMilli,after.ValueMicros,null,null,commandId,at,who,doc.Number+" annulation / إلغاء",null,doc.Id,line.Id),ct);
+        // The balance is carried forward line by line, so each movement records the running
+        // quantity and value after its own line, not after the whole document.
+        balance=after;
+      }
+      var productLots=plan.Lots;
+      foreach(var m in plan.Movements){
+        // First throws if a movement's lot is absent from plan.Lots, which aborts the command
+        // rather than skipping that movement.
+        var lot=productLots.First(x=>x.Lot.Id==m.LotId);if(lot.Lot.DepartedAt!=null||lot.Lot.CurrentQuantityMilli<0||lot.Lot.CurrentValueMicros<0)throw StockIssueChanged("Annulation impossible: lot obsolète.","الإلغاء غير ممكن: الوحدة أصبحت قديمة.");
+        // Each lot movement restores exactly one unit, so quantity goes up by 1 while value goes
+        // up by that movement's own cost; a lot that has departed or already shows a negative
+        // quantity or value stops the whole reversal.
+        lot.Lot.CurrentQuantityMilli+=1;lot.Lot.CurrentValueMicros+=m.CostMicros;lot.Lot.Revision++;lot.Lot.UpdatedAt=at;await tx.SaveInventoryLotAsync(lot.Lot,lot.Revision,ct);
+        await tx.AddInventoryLotMovementAsync(new InventoryLotMovement(Guid.NewGuid(),lot.Lot.Id,StockDocumentRules.Issue,1,1,lot.Lot.CurrentQuantityMilli,lot.Lot.CurrentValueMicros,commandId,at,who),ct);
+      }
+      doc.Status=StockDocumentRules.Cancelled;doc.Revision++;doc.CancelCommandId=commandId;doc.CancelAlgorithmVersion=StockCostingRules.Current;doc.CancelledAt=at;doc.CancelledBy=who;doc.UpdatedAt=at;
+      // The save is conditioned on the revision the caller expected, while doc.Revision itself has
+      // already been incremented above.
+      await tx.SaveStockDocumentAsync(doc,request.ExpectedRevision,ct);
+      await tx.AddAuditAsync(who,"SERIAL_STOCK_ISSUE_REVERSED",new{doc.Id,doc.Number,ControlledLots=plan.Containers.Count},at,ct);
+      return (new PurchaseStockCancellation(doc,plan.ReplacementLot??lots.First().Lot,restored),doc.ProductId);
+    },ct);
+  }
+}

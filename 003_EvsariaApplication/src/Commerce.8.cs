@@ -1,0 +1,330 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using Evsaria.Core;
+
+namespace Evsaria.Application;
+
+public sealed partial class Commerce
+{
+  private IStore Store;
+  private TimeProvider Clock;
+  /// <summary>Brouillon simple ou COMMANDE directement — sans stock en aucun cas (métabox PR natif).
+  /// "Confirmée" n'existe pas en Dolibarr : le statut de la COMMANDE = brouillon (validated=0) — on n'en valide
+  /// JAMAIS une, ON réceptionne (un bon natif). DatecmdMax = "Prévue le" (le rouge + le tri le lisent là).</summary>
+  public Task<BoPurchaseSaved> SaveBoPurchaseAsync(Scope scope, Guid commandId, SaveBoPurchaseDraft request, CancellationToken ct = default)
+    => ExecuteAsync(scope, Permission.Purchases, commandId, request.Send ? "purchase.draft.sent" : "purchase.draft.saved", request, async tx =>
+    {
+      BoStockRules.Draft(request);
+      if (!await tx.PurchaseDraftsReadyAsync(ct)) throw new RuleException("MODULE_NOT_INSTALLED", "Les brouillons de commande ne sont pas installés sur ce serveur. / مسودات الطلبيات غير مثبتة على هذا الخادم.", 409);
+      // The lock is taken before the draft is read, so two saves of the same draft cannot both
+      // pass the version check below.
+      await tx.LockAsync("purchase-draft:" + request.Id, ct);
+      var current = await tx.PurchaseDraftAsync(request.Id, ct);
+      // A new draft has no row, so it counts as version 0 and its request must carry
+      // ExpectedVersion 0.
+      if ((current?.Version ?? 0) != request.ExpectedVersion) throw new RuleException("VERSION_CONFLICT", "Ce brouillon a changé entre-temps. Rechargez la page. / تغيرت هذه المسودة في الأثناء. أعد تحميل الصفحة.", 409);
+      var supplier = await tx.SupplierAsync(request.SupplierId, false, ct) ?? throw new RuleException("SUPPLIER_NOT_FOUND", "Fournisseur introuvable. / المورد غير موجود.", 404);
+      var now = Clock.GetUtcNow();
+      if (request.Send)
+      {
+        // Le taux de TVA vient du catalogue, pas du brouillon.
+        var products = new List<NewPurchaseOrderLine>();
+        foreach (var l in request.Lines)
+        {
+          // One unknown product aborts the whole send, and no partial order is built.
+          var p = await tx.ProductAsync(l.ProductId, false, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
+          products.Add(new(l.ProductId, l.QuantityMilli, l.UnitCostMinor, p.TaxBps));
+        }
+        var order = await BuildPurchaseOrderAsync(tx, new NewPurchaseOrder(request.Id, supplier.Id, products, request.ExpectedOn), ct);
+        // Le brouillon envoyé ne reste pas un brouillon : la commande le remplace.
+        if (current != null) await tx.DeletePurchaseDraftAsync(current.Id, current.Version, ct);
+        // The order id becomes the command's result id, not the draft id.
+        return (new BoPurchaseSaved(null, order), order.Id);
+      }
+      // The number is set only on the first save and then kept. It uses a fixed UTC+1 offset in
+      // the form yyMMdd-HHmm, so two first saves in the same minute get the same number.
+      var number = current?.Number ?? $"BR-{now.ToOffset(TimeSpan.FromHours(1)):yyMMdd-HHmm}";
+      // The stored version is the expected version plus one. The next save must send this new
+      // value.
+      var draft = new BoPurchaseDraft(request.Id, request.ExpectedVersion + 1, number, supplier.Id, request.Date, request.ExpectedOn, request.Lines.ToArray(), now, scope.UserId);
+      await tx.SavePurchaseDraftAsync(draft, request.ExpectedVersion, ct);
+      return (new BoPurchaseSaved(draft, null), draft.Id);
+    }, ct);
+
+  public Task<BoPurchaseSaved> DeleteBoPurchaseDraftAsync(Scope scope, Guid commandId, DeleteBoPurchaseDraft request, CancellationToken ct = default)
+    => ExecuteAsync(scope, Permission.Purchases, commandId, "purchase.draft.deleted", request, async tx =>
+    {
+      await tx.LockAsync("purchase-draft:" + request.Id, ct);
+      // Deleting a draft that is already gone is a 404. A stale version is left to
+      // DeletePurchaseDraftAsync.
+      if (await tx.PurchaseDraftAsync(request.Id, ct) == null) throw new RuleException("NOT_FOUND", "Brouillon introuvable. / المسودة غير موجودة.", 404);
+      await tx.DeletePurchaseDraftAsync(request.Id, request.ExpectedVersion, ct);
+      return (new BoPurchaseSaved(null, null), request.Id);
+    }, ct);
+
+  public async Task<BoMovementsData> BoMovementsAsync(Scope scope, int days, Guid? productId, CancellationToken ct = default)
+  {
+    scope.Demand(Permission.Stock); // lecture seule
+    // Any value of days from 1 to 366 is accepted, and anything outside that range gives a 422.
+    if (days is < 1 or > 366) throw new RuleException("INVALID_PERIOD", "Période : 1 à 366 jours. / الفترة: من 1 إلى 366 يوما.", 422);
+    await using var tx = await Store.BeginReadAsync(scope, ct);
+    // At most 2000 movements are read. When more exist, "truncated" tells the screen that the list
+    // is incomplete.
+    var (items, truncated) = await tx.BoMovementsAsync(Clock.GetUtcNow().AddDays(-days), productId, 2000, ct);
+    var products = await tx.BoStockProductsAsync(ct);
+    // Le prix d'achat (CostMinor) n'est montré qu'avec le droit commerce.
+    if (!scope.Can(Permission.Commerce)) products = products.Select(p => p with { CostMinor = 0 }).ToArray();
+    return new(items, products, await BoUsersAsync(tx, ct), truncated);
+  }
+
+  public async Task<BoBadges> BoBadgesAsync(Scope scope, CancellationToken ct = default)
+  {
+    if (!scope.Can(Permission.Boutique))
+    {
+      var (lowc, draftsc) = await BoSupPiloteCountsAsync(scope, ct);
+      return new(lowc, 0, draftsc, 0);
+    }
+    var (low, drafts) = await BoSupPiloteCountsAsync(scope, ct);
+    return new(low, 0, drafts, 0);
+  }
+
+  private static async Task RequireSupBoAsync(IUnitOfWork tx, CancellationToken ct)
+  {
+    if (!await tx.SupBoReadyAsync(ct)) throw new RuleException("MODULE_NOT_INSTALLED", "Back-office supérette non installé : lancer le serveur une fois avec --init-superette après sauvegarde. / إدارة المتجر الصغير غير مثبتة: شغّل الخادم مرة واحدة مع --init-superette بعد النسخ الاحتياطي.", 409);
+  }
+
+  /// <summary>Tous les produits du back-office, avec le prix d'achat seulement si <paramref name="costs"/> (admin).
+  /// Les produits réglementés sont lus dans les drapeaux « product ».</summary>
+  private async Task<IReadOnlyList<SupProduct>> SupProductsAsync(IUnitOfWork tx, bool costs, CancellationToken ct, bool extras = false)
+  {
+    var stats = await tx.SupStatsAsync(ct);
+    var reg = (await tx.SupFlagsAsync("product", ct)).Select(x => JsonSerializer.Deserialize<SupProductFlag>(x.Remark, Wire.Json)!)
+      .Where(f => f.Regulated).Select(f => f.ProductId).ToHashSet();
+    return (await tx.BoGrosProductsAsync(ct)).Select(g =>
+    {
+      var p = g.Product;
+      stats.TryGetValue(p.Id, out var st);
+      return new SupProduct(p.Id, p.Code, p.SupportRef, p.Name, p.NameAr, p.ImageRemark,
+        p.Packagings?.Select(k => k.AsaleOf(p.Id, p.RefFourn)).ToArray() ?? Array.Empty<ProductPackaging>(),
+        g.Wholesale, st.Weekly, costs ? p.CostMinor : 0, p.TaxBps, p.MinStockMilli, p.StockMilli,
+        g.Suppliers, g.PreferredSupplierId, reg.Contains(p.Id), extras ? SupExtras(p, costs) : null, st.CostUnknown, st.SoldSince);
+    }).ToArray();
+  }
+
+  private static async Task<IReadOnlyList<SupSupplier>> SupSuppliersAsync(IUnitOfWork tx, CancellationToken ct)
+  {
+    var pol = (await tx.SupFlagsAsync("supplier", ct)).Select(x => JsonSerializer.Deserialize<SupSupplierPolicy>(x.Remark, Wire.Json)!)
+      .ToDictionary(x => x.SupplierId);
+    return (await tx.AllSuppliersAsync(ct)).Where(s => s.Active).OrderBy(s => s.Name, StringComparer.CurrentCultureIgnoreCase)
+      .Select(s => { pol.TryGetValue(s.Id, out var p); return new SupSupplier(s.Id, s.Code, s.Name, s.Details?.NameAr, p?.AcceptsReturns ?? false, p?.ReturnPolicy); }).ToArray();
+  }
+
+  /// <summary>Le prix d'achat d'UN paquet (coût figé sur la variante, sinon poids × coût/kg du produit).</summary>
+  private static long PackCost(Product p, ProductPackaging k)
+    => k.CostMinor is > 0 ? k.CostMinor.Value : Rules.Round((decimal)p.CostMinor * k.QuantityMilli / 1000);
+
+  /// <summary>L'essentiel des autres prix d'un produit — les paquets inactifs ou sans prix ne sont pas des prix.</summary>
+  private static IReadOnlyList<SupExtraPrice>? SupExtras(Product p, bool costs)
+  {
+    var all = (p.Tariffs ?? Array.Empty<ProductTariff>()).Select(t => new SupExtraPrice("tariff", t.Name, t.PriceMinor, costs ? p.CostMinor : 0, 1000))
+      .Concat((p.Packagings ?? Array.Empty<ProductPackaging>()).Where(k => k.PriceMinor is > 0).Select(k => new SupExtraPrice("pack", k.Name, k.PriceMinor!.Value, costs ? PackCost(p, k) : 0, k.QuantityMilli))).ToArray();
+    // The result is null, never an empty list, when there are no tariffs and no priced packs.
+    return all.Length == 0 ? null : all;
+  }
+
+  /// <summary>Accents, casse et espaces ne comptent pas.</summary>
+  private static bool SameName(string a, string b) => Rules.Normalize(a) == Rules.Normalize(b);
+  private static long? ExtraCurrent(Product p, PriceChangeExtra e)
+    => e.Kind == "tariff" ? p.Tariffs?.FirstOrDefault(t => SameName(t.Name, e.Name))?.PriceMinor
+      : p.Packagings?.FirstOrDefault(k => k.PriceMinor is not null && SameName(k.Name, e.Name))?.PriceMinor;
+
+  private static long ExtraCost(Product p, PriceChangeExtra e)
+    => e.Kind == "tariff" ? p.CostMinor : (p.Packagings?.FirstOrDefault(k => SameName(k.Name, e.Name)) is { } k) ? PackCost(p, k) : 0;
+  /// <summary>Sous le coût, ou égal. Pas de coût, pas de comparaison. Un prix en espèces est ramené HT
+  /// avant la comparaison.</summary>
+  private static bool ExtraBelow(Product p, PriceChangeExtra e, long price, bool fin)
+  {
+    var cost = ExtraCost(p, e);
+    // A cost of 0 disables the check. A price equal to the cost is refused, as well as one below
+    // it.
+    return cost > 0 && !(SupHt(price, p.TaxBps, fin) > cost);
+  }
+  private static RuleException ExtraBelowError(Product p, PriceChangeExtra e)
+    => new("PRICE_BELOW_COST", $"{p.Name} · {e.Name} : prix au niveau ou sous le coût d’achat. / {p.Name} · {e.Name}: السعر يساوي تكلفة الشراء أو أقل منها.", 409);
+
+  /// <summary>Le produit avec ses autres prix REMPLACÉS — pour la carte de la FICHE, là où le prix du produit
+  /// n'est pas encore appliqué (il attend sa date) alors que le bouton l'est déjà. Un tarif nommé l'est, un
+  /// paquet aussi. Le reste du produit n'est pas touché : c'est un aperçu, pas une fiche à sauver.</summary>
+  private static Product WithExtras(Product p, IReadOnlyList<PriceChangeExtra> ex)
+  {
+    // When there are no changes, the same instance is returned without copying.
+    if (ex.Count == 0) return p;
+    var tariffs = p.Tariffs?.Select(t =>
+      { var x = ex.FirstOrDefault(e => e.Kind == "tariff" && SameName(e.Name, t.Name)); return x is null ? t : t with { PriceMinor = x.PriceMinor}; }).ToArray();
+    var packs = p.Packagings?.Select(k =>
+      { var x = ex.FirstOrDefault(e => e.Kind == "pack" && SameName(e.Name, k.Name)); return x is null ? k : k with { PriceMinor = x.PriceMinor, PriceMinorFin = x.PriceFin }; }).ToArray();
+    // When the product has no tariff or pack list, the null list is kept as it is.
+    return p with { Tariffs = tariffs ?? (IReadOnlyList<ProductTariff>?)p.Tariffs, Packagings = packs ?? (IReadOnlyList<ProductPackaging>?)p.Packagings };
+  }
+
+  /// <summary>Ce que la VENTE sait : les prix, la date (serveur), et les changements EN ATTENTE à plat — les deux
+  /// écrans promettent le prix nouveau à la date annoncée. Admin : plus.</summary>
+  public async Task<SupPrixData> SupPrixAsync(Scope scope, CancellationToken ct = default)
+  {
+    scope.Demand(Permission.Catalogue);
+    // La façade de prix se met À JOUR AVANT d'être lue (ZIA77) : une page rechargée quatre fois le MÊME jour
+    // qu'un prix tombe ne doit pas dire quatre fois le même retard — le jugement est fixé à l'état écrit.
+    await ApplyDuePriceChangesAsync(scope, ct);
+    await using var tx = await Store.BeginReadAsync(scope, ct);
+    var today = Today();
+    // When the module is missing, the result is an empty answer with the flag false, not an error.
+    if (!await tx.SupBoReadyAsync(ct)) return new(false, today, Array.Empty<SupProduct>(), Array.Empty<SupSupplier>(), Array.Empty<PriceChange>(), Array.Empty<ShelfLabel>(), false, null);
+    var costs = scope.Can(Permission.Commerce);
+    return new(true, today, await SupProductsAsync(tx, costs, ct, extras: true), await SupSuppliersAsync(tx, ct),
+      await tx.PriceChangesAsync(ct), await tx.ShelfLabelsAsync(ct), costs, (await EffectivePricingAsync(tx, ct)).Mode);
+  }
+
+  /// <summary>HT dans le PRIX (TTC) donné — sert à appliquer la règle de coût aux sous-prix en espèces.</summary>
+  private static long SupHt(long price, int bps, bool fin) => fin && bps > 0 ? Rules.Round((decimal)price * 10000 / (10000 + bps)) : price;
+
+  private static async Task<int> ApplyLinesAsync(IUnitOfWork tx, PriceChange ch, DateOnly today, bool strict, CancellationToken ct, bool fin = false)
+  {
+    var products = await tx.BoProductsAsync(ct);
+
+    // Une chaîne de prix ne vise plus un nom (ZIA78) : elle remonte AU PRODUIT NOTÉ À SA CRÉATION.
+    var det = ch.Detail != null ? System.Text.Json.JsonSerializer.Deserialize<ChainDetail>(ch.Detail, Wire.Json)! : null;
+    var spec = (ch.Effective is null && ch.Id is not null)
+      ? await tx.PriceChangeSpecAsync(ch.Id.Value, ct) : null;
+    if (det is not null)
+      ch = ch with { Effective = det.Effective is null ? today : DateOnly.Parse(det.Effective), Note = det.Note,
+        Observe = DateOnly.Parse(det.Observe), NewCostMinor = det.NewCostMinor, Extras = (det.Extras is { Count: > 0 } e) ? e : null, Detail = null };
+    // With a spec, the product is found again from the recorded name, tariff or pack. The
+    // free-text product name is not used to find it.
+    var relie = spec switch
+    {
+      ChangeSpec { Extra: null, Name: var name } => products.FirstOrDefault(p => SameName(p.Name, ch.Product)),
+      ChangeSpec { Kind: "tariff", Name: var name } => products.FirstOrDefault(p => p.Tariffs?.Any(t => SameName(t.Name, name)) == true),
+      ChangeSpec { Name: var name } => products.FirstOrDefault(p => p.Packagings?.Any(k => SameName(k.Name, name)) == true),
+      _ => null,
+    };
+    if (spec is not null)
+      ch = ch with { Product = (relie ?? products.FirstOrDefault(p => p.Id == ch.ProductId))?.Name ?? ch.Product,
+        ProductId = relie?.Id ?? ch.ProductId };
+
+    // Sans produit relié : un code (code-barres ou référence) plutôt qu'un nom seul.
+    var pick = relie ?? (ch.Product != null && !Rules.Normalize(ch.Product).Contains(' ')
+      ? products.FirstOrDefault(p => Rules.Normalize(p.Code ?? "") == Rules.Normalize(ch.Product) || Rules.Normalize(p.SupportRef ?? "") == Rules.Normalize(ch.Product))
+      : null);
+    // Le prix du produit d'abord, puis les prix annexes pointés par leur NOM.
+    var ex = ch.Extras;
+    if (pick is not null && ex is not null)
+    {
+      // Every extra must already have a price on the product, or the whole change is refused.
+      var bad = ex.FirstOrDefault(e => ExtraCurrent(pick, e) is null);
+      if (bad is not null) throw new RuleException("PRICE_TARGET_MISSING", $"{pick.Name} · {bad.Name} : ni prix déclaré dans le back-office. / {pick.Name} · {bad.Name}: لا سعر معرّف في لوحة التحكم.");
+    }
+    // Entry 0 is the product's own price. The extras follow it in their given order.
+    var lines = ex is not null ? ex.Prepend(new PriceChangeExtra(null, "", true, ch.NewPriceMinor, ch.NewPriceFin, ch.NewCostMinor)).ToArray() : null;
+    // A change with no Observe date is treated as observed at DateOnly.MaxValue.
+    var ownDue = Rules.DueOn(ch.Observe ?? DateOnly.MaxValue, ch.Effective ?? today, today);
+    var marche = ownDue && (ch.NewCostMinor is not null || lines is not null || ch.NewPriceMinor is not null);
+    if (pick is null)
+    {
+      if (ownDue && ch.Product != null)
+        throw new RuleException("NO_PRODUCT", "Aucun produit au back-office pour cette ligne : code-barres ou nom du paquet requis. / لا يوجد منتج في لوحة التحكم لهذا السطر: رمز الشريط أو اسم العلبة مطلوب.");
+      return 0;
+    }
+    if (lines is not null)
+    {
+      // Le prix actuel doit encore être celui que la ligne a mesuré.
+      bool faux(PriceChangeExtra e) => !((e.Emule == true ? pick.TaxBps == 0 && (e.Emule is not { } me ? pick.PriceMinorFin is null : me != fin) : e.Fin == fin) && ExtraCurrent(pick, e) == e.PriceMinor);
+      if (ownDue && ex!.Any(faux))
+        throw new RuleException("PRICE_TARGET_MISMATCH", $"{pick.Name} · {ex!.First(faux).Name} : le prix actuel n’est plus celui mesuré — ligne à rouvrir depuis la page à jour. / {pick.Name} · {ex!.First(faux).Name}: السعر الحالي لم يعد هو المقيس — أعد فتح السطر من الصفحة المحدّثة.");
+    }
+    long? cost;
+    long? newPrice;
+    var touch = false;
+    if (ownDue)
+    {
+      // Règle de marge minimale : PAS en dessous du coût d'achat.
+      {
+        // Le prix du produit d'abord, comme à l'écran : le PRIX EN ESPÈCES (on paie celui-là), sinon le normal.
+        var lines2 = ex is null ? null : ex.Prepend(new PriceChangeExtra(null, "", true, ch.NewPriceMinor, ch.NewPriceFin, ch.NewCostMinor)).ToArray();
+        // In cash mode the measured price is brought back to its HT value before it is compared
+        // with the cost.
+        var measured = (ch.NewPriceMinor ?? pick.PriceMinor) is { } sp && fin ? Rules.Round(pick.TaxBps == 0 ? sp : (decimal)sp * 10000 / (10000 + pick.TaxBps)) : ch.NewPriceMinor ?? pick.PriceMinor;
+        if (ch.NewCostMinor is not null && (lines2 is not null ? !ExtraBelow(pick, lines2[0], lines2[0].PriceMinor, lines2[0].Fin) : measured > 0) && (lines2 is not null || !(SupHt(ch.NewPriceMinor ?? 0, pick.TaxBps, fin) > ch.NewCostMinor)))
+          throw new RuleException("PRICE_BELOW_COST", $"{pick.Name} : le prix de vente doit rester supérieur au prix d’achat. / {pick.Name}: يجب أن يبقى سعر البيع أعلى من سعر الشراء.");
+      }
+      touch = ch.NewPriceMinor is not null || lines is not null || ch.NewCostMinor is not null;
+      cost = ch.NewCostMinor;
+      newPrice = ch.NewPriceMinor;
+    }
+    else
+    {
+      // On garde UN champ par variante — le plus bas.
+      var e0 = lines is not null ? lines[0] : null;
+      // For a change that is not yet due, the lower of the old and new cost is kept. A missing or
+      // zero old cost lets the new one stand.
+      cost = ch.NewCostMinor is null ? null : pick.CostMinor is > 0 ? Math.Min(pick.CostMinor, ch.NewCostMinor.Value) : ch.NewCostMinor.Value;
+      // Le PRIX, lui, ne doit pas tomber SOUS le coût ; le prix en espèces est vérifié seul, le prix affiché reste libre.
+      var pf = (e0?.PriceMinor ?? ch.NewPriceMinor) is long v && (e0 is not null ? e0.Fin : (ch.NewPriceFin is not false && fin)) ? SupHt(v, pick.TaxBps, true) : (long?)null;
+      newPrice = ch.NewPriceMinor is not { } np ? null : (cost is null || cost > np) && (cost is not null || !(pick.NewPriceHtMinor is > 0 && np < pick.NewPriceHtMinor) || pf is not > 0)
+        ? ((ch.NewPriceFin ?? false) == fin ? np : Rules.Round(pick.TaxBps == 0 ? np : (decimal)np * 10000 / (10000 + pick.TaxBps))) : pick.NewPriceHtMinor;
+      if (e0 != null && (e0.Fin ? Rules.Taxed(e0.PriceMinor, pick.TaxBps) : e0.PriceMinor) is { } mesure)
+      {
+        var sous = (cost > 0 ? cost : pick.CostMinor) is { } ref2 && ref2 > 0 && !((e0.Fin ? SupHt(mesure, pick.TaxBps, fin) : mesure) > ref2);
+        if (fin && ch.NewPriceMinor is null && sous && newPrice is { } en && pick.PriceMinor >= en + 15
+            && (!pick.Tariffs?.Any(t => ExtraBelow(pick, new(null, "", true, t.PriceMinor, false), t.PriceMinor, fin)) ?? true)
+            && (!pick.Packagings?.Any(k => ExtraBelow(pick, new(null, "", true, k.PriceMinor ?? 0, false), k.PriceMinor ?? 0, fin)) ?? true)) throw ExtraBelowError(pick, e0!);
+        // The price only goes down here: it is never raised above the measured value.
+        newPrice = newPrice is not null ? Math.Min(newPrice.Value, mesure) : pick.PriceMinor > mesure && !sous ? mesure : null;
+      }
+      touch = cost is not null || newPrice is not null;
+    }
+
+    // La base compte le déjà-passé : un serveur qui a manqué la journée rattrape à la visite.
+    var marquee = ch.Observe is { } o && o <= today;
+    // A change counts as due only when it was observed on or after its effective date. With a
+    // spec, the observation must also come more than 30 days after the entry due date.
+    var dues = marquee && ch.Observe!.Value >= (ch.Effective ?? today) && (spec is null || ch.Observe.Value.DayNumber - (spec.EntryDue?.DayNumber ?? 0) > 30);
+    // Les extras sont tous posés avant d’en mesurer un.
+    var pourExtras = ex is null ? null : ch.NewPriceMinor is { } np0
+      ? ex.Prepend(new PriceChangeExtra(null, "", true, np0, fin, cost)).ToArray() : ex;
+    if (pourExtras is not null) pick = WithExtras(pick, pourExtras);
+    var change = ch with { Strategie = marche ? ch.Strategie : false, Kind = spec?.Kind ?? ch.Kind };
+    // The observed moment is stored at 08:00 UTC on the Observe day.
+    var obs = marquee ? ((DateTimeOffset?)change.Observe!.Value.ToDateTime(TimeOnly.MinValue.AddHours(8), DateTimeKind.Utc)) : null;
+    await tx.SavePriceChangeAsync(change, pick.Id, pick.Code, newPrice, cost, pourExtras, obs, dues, strict, ch.Nouveau ?? false, ch.Reçu, Media(scope: null, ch.Reçu), null, ct: ct);
+    // The method returns 1 only when a price or cost is actually changed. The change row is saved
+    // in every case.
+    return touch ? 1 : 0;
+  }
+
+  public async Task<int> ApplyDuePriceChangesAsync(Scope scope, CancellationToken ct = default)
+  {
+    await using var tx = await Store.BeginReadAsync(scope, ct);
+    if (!await tx.SupBoReadyAsync(ct)) return 0;
+    var today = Today();
+    var applied = 0;
+    foreach (var ch in await tx.PriceChangesAsync(ct))
+    {
+      // Each due change runs and commits in its own write transaction. A failure stops the loop,
+      // but earlier changes stay applied.
+      if (!Rules.DueOn(ch.Observe ?? DateOnly.MaxValue, ch.Effective ?? today, today)) continue;
+      await using var wtx = await Store.BeginAsync(scope, ct);
+      applied += await ApplyLinesAsync(wtx, ch, today, false, ct);
+      await wtx.CommitAsync(ct);
+    }
+    return applied;
+  }
+
+  public Task<PriceChange> SavePriceChangeAsync(Scope scope, Guid commandId, SavePriceChange request, CancellationToken ct = default)
+    => ExecuteAsync(scope, Permission.Prices, commandId, "price-change.saved", request, async tx =>
+    {
+      var change = Refresh(request);
+      var applied = await ApplyLinesAsync(tx, change, Today(), scope.Can(Permission.Commerce), ct);
+      // The Id is cleared when nothing was applied, so the caller can tell that no price moved.
+      return (change with { Id = applied == 0 ? null : change.Id }, change.Id ?? commandId);
+    }, ct);
+}

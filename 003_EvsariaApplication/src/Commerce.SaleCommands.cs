@@ -1,0 +1,17 @@
+using Evsaria.Core;
+
+namespace Evsaria.Application;
+
+public sealed partial class Commerce
+{
+    /// <summary>Attach sale serials in one transaction.</summary>
+    public Task<(SerialSale SerialSale, Guid SaleId)> AttachSaleSerialsAsync(
+        Scope scope, AttachSaleSerials request, CancellationToken ct) =>
+        db.InTransactionAsync(async tx =>
+        {
+            // The returned sale id comes from the attached record rather than the request, so it
+            // reflects the sale actually written.
+            var serialSale = await AttachSaleSerialsInTxAsync(tx, scope, request, ct);
+            return (serialSale, serialSale.SaleId);
+        }, ct);
+}

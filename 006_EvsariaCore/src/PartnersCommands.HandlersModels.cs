@@ -1,0 +1,4 @@
+namespace Evsaria.Core;
+
+/// <summary>Extourne d'un règlement client.</summary>
+public sealed record ReverseCustomerPayment(Guid SaleId, Guid PaymentId, string? Reason);

@@ -1,0 +1,16 @@
+namespace Evsaria.Core;
+
+/// <summary>Request to reopen a Z-report (SPEC-V2-caisse-2 R5).</summary>
+public sealed record ReopenCashDay(Guid Id, int ExpectedVersion, string Reason);
+
+/// <summary>One TSA withholding line of a sale (SPEC-V2-caisse-2 R5/§4).</summary>
+public sealed record StampDuty(
+    Guid Id,
+    Guid SaleId,
+    Guid? PaymentId,
+    DateTimeOffset At,
+    long BaseMinor,
+    long AmountMinor,
+    string Origin,
+    [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    string? Scale = null);
