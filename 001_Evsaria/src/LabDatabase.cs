@@ -39,7 +39,10 @@ internal sealed class LabAccounts
             if (overridePath != null && File.Exists(overridePath))
                 foreach (var (login, stored) in System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, Stored>>(File.ReadAllText(overridePath)) ?? new())
                     if (_accounts.TryGetValue(login, out var acc))
+                    {
                         _accounts[login] = (acc.Role, Convert.FromBase64String(stored.Salt), Convert.FromBase64String(stored.Hash));
+                        _stillDefault.Remove(login);
+                    }
         }
         catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or FormatException)
         {
@@ -54,6 +57,9 @@ internal sealed class LabAccounts
     public static string DefaultOf(string name) => name == "responsable" ? DefaultManager : DefaultSeller;
 
     public bool CanChange => _overridePath != null;
+
+    /// <summary>True while the built-in account still signs in with its starting password.</summary>
+    public bool StillDefault(string name) => _stillDefault.TryGetValue(name, out var still) && still;
 
     public void SetPassword(string name, string password)
     {
@@ -135,6 +141,7 @@ internal sealed class LabAccounts
         // same password.
         var salt = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
         _accounts[name] = (role, salt, Derive(password, salt));
+        _stillDefault[name] = password == DefaultOf(name);
     }
 
     private static byte[] Derive(string password, byte[] salt)

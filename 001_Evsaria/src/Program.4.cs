@@ -8,33 +8,33 @@ using Evsaria.Core;
 using Microsoft.AspNetCore.Http;
 
 public partial class Program {
-    private sealed partial class RouteHandlers
+    private sealed partial class ServerContext
     {
         /// <summary>
         /// Every handler resolves its Scope from the HttpContext before calling the service, so all
         /// reads and writes stay inside the caller's scope.
         /// </summary>
         internal Task<FabBoard> Fabrication(string q, string filter, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.FabricationAsync(scopeOf(c), q, filter, ct);
+            return svc.FabricationAsync(ApiScope(c), q, filter, ct);
         }
 
         internal Task<FabSettingsView> FabricationSettings(HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.FabricationSettingsAsync(scopeOf(c), ct);
+            return svc.FabricationSettingsAsync(ApiScope(c), ct);
         }
 
         internal Task<FabSettingsView> ChangeFabricationSettings(Command<ChangeFabSettings> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ChangeFabricationSettingsAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.ChangeFabricationSettingsAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         /// <summary>
         /// A null from or to is forwarded unchanged, so the service decides the open-ended range.
         /// </summary>
         internal Task<FabStats> FabricationStats(DateOnly? from, DateOnly? to, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.FabricationStatsAsync(scopeOf(c), from, to, ct);
+            return svc.FabricationStatsAsync(ApiScope(c), from, to, ct);
         }
 
         internal Task<FabOrderView> FabricationOrder(Guid id, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.FabricationOrderAsync(scopeOf(c), id, ct);
+            return svc.FabricationOrderAsync(ApiScope(c), id, ct);
         }
 
         /// <summary>
@@ -42,35 +42,35 @@ public partial class Program {
         /// recognise a command it has already handled.
         /// </summary>
         internal Task<FabOrder> CreateFabOrder(Command<CreateFabOrder> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.CreateFabOrderAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.CreateFabOrderAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<FabOrder> EditFabOrder(Command<EditFabOrder> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.EditFabOrderAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.EditFabOrderAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<FabOrder> FabStep(Command<FabStepAction> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.FabStepAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.FabStepAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<FabOrder> AddFabStep(Command<AddFabStep> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.AddFabStepAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.AddFabStepAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<FabPaymentResult> FabDeposit(Command<FabDepositRequest> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.FabDepositAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.FabDepositAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<FabPaymentResult> ReverseFabPayment(Command<ReverseFabPayment> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ReverseFabPaymentAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.ReverseFabPaymentAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<FabCancelResult> CancelFabOrder(Command<CancelFabOrder> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.CancelFabOrderAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.CancelFabOrderAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<FabDeliveryResult> DeliverFabOrder(Command<DeliverFabOrder> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.DeliverFabOrderAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.DeliverFabOrderAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         /// <summary>
@@ -78,11 +78,11 @@ public partial class Program {
         /// request can be recognised.
         /// </summary>
         internal Task<FabMigration> MigrateFurniture(Command<object> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.MigrateFurnitureAsync(scopeOf(c), cmd.CommandId, ct);
+            return svc.MigrateFurnitureAsync(ApiScope(c), cmd.CommandId, ct);
         }
 
         internal Task<FabReceipt> FabricationReceipt(Guid id, Guid paymentId, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.FabricationReceiptAsync(scopeOf(c), id, paymentId, ct);
+            return svc.FabricationReceiptAsync(ApiScope(c), id, paymentId, ct);
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ public partial class Program {
         /// read under the same scope s.
         /// </summary>
         internal async Task<IResult> FabricationReceiptSheet(Guid id, Guid paymentId, string lang, HttpContext c, Commerce svc, CancellationToken ct) {
-            Scope s = scopeOf(c);
+            Scope s = ApiScope(c);
             FabReceipt r = await svc.FabricationReceiptAsync(s, id, paymentId, ct);
             CompanyProfile co = await svc.CompanyAsync(s, ct);
             // Any value other than "ar", including null, prints in French.
@@ -102,72 +102,72 @@ public partial class Program {
         }
 
         internal Task<WorkersView> Workers(HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.WorkersAsync(scopeOf(c), ct);
+            return svc.WorkersAsync(ApiScope(c), ct);
         }
 
         internal Task<FabWorker> SaveWorker(Command<SaveFabWorker> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.SaveWorkerAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.SaveWorkerAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<FabWorkerRate> SaveWorkerRate(Command<SaveFabWorkerRate> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.SaveWorkerRateAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.SaveWorkerRateAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         /// <summary>
         /// Every filter is optional. A null worker is forwarded as is, together with the dates.
         /// </summary>
         internal Task<IReadOnlyList<FabWorkerJob>> WorkerJobs(Guid? worker, DateOnly? from, DateOnly? to, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.WorkerJobsAsync(scopeOf(c), worker, from, to, ct);
+            return svc.WorkerJobsAsync(ApiScope(c), worker, from, to, ct);
         }
 
         internal Task<FabWorkerJob> CountWorkerJob(Command<CountFabWorkerJob> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.CountWorkerJobAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.CountWorkerJobAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<FabWorkerJob> CancelWorkerJob(Command<CancelFabWorkerJob> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.CancelWorkerJobAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.CancelWorkerJobAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<FabWorkersStats> WorkersStats(DateOnly? from, DateOnly? to, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.WorkersStatsAsync(scopeOf(c), from, to, ct);
+            return svc.WorkersStatsAsync(ApiScope(c), from, to, ct);
         }
 
         /// <summary>
         /// The statement runs up to to. A null value is forwarded to the service.
         /// </summary>
         internal Task<FabWorkerStatement> WorkerStatement(Guid id, DateOnly? to, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.WorkerStatementAsync(scopeOf(c), id, to, ct);
+            return svc.WorkerStatementAsync(ApiScope(c), id, to, ct);
         }
 
         internal Task<IReadOnlyList<FabWorkerPayment>> WorkerPayments(Guid id, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.WorkerPaymentsAsync(scopeOf(c), id, ct);
+            return svc.WorkerPaymentsAsync(ApiScope(c), id, ct);
         }
 
         internal Task<WorkerPaymentResult> WorkerAdvance(Command<FabWorkerAdvance> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.WorkerAdvanceAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.WorkerAdvanceAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<WorkerPaymentResult> ReverseWorkerAdvance(Command<ReverseFabWorkerAdvance> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ReverseWorkerAdvanceAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.ReverseWorkerAdvanceAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<WorkerPaymentResult> SettleWorker(Command<SettleFabWorker> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.SettleWorkerAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.SettleWorkerAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<WorkerPaymentResult> CancelWorkerSettlement(Command<CancelFabWorkerSettlement> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.CancelWorkerSettlementAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.CancelWorkerSettlementAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<FabWorkerReceipt> WorkerReceipt(Guid paymentId, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.WorkerReceiptAsync(scopeOf(c), paymentId, ct);
+            return svc.WorkerReceiptAsync(ApiScope(c), paymentId, ct);
         }
 
         /// <summary>
         /// Same three reads as the order receipt, keyed only by the payment id.
         /// </summary>
         internal async Task<IResult> WorkerReceiptSheet(Guid paymentId, string lang, HttpContext c, Commerce svc, CancellationToken ct) {
-            Scope s = scopeOf(c);
+            Scope s = ApiScope(c);
             FabWorkerReceipt r = await svc.WorkerReceiptAsync(s, paymentId, ct);
             CompanyProfile co = await svc.CompanyAsync(s, ct);
             // Same language rule as the order receipt: only "ar" switches away from French.
@@ -177,15 +177,15 @@ public partial class Program {
         }
 
         internal Task<ImpListView> Imports(DateOnly? from, DateOnly? to, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ImportsAsync(scopeOf(c), from, to, ct);
+            return svc.ImportsAsync(ApiScope(c), from, to, ct);
         }
 
         internal Task<ImpFileView> Import(Guid id, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ImportAsync(scopeOf(c), id, ct);
+            return svc.ImportAsync(ApiScope(c), id, ct);
         }
 
         internal Task<ImpFileView> SaveImport(Command<SaveImpFile> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.SaveImportAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.SaveImportAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         /// <summary>
@@ -193,19 +193,19 @@ public partial class Program {
         /// method and stores nothing.
         /// </summary>
         internal Task<ImpResult> ImportPreview(SaveImpFile request, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ImportPreviewAsync(scopeOf(c), request, ct);
+            return svc.ImportPreviewAsync(ApiScope(c), request, ct);
         }
 
         internal Task<ImpFileView> ComputeImport(Command<ImpStateChange> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ComputeImportAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.ComputeImportAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<ImpFileView> ReopenImport(Command<ImpStateChange> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ReopenImportAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.ReopenImportAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<ImpFileView> CancelImport(Command<ImpStateChange> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.CancelImportAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.CancelImportAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         /// <summary>
@@ -216,11 +216,11 @@ public partial class Program {
             // The preview reflects current stock at the moment of the call, so a cached copy must
             // never be reused.
             c.Response.Headers.CacheControl = "no-store";
-            return svc.ImportReceivePreviewAsync(scopeOf(c), request, ct);
+            return svc.ImportReceivePreviewAsync(ApiScope(c), request, ct);
         }
 
         internal Task<ImpFileView> ReceiveImport(Command<ReceiveImport> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ReceiveImportAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.ReceiveImportAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         /// <summary>
@@ -228,14 +228,14 @@ public partial class Program {
         /// needs the state-change payload.
         /// </summary>
         internal Task<ImpFileView> UnreceiveImport(Command<ImpStateChange> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.UnreceiveImportAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.UnreceiveImportAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         /// <summary>
         /// Builds the printable import sheet under one scope reused for all three reads.
         /// </summary>
         internal async Task<IResult> ImportSheet(Guid id, string lang, HttpContext c, Commerce svc, CancellationToken ct) {
-            Scope s = scopeOf(c);
+            Scope s = ApiScope(c);
             ImpFileView f = await svc.ImportAsync(s, id, ct);
             CompanyProfile co = await svc.CompanyAsync(s, ct);
             // Same language rule: anything but "ar" gives French.
@@ -247,15 +247,15 @@ public partial class Program {
         }
 
         internal Task<FabMeasures> FabricationMeasures(Guid customerId, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.FabricationMeasuresAsync(scopeOf(c), customerId, ct);
+            return svc.FabricationMeasuresAsync(ApiScope(c), customerId, ct);
         }
 
         internal Task<FabPhoto> AddFabPhoto(Command<AddFabPhoto> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.AddFabPhotoAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.AddFabPhotoAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<FabPhoto> DeleteFabPhoto(Command<DeleteFabPhoto> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.DeleteFabPhotoAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.DeleteFabPhotoAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         /// <summary>
@@ -263,7 +263,7 @@ public partial class Program {
         /// pair, and that becomes a plain 404.
         /// </summary>
         internal async Task<IResult> FabricationPhoto(Guid id, Guid photoId, HttpContext c, Commerce svc, CancellationToken ct) {
-            (FabPhoto Photo, byte[] Data)? f = await svc.FabricationPhotoAsync(scopeOf(c), id, photoId, ct);
+            (FabPhoto Photo, byte[] Data)? f = await svc.FabricationPhotoAsync(ApiScope(c), id, photoId, ct);
             bool found = !(f == null);
             IResult result;
             if (!found)
@@ -284,13 +284,13 @@ public partial class Program {
         }
 
         internal Task<ModulesView> Modules(HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ModulesAsync(scopeOf(c), ct);
+            return svc.ModulesAsync(ApiScope(c), ct);
         }
 
         internal IResult RepriseDossiers(HttpContext c) {
             // Only the Manager role may list the old system's folders. Every other role gets 403
             // with a bilingual message.
-            if (scopeOf(c).Role != Role.Manager) throw new RuleException("FORBIDDEN", "La reprise de l’ancien Evsaria est réservée au responsable. / استرجاع بيانات دوليسوفت القديم مخصص للمسؤول.", 403);
+            if (ApiScope(c).Role != Role.Manager) throw new RuleException("FORBIDDEN", "La reprise de l’ancien Evsaria est réservée au responsable. / استرجاع بيانات دوليسوفت القديم مخصص للمسؤول.", 403);
             // When no exporter is available, the search is skipped and an empty list is returned
             // with disponible set to false, so the client can tell that takeover is not possible.
             bool dispo = RepriseAncien.Exporter() != null;
@@ -302,20 +302,20 @@ public partial class Program {
         }
 
         internal IResult RepriseProgressView(HttpContext c) {
-            // The result is discarded. The call is kept so that whatever scopeOf enforces still
+            // The result is discarded. The call is kept so that whatever ApiScope enforces still
             // runs before progress is exposed.
-            scopeOf(c);
+            ApiScope(c);
             // Progress changes while a takeover runs, so every poll must reach the server.
             c.Response.Headers.CacheControl = "no-store";
             return Results.Ok(RepriseProgress.View());
         }
 
         internal BackupActionsView BackupView(HttpContext c, BackupActions b) {
-            return b.View(scopeOf(c));
+            return b.View(ApiScope(c));
         }
 
         internal BackupJobView Backup(HttpContext c, BackupActions b) {
-            return b.Backup(scopeOf(c));
+            return b.Backup(ApiScope(c));
         }
 
         /// <summary>
@@ -342,7 +342,7 @@ public partial class Program {
                     throw new RuleException("INVALID_REQUEST", "Demande illisible. / الطلب غير مقروء.", 422);
                 }
             }
-            return b.Schedule(scopeOf(c), heure);
+            return b.Schedule(ApiScope(c), heure);
         }
 
         internal async Task<IResult> BackupDropOld(HttpContext c, BackupActions b, CancellationToken ct) {
@@ -355,11 +355,11 @@ public partial class Program {
             JsonBody tmp = new JsonBody { Root = req };
             // tmp is passed by reference because getText takes the body that way. Both fields are
             // read from the same parsed root.
-            return Results.Ok(await b.DropOldAsync(scopeOf(c), getText("name", ref tmp), getText("confirm", ref tmp), ct));
+            return Results.Ok(await b.DropOldAsync(ApiScope(c), getText("name", ref tmp), getText("confirm", ref tmp), ct));
         }
 
         internal IResult BackupDismissNotice(HttpContext c, BackupActions b) {
-            b.DismissNotice(scopeOf(c));
+            b.DismissNotice(ApiScope(c));
             // A fixed acknowledgement object is returned after DismissNotice runs.
             return Results.Ok(new
             {
@@ -384,31 +384,31 @@ public partial class Program {
             }
             // A body of the JSON literal null deserializes to null. It is replaced by a request
             // whose five fields are all null, so Settings always receives an instance.
-            return Results.Ok(b.Settings(scopeOf(c), req ?? new BackupSettingsRequest(null, null, null, null, null)));
+            return Results.Ok(b.Settings(ApiScope(c), req ?? new BackupSettingsRequest(null, null, null, null, null)));
         }
 
         internal Task<DocumentNumberingView> DocumentNumbering(HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.DocumentNumberingAsync(scopeOf(c), ct);
+            return svc.DocumentNumberingAsync(ApiScope(c), ct);
         }
 
         internal Task<DocumentNumberingView> ChangeDocumentNumbering(Command<ChangeDocumentNumbering> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ChangeDocumentNumberingAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.ChangeDocumentNumberingAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<StockRegularizationsView> StockRegularizations(HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.StockRegularizationsAsync(scopeOf(c), ct);
+            return svc.StockRegularizationsAsync(ApiScope(c), ct);
         }
 
         internal Task<StockOverrideSettings> ChangeStockOverrideSettings(Command<ChangeStockOverrideSettings> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ChangeStockOverrideSettingsAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.ChangeStockOverrideSettingsAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<StockRegularization> ResolveStockRegularization(Command<ResolveStockRegularization> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ResolveStockRegularizationAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.ResolveStockRegularizationAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<StockPinStatus> StockPinStatus(HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.StockPinStatusAsync(scopeOf(c), ct);
+            return svc.StockPinStatusAsync(ApiScope(c), ct);
         }
 
         /// <summary>
@@ -416,53 +416,53 @@ public partial class Program {
         /// IssueStockApprovalAsync independently.
         /// </summary>
         internal Task<StockApprovalToken> IssueStockApproval(StockApprovalRequest req, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.IssueStockApprovalAsync(scopeOf(c), req, ct);
+            return svc.IssueStockApprovalAsync(ApiScope(c), req, ct);
         }
 
         /// <summary>
         /// Setting the PIN takes a bare request and returns the status view, not the PIN itself.
         /// </summary>
         internal Task<StockPinStatus> SetStockPin(SetStockPin req, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.SetStockPinAsync(scopeOf(c), req, ct);
+            return svc.SetStockPinAsync(ApiScope(c), req, ct);
         }
 
         internal Task<IReadOnlyList<PinUser>> PinUsers(HttpContext c, Commerce svc, CancellationToken ct) {
             // The list of PIN holders must not be kept by any cache.
             c.Response.Headers.CacheControl = "no-store";
-            return svc.PinUsersAsync(scopeOf(c), ct);
+            return svc.PinUsersAsync(ApiScope(c), ct);
         }
 
         internal Task<PinUser> ApproveDiscountPin(PinRequest req, HttpContext c, Commerce svc, CancellationToken ct) {
             // A missing body yields a null PIN for the service to reject, not a
             // NullReferenceException here.
-            return svc.ApproveDiscountPinAsync(scopeOf(c), req?.Pin, ct);
+            return svc.ApproveDiscountPinAsync(ApiScope(c), req?.Pin, ct);
         }
 
         internal Task<StockSettingsView> StockSettings(HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.StockSettingsAsync(scopeOf(c), ct);
+            return svc.StockSettingsAsync(ApiScope(c), ct);
         }
 
         internal Task<StockSettings> ChangeStockSettings(Command<ChangeStockSettings> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ChangeStockSettingsAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.ChangeStockSettingsAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         /// <summary>
         /// days is optional. A null value is forwarded to the service unchanged.
         /// </summary>
         internal Task<ReorderOverview> ReorderOverview(int? days, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.ReorderOverviewAsync(scopeOf(c), days, ct);
+            return svc.ReorderOverviewAsync(ApiScope(c), days, ct);
         }
 
         internal Task<ReorderRulesResult> SetReorderRules(Command<SetReorderRules> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.SetReorderRulesAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.SetReorderRulesAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<ReorderOrdersResult> CreateReorderOrders(Command<CreateReorderOrders> cmd, HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.CreateReorderOrdersAsync(scopeOf(c), cmd.CommandId, cmd.Request, ct);
+            return svc.CreateReorderOrdersAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
         }
 
         internal Task<LotsOverview> LotsOverview(HttpContext c, Commerce svc, CancellationToken ct) {
-            return svc.LotsOverviewAsync(scopeOf(c), ct);
+            return svc.LotsOverviewAsync(ApiScope(c), ct);
         }
     }
 }

@@ -10,17 +10,17 @@ using Microsoft.AspNetCore.Http;
 
 public partial class Program
 {
-    private sealed partial class Handlers
+    private sealed partial class ServerContext
     {
         internal async Task<IResult> CompleteSetupAsync(Command<SetupAccount> cmd, HttpContext c, Commerce svc, CancellationToken ct)
         {
-            var scope = bhi(c);
+            var scope = ApiScope(c);
             // Only the built-in manager identity signed in as "responsable" may run first-run
             // setup.
             if (scope.UserId != LabIds.Manager || c.User.Identity?.Name != "responsable")
                 throw new RuleException("FORBIDDEN", "Réservé à l’assistant de premier lancement. / مخصص لمساعد التشغيل الأول.", 403);
-            bhc(c);
-            if (await egw())
+            RequireLocalStation(c);
+            if (await SetupDoneAsync())
                 return Results.Json(new { code = "SETUP_DONE", message = "Evsaria est déjà configuré : les comptes se gèrent dans Réglages › Utilisateurs. / Evsaria مضبوط من قبل: الحسابات تدار في الإعدادات › المستخدمون." }, statusCode: 409);
             if (cmd?.Request is not { } r)
                 throw new RuleException("INVALID_REQUEST", "Compte incomplet. / الحساب ناقص.", 422);
@@ -65,12 +65,12 @@ public partial class Program
                 {
                     // Re-checked under the lock: the check before the lock can be stale by the
                     // time this request holds the gate.
-                    if (await egw())
+                    if (await SetupDoneAsync())
                         return Results.Json(new { code = "SETUP_DONE", message = "Evsaria est déjà configuré : les comptes se gèrent dans Réglages › Utilisateurs. / Evsaria مضبوط من قبل: الحسابات تدار في الإعدادات › المستخدمون." }, statusCode: 409);
                     // Setup is refused once the built-in manager password has been changed and the
-                    // check in egv reports true, so the wizard cannot be replayed after normal use
+                    // check in NamedAccountsExistAsync reports true, so the wizard cannot be replayed after normal use
                     // has begun.
-                    if (!accounts.StillDefault("responsable") && await egv(ct))
+                    if (!accounts.StillDefault("responsable") && await NamedAccountsExistAsync(ct))
                         return Results.Json(new { code = "SETUP_DONE", message = "Le mot de passe de départ a déjà été changé et des comptes existent : les comptes se gèrent dans Réglages › Utilisateurs. / تم تغيير كلمة السر الأولية من قبل وتوجد حسابات: الحسابات تدار في الإعدادات › المستخدمون." }, statusCode: 409);
                     // The user id is derived from the command id, so a retried command with the
                     // same CommandId produces the same Guid and the create can be matched as a
@@ -126,12 +126,12 @@ public partial class Program
             var t = pairings.Take(request?.Token);
             if (t is null)
                 return Results.Json(new { code = "PAIRING", message = "Code d’appairage inconnu, déjà utilisé ou expiré : demandez-en un nouveau au responsable. / رمز الربط غير معروف أو مستعمل أو منته: اطلب رمزا جديدا من المسؤول." }, statusCode: 401);
-            var blocked = await efn(c);
+            var blocked = await LoginBlocked(c);
             if (blocked is not null)
                 return blocked;
-            // A device cannot be paired to the seller account while egz reports true, which the
+            // A device cannot be paired to the seller account while SellerUsesDefaultPassword reports true, which the
             // message ties to the starting password still being in place.
-            if (t.UserId == LabIds.Seller && await egz())
+            if (t.UserId == LabIds.Seller && await SellerUsesDefaultPassword())
                 return Results.Json(new { code = "SELLER_DEFAULT_PASSWORD", message = "Le compte « vendeur » a encore son mot de passe de départ (0000) : le responsable doit d’abord lui choisir un mot de passe dans Réglages › Utilisateurs. / حساب « البائع » لا يزال بكلمة السر الأولية (0000): على المسؤول أن يختار له كلمة سر في الإعدادات › المستخدمون." }, statusCode: 403);
 
             // Any session already on this connection is revoked before a new principal is created,
@@ -269,15 +269,15 @@ public partial class Program
         /// Setup is pending only when both checks are false.
         /// </summary>
         internal async Task<bool> SetupPendingAsync(CancellationToken ct) =>
-            !await egw() && !await egv(ct);
+            !await SetupDoneAsync() && !await NamedAccountsExistAsync(ct);
 
         internal async Task<InterfaceState> SetOwnInterfaceAsync(Command<InterfaceChoice> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
-            await svc.SetOwnInterfaceAsync(bhi(c), cmd.CommandId, cmd.Request, await BuiltinAccountsAsync(), ct);
+            await svc.SetOwnInterfaceAsync(ApiScope(c), cmd.CommandId, cmd.Request, await BuiltinAccountsAsync(), ct);
 
         internal async Task<IResult> InterfacesAsync(HttpContext c, Commerce svc, CancellationToken ct)
         {
             c.Response.Headers.CacheControl = "no-store";
-            var scope = bhi(c);
+            var scope = ApiScope(c);
             var builtin = await BuiltinAccountsAsync();
             var admin = await svc.InterfaceAdminAsync(scope, builtin, ct);
             var users = await svc.UsersAsync(scope, ct);
@@ -291,10 +291,10 @@ public partial class Program
         }
 
         internal async Task<InterfaceAdmin> SetUserInterfaceAsync(Command<InterfaceUserChoice> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
-            await svc.SetUserInterfaceAsync(bhi(c), cmd.CommandId, cmd.Request, await BuiltinAccountsAsync(), ct);
+            await svc.SetUserInterfaceAsync(ApiScope(c), cmd.CommandId, cmd.Request, await BuiltinAccountsAsync(), ct);
 
         internal async Task<InterfaceAdmin> SetDefaultInterfaceAsync(Command<InterfaceDefault> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
-            await svc.SetDefaultInterfaceAsync(bhi(c), cmd.CommandId, cmd.Request, await BuiltinAccountsAsync(), ct);
+            await svc.SetDefaultInterfaceAsync(ApiScope(c), cmd.CommandId, cmd.Request, await BuiltinAccountsAsync(), ct);
 
         internal async Task<object> DossierAsync(int n, CancellationToken ct)
         {
@@ -326,16 +326,16 @@ public partial class Program
         internal async Task<object> PosStationsAsync(HttpContext c, Commerce svc, CancellationToken ct)
         {
             var postes = await LicenceStore.PostesAsync(source, ct);
-            var station = bgu(c);
-            var stations = await svc.PosStationsAsync(bhi(c), postes.Select(p => (p.Id, p.Label, p.LastSeen)), ct);
-            var layout = await svc.PosLayoutAsync(bhi(c), bgu(c), ct);
+            var station = DevicePosteCookie(c);
+            var stations = await svc.PosStationsAsync(ApiScope(c), postes.Select(p => (p.Id, p.Label, p.LastSeen)), ct);
+            var layout = await svc.PosLayoutAsync(ApiScope(c), DevicePosteCookie(c), ct);
             return new { station, stations, layout };
         }
 
         internal IResult Network(HttpContext c)
         {
             // Requires ManageUsers; Demand is expected to throw when the permission is missing.
-            bhi(c).Demand(Permission.ManageUsers);
+            ApiScope(c).Demand(Permission.ManageUsers);
             return Results.Ok(new
             {
                 lan = new
@@ -353,7 +353,7 @@ public partial class Program
 
         internal async Task<IResult> TrustedDevicesAsync(HttpContext c)
         {
-            bhi(c).Demand(Permission.ManageUsers);
+            ApiScope(c).Demand(Permission.ManageUsers);
             c.Response.Headers.CacheControl = "no-store";
             var cur = sessions.TrustOf(c.User);
             var devices = await TrustedDevices.ListAsync(source, LabIds.Tenant, DateTimeOffset.UtcNow, default);

@@ -14,7 +14,7 @@ using Npgsql;
 
 public partial class Program
 {
-    private sealed partial class EndpointHandlers
+    private sealed partial class ServerContext
     {
         internal async Task<IResult> LoginByPin(PinRequest req, HttpContext c, Commerce svc, CancellationToken ct)
         {
@@ -24,7 +24,7 @@ public partial class Program
             if (c.Items.ContainsKey("distant"))
                 throw new RuleException("REMOTE_PIN",
                     "Le code de caisse ne sert que sur un poste du magasin. / رمز الصندوق لا يستعمل إلا على جهاز في المحل.", 403);
-            PinIdentity who = await svc.IdentifyByPinAsync(Actor(c), req?.Pin, ct);
+            PinIdentity who = await svc.IdentifyByPinAsync(ApiScope(c), req?.Pin, ct);
             // The dossier is carried over from the current session only while the cabinet is
             // enabled. 0 means no dossier is kept.
             int keepDossier = cabinet.Enabled ? sessions.DossierOf(c.User) : 0;
@@ -57,7 +57,7 @@ public partial class Program
                 {
                     // Mirror failures from the database are swallowed so the login can go on. Only
                     // NpgsqlException is caught; any other error still fails the request.
-                    try { await UsersSchema.MirrorAsync(source, MirrorTarget(), LabIds.Tenant, who.UserId, ct); }
+                    try { await UsersSchema.MirrorAsync(source, CurrentSource(), LabIds.Tenant, who.UserId, ct); }
                     catch (NpgsqlException) { }
                 }
             }
@@ -111,50 +111,50 @@ public partial class Program
         }
 
         internal Task<IReadOnlyList<TemplateVersion>> ListTemplates(HttpContext c, CancellationToken ct)
-            => DocumentService().TemplatesAsync(Actor(c), ct);
+            => DocumentService().TemplatesAsync(ApiScope(c), ct);
 
         internal Task<IReadOnlyList<TemplateVersion>> TemplateHistory(Guid id, HttpContext c, CancellationToken ct)
-            => DocumentService().HistoryAsync(Actor(c), id, ct);
+            => DocumentService().HistoryAsync(ApiScope(c), id, ct);
 
         internal Task<TemplateVersion> SaveTemplate(Command<SaveTemplate> cmd, HttpContext c, CancellationToken ct)
         {
             if (cmd?.Request is not null)
-                return DocumentService().SaveAsync(Actor(c), cmd.CommandId, cmd.Request, ct);
+                return DocumentService().SaveAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
             throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
         }
 
         internal async Task<IResult> PreviewDocument(PreviewDocument request, HttpContext c, CancellationToken ct)
-            => Results.Ok(new TextResult<string>(await DocumentService().PreviewAsync(Actor(c), request, ct)));
+            => Results.Ok(new TextResult<string>(await DocumentService().PreviewAsync(ApiScope(c), request, ct)));
 
         internal async Task<IResult> SalePreview(IssueDocument request, HttpContext c, CancellationToken ct)
-            => Results.Ok(new TextResult<string>(await DocumentService().SalePreviewAsync(Actor(c), request, ct)));
+            => Results.Ok(new TextResult<string>(await DocumentService().SalePreviewAsync(ApiScope(c), request, ct)));
 
         internal Task<IReadOnlyList<JobSummary>> SaleJobs(Guid id, HttpContext c, CancellationToken ct)
-            => DocumentService().SaleJobsAsync(Actor(c), id, ct);
+            => DocumentService().SaleJobsAsync(ApiScope(c), id, ct);
 
         internal async Task<IResult> QuotePreview(IssueQuoteDocument request, HttpContext c, CancellationToken ct)
-            => Results.Ok(new TextResult<string>(await DocumentService().QuotePreviewAsync(Actor(c), request, ct)));
+            => Results.Ok(new TextResult<string>(await DocumentService().QuotePreviewAsync(ApiScope(c), request, ct)));
 
         internal async Task<IResult> CreditPreview(IssueCreditDocument request, HttpContext c, CancellationToken ct)
         {
             RejectCounter(c);
-            return Results.Ok(new TextResult<string>(await DocumentService().CreditPreviewAsync(Actor(c), request, ct)));
+            return Results.Ok(new TextResult<string>(await DocumentService().CreditPreviewAsync(ApiScope(c), request, ct)));
         }
 
         internal Task<PrintJob> IssueDocument(Command<IssueDocument> cmd, HttpContext c, CancellationToken ct)
         {
             if (cmd?.Request is not null)
-                return DocumentService().IssueAsync(Actor(c), cmd.CommandId, cmd.Request, ct);
+                return DocumentService().IssueAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
             throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
         }
 
         internal Task<IReadOnlyList<JobSummary>> ListJobs(HttpContext c, CancellationToken ct)
-            => DocumentService().JobsAsync(Actor(c), ct);
+            => DocumentService().JobsAsync(ApiScope(c), ct);
 
         internal async Task<IResult> JobStatus(Guid id, HttpContext c, Commerce svc, CancellationToken ct)
         {
-            PrintJob job = await DocumentService().JobAsync(Actor(c), id, ct);
-            Sale sale = await svc.SaleAsync(Actor(c), job.SaleId, ct);
+            PrintJob job = await DocumentService().JobAsync(ApiScope(c), id, ct);
+            Sale sale = await svc.SaleAsync(ApiScope(c), job.SaleId, ct);
             // The last flag is true when the sale's status has changed since the job was
             // generated.
             return Results.Ok(new JobStatusResult<PrintJob, string, bool>(
@@ -163,7 +163,7 @@ public partial class Program
 
         internal async Task<IResult> JobHtml(Guid id, HttpContext c, CancellationToken ct)
         {
-            PrintJob job = await DocumentService().JobAsync(Actor(c), id, ct);
+            PrintJob job = await DocumentService().JobAsync(ApiScope(c), id, ct);
             // The content hash goes out in a header next to the HTML, so the client can compare
             // the body it receives with the stored job.
             c.Response.Headers["X-Evsaria-Content-SHA256"] = job.Sha256;
@@ -176,63 +176,63 @@ public partial class Program
             // Missing query values fall back to style "classique", paper "a4", lang "fr-ar", words
             // "fr" and kind "facture". Color, font and the two titles pass through as given, null
             // included.
-            string html = await DocumentService().StyledPreviewAsync(Actor(c),
+            string html = await DocumentService().StyledPreviewAsync(ApiScope(c),
                 new DocStyle(style ?? "classique", color, font, paper ?? "a4", lang ?? "fr-ar", words ?? "fr", null, nameAr, recapTitle),
                 kind ?? "facture", ct);
-            return HtmlResult(c, html);
+            return PageNoStore(c, html);
         }
 
         internal async Task<IResult> ProformaHtml(Guid id, string paper, HttpContext c, CancellationToken ct)
         {
-            string html = await DocumentService().ProformaHtmlAsync(Actor(c), id, paper, ct);
-            return HtmlResult(c, html);
+            string html = await DocumentService().ProformaHtmlAsync(ApiScope(c), id, paper, ct);
+            return PageNoStore(c, html);
         }
 
         internal async Task<IResult> QuoteHtml(Guid id, string paper, HttpContext c, CancellationToken ct)
         {
-            string html = await DocumentService().QuoteHtmlAsync(Actor(c), id, paper, ct);
-            return HtmlResult(c, html);
+            string html = await DocumentService().QuoteHtmlAsync(ApiScope(c), id, paper, ct);
+            return PageNoStore(c, html);
         }
 
         internal async Task<IResult> DeliveryHtml(Guid id, string paper, HttpContext c, CancellationToken ct)
         {
-            string html = await DocumentService().DeliveryHtmlAsync(Actor(c), id, paper, ct);
-            return HtmlResult(c, html);
+            string html = await DocumentService().DeliveryHtmlAsync(ApiScope(c), id, paper, ct);
+            return PageNoStore(c, html);
         }
 
         internal async Task<IResult> TransferHtml(Guid id, string paper, HttpContext c, CancellationToken ct)
         {
-            string html = await DocumentService().TransferHtmlAsync(Actor(c), id, paper, ct);
-            return HtmlResult(c, html);
+            string html = await DocumentService().TransferHtmlAsync(ApiScope(c), id, paper, ct);
+            return PageNoStore(c, html);
         }
 
         internal async Task<IResult> CreditHtml(Guid saleId, Guid creditId, string paper, HttpContext c, CancellationToken ct)
         {
-            string html = await DocumentService().CreditHtmlAsync(Actor(c), saleId, creditId, paper, ct);
-            return HtmlResult(c, html);
+            string html = await DocumentService().CreditHtmlAsync(ApiScope(c), saleId, creditId, paper, ct);
+            return PageNoStore(c, html);
         }
 
         internal async Task<IResult> TicketInvoiceHtml(Guid id, string paper, HttpContext c, CancellationToken ct)
         {
-            string html = await DocumentService().TicketInvoiceHtmlAsync(Actor(c), id, paper, ct);
-            return HtmlResult(c, html);
+            string html = await DocumentService().TicketInvoiceHtmlAsync(ApiScope(c), id, paper, ct);
+            return PageNoStore(c, html);
         }
 
         internal Task<QuotePrintJob> IssueQuote(Command<IssueQuoteDocument> command, HttpContext c, CancellationToken ct)
         {
             if (command?.Request is null)
                 throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-            return DocumentService().IssueQuoteAsync(Actor(c), command.CommandId, command.Request, ct);
+            return DocumentService().IssueQuoteAsync(ApiScope(c), command.CommandId, command.Request, ct);
         }
 
         internal Task<IReadOnlyList<QuoteJobSummary>> QuoteJobs(Guid id, HttpContext c, CancellationToken ct)
-            => DocumentService().QuoteJobsAsync(Actor(c), id, ct);
+            => DocumentService().QuoteJobsAsync(ApiScope(c), id, ct);
 
         internal Task<QuotePrintJob> QuoteJob(Guid id, HttpContext c, CancellationToken ct)
-            => DocumentService().QuoteJobAsync(Actor(c), id, ct);
+            => DocumentService().QuoteJobAsync(ApiScope(c), id, ct);
 
         internal async Task<IResult> QuoteJobHtml(Guid id, HttpContext c, CancellationToken ct)
-            => Results.Content((await DocumentService().QuoteJobAsync(Actor(c), id, ct)).Html, "text/html; charset=utf-8");
+            => Results.Content((await DocumentService().QuoteJobAsync(ApiScope(c), id, ct)).Html, "text/html; charset=utf-8");
 
         internal async Task<SalesChainCorrection> CorrectSalesChain(Command<SalesChainEdit> command, HttpContext c, Commerce svc, CancellationToken ct)
         {
@@ -244,7 +244,7 @@ public partial class Program
                 SalesChainView? view = null;
                 // If the chain cannot be loaded, the RuleException is swallowed and no number is
                 // checked. The correction service then decides.
-                try { view = await svc.SalesChainAsync(Actor(c), command.Request.Kind, command.Request.SourceId, ct); }
+                try { view = await svc.SalesChainAsync(ApiScope(c), command.Request.Kind, command.Request.SourceId, ct); }
                 catch (RuleException) { }
                 if (view is not null)
                 {
@@ -260,7 +260,7 @@ public partial class Program
                     }
                 }
             }
-            return await svc.CorrectSalesChainAsync(Actor(c), command.CommandId, command.Request, ct);
+            return await svc.CorrectSalesChainAsync(ApiScope(c), command.CommandId, command.Request, ct);
         }
 
         internal Task<ReturnPrintJob> IssueReturn(Command<IssueReturnDocument> command, HttpContext c, CancellationToken ct)
@@ -268,28 +268,28 @@ public partial class Program
             // Counter terminals are rejected before the permission and request checks. A counter
             // caller therefore gets the same refusal whatever it sends.
             RejectCounter(c);
-            Actor(c).Demand(Permission.Returns);
+            ApiScope(c).Demand(Permission.Returns);
             if (command?.Request is null)
                 throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-            return DocumentService().IssueReturnAsync(Actor(c), command.CommandId, command.Request, ct);
+            return DocumentService().IssueReturnAsync(ApiScope(c), command.CommandId, command.Request, ct);
         }
 
         internal Task<IReadOnlyList<ReturnPrintJob>> ReturnJobs(string kind, Guid originId, Guid returnId, HttpContext c, CancellationToken ct)
         {
             RejectCounter(c);
-            return DocumentService().ReturnJobsAsync(Actor(c), kind, originId, returnId, ct);
+            return DocumentService().ReturnJobsAsync(ApiScope(c), kind, originId, returnId, ct);
         }
 
         internal Task<ReturnPrintJob> ReturnJob(Guid id, HttpContext c, CancellationToken ct)
         {
             RejectCounter(c);
-            return DocumentService().ReturnJobAsync(Actor(c), id, ct);
+            return DocumentService().ReturnJobAsync(ApiScope(c), id, ct);
         }
 
         internal async Task<IResult> ReturnJobHtml(Guid id, HttpContext c, CancellationToken ct)
         {
             RejectCounter(c);
-            ReturnPrintJob job = await DocumentService().ReturnJobAsync(Actor(c), id, ct);
+            ReturnPrintJob job = await DocumentService().ReturnJobAsync(ApiScope(c), id, ct);
             c.Response.Headers["X-Evsaria-Content-SHA256"] = job.Sha256;
             return Results.Content(job.Html, "text/html; charset=utf-8");
         }
@@ -299,25 +299,25 @@ public partial class Program
             RejectCounter(c);
             if (command?.Request is null)
                 throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-            return DocumentService().IssueCreditAsync(Actor(c), command.CommandId, command.Request, ct);
+            return DocumentService().IssueCreditAsync(ApiScope(c), command.CommandId, command.Request, ct);
         }
 
         internal Task<IReadOnlyList<CreditJobSummary>> CreditJobs(Guid saleId, Guid creditId, HttpContext c, CancellationToken ct)
         {
             RejectCounter(c);
-            return DocumentService().CreditJobsAsync(Actor(c), saleId, creditId, ct);
+            return DocumentService().CreditJobsAsync(ApiScope(c), saleId, creditId, ct);
         }
 
         internal Task<CreditPrintJob> CreditJob(Guid id, HttpContext c, CancellationToken ct)
         {
             RejectCounter(c);
-            return DocumentService().CreditJobAsync(Actor(c), id, ct);
+            return DocumentService().CreditJobAsync(ApiScope(c), id, ct);
         }
 
         internal async Task<IResult> CreditJobHtml(Guid id, HttpContext c, CancellationToken ct)
         {
             RejectCounter(c);
-            CreditPrintJob job = await DocumentService().CreditJobAsync(Actor(c), id, ct);
+            CreditPrintJob job = await DocumentService().CreditJobAsync(ApiScope(c), id, ct);
             c.Response.Headers["X-Evsaria-Content-SHA256"] = job.Sha256;
             return Results.Content(job.Html, "text/html; charset=utf-8");
         }
@@ -327,19 +327,19 @@ public partial class Program
             RejectCounter(c);
             if (command?.Request is null)
                 throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-            return DocumentService().ArchiveStatementAsync(Actor(c), command.CommandId, command.Request, ct);
+            return DocumentService().ArchiveStatementAsync(ApiScope(c), command.CommandId, command.Request, ct);
         }
 
         internal Task<IReadOnlyList<StatementArchiveSummary>> StatementArchives(Guid id, HttpContext c, CancellationToken ct)
         {
             RejectCounter(c);
-            return DocumentService().StatementArchivesAsync(Actor(c), id, ct);
+            return DocumentService().StatementArchivesAsync(ApiScope(c), id, ct);
         }
 
         internal async Task<StatementArchive> StatementArchive(Guid id, HttpContext c, CancellationToken ct)
         {
             RejectCounter(c);
-            StatementArchive archive = await DocumentService().StatementArchiveAsync(Actor(c), id, ct);
+            StatementArchive archive = await DocumentService().StatementArchiveAsync(ApiScope(c), id, ct);
             c.Response.Headers["X-Evsaria-Content-SHA256"] = archive.Sha256;
             return archive;
         }

@@ -3,12 +3,117 @@ using Evsaria.Application;
 using Evsaria.Core;
 using Evsaria.Postgres;
 using Evsaria.Server;
+using Evsaria.Documents;
+using Microsoft.AspNetCore.Antiforgery;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.Extensions.FileProviders;
+using Npgsql;
 
 public partial class Program {
     public static void Main(string[] args) {
+        // Lignes de commande : installation (Installation.RunAsync), modules (--init-*), code
+        // d'installation, service (variables posées par Installation.ApplyService).
+        if (args.Length > 0 && args[0] == "--installer") { Environment.ExitCode = Installation.RunAsync(args).GetAwaiter().GetResult(); return; }
+        if (args.Length > 0 && (Installation.Inits.Contains(args[0]) || args[0] == "--licence-code-installation")) { Environment.ExitCode = RunModuleAsync(args[0]).GetAwaiter().GetResult(); return; }
+        if (args.Contains("--service")) Installation.ApplyService(args);
+
+        string Env(string key, string fallback) => Environment.GetEnvironmentVariable(key) is { Length: > 0 } v ? v : fallback;
+        var connection = Env("EVSARIA_CONNECTION", "Host=127.0.0.1;Port=5432;Database=" + Installation.Database + ";Username=evsaria_app");
+        var documentConnection = Env("EVSARIA_DOCUMENTS_CONNECTION", DossierHub.ConnectionFor(connection, 1, documents: true));
+        var keyDirectory = Environment.GetEnvironmentVariable("EVSARIA_KEY_DIRECTORY");
+        var labPort = int.Parse(Env("EVSARIA_LOCAL_PORT", "5163"));
+        var lanMode = Env("EVSARIA_LAN_MODE", "0") == "1";
+        var bind = Env("EVSARIA_BIND_ADDRESS", "*");
+        var lanAny = bind == "*";
+        var lanPort = int.Parse(Env("EVSARIA_PORT", "5443"));
+        var remotePort = int.TryParse(Environment.GetEnvironmentVariable("EVSARIA_REMOTE_PORT"), out var rp) ? rp : 0;
+
+        // Une seule instance par port local.
+        using var single = new Mutex(false, "EvsariaNG.Serveur." + labPort);
+        if (!single.WaitOne(0)) { Console.Error.WriteLine($"Un serveur Evsaria tourne déjà sur le port {labPort}."); Environment.ExitCode = 2; return; }
+        PgReady.WaitAsync(connection, Console.WriteLine, PgReady.Limit(180)).GetAwaiter().GetResult();
+        PgVersion.RequireAsync(connection).GetAwaiter().GetResult();
+        CabinetRegistry.AdminConnection ??= Environment.GetEnvironmentVariable("EVSARIA_ADMIN_CONNECTION");
+
+        var source = NpgsqlDataSource.Create(connection);
+        var documentSource = NpgsqlDataSource.Create(documentConnection);
+        var store = new PostgresStore(source);
+        var master = new Dossier(1, connection, documentConnection, source, documentSource, store, new DraftSyncStore(source, null),
+            new DocumentStore(documentSource, new Commerce(store, DemoClock.Instance, null), DemoClock.Instance, null));
+        var hub = new DossierHub(master);
+        IStore routed = new RoutingStore(hub);
+        var cabinet = new CabinetRegistry(hub);
+        var sessions = new LabSessions(TimeProvider.System);
+        var accounts = new LabAccounts(Env("EVSARIA_MANAGER_PASSWORD", LabAccounts.DefaultManager), Env("EVSARIA_SELLER_PASSWORD", LabAccounts.DefaultSeller),
+            keyDirectory is null ? null : Path.Combine(keyDirectory, "comptes-de-depart.json"));
+        var licence = new LicenceService(source, Env("EVSARIA_LICENCE_URL", ""));
+        var ctx = server = new ServerContext
+        {
+            source = source, documentSource = documentSource, hub = hub, cabinet = cabinet, routed = routed, sessions = sessions, accounts = accounts,
+            licence = licence, trial = new TrialRegistrar(source, licence), connection = connection, labPort = labPort, remotePort = remotePort,
+            lanMode = lanMode, lanAny = lanAny, lanPort = lanPort, lanAddress = lanAny ? System.Net.IPAddress.Any : System.Net.IPAddress.Parse(bind),
+            pairings = new Pairings(), Lot1Trades = Array.Empty<string>(),
+            updater = new Updater(Env("EVSARIA_INSTALL_ROOT", Installation.DefaultRoot)),
+            webRoot = new PhysicalFileProvider(Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "wwwroot")).FullName),
+            contentTypes = new Microsoft.AspNetCore.StaticFiles.FileExtensionContentTypeProvider(),
+            remoteService = Environment.GetEnvironmentVariable("EVSARIA_REMOTE_SERVICE"),
+        };
+        cabinet.LoadAsync().GetAwaiter().GetResult();
+        hub.Strict = cabinet.Enabled;
+
         var builder = WebApplication.CreateBuilder(args);
+        builder.WebHost.ConfigureKestrel(ctx.ConfigureKestrel);
+        var protection = builder.Services.AddDataProtection().SetApplicationName("EvsariaNG");
+        if (keyDirectory is not null) protection.PersistKeysToFileSystem(Directory.CreateDirectory(Path.Combine(keyDirectory, "protection")));
+        builder.Services.AddAuthentication("LabCookie").AddCookie("LabCookie", ctx.ConfigureCookie);
+        builder.Services.AddAuthorization();
+        builder.Services.AddAntiforgery(o => { o.HeaderName = "X-CSRF"; o.Cookie.Name = "EvsariaNG.Csrf"; o.Cookie.SameSite = SameSiteMode.Strict; });
+        builder.Services.AddSingleton(new Commerce(routed, DemoClock.Instance, null));
+        builder.Services.AddScoped(ctx.DraftSync);
+        builder.Services.AddSingleton<BuiltinBackup>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<BuiltinBackup>());
+        builder.Services.AddSingleton(sp => new BackupActions(sp.GetRequiredService<BuiltinBackup>()));
+        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 
         var app = builder.Build();
+        ctx.app = app;
+        var dp = app.Services.GetRequiredService<IDataProtectionProvider>();
+        var recovery = ctx.recovery = new Recovery(keyDirectory, dp);
+        if (remotePort > 0 && keyDirectory is not null) ctx.remote = new RemoteAccess(remotePort, keyDirectory, dp, Environment.GetEnvironmentVariable("EVSARIA_CLOUDFLARED") is { Length: > 0 } cf ? cf : null);
+        else ctx.remoteIssue = "L’accès à distance n’est pas prévu sur cette installation (version de laboratoire).";
+        ctx.mailService = new MailService(keyDirectory ?? Path.Combine(Path.GetTempPath(), "evsaria-ng"), dp.CreateProtector("Evsaria.Courriel"), ctx.ShopAsync, ctx.InstallAsync);
+        var pcChange = ctx.pcChange = new PcChange(hub, cabinet, accounts, sessions, recovery, ctx.remote, licence, ctx.mailService, keyDirectory);
+        Incidents.Configure(Env("EVSARIA_INSTALL_ROOT", keyDirectory is null ? Path.GetTempPath() : Path.GetDirectoryName(keyDirectory)!), ctx.IncidentContextAsync);
+        Incidents.Dossiers = ctx.DossierCountAsync;
+        BuiltinBackup.Hub = hub;
+        BuiltinBackup.ClearPools = ctx.ClearPools;
+        BuiltinBackup.AfterSwap = ctx.OnRestored;
+        BuiltinBackup.Dossiers = ctx.DossierNumbersAsync;
+        BuiltinBackup.Archived = ctx.ArchivedDossiersAsync;
+        Task WriteAsync(Guid userId, Role role, string action, string detail) => ctx.RecordAuthAsync(userId, role, action, detail);
+        Task AuditAsync(Guid userId, string text) => ctx.AuditAsync(userId, text);
+        Task<object> PendingAsync() => ctx.PendingAsync();
+        Task<object> SubjectAsync(int n, CancellationToken ct) => ctx.DossierAsync(n, ct);
+        Task<System.Text.Json.Nodes.JsonNode?> SettingsAsync(CancellationToken ct) => ctx.SettingsAsync(ct);
+
+        ConfigurePipeline(app, ctx);
+        var relay = new ScanRelay();
+        MapRoutes(app, app.MapGroup("/api").RequireAuthorization(), ctx, relay);
+
+        // Démarrage : dossiers, sauvegardes, licence, essai, accès distant, découverte, prix dus (Program.9).
+        BuiltinBackup.StartupAsync().GetAwaiter().GetResult();
+        ctx.PrepareDossiersAsync().GetAwaiter().GetResult();
+        _ = ctx.RunLicenceRefresh();
+        ctx.trial.Start(app.Lifetime.ApplicationStopping);
+        ctx.remote?.Start(app.Lifetime.ApplicationStopping);
+        if (Env("EVSARIA_DISCOVERY", "0") == "1")
+            Discovery.Start(lanPort, AuthorityCertificatePath, app.Lifetime.ApplicationStopping);
+        _ = Task.Run(async () => {
+            var (priceChanges, ticketStamp) = DueJobs(new Commerce(routed, TimeProvider.System, null),
+                new Scope(LabIds.Tenant, LabIds.Site, LabIds.Manager, LabIds.SeedDevice, Role.Administrateur, null), app);
+            try { await priceChanges(); await ticketStamp(); }
+            catch (Exception e) when (e is not OperationCanceledException) { Console.Error.WriteLine("Prix dus au démarrage : " + e.Message); }
+        });
 
         // Prix planifiés puis timbre des tickets prévu, dossier par dossier, toutes les 5 minutes.
         _ = Task.Run(async () => {
@@ -55,7 +160,7 @@ public partial class Program {
             var unlicensed = req?.SansCode == true;
             // The no-code path needs both the unlicensed state and a loopback connection. Either
             // check alone is rejected with RECOVERY_CODE_REQUIRED.
-            if (unlicensed && (!LocalRecovery.Unlicensed(row.ActivationCode, row.OnlineKey) || !IsLoopback(c)))
+            if (unlicensed && (!LocalRecovery.Unlicensed(row.ActivationCode, row.OnlineKey) || !IsLocalRequest(c)))
                 throw new RuleException("RECOVERY_CODE_REQUIRED", "Ici, il faut un code de déblocage : sans code, le mot de passe se change seulement sur le PC du serveur, tant qu’aucune licence n’est activée. / هنا يلزم رمز فك الحظر: بدون رمز، تغيَّر كلمة السر على جهاز الخادم فقط، ما دامت لا توجد رخصة مفعّلة.", 403);
             // au nom d'UN compte : « responsable » sans autre — un compte nommé se change par Réglages
             var owner = await UsersSchema.FindForLoginAsync(source, LabIds.Tenant, "responsable");
@@ -94,7 +199,7 @@ public partial class Program {
         });
         // Qui je suis : l'identité, les droits et l'espace (dossier) de la session.
         app.MapGet("/api/me", async (HttpContext c, CancellationToken ct) => {
-            var s = Passport(c);
+            var s = ApiScope(c);
             var found = await UsersSchema.FindForLoginAsync(source, LabIds.Tenant, c.User.Identity!.Name ?? "");
             // The account counts as named only if the stored user's Id matches the session's
             // UserId. A row with the same name but a different Id is ignored.

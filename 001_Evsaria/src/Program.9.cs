@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 using Npgsql;
 using Evsaria.Core;
 using Evsaria.Application;
-using Evsaria.Server.Incidents;
+using static Evsaria.Server.Incidents;
 
 public partial class Program
 {

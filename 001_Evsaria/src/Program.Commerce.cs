@@ -26,7 +26,7 @@ public partial class Program
 
     private static async Task<IResult> PostPosteCode(PosteCodeRequest? r, HttpContext c, Commerce svc, CancellationToken ct)
     {
-        var scope = ScopeOf(c);
+        var scope = ApiScope(c);
         // An explicit poste in the body wins; otherwise the poste set earlier in this request,
         // then the cookie, then an empty string.
         var poste = !string.IsNullOrWhiteSpace(r?.Poste)
@@ -39,20 +39,20 @@ public partial class Program
     {
         if (cmd?.Request is null)
             throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-        return svc.CancelTicketInvoiceAsync(ScopeOf(c), cmd.CommandId, cmd.Request, ct);
+        return svc.CancelTicketInvoiceAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
     }
 
     private static Task<IReadOnlyList<TicketCandidate>> GetTicketCandidates(DateOnly from, DateOnly to, string q, Guid? customerId, HttpContext c, Commerce svc, CancellationToken ct) =>
-        svc.TicketCandidatesAsync(ScopeOf(c), from, to, q, customerId, ct);
+        svc.TicketCandidatesAsync(ApiScope(c), from, to, q, customerId, ct);
 
     private static Task<DocSettingsView> GetDocSettings(HttpContext c, Commerce svc, CancellationToken ct) =>
-        svc.DocSettingsAsync(ScopeOf(c), ct);
+        svc.DocSettingsAsync(ApiScope(c), ct);
 
     private static Task<DocSettingsView> PostSaveDocSettings(Command<SaveDocSettings>? cmd, HttpContext c, Commerce svc, CancellationToken ct)
     {
         if (cmd?.Request is null)
             throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-        return svc.SaveDocSettingsAsync(ScopeOf(c), cmd.CommandId, cmd.Request, ct);
+        return svc.SaveDocSettingsAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
     }
 
     private static string[] GetPreviewKinds() => DocumentStore.PreviewKinds;
@@ -67,46 +67,46 @@ public partial class Program
     }
 
     private static Task<object> GetMentionsCheck(Guid? customerId, HttpContext c, Commerce svc, CancellationToken ct) =>
-        svc.MentionsCheckAsync(ScopeOf(c), customerId, ct);
+        svc.MentionsCheckAsync(ApiScope(c), customerId, ct);
 
     private static Task<object> GetCustomerIdAlerts(HttpContext c, Commerce svc, CancellationToken ct) =>
-        svc.CustomerIdAlertsAsync(ScopeOf(c), ct);
+        svc.CustomerIdAlertsAsync(ApiScope(c), ct);
 
     private static Task<Proforma> PostIssueProforma(Command<IssueProforma>? cmd, HttpContext c, Commerce svc, CancellationToken ct)
     {
         if (cmd?.Request is null)
             throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-        return svc.IssueProformaAsync(ScopeOf(c), cmd.CommandId, cmd.Request, ct);
+        return svc.IssueProformaAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
     }
 
     private static async Task<IResult> GetProforma(Guid id, HttpContext c, Commerce svc, CancellationToken ct) =>
-        Results.Ok(new { proforma = await svc.ProformaAsync(ScopeOf(c), id, ct) });
+        Results.Ok(new { proforma = await svc.ProformaAsync(ApiScope(c), id, ct) });
 
     private static Task<object> GetRecapCandidates(Guid customerId, DateOnly from, DateOnly to, HttpContext c, Commerce svc, CancellationToken ct) =>
-        svc.RecapCandidatesAsync(ScopeOf(c), customerId, from, to, ct);
+        svc.RecapCandidatesAsync(ApiScope(c), customerId, from, to, ct);
 
     private static Task<Sale> PostCreateRecap(Command<CreateRecap>? cmd, HttpContext c, Commerce svc, CancellationToken ct)
     {
         if (cmd?.Request is null)
             throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-        return svc.CreateRecapAsync(ScopeOf(c), cmd.CommandId, cmd.Request, ct);
+        return svc.CreateRecapAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
     }
 
     private static Task<RecapAlert> GetRecapAlert(string month, HttpContext c, Commerce svc, CancellationToken ct) =>
-        svc.RecapAlertAsync(ScopeOf(c), month, ct);
+        svc.RecapAlertAsync(ApiScope(c), month, ct);
 
     private static async Task<IResult> GetRecap(Guid saleId, HttpContext c, Commerce svc, CancellationToken ct) =>
-        Results.Ok(new { recap = await svc.RecapAsync(ScopeOf(c), saleId, ct) });
+        Results.Ok(new { recap = await svc.RecapAsync(ApiScope(c), saleId, ct) });
 
     private static Task<TicketInvoice> PostCreateTicketInvoice(Command<CreateTicketInvoice>? cmd, HttpContext c, Commerce svc, CancellationToken ct)
     {
         if (cmd?.Request is null)
             throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-        return svc.CreateTicketInvoiceAsync(ScopeOf(c), cmd.CommandId, cmd.Request, ct);
+        return svc.CreateTicketInvoiceAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
     }
 
     private static Task<IReadOnlyList<TicketInvoice>> GetTicketInvoices(Guid? customerId, HttpContext c, Commerce svc, CancellationToken ct) =>
-        svc.TicketInvoicesAsync(ScopeOf(c), customerId, ct);
+        svc.TicketInvoicesAsync(ApiScope(c), customerId, ct);
 
     private static async Task<TicketInvoiceLink[]> GetTicketInvoiceLinks(string? ids, HttpContext c, Commerce svc, CancellationToken ct)
     {
@@ -119,27 +119,27 @@ public partial class Program
             .Select(x => Guid.TryParse(x, out var parsed) ? parsed : Guid.Empty)
             .Where(g => g != Guid.Empty)
             .ToArray();
-        var links = await svc.TicketInvoiceLinksAsync(ScopeOf(c), wanted, ct);
+        var links = await svc.TicketInvoiceLinksAsync(ApiScope(c), wanted, ct);
         // Each dictionary entry maps a ticket id to its invoice id and number; tickets with no
         // invoice are simply absent from the result.
         return links.Select(kv => new TicketInvoiceLink(kv.Key, kv.Value.Item1, kv.Value.Item2)).ToArray();
     }
 
     private static Task<TicketInvoice> GetTicketInvoice(Guid id, HttpContext c, Commerce svc, CancellationToken ct) =>
-        svc.TicketInvoiceAsync(ScopeOf(c), id, ct);
+        svc.TicketInvoiceAsync(ApiScope(c), id, ct);
 
     private static Task<SalesChainView> GetSalesChain(string kind, Guid id, HttpContext c, Commerce svc, CancellationToken ct) =>
-        svc.SalesChainAsync(ScopeOf(c), kind, id, ct);
+        svc.SalesChainAsync(ApiScope(c), kind, id, ct);
 
     private static Task<SalesChainPlan> PostPreviewSalesChain(SalesChainEdit request, HttpContext c, Commerce svc, CancellationToken ct) =>
-        svc.PreviewSalesChainAsync(ScopeOf(c), request, ct);
+        svc.PreviewSalesChainAsync(ApiScope(c), request, ct);
 
     private static Task<CustomerChequeRepresentation> PostRepresentCustomerCheque(Command<RepresentCustomerCheque>? command, HttpContext c, Commerce svc, CancellationToken ct)
     {
         RequireFinanceAccess(c);
         if (command?.Request is null)
             throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-        return svc.RepresentCustomerChequeAsync(ScopeOf(c), command.CommandId, command.Request, ct);
+        return svc.RepresentCustomerChequeAsync(ApiScope(c), command.CommandId, command.Request, ct);
     }
 
     private static Task<CustomerChequeRejection> PostRejectCustomerCheque(Command<RejectCustomerCheque>? command, HttpContext c, Commerce svc, CancellationToken ct)
@@ -147,13 +147,13 @@ public partial class Program
         RequireFinanceAccess(c);
         if (command?.Request is null)
             throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-        return svc.RejectCustomerChequeAsync(ScopeOf(c), command.CommandId, command.Request, ct);
+        return svc.RejectCustomerChequeAsync(ApiScope(c), command.CommandId, command.Request, ct);
     }
 
     private static Task<IReadOnlyList<ChequePaymentSuccessor>> GetChequePaymentSuccessors(Guid id, Guid paymentId, HttpContext c, Commerce svc, CancellationToken ct)
     {
         RequireFinanceAccess(c);
-        return svc.ChequePaymentSuccessorsAsync(ScopeOf(c), id, paymentId, ct);
+        return svc.ChequePaymentSuccessorsAsync(ApiScope(c), id, paymentId, ct);
     }
 
     private static Task<CustomerPaymentReversal> PostReverseCustomerPayment(Command<ReverseCustomerPayment>? command, HttpContext c, Commerce svc, CancellationToken ct)
@@ -161,31 +161,31 @@ public partial class Program
         RequireFinanceAccess(c);
         if (command?.Request is null)
             throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-        return svc.ReverseCustomerPaymentAsync(ScopeOf(c), command.CommandId, command.Request, ct);
+        return svc.ReverseCustomerPaymentAsync(ApiScope(c), command.CommandId, command.Request, ct);
     }
 
     private static Task<IReadOnlyList<CustomerPaymentReversal>> GetCustomerPaymentReversals(Guid id, HttpContext c, Commerce svc, CancellationToken ct)
     {
         RequireFinanceAccess(c);
-        return svc.CustomerPaymentReversalsAsync(ScopeOf(c), id, ct);
+        return svc.CustomerPaymentReversalsAsync(ApiScope(c), id, ct);
     }
 
     private static Task<PosReturnReversal> PostReversePosReturn(Command<ReversePosReturn>? command, HttpContext c, Commerce svc, CancellationToken ct)
     {
         // The PosReturns permission is checked before finance access, so a caller lacking both
         // gets the permission failure first.
-        ScopeOf(c).Demand(Permission.PosReturns);
+        ApiScope(c).Demand(Permission.PosReturns);
         RequireFinanceAccess(c);
         if (command?.Request is null)
             throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
-        return svc.ReversePosReturnAsync(ScopeOf(c), command.CommandId, command.Request, ct);
+        return svc.ReversePosReturnAsync(ApiScope(c), command.CommandId, command.Request, ct);
     }
 
     private static Task<IReadOnlyList<PosReturnReversal>> GetPosReturnReversals(Guid id, HttpContext c, Commerce svc, CancellationToken ct)
     {
-        ScopeOf(c).Demand(Permission.PosReturns);
+        ApiScope(c).Demand(Permission.PosReturns);
         RequireFinanceAccess(c);
-        return svc.PosReturnReversalsAsync(ScopeOf(c), id, ct);
+        return svc.PosReturnReversalsAsync(ApiScope(c), id, ct);
     }
 
     private static string? AuthorityCertificatePath()

@@ -53,7 +53,7 @@ public sealed partial class MainWindow : Window
 	private bool starting, closed, initialized, browserExited;
 	private long navigationEpoch;
 	private ulong latestNavigationId;
-	private Func<int, Task<List<FoundServer>>> discoverServers = t => Discovery.FindAsync(timeoutMilliseconds: t);
+	private Func<int, Task<List<FoundServer>>> discoverServers = t => Discovery.FindAsync(waitMs: t);
 
 	private readonly Grid rootGrid;
 
@@ -85,6 +85,64 @@ public sealed partial class MainWindow : Window
 	private string networkCheckId;
 	private DateTimeOffset nextNetworkCheck;
 	private DateTimeOffset nextNetworkSearch;
+
+	public MainWindow(ServerChoice server)
+	{
+		this.server = server;
+		origin = new Uri(server.Url);
+		Title = "Evsaria NG";
+		Width = 1280;
+		Height = 800;
+		WindowState = WindowState.Maximized;
+		// L'affichage du serveur, sous un voile qui dit ce qui se passe quand il ne peut pas s'afficher.
+		TextBlock Line(double size, FlowDirection direction = FlowDirection.LeftToRight) => new()
+		{
+			FontSize = size, FlowDirection = direction, TextWrapping = TextWrapping.Wrap,
+			TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 6, 0, 6),
+		};
+		Button Action(string text, RoutedEventHandler click)
+		{
+			var button = new Button { Content = text, Margin = new Thickness(6), Padding = new Thickness(14, 6, 14, 6), Visibility = Visibility.Collapsed };
+			button.Click += click;
+			return button;
+		}
+		overlayText = Line(20);
+		overlayAr = Line(20, FlowDirection.RightToLeft);
+		overlayBar = new ProgressBar { IsIndeterminate = true, Height = 6, Margin = new Thickness(0, 12, 0, 12) };
+		overlayTime = Line(14);
+		overlayTimeAr = Line(14, FlowDirection.RightToLeft);
+		retry = Action("Réessayer · إعادة المحاولة", OnRetry);
+		other = Action("Changer de serveur · تغيير الخادم", OnOtherServer);
+		keepWaiting = Action("Continuer à attendre · مواصلة الانتظار", OnKeepWaiting);
+		search = Action("Rechercher le serveur · البحث عن الخادم", OnSearch);
+		var browser = Action("Ouvrir dans le navigateur · فتح في المتصفح", OnOpenBrowser);
+		browser.Visibility = Visibility.Visible;
+		var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 0) };
+		foreach (var button in new[] { retry, other, keepWaiting, search, browser }) buttons.Children.Add(button);
+		var panel = new StackPanel { MaxWidth = 720, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(24) };
+		foreach (var element in new UIElement[] { overlayText, overlayAr, overlayBar, overlayTime, overlayTimeAr, buttons }) panel.Children.Add(element);
+		overlay = new Border { Background = Brushes.White, Child = panel };
+		web = new WebView2();
+		rootGrid = new Grid();
+		rootGrid.Children.Add(web);
+		rootGrid.Children.Add(overlay);
+		Content = rootGrid;
+
+		// Relevé de l'état du serveur toutes les cinq secondes ; pendant une attente, un battement par seconde.
+		watch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+		watch.Tick += OnWatchTick;
+		tick = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+		tick.Tick += OnWaitTick;
+		startupWatch.Tick += OnStartupWatchTick;
+		Loaded += OnLoaded;
+		Closing += OnClosing;
+		Closed += OnClosed;
+		PreviewKeyDown += Keys;
+
+		UsbPrinterPlatform = new WindowsUsbPrinterPlatform();
+		NetworkPrinterPlatform = new WindowsNetworkPrinterPlatform();
+		NetworkPrinterDiscovery = new WindowsNetworkPrinterDiscovery();
+	}
 
 	// Client HTTP vers le serveur, recréé quand l'adresse change.
 	private HttpClient Http()
@@ -278,7 +336,7 @@ public sealed partial class MainWindow : Window
 			if (waitTicks % 30 == 0 && server.Authority is not null)
 			{
 				List<FoundServer> found;
-				try { found = await Discovery.FindAsync(timeoutMilliseconds: 1500); }
+				try { found = await Discovery.FindAsync(waitMs: 1500); }
 				catch (SocketException) { found = []; }
 				if (!waiting) return;
 				// A match on authority with the same URL changes nothing; only a new address is
@@ -570,8 +628,8 @@ public sealed partial class MainWindow : Window
 				environment => web.EnsureCoreWebView2Async(environment),
 				RecreateWebView,
 				WebFailure,
-				spareSession: spareSession,
-				closing: () => closed);
+				preferSpare: spareSession,
+				cancelled: () => closed);
 			environment = opened.Environment;
 			// Steps: "habituel" is the normal profile, "repare" a repaired profile and "secours"
 			// the spare profile; only the normal step goes unrecorded.
@@ -1535,6 +1593,9 @@ public sealed partial class MainWindow : Window
 	{
 		OpenBrowser();
 	}
+
+	// Le serveur s'ouvre dans le navigateur du poste quand l'affichage intégré ne démarre pas.
+	private void OpenBrowser() => Process.Start(new ProcessStartInfo(server.Url) { UseShellExecute = true });
 
 	private async void OnRetry(object sender, RoutedEventArgs e)
 	{

@@ -7,7 +7,7 @@ using System.Text.Json;
 namespace Evsaria.Poste;
 
 /// <summary>Le serveur que retient un poste, et les moyens de le retrouver.</summary>
-public sealed record ServerChoice(string Name, string Url, string? Authority)
+public sealed record ServerChoice(string Name, string Url, string? Authority = null)
 {
     /// <summary>
     /// The server on this same workstation is reached over plain HTTP on loopback.

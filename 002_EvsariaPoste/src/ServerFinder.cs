@@ -62,15 +62,15 @@ public static class Discovery
                 {
                     using var doc = JsonDocument.Parse(packet.Buffer);
                     var root = doc.RootElement;
-                    if (root.GetProperty("produit").GetString() != "Evsaria NG") continue;
-                    var authority = root.GetProperty("autorite").GetString() ?? "";
+                    if (root.GetProperty("service").GetString() != "Evsaria NG") continue;
+                    var authority = root.GetProperty("ca").GetString() ?? "";
                     if (authority.Length == 0) continue;
                     // L’empreinte est calculée ici, à l’oreille — pas reprise de ce que le serveur prétend être.
                     var fingerprint = Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(authority)));
                     var ip = packet.RemoteEndPoint.Address;
                     if (ip.IsIPv4MappedToIPv6) ip = ip.MapToIPv4();
                     var origin = IPAddress.IsLoopback(ip) ? "127.0.0.1" : ip.ToString();
-                    found[fingerprint + "|" + origin] = new FoundServer(root.GetProperty("nom").GetString() ?? "Serveur", origin,
+                    found[fingerprint + "|" + origin] = new FoundServer(root.GetProperty("server").GetString() ?? "Serveur", origin,
                         root.GetProperty("port").GetInt32(), authority, fingerprint);
                 }
                 catch (Exception e) when (e is JsonException or KeyNotFoundException or FormatException or InvalidOperationException) { }

@@ -3,19 +3,19 @@ using Evsaria.Core;
 namespace Evsaria.Application;
 
 /// <summary>Business handlers. Every operation: one transaction, validate, mutate, audit. Returns the aggregate id for the audit row.</summary>
-public sealed partial class Commerce(IDb db, ILedger ledger, IJournalBatch batches, IJournalReference refs)
+public sealed partial class Commerce
 {
     /// <summary>
     /// Saves a deposit with optimistic versioning. Version 0 creates a new one; any other version
     /// must match the stored version.
     /// </summary>
     public Task<(PcConsigne, Guid)> PcSaveAsync(Scope scope, PcConsigne request, CancellationToken ct) =>
-        db.InTransactionAsync(async tx =>
+        InTransactionAsync(scope, async tx =>
         {
             await RequireTradeDocsAsync(tx, ct);
             var incoming = request; var today = Today();
             PcConsigne? existing = incoming.Version == 0 ? null
-                : await DocAsync<PcConsigne>(tx, PcCons, incoming.Id, for_update: true, ct)
+                : await DocAsync<PcConsigne>(tx, PcCons, incoming.Id, locked: true, ct)
                         ?? throw new RuleException("NOT_FOUND", "Consigne introuvable. / الكفالة غير موجودة.", 404);
             // A new deposit must come in with version 0. An edit must carry the version it was
             // loaded with, or the request is rejected with 409.
@@ -58,7 +58,7 @@ public sealed partial class Commerce(IDb db, ILedger ledger, IJournalBatch batch
             {
                 var c = await CoresAsync(tx, ct);
                 var stock = wasRendue
-                    ? Bump(c, existing!.Type, delta: -1)
+                    ? Bump(c, existing!.Type, d: -1)
                     : PcRules.Types.ToDictionary(t => t, t => c.Stock.TryGetValue(t, out var v) ? v : 0);
                 if (nowRendue) stock = Bump(c with { Stock = stock }, d.Type, 1);         // new stock
                 await SaveCoresAsync(tx, c, stock, c.Ships, ct);

@@ -7,7 +7,7 @@ public sealed partial class Commerce
     public async Task<(SerialNumber Serial, Guid CommandId)> ChangeSerialAsync(
         IUnitOfWork tx,
         Scope scope,
-        SerialAction request,
+        ChangeSerial request,
         CancellationToken ct)
     {
         await RequireSerialsAsync(tx, ct);

@@ -2,21 +2,21 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-public sealed partial class Commerce(IUnitOfWorkFactory database, CashierObservers cashier, ExpenseObservers expenses, Accounting ledger, SectorModes sectorModes, SettlementTotalizer settlementTotaliser, ModeIdentity modeIdentity, HaLocalGuard haGuard, IRemoteExecutor remote, ICameraCatalog cameras, IClock clock, INumberAllocator? store = null, PreparationLifecycle? preparation = null, AuditSignature? auditSignature = null, StoredFileValidator? storedFiles = null, IProductCodeAllocator? codes = null, ExchangeReposting? exchanges = null)
+public sealed partial class Commerce
 {
-    public Task<(SalesCancellation Cancellation, Guid Id)> CancelCustomerAsync(CancelCustomerDelivery request, Scope scope, CancellationToken ct) => database.WriteAsync(async (tx) =>
+    public Task<(SalesCancellation Cancellation, Guid Id)> CancelCustomerAsync(CancelCustomerDelivery request, Scope scope, CancellationToken ct) => InTransactionAsync(scope, async (tx) =>
     {
         var made = await CancelCustomerDeliveryCoreAsync(tx, scope, request, ct);
         return (made, made.Id);
     }, ct);
 
-    public Task<(StockRegularization Regularization, Guid Id)> ResolveStockRegularizationAsync(ResolveStockRegularization request, Scope scope, CancellationToken ct) => database.WriteAsync(async (IUnitOfWork tx) =>
+    public Task<(StockRegularization Regularization, Guid Id)> ResolveStockRegularizationAsync(ResolveStockRegularization request, Scope scope, CancellationToken ct) => InTransactionAsync(scope, async (IUnitOfWork tx) =>
     {
         // The guard runs before the request is validated, so a null request reaches it with
         // Guid.Empty as the id.
         await HaLocalGuardNativeResolveAsync(tx, request?.Id ?? Guid.Empty, ct);
         if (request == null || !StockOverrideRules.Decisions.Contains(request.Decision)) throw new RuleException("INVALID_DECISION", "Choisissez : garder l'entrée de stock, l'annuler, ou clore sans mouvement. / اختر: الإبقاء على دخول المخزون، أو إلغاؤه، أو الغلق بدون حركة.", 422);
-        var r = await tx.StockRegularizationAsync(request.Id, write: true, ct) ?? throw new RuleException("NOT_FOUND", "Régularisation introuvable. / التسوية غير موجودة.", 404);
+        var r = await tx.StockRegularizationAsync(request.Id, locked: true, ct) ?? throw new RuleException("NOT_FOUND", "Régularisation introuvable. / التسوية غير موجودة.", 404);
         // The version check and the Open status together make a second resolve of the same
         // regularization fail with 409, so two operators acting on one row cannot both apply a
         // decision.
@@ -27,7 +27,7 @@ public sealed partial class Commerce(IUnitOfWorkFactory database, CashierObserve
         Guid? reversalId = null;
         if (request.Decision == "Reverse")
         {
-            var product = await tx.ProductAsync(r.ProductId, write: true, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
+            var product = await tx.ProductAsync(r.ProductId, locked: true, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
             var balance = await tx.StockBalanceAsync(product.Id, ct);
             // Whatever was counted since the overdraw settled the cell for good: a re-issue now would
             // empty it under the inventory. The operator takes the right exit — keep or close.
@@ -61,7 +61,7 @@ public sealed partial class Commerce(IUnitOfWorkFactory database, CashierObserve
         // matched against the row that was read.
         await tx.UpdateStockRegularizationAsync(r, request.ExpectedVersion, ct);
         return (r, request.Id);
-    });
+    }, ct);
 
     private static IReadOnlyList<StocktakeLineView> View(IEnumerable<StocktakeLine> lines, Scope scope, IReadOnlyDictionary<Guid, string[]> barcodes, bool showExpected, bool manager, IReadOnlyDictionary<Guid, long> current) => lines.Select(l =>
     {
@@ -72,7 +72,7 @@ public sealed partial class Commerce(IUnitOfWorkFactory database, CashierObserve
         return view with { PreparedCount = scope.Can(Permission.PrepareStocktakes) ? l.PreparedCount : null };
     }).ToList();
 
-    public Task<(Stocktake Stocktake, Guid Id)> CancelStocktakeAsync(CloseStocktake request, Scope scope, string who, CancellationToken ct) => database.WriteAsync(async (IUnitOfWork tx) =>
+    public Task<(Stocktake Stocktake, Guid Id)> CancelStocktakeAsync(CloseStocktake request, Scope scope, string who, CancellationToken ct) => InTransactionAsync(scope, async (IUnitOfWork tx) =>
     {
         await RequireStocktakesAsync(tx, ct);
         // The id is checked before the reason, so a missing stocktake is reported ahead of a
@@ -95,7 +95,7 @@ public sealed partial class Commerce(IUnitOfWorkFactory database, CashierObserve
         // The stocktake is saved on its own here, so its lines stay untouched.
         await tx.SaveStocktakeAsync(goneClean, ct);
         return (goneClean, goneClean.Id);
-    });
+    }, ct);
 
     /// <summary>The dashboard's day-bound watch lists, each read against the operating day.</summary>
     private static (List<Promotion> Running, List<PcConsigne> ConsignesDue, List<ElTicket> TicketsLate, List<ElDelivery> DeliveriesDue, List<ElContract> ContractsBehind, List<SvLeave> Off, List<SvAppt> ApptsTomorrow, List<SvCarnet> CarnetsExpiring, List<Lot> ExpiringSoon) Watch(DateOnly day, IEnumerable<Promotion> promotions, IEnumerable<PcConsigne> consignes, IEnumerable<ElTicket> tickets, IEnumerable<ElDelivery> deliveries, IEnumerable<ElContract> contracts, IEnumerable<SvLeave> leaves, IEnumerable<SvAppt> appts, IEnumerable<SvCarnet> carnets, IEnumerable<Lot> lots, IEnumerable<Guid> freshProducts)

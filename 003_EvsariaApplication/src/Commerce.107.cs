@@ -7,7 +7,7 @@ public sealed partial class Commerce
     /// <summary>Save a promotion under its lock: version check, article check, price
     /// ceiling for price/lot kinds, code numbering and overlap refusal. /
     /// حفظ عرض ترويجي: التحقق من النسخة والمواد والسعر والتداخل.</summary>
-    private async Task<(Promotion, Guid)> SavePromotionAsync(IUnitOfWork tx, PromotionApplyRequest request,
+    private async Task<(Promotion, Guid)> SavePromotionAsync(IUnitOfWork tx, SavePromotion request,
         Scope scope, CancellationToken ct)
     {
         RequireSuperette(await tx.SuperetteReadyAsync(ct));

@@ -15,6 +15,8 @@ public sealed partial class Commerce
 {
     private sealed partial class KioskMenu
     {
+        public Dictionary<string, JsonElement> menu = default!;
+
         internal JsonElement RequireActive(string id)
         {
             // A dish counts as active unless "active" is explicitly false; a missing or null field
@@ -311,6 +313,9 @@ public sealed partial class Commerce
         }
 
         internal bool SameGroup(JsonElement x) => HaS(x, "g") == HaS(rec, "g");
+
+        // A reception's purchase is its received quantity "q" (Commerce.78's reception check).
+        internal static decimal RecBuys(JsonElement r) => Nz(r, "q");
     }
 
     private sealed class OverrideCheck

@@ -4,12 +4,12 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    public async Task<(IReadOnlyList<TreasuryEntry> Entries, Guid GroupId)> AddInternalTransferAsync(Store store, Scope scope, InternalTransfer request, CancellationToken ct) => await store.WriteAsync(async tx => (await AddInternalTransferCoreAsync(tx, scope, request, ct), request.Id));
+    public async Task<(IReadOnlyList<TreasuryEntry> Entries, Guid GroupId)> AddInternalTransferAsync(Store store, Scope scope, AddInternalTransfer request, CancellationToken ct) => await InTransactionAsync(scope, async tx => (await AddInternalTransferCoreAsync(tx, scope, request, ct), request.Id), ct);
     /// <summary>
     /// Cancels the whole group of the target entry in one write, so a transfer never ends up half
     /// cancelled; the result is paired with the group id, or the entry's own id when it has none.
     /// </summary>
-    public async Task<(IReadOnlyList<TreasuryEntry> Entries, Guid GroupId)> CancelTreasuryEntryAsync(Store store, Scope scope, CancelTreasuryEntry request, CancellationToken ct) => await store.WriteAsync(async tx =>
+    public async Task<(IReadOnlyList<TreasuryEntry> Entries, Guid GroupId)> CancelTreasuryEntryAsync(Store store, Scope scope, CancelTreasuryEntry request, CancellationToken ct) => await InTransactionAsync(scope, async tx =>
     {
         await RequireTreasuryAsync(tx, ct);
         // Taking the treasury lock before reading keeps two concurrent cancellations from both
@@ -36,5 +36,5 @@ public sealed partial class Commerce
         }
 
         return (cancelled, target.GroupId ?? target.Id);
-    });
+    }, ct);
 }

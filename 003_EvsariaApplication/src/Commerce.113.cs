@@ -4,7 +4,7 @@ public sealed partial class Commerce
 {
     public async System.Threading.Tasks.Task<System.ValueTuple<Evsaria.Core.FreshWaste, System.Guid>> DeclareWasteAsync(Evsaria.Core.Scope scope, Evsaria.Core.DeclareWaste request, CancellationToken ct)
     {
-        return await _data.WriteAsync(async tx =>
+        return await InTransactionAsync(scope, async tx =>
         {
             // Both feature checks run inside the transaction before any waste is recorded, so a
             // disabled feature leaves nothing written.
@@ -15,31 +15,9 @@ public sealed partial class Commerce
         }, ct);
     }
 
-    public async System.Threading.Tasks.Task<System.ValueTuple<Evsaria.Core.AppUser, System.Guid>> SaveUserAsync(Evsaria.Core.NewAppUser request, CancellationToken ct)
-    {
-        return await _data.WriteAsync(async tx =>
-        {
-            await Ready(tx, ct);
-            // Takes the users lock before the duplicate-name check below, so two concurrent
-            // registrations of the same username within it cannot both pass the check and both
-            // insert.
-            await tx.LockAsync("users", ct);
-            // The role is forced to "Manager" whatever the request carries, and the empty `with {
-            // }` copy keeps the change to MustChangePassword off the value UserRules returned.
-            var user = Evsaria.Core.UserRules.Create(request with { Role = "Manager" }, cok.GetUtcNow()) with { };
-            user.MustChangePassword = false;
-            // The duplicate check runs after UserRules.Create, so the lookup uses the username as
-            // Create produced it, and a clash fails with 409 before any row or password hash is
-            // written.
-            if (await tx.AppUserByNameAsync(user.Username, ct) is not null) throw new Evsaria.Core.RuleException("DUPLICATE_USER", "Cet identifiant est déjà utilisé. / هذا المعرف مستعمل مسبقا.", 409);
-            await tx.AddAppUserAsync(user, Evsaria.Core.PasswordHasher.Hash(request.Password), ct);
-            return (user, user.Id);
-        }, ct);
-    }
-
     public async System.Threading.Tasks.Task<System.ValueTuple<Evsaria.Core.ProductModelView, System.Guid>> CreateModelAndVariantsAsync(Evsaria.Core.Scope scope, Evsaria.Core.CreateProductModel request, CancellationToken ct)
     {
-        return await _data.WriteAsync(async tx =>
+        return await InTransactionAsync(scope, async tx =>
         {
             RequireVariants(await tx.VariantsReadyAsync(ct));
             if (request is null || request.Id == Guid.Empty) throw new Evsaria.Core.RuleException("INVALID_ID", "Modèle requis. / الموديل مطلوب.", 422);
@@ -59,7 +37,7 @@ public sealed partial class Commerce
 
     public async System.Threading.Tasks.Task<System.ValueTuple<Evsaria.Core.ProductModelView, System.Guid>> ExtendModelAsync(Evsaria.Core.Scope scope, Evsaria.Core.ExtendProductModel request, CancellationToken ct)
     {
-        return await _data.WriteAsync(async tx =>
+        return await InTransactionAsync(scope, async tx =>
         {
             RequireVariants(await tx.VariantsReadyAsync(ct));
             var model = await tx.LoadProductModelAsync(scope, request.Id, ct);
@@ -67,9 +45,9 @@ public sealed partial class Commerce
             var axes = Evsaria.Core.VariantRules.Extend(model.Axes, request.Axes);
             var combos = Evsaria.Core.VariantRules.Combinations(axes);
             var seeds = Evsaria.Core.VariantRules.Seeds(request.Seeds, combos, allowIndependentNewAxes: true);
-            // Price and tax default to 0 when omitted, while cost is passed as given; new variants
+            // Price, cost and tax are passed as given; new variants
             // are tagged with the current revision.
-            var created = await CreateVariantsAsync(tx, scope, model.Prefix, model.Name, model.Unit, request.PriceMinor ?? 0, request.CostMinor, request.TaxBps ?? 0, combos, seeds, model.Revision, ct);
+            var created = await CreateVariantsAsync(tx, scope, model.Prefix, model.Name, model.Unit, request.PriceMinor, request.CostMinor, request.TaxBps, combos, seeds, model.Revision, ct);
             var extended = new Evsaria.Core.ProductModel(model.Id, model.Prefix, model.Name, model.Unit, model.Revision + 1, axes, created, cok.GetUtcNow());
             // Saves against model.Revision as the expected revision and stores Revision + 1, so a
             // model extended concurrently since it was loaded is not silently overwritten.

@@ -9,6 +9,11 @@ public sealed partial class Commerce
 {
     private sealed partial class qx
     {
+        public CancellationToken ct;
+        public CountFabWorkerJob request = default!;
+        public Commerce kno = default!;
+        public Scope scope = default!;
+
         internal async System.Threading.Tasks.Task<(FabWorkerJob job, Guid id)> knq(IUnitOfWork tx)
         {
             await RequireWorkersAsync(tx, ct);

@@ -12,7 +12,7 @@ public sealed partial class Commerce
     /// القانونية (F، AC) أو القفز في عدّادها يتطلب حق القفز ويُسجَّل في سجل التدقيق. المسؤول وحده يضبط
     /// استرجاع رقم عرض سعر معوَّض.</summary>
     public async Task<(DocumentNumberingView View, Guid SiteId)> SaveNumberingAsync(
-        IUnitOfWork tx, NumberingSave request, RequestScope scope, CancellationToken ct)
+        IUnitOfWork tx, ChangeDocumentNumbering request, RequestScope scope, CancellationToken ct)
     {
         if (!await tx.NumberingReadyAsync(ct))
             throw new RuleException("NUMBERING_NOT_INSTALLED", "Numérotation réglable non installée sur cette base : lancer le serveur une fois avec --init-document-numbering après sauvegarde. / الترقيم القابل للضبط غير مثبت في هذه القاعدة: شغّل الخادم مرة واحدة مع --init-document-numbering بعد النسخ الاحتياطي.", 409);
@@ -86,6 +86,6 @@ public sealed partial class Commerce
         }
         await tx.SaveDocumentNumberingAsync(validated, request.ExpectedVersion, ct);
         // The view is built inside the same transaction, so it shows the values just saved.
-        return (await ViewAsync(tx, yearNow, ct, unconditional: true), scope.SiteId);
+        return (await ViewAsync(tx, yearNow, ct, manager: true), scope.SiteId);
     }
 }

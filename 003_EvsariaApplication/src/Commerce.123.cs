@@ -10,7 +10,7 @@ public sealed partial class Commerce
     public async Task<(TicketInvoice Invoice, Guid InvoiceId)> InvoiceTicketsAsync(InvoiceTicketsRequest request,
         CallerScope scope, CancellationToken ct)
     {
-        return await InTransactionAsync(async tx =>
+        return await InTransactionAsync(scope, async tx =>
         {
             if (!await tx.FiscalDocsReadyAsync(ct))
                 throw new RuleException("MODULE_NOT_INSTALLED",

@@ -7,6 +7,9 @@ public sealed partial class Commerce
 {
     private sealed partial class RecalcGrosTierWork
     {
+        public RecalcGrosTier request = default!;
+        public CancellationToken ct;
+
         internal async Task<(GrosPricesChanged R, Guid Id)> RunAsync(IUnitOfWork tx)
         {
             await RequireCatalogueGrosAsync(tx, ct);
@@ -56,8 +59,8 @@ public sealed partial class Commerce
             // A request number is accepted only when no sale, trade document or stock movement
             // already carries it. A retried command therefore fails with 409 instead of returning
             // or adopting the earlier ticket.
-            var unused = await tx.SaleAsync(commandId, serializable: false, ct) == null
-                && !(await tx.TradeDocAsync(HaPosKind, commandId, serializable: false, ct)).HasValue
+            var unused = await tx.SaleAsync(commandId, locked: false, ct) == null
+                && !(await tx.TradeDocAsync(HaPosKind, commandId, locked: false, ct)).HasValue
                 && (await tx.MovementsAsync(commandId, ct)).Count == 0;
             HaPosRequire(unused, "Ce numéro de demande désigne déjà une vente. Aucun ancien ticket ne peut être adopté.",
                 "يشير رقم الطلب هذا إلى بيع موجود. لا تعتمد تذكرة قديمة.", "HA_POS_STALE", 409);

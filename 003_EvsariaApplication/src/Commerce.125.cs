@@ -13,6 +13,11 @@ namespace Evsaria.Application
     {
         private sealed partial class CancelSaleInTxStep
         {
+            public Commerce sales = default!;
+            public Scope scope = default!;
+            public CancelHabillementSale request = default!;
+            public CancellationToken ct;
+
             internal async Task<Cancellation> Run(HaPosContext ha)
             {
                 return await sales.CancelSaleInTxAsync(ha.Transaction, scope, new CancelSale(request.SaleId, request.Reason), ct, ha);

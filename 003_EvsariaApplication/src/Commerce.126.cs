@@ -9,7 +9,7 @@ public sealed partial class Commerce
     /// order, and an existing one changes only while delivery is "wait".
     /// </summary>
     async Task<(GrosOrderRow Row, Guid OrderId)> SaveGrosOrderInTxAsync(
-        IUnitOfWork tx, UserScope scope, GrosOrderRequest request, CancellationToken ct)
+        IUnitOfWork tx, UserScope scope, SaveGrosOrder request, CancellationToken ct)
     {
         CustomerOrder order;
         await RequireLogisticsAsync(tx, ct);

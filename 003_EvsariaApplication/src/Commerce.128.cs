@@ -6,7 +6,7 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-	async Task<(OrderLogistics, Guid)> DoLogisticsResolveAsync(IUnitOfWork tx, LogisticsAction request, CancellationToken ct)
+	async Task<(OrderLogistics, Guid)> DoLogisticsResolveAsync(IUnitOfWork tx, GrosPrepAction request, CancellationToken ct)
 	{
 		await RequireLogisticsAsync(tx, ct);
 

@@ -8,15 +8,6 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    private sealed record HaTransferOperation(
-        string Status,
-        JsonObject Node,
-        IReadOnlyList<HaTransferLineResult> Lines,
-        string Kind,
-        Guid? FromWarehouseId,
-        Guid? ToWarehouseId,
-        Guid? ActorEmployeeId,
-        string? Incident);
 
     private static HaTransferOperation ReceiveHabillementTransferOperation(ReceiveHabillementTransfer q, HaTransferState state, DateTimeOffset at)
     {

@@ -4,14 +4,14 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    async Task<(DeliveryTour, Guid)> SaveTourAsync(IUnitOfWork tx, BankingCalendar banking, SaveTour request, CancellationToken ct)
+    async Task<(DeliveryTour, Guid)> SaveTourAsync(IUnitOfWork tx, TimeProvider banking, SaveGrosTour request, CancellationToken ct)
     {
         await RequireLogisticsAsync(tx, ct);
         // The lock serialises tour saves so the one-tour-a-day checks below cannot pass for two
         // requests at once.
         await tx.LockAsync("gros-tours", ct);
         var logistics = await tx.LogisticsAsync(false, ct) ?? NoLogistics;
-        var today = banking.Today();
+        var today = Today(banking);
         var existing = await tx.TourAsync(request.Id, true, ct);
         // A new tour has no version, so it must arrive with ExpectedVersion 0; any other mismatch
         // means someone else saved first.
@@ -68,7 +68,7 @@ public sealed partial class Commerce
 
     public async Task<(ImpFileView, Guid)> SaveImpFileAsync(Scope scope, SaveImpFile request, CancellationToken ct = default)
     {
-        return await UnitOfWork.InTransactionAsync(async tx =>
+        return await InTransactionAsync(scope, async tx =>
         {
             DemandImports(scope);
             await RequireImportsAsync(tx, ct);

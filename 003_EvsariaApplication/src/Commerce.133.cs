@@ -10,13 +10,13 @@ public sealed partial class Commerce
     /// </summary>
     public Task<(ImpFileView File, Guid VatInvoiceId)> ImpComputeVatAsync(Scope scope, ImpStateChange request, CancellationToken ct)
     {
-        return InTransactionAsync(async tx =>
+        return InTransactionAsync(scope, async tx =>
         {
             // Rights are checked before the file is loaded for write, so a user without import
             // rights never locks or reads it.
             DemandImports(scope);
             await RequireImportsAsync(tx, ct);
-            var file = await ImpLoadAsync(tx, request.Id, write: true, ct);
+            var file = await ImpLoadAsync(tx, request.Id, locked: true, ct);
             // Verrou optimiste d'état : la version attendue est contrôlée par la règle de calcul.
             var expected = request.ExpectedVersion;
             var vatable = (await ImpVatAsync(tx, file.Day, ct)).Vatable;
@@ -36,11 +36,11 @@ public sealed partial class Commerce
 
     public Task<(ImpFileView File, Guid VatInvoiceId)> ImpCancelAsync(Scope scope, ImpStateChange request, CancellationToken ct)
     {
-        return InTransactionAsync(async tx =>
+        return InTransactionAsync(scope, async tx =>
         {
             DemandImports(scope);
             await RequireImportsAsync(tx, ct);
-            var file = await ImpLoadAsync(tx, request.Id, write: true, ct);
+            var file = await ImpLoadAsync(tx, request.Id, locked: true, ct);
             var expected = request.ExpectedVersion;
             var reason = request.Reason;
             var now = clock.GetUtcNow();
@@ -56,11 +56,11 @@ public sealed partial class Commerce
 
     public Task<(ImpFileView File, Guid VatInvoiceId)> ImpReopenAsync(Scope scope, ImpStateChange request, CancellationToken ct)
     {
-        return InTransactionAsync(async tx =>
+        return InTransactionAsync(scope, async tx =>
         {
             DemandImports(scope);
             await RequireImportsAsync(tx, ct);
-            var file = await ImpLoadAsync(tx, request.Id, write: true, ct);
+            var file = await ImpLoadAsync(tx, request.Id, locked: true, ct);
             // Reopen takes no user display name, unlike compute and cancel.
             var reopened = ImpRules.Reopen(file, request.ExpectedVersion, clock.GetUtcNow(), scope.UserId);
             await tx.SaveImpFileAsync(reopened, file.Version, ct);

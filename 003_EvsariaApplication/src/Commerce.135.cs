@@ -6,7 +6,7 @@ public sealed partial class Commerce
 {
     public async Task<(InterfaceAdmin Doc, Guid DefinitionId)> SetInterfaceAsync(Scope scope, Guid id, string json, CancellationToken ct = default)
     {
-        await using IUnitOfWork tx = await uow.BeginAsync(ct);
+        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
         (string def, Dictionary<Guid, string> fields, int version) = await UiWriteAsync(tx, scope, builtIns,
             doc => doc.Def = json, ct);
         return (new InterfaceAdmin(def, fields, version), UiId);
@@ -18,7 +18,7 @@ public sealed partial class Commerce
         // An empty or missing lot list is rejected before a unit of work is opened.
         if (request.Lots is null || request.Lots.Count == 0)
             throw new RuleException("MISSING_LINES", "Le retour fournisseur a besoin de lignes. / مردود المورد يحتاج إلى أسطر.", 422);
-        await using IUnitOfWork tx = await uow.BeginAsync(ct);
+        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
         // Lot picks are grouped by return line; several picks for one line keep their order.
         Dictionary<Guid, List<(Guid Lot, long Qty)>> byReturn = [];
         foreach (ReturnLot l in request.Lots)
@@ -44,21 +44,21 @@ public sealed partial class Commerce
 
     public async Task<(ReceiptWithLots Doc, Guid Id)> ReceiveWithLotsAsync(Scope scope, ReceivePurchaseWithLots request, CancellationToken ct = default)
     {
-        await using IUnitOfWork tx = await uow.BeginAsync(ct);
+        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
         ReceiptWithLots receipt = await ReceiveWithLotsCoreAsync(tx, scope, request, ct);
         return (receipt, receipt.Id);
     }
 
     public async Task<(InvoiceCorrectionResult Result, Guid SaleId)> CorrectInvoiceAsync(Scope scope, CorrectInvoice request, CancellationToken ct = default)
     {
-        await using IUnitOfWork tx = await uow.BeginAsync(ct);
+        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
         InvoiceCorrectionResult result = await CorrectInvoiceCoreAsync(tx, scope, request, true, ct);
         return (result, request.SaleId);
     }
 
     public async Task<(Lot Lot, Guid Id)> UpdateLotAsync(Scope scope, UpdateLot request, CancellationToken ct = default)
     {
-        await using IUnitOfWork tx = await uow.BeginAsync(ct);
+        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
         // Lot support must be available before any lot is read.
         await RequireLotsAsync(tx, ct);
         Lot lot = await tx.LotAsync(request.Id, ct) ?? throw new RuleException("NOT_FOUND", "Lot introuvable. / الحصة غير موجودة.", 404);

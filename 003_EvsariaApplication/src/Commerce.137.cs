@@ -14,7 +14,7 @@ public sealed partial class Commerce
         // starts a transaction or reaches the replay lookup.
         Validation.Require(scope, Permission.PayrollWrite);
         ArgumentNullException.ThrowIfNull(request);
-        await using IUnitOfWork tx = await Begin(ct);
+        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
         // A retried request with the same id returns the result already committed under that key
         // instead of drafting a second payroll; this check runs before the lock and the input
         // checks.
@@ -49,7 +49,7 @@ public sealed partial class Commerce
     {
         Validation.Require(scope, Permission.PayrollWrite);
         ArgumentNullException.ThrowIfNull(request);
-        await using IUnitOfWork tx = await Begin(ct);
+        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
         if (await tx.ReplayAsync(scope.UserId, "edit-payslip", request.RunId.ToString(), ct) is { } hit) return hit;
         await RequirePayrollAsync(tx, ct);
         // The run must still be a draft at the expected version; a concurrent change makes this
@@ -84,7 +84,7 @@ public sealed partial class Commerce
     {
         Validation.Require(scope, Permission.PayrollWrite);
         ArgumentNullException.ThrowIfNull(request);
-        await using IUnitOfWork tx = await Begin(ct);
+        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
         if (await tx.ReplayAsync(scope.UserId, "close-payroll", request.RunId.ToString(), ct) is { } hit) return hit;
         await RequirePayrollAsync(tx, ct);
         if (request == null || request.RunId == Guid.Empty) throw new RuleException("INVALID_ID", "Paie requise. / كشف الأجور مطلوب.", 422);

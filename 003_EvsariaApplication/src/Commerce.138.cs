@@ -29,6 +29,10 @@ public sealed partial class Commerce
 
     private static bool IsDueToday(ProductionPlanningRow r, string td) => cph(r, td, td);
 
+    // The row's Start..End span ("yyyy-MM-dd") meets the window fd..ed.
+    private static bool cph(ProductionPlanningRow r, string fd, string ed)
+        => string.CompareOrdinal(r.Start, ed) <= 0 && string.CompareOrdinal(r.End, fd) >= 0;
+
     /// <summary>
     /// Any mode other than "late" or "today" falls back to the date-range filter.
     /// </summary>

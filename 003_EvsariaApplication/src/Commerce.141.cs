@@ -14,7 +14,7 @@ public sealed partial class Commerce
     /// transaction, so the screen saves through one endpoint and nothing is left
     /// half-written.</summary>
     public async Task<(PcArticleExtra Extra, Guid ProductId)> SavePcArticleAsync(
-        IUnitOfWork tx, Identity.RequestScope scope, SavePcArticle request, CancellationToken ct)
+        IUnitOfWork tx, RequestScope scope, SavePcArticle request, CancellationToken ct)
     {
         await RequireTradeDocsAsync(tx, ct);
         await RequireCatalogueGrosAsync(tx, ct);   // before ANY write — fiche and sheet are one

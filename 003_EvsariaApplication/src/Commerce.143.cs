@@ -9,6 +9,11 @@ public sealed partial class Commerce
 {
     private sealed partial class SpecialOrderSave
     {
+        public PcSpecial request = default!;
+        public CancellationToken ct;
+        public Commerce commerce = default!;
+        public Scope scope = default!;
+
         internal async Task<(PcSpecial Doc, Guid Id)> SaveAsync(IUnitOfWork tx)
         {
             // Must run before any document is read or numbered.
@@ -83,6 +88,7 @@ public sealed partial class Commerce
         public Func<RestaurantTable, bool> requestedTable = default!;
 
         internal partial Task<(RestaurantOrder Doc, Guid Id)> SaveAsync(IUnitOfWork tx);
+        internal partial Task<(RestaurantOrder Doc, Guid Id)> SaveAsync(IUnitOfWork tx) => commerce.ApplyRestaurantActionAsync(tx, request, scope, ct);
 
         internal bool IsRequestedTable(RestaurantTable t) => t.Id == this.request.TableId;
     }

@@ -4,7 +4,7 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    private async Task<(RestaurantOrder Order, Guid CommandId)> ApplyRestaurantActionAsync(IUnitOfWork tx, RestaurantAction request, Scope scope, CancellationToken ct = default)
+    private async Task<(RestaurantOrder Order, Guid CommandId)> ApplyRestaurantActionAsync(IUnitOfWork tx, SaveRestaurantOrder request, Scope scope, CancellationToken ct = default)
     {
         // Covers and line count are each limited to 1–100.
         if (request.Id == Guid.Empty || request.Mode is not ("table" or "takeaway") || request.Covers is < 1 or > 100 || request.Lines is null || request.Lines.Count is < 1 or > 100)

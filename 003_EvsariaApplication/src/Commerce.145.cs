@@ -7,7 +7,7 @@ public sealed partial class Commerce
     // ── Restaurant order → kitchen ───────────────────────────────────────────
 
     /// <summary>Sends every dish quantity not yet transmitted as one kitchen batch and marks the lines as sent.</summary>
-    private async Task<(RestaurantOrder Order, Guid Id)> SendRestaurantToKitchenAsync(IUnitOfWork tx, Scope scope, Guid orderId, long expectedVersion, Guid commandId, CancellationToken ct)
+    private async Task<(RestaurantOrder Order, Guid Id)> SendRestaurantToKitchenAsync(IUnitOfWork tx, Scope scope, Guid orderId, int expectedVersion, Guid commandId, CancellationToken ct)
     {
         await RequireTradeDocsAsync(tx, ct);
         // The global lock is taken before the per-order lock. Any other path that takes both

@@ -2,15 +2,8 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 /// <summary>Stock, achats, ventes, réservations...</summary>
-public sealed partial class Commerce(IClock clock, TenantQuota? quota = null, IEmployeePaymentWallet? employeePaymentWallet = null, IMailService? mailService = null, IDocumentArchive? documentArchive = null, IFaultInjector? faults = null, ILotCostProvider? lotCost = null)
+public sealed partial class Commerce
 {
-    private readonly IClock _clock = clock;
-    private readonly TenantQuota? _quota = quota;
-    private readonly IEmployeePaymentWallet? _employeePaymentWallet = employeePaymentWallet;
-    private readonly IMailService? _mailService = mailService;
-    private readonly IDocumentArchive? _documentArchive = documentArchive;
-    private readonly IFaultInjector _faults = faults ?? Evsaria.Core.FaultInjector.Disabled;
-    private readonly ILotCostProvider? _lotCost = lotCost;
 
     /// <summary>
     /// Creates a product sheet when ExpectedVersion is 0, otherwise edits the stored one; check

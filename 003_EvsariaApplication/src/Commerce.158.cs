@@ -9,7 +9,7 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    public async Task<ChainGraph> ChainGraphAsync(
+    private async Task<ChainGraph> ChainGraphAsync(
         Guid id, string kind, IUnitOfWork tx, Scope scope,
         CancellationToken ct, bool linkedRecap = false)
     {

@@ -135,7 +135,7 @@ public sealed partial class Commerce
             CustomerId: customer.Id,
             PricingMode: basisOf[0] == "ht" ? null : basisOf[0]) { StampDutyMinor = stampDutyMinor },
             context);
-        sale = await FreezeNaturesAsync(tx, sale, ct);
+        sale = await FreezeFiscalNaturesAsync(tx, sale, ct);
         sale = await PlanPaymentAsync(tx, sale, request.PaymentMode, request.ReceivedMinor, context, ct, true);
         await tx.SaveSaleAsync(sale, ct);
         await ChainSaleAsync(tx, "recap", sale, ct);

@@ -110,7 +110,7 @@ public sealed partial class Commerce
             method == "Cash" ? otherMinor : 0L,
             0L, 0L, 0L, 0L, null, null, null, null, null, null, 0L, null, null, 0L, 0L,
             o.Number, advance, null, 0, null, false);
-        sale = await FreezeNaturesAsync(tx, Freeze(sale, fiscal), ct);
+        sale = await FreezeFiscalNaturesAsync(tx, Freeze(sale, fiscal), ct);
 
         await tx.SaveSaleAsync(sale, ct);
         await ChainSaleAsync(tx, "facture", sale, ct);

@@ -22,7 +22,7 @@ public sealed partial class Commerce
                 new PcCores(CoresId, 0, new Dictionary<string, int>(), Array.Empty<PcCoreShip>()),
                 Array.Empty<PcWarranty>(), Array.Empty<SupSupplier>(), new PcSettings(30), retailAllowed, null, null);
 
-        var extras = await DocsAsync<PcArticleExtra>(uow, TableDefs.PcArt, ct);
+        var extras = await DocsAsync<PcArticleExtra>(uow, PcArt, ct);
         var xById = extras.ToDictionary(x => x.Id);
         var stats = await uow.SupStatsAsync(ct); // (qty_milli, pmp_minor, active)
         IReadOnlyDictionary<Guid, ReorderRule> rules = await uow.ReorderReadyAsync(ct)
@@ -49,19 +49,19 @@ public sealed partial class Commerce
         }
 
         // With no stored cores document, four counters start at zero under version 0.
-        var cores = await DocAsync<PcCores>(uow, TableDefs.PcCore, CoresId, false, ct) ?? new PcCores(
+        var cores = await DocAsync<PcCores>(uow, PcCore, CoresId, false, ct) ?? new PcCores(
             CoresId, 0,
             new Dictionary<string, int> { ["bat"] = 0, ["gaz"] = 0, ["alt"] = 0, ["dem"] = 0 }, Array.Empty<PcCoreShip>());
         var company = await uow.CompanyReadyAsync(ct) ? await uow.CompanyAsync(ct) : null;
         // Articles are sorted by reference and vehicles by code. Numbered documents come newest
         // first, while equivalences keep store order.
         return new PcData(true, today, articles.OrderBy(a => a.Reference).ToArray(),
-            (await DocsAsync<PcVehicle>(uow, TableDefs.PcVeh, ct)).OrderBy(v => v.Code).ToArray(),
-            await DocsAsync<PcEquiv>(uow, TableDefs.PcEq, ct),
-            (await DocsAsync<PcImport>(uow, TableDefs.PcImp, ct)).OrderByDescending(x => x.Number).ToArray(),
-            (await DocsAsync<PcSpecial>(uow, TableDefs.PcSpe, ct)).OrderByDescending(x => x.Number).ToArray(),
-            (await DocsAsync<PcConsigne>(uow, TableDefs.PcCons, ct)).OrderByDescending(x => x.Number).ToArray(), cores,
-            (await DocsAsync<PcWarranty>(uow, TableDefs.PcWar, ct)).OrderByDescending(x => x.Number).ToArray(),
+            (await DocsAsync<PcVehicle>(uow, PcVeh, ct)).OrderBy(v => v.Code).ToArray(),
+            await DocsAsync<PcEquiv>(uow, PcEq, ct),
+            (await DocsAsync<PcImport>(uow, PcImp, ct)).OrderByDescending(x => x.Number).ToArray(),
+            (await DocsAsync<PcSpecial>(uow, PcSpe, ct)).OrderByDescending(x => x.Number).ToArray(),
+            (await DocsAsync<PcConsigne>(uow, PcCons, ct)).OrderByDescending(x => x.Number).ToArray(), cores,
+            (await DocsAsync<PcWarranty>(uow, PcWar, ct)).OrderByDescending(x => x.Number).ToArray(),
             await SupSuppliersAsync(uow, ct),
             new PcSettings(30),
             retailAllowed, company?.Name, company?.Phone);

@@ -10,7 +10,7 @@ public sealed partial class Commerce
     /// prices and tax rates per product under frozenMode; a restaurant part replaces both with the
     /// bill's own snapshot.
     /// </summary>
-    public async System.Threading.Tasks.Task<Sale> CheckoutAsync(
+    private async System.Threading.Tasks.Task<Sale> CheckoutAsync(
         IUnitOfWork tx, Scope scope, Checkout request, CancellationToken ct,
         IReadOnlyDictionary<Guid, (long Price, int Tax)>? frozen = null, string? frozenMode = null,
         HaPosContext? ha = null)
@@ -284,7 +284,7 @@ public sealed partial class Commerce
             voucherDraft?.Voucher.Number, voucherDraft?.AmountMinor ?? 0, voucherDraft?.LeftMinor ?? 0,
             null, 0, null, 0, null,
             request.Serials is { Count: > 0 });
-        sale = await FreezeNaturesAsync(tx, Freeze(sale, fiscal), ct);
+        sale = await FreezeFiscalNaturesAsync(tx, Freeze(sale, fiscal), ct);
         if (posteCaisse is not null)
             sale = sale with { Register = posteCode is not null ? "Caisse " + posteCode : posteCaisse.Station };
         if (request.ContainerPreferences is { Count: > 0 })

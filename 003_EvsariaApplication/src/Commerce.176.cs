@@ -97,7 +97,7 @@ public sealed partial class Commerce
             null, null, order.CustomerId, null, order.Id, deliveryId, order.PricingMode, null, stampDuty, null,
             0L, 0L, 0L, 0L, 0L, null, null, null, null, null, null, 0L, null, null, 0L, 0L, null, 0L, null, 0,
             null, serialsAtIssue);
-        sale = await FreezeNaturesAsync(tx, Freeze(sale, fiscal), ct);
+        sale = await FreezeFiscalNaturesAsync(tx, Freeze(sale, fiscal), ct);
         sale = await PlanPaymentAsync(tx, sale, mode ?? order.PaymentMode, received, fiscal, ct, mode != null);
         await tx.SaveSaleAsync(sale, ct);
         _faults.Hit("after-delivery-invoice");

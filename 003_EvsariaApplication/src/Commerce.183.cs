@@ -9,7 +9,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
     /// <summary>Revoit le même parcours achat → livraison → facture → trésorerie avec les commandes vendeur liées.</summary>
-    public async Task<Dictionary<Guid, RecapScopeEdit>> RevalidateRecapChainAsync(RecapChainGraph g, SalesChainEdit request, Scope scope, IUnitOfWork tx, CancellationToken ct)
+    private async Task<Dictionary<Guid, RecapScopeEdit>> RevalidateRecapChainAsync(RecapChainGraph g, SalesChainEdit request, Scope scope, IUnitOfWork tx, CancellationToken ct)
     {
         var recap = g.Recaps.Single(r => r.Info.SaleId == request.Document.Sale.Id && r.Info.OrderVersion == request.Document.Sale.Version);
         var groups = RecapMembers(g, recap);

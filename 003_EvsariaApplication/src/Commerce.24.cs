@@ -5,7 +5,7 @@ namespace Evsaria.Application;
 /// <summary>
 /// The POS use cases. Every mutation goes through ExecuteAsync.
 /// </summary>
-public sealed partial class Commerce(IStore store, TimeProvider clock)
+public sealed partial class Commerce
 {
     // ── Fabrication: settings ------------------------------------------
 

@@ -95,7 +95,7 @@ public sealed partial class Commerce
             // Strict sorted order prevents deadlocks.
             var movementLines = posted.Components
                 .Select(x => (x.ProductId, Quantity: -x.QuantityMilli, Cause: "ProductionConsumption"))
-                .Append((posted.ProductId, posted.ProducedMilli, "ProductionOutput"))
+                .Append((posted.ProductId, Quantity: posted.ProducedMilli, Cause: "ProductionOutput"))
                 .OrderBy(x => x.ProductId).ToArray();
             foreach (var line in movementLines)
             {

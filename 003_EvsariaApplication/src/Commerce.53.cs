@@ -4,8 +4,8 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    private IStore _store;
-    private TimeProvider _time;
+    private IStore _store => coj;
+    private TimeProvider _time => cok;
     private readonly IFaultProbe _faults;
 
     // The purchase "saisie unifiée" (commande · bon de livraison · facture | أمر شراء · سند تسليم · فاتورة): ONE write under

@@ -77,7 +77,7 @@ public sealed partial class Commerce
             next = next with { History = [.. next.History, new ExpenseEvent(request.Action, scope.UserId, at, reason, null, null)] };
             await tx.SavePurchaseRequestAsync(next, ct);
             return (next, next.Id);
-        });
+        }, ct);
 
     /// <summary>
     /// This holds the same lock-read-version steps as ChangePurchaseRequestAsync, but a missing
@@ -129,7 +129,7 @@ public sealed partial class Commerce
             var next = Log(r with { Quotes = quotes }, "Quotes", scope.UserId, "Consultés : " + string.Join(", ", names));
             await tx.SavePurchaseRequestAsync(next, ct);
             return (next, next.Id);
-        });
+        }, ct);
 
     // Le prix et la TVA viennent du document fournisseur.
     public Task<PurchaseRequest> RecordQuoteAsync(Scope scope, Guid commandId, RecordQuote request, CancellationToken ct = default) =>
@@ -262,7 +262,7 @@ public sealed partial class Commerce
                 "OrderQuotes", scope.UserId, string.Join(", ", orders.Select(o => $"{o.Number} ({o.SupplierName})")));
             await tx.SavePurchaseRequestAsync(next, ct);
             return (next, next.Id);
-        });
+        }, ct);
 
     public Task<Supplier> CreateSupplierAsync(Scope scope, Guid commandId, NewSupplier request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.HrManage, commandId, "supplier.created", request, async tx =>
@@ -270,14 +270,14 @@ public sealed partial class Commerce
             var supplier = PurchaseRules.Supplier(request);
             await tx.AddSupplierAsync(supplier, ct);
             return (supplier, supplier.Id);
-        });
+        }, ct);
 
     public Task<PurchaseOrder> CreatePurchaseOrderAsync(Scope scope, Guid commandId, NewPurchaseOrder request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.HrManage, commandId, "purchase.ordered", request, async tx =>
         {
             var order = await BuildPurchaseOrderAsync(tx, request, ct);
             return (order, order.Id);
-        });
+        }, ct);
 
     private async Task<PurchaseOrder> BuildPurchaseOrderAsync(IUnitOfWork tx, NewPurchaseOrder request, CancellationToken ct)
     {
@@ -318,7 +318,7 @@ public sealed partial class Commerce
             if (request.Id == Guid.Empty) throw new RuleException("INVALID_ID", "Identifiant requis. / المعرف مطلوب.", 422);
             if (request.PurchaseOrderId == Guid.Empty) throw new RuleException("INVALID_ID", "Commande fournisseur requise. / مطلوب أمر شراء.", 422);
             await tx.LockAsync($"purchase-order:{request.PurchaseOrderId}", ct);
-            var order = await tx.PurchaseOrderAsync(request.PurchaseOrderId, ct) ?? throw new RuleException("NOT_FOUND", "Commande fournisseur introuvable. / أمر الشراء غير موجود.", 404);
+            var order = await tx.PurchaseOrderAsync(request.PurchaseOrderId, false, ct) ?? throw new RuleException("NOT_FOUND", "Commande fournisseur introuvable. / أمر الشراء غير موجود.", 404);
             if (order.Version != request.ExpectedVersion) throw new RuleException("VERSION_CONFLICT", "La commande fournisseur a changé. Rechargez-la. / تغير أمر الشراء. أعد تحميله.", 409);
             var at = cok.GetUtcNow();
             // Several input lines for the same order line are summed. For example, 2000 and 3000

@@ -36,8 +36,8 @@ public sealed partial class Commerce
             }
         }
         // Every known status gets a key, with zero when no dossier has it.
-        Dictionary<string, int> byStatus = RepairRules.Statuses.ToDictionary(s => s.Code,
-            s => items.Count(i => i.Status == s.Code));
+        Dictionary<string, int> byStatus = RepairRules.Statuses.ToDictionary(s => s.Key,
+            s => items.Count(i => i.Status == s.Key));
         DateOnly todayR = PromotionRules.Today(nowR);
         // Overdue counts open dossiers whose promised date is strictly before the local day;
         // "Ready" ones are excluded because the work is finished and only waiting for pickup.
@@ -51,7 +51,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.SaleCreate);
         await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
         RequireRepairs(await tx.RepairsReadyAsync(ct));
-        return await tx.RepairAsync(id, ct: ct)
+        return await tx.RepairAsync(id, false, ct)
             ?? throw new RuleException("REPAIR_NOT_FOUND", "Dossier introuvable. / الملف غير موجود.", 404);
     }
 
@@ -132,7 +132,7 @@ public sealed partial class Commerce
                     // here.
                     await ApproveShortagesAsync(tx, scope,
                         cur.Lines.Where(l => l.TrackStock).Select(l => (l.ProductId, l.QuantityMilli)).ToArray(),
-                        "Repair", cur.Id, cur.Number, at, scope.StockApproval, scope.StockConfirm, ct, allowNegative: false);
+                        "Repair", cur.Id, cur.Number, at, scope.StockApproval, scope.StockConfirm, ct, driver: false);
                     // Movements are applied in ProductId order, giving concurrent deliveries a
                     // consistent lock order on the same products.
                     foreach (RepairLine l in cur.Lines.Where(l => l.TrackStock).OrderBy(l => l.ProductId))
@@ -146,7 +146,7 @@ public sealed partial class Commerce
                     // aborts the whole delivery.
                     foreach (RepairLine l in cur.Lines)
                         basket.Add(new BasketLine(l.ProductId, l.QuantityMilli,
-                            (await tx.ProductAsync(l.ProductId, ct: ct)
+                            (await tx.ProductAsync(l.ProductId, false, ct)
                                 ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404)).Version));
                     PosPricing pricing = await EffectivePricingAsync(tx, ct);
                     Draft draft = Rules.Draft(new SaveDraft(Guid.NewGuid(), 0, cur.CustomerName,
@@ -196,7 +196,7 @@ public sealed partial class Commerce
             IReadOnlyList<CustomerCredit> reserved = await tx.ActiveCustomerCreditsAsync(sale.Id, ct);
             CustomerScheduleRevision revision = RescheduleRules.Revise(sale, paid, previous, request,
                 scope.UserId, cok.GetUtcNow(),
-                carryShifted: reserved.Sum(c => c.TotalMinor));
+                credited: reserved.Sum(c => c.TotalMinor));
             await tx.ReviseCustomerScheduleAsync(revision, request.ExpectedVersion, ct);
             // Fault injection point hit after the revision is written but before the command
             // completes.
@@ -211,7 +211,7 @@ public sealed partial class Commerce
     {
         scope.Demand(Permission.SaleSchedule);
         await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
-        _ = await tx.SaleAsync(saleId, ct: ct)
+        _ = await tx.SaleAsync(saleId, false, ct)
             ?? throw new RuleException("NOT_FOUND",
                 "Facture introuvable. / الفاتورة غير موجودة.", 404);
         return await tx.CustomerScheduleHistoryAsync(saleId, ct);

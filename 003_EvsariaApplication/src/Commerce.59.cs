@@ -205,7 +205,7 @@ public sealed partial class Commerce
     }
     static async Task<IReadOnlyList<DeliveryQuantity>> ValidateContainerCorrectionAsync(IUnitOfWork tx, Guid sourceId, IReadOnlyList<DeliveryQuantity> before, IReadOnlyList<DeliveryQuantity> after, CancellationToken ct)
     {
-        var rows = await tx.ContainerSourceAsync(new Keys<Guid>(sourceId), ct);
+        var rows = await tx.ContainerSourceAsync([sourceId], ct);
         ContainerRules.Active(rows);
         var tracked = new List<DeliveryQuantity>();
         foreach (var q in before.GroupBy(x => x.ProductId).Select(g => new DeliveryQuantity(g.Key, g.Sum(x => x.QuantityMilli))).OrderBy(x => x.ProductId))

@@ -32,7 +32,7 @@ public sealed partial class Commerce
         StockRules.Count(request.ExpectedWarehouseMilli);
         // The prefix is added after the reason is validated, so the 220-character limit applies
         // only to the user's text.
-        var reason = prefix + Rules.Text(request.Reason, "Motif", limit: 220);
+        var reason = prefix + Rules.Text(request.Reason, "Motif", max: 220);
 
         // When warehouses exist, the warehouses lock is taken before the product row is read for
         // update. Concurrent issues on per-warehouse stock therefore run one after another.

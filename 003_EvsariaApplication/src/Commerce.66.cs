@@ -121,7 +121,7 @@ public sealed partial class Commerce
         var complete = true;
         if (request.Restock)
         {
-            var source = await tx.ContainerSourceAsync(new du<Guid>(sale.Id), ct);
+            var source = await tx.ContainerSourceAsync([sale.Id], ct);
             ContainerRules.Active(source);
             var lines2 = await TicketPhysicalLinesAsync(tx, sale, request.Lines, active, ct);
             // Identification is incomplete only when a restocked line has identity options and no

@@ -22,15 +22,15 @@ public sealed partial class Commerce
         var ids = new List<Guid>(); var agg = new Dictionary<Guid, (double s, double l)>();
         foreach (var r in q.Rooms)
         {
-            double m = r.S, actifs = r.C;
+            double m = (double)r.S, actifs = r.C;
             // Rooms sharing a product are summed first, so packs are bought per product rather
             // than per room. The ids list keeps first-seen order.
             if (!agg.ContainsKey(r.P)) { agg[r.P] = (0, 0); ids.Add(r.P); }
             // Litres equal area times coats divided by the product's coverage. For example, 20 m²
             // × 2 coats ÷ 10 m²/L gives 4 L.
-            var v = agg[r.P]; agg[r.P] = (v.s + m * actifs, v.l + m * actifs / Pr(r.P).Rend);
+            var v = agg[r.P]; agg[r.P] = (v.s + m * actifs, v.l + m * actifs / (double)Pr(r.P).Rend);
         }
-        double g = q.Waste;
+        double g = (double)q.Waste;
         double mat = 0;
         foreach (var pid in ids)
         {
@@ -39,14 +39,14 @@ public sealed partial class Commerce
             double q2 = agg[pid].l * (1 + g / 100);
             mat += PtPacks(q2, Pr(pid)).Cost;
         }
-        double mc = q.Rooms.Sum(r => r.S);
-        double murRobinets = q.Rooms.Where(r => r.Under).Sum(r => r.S);
+        double mc = q.Rooms.Sum(r => (double)r.S);
+        double murRobinets = q.Rooms.Where(r => r.Under).Sum(r => (double)r.S);
         // Only the first product flagged as undercoat is used. With none, the undercoat step is
         // skipped even when rooms ask for it.
         var sous = prods.FirstOrDefault(x => x.P.Undercoat).P;
         if (q.Under && murRobinets > 0 && sous != null)
         {
-            mat += PtPacks(murRobinets / sous.Rend * (1 + g / 100), sous).Cost;
+            mat += PtPacks(murRobinets / (double)sous.Rend * (1 + g / 100), sous).Cost;
         }
         if (q.AccOn && mc > 0)
         {
@@ -94,7 +94,7 @@ public sealed partial class Commerce
         if (Math.Abs(dev) > machine.Tol)       // hors tolérance : on décale le facteur
             await TdPutAsync(tx, "pt.colorant", item, c with { Factor = Math.Round(c.Factor * request.Target / ml, 3) }, ct);
         return (calib, calib.Id);
-    });
+    }, ct);
 
     /// <summary>Devis généré : le verrou, le total recalculé et le numéro sont SOUVERAINS.</summary>
     public Task<TdItem> PtConvertAsync(Scope scope, Guid commandId, PtConvertRequest request, CancellationToken ct = default) =>
@@ -136,22 +136,22 @@ public sealed partial class Commerce
         var item = new TdItem(request.Id, 1, J(q));
         await tx.SaveTradeDocAsync("pt.quote", item.Id, 1, JsonSerializer.Serialize(item, Wire.Json), 0, ct);
         return (item, item.Id);
-    });
+    }, ct);
 
     // ---------- Électricité installation & maintenance ----------
     private static async Task<List<(TdItem Row, T Val)>> ElAllAsync<T>(IUnitOfWork tx, string kind) =>
-        (await DocsAsync<TdItem>(tx, kind)).Select(x => (x, R<T>(x.Data))).ToList();
+        (await DocsAsync<TdItem>(tx, kind, ct)).Select(x => (x, R<T>(x.Data))).ToList();
 
     private static async Task<T?> ElCurAsync<T>(IUnitOfWork tx, string kind, Guid id) where T : class
     {
-        var row = await DocAsync<TdItem>(tx, kind, id);
+        var row = await DocAsync<TdItem>(tx, kind, id, false, ct);
         return row == null ? null : R<T>(row.Data);
     }
 
     /// <summary>Le prochain numéro d’une série, jamais sous floor.</summary>
     private static async Task<string> ElNumberAsync<T>(IUnitOfWork tx, string kind, string prefix, Func<T, string> number, int floor = 0)
     {
-        await tx.LockAsync("number:" + kind);
+        await tx.LockAsync("number:" + kind, ct);
         // Keeps only the digits and takes the last four. For example, "EL-25-0123" gives 0123.
         // With no digits it counts as 0.
         int n = (await ElAllAsync<T>(tx, kind)).Select(x =>

@@ -31,7 +31,7 @@ public sealed partial class Commerce
 
         var node = JsonNode.Parse(e.GetRawText())!.AsObject();
 
-        var old = await DocAsync<TdItem>(tx, "sp.goldBuys", id);
+        var old = await DocAsync<TdItem>(tx, "sp.goldBuys", id, false, ct);
         if (old == null)
         {
             if (TdImport)
@@ -148,7 +148,7 @@ public sealed partial class Commerce
         bool prep = st is "prete" or "incomplete" or "retiree";
 
         var node = JsonNode.Parse(e.GetRawText())!.AsObject();
-        var cur = await DocAsync<TdItem>(tx, "sp.schoolOrders", id);
+        var cur = await DocAsync<TdItem>(tx, "sp.schoolOrders", id, false, ct);
         if (cur == null)
         {
             if (!TdImport && st != "recue")

@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Evsaria.Core;
-using static Evsaria.Application.JJson;
 
 namespace Evsaria.Application
 {
@@ -68,6 +67,12 @@ public sealed partial class Commerce
                 .Where(l => l.ValueKind == JsonValueKind.Array && l.GetArrayLength() > 0).Select(l => Lit(l[0])).ToHashSet();
             var recalled = retours.Where(r => HaS(r, "why") == "rappel").SelectMany(r => Items(Jr.Get(r, "lines")))
                 .Where(l => l.ValueKind == JsonValueKind.Array && l.GetArrayLength() > 0).Select(l => Lit(l[0])).ToHashSet();
+            // Why a lot cannot be dispensed (recalled, returned, expired), null when it can; its stock
+            // is the stored "qty".
+            string? InvalidLot(TdItem it) => recalled.Contains(HaS(it.Data, "id")) ? "rappelé"
+                : returned.Contains(HaS(it.Data, "id")) ? "retourné"
+                : HaS(it.Data, "exp") is { Length: > 0 } exp && string.CompareOrdinal(exp, today) < 0 ? "périmé" : null;
+            decimal LotStock(TdItem it) => Nz(it.Data, "qty");
             foreach (var l in q.Lots)
             {
                 if (l == null || !byId.TryGetValue(l.Id ?? "", out var it) || l.Take < 1)

@@ -352,8 +352,8 @@ TdItem>(tx, "rs.kiosk", SingleId, consume, ct);
   Dictionary<
   string, Dictionary<
   string,
-  Guid>>?cache,
-  CancellationToken ct) {
+  Guid>>?cache = null,
+  CancellationToken ct = default) {
     var key =kind .Key;
     if (key==null)
       return;

@@ -184,7 +184,7 @@ public sealed partial class Commerce
 
     private static IEnumerable<TdChange> Of(List<TdChange> c, string kind) => c.Where(x => x.Kind == kind);
 
-    private static async Task<List<JsonElement>> AllAsync(IUnitOfWork tx, string kind, CancellationToken ct)
+    private static async Task<List<JsonElement>> AllAsync(IUnitOfWork tx, string kind, CancellationToken ct = default)
         => (await DocsAsync<TdItem>(tx, kind, ct)).Select(x => x.Data).ToList();
 
     private static async Task<JsonElement?> SingleVAsync(IUnitOfWork tx, string kind, CancellationToken ct)

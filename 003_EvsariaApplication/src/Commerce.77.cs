@@ -61,10 +61,10 @@ public sealed partial class Commerce
             throw R3("INVALID_VALUE", "Stock d’or illisible. / مخزون الذهب غير مقروء.", 400);
         JsonElement prev;
         // With no prior stock object, an import only needs the Administration permission and skips
-        // all checks; otherwise the stock starts from the serialized defaults of db.
+        // all checks; otherwise the stock starts from the serialized defaults of GoldStock.
         if (before is { ValueKind: JsonValueKind.Object } pb) prev = pb;
         else if (TdImport) { scope.Demand(Permission.Administration); return; }
-        else prev = JsonSerializer.SerializeToElement(new db(), (JsonSerializerOptions?)null);
+        else prev = JsonSerializer.SerializeToElement(new GoldStock(), (JsonSerializerOptions?)null);
         var baseEl = prev;
         var unchanged = false;
         foreach (var t in GoldT)

@@ -213,17 +213,17 @@ public sealed partial class Commerce
     static Task<JsonElement> SvJobValidate(JsonElement e, IUnitOfWork tx, DateOnly today, Guid id)
     {
         Jr.Obj(e, "Bon d'intervention");
-        Jr.Str(e, "number", "Numéro", ArchivePageSize, required: true);
-        Jr.Str(e, "obj", "Objet", 160, required: true);
-        Jr.Date(e, "date", "Date", required: true);
-        Jr.Num(e, "st", "Étape", 0, 4, required: true);
-        Jr.Num(e, "dep", "Acompte", 0, 100_000_000, required: true);
-        Jr.Num(e, "est", "Estimation", 0, 1_000_000_000, required: true);
+        Jr.Str(e, "number", "Numéro", ArchivePageSize, req: true);
+        Jr.Str(e, "obj", "Objet", 160, req: true);
+        Jr.Date(e, "date", "Date", req: true);
+        Jr.Num(e, "st", "Étape", 0, 4, req: true);
+        Jr.Num(e, "dep", "Acompte", 0, 100_000_000, req: true);
+        Jr.Num(e, "est", "Estimation", 0, 1_000_000_000, req: true);
         foreach (var l in Jr.Arr(e, "lines", "Prestations", 0, 40).EnumerateArray())
         {
             Jr.Obj(l, "Prestation");
-            Jr.Str(l, "service", "Prestation", 40, required: true);
-            Jr.Num(l, "q", "Quantité", 0.01m, 100_000, required: true);
+            Jr.Str(l, "service", "Prestation", 40, req: true);
+            Jr.Num(l, "q", "Quantité", 0.01m, 100_000, req: true);
         }
         // The clone keeps the returned element valid independently of the input's document.
         return Task.FromResult(e.Clone());

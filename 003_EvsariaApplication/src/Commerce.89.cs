@@ -85,11 +85,10 @@ public sealed partial class Commerce
 
     private static readonly Guid BuiltInSeller = Guid.Parse("44444444-4444-4444-8444-444444444444");
 
-    private static readonly ConcurrentDictionary<string, (int, int, DateTimeOffset, DateTimeOffset, DateTimeOffset)> PinGuard = new();
+    private static readonly ConcurrentDictionary<string, (int Fails, int Tries, DateTimeOffset Since, DateTimeOffset Blocked, DateTimeOffset Clock)> PinGuard = new();
 
-    private static readonly ConcurrentDictionary<string, (Guid, Guid, string, Guid, DateTimeOffset)> Approvals = new();
 
-    private static readonly Dictionary<string, (int, DateTimeOffset)> PinRefusals = new();
+    private static readonly Dictionary<string, (int Count, DateTimeOffset Until)> PinRefusals = new();
 
     private static readonly Guid OpeningProductId = StableId("produit|solde-initial-fournisseur");
 
@@ -98,7 +97,7 @@ public sealed partial class Commerce
     private static readonly Regex KioskDiscRx = new("^Formule borne n° (\\d{1,8})$");
     private static readonly Guid SingleId = new("5D000000-0000-4000-8000-000000000001");
 
-    private static readonly (string, double, double)[] PtAcc =
+    private static readonly (string Code, double Taux, double Lot)[] PtAcc =
         [("ROU", 650d, 40d), ("PIN", 280d, 60d), ("BAN", 240d, 25d), ("BAH", 420d, 30d), ("END", 480d, 45d)];
 
     private static readonly string[] AlSpecies = ["agneau", "veau", "boeuf"];

@@ -6,7 +6,6 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    private sealed partial record ChainGraph(string Kind, Guid SourceId, Quote? Quote, CustomerOrder? Order, CustomerDelivery[] Deliveries, Sale[] Invoices, string Snapshot);
     private sealed record RecapScopeEdit(IReadOnlyList<BasketLine>? Lines, IReadOnlyList<ChainDeliveryPlan>? Deliveries);
     private sealed record RecapChainInvoice(RecapInfo Info, Sale Sale, object Evidence);
     private sealed record RecapChainGraph(string Kind, Guid SourceId, Guid CustomerId, IReadOnlyList<ChainGraph> Orders, IReadOnlyList<RecapChainInvoice> Recaps, string Snapshot);

@@ -11,7 +11,7 @@ namespace Evsaria.Application;
 /// une ligne par taille, même site de vente, prix = prix du produit.
 /// Le lot reste inactif tant que l'utilisateur ne saisit pas les compteurs.
 /// </summary>
-public sealed partial class Commerce(IDolibarrProvider db, IEvsariaReadModelStore? readModelStore = null)
+public sealed partial class Commerce
 {
     private readonly HabillementDraftService _hab = new(db, readModelStore);
     private readonly IDolibarrProvider _provider = db;
@@ -75,7 +75,7 @@ public sealed partial class Commerce(IDolibarrProvider db, IEvsariaReadModelStor
         Guid? CustomerDeliveryId,
         IReadOnlyList<HaPosSoldProduct> Products);
 
-    private sealed record HaPosEffect(
+    private sealed partial record HaPosEffect(
         Guid ProductId,
         long DeltaMilli,
         long TotalBefore,
@@ -85,18 +85,6 @@ public sealed partial class Commerce(IDolibarrProvider db, IEvsariaReadModelStor
         long WarehouseBefore,
         long WarehouseAfter);
 
-    /// <summary>
-    /// Ligne d’origine d’une vente PDV : modèle, couleur, taille, produit
-    /// et quantité.
-    /// </summary>
-    private sealed record HaPosOriginLine(
-        Guid LineId,
-        Guid ModelDocumentId,
-        string ModelKey,
-        int ColorIndex,
-        string Size,
-        Guid ProductId,
-        int Quantity);
 
     private sealed record HaPosOrigin(
         Guid SaleId,

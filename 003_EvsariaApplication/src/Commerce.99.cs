@@ -40,6 +40,12 @@ public sealed partial class Commerce
 
     sealed partial record TdKind
     {
+        private Func<JsonElement, IUnitOfWork, DateOnly, Guid, Task<JsonElement>> dww = Validate;
+        private bool dwx = Single;
+        private Func<IUnitOfWork, TdItem, Task>? dwy = BeforeDelete;
+        private Permission? dwz = Read;
+        private Func<JsonElement, IUnitOfWork, DateOnly, Guid, Scope, Task<JsonElement>>? dxa = Scoped;
+        private string dxb = Key!;
         /// <summary>
         /// Validation returns the element to store, possibly rewritten.
         /// </summary>
@@ -74,9 +80,9 @@ public sealed partial class Commerce
 
     sealed record DispPlan(
         Dictionary<string, JsonElement> Meds,
-        List<(TdItem, decimal)> Takes,
-        List<(string, decimal)> Short,
-        List<(string, int)> Psy);
+        List<(TdItem it, decimal qty)> Takes,
+        List<(string med, decimal miss)> Short,
+        List<(string med, int qty)> Psy);
 
     sealed record HaLine(string Model, int Ci, string Size, int Q, int? Recv);
 

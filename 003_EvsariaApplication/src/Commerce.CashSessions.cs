@@ -9,11 +9,11 @@ public sealed partial class Commerce
     /// with the session id doubling as the report id.
     /// </summary>
     public async Task<(CashSessionView Session, Guid ReportId)> AddCashSessionMoveAsync(
-        AddCashSessionMove request,
+        CashSessionMove request,
         Scope scope,
         CancellationToken ct)
     {
-        return await Tx(async tx =>
+        return await InTransactionAsync(scope, async tx =>
         {
             RequireSuperette(await tx.SuperetteReadyAsync(ct));
             // Locks this session before reading it, so two moves at once cannot both pass the
@@ -66,7 +66,7 @@ public sealed partial class Commerce
         Scope scope,
         CancellationToken ct)
     {
-        return await Tx(async tx =>
+        return await InTransactionAsync(scope, async tx =>
         {
             RequireSuperette(await tx.SuperetteReadyAsync(ct));
             // Takes the same lock as the move path, so no move can land between the summary below

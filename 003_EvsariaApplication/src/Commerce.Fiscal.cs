@@ -8,15 +8,15 @@ public sealed partial class Commerce
     // Déclaration d'un régime fiscal. Avec InitialRegimeId : confirmation du
     // défaut initial (IFU, personne physique), refusée si la configuration a
     // changé depuis l'assistant ou si une vente existe déjà.
-    public Task<(FiscalRegimeEntry Entry, Guid Id)> InitialFiscalRegimeAsync(RequestScope scope, SetFiscalRegime request, CancellationToken ct = default)
-        => Registered.Maintenance(async tx =>
+    public Task<FiscalRegimeEntry> SetFiscalRegimeAsync(Scope scope, Guid commandId, SetFiscalRegime request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.ManageFiscal, commandId, "fiscal.regime", request, async tx =>
         {
             if (!await tx.FiscalReadyAsync(ct)) throw new RuleException("MODULE_NOT_INSTALLED", "Module fiscal non installé : lancez le serveur une fois avec --init-fiscal-regime. / الوحدة الجبائية غير مثبتة: شغّل الخادم مرة واحدة مع --init-fiscal-regime.", 409);
             if (request.InitialRegimeId is not null) await tx.LockAsync("document-settlements", ct);
             await tx.LockAsync("fiscal", ct);
             var regimes = await tx.FiscalRegimesAsync(ct);
             var parameters = await tx.FiscalParamsAsync(ct);
-            var today = Today(clock);
+            var today = Today(cok);
             var current = regimes.Where(FiscalRules.Active).OrderByDescending(x => x.EffectiveFrom).ThenByDescending(x => x.At).FirstOrDefault();
             var lastSaleDay = await tx.LastSaleDayAsync(ct);
             if (request.InitialRegimeId is { } initialId)
@@ -64,7 +64,7 @@ public sealed partial class Commerce
                 declared,
                 FiscalRules.Excluded(FiscalRules.At(parameters, "IFU.activites_exclues", initialDate)),
                 rewindsCandidate ? null : lastSaleDay,
-                today, scope.UserId, await WhoAsync(tx, scope, ct), clock.GetUtcNow(),
+                today, scope.UserId, await WhoAsync(tx, scope, ct), cok.GetUtcNow(),
                 company.LegalForm);
             if (request.InitialRegimeId is not null) entry = entry with { Origin = "initial_unified_160" };
             // A future change cannot be scheduled on top of an unconfirmed regime that is already
@@ -132,12 +132,12 @@ public sealed partial class Commerce
                     {
                         // Confirming the initial default clears both stamp duty flags, whatever
                         // newTimbre says.
-                        await tx.SaveCompanyAsync(pendingCompany with { StampDuty = false, StampDutyOnTickets = false, Version = pendingCompany.Version + 1, UpdatedAt = clock.GetUtcNow(), UpdatedBy = scope.UserId }, ct);
+                        await tx.SaveCompanyAsync(pendingCompany with { StampDuty = false, StampDutyOnTickets = false, Version = pendingCompany.Version + 1, UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId }, ct);
                         await tx.AuditAsync("fiscal.initial-defaults", entry.Id, ct);
                     }
                     else if (newTimbre is { } stamp && pendingCompany.StampDutyOnTickets != stamp)
                     {
-                        await tx.SaveCompanyAsync(pendingCompany with { StampDutyOnTickets = stamp, Version = pendingCompany.Version + 1, UpdatedAt = clock.GetUtcNow(), UpdatedBy = scope.UserId }, ct);
+                        await tx.SaveCompanyAsync(pendingCompany with { StampDutyOnTickets = stamp, Version = pendingCompany.Version + 1, UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId }, ct);
                         await tx.AuditAsync(stamp ? "fiscal.stamp-tickets" : "fiscal.stamp-tickets.off", entry.Id, ct);
                     }
                 }

@@ -18,21 +18,4 @@ public sealed partial class Commerce
         string HaShopSnapshot,
         string HaGridsSnapshot);
 
-    /// <summary>
-    /// A receipt held locked during posting: the open unit of work, order and models, warehouse,
-    /// links, stock lines, secondary values after posting, and ledger state.
-    /// </summary>
-    private sealed record HaLockedReceipt(
-        IUnitOfWork Transaction,
-        Scope Scope,
-        Guid CommandId,
-        TdItem Order,
-        IReadOnlyList<TdItem> Models,
-        Guid WarehouseId,
-        string WarehouseCode,
-        int ConfigurationVersion,
-        IReadOnlyList<Guid> LinkIds,
-        IReadOnlyList<StockDocumentLine> StockLines,
-        IReadOnlyDictionary<Guid, long> SecondaryAfter,
-        HaReceiptLedgerState Ledger);
 }

@@ -5,10 +5,11 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
     /// <summary>استلام الملف — إدخال إلى المخزون، فواتير الموردين والأداءات. / Réception du dossier : entrée en stock, factures fournisseurs et règlements.</summary>
-    public async Task<(ImpFileView ImportView, Guid ImportId)> ImpReceiveAsync(AccessScope scope, ImpReceive request, CancellationToken ct)
+    public Task<ImpFileView> ReceiveImportAsync(Scope scope, Guid commandId, ReceiveImport request, CancellationToken ct = default)
     {
-        await using IUnitOfWork tx = await unitOfWork();
         DemandImports(scope);
+        return ExecuteAsync(scope, Permission.PurchasesReceive, commandId, "imports.received", request, async tx =>
+    {
         await RequireImportsStockAsync(tx, ct);
         if (request is null || request.Id == Guid.Empty) throw new RuleException("INVALID_IMPORT", "Dossier invalide. / ملف غير صالح.", 422);
         // The lock is taken before loading so a concurrent receive of the same file waits, then
@@ -64,7 +65,7 @@ public sealed partial class Commerce
         string doc = undone > 0 ? $"{f.Number}-{undone + 1}" : f.Number; // المشعبات تجدّد المستند كي لا يلتقي ملفاها
         for (int k = 0; k < an.Debts.Count; k++)
         {
-            ImpChargeDue d = an.Debts[k];
+            ImpDebtPlan d = an.Debts[k];
             // Parties and debts are paired by index, so an.Parties must list one party per debt in
             // the same order, with the goods supplier first.
             Supplier s = parties[k];
@@ -107,5 +108,6 @@ public sealed partial class Commerce
             target.Id, suppliers, now, scope.UserId);
         await tx.SaveImpFileAsync(saved, f.Version, ct);
         return (await ImpViewAsync(tx, saved, ct), saved.Id);
+    }, ct);
     }
 }

@@ -7,7 +7,7 @@ public sealed partial class Commerce
     /// <summary>Attach sale serials in one transaction.</summary>
     public Task<(SerialSale SerialSale, Guid SaleId)> AttachSaleSerialsAsync(
         Scope scope, AttachSaleSerials request, CancellationToken ct) =>
-        db.InTransactionAsync(async tx =>
+        InTransactionAsync(scope, async tx =>
         {
             // The returned sale id comes from the attached record rather than the request, so it
             // reflects the sale actually written.

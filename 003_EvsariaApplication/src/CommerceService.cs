@@ -40,7 +40,7 @@ public sealed partial class Commerce
                 foreach (var m in mv.EnumerateArray()) { if (!first) sb.Append(','); sb.Append(m.GetRawText()); first = false; }
         sb.Append("]}");
         using var j = JsonDocument.Parse(sb.ToString());
-        return new du<TdItem>(new TdItem(SingleId, meta.Version, j.RootElement.Clone()));
+        return [new TdItem(SingleId, meta.Version, j.RootElement.Clone())];
     }
 
     // Balance du registre — méta OU legacy. {produit: qty signée cumulée}.

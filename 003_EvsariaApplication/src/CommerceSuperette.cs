@@ -166,17 +166,6 @@ public sealed partial class Commerce
         await tx.SaveSerialNumbersAsync(moved, ct);
         _faults.Hit("after-delivery-serials-sold");
     }
-    private async Task CancelDeliveryInvoiceSerialsAsync(IUnitOfWork tx, Scope scope, Sale sale, CancellationToken ct)
-    {
-        if (sale.CustomerDeliveryId is not Guid id) return;
-        var d = await tx.CustomerDeliveryAsync(id, ct); if (d is null || !HasDeliverySerials(d)) return;
-        var rows = (await DeliveryOutDevicesAsync(tx, d, ct)).Select(s => s with {
-            Status = "Out", SaleId = null, SaleNumber = null, Customer = d.CustomerName, SoldAt = null, WarrantyUntil = null,
-            DeliveryVersion = NextDeliverySerialVersion(s.Version), Version = NextDeliverySerialVersion(s.Version),
-            History = [.. s.History, SerialRules.Event("RestoreDeliveryInvoice", scope.UserId, cok.GetUtcNow(), sale.Number)] }).ToArray();
-        await tx.SaveSerialNumbersAsync(rows, ct);
-        _faults.Hit("after-delivery-serials-out-again");
-    }
     private async Task CancelDeliverySerialsAsync(IUnitOfWork tx, Scope scope, CustomerDelivery delivery, CancellationToken ct)
     {
         if (!HasDeliverySerials(delivery)) return;

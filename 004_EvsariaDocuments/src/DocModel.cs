@@ -5,7 +5,7 @@ namespace Evsaria.Documents;
 /// <summary>Data model shared by the A4 document PDFs.</summary>
 public sealed class DocModel
 {
-    public IReadOnlyList<(string L, string V, string V2h)> Details { get; init; } = [];
+    public IReadOnlyList<(string Fr, string Ar, string V)> Details { get; init; } = [];
 
     public IReadOnlyList<DocCol> Columns { get; init; } = [];
 

@@ -44,7 +44,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
   {
    if(reversed)throw new RuleException("CREDIT_REVERSED","Cet avoir est extourné. Consultez ses éditions archivées. / هذا الإشعار الدائن ملغى. راجع نسخه المؤرشفة.");
    await using var c=await this.s.OpenConnectionAsync(ct);var template=await Version(c,null,s,request.TemplateId,request.TemplateVersion,ct);
-   var identity=await pos.PrintIdentityAsync(s,sale.CustomerId,cancellationToken:ct);var terms=await pos.QuoteTermsAsync(s,sale.CustomerId,ct);
+   var identity=await pos.PrintIdentityAsync(s,sale.CustomerId,ct:ct);var terms=await pos.QuoteTermsAsync(s,sale.CustomerId,ct);
    return PrintParts.Ed(10,()=>CreditRenderer.Render(sale,credit,template,Guid.Empty,time.GetUtcNow(),identity,terms,true));
   },ct);
  }
@@ -187,7 +187,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
   TemplateRules.Manage(s);if(request is null)throw new RuleException("INVALID_REQUEST","Demande absente. / الطلب غير موجود.");
   var layout=TemplateRules.Validate(request.Layout);
   var sale=await pos.SaleAsync(s,request.SaleId,ct);var origin=await Origin(s,sale,ct);
-  var identity=await pos.PrintIdentityAsync(s,sale.CustomerId,cancellationToken:ct);
+  var identity=await pos.PrintIdentityAsync(s,sale.CustomerId,ct:ct);
   var terms=await pos.InvoiceTermsAsync(s,sale,ct);
   var packs=await pos.PackHintsAsync(s,sale.Lines.Select(l=>l.ProductId),ct);
   var lots=layout.ShowLot?await pos.LineLotsAsync(s,sale,ct):null;
@@ -220,7 +220,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
   var template=await Version(c,tx,s,request.TemplateId,request.TemplateVersion,ct);
   var sale=await pos.SaleAsync(s,request.SaleId,ct);var at=time.GetUtcNow();var id=preview?Guid.Empty:Guid.NewGuid();
   var origin=await Origin(s,sale,ct);
-  var identity=await pos.PrintIdentityAsync(s,sale.CustomerId,cancellationToken:ct);
+  var identity=await pos.PrintIdentityAsync(s,sale.CustomerId,ct:ct);
   // A sale counts as duplicate when a job was already archived after its last correction. With no
   // correction, MinValue is used, so any earlier job for the sale marks this one as a duplicate.
   await using var q=Q(c,tx,s,"SELECT count(*) FROM evsaria_documents.jobs WHERE tenant=@tenant AND site=@site AND sale_id=@sale AND created_at>@since",("sale",sale.Id),("since",(sale.CorrectedAt??DateTimeOffset.MinValue).UtcDateTime));
@@ -257,7 +257,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
    // null.
    var backs=await pos.TicketInvoiceLinksAsync(s,new[]{sale.Id},ct);var inv=backs.TryGetValue(sale.Id,out var link)?link.Item2:null;
    var html0=new PrintJob(id,sale.Id,sale.Number,sale.Status,template.Id,template.Version,template.Layout,at,s.UserId,"","",sale,origin.Order,origin.Delivery,identity,duplicate,terms,packsOut,lotsOut,ser,detailsOut,10,Style:style,Extras:extras,Recap:recapInfo,
-   Cashier:paper is "ticket80" or "ticket58"?await pos.SaleCashierAsync(s,sale.Id,ct):null,TicketInvoiceNumber:inv,
+   Cashier:paper is "ticket80" or "ticket58"?await pos.SaleCashierAsync(s,sale.Id,ct):null,InvoicedBy:inv,
    Fingerprint:await pos.FingerprintAsync(s,sale.Id,ct));
    // Payments are added only on page formats, and only for sales tied to a recap, order, delivery
    // or production order. An empty payment list leaves the job unchanged.
@@ -329,7 +329,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
    var template=await Version(c,tx,s,request.TemplateId,request.TemplateVersion,ct);
    var quote=await pos.QuoteAsync(s,request.QuoteId,ct);
    var id=Guid.NewGuid();var at=time.GetUtcNow();
-   var identity=await pos.PrintIdentityAsync(s,quote.CustomerId,cancellationToken:ct);
+   var identity=await pos.PrintIdentityAsync(s,quote.CustomerId,ct:ct);
    var terms=await pos.QuoteTermsAsync(s,quote.CustomerId,ct);
    var packs=await pos.PackHintsAsync(s,quote.Lines.Select(l=>l.ProductId),ct);
    var details=await pos.LineDetailsAsync(s,quote.Lines.Select(l=>l.ProductId),template.Layout.ShowWeight,template.Layout.ShowVariant,ct);
@@ -351,7 +351,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
   var template=await Version(c,null,s,request.TemplateId,request.TemplateVersion,ct);
   var quote=await pos.QuoteAsync(s,request.QuoteId,ct);
   var at=time.GetUtcNow();
-  var identity=await pos.PrintIdentityAsync(s,quote.CustomerId,cancellationToken:ct);
+  var identity=await pos.PrintIdentityAsync(s,quote.CustomerId,ct:ct);
   var terms=await pos.QuoteTermsAsync(s,quote.CustomerId,ct);
   var packs=await pos.PackHintsAsync(s,quote.Lines.Select(l=>l.ProductId),ct);
   var details0=await pos.LineDetailsAsync(s,quote.Lines.Select(l=>l.ProductId),template.Layout.ShowWeight,template.Layout.ShowVariant,ct);
@@ -394,7 +394,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
      var id=Guid.NewGuid();var at=time.GetUtcNow();
      // A sale origin gives the customer from the sale. Otherwise it comes from the delivery, and
      // it may be null if neither is present.
-     var identity=await pos.PrintIdentityAsync(s,origin.Sale?.CustomerId??origin.Delivery?.CustomerId,cancellationToken:ct);
+     var identity=await pos.PrintIdentityAsync(s,origin.Sale?.CustomerId??origin.Delivery?.CustomerId,ct:ct);
      var html=PrintParts.Ed(10,()=>ReturnRenderer.Render(origin,template,id,at,identity));
      var printed=new ReturnPrintJob(id,origin,template,at,s.UserId,html,TemplateRules.Hash(html),
       identity,10);
@@ -580,7 +580,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
   var o=await StyleAsync(s,paper,ct);
   return await ArchiveAsync(s,"proforma",quoteId,pf.Number,o,async()=>
   {
-   var id=await pos.PrintIdentityAsync(s,q.CustomerId,cancellationToken:ct);
+   var id=await pos.PrintIdentityAsync(s,q.CustomerId,ct:ct);
    var packs=await pos.PackHintsAsync(s,q.Lines.Select(l=>l.ProductId),ct);
    return StyledDocs.Render(StyledBuilders.Quote(q,pf,id,o,packs.Count>0?packs:null,(await pos.FiscalAtAsync(s,q.IssuedAt,ct)).Stamp),o);
   },null,ct);
@@ -588,7 +588,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
  public async Task<string> QuoteHtmlAsync(Scope s,Guid quoteId,string? paper,CancellationToken ct=default)
  {
   var q=await pos.QuotePrintAsync(s,quoteId,ct);var o=await StyleAsync(s,paper,ct);
-  var id=await pos.PrintIdentityAsync(s,q.CustomerId,cancellationToken:ct);
+  var id=await pos.PrintIdentityAsync(s,q.CustomerId,ct:ct);
   var packs=await pos.PackHintsAsync(s,q.Lines.Select(l=>l.ProductId),ct);
   return StyledDocs.Render(StyledBuilders.Quote(q,null,id,o,packs.Count>0?packs:null,(await pos.FiscalAtAsync(s,q.IssuedAt,ct)).Stamp),o);
  }
@@ -601,7 +601,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
   var cancel=await pos.DeliveryCancellationAsync(s,deliveryId,ct);string? noteF= cancel is null?null:(o.Lang=="ar"?$"بتاريخ {StyledBuilders.Day(cancel.At)} — {cancel.CancelledByName} — السبب: {cancel.Reason}":$"le {StyledBuilders.Day(cancel.At)} — {cancel.CancelledByName} — Motif : {cancel.Reason}");
   return await ArchiveAsync(s,"bon-livraison",deliveryId,d.Number,o,async()=>
   {
-   var id=await pos.PrintIdentityAsync(s,quoteId:null,customerId:d.CustomerId,cancellationToken:ct);
+   var id=await pos.PrintIdentityAsync(s,customerId:d.CustomerId,ct:ct);
    var customer=(await pos.CustomersAsync(s,ct)).FirstOrDefault(c=>c.Id==d.CustomerId);var auth=customer?.Details?.RecapAuthNumber;
    string? authF=auth is {Length:>0}?(o.Lang=="ar"?$"{auth} بتاريخ {customer!.Details!.RecapAuthDate:dd/MM/yyyy}":$"{auth} du {customer!.Details!.RecapAuthDate:dd/MM/yyyy}"):null;
    var packs=await pos.PackHintsAsync(s,d.Lines.Select(l=>l.ProductId),ct);
@@ -616,7 +616,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
    o.Lang=="ar"?"بتاريخ "+StyledBuilders.Day(cancel.At)+(cancel.ReversalNumber is null?"":" — "+cancel.ReversalNumber)+" — السبب: "+cancel.Reason
    :"le "+StyledBuilders.Day(cancel.At)+(cancel.ReversalNumber is null?"":" — "+cancel.ReversalNumber)+" — Motif : "+cancel.Reason);
   return await ArchiveAsync(s,"bon-transfert",transferId,doc.Number,o,async()=>
-  {var id=await pos.PrintIdentityAsync(s,quoteId:null,customerId:null,cancellationToken:ct);
+  {var id=await pos.PrintIdentityAsync(s,customerId:null,ct:ct);
    var html=StyledDocs.Render(StyledBuilders.Transfer(doc,from,to,id,o,prices),o);
    // The banner is spliced at the cancel marker only.
    return banner is {} b?html.Replace("<!--cancel-->",StyledDocs.CancelHtml(o,b.FrAr,b.Ar,b.Info)):html;
@@ -625,7 +625,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
  public async Task<string> CreditHtmlAsync(Scope s,Guid saleId,Guid creditId,string? paper,CancellationToken ct=default)
  {
   var (sale,credit,rev)=await pos.CreditPrintAsync(s,saleId,creditId,ct);var o=await StyleAsync(s,paper,ct);
-  var id=await pos.PrintIdentityAsync(s,quoteId:null,customerId:sale.CustomerId,cancellationToken:ct);
+  var id=await pos.PrintIdentityAsync(s,customerId:sale.CustomerId,ct:ct);
   var cancel=rev is null?null:(o.Lang=="ar"?$"بتاريخ {StyledBuilders.Day(rev.At)} — {rev.Number} — السبب: {rev.Reason}":$"le {StyledBuilders.Day(rev.At)} — {rev.Number} — Motif : {rev.Reason}");
   var fp=await pos.FingerprintAsync(s,creditId,ct);
   return await ArchiveAsync(s,"avoir",creditId,credit.Number,o,()=>{var m=StyledBuilders.Credit(sale,credit,id,o,cancel);m.Fingerprint=fp;return Task.FromResult(StyledDocs.Render(m,o));},cancel is null?null:("AVOIR ANNULÉ","تخفيض ملغى",cancel),ct);
@@ -633,7 +633,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
  public async Task<string> TicketInvoiceHtmlAsync(Scope s,Guid invoiceId,string? paper,CancellationToken ct=default)
  {
   var inv=await pos.TicketInvoiceAsync(s,invoiceId,ct);var o=await StyleAsync(s,paper,ct);
-  var id=await pos.PrintIdentityAsync(s,quoteId:null,customerId:inv.CustomerId,cancellationToken:ct);
+  var id=await pos.PrintIdentityAsync(s,customerId:inv.CustomerId,ct:ct);
   var m0=StyledBuilders.TicketInvoice(inv,id,o,null);
   return await ArchiveAsync(s,"facture-tickets",invoiceId,inv.Number,o,async()=>
   {
@@ -651,7 +651,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
   s.Demand(Permission.DocumentsRead);
   // Only the fixed kinds listed above are rendered. Any other kind is rejected.
   if(!PreviewKinds.Contains(kind))throw new RuleException("PREVIEW_KIND","Sorte de document inconnue. / نوع الوثيقة غير معروف.");
-  var id=(await pos.PrintIdentityAsync(s,quoteId:null,customerId:null,cancellationToken:ct))with{Party=StyledBuilders.SampleParty};
+  var id=(await pos.PrintIdentityAsync(s,customerId:null,ct:ct))with{Party=StyledBuilders.SampleParty};
   var o=StyledDocs.Normalize(style);
   return Sample(kind,o,id);
  }
@@ -667,7 +667,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
    var ticket=StyledBuilders.Ticket(c,id,o.Lang=="ar"?"أمين صندوق تجريبي":"Caissier fictif",null,false,o.Lang=="ar"?"معاينة — غير مؤرشفة":"Aperçu — non archivé",o.Lang);
    // The copy of o keeps the caller's style unchanged. A paper that is not a ticket size falls
    // back to ticket80.
-   var o80=o with{};var paper=o.Paper is "ticket58" or "ticket80"?o.Paper:"ticket80";o80.Paper=paper;
+   var paper=o.Paper is "ticket58" or "ticket80"?o.Paper:"ticket80";var o80=o with{Paper=paper};
    return StyledDocs.RenderTicket(ticket,o80);
   }
   if(kind=="recapitulative")
@@ -724,8 +724,8 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
    var extras=meta switch
    {
     "mecanique"=>new Evsaria.Core.DocExtras("Renault Symbol 1.5 dCi","01245-115-16","84 250","VF1LB000123456789","OR-2026-0233","03/10/2026","05/10/2026"),
-    "honoraires"=>new Evsaria.Core.DocExtras(RecapPeriodFrom:"01/09/2026",RecapPeriodTo:"30/09/2026",RecapNote:"Dossier 2026/118 — recouvrement"),
-    _=>new Evsaria.Core.DocExtras(Discount:12)
+    "honoraires"=>new Evsaria.Core.DocExtras(PeriodFrom:"01/09/2026",PeriodTo:"30/09/2026",Mission:"Dossier 2026/118 — recouvrement"),
+    _=>new Evsaria.Core.DocExtras(WarrantyMonths:12)
    };
    // Only the phone and appliance trades show a sample serial, on the first line. The wholesale
    // trade shows cartons of 6000 milli-units, which is 6 units.

@@ -72,8 +72,8 @@ public static class QuoteRenderer
             b.Append($"<p class=\"cancel\">{E(L("Validité dépassée à la date d’édition.", "انتهت الصلاحية عند إصدار الوثيقة."))}</p>");
         b.Append(identity?.Party is null
             ? $"<p>{E(L("Client", "الزبون"))} : <bdi>{E(q.CustomerName)}</bdi></p>"
-            : PrintParts.Party(L("Client", "الزبون"), q.CustomerName, identity.Party,
-                partyIds: identity?.Company?.PartyIds, language: layout.Language));
+            : PrintParts.Party(L("Client", "الزبون"), q.CustomerName, identity.Party, L("Client comptoir", "زبون عابر"),
+                shown: identity?.Company?.PartyIds, lang: layout.Language));
         b.Append(!layout.PackColumns
             ? $"<table><colgroup><col style=\"width:35%\"><col style=\"width:14%\"><col style=\"width:19%\">{(v2 ? "" : "<col style=\"width:12%\">")}<col style=\"width:20%\"></colgroup><thead><tr><th>{E(L("Article", "المنتج"))}</th><th>{E(L("Quantité", "الكمية"))}</th><th>{E(v2 ? L("Prix", "السعر") : (q.PricingMode == "final" ? L("Prix TTC", "السعر بالرسوم") : L("Prix HT", "السعر دون رسوم")))}</th>{(v2 ? "" : "<th>" + E(L("TVA", "الرسم")) + "</th>")}<th>{E(v2 ? L("Total", "المجموع") : L("Total TTC", "المجموع"))}</th></tr></thead><tbody>"
             : $"<table><colgroup><col style=\"width:24%\"><col style=\"width:14%\"><col style=\"width:15%\"><col style=\"width:11%\"><col style=\"width:13%\">{(v2 ? "" : "<col style=\"width:7%\">")}<col style=\"width:16%\"></colgroup><thead><tr><th>{E(L("Article", "المنتج"))}</th><th>{E(L("Colis", "الطرود"))}</th><th>{E(L("Contenance", "السعة"))}</th><th>{E(L("Quantité", "الكمية"))}</th><th>{E(v2 ? L("Prix", "السعر") : (q.PricingMode == "final" ? L("Prix TTC", "السعر بالرسوم") : L("Prix HT", "السعر دون رسوم")))}</th>{(v2 ? "" : "<th>" + E(L("TVA", "الرسم")) + "</th>")}<th>{E(v2 ? L("Total", "المجموع") : L("Total TTC", "المجموع"))}</th></tr></thead><tbody>");

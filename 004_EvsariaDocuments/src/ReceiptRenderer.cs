@@ -122,7 +122,7 @@ public static class ReceiptRenderer
             var qty = $"<bdi>{Quantity(line.QuantityMilli)}</bdi>"+(d.ShowUnit?$" <bdi>{E(arT?UnitsAr.Of(line.Unit):line.Unit)}</bdi>":"");
 
             // Printed so a deleted pack (hint → null) self-heals, like every other product line.
-            var pk = PackagingRules.PrintQuantity(packs,line.ProductId,line.QuantityMilli,line.Unit);
+            (string? Primary, string? Secondary) pk = PackagingRules.PrintQuantity(packs,line.ProductId,line.QuantityMilli,line.Unit);
             if (pk.Primary is not null) qty = $"<bdi>{E(pk.Primary)}</bdi><div class=\"small\"><bdi>{E(pk.Secondary)}</bdi></div>";
             else if (pk.Secondary is not null) qty += $"<div class=\"small\"><bdi>{E(pk.Secondary)}</bdi></div>";
             if (d.PackColumns)
@@ -130,7 +130,7 @@ public static class ReceiptRenderer
                 if(!invoiceCard||channelRegime) qty += LineExtras.PackNote(packs,line.ProductId,line.QuantityMilli,line.Unit,Ar);
             }
             if (invoiceCard && !channelRegime && d.PackColumns) {
-                var cells = LineExtras.PackCells(packs,line.ProductId,line.QuantityMilli,line.Unit);
+                (string Primary, string Secondary) cells = LineExtras.PackCells(packs,line.ProductId,line.QuantityMilli,line.Unit);
                 var baseQty = $"<bdi>{Quantity(line.QuantityMilli)}</bdi>"+(d.ShowUnit?" <bdi>"+E(line.Unit)+"</bdi>":"");
                 b.Append($"<tr><td>{designation}</td><td><bdi>{E(cells.Primary)}</bdi></td><td><bdi>{E(cells.Secondary)}</bdi></td><td>{baseQty}</td><td class=\"number\">{Money(line.PriceMinor)}</td><td class=\"number\"><bdi>{line.TaxBps/100.0m:0.##} %</bdi></td><td class=\"number\">{Money(line.NetMinor)}</td></tr>");
             } else if (ticket) b.Append($"<div class=\"item\">{designation}<div class=\"small\">{qty} × <bdi>{Money(line.PriceMinor)}</bdi>{(channelRegime?"":" HT")}</div><div class=\"amount\"><span>{E(Ar(channelRegime?"Total":"Total TTC",pack&&channelRegime?"المجموع":"المجموع بالرسوم"))}</span><b>{Money(line.TotalMinor)}</b></div></div>");

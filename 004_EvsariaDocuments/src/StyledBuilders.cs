@@ -475,8 +475,76 @@ public static class StyledBuilders
         return t;
     }
 
+    /// <summary>Facture d’une vente (kind <c>facture</c>) ; avec <paramref name="recap"/>, facture
+    /// récapitulative des bons de livraison d’une période (lignes identiques regroupées).</summary>
+    public static DocModel Sale(Sale s, PrintIdentity? id, PrintTerms? terms, DocStyle o, DocExtras? extras,
+        string? orderNumber, string? deliveryNumber, IReadOnlyList<PackHint>? packs, IReadOnlyList<LineSerial>? serials,
+        RecapInfo? recap, bool duplicate, string? archive, LineOptions? lo = null,
+        IReadOnlyList<PrintPayment>? payments = null, long? paymentsRest = null)
+    {
+        Lang = o.Lang;
+        var metier = o.Activity ?? "standard";
+        var noVat = FiscalRules.NoVat(s.FiscalRegime);
+        var final = s.PricingMode == "final";
+        var (cols, rows) = Lines(recap is null ? s.Lines : MergeRecapLines(s.Lines, final), noVat, final, metier, packs,
+            serials, extras?.WarrantyMonths, false, lo);
+        // The stamp of the invoice terms wins; without terms, the one recorded on the sale.
+        var (amounts, grand) = Amounts(noVat, RatesOf(s), s.Totals.NetMinor, s.Totals.TaxMinor, s.Totals.TotalMinor,
+            terms?.StampDutyMinor ?? s.StampDutyMinor);
+        var details = new List<(string Fr, string Ar, string V)>();
+        if (recap is not null)
+        {
+            details.Add(("Période", "الفترة", V("du " + recap.From.ToString("dd/MM/yyyy") + " au " + recap.To.ToString("dd/MM/yyyy"),
+                "من " + recap.From.ToString("dd/MM/yyyy") + " إلى " + recap.To.ToString("dd/MM/yyyy"))));
+            if (recap.AuthNumber is { Length: > 0 } auth)
+                details.Add(("Autorisation", "الرخصة", auth + (recap.AuthDate is { } ad ? V(" du ", " بتاريخ ") + ad.ToString("dd/MM/yyyy") : "")));
+            details.Add(("Bons de livraison", "وصولات التسليم", string.Join(", ", recap.Deliveries.Select(x => x.Number))));
+        }
+        if (orderNumber is not null) details.Add(("Bon de commande", "طلبية رقم", orderNumber));
+        if (deliveryNumber is not null) details.Add(("Bon de livraison", "وصل التسليم", deliveryNumber));
+        if (s.PaymentMethod is { } pm) details.Add(("Mode de paiement", "طريقة الدفع", V(PaymentModes.Label(pm).Fr, PaymentModes.Label(pm).Ar)));
+        if (s.PlannedPayment is { } pp) details.Add(("Mode de paiement prévu", "طريقة الدفع المقررة", V(PaymentModes.Label(pp).Fr, PaymentModes.Label(pp).Ar)));
+        if (terms?.DueOn is { } due) details.Add(("Échéance", "تاريخ الاستحقاق", due.ToString("dd/MM/yyyy")));
+        details.AddRange(MetierDetails(metier, extras));
+        var mentions = new List<(string fr, string ar)>();
+        if (noVat && RegimeMention(s.FiscalRegime) is { } rr) mentions.Add(rr);
+        if (!string.IsNullOrWhiteSpace(s.FiscalNote)) mentions.Add((s.FiscalNote, ""));
+        foreach (var (mark, text) in InvoiceCorrectionRules.MentionLines(s.Mentions))
+            mentions.Add((mark is null ? text : mark + " : " + text, ""));
+        if (s.PlannedPayment is { } sp && PaymentModes.StampMention(sp) is { } sm) mentions.Add(sm);
+        if (!string.IsNullOrWhiteSpace(terms?.Conditions)) mentions.Add((terms.Conditions, ""));
+        if (!string.IsNullOrWhiteSpace(extras?.Note)) mentions.Add((extras.Note, ""));
+        var cancelled = s.Status == "Cancelled";
+        var recapTitle = recap is not null && o.RecapTitle != "facture";
+        return new DocModel
+        {
+            Kind = recap is null ? "facture" : "recapitulative",
+            TitleFr = recapTitle ? "Facture récapitulative" : "Facture",
+            TitleAr = recapTitle ? "فاتورة إجمالية" : "فاتورة",
+            Number = s.Number, Date = Day(s.PostedAt),
+            Company = id?.Company, CompanyNameAr = o.NameAr, LogoUri = id?.LogoDataUri,
+            Party = Party(id, s.CustomerName),
+            Details = details,
+            Columns = cols, Rows = rows, Totals = amounts, Grand = grand,
+            WordsMinor = grand.Minor,
+            Mentions = mentions,
+            Payments = payments, PaymentsRest = paymentsRest,
+            StampUri = terms?.StampDataUri,
+            Signatures = new[] { ("Le client (date et signature)", "الزبون (التاريخ والتوقيع)"), ("Cachet et signature", "الختم والإمضاء") },
+            Duplicate = duplicate,
+            Archive = archive,
+            Trial = PrintParts.Trial(id),
+            CancelFr = cancelled ? "FACTURE ANNULÉE" : null,
+            CancelAr = cancelled ? "فاتورة ملغاة" : null,
+            CancelInfo = cancelled
+                ? string.Join(" — ", new[] { s.CancelledAt is { } cx ? V("le ", "بتاريخ ") + Day(cx) : null,
+                    s.CancellationReason is { Length: > 0 } r ? V("Motif : ", "السبب: ") + r : null }.Where(v => v is not null))
+                : null,
+        };
+    }
+
     public static DocModel Quote(Quote q, Proforma? pf, PrintIdentity id, DocStyle o,
-        IReadOnlyList<PackHint>? packs, StampScale? scale = null)
+        IReadOnlyList<PackHint>? packs = null, StampScale? scale = null)
     {
         // Quotes and pro formas use the quote lines and totals; a pro forma only overrides number,
         // date and validity.
@@ -555,7 +623,7 @@ public static class StyledBuilders
     }
 
     /// <summary>Facture d’avoir — miroir d’une facture, lignes NÉGATIVES, rappel de la facture d’origine.</summary>
-    public static DocModel Credit(Sale origin, CustomerCredit cr, PrintIdentity id, DocStyle o, string? cancelInfo)
+    public static DocModel Credit(Sale origin, CustomerCredit cr, PrintIdentity id, DocStyle o, string? cancelInfo = null)
     {
         // Credit notes follow the original sale's regime and pricing mode, not their own.
         Lang = o.Lang;
@@ -595,7 +663,7 @@ public static class StyledBuilders
     }
 
     public static DocModel Delivery(CustomerDelivery d, CustomerOrder order, PrintIdentity id, DocStyle o,
-        string? authNumber, IReadOnlyList<PackHint>? packs, string? regime = null, string? cancelInfo = null)
+        string? authNumber, IReadOnlyList<PackHint>? packs = null, string? regime = null, string? cancelInfo = null)
     {
         Lang = o.Lang;
         // Régime connu : il décide ; sinon, BL sans TVA si aucune ligne de la commande n’est taxée.

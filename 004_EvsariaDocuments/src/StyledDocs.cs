@@ -61,6 +61,8 @@ public static class StyledDocs
     /// <summary>Montant en toutes lettres en français (dinars algériens et centimes).</summary>
     public static string WordsFr(long minor)
     {
+        // An avoir's (negative) amount is written by its value.
+        minor = Math.Abs(minor);
         var d = minor / 100;
         string s;
         using (PrintParts.UseEdition(4)) s = PrintParts.Words(d);

@@ -33,7 +33,7 @@ public static class StyledPrint
             // The fingerprint is set on the built model rather than passed to the builder, so it
             // must be copied before rendering.
             ticket.Fingerprint = j.Fingerprint;
-            return StyledDocs.RenderTicket(ticket, j.Style, screen: true, archived: archived, edition: j.Edition);
+            return StyledDocs.RenderTicket(ticket, j.Style, toolbar: true, localizedFooter: archived, edition: j.Edition);
         }
         // Weight, variant and expiry columns come from the layout, while details and lots come
         // from the job itself.
@@ -41,6 +41,6 @@ public static class StyledPrint
         var model = StyledBuilders.Sale(s, j.Identity, j.Terms, j.Style, j.Extras, j.OrderNumber, j.DeliveryNumber, j.Packs,
             j.Serials, j.Recap, j.Duplicate, Archive(j), options, j.Payments, j.PaymentsRest);
         model.Fingerprint = j.Fingerprint;
-        return StyledDocs.Render(model, j.Style, screen: true, edition: j.Edition);
+        return StyledDocs.Render(model, j.Style, toolbar: true, edition: j.Edition);
     }
 }

@@ -10,7 +10,7 @@ using NpgsqlTypes;
 
 namespace Evsaria.Postgres;
 
-internal sealed partial class PgUnit(NpgsqlConnection connection, NpgsqlTransaction transaction, Scope scope) : IPurchaseCancellationUnit
+internal sealed partial class PgUnit : IPurchaseCancellationUnit
 {
     public async Task SavePayrollRunAsync(PayrollRun value, CancellationToken ct)
     {

@@ -148,7 +148,7 @@ internal sealed partial class PgUnit
     /// </summary>
     public async Task SaveSerialProductAsync(SerialProduct value, CancellationToken ct)
     {
-        await ProductAsync(value.ProductId, includeDeleted: true, ct);
+        await ProductAsync(value.ProductId, locked: true, ct);
         if (value.Enabled && (await StockContainersAsync(value.ProductId, ct)).Count > 0) throw ContainerRules.Incompatible();
         await Exec(
             "INSERT INTO evsaria_l0.serial_products(tenant_id,site_id,product_id,payload) VALUES(@t,@s,@p,CAST(@json AS jsonb))\n" +
@@ -228,7 +228,7 @@ internal sealed partial class PgUnit
         // Once a product has an open container, no available serial may join its pool.
         foreach (var pid in values.Where(x => x.Status == "InStock").Select(x => x.ProductId).Distinct().Order())
         {
-            await ProductAsync(pid, includeDeleted: true, ct);
+            await ProductAsync(pid, locked: true, ct);
             if ((await StockContainersAsync(pid, ct)).Count > 0) throw ContainerRules.Incompatible();
         }
         // The secondary-IMEI guard runs before any insert. The named unique constraint caught

@@ -1,10 +1,5 @@
 namespace Evsaria.Core;
 
-/// <summary>Client read model: the cached row plus the live encours.</summary>
-public sealed record BoClient(Guid Id, string Code, string Name, string NameAr, string Type, string City,
-    string Phone, string TaxId, string Tariff, bool AutoClass, int Historique, bool Defaulted,
-    long LimitMinor, long Dette, decimal EncoursRatio, long Balance, int Version);
-
 /// <summary>
 /// AmountMinor is in minor currency units, like LimitMinor on the client.
 /// </summary>

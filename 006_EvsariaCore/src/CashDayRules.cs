@@ -13,6 +13,9 @@ public static class CashDayRules
     public static DateOnly Day(DateTimeOffset at)
         => DateOnly.FromDateTime(at.ToOffset(Algiers).DateTime);
 
+    /// <summary>The business day of an instant: its cash day.</summary>
+    public static DateOnly BusinessDate(DateTimeOffset at) => Day(at);
+
     /// <summary>Z-report number Z-YYYY-NNNN (zero-padded, in-year sequence).</summary>
     public static string Number(int year, long sequence)
         => $"Z-{year}-{sequence:D4}";

@@ -68,7 +68,7 @@ public static class CashForecastRules
 
     static CashForecastItem Fill(CashForecastItem x, ChangeCashForecastItem r)
     {
-        var label = Rules.Text(r.Label, "Libellé");
+        var label = Rules.Text(r.Label, "Libellé", 120);
         if (r.Direction is not ("In" or "Out")) throw new RuleException("INVALID_DIRECTION", "Choisissez encaissement ou décaissement. / اختر تحصيلا أو صرفا.");
         if (r.AmountMinor <= 0) throw new RuleException("INVALID_MONEY", "Montant positif requis. / مطلوب مبلغ موجب.");
         Rules.Money(r.AmountMinor);

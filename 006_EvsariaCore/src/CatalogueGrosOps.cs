@@ -1,17 +1,5 @@
 namespace Evsaria.Core;
 
-/// <summary>Row of the gros product price grid.</summary>
-public sealed record GrosProductRow(
-    Guid Id,
-    string Sku,
-    string Name,
-    string NameAr,
-    string? Brand,
-    string? Family,
-    long? CostMinor,
-    int Version,
-    IReadOnlyDictionary<string, long> Prices);
-
 /// <summary>One client for the credit-limit grid.</summary>
 public sealed record GrosClientRow(
     Guid Id,

@@ -55,26 +55,26 @@ public static class CompanyRules
             Nif = T(r.Nif, "NIF", 80), Nis = T(r.Nis, "NIS", 80),
             Rc = T(r.Rc, "RC", 80),
         };
-        next.Ai = IdRules.OptionalIdentifier(r.Ai, "AI", 11) ?? "";
-        next.Capital = T(r.Capital, "Capital", 60);
-        next.CnasEmployer = T(r.CnasEmployer, "N° CNAS employeur", 30);
-        next.BankName = T(r.BankName, "Banque", 80);
-        next.Rib = IdRules.OptionalIdentifier(r.Rib, "RIB", 20) ?? "";
-        next.Footer = T(r.Footer, "Mentions de bas de page", 600, multiline: true);
-        next.PaymentTerms = T(r.PaymentTerms, "Conditions de règlement", 160);
-        next.TrialMode = r.TrialMode;
-        next.StampDuty = r.StampDuty;
-        next.StampDutyOnTickets = r.StampDutyOnTickets;
+        next = next with { Ai = IdRules.OptionalIdentifier(r.Ai, "AI", 11) ?? "" };
+        next = next with { Capital = T(r.Capital, "Capital", 60) };
+        next = next with { CnasEmployer = T(r.CnasEmployer, "N° CNAS employeur", 30) };
+        next = next with { BankName = T(r.BankName, "Banque", 80) };
+        next = next with { Rib = IdRules.OptionalIdentifier(r.Rib, "RIB", 20) ?? "" };
+        next = next with { Footer = T(r.Footer, "Mentions de bas de page", 600, multiline: true) };
+        next = next with { PaymentTerms = T(r.PaymentTerms, "Conditions de règlement", 160) };
+        next = next with { TrialMode = r.TrialMode };
+        next = next with { StampDuty = r.StampDuty };
+        next = next with { StampDutyOnTickets = r.StampDutyOnTickets };
         // Checked before the profile is returned, so an invalid delay rejects the whole save even
         // though the other fields were already copied into next.
         if (r.DueDays is < 0 or > 365) throw new RuleException("INVALID_DUE_DAYS", "Délai de paiement : de 0 à 365 jours. / أجل الدفع: من 0 إلى 365 يوما.");
-        next.DueDays = r.DueDays;
-        next.Version = prior.Version + 1;
-        next.UpdatedAt = now;
-        next.UpdatedBy = by;
+        next = next with { DueDays = r.DueDays };
+        next = next with { Version = prior.Version + 1 };
+        next = next with { UpdatedAt = now };
+        next = next with { UpdatedBy = by };
         // A null list keeps the stored selection, so clients that don't send it leave it
         // untouched; a given list, even empty, replaces it after normalization.
-        next.PartyIds = r.PartyIds is null ? prior.PartyIds : PartyIdRules.Normalize(r.PartyIds);
+        next = next with { PartyIds = r.PartyIds is null ? prior.PartyIds : PartyIdRules.Normalize(r.PartyIds) };
         return next;
     }
 

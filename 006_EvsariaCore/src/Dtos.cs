@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Evsaria.Core;
 
 public sealed record BoPosReturnResult(
-    Entities.CustomerCredit? Credit, Entities.PosReturn Return, CustomerRefund? Refund)
+    CustomerCredit? Credit, PosReturn Return, CustomerRefund? Refund)
 {
     public long RefundStampAdjustmentMinor { get; init; }
     public long ToGiveMinor { get; init; }

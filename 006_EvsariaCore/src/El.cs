@@ -210,11 +210,11 @@ public static class ElRules
             // The last instalment takes whatever the first months − 1 leave, so the schedule sums
             // to the total to the cent in exact mode.
             decimal last = total - m * (months - 1);
-            return Enumerable.Range(1, months).Select(k => new ElInst(k, start.AddMonths(k), k == months ? last : m, 0)).ToArray();
+            return Enumerable.Range(1, months).Select(k => new ElInst(k, start.AddMonths(k), k == months ? last : m, 0, null, "")).ToArray();
         }
         // Outside exact mode every instalment is the rounded monthly, so the schedule sums to
         // slightly more than the total.
-        return Enumerable.Range(1, months).Select(k => new ElInst(k, start.AddMonths(k), m, 0)).ToArray();
+        return Enumerable.Range(1, months).Select(k => new ElInst(k, start.AddMonths(k), m, 0, null, "")).ToArray();
     }
 
     public static ElContract ContractFields(ElContract c)

@@ -31,7 +31,7 @@ public sealed record FabOrder(
 {
     /// <summary>Index of the first not-yet-done step — where the job stands.</summary>
     [JsonIgnore]
-    public int Current => Steps.TakeWhile(s => s.Done).Count();
+    public int Current => Steps.TakeWhile(s => s.DoneAt is not null).Count();
 
     // Only these two status strings count as open; any other value, including a misspelled or
     // differently cased one, reads as closed. When every step is done, Current equals Steps.Count,

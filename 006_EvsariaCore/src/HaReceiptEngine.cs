@@ -1,6 +1,4 @@
 using System.Security.Cryptography;
-using Evsaria.Core.Contracts;
-using Evsaria.Core.Habillement.Native;
 
 namespace Evsaria.Core;
 

@@ -1,7 +1,6 @@
 namespace Evsaria.Core;
 
 using System.Text.RegularExpressions;
-using Primitives;
 
 /// <summary>
 /// Format validation for the professional identifiers of a company, a customer or a supplier.

@@ -136,10 +136,10 @@ namespace Evsaria.Core
                 // default numbers F1, F2… have no gaps.
                 if (c.Included || rc is null || !rc.Counted || rc.AmountMinor + rc.VatMinor <= 0) continue;
                 n++;
-                var natureOf = ImpRules.Natures.FirstOrDefault(x => x.Key == c.Nature);
+                var natureOf = ImpRules.Natures.FirstOrDefault(x => x.Code == c.Nature);
                 var label = ImpRules.Label(c);
                 list.Add(make(ChargeKey(c.Id), "charge", label,
-                    natureOf.Label ?? c.Nature, natureOf.LabelAr ?? c.Nature,
+                    natureOf.Fr ?? c.Nature, natureOf.Ar ?? c.Nature,
                     c.Invoice ?? $"{f.Number}-F{n}", c.Day ?? day0, rc.AmountMinor, rc.VatMinor));
             }
             if (r.DutiesMinor > 0)

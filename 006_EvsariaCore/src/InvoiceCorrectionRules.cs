@@ -216,7 +216,7 @@ public static class InvoiceCorrectionRules
         var basket = lines.Select(l => new BasketLine(l.ProductId, l.QuantityMilli, 1, null, l.DiscountBps,
             l.DiscountBps != 0 || l.DiscountMinor > 0 ? l.DiscountReason : null, l.DiscountBps == 0 ? l.DiscountMinor : 0)).ToArray();
         var draft = new Draft(sale.DraftId, 1, "Posted", sale.CustomerName, basket, sale.CustomerId);
-        var (priced, _, _, _) = Rules.Price(draft, products, 0, 0, false, null, sale.PricingMode == "final", sale.Totals.Rates != null);
+        var (priced, _) = Rules.Price(draft, products, 0, 0, false, null, sale.PricingMode == "final", sale.Totals.Rates != null);
         var corrected = priced.Select(l =>
         {
             var old = lines.Single(x => x.ProductId == l.ProductId);

@@ -1,6 +1,5 @@
 namespace Evsaria.Core;
 
-using Primitives;
 
 /// <summary>
 /// What an invoice must show, on the seller’s and on the customer’s side.

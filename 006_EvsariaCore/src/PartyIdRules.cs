@@ -12,4 +12,12 @@ public static class PartyIdRules
 
     /// <summary>The numbers shown when the setting is unset.</summary>
     public static readonly string[] Default = { "RC", "NIF", "NIS", "AI", "NIN" };
+
+    /// <summary>The stored setting for a chosen list: known numbers only, once each, in the order of <see cref="All"/>.</summary>
+    public static string Normalize(string value)
+    {
+        var chosen = value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(x => x.ToUpperInvariant()).ToHashSet();
+        return string.Join(",", All.Where(chosen.Contains));
+    }
 }

@@ -30,11 +30,6 @@ public sealed record NewSupplier(
     string Phone,
     string? Address);
 
-public sealed record PartnerDetails(
-    string? Kind = null,
-    string? Bank = null,
-    string? FiscalPosition = null);
-
 /// <summary>
 /// Quantities are stored as whole thousandths in a long and costs in minor currency units, so
 /// totals stay exact integers. TaxBps is in basis points: 1500 is 15%.

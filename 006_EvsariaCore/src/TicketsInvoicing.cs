@@ -1,7 +1,6 @@
 namespace Evsaria.Core;
 
 using System.Text.Json.Serialization;
-using Primitives;
 
 /// <summary>Un ticket de caisse éligible à la facturation par sélection, tel que rapporté par la lecture.</summary>
 public sealed record TicketCandidate(

@@ -90,9 +90,8 @@ public static partial class UserRules
             DisplayName: Display(r.DisplayName),
             Role: role,
             Active: true,
-            TokenVersion: 1,
+            Version: 1,
             CreatedAt: now,
-            DeletedAt: null,
             MustChangePassword: false,
             LastLoginAt: now,
             // A Seller's assignable permissions: validated (assignable ones only), sorted, unique. A Manager keeps none —

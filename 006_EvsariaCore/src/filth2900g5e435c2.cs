@@ -220,7 +220,7 @@ public static class DiscountRules
     {
         // A positive unit price on a basket line counts as a price override and needs the discount
         // permission.
-        if (lines.Any(l => l.UnitPriceMinor > 0) && !scope.Can(Permission.ApplyDiscount))
+        if (lines.Any(l => l.PriceMinor > 0) && !scope.Can(Permission.ApplyDiscount))
             throw new RuleException("PRICE_FORBIDDEN", "Modifier le prix de vente est réservé aux comptes qui ont le droit de faire des remises. / تعديل سعر البيع مخصص للحسابات التي لها صلاحية منح التخفيضات.", 403);
         if (lines.Any(l => l.TaxCode is not null) && !scope.Can(Permission.ManageFiscal))
             throw new RuleException("FORBIDDEN", "Forcer le code TVA d’une ligne est réservé aux comptes qui ont le droit « Fiscalité ». / فرض رمز الرسم على القيمة المضافة لسطر مخصص للحسابات التي لها صلاحية « الجباية ».", 403)

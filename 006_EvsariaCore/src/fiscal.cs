@@ -4,21 +4,6 @@ using System.Text.RegularExpressions;
 
 namespace Evsaria.Core;
 
-/// <summary>Paramètre fiscal daté : valeur en vigueur pour une date, versionné (jamais écrasé).</summary>
-public sealed record FiscalParam(string Code, string ValueJson, DateOnly EffectiveFrom,
-    string? Comment, Guid By, string ByName, DateTimeOffset At);
-
-/// <summary>Régime fiscal choisi pour l'entreprise à partir d'une date, versionné.</summary>
-public sealed record FiscalRegimeEntry(Guid EntryId, string Regime, string LegalForm, string? Activity,
-    DateOnly EffectiveFrom, string Status, Guid By, string ByName, DateTimeOffset At,
-    string? Comment, DateOnly? ExemptFrom = null, DateOnly? ExemptTo = null,
-    string Source = "saisie", DateTimeOffset? ConfirmedAt = null);
-
-/// <summary>Demande de changement du régime (saisie utilisateur).</summary>
-public sealed record SetFiscalRegime(string Regime, string LegalForm, string? Activity,
-    DateOnly? EffectiveFrom, bool ConfirmIrreversible, string? Comment,
-    DateOnly? ExemptFrom = null, DateOnly? ExemptTo = null);
-
 /// <summary>Référentiel fiscal algérien (pur, sans I/O) : régimes (IFU, IFU auto-entrepreneur, réel,
 /// simplifié BNC), paramètres datés, règles d'imposition.</summary>
 public static class FiscalRules

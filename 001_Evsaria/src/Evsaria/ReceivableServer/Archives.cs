@@ -7,8 +7,6 @@ using Evsaria.Application;
 using Evsaria.Core;
 using Evsaria.Postgres;
 using Evsaria.Documents;
-using Evsaria.Receivables;
-using Evsaria.ReceivableServer.Admin;
 using Microsoft.Win32;
 using Npgsql;
 using NpgsqlTypes;

@@ -35,7 +35,7 @@ public static class FabricationPrint
           .Append("main{max-width:128mm;margin:0 auto;padding:4mm 0}h1{font-size:15pt;margin:8px 0 2px;color:#1F3A5F}.co b{font-size:12pt}")
           .Append(".muted{color:#56656e;font-size:9pt}table{width:100%;border-collapse:collapse;margin:8px 0}td,th{border-bottom:1px solid #d5dde1;padding:3px 4px;text-align:start}.n{text-align:end;white-space:nowrap}.tot td{font-weight:700}.neg{color:#b3261e}.sig{margin-top:18px;border:1px solid #c9d3d8;min-height:22mm;padding:6px;color:#56656e}");
         // Shared print styles come after the local rules so they can override them.
-        sb.Append(ServerPrintPresentation.Css(settings, compact: true));
+        sb.Append(ServerPrintPresentation.Css(settings, small: true));
         sb.Append("</style></head><body><main>");
         // The timestamp is shown in Algiers time whatever offset r.At carries, with invariant
         // digits so the date format never follows the server culture.

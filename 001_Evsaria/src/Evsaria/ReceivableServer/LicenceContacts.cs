@@ -82,7 +82,7 @@ public static class LicenceContacts
                 Text("message", ""),
                 Text("message_ar", ""),
                 tf.ValueKind == System.Text.Json.JsonValueKind.Object
-                    ? new LicenceTarifs(Amount("prix_mensuel"), Amount("frais_installation"))
+                    ? new LicenceTarifs(Amount("prix_mensuel"), Amount("frais_installation"), Amount("distant_par_an"))
                     : null,
                 cf.ValueKind == System.Text.Json.JsonValueKind.Object
                     ? new LicenceCommande(CommandeText("nom"), CommandeText("telephone"), CommandeText("whatsapp"), CommandeText("nom_ar"))

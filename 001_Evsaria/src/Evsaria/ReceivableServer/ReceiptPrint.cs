@@ -35,7 +35,7 @@ public static class ReceiptPrint
                   "td,th{border-bottom:1px solid #d5dde1;padding:3px 4px;text-align:start}.n{text-align:end;white-space:nowrap}" +
                   ".tot td{font-weight:700}.sig{margin-top:18px;border:1px solid #c9d3d8;min-height:22mm;padding:6px;color:#56656e}");
         // Appended after the base rules so the document settings can override them.
-        sb.Append(ServerPrintPresentation.Css(settings, forPrint: true)); // styles du document imprimé, appliqués après la base
+        sb.Append(ServerPrintPresentation.Css(settings, small: true)); // styles du document imprimé, appliqués après la base
         sb.Append("</style></head><body><main>");
         // Split at the first '|' only, so the detail text may itself contain '|'; with no '|' the
         // detail line is empty.

@@ -183,7 +183,7 @@ public sealed class BackupActions
     {
         RequireManager(scope);
         if (!Builtin) throw new RuleException("BACKUP_SETTINGS_UNAVAILABLE", "Réglages disponibles avec la sauvegarde intégrée. / الإعدادات متاحة مع النسخ الاحتياطي المدمج.", 409);
-        var s = builtin.Settings(request ?? new BackupSettingsRequest(null, null, null));
+        var s = builtin.Settings(request ?? new BackupSettingsRequest(null, null, null, null));
         builtin.AuditAsync(scope, "settings", $"programmée={s.Programmee} heure={s.Heure} garder={s.Garder} copierVers={s.CopierVers ?? "—"} fermeture={s.CopieFermeture}");
         return s;
     }
@@ -199,7 +199,7 @@ public sealed class BackupActions
             throw new RuleException("INVALID_TIME", "Heure de la sauvegarde : HH:MM (ex. 21:00). / ساعة النسخ الاحتياطي: HH:MM (مثال 21:00).", 422);
         if (Builtin)
         {
-            builtin.Settings(new BackupSettingsRequest(true, t, null));
+            builtin.Settings(new BackupSettingsRequest(true, t, null, null));
             builtin.AuditAsync(scope, "scheduled", "Chaque jour à " + t);
             var ok = DateTimeOffset.UtcNow;
             return new BackupJobView("Programmation", ok, ok, 0, false);

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using Npgsql;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Evsaria.Application.Cabinet;
 
 namespace Evsaria.Server;
 

@@ -844,8 +844,8 @@ internal sealed class PcChange
                 // Versions différentes : on aligne la structure des bases sur celle de ce PC.
                 if (BuiltinBackup.CompareVersions(manVersion, Updater.CurrentVersion) != 0)
                     await CabinetRegistry.RunInitsAsync(
-                        DossierHub.ConnectionFor(hub.Master.Connection, n, docs: false),
-                        DossierHub.ConnectionFor(hub.Master.Connection, n, docs: true), null, ct);
+                        DossierHub.ConnectionFor(hub.Master.Connection, n, documents: false),
+                        DossierHub.ConnectionFor(hub.Master.Connection, n, documents: true), null, ct);
                 hub.ClearPools(n);
                 restored.Add(new { numero = n, nom = (string?)d["nom"] });
                 j.Etape++;

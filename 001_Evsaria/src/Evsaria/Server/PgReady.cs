@@ -61,4 +61,44 @@ public static class PgReady
                 // starting up".
                 return e is PostgresException p ? $"{p.SqlState} {p.MessageText}" : e.InnerException?.Message ?? e.Message;
         }
+
+        /// <summary>
+        /// Attend que PostgreSQL accepte une connexion : les erreurs passagères sont réessayées chaque
+        /// seconde ; un refus net relance PostgreSQL (restart) au plus toutes les 30 s ; au-delà du
+        /// délai, TimeoutException avec le message affiché.
+        /// </summary>
+        public static async Task WaitAsync(string connection, Action<string> say, TimeSpan limit, Func<Task>? restart = null, CancellationToken ct = default)
+        {
+                var started = DateTime.UtcNow;
+                var lastRestart = DateTime.UtcNow;
+                var lastSaid = DateTime.MinValue;
+                var b = new NpgsqlConnectionStringBuilder(connection) { Timeout = 5, Pooling = false };
+                while (true)
+                {
+                        try
+                        {
+                                await using var c = new NpgsqlConnection(b.ConnectionString);
+                                await c.OpenAsync(ct);
+                                await using var q = new NpgsqlCommand("SELECT 1", c);
+                                await q.ExecuteScalarAsync(ct);
+                                return;
+                        }
+                        catch (Exception e) when (e is not OperationCanceledException && (IsTransient(e) || IsRefused(e)))
+                        {
+                                if (DateTime.UtcNow - started > limit)
+                                        throw new TimeoutException(TooLong(limit, Describe(e)));
+                                if (DateTime.UtcNow - lastSaid > TimeSpan.FromSeconds(10))
+                                {
+                                        say("PostgreSQL pas encore prêt : " + Describe(e));
+                                        lastSaid = DateTime.UtcNow;
+                                }
+                                if (restart is not null && IsRefused(e) && DateTime.UtcNow - lastRestart > TimeSpan.FromSeconds(30))
+                                {
+                                        lastRestart = DateTime.UtcNow;
+                                        await restart();
+                                }
+                        }
+                        await Task.Delay(TimeSpan.FromSeconds(1), ct);
+                }
+        }
 }

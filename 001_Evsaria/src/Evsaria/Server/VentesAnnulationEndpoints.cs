@@ -33,7 +33,7 @@ static class VentesAnnulationEndpoints
         api.MapGet("/customer-deliveries/{id:guid}", (Guid id, HttpContext c, Commerce svc, CancellationToken ct) =>
         {
             c.Response.Headers.CacheControl = "no-store";
-            return svc.CustomerDeliveryViewAsync(ScopeOf(c), id, ct);
+            return svc.CustomerDeliveryViewAsync(id, ScopeOf(c), ct);
         });
 
         api.MapGet("/sales-cancellations", (DateTimeOffset? from, HttpContext c, Commerce svc, CancellationToken ct) =>

@@ -1,3 +1,5 @@
+// Left out of the build (Compile Remove src/Unbuilt/**): the whole of Commerce.PurchaseCommands.cs, moved unchanged.
+// Built copies: ChangeSerialAsync in Commerce.59.cs; RegisterSerialsAsync in Commerce.Documents.cs (canonical forms 001 calls).
 using Evsaria.Core;
 
 namespace Evsaria.Application;

@@ -4,9 +4,9 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    public async Task<(CatalogueCommandResult, Guid)> EditArticleAsync(Scope scope, EditProduct request, CancellationToken ct)
+    private async Task<(CatalogueCommandResult, Guid)> EditArticleAsync(Scope scope, EditProduct request, CancellationToken ct)
     {
-        return await Tx(async tx =>
+        return await InTransactionAsync(scope, async tx =>
         {
             var current = await tx.ProductAsync(request.Id, activeOnly: true, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable dans cette entreprise. / المادة غير موجودة في هذه المؤسسة.", 404);
             // Without ManageCosts the caller's cost is replaced by the stored one, so an edit by
@@ -24,7 +24,7 @@ public sealed partial class Commerce
 
     async Task<(EntityResult, Guid)> AddArticleAsync(Scope scope, NewProduct request, CancellationToken ct)
     {
-        return await Tx(async tx =>
+        return await InTransactionAsync(scope, async tx =>
         {
             // Without ManageCosts a new article is created with a zero cost, whatever the request
             // carried.
@@ -42,20 +42,20 @@ public sealed partial class Commerce
 
     async Task<(Draft, Guid)> SaveDraftAsync(Scope scope, SaveDraft request, CancellationToken ct)
     {
-        return await Tx(async tx => { var d = await SaveDraftInTxAsync(tx, scope, request, ct); return (d, d.Id); }, ct);
+        return await InTransactionAsync(scope, async tx => { var d = await SaveDraftInTxAsync(tx, scope, request, ct); return (d, d.Id); }, ct);
     }
 
     async Task<(Sale, Guid)> CheckoutAsync(Scope scope, Checkout request, CancellationToken ct)
     {
-        return await Tx(async tx => { var s = await CheckoutInTxAsync(tx, scope, request, ct); return (s, s.Id); }, ct);
+        return await InTransactionAsync(scope, async tx => { var s = await CheckoutInTxAsync(tx, scope, request, ct); return (s, s.Id); }, ct);
     }
 
     public async Task<(CatalogueSaved, Guid)> SaveCatalogueAsync(Scope scope, SaveCatalogueProduct request, CancellationToken ct) =>
-        await Tx(async tx => { var s = await ApplyCatalogueGrosAsync(tx, scope, request, ct); return (s, s.Id); }, ct);
+        await InTransactionAsync(scope, async tx => { var s = await ApplyCatalogueGrosAsync(tx, scope, request, ct); return (s, s.Id); }, ct);
 
     public async Task<(Cancellation, Guid)> CancelSaleAsync(Scope scope, CancelSale request, CancellationToken ct)
     {
-        return await Tx(async tx => { var c = await CancelSaleInTxAsync(tx, scope, request, ct); return (c, c.Id); }, ct);
+        return await InTransactionAsync(scope, async tx => { var c = await CancelSaleInTxAsync(tx, scope, request, ct); return (c, c.Id); }, ct);
     }
 
     async Task<IReadOnlyList<CatalogueRow>> ToRowsAsync(IUnitOfWork tx, IReadOnlyList<ProductView> products, CancellationToken ct)
@@ -72,7 +72,7 @@ public sealed partial class Commerce
 
     public async Task<CatalogueRow?> GetArticleAsync(Scope scope, Guid id, CancellationToken ct)
     {
-        using var tx = await TxOn(scope, ct);
+        await using var tx = await coj.BeginReadAsync(scope, ct);
         // Inactive articles are included, so a deactivated article can still be fetched by id.
         var products = await tx.ProductsAsync(onlyActive: false, ct);
         var p = products.FirstOrDefault(x => x.Id == id);
@@ -81,7 +81,7 @@ public sealed partial class Commerce
 
     public async Task<IReadOnlyList<SalesCancellationRow>> GetCancellationsAsync(Scope scope, CancellationToken ct)
     {
-        using var tx = await TxOn(scope, ct);
+        await using var tx = await coj.BeginReadAsync(scope, ct);
         await tx.EnsureCorbeilleMigratedAsync(scope, clock.GetUtcNow(), ct);
         var rows = await tx.CancellationsAsync(ct);
         var reversals = await tx.SaleReversalsAsync(ct);
@@ -112,7 +112,7 @@ public sealed partial class Commerce
     public async Task<PagedData<CorbeilleRow>> CorbeillesAsync(Scope scope, int page, int size, CancellationToken ct)
     {
         var now = clock.GetUtcNow();
-        return await Tx(async tx =>
+        return await InTransactionAsync(scope, async tx =>
         {
             await tx.EnsureCorbeilleMigratedAsync(scope, now, ct);
             var entries = await tx.CorbeillesAsync(ct);
@@ -132,7 +132,7 @@ public sealed partial class Commerce
     public async Task<CorbeilleSummary> CorbeilleSummaryAsync(Scope scope, CancellationToken ct)
     {
         var now = clock.GetUtcNow();
-        using var tx = await TxOn(scope, ct);
+        await using var tx = await coj.BeginReadAsync(scope, ct);
         await tx.EnsureCorbeilleMigratedAsync(scope, now, ct);
         var entries = await tx.CorbeillesAsync(ct);
         // Only entries visible to this scope are counted, whereas the paged list above orders
@@ -144,7 +144,7 @@ public sealed partial class Commerce
     /// <summary>Liste paginée des <b>États purgés</b>.</summary>
     public async Task<PagedData<PurgedStateRow>> PurgedStatesAsync(Scope scope, int page, int size, CancellationToken ct)
     {
-        using var tx = await TxOn(scope, ct);
+        await using var tx = await coj.BeginReadAsync(scope, ct);
         var rows = (await tx.PurgedStatesAsync(ct)).Select(PurgedStateRow.From).ToArray();
         // The total is the full row count, so the last page can hold fewer than size rows.
         return new PagedData<PurgedStateRow>(rows.Skip(page * size).Take(size).ToArray(), page, size, rows.Length);

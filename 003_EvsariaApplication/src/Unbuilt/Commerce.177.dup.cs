@@ -2,7 +2,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-public sealed partial class Commerce(IUnitOfWorkFactory uow, IRandom random, IClock clock, Dictionary<string, IImportCodec> codecs)
+public sealed partial class Commerce
 {
     /// <summary>
     /// Builds a read-only preview of a credit note: nothing is written, and the preview records

@@ -11,7 +11,7 @@ public sealed partial class Commerce
     /// </summary>
     private async Task<(RepairOrder Order, Guid Completion)> DiagnoseOnceAsync(DiagnoseRepair request, Scope scope, CancellationToken ct)
     {
-        return await Store.ModifyAsync(async tx =>
+        return await InTransactionAsync(scope, async tx =>
         {
             var repairs = await tx.RepairsReadyAsync(ct);
             RequireRepairs(repairs);
@@ -65,7 +65,7 @@ public sealed partial class Commerce
     /// </summary>
     private async Task<(PcSpecial Order, Guid Completion)> CreateSpecialOnceAsync(PcSpecial request, Scope scope, CancellationToken ct)
     {
-        return await Store.ModifyAsync(async tx =>
+        return await InTransactionAsync(scope, async tx =>
         {
             // A default creation date means none was given, so today's UTC date is used.
             var today = request.CreatedDate == default ? DateOnly.FromDateTime(clock.GetUtcNow().UtcDateTime) : request.CreatedDate;

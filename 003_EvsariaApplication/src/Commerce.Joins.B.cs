@@ -1,0 +1,141 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Evsaria.Core;
+
+namespace Evsaria.Application;
+
+// Gaps of Commerce.50-99 (helper 003-B): constants and small helpers these files call under a
+// name nothing declared, plus the closure structs of Commerce.89's decompiled local functions.
+public sealed partial class Commerce
+{
+    // Page size of the archive lists: 50 rows (Commerce.50.cs: "with a page size of 50").
+    private const int ArchivePageSize = 50;
+    // Cap of the loaded worker/treasury sets: the worker reads stop at LIMIT 20000 (PgUnit.21).
+    private const int PsyOpMax = 20000;
+    // Cap of the kiosk/caisse catalogue read (PgUnit.2: LIMIT 5000) and of the bounded lists.
+    private const int KioskMax = 5000;
+    // Cap of the habillement link/model lists and of the chain walks.
+    private const int HaLinksMax = 200;
+    // The single lock every ha.* collection takes first.
+    private const string HaLinksGate = "ha.links";
+    // PIN hash iterations; also the size cap of the per-user print queue.
+    private const int PinIterations = 100_000;
+
+    // Psychotropic register kinds (CommerceService.cs: sa.psyMonth, sa.psyMeta, sa.psyMoves legacy).
+    private const string PsyOpsK = "sa.psyOps";
+    private const string PsyLegacyK = "sa.psyMoves";
+    private const string PsyMonthK = "sa.psyMonth";
+    private const string PsyMetaK = "sa.psyMeta";
+
+    // Restaurant documents are stored as trade docs (PgUnit.15: kind 'restaurant.common-order').
+    private const string RestaurantOrderKind = "restaurant.common-order";
+    private const string RestaurantPartKind = "restaurant.common-part";
+
+    // JSON node readers of the production orders (Commerce.51): text, number, milli-units.
+    private static string S(JsonObject o, string k) => o[k] is JsonValue v
+        ? (v.TryGetValue<string>(out var s) ? s : v.ToJsonString()) : "";
+    private static decimal N(JsonObject o, string k) => o[k] is JsonValue v
+        ? (v.TryGetValue<decimal>(out var d) ? d : decimal.TryParse(v.TryGetValue<string>(out var s) ? s : null,
+            System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var p) ? p : 0m) : 0m;
+    private static long Milli(decimal q) => (long)Math.Round(q * 1000m, MidpointRounding.AwayFromZero);
+
+    // A key holding any value other than null or false.
+    private static bool Has(JsonElement? e, string k) => e is { } o && Jr.Get(o, k) is { ValueKind: not JsonValueKind.False };
+    // Gold title ("18", "21", "24") and weight in grams of a gold document.
+    private static string Gt(JsonElement? e) => e is { } o && Jr.Get(o, "titre") is { } t ? Lit(t) : "";
+    private static decimal Gw(JsonElement? e) => Nz(e, "weight");
+    // The stored value of a register field, as compared with the rectification trace.
+    private static string FieldValue(JsonElement e, string k) => Jr.Get(e, k) is { } v ? Lit(v).Trim() : "";
+
+    // Closure structs of the decompiled local functions of Commerce.89.
+    private struct ys { public Dictionary<Guid, string> status; public Dictionary<Guid, long> balances; }
+    private struct amn { public Supplier sup; }
+    private struct wr { public IEnumerable<MethodMapping> mappings; }
+    private struct xh { public List<string> notes; }
+    private struct afp { public HaTransferOrigin origin; }
+    private struct afq { public HaTransferProduct s; }
+    private struct ahf { public bool manager; public DateOnly day; public int done; }
+    private struct ahw { public ArticleOptions current; public ArticleOptions next; }
+    private struct aih { public string prefix; public int next; public HashSet<string> used; }
+
+    // Trade-doc kinds table, built once per Commerce (Commerce.66: Td => _td ??= TdBuild()).
+    private Dictionary<string, TdKind>? _td;
+
+    // ISO timestamp of the production order events, the format of TdContext.NowIso.
+    private static string Iso(DateTimeOffset at) => at.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
+
+    // Production documents (prod.*) carry costs ("cost" on workstations and on issued materials):
+    // a reader without the cost permission gets them without those values.
+    private static TdItem ProdHideCosts(Scope scope, string kind, TdItem item)
+    {
+        if (!kind.StartsWith("prod.", StringComparison.Ordinal) || scope.Can(Permission.ViewCosts)) return item;
+        var node = JsonNode.Parse(item.Data.GetRawText());
+        static void Strip(JsonNode? n)
+        {
+            if (n is JsonObject o) { o.Remove("cost"); foreach (var (_, v) in o) Strip(v); }
+            else if (n is JsonArray a) foreach (var v in a) Strip(v);
+        }
+        Strip(node);
+        return item with { Data = JsonSerializer.SerializeToElement(node) };
+    }
+
+    // Shortage approval as the sale, repair and delivery paths call it; the work is done by
+    // RegularizeStockShortagesAsync (Commerce.WpCatalog.cs), which takes the same values.
+    private Task ApproveShortagesAsync(IUnitOfWork tx, Scope scope, IReadOnlyList<(Guid ProductId, long QuantityMilli)> lines,
+        string docKind, Guid docId, string docNumber, DateTimeOffset at, string? pin, bool confirm, CancellationToken ct, bool driver = false)
+        => RegularizeStockShortagesAsync(tx, scope, lines, docKind, docId, docNumber, at, confirm, pin, driver, ct);
+
+    // Posting a stored draft as a sale inside the caller's unit of work: the private CheckoutAsync
+    // of Commerce.175.cs, with the frozen prices before the token.
+    private Task<Sale> PostDraftAsync(IUnitOfWork tx, Scope scope, Checkout request, IReadOnlyDictionary<Guid, (long Price, int Tax)>? frozen,
+        CancellationToken ct, string? frozenMode = null, HaPosContext? ha = null)
+        => CheckoutAsync(tx, scope, request, ct, frozen, frozenMode, ha);
+
+    // Default broken-gold stock of the jeweller (Commerce.77): every title empty, no log.
+    private sealed class GoldStock
+    {
+        public sealed record Title(decimal neuf = 0, decimal casse = 0, IReadOnlyList<JsonElement>? log = null)
+        {
+            public IReadOnlyList<JsonElement> log { get; init; } = log ?? [];
+        }
+        [System.Text.Json.Serialization.JsonPropertyName("18")] public Title T18 { get; init; } = new();
+        [System.Text.Json.Serialization.JsonPropertyName("21")] public Title T21 { get; init; } = new();
+        [System.Text.Json.Serialization.JsonPropertyName("24")] public Title T24 { get; init; } = new();
+    }
+
+    // Two plan rectangles (column, row, width, height) overlap (Commerce.72 table plan).
+    private static bool cpu(decimal x, decimal y, decimal w, decimal h, decimal x2, decimal y2, decimal w2, decimal h2)
+        => x < x2 + w2 && x2 < x + w && y < y2 + h2 && y2 < y + h;
+
+    // A register entry must carry a readable yyyy-MM-dd date (Commerce.73 gold register).
+    private static void CheckRegisterDate(string date)
+    {
+        if (!DateOnly.TryParseExact(date, "yyyy-MM-dd", Inv, System.Globalization.DateTimeStyles.None, out _))
+            throw R3("INVALID_DATE", "Date du registre invalide. / تاريخ السجل غير صالح.", 400);
+    }
+
+    // Print-log entries sort by their timestamp, then id (Commerce.70).
+    private static string LogSortKey(TdItem x) => HaS(x.Data, "at") + "|" + x.Id.ToString("N");
+
+    // Empty preparation stock of the services vertical: serialises as {} (Commerce.78).
+    private sealed class SvPreps { }
+
+    // Restaurant collections and single documents are the generic ones (Commerce.69 GColl/GSingle).
+    private static TdKind RsColl(Permission p, string key, Action<JsonElement> check) => GColl(p, key, check);
+    private static TdKind RsSingle(Permission p, Action<JsonElement> check) => GSingle(p, check);
+
+    // The identified stock issue (route /stock/issue-identified) runs the Core-shaped issue of
+    // Commerce.62 in one command; Commerce.61's older body is in Unbuilt/Commerce.61.dup.cs.
+    public Task<StockDocument> IssueIdentifiedStockAsync(Scope scope, Guid commandId, StockIssueRequest request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.BackupManage, commandId, "serial.stock.issue", request, async tx =>
+        {
+            var doc = await IssueIdentifiedStockInTxAsync(tx, scope, commandId, request, "", ct);
+            return (doc, doc.Id);
+        }, ct);
+
+    // The identified warehouse count (route /warehouses/count-identified) runs the Core-shaped count
+    // of Commerce.84 in one command; Commerce.83's archive-based body is in Unbuilt/Commerce.83.dup.cs.
+    public Task<IdentifiedWarehouseCountResult> CountIdentifiedWarehouseAsync(Scope scope, Guid commandId, CountIdentifiedWarehouse request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.AdjustStock, commandId, "warehouse.identified.counted", request,
+            tx => CountIdentifiedWarehouseAtomicAsync(tx, scope, commandId, request, ct), ct);
+}

@@ -1,0 +1,79 @@
+using System.Text.Json;
+using Evsaria.Core;
+
+namespace Evsaria.Application;
+
+// Gaps of Commerce.100-199 (helper 003-C): constants, adapters and small helpers these files call
+// under a name nothing declared.
+public sealed partial class Commerce
+{
+    // Trade-doc kinds of the auto-parts vertical (Commerce.7.cs stores "pc.special"/"pc.warranty";
+    // the others follow its event names "pc.consigne.*", "pc.vehicle.*", "pc.equiv.*", "pc.article.*", "pc.cores.*").
+    private const string PcSpe = "pc.special";
+    private const string PcWar = "pc.warranty";
+    private const string PcCons = "pc.consigne";
+    private const string PcVeh = "pc.vehicle";
+    private const string PcEq = "pc.equiv";
+    private const string PcArt = "pc.article";
+    private const string PcCore = "pc.cores";
+    private const string PcImp = "pc.import";
+
+    // The system family of made-to-order products (ChangeFamily.System: "Fabrication sur commande").
+    private const string FabFamily = "Fabrication sur commande";
+    // Trade-doc kind of the habillement POS records (their commands are "ha.pos*", Commerce.15).
+    private const string HaPosKind = "ha.pos";
+
+    // The four-field key of Commerce.100's dx.jiu/jiv (an anonymous type once): compared by value.
+    private sealed record da<TModel, TCi, TSize, TQ>(TModel Model, TCi Ci, TSize Size, TQ Q);
+
+    // Sets the single identifier of one kind on a sheet (Commerce.152: OEM, PLU): a blank value
+    // drops it, any other replaces it; label names the field in the length error.
+    private static void UpsertIdentifier(List<Identifier> identifiers, string kind, string? value, string label)
+    {
+        identifiers.RemoveAll(i => i.Kind == kind);
+        if (!string.IsNullOrWhiteSpace(value)) identifiers.Add(new Identifier(kind, Rules.Text(value, label, 60)));
+    }
+
+    // Row predicates of Commerce.107's ToSupProduct: the main supplier link, the barcode, a packaging with its own price.
+    private static bool PreferredSupplierLink(ProductSupplierLink link) => link.Main;
+    private static bool PrimaryIdentifier(Identifier identifier) => identifier.Kind == "barcode";
+    private static bool PricedPackaging(ProductPackaging packaging) => packaging.PriceMinor is not null;
+
+    // The planned ticket-stamp withdrawals: one trade doc (PlannedStampId, Commerce.89) that
+    // SavePlannedStampsAsync (Commerce.26) writes; read here with its version (0 when none).
+    private const string PlannedStampKind = "fiscal.planned-stamps";
+    private static async Task<(List<PlannedTicketStamp> Items, int Version)> PlannedStampsAsync(IUnitOfWork tx, bool writable, CancellationToken ct)
+    {
+        var doc = await tx.TradeDocAsync(PlannedStampKind, PlannedStampId, writable, ct);
+        return doc is { } found
+            ? ([.. JsonSerializer.Deserialize<PlannedStamps>(found.Json, Wire.Json)?.Items ?? []], found.Version)
+            : ([], 0);
+    }
+
+    // Staff working hours ["HH:mm", "HH:mm"] of one day (Commerce.101): is a time inside them?
+    private static class Plages
+    {
+        public static bool Contenu(IReadOnlyList<string> hours, string time) =>
+            hours.Count == 2 && SvRules.Min(time) >= SvRules.Min(hours[0]) && SvRules.Min(time) < SvRules.Min(hours[1]);
+    }
+
+    // The "sa.ordo" kind's scoped validator (Commerce.71) is Commerce.190's SaOrdoSaveAsync, in TdKind.Scoped's order.
+    private static Task<JsonElement> SaOrdoScoped(JsonElement e, IUnitOfWork tx, DateOnly d, Guid id, Scope scope) =>
+        SaOrdoSaveAsync(e, tx, scope, id, d);
+
+    // A prescription-register annotation as logged (Commerce.190): stamped with the server time it was recorded.
+    private static System.Text.Json.Nodes.JsonNode LogNote(JsonElement note)
+    {
+        var o = System.Text.Json.Nodes.JsonNode.Parse(note.GetRawText())!.AsObject();
+        o["at"] = Cx.NowIso;
+        return o;
+    }
+}
+
+/// <summary>The caller and the period of the unified purchase history (Commerce.181); To null means
+/// up to now, From null means from the start.</summary>
+public sealed record PurchaseWindow(Scope Scope, DateTimeOffset? From, DateTimeOffset? To)
+{
+    public void Demand(Permission permission) => Scope.Demand(permission);
+    public static implicit operator Scope(PurchaseWindow window) => window.Scope;
+}
