@@ -21,13 +21,13 @@ public partial class Program
             {
                 case "--licence-code-installation":
                     Console.WriteLine((await new LicenceService(source, "").StatusAsync(true)).InstallationCode); break;
-                case "--init-lab": await new PostgresStore(source).InitializeLabAsync(); break;
+                case "--init-lab": await new PostgresStore(source).InitializeLabAsync(); await new DraftSyncStore(source).InitializeAsync(); break;
                 case "--init-documents":
                     await using (var ds = NpgsqlDataSource.Create(docs))
                         await new DocumentStore(ds, new Commerce(new PostgresStore(source), TimeProvider.System, null), TimeProvider.System, null).InitializeAsync();
                     break;
-                case "--init-expenses": await ExpenseFilesSchema.InstallAsync(source); break;
-                case "--init-pos-pricing": await CashRegisterSchema.InstallAsync(source); break;
+                case "--init-expenses": await ExpensesSchema.InstallAsync(source); break;
+                case "--init-pos-pricing": await PosPricingSchema.InstallAsync(source); break;
                 case "--init-warehouses": await WarehouseSchema.InstallAsync(source); break;
                 case "--init-hr": await HrSchema.InstallAsync(source); break;
                 case "--init-treasury": await TreasurySchema.InstallAsync(source); break;
@@ -38,7 +38,7 @@ public partial class Program
                 case "--init-backups": await BackupsSchema.InstallAsync(source); break;
                 case "--init-users": await UsersSchema.InstallAsync(source); break;
                 case "--init-stocktakes": await StocktakeSchema.InstallAsync(source); break;
-                case "--init-purchase-requests": await new PostgresStore(source).InitializeLabAsync(); break; // tables de la base commune
+                case "--init-purchase-requests": await PurchaseRequestsSchema.InstallAsync(source); break;
                 case "--init-cash-forecast": await CashForecastSchema.InstallAsync(source); break;
                 case "--init-serials": await SerialSchema.InstallAsync(source); break;
                 case "--init-payroll": await PayrollSchema.InstallAsync(source); break;
@@ -49,7 +49,7 @@ public partial class Program
                 case "--init-superette": await SuperetteSchema.InstallAsync(source); await SuperetteBoSchema.InstallAsync(source); break;
                 case "--init-modules": await ModulesSchema.InstallAsync(source); break;
                 case "--init-repairs": await RepairsSchema.InstallAsync(source); break;
-                case "--init-workshop": await FabricationSchema.InstallAsync(source); break;
+                case "--init-workshop": await WorkshopSchema.InstallAsync(source); break;
                 case "--init-variants": await VariantsSchema.InstallAsync(source); break;
                 case "--init-licence": await LicenceStore.InstallAsync(source); Console.WriteLine((await new LicenceService(source, "").StatusAsync(true)).InstallationCode); break;
                 case "--init-wholesale": await WholesaleSchema.InstallAsync(source); break;
@@ -68,7 +68,7 @@ public partial class Program
                 case "--init-document-transfers": await DocumentTransfersSchema.InstallAsync(source); break;
                 case "--init-purchase-cancellations": await PurchaseCancellationsSchema.InstallAsync(source); break;
                 case "--init-fabrication": await FabricationSchema.InstallAsync(source); break;
-                case "--init-workers": await FabricationSchema.InstallAsync(source); break;
+                case "--init-workers": await WorkersSchema.InstallAsync(source); break;
                 case "--init-imports": await ImportationsSchema.InstallAsync(source); break;
                 default: Console.Error.WriteLine("Module inconnu : " + flag); return 2;
             }

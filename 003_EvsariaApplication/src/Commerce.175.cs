@@ -22,7 +22,7 @@ public sealed partial class Commerce
         // The draft lock comes before the for-update read so two tills posting the same basket
         // serialize here; the loser then fails on status or version below.
         await tx.LockAsync("draft:" + request.DraftId, ct);
-        var draft = await tx.DraftAsync(request.DraftId, forUpdate: true, ct)
+        var draft = await tx.DraftAsync(request.DraftId, locked: true, ct)
             ?? throw new RuleException("NOT_FOUND", "Panier introuvable. / السلة غير موجودة.", 404);
         if (draft.Status != "Draft") throw new RuleException("DRAFT_CLOSED", "Ce panier a déjà été validé. / تم تأكيد هذه السلة مسبقا.", 409);
         // ExpectedVersion is the version the page showed; a mismatch means lines or discounts
@@ -73,7 +73,7 @@ public sealed partial class Commerce
         // articles take their row locks in the same order.
         foreach (var productId in draft.Lines.Select(l => l.ProductId).Distinct().Order())
         {
-            products[productId] = await tx.ProductAsync(productId, forUpdate: true, ct)
+            products[productId] = await tx.ProductAsync(productId, locked: true, ct)
                 ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
             if (restaurant?.Part is not null)
                 RestaurantRequireProductSnapshot(restaurant.Order, products[productId]);
@@ -96,24 +96,27 @@ public sealed partial class Commerce
             : pricing.Mode;
         var overriding = PosPricing.Included(pricingMode);
         if (quote is null)
-            products = products.ToDictionary(p => p.Key, p => pricing.OverlayProduct(p.Value));
+            products = products.ToDictionary(p => p.Key, p => pricing.ForSale(p.Value));
         // The frozen overlay runs after the pricing overlay, so recorded prices win over today's
         // price list.
         if (frozen is not null)
             products = products.ToDictionary(
-                p => p.Key, p => PosPricing.OverlayFrozen(p.Value, frozen, frozenMode));
+                p => p.Key, p => OverlayFrozen(p.Value, frozen, frozenMode));
         var fiscal = await FiscalContextAsync(tx, clock.GetUtcNow(), draft.CustomerId, ct);
         // A quote without recorded rates re-applies its line prices and mode; with rates, its tax
         // is frozen from the quote lines. Frozen sales keep their recorded rates and skip the
         // fiscal overlay.
         if (quote is not null)
             products = products.ToDictionary(p => p.Key, p => quote.Totals.Rates is null
-                ? PosPricing.OverlayFrozen(p.Value, quote.Lines, quote.PricingMode)
+                ? OverlayFrozen(p.Value, quote.Lines, quote.PricingMode)
                 : FreezeTax(p.Value, quote.Lines));
         else if (frozen is null)
             products = ApplyFiscal(products, fiscal, draft.CustomerId);
         // Only a quote recorded without rates is priced untaxed.
         var taxed = quote is null || quote.Totals.Rates != null;
+        // A line's list price (its tariff's, else the product's) and whether a priced line is a deposit.
+        long UnitPrice(BasketLine l) => ProductTariffRules.Resolve(products[l.ProductId], l.TariffName)?.PriceMinor ?? products[l.ProductId].PriceMinor;
+        bool Dispenses(SaleLine l) => products.TryGetValue(l.ProductId, out var p) && DepositRules.IsDeposit(p);
         if (!envelopeEligible)
             draft = draft with { Lines = PackagingRules.Strip(draft.Lines) };
         var noReg = NoReg;
@@ -129,8 +132,8 @@ public sealed partial class Commerce
                 draft = draft with
                 {
                     Lines = DepositRules.Around(draft.Lines,
-                        id => products[id].DepositPolicy == "product",
-                        items => PromotionRules.Apply(items, promotions))
+                        id => DepositRules.IsDeposit(products[id]),
+                        items => PromotionRules.Apply(items, UnitPrice, promotions, CashDayRules.Day(clock.GetUtcNow()), draft.CustomerId is not null))
                 };
             }
         }
@@ -140,8 +143,8 @@ public sealed partial class Commerce
             draft = draft with
             {
                 Lines = DepositRules.Around(draft.Lines,
-                    id => products[id].DepositPolicy == "product",
-                    items => TierRules.Apply(items, tierBreaks))
+                    id => DepositRules.IsDeposit(products[id]),
+                    items => PackagingRules.Apply(items, UnitPrice, products, tierBreaks))
             };
         }
         var paymentMethod = request.PaymentMethod ?? "Cash";
@@ -176,7 +179,7 @@ public sealed partial class Commerce
             var (pricedLines, pricedTotals) = Rules.Price(draft with { CustomerName = draft.CustomerName ?? "client" }, products,
                 0, 0, true, noReg, overriding, taxed, fiscal);
             var redeemable = pricedTotals.TotalMinor
-                - pricedLines.Where(PosPricing.Dispenses).Sum(x => x.TotalMinor);
+                - pricedLines.Where(Dispenses).Sum(x => x.TotalMinor);
             redeemed = LoyaltyRules.Redeem(superette, request.RedeemPoints, balance, redeemable);
             redeemedValue = LoyaltyRules.Value(superette, redeemed);
         }
@@ -246,7 +249,7 @@ public sealed partial class Commerce
         if (totals.DueMinor > 0 && draft.CustomerId is null)
             throw new RuleException("CUSTOMER_ACCOUNT_REQUIRED",
                 "Une fiche client est requise pour une vente à crédit. / البيع بالدين يتطلب بطاقة زبون.", 422);
-        var depositsDue = lines.Where(PosPricing.Dispenses).Sum(x => x.TotalMinor);
+        var depositsDue = lines.Where(Dispenses).Sum(x => x.TotalMinor);
         var at = clock.GetUtcNow();
         // Quand le reçu transite par HA (plugin HAPos), le command_id de l'enveloppe
         // devient l'ID de vente, pour que le ticket fiscal s'appelle comme l'opération.
@@ -404,7 +407,7 @@ public sealed partial class Commerce
         // The concurrency token must advance on every mutation of the draft.
         await tx.SaveDraftAsync(draft with { Status = "Posted", Version = draft.Version + 1 }, ct);
         if (restaurant is not null)
-            await RestaurantAfterCheckoutAsync(tx, restaurant, sale, ct);
+            await StockRestaurantPartCreditNotesAsync(restaurant, sale, tx, ct);
         return sale;
     }
 }

@@ -26,9 +26,9 @@ public sealed partial class Commerce
             // Candidates are fetched only for open, non-blind-or-authorised counts with lines;
             // closed counts rely on ReconcileQty, and the argument 5010 is passed as is.
             var candidates = await tx.StocktakeCandidatesAsync(stocktake.WarehouseId, null, productIds, 5010, ct);
-            current = candidates.ToDictionary(x => x.Line.ProductId, x => x.CurrentQty);
+            current = candidates.ToDictionary(x => x.line.ProductId, x => x.theoretical);
         }
-        var rows = lines.Select(LineView).ToArray();
+        var rows = View(lines, scope, barcodes, showExpected, manager, current);
         var progress = StocktakeRules.Progress(lines, manager);
         return new StocktakeView(
             scope.Can(Permission.ExpectedStock) ? stocktake : stocktake with { IdentityResults = null },
@@ -38,22 +38,6 @@ public sealed partial class Commerce
             rows,
             scope.Can(Permission.ExpectedStock) ? StocktakeCountsSnapshot(lines) : null);
 
-        StocktakeLineView LineView(StocktakeLine line)
-        {
-            var pid = line.ProductId;
-            var product = line.Product;
-            // A stored ReconcileQty wins over the live quantity; a product missing from the
-            // candidates falls back to zero, and without showExpected the quantity stays null.
-            var qty = showExpected ? line.ReconcileQty ?? current.GetValueOrDefault(pid) : (long?)null;
-            // The gap is counted minus expected, for example 12 counted against 15 expected gives
-            // -3; it stays null until both figures exist.
-            var gap = showExpected && qty is { } q && line.Counted is { } c ? c - q : (long?)null;
-            return new StocktakeLineView(
-                line.Id, pid, product?.Ref, product?.Label,
-                qty, line.Counted, gap, false, gap == 0 && qty is { },
-                line.Counter, line.CountedByLabel, line.CountedAt,
-                barcodes.TryGetValue(pid, out var codes) ? codes : [], line.Version);
-        }
     }
 
     // Cockpit de pilotage : liste des inventaires avec leur pourcentage de saisie et l'écart. / قائمة الجرد مع نسبة الإدخال والفارق.

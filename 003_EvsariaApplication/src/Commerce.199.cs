@@ -34,7 +34,7 @@ public sealed partial class Commerce
         var payment = await u.SupplierPaymentAsync(id, true, ct)
             ?? throw new RuleException("NOT_FOUND", "Règlement fournisseur introuvable. / تسديد المورد غير موجود.", 404);
         var label = string.IsNullOrWhiteSpace(payment.Reference)
-            ? "Règlement du " + Day(payment.At) : payment.Reference!;
+            ? "Règlement du " + CashDayRules.Day(payment.At).ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture) : payment.Reference!;
         // A payment that already carries a cancel record cannot be cancelled twice; the label
         // falls back to the payment day when there is no reference.
         if (payment.Cancel is not null) throw AnnulationAchatsRules.Already(label);
@@ -248,7 +248,7 @@ public sealed partial class Commerce
         var id = Guid.NewGuid();
         // The container check runs before any stock or lot change so a refusal leaves nothing half
         // done.
-        ContainerRules.Active(await tx.ContainerSourceAsync(new DocumentSource<Guid>(delivery.Id), ct));
+        ContainerRules.Active(await tx.ContainerSourceAsync([delivery.Id], ct));
         tx.BindContainerCorrectionReturn(delivery.Id, id);
         tx.RestoreLotsFrom(delivery.Id);
         // Delivery movements are netted per product and reversed with the opposite sign, in
@@ -359,24 +359,15 @@ public sealed partial class Commerce
         scope.Demand(Permission.StockRead);
         await using var tx = await coj.BeginReadAsync(scope, ct);
         var names = await BoUsersAsync(tx, ct);
+        string Person(Guid u) => names.GetValueOrDefault(u) ?? SvWho(u) ?? "";
         var rows = (await tx.SalesCancellationsAsync(from, ct))
-            .Select(x => new SalesCancellationRow(
-                x.Id, x.TargetKind, x.TargetId, x.Number, x.OrderId, x.Reason, x.At,
-                x.Author, Person(x.Author, names),
-                x.Lines.Select(l => new SalesCancellationLine(l.ProductId, l.QuantityMilli, l.Unit)).ToArray(), x.OrderStatus))
+            .Select(x => new SalesCancellationRow(x.Kind, x.DocumentId, x.Number, x.Reason, x.At, x.CancelledByName ?? Person(x.CancelledBy)))
             .ToList();
-        // Without sale delete permission the amounts and refund details of sale reversals are
-        // hidden; an empty refund method is shown as none.
+        // Without sale delete permission the amounts of sale reversals are hidden.
         var hide = !scope.Can(Permission.SaleDelete);
         rows.AddRange((await tx.SalesReversalsAsync(from, ct)).Select(x =>
-            new SalesCancellationRow(
-                x.Id, SalesCancellation.SaleCancel, x.SaleId, x.Number, null, x.Reason, x.At,
-                x.Author, Person(x.Author, names),
-                Array.Empty<SalesCancellationLine>(), "Cancelled", x.Kind,
-                hide ? null : x.OriginalAmountMinor, hide ? null : x.RefundAmountMinor,
-                hide || x.RefundMethod == "" ? null : x.RefundMethod,
-                hide || x.RefundAccountId == null ? null : x.RefundAccountId,
-                hide || x.RefundProofRevision == null ? null : x.RefundProofRevision)));
+            new SalesCancellationRow(x.Kind, x.DocumentId, x.Number, x.Reason, x.At, Person(x.By),
+                x.SaleId, x.ReversalNumber, x.DocAt, hide ? null : x.AmountMinor, x.CustomerId, x.CustomerName, x.SaleNumber)));
         return rows.OrderByDescending(x => x.At).ToArray();
     }
 }

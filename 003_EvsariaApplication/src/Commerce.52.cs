@@ -10,7 +10,7 @@ public sealed partial class Commerce
 {
     private async Task ProdBomDelete(IUnitOfWork tx, TdItem item)
     {
-        foreach (var o in await DocsAsync<TdItem>(tx, "prod.of", ct))
+        foreach (var o in await DocsAsync<TdItem>(tx, "prod.of", default))
         {
             // Only orders in planifie, lance, encours or termine block the deletion; orders in any
             // other status, or pointing at another BOM, do not.
@@ -44,7 +44,7 @@ public sealed partial class Commerce
     private async Task ProdPosteDelete(IUnitOfWork tx, TdItem item)
     {
         // A work centre referenced by the wc field of any BOM operation cannot be deleted.
-        foreach (var b in await DocsAsync<TdItem>(tx, "prod.bom", ct))
+        foreach (var b in await DocsAsync<TdItem>(tx, "prod.bom", default))
             if (Jr.Get(b.Data, "ops") is { ValueKind: JsonValueKind.Array } ops && ops.EnumerateArray().Any(p => Jr.Get(p, "wc")?.GetString() == item.Id.ToString())) throw new RuleException("POSTE_USED", "Ce poste est utilisé dans une gamme. / مركز العمل هذا مستعمل في مسار تصنيع.", 409);
     }
 

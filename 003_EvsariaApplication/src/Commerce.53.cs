@@ -104,7 +104,7 @@ public sealed partial class Commerce
         // on the same order then see each other's billed quantities and cannot both consume the
         // same received units.
         await tx.LockAsync("purchase:" + request.PurchaseOrderId, ct);
-        var order = await tx.PurchaseOrderAsync(request.PurchaseOrderId, forUpdate: true, ct)
+        var order = await tx.PurchaseOrderAsync(request.PurchaseOrderId, true, ct)
             ?? throw new RuleException("PURCHASE_NOT_FOUND", "Commande fournisseur introuvable. / طلبية الشراء غير موجودة.", 404);
 
         // Received so far per product.
@@ -153,7 +153,7 @@ public sealed partial class Commerce
         // The invoice row is serialised per invoice. Concurrent payments on it then cannot both
         // start from the same paid amount.
         await tx.LockAsync("supplier-invoice:" + request.InvoiceId, ct);
-        var invoice = await tx.SupplierInvoiceAsync(request.InvoiceId, forUpdate: true, ct)
+        var invoice = await tx.SupplierInvoiceAsync(request.InvoiceId, true, ct)
             ?? throw new RuleException("INVOICE_NOT_FOUND", "Facture fournisseur introuvable. / فاتورة المورد غير موجودة.", 404);
         // A cancelled invoice is refused before any payment or cash check is recorded.
         if (invoice.Status == "Cancelled")

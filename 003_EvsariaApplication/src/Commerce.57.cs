@@ -72,7 +72,7 @@ public sealed partial class Commerce
             else name = Rules.Text(request.CustomerName, "Nom du client", 160);
             RepairOrder? previous = null;
             if (request.WarrantyOf is { } of)
-                previous = await tx.RepairAsync(of, deep: true, ct: ct)
+                previous = await tx.RepairAsync(of, false, ct)
                     ?? throw new RuleException("REPAIR_NOT_FOUND",
                         "Dossier d’origine introuvable. / الملف الأصلي غير موجود.", 404);
             DateTimeOffset at = cok.GetUtcNow();

@@ -127,27 +127,26 @@ public sealed partial class Commerce
 
   public Task<ContainerChangeResult> ChangeContainerRemainderAsync(Scope scope, Guid commandId, ChangeContainerRemainder request, CancellationToken ct=default)=>ExecuteAsync(scope,Permission.StockAdjust,commandId,"container.remainder.changed",request,async tx=>
   {
-    Rules.Count(request?.ExpectedRevision??0);
-    Rules.Quantity(request!.NewRemainingMilli);
+    StockRules.Count(request?.ExpectedRevision??0);
+    Rules.Quantity(request!.RemainingMilli);
     var reason=Rules.Text(request.Reason,"Motif",220);
     await tx.LockAsync("warehouses",ct);
-    var original=await tx.StockContainerAsync(request.Id,request.ExpectedProductVersion,true,ct)??throw new RuleException("CONTAINER_NOT_FOUND","Contenant introuvable. / الوعاء غير موجود.",404);
-    ContainerMatch(original.Product,original.Balance,request.ExpectedProductVersion,request.ExpectedRevision);
-    await RequireContainerCompatibilityAsync(tx,original.Product.Id,ct);
-    var c=original.Container;
-    if (request.NewRemainingMilli>c.CapacityMilli) throw new RuleException("CONTAINER_CAPACITY_EXCEEDED","Restant supérieur à la capacité. / المتبقي أكبر من السعة.",409);
-    long free=await tx.UnassignedMilliAsync(c.ProductId,ct);
+    var (product,balance,all,free)=await ContainerStateAsync(tx,request.ProductId,true,ct);
+    var c=all.FirstOrDefault(x=>x.Id==request.ContainerId)??throw new RuleException("CONTAINER_NOT_FOUND","Contenant introuvable. / الوعاء غير موجود.",404);
+    ContainerMatch(product,balance,request.ExpectedProductVersion,request.ExpectedRevision);
+    await RequireContainerCompatibilityAsync(tx,product.Id,ct);
+    if (request.RemainingMilli>c.CapacityMilli) throw new RuleException("CONTAINER_CAPACITY_EXCEEDED","Restant supérieur à la capacité. / المتبقي أكبر من السعة.",409);
     // A positive delta draws from unassigned stock and must fit in it; a negative delta releases
     // stock back and is never refused here.
-    long delta=request.NewRemainingMilli-c.RemainingMilli;
+    long delta=request.RemainingMilli-c.RemainingMilli;
     if (free<delta) throw ContainerRules.Changed();
     // Once opened a container stays opened, and its first opening time is kept.
-    var at=cok.GetUtcNow();bool nowOpened=c.Opened||request.NewRemainingMilli<c.CapacityMilli;
-    var updated=c with{RemainingMilli=request.NewRemainingMilli,Opened=nowOpened,OpenedAt=nowOpened?c.OpenedAt??at:null,Revision=c.Revision+1,UpdatedAt=at};
+    var at=cok.GetUtcNow();bool nowOpened=c.Opened||request.RemainingMilli<c.CapacityMilli;
+    var updated=c with{RemainingMilli=request.RemainingMilli,Opened=nowOpened,OpenedAt=nowOpened?c.OpenedAt??at:null,Revision=c.Revision+1,UpdatedAt=at};
     // Saving against the old revision makes a concurrent edit of the same container fail instead
     // of being overwritten.
     await tx.SaveStockContainerAsync(updated,c.Revision,ct);
-    await tx.AddContainerMovementAsync(new(Guid.NewGuid(),updated.Id,c.ProductId,commandId,commandId,null,"Remainder",at,scope.UserId,original.Product.Reference,original.Product.Name,c.Label,c.Kind,c.Unit,c.CapacityMilli,delta,request.NewRemainingMilli,reason,null,null,false,nowOpened),ct);
+    await tx.AddContainerMovementAsync(new(Guid.NewGuid(),updated.Id,c.ProductId,commandId,commandId,null,"Remainder",at,scope.UserId,product.Reference,product.Name,c.Label,c.Kind,c.Unit,c.CapacityMilli,delta,request.RemainingMilli,reason,null,null,false,nowOpened),ct);
     return (new ContainerChangeResult(c.ProductId,[updated],commandId,false),c.ProductId);
   },ct);
 
@@ -172,68 +171,4 @@ public sealed partial class Commerce
     return plan.View;
   }
 
-  public Task<PurchaseStockCancellation> ReverseStockIssueAsync(Scope scope,Guid commandId,ReverseStockIssue request,string? who=null,CancellationToken ct=default)
-  {
-    if(request is null)throw new RuleException("INVALID_REQUEST","Demande requise. / الطلب مطلوب.",400);
-    return ExecuteAsync(scope,Permission.StockAdjust,commandId,"serial.stock.issue.reversed",request,async tx=>
-    {
-      // Taking the warehouse lock before reading the document and plan keeps every stock,
-      // container and lot read here consistent with the writes that follow.
-      await tx.LockAsync("warehouses",ct);
-      var doc=await tx.StockDocumentAsync(request.StockDocumentId,true,ct)??throw new RuleException("NOT_FOUND","Sortie introuvable. / الإخراج غير موجود.",404);
-      var plan=await StockIssueRestorePlanAsync(tx,doc,true,ct);
-      var v=plan.View;
-      // The checks against the caller's expected number, status, reference, revision and valuation
-      // make the reversal apply only to the exact state the user reviewed; any drift asks for a
-      // reload instead of guessing.
-      if(doc.Number!=request.ExpectedNumber)throw StockIssueChanged("Numéro déjà modifié; rechargez les données.","الرقم تغيّر; أعد تحميل البيانات.");
-      if(v.Status!=request.ExpectedStatus)throw StockIssueChanged("État déjà modifié; rechargez les données.","الحالة تغيّرت; أعد تحميل البيانات.");
-      if(doc.Reference!=request.ExpectedReference)throw StockIssueChanged("Référence déjà modifiée; rechargez les données.","المرجع تغيّر; أعد تحميل البيانات.");
-      if((request.ExpectedUpdatedAt!=null&&doc.UpdatedAt!=request.ExpectedUpdatedAt)||doc.Revision!=request.ExpectedRevision)throw StockIssueChanged("Sortie déjà modifiée; vérifiez la version actuelle.","الإخراج تغيّر; تحقق من النسخة الحالية.");
-      if(v.ReferenceLength!=request.ExpectedReferenceLength||v.Valuation!=request.ExpectedValuation)throw StockIssueChanged("Référence ou valorisation déjà modifiée; rechargez les données.","تغيّر المرجع أو التقييم; أعد تحميل البيانات.");
-      // Reversal is refused unless the document is still a posted issue, is dated no earlier than
-      // three days before the current shop calendar date, and its plan found at least one
-      // controlled lot.
-      if(doc.Kind!=StockDocumentRules.Issue||doc.Status!=StockDocumentRules.Posted||doc.DocumentDate<purchase_now_calendar(cok.GetUtcNow()).AddUtcOffset(TimeSpan.FromDays(-3))||v.ControlledLots<1)throw StockIssueChanged("Annulation impossible: contrôle obsolète.","الإلغاء غير ممكن: التحقق أصبح قديماً.");
-      var product=await tx.ProductAsync(doc.ProductId,true,ct)??throw new NotSupportedException();if(!product.Controlled)throw StockIssueChanged("Annulation impossible: l’article n’est pas contrôlé.","الإلغاء غير ممكن: المادة غير مراقبة.");
-      await RequireContainerCompatibilityAsync(tx,product.Id,ct);
-      var lots=plan.Lots;
-      var balance=await tx.BalanceAsync(doc.ProductId,true,ct)??throw new NotSupportedException();
-      var at=cok.GetUtcNow();
-      var restored=new List<StockContainer>();
-      foreach(var m in plan.Containers){
-        var c=m.Container;
-        var updated=c with{RemainingMilli=c.RemainingMilli+m.QuantityMilli,Revision=c.Revision+1,UpdatedAt=at};
-        await tx.SaveStockContainerAsync(updated,c.Revision,ct);
-        restored.Add(updated);
-      }
-      // Serial lines are skipped here; their stock comes back through the per-lot movements below,
-      // so handling them in both places would count the quantity twice.
-      foreach(var line in doc.Lines)if(!line.Serial){
-        var after=StockRules.ApplyValued(balance,line.QuantityMilli,line.UnitCostMicros,line.CostResidualMicros);
-        await tx.SaveBalanceAsync(after,ct);
-        await tx.AddMovementAsync(new StockMovement(Guid.NewGuid(),doc.ProductId,StockDocumentRules.Issue,line.QuantityMilli,line.QuantityMilli,after.QuantityMilli,after.ValueMicros,null,null,commandId,at,who,doc.Number+" annulation / إلغاء",null,doc.Id,line.Id),ct);
-        // The balance is carried forward line by line, so each movement records the running
-        // quantity and value after its own line, not after the whole document.
-        balance=after;
-      }
-      var productLots=plan.Lots;
-      foreach(var m in plan.Movements){
-        // First throws if a movement's lot is absent from plan.Lots, which aborts the command
-        // rather than skipping that movement.
-        var lot=productLots.First(x=>x.Lot.Id==m.LotId);if(lot.Lot.DepartedAt!=null||lot.Lot.CurrentQuantityMilli<0||lot.Lot.CurrentValueMicros<0)throw StockIssueChanged("Annulation impossible: lot obsolète.","الإلغاء غير ممكن: الوحدة أصبحت قديمة.");
-        // Each lot movement restores exactly one unit, so quantity goes up by 1 while value goes
-        // up by that movement's own cost; a lot that has departed or already shows a negative
-        // quantity or value stops the whole reversal.
-        lot.Lot.CurrentQuantityMilli+=1;lot.Lot.CurrentValueMicros+=m.CostMicros;lot.Lot.Revision++;lot.Lot.UpdatedAt=at;await tx.SaveInventoryLotAsync(lot.Lot,lot.Revision,ct);
-        await tx.AddInventoryLotMovementAsync(new InventoryLotMovement(Guid.NewGuid(),lot.Lot.Id,StockDocumentRules.Issue,1,1,lot.Lot.CurrentQuantityMilli,lot.Lot.CurrentValueMicros,commandId,at,who),ct);
-      }
-      doc.Status=StockDocumentRules.Cancelled;doc.Revision++;doc.CancelCommandId=commandId;doc.CancelAlgorithmVersion=StockCostingRules.Current;doc.CancelledAt=at;doc.CancelledBy=who;doc.UpdatedAt=at;
-      // The save is conditioned on the revision the caller expected, while doc.Revision itself has
-      // already been incremented above.
-      await tx.SaveStockDocumentAsync(doc,request.ExpectedRevision,ct);
-      await tx.AddAuditAsync(who,"SERIAL_STOCK_ISSUE_REVERSED",new{doc.Id,doc.Number,ControlledLots=plan.Containers.Count},at,ct);
-      return (new PurchaseStockCancellation(doc,plan.ReplacementLot??lots.First().Lot,restored),doc.ProductId);
-    },ct);
-  }
 }

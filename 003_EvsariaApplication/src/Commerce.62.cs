@@ -37,7 +37,7 @@ public sealed partial class Commerce
         // When warehouses exist, the warehouses lock is taken before the product row is read for
         // update. Concurrent issues on per-warehouse stock therefore run one after another.
         if (await tx.WarehousesReadyAsync(ct)) await tx.LockAsync("warehouses", ct);
-        var product = await tx.ProductAsync(request.ProductId, forUpdate: true, ct)
+        var product = await tx.ProductAsync(request.ProductId, true, ct)
             ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
         var balance = await tx.StockBalanceAsync(product.Id, ct);
         StockRules.Match(product, balance, request.ExpectedProductVersion, request.ExpectedRevision);

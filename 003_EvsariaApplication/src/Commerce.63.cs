@@ -49,7 +49,7 @@ public sealed partial class Commerce
                 if (pins.Any(p => p.UserId != BuiltInManager && p.UserId != BuiltInSeller)) throw new RuleException("PIN_INVALID", "Code incorrect. / الرمز خاطئ.", 409);
                 label = (await OverrideUserNamesAsync(tx, ct)).GetValueOrDefault(id, role == "manager" ? "Responsable" : "Vendeur");
             }
-            return new PinIdentity(id, label, role);
+            return new PinIdentity(id, user?.Username ?? label, label, role, user?.Permissions ?? []);
         }
         catch (RuleException ex) when (ex.Code == "PIN_AMBIGUOUS") { throw new RuleException("PIN_INVALID", "Code incorrect. / الرمز خاطئ.", 409); }
     }
@@ -235,29 +235,6 @@ public sealed partial class Commerce
         return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(canonical)))[..32];
     }
 
-    /// <summary>Approval endpoint — same flow as the discount one.</summary>
-    public async Task<StockApprovalToken> IssueStockApprovalAsync(Scope scope, StockApprovalRequest request, CancellationToken ct = default)
-    {
-        scope.Demand(Permission.Sale);
-        await using var tx = await coj.BeginAsync(scope, ct);
-        if (!await tx.StockOverrideReadyAsync(ct)) throw new RuleException("MODULE_NOT_INSTALLED", "Vente sans stock non installée sur cette base : lancer le serveur une fois avec --init-stock-override après sauvegarde. / البيع بدون مخزون غير مثبت في هذه القاعدة: شغّل الخادم مرة واحدة مع --init-stock-override بعد النسخ الاحتياطي.", 409);
-        await tx.LockAsync("stock-pins", ct);
-        var lines = request.Lines.Select(l => (l.ManagementKey, l.QuantityMilli)).ToArray();
-        var hasTarget = false;
-        Guid targetId = default;
-        // An empty TargetId means no target, while a non-empty value that is not a GUID is refused
-        // outright.
-        if (!string.IsNullOrEmpty(request.TargetId) && Guid.TryParse(request.TargetId, out targetId))
-            hasTarget = true;
-        else if (!string.IsNullOrEmpty(request.TargetId)) throw new RuleException("STOCK_TARGET_INVALID", "Cible d’approbation invalide. / هدف الموافقة غير صالح.");
-        // The target is rewritten in the compact "N" form, so differently formatted GUIDs compare
-        // equal later on.
-        if (hasTarget) request = request with { TargetId = targetId.ToString("N") };
-        var kind = StockApprovalRequest.CanonicalKind(request.Kind)
-            ?? throw new RuleException("STOCK_APPROVAL_KIND", "Type d’approbation invalide. / نوع الموافقة غير صالح.");
-        var fp = ApprovalFingerprint(scope, kind, hasTarget ? lines.Select(l => (l.ManagementKey, l.QuantityMilli)) : lines.Select(l => (l.ManagementKey, l.QuantityMilli)));
-        return await IssueStockApprovalAsync(tx, scope, request, fp, ct);
-    }
 
     private Task RegularizeShortagesAsync(IUnitOfWork tx, Scope scope, Checkout request, Sale sale, IReadOnlyList<SaleLine> lines, CancellationToken ct)
         => ApproveShortagesAsync(tx, scope, lines.Where(l => l.TrackStock).Select(l => (l.ProductId, l.QuantityMilli)).ToArray(),
@@ -272,7 +249,7 @@ public sealed partial class Commerce
         await using var tx = await coj.BeginReadAsync(scope, ct);
         if (!await tx.StockOverrideReadyAsync(ct)) return new(false, 0, [], StockOverrideSettings.Default, []);
         var names = await OverrideUserNamesAsync(tx, ct);
-        var items = (await tx.StockRegularizationsAsync(ct)).Select(r => new StockRegularizationRow(r, names.GetValueOrDefault(r.OwnerId, r.OwnerId.ToString("N")), names.GetValueOrDefault(r.LastSeller ?? r.OwnerId, r.LastSeller?.ToString("N") ?? ""))).ToArray();
+        var items = (await tx.StockRegularizationsAsync(ct)).Select(r => new StockRegularizationRow(r, names.GetValueOrDefault(r.CashierId, r.CashierId.ToString("N")), r.ApproverId is { } a ? names.GetValueOrDefault(a, a.ToString("N")) : "", r.ResolvedBy is { } b ? names.GetValueOrDefault(b, b.ToString("N")) : "")).ToArray();
         IReadOnlyList<string> fams = [];
         try { fams = await tx.StockFamiliesAsync(ct); } catch (NotSupportedException) { /* module absent */ }
         var open = items.Count(x => x.Item.Status == "Open");
@@ -302,7 +279,7 @@ public sealed partial class Commerce
     public Task<StockRegularization> ResolveStockRegularizationAsync(Scope scope, Guid commandId, ResolveStockRegularization request, CancellationToken ct = default)
         => ExecuteAsync(scope, Permission.Stock, commandId, "stock.regularization.resolved", request, async tx =>
         {
-            var row = (await tx.StockRegularizationAsync(request.RegularizationId, forUpdate: true, ct))
+            var row = (await tx.StockRegularizationAsync(request.RegularizationId, true, ct))
                 ?? throw new RuleException("STOCK_REGULARIZATION_NOT_FOUND", "Régularisation introuvable.", 404);
             // The version is checked before the status, so a stale request gets a conflict even if
             // the row has already been closed.
@@ -315,7 +292,7 @@ public sealed partial class Commerce
                 throw new RuleException("STOCK_REGULARIZATION_CLOSED", "Une régularisation de jour antérieur ne se résout pas : ajustement de stock. / تسوية يوم سابق لا تُحل: استخدم تعديل المخزون.", 409);
             var crave = request.Lines.Select(l => l.QuantityMilli).ToArray();
             var now = cok.GetUtcNow();
-            var product = await tx.ProductAsync(row.ProductId, forUpdate: true, ct);
+            var product = await tx.ProductAsync(row.ProductId, true, ct);
             // A product that no longer exists resolves with no stock document and no lines.
             var (stock, _) = product is null ? (null, 0L) : await StockConsumeAsync(tx, product, row.MissingMilli, request.Lines, request.ForceAbove, $"Régularisation {row.Number}", request.At.ToString("O"), crave);
             if (stock is not null) await CheckAllowedAgainstSaleAsync(tx, scope, stock, ct);
@@ -342,11 +319,11 @@ public sealed partial class Commerce
         var open = (await tx.StockRegularizationsAsync(ct)).Where(x => x.SaleId == saleId && x.Status == "Open").OrderBy(x => x.ProductId).ToArray();
         foreach (var row in open)
         {
-            var current = await tx.StockRegularizationAsync(row.Id, forUpdate: true, ct);
+            var current = await tx.StockRegularizationAsync(row.Id, true, ct);
             // The row is reread under lock and skipped if another transaction closed it after the
             // list was read.
             if (current is null || current.Status != "Open") continue;
-            var product = await tx.ProductAsync(row.ProductId, forUpdate: true, ct);
+            var product = await tx.ProductAsync(row.ProductId, true, ct);
             Guid? reversal = null;
             if (product is not null)
             {

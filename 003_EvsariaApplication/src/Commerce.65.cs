@@ -51,7 +51,7 @@ public sealed partial class Commerce
             await tx.AddCashSessionAsync(session, ct);
             // A new session has no moves yet, so its summary is just the opening float.
             return (new CashSessionView(session, CashSessionRules.Summarize(session.OpeningFloatMinor, []), []), session.Id);
-        });
+        }, ct);
 
 
 
@@ -73,12 +73,12 @@ public sealed partial class Commerce
         {
             RequireSuperette(await tx.SuperetteReadyAsync(ct));
             await tx.LockAsync("promotion:" + request.Id, ct);
-            _ = await tx.PromotionAsync(request.Id, required: true, ct)
+            _ = await tx.PromotionAsync(request.Id, true, ct)
                 ?? throw new RuleException("NOT_FOUND", "Promotion introuvable. / العرض الترويجي غير موجود.", 404);
             await tx.DeletePromotionAsync(request.Id, request.ExpectedVersion, ct);
             // The version returned is 0 because the promotion no longer exists.
             return (new EntityResult(request.Id, 0), request.Id);
-        });
+        }, ct);
 
     public Task<Promotion> SavePromotionAsync(
         Scope scope, Guid commandId, SavePromotion request, CancellationToken ct = default)
@@ -136,7 +136,7 @@ public sealed partial class Commerce
             // fails instead of being overwritten.
             await tx.UpdateSupplierInvoiceAsync(invoice with { Status = status, Version = invoice.Version + 1 }, invoice.Version, ct);
             return (credit, credit.Id);
-        });
+        }, ct);
 
     /// <summary>Le solde courant d’un fournisseur — ce qu’il reste réellement à lui payer, avoirs déduits.</summary>
     public async Task<SupplierBalance> SupplierBalanceAsync(
@@ -146,7 +146,7 @@ public sealed partial class Commerce
         // The balance combines invoices, payments and credits, so what remains to pay already has
         // credits deducted.
         await using var tx = await coj.BeginAsync(scope, ct);
-        _ = await tx.SupplierAsync(supplierId, required: false, ct)
+        _ = await tx.SupplierAsync(supplierId, false, ct)
             ?? throw new RuleException("SUPPLIER_NOT_FOUND", "Fournisseur introuvable. / المورد غير موجود.", 404);
         return SupplierCreditRules.Balance(supplierId, await tx.SupplierInvoicesAsync(supplierId, ct),
             await tx.SupplierPaymentsAsync(supplierId, ct), await tx.SupplierCreditsAsync(supplierId, ct));
@@ -207,7 +207,7 @@ public sealed partial class Commerce
             // for the same supplier, and replaying the entry finds the same two records.
             var invId = StableId("solde-initial|" + supplier.Id);
             var orderId = StableId("solde-initial-commande|" + supplier.Id);
-            var inv = await tx.SupplierInvoiceAsync(invId, required: true, ct);
+            var inv = await tx.SupplierInvoiceAsync(invId, true, ct);
             // A missing invoice counts as version 0, so a first entry must send 0. Any other value
             // is treated as a concurrent change.
             if ((inv?.Version ?? 0) != request.ExpectedInvoiceVersion)
@@ -225,7 +225,7 @@ public sealed partial class Commerce
             var amount = request.AmountMinor;
             // The flat-rate opening product is created on first use so the order and invoice lines
             // have an article to refer to.
-            if (await tx.ProductAsync(OpeningProductId, required: false, ct) is null)
+            if (await tx.ProductAsync(OpeningProductId, false, ct) is null)
                 await tx.AddProductAsync(SupplierOpeningProduct(), ct);
 
             var number = OpeningBalanceRules.Number(supplier.Code);
@@ -267,7 +267,7 @@ public sealed partial class Commerce
             {
                 var ret = await SupplierReturnCoreAsync(tx, request, ct);
                 return (ret, ret.Id);
-            });
+            }, ct);
 
     async Task<SupplierReturn> SupplierReturnCoreAsync(IUnitOfWork tx, PostSupplierReturn request, CancellationToken ct)
     {

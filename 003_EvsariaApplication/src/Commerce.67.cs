@@ -13,7 +13,7 @@ public sealed partial class Commerce
             var c = PtRules.Colorant(R<PtColorant>(e));
             // A colorant code must be unique among all stored colorants. The item being saved is
             // left out of the check by its id, so re-saving it is not a duplicate.
-            if ((await DocsAsync<TdItem>(tx, "pt.colorant", ct)).Any(x => x.Id != id
+            if ((await DocsAsync<TdItem>(tx, "pt.colorant", default)).Any(x => x.Id != id
                 && R<PtColorant>(x.Data).Code == c.Code))
                 throw new RuleException("DUPLICATE", "Code déjà en machine. / الرمز موجود مسبقا في الآلة.", 409);
             return J(c);
@@ -22,7 +22,7 @@ public sealed partial class Commerce
             // Deletion is refused while any tint recipe still uses this code. The refusal message
             // points to archiving instead.
             var code = R<PtColorant>(item.Data).Code;
-            if ((await DocsAsync<TdItem>(tx, "pt.tint", ct))
+            if ((await DocsAsync<TdItem>(tx, "pt.tint", default))
                 .Any(t => R<PtTint>(t.Data).Recipe.Any(r => r.Code == code)))
                 throw new RuleException("COLORANT_USED", "Colorant utilisé dans des teintes : archivez-le (retirer de la machine). / الملون مستعمل في ألوان محضرة: أرشفه (أخرجه من الآلة).", 409);
         }),
@@ -34,7 +34,7 @@ public sealed partial class Commerce
         ["pt.product"] = new TdKind(Permission.partenaire_commander, async (e, tx, d, id) =>
         { // PI-M25 : le lien vers l'article du stock fiche_produit (PT_REFERENCE)
             var p = PtRules.Product(R<PtProduct>(e));
-            var ex = await DocAsync<TdItem>(tx, "pt.product", id, false, ct);
+            var ex = await DocAsync<TdItem>(tx, "pt.product", id, false, default);
             if (ex != null)
             {
                 var b = R<PtProduct>(ex.Data).ProductId;
@@ -58,11 +58,11 @@ public sealed partial class Commerce
             {
                 // Takes the numbering lock before reading the existing numbers, so two saves made
                 // at once cannot both get the same T-n.
-                await tx.LockAsync("number:pt.tint", ct);
+                await tx.LockAsync("number:pt.tint", default);
                 // The next number is the highest existing T-n plus one. Example: T-3 and T-7 give
                 // T-8. A number that does not parse counts as 0, and with no tints at all the
                 // first number is T-1.
-                var n = (await DocsAsync<TdItem>(tx, "pt.tint", ct))
+                var n = (await DocsAsync<TdItem>(tx, "pt.tint", default))
                     .Select(x => { var s = R<PtTint>(x.Data).Number; return int.TryParse(s[2..], out var v) ? v : 0; })
                     .DefaultIfEmpty(0).Max() + 1;
                 t = t with { Number = $"T-{n}" };
@@ -78,7 +78,7 @@ public sealed partial class Commerce
             // A quote can only be re-saved over an existing one, never created here. Its number,
             // total and text must stay as stored, with a null text counted the same as an empty
             // one.
-            if (await DocAsync<TdItem>(tx, "pt.quote", id, false, ct) is { } cur)
+            if (await DocAsync<TdItem>(tx, "pt.quote", id, false, default) is { } cur)
             {
                 var b = R<PtQuote>(cur.Data);
                 if (b.Number != q.Number || b.Total != q.Total || (b.Text ?? "") != (q.Text ?? ""))
@@ -150,7 +150,7 @@ public sealed partial class Commerce
             // A single-record kind always saves under SingleId and ignores the id it is sent.
             var id = kind.Single ? SingleId : request.Id;
             if (id == Guid.Empty) throw new RuleException("INVALID_ID", "Identifiant requis. / المعرف مطلوب.", 422);
-            var cur = await tx.TradeDocAsync(request.Kind, id, forUpdate: true, ct);
+            var cur = await tx.TradeDocAsync(request.Kind, id, true, ct);
             // Optimistic concurrency check: a new document has version 0, so the request must send
             // 0 when creating and the stored version when replacing.
             if ((cur?.Version ?? 0) != request.Version)

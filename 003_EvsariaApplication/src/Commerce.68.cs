@@ -140,18 +140,18 @@ public sealed partial class Commerce
 
     // ---------- Électricité installation & maintenance ----------
     private static async Task<List<(TdItem Row, T Val)>> ElAllAsync<T>(IUnitOfWork tx, string kind) =>
-        (await DocsAsync<TdItem>(tx, kind, ct)).Select(x => (x, R<T>(x.Data))).ToList();
+        (await DocsAsync<TdItem>(tx, kind, default)).Select(x => (x, R<T>(x.Data))).ToList();
 
     private static async Task<T?> ElCurAsync<T>(IUnitOfWork tx, string kind, Guid id) where T : class
     {
-        var row = await DocAsync<TdItem>(tx, kind, id, false, ct);
+        var row = await DocAsync<TdItem>(tx, kind, id, false, default);
         return row == null ? null : R<T>(row.Data);
     }
 
     /// <summary>Le prochain numéro d’une série, jamais sous floor.</summary>
     private static async Task<string> ElNumberAsync<T>(IUnitOfWork tx, string kind, string prefix, Func<T, string> number, int floor = 0)
     {
-        await tx.LockAsync("number:" + kind, ct);
+        await tx.LockAsync("number:" + kind, default);
         // Keeps only the digits and takes the last four. For example, "EL-25-0123" gives 0123.
         // With no digits it counts as 0.
         int n = (await ElAllAsync<T>(tx, kind)).Select(x =>

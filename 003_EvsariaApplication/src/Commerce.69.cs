@@ -121,7 +121,7 @@ public sealed partial class Commerce
                     throw new RuleException("TEAM_PLANNED", "Des livraisons à venir sont affectées à cette équipe. / توجد تسليمات قادمة مسندة لهذا الفريق.", 409);
                 // At least one team must remain. The count includes the team being deleted, so
                 // deleting is refused when only one exists.
-                if ((await DocsAsync<TdItem>(tx, "el.team", ct)).Count < 2)
+                if ((await DocsAsync<TdItem>(tx, "el.team", default)).Count < 2)
                     throw new RuleException("LAST_TEAM", "Il faut au moins une équipe. / يجب وجود فريق واحد على الأقل.", 409);
             }),
             // Une livraison effectuée est historisée et non supprimable.

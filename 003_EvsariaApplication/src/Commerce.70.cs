@@ -302,7 +302,7 @@ public sealed partial class Commerce
     {
         // The 40 most recent log entries, ordered by LogSortKey, cannot be deleted. Older entries
         // can.
-        var last = (await DocsAsync<TdItem>(tx, "etiq.log", ct)).OrderByDescending(LogSortKey).Take(40);
+        var last = (await DocsAsync<TdItem>(tx, "etiq.log", default)).OrderByDescending(LogSortKey).Take(40);
         if (last.Any(x => x.Id == item.Id))
         {
             throw new RuleException("LOG_RECENT", "Les 40 dernières impressions restent dans l'historique. / آخر 40 طباعة تبقى في السجل.", 409);
@@ -320,7 +320,7 @@ public sealed partial class Commerce
         // The cast cannot drop a fraction, because EtiqInt on the line above already refused
         // non-whole values.
         var next = (long)Jr.Num(v, "next", "Prochain SSCC", 1, 1000000000);
-        var settings = await DocAsync<TdItem>(tx, "etiq.settings", SingleId, false, ct);
+        var settings = await DocAsync<TdItem>(tx, "etiq.settings", SingleId, false, default);
         var prefix = settings is not null && Jr.Get(settings.Data, "v") is { } sv && Jr.Get(sv, "gs1") is { ValueKind: JsonValueKind.String } g ? g.GetString() ?? "" : "";
         // The serial part of an 18-digit SSCC has 16 minus the prefix length digits, so the
         // counter may reach 10^(16 - length). A 7-digit prefix allows up to 1000000000, and a
@@ -333,7 +333,7 @@ public sealed partial class Commerce
         // With no stored counter, or one that is not an integer, the previous value counts as 1. A
         // first write without the catalog permission must then lie between 1 and 150001.
         long was = 1;
-        var prev = await DocAsync<TdItem>(tx, "etiq.sscc", id, false, ct);
+        var prev = await DocAsync<TdItem>(tx, "etiq.sscc", id, false, default);
         if (prev is not null && Jr.Get(prev.Data, "v") is { } pv && Jr.Get(pv, "next") is { } pn && pn.TryGetInt64(out var stored))
         {
             was = stored;

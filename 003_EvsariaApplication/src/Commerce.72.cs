@@ -78,7 +78,7 @@ public sealed partial class Commerce
         Jr.Obj(e, "Document"); RsTicketCheck(e);
         // Imports and updates to an existing ticket keep their stored time; only a new live ticket
         // is restamped.
-        if (TdImport || await DocAsync<TdItem>(tx, "rs.tickets", id, false, ct) is not null) return e;
+        if (TdImport || await DocAsync<TdItem>(tx, "rs.tickets", id, false, default) is not null) return e;
 
         var o = JsonNode.Parse(e.GetRawText())!.AsObject(); // Ticket (timbr) / فاتورة
         // The server clock replaces the declared time on new tickets.
@@ -202,9 +202,9 @@ public sealed partial class Commerce
         string name = scope.Role == Role.Admin ? "Responsable" : "Vendeur";
         try
         {
-            if (await tx.UsersReadyAsync(ct))
+            if (await tx.UsersReadyAsync(default))
             {
-                var user = await tx.AppUserAsync(scope.UserId, ct);
+                var user = await tx.AppUserAsync(scope.UserId, default);
                 if (user is not null) name = string.IsNullOrWhiteSpace(user.DisplayName) ? user.Username : user.DisplayName;
             }
         }
@@ -220,7 +220,7 @@ public sealed partial class Commerce
         var ctx = Cx;
         // The per-collection lock is taken before reading the maximum so two concurrent writes
         // cannot hand out the same code.
-        await tx.LockAsync("tdkey:" + kind, ct);
+        await tx.LockAsync("tdkey:" + kind, default);
         // The database maximum is read only on the first call per collection in this context;
         // later calls continue from the cached value, so several inserts in one write get
         // consecutive codes without rereading.

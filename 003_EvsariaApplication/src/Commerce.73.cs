@@ -31,7 +31,7 @@ public sealed partial class Commerce
 
         var node = JsonNode.Parse(e.GetRawText())!.AsObject();
 
-        var old = await DocAsync<TdItem>(tx, "sp.goldBuys", id, false, ct);
+        var old = await DocAsync<TdItem>(tx, "sp.goldBuys", id, false, default);
         if (old == null)
         {
             if (TdImport)
@@ -148,7 +148,7 @@ public sealed partial class Commerce
         bool prep = st is "prete" or "incomplete" or "retiree";
 
         var node = JsonNode.Parse(e.GetRawText())!.AsObject();
-        var cur = await DocAsync<TdItem>(tx, "sp.schoolOrders", id, false, ct);
+        var cur = await DocAsync<TdItem>(tx, "sp.schoolOrders", id, false, default);
         if (cur == null)
         {
             if (!TdImport && st != "recue")

@@ -30,7 +30,7 @@ public sealed partial class Commerce
             if (used.Count > 0 || c.Total != pkg.N || c.Price != pkg.Price) throw new RuleException("INVALID_REQUEST", "Carnet neuf : séances et prix de la formule. / دفتر جديد: الجلسات وسعر الباقة.", 422);
             if (c.Paid < c.Price * 0.5m) throw new RuleException("DEPOSIT_TOO_LOW", "Acompte minimum : 50 % du prix. / التسبيق الأدنى: 50 % من السعر.", 422);
             // The lock keeps two new booklets from reading the same highest number and sharing it.
-            await tx.LockAsync("number:sv.carnet", ct);
+            await tx.LockAsync("number:sv.carnet", default);
             // The number is parsed after its four-character prefix; a suffix that is not a number
             // counts as 0.
             var maxNum = (await ElAllAsync<SvCarnet>(tx, "sv.carnet")).Select(x => { return int.TryParse(x.Item2.Number[4..], out var n) ? n : 0; }).DefaultIfEmpty(HaLinksMax).Max();
@@ -70,9 +70,9 @@ public sealed partial class Commerce
             if (d != 0 && (d != pkg.N || c.Price - cur.Price != pkg.Price)) throw new RuleException("INVALID_RECHARGE", "Recharge : séances et prix de la formule. / إعادة الشحن: الجلسات وسعر الباقة.", 422);
             if (d == 0 && c.Price != cur.Price && cur.Used.Count > 0) throw new RuleException("PACKAGE_LOCKED", "Prix verrouillé : séances déjà consommées. / السعر مقفل: جلسات مستهلكة مسبقا.", 409);
             // Only the cash increase of this edit goes into the till, in hundredths.
-            if (c.Paid > cur.Paid && c.Mode == "esp") await CashMoveAsync(tx, scope, "Deposit", (long)Math.Round((c.Paid - cur.Paid) * 100m), "Carnet " + c.Number, ct);
+            if (c.Paid > cur.Paid && c.Mode == "esp") await CashMoveAsync(tx, scope, "Deposit", (long)Math.Round((c.Paid - cur.Paid) * 100m), "Carnet " + c.Number, default);
         }
-        if (cur is null && c.Mode == "esp" && c.Paid > 0m) await CashMoveAsync(tx, scope, "Deposit", (long)Math.Round(c.Paid * 100m), "Carnet " + c.Number, ct);
+        if (cur is null && c.Mode == "esp" && c.Paid > 0m) await CashMoveAsync(tx, scope, "Deposit", (long)Math.Round(c.Paid * 100m), "Carnet " + c.Number, default);
         // Only the last 60 log entries are kept, each trimmed to 160 characters; a blank note
         // becomes null.
         return J(c with { Note = string.IsNullOrWhiteSpace(c.Note) ? null : Rules.Text(c.Note, "Note", 120), Log = [.. (c.Log ?? []).TakeLast(60).Select(l => { return l with { T = Rules.Text(l.T, "Historique", 160) }; })] });

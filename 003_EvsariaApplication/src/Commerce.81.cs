@@ -175,7 +175,7 @@ public sealed partial class Commerce
             if (requireDate && expiry is null)
                 throw new RuleException("OPENING_LOT_DATE", "Indiquez la date limite de chaque lot. / أدخل تاريخ انتهاء كل حصة.", 422);
             var at = cok.GetUtcNow();
-            var lot = new Lot(row.Id, target.ProductId, number, expiry, row.QuantityMilli, row.QuantityMilli, null, at, scope.UserId, 1, [new HrEvent("Assign", scope.UserId, at)]);
+            var lot = new Lot(row.Id, target.ProductId, number, expiry, row.QuantityMilli, row.QuantityMilli, null, at, scope.UserId, 1, [new HrEvent("Assign", scope.UserId, at, null)]);
             await tx.SaveLotAsync(lot, ct);
             await tx.AddLotMovementAsync(new LotMovement(Guid.NewGuid(), lot.Id, target.ProductId, lot.Id, "Assign", row.QuantityMilli, at), ct);
             assigned[key] += row.QuantityMilli;
@@ -241,7 +241,7 @@ public sealed partial class Commerce
             throw ReturnIdentityError("RETURN_INTEGRITY", "Origine du retour incohérente.", "مصدر الإرجاع غير متناسق.");
         // A return with no sale is an uninvoiced physical return and blocks invoicing of the
         // delivery.
-        return active.Any(r => !r.SaleId.HasValue);
+        return active.Any(r => r.Identification?.SaleId is null);
     }
 
     private static async Task RequireNoUninvoicedReturnAsync(IUnitOfWork tx, CustomerDelivery d, CancellationToken ct)
@@ -296,10 +296,10 @@ public sealed partial class Commerce
             // The previous sheet is read only when updating (ExpectedVersion above 0);
             // ApplyUnifiedLinks gets null for a new product.
             var currentSheet = sheet.ExpectedVersion <= 0 ? null
-                : await Tx.ProductAsync(sheet.Id, cancellationToken: ct);
+                : await Tx.ProductAsync(sheet.Id, false, ct);
             var saved = await SaveCatalogueGrosAsync(product, options, scope, Tx, ct);
             savedIds.Add(saved);
-            var savedProduct = await Tx.ProductAsync(saved.Id, cancellationToken: ct)
+            var savedProduct = await Tx.ProductAsync(saved.Id, false, ct)
                 ?? throw new InvalidOperationException();
             await ApplyUnifiedLinks(Tx, scope, request, options, currentSheet, savedProduct, ct);
         }
@@ -416,7 +416,7 @@ public sealed partial class Commerce
                 var saved = await SaveCatalogueGrosAsync(new SaveCatalogueProduct(member,
                     wholesale, cell.InfoVersion, null), options, scope, Tx, ct);
                 savedIds.Add(saved);
-                var savedProduct = await Tx.ProductAsync(variantId, cancellationToken: ct)
+                var savedProduct = await Tx.ProductAsync(variantId, false, ct)
                     ?? throw new InvalidOperationException();
                 await ApplyUnifiedLinks(Tx, scope, request, options, currentVariant, savedProduct, ct);
                 variants.Add(new ModelVariant(values, variantId));

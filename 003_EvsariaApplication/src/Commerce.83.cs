@@ -87,15 +87,9 @@ public sealed partial class Commerce
                     scope.Demand(Permission.ManageUsers);
                 }
                 var u = request!;
-                // A scope without a tenant falls back to "local".
-                var cmd = new NewUser(u.Id, u.Username, u.DisplayName, Rules.Text(u.Role, "Rôle", 60), u.Password, scope.Tenant ?? "local", u.Permissions);
-                UserRules.New(cmd);
-                // Null permissions take the defaults, while an empty list is passed through to
-                // UserRules.Permissions.
-                var picked = u.Permissions == null ? UserRules.DefaultPermissions : UserRules.Permissions(u.Permissions);
-                var user = new AppUser(cmd.Id, cmd.Username, cmd.DisplayName, cmd.Role, cmd.Tenant, true, cok.GetUtcNow(), Version: 1, Permissions: picked);
-                await tx.AddAppUserAsync(user, ct);
-                await tx.SetAppUserSecretAsync(user.Id, PasswordHasher.Hash(cmd.Password), ct);
+                // UserRules.Create checks the name, password and role and normalises the permissions.
+                var user = UserRules.Create(u, cok.GetUtcNow());
+                await tx.AddAppUserAsync(user, PasswordHasher.Hash(u.Password), ct);
                 return (user, user.Id);
             }, ct);
     }

@@ -21,7 +21,7 @@ public sealed partial class Commerce
                 throw ReconciliationSelection();
             var reason = Rules.Text(request.Reason, "Motif", 240);
             await tx.LockAsync("warehouses", ct);
-            var s = await ReconciliationStateAsync(tx, request.ProductId, writable: true, ct);
+            var s = await ReconciliationStateAsync(tx, request.ProductId, true, ct);
             // The snapshot is compared only after the warehouses lock is taken, so nothing can
             // change between this check and the writes below.
             if (s.Snapshot != request.ExpectedSnapshot)
@@ -143,7 +143,7 @@ public sealed partial class Commerce
         if (offset is < 0 or > 1000000 || limit is < 1 or > 50)
             throw new RuleException("INVALID_REQUEST", "Pagination invalide. / ترقيم الصفحات غير صالح.", 422);
         await using var tx = await coj.BeginReadAsync(scope, ct);
-        if (await tx.ProductAsync(productId, active: false, ct) is null)
+        if (await tx.ProductAsync(productId, false, ct) is null)
             throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
         if (!await tx.WarehouseReconciliationReadyAsync(ct))
             throw IdentityDistribution();

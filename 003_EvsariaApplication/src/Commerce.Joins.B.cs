@@ -138,4 +138,72 @@ public sealed partial class Commerce
     public Task<IdentifiedWarehouseCountResult> CountIdentifiedWarehouseAsync(Scope scope, Guid commandId, CountIdentifiedWarehouse request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.AdjustStock, commandId, "warehouse.identified.counted", request,
             tx => CountIdentifiedWarehouseAtomicAsync(tx, scope, commandId, request, ct), ct);
+
+    // A supplier's answer to a price request, as Core's RecordQuote carries it (typed in, or a
+    // decline): SupplierQuoteRules checks the lines. Commerce.54's PDF-reading copy is in Unbuilt.
+    public Task<PurchaseRequest> RecordQuoteAsync(Scope scope, Guid commandId, RecordQuote request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.HrManage, commandId, "purchase-request.quote-recorded", request, async tx =>
+        {
+            var r = await RequestForUpdateAsync(tx, request.RequestId, request.ExpectedVersion, ct);
+            SupplierQuoteRules.Open(r);
+            var quotes = (r.Quotes ?? []).ToList();
+            var i = quotes.FindIndex(q => q.SupplierId == request.SupplierId);
+            if (i < 0) throw new RuleException("NOT_CONSULTED", "Le fournisseur n’est pas consulté pour cette demande. / المورد غير مستشار لهذا الطلب.", 404);
+            if (quotes[i].Status is SupplierQuoteRules.Received or SupplierQuoteRules.Declined)
+                throw new RuleException("QUOTE_ALREADY_RECORDED", "Cette réponse est déjà enregistrée. / تم تسجيل هذا الرد مسبقا.", 409);
+            quotes[i] = quotes[i] with
+            {
+                Status = request.Declined ? SupplierQuoteRules.Declined : SupplierQuoteRules.Received, AnsweredAt = cok.GetUtcNow(),
+                Reference = string.IsNullOrWhiteSpace(request.Reference) ? null : Rules.Text(request.Reference, "Référence", 80),
+                ValidUntil = request.ValidUntil, DelayDays = request.DelayDays,
+                Note = string.IsNullOrWhiteSpace(request.Note) ? null : Rules.Text(request.Note, "Note", 500),
+                Lines = request.Declined ? null : SupplierQuoteRules.Lines(r, request.Lines)
+            };
+            var next = Log(r with { Quotes = quotes }, request.Declined ? "QuoteDeclined" : "QuoteReceived", scope.UserId, quotes[i].SupplierName);
+            await tx.SavePurchaseRequestAsync(next, ct);
+            return (next, next.Id);
+        }, ct);
+
+    // The serial change of route /change-serial runs Commerce.103's Core-shaped change in one
+    // command; Commerce.59's movement-based body is in Unbuilt/Commerce.59.dup.cs.
+    public Task<SerialNumber> ChangeSerialAsync(Scope scope, Guid commandId, ChangeSerial request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.Sell, commandId, "serial.changed", request, async tx =>
+        {
+            var (serial, _) = await ChangeSerialAsync(tx, scope, request, ct);
+            return (serial, serial.Id);
+        }, ct);
+
+    // Route /stock/issues/reverse: the "Adjustment" cancellation (Commerce.ServerCalls) reverses an
+    // identified issue; Commerce.60's valued copy is in Unbuilt/Commerce.60.dup.cs.
+    public Task<PurchaseStockCancellation> ReverseStockIssueAsync(Scope scope, Guid commandId, ReverseStockIssue request, string? who = null, CancellationToken ct = default) =>
+        CancelPurchaseStockAsync(scope, commandId, request is null ? null! : new CancelPurchaseStockDocument("Adjustment", request.Id, request.Reason ?? ""), who, ct);
+
+    // What an identified issue took, read back for its reversal (Commerce.60/.61 name; Commerce.193 holds it).
+    private static Task<StockIssueRestorePlan> StockIssueRestorePlanAsync(IUnitOfWork tx, StockDocument doc, bool locked, CancellationToken ct) =>
+        ReadStockIssueRestorePlanAsync(tx, doc, locked, ct);
+
+    // Trade-document batch writer under the name Commerce.58/.74 call it (Commerce.195 TdApply).
+    private Task<List<TdChange>> TdApplyAsync(IUnitOfWork tx, Scope scope, IReadOnlyList<TdOp> ops, CancellationToken ct) =>
+        TdApply(tx, ops, ct, scope);
+
+    // Route of Program.4 IssueStockApproval: the pin approval of Commerce.173 (StockApprovalAsync);
+    // Commerce.63's line-based copy is in Unbuilt/Commerce.63.dup.cs.
+    public async Task<StockApprovalToken> IssueStockApprovalAsync(Scope scope, StockApprovalRequest request, CancellationToken ct = default) =>
+        (await StockApprovalAsync(scope, request, ct))!;
 }
+
+// SaveUnifiedArticle.ChangedFields: an existing variant takes a sheet field only when its name was changed.
+internal static class ChangedFieldsExtensions
+{
+    public static bool Is(this IReadOnlyList<string>? fields, string name) => fields?.Contains(name) == true;
+}
+
+// A trade document's optional property (Commerce.38/.58: doc.Data.Get("v")).
+internal static class JsonElementGet
+{
+    public static JsonElement? Get(this JsonElement e, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) ? v : null;
+}
+
+// A new table on the restaurant plan (Commerce.58 AddRestaurantTableAsync): its number and seats.
+public sealed record AddRestaurantTable(string Label, int Seats);

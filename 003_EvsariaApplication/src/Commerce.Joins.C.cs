@@ -68,6 +68,36 @@ public sealed partial class Commerce
         o["at"] = Cx.NowIso;
         return o;
     }
+
+    // The scope that authorises a basket's discounts (Commerce.14, .175): the caller's own, or, when the caller
+    // may not discount and gives a manager's cash code, the caller with the discount right that manager lends.
+    private async Task<Scope> DiscountScopeAsync(IUnitOfWork tx, Scope scope, string? pin, IReadOnlyList<BasketLine> lines,
+        int basketBps, long basketMinor, CancellationToken ct, string? reason = null)
+    {
+        if (scope.Can(Permission.ApplyDiscount) || string.IsNullOrEmpty(pin)) return scope;
+        if (!await tx.StockOverrideReadyAsync(ct))
+            throw new RuleException("MODULE_NOT_INSTALLED", "Codes de caisse non installés sur cette base. / رموز الصندوق غير مثبتة في هذه القاعدة.", 409);
+        await VerifyPinAsync(tx, scope, pin, (t, u, c) => IsManagerAsync(t, u, c), "APPROVAL_PIN_INVALID", ct);
+        return scope with { Grants = [.. scope.Grants ?? [], Permission.ApplyDiscount] };
+    }
+
+    // Checkout's frozen prices (Commerce.175): a recorded price and tax rate replace the product's, under the
+    // recorded pricing mode (exempt drops the rate); products without a record keep theirs.
+    private static Product OverlayFrozen(Product product, IReadOnlyDictionary<Guid, (long Price, int Tax)> frozen, string? mode) =>
+        new PosPricing(mode ?? "ht").ForSale(frozen.TryGetValue(product.Id, out var f) ? product with { PriceMinor = f.Price, TaxBps = f.Tax } : product);
+
+    private static Product OverlayFrozen(Product product, IReadOnlyList<SaleLine> lines, string? mode) =>
+        OverlayFrozen(product, lines.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => (g.First().PriceMinor, g.First().TaxBps)), mode);
+
+    // A quote recorded with its rates: the product keeps the quote line's tax rate (its first line's).
+    private static Product FreezeTax(Product product, IReadOnlyList<SaleLine> lines) =>
+        lines.FirstOrDefault(l => l.ProductId == product.Id) is { } line ? product with { TaxBps = line.TaxBps } : product;
+
+    // The legacy yearly sale number (Commerce.175): V-year-counter, like RGL-year-counter.
+    private static class ReceiptNumber
+    {
+        public static string Format(DateTimeOffset at, long n) => $"V-{CashDayRules.Day(at).Year}-{n:D6}";
+    }
 }
 
 /// <summary>The caller and the period of the unified purchase history (Commerce.181); To null means

@@ -39,4 +39,17 @@ public sealed partial class Commerce
     }
 
     private static string PartnerOpeningMessage(long minor) => $" Solde initial : {Money(minor)}. / الرصيد الافتتاحي: {Money(minor)}.";
+
+    // Commerce.Pc's reads: `ReadAsync(work)` runs the work in a read unit of the caller's scope.
+    private async Task ReadAsync(Scope scope, Func<IUnitOfWork, Task> work, CancellationToken ct)
+    {
+        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await work(tx);
+    }
+
+    private async Task<T> ReadAsync<T>(Scope scope, Func<IUnitOfWork, Task<T>> work, CancellationToken ct)
+    {
+        await using var tx = await coj.BeginReadAsync(scope, ct);
+        return await work(tx);
+    }
 }

@@ -39,4 +39,10 @@ public sealed partial class Commerce
 {
     /// <summary>The sup_flags kind under which drawer openings are kept (Commerce.23.cs).</summary>
     private const string DrawerKind = "drawer";
+
+    // Auto-parts price import (Commerce.7): the brand of a supplier reference, the reference without
+    // its brand prefix and the family of a part name are Commerce.89's Credit, stripRef and pieceCat.
+    private static string Brand(string reference, Supplier sup) { var c = new amn { sup = sup }; return Credit(reference, ref c); }
+    private static string Con(string reference) => stripRef(reference);
+    private static string Fam(string name) => pieceCat(name);
 }

@@ -185,13 +185,13 @@ public sealed partial class Commerce
         }
     }
 
-    private static async Task<List<T>> DocsAsync<T>(IUnitOfWork tx, string kind, CancellationToken ct)
+    private static async Task<List<T>> DocsAsync<T>(IUnitOfWork tx, string kind, CancellationToken ct = default)
     {
         var docs = await tx.TradeDocsAsync(kind, ct);
         return docs.Select(x => JsonSerializer.Deserialize<T>(x.Item3, Wire.Json)!).ToList();
     }
 
-    private static async Task<T?> DocAsync<T>(IUnitOfWork tx, string kind, Guid id, bool locked, CancellationToken ct)
+    private static async Task<T?> DocAsync<T>(IUnitOfWork tx, string kind, Guid id, bool locked = false, CancellationToken ct = default)
         where T : class
     {
         var doc = await tx.TradeDocAsync(kind, id, locked, ct);
@@ -218,7 +218,7 @@ public sealed partial class Commerce
     /// not ready, or when the user has no open cash session. Callers must treat a cash move as
     /// optional.
     /// </summary>
-    private async Task<bool> CashMoveAsync(IUnitOfWork tx, Scope scope, string kind, long amount, string reason, CancellationToken ct)
+    private async Task<bool> CashMoveAsync(IUnitOfWork tx, Scope scope, string kind, long amount, string reason, CancellationToken ct = default)
     {
         if (amount <= 0 || !await tx.SuperetteReadyAsync(ct))
         {
@@ -249,8 +249,8 @@ public sealed partial class Commerce
     /// </summary>
     public async Task<PcData> PcDataAsync(Scope scope, CancellationToken ct = default)
     {
-        await RequirePermissionAsync(scope, Permission.PcLookup, CommercePortfolio, ct);
-        await ReadAsync(async tx =>
+        scope.Demand(Permission.PcLookup);
+        await ReadAsync(scope, async tx =>
         {
             if (!await tx.TradeDocsReadyAsync(ct))
             {
@@ -258,7 +258,7 @@ public sealed partial class Commerce
                     "Back-office métier non installé : lancer le serveur une fois avec --init-superette après sauvegarde. / إدارة النشاط غير مثبتة: شغّل الخادم مرة واحدة مع --init-superette بعد النسخ الاحتياطي.", 409);
             }
         }, ct);
-        return await ReadAsync(async tx =>
+        return await ReadAsync(scope, async tx =>
         {
             var vehicles = await tx.TradeDocsAsync(PcVeh, ct);
             var equivs = await tx.TradeDocsAsync(PcEq, ct);
@@ -367,25 +367,6 @@ public sealed partial class Commerce
         }, ct);
 
     public Task<PcArticleExtra> SavePcArticleAsync(Scope scope, Guid commandId, SavePcArticle request, CancellationToken ct = default)
-        => ExecuteAsync(scope, Permission.Parameters, commandId, "pc.article.saved", request, async tx =>
-        {
-            await RequireTradeDocsAsync(tx, ct);
-            var value = PcRules.Extra(request);
-            await tx.LockAsync(PcArt, ct);
-            // This guard runs after the collection lock and before the read. Its order against
-            // other locks is what OrderDeadlocks enforces.
-            await OrderDeadlocks.GuardPcFamChangeAsync(tx, value.CasPru, ct);
-            var all = await DocsAsync<PcArticleExtra>(tx, PcArt, ct);
-            // Extras are matched by ArtId and not by document Id, which allows one extra per
-            // article, but the save still uses value.Id.
-            var current = all.FirstOrDefault(x => x.ArtId == value.ArtId);
-            if ((current?.Version ?? 0) != value.Version)
-            {
-                throw new RuleException("VERSION_CONFLICT",
-                    "Cet article a été modifié entre-temps. Rechargez la page. / عدلت هذه المادة في الأثناء. أعد تحميل الصفحة.", 409);
-            }
-            var next = value with { Version = value.Version + 1 };
-            await SaveDocAsync(tx, PcArt, value.Id, next.Version, next, value.Version, ct);
-            return (next, next.Id);
-        }, ct);
+        => ExecuteAsync(scope, Permission.Parameters, commandId, "pc.article.saved", request,
+            tx => SavePcArticleAsync(tx, scope, request, ct), ct);
 }

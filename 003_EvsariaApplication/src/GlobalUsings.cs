@@ -19,3 +19,4 @@ global using Store = Evsaria.Application.IStore;
 global using ICommerceTransaction = Evsaria.Application.IUnitOfWork;
 global using IStoreTransaction = Evsaria.Application.IUnitOfWork;
 global using Transaction = Evsaria.Application.IUnitOfWork;
+global using InvoiceTicketsRequest = Evsaria.Core.CreateTicketInvoice;

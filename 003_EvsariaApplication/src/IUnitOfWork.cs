@@ -209,7 +209,7 @@ public partial interface IUnitOfWork : IAsyncDisposable
     Task<IReadOnlyList<Lot>> LotsAsync(Guid? productId, CancellationToken ct);
     Task<bool> LotsReadyAsync(CancellationToken ct);
     Task<bool> LotTrackedAsync(Guid productId, CancellationToken ct);
-    Task<long> LoyaltyBalanceAsync(Guid customerId, bool locked, CancellationToken ct);
+    Task<long> LoyaltyBalanceAsync(Guid customerId, bool locked = false, CancellationToken ct = default);
     Task<IReadOnlyList<LoyaltyMove>> LoyaltyMovesAsync(Guid customerId, int limit, CancellationToken ct);
     Task<IReadOnlyList<LoyaltyMove>> LoyaltyMovesOfSaleAsync(Guid saleId, CancellationToken ct);
     Task<ModuleSettings> ModuleSettingsAsync(CancellationToken ct);
@@ -217,7 +217,7 @@ public partial interface IUnitOfWork : IAsyncDisposable
     Task<IReadOnlyList<Movement>> MovementsAsync(Guid sourceId, CancellationToken ct);
     Task<string?> NextConfiguredNumberAsync(string kind, int year, CancellationToken ct);
     Task<long> NextCustomerDocumentNumberAsync(string kind,int year,CancellationToken ct);
-    Task<long> NextDocCounterAsync(string key, int year, CancellationToken ct);
+    Task<long> NextDocCounterAsync(string key, int year = 0, CancellationToken ct = default);
     Task<long> NextNumberAsync(int year, CancellationToken ct);
     Task<long> NextProductionBatchNumberAsync(int year, CancellationToken ct);
     Task<long> NextQuoteNumberAsync(int year, CancellationToken ct);
@@ -225,7 +225,7 @@ public partial interface IUnitOfWork : IAsyncDisposable
     Task<long> NextWarehouseNumberAsync(string prefix, int year, CancellationToken ct);
     Task<long> NumberingNextAsync(string kind, int period, int year, CancellationToken ct);
     Task<bool> NumberingReadyAsync(CancellationToken ct);
-    Task<CashSession?> OpenCashSessionForAsync(Guid userId, bool locked, CancellationToken ct);
+    Task<CashSession?> OpenCashSessionForAsync(Guid userId, bool locked = false, CancellationToken ct = default);
     Task<OrderLogistics?> OrderLogisticsAsync(Guid orderId, bool locked, CancellationToken ct);
     Task<IReadOnlyList<OrderLogistics>> OrderLogisticsListAsync(DateOnly since, CancellationToken ct);
     Task<string?> PaymentReceiptAsync(Guid paymentId, CancellationToken ct);
@@ -238,7 +238,7 @@ public partial interface IUnitOfWork : IAsyncDisposable
     Task<IReadOnlyList<PosReturnReversal>> PosReturnReversalsAsync(Guid saleId, CancellationToken ct);
     Task<IReadOnlyList<PosReturn>> PosReturnsAsync(Guid saleId, CancellationToken ct);
     Task<IReadOnlyList<Sale>> PosSalesAsync(string? number, CancellationToken ct);
-    Task<string?> PosteCodeAsync(string poste, bool assign, CancellationToken ct);
+    Task<string?> PosteCodeAsync(string poste, bool assign = false, CancellationToken ct = default);
     Task PrepareContainerCorrectionAsync(Guid sourceId, IReadOnlyList<DeliveryQuantity> quantities, string returnKind, CancellationToken ct);
     Task PrepareContainerPreferencesAsync(Guid sourceId,string kind,IReadOnlyList<ContainerPreference> preferences,IReadOnlyList<DeliveryQuantity> physical,CancellationToken ct);
     Task<PriceChange?> PriceChangeAsync(Guid id, bool locked, CancellationToken ct);
@@ -267,7 +267,7 @@ public partial interface IUnitOfWork : IAsyncDisposable
     Task<IReadOnlyList<PurchaseReceipt>> PurchaseReceiptsAsync(Guid orderId, CancellationToken ct);
     Task<PurchaseRequest?> PurchaseRequestAsync(Guid id, CancellationToken ct);
     Task<IReadOnlyList<PurchaseRequest>> PurchaseRequestsAsync(CancellationToken ct);
-    Task<Quote?> QuoteAsync(Guid id, bool locked, CancellationToken ct);
+    Task<Quote?> QuoteAsync(Guid id, bool locked = false, CancellationToken ct = default);
     Task<IReadOnlyList<Quote>> QuotesAsync(CancellationToken ct);
     Task RaiseNumberingCounterAsync(string kind, int period, int year, long next, CancellationToken ct);
     Task<SerialNumber?> ReadSerialNumberAsync(Guid id, CancellationToken ct);

@@ -605,7 +605,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
    var customer=(await pos.CustomersAsync(s,ct)).FirstOrDefault(c=>c.Id==d.CustomerId);var auth=customer?.Details?.RecapAuthNumber;
    string? authF=auth is {Length:>0}?(o.Lang=="ar"?$"{auth} بتاريخ {customer!.Details!.RecapAuthDate:dd/MM/yyyy}":$"{auth} du {customer!.Details!.RecapAuthDate:dd/MM/yyyy}"):null;
    var packs=await pos.PackHintsAsync(s,d.Lines.Select(l=>l.ProductId),ct);
-   return StyledDocs.Render(StyledBuilders.Delivery(d,order,id,o,authF,packs:packs.Count>0?packs:null,regime:(await pos.FiscalAtAsync(s,d.DeliveredAt,ct)).Regime,cancelNote:noteF),o);
+   return StyledDocs.Render(StyledBuilders.Delivery(d,order,id,o,authF,packs:packs.Count>0?packs:null,regime:(await pos.FiscalAtAsync(s,d.DeliveredAt,ct)).Regime,cancelInfo:noteF),o);
   },noteF is null?null:("BON DE LIVRAISON ANNULÉ","وصل تسليم ملغى",noteF),ct);
  }
  public async Task<string> TransferHtmlAsync(Scope s,Guid transferId,string? paper,CancellationToken ct=default)

@@ -766,7 +766,7 @@ public static class StyledBuilders
     /// <summary>Bon de transfert entre dépôts (kind <c>bon-transfert</c>) : quantités, unités,
     /// colonne d’observation vide, signatures expéditeur / transporteur / réceptionnaire.</summary>
     public static DocModel Transfer(WarehouseDocument w, Warehouse? from, Warehouse? to, PrintIdentity id,
-        DocStyle o, IReadOnlyDictionary<Guid, long>? values, string? userName)
+        DocStyle o, IReadOnlyDictionary<Guid, long>? values, string? userName = null)
     {
         Lang = o.Lang;
         // Lines with no movement are dropped; the sign only gives direction, so quantities print

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Npgsql;
-using Evsaria.Application.Ports;
 using Evsaria.Core;
 
 namespace Evsaria.Postgres;

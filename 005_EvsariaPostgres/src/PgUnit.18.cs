@@ -245,7 +245,7 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit
         return (_loyalty = (bool)(await c.ExecuteScalarAsync(ct))!).Value;
     }
 
-    public async Task<long> LoyaltyBalanceAsync(Guid customerId, bool locked, CancellationToken ct)
+    public async Task<long> LoyaltyBalanceAsync(Guid customerId, bool locked = false, CancellationToken ct = default)
     {
         if (!await LoyaltyReadyAsync(ct)) return 0;
         // The transaction-scoped advisory lock serializes balance reads and writes for one
@@ -286,7 +286,7 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit
             ("json", JsonSerializer.Serialize(m, Wire.Json)));
     }
 
-    public async Task<CashSession?> OpenCashSessionForAsync(Guid userId, bool locked, CancellationToken ct)
+    public async Task<CashSession?> OpenCashSessionForAsync(Guid userId, bool locked = false, CancellationToken ct = default)
         => await SuperetteReadyAsync(ct)
             ? await One<CashSession>("SELECT payload::text FROM evsaria_l0.cash_sessions WHERE tenant_id=@t AND site_id=@s AND user_id=@u AND status='Open'" + (locked ? " FOR UPDATE" : ""), ct, ("u", userId))
             : null;

@@ -14,7 +14,7 @@ sealed partial class PgUnit
     /// from "01" to "99". Returns null for a blank name, for missing tables, or when all 99 codes
     /// are taken.
     /// </summary>
-    public async Task<string?> PosteCodeAsync(string poste, bool assign, CancellationToken ct)
+    public async Task<string?> PosteCodeAsync(string poste, bool assign = false, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(poste) || !await FiscalDocsReadyAsync(ct)) return null;
         await using var cmd = Cmd("SELECT code FROM evsaria_l0.poste_codes WHERE tenant_id=@t AND site_id=@s AND poste=@p",

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using Evsaria.Application;
 using Evsaria.Core;
-using static Evsaria.Postgres.PgJson;
-using static Evsaria.Postgres.PgQ;
 
 namespace Evsaria.Postgres;
 

@@ -1,8 +1,5 @@
 using System.Data.Common;
 using Evsaria.Core;
-using static Evsaria.Postgres.DateParser;
-using static Evsaria.Postgres.PgJson;
-using static Evsaria.Postgres.PgQ;
 
 namespace Evsaria.Postgres;
 

@@ -1,8 +1,6 @@
 using Evsaria.Application;
 using Evsaria.Core;
 using Npgsql;
-using static Evsaria.Postgres.PgJson;
-using static Evsaria.Postgres.PgQ;
 
 namespace Evsaria.Postgres;
 

@@ -140,7 +140,7 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit
         return await c.ExecuteScalarAsync(ct) is Guid u ? u : null;
     }
 
-    public async Task<long> NextDocCounterAsync(string key, int year, CancellationToken ct)
+    public async Task<long> NextDocCounterAsync(string key, int year = 0, CancellationToken ct = default)
     {
         // The first call for a key and year stores and returns 1; later calls add one atomically,
         // so concurrent callers never get the same number.

@@ -138,7 +138,7 @@ internal sealed partial class PgUnit
     => await Exec(@"INSERT INTO evsaria_l0.purchase_requests(tenant_id,site_id,id,created_at,payload) VALUES(@t,@s,@id,@at,CAST(@json AS jsonb))
         ON CONFLICT(tenant_id,site_id,id) DO UPDATE SET payload=excluded.payload", ct,
       ("id",value.Id),("at",value.CreatedAt.UtcDateTime),("json",JsonSerializer.Serialize(value,Wire.Json)));
-  public Task<Quote?> QuoteAsync(Guid id, bool locked, CancellationToken ct)
+  public Task<Quote?> QuoteAsync(Guid id, bool locked = false, CancellationToken ct = default)
     => One<Quote>("SELECT payload::text FROM evsaria_l0.quotes WHERE tenant_id=@t AND site_id=@s AND id=@id" + (locked ? " FOR UPDATE" : ""), ct, ("id", id));
   public Task<IReadOnlyList<Quote>> QuotesAsync(CancellationToken ct)
     => Many<Quote>("SELECT payload::text FROM evsaria_l0.quotes WHERE tenant_id=@t AND site_id=@s ORDER BY number,id", ct);

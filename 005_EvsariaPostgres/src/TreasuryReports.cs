@@ -1,6 +1,5 @@
 using System.Data.Common;
 using Evsaria.Core;
-using Evsaria.Core.Json;
 using Npgsql;
 
 namespace Evsaria.Postgres;

@@ -1,5 +1,3 @@
-using Evsaria.Application.Contracts;
-using Evsaria.Application.Ports;
 using Evsaria.Core;
 using Npgsql;
 
