@@ -227,7 +227,7 @@ public sealed partial class Commerce
                     p.Name + " n’est pas fourni par ce fournisseur. / " + p.Name + " لا يورده هذا المورد.", 422);
                 resolved.Add(new FreshReturnLine(p.Id, Rules.Quantity(l.QuantityMilli)));
             }
-            var s = await tx.SupplierAsync(request.SupplierId, ct);
+            var s = await tx.SupplierAsync(request.SupplierId, false, ct);
             if (s is null || !s.AcceptsReturns) throw new RuleException("NO_RETURNS",
                 (s?.Name ?? "Le fournisseur") + " ne reprend pas les invendus. / " + (s?.Name ?? "المورد") + " لا يسترجع المنتجات غير المباعة.", 409);
             await tx.LockAsync("fresh-returns", ct);

@@ -70,7 +70,7 @@ public sealed partial class Commerce
             var superette = await tx.SuperetteReadyAsync(ct);
             var settings = superette ? await tx.SuperetteSettingsAsync(ct) : null;
             // The open cash session is read without a lock, since this snapshot only reports it.
-            var session = superette ? await tx.OpenCashSessionForAsync(scope.UserId, forUpdate: false, ct) : null;
+            var session = superette ? await tx.OpenCashSessionForAsync(scope.UserId, false, ct) : null;
             var catalog = (await tx.BoCatalogAsync(ct)).ToDictionary(x => x.Id);
             var full = (await tx.BoGrosProductsAsync(ct)).ToDictionary(x => x.Item1.Id);
             var regFlags = await RegFlagsAsync(tx, ct);

@@ -18,7 +18,7 @@ public sealed partial class Commerce
         var target = await tx.TreasuryEntryAsync(request.Id, ct)
                      ?? throw new RuleException("NOT_FOUND", "Opération introuvable. / العملية غير موجودة.", 404);
         var reason = Rules.Text(request.Reason, "Motif d’annulation", 240);
-        var entries = target.GroupId is { } group ? await tx.TreasuryGroupAsync(group, ct) : [target];
+        var entries = target.GroupId is { } group ? await tx.TreasuryEntriesByTransferAsync(group, ct) : [target];
         // One non-active entry blocks the whole group, so a partial cancel is never repeated.
         if (entries.Any(x => x.Status != "Active"))
             throw new RuleException("ENTRY_TRANSITION", "Cette opération est déjà annulée. / هذه العملية ملغاة مسبقا.", 409);

@@ -83,12 +83,12 @@ public sealed partial class Commerce
             await RequireMentionsAsync(tx, customerId, ct);
             var lines = tickets.SelectMany(ticket => ticket.Lines).ToArray();
             // When every ticket carries its stored tax rates, those are merged: one entry per
-            // (rate, tax code), with a missing rate counted as 0, highest rate first, and the
+            // (rate, tax code), highest rate first, and the
             // first entry of each group kept. If any ticket lacks stored rates, the rates are
             // recomputed from all the lines instead.
-            var rates = tickets.All(ticket => ticket.TaxRates is not null)
-                ? tickets.SelectMany(ticket => ticket.TaxRates!)
-                    .GroupBy(rate => (rate.Rate ?? 0, rate.TaxCode))
+            var rates = tickets.All(ticket => ticket.Totals.Rates is not null)
+                ? tickets.SelectMany(ticket => ticket.Totals.Rates!)
+                    .GroupBy(rate => (rate.TaxBps, rate.Code))
                     .OrderByDescending(grouping => grouping.Key.Item1)
                     .Select(grouping => grouping.First()).ToArray()
                 : TaxSummary.Rates(lines);
@@ -127,12 +127,13 @@ public sealed partial class Commerce
             var iso = await NumberAsync(tx, "F", at, () => Task.FromResult(at.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)), ct);
             // Tickets are listed in sale time order. The amounts are sums over all the tickets.
             var invoice = new TicketInvoice(Guid.NewGuid(), iso, at, customer.Id, customer.Name,
-                tickets.OrderBy(ticket => ticket.At).Select(ticket => new TicketInvoiceTicket(ticket.Id, ticket.Number)).ToArray(),
+                tickets.OrderBy(ticket => ticket.PostedAt).Select(ticket => new TicketInvoiceTicket(ticket.Id, ticket.Number, ticket.PostedAt,
+                    ticket.Totals.NetMinor, ticket.Totals.TaxMinor, ticket.Totals.TotalMinor, ticket.StampDutyMinor)).ToArray(),
                 lines, rates,
-                tickets.Sum(ticket => ticket.NifDiscountMinor),
-                tickets.Sum(ticket => ticket.SecondMinor),
+                tickets.Sum(ticket => ticket.Totals.NetMinor),
+                tickets.Sum(ticket => ticket.Totals.TaxMinor),
+                tickets.Sum(ticket => ticket.Totals.TotalMinor),
                 tickets.Sum(ticket => ticket.StampDutyMinor),
-                tickets.Sum(ticket => ticket.Totals.DueMinor),
                 tickets[0].FiscalRegime, tickets[0].PricingMode,
                 scope.UserId, "Posted",
                 string.Join(" + ", newlyPaid),
@@ -146,9 +147,9 @@ public sealed partial class Commerce
             await ChainAsync(tx, "facture-tickets", invoice.Id, invoice.Number, invoice.At,
                 // Tickets invoiced at two different rates (frames + lenses): one rate per line,
                 // no single headline — same convention as a mixed-rate invoice.
-                total => invoice.Lines.Select(l => l.TaxRate).Distinct().Count() > 1
+                total => invoice.Lines.Select(l => l.TaxBps).Distinct().Count() > 1
                     ? total
-                    : $"{total} · TVA {invoice.Lines.Max(l => l.TaxRate)}%",
+                    : $"{total} · TVA {invoice.Lines.Max(l => l.TaxBps) / 100m:0.##}%",
                 customerId: invoice.CustomerId, ct: ct);
             return (invoice, invoice.Id);
         }, ct);

@@ -19,7 +19,7 @@ public sealed partial class Commerce
             var file = await ImpLoadAsync(tx, request.Id, locked: true, ct);
             // Verrou optimiste d'état : la version attendue est contrôlée par la règle de calcul.
             var expected = request.ExpectedVersion;
-            var vatable = (await ImpVatAsync(tx, file.Day, ct)).Vatable;
+            var vatable = !(await ImpVatAsync(tx, file.Day, ct)).NoVat;
             var now = clock.GetUtcNow();
             var actor = scope.UserId;
             var who = await WhoAsync(tx, scope, ct);

@@ -11,14 +11,11 @@ public sealed partial class Commerce
     public async Task<System.ValueTuple<PayrollRun, Guid>> StartPayrollAsync(Scope scope, StartPayroll request, CancellationToken ct)
     {
         // Permission is checked before the unit of work opens, so an unauthorised caller never
-        // starts a transaction or reaches the replay lookup.
-        Validation.Require(scope, Permission.PayrollWrite);
+        // starts a transaction.
+        scope.Demand(Permission.PayrollWrite);
         ArgumentNullException.ThrowIfNull(request);
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
-        // A retried request with the same id returns the result already committed under that key
-        // instead of drafting a second payroll; this check runs before the lock and the input
-        // checks.
-        if (await tx.ReplayAsync(scope.UserId, "start-payroll", request.Id.ToString(), ct) is { } hit) return hit;
+        return await InTransactionAsync(scope, async tx =>
+        {
         await RequirePayrollAsync(tx, ct);
         if (request == null || request.Id == Guid.Empty) throw new RuleException("INVALID_ID", "Identifiant requis. / المعرف مطلوب.", 422);
         if (request.Year is < 2020 or > 2100 || request.Month is < 1 or > 12) throw new RuleException("INVALID_PERIOD", "Mois invalide. / الشهر غير صالح.", 422);
@@ -38,7 +35,8 @@ public sealed partial class Commerce
         // Every run starts at version 1 in Draft, with one Start event in its history.
         var run = new PayrollRun(request.Id, 1, request.Year, request.Month, "Draft", rates, slips, at, scope.UserId, null, null, [new HrEvent("Start", scope.UserId, at, null)], null);
         await tx.SavePayrollRunAsync(run, ct);
-        return (run, await tx.CommitAsync(scope.UserId, "start-payroll", run.Id.ToString(), ct));
+        return (run, run.Id);
+        }, ct);
     }
 
     /// <summary>
@@ -47,10 +45,10 @@ public sealed partial class Commerce
     /// </summary>
     public async Task<System.ValueTuple<PayrollRun, Guid>> EditPayslipAsync(Scope scope, EditPayslip request, CancellationToken ct)
     {
-        Validation.Require(scope, Permission.PayrollWrite);
+        scope.Demand(Permission.PayrollWrite);
         ArgumentNullException.ThrowIfNull(request);
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
-        if (await tx.ReplayAsync(scope.UserId, "edit-payslip", request.RunId.ToString(), ct) is { } hit) return hit;
+        return await InTransactionAsync(scope, async tx =>
+        {
         await RequirePayrollAsync(tx, ct);
         // The run must still be a draft at the expected version; a concurrent change makes this
         // edit fail rather than overwrite it.
@@ -72,7 +70,8 @@ public sealed partial class Commerce
         slips[at] = edited;
         PayrollRun next = run with { Version = run.Version + 1, Payslips = [.. slips] };
         await tx.SavePayrollRunAsync(next, ct);
-        return (next, await tx.CommitAsync(scope.UserId, "edit-payslip", next.Id.ToString(), ct));
+        return (next, next.Id);
+        }, ct);
     }
 
     /// <summary>
@@ -82,10 +81,10 @@ public sealed partial class Commerce
     /// </summary>
     public async Task<System.ValueTuple<PayrollRun, Guid>> ClosePayrollAsync(Scope scope, ClosePayroll request, CancellationToken ct)
     {
-        Validation.Require(scope, Permission.PayrollWrite);
+        scope.Demand(Permission.PayrollWrite);
         ArgumentNullException.ThrowIfNull(request);
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
-        if (await tx.ReplayAsync(scope.UserId, "close-payroll", request.RunId.ToString(), ct) is { } hit) return hit;
+        return await InTransactionAsync(scope, async tx =>
+        {
         await RequirePayrollAsync(tx, ct);
         if (request == null || request.RunId == Guid.Empty) throw new RuleException("INVALID_ID", "Paie requise. / كشف الأجور مطلوب.", 422);
         await tx.LockAsync("payroll", ct);
@@ -126,6 +125,7 @@ public sealed partial class Commerce
         // carry their reason.
         next = next with { Version = current.Version + 1, History = [.. current.History ?? [], new HrEvent(request.Action, scope.UserId, at, reason)] };
         await tx.SavePayrollRunAsync(next, ct);
-        return (next, await tx.CommitAsync(scope.UserId, "close-payroll", next.Id.ToString(), ct));
+        return (next, next.Id);
+        }, ct);
     }
 }

@@ -15,7 +15,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
     private async Task<(ProductionPurchasesPrepared Result, Guid CommandId)> PrepareProductionPurchasesCoreAsync(
-        IStoreTransaction tx, Guid commandId, ProductionNeedsRequest request, PermissionScope scope, CancellationToken ct)
+        IStoreTransaction tx, Guid commandId, PrepareProductionPurchases request, PermissionScope scope, CancellationToken ct)
     {
         await RequireTradeDocsAsync(tx, ct);
         // The batch must hold 1 to 500 non-null lines with distinct, non-empty products and a

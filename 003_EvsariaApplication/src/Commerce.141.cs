@@ -57,7 +57,7 @@ public sealed partial class Commerce
                 "pièce", true, Math.Max(0, request.OpeningMilli), default, default, default, default, default);
             // The shared sheet body — the same path as a product create,
             // opening stock included.
-            (product, _) = await products.ApplySheetAsync(tx, scope, sheet, default, ct);
+            (product, _) = await ApplySheetAsync(tx, scope, sheet, default, ct);
         }
         else
         {
@@ -115,7 +115,7 @@ public sealed partial class Commerce
             PcRules.Location(request.Location), before18?.LeadDays, before18?.ShelfLifeDays, suppliers,
             before18?.WeightGrams, before18?.VolumeCm3);
         await tx.SaveWholesaleInfoAsync(CatalogueGrosRules.Info(product.Id, info,
-            (before18?.Version ?? 0) + 1, products.Clock.GetUtcNow(), scope.UserId),
+            (before18?.Version ?? 0) + 1, clock.GetUtcNow(), scope.UserId),
             before18?.Version ?? 0, ct);
 
         // A positive minimum sets the reorder rule; zero removes an existing one.
@@ -131,7 +131,7 @@ public sealed partial class Commerce
                     Math.Max(existingRule?.TargetMilli ?? 0, request.MinMilli * 2),
                     request.SupplierId ?? existingRule?.SupplierId,
                     (existingRule?.Version ?? 0) + 1,
-                    products.Clock.GetUtcNow(), scope.UserId), ct);
+                    clock.GetUtcNow(), scope.UserId), ct);
             }
             else if (existingRule is not null)
             {
@@ -149,9 +149,9 @@ public sealed partial class Commerce
         {
             // The OEM changed: move this article's equivalences to the new OEM.
             var eqs = await DocsAsync<PcEquiv>(tx, PcEq, ct);
-            // Only this article's equivalences are moved, each with its own version guard; with no
+            // Only the equivalences of the article's old OEM are moved, each with its own version guard; with no
             // previous sheet (cur null) nothing is moved.
-            foreach (var eq in eqs.Where(x => x.ArticleId == cur.Id))
+            foreach (var eq in eqs.Where(x => PcRules.Norm(x.Oem) == PcRules.Norm(cur.Oem)))
             {
                 var h = eq with { Oem = oem, Version = eq.Version + 1 };
                 await SaveDocAsync(tx, PcEq, eq.Id, h.Version, h, eq.Version, ct);

@@ -22,11 +22,8 @@ public sealed partial class Commerce
         if (d.Status != "Draft" || d.Version != p.DraftVersion) throw RestaurantPartLocked();
         await tx.SaveDraftAsync(d with { Version = d.Version + 1, Status = "Cancelled" }, ct);
         await StoreRestaurantPartAsync(tx, p with { Version = p.Version + 1, Status = "Cancelled" }, p.Version, ct);
-        var n = o with { Version = o.Version + 1 };
-        n.ActivePartId = null;
         // The bill stays only while the order still holds parts; otherwise it is cleared.
-        n.Bill = o.Parts?.Count > 0 ? o.Bill : null;
-        n.UpdatedAt = clock.GetUtcNow();
+        var n = o with { Version = o.Version + 1, ActivePartId = null, Bill = o.Parts?.Count > 0 ? o.Bill : null, UpdatedAt = clock.GetUtcNow() };
         await RestaurantStoreAsync(tx, n, o.Version, ct);
         // The returned id is the order's, not the cancelled part's.
         return (n, n.Id);

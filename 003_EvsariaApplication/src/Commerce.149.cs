@@ -16,7 +16,7 @@ public sealed partial class Commerce
             throw new RuleException("INVALID_REQUEST", "Fiche incomplète. / البطاقة ناقصة.", 422);
         await RequireCatalogueGrosAsync(tx, ct);
         // One clock read for the whole save (info timestamps, new reorder rule).
-        var now = _tickets.GetUtcNow();
+        var now = clock.GetUtcNow();
 
         // The sheet first (same transaction), so the wholesale info is assembled against it.
         // Every failure rolls the whole thing back.
@@ -29,20 +29,18 @@ public sealed partial class Commerce
         if ((current?.Version ?? 0) != request.InfoVersion)
             throw new RuleException("VERSION_CONFLICT",
                 "Les informations de gros de cet article ont changé entre-temps. Rechargez la fiche. / تغيرت معلومات الجملة لهذه المادة في الأثناء. أعد تحميل البطاقة.", 409);
-        // Without the supplier permission, reference code and notes come from the existing link,
-        // and a supplier not yet linked gets none. IsMain keeps the stored value when linked, else
+        // Without the supplier permission, the reference comes from the existing link,
+        // and a supplier not yet linked gets none. Main keeps the stored value when linked, else
         // the sent one.
         var input = request.Info;
         // Supplier details need the standard's permission: a user without it keeps them as they are.
         if (!scope.Can(Permission.CatalogueGrosStandard))
             input = input with { Suppliers = input.Suppliers?.Select(l => l with
             {
-                ReferenceCode = current?.Suppliers.Where(s => s.SupplierId == l.SupplierId)
-                    .Select(s => s.ReferenceCode).FirstOrDefault(),
-                IsMain = current?.Suppliers.Where(s => s.SupplierId == l.SupplierId)
-                    .Select(s => s.IsMain).FirstOrDefault() ?? l.IsMain,
-                Notes = current?.Suppliers.Where(s => s.SupplierId == l.SupplierId)
-                    .Select(s => s.Notes).FirstOrDefault(),
+                Reference = current?.Suppliers.Where(s => s.SupplierId == l.SupplierId)
+                    .Select(s => s.Reference).FirstOrDefault(),
+                Main = current?.Suppliers.Where(s => s.SupplierId == l.SupplierId)
+                    .Select(s => (bool?)s.Main).FirstOrDefault() ?? l.Main,
             }).ToArray() };
         var next = CatalogueGrosRules.Info(product.Id, input, (current?.Version ?? 0) + 1,
             now, scope.UserId);

@@ -341,7 +341,7 @@ public sealed partial class Commerce
         // missing stamp yields null instead of an error.
         return ready && company.StampHash is not null && await tx.CompanyStampReadyAsync(ct)
                && await tx.CompanyStampAsync(ct) is { } st
-            ? "data:" + st.Type + ";base64," + Convert.ToBase64String(st.Bytes) : null;
+            ? "data:" + st.Type + ";base64," + Convert.ToBase64String(st.Image) : null;
     }
 
     /// <summary>The whole policy, once per document rather than once per line: readiness, the
@@ -353,7 +353,7 @@ public sealed partial class Commerce
         // applies anywhere.
         if (!await tx.StampTableAsync(ct) || !await tx.CompanyReadyAsync(ct)) return (false, false);
         var c = await tx.CompanyAsync(ct);
-        bool squared = (await TicketStampNowAsync(tx, c, ct)).Issue;
+        bool squared = (await TicketStampNowAsync(tx, c, ct)).on;
         // Squared is never true unless the switch is also on.
         return (c.StampDuty && c.IsSet, c.StampDuty && c.IsSet && squared);
     }

@@ -60,10 +60,9 @@ public sealed partial class Commerce
             await tx.LockAsync("product:" + l.ProductId, ct);
             var p = await tx.ProductAsync(l.ProductId, true, ct);
             if (p is null) continue;
-            // An extra is kept only when it is new or its price differs from the change-level
-            // extra with the same code; unchanged extras leave the product untouched.
-            var extras = (l.Extras ?? []).Where(e => { var b = ch.Extras.FirstOrDefault(x => x.Code == e.Code);
-                return b is null || e.NewMinor != b.NewMinor; }).ToArray();
+            // An extra is kept only when its new price differs from its old one; unchanged extras
+            // leave the product untouched.
+            var extras = (l.Extras ?? []).Where(e => e.NewMinor != e.OldMinor).ToArray();
             var priceChanged = p.PriceMinor != l.NewMinor;
             // Nothing is written when neither the price nor any kept extra differs, so reapplying
             // a change does not bump the product version.

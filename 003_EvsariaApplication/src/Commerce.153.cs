@@ -27,7 +27,7 @@ public sealed partial class Commerce
         var day = Today();
         if (await u.SuperetteReadyAsync(ct))
             m = m with { PromotionsRunning = (await u.PromotionsAsync(ct))
-                .Count(p => p.Start <= day && (p.End == null || p.End >= day)) };
+                .Count(p => p.StartDate <= day && (p.EndDate == null || p.EndDate >= day)) };
         m = m with { LabelsToPrint = (await u.ShelfLabelsAsync(ct)).Count };
         if (await u.LotsReadyAsync(ct))
         {
@@ -35,23 +35,23 @@ public sealed partial class Commerce
             // Only lots whose stats entry has its third item set count as expiring; a lot with no
             // stats entry is never counted.
             var fresh = stats.Where(x => x.Value.Item3).Select(x => x.Key).ToHashSet();
-            var lots = await u.LotsAsync(ct: ct);
+            var lots = await u.LotsAsync(null, ct);
             m = m with { LotsExpiring = lots.Count(x => fresh.Contains(x.Id)) };
         }
         var specials = await DocsAsync<PcSpecial>(u, PcSpe, ct);
         m = m with { SpecialsArrived = specials.Count(x => x.Status == "recue") };
         var cons = await DocsAsync<PcConsigne>(u, PcCons, ct);
-        m = m with { ConsignesOverdue = cons.Count(x => x.Day < day) };
+        m = m with { ConsignesOverdue = cons.Count(x => x.Due < day) };
         var prods = (await DocsAsync<TdItem>(u, "pt.colorant", ct)).Select(x => R<PtColorant>(x.Data));
         m = m with { ColorantsLow = prods.Count(k => !k.Off && k.Level < k.Min) };
         var quotes = (await DocsAsync<TdItem>(u, "pt.quote", ct)).Select(x => R<PtQuote>(x.Data));
         m = m with { QuotesSent = quotes.Count(x => x.Status == "envoye") };
         var tickets = (await DocsAsync<TdItem>(u, "el.ticket", ct)).Select(x => R<ElTicket>(x.Data));
-        m = m with { SavLate = tickets.Count(x => x.Status is "ouvert" or "en_cours" && x.ForecastDate < day) };
+        m = m with { SavLate = tickets.Count(x => x.Status is "ouvert" or "en_cours" && x.Due < day) };
         var deliveries = (await DocsAsync<TdItem>(u, "el.delivery", ct)).Select(x => R<ElDelivery>(x.Data));
-        m = m with { DeliveriesToday = deliveries.Count(x => x.Slot == day && x.Status == "prevue") };
+        m = m with { DeliveriesToday = deliveries.Count(x => x.Date == day && x.Status == "prevue") };
         var contracts = (await DocsAsync<TdItem>(u, "el.contract", ct)).Select(x => R<ElContract>(x.Data));
-        m = m with { ContractsLate = contracts.Count(x => x.Status is "actif" or "mise_a_jour" && x.NextReminder <= day) };
+        m = m with { ContractsLate = contracts.Count(x => (x.Sched ?? []).Any(s => s.Due <= day && s.Paid < s.Amt)) };
         var phones = (await DocsAsync<TdItem>(u, "el.phone", ct)).Select(x => R<ElPhone>(x.Data));
         // Every phone with the same IMEI falls in one group, so three phones sharing an IMEI add
         // one to the count, not three.
@@ -63,9 +63,9 @@ public sealed partial class Commerce
         var appts = (await DocsAsync<TdItem>(u, "sv.appt", ct)).Select(x => R<SvAppt>(x.Data));
         // A past day still counts while the status is "rdv_pris", so reminders not sent stay in
         // the count.
-        m = m with { RemindersDue = appts.Count(x => x.Day <= tomorrow && x.Status == "rdv_pris") };
+        m = m with { RemindersDue = appts.Count(x => x.Date <= tomorrow && x.Status == "rdv_pris") };
         var closed = (await DocsAsync<TdItem>(u, "sv.carnet", ct)).Select(x => R<SvCarnet>(x.Data));
-        m = m with { CarnetsExpiring = closed.Count(x => !x.Cancelled && x.Remaining > 0 && x.Expiry == day) };
+        m = m with { CarnetsExpiring = closed.Count(x => x.Used.Count < x.Total && x.Exp == day) };
         return m;
     }
 }

@@ -104,7 +104,7 @@ public sealed partial class Commerce
         var correctionDay = CashDayRules.Day(issued);
         // Only posted recaps whose cash day differs from the correction's day are listed as
         // earlier periods.
-        var recapPeriods = g.Recaps.Where(r => r.Sale.Status == SalesStatus.Posted && CashDayRules.Day(r.Sale.PostedAt) != correctionDay).Select(r => new ChainRecapPeriod(r.Sale.Id, r.Sale.Number, CashDayRules.BusinessDate(r.Sale.PostedAt), r.Sale.Totals.TotalMinor)).ToArray();
+        var recapPeriods = g.Recaps.Where(r => r.Sale.Status == "Posted" && CashDayRules.Day(r.Sale.PostedAt) != correctionDay).Select(r => new ChainRecapPeriod(r.Sale.Id, r.Sale.Number, CashDayRules.BusinessDate(r.Sale.PostedAt), r.Sale.Totals.TotalMinor)).ToArray();
         // OverrideCreditLimit is forced to false so the hash does not depend on that flag. The
         // snapshot, plan hashes, changes and periods all feed in, so any drift gives a different
         // hash.

@@ -51,7 +51,7 @@ public sealed partial class Commerce
             product.Photo?.Hash,
             null,
             product.Tariffs ?? [],
-            PackagingRules.ForView(product.Packagings) ?? [],
+            PackagingRules.ForView(product.Packagings, scope.Can(Permission.PrintPriceLabels)) ?? [],
             c is null || (c.Spec1 is null && c.Spec2 is null && c.Spec3 is null) ? null : [c.Spec1, c.Spec2, c.Spec3],
             regulated ? RegulatedPriceRules.Ceiling(flags[id], product, posMode) : null);
     }
@@ -132,50 +132,4 @@ public sealed partial class Commerce
         return out2;
     }
 
-    public async Task<CatalogueListPage> CatalogueQueryAsync(Scope scope, CatalogueQuery query, CancellationToken ct)
-    {
-        scope.Demand(Permission.ManageCatalogue);
-        CataloguePage page;
-        var items = new List<ProductView>();
-        long count;
-        await using (var tx = await _uow.BeginReadAsync(scope, ct))
-        {
-            page = await tx.CataloguePageAsync(query, ct);
-            PosPricing pricing = await EffectivePricingAsync(tx, ct);
-            foreach (Guid id in page.Ids)
-            {
-                Product? product = await tx.ProductAsync(id, true, ct);
-                if (product is null || product.Archived)
-                {
-                    continue;
-                }
-                Product? effective = pricing.Apply(product);
-                items.Add(new ProductView(
-                    product.Id,
-                    product.Reference,
-                    product.Name,
-                    product.Classification?.Family,
-                    product.PriceMinor,
-                    product.TaxBps,
-                    product.TrackStock ? 0 : null,
-                    products: null,
-                    cost: new UnitCost(
-                        product.Id,
-                        product.LastCostMinor,
-                        0,
-                        product.Cost?.WapMillis ?? 0,
-                        product.Cost?.LastMillis ?? 0,
-                        null),
-                    identifiers: product.Identifiers,
-                    tariffs: product.Tariffs,
-                    discounts: product.Discounts,
-                    packagings: PackagingRules.ForView(product.Packagings),
-                    effectivePriceMinor: effective?.PriceMinor,
-                    effectiveTaxBps: effective?.TaxBps));
-            }
-        }
-        // A further page exists when the total exceeds skip plus the items returned. Archived or
-        // missing products are skipped above, so this count can run short.
-        return new CatalogueListPage(items, page.Total > query.Skip + items.Count, page.Total);
-    }
 }

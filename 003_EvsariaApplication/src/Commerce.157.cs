@@ -83,15 +83,15 @@ public sealed partial class Commerce
         var ids = items.Select(p => p.Id).ToArray();
         // ToDictionary throws if two wholesale entries share a ProductId.
         var wholesales = (await read.WholesaleInfosAsync(ids, ct)).ToDictionary(w => w.ProductId);
-        // If reorder is not ready, an empty map is used, and only configured rules are kept.
+        // If reorder is not ready, an empty map is used, and only configured rules (a positive minimum) are kept.
         var rules = await read.ReorderReadyAsync(ct)
-            ? (await read.ReorderRulesAsync(ct)).Where(r => r.IsConfigured).ToDictionary(r => r.ProductId)
+            ? (await read.ReorderRulesAsync(ct)).Where(r => r.MinMilli > 0).ToDictionary(r => r.ProductId)
             : new Dictionary<Guid, ReorderRule>();
         var rows = ids.Select(id => new CatalogueRow(
             id,
-            wholesales.GetValueOrDefault(id) is { } info ? CatalogueWholesale.From(info) : null,
-            rules.GetValueOrDefault(id) is { } rule ? CatalogueReorderRule.From(rule) : null))
-            .Where(row => row.Wholesale is not null || row.ReorderRule is not null)
+            wholesales.GetValueOrDefault(id)?.NameAr!,
+            rules.GetValueOrDefault(id)?.MinMilli))
+            .Where(row => row.NameAr is not null || row.MinMilli is not null)
             .ToArray();
         return new CatalogueListPage(items, total, page.Offset, page.Limit, rows);
     }

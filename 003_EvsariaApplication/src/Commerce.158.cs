@@ -10,7 +10,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
     private async Task<ChainGraph> ChainGraphAsync(
-        Guid id, string kind, IUnitOfWork tx, Scope scope,
+        IUnitOfWork tx, Scope scope, string kind, Guid id,
         CancellationToken ct, bool linkedRecap = false)
     {
         if (id == Guid.Empty || kind is not ("Quote" or "Order" or "Delivery" or "Invoice"))
@@ -49,9 +49,7 @@ public sealed partial class Commerce
         ChainRights(scope, quote?.Id);
         if (order.Status == "Closed"
             || await tx.SalesCancellationAsync("Order", order.Id, ct) is not null
-            || (await tx.DocumentCorrectionsAsync(order.Id, ct)).Any(l
-                => l.Action != DocumentCorrectionAction.Reversal
-                && l.Direction == DocumentCorrectionDirection.ReplaceeToReplacement))
+            || (await tx.DocumentCorrectionsAsync(order.Id, ct)).Any(l => l.SourceId == order.Id))
             throw ChainChanged();
         if (quote is not null && (quote.OrderId != order.Id || quote.FabOrderId is not null
             || quote.DraftId is not null || quote.CustomerId != order.CustomerId

@@ -5,7 +5,7 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    public async Task<SalesChainPlan> PreviewSalesChainModificationAsync(IUnitOfWork tx, AccessScope scope, SalesChain chain, SalesChainEdit request, CancellationToken ct)
+    private async Task<SalesChainPlan> PreviewSalesChainModificationAsync(IUnitOfWork tx, AccessScope scope, ChainGraph chain, SalesChainEdit request, CancellationToken ct)
     {
         // Any difference from the chain as loaded (snapshot, quote, customer), a missing document
         // id or an amount already received means the preview is stale and is refused.

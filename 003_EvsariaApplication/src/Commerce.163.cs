@@ -12,7 +12,7 @@ public sealed partial class Commerce
         Guid? containerSource, bool checkCredit, CancellationToken ct)
     {
         string kind = SalesDocumentRules.Kind(request.Kind);
-        request.ReceivedMinor.Money();
+        Rules.Money(request.ReceivedMinor);
         // Serials are accepted only when goods leave through a direct delivery: an invoice without
         // delivery, a plain order or a container-sourced flow rejects them.
         if (request.Serials is { Count: > 0 } && (kind == "Order" || (kind == "Invoice" && !request.Deliver || containerSource is not null)))
@@ -32,10 +32,10 @@ public sealed partial class Commerce
         {
             if (modePrevu == "Cash" && method != "Cash")
                 throw new RuleException("PAYMENT_MODE",
-                    $"Mode prévu « Espèces » mais règlement reçu par {PaymentModes.Label(method).fr.ToLowerInvariant()} : choisissez le mode prévu correspondant (ou « Mixte »). / طريقة « نقدا » مع تسديد بطريقة أخرى: اختر الطريقة المناسبة.", 409);
+                    $"Mode prévu « Espèces » mais règlement reçu par {PaymentModes.Label(method).Fr.ToLowerInvariant()} : choisissez le mode prévu correspondant (ou « Mixte »). / طريقة « نقدا » مع تسديد بطريقة أخرى: اختر الطريقة المناسبة.", 409);
             if (modePrevu != "Cash" && modePrevu != "Mixed" && method == "Cash")
                 throw new RuleException("PAYMENT_MODE",
-                    $"Règlement reçu en espèces mais mode prévu « {PaymentModes.Label(modePrevu).fr} » : choisissez « Espèces » ou « Mixte ». / تسديد نقدي مع طريقة مقررة أخرى: اختر « نقدا » أو « مختلط ».", 409);
+                    $"Règlement reçu en espèces mais mode prévu « {PaymentModes.Label(modePrevu).Fr} » : choisissez « Espèces » ou « Mixte ». / تسديد نقدي مع طريقة مقررة أخرى: اختر « نقدا » أو « مختلط ».", 409);
         }
         // Without a planned mode, a positive cheque or transfer receipt sets the order's mode;
         // cash or a zero receipt leaves it null.
@@ -49,10 +49,9 @@ public sealed partial class Commerce
         CustomerOrder order = await CreateOrderCoreAsync(tx, scope, new NewCustomerOrder(
             request.Id, request.CustomerId, request.Lines, paymentMode, request.WalkInName, request.WalkInPhone,
             request.Issue is { } issue ? issue with { Number = kind == "Order" ? request.Issue.Number : null } : null), ct);
-        SalesDocumentResult result = await ContinueAsync(tx, scope, order, kind, request.Deliver, request.Reference,
-            method == "Cash" ? request.ReceivedMinor : 0L, null, ct, issue: request.Issue,
-            containerSourceWarehouseId: containerSource, containerPreferences: request.ContainerPreferences,
-            serials: request.Serials);
+        SalesDocumentResult result = await CompleteSalesDocumentAsync(tx, scope, kind, order, null, request.Deliver, request.Reference,
+            request.Issue, containerSource, request.ContainerPreferences, request.Serials,
+            method == "Cash" ? request.ReceivedMinor : 0L, null, ct);
         if (result.InvoiceId is not { } invoiceId) return result;
         Sale sale = await tx.SaleAsync(invoiceId, true, ct) ?? throw new RuleException("NOT_FOUND", "Facture introuvable. / الفاتورة غير موجودة.", 404);
         // Walk-in receipts are never recorded as a payment here, so the overpayment check and
@@ -75,7 +74,7 @@ public sealed partial class Commerce
     public async Task<CustomerDeliveryView> CustomerDeliveryViewAsync(Guid id, Scope scope, CancellationToken ct)
     {
         scope.Demand(Permission.BusinessDirectoryRead);
-        await using IUnitOfWork tx = await context.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
         CustomerDelivery delivery = await tx.CustomerDeliveryAsync(id, ct)
             ?? throw new RuleException("CUSTOMER_DELIVERY_NOT_FOUND", "Bon de livraison introuvable. / وصل التسليم غير موجود.", 404);
         SalesCancellation? cancellation = await tx.SalesCancellationAsync("Delivery", delivery.Id, ct);
@@ -92,9 +91,9 @@ public sealed partial class Commerce
         return new CustomerDeliveryView(
             sourceDelivery,
             sourceCancellation,
-            Invoice: await tx.DeliveryInvoiceNumberAsync(delivery.Id, delivery.OrderId, ct),
+            InvoiceNumber: await tx.DeliveryInvoiceNumberAsync(delivery.Id, delivery.OrderId, ct),
             eligibleReturns,
-            IdentificationVoided: cancellation is null && eligibleReturns == 0
+            CanCancelIdentified: cancellation is null && eligibleReturns == 0
                 && await CancelledIdentifiedInvoicesAsync(tx, delivery, ct));
     }
 }

@@ -45,7 +45,7 @@ public sealed partial class Commerce
                 throw new RuleException("CLIM_TEAM", "Seule une équipe habilitée « clim » peut poser un climatiseur (fluide frigorigène). / فقط فريق مؤهل « مكيفات » يمكنه تركيب مكيف (غاز التبريد).", 409);
             // The slot lock is taken before counting, so two saves for the same slot cannot both
             // see room and exceed three.
-            await tx.LockAsync("el.slot");
+            await tx.LockAsync("el.slot", default);
             // The delivery being saved is left out of the count, so moving it within its own slot
             // does not count it against itself.
             var taken = (await ElAllAsync<ElDelivery>(tx, "el.delivery")).Count(x => x.Item1.Id != id

@@ -66,7 +66,7 @@ public sealed partial class Commerce
         // Cash settles only what is left after the non-cash part; the stamp callback is passed
         // only when the stamp policy is on, so an unstamped setup never computes a stamp.
         var (cashApplied, stamp, change) = FabricationRules.SettleCash(remaining - otherMinor, cashMinor, cashAlreadyPaid,
-            stamped ? new Func<long, long>(cash => StampFor(fiscal, cash)) : null);
+            stamped ? new Func<long, long>(cash => StampDutyOf(fiscal, cash)) : null);
 
         var due = remaining - otherMinor - cashApplied;
         // Walk-in customers cannot carry a balance, so any unpaid amount is refused before
@@ -93,7 +93,7 @@ public sealed partial class Commerce
             DueMinor = due
         };
 
-        var number = await NumberAsync(tx, "F", at, () => NextSequenceAsync(tx, "F", at, ct), ct);
+        var number = await NumberAsync(tx, "F", at, () => NextInvoiceNumberAsync(tx, at, ct), ct);
         await tx.SaveDraftAsync(draft, ct);
 
         // Cash wins as the recorded method whenever any is applied, with the non-cash kind kept as

@@ -35,7 +35,7 @@ public sealed partial class Commerce
             HaLinkRequire(
                 model.Version == s.ExpectedHaModelVersion
                 && shop.Version == s.ExpectedHaShopVersion
-                && (grid?.Version ?? 0U) == s.ExpectedHaGridsVersion,
+                && (grid?.Version ?? 0) == s.ExpectedHaGridsVersion,
                 "Une fiche métier a changé. Rechargez les correspondances.",
                 "تغيرت بطاقة نشاط. أعد تحميل المطابقات.", "HA_LINK_STALE", 422);
             // Warehouses are locked only on write, after the version checks on the business sheets
@@ -159,7 +159,7 @@ public sealed partial class Commerce
         }
         // Without a chosen warehouse the expected version must be 0, so a write against the main
         // depot cannot silently follow a renamed or added depot record.
-        HaLinkRequire(!write || (warehouse?.Version ?? 0U) == s.ExpectedWarehouseVersion,
+        HaLinkRequire(!write || (warehouse?.Version ?? 0) == s.ExpectedWarehouseVersion,
             "La fiche du dépôt a changé. Rechargez-la.",
             "تغيرت بطاقة المستودع. أعد تحميلها.", "HA_LINK_STALE", 422);
         var storeNode = Jr.Get(model.Data, "st");

@@ -23,7 +23,7 @@ public sealed partial class Commerce
         // Quantities must fit in three decimals, which is the precision of the milli values stored
         // in the recipe.
         if (qty != Math.Round(qty, 3)) { throw OfErr("Quantité de sortie : 3 décimales au plus. / كمية الإنتاج: 3 أرقام عشرية على الأكثر.", 422); }
-        var product = await tx.ProductAsync(art) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article fabriqué introuvable. / المادة المصنعة غير موجودة.", 404);
+        var product = await tx.ProductAsync(art, false, default) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article fabriqué introuvable. / المادة المصنعة غير موجودة.", 404);
         if (!product.TrackStock)
         {
             throw new RuleException("PRODUCTION_SERVICE", "Un service ne peut pas être fabriqué. / لا يمكن تصنيع خدمة.", 409);
@@ -31,9 +31,9 @@ public sealed partial class Commerce
 
         // The lock on the manufactured item comes before the duplicate scan, so two requests for
         // the same item cannot both pass the check and both save a bill.
-        await tx.LockAsync($"prod.bom.art:{art}");
-        var existingHeader = await DocAsync<TdItem>(tx, "prod.bom", id);
-        foreach (var doc in await DocsAsync<TdItem>(tx, "prod.bom"))
+        await tx.LockAsync($"prod.bom.art:{art}", default);
+        var existingHeader = await DocAsync<TdItem>(tx, "prod.bom", id, false, default);
+        foreach (var doc in await DocsAsync<TdItem>(tx, "prod.bom", default))
         {
             if (doc.Id != id
                 && Guid.TryParse(Jr.Get(doc.Data, "art")?.GetString(), out var other)
@@ -115,7 +115,7 @@ public sealed partial class Commerce
             ["lines"] = lines,
             ["ops"] = ops
         };
-        var recipes = await tx.ProductionRecipesAsync();
+        var recipes = await tx.ProductionRecipesAsync(default);
         // When an existing bill is moved to another item, the recipe of the old item is archived
         // so that it stops matching the old product.
         if (existingHeader is not null
@@ -124,26 +124,21 @@ public sealed partial class Commerce
                 out var oldArt) && oldArt != art)
         {
             var oldRecipe = recipes.FirstOrDefault(x =>
-                x.UnitOfQuantity == Units.Unit
-                && x.ProductId == oldArt
-                && x.Yield == 1);
+                x.ProductId == oldArt);
             if (oldRecipe is not null && !oldRecipe.Archived)
             {
                 await tx.LockAsync(
-                    $"production-recipe:{oldRecipe.Id}");
+                    $"production-recipe:{oldRecipe.Id}", default);
                 await tx.UpdateProductionRecipeAsync(
                     oldRecipe with
                     { Archived = true, Version = oldRecipe.Version + 1 },
-                    oldRecipe.Version);
+                    oldRecipe.Version, default);
             }
         }
 
-        // A recipe matches an item only when it is counted in units with a yield of 1; any other
-        // recipe for the same product is left untouched.
+        // The recipe of the same product is the one the bill keeps up to date.
         var conflict = recipes.FirstOrDefault(x =>
-            x.UnitOfQuantity == Units.Unit
-            && x.ProductId == art
-            && x.Yield == 1);
+            x.ProductId == art);
         if (components.Count > 0)
         {
             var products = new Dictionary<Guid, Product>
@@ -155,7 +150,7 @@ public sealed partial class Commerce
             foreach (var part in components.Select(
                 x => x.ProductId).Order())
             {
-                products[part] = await tx.ProductAsync(part)
+                products[part] = await tx.ProductAsync(part, false, default)
                     ?? throw new RuleException("ARTICLE_NOT_FOUND", "Un composant est introuvable. / أحد المكونات غير موجود.", 404);
             }
 
@@ -166,13 +161,13 @@ public sealed partial class Commerce
                     art,
                     label,
                     components), product, products);
-                await tx.AddProductionRecipeAsync(recipe);
+                await tx.AddProductionRecipeAsync(recipe, default);
                 payload["recipe"] = recipe.Id.ToString();
             }
             else
             {
                 await tx.LockAsync(
-                    $"production-recipe:{conflict.Id}");
+                    $"production-recipe:{conflict.Id}", default);
                 var next = Evsaria.Core.ProductionRules.Recipe(
                     new CreateProductionRecipe(
                         conflict.Id,
@@ -200,7 +195,7 @@ public sealed partial class Commerce
                         {
                             Version = conflict.Version + 1,
                             Archived = false
-                        }, conflict.Version);
+                        }, conflict.Version, default);
                 }
                 payload["recipe"] = conflict.Id.ToString();
             }
@@ -208,13 +203,13 @@ public sealed partial class Commerce
         else if (conflict is not null && !conflict.Archived)
         {
             await tx.LockAsync(
-                $"production-recipe:{conflict.Id}");
+                $"production-recipe:{conflict.Id}", default);
             await tx.UpdateProductionRecipeAsync(
                 conflict with
                 {
                     Archived = true,
                     Version = conflict.Version + 1
-                }, conflict.Version);
+                }, conflict.Version, default);
         }
         return JsonSerializer.SerializeToElement(payload)
             ;

@@ -68,12 +68,12 @@ public sealed partial class Commerce
                 // stored on the reversal.
                 rows.Add(new("Receipt", rv.Receipt.Id, rv.Receipt.Reference, rv.Receipt.ReceivedAt, o?.SupplierId ?? Guid.Empty, o is null ? rv.SupplierName : suppliers.GetValueOrDefault(o.SupplierId, rv.SupplierName), amount, "Cancelled", rv.Receipt.PurchaseOrderId, rv.OrderNumber, 0, null, null, false, false, 0));
             }
-        var windowed = rows.Where(r => r.Status != PurchaseOrder.Cancelled && r.At >= start && r.At < end);
+        var windowed = rows.Where(r => r.Status != "Cancelled" && r.At >= start && r.At < end);
         // && binds tighter than ||, and the or pattern applies only to Kind. So a row is
         // actionable if it is an open order, or an order or receipt still to invoice.
-        var act = windowed.Where(r => r.IsOpenOrder || r.ToInvoice && r.Kind is "Receipt" or "Order")
+        var act = windowed.Where(r => (r.Kind == "Order" && r.ToReceive) || r.ToInvoice && r.Kind is "Receipt" or "Order")
             .ToArray();
-        var historyOnly = windowed.Where(r => !r.IsOpenOrder && !(r.ToInvoice && r.Kind is "Receipt" or "Order"))
+        var historyOnly = windowed.Where(r => !(r.Kind == "Order" && r.ToReceive) && !(r.ToInvoice && r.Kind is "Receipt" or "Order"))
             .OrderByDescending(r => r.At).ThenByDescending(r => r.Number).ToArray();
         // Actionable rows come first so Take keeps them before history when the cap is hit; the
         // kept rows are then re-sorted newest first.

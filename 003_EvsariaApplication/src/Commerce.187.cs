@@ -17,16 +17,16 @@ public sealed partial class Commerce
         var serials = sale is null || !serialsReady ? Array.Empty<SerialNumber>() : await tx.SaleSerialsAsync(sale.Id, ct);
         // When the delivery lists its own serials, only sale serials matching product, serial and
         // secondary serial (missing treated as empty) remain pickable.
-        if (delivery is not null && HasDeliverySerials(delivery)) serials = serials.Where(s => delivery.Serials.Any(ds => ds.ProductId == s.ProductId && ds.Serial.Value == s.Serial.Value && string.Equals(ds.Serial2?.Value ?? "", s.Serial2?.Value ?? "", StringComparison.Ordinal))).ToArray();
+        if (delivery is not null && HasDeliverySerials(delivery)) serials = serials.Where(s => delivery.Serials.Any(ds => ds.ProductId == s.ProductId && ds.Serial == s.Serial && string.Equals(ds.Serial2 ?? "", s.Serial2 ?? "", StringComparison.Ordinal))).ToArray();
         var lotIds = lotsReady ? await tx.LotIdsBySourceAsync(sourceId, ct) : Array.Empty<Guid>();
         var original = new List<(Lot Lot, long Quantity)>();
         foreach (var lotId in lotIds)
         {
             var lot = await tx.LotAsync(lotId, ct) ?? throw ReturnIdentityError("RETURN_INTEGRITY", "Lot d’origine introuvable.", "الحصة الأصلية غير موجودة.");
             var movements = await tx.LotMovementsAsync(lotId, ct);
-            // Issue movements (type 2) carry negative quantities, so negating the sum gives the
+            // Issue movements carry negative quantities, so negating the sum gives the
             // positive quantity issued from this lot for this source.
-            var issued = -movements.Where(m => m.MovementType == 2 && string.Equals(m.ReferenceType, sourceKind, StringComparison.Ordinal) && m.ReferenceId == sourceId).Sum(m => m.QuantityMilli);
+            var issued = -movements.Where(m => m.QuantityMilli < 0 && m.SourceId == sourceId).Sum(m => m.QuantityMilli);
             if (issued > 0) original.Add((lot, issued));
         }
         foreach (var line in sourceLines.Where(l => l.TrackStock))
@@ -36,7 +36,7 @@ public sealed partial class Commerce
             bool productTracked = serialsReady && ((await tx.SerialProductAsync(line.ProductId, ct))?.Enabled == true || serials.Any(s => s.ProductId == line.ProductId) || (delivery?.Serials ?? Array.Empty<DeliverySerial>()).Any(s => s.ProductId == line.ProductId));
             bool lotTracked = !lotsReady ? false : await tx.LotTrackedAsync(line.ProductId, ct) || original.Any(x => x.Lot.ProductId == line.ProductId);
             if (!productTracked && !lotTracked) continue;
-            var returned = active.Where(r => r.ProductId == line.ProductId).ToArray();
+            var returned = active.Where(r => r.Lines.Any(l => l.ProductId == line.ProductId)).ToArray();
             // A receipt with no identification marks the product as already returned without
             // identification.
             bool identified = returned.Any(r => r.Identification is null);

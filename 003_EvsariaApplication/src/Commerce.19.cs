@@ -216,10 +216,10 @@ public sealed partial class Commerce
             Method: b.Method,
             Reference: b.Reference,
             AmountMinor: b.AmountMinor,
-            StampDutyMinor: b.StampDutyMinor,
+            StampMinor: b.StampDutyMinor,
             Allocations: [.. b.Allocations.Select(a => new ReceiptAllocation(a.SaleNumber, a.AmountMinor, a.DueAfterMinor))],
-            CustomerDueBeforeMinor: b.CustomerDueBeforeMinor,
-            CustomerDueAfterMinor: b.CustomerDueAfterMinor);
+            DueBeforeMinor: b.CustomerDueBeforeMinor,
+            DueAfterMinor: b.CustomerDueAfterMinor);
     }
 
     /// <summary>Bon de règlement d’un règlement unitaire d’une vente.</summary>
@@ -258,10 +258,10 @@ public sealed partial class Commerce
             Method: p.Kind,
             Reference: null,
             AmountMinor: p.AmountMinor,
-            StampDutyMinor: stamp,
+            StampMinor: stamp,
             Allocations: [new ReceiptAllocation(sale.Number, p.AmountMinor, dueAfter)],
-            CustomerDueBeforeMinor: null,
-            CustomerDueAfterMinor: null);
+            DueBeforeMinor: null,
+            DueAfterMinor: null);
     }
 
     public async Task<CustomerPaymentBatch> CustomerPaymentBatchAsync(Scope scope, Guid id,

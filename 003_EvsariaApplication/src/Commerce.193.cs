@@ -4,7 +4,7 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    private static async Task<StockIssueRestorePlan> ReadStockIssueRestorePlanAsync(IUnitOfWork tx, WarehouseDocument doc, bool locked, CancellationToken ct)
+    private static async Task<StockIssueRestorePlan> ReadStockIssueRestorePlanAsync(IUnitOfWork tx, StockDocument doc, bool locked, CancellationToken ct)
     {
         if (doc.Cancel is not null)
         {
@@ -66,7 +66,7 @@ public sealed partial class Commerce
         }
 
         var tracking = await StockTrackingAsync(tx, product.Id, ct);
-        var identityTracking = tracking.Serial || tracking.Lot || ids.Serials.Count > 0 || ids.Lots.Count > 0;
+        var identityTracking = tracking.Serials || tracking.Lots || ids.Serials.Count > 0 || ids.Lots.Count > 0;
         var warehousesReady = await tx.WarehousesReadyAsync(ct);
         var globalQuantity = warehousesReady ? await tx.SecondaryWarehouseQuantityAsync(product.Id, ct) : 0;
         var warehouse = ids.WarehouseId;
@@ -111,7 +111,7 @@ public sealed partial class Commerce
 
         // Tracking switched on after the issue leaves no identities to return, so cancelling would
         // put untracked units into a tracked product.
-        if ((tracking.Serial && ids.Serials.Count == 0) || (tracking.Lot && ids.Lots.Count == 0))
+        if ((tracking.Serials && ids.Serials.Count == 0) || (tracking.Lots && ids.Lots.Count == 0))
         {
             throw StockIssueChanged("Un suivi a été ajouté après la sortie. Rapprochez les identités avant de l’annuler.", "أضيف تتبع بعد الإخراج. طابق الهويات قبل إلغائه.");
         }
@@ -180,9 +180,9 @@ public sealed partial class Commerce
                     && lot.RemainingMilli + selected.QuantityMilli <= lot.InitialMilli)
                 {
                     var movements = await tx.LotMovementsAsync(lot.Id, ct);
-                    // Exactly one movement may carry this document's suffix; zero or several means
+                    // Exactly one movement may come from this document; zero or several means
                     // the lot history no longer matches a single write-off.
-                    var relevant = movements.Where(entry => entry.Detail?.EndsWith(" · Stock " + doc.Id, StringComparison.Ordinal) == true).ToArray();
+                    var relevant = movements.Where(entry => entry.SourceId == doc.Id).ToArray();
                     if (relevant.Length != 1 || relevant[0].Kind != "WriteOff" || relevant[0].QuantityMilli != -selected.QuantityMilli || relevant[0].ProductId != product.Id)
                     {
                         throw StockIssueChanged("L’historique du lot ne correspond pas au plan de sortie.", "سجل الحصة لا يطابق خطة الإخراج.");

@@ -11,7 +11,7 @@ public sealed partial class Commerce {
  static async Task ValidateReturnIdentityAsync(IUnitOfWork tx, IReadOnlyList<CustomerDeliveryLine> lines, IReadOnlyList<ReturnProductIdentity> options, ReturnIdentification? selected, CustomerDelivery? sourceDelivery, Sale? sale, bool lockSerials, CancellationToken ct) {
   // Only tracked or legacy products need an identification; when none are gated, a null selection
   // is accepted.
-  var gated = options.Where(o => o.LegacyReturn || o.BatchTracked || o.SerialTracked || o.LotTracked).ToArray();
+  var gated = options.Where(o => o.LegacyReturn || o.SerialTracked || o.LotTracked).ToArray();
   if (gated.Length != 0 && selected is null) throw ReturnIdentityError("RETURN_IDENTIFICATION_REQUIRED","Choisissez les numéros de série ou les lots réellement rendus.","اختر الأرقام التسلسلية أو الحصص المرجعة فعليا.");
   if (selected is not null) {
    if (sourceDelivery is not null) RequireUninvoicedIdentification(selected, sourceDelivery);
@@ -50,7 +50,7 @@ public sealed partial class Commerce {
     // A serial-tracked line must be a whole number of units, with exactly one serial per unit. For
     // example, 3000 milli needs three serials of that product, and 2500 milli is rejected whatever
     // is selected.
-    if(option.SerialTracked){if(q%1000!=0 || selected.Serials.Count(x=>x.ProductId==option.ProductId)*1000L!=q) throw ReturnIdentityError("RETURN_SELECTION_INCOMPLETE","Choisissez exactement un numéro par unité rendue (500 au plus par avoir).","اختر رقما واحدا بالضبط لكل وحدة مرجعة (500 على الأكثر لكل إشعار).");}
+    if(option.SerialTracked){if(q%1000!=0 || selected.Serials.Count(x=>option.Serials.Any(o=>o.Id==x.Id))*1000L!=q) throw ReturnIdentityError("RETURN_SELECTION_INCOMPLETE","Choisissez exactement un numéro par unité rendue (500 au plus par avoir).","اختر رقما واحدا بالضبط لكل وحدة مرجعة (500 على الأكثر لكل إشعار).");}
     // The selected lot quantities must add up to the full line quantity, no more and no less.
     if(option.LotTracked && selected.Lots.Where(l=>l.ProductId==option.ProductId).Sum(l=>l.QuantityMilli)!=q) throw ReturnIdentityError("RETURN_SELECTION_INCOMPLETE","Répartissez toute la quantité rendue entre ses lots d’origine.","وزع كامل الكمية المرجعة بين حصصها الأصلية.");
    }

@@ -24,7 +24,7 @@ public sealed partial class Commerce
             var sale = await tx.SaleAsync(summary.Id, false, ct);
             // The latest non-cancelled sale becomes the recall, though cancelled sales still enter
             // the receivable rows.
-            if (sale.Status != SaleStatus.Cancelled && (last is null || sale.PostedAt > last.PostedAt)) last = sale;
+            if (sale.Status != nameof(SaleStatus.Cancelled) && (last is null || sale.PostedAt > last.PostedAt)) last = sale;
             var paid = (await tx.PaymentsAsync(sale.Id, ct)).Sum(p => p.AmountMinor);
             var credited = (await tx.ActiveCustomerCreditsAsync(sale.Id, ct)).Sum(c => c.TotalMinor);
             rows.Add(new Receivable(sale.Id, sale.Number, sale.Totals.TotalMinor, paid,

@@ -25,7 +25,7 @@ public sealed partial class Commerce
             // The named lock is taken before the row is read for write, so two edits to the same
             // order queue up instead of interleaving.
             await tx.LockAsync($"gros-order:{id}", outer.ct);
-            return await tx.OrderLogisticsAsync(id, write: true, outer.ct)
+            return await tx.OrderLogisticsAsync(id, locked: true, outer.ct)
                    ?? throw new RuleException("NOT_FOUND", "Commande introuvable. / الطلبية غير موجودة.", 404);
         }
 

@@ -71,7 +71,7 @@ public sealed partial class Commerce
         Scope scope, Guid commandId, ChangePartnerIdentity request, CancellationToken ct = default)
         => ExecuteAsync(scope, Permission.SuppliersWrite, commandId, "supplier.identity.changed", request, async tx =>
         {
-            var current = await tx.SupplierAsync(request.Id, withNif: true, ct)
+            var current = await tx.SupplierAsync(request.Id, locked: true, ct)
                 ?? throw new RuleException("SUPPLIER_NOT_FOUND", "Fournisseur introuvable. / المورد غير موجود.", 404);
             var changed = ArchivingRules.Identity(current, request);
             await tx.UpdateSupplierIdentityAsync(changed, current.Version, ct);
@@ -132,7 +132,7 @@ public sealed partial class Commerce
         => ExecuteAsync(scope, Permission.SuppliersWrite, commandId,
             request.Archived ? "supplier.archived" : "supplier.reactivated", request, async tx =>
         {
-            var current = await tx.SupplierAsync(request.Id, withNif: true, ct)
+            var current = await tx.SupplierAsync(request.Id, locked: true, ct)
                 ?? throw new RuleException("SUPPLIER_NOT_FOUND", "Fournisseur introuvable. / المورد غير موجود.", 404);
             ArchivingRules.Check(current.Id, current.Version, request.Id, request.ExpectedVersion);
             // Active is the opposite of Archived. Asking for the state the supplier already has is
@@ -167,7 +167,7 @@ public sealed partial class Commerce
         => ExecuteAsync(scope, Permission.ProductsWrite, commandId,
             request.Archived ? "product.archived" : "product.reactivated", request, async tx =>
         {
-            var current = await tx.ProductAsync(request.Id, withPurchase: true, ct)
+            var current = await tx.ProductAsync(request.Id, locked: true, ct)
                 ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
             ArchivingRules.Check(current.Id, current.Version, request.Id, request.ExpectedVersion);
             if (current.Archived == request.Archived)
@@ -190,7 +190,7 @@ public sealed partial class Commerce
         Scope scope, Guid commandId, DeleteProduct request, CancellationToken ct = default)
         => ExecuteAsync(scope, Permission.ProductsWrite, commandId, "product.deleted", request, async tx =>
         {
-            var current = await tx.ProductAsync(request.Id, withPurchase: true, ct)
+            var current = await tx.ProductAsync(request.Id, locked: true, ct)
                 ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
             ArchivingRules.Check(current.Id, current.Version, request.Id, request.ExpectedVersion);
             var refs = await tx.ProductReferencesAsync(current.Id, ct);

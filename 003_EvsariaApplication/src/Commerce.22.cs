@@ -23,7 +23,7 @@ public sealed partial class Commerce
         var basket = new List<BasketLine>();
         foreach (var line in source)
         {
-            var product = await tx.ProductAsync(line.ProductId, forUpdate: false, ct)
+            var product = await tx.ProductAsync(line.ProductId, false, ct)
                 ?? throw new RuleException("NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
             basket.Add(new BasketLine(product.Id, line.QuantityMilli, product.Version,
                 null, 0, null, 0, line.PriceMinor));
@@ -267,42 +267,8 @@ public sealed partial class Commerce
 
     public Task<DocumentNumberingView> ChangeDocumentNumberingAsync(Scope scope, Guid commandId,
         ChangeDocumentNumbering request, CancellationToken ct = default) =>
-        ExecuteAsync(scope, Permission.ManageSettings, commandId, "numbering.changed", request, async tx =>
-        {
-            var at = cok.GetUtcNow();
-            if (!await tx.NumberingReadyAsync(ct))
-                throw new RuleException("NUMBERING_NOT_INSTALLED", "Applications ordered.sql, 86.sql, 110.sql puis 117.sql. / ordered.sql و86.sql و110.sql و117.sql.", 409);
-            // The caller must send back the version it read. The save below also fails on a
-            // concurrent write, so the conflict is reported both before and after the reset work.
-            if (request.ExpectedVersion != request.Settings.Version) throw new RuleException("CONFLICT", "Paramètres changés. Relisez-les. / تغيرت الإعدادات.", 409);
-            // Turning ReleaseNumbers on or off needs the fiscal right and a reason under the DV
-            // wording. Any other change needs the same right and a reason under the CC wording. So
-            // every numbering change needs ManageFiscal on top of ManageSettings.
-            if (request.ReleaseNumbers ^ (await tx.DocumentNumberingAsync(ct)).ReleaseNumbers)
-                RequireSkipRight(scope, request, "DV", "le déblocage des numéros ou le réemploi d’un numéro libre", "فك الحجز أو إعادة استعمال الرقم الحر");
-            else RequireSkipRight(scope, request, "CC", "modifier le prochain numéro", "تغيير الرقم الموالي");
-            var year = AlgYear(at);
-            foreach (var (kind, _, _) in DocumentNumbers.Kinds)
-            {
-                var format = DocumentNumbers.For(request.Settings, kind);
-                // The yearly scope is skipped when the format's period for this year is not zero;
-                // the all-time scope (0) is always checked. Whenever the stored next number
-                // differs from the new start number, a RESET marker is claimed for that kind and
-                // scope.
-                foreach (var numberScope in new[] { year, 0 })
-                    if (numberScope != 0 && DocumentNumbers.Period(format, year) != 0) continue;
-                    else if (await tx.NumberingNextAsync(kind, numberScope, year, ct) != format.StartNumber)
-                        await tx.ClaimFiscalNumberAsync(kind, "RESET:" + kind + ":" + numberScope, ct);
-            }
-            // The version goes up by exactly one from the expected value. A false return means
-            // another writer saved first, and a 409 is raised.
-            if (!await tx.SaveDocumentNumberingAsync(request.Settings with { Version = request.ExpectedVersion + 1, UpdatedAt = at }, ct))
-                throw new RuleException("CONFLICT", "Paramètres changés. Relisez-les. / تغيرت الإعدادات.", 409);
-            var value = await ViewAsync(tx, year, ct);
-            await tx.AddCommandAsync(commandId, "numbering.changed", value, at, value.Version, ct);
-            await tx.AuditAsync("numbering.changed", new { value.Version }, ct);
-            return (value, Guid.Empty);
-        }, ct);
+        ExecuteAsync(scope, Permission.ManageSettings, commandId, "numbering.changed", request,
+            tx => SaveNumberingAsync(tx, request, scope, ct), ct);
 
     private static void RequireSkipRight(Scope scope, ChangeDocumentNumbering request,
         string kind, string what, string whatAr)

@@ -86,7 +86,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.StockRead);
         await using var tx = await store.BeginReadAsync(scope, ct);
         await RequireFabricationAsync(tx, ct);
-        var o = await FabLoadAsync(tx, id, tracked: false, ct);
+        var o = await FabLoadAsync(tx, id, false, ct);
         return await FabViewAsync(tx, scope, o, ct);
     }
 
@@ -131,7 +131,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.StockRead);
         await using var tx = await store.BeginReadAsync(scope, ct);
         await RequireFabricationAsync(tx, ct);
-        var o = await FabLoadAsync(tx, orderId, tracked: false, ct);
+        var o = await FabLoadAsync(tx, orderId, false, ct);
         var payments = await tx.FabPaymentsAsync(o.Id, ct);
         // Payments keep their stored order, and the receipt's running total depends on it: a
         // payment's position decides which earlier ones count.
@@ -225,7 +225,7 @@ public sealed partial class Commerce
         => ExecuteAsync(scope, Permission.OrderCreate, commandId, "fabrication.edited", request, async tx =>
         {
             await RequireFabricationAsync(tx, ct);
-            var o = await FabLoadAsync(tx, request.Id, tracked: true, ct);
+            var o = await FabLoadAsync(tx, request.Id, true, ct);
             // Edit works on the tracked entity, so no explicit update call follows.
             return (FabricationRules.Edit(o, request, clock.GetUtcNow(), scope.UserId, await WhoAsync(tx, scope, ct)), o.Id);
         }, ct);
@@ -238,7 +238,7 @@ public sealed partial class Commerce
         => ExecuteAsync(scope, Permission.OrderCreate, commandId, "fabrication.step." + request.Action, request, async tx =>
         {
             await RequireFabricationAsync(tx, ct);
-            var o = await FabLoadAsync(tx, request.Id, tracked: true, ct);
+            var o = await FabLoadAsync(tx, request.Id, true, ct);
             var now = clock.GetUtcNow();
             var who = await WhoAsync(tx, scope, ct);
             switch (request.Action)
@@ -313,7 +313,7 @@ public sealed partial class Commerce
         => ExecuteAsync(scope, Permission.OrderCreate, commandId, "fabrication.step.added", request, async tx =>
         {
             await RequireFabricationAsync(tx, ct);
-            var o = await FabLoadAsync(tx, request.Id, tracked: true, ct);
+            var o = await FabLoadAsync(tx, request.Id, true, ct);
             // AddStep checks where the step may go; the write below carries the loaded version for
             // concurrency.
             var (updated, log) = FabricationRules.AddStep(o, request, clock.GetUtcNow(),

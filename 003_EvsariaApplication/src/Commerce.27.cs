@@ -97,8 +97,8 @@ public sealed partial class Commerce
         var now = cok.GetUtcNow();
         // A cached badge is reused only if it is under 60 s old and not stamped later than now. If
         // the clock moves back, the entry is rebuilt rather than kept alive.
-        if (BadgeCache.TryGetValue(key, out var hit) && now - hit.at < TimeSpan.FromSeconds(60) && now >= hit.at)
-            return hit.value!;
+        if (BadgeCache.TryGetValue(key, out var hit) && now - hit.Item1 < TimeSpan.FromSeconds(60) && now >= hit.Item1)
+            return hit.Item2!;
         var view = await FiscalControlsAsync(scope, ct);
         // "info" alerts are left out of both the count and the colour. Any "bad" alert makes the
         // badge "bad", and any other remaining alert makes it "warn".

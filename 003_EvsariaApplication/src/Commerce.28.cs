@@ -294,8 +294,8 @@ public sealed partial class Commerce
         var link = await tx.TicketInvoiceLinksAsync([s.Id], ct);
         if (link.TryGetValue(s.Id, out var found))
             throw new RuleException("TICKET_INVOICED",
-                $"Ticket déjà facturé ({found.number}) : annulez d’abord la facture{what}. / التذكرة مفوترة ({found.number}): ألغ الفاتورة أولا.",
-                409) { Details = new { ticketInvoiceId = found.id } };
+                $"Ticket déjà facturé ({found.Number}) : annulez d’abord la facture{what}. / التذكرة مفوترة ({found.Number}): ألغ الفاتورة أولا.",
+                409) { Details = new { ticketInvoiceId = found.InvoiceId } };
     }
 
     /// <summary>Une facture de tickets (annulée comprise).</summary>

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Evsaria.Core;
-using static Evsaria.Application.DataJson;
 
 namespace Evsaria.Application;
 

@@ -8,9 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Evsaria.Core;
-using IMatter = Evsaria.Core.IDocumentText;
-using MHelpers = Evsaria.Core.DocumentText;
-using Matter = Evsaria.Core.DocumentMetadata;
 
 namespace Evsaria.Application;
 
@@ -49,7 +46,7 @@ public sealed partial class Commerce
         // new receipt is allowed.
         HaReceiptRequire(ledger.Cycles.Count < 1000,
             "L'historique de ce bon a atteint sa limite. Aucun cycle n'est effacé.", "بلغ سجل هذا الوصل حده. لا تحذف أي دورة.", "HA_RECEIPT_HISTORY_LIMIT", 409);
-        var lines = HaLines(order.Data, require: false);
+        var lines = HaLines(order.Data, false);
         HaReceiptRequire(lines.Count is > 0 and <= KioskMax, "Le bon ne contient pas un nombre valide de lignes.", "عدد أسطر الوصل غير صالح.", "HA_RECEIPT_INVALID", 422);
         var shopKey = HaS(order.Data, "shop");
         var orderKey = HaS(order.Data, "id");
@@ -59,7 +56,7 @@ public sealed partial class Commerce
         // always visited in the same order across calls.
         foreach (var modelKey in lines.Select(x => x.Model).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal))
         {
-            var matches = linksDoc.Data.Links.Select(x => x.Link).Where(x => x.HaModelKey == modelKey && x.HaShopKey == shopKey).ToArray();
+            var matches = linksDoc.Links.Links.Select(x => x.Link).Where(x => x.HaModelKey == modelKey && x.HaShopKey == shopKey).ToArray();
             // Zero matches or more than one match for the same model and shop both fail, so a line
             // is never booked through a guessed link.
             HaReceiptRequire(matches.Length == 1, "Une ligne ne possède pas de correspondance unique pour cette boutique.", "أحد الأسطر ليست له مطابقة وحيدة لهذا المحل.", "HA_RECEIPT_INCOMPATIBLE", 409);
@@ -99,7 +96,7 @@ public sealed partial class Commerce
         // take row locks in a stable order.
         foreach (var variantId in neededLinks.Select(x => x.Selection.VariantModelId).Distinct().Order())
         {
-            if (await tx.ProductModelAsync(variantId, lockRow: true, ct) is null)
+            if (await tx.ProductModelAsync(variantId, true, ct) is null)
                 throw HaReceiptError("HA_RECEIPT_INCOMPATIBLE", "Un modèle central n'existe plus.", "أحد الموديلات المركزية لم يعد موجودا.", 409);
         }
         var states = new Dictionary<Guid, StockPlanningState>();
@@ -108,7 +105,7 @@ public sealed partial class Commerce
         var requireLots = (await tx.StockSettingsAsync(ct)).RequireLotAtReceipt && await tx.LotsReadyAsync(ct);
         foreach (var productId in neededLinks.SelectMany(x => x.Selection.CellLinks).Select(x => x.ProductId).Distinct().Order())
         {
-            var product = await tx.ProductAsync(productId, lockRow: true, ct) ?? throw HaReceiptError("HA_RECEIPT_INCOMPATIBLE", "Un article central n'existe plus.", "إحدى المواد المركزية لم تعد موجودة.", 409);
+            var product = await tx.ProductAsync(productId, true, ct) ?? throw HaReceiptError("HA_RECEIPT_INCOMPATIBLE", "Un article central n'existe plus.", "إحدى المواد المركزية لم تعد موجودة.", 409);
             states.Add(productId, new(product, await tx.StockBalanceAsync(productId, ct)));
         }
         var cells = new List<HaReceiptCell>();
@@ -117,7 +114,7 @@ public sealed partial class Commerce
         // renamed model or shop key means the saved cells could point at the wrong products.
         foreach (var link in neededLinks.OrderBy(x => x.Selection.HaModelDocumentId))
         {
-            var current = await HaSelectionAsync(tx, link.Selection, locked: false, ct);
+            var current = await HaSelectionAsync(tx, link.Selection, false, ct);
             HaReceiptRequire(current.Signature == link.HaDimensionsSignature && current.ModelKey == link.HaModelKey && current.ShopKey == shopKey,
                 "Les dimensions ou identités ont changé. Revérifiez les correspondances.", "تغيرت الأبعاد أو الهويات. تحقق من المطابقات مجددا.", "HA_RECEIPT_STALE", 409);
             await HaUniqueKeyAsync(tx, "ha.models", current.Model.Id, current.ModelKey, ct);
@@ -216,7 +213,7 @@ public sealed partial class Commerce
         // enough to write links.
         if (scope.Role != Role.Admin) throw HaLinkError("FORBIDDEN", "Seul le responsable peut enregistrer ces repères.", "المسؤول وحده يمكنه حفظ هذه المطابقات.", 403);
     }
-    private static async Task<(int Version, HaStoredLinks Data)> HaLinksReadAsync(IUnitOfWork tx, bool locked, CancellationToken ct)
+    private static async Task<(int Version, HaStoredLinks Links)> HaLinksReadAsync(IUnitOfWork tx, bool locked, CancellationToken ct)
     {
         var doc = await DocAsync<TdItem>(tx, HaLinksKind, SingleId, locked, ct);
         if (doc is null) return (0, new HaStoredLinks([]));

@@ -118,7 +118,7 @@ public sealed partial class Commerce
 		{
 			// A public transfer that also has a core transfer record can only be changed through
 			// the dedicated engine.
-			if ((await tx.TradeDocAsync("ha.coreTransfers", item.Id, writeLock: false, ct)).HasValue)
+			if ((await tx.TradeDocAsync("ha.coreTransfers", item.Id, false, ct)).HasValue)
 			{
 				throw HaTransferError("HA_TRANSFER_INTERNAL_REQUIRED", "Ce transfert central se traite uniquement par son moteur dédié.", "يعالج هذا التحويل المركزي بمحركه المخصص فقط.", 409);
 			}
@@ -127,7 +127,7 @@ public sealed partial class Commerce
 
 	private static async Task<HaTransitState> HaTransitReadAsync(IUnitOfWork tx, bool create, DateTimeOffset at, CancellationToken ct)
 	{
-		TdItem item = await HaTransferDocumentAsync(tx, "ha.coreTransit", SingleId, writeLock: true, ct);
+		TdItem item = await HaTransferDocumentAsync(tx, "ha.coreTransit", SingleId, true, ct);
 		Warehouse warehouse = await tx.WarehouseAsync(HabillementTransferTransit.WarehouseId, ct);
 		Warehouse[] matches = (await tx.WarehousesAsync(ct)).Where((Warehouse x) => string.Equals(x.Code, "HA_TRANSIT", StringComparison.OrdinalIgnoreCase)).ToArray();
 		// The transit setup is created only when none of its three parts exist, so a partial setup
@@ -135,7 +135,7 @@ public sealed partial class Commerce
 		if (item == null && warehouse == null && matches.Length == 0 && create)
 		{
 			HaTransferRequire((await tx.WarehousesAsync(ct)).Count < 50, "La limite des dépôts est atteinte. Libérez un emplacement avant de préparer le transit.", "بلغ عدد المستودعات حده. وفر مكانا قبل إعداد العبور.", "WAREHOUSE_LIMIT", 409);
-			await tx.SaveWarehouseAsync(new Warehouse(HabillementTransferTransit.WarehouseId, 1, "HA_TRANSIT", "Transit prêt-à-porter / عبور الملابس", null, active: false, at, Array.Empty<ExpenseEvent>()), ct);
+			await tx.SaveWarehouseAsync(new Warehouse(HabillementTransferTransit.WarehouseId, 1, "HA_TRANSIT", "Transit prêt-à-porter / عبور الملابس", null, Active: false, at, Array.Empty<ExpenseEvent>()), ct);
 			return new HaTransitState(0, new HaTransitLedger(1, HabillementTransferTransit.WarehouseId, new Dictionary<Guid, long>()));
 		}
 		try
@@ -209,7 +209,7 @@ public sealed partial class Commerce
 		try
 		{
 			HaTransferCheck(await tx.TradeDocsReadyAsync(ct));
-			TdItem transfer = await HaTransferDocumentAsync(tx, "ha.coreTransfers", id, writeLock: false, ct);
+			TdItem transfer = await HaTransferDocumentAsync(tx, "ha.coreTransfers", id, false, ct);
 			HaTransferCheck(transfer != null && transfer.Id == id && transfer.Version > 0 && transfer.Data.ValueKind == JsonValueKind.Object && transfer.Data.TryGetProperty("formatVersion", out var v) && v.TryGetInt32(out var num) && num == 1);
 			HaTransferLedger? ledger = R<HaTransferLedger>(transfer.Data);
 			// The document version must equal the event count, and re-serialising the parsed
@@ -265,7 +265,7 @@ public sealed partial class Commerce
 				await HaTransferCorroborateDocumentAsync(tx, ledger, ev, ct);
 				previous = ev;
 			}
-			TdItem document = await HaTransferDocumentAsync(tx, "ha.transfers", id, writeLock: false, ct);
+			TdItem document = await HaTransferDocumentAsync(tx, "ha.transfers", id, false, ct);
 			// The public transfer document must be at the last event's version and hold that
 			// event's data; previous is never null here because at least one event is required.
 			HaTransferCheck(document != null && document.Id == id && document.Version == previous.Result.TransferVersion && HaTransferSame(document.Data, previous.Data));

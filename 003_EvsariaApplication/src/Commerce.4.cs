@@ -9,55 +9,7 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    public async Task<BoReturnsData> BoReturnsAsync(Scope scope, CancellationToken ct = default)
-    {
-        scope.Demand(Permission.AgendaRead); scope.Demand(Permission.CaisseRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
-        var now = cok.GetUtcNow();
-        // The window ends a day ahead of now so credits stamped slightly ahead of this clock are
-        // still listed.
-        var credits = await tx.BoCreditsAsync(now.AddDays(-120), now.AddDays(1), ct);
-        var avoirs = new System.Collections.Generic.List<BoAvoir>();
-        foreach (var group in credits.GroupBy(r => r.Credit.SaleId))
-        {
-            var sale = await tx.SaleAsync(group.Key, false, ct);
-            if (sale is null) continue;
-            var payments = await tx.PaymentsAsync(sale.Id, ct);
-            var paid = payments.Sum(p => p.AmountMinor);
-            var active = await tx.ActiveCustomerCreditsAsync(sale.Id, ct);
-            var refunds = await tx.CustomerRefundsAsync(sale.Id, ct);
-            // Voucher refunds are left out of the refunded total; only money returned by other
-            // methods counts.
-            var refunded = refunds.Where(r => r.Method != "Voucher").Sum(r => r.AmountMinor);
-            var refundable = CustomerCreditRules.Refundable(sale, paid, active.Sum(c => c.TotalMinor));
-            var (status, balances) = (BoCaisseRules.Statuses(active, refundable, refunded),
-                VoucherRules.Balances(active, sale.Status == "Posted" ? refundable : 0, refunds));
-            // Payments are read a second time here and this later list feeds the cash ceiling.
-            payments = await tx.PaymentsAsync(sale.Id, ct);
-            var cashCap = VoucherRules.CashRefundable(payments, refunds);
-            // Credits whose reference matches a return number are flagged as tied to a stock
-            // return; the match ignores case.
-            var used = (await tx.PosReturnsAsync(sale.Id, ct)).Select(r => r.Number).ToHashSet(System.StringComparer.OrdinalIgnoreCase);
-            foreach (var (credit, number, customer) in group)
-                avoirs.Add(new BoAvoir(credit.Id, credit.Number, credit.At, sale.Id, number, sale.CustomerId,
-                    customer, credit.Reason, used.Contains(credit.Reference), credit.TotalMinor, status(credit.Id),
-                    credit.Lines, refundable, refunded, balances.GetValueOrDefault(credit.Id), cashCap));
-        }
-        var sales30 = await tx.BoSalesTotalAsync(now.AddDays(-30), now.AddDays(1), ct);
-        var tickets = (await tx.PosSalesAsync(null, ct)).Where(s => s.Status == "Posted")
-            .Take(25).Select(s => new BoTicketRef(s.Id, s.Number, s.Totals.TotalMinor, s.PostedAt, s.CustomerName)).ToArray();
-        return new BoReturnsData(avoirs.OrderBy(a => a.At).ToArray(), sales30, tickets);
-    }
 
-    public async Task<BoTicket> BoTicketAsync(Scope scope, string number, CancellationToken ct = default)
-    {
-        scope.Demand(Permission.AgendaRead); scope.Demand(Permission.CaisseRead);
-        var normalized = Rules.Normalize(Rules.Text(number, "Numéro de ticket", 80));
-        await using var tx = await coj.BeginReadAsync(scope, ct);
-        var sale = (await tx.PosSalesAsync(normalized, ct)).FirstOrDefault()
-            ?? throw new RuleException("TICKET_NOT_FOUND", "Ticket introuvable. / التذكرة غير موجودة.", 404);
-        return await BoTicketOfAsync(tx, sale, ct);
-    }
 
     public Task<BoPosReturnResult> BoPosReturnAsync(Scope scope, Guid commandId, BoPosReturn request, CancellationToken ct = default)
     {
@@ -67,7 +19,7 @@ public sealed partial class Commerce
             var result = await BoPosReturnInTxAsync(tx, scope, request, ct);
             // The return id identifies the command when stock was returned, otherwise the credit
             // id does.
-            return (result, result.Return?.PosReturnId ?? result.Credit.Id);
+            return (result, result.Return?.Id ?? result.Credit.Id);
         }, ct);
     }
 
@@ -81,11 +33,11 @@ public sealed partial class Commerce
             await HaPosGuardNativeMutationAsync(tx, request.SaleId, ct);
         if (request.Mode is not ("avoir" or "rembours"))
             throw new RuleException("INVALID_MODE", "Choisissez un avoir ou un remboursement. / اختر إشعارا دائنا أو استرجاع المبلغ.");
-        var reason = Rules.Text(request.Reason, "Motif");
+        var reason = Rules.Text(request.Reason, "Motif", 240);
         // The sale lock is taken before the sale is read, so the balance check, pricing and
         // numbering below see a ticket no other return can change until this transaction ends.
         await tx.LockAsync("sale:" + request.SaleId, ct);
-        var sale = await tx.SaleAsync(request.SaleId, take: true, ct) ?? throw new RuleException("NOT_FOUND", "Vente introuvable. / البيع غير موجود.", 404);
+        var sale = await tx.SaleAsync(request.SaleId, true, ct) ?? throw new RuleException("NOT_FOUND", "Vente introuvable. / البيع غير موجود.", 404);
         if (sale.CustomerDeliveryId is not null || sale.CustomerOrderId is not null)
             throw new RuleException("RETURN_REQUIRES_DELIVERY", "Utilisez le retour lié au bon de livraison. / استعمل الإرجاع المرتبط بوصل التسليم.", 409);
         if (!request.Restock && request.Identification is not null)
@@ -99,7 +51,7 @@ public sealed partial class Commerce
             throw ReturnIdentityError("RETURN_BALANCE_CHANGED",
                 "Le solde du ticket a changé. Actualisez le calcul avant de valider.",
                 "تغير رصيد التذكرة. حدّث الحساب قبل التأكيد.");
-        await RequireNotInvoicedAsync(tx, sale, ct: ct);
+        await RequireNotInvoicedAsync(tx, sale, "", ct);
         // This pricing pass only validates the requested lines and amount before any write; its
         // result is discarded and the credit is priced again once its number and reference are
         // known.
@@ -117,7 +69,7 @@ public sealed partial class Commerce
         PosReturn? posReturn = null;
         if (request.Restock)
         {
-            ContainerRules.Active(await tx.ContainerSourceAsync(new DeliverySource<Guid>(sale.Id), ct));
+            ContainerRules.Active(await tx.ContainerSourceAsync([sale.Id], ct));
             // Only lines whose product tracks stock on the sale become a physical return; service
             // lines still get credited below but move no stock.
             var physical = request.Lines.Where(l => sale.Lines.FirstOrDefault(x => x.ProductId == l.ProductId)?.TrackStock ?? false).ToArray();
@@ -152,7 +104,7 @@ public sealed partial class Commerce
                 // one order.
                 foreach (var line in lines.OrderBy(x => x.ProductId))
                 {
-                    var product = await tx.ProductAsync(line.ProductId, take: true, ct)
+                    var product = await tx.ProductAsync(line.ProductId, true, ct)
                         ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
                     if (product.Unit != line.Unit || product.TrackStock != line.TrackStock)
                         throw new RuleException("ORDER_PRODUCT_CHANGED", "La nature ou l’unité de l’article a changé. / تغيرت طبيعة المادة أو وحدتها.", 409);

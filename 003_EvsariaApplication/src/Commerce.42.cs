@@ -87,72 +87,20 @@ public sealed partial class Commerce
         // The preview builds a throwaway file with version 0, no previous state and a fixed
         // placeholder number. Nothing is saved and no counter is consumed.
         ImpFile f = ImpRules.Save(await ImpCatalogAsync(tx, request, ct) with { ExpectedVersion = 0 }, null, "IMP-APERCU", today, cok.GetUtcNow(), scope.UserId);
-        return ImpRules.Compute(f, (await ImpVatAsync(tx, f.Day, ct)).vat);
+        return ImpRules.Compute(f, (await ImpVatAsync(tx, f.Day, ct)).NoVat);
     }
 
-    public Task<ImpFileView> SaveImportAsync(Scope scope, Guid commandId, SaveImpFile request, CancellationToken ct = default)
-    {
-        DemandImports(scope);
-        return ExecuteAsync(scope, Permission.PurchasesReceive, commandId, "imports.saved", request, async tx =>
-        {
-            // The client-supplied Number is replaced with IMP_NEW, so a file number can only come
-            // from the counter or the existing file. The audit records this stripped request, not
-            // the raw one.
-            SaveImpFile r = await ImpCatalogAsync(tx, request, ct), stripped = r with { Number = IMP_NEW };
-            ImpFile? before = r.Id is { } i ? await ImpLoadAsync(tx, i, true, ct) : null;
-            ImpFile f = ImpRules.Save(stripped, before, NextId(await tx.NextCounterAsync("import", ct), "IMP"), CashDayRules.Day(cok.GetUtcNow()), cok.GetUtcNow(), scope.UserId);
-            await tx.SaveImpFileAsync(f, ct);
-            await audit(tx, "imports.saved", stripped, f.Id);
-            await notify(tx, "Nouveau dossier d’importation", $"{f.Number} : {f.SupplierName}", Screen.Imports, Screen.Imports);
-            return (await ImpViewAsync(tx, f, ct), f.Id);
-        }, ct);
-    }
+    public async Task<ImpFileView> SaveImportAsync(Scope scope, Guid commandId, SaveImpFile request, CancellationToken ct = default)
+        => (await SaveImpFileAsync(scope, request, ct)).Item1;
 
-    public Task<ImpFileView> ComputeImportAsync(Scope scope, Guid commandId, ImpStateChange request, CancellationToken ct = default)
-    {
-        DemandImports(scope);
-        return ExecuteAsync(scope, Permission.PurchasesReceive, commandId, "imports.computed", request, async tx =>
-        {
-            ImpFile before = await ImpLoadAsync(tx, request.Id, true, ct);
-            ImpResult r = ImpRules.Compute(before, (await ImpVatAsync(tx, before.Day, ct)).vat);
-            // This is true only when a previous result existed and the new one differs field by
-            // field once serialised. A first computation therefore logs edited = false.
-            bool edited = before.Result is not null && JsonSerializer.Serialize(before.Result) != JsonSerializer.Serialize(r);
-            ImpFile f = before with { State = Impn.Computed, Result = r, Version = before.Version + 1, UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId };
-            await tx.SaveImpFileAsync(f, ct);
-            await audit(tx, "imports.computed", request, f.Id);
-            await audit(tx, "imports.computation", new { f.Number, Invoice = r.InvoiceForeign, Cif = r.CifForeign, r.Rate, r.CustomsBase, r.VatPercent, r.Coefficient, edited });
-            await notify(tx, "Calcul d’import", $"{f.Number} : {Fmt.MoneyKeep(r.TotalMinor)} DH", Screen.Imports, Screen.Imports);
-            return (await ImpViewAsync(tx, f, ct), f.Id);
-        }, ct);
-    }
+    public async Task<ImpFileView> ComputeImportAsync(Scope scope, Guid commandId, ImpStateChange request, CancellationToken ct = default)
+        => (await ImpComputeVatAsync(scope, request, ct)).File;
 
-    public Task<ImpFileView> ReopenImportAsync(Scope scope, Guid commandId, ImpStateChange request, CancellationToken ct = default)
-    {
-        DemandImports(scope);
-        return ExecuteAsync(scope, Permission.PurchasesReceive, commandId, "imports.reopened", request, async tx =>
-        {
-            ImpFile before = await ImpLoadAsync(tx, request.Id, true, ct);
-            ImpFile f = before with { State = Impn.Open, Version = before.Version + 1, UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId };
-            await tx.SaveImpFileAsync(f, ct);
-            await audit(tx, "imports.reopened", request, f.Id);
-            return (await ImpViewAsync(tx, f, ct), f.Id);
-        }, ct);
-    }
+    public async Task<ImpFileView> ReopenImportAsync(Scope scope, Guid commandId, ImpStateChange request, CancellationToken ct = default)
+        => (await ImpReopenAsync(scope, request, ct)).File;
 
-    public Task<ImpFileView> CancelImportAsync(Scope scope, Guid commandId, ImpStateChange request, CancellationToken ct = default)
-    {
-        DemandImports(scope);
-        return ExecuteAsync(scope, Permission.PurchasesReceive, commandId, "imports.cancelled", request, async tx =>
-        {
-            ImpFile before = await ImpLoadAsync(tx, request.Id, true, ct);
-            ImpFile f = before with { State = Impn.Cancelled, Version = before.Version + 1, UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId };
-            await tx.SaveImpFileAsync(f, ct);
-            await audit(tx, "imports.cancelled", request, f.Id);
-            await notify(tx, "Dossier d’importation annulé", f.Number);
-            return (await ImpViewAsync(tx, f, ct), f.Id);
-        }, ct);
-    }
+    public async Task<ImpFileView> CancelImportAsync(Scope scope, Guid commandId, ImpStateChange request, CancellationToken ct = default)
+        => (await ImpCancelAsync(scope, request, ct)).File;
 
     /// <summary>
     /// The fee line uses a fixed id so every dossier's charges post against the same catalogue
@@ -187,7 +135,7 @@ public sealed partial class Commerce
 
     private async Task<ImpAnalysis> ImpAnalyzeAsync(IUnitOfWork tx, ImpFile f, ReceiveImport req, CancellationToken ct)
     {
-        ImpResult r = f.Result ?? ImpRules.Compute(f, (await ImpVatAsync(tx, f.Day, ct)).vat);
+        ImpResult r = f.Result ?? ImpRules.Compute(f, (await ImpVatAsync(tx, f.Day, ct)).NoVat);
         List<ImpIssue> issues = ImpReceiveRules.FileIssues(f, r);
         (List<ImpDebtPlan> debts, List<ImpIssue> plan) = ImpReceiveRules.Plan(f, r, req, CashDayRules.Day(cok.GetUtcNow()));
         issues.AddRange(plan);

@@ -397,10 +397,10 @@ public sealed partial class Commerce
         var rows = await tx.CustomerSoldLinesAsync(customerId, ids, since, ct);
         // At most three lines per product, the newest first. Unit amounts are scaled by 1000
         // before dividing by quantity: Net 2500 with Quantity 2000 gives 1250.
-        var entries = rows.GroupBy(r => r.L).SelectMany(g =>
-            g.OrderByDescending(r => r.Posted).Take(3).Select(r => new LastPriceEntry(r.L, r.Posted, r.Sale,
-                r.Quantity, Round((decimal)r.Net * 1000m / r.Quantity), Round((decimal)r.Vat * 1000m / r.Quantity),
-                r.Rate, r.Tax))).ToArray();
+        var entries = rows.GroupBy(r => r.ProductId).SelectMany(g =>
+            g.OrderByDescending(r => r.PostedAt).Take(3).Select(r => new LastPriceEntry(r.ProductId, r.PostedAt, r.Number,
+                r.QuantityMilli, Round((decimal)r.NetMinor * 1000m / r.QuantityMilli), Round((decimal)r.TotalMinor * 1000m / r.QuantityMilli),
+                r.TaxBps, r.Mode))).ToArray();
         return new LastPrices(customerId, entries);
     }
 

@@ -34,7 +34,7 @@ public sealed partial class Commerce
             throw DeliverySerialPath();
         }
         await RequireNotInvoicedAsync(tx, sale, "", ct);
-        ContainerRules.Active(await tx.ContainerSourceAsync(sale.Id, ct));
+        ContainerRules.Active(await tx.ContainerSourceAsync([sale.Id], ct));
         IReadOnlyList<PosReturn> history = await tx.PosReturnsAsync(sale.Id, ct);
         IReadOnlyList<PosReturnReversal> reversals = await tx.PosReturnReversalsAsync(sale.Id, ct);
         // With no reversals the full history counts; otherwise only receipts still active after

@@ -48,13 +48,6 @@ public sealed partial class Commerce
             if (Jr.Get(b.Data, "ops") is { ValueKind: JsonValueKind.Array } ops && ops.EnumerateArray().Any(p => Jr.Get(p, "wc")?.GetString() == item.Id.ToString())) throw new RuleException("POSTE_USED", "Ce poste est utilisé dans une gamme. / مركز العمل هذا مستعمل في مسار تصنيع.", 409);
     }
 
-    /// <summary>Charge demandee vs capacite par poste sur un horizon donné.</summary>
-    public async Task<ProductionPlanningPage> ProductionPlanningAsync(Scope scope, ProductionPlanningQuery query, CancellationToken ct = default)
-    {
-        scope.Demand(Permission.ProductionRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
-        return await tx.ProductionPlanningAsync(query, ct);
-    }
 
     /// <summary>
     /// Actions matching these prefixes touch production needs or purchases and are run one at a
@@ -67,19 +60,6 @@ public sealed partial class Commerce
             || action.StartsWith("td.delete.prod.", StringComparison.Ordinal) || action is "td.batch" or "td.batch.import";
     private static RuleException ProductionNeedsChanged() => new("PRODUCTION_NEEDS_CHANGED", "Les besoins ont changé ou sont déjà couverts par un autre poste. Actualisez les besoins avant de préparer les achats. / تغيرت الاحتياجات أو غطاها جهاز آخر. حدّث الاحتياجات قبل تحضير المشتريات.", 409);
 
-    /// <summary>Prepare uniquement les composants que le poste peut encore demander : stock net, commandes et devis sont relus sous verrou.</summary>
-    public Task<ProductionPurchasesPrepared> PrepareProductionPurchasesAsync(Scope scope, Guid commandId, PrepareProductionPurchases request, CancellationToken ct = default)
-        => ExecuteAsync(scope, Permission.ProcurementCreate, commandId, "production.purchases.prepared", request, async tx =>
-        {
-            // One lock per planning date: two preparations for the same day are serialised, so the
-            // second rereads stock, orders and quotes already reserved by the first.
-            await tx.LockAsync(ProcurementLocks.Production(request.Date), ct);
-            var result = await ProductionPurchaseWorkflow.PrepareAsync(tx, scope, request, ct);
-            _faults.Hit("after-production-purchases-prepared");
-            // The second value is the entity id recorded with the command; with no order prepared
-            // it is Guid.Empty.
-            return (result, result.Orders.FirstOrDefault()?.Id ?? Guid.Empty);
-        }, ct);
 
     /// <summary>Change la nature d'un article sous verrou : stock net et composants référencés sont relus après verrou.</summary>
     public Task<EntityResult> ChangeProductNatureAsync(Scope scope, Guid commandId, ChangeProductNature request, CancellationToken ct = default) => ExecuteAsync(scope, Permission.ProductNatureEdit, commandId, "product.nature.changed", request, async tx =>
@@ -118,38 +98,6 @@ public sealed partial class Commerce
             return (new EntityResult(product.Id, product.Version), product.Id);
         }, ct);
 
-    /// <summary>Vérifie d'abord l'état avant nature sous verrou, calcule ensuite l'état après l'état avant nature, puis écrit ou crée après l'état demandé. L'état avant nature reste authoritatif.</summary>
-    private async Task<(Product Saved, Product? Previous)> ApplySheetAsync(IUnitOfWork tx, Scope scope, ProductSheet request, Action<Product?, Product>? check, CancellationToken ct)
-    {
-        if (request is null) throw new RuleException("INVALID_REQUEST", "Article requis. / المادة مطلوبة.", 422);
-        // A new sheet cannot ask for an empty-stock check: with ExpectedVersion 0 there is no
-        // existing article whose stock could be tested, so the request is refused before any lock
-        // or read.
-        if (request.NeedsEmptyStock && request.ExpectedVersion == 0) throw new RuleException("PRODUCT_CREATE_STOCK", "Un nouvel article démarre vide. Donnez-lui un code propre si vous voulez clore un intruder. / المادة الجديدة تبدأ فارغة. أعطها رمزاً نظيفاً لإنهاء الخلل.", 422);
-        Product? current = null;
-        // The nature lock and reread happen only for updates or empty-stock checks; a plain
-        // creation (version 0) leaves current null and goes to InsertProductAsync.
-        if (request.ExpectedVersion > 0 || request.NeedsEmptyStock)
-        {
-            await tx.LockAsync("product-nature:" + request.Id, ct);
-            current = await tx.ProductAsync(request.Id, false, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
-        }
-        var normalized = request.Normalize();
-        // Blockers are read only after the lock, so the stock and references checked are the ones
-        // in force when the write happens; current is non-null here whenever NeedsEmptyStock is
-        // true, because creation with that flag was refused above.
-        var blockers = ProductNatureRules.NeedsEmptyStock(current, normalized)
-            ? await tx.ProductNatureBlockersAsync(current.Id, ct)
-            : Array.Empty<string>();
-        var next = ProductBuilder.From(normalized, scope.Permissions, current);
-        check?.Invoke(current, next);
-        // The update passes the version read under the lock, so a concurrent save that bumped the
-        // version makes this write fail rather than overwrite it.
-        var product = current is not null
-            ? await tx.UpdateProductAsync(next, current.Version, ct)
-            : await tx.InsertProductAsync(next, ct);
-        return (product, current);
-    }
 
     /// <summary>Numeros de lots d'un devis/commande + ses livraisons.</summary>
     public async Task<IReadOnlyList<LineLot>> LineLotsAsync(Scope scope, Sale sale, CancellationToken ct = default)
@@ -205,7 +153,7 @@ public sealed partial class Commerce
         var ready = variant && await tx.VariantsReadyAsync(ct);
         var list = new List<LineDetail>();
         // Arabic names are trimmed; blank names are dropped so the product gets no Arabic detail.
-        var ar = arabic ? (await tx.BoCatalogAsync(ct)).Where(x => !string.IsNullOrWhiteSpace(x.NameAr)).ToDictionary(x => x.Id, x => x.NameAr!.Trim())
+        var ar = arabic ? (await tx.WholesaleInfosAsync(ids, ct)).Where(x => !string.IsNullOrWhiteSpace(x.NameAr)).ToDictionary(x => x.ProductId, x => x.NameAr!.Trim())
             : new Dictionary<Guid, string>();
         foreach (var id in ids)
         {

@@ -175,7 +175,7 @@ public sealed partial class Commerce
         // transaction, so exceeding the limit undoes the payment just added.
         if (payment.Method == "Cash")
             await CashCeilingAsync(tx, scope, payment.AmountMinor,
-                "Règlement fournisseur", invoice.Number, (await tx.SupplierAsync(invoice.SupplierId, forUpdate: false, ct))?.Name, ct);
+                "Règlement fournisseur", invoice.Number, (await tx.SupplierAsync(invoice.SupplierId, false, ct))?.Name, ct);
 
         var paid = checked(invoice.PaidMinor + payment.AmountMinor);
         // Credits count toward settlement as cash does, so the bill is Paid once payments plus

@@ -17,7 +17,7 @@ public sealed partial class Commerce
             var oo = await tx.PurchaseOrderAsync(rev.Receipt.PurchaseOrderId, false, ct);
             // The value is in minor units from milli-quantity × unit cost. Example: 2500 milli ×
             // 400 = 1,000,000 / 1000 = 1000. Integer division truncates any remainder.
-            var ol = rev.Receipt.Lines.Select(x => new ReceiptLineView(x.ProductId, "", null, null, x.DeclaredMilli, x.ReceivedMilli, x.UnitCostMinor, x.TaxBps, x.DeclaredMilli * x.UnitCostMinor / 1000, 0)).ToList();
+            var ol = rev.Receipt.Lines.Select(x => new ReceiptLineView(x.ProductId, "", null, null, oo?.Lines.FirstOrDefault(o => o.ProductId == x.ProductId)?.OrderedMilli ?? 0, x.ReceivedMilli, x.UnitCostMinor, oo?.Lines.FirstOrDefault(o => o.ProductId == x.ProductId)?.TaxBps ?? 0, x.ReceivedMilli * x.UnitCostMinor / 1000, 0)).ToList();
             // Tax per line is value × basis points / 10000, rounded per line before summing.
             // Example: 1000 at 1900 bps gives 190.
             return new PurchaseReceiptView(rev.Receipt, rev.OrderNumber, oo?.Status ?? "", rev.SupplierName, ol, rev.Lots, ol.Sum(x => x.ValueMinor), ol.Sum(x => x.ValueMinor + Rules.Round((decimal)x.ValueMinor * x.TaxBps / 10000m)), ["Réception déjà annulée. / الاستلام ملغى مسبقا."], installed, rev);

@@ -85,18 +85,6 @@ public sealed partial class Commerce
             return (order, order.Id);
         }, ct);
 
-    public Task<RepairOrder> DiagnoseRepairAsync(Scope scope, Guid commandId, DiagnoseRepair request,
-        CancellationToken ct = default) =>
-        ExecuteAsync(scope, Permission.SaleCreate, commandId, "repair.diagnosed", request, async tx =>
-        {
-            RequireRepairs(await tx.RepairsReadyAsync(ct));
-            RepairOrder cur = await tx.RepairAsync(request.Id, true, ct)
-                ?? throw new RuleException("REPAIR_NOT_FOUND", "Dossier introuvable. / الملف غير موجود.", 404);
-            RepairOrder next = RepairRules.Diagnose(cur, request, cok.GetUtcNow(), scope.UserId,
-                await WhoAsync(tx, scope, ct));
-            await tx.UpdateRepairAsync(next, cur.Version, ct);
-            return (next, next.Id);
-        }, ct);
 
     public Task<RepairOrder> RepairStepAsync(Scope scope, Guid commandId, RepairStep request,
         CancellationToken ct = default) =>
@@ -278,5 +266,58 @@ public sealed partial class Commerce
         // runs only when tables and both lists are empty.
         return new RestaurantOverview(tables, items, offset, history.Count > 100, selected,
             tables.Count > 0 || open.Count > 0 || history.Count > 0 || await tx.RestaurantUsedAsync(ct));
+    }
+
+    // from Commerce.142.cs (brought back from Unbuilt by 003-B: the diagnosis that fits Core RepairRules.Diagnose):8
+    /// <summary>
+    /// Records a repair diagnosis in one store transaction; priced lines are optional, and with
+    /// none the order is saved with no lines, a product total of zero and no pricing mode.
+    /// </summary>
+    public async Task<RepairOrder> DiagnoseRepairAsync(Scope scope, Guid commandId, DiagnoseRepair request, CancellationToken ct = default)
+    {
+        return await ExecuteAsync(scope, Permission.SaleCreate, commandId, "repair.diagnosed", request, async tx =>
+        {
+            var repairs = await tx.RepairsReadyAsync(ct);
+            RequireRepairs(repairs);
+            var o = await tx.RepairAsync(request.Id, true, ct) ?? throw new RuleException("REPAIR_NOT_FOUND", "Dossier introuvable. / الملف غير موجود.", 404);
+            var repairLines = new List<RepairLine>();
+            long productMinor = 0;
+            string? mode = null;
+            if ((request.Lines?.Count ?? 0) > 0)
+            {
+                var draftx = Rules.Draft(new SaveDraft(Guid.NewGuid(), 0, o.CustomerName, request.Lines!, o.CustomerId), null);
+                DiscountRules.Authorize(scope, draftx.Lines);
+                var products = new Dictionary<Guid, Product>();
+                // Products are read in sorted id order, so concurrent transactions lock rows in
+                // the same sequence.
+                foreach (var id in draftx.Lines.Select(l => l.ProductId).Order())
+                    products[id] = await tx.ProductAsync(id, true, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
+                var pricing = await EffectivePricingAsync(tx, ct);
+                // The sale price from the effective pricing, then the customer's fiscal context,
+                // replace the stored product before pricing, so tax and ceiling checks see the
+                // adjusted values.
+                products = products.ToDictionary(p => p.Key, p => pricing.ForSale(p.Value));
+                mode = pricing.Mode;
+                var fiscalr = await FiscalContextAsync(tx, clock.GetUtcNow(), o.CustomerId, ct);
+                products = ApplyFiscal(products, fiscalr, o.CustomerId);
+                var actv = NoReg;
+                Draft ss = draftx with { Lines = await DocumentLinesAsync(tx, draftx.Lines, products, actv, ct) };
+                var (lines, total) = Rules.Price(ss, products, 0, 0, false, actv, pricing.FinalPrice, true, fiscalr);
+                RequireNoVat(fiscalr, lines);
+                await CheckCeilingsAsync(tx, lines, ct);
+                // Each line keeps the product version it was priced from.
+                repairLines = lines.Select(l => new RepairLine(l.ProductId, l.Reference, l.Name, l.Unit, l.QuantityMilli, l.PriceMinor, l.TaxBps, l.TrackStock, products[l.ProductId].Version)).ToList();
+                // Each line's amount must equal price times quantity in thousandths, rounded, so
+                // any discount makes it differ and is refused; for example a price of 1500 at
+                // quantity 2500 must total 3750.
+                if (lines.Any(l => (pricing.FinalPrice ? l.TotalMinor : l.NetMinor) != Rules.Round((decimal)l.PriceMinor * l.QuantityMilli / 1000)))
+                    throw new RuleException("REPAIR_DISCOUNT", "Les remises ne s’appliquent pas sur un devis de réparation : ajustez le prix de la ligne dans la fiche article ou utilisez un article « main-d’œuvre ». / التخفيضات لا تطبق على عرض سعر التصليح: عدّل سعر السطر في بطاقة المادة أو استعمل مادة « اليد العاملة ».", 422);
+                productMinor = total.TotalMinor;
+            }
+            // The update is checked against the version read at the start of the transaction.
+            var next = RepairRules.Diagnose(o, request, repairLines, productMinor, clock.GetUtcNow(), scope.UserId, await WhoAsync(tx, scope, ct)) with { PricingMode = mode };
+            await tx.UpdateRepairAsync(next, o.Version, ct);
+            return (next, next.Id);
+        }, ct);
     }
 }

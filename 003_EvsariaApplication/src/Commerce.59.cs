@@ -149,7 +149,7 @@ public sealed partial class Commerce
         // incompatible with static or serial tracking.
         if (await tx.SecondaryWarehouseQuantityAsync(id, ct) != 0) throw ContainerRules.Depot();
         var tracking = await StockTrackingAsync(tx, id, ct);
-        if (tracking.Static || tracking.Serial) throw ContainerRules.Incompatible();
+        if (tracking.Lots || tracking.Serials) throw ContainerRules.Incompatible();
     }
     static async Task<IReadOnlyList<DeliveryQuantity>> ValidateContainerCorrectionAsync(IUnitOfWork tx, Guid sourceId, IReadOnlyList<DeliveryQuantity> before, IReadOnlyList<DeliveryQuantity> after, CancellationToken ct)
     {

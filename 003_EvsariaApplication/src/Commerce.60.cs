@@ -142,10 +142,10 @@ public sealed partial class Commerce
     if (free<delta) throw ContainerRules.Changed();
     // Once opened a container stays opened, and its first opening time is kept.
     var at=cok.GetUtcNow();bool nowOpened=c.Opened||request.RemainingMilli<c.CapacityMilli;
-    var updated=c with{RemainingMilli=request.RemainingMilli,Opened=nowOpened,OpenedAt=nowOpened?c.OpenedAt??at:null,Revision=c.Revision+1,UpdatedAt=at};
+    var updated=c with{RemainingMilli=request.RemainingMilli,Opened=nowOpened,OpenedAt=nowOpened?c.OpenedAt??at:null,Version=c.Version+1};
     // Saving against the old revision makes a concurrent edit of the same container fail instead
     // of being overwritten.
-    await tx.SaveStockContainerAsync(updated,c.Revision,ct);
+    await tx.SaveStockContainerAsync(updated,c.Version,ct);
     await tx.AddContainerMovementAsync(new(Guid.NewGuid(),updated.Id,c.ProductId,commandId,commandId,null,"Remainder",at,scope.UserId,product.Reference,product.Name,c.Label,c.Kind,c.Unit,c.CapacityMilli,delta,request.RemainingMilli,reason,null,null,false,nowOpened),ct);
     return (new ContainerChangeResult(c.ProductId,[updated],commandId,false),c.ProductId);
   },ct);

@@ -266,7 +266,7 @@ public sealed partial class Commerce
         var common = CommonPins is null ? null : await CommonPins(ct);
         var allowed = PinAllowed is null ? null : await PinAllowed(ct);
         var pins = local.Where(p => allowed is null || allowed(p.UserId))
-            .Select(p => new PinEntry(p.UserId, p.UserName, p.SetAt, false)).ToList();
+            .Select(p => new PinEntry(p.UserId, p.Hash, p.SetAt, false)).ToList();
         // A shared PIN is added only when no local PIN row exists for the same user. This holds
         // even when PinAllowed filtered that local row out.
         if (common is not null) pins.AddRange(common.Where(c => !local.Any(l => l.UserId == c.Id))

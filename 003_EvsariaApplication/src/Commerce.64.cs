@@ -144,7 +144,7 @@ public sealed partial class Commerce {
 				throw new RuleException("STOCKTAKE_OPEN", "Un inventaire est déjà en cours sur ce dépôt : terminez-le ou annulez-le d’abord. / يوجد جرد جار في هذا المستودع: أنهه أو ألغه أولا.", 409);
 			var candidates = await tx.StocktakeCandidatesAsync(warehouse, start.Family, null, PsyOpMax, ct);
 			// With "only in stock", items expected at zero are left out of the campaign.
-			var lines = candidates.Where(x => !start.OnlyInStock || x.Expected != 0).Select(x => x.Line).ToArray();
+			var lines = candidates.Where(x => !start.OnlyInStock || x.theoretical != 0).Select(x => x.line).ToArray();
 			if (lines.Length == 0)
 				throw new RuleException("STOCKTAKE_EMPTY", start.Family is null ? "Aucun article suivi en stock à compter. / لا توجد مادة متابعة في المخزون للعد." : $"Aucun article suivi en stock dans la famille « {start.Family} ». / لا توجد مادة متابعة في المخزون في العائلة « {start.Family} ».", 409);
 			// The size limit is applied after filtering, so narrowing by family or stock-only can
@@ -179,10 +179,10 @@ public sealed partial class Commerce {
 				// Late additions count toward the same per-campaign limit as the initial lines.
 				if ((await tx.StocktakeLinesAsync(campaign.Id, ct)).Count >= KioskMax)
 					throw new RuleException("STOCKTAKE_TOO_LARGE", $"{KioskMax} articles au plus par inventaire. / {KioskMax} مادة على الأكثر لكل جرد.", 409);
-				line = found[0].Line with { Added = true };
+				line = found[0].line with { Added = true };
 			}
 			// An item no longer found as a stock candidate is expected at zero.
-			long available = found.Count > 0 ? found[0].Expected : 0;
+			long available = found.Count > 0 ? found[0].theoretical : 0;
 			var next = StocktakeRules.Apply(line, request, available, cok.GetUtcNow(), scope.UserId, who);
 			await tx.SaveStocktakeLinesAsync(campaign.Id, [next], ct);
 			bool manager = scope.Can(Permission.ManageStock), full = scope.Can(Permission.ManageUsers), showExpected = full || !campaign.Blind;

@@ -80,30 +80,6 @@ public sealed partial class Commerce
             return (new EntityResult(request.Id, 0), request.Id);
         }, ct);
 
-    public Task<Promotion> SavePromotionAsync(
-        Scope scope, Guid commandId, SavePromotion request, CancellationToken ct = default)
-        => ExecuteAsync(scope, Permission.ManageFormation, commandId, "promotion.saved", request, async tx =>
-        {
-            RequireSuperette(await tx.SuperetteReadyAsync(ct));
-            if (request.Id == Guid.Empty)
-                throw new RuleException("INVALID_ID", "Promotion invalide. / العرض الترويجي غير صالح.", 422);
-            await tx.LockAsync("promotion:" + request.Id, ct);
-            // A promotion that does not exist yet skips the version check. An existing one must
-            // match the expected version.
-            if (await tx.PromotionAsync(request.Id, false, ct) is { } old && old.Version != request.ExpectedVersion)
-                throw new RuleException("VERSION_CONFLICT",
-                    "Cette promotion a changé entre-temps — rechargez-la. / تغير هذا العرض في الأثناء - أعد تحميله.", 409);
-            // Each promotion has a catalogue tariff with a derived code, updated when present and
-            // created otherwise.
-            if (await tx.TariffAsync(PromotionRules.CatalogueCode(request.Id), false, ct) is { } tariff)
-                await tx.UpdateTariffAsync(PromotionRules.Catalogue(request.Id, tariff.Version), tariff.Version, ct);
-            else
-                await tx.AddTariffAsync(PromotionRules.Catalogue(request.Id), ct);
-
-            var promotion = PromotionRules.Build(request);
-            await tx.SavePromotionAsync(promotion, ct);
-            return (promotion, promotion.Id);
-        });
 
     /// <summary>
     /// Poste un avoir fournisseur sur une facture et met à jour le statut de celle-ci.
@@ -254,7 +230,7 @@ public sealed partial class Commerce
                 Status = amount == 0 ? "Paid" : "Unpaid", Version = inv.Version + 1 };
             await tx.UpdateSupplierInvoiceAsync(next, inv.Version, ct);
             return (new SupplierOpeningView(supplier.Id, amount, 0, day, next.Version, false, number), supplier.Id);
-        });
+        }, ct);
 
     /// <summary>
     /// Poste un retour fournisseur sur une réception : les quantités retournées sortent du stock,

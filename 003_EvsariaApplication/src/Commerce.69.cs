@@ -146,7 +146,7 @@ public sealed partial class Commerce
                 if (p.Sale is not null || p.Status == "bloque")
                     throw new RuleException("PHONE_KEPT", "Téléphone vendu ou bloqué : conservé au registre (traçabilité). / هاتف مباع أو محظور: يبقى في السجل (التتبع).", 409);
                 return Task.CompletedTask;
-            }, ValidateScoped: ElPhoneValidate),
+            }, Scoped: ElPhoneValidate),
         };
         return m;
     }

@@ -88,7 +88,7 @@ public sealed partial class Commerce
   private async Task<IReadOnlyList<SupProduct>> SupProductsAsync(IUnitOfWork tx, bool costs, CancellationToken ct, bool extras = false)
   {
     var stats = await tx.SupStatsAsync(ct);
-    var reg = (await tx.SupFlagsAsync("product", ct)).Select(x => JsonSerializer.Deserialize<SupProductFlag>(x.Remark, Wire.Json)!)
+    var reg = (await tx.SupFlagsAsync("product", ct)).Select(x => JsonSerializer.Deserialize<SupProductFlag>(x.Json, Wire.Json)!)
       .Where(f => f.Regulated).Select(f => f.ProductId).ToHashSet();
     return (await tx.BoGrosProductsAsync(ct)).Select(g =>
     {
@@ -103,7 +103,7 @@ public sealed partial class Commerce
 
   private static async Task<IReadOnlyList<SupSupplier>> SupSuppliersAsync(IUnitOfWork tx, CancellationToken ct)
   {
-    var pol = (await tx.SupFlagsAsync("supplier", ct)).Select(x => JsonSerializer.Deserialize<SupSupplierPolicy>(x.Remark, Wire.Json)!)
+    var pol = (await tx.SupFlagsAsync("supplier", ct)).Select(x => JsonSerializer.Deserialize<SupSupplierPolicy>(x.Json, Wire.Json)!)
       .ToDictionary(x => x.SupplierId);
     return (await tx.AllSuppliersAsync(ct)).Where(s => s.Active).OrderBy(s => s.Name, StringComparer.CurrentCultureIgnoreCase)
       .Select(s => { pol.TryGetValue(s.Id, out var p); return new SupSupplier(s.Id, s.Code, s.Name, s.Details?.NameAr, p?.AcceptsReturns ?? false, p?.ReturnPolicy); }).ToArray();
@@ -183,7 +183,7 @@ public sealed partial class Commerce
     => ExecuteAsync(scope, Permission.Prices, commandId, "price-change.saved", request, async tx =>
     {
       var change = Refresh(request);
-      var applied = await ApplyLinesAsync(tx, change, Today(), scope.Can(Permission.Commerce), ct);
+      var applied = await ApplyLinesAsync(tx, change, Today(), scope.Can(Permission.Commerce), ct, false);
       // The Id is cleared when nothing was applied, so the caller can tell that no price moved.
       return (change with { Id = applied == 0 ? null : change.Id }, change.Id ?? commandId);
     }, ct);

@@ -142,7 +142,7 @@ public sealed partial class Commerce
 		else { accounts = Array.Empty<FabAccount>(); defaults = new Dictionary<string, Guid>(); }
 		bool enabled = await WorkersEnabledAsync(tx, ct);
 		bool payable = pay;
-		bool withFab = fab && await this.FabEnabledAsync(tx, ct);
+		bool withFab = fab && await FabEnabledAsync(tx, ct);
 		// The truncation flag is computed on the loaded sets; for a non-paying reader both are
 		// empty, so it is always false.
 		return new(true, enabled, payable, withFab, rows, (await tx.FabWorkerRatesAsync(ct)).Select(r => RateHide(scope, r)).ToArray(), steps, accounts, defaults, WorkerTruncated(jobs.Count, pays.Count));
@@ -184,7 +184,7 @@ public sealed partial class Commerce
 		scope.Demand(Permission.WorkersPay);
 		await using var tx = await this.coj.BeginReadAsync(scope, ct);
 		await RequireWorkersAsync(tx, ct);
-		return await tx.FabWorkerPaymentsAsync(workerId, ct: ct);
+		return await tx.FabWorkerPaymentsAsync(workerId, null, null, false, ct);
 	}
 
 	public async Task<FabWorkerReceipt> WorkerReceiptAsync(Scope scope, Guid paymentId, CancellationToken ct = default)
@@ -201,11 +201,11 @@ public sealed partial class Commerce
 		// cancellation instead points back to the number of the settlement it reverses.
 		if (p.Kind == "Settlement" && p.From is { } f && p.To is { } to)
 		{
-			IReadOnlyList<FabWorkerPayment> all = await tx.FabWorkerPaymentsAsync(w.Id, ct: ct);
+			IReadOnlyList<FabWorkerPayment> all = await tx.FabWorkerPaymentsAsync(w.Id, null, null, false, ct);
 			(bool known, DateOnly? prior) = WorkerRules.PaidBefore(p, all);
 			// Faute de borne connue, le dernier règlement vivant antérieur sert de borne.
 			DateOnly? visible = known ? prior : WorkerRules.LiveSettlements(w.Id, all).Where(x => x.To < to && x.Id != p.Id).Select(x => x.To).Max();
-			IReadOnlyList<FabWorkerJob> rows = await tx.FabWorkerJobsAsync(w.Id, to: to, ct: ct);
+			IReadOnlyList<FabWorkerJob> rows = await tx.FabWorkerJobsAsync(w.Id, null, to, false, ct);
 			lines = WorkerRules.Lines(rows.Where(j => visible is null || j.Day > (DateOnly?)visible));
 			voided = all.FirstOrDefault(x => x.Kind == "SettlementCancel" && x.ReversalOf == paymentId)?.Number;
 		}

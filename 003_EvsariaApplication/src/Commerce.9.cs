@@ -110,7 +110,7 @@ public sealed partial class Commerce
                             cok.GetUtcNow(), cur.Id);
                         // Unlike "now", this passes no pricing-mode flag, so the default is used
                         // for a revert.
-                        await ApplyLinesAsync(tx, revert, today, false, ct);
+                        await ApplyLinesAsync(tx, revert, today, false, ct, false);
                         // Expected version 0 marks an insert rather than an update of an existing
                         // row.
                         await tx.SavePriceChangeAsync(revert, 0, ct);
@@ -125,13 +125,7 @@ public sealed partial class Commerce
     public Task<ShelfLabel> SaveShelfLabelAsync(
         Scope scope, Guid commandId, SaveShelfLabel request, CancellationToken ct = default) =>
         ExecuteAsync<ShelfLabel>(scope, Permission.PrixEdit, commandId, "shelf-label.saved", request,
-            async tx =>
-            {
-                await RequireSupBoAsync(tx, ct);
-                var label = SupRules.Label(request);
-                await tx.SaveShelfLabelAsync(label, ct);
-                return (label, label.ProductId);
-            }, ct);
+            tx => new ShelfLabelSave { ct = ct, request = request }.SaveAsync(tx), ct);
 
     /// <summary>Retire les étiquettes des articles cochés (toutes si vide).</summary>
     public Task<EntityResult> ClearShelfLabelsAsync(
@@ -208,52 +202,11 @@ public sealed partial class Commerce
                 return (flag, flag.ProductId);
             }, ct);
 
-    /// <summary>Politique fournisseur (produits frais) et valeur bloquante ; tout changement est tracé.</summary>
+    /// <summary>Politique fournisseur (produits frais) ; Commerce.110's SupplierPolicySave does the work on Core's request.</summary>
     public Task<SupSupplierPolicy> SaveSupSupplierPolicyAsync(
         Scope scope, Guid commandId, SaveSupSupplierPolicy request, CancellationToken ct = default) =>
         ExecuteAsync<SupSupplierPolicy>(scope, Permission.FinanceEdit, commandId, "sup.supplier.policy", request,
-            async tx =>
-            {
-                await RequireSupBoAsync(tx, ct);
-                var sup = await tx.SupplierAsync(request.SupplierId, ct)
-                    ?? throw new RuleException("SUPPLIER_NOT_FOUND", "Fournisseur introuvable. / مزود غير موجود.", 404);
-                if (sup.Archived)
-                    throw new RuleException("SUPPLIER_ARCHIVED", "Fournisseur archivé : rétablissez-le d’abord. / المزود محفوظ: استرجعه أولا.", 409);
-                if (sup.Version != request.ExpectedVersion)
-                    throw new RuleException("VERSION_CONFLICT", "Fournisseur modifié entre-temps. Rechargez la page. / تغير المزود في الأثناء. أعد تحميل الصفحة.", 409);
-                var old = (await SupPoliciesAsync(tx, ct)).GetValueOrDefault(request.SupplierId);
-                // Merge : champs absents côté requête = on conserve l'existant (mêmes clés que l'ancien form SUP n26). null explicite = efface.
-                var present = request.Raw is JsonElement el && el.ValueKind == JsonValueKind.Object
-                    ? el.EnumerateObject().Select(p => p.Name).ToHashSet(StringComparer.Ordinal)
-                    : new HashSet<string>();
-                var leadDays = present.Contains(nameof(SaveSupSupplierPolicy.LeadDays)) ? request.LeadDays : old?.LeadDays;
-                // Politique de reprise : toujours la valeur de la requête, sans merge.
-                var returnPolicy = request.ReturnPolicy;
-                var returnReasonCode = present.Contains(nameof(SaveSupSupplierPolicy.ReturnReasonCode)) ? request.ReturnReasonCode : old?.ReturnReasonCode;
-                var invoiceBasis = present.Contains(nameof(SaveSupSupplierPolicy.InvoiceBasis)) ? request.InvoiceBasis : old?.InvoiceBasis;
-                var minOrderMinor = present.Contains(nameof(SaveSupSupplierPolicy.MinOrderMinor)) ? request.MinOrderMinor : old?.MinOrderMinor;
-                // A missing return reason code is stored as "other", so the merged policy never
-                // holds a null code.
-                var reasonCode = returnReasonCode ?? "other";
-                var merged = new SupSupplierPolicy(request.SupplierId, leadDays, returnPolicy, null, reasonCode, invoiceBasis, minOrderMinor);
-                // Audit si la politique OU la valeur bloquante change.
-                if (old != merged || sup.BlockingValueMinor != request.BlockingValueMinor)
-                {
-                    // Saving through the supplier entity with sup.Version bumps the supplier
-                    // version, which is why the request's ExpectedVersion check sits before it.
-                    await tx.SaveEntityAsync("supplier", request.SupplierId, sup.Version, (next, actor) =>
-                    {
-                        next.Set(nameof(Supplier.BlockingValueMinor), request.BlockingValueMinor);
-                        return [new AuditEntry(actor, "sup.supplier.policy", new
-                        {
-                            policy = new { old?.LeadDays, old?.ReturnPolicy, old?.ReturnReasonCode, old?.InvoiceBasis, old?.MinOrderMinor },
-                            blockingValue = new { from = sup.BlockingValueMinor, to = request.BlockingValueMinor }
-                        })];
-                    }, ct);
-                    await tx.SaveSupFlagAsync("supplier", request.SupplierId, JsonSerializer.Serialize(merged, Wire.Json), ct);
-                }
-                return (merged, request.SupplierId);
-            }, ct);
+            tx => new SupplierPolicySave { ct = ct, request = request }.SaveAsync(tx), ct);
 
     /// <summary>Méta lots : infos opérationnelles, KV flagType=lot.</summary>
     private static async Task<Dictionary<Guid, LotMeta>> LotMetaAsync(IUnitOfWork tx, CancellationToken ct)

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Evsaria.Core;
-using static CoreSys;
 
 namespace Evsaria.Application;
 public sealed partial class Commerce

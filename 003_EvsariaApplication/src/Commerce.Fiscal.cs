@@ -76,7 +76,7 @@ public sealed partial class Commerce
             {
                 // Only the most recent entry of that origin is checked, so repeating the latest
                 // declaration adds nothing, while returning to an older regime is still accepted.
-                var last = regimes.Where(h => FiscalRules.Origin(h.Origin) == FiscalRules.GestanOrigin)
+                var last = regimes.Where(h => FiscalOrigin(h.Origin) == GestanOrigin)
                     .OrderByDescending(h => h.EffectiveFrom).ThenByDescending(h => h.At).FirstOrDefault();
                 if (last is not null && FiscalRules.Same(last, entry))
                     throw last.EffectiveFrom <= today
@@ -124,7 +124,7 @@ public sealed partial class Commerce
                 var (plannedItems, plannedVersion) = await PlannedStampsAsync(tx, true, ct);
                 // Any earlier plan for this entry is dropped, so it is never planned twice. It is
                 // re-added only when the change is in the future.
-                var planned = plannedItems.Where(p => p.Id != entry.Id).ToList();
+                var planned = plannedItems.Where(p => p.RegimeId != entry.Id).ToList();
                 if (entry.EffectiveFrom <= today)
                 {
                     var pendingCompany = await tx.CompanyAsync(ct);
@@ -149,5 +149,158 @@ public sealed partial class Commerce
             }
             await tx.AuditAsync($"fiscal.regime.{entry.Regime.ToLowerInvariant()}", entry.Id, ct);
             return (entry, entry.Id);
+        }, ct);
+
+    private static RuleException FiscalNotInstalled() => new("MODULE_NOT_INSTALLED", "Module fiscal non installé : lancez le serveur une fois avec --init-fiscal-regime. / الوحدة الجبائية غير مثبتة: شغّل الخادم مرة واحدة مع --init-fiscal-regime.", 409);
+
+    private static FiscalParamView ParamView(FiscalParam p, DateOnly? lastSaleDay) =>
+        new(p.Code, FiscalRules.ParamLabel(p.Code), p.ValueJson, p.EffectiveFrom, p.Source, p.ByName, p.At, lastSaleDay is { } d && p.EffectiveFrom <= d);
+
+    /// <summary>La page fiscale : régime en vigueur, historique, paramètres datés et ce qu’une bascule demande.</summary>
+    public async Task<FiscalView> FiscalAsync(Scope scope, CancellationToken ct = default)
+    {
+        scope.Demand(Permission.ViewCosts);
+        await using var tx = await coj.BeginReadAsync(scope, ct);
+        if (!await tx.FiscalReadyAsync(ct)) return new FiscalView(false, null, [], [], [], [], null, false, false, false, false, "", false);
+        var today = Today(cok);
+        var regimes = await tx.FiscalRegimesAsync(ct);
+        var parameters = await tx.FiscalParamsAsync(ct);
+        var lastSaleDay = await tx.LastSaleDayAsync(ct);
+        var current = FiscalRules.RegimeAt(regimes, today);
+        var company = await tx.CompanyReadyAsync(ct) ? await tx.CompanyAsync(ct) : null;
+        var pricing = await tx.PosPricingAsync(ct);
+        var (planned, _) = await PlannedStampsAsync(tx, false, ct);
+        var locked = FiscalRules.IfuLocked(regimes);
+        return new FiscalView(
+            true, current,
+            [.. regimes.OrderByDescending(r => r.EffectiveFrom).ThenByDescending(r => r.At)],
+            [.. FiscalRules.Codes.Select(c => FiscalRules.At(parameters, c, today)).OfType<FiscalParam>().Select(p => ParamView(p, lastSaleDay))],
+            [.. parameters.OrderBy(p => p.Code, StringComparer.Ordinal).ThenByDescending(p => p.EffectiveFrom).ThenByDescending(p => p.At).Select(p => ParamView(p, lastSaleDay))],
+            FiscalRules.Excluded(FiscalRules.At(parameters, "IFU.activites_exclues", today)),
+            lastSaleDay,
+            scope.Can(Permission.ManageFiscal),
+            // Leaving the IFU for the real regime is final: the screen asks for the confirmation Apply demands.
+            current is not null && FiscalRules.IsIfu(current.Regime) && !locked,
+            company?.StampDuty ?? false,
+            company?.StampDutyOnTickets ?? false,
+            pricing.Mode,
+            locked,
+            CompanyLegalForm: company?.LegalForm,
+            CompanyIsPm: FiscalRules.CompanyIsPm(company?.LegalForm),
+            Pending: FiscalRules.Pending(regimes, today),
+            PendingDuplicates: FiscalRules.PendingDuplicates(regimes, today).Count,
+            TicketStampPlanned: planned.Where(p => p.From > today).OrderBy(p => p.From).FirstOrDefault());
+    }
+
+    /// <summary>Ajoute une valeur datée d’un paramètre fiscal ; jamais avant le dernier document vendu.</summary>
+    public Task<FiscalParam> AddFiscalParamAsync(Scope scope, Guid commandId, AddFiscalParam request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.ManageFiscal, commandId, "fiscal.param", request, async tx =>
+        {
+            if (!await tx.FiscalReadyAsync(ct)) throw FiscalNotInstalled();
+            await tx.LockAsync("fiscal", ct);
+            var p = await NewFiscalParamAsync(tx, scope, request.Code, request.Value, request.EffectiveFrom, request.Source, ct);
+            await tx.AddFiscalParamAsync(p, ct);
+            await tx.AuditAsync("fiscal.param:" + p.Code + "@" + p.EffectiveFrom.ToString("yyyy-MM-dd"), p.Id, ct);
+            return (p, p.Id);
+        }, ct);
+
+    private async Task<FiscalParam> NewFiscalParamAsync(IUnitOfWork tx, Scope scope, string code, JsonElement value, DateOnly? from, string? source, CancellationToken ct)
+    {
+        var json = FiscalRules.Validate(code, value);
+        var effective = from ?? Today(cok);
+        if (await tx.LastSaleDayAsync(ct) is { } last && effective <= last)
+            throw new RuleException("FISCAL_RETRO", $"Pas de changement rétroactif : le dernier document date du {last:dd/MM/yyyy}. La valeur peut prendre effet à partir du {last.AddDays(1):dd/MM/yyyy}. / لا تغيير بأثر رجعي: آخر وثيقة بتاريخ {last:dd/MM/yyyy}.", 422);
+        var src = string.IsNullOrWhiteSpace(source) ? "saisie" : source.Trim();
+        if (src.Length > 120) throw new RuleException("INVALID_TEXT", "Source : texte trop long. / المصدر: نص طويل جدا.", 422);
+        return new FiscalParam(Guid.NewGuid(), code, json, effective, src, scope.UserId, await WhoAsync(tx, scope, ct), cok.GetUtcNow());
+    }
+
+    /// <summary>
+    /// Compares a control-table file with the values in force on its date:
+    /// <c>{"effectiveFrom":"2026-01-01","source":"LF 2026","params":{"TVA.normal":19,…}}</c>.
+    /// Without DryRun, the changed values are added dated from effectiveFrom.
+    /// </summary>
+    private async Task<FiscalImportResult> FiscalImportCoreAsync(IUnitOfWork tx, Scope scope, ImportFiscalParams request, CancellationToken ct)
+    {
+        if (!await tx.FiscalReadyAsync(ct)) throw FiscalNotInstalled();
+        var doc = request.Document;
+        if (doc.ValueKind != JsonValueKind.Object || !doc.TryGetProperty("params", out var values) || values.ValueKind != JsonValueKind.Object)
+            throw new RuleException("FISCAL_IMPORT", "Fichier de paramètres fiscaux invalide (« params » attendu). / ملف المعاملات الجبائية غير صالح.", 422);
+        DateOnly? from = doc.TryGetProperty("effectiveFrom", out var f) && f.ValueKind == JsonValueKind.String
+            ? DateOnly.TryParse(f.GetString(), System.Globalization.CultureInfo.InvariantCulture, out var d) ? d
+                : throw new RuleException("FISCAL_IMPORT", "Date d’effet invalide (AAAA-MM-JJ). / تاريخ السريان غير صالح.", 422)
+            : null;
+        var source = doc.TryGetProperty("source", out var s) && s.ValueKind == JsonValueKind.String ? s.GetString() : null;
+        var parameters = await tx.FiscalParamsAsync(ct);
+        var lines = new List<FiscalImportLine>();
+        var changed = new List<FiscalParam>();
+        foreach (var item in values.EnumerateObject())
+        {
+            var p = await NewFiscalParamAsync(tx, scope, item.Name, item.Value, from, source, ct);
+            var current = FiscalRules.At(parameters, p.Code, p.EffectiveFrom);
+            var isChanged = current?.ValueJson != p.ValueJson;
+            lines.Add(new FiscalImportLine(p.Code, FiscalRules.ParamLabel(p.Code), current?.ValueJson ?? "", p.ValueJson, isChanged));
+            if (isChanged) changed.Add(p);
+        }
+        var effective = from ?? Today(cok);
+        if (!request.DryRun)
+            foreach (var p in changed)
+            {
+                await tx.AddFiscalParamAsync(p, ct);
+                await tx.AuditAsync("fiscal.param.import:" + p.Code + "@" + p.EffectiveFrom.ToString("yyyy-MM-dd"), p.Id, ct);
+            }
+        return new FiscalImportResult(request.DryRun, effective, source ?? "saisie", lines, changed.Count);
+    }
+
+    public async Task<FiscalImportResult> CheckFiscalImportAsync(Scope scope, ImportFiscalParams request, CancellationToken ct = default)
+    {
+        scope.Demand(Permission.ManageFiscal);
+        await using var tx = await coj.BeginReadAsync(scope, ct);
+        return await FiscalImportCoreAsync(tx, scope, request with { DryRun = true }, ct);
+    }
+
+    public Task<FiscalImportResult> ImportFiscalParamsAsync(Scope scope, Guid commandId, ImportFiscalParams request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.ManageFiscal, commandId, "fiscal.params.import", request, async tx =>
+        {
+            await tx.LockAsync("fiscal", ct);
+            return (await FiscalImportCoreAsync(tx, scope, request, ct), Guid.Empty);
+        }, ct);
+
+    /// <summary>What the sales screens need of the fiscal state: the regime in force, VAT or not, prices and stamps.</summary>
+    public async Task<object> FiscalFrontContextAsync(Scope scope, CancellationToken ct = default)
+    {
+        await using var tx = await coj.BeginReadAsync(scope, ct);
+        var pricing = await tx.PosPricingAsync(ct);
+        var company = await tx.CompanyReadyAsync(ct) ? await tx.CompanyAsync(ct) : null;
+        var current = await tx.FiscalReadyAsync(ct) ? FiscalRules.RegimeAt(await tx.FiscalRegimesAsync(ct), Today(cok)) : null;
+        return new
+        {
+            installed = current is not null,
+            regime = current?.Regime,
+            label = current is null ? null : FiscalRules.Label(current.Regime),
+            status = current?.Status,
+            noVat = current is not null && FiscalRules.NoVat(current.Regime),
+            pricingMode = pricing.Mode,
+            stampDuty = company?.StampDuty ?? false,
+            stampTickets = company?.StampDutyOnTickets ?? false,
+        };
+    }
+
+    /// <summary>Cancels the planned regime changes that repeat the decision before them (FiscalRules.PendingDuplicates).</summary>
+    public Task<object> CleanupPendingRegimesAsync(Scope scope, Guid commandId, CancellationToken ct = default)
+        => ExecuteAsync<object>(scope, Permission.ManageFiscal, commandId, "fiscal.regime.cleanup", new { }, async tx =>
+        {
+            if (!await tx.FiscalReadyAsync(ct)) throw FiscalNotInstalled();
+            await tx.LockAsync("fiscal", ct);
+            var today = Today(cok);
+            var duplicates = FiscalRules.PendingDuplicates(await tx.FiscalRegimesAsync(ct), today);
+            var (planned, version) = await PlannedStampsAsync(tx, true, ct);
+            foreach (var entry in duplicates)
+            {
+                await tx.SaveFiscalRegimeAsync(entry with { Status = "annule", Comment = string.Join(" — ", new[] { entry.Comment, $"Doublon annulé le {today:dd/MM/yyyy}" }.Where(x => !string.IsNullOrWhiteSpace(x))) }, ct);
+                await tx.AuditAsync("fiscal.regime.cleanup:" + entry.Regime + "@" + entry.EffectiveFrom.ToString("yyyy-MM-dd"), entry.Id, ct);
+            }
+            if (planned.RemoveAll(i => duplicates.Any(d => d.Id == i.RegimeId)) > 0) await SavePlannedStampsAsync(tx, planned, version, ct);
+            return ((object)new { cancelled = duplicates.Count }, Guid.Empty);
         }, ct);
 }

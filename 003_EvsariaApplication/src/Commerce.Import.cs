@@ -110,4 +110,8 @@ public sealed partial class Commerce
         return (await ImpViewAsync(tx, saved, ct), saved.Id);
     }, ct);
     }
+
+    /// <summary>Annule la réception d’un dossier (sortie du stock, factures et règlements annulés).</summary>
+    public Task<ImpFileView> UnreceiveImportAsync(Scope scope, Guid commandId, ImpStateChange request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.PurchasesManage, commandId, "imports.unreceived", request, tx => UnreceiveImportAsync(tx, scope, request, ct), ct);
 }

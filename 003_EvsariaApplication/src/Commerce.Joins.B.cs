@@ -190,6 +190,22 @@ public sealed partial class Commerce
     // Commerce.63's line-based copy is in Unbuilt/Commerce.63.dup.cs.
     public async Task<StockApprovalToken> IssueStockApprovalAsync(Scope scope, StockApprovalRequest request, CancellationToken ct = default) =>
         (await StockApprovalAsync(scope, request, ct))!;
+
+    // Route of Program.3 PrepareProductionPurchasesAsync: the preparation of Commerce.139 in one
+    // command; Commerce.52's workflow-based copy is in Unbuilt/Commerce.52.dup.cs.
+    public Task<ProductionPurchasesPrepared> PrepareProductionPurchasesAsync(Scope scope, Guid commandId, PrepareProductionPurchases request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.ProcurementCreate, commandId, "production.purchases.prepared", request,
+            async tx => await PrepareProductionPurchasesCoreAsync(tx, commandId, request, scope, ct), ct);
+
+    // The product sheet write under the name Commerce.7/.52/.141/.149 call it (Commerce.151).
+    private Task<(Product Saved, Product? Previous)> ApplySheetAsync(IUnitOfWork tx, Scope scope, ProductSheet request, Action<Product, Product?>? check, CancellationToken ct) =>
+        SaveProductSheetAsync(tx, request, scope, ct, check);
+
+    // Validators of the el.* trade documents (Commerce.69 ElKinds) under their TdKind shape; the
+    // bodies are Commerce.166 (SAV ticket, delivery) and Commerce.165 (contract).
+    private static Task<JsonElement> ElTicketValidate(JsonElement e, IUnitOfWork tx, DateOnly today, Guid id) => CurSavAsync(tx, id, e, today);
+    private static Task<JsonElement> ElDeliveryValidate(JsonElement e, IUnitOfWork tx, DateOnly today, Guid id) => CurDeliveryAsync(tx, id, e, today);
+    private Task<JsonElement> ElContractValidate(JsonElement e, IUnitOfWork tx, DateOnly today, Guid id) => ElPreviewAsync(tx, e, id);
 }
 
 // SaveUnifiedArticle.ChangedFields: an existing variant takes a sheet field only when its name was changed.

@@ -98,6 +98,70 @@ public sealed partial class Commerce
     {
         public static string Format(DateTimeOffset at, long n) => $"V-{CashDayRules.Day(at).Year}-{n:D6}";
     }
+
+    // The recap walk of Commerce.182: a summary invoice joins the group once, and each order its
+    // deliveries belong to is queued the first time it is seen.
+    private static async Task CollectRecapAsync(IUnitOfWork tx, Guid saleId, HashSet<Guid> orderIds, Queue<Guid> todo,
+        Dictionary<Guid, RecapInfo> recaps, CancellationToken ct)
+    {
+        if (recaps.ContainsKey(saleId)) return;
+        var recap = await tx.RecapAsync(saleId, ct) ?? throw ChainChanged();
+        recaps[saleId] = recap;
+        foreach (var d in recap.Deliveries)
+            if (orderIds.Add(d.OrderId)) todo.Enqueue(d.OrderId);
+    }
+
+    // An order graph outside a recap group: another customer's, or one with ordinary invoices of its own
+    // (a summary invoice names no order, so every invoice an order carries is an ordinary one).
+    private static bool IsForeignChain(ChainGraph g, Guid customer) => g.Order?.CustomerId != customer || g.Invoices.Length > 0;
+    private static bool ChainHasQuote(ChainGraph g, Guid quoteId) => g.Quote?.Id == quoteId;
+    private static bool InvoiceHasSale(RecapChainInvoice r, Guid saleId) => r.Sale.Id == saleId;
+
+    // The "prod.bom" kind's validator (Commerce.71) is Commerce.179's ProductionRecipeAsync (the day is not used).
+    private Task<JsonElement> ProdBomValidate(JsonElement e, IUnitOfWork tx, DateOnly d, Guid id) => ProductionRecipeAsync(e, tx, id);
+
+    // A text cut to at most max characters (Commerce.121's measures).
+    private static string Clip(string value, int max) => value.Length <= max ? value : value[..max];
+
+    // The fabrication invoice under the name Commerce.2/.121 call it: Commerce.167's InvoiceFabricationAsync.
+    private Task<Sale> FabInvoiceAsync(IUnitOfWork tx, Scope scope, FabOrder o, Customer customer, string name, long price, long costMinor,
+        long cashMinor, long otherMinor, string? otherMethod, bool overrideCredit, DateTimeOffset at, CancellationToken ct) =>
+        InvoiceFabricationAsync(tx, scope, o, customer, name, price, costMinor, cashMinor, otherMinor, otherMethod!, overrideCredit, at, ct);
+
+    // Production purchasing (Commerce.139): a live recipe counts as a source of materials unless a bill
+    // of materials already makes its product; an open order's lines still to receive (ordered minus received).
+    private static bool IsSourceRecipe(ProductionRecipe recipe, IReadOnlySet<Guid> bomOutputs) =>
+        !recipe.Archived && !bomOutputs.Contains(recipe.ProductId);
+    private static IEnumerable<(Guid, long)> OutstandingLines(PurchaseOrder order, IReadOnlyDictionary<Guid, Dictionary<Guid, long>> received) =>
+        order.Lines.Select(l => (l.ProductId, Math.Max(0L, l.OrderedMilli - (received.TryGetValue(order.Id, out var got) ? got.GetValueOrDefault(l.ProductId) : 0L))))
+            .Where(l => l.Item2 > 0);
+
+    // An order's invoices as they stand (Commerce.178, commerce-orders): an invoice replaced by a
+    // correction gives way to its replacement, which the same list already holds.
+    private static async Task<IReadOnlyList<Sale>> AsIssuedAsync(IUnitOfWork tx, IReadOnlyList<Sale> invoices, CancellationToken ct)
+    {
+        var issued = new List<Sale>();
+        foreach (var sale in invoices)
+            if (!(await tx.DocumentCorrectionsAsync(sale.Id, ct)).Any(l => l.Kind == "Invoice" && l.SourceId == sale.Id))
+                issued.Add(sale);
+        return issued;
+    }
+
+    // Commerce.195's batch order: the psychotropes register operations run after the batch's other
+    // documents (an ordonnancier entry numbers itself first, Commerce.190), in their own order otherwise.
+    private static int PsyOrder(TdOp op) => op.Kind is PsyOpsK or PsyLegacyK ? 1 : 0;
+
+    // Repair tickets (Commerce.166): a status's rank in the workflow (ElRules.Ticket order), and an
+    // amount in dinars as the history lines print it before " DA".
+    private static int TicketStep(string status) => Array.IndexOf(ElRules.Ticket, status);
+    private static string Amt(decimal amount) => amount.ToString("#,0.##", System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
+
+    // The recap chain edit (Commerce.155) under the names it calls: the per-order line scopes are
+    // Commerce.183's RevalidateRecapChainAsync, one order's plan is Commerce.159's PreviewSalesChainModificationAsync.
+    private Task<Dictionary<Guid, RecapScopeEdit>> RecapLineScopesAsync(IUnitOfWork tx, Scope scope, RecapChainGraph g, SalesChainEdit request, CancellationToken ct) =>
+        RevalidateRecapChainAsync(g, request, scope, tx, ct);
+    private Task<SalesChainPlan> ChainPlanAsync(IUnitOfWork tx, Scope scope, ChainGraph g, SalesChainEdit request, CancellationToken ct) =>
+        PreviewSalesChainModificationAsync(tx, scope, g, request, ct);
 }
 
 /// <summary>The caller and the period of the unified purchase history (Commerce.181); To null means

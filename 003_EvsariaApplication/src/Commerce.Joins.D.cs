@@ -52,4 +52,33 @@ public sealed partial class Commerce
         await using var tx = await coj.BeginReadAsync(scope, ct);
         return await work(tx);
     }
+
+    // Commerce.Fiscal: a regime declared in the management screens has the origin FiscalRules.Apply gives
+    // it ("saisie"; older rows none); "migration" and "initial_unified_160" mark the others.
+    private const string GestanOrigin = "saisie";
+    private static string FiscalOrigin(string? origin) => string.IsNullOrEmpty(origin) ? GestanOrigin : origin;
+
+    // Commerce.Stocks' scale export: a field of the semicolon file, quoted when it holds a separator or a quote.
+    private static string Csv(string? value)
+    {
+        value ??= "";
+        return value.IndexOfAny([';', '"', '\r', '\n']) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
+    }
+
+    // Commerce.WpCatalog's stock shortages: the short articles as the messages list them, and the details the
+    // screen needs to ask for a manager's approval (who may approve, whether codes exist, the basket fingerprint).
+    private static string ShortageText(IEnumerable<(Product Product, StockBalance Balance, long Available, long Wanted, long Missing, bool Free)> miss) =>
+        string.Join(", ", miss.Select(s => $"{s.Product.Name} (disponible {WarehouseRules.FormatMilli(s.Available)} {s.Product.Unit}, demandé {WarehouseRules.FormatMilli(s.Wanted)})"));
+
+    private static string ShortageTextAr(IEnumerable<(Product Product, StockBalance Balance, long Available, long Wanted, long Missing, bool Free)> miss) =>
+        string.Join("، ", miss.Select(s => $"{s.Product.Name} (المتوفر {WarehouseRules.FormatMilli(s.Available)}، المطلوب {WarehouseRules.FormatMilli(s.Wanted)})"));
+
+    private static object ShortageDetails(bool canApprove, bool hasPins, StockOverrideSettings settings,
+        IEnumerable<(Product Product, StockBalance Balance, long Available, long Wanted, long Missing, bool Free)> miss, string fingerprint) =>
+        new
+        {
+            mode = settings.Mode, canApprove, pins = hasPins, fingerprint,
+            items = miss.Select(s => new { productId = s.Product.Id, reference = s.Product.Reference, name = s.Product.Name, unit = s.Product.Unit,
+                availableMilli = s.Available, wantedMilli = s.Wanted, missingMilli = s.Missing }).ToArray(),
+        };
 }

@@ -45,4 +45,47 @@ public sealed partial class Commerce
     private static string Brand(string reference, Supplier sup) { var c = new amn { sup = sup }; return Credit(reference, ref c); }
     private static string Con(string reference) => stripRef(reference);
     private static string Fam(string name) => pieceCat(name);
+
+    // The supplier card the import duties are booked to, matched by name (Commerce.42; ImpReceiveRules' "Douanes" debt).
+    private const string DutiesSupplierName = "Douanes";
+
+    // Trade-doc kinds of the habillement stock files (Commerce.29-41), read and written under these names.
+    private const string HaLinksKind = "ha.stockLinks";
+    private const string HaLinksHistoryKind = "ha.stockLinksHistory";
+    private const string HaLocalKind = "ha.localStock";
+    private const string HaLocalGrantKind = "ha.localGrant";
+    private const string HaReceiptTraceKind = "ha.receiptTrace";
+    // The transfer documents are the "ha.coreTransfers" kind that HaTransferReadAsync reads (Commerce.39).
+    private const string HaTransferKind = "ha.coreTransfers";
+    // Reason prefix of the stock issues that reserve a shop sale's local stock (Commerce.31), recognised by Commerce.32.
+    private const string HaLocalReservedReason = "Réserve locale habillement · ";
+
+    // The identity of a habillement model (Commerce.39's HaIdentity): an anonymous type once, compared as JSON.
+    private sealed record co<TId, TGrid, TColors, TArchived>(TId id, TGrid grid, TColors colors, TArchived archived);
+
+    /// <summary>A sale whose stock the habillement POS ledger keeps (a "ha.pos" trade doc under the sale id) is changed
+    /// only through the habillement POS: the native cancel, return and correction paths refuse it.</summary>
+    private static async Task HaPosGuardNativeMutationAsync(IUnitOfWork tx, Guid saleId, CancellationToken ct)
+    {
+        if (await tx.TradeDocsReadyAsync(ct) && await tx.TradeDocAsync(HaPosKind, saleId, false, ct) is not null)
+            throw HaPosError("HA_POS_NATIVE_REFUSED", "Ce ticket est suivi par la caisse habillement : modifiez-le depuis la caisse habillement.", "هذه التذكرة تتبعها صندوق الألبسة: عدّلها من صندوق الألبسة.", 409);
+    }
+
+    // Status and movement-kind names the back-office files take with nameof(...) (Commerce.3, Commerce.10):
+    // only the names are used, as the stored strings.
+    private enum SaleStatus { Posted, Cancelled }
+    private enum CashSessionStatus { Open, Closed }
+    private enum ExpenseStatus { Active, Cancelled }
+    private enum LotMovementKind { WriteOff, WriteOffCancel }
+    private enum MovementKind { Receipt, LotWriteOff }
+
+    // Rules.Text as the Commerce files call it unqualified (Commerce.90's Text(JsonElement, key) hides it otherwise).
+    private static string Text(string value, string label, int max) => Rules.Text(value, label, max);
+
+    // The sync state Commerce.44 reports in EntityResult.Version for the lot-tracking switch.
+    private static class Synced { public const int LocalOnly = 0; public const int Yes = 1; }
+
+    // Marker put at the head of the note of a migrated furniture order whose price was raised to its deposits
+    // (Commerce.2's FabLegacy; the Arabic half of the note says the same: يرجى التحقق).
+    private const string FabLegacyCheck = "À vérifier";
 }

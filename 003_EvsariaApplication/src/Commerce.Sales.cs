@@ -58,6 +58,21 @@ public sealed partial class Commerce
 
 
     /// <summary>
+    /// Prices the part inside the transaction, refuses VAT lines for the fiscal context, and fills
+    /// in the stamp that would be charged if the part is paid in cash.
+    /// </summary>
+    private async Task<CaissePriced> RestaurantPartPriceInTxAsync(IUnitOfWork tx, RestaurantOrder order, RestaurantPart part, CancellationToken ct)
+    {
+        CaissePriced price = RestaurantPartPrice(order, part.Lines);
+        var context = await FiscalContextAsync(tx, cok.GetUtcNow(), order.CustomerId, ct);
+        RequireNoVat(context, price.Lines);
+        // The stamp policy is tested against a posted sale built in memory with the part id and a
+        // "Cash" payment. When the policy does not apply, the stamp is 0.
+        long preview = StampApplies(await StampPolicyAsync(tx, ct), new Sale(default, part.Id, "", default, null, "Posted", price.Lines, price.Totals), "Cash") ? StampDutyRules.Compute(price.Totals.TotalMinor, context.Stamp) : 0;
+        return price with { StampIfCashMinor = preview };
+    }
+
+    /// <summary>
     /// Read-only preview. It still takes the restaurant lock so the price matches a consistent
     /// order and draft.
     /// </summary>

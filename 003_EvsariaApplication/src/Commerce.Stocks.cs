@@ -20,7 +20,7 @@ public sealed partial class Commerce
 
     static async Task<Stocktake> OpenStocktakeAsync(IUnitOfWork tx, CloseStocktake request, CancellationToken ct)
     {
-        var stocktake = await tx.StocktakeAsync(request.Id, write: true, ct)
+        var stocktake = await tx.StocktakeAsync(request.Id, forUpdate: true, ct)
             ?? throw new RuleException("NOT_FOUND", "Inventaire introuvable. / الجرد غير موجود.", 404);
         if (stocktake.Status != "Open")
             throw new RuleException("STOCKTAKE_CLOSED", "Cet inventaire est déjà terminé. / هذا الجرد منته مسبقا.", 409);
@@ -98,7 +98,7 @@ public sealed partial class Commerce
                 // When uncounted lines are not forced to zero, an uncounted line changes nothing
                 // and gets no document line.
                 if (line.CountedMilli is null && !request.UncountedAsZero) continue;
-                var product = await tx.ProductAsync(line.ProductId, write: true, ct);
+                var product = await tx.ProductAsync(line.ProductId, locked: true, ct);
                 // A PLU/caddie/IMEI count already touched a specific stock. If that product is gone or has become
                 // generic, the old prepared reference cannot be reused: never reinterpret it as plain warehouse stock.
                 if (product is not { TrackStock: true })
@@ -177,7 +177,7 @@ public sealed partial class Commerce
             {
                 Version = stocktake.Version + 1, Status = "Validated", ClosedAt = at, ClosedBy = scope.UserId,
                 ClosedByName = who, DocumentId = documentId, DocumentNumber = number,
-                UncountedAsZero = request.UncountedAsZero, Result = StocktakeRules.Progress(lines, validated: true),
+                UncountedAsZero = request.UncountedAsZero, Result = StocktakeRules.Progress(lines, withValue: true),
                 IdentityResults = identityResults.Count > 0 ? identityResults : null
             };
             await tx.SaveStocktakeAsync(saved, ct);
@@ -242,7 +242,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.Sale);
         await using var tx = await coj.BeginReadAsync(scope, ct);
         var settings = await tx.SuperetteSettingsAsync(ct);
-        var balance = await tx.LoyaltyBalanceAsync(customerId, write: false, ct);
+        var balance = await tx.LoyaltyBalanceAsync(customerId, locked: false, ct);
         // A negative balance is valued as zero. Redeeming is offered only when the programme is
         // enabled and the balance reaches the minimum.
         return new LoyaltyAccount(customerId, balance, LoyaltyRules.Value(settings, Math.Max(0, balance)),
@@ -269,7 +269,7 @@ public sealed partial class Commerce
                 throw new RuleException("NOT_FOUND", "Client introuvable. / الزبون غير موجود.", 404);
             // The balance is read for write so that a concurrent adjustment or sale cannot pass
             // the same non-negative check.
-            long balance = await tx.LoyaltyBalanceAsync(request.CustomerId, write: true, ct);
+            long balance = await tx.LoyaltyBalanceAsync(request.CustomerId, locked: true, ct);
             // A debit may bring the balance to exactly zero but never below it; for example, a
             // balance of 30 allows −30 but refuses −31.
             if (balance + request.Points < 0)
@@ -417,7 +417,7 @@ public sealed partial class Commerce
         // Returning not-installed instead of throwing keeps the checkout usable on bases without
         // the module.
         if (!await tx.SuperetteReadyAsync(ct)) return new CashSessionState(false, false, null);
-        var mine = await tx.OpenCashSessionForAsync(scope.UserId, write: false, ct);
+        var mine = await tx.OpenCashSessionForAsync(scope.UserId, locked: false, ct);
         var settings = await tx.SuperetteSettingsAsync(ct);
         return new CashSessionState(true, settings.RequireCashSession, mine is null ? null : await SessionViewAsync(tx, mine, ct));
     }

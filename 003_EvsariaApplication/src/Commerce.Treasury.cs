@@ -20,7 +20,7 @@ public sealed partial class Commerce
         }
 
         await using var tx = await this.coj.BeginReadAsync(scope, ct);
-        await this.RequireTreasuryAsync(tx, ct);
+        await RequireTreasuryAsync(tx, ct);
         var account = await tx.TreasuryAccountAsync(accountId, ct) ?? throw new RuleException("ACCOUNT_NOT_FOUND", "Compte introuvable. / الحساب غير موجود.", 404);
 
         // Période avant l’ouverture du compte : vide, au solde d’ouverture (l’ouverture est la barrière).
@@ -49,7 +49,7 @@ public sealed partial class Commerce
     {
         scope.Demand(Permission.StockMove);
         await using var tx = await this.coj.BeginReadAsync(scope, ct);
-        await this.RequireTreasuryAsync(tx, ct);
+        await RequireTreasuryAsync(tx, ct);
         var account = await tx.TreasuryAccountAsync(accountId, ct) ?? throw new RuleException("ACCOUNT_NOT_FOUND", "Compte introuvable. / الحساب غير موجود.", 404);
         var existing = await tx.ReconciliationsAsync(account.Id, ct);
         // This takes the first reconciliation as the most recent one, which depends on
@@ -70,7 +70,7 @@ public sealed partial class Commerce
     public Task<TreasuryAccount> ChangeTreasuryAccountAsync(Scope scope, Guid commandId, ChangeTreasuryAccount request, CancellationToken ct = default)
         => this.ExecuteAsync(scope, Permission.StockMove, commandId, "treasury.account.changed", request, async tx =>
         {
-            await this.RequireTreasuryAsync(tx, ct);
+            await RequireTreasuryAsync(tx, ct);
             if (request.Id == Guid.Empty)
             {
                 throw new RuleException("INVALID_ID", "Identifiant de compte requis. / معرف الحساب مطلوب.", 422);
@@ -204,7 +204,7 @@ public sealed partial class Commerce
     public Task<IReadOnlyList<MethodMapping>> SetMethodMappingAsync(Scope scope, Guid commandId, SetMethodMapping request, CancellationToken ct = default)
         => this.ExecuteAsync(scope, Permission.StockMove, commandId, "treasury.mapping.changed", request, async tx =>
         {
-            await this.RequireTreasuryAsync(tx, ct);
+            await RequireTreasuryAsync(tx, ct);
             await tx.LockAsync("treasury", ct);
             var from = TreasuryRules.Date(request.EffectiveFrom, "Date d’effet");
             // This uses the latest statement date across all accounts (a null account id), not
@@ -279,7 +279,7 @@ public sealed partial class Commerce
     public Task<TreasuryEntry> AddTreasuryOperationAsync(Scope scope, Guid commandId, AddTreasuryOperation request, CancellationToken ct = default)
         => this.ExecuteAsync(scope, Permission.StockMove, commandId, "treasury.operation.added", request, async tx =>
         {
-            await this.RequireTreasuryAsync(tx, ct);
+            await RequireTreasuryAsync(tx, ct);
             if (request.Id == Guid.Empty)
             {
                 throw new RuleException("INVALID_ID", "Identifiant requis. / المعرف مطلوب.", 422);
@@ -295,7 +295,7 @@ public sealed partial class Commerce
             var account = await this.OpenAccountForEntryAsync(tx, request.AccountId, date, ct);
             var entry = new TreasuryEntry(
                 request.Id, account.Id, date, "Operation", TreasuryRules.Category(request.Category),
-                Rules.Text(request.Label, "Libellé", 160), TreasuryRules.Amount(request.AmountMinor, allowZero: true),
+                Rules.Text(request.Label, "Libellé", 160), TreasuryRules.Amount(request.AmountMinor, signed: true),
                 null, "Active", this.cok.GetUtcNow(), [new HrEvent("Create", scope.UserId, this.cok.GetUtcNow(), null)]);
             await tx.SaveTreasuryEntryAsync(entry, ct);
             return (entry, entry.Id);
@@ -309,7 +309,7 @@ public sealed partial class Commerce
 
     private async Task<IReadOnlyList<TreasuryEntry>> AddInternalTransferCoreAsync(IUnitOfWork tx, Scope scope, AddInternalTransfer request, CancellationToken ct)
     {
-        await this.RequireTreasuryAsync(tx, ct);
+        await RequireTreasuryAsync(tx, ct);
         if (request.Id == Guid.Empty)
         {
             throw new RuleException("INVALID_ID", "Identifiant requis. / المعرف مطلوب.", 422);
@@ -329,7 +329,7 @@ public sealed partial class Commerce
         }
 
         var date = TreasuryRules.Date(request.Date, "Date");
-        var amount = TreasuryRules.Amount(request.AmountMinor);
+        var amount = TreasuryRules.Amount(request.AmountMinor, signed: false);
         // Both accounts must each pass every entry check for the transfer date. This lets either
         // leg be cancelled later under the same per-account rules.
         var from = await this.OpenAccountForEntryAsync(tx, request.FromAccountId, date, ct);
@@ -355,17 +355,17 @@ public sealed partial class Commerce
     public Task<IReadOnlyList<TreasuryEntry>> CancelTreasuryEntryAsync(Scope scope, Guid commandId, CancelTreasuryEntry request, CancellationToken ct = default)
         => this.ExecuteAsync(scope, Permission.StockMove, commandId, "treasury.entry.cancelled", request, async tx =>
         {
-            await this.RequireTreasuryAsync(tx, ct);
+            await RequireTreasuryAsync(tx, ct);
             await tx.LockAsync("treasury", ct);
-            var entry = await tx.TreasuryEntryAsync(request.EntryId, ct) ?? throw new RuleException("ENTRY_NOT_FOUND", "Ligne introuvable. / السطر غير موجود.", 404);
+            var entry = await tx.TreasuryEntryAsync(request.Id, ct) ?? throw new RuleException("ENTRY_NOT_FOUND", "Ligne introuvable. / السطر غير موجود.", 404);
             // Opening entries are refused here because the opening balance is kept on the account
             // itself.
-            if (entry.Kind == TreasuryEntry.Opening)
+            if (entry.Kind == "Opening")
             {
                 throw new RuleException("OPENING_LOCKED", "Le solde d’ouverture se change sur le compte. / رصيد الافتتاح يغير من الحساب.", 409);
             }
 
-            if (entry.State != TreasuryEntry.Active)
+            if (entry.Status != "Active")
             {
                 throw new RuleException("ENTRY_CANCELLED", "Cette ligne est déjà annulée. / هذا السطر ملغى مسبقا.", 409);
             }
@@ -378,7 +378,7 @@ public sealed partial class Commerce
             }
 
             // Les deux jambes d’un virement s’annulent ensemble ; refusé si la seconde est rapprochée.
-            List<TreasuryEntry>? group = entry.TransferId is not null ? [.. await tx.TreasuryEntriesByTransferAsync(entry.TransferId.Value, ct)] : null;
+            List<TreasuryEntry>? group = entry.GroupId is not null ? [.. await tx.TreasuryEntriesByTransferAsync(entry.GroupId.Value, ct)] : null;
             // A well-formed transfer has exactly two legs. A larger group is refused rather than
             // cancelling an unknown set of entries.
             if (group is { Count: > 2 })
@@ -408,9 +408,9 @@ public sealed partial class Commerce
             var result = new List<TreasuryEntry>();
             foreach (var target in targets)
             {
-                // Each cancelled entry gets a new version, its state set to Cancelled and a Cancel
-                // event, all with the same time.
-                var next = target with { Version = target.Version + 1, State = TreasuryEntry.Cancelled, History = [.. target.History, new HrEvent("Cancel", scope.UserId, at, request.Reason.Trim())] };
+                // Each cancelled entry gets its status set to Cancelled and a Cancel event, all with
+                // the same time.
+                var next = target with { Status = "Cancelled", History = [.. target.History, new HrEvent("Cancel", scope.UserId, at, request.Reason.Trim())] };
                 await tx.SaveTreasuryEntryAsync(next, ct);
                 result.Add(next);
             }

@@ -77,11 +77,11 @@ public sealed partial class Commerce
                     || granted.Item1 != scope.SiteId || granted.Item2 != scope.UserId
                     || granted.Item3 != fingerprint || granted.Item5 < clock.GetUtcNow())
                 {
-                    var expired = new RuleException("STOCK_OVERRIDE_REQUIRED",
-                        $"L’accord du responsable a expiré ou ne correspond plus à cette vente : redemandez-le. Stock insuffisant : {ShortageText(miss)}. / انتهت موافقة المسؤول أو لم تعد تطابق هذا البيع: اطلبها من جديد. المخزون غير كاف: {ShortageTextAr(miss)}.", 409);
                     var canApprove = StockOverrideRules.CanApprove(scope);
                     var pins = await PinsAsync(tx, ct);
-                    expired.Details = ShortageDetails(canApprove, pins.Item1.Count > 0, settings, miss, fingerprint);
+                    var expired = new RuleException("STOCK_OVERRIDE_REQUIRED",
+                        $"L’accord du responsable a expiré ou ne correspond plus à cette vente : redemandez-le. Stock insuffisant : {ShortageText(miss)}. / انتهت موافقة المسؤول أو لم تعد تطابق هذا البيع: اطلبها من جديد. المخزون غير كاف: {ShortageTextAr(miss)}.", 409)
+                        { Details = ShortageDetails(canApprove, pins.Item1.Count > 0, settings, miss, fingerprint) };
                     throw expired;
                 }
                 approver = granted.Item4;
@@ -93,11 +93,11 @@ public sealed partial class Commerce
             }
             else
             {
-                var required = new RuleException("STOCK_OVERRIDE_REQUIRED",
-                    $"Stock insuffisant : {ShortageText(miss)}. / المخزون غير كاف: {ShortageTextAr(miss)}.", 409);
                 var canApprove = StockOverrideRules.CanApprove(scope);
                 var pins = await PinsAsync(tx, ct);
-                required.Details = ShortageDetails(canApprove, pins.Item1.Count > 0, settings, miss, fingerprint);
+                var required = new RuleException("STOCK_OVERRIDE_REQUIRED",
+                    $"Stock insuffisant : {ShortageText(miss)}. / المخزون غير كاف: {ShortageTextAr(miss)}.", 409)
+                    { Details = ShortageDetails(canApprove, pins.Item1.Count > 0, settings, miss, fingerprint) };
                 throw required;
             }
         }

@@ -27,27 +27,3 @@ public sealed record SaDispense(string Patient, IReadOnlyList<SaDispLine> Lines,
                                 bool Chifa = false, string? Presc = null, string? RxDate = null,
                                 IReadOnlyList<SaDispLot>? Lots = null,
                                 SaDispClaim? Claim = null, bool DryRun = false);
-
-// ── Requests and views the server hands to Commerce (read off their use in Commerce) ──
-
-/// <summary>Preview of the next sales document (delivery or invoice) from an order, or from one of its deliveries.</summary>
-public sealed record SalesContinuationPreviewRequest(string Kind, Guid? OrderId = null, Guid? DeliveryId = null,
-    int? ExpectedVersion = null, IReadOnlyList<DeliveryQuantity>? Lines = null);
-
-/// <summary>The priced lines and totals that the continuation would issue, at the order's version.</summary>
-public sealed record SalesContinuationPreview(Guid OrderId, int Version, string PricingMode, IReadOnlyList<SaleLine> Lines, Totals Totals);
-
-/// <summary>Restores or deletes one entry of the bin.</summary>
-public sealed record CorbeilleAction(Guid Id);
-
-/// <summary>Everything the fresh-produce screen loads in one call (lots, waste, supplier returns).</summary>
-public sealed record SupFraisData(bool Installed, DateOnly Today, IReadOnlyList<SupProduct> Products,
-    IReadOnlyList<SupSupplier> Suppliers, IReadOnlyList<FreshLot> Lots, IReadOnlyList<FreshWaste> Waste,
-    IReadOnlyList<FreshReturn> Returns, bool Costs);
-
-/// <summary>Receives a lot of a fresh product; the client's Id becomes the lot id.</summary>
-public sealed record ReceiveFreshLot(Guid Id, Guid ProductId, string? Number, DateOnly ExpiryDate, DateOnly ReceivedOn,
-    long QuantityMilli, int MarkdownPct = 0);
-
-/// <summary>Deletes one photo of a made-to-order job.</summary>
-public sealed record DeleteFabPhoto(Guid OrderId, Guid PhotoId);

@@ -20,3 +20,4 @@ global using ICommerceTransaction = Evsaria.Application.IUnitOfWork;
 global using IStoreTransaction = Evsaria.Application.IUnitOfWork;
 global using Transaction = Evsaria.Application.IUnitOfWork;
 global using InvoiceTicketsRequest = Evsaria.Core.CreateTicketInvoice;
+global using HabillementStockCommand = Evsaria.Core.HabillementStockSelection;

@@ -172,7 +172,7 @@ public partial interface IUnitOfWork : IAsyncDisposable
     Task<IReadOnlyList<FabWorkerJob>> FabWorkerJobsForOrderAsync(Guid orderId, CancellationToken ct);
     Task<FabWorkerPayment?> FabWorkerPaymentAsync(Guid id, CancellationToken ct);
     Task<long> FabWorkerPaymentCountAsync(string prefix, int year, CancellationToken ct);
-    Task<IReadOnlyList<FabWorkerPayment>> FabWorkerPaymentsAsync(Guid? workerId, DateOnly? from, DateOnly? to, bool openOnly, CancellationToken ct);
+    Task<IReadOnlyList<FabWorkerPayment>> FabWorkerPaymentsAsync(Guid? workerId, DateOnly? from = null, DateOnly? to = null, bool openOnly = false, CancellationToken ct = default);
     Task<IReadOnlyList<FabWorkerRate>> FabWorkerRatesAsync(CancellationToken ct);
     Task<bool> FamiliesReadyAsync(CancellationToken ct);
     Task<IReadOnlyList<FamilyRow>> FamilyRowsAsync(CancellationToken ct);
@@ -199,9 +199,9 @@ public partial interface IUnitOfWork : IAsyncDisposable
     Task<DateTimeOffset?> LastFiscalAtAsync(DateTimeOffset now, DateTimeOffset? floor, DateTimeOffset? ignoreUpTo, CancellationToken ct);
     Task<long?> LastReceiptCostAsync(Guid productId, Guid excludeReceiptId, CancellationToken ct);
     Task LinkSaleSerialAsync(Guid saleId, SerialNumber serial, DateTimeOffset at, CancellationToken ct);
-    Task LockAsync(string resource, CancellationToken ct);
+    Task LockAsync(string resource, CancellationToken ct = default);
     Task LockTenantAsync(string resource, CancellationToken ct);
-    Task<Logistics> LogisticsAsync(bool locked, CancellationToken ct);
+    Task<Logistics> LogisticsAsync(bool locked = false, CancellationToken ct = default);
     Task<bool> LogisticsReadyAsync(CancellationToken ct);
     Task<Lot> LotAsync(Guid id, CancellationToken ct);
     Task<IReadOnlyList<Guid>> LotIdsBySourceAsync(Guid sourceId, CancellationToken ct);
@@ -291,14 +291,14 @@ public partial interface IUnitOfWork : IAsyncDisposable
     void RestoreLotsFrom(Guid saleId);
     Task<(long Gross, long Tax)> RevenueAsync(DateTimeOffset from, DateTimeOffset to, CancellationToken ct);
     Task ReviseCustomerScheduleAsync(CustomerScheduleRevision revision, int expectedVersion, CancellationToken ct);
-    Task<Sale?> SaleAsync(Guid id, bool locked, CancellationToken ct);
+    Task<Sale?> SaleAsync(Guid id, bool locked = false, CancellationToken ct = default);
     Task<bool> SaleChainedAsync(Guid saleId, CancellationToken ct);
     Task<IReadOnlyList<SaleCorrectionView>> SaleCorrectionsAsync(Guid saleId, CancellationToken ct);
     Task<SalesCancellation?> SalesCancellationAsync(string kind, Guid documentId, CancellationToken ct);
     Task<bool> SalesCancellationsReadyAsync(CancellationToken ct);
     Task<bool> SalesDocumentsReadyAsync(CancellationToken ct);
     Task<IReadOnlyList<SerialNumber>> SaleSerialsAsync(Guid saleId, CancellationToken ct);
-    Task<IReadOnlyList<SaleToComplete>> SalesToCompleteAsync(Guid? saleId, CancellationToken ct);
+    Task<IReadOnlyList<SaleToComplete>> SalesToCompleteAsync(Guid? saleId = null, CancellationToken ct = default);
     Task SaveAbsenceAsync(Absence value, CancellationToken ct);
     Task SaveBackupRunAsync(BackupRun run,CancellationToken ct);
     Task SaveCashForecastItemAsync(CashForecastItem value, CancellationToken ct);
@@ -400,7 +400,7 @@ public partial interface IUnitOfWork : IAsyncDisposable
     Task<IReadOnlyDictionary<Guid, (Guid InvoiceId, string Number)>> TicketInvoiceLinksAsync( IReadOnlyCollection<Guid> ticketIds, CancellationToken ct);
     Task<DeliveryTour?> TourAsync(Guid id, bool locked, CancellationToken ct);
     Task<int> TourCountAsync(CancellationToken ct);
-    Task<IReadOnlyList<DeliveryTour>> ToursAsync(DateOnly since, CancellationToken ct);
+    Task<IReadOnlyList<DeliveryTour>> ToursAsync(DateOnly since = default, CancellationToken ct = default);
     Task<(int Version, string Json)?> TradeDocAsync(string kind, Guid id, bool locked, CancellationToken ct);
     Task<int> TradeDocCountAsync(string kind, CancellationToken ct);
     Task<IReadOnlyList<(Guid Id, int Version, string Json)>> TradeDocsAsync(string kind, CancellationToken ct);

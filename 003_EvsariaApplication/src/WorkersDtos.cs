@@ -26,11 +26,3 @@ public sealed record WorkersView(
 
 /// <summary>نتيجة دفع أجر عامل.</summary>
 public sealed record WorkerPaymentResult(FabWorker Worker, FabWorkerPayment Payment);
-
-/// <summary>Crée (Id absent du registre) ou modifie un ouvrier.</summary>
-public sealed record SaveFabWorker(Guid Id, int ExpectedVersion, string Name, string Phone, string Rhythm,
-    bool Active = true, string? Note = null);
-
-/// <summary>Reçu d’un paiement d’ouvrier : le paiement, le téléphone, les tâches réglées et le numéro lié
-/// (règlement annulé ou annulation).</summary>
-public sealed record FabWorkerReceipt(FabWorkerPayment Payment, string Phone, IReadOnlyList<FabWorkerLine> Lines, string? Related);

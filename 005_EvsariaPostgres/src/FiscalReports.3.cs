@@ -110,13 +110,13 @@ public static partial class FiscalReports
                 // A valid sale is placed at its posting date even if it was cancelled later, so a
                 // month already declared keeps its figures. The cancellation appears as its own
                 // line at its own date.
-                if (ev.Kind == FiscalRevenue.Kind.Valid) rows.Add(new JRow(s.PostedAt, s.Number, type, s.CustomerName ?? "",
-                    Nif(s.CustomerId, cx), rates, s.StampDutyMinor, q,
-                    s.Status == "Cancelled" ? new EtatText($"Validée — annulée{(s.CancelledAt is { } c0 ? " le " + Fmt(c0) : "")} (ligne d’annulation à sa date)", $"مصادق عليها — ألغيت{(s.CancelledAt is { } c1 ? " في " + Fmt(c1) : "")}") : new EtatText("Validée", "مصادق عليها"),
+                if (ev.Kind == FiscalRevenue.Kind.Sale) rows.Add(new JRow(s.PostedAt, s.Number, type, s.CustomerName ?? "",
+                    Nif(s.CustomerId, cx.Nif), rates, s.StampDutyMinor, q,
+                    s.Status == "Cancelled" ? new EtatText($"Validée — annulée{(s.CancelledAt is { } c0 ? " le " + DayText(c0) : "")} (ligne d’annulation à sa date)", $"مصادق عليها — ألغيت{(s.CancelledAt is { } c1 ? " في " + DayText(c1) : "")}") : new EtatText("Validée", "مصادق عليها"),
                     s.Status == "Cancelled" ? "muted" : null));
                 else rows.Add(new JRow(ev.At, s.Number, new EtatText("Annulation", "إلغاء"), s.CustomerName ?? "",
-                    Nif(s.CustomerId, cx), rates, refunded.GetValueOrDefault(s.Id), q,
-                    new EtatText($"ANNULATION de {s.Number} du {Fmt(s.PostedAt)} — en négatif", $"إلغاء {s.Number} بتاريخ {Fmt(s.PostedAt)} — بالسالب"), "bad"));
+                    Nif(s.CustomerId, cx.Nif), rates, refunded.GetValueOrDefault(s.Id), q,
+                    new EtatText($"ANNULATION de {s.Number} du {DayText(s.PostedAt)} — en négatif", $"إلغاء {s.Number} بتاريخ {DayText(s.PostedAt)} — بالسالب"), "bad"));
             }
             else
             {
@@ -134,8 +134,8 @@ public static partial class FiscalReports
                 var p = no.Split('\x1'); var n = p[0]; var nm = p.Length > 1 ? p[1] : "";
                 // A credit note puts the negated credit total in the total column with a zero
                 // stamp. A credit reversal puts the positive total at the reversal date.
-                if (ev.Kind == FiscalRevenue.Kind.Credit) rows.Add(new JRow(c.At, c.Number, new EtatText("Avoir", "فاتورة تخفيضية"), nm, Nif(c.CustomerId, cx), rates, 0, -c.TotalMinor, new EtatText($"Avoir sur {n}", $"تخفيض على {n}"), "info"));
-                else rows.Add(new JRow(ev.At, ev.ReversalNumber ?? c.Number, new EtatText("Extourne d’avoir", "إلغاء فاتورة تخفيضية"), nm, Nif(c.CustomerId, cx), rates, 0, c.TotalMinor, new EtatText($"EXTOURNE de l’avoir {c.Number} du {Fmt(c.At)} (sur {n}) — en positif", $"إلغاء التخفيض {c.Number} بتاريخ {Fmt(c.At)} — بالموجب"), "bad"));
+                if (ev.Kind == FiscalRevenue.Kind.Credit) rows.Add(new JRow(c.At, c.Number, new EtatText("Avoir", "فاتورة تخفيضية"), nm, Nif(c.CustomerId, cx.Nif), rates, 0, -c.TotalMinor, new EtatText($"Avoir sur {n}", $"تخفيض على {n}"), "info"));
+                else rows.Add(new JRow(ev.At, ev.ReversalNumber ?? c.Number, new EtatText("Extourne d’avoir", "إلغاء فاتورة تخفيضية"), nm, Nif(c.CustomerId, cx.Nif), rates, 0, c.TotalMinor, new EtatText($"EXTOURNE de l’avoir {c.Number} du {DayText(c.At)} (sur {n}) — en positif", $"إلغاء التخفيض {c.Number} بتاريخ {DayText(c.At)} — بالموجب"), "bad"));
             }
         }
         if (await r.Has("ticket_invoices", ct))

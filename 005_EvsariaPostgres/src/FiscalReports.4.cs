@@ -164,8 +164,8 @@ public static partial class FiscalReports
             // The customer is resolved in this order: the credit's own customer, then the customer
             // of the original sale, then (below) the ticket's active invoice. Guid.Empty means no
             // customer was found.
-            var customer = e.Credit.CustomerId
-                ?? (e.Credit.SaleId is Guid saleId && sourceCustomers.TryGetValue(saleId, out var found) ? found : Guid.Empty);
+            var customer = (e.Sale?.CustomerId ?? e.Credit?.CustomerId)
+                ?? (e.Credit?.SaleId is Guid saleId && sourceCustomers.TryGetValue(saleId, out var found) ? found : Guid.Empty);
             // دون زبون: تُنسب التذكرة إلى زبون فاتورتها السارية.
             if (customer == Guid.Empty && e.Ticket is { } ticket)
                 customer = ticketCustomers.GetValueOrDefault(ticket.Id);
@@ -223,7 +223,7 @@ public static partial class FiscalReports
         // reproducible order when timestamps are equal.
         var detailRows = clientMovements.OrderBy(m => m.Event.At).ThenBy(m => FiscalDocumentNumber(m.Event), StringComparer.Ordinal)
             .Select(IReadOnlyList<object?> (m) => [ReportDay(m.Event.At), FiscalDocumentNumber(m.Event),
-                FiscalRevenue.Label(m.Event.Kind, "fr"), ClientName(m.CustomerId),
+                FiscalMovementLabel(m.Event.Kind), ClientName(m.CustomerId),
                 m.Net, m.Tax]).ToArray();
         sections.Add(new EtatSection("Détail des opérations rattachées à un client", "تفاصيل العمليات المرتبطة بزبون",
                 [new EtatCol("Date", "التاريخ", "date"), new EtatCol("Pièce", "الوثيقة", "text"),

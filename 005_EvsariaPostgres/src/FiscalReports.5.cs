@@ -86,7 +86,7 @@ public static partial class FiscalReports
             var reversed = group.Sum(m => m.Reversed);
             totalRows.Add(new object?[]
             {
-                supplier?.Name ?? missingSupplier, supplier?.Details?.TaxId ?? supplier?.TaxId,
+                supplier?.Name ?? (object)missingSupplier, supplier?.Details?.TaxId ?? supplier?.TaxId,
                 PartyAddress(supplier?.Details, supplier?.Address), paid, reversed, paid - reversed
             });
         }
@@ -114,8 +114,8 @@ public static partial class FiscalReports
                         new("Montant signé", "المبلغ بإشارته", "money")],
                     [.. movements.Select(m => new object?[]
                     {
-                        m.At, supplierById.GetValueOrDefault(m.SupplierId)?.Name ?? missingSupplier,
-                        m.InvoiceNumber == null ? null : $"F {m.InvoiceNumber}", m.Reference,
+                        m.At, supplierById.GetValueOrDefault(m.SupplierId)?.Name ?? (object)missingSupplier,
+                        m.Invoice == null ? null : $"F {m.Invoice}", m.Reference,
                         SupplierPaymentMethod(m.Method ?? ""),
                         m.Reversed == 0 ? SupplierPaymentMethod("Règlement") : SupplierPaymentMethod("Annulation"),
                         m.Paid - m.Reversed
@@ -178,7 +178,7 @@ public static partial class FiscalReports
         {
             if (has.TryGetValue(table, out var known))
                 return known;
-            await using var command = Q("SELECT to_regclass(@name::cstring) IS NOT NULL", ("name", "evsaria_l0." + table));
+            await using var command = Q("SELECT to_regclass(@name) IS NOT NULL", ("name", "evsaria_l0." + table));
             return has[table] = (bool)(await command.ExecuteScalarAsync(ct))!;
         }
 

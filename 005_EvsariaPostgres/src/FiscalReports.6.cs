@@ -19,7 +19,7 @@ public static partial class FiscalReports
     /// One invoice journal row; Rates maps an int key to that rate's base and tax pair.
     /// </summary>
     private sealed record JRow(DateTimeOffset At, string Number, EtatText Type,
-        string Party, string Nif, Dictionary<int,(long Base,long Tax)> Rates,
+        string Party, string Nif, Dictionary<int,(long Ht,long Tva)> Rates,
         long Stamp, long Ttc, EtatText Status, string Tone);
 
     private sealed record ClientMovement(

@@ -108,13 +108,17 @@ public static partial class FiscalReports
     while (await rd.ReadAsync(ct))
       d.Add(series switch
       {
-        "avoir" => FiscalChain.OfCredit(System.Text.Json.JsonSerializer.Deserialize<CustomerCredit>(rd.GetString(0), Wire.Json)!),
-        "facture-tickets" => FiscalChain.OfTicketInvoice(System.Text.Json.JsonSerializer.Deserialize<TicketInvoice>(rd.GetString(0), Wire.Json)!),
-        _ => FiscalChain.OfSaleV1(System.Text.Json.JsonSerializer.Deserialize<Sale>(rd.GetString(0), Wire.Json)!),
+        "avoir" => FiscalChain.OfCredit(System.Text.Json.JsonSerializer.Deserialize<CustomerCredit>(rd.GetString(0), Wire.Json)!, ""),
+        "facture-tickets" => FiscalChain.OfTicketInvoice(System.Text.Json.JsonSerializer.Deserialize<TicketInvoice>(rd.GetString(0), Wire.Json)!, ""),
+        _ => FiscalChain.OfSaleV1(System.Text.Json.JsonSerializer.Deserialize<Sale>(rd.GetString(0), Wire.Json)!, ""),
       });
     // Count and digest cover only documents at or before the until instant, the moment the genesis
     // was written.
     return (d.Count, d.Done());
+
+    async Task<bool> Has(string table) { await using var q = new NpgsqlCommand("SELECT to_regclass(@name) IS NOT NULL", c, tx); q.Parameters.AddWithValue("name", "evsaria_l0." + table); return (bool)(await q.ExecuteScalarAsync(ct))!; }
+    // A document already chained one by one (seq>0) is not condensed again into the digest.
+    static string Ael(string alias) => UnchainedFilter(alias, true);
   }
 
   public static async Task<object> VerifyAsync(NpgsqlDataSource src, Scope scope, CancellationToken ct)
@@ -157,7 +161,7 @@ public static partial class FiscalReports
       await using (var c = r.Q("SELECT series,seq,doc_id,number,at,content,prev_hash,hash,nif FROM evsaria_l0.fiscal_chain WHERE tenant_id=@t AND site_id=@s AND series=@x AND seq=0",
                                ("x", series)))
       await using (var rd = await c.ExecuteReaderAsync(ct))
-        if (await rd.ReadAsync(ct)) genesis = ReadEntry(rd);
+        if (await rd.ReadAsync(ct)) genesis = ReadFiscalChainEntry(rd);
       string? genesisNow = null;
       if (genesis is not null)
       {
@@ -190,7 +194,7 @@ public static partial class FiscalReports
           // is checked against the live digest of the series.
           while (await rd.ReadAsync(ct))
           {
-            var e = ReadEntry(rd);
+            var e = ReadFiscalChainEntry(rd);
             var version = rd.IsDBNull(9) ? null : (int?)rd.GetInt32(9);
             var before = rd.IsDBNull(10) ? null : rd.GetString(10);
             var after = rd.IsDBNull(11) ? null : rd.GetString(11);
@@ -239,7 +243,7 @@ public static partial class FiscalReports
       await using var rd2 = await c2.ExecuteReaderAsync(CommandBehavior.SequentialAccess, ct);
       while (await rd2.ReadAsync(ct))
       {
-        var e = ReadEntry(rd2);
+        var e = ReadFiscalChainEntry(rd2);
         // Null when the document row is missing or for the genesis, where the join is blocked by
         // seq>0.
         var conv = rd2.IsDBNull(9) ? null : rd2.GetString(9);
@@ -259,7 +263,7 @@ public static partial class FiscalReports
     }
     // The verdict, the time of the run and each series' result with its French and Arabic label.
     return new { ok = results.All(x => x.Ok), horodatage = DateTimeOffset.UtcNow,
-      series = results.Select(x => new { series = x.Series, name = FiscalChain.Label(x.Series).Fr, nameAr = FiscalChain.Label(x.Series).Ar,
+      series = results.Select(x => new { series = x.Series, name = FiscalChain.Label(x.Series).fr, nameAr = FiscalChain.Label(x.Series).ar,
         x.Count, x.Ok, x.BrokenSeq, x.BrokenNumber, x.BrokenDocId, x.Reason, x.ReasonAr, brokenAt = x.BrokenAt }).ToArray() };
   }
 

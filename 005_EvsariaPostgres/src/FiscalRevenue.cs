@@ -121,6 +121,6 @@ SELECT
     await using(q){await using var rd=await q.ExecuteReaderAsync(ct);await rd.ReadAsync(ct);return(rd.GetInt64(0),rd.GetInt64(1));}
   }
   internal enum Kind { Sale, Cancel, Credit, Reversal }
-  internal sealed record Ev(Kind Kind,DateTimeOffset At,int Sign,Sale? Sale,CustomerCredit? Credit,string? ReversalNumber=null);
+  internal sealed record Ev(Kind Kind,DateTimeOffset At,int Sign,Sale? Sale,CustomerCredit? Credit,string? ReversalNumber=null){public Sale? Ticket=>Sale;}
   internal sealed class Ctx{public required HashSet<Guid> Excluded;public required Dictionary<Guid,string> Natures;public required Dictionary<Guid,string?> Nif;}
 }

@@ -93,7 +93,7 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit
     /// </summary>
     private async Task<IReadOnlyList<T>> Many<T>(string sql, CancellationToken ct, params (string Name, object Value)[] parameters)
     { await using var c = Cmd(sql, parameters); await using var r = await c.ExecuteReaderAsync(ct); var result = new List<T>(); while (await r.ReadAsync(ct)) result.Add(JsonSerializer.Deserialize<T>(r.GetString(0), Wire.Json)!); return result; }
-    public async Task LockAsync(string resource, CancellationToken ct)
+    public async Task LockAsync(string resource, CancellationToken ct = default)
     {
         // The advisory key is the first 8 bytes of SHA-256 over tenant, site and resource, read
         // big-endian, so the same resource name locks separately per tenant and site. The lock is

@@ -62,7 +62,7 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit
         }
         // Container and lot consumption follow the balance update so they only run for a movement
         // that the stock checks accepted.
-        await ApplyContainerMovementAsync(product, m, ct);
+        await Mutate(product, m, ct);
         await ConsumeLotsAsync(m, ct);
         await Exec("INSERT INTO evsaria_l0.movements VALUES(@t,@s,@id,@pid,@source,@kind,@delta,@at)", ct, ("id", m.Id), ("pid", m.ProductId), ("source", m.SourceId), ("kind", m.Kind), ("delta", m.QuantityMilli), ("at", m.At));
     }
@@ -82,7 +82,7 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit
     /// </summary>
     public async Task<long> NextNumberAsync(int year, CancellationToken ct)
     { await using var c = Cmd("INSERT INTO evsaria_l0.counters VALUES(@t,@s,@year,1)\r\nON CONFLICT(tenant_id,site_id,year) DO UPDATE SET last_number=evsaria_l0.counters.last_number+1\r\nRETURNING last_number", ("year", year)); return (long?)await c.ExecuteScalarAsync(ct) ?? throw new InvalidOperationException("Numérotation indisponible."); }
-    public Task<Sale?> SaleAsync(Guid id, bool locked, CancellationToken ct) => One<Sale>("SELECT payload::text FROM evsaria_l0.sales WHERE tenant_id=@t AND site_id=@s AND id=@id" + (locked ? " FOR UPDATE" : ""), ct, ("id", id));
+    public Task<Sale?> SaleAsync(Guid id, bool locked = false, CancellationToken ct = default) => One<Sale>("SELECT payload::text FROM evsaria_l0.sales WHERE tenant_id=@t AND site_id=@s AND id=@id" + (locked ? " FOR UPDATE" : ""), ct, ("id", id));
     public async Task SaveSaleAsync(Sale s, CancellationToken ct)
     {
         // Posted sales must fall on an open day, except customer opening-balance sales, which are

@@ -273,7 +273,7 @@ internal sealed partial class PgUnit
     // Sales for the "complete the numbers after the fact" screen: one row per (sale, tracked product)
     // pair, only on lines from the product's start date on. Cancelled/Deleted sales drop
     // out, which is what releases their numbers (serials.ts salesToComplete).
-    public async Task<IReadOnlyList<SaleToComplete>> SalesToCompleteAsync(Guid? saleId, CancellationToken ct)
+    public async Task<IReadOnlyList<SaleToComplete>> SalesToCompleteAsync(Guid? saleId = null, CancellationToken ct = default)
     {
         // Lines of the same product on one sale are merged, and their quantities are summed in
         // thousandths. Dividing by 1000 as integers truncates, so 2500 milli gives 2 units. A sale

@@ -31,7 +31,7 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit, IUnitOfWork, I
 
     // Tournées de livraison et logistique.
     public async Task<bool> LogisticsReadyAsync(CancellationToken ct) => await TableReadyAsync("delivery_tours", ct);
-    public Task<Logistics> LogisticsAsync(bool locked, CancellationToken ct) => One<Logistics>(
+    public Task<Logistics> LogisticsAsync(bool locked = false, CancellationToken ct = default) => One<Logistics>(
         "SELECT payload::text FROM evsaria_l0.logistics WHERE tenant_id=@t AND site_id=@s" + (locked ? " FOR UPDATE" : ""), ct);
     public async Task SaveLogisticsAsync(Logistics value, int expectedVersion, CancellationToken ct)
     {
@@ -62,7 +62,7 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit, IUnitOfWork, I
             ct, ("id", value.OrderId), ("d", value.DeliveryDate), ("dl", value.Delivery), ("json", json), ("v", value.Version), ("old", expectedVersion));
         if (n != 1) throw new RuleException("VERSION_CONFLICT", "La commande a changé entre-temps. Rechargez la page. / تغيرت الطلبية في الأثناء. أعد تحميل الصفحة.", 409);
     }
-    public Task<IReadOnlyList<DeliveryTour>> ToursAsync(DateOnly since, CancellationToken ct) => Many<DeliveryTour>(
+    public Task<IReadOnlyList<DeliveryTour>> ToursAsync(DateOnly since = default, CancellationToken ct = default) => Many<DeliveryTour>(
         "SELECT payload::text FROM evsaria_l0.delivery_tours WHERE tenant_id=@t AND site_id=@s AND (tour_date>=@d OR status<>'close') ORDER BY tour_date,number LIMIT 1000", ct, ("d", since));
     public Task<DeliveryTour?> TourAsync(Guid id, bool locked, CancellationToken ct) => One<DeliveryTour>(
         "SELECT payload::text FROM evsaria_l0.delivery_tours WHERE tenant_id=@t AND site_id=@s AND id=@id" + (locked ? " FOR UPDATE" : ""), ct, ("id", id));

@@ -252,7 +252,7 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit
     /// Open movements exclude settlements themselves and anything dated on or before paidThrough,
     /// leaving the advances and other movements still to be settled.
     /// </summary>
-    public Task<IReadOnlyList<FabWorkerPayment>> FabWorkerPaymentsAsync(Guid? workerId, DateOnly? from, DateOnly? to, bool openOnly, CancellationToken ct) =>
+    public Task<IReadOnlyList<FabWorkerPayment>> FabWorkerPaymentsAsync(Guid? workerId, DateOnly? from = null, DateOnly? to = null, bool openOnly = false, CancellationToken ct = default) =>
         Many<FabWorkerPayment>("""
             SELECT p.payload::text FROM evsaria_l0.fab_worker_payments p
             JOIN evsaria_l0.fab_workers w ON (w.tenant_id,w.site_id,w.id)=(p.tenant_id,p.site_id,p.worker_id)

@@ -24,7 +24,7 @@ sealed partial class PgUnit : IPurchaseCancellationUnit
 				correction.Returned.Add(product.Id);
 				return true;
 			}
-			var replacement = _containerCorrections.Values.SingleOrDefault(x => x.ReturnId == movement.Id);
+			var replacement = _containerCorrections.Values.SingleOrDefault(x => x.Replacement == movement.SourceId);
 			if (replacement is null || !replacement.Allocations.TryGetValue(product.Id, out var taken)) return false;
 			// Only a CustomerDelivery whose quantity is exactly the negated allocation sum is
 			// carried; the product must already be returned, and Carried.Add returning false

@@ -44,4 +44,22 @@ internal sealed partial class PgUnit
         await using var c = Cmd("SELECT count(*)::int FROM evsaria_l0.app_users WHERE tenant_id=@t");
         return (int)(await c.ExecuteScalarAsync(ct))!;
     }
+    /// <summary>
+    /// The highest sequence that documents of a kind already carry for a year in the kind's default
+    /// format (KIND-YYYY-NNNNNN), numbered before the counters existed; 0 when there is none or the
+    /// kind's table is not installed.
+    /// </summary>
+    private async Task<long> LegacyLastAsync(string kind, int year, CancellationToken ct)
+    {
+        long last = 0;
+        foreach (var table in kind == "ANN" ? DocumentNumberingSchema.CancelTables : [DocumentNumberingSchema.Tables[kind]])
+        {
+            await using (var probe = Cmd("SELECT to_regclass(@name) IS NOT NULL", ("name", "evsaria_l0." + table)))
+                if (!(bool)(await probe.ExecuteScalarAsync(ct))!) continue;
+            await using var c = Cmd($"SELECT coalesce(max(substring(number from @re)::bigint),0) FROM evsaria_l0.{table} WHERE tenant_id=@t AND site_id=@s AND number ~ @re",
+                ("re", $"^{kind}-{year:D4}-([0-9]{{1,18}})$"));
+            last = Math.Max(last, (long)(await c.ExecuteScalarAsync(ct))!);
+        }
+        return last;
+    }
 }

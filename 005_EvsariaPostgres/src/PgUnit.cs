@@ -55,7 +55,7 @@ internal sealed partial class PgUnit(NpgsqlConnection connection, NpgsqlTransact
     bool? _saleCosts;
     bool? _salesDocuments;
     bool? _containers;
-    readonly Dictionary<Guid, (Guid, long)> _containerCounts = new();
+    readonly Dictionary<Guid, (Guid SourceId, long QuantityMilli)> _containerCounts = new();
     bool? _stockOverrideReady;
     StockSettings _stockSettings;
     Guid? _restoreLotsFrom;

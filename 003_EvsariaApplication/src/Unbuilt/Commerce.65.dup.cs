@@ -84,4 +84,30 @@ public sealed partial class Commerce
                 views.Add(await SessionViewAsync(tx, session, ct));
         return views;
     }
+
+    // from second copy of the promotion save (built: SavePromotionAsync of .107 / Commerce.Promotion.cs, Core PromotionRules.Validate); this one needs PromotionRules.Catalogue/CatalogueCode/Build, IUnitOfWork.TariffAsync/AddTariffAsync/UpdateTariffAsync (exist nowhere):83
+    public Task<Promotion> SavePromotionAsync(
+        Scope scope, Guid commandId, SavePromotion request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.ManageFormation, commandId, "promotion.saved", request, async tx =>
+        {
+            RequireSuperette(await tx.SuperetteReadyAsync(ct));
+            if (request.Id == Guid.Empty)
+                throw new RuleException("INVALID_ID", "Promotion invalide. / العرض الترويجي غير صالح.", 422);
+            await tx.LockAsync("promotion:" + request.Id, ct);
+            // A promotion that does not exist yet skips the version check. An existing one must
+            // match the expected version.
+            if (await tx.PromotionAsync(request.Id, false, ct) is { } old && old.Version != request.ExpectedVersion)
+                throw new RuleException("VERSION_CONFLICT",
+                    "Cette promotion a changé entre-temps — rechargez-la. / تغير هذا العرض في الأثناء - أعد تحميله.", 409);
+            // Each promotion has a catalogue tariff with a derived code, updated when present and
+            // created otherwise.
+            if (await tx.TariffAsync(PromotionRules.CatalogueCode(request.Id), false, ct) is { } tariff)
+                await tx.UpdateTariffAsync(PromotionRules.Catalogue(request.Id, tariff.Version), tariff.Version, ct);
+            else
+                await tx.AddTariffAsync(PromotionRules.Catalogue(request.Id), ct);
+
+            var promotion = PromotionRules.Build(request);
+            await tx.SavePromotionAsync(promotion, ct);
+            return (promotion, promotion.Id);
+        });
 }

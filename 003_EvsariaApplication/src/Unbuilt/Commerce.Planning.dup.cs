@@ -1,3 +1,4 @@
+// Left out of the build (Compile Remove src/Unbuilt/**): the whole of Commerce.Planning.cs, moved unchanged. Second copy of ProductionPlanningAsync (variant form (query, scope, ct)); the built copy is ProductionPlanningAsync(scope, query, ct) in Commerce.52.cs.
 using System.Text.Json.Nodes;
 using Evsaria.Core;
 

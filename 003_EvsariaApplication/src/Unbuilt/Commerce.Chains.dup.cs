@@ -1,3 +1,4 @@
+// Left out of the build (Compile Remove src/Unbuilt/**): the whole of Commerce.Chains.cs, moved unchanged. Nothing calls CancelDocumentChainCoreAsync; see /work/combo/003-left-out.md.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,21 @@
+using Evsaria.Core;
+
+namespace Evsaria.Application;
+
+// Members of Commerce.0-49 (helper 003-A) that PgUnit adds (005_EvsariaPostgres/src/PgUnit.Gaps.A.cs).
+public partial interface IUnitOfWork
+{
+    // Back-office stock screen (Commerce.7/8): every product with its stock, reorder rule and lot flag.
+    Task<IReadOnlyList<BoStockProduct>> BoStockProductsAsync(CancellationToken ct);
+    // Stock movements since a date, newest first, at most limit (Truncated when more exist).
+    Task<(IReadOnlyList<BoMovement> Movements, bool Truncated)> BoMovementsAsync(DateTimeOffset from, Guid? productId, int limit, CancellationToken ct);
+    // Back-office catalogue (Commerce.5/11): undeleted products with stock, barcode and cost.
+    Task<IReadOnlyList<BoCatalogItem>> BoCatalogAsync(CancellationToken ct);
+    // One page of the catalogue, the count before paging and, when asked, the families.
+    Task<(IReadOnlyList<BoCatalogItem> Rows, long Total, IReadOnlyList<string>? Families)> BoCatalogSearchAsync(string search, string family, int offset, int limit, bool withFamilies, CancellationToken ct);
+    // Clients' first and last posted sale (Commerce.5).
+    Task<IReadOnlyDictionary<Guid, DateTimeOffset>> BoFirstSalesAsync(CancellationToken ct);
+    Task<IReadOnlyDictionary<Guid, DateTimeOffset>> BoLastSalesAsync(CancellationToken ct);
+    // Client payments since a date, with the sale they settle.
+    Task<IReadOnlyList<BoCustomerPayment>> BoCustomerPaymentsAsync(DateTimeOffset from, CancellationToken ct);
+}

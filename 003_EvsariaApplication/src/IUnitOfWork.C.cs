@@ -1,0 +1,11 @@
+using Evsaria.Core;
+
+namespace Evsaria.Application;
+
+// Members the Commerce.100-199 files call (helper 003-C); PgUnit implements them in PgUnit.Gaps.C.cs.
+public partial interface IUnitOfWork
+{
+    /// <summary>The core badge counters (Commerce.153): open cash sessions, purchase orders to receive,
+    /// open stocktakes, tours on the road, customer orders to prepare; the others are zero.</summary>
+    Task<BoBadges> BoBadgesAsync(CancellationToken ct);
+}

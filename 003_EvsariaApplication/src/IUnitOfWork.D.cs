@@ -1,0 +1,11 @@
+using Evsaria.Core;
+
+namespace Evsaria.Application;
+
+// IUnitOfWork members the named Commerce files call (helper 003-D); PgUnit implements them
+// (PgUnit.8: AddFiscalParamAsync; the others in PgUnit.Gaps.D.cs).
+public partial interface IUnitOfWork
+{
+    /// <summary>Adds one dated value of a fiscal parameter (Commerce.Fiscal).</summary>
+    Task AddFiscalParamAsync(FiscalParam p, CancellationToken ct);
+}
