@@ -47,10 +47,6 @@ start acces-distant "$distant" python3 "$here/acces-distant.py" --port "$distant
 start flux-maj "$flux" python3 "$here/flux-maj.py" --port "$flux" --dossier "$run/flux-maj"
 start smtp "$smtp" python3 "$here/smtp.py" --port "$smtp" --dossier "$run/courriels"
 
-# RemoteAccess starts <program folder>/cloudflared/cloudflared: link the stand-in into each built server.
-for bin in "$top"/001_Evsaria/bin/*/net*/; do
-  if [ -d "$bin" ] && { [ ! -e "$bin/cloudflared" ] || [ -L "$bin/cloudflared" ]; }; then ln -sfn "$here/cloudflared" "$bin/cloudflared"; fi
-done
 
 echo "export EVSARIA_LICENCE_URL='http://127.0.0.1:$editeur'"
 echo "export EVSARIA_TRIAL_PATH='/essai'"

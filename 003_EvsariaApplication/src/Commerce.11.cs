@@ -141,7 +141,7 @@ public sealed partial class Commerce
                             item.Classification.Spec2,
                             item.Classification.Spec3,
                         ],
-                        RegulatedPricing(r.Id, r.PriceMinor, r.TaxBps)
+                        RegulatedCeilingMinor(regFlags, storedMode, r.Id, r.PriceMinor, r.TaxBps)
                     )
                 );
             }
@@ -149,19 +149,11 @@ public sealed partial class Commerce
             // Promotions are filtered by today's date from the clock, so the day boundary comes
             // from PromotionRules.Today.
             var day = PromotionRules.Today(cok.GetUtcNow());
-            // A promotion reaches the till only while active on today's date (both ends
-            // inclusive), with at least one line that is not loyalty-only, and with no time window
-            // unless Superette.ScheduleOptional is false.
+            // A promotion reaches the till only while running on today's date (PromotionRules.Running).
             var promotions =
                 superette
                     ? (await tx.PromotionsAsync(ct))
-                        .Where(p =>
-                            p.Active
-                            && day >= p.From
-                            && day <= p.To
-                            && p.Lines.Any(l => !l.Loyalty)
-                            && (p.StartMinute == 0 && p.EndMinute == 0 || !Superette.ScheduleOptional)
-                        )
+                        .Where(p => PromotionRules.Running(p, day))
                         .ToArray()
                     : [];
 

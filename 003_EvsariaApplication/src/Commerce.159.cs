@@ -107,7 +107,7 @@ public sealed partial class Commerce
             // Container movements are collected only for deliveries whose container correction
             // check reports something to handle.
             if ((await ValidateContainerCorrectionAsync(tx, delivery.Id, delivery.Lines.Where(l => l.TrackStock).Select(l => new DeliveryQuantity(l.ProductId, l.QuantityMilli)).ToArray(), selected.Lines, ct)).Count <= 0) continue;
-            var movements = (await tx.ContainerSourceAsync(new(delivery.Id), ct)).Where(x => ContainerRules.Allocated(x) > 0);
+            var movements = (await tx.ContainerSourceAsync([delivery.Id], ct)).Where(x => ContainerRules.Allocated(x) > 0);
             containerPlans.AddRange(movements);
         }
         var changes = new List<ChainDocumentChange>();
@@ -150,6 +150,6 @@ public sealed partial class Commerce
         // The fingerprint leaves out the credit limit override flag, so toggling it does not
         // change the hash.
         var hash = ChainHash(new { chain.Snapshot, document = request.Document with { OverrideCreditLimit = false }, request.ValidUntil, request.Reason, order.Lines, order.Totals, plans, changes, containerPlans });
-        return new(chain.Snapshot, hash, lines, plans, changes, changes.Where(c => c.Kind == "Invoice").Sum(c => c.PaidMinor), changes.Sum(c => c.ReallocatedMinor), changes.Sum(c => c.CreditMinor), chain.Order.Lines.Sum(l => l.QuantityMilli), order.Lines.Sum(l => l.QuantityMilli), chain.Deliveries.Sum(d => d.Lines.Sum(l => l.QuantityMilli)), plans.Sum(d => d.Lines.Sum(l => l.QuantityMilli)), order.Lines, order.Totals, order.PricingMode, ContainerMovements: containerPlans);
+        return new(chain.Snapshot, hash, lines, plans, changes, changes.Where(c => c.Kind == "Invoice").Sum(c => c.PaidMinor), changes.Sum(c => c.ReallocatedMinor), changes.Sum(c => c.CreditMinor), chain.Order.Lines.Sum(l => l.QuantityMilli), order.Lines.Sum(l => l.QuantityMilli), chain.Deliveries.Sum(d => d.Lines.Sum(l => l.QuantityMilli)), plans.Sum(d => d.Lines.Sum(l => l.QuantityMilli)), order.Lines, order.Totals, order.PricingMode, ContainerAllocations: containerPlans);
     }
 }

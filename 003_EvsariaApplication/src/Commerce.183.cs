@@ -11,21 +11,21 @@ public sealed partial class Commerce
     /// <summary>Revoit le même parcours achat → livraison → facture → trésorerie avec les commandes vendeur liées.</summary>
     private async Task<Dictionary<Guid, RecapScopeEdit>> RevalidateRecapChainAsync(RecapChainGraph g, SalesChainEdit request, Scope scope, IUnitOfWork tx, CancellationToken ct)
     {
-        var recap = g.Recaps.Single(r => r.Info.SaleId == request.Document.Sale.Id && r.Info.OrderVersion == request.Document.Sale.Version);
+        var recap = g.Recaps.Single(r => r.Info.SaleId == request.SourceId);
         var groups = RecapMembers(g, recap);
         var edits = request.SourceLineEdits;
-        // More than 1000 edits, a missing line or order, a source whose id differs from its line,
+        // More than 1000 edits, a missing line, an order outside the chain, an index off the invoice's lines,
         // a negative amount, a DiscountBps outside 0..10000, or a zero quantity that still carries
         // a fixed discount all reject the whole edit.
         if (edits == null || edits.Count > 1000 || request.Document.Lines == null
-            || edits.Any(e => e.Line == null || e.Order == null || e.Source != null && e.Line.Id != e.Source.Id || e.Line.DiscountMinor < 0 || e.Line.DiscountBps is < 0 or > 10000 || e.Line.QuantityMilli < 0 || e.Line.QuantityMilli == 0 && e.Line.DiscountMinor > 0))
+            || edits.Any(e => e.Line == null || e.OrderId is { } oid && g.Orders.All(o => o.Order.Id != oid) || e.Index is { } i && (i < 0 || i >= recap.Sale.Lines.Count) || e.Line.DiscountMinor < 0 || e.Line.DiscountBps is < 0 or > 10000 || e.Line.QuantityMilli < 0 || e.Line.QuantityMilli == 0 && e.Line.DiscountMinor > 0))
         {
             throw ChainChanged();
         }
         // The edited lines must hash the same as the document's lines, and each line with an empty
-        // ProductId must appear in only one edit. Otherwise the chain counts as changed.
+        // ProductId must target its own invoice line. Otherwise the chain counts as changed.
         if (ChainHash(edits.Select(e => e.Line!).ToArray()) != ChainHash(request.Document.Lines)
-            || edits.Where(e => e.Line!.ProductId == Guid.Empty).Select(e => e.Line!.Id).Distinct().Count() != edits.Count(e => e.Line!.ProductId == Guid.Empty))
+            || edits.Where(e => e.Line!.ProductId == Guid.Empty).Select(e => e.Index).Distinct().Count() != edits.Count(e => e.Line!.ProductId == Guid.Empty))
         {
             throw ChainChanged();
         }
@@ -52,7 +52,7 @@ public sealed partial class Commerce
         foreach (var group in groups)
         {
             var oldLine = recap.Sale.Lines[group.Key];
-            var edit = edits.SingleOrDefault(e => e.Source?.Id == oldLine.Id);
+            var edit = edits.SingleOrDefault(e => e.Index == group.Key);
             if (edit != null && edit.Line!.ProductId != oldLine.ProductId)
             {
                 throw ChainRefused("Pour remplacer l’article, retirez sa ligne puis ajoutez le nouvel article dans ce formulaire.", "لاستبدال المادة، احذف سطرها ثم أضف المادة الجديدة في هذا النموذج.");
@@ -118,7 +118,7 @@ public sealed partial class Commerce
                 };
             }
         }
-        foreach (var edit in edits.Where(e => e.Source == null))
+        foreach (var edit in edits.Where(e => e.Index == null))
         {
             var input = edit.Line!;
             // An added article goes only to an order that has it on no line and in no delivery.
@@ -128,12 +128,13 @@ public sealed partial class Commerce
             {
                 throw ChainRefused("Cet article existe déjà dans les commandes liées. Sa livraison ou son prix doit être choisi explicitement pour éviter une livraison en double.", "توجد هذه المادة في الطلبيات المرتبطة. يجب اختيار تسليمها أو سعرها صراحة لتجنب التسليم المزدوج.");
             }
-            var target = matches[0];
+            var target = matches.FirstOrDefault(o => o.Order.Id == edit.OrderId) ?? matches[0];
             // The added quantity is booked on this sale's delivery for the chosen order.
             var delivery = recap.Info.Deliveries.First(d => d.OrderId == target.Order.Id);
             lines[target.Order.Id].Add(input.ProductId, input);
             quantities[delivery.DeliveryId][input.ProductId] = input.QuantityMilli;
         }
-        return g.Orders.ToDictionary(o => o.Order.Id, o => new RecapScopeEdit(o.Order.Version, Array.Empty<Payment>(), o.Invoices, o.TreasuryEntries, quantities[o.Delivery?.Id ?? o.Deliveries.Single().Id], lines[o.Order.Id]));
+        return g.Orders.ToDictionary(o => o.Order.Id, o => new RecapScopeEdit(lines[o.Order.Id].Values.ToArray(),
+            o.Deliveries.Select(d => new ChainDeliveryPlan(d.Id, d.Number, quantities[d.Id].Where(q => q.Value > 0).Select(q => new DeliveryQuantity(q.Key, q.Value)).ToArray())).ToArray()));
     }
 }

@@ -15,7 +15,7 @@ public sealed partial class Commerce
         var changes = new List<TdChange>();
         var kch = new Dictionary<string, Dictionary<string, Guid>>();
 
-        var writes = ops.Where(o => !o.Delete).ToList();
+        var writes = ops.Where(o => !o.Delete && o.Kind == PsyOpsK).ToList();
         var psyDone = false;
         foreach (var op in ops.OrderBy(PsyOrder))
         {
@@ -29,7 +29,7 @@ public sealed partial class Commerce
             {
                 if (op.Delete || op.Data is null) { throw new RuleException("INVALID_REQUEST", "Opération du registre vide. / عملية السجل فارغة.", 422); }
                 // Only the first register operation runs the handler, and it receives every
-                // non-delete payload of the batch at once, so later register operations are
+                // register payload of the batch at once, so later register operations are
                 // skipped.
                 if (psyDone) { continue; }
                 psyDone = true;

@@ -23,18 +23,18 @@
     // A deposit can only be reversed while the order is still InProgress. Once it is announced
     // ready or later, the amount is settled through the delivery invoice instead.
     if(o.Status!="InProgress") throw new RuleException("FAB_CANCEL_AFTER","Un acompte ne se rectifie plus après l’annonce « prêt ». / لا يُرجع التسبيق بعد إعلان “الجاهز”.",409);
-    var back=request.Motif.Trim();
+    var back=request.Reason.Trim();
     // A payment that exists but belongs to another order gets the same 404 as a missing one.
-    var original=await tx.FabPaymentAsync(request.PaymentId,ct); if(original==null) throw new RuleException("FAB_PAYMENT_NOT_FOUND","Versement introuvable. / الدفعة غير موجودة.",404);
+    var paid=await tx.FabPaymentsAsync(o.Id,ct); var original=paid.FirstOrDefault(x=>x.Id==request.PaymentId); if(original==null) throw new RuleException("FAB_PAYMENT_NOT_FOUND","Versement introuvable. / الدفعة غير موجودة.",404);
     if(original.OrderId!=o.Id) throw new RuleException("FAB_PAYMENT_NOT_FOUND","Versement introuvable. / الدفعة غير موجودة.",404);
     if(original.Kind!="Deposit") throw new RuleException("FAB_PAYMENT_NOT_DEPOSIT","Seul un acompte se rectifie ainsi (un paiement de la facture relève de la vente). / تصحيح الدفعة هكذا يخص التسبيق (دفعة الفاتورة تخص البيع).",409);
-    if(original.Reversal is not null) throw new RuleException("FAB_PAYMENT_REVERSED","Cet acompte est déjà rectifié. / هذا التسبيق صُحّح سابقاً.",409);
+    if(paid.Any(x=>x.ReversalOf==original.Id)) throw new RuleException("FAB_PAYMENT_REVERSED","Cet acompte est déjà rectifié. / هذا التسبيق صُحّح سابقاً.",409);
     if(back.Length==0) throw new RuleException("FAB_REVERSAL_REASON_REQUIRED","Indiquer le motif de la rectification. / اذكر سبب التصحيح.",422);
     var number=await FabReceiptNumberAsync(tx,cok.GetUtcNow(),ct);
     // The reversal is a new "Cancel" entry with the negated amount and the same method. The
     // original deposit is left untouched, and its receipt number is written into the note so the
     // pair can be traced.
-    var payment=new FabPayment(Guid.NewGuid(),o.Id,number,cok.GetUtcNow(),-original.AmountMinor,original.Method,"Cancel",scope.UserId,await WhoAsync(tx,scope,ct),null,null,null,$"{back} (annule {original.Number})",false,false);
+    var payment=new FabPayment(Guid.NewGuid(),o.Id,number,cok.GetUtcNow(),-original.AmountMinor,original.Method,"Cancel",scope.UserId,await WhoAsync(tx,scope,ct),null,null,original.Id,$"{back} (annule {original.Number})",false,false);
     await tx.AddFabPaymentAsync(payment,ct);
     var next=await FabRecountAsync(tx,o with{Version=o.Version+1},ct); await tx.UpdateFabOrderAsync(next,o.Version,ct);
     return (new FabPaymentResult(FabHide(scope,next),payment),o.Id);},ct);

@@ -44,7 +44,7 @@ public sealed partial class Commerce
         // Sorting by product id gives callers a stable order for locking and hashing.
         return result.OrderBy(x => x.ProductId).ToArray();
     }
-    private static async Task HaPosPrepareCheckoutAsync(IUnitOfWork tx, Scope scope, Draft draft, HaPosContext ha, CancellationToken ct)
+    private async Task HaPosPrepareCheckoutAsync(IUnitOfWork tx, Scope scope, Draft draft, HaPosContext ha, CancellationToken ct)
     {
         HaPosBound(tx, scope, ha);
         // Preparation runs once, and only for a new checkout with no existing state.

@@ -13,7 +13,7 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    private static async Task<HaLockedReceipt> HaReceiptReadLockedAsync(IUnitOfWork tx, Scope scope, Guid commandId, ReceiveHabillementStock request, CancellationToken ct)
+    private async Task<HaLockedReceipt> HaReceiptReadLockedAsync(IUnitOfWork tx, Scope scope, Guid commandId, ReceiveHabillementStock request, CancellationToken ct)
     {
         // Model ids must be unique, because they later become dictionary keys and are compared
         // one-to-one with the models the order actually uses.

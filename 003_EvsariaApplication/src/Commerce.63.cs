@@ -275,34 +275,14 @@ public sealed partial class Commerce
 
     // ---- Stock regularization ---------------------------------------------
 
-    /// <summary>Resolves an open regularization with a stock movement, on the day it was issued only.</summary>
-    public Task<StockRegularization> ResolveStockRegularizationAsync(Scope scope, Guid commandId, ResolveStockRegularization request, CancellationToken ct = default)
-        => ExecuteAsync(scope, Permission.Stock, commandId, "stock.regularization.resolved", request, async tx =>
-        {
-            var row = (await tx.StockRegularizationAsync(request.RegularizationId, true, ct))
-                ?? throw new RuleException("STOCK_REGULARIZATION_NOT_FOUND", "Régularisation introuvable.", 404);
-            // The version is checked before the status, so a stale request gets a conflict even if
-            // the row has already been closed.
-            if (row.Version != request.ExpectedVersion) throw new RuleException("VERSION_CONFLICT", "Le réglage a été modifié entre-temps. Rechargez la page. / تم تعديل الإعداد في الأثناء. أعد تحميل الصفحة.", 409);
-            // Resolving a row that is no longer open returns it unchanged, so a repeated command
-            // does not fail.
-            if (row.Status != "Open") return (row, scope.SiteId);
-            // Same day only: an earlier day's regularization is handled by a stock adjustment.
-            if (DateOnly.FromDateTime(row.IssuedAt.ToUniversalTime()) != DateOnly.FromDateTime(cok.GetUtcNow().ToUniversalTime()))
-                throw new RuleException("STOCK_REGULARIZATION_CLOSED", "Une régularisation de jour antérieur ne se résout pas : ajustement de stock. / تسوية يوم سابق لا تُحل: استخدم تعديل المخزون.", 409);
-            var crave = request.Lines.Select(l => l.QuantityMilli).ToArray();
-            var now = cok.GetUtcNow();
-            var product = await tx.ProductAsync(row.ProductId, true, ct);
-            // A product that no longer exists resolves with no stock document and no lines.
-            var (stock, _) = product is null ? (null, 0L) : await StockConsumeAsync(tx, product, row.MissingMilli, request.Lines, request.ForceAbove, $"Régularisation {row.Number}", request.At.ToString("O"), crave);
-            if (stock is not null) await CheckAllowedAgainstSaleAsync(tx, scope, stock, ct);
-            var updated = await tx.UpdateStockRegularizationAsync(row with
-            {
-                Version = row.Version + 1, Status = "Resolved", ResolvedAt = now, ResolvedBy = scope.UserId,
-                ResolutionDocumentId = stock?.Id, Lines = stock?.Lines ?? [],
-            }, expectedVersion: request.ExpectedVersion, ct);
-            return (updated, scope.SiteId);
-        }, ct);
+    /// <summary>Resolves an open regularization by the operator's decision (Keep, Reverse, Close): the
+    /// decision operation of Commerce.106, which refuses a second resolve of the same row by its
+    /// version. The line-based copy is in Unbuilt/Commerce.63.dup.cs.</summary>
+    public async Task<StockRegularization> ResolveStockRegularizationAsync(Scope scope, Guid commandId, ResolveStockRegularization request, CancellationToken ct = default)
+    {
+        scope.Demand(Permission.Stock);
+        return (await ResolveStockRegularizationAsync(request, scope, ct)).Regularization;
+    }
 
     private async Task CancelRegularizationsAsync(IUnitOfWork tx, Scope scope, Guid saleId, string number, CancellationToken ct, HaPosContext? ha = null)
     {

@@ -172,7 +172,7 @@ TdItem>(tx, "rs.closures", SingleId, true, ct) ??throw new RuleException(
     commandId,
     "rs.kiosk.handoff",
     request,
-    t => RsKioskHandoffTxAsync(t, scope, request),
+    t => RsKioskHandoffTxAsync(t, scope, request, ct),
     ct);
   }
 

@@ -102,11 +102,11 @@ public sealed partial class Commerce
             if (c.Kind == "al.arrivals" && c.Before is { } arrived)
             {
                 var lot = HaS(arrived, "lot");
-                if (recalled.Contains(lot) && cqb(arrived))
+                if (recalled.Contains(lot) && Blocked(arrived))
                 {
-                    // An update is allowed only if the arrival still satisfies cqb afterwards.
-                    // Deleting it, or clearing that state, is refused until the recall closes.
-                    if (c.After is { } next && cqb(next)) continue;
+                    // An update is allowed only if the arrival is still blocked afterwards.
+                    // Deleting it, or clearing its block, is refused until the recall closes.
+                    if (c.After is { } next && Blocked(next)) continue;
                     throw new RuleException("LOT_RECALLED", $"Lot {lot} : rappel en cours, il reste bloqué jusqu’à la clôture. / الحصة {lot}: السحب جار، تبقى محظورة حتى الإقفال.", 409);
                 }
             }

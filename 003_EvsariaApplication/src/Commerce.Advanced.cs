@@ -165,7 +165,7 @@ public sealed partial class Commerce
             var product = await tx.ProductAsync(id, true, ct);
             HaTransferRequire(product is not null && !product.Archived && product.TrackStock && product.Unit == "pièce" && product.Version > 0, "Un article déplacé est absent, archivé ou incompatible.", "إحدى المواد المنقولة مفقودة أو مؤرشفة أو غير متوافقة.", "HA_TRANSFER_INCOMPATIBLE", 409);
             if (lots && await tx.LotTrackedAsync(id, ct)) throw HaTransferError("LOT_REQUIRED", "Les articles suivis par lots ne sont pas encore pris en charge par ce moteur.", "لا يدعم هذا المحرك بعد المواد المتتبعة بالحصص.", 409);
-            if ((await StockTrackingAsync(tx, id, ct)).Tracked) throw StockLocationRequired();
+            if (await StockTrackingAsync(tx, id, ct) is { Serials: true } or { Lots: true }) throw StockLocationRequired();
             var balance = await tx.StockBalanceAsync(id, ct);
             var secondary = await tx.SecondaryWarehouseQuantityAsync(id, ct);
             var from = origin.FromWarehouseId == Guid.Empty ? balance.QuantityMilli - secondary : await tx.WarehouseQuantityAsync(origin.FromWarehouseId, id, ct);

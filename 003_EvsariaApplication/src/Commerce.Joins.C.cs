@@ -162,6 +162,79 @@ public sealed partial class Commerce
         RevalidateRecapChainAsync(g, request, scope, tx, ct);
     private Task<SalesChainPlan> ChainPlanAsync(IUnitOfWork tx, Scope scope, ChainGraph g, SalesChainEdit request, CancellationToken ct) =>
         PreviewSalesChainModificationAsync(tx, scope, g, request, ct);
+
+    // The psychotropes register operations of one batch (Commerce.195), on the monthly state of
+    // CommerceService.cs: "adds" appends moves (validated, dated as a legal register entry, stamped,
+    // given a sid; an exit naming this batch's new ordonnancier entry takes its real number and
+    // counts as that entry's exit); "notes" annotates a move found by its sid. Nothing else is
+    // written to the register; the touched months and the meta document are saved at their versions.
+    private async Task SaPsyApplyAsync(IUnitOfWork tx, Scope scope, List<JsonElement> ops, CancellationToken ct)
+    {
+        var st = await PsyLoadAsync(tx, ct);
+        var user = await TdUserAsync(tx, scope);
+        foreach (var op in ops)
+        {
+            Jr.Obj(op, "Opération du registre");
+            foreach (var p in op.EnumerateObject())
+                if (p.Name is not ("adds" or "notes"))
+                    throw new RuleException("INVALID_REQUEST", "Opération du registre inconnue. / عملية السجل غير معروفة.", 422);
+            foreach (var m in Jr.Arr(op, "adds", "Mouvements", 0, PsyOpMax).EnumerateArray())
+            {
+                SaMove(m);
+                var o = System.Text.Json.Nodes.JsonNode.Parse(m.GetRawText())!.AsObject();
+                string prod = HaS(m, "prod"), last = Sn(st.Meta["last"]);
+                var date = TdBackdate(HaS(m, "date"), scope, Today(), last, "Mouvement du registre", HaS(m, "motif"));
+                o["date"] = date;
+                if (OrdoRef.Match(HaS(m, "ref")) is { Success: true } r && Cx.OrdoMap.TryGetValue(r.Groups[1].Value, out var n))
+                {
+                    o["ref"] = "Ordonnancier n° " + n;
+                    if (HaS(m, "type") == "out") Cx.OutsDone.Add(n + "|" + prod);
+                }
+                o["sid"] = PsyNewSid(date);
+                TdStamp(o, scope, user);
+                var doc = await PsyMonthAsync(tx, st, PsyMonthOf(date), true, ct);
+                PsyAppend(st, doc, o);
+                st.Bal[prod] = Dn(st.Bal[prod]) + PsySigned(o);
+                st.Cnt[prod] = Dn(st.Cnt[prod]) + 1;
+                if (string.CompareOrdinal(date, last) > 0) st.Meta["last"] = date;
+            }
+            foreach (var x in Jr.Arr(op, "notes", "Annotations", 0, PsyOpMax).EnumerateArray())
+            {
+                var note = Jr.Get(x, "note") ?? default;
+                SaNote(note);
+                var sid = Jr.Str(x, "sid", "Mouvement", 40);
+                var move = await PsyFindAsync(tx, st, sid, ct);
+                if (move["notes"] is not System.Text.Json.Nodes.JsonArray notes) move["notes"] = notes = new System.Text.Json.Nodes.JsonArray();
+                notes.Add(LogNote(note));
+                st.Dirty.Add(sid[..4] + "-" + sid.Substring(4, 2));
+            }
+        }
+        foreach (var m in st.Dirty)
+        {
+            var (doc, ver) = st.Months[m];
+            var id = PsyMonthId(m);
+            await tx.SaveTradeDocAsync(PsyMonthK, id, ver + 1, JsonSerializer.Serialize(new TdItem(id, ver + 1, TdEl(doc)), Wire.Json), ver, ct);
+        }
+        await tx.SaveTradeDocAsync(PsyMetaK, SingleId, st.MetaVer + 1, JsonSerializer.Serialize(new TdItem(SingleId, st.MetaVer + 1, TdEl(st.Meta)), Wire.Json), st.MetaVer, ct);
+    }
+
+    // A customer document's basket priced like Commerce.173's document pricing (Commerce.11/.22/.159,
+    // commerce-orders): products read in id order (locked with forUpdate), the document regime, the
+    // fiscal context at the document's date, packaging tiers, then the VAT and ceiling checks.
+    private async Task<(IReadOnlyList<SaleLine> Lines, Totals Totals)> OrderPriceAsync(IUnitOfWork tx, Draft draft, bool forUpdate,
+        CancellationToken ct, DateTimeOffset? documentAt = null)
+    {
+        var products = new Dictionary<Guid, Product>();
+        foreach (var id in draft.Lines.Select(l => l.ProductId).Distinct().Order())
+            products[id] = await tx.ProductAsync(id, forUpdate, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
+        var pricing = await DocPricingAsync(tx, ct);
+        var fiscal = await FiscalContextAsync(tx, documentAt ?? cok.GetUtcNow(), draft.CustomerId, ct);
+        products = ApplyFiscal(DocProducts(pricing, products), fiscal, draft.CustomerId);
+        var priced = Rules.Price(draft with { Lines = await DocumentLinesAsync(tx, draft.Lines, products, NoReg, ct) }, products, 0, 0, false, NoReg, pricing.FinalPrice, true, fiscal);
+        RequireNoVat(fiscal, priced.Lines);
+        await CheckCeilingsAsync(tx, priced.Lines, ct);
+        return priced;
+    }
 }
 
 /// <summary>The caller and the period of the unified purchase history (Commerce.181); To null means

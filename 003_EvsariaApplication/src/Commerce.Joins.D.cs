@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Evsaria.Core;
 
@@ -40,19 +41,6 @@ public sealed partial class Commerce
 
     private static string PartnerOpeningMessage(long minor) => $" Solde initial : {Money(minor)}. / الرصيد الافتتاحي: {Money(minor)}.";
 
-    // Commerce.Pc's reads: `ReadAsync(work)` runs the work in a read unit of the caller's scope.
-    private async Task ReadAsync(Scope scope, Func<IUnitOfWork, Task> work, CancellationToken ct)
-    {
-        await using var tx = await coj.BeginReadAsync(scope, ct);
-        await work(tx);
-    }
-
-    private async Task<T> ReadAsync<T>(Scope scope, Func<IUnitOfWork, Task<T>> work, CancellationToken ct)
-    {
-        await using var tx = await coj.BeginReadAsync(scope, ct);
-        return await work(tx);
-    }
-
     // Commerce.Fiscal: a regime declared in the management screens has the origin FiscalRules.Apply gives
     // it ("saisie"; older rows none); "migration" and "initial_unified_160" mark the others.
     private const string GestanOrigin = "saisie";
@@ -81,4 +69,25 @@ public sealed partial class Commerce
             items = miss.Select(s => new { productId = s.Product.Id, reference = s.Product.Reference, name = s.Product.Name, unit = s.Product.Unit,
                 availableMilli = s.Available, wantedMilli = s.Wanted, missingMilli = s.Missing }).ToArray(),
         };
+
+    // Commerce.Production's archive: the id an order document names under a key ("art"), empty when absent.
+    private static Guid G(JsonObject o, string k) => Guid.TryParse(S(o, k), out var g) ? g : Guid.Empty;
+
+    // CommerceSuperette's delivery serials: the products among ids whose serial tracking is on.
+    private static async Task<Dictionary<Guid, SerialProduct>> Singles(IUnitOfWork tx, IReadOnlyList<Guid> ids, CancellationToken ct)
+    {
+        var tracked = new Dictionary<Guid, SerialProduct>();
+        foreach (var id in ids)
+            if (await tx.SerialProductAsync(id, ct) is { Enabled: true } p) tracked[id] = p;
+        return tracked;
+    }
+
+    private static class ValueMovement
+    {
+        /// <summary>What one chosen device counts for on a delivery line: one unit (1000 thousandths).</summary>
+        public static int SaleSerialMilli(string serial, string? serial2, IReadOnlySet<Guid> serialized) => 1000;
+
+        /// <summary>A product name as a message shows it: trimmed, inner runs of spaces made one.</summary>
+        public static string Norm(string? text) => string.Join(' ', (text ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries));
+    }
 }

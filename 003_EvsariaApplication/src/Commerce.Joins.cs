@@ -89,3 +89,69 @@ public sealed partial class Commerce
     // (Commerce.2's FabLegacy; the Arabic half of the note says the same: يرجى التحقق).
     private const string FabLegacyCheck = "À vérifier";
 }
+
+public sealed partial class Commerce
+{
+    /// <summary>Add, Rename, Merge or Delete of a catalogue family (Commerce.2's ChangeFamilyAsync): the carriers
+    /// of the old label move in one statement, the registry follows; system families are never touched.</summary>
+    private async Task<(FamilyChangeResult, Guid)> ApplyFamilyChangeAsync(IUnitOfWork tx, ChangeFamily request, CancellationToken ct)
+    {
+        if (!await tx.FamiliesReadyAsync(ct))
+            throw new RuleException("MODULE_NOT_INSTALLED",
+                "Registre des familles non installé sur cette base : lancer le serveur une fois avec --init-families. "
+                + "/ سجل العائلات غير مثبت في هذه القاعدة: شغّل الخادم مرة واحدة مع --init-families.", 422);
+        static RuleException Reserved(string name) => new("FAMILY_RESERVED",
+            $"« {name} » est une famille tenue par Evsaria. / « {name} » عائلة يسيرها Evsaria.", 409);
+        static RuleException Exists(string name) => new("FAMILY_EXISTS",
+            $"La famille « {name} » existe déjà : fusionnez plutôt. / العائلة « {name} » موجودة: قم بالدمج.", 409);
+        await tx.LockTenantAsync("families", ct);
+        var rows = await tx.FamilyRowsAsync(ct);
+        FamilyRow? Find(string? label) => label is null ? null : rows.FirstOrDefault(r => FamilyRules.Fold(r.Label) == FamilyRules.Fold(label));
+        if (request.Action == "Add")
+        {
+            var name = FamilyRules.Name(request.Name ?? request.Family);
+            if (FamilyRules.IsSystem(name)) throw Reserved(name);
+            if (Find(name) is not null) throw Exists(name);
+            await tx.RegisterFamilyAsync(name, ct);
+            return (new FamilyChangeResult("Add", name, "", 0, 0), FamilyEntity(name));
+        }
+        var source = Find(request.Family) ?? throw new RuleException("FAMILY_NOT_FOUND",
+            "Famille introuvable. Rechargez la liste. / العائلة غير موجودة. أعد تحميل القائمة.", 404);
+        if (FamilyRules.IsSystem(source.Label)) throw Reserved(source.Label);
+        string to;
+        if (request.Action == "Rename")
+        {
+            to = FamilyRules.Name(request.Name);
+            if (FamilyRules.IsSystem(to)) throw Reserved(to);
+            if (Find(to) is { } other && other.Key != source.Key) throw Exists(to);
+        }
+        else if (request.Action == "Merge")
+        {
+            var target = Find(request.Target) ?? throw new RuleException("FAMILY_NOT_FOUND",
+                "Famille cible introuvable. / العائلة الهدف غير موجودة.", 404);
+            if (target.Key == source.Key) throw new RuleException("INVALID_REQUEST",
+                "Choisissez une autre famille cible. / اختر عائلة هدف أخرى.", 422);
+            if (FamilyRules.IsSystem(target.Label)) throw Reserved(target.Label);
+            to = target.Label;
+        }
+        else
+        {
+            // Delete: the carriers become unclassified only when asked for (NoFamily).
+            if (source.Active + source.Archived > 0 && !request.NoFamily)
+                throw new RuleException("FAMILY_NOT_EMPTY",
+                    $"« {source.Label} » contient encore des articles. / « {source.Label} » ما زالت تحتوي على مواد.", 409);
+            to = "";
+        }
+        var (moved, movedArchived) = await tx.MoveFamilyAsync(source.Key, to, ct);
+        await tx.UnregisterFamilyAsync(source.Key, ct);
+        if (to.Length > 0) await tx.RegisterFamilyAsync(to, ct);
+        _faults.Hit("after-family-change");
+        return (new FamilyChangeResult(request.Action, to, source.Label, moved, movedArchived), FamilyEntity(to.Length > 0 ? to : source.Label));
+    }
+}
+
+public sealed partial class Commerce
+{
+    // The system family of free lines (ChangeFamily.System: "Lignes libres"; Commerce.11, Commerce.Free).
+    private const string FreeLineFamily = "Lignes libres";
+}

@@ -243,32 +243,6 @@ public sealed partial class Commerce
         return true;
     }
 
-    /// <summary>
-    /// The install check runs in its own read before the data read, so a missing module gives the
-    /// explicit 409 message instead of a storage error.
-    /// </summary>
-    public async Task<PcData> PcDataAsync(Scope scope, CancellationToken ct = default)
-    {
-        scope.Demand(Permission.PcLookup);
-        await ReadAsync(scope, async tx =>
-        {
-            if (!await tx.TradeDocsReadyAsync(ct))
-            {
-                throw new RuleException("MODULE_NOT_INSTALLED",
-                    "Back-office métier non installé : lancer le serveur une fois avec --init-superette après sauvegarde. / إدارة النشاط غير مثبتة: شغّل الخادم مرة واحدة مع --init-superette بعد النسخ الاحتياطي.", 409);
-            }
-        }, ct);
-        return await ReadAsync(scope, async tx =>
-        {
-            var vehicles = await tx.TradeDocsAsync(PcVeh, ct);
-            var equivs = await tx.TradeDocsAsync(PcEq, ct);
-            var articles = await tx.TradeDocsAsync(PcArt, ct);
-            return new PcData(
-                vehicles.Select(x => JsonSerializer.Deserialize<PcVehicle>(x.Json, Wire.Json)!).ToArray(),
-                equivs.Select(x => JsonSerializer.Deserialize<PcEquiv>(x.Json, Wire.Json)!).ToArray(),
-                articles.Select(x => JsonSerializer.Deserialize<PcArticleExtra>(x.Json, Wire.Json)!).ToArray());
-        }, ct);
-    }
 
     public Task<PcVehicle> SavePcVehicleAsync(Scope scope, Guid commandId, PcVehicle request, CancellationToken ct = default)
         => ExecuteAsync(scope, Permission.Parameters, commandId, "pc.vehicle.saved", request, async tx =>
@@ -369,4 +343,6 @@ public sealed partial class Commerce
     public Task<PcArticleExtra> SavePcArticleAsync(Scope scope, Guid commandId, SavePcArticle request, CancellationToken ct = default)
         => ExecuteAsync(scope, Permission.Parameters, commandId, "pc.article.saved", request,
             tx => SavePcArticleAsync(tx, scope, request, ct), ct);
+
+    public Task<PcData> PcDataAsync(Scope scope, CancellationToken ct = default) => GetAsync(scope, ct);
 }

@@ -125,7 +125,7 @@ public sealed partial class Commerce
                     // quantity and the availability expected at count time must all equal what was
                     // recorded on the line. Any drift refuses the whole validation instead of
                     // applying a stale identity.
-                    if ((await ReconciliationStateAsync(tx, product.Id, write: true, ct)).Snapshot != line.PreparedSnapshot
+                    if ((await ReconciliationStateAsync(tx, product.Id, locked: true, ct)).Snapshot != line.PreparedSnapshot
                         || prepared.WarehouseId != mainWarehouse || prepared.CountedMilli != line.CountedMilli
                         || prepared.ExpectedAvailableMilli != line.ExpectedAtCountMilli)
                         throw StocktakeIdentityChanged(product.Reference);
@@ -142,7 +142,7 @@ public sealed partial class Commerce
                 }
                 // A finished inventory is NOT an off-ramp for identity. The generic path may only
                 // continue for untracked products; any batch/serial/spec product stops validation instead.
-                if ((tracking.Batches || tracking.Units)
+                if ((tracking.Lots || tracking.Serials)
                     && (delta != 0 || line.CountedMilli is null && request.UncountedAsZero))
                     throw StocktakeIdentityRequired(product.Reference);
                 // Stocktake validation is atomic: if any counted line would refuse the negative-stock gate,

@@ -10,7 +10,7 @@ public sealed partial class Commerce
     /// all of it commits or none of it does.
     /// </summary>
     private async Task<SalesChainCorrection> CorrectRecapChainCoreAsync(ICommerceTransaction tx, AccessScope scope, Guid commandId,
-        RecapChainGraph graph, CorrectRecapChain request, CancellationToken ct)
+        SalesChainEdit request, RecapChainGraph graph, CancellationToken ct)
     {
         if (!await tx.DocumentChainsReadyAsync(ct))
             throw new RuleException("DOCUMENT_TRANSFERS_NOT_INSTALLED", "Correction liée non installée. / التصحيح المرتبط غير مثبت.", 409);
@@ -19,7 +19,7 @@ public sealed partial class Commerce
         // the whole correction is refused rather than applied to different data.
         if (build.Plan.PlanHash != request.PlanHash) throw ChainChanged();
         string reason = SalesCancellationRules.Reason(request.Reason);
-        DateTimeOffset at = now.GetUtcNow();
+        DateTimeOffset at = cok.GetUtcNow();
         Dictionary<Guid, IReadOnlyList<CustomerCredit>> credits = [];
         // Every old recap is credited in full before any scope is touched, so the later invoice
         // loop can assume a credit list exists for each recap.
@@ -65,7 +65,7 @@ public sealed partial class Commerce
                 // delivery lands on only one replacement.
                 IReadOnlyList<SaleLine> lines = RecapPlannedLines(graph, build.Scopes, old.Info,
                     graph.Recaps.TakeWhile(r => r.Sale.Id != old.Sale.Id).SelectMany(r => r.Info.Deliveries).Select(d => d.DeliveryId).ToHashSet());
-                Sale frozen = await FreezeNaturesAsync(tx, replacement with { Lines = lines }, ct);
+                Sale frozen = await FreezeFiscalNaturesAsync(tx, replacement with { Lines = lines }, ct);
                 // The replacement must hit the planned total, and freezing natures must leave its
                 // lines unchanged when compared as order-independent hashes.
                 if (replacement.Totals.TotalMinor != sourceChange.AfterMinor

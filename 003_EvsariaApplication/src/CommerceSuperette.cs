@@ -76,8 +76,8 @@ public sealed partial class Commerce
             && s.DeliveryId == delivery && s.DeliveryVersion == x.Version;
     private async Task<IReadOnlyList<SerialNumber>> SelectDeliverySerialsAsync(IUnitOfWork tx, Scope scope, IReadOnlyList<CustomerDeliveryLine> lines, IReadOnlyList<SaleSerial> choices, CancellationToken ct)
     {
-        if (lines.Any(l => l.ProductId is null)) throw new RuleException("INVALID_REQUEST", "Un produit de cette ligne n'est plus au catalogue. / منتج هذا السطر لم يعد في الكاتالوج.", 422);
-        var need = lines.GroupBy(l => l.ProductId!.Value).Select(g => new { Id = g.Key, Sold = g.Sum(l => l.QuantityMilli), Name = g.Select(l => l.Description).FirstOrDefault() ?? "" });
+        if (lines.Any(l => l.ProductId == Guid.Empty)) throw new RuleException("INVALID_REQUEST", "Un produit de cette ligne n'est plus au catalogue. / منتج هذا السطر لم يعد في الكاتالوج.", 422);
+        var need = lines.GroupBy(l => l.ProductId).Select(g => new { Id = g.Key, Sold = g.Sum(l => l.QuantityMilli), Name = g.Select(l => l.Name).FirstOrDefault() ?? "" });
         var req = need.ToDictionary(x => x.Id, x => x);
         var serialized = (await Singles(tx, [.. req.Keys], ct)).Keys.ToHashSet();
         var selected = new List<SerialNumber>();
@@ -89,7 +89,7 @@ public sealed partial class Commerce
             // outright.
             if (item.ProductId == Guid.Empty || !req.TryGetValue(item.ProductId, out var need0)) throw new RuleException("INVALID_REQUEST", "Un appareil choisi dépasse le bon de livraison. / تجاوز الجهاز المختار مذكرة التسليم.", 422);
             var one = ValueMovement.SaleSerialMilli(item.Serial, item.Serial2, serialized);
-            var s = await tx.SerialNumberAsync(item.SerialId, ct);
+            var s = await tx.SerialNumberAsync(item.SerialId ?? Guid.Empty, ct);
             // The same device may be chosen only once. A second choice of it fails through
             // used.Add.
             if (s is null || s.ProductId != item.ProductId || s.Serial != item.Serial || s.Serial2 != item.Serial2 || s.Status != "InStock" || s.SaleId is not null
@@ -149,22 +149,6 @@ public sealed partial class Commerce
             rows.Add(s);
         }
         return rows;
-    }
-    private async Task InvoiceDeliverySerialsAsync(IUnitOfWork tx, Scope scope, CustomerDelivery delivery, Sale invoice, CancellationToken ct)
-    {
-        if (!HasDeliverySerials(delivery)) return;
-        // Warehouse identities replace a device's numbers only when the invoice takes serials at
-        // checkout. A serial id mapped twice is ignored, so the device keeps its own numbers.
-        var map = invoice.SerialsAtCheckout
-            ? (await tx.WarehouseIdentityMapAsync(invoice.ProductId, ct)).Serials
-                .GroupBy(x => x.SerialNumberId).Where(g => g.Count() == 1).Select(g => g.Single()).ToDictionary(x => x.SerialNumberId, x => new { x.Serial, x.Serial2 }) : [];
-        var moved = (await DeliveryOutDevicesAsync(tx, delivery, ct)).Select(s => s with {
-            Status = "Sold", SaleId = invoice.Id, SaleNumber = invoice.Number, Customer = invoice.CustomerName, SoldAt = invoice.PostedAt,
-            Serial = map.TryGetValue(s.Id, out var id) ? ValueMovement.Norm(id.Serial) : s.Serial, Serial2 = map.TryGetValue(s.Id, out id) ? id.Serial2 : s.Serial2,
-            WarrantyUntil = invoice.WarrantyUntil, DeliveryVersion = NextDeliverySerialVersion(s.Version), Version = NextDeliverySerialVersion(s.Version),
-            History = [.. s.History, SerialRules.Event("InvoiceDelivery", scope.UserId, invoice.PostedAt ?? cok.GetUtcNow(), invoice.Number)] }).ToArray();
-        await tx.SaveSerialNumbersAsync(moved, ct);
-        _faults.Hit("after-delivery-serials-sold");
     }
     private async Task CancelDeliverySerialsAsync(IUnitOfWork tx, Scope scope, CustomerDelivery delivery, CancellationToken ct)
     {

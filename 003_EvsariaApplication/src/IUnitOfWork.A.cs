@@ -19,3 +19,10 @@ public partial interface IUnitOfWork
     // Client payments since a date, with the sale they settle.
     Task<IReadOnlyList<BoCustomerPayment>> BoCustomerPaymentsAsync(DateTimeOffset from, CancellationToken ct);
 }
+
+// Family registry moves (Commerce.2's ChangeFamilyAsync), as PgUnit.8 writes them.
+public partial interface IUnitOfWork
+{
+    Task<(long changed, long archived)> MoveFamilyAsync(string fromKey, string toLabel, CancellationToken ct);
+    Task UnregisterFamilyAsync(string key, CancellationToken ct);
+}

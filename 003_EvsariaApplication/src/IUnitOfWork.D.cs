@@ -8,4 +8,8 @@ public partial interface IUnitOfWork
 {
     /// <summary>Adds one dated value of a fiscal parameter (Commerce.Fiscal).</summary>
     Task AddFiscalParamAsync(FiscalParam p, CancellationToken ct);
+
+    /// <summary>Rewrites a cash session (closing it) at the version it was read; another change in
+    /// between fails with VERSION_CONFLICT (Commerce.CashSessions).</summary>
+    Task UpdateCashSessionAsync(CashSession value, int expectedVersion, CancellationToken ct);
 }

@@ -53,8 +53,8 @@ public sealed partial class Commerce
             issued, request.ReceivedMinor);
         // The note's serial flag goes with the posting, and the note's serials are then moved onto
         // the new invoice.
-        Sale invoice = await PostInvoiceAsync(tx, scope, order, delivery.Id, priced.lines, priced.total, request.ReceivedMinor, ct, request.PaymentMode, issue, HasDeliverySerials(delivery));
-        await InvoiceDeliverySerialsAsync(tx, scope, delivery, invoice, ct);
+        Sale invoice = await PostInvoiceAsync(tx, scope, order, delivery.Id, priced.Lines, priced.Totals, request.ReceivedMinor, ct, request.PaymentMode, issue, HasDeliverySerials(delivery));
+        await InvoiceDeliverySerialsAsync(tx, scope, invoice, delivery, ct);
         return invoice;
     }
 
@@ -93,7 +93,7 @@ public sealed partial class Commerce
         // order's current version.
         var priced = CustomerInvoiceRules.PriceOrder(order, request.ExpectedVersion,
             prior, request.ReceivedMinor);
-        return await PostInvoiceAsync(tx, scope, order, null, priced.lines, priced.total, request.ReceivedMinor, ct, request.PaymentMode, issue);
+        return await PostInvoiceAsync(tx, scope, order, null, priced.Lines, priced.Totals, request.ReceivedMinor, ct, request.PaymentMode, issue);
     }
 
     public async Task<IReadOnlyList<Sale>> CustomerOrderInvoicesAsync(Scope scope, Guid orderId,
@@ -141,7 +141,7 @@ public sealed partial class Commerce
         // The draft is built from scratch with no existing document, at version 0.
         Draft draft = Rules.Draft(new SaveDraft(request.Id, 0, docName, request.Lines,
             customer.Id),
-            existing: null);
+            previous: null);
         // Manual prices and discounts are authorised against the caller's scope before anything is
         // priced or written.
         DiscountRules.AuthorizePrice(scope, draft.Lines);

@@ -28,4 +28,32 @@ public sealed partial class Commerce
             await SaveDocAsync(tx, PcArt, value.Id, next.Version, next, value.Version, ct);
             return (next, next.Id);
         }, ct);
+
+    // from Commerce.Pc.cs (built copy: GetAsync in Commerce.174.cs; PcDataAsync forwards to it):246
+    /// <summary>
+    /// The install check runs in its own read before the data read, so a missing module gives the
+    /// explicit 409 message instead of a storage error.
+    /// </summary>
+    public async Task<PcData> PcDataAsync(Scope scope, CancellationToken ct = default)
+    {
+        await RequirePermissionAsync(scope, Permission.PcLookup, CommercePortfolio, ct);
+        await ReadAsync(async tx =>
+        {
+            if (!await tx.TradeDocsReadyAsync(ct))
+            {
+                throw new RuleException("MODULE_NOT_INSTALLED",
+                    "Back-office métier non installé : lancer le serveur une fois avec --init-superette après sauvegarde. / إدارة النشاط غير مثبتة: شغّل الخادم مرة واحدة مع --init-superette بعد النسخ الاحتياطي.", 409);
+            }
+        }, ct);
+        return await ReadAsync(async tx =>
+        {
+            var vehicles = await tx.TradeDocsAsync(PcVeh, ct);
+            var equivs = await tx.TradeDocsAsync(PcEq, ct);
+            var articles = await tx.TradeDocsAsync(PcArt, ct);
+            return new PcData(
+                vehicles.Select(x => JsonSerializer.Deserialize<PcVehicle>(x.Json, Wire.Json)!).ToArray(),
+                equivs.Select(x => JsonSerializer.Deserialize<PcEquiv>(x.Json, Wire.Json)!).ToArray(),
+                articles.Select(x => JsonSerializer.Deserialize<PcArticleExtra>(x.Json, Wire.Json)!).ToArray());
+        }, ct);
+    }
 }
