@@ -103,7 +103,8 @@ public partial class Program
         api.MapPost("/unreceive-import", s.UnreceiveImport); api.MapGet("/import-sheet/{id:guid}", s.ImportSheet);
         api.MapGet("/fabrication-measures", s.FabricationMeasures); api.MapPost("/add-fab-photo", s.AddFabPhoto);
         api.MapPost("/delete-fab-photo", s.DeleteFabPhoto); api.MapGet("/fabrication-photo/{id:guid}", s.FabricationPhoto); api.MapGet("/modules", s.Modules);
-        api.MapGet("/reprise", s.RepriseDossiers); api.MapGet("/reprise/progression", s.RepriseProgressView); api.MapGet("/backups/actions", s.BackupView);
+        api.MapGet("/reprise", s.RepriseDossiers); api.MapPost("/reprise", (HttpContext c, RepriseAncienRequest r, bool? essai, CancellationToken ct) => RepriseAncien.RunAsync(s.routed, ApiScope(c), r, essai ?? false, ct));
+        api.MapGet("/reprise/progression", s.RepriseProgressView); api.MapGet("/backups/actions", s.BackupView);
         api.MapPost("/backups/run", s.Backup); api.MapPost("/backups/schedule", s.BackupSchedule); api.MapPost("/backups/anciennes-bases", s.BackupDropOld);
         api.MapPost("/backups/avis-vu", s.BackupDismissNotice); api.MapPost("/backups/reglages", s.BackupSettings);
         api.MapGet("/document-numbering", s.DocumentNumbering); api.MapPost("/change-document-numbering", s.ChangeDocumentNumbering);

@@ -15,7 +15,7 @@ public static class WorkerPrint
         var b = r.Payment; var ar = lang == "ar";
         string L(string fr, string a) => ar ? a : fr;
         string DA() => L("DA", "دج");
-        var (src, srcAr) = b.Card ? ("Carte bancaire", "بطاقة بنكية") : PaymentModes.Label(b.Method);
+        var (src, srcAr) = PaymentModes.Label(b.Method);
         var (title, titleAr) = b.Kind switch
         {
             "SettlementCancel" => ("Annulation du règlement de l’ouvrière", "إلغاء تسديد أجر العاملة"),
@@ -31,7 +31,7 @@ public static class WorkerPrint
         h.Append(ServerPrintPresentation.Css(settings, true));
         h.Append("</style></head><body><main>");
         h.Append(ServerPrintPresentation.Header(c, lang, L(title, titleAr), b.Number, b.At.ToOffset(CashDayRules.Algiers).ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture)));
-        h.Append($"<p><b>{E(L("Ouvrière", "العاملة"))} :</b> {E(b.WorkerName)}{(r.Phone is { Length: > 0 } ? " · <bdi>" + E(r.Phone) + "</bdi>" : "")}</p>");
+        h.Append($"<p><b>{E(L("Ouvrière", "العاملة"))} :</b> {E(r.WorkerName)}{(r.Phone is { Length: > 0 } ? " · <bdi>" + E(r.Phone) + "</bdi>" : "")}</p>");
         // C3 : un règlement annulé le dit sur chacun de ses documents — il ne vaut plus
         // tant qu'un reçu d'annulation n'est pas signé. Silence = document bon à remettre.
         if (b.Kind == "Settlement" && r.Related is { Length: > 0 })
@@ -46,11 +46,11 @@ public static class WorkerPrint
             // Silencieux à 0 : le règlement ne rembourse rien (M3).
             if (b.AmountMinor != 0)
             {
-                h.Append($"<tr><td>{E(L("Mode de paiement", "طريقة الدفع"))}</td><td class=\"n\">{E(ar ? srcAr : src)}{(b.Reference is { Length: > 0 } ? " · " + E(b.Reference) : "")}</td></tr>");
+                h.Append($"<tr><td>{E(L("Mode de paiement", "طريقة الدفع"))}</td><td class=\"n\">{E(ar ? srcAr : src)}</td></tr>");
                 h.Append($"<tr class=\"tot\"><td>{E(L(b.Method == "Cash" ? "Montant revenu dans la caisse" : "Montant revenu sur le compte", b.Method == "Cash" ? "المبلغ العائد إلى الصندوق" : "المبلغ العائد إلى الحساب"))}</td><td class=\"n\">{M(-b.AmountMinor)} {E(DA())}</td></tr>");
             }
             else h.Append($"<tr class=\"tot\"><td>{E(L("Montant", "المبلغ"))}</td><td class=\"n\">{M(0)} {E(DA())}</td></tr>");
-            if (b.Reason is { Length: > 0 }) h.Append($"<tr><td>{E(L("Motif", "السبب"))}</td><td class=\"n\" dir=\"auto\">{E(b.Reason)}</td></tr>");
+            if (b.Note is { Length: > 0 }) h.Append($"<tr><td>{E(L("Motif", "السبب"))}</td><td class=\"n\" dir=\"auto\">{E(b.Note)}</td></tr>");
         }
         else if (b.Kind == "Settlement")
         {
@@ -62,20 +62,21 @@ public static class WorkerPrint
                 h.Append("</tbody></table>");
             }
             h.Append("<table>");
-            h.Append($"<tr><td>{E(L("Travaux de la période", "أعمال الفترة"))} ({b.JobCount})</td><td class=\"n\">{M(b.JobsMinor)} {E(DA())}</td></tr>");
-            if (b.AdvancesMinor != 0) h.Append($"<tr><td>{E(L("Avances déduites", "التسبيقات المخصومة"))}</td><td class=\"n neg\">−{M(b.AdvancesMinor)} {E(DA())}</td></tr>");
-            if (b.CarryInMinor != 0) h.Append($"<tr><td>{E(L("Report de la période précédente (avances en trop)", "ترحيل من الفترة السابقة (تسبيقات زائدة)"))}</td><td class=\"n neg\">{M(b.CarryInMinor)} {E(DA())}</td></tr>");
+            // The payment keeps only the amount paid: the jobs come from the receipt's lines, and what
+            // they lost to advances and to the previous period's report is their difference.
+            long jobsMinor = r.Lines.Sum(l => l.AmountMinor), heldMinor = jobsMinor - b.AmountMinor;
+            h.Append($"<tr><td>{E(L("Travaux de la période", "أعمال الفترة"))} ({r.Lines.Sum(l => l.Quantity)})</td><td class=\"n\">{M(jobsMinor)} {E(DA())}</td></tr>");
+            if (heldMinor != 0) h.Append($"<tr><td>{E(L("Avances déduites et report de la période précédente", "التسبيقات المخصومة والترحيل من الفترة السابقة"))}</td><td class=\"n neg\">−{M(heldMinor)} {E(DA())}</td></tr>");
             h.Append($"<tr class=\"tot\"><td>{E(L("Montant payé", "المبلغ المدفوع"))}</td><td class=\"n\">{M(b.AmountMinor)} {E(DA())}</td></tr>");
             // M3 : un règlement neutralisé sort à 0 DA — « Payé … » est alors
             // faux sur le reçu. Le silence vaut pour tous : ligne absente.
-            if (b.AmountMinor > 0) h.Append($"<tr><td>{E(L("Mode de paiement", "طريقة الدفع"))}</td><td class=\"n\">{E(ar ? srcAr : src)}{(b.Reference is { Length: > 0 } ? " · " + E(b.Reference) : "")}</td></tr>");
-            if (b.CarryOutMinor != 0) h.Append($"<tr><td>{E(L("Reste dû par l’ouvrière, reporté sur la période suivante", "باقي على العاملة، مرحل إلى الفترة الموالية"))}</td><td class=\"n neg\">{M(-b.CarryOutMinor)} {E(DA())}</td></tr>");
+            if (b.AmountMinor > 0) h.Append($"<tr><td>{E(L("Mode de paiement", "طريقة الدفع"))}</td><td class=\"n\">{E(ar ? srcAr : src)}</td></tr>");
         }
         else
         {
-            h.Append($"<tr><td>{E(L("Mode de paiement", "طريقة الدفع"))}</td><td class=\"n\">{E(ar ? srcAr : src)}{(b.Reference is { Length: > 0 } ? " · " + E(b.Reference) : "")}</td></tr>");
+            h.Append($"<tr><td>{E(L("Mode de paiement", "طريقة الدفع"))}</td><td class=\"n\">{E(ar ? srcAr : src)}</td></tr>");
             h.Append($"<tr class=\"tot\"><td>{E(L(b.AmountMinor < 0 ? "Montant rendu ou corrigé" : "Avance remise à l’ouvrière", b.AmountMinor < 0 ? "المبلغ المرجع أو المصحح" : "التسبيق المسلم للعاملة"))}</td><td class=\"n{(b.AmountMinor < 0 ? " neg" : "")}\">{M(b.AmountMinor)} {E(DA())}</td></tr>");
-            if (b.Reason is { Length: > 0 } reason) h.Append($"<tr><td>{E(L(b.Kind == "Reversal" ? "Motif" : "Note", b.Kind == "Reversal" ? "السبب" : "ملاحظة"))}</td><td class=\"n\" dir=\"auto\">{E(reason)}</td></tr>");
+            if (b.Note is { Length: > 0 } reason) h.Append($"<tr><td>{E(L(b.Kind == "Reversal" ? "Motif" : "Note", b.Kind == "Reversal" ? "السبب" : "ملاحظة"))}</td><td class=\"n\" dir=\"auto\">{E(reason)}</td></tr>");
         }
         h.Append("</table>");
         var (note, noteAr) = b.Kind switch

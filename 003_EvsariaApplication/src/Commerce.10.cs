@@ -217,17 +217,21 @@ public sealed partial class Commerce
             if (lines.Length == 0) throw new RuleException("NOTHING_RETURNED",
                 "Rien à retourner : guillotinez la facture si c’est tout. / لا شيء يرجع: أنجز الفاتورة إن لم يكن هناك شيء.", 422);
             var resolved = new List<FreshReturnLine>();
+            var suppliers = (await SupProductsAsync(tx, true, ct, false)).ToDictionary(x => x.Id, x => x.SupplierId);
+            var cost = new Dictionary<Guid, long>();
             foreach (var l in lines)
             {
                 var p = await tx.ProductAsync(l.ProductId, true, ct) ??
                     throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
                 // Every product must belong to the requested supplier. One mismatch rejects the
                 // whole slip.
-                if (p.SupplierId != request.SupplierId) throw new RuleException("WRONG_SUPPLIER",
+                if (suppliers.GetValueOrDefault(p.Id) != request.SupplierId) throw new RuleException("WRONG_SUPPLIER",
                     p.Name + " n’est pas fourni par ce fournisseur. / " + p.Name + " لا يورده هذا المورد.", 422);
-                resolved.Add(new FreshReturnLine(p.Id, Rules.Quantity(l.QuantityMilli)));
+                Rules.Quantity(l.QuantityMilli);
+                cost[p.Id] = p.CostMinor;
+                resolved.Add(new FreshReturnLine(p.Id, l.QuantityMilli));
             }
-            var s = await tx.SupplierAsync(request.SupplierId, false, ct);
+            var s = (await SupSuppliersAsync(tx, ct)).FirstOrDefault(x => x.Id == request.SupplierId);
             if (s is null || !s.AcceptsReturns) throw new RuleException("NO_RETURNS",
                 (s?.Name ?? "Le fournisseur") + " ne reprend pas les invendus. / " + (s?.Name ?? "المورد") + " لا يسترجع المنتجات غير المباعة.", 409);
             await tx.LockAsync("fresh-returns", ct);
@@ -246,7 +250,7 @@ public sealed partial class Commerce
             // The value of a new slip is the sum of cost times quantity in thousandths over the
             // submitted lines, rounded once.
             await tx.SaveFreshReturnAsync(ret with { ValueMinor = Rules.Round(lines.Sum(x =>
-                tx.CachedOrLoadProductInRunAsync(x.ProductId, ct).Result.CostMinor * x.QuantityMilli / 1000m)) }, 0, ct);
+                cost[x.ProductId] * x.QuantityMilli / 1000m)) }, 0, ct);
             return (ret, ret.Id);
         }, ct);
 

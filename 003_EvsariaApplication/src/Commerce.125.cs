@@ -85,7 +85,7 @@ namespace Evsaria.Application
                 // data that is applied is the data that was read.
                 using (owner.TdBegin(scope, false))
                 {
-                    var locked = await HaReceiptReadLockedAsync(tx, scope, commandId, stable, ct);
+                    var locked = await owner.HaReceiptReadLockedAsync(tx, scope, commandId, stable, ct);
                     var result = await owner.HaReceiptApplyAsync(tx, scope, commandId, locked, ct);
                     return (result, result.OrderDocumentId);
                 }

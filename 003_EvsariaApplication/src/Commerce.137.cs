@@ -8,13 +8,13 @@ public sealed partial class Commerce
     /// Ouvre la paie du mois : un brouillon de bulletin par salarié dont le contrat, avec un
     /// salaire de base, couvre ce mois.
     /// </summary>
-    public async Task<System.ValueTuple<PayrollRun, Guid>> StartPayrollAsync(Scope scope, StartPayroll request, CancellationToken ct)
+    public async Task<PayrollRun> StartPayrollAsync(Scope scope, Guid commandId, StartPayroll request, CancellationToken ct = default)
     {
         // Permission is checked before the unit of work opens, so an unauthorised caller never
         // starts a transaction.
         scope.Demand(Permission.PayrollWrite);
         ArgumentNullException.ThrowIfNull(request);
-        return await InTransactionAsync(scope, async tx =>
+        return await ExecuteAsync(scope, Permission.PayrollWrite, commandId, "payroll.started", request, async tx =>
         {
         await RequirePayrollAsync(tx, ct);
         if (request == null || request.Id == Guid.Empty) throw new RuleException("INVALID_ID", "Identifiant requis. / المعرف مطلوب.", 422);
@@ -43,11 +43,11 @@ public sealed partial class Commerce
     /// Corrige un bulletin de brouillon : régime de travail spécial, jours d’absence non
     /// payés, ou une ligne ponctuelle. Le reste est recalculé d’un bloc.
     /// </summary>
-    public async Task<System.ValueTuple<PayrollRun, Guid>> EditPayslipAsync(Scope scope, EditPayslip request, CancellationToken ct)
+    public async Task<PayrollRun> EditPayslipAsync(Scope scope, Guid commandId, EditPayslip request, CancellationToken ct = default)
     {
         scope.Demand(Permission.PayrollWrite);
         ArgumentNullException.ThrowIfNull(request);
-        return await InTransactionAsync(scope, async tx =>
+        return await ExecuteAsync(scope, Permission.PayrollWrite, commandId, "payroll.payslip.edited", request, async tx =>
         {
         await RequirePayrollAsync(tx, ct);
         // The run must still be a draft at the expected version; a concurrent change makes this
@@ -79,11 +79,11 @@ public sealed partial class Commerce
     /// plus ; rouvrir revient au brouillon — et refuse une paie encore imputée en trésorerie,
     /// qu’il faudra d’abord annuler. Annuler libère le mois : la paie peut être reprise.
     /// </summary>
-    public async Task<System.ValueTuple<PayrollRun, Guid>> ClosePayrollAsync(Scope scope, ClosePayroll request, CancellationToken ct)
+    public async Task<PayrollRun> ClosePayrollAsync(Scope scope, Guid commandId, ClosePayroll request, CancellationToken ct = default)
     {
         scope.Demand(Permission.PayrollWrite);
         ArgumentNullException.ThrowIfNull(request);
-        return await InTransactionAsync(scope, async tx =>
+        return await ExecuteAsync(scope, Permission.PayrollWrite, commandId, "payroll.changed", request, async tx =>
         {
         await RequirePayrollAsync(tx, ct);
         if (request == null || request.RunId == Guid.Empty) throw new RuleException("INVALID_ID", "Paie requise. / كشف الأجور مطلوب.", 422);

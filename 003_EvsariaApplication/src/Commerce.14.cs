@@ -50,8 +50,8 @@ public sealed partial class Commerce
         ExecuteAsync(scope, Permission.EditCatalog, commandId, "product.created", request, async tx =>
         {
             var product = Rules.Product(request);
-            Operations.TmsgRules.EnforceProduct(product, await tx.TmsgModuleAsync(ct));
-            await tx.SaveProductAsync(product, ct);
+            await tx.AddProductAsync(product, ct);
+            if (request.OpeningStockMilli > 0) await tx.AdjustStockAsync(new Movement(Guid.NewGuid(), product.Id, product.Id, "Opening", request.OpeningStockMilli, cok.GetUtcNow()), ct);
             return (new EntityResult(product.Id, product.Version), product.Id);
         }, ct);
 

@@ -198,7 +198,7 @@ public sealed partial class Commerce
         {
             // Without an order, a return is allowed only when it comes from a sale whose source
             // document is a customer delivery.
-            if (originatingSaleId is null || (await tx.SaleAsync(originatingSaleId.Value, false, ct))?.SourceDocumentKind != "CustomerDelivery")
+            if (originatingSaleId is null || (await tx.SaleAsync(originatingSaleId.Value, false, ct))?.CustomerDeliveryId is null)
                 throw new RuleException("CUSTOMER_ORDER_NOT_FOUND", "Commande client introuvable.", 404);
             await RequireUninvoicedReturnSourceAsync(tx, delivery, ct);
         }
@@ -206,8 +206,12 @@ public sealed partial class Commerce
         // share the same id.
         var ordersByProduct = request.Lines.GroupBy(line => line.ProductId).ToDictionary(g => g.Key, _ => System.Guid.NewGuid());
         var number = await CustomerNumberAsync(tx, "RC", cok.GetUtcNow(), ct);
-        var value = CustomerReturnRules.Receive(delivery, await tx.CustomerReturnsAsync(request.DeliveryId, ct),
-            await tx.CustomerReturnReversalsAsync(request.DeliveryId, ct), request, number, scope.UserId, ordersByProduct);
+        // The return is checked against the returns still active (not reversed) on the delivery.
+        var lines = CustomerReturnRules.Receive(request, delivery, CustomerReturnReversalRules.Active(delivery,
+            await tx.CustomerReturnsAsync(request.DeliveryId, ct), await tx.CustomerReturnReversalsAsync(request.DeliveryId, ct)));
+        var value = new CustomerReturn(System.Guid.NewGuid(), delivery.Id, delivery.OrderId, delivery.CustomerId, delivery.CustomerName, number,
+            Rules.Text(request.Reference, "Référence du retour", 80), Rules.Text(request.Reason, "Motif du retour", 240),
+            cok.GetUtcNow(), scope.UserId, lines, request.Identification);
         foreach (var line in value.Lines.OrderBy(x => x.ProductId))
         {
             var product = await tx.ProductAsync(line.ProductId, true, ct)

@@ -12,8 +12,8 @@ public sealed partial class Commerce
         // External financing (cash, transfer, card, legacy/non-cheque) remains
         // reversible. Any disbursed cheque allocation invokes the exact
         // allocation-bound path below.
-        if (!(await tx.DocumentTransfersAsync(root.Id, ct)).Any(x => x.RootSourceId == root.Id && x.Parts.Any(p =>
-            p.Kind == "Cheque" && p.SourceId == payment.Id)))
+        if (!(await tx.DocumentTransfersAsync(root.Id, ct)).Any(x => x.SourceId == root.Id && x.Parts.Any(p =>
+            p.Kind == "Cheque" && p.PaymentId == payment.Id)))
         {
             return;
         }
@@ -65,7 +65,9 @@ public sealed partial class Commerce
             {
                 throw ChequeRecallRefused();
             }
-            foreach (var e in (await tx.DocumentTransfersAsync(id, ct)).Where(x => x.RootSourceId == root.Id))
+            // The edges out of this node that carry a fragment of the cheque.
+            foreach (var e in (await tx.DocumentTransfersAsync(id, ct)).Where(x => x.SourceId == id
+                && x.Parts.Any(p => p.Kind == "Cheque" && p.PaymentId == payment.Id)))
             {
                 edges.Add(e);
                 todo.Enqueue(e.TargetId);
@@ -76,10 +78,10 @@ public sealed partial class Commerce
         // back its share before the document that funded it is touched.
         foreach (var edge in edges.AsEnumerable().Reverse())
         {
-            var original = edge.Parts.Where(p => p.Kind == "Cheque" && p.SourceId == payment.Id)
+            var original = edge.Parts.Where(p => p.Kind == "Cheque" && p.PaymentId == payment.Id)
                 .Sum(p => p.AmountMinor);
             var reversed = (await tx.DocumentTransferReversalsAsync(edge.TargetId, ct))
-                .Where(r => r.InPaymentId == payment.Id)
+                .Where(r => r.RootPaymentId == payment.Id)
                 .Sum(r => r.AmountMinor);
             // Whatever was already sent back for this cheque on this edge comes off first. If the
             // edge moved 5000 and 2000 was reversed earlier, 3000 remains to undo; a negative
@@ -101,7 +103,7 @@ public sealed partial class Commerce
             var reversals = await tx.CustomerPaymentReversalsAsync(sale.Id, ct);
             PaymentReversalRules.ValidateLedger(sale, payments, reversals);
             var available = DocumentPaymentRules.Available(payments, reversals)
-                .Where(p => p.Kind == "Cheque" && p.SourceId == payment.Id)
+                .Where(p => p.Kind == "Cheque" && p.PaymentId == payment.Id)
                 .Sum(p => p.AmountMinor);
             // The successor can never reduce its receivable. If its own allocation
             // is already spent or rescheduled, the root cheque may plainly say so.
@@ -334,55 +336,47 @@ public sealed partial class Commerce
         return number;
     }
 
-    // Sales modification is intentionally not a monolithic ExecuteAsync lambda.
-    // Idempotency, permission order, store locking, one SQLite BEGIN IMMEDIATE,
-    // fault injection and rollback remain exactly in ExecuteAsync. These private
-    // stages perform only isolated validation or projection work inside that
-    // already-open transaction; the appended audit/idempotency projection commits
-    // once and only after every stage has completed.
+    // A sales document is corrected through the linked chain correction (Commerce.20, Commerce.Chains):
+    // the chain is read and planned inside the command, the caller's expected version, total and paid
+    // amount stand for the snapshot it saw, and the replacement, credit note and reallocation of the
+    // source document are what the answer reports.
     public Task<SalesDocumentCorrection> CorrectSalesDocumentAsync(Scope scope, Guid commandId,
         CorrectSalesDocument? request, CancellationToken ct = default)
     {
-        if (request is null)
+        if (request is null || request.Document is null)
             throw new RuleException("INVALID_REQUEST", "Correction requise. / التصحيح مطلوب.", 400);
         scope.Demand(Permission.StockRead);
         scope.Demand(Permission.PaymentRead);
         if (request.Kind == "Invoice") scope.Demand(Permission.PaymentEdit);
+        var edit = new SalesChainEdit(request.Kind, request.SourceId, "", null, request.Document, Text(request.Reason, "Motif", 1000));
+        ChainRights(scope, edit);
         return ExecuteAsync(scope, Permission.SaleWrite, commandId, "sales.document.corrected", request, async tx =>
         {
-            var claimed = request with
-            {
-                Lines = request.Lines?.Select(l => ValidateSalesInput(l, 5000)).ToArray() ?? [],
-                Reason = Text(request.Reason, "Motif", 1000),
-                Issue = ValidateIssueSet(
-                    request.Issue?.WithOnly(request.Kind == "Invoice" ? "F" : "AC"),
-                    IssueFieldCapabilities(request.Kind, "Correct")),
-                DocumentPayments = request.DocumentPayments?.Select(x =>
-                    x with { AmountMinor = Need(x.AmountMinor, token: true) }).ToArray(),
-                DocumentPaymentMethod = Trim(request.DocumentPaymentMethod, "Método de pagamento", 80),
-                RefundPayments = request.RefundPayments?.Select(x =>
-                    x with { AmountMinor = Need(x.AmountMinor, token: true) }).ToArray(),
-                Payment = request.Payment is { } finalPayment
-                    ? finalPayment with
-                    {
-                        AmountMinor = finalPayment.AmountMinor < 0
-                            ? checked(finalPayment.AmountMinor * -1)
-                            : Need(finalPayment.AmountMinor),
-                        Method = Trim(finalPayment.Method, "Método de pagamento", 80),
-                        CashConfirmed = true
-                    }
-                    : null
-            };
-            // Invoice corrections cost more tokens, plus one per document payment. Other
-            // corrections add one token when a final payment is given.
-            var tokenCost = claimed.Kind == "Invoice"
-                ? 15L + (claimed.DocumentPayments?.Count ?? 0)
-                : 8L + (claimed.Payment is null ? 0 : 1);
-            Consume(2 + (claimed.Lines?.Count ?? 0) * 3 + (claimed.GiftLines?.Count ?? 0)
-                + (claimed.DocumentPayments?.Count ?? 0)
-                + (claimed.RefundPayments?.Count ?? 0) * 5, tokenCost);
-            var previousSale = await AuthorizeSalesCorrectionAsync(tx, scope, claimed, ct);
-            return await ExecuteCorrectedSalesDocumentAsync(tx, scope, claimed, previousSale, ct);
+            var recap = await RecapChainGraphAsync(tx, scope, request.Kind, request.SourceId, ct);
+            var graph = recap is null ? await ChainGraphAsync(tx, scope, request.Kind, request.SourceId, ct)
+                : recap.Orders.FirstOrDefault(g => g.Order?.Id == request.SourceId || g.Deliveries.Any(d => d.Id == request.SourceId)
+                    || g.Invoices.Any(i => i.Id == request.SourceId)) ?? recap.Orders.FirstOrDefault();
+            // The version the caller saw is the quote's for a quote, else the chain's order's.
+            if ((request.Kind == "Quote" ? graph?.Quote?.Version : graph?.Order?.Version) != request.ExpectedVersion) throw ChainChanged();
+            edit = edit with { Snapshot = recap?.Snapshot ?? graph!.Snapshot, QuoteId = recap is null ? graph!.Quote?.Id : null };
+            var plan = recap is null ? await ChainPlanAsync(tx, scope, graph!, edit, ct)
+                : (await BuildRecapChainAsync(tx, scope, recap, edit, ct)).Plan;
+            var source = plan.Changes.FirstOrDefault(c => c.Id == request.SourceId) ?? throw ChainChanged();
+            if (request.ExpectedTotalMinor is { } total && total != source.BeforeMinor) throw ChainChanged();
+            if (request.ExpectedPaidMinor is { } paid && paid != source.PaidMinor) throw ChainChanged();
+            edit = edit with { PlanHash = plan.PlanHash };
+            var chain = recap is null ? await CorrectSalesChainCoreAsync(tx, scope, commandId, edit, ct)
+                : await CorrectRecapChainCoreAsync(tx, scope, commandId, edit, recap, ct);
+            DocumentCorrectionLink? Link(string kind) => chain.Links.FirstOrDefault(l => l.Kind == kind);
+            var order = Link("Order");
+            var delivery = chain.Links.FirstOrDefault(l => l.Kind == "Delivery" && (request.Kind != "Delivery" || l.SourceId == request.SourceId));
+            var invoice = chain.Links.FirstOrDefault(l => l.Kind is "Invoice" or "InvoiceClosed" && (request.Kind != "Invoice" || l.SourceId == request.SourceId));
+            var own = chain.Links.FirstOrDefault(l => l.SourceId == request.SourceId);
+            var document = new SalesDocumentResult(request.Kind, order?.ReplacementId ?? chain.OrderId, order?.ReplacementNumber ?? "",
+                delivery?.ReplacementId, delivery?.ReplacementNumber, invoice?.Kind == "Invoice" ? invoice.ReplacementId : null,
+                invoice?.Kind == "Invoice" ? invoice.ReplacementNumber : null, Link("Quote")?.ReplacementId ?? chain.QuoteId);
+            return (new SalesDocumentCorrection(document, request.SourceId, own?.SourceNumber ?? chain.SourceNumber, own?.CreditId, own?.CreditNumber,
+                own?.ReallocatedMinor ?? source.ReallocatedMinor, own?.RemainingCreditMinor ?? 0), chain.Id);
         }, ct);
     }
 

@@ -48,8 +48,8 @@ public sealed partial class Commerce
         {
             "all" => open,
             "late" => open.Where(o => FabricationRules.Late(o, today)),
-            "week" => open.Where(o => o.DueDate <= today.AddDays(6)),
-            "deposit" => open.Where(o => o.BalanceMinor > 0),
+            "week" => open.Where(o => o.PromisedDate <= today.AddDays(6)),
+            "deposit" => open.Where(o => o.PaidMinor < FabricationRules.Required(o)),
             "ready" => open.Where(o => o.Status == "Ready"),
             "closed" => all.Where(o => !o.Open),
             _ => throw new RuleException("INVALID_FILTER",
@@ -64,7 +64,7 @@ public sealed partial class Commerce
         // Custom steps of orders in progress get columns of their own after the configured ones,
         // labelled from the first order found with that key.
         foreach (var g in open.Where(o => o.Status == "InProgress")
-            .Select(o => o.Steps[o.Current]).Where(FabricationRules.IsCustom)
+            .Select(o => o.Steps[o.Current]).Where(s => s.Extra)
             .GroupBy(s => s.Key))
             columns.Add(new(g.Key, g.First().Label, g.First().LabelAr,
                 open.Count(o => o.Status == "InProgress"
@@ -75,8 +75,8 @@ public sealed partial class Commerce
         // Cards shown to a Seller have the phone number hidden.
         return new(shown.Select(o => FabHide(scope, o)).ToArray(), columns,
             open.Count(o => FabricationRules.Late(o, today)),
-            open.Count(o => o.DueDate <= today.AddDays(6)),
-            open.Count(o => o.BalanceMinor > 0),
+            open.Count(o => o.PromisedDate <= today.AddDays(6)),
+            open.Count(o => o.PaidMinor < FabricationRules.Required(o)),
             open.Where(o => o.Status == "Ready").Select(o => FabHide(scope, o)).ToArray(),
             scope.Can(Permission.FabInvoice));
     }
@@ -99,7 +99,7 @@ public sealed partial class Commerce
         // The stamp is only worked out for an open order with cash already received, and only when
         // the policy keeps it.
         if (o.Open && o.PaidMinor > 0 && o.CashPaidMinor > 0
-            && (await StampPolicyAsync(tx, ct)).Keep)
+            && (await StampPolicyAsync(tx, ct)).Switch)
         {
             // Cash-only base, capped by the money received so far — a
             // balance settled with a card never costs any stamp; the
@@ -146,7 +146,7 @@ public sealed partial class Commerce
             WalkInRules.DocumentName(o.CustomerName, o.Phone), o.Product,
             payment.Card ? "Card" : payment.Method, payment.Kind,
             payment.AmountMinor, o.PriceMinor, balance, o.PriceMinor - balance,
-            payment.ByName, payment.Reference, payment.Reason);
+            payment.ByName, payment.Reference, payment.Note);
     }
 
     public async Task<FabStats> FabricationStatsAsync(Scope scope,
@@ -181,40 +181,32 @@ public sealed partial class Commerce
             scope.Can(Permission.FabInvoice), labour);
     }
 
-    // Creates the custom order: the client, the gabarit, the sizes, the
-    // price and the deposit of the same gesture; the deposit, if any,
-    // is recorded as the first of the scheduled payments.
+    // Creates the custom order: the client (a named one, or the walk-in client under the name
+    // given), the workshop's active steps and deposit rule, the sizes and the price. Deposits are
+    // then taken by FabDepositAsync.
     public Task<FabOrder> CreateFabOrderAsync(Scope scope,
         Guid commandId, CreateFabOrder request, CancellationToken ct = default)
         => ExecuteAsync(scope, Permission.OrderCreate, commandId, "fabrication.created", request, async tx =>
         {
             await RequireFabricationAsync(tx, ct);
             var now = clock.GetUtcNow();
-            var steps = await FabSettingsOfAsync(tx, ct);
-            // The customer row is read for update so it stays fixed while the order takes its
-            // name.
-            var point = request.CustomerId == null ? null : await tx.CustomerForUpdateAsync(request.CustomerId.Value, ct);
-            if (request.CustomerId != null && point == null)
-                throw new RuleException("CUSTOMER_NOT_FOUND", "Client introuvable. / الزبون غير موجود.", 404);
-            // A missing deposit falls back to the workshop's default; an explicit zero records no
-            // payment.
-            var deposit = request.DepositMinor ?? steps.DepositMinor;
-            var (method, cardMethod) = await DepositMethodAsync(tx, request.DepositMethod, ct);
-            var o = FabricationRules.Create(request, steps, now,
-                request.CustomerId, point?.Name, o => NextFabNumberAsync(tx, o, ct));
-            await tx.AddFabOrderAsync(o, ct);
-            await tx.AddFabStepLogAsync(FabricationRules.ArrivalLog(o, now, scope.UserId, ActorName), ct);
-            // The order is stored first, then the deposit payment updates it; the idempotency key
-            // is derived from the command id, so a replayed command maps to the same deposit.
-            if (deposit > 0)
+            var settings = await FabSettingsOfAsync(tx, ct);
+            Customer customer;
+            if (request.CustomerId is { } customerId)
             {
-                (o, var payment) = await RecordFabPaymentAsync(tx, scope, o, deposit, "deposit",
-                    method, request.DepositReference, request.DepositCheckDate,
-                    null, null, "deposit:" + commandId, now, cardMethod, ct);
-                // Version 0 is the version of the order just added in this unit.
-                await tx.UpdateFabOrderAsync(o, 0, ct);
-                await tx.AddFabPaymentAsync(payment, ct);
+                // The customer row is locked so it stays fixed while the order takes its name.
+                await tx.LockAsync("customer-details:" + customerId, ct);
+                customer = await tx.CustomerAsync(customerId, ct)
+                    ?? throw new RuleException("CUSTOMER_NOT_FOUND", "Client introuvable. / الزبون غير موجود.", 404);
             }
+            else customer = await FabWalkInAsync(tx, ct);
+            var walkIn = WalkInRules.Is(customer);
+            var name = walkIn ? Rules.Text(request.WalkInName, "Nom du client", 160) : customer.Name;
+            var quote = request.QuoteId is { } quoteId ? await tx.QuoteAsync(quoteId, false, ct)
+                ?? throw new RuleException("QUOTE_NOT_FOUND", "Devis introuvable. / عرض السعر غير موجود.", 404) : null;
+            var o = FabricationRules.Create(request, await FabNumberAsync(tx, now, ct), settings, customer.Id, name, walkIn,
+                quote?.Number, now, scope.UserId, await WhoAsync(tx, scope, ct));
+            await tx.AddFabOrderAsync(o, ct);
             return (o, o.Id);
         }, ct);
 
@@ -226,8 +218,10 @@ public sealed partial class Commerce
         {
             await RequireFabricationAsync(tx, ct);
             var o = await FabLoadAsync(tx, request.Id, true, ct);
-            // Edit works on the tracked entity, so no explicit update call follows.
-            return (FabricationRules.Edit(o, request, clock.GetUtcNow(), scope.UserId, await WhoAsync(tx, scope, ct)), o.Id);
+            // The edit is saved against the version loaded, so a concurrent change fails it.
+            var edited = FabricationRules.Edit(o, request);
+            await tx.UpdateFabOrderAsync(edited, o.Version, ct);
+            return (edited, o.Id);
         }, ct);
 
     // One kanban gesture. next: the deposit gate holds it until the

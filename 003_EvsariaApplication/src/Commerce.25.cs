@@ -81,7 +81,7 @@ public sealed partial class Commerce
         // no-VAT regime an expired certificate never blocks the sale.
         if (!FiscalRules.NoVat(regime) && customerId is Guid cid
             && await tx.CustomerAsync(cid, ct) is { } customer
-            && FranchiseRules.Declared(customer.Details))
+            && customer.Details?.FranchiseNumber is { Length: > 0 })
         {
             if (FranchiseRules.Valid(customer.Details, day)) note = FranchiseRules.Note(customer.Details);
             else expired = true;

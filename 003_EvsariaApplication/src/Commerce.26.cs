@@ -130,10 +130,14 @@ public sealed partial class Commerce
         // The report is restricted to administrators. Read access alone is not enough.
         scope.Demand(Permission.Admin);
         await using var tx = await coj.BeginReadAsync(scope, ct);
+        // The duty lines of the period, from the first to the last day inclusive: those that levied an
+        // amount, and the cash collections the scale exempted (base recorded, nothing levied).
+        var rows = (await tx.StampDutiesBetweenAsync(DayStart(from), DayStart(to.AddDays(1)), ct))
+            .Select(r => new { duty = r.Duty, number = r.Number, register = r.Register, userId = r.UserId }).ToArray();
         return new {
-            levies = await tx.StampLeviesInAsync(from, to, ct),
-            exemptions = await tx.StampExemptionListAsync(ct),
-            params_ = FiscalRules.ParamsIn(await tx.FiscalParamsAsync(ct), "timbre.", from, to),
+            levies = rows.Where(r => r.duty.AmountMinor != 0).ToArray(),
+            exemptions = rows.Where(r => r.duty.AmountMinor == 0).ToArray(),
+            params_ = FiscalParamsIn(await tx.FiscalParamsAsync(ct), "timbre.", from, to),
             from, to, group, at = cok.GetUtcNow(),
         };
     }

@@ -186,8 +186,8 @@ public sealed partial class Commerce
         }
         // Les agrégats de TVA suivent le même prix : même résolution que la vente au comptoir.
         var (lines, totals) = TaxSummary.Apply(merged, PosPricing.Included(mode),
-            fiscalFrance: true);
-        // The tax summary always runs with fiscalFrance set, whatever the customer's regime.
+            perRate: true);
+        // The tax summary always groups per rate, whatever the customer's regime.
         return (lines, totals);
     }
 

@@ -73,14 +73,14 @@ public sealed partial class Commerce
             // Numbers are taken per "TR" prefix and per year from AlgYear(at). A sequence number
             // is drawn only when there is at least one warehouse line.
             var year = AlgYear(at); var sequence = await tx.NextWarehouseNumberAsync("TR", year, ct); var number = WarehouseRules.Number("TR", year, sequence);
-            warehouseDocument = new WarehouseDocument(commandId, number, "Transfer", at, scope.UserId, op.FromWarehouseId, op.ToWarehouseId, HaTransferReason + origin.Code + " · " + op.Action, warehouseLines, ReversesCommandId: op.ReversesCommandId);
+            warehouseDocument = new WarehouseDocument(commandId, number, "Transfer", at, scope.UserId, op.FromWarehouseId, op.ToWarehouseId, HaTransferReason + origin.Code + " · " + op.Action, warehouseLines, ReversalOf: op.ReversesCommandId);
             await tx.AddWarehouseDocumentAsync(warehouseDocument, ct);
         }
         if (stockLines.Count > 0)
         {
             // A loss is recorded as an "Issue" and a restore as a "Receipt". The transit
             // quantities for a restore are written only after the stock document has been written.
-            stockDocument = new StockDocument(commandId, op.Movement == "loss" ? "Issue" : "Receipt", at, scope.UserId, scope.DeviceId, HaTransferReason + origin.Code + " · " + op.Action, stockLines, ReversesCommandId: op.ReversesCommandId);
+            stockDocument = new StockDocument(commandId, op.Movement == "loss" ? "Issue" : "Receipt", at, scope.UserId, scope.DeviceId, HaTransferReason + origin.Code + " · " + op.Action, stockLines, ReversalOf: op.ReversesCommandId);
             await WriteStockDocumentAsync(tx, stockDocument, ct);
             if (op.Movement == "restore") foreach (var (productId, quantity) in copies) await tx.SetWarehouseQuantityAsync(HabillementTransferTransit.WarehouseId, productId, products[productId].Transit + quantity, ct);
         }

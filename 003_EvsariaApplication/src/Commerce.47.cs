@@ -88,15 +88,6 @@ public sealed partial class Commerce
             });
     }
 
-    public async Task<PayrollRun> StartPayrollAsync(Scope scope, Guid commandId, StartPayroll request, CancellationToken ct = default)
-        => (await StartPayrollAsync(scope, request, ct)).Item1;
-
-    public async Task<PayrollRun> EditPayslipAsync(Scope scope, Guid commandId, EditPayslip request, CancellationToken ct = default)
-        => (await EditPayslipAsync(scope, request, ct)).Item1;
-
-    public async Task<PayrollRun> ClosePayrollAsync(Scope scope, Guid commandId, ClosePayroll request, CancellationToken ct = default)
-        => (await ClosePayrollAsync(scope, request, ct)).Item1;
-
     /// <summary>Pays one due of a validated payroll (Salaires, CNAS or IRG) from a treasury account: one
     /// outgoing treasury entry for the whole due, recorded on the run as an active payment.</summary>
     public Task<PayrollRun> PayPayrollAsync(Scope scope, Guid commandId, PayPayroll request, CancellationToken ct = default)

@@ -133,12 +133,12 @@ public sealed partial class Commerce
                         0, packs.Count > 0 ? packs : null);
                     var p = ProductSheetRules.Create(sheet);
                     if (r.TaxCode is { Length: > 0 })
-                        try { p = ProductSheetRules.TaxCodeOf(p, r.TaxCode); }
+                        try { p = ProductSheetRules.TaxCodeOf(p, r.TaxCode, null); }
                         catch (RuleException ex) { Refuse(r, ex.Code == "CB-06"
                             ? "Code TVA « EXONERE » : la référence du texte légal se saisit dans la fiche article ; importez l’article avec un autre code, puis complétez sa fiche. / رمز الرسم « EXONERE »: مرجع النص القانوني يُدخل في بطاقة المادة؛ استورد المادة برمز آخر ثم أكمل بطاقتها."
                             : ex.Message); continue; }
-                    var reg = realReg ??= await RealRegimeAsync(tx, ct);
-                    if (ArticleTaxError(reg, scope, p, null) is { } to)
+                    var regNew = realReg ??= await RealRegimeAsync(tx, ct);
+                    if (ArticleTaxError(regNew, scope, p, null) is { } to)
                     { Refuse(r, to.Code == "CB-06"
                         ? "Article à 0 % : au régime réel, la référence légale d’exonération se saisit dans la fiche article (importez-le à 19 % ou 9 %, ou créez-le depuis la fiche). / مادة بنسبة 0 %: في النظام الحقيقي، المرجع القانوني للإعفاء يُدخل في بطاقة المادة (استوردها بنسبة 19 % أو 9 %، أو أنشئها من البطاقة)."
                         : to.Message); continue; }
@@ -256,34 +256,23 @@ public sealed partial class Commerce
         string HtSuffixCity() => ttcStored ? "شامل الرسم" : "";
 
         // Looked up once per run.
-        async Task<bool> ReadyAsync() => reorderReady ??= await tx.ReadyForOptionsAsync(ct);
+        async Task<bool> ReadyAsync() => reorderReady ??= await tx.ReorderReadyAsync(ct);
 
         // The row's stock-minimum columns: a ready rule, a refusal text, or neither.
         // `matching`: the row updates an existing article, whose current rule supplies what the row leaves out.
         async Task<(ReorderRule? Rule, string? Refuse)> RuleFromRowAsync(ImportRow r, Guid productId, bool stocked, bool matching)
         {
             if (r.StockMinMilli is < 0) return (null, "Le stock minimum ne peut pas être négatif. / الحد الأدنى للمخزون لا يمكن أن يكون سالبا.");
-            if (r.MaySupply != null && r.MaySupply != 1 && r.MaySupply != 2)
-                return (null, "Valeur de peut-s’approvisionner inconnue (attendu 1 ou 2). / قيمة يمكن تموينه غير معروفة (المنتظر 1 أو 2).");
-            if (r.StockMinMilli is not > 0 && r.MaySupply is null) return (null, null);
+            if (r.StockMinMilli is not > 0) return (null, null);
             if (!stocked) return (null, "Un article non géré en stock ne peut pas avoir de seuil de réapprovisionnement. / المادة غير المسيرة في المخزون لا يمكن أن يكون لها عتبة تموين.");
             if (!await ReadyAsync()) return (null, "Des colonnes de stock mini ou de « peut-s’approvisionner » sont présentes mais les réglages ne sont pas encore prêts — relancez quand l’écran des options a été ouvert au moins une fois (ou retirez les deux colonnes si vous n’utilisez pas ces réglages). / أعمدة الحد الأدنى للمخزون أو « يمكن تموينه » موجودة لكن الإعدادات غير جاهزة بعد — أعد المحاولة بعد فتح شاشة الخيارات مرة واحدة على الأقل (أو احذف العمودين إن لم تستعمل هذه الإعدادات).");
-            decimal? facility = null;
-            if (matching && !rulesMaySupply.TryGetValue(productId, out facility))
-            {
-                ReorderRule? prior = allRules is null
-                    ? await tx.FindReorderRuleAsync(productId, ct)
-                    : allRules.FirstOrDefault(x => x.ProductId == productId);
-                if (allRules is null) allRules = [.. await tx.ListReorderRulesAsync(ct)];
-                facility = prior?.MaySupply;
-                rulesMaySupply[productId] = facility;
-            }
-            int minMilli = r.StockMinMilli ?? 0;
-            decimal mayNow = r.MaySupply is 1 or 2 ? r.MaySupply.Value : (facility ?? 1m);
-            var rule = new ReorderRule(productId, minMilli, mayNow, false, false);
-            return ReorderRuleRules.Compatible(rule) is RuleException ex
-                ? (null, "Le stock minimum et le taux de facilité signalés sur cet article sont incohérents ensemble (l’inventaire sortirait en faux négatifs). / الحد الأدنى للمخزون ونسبة التسهيل المُبلغ عنهما عند هذه المادة غير متناسقين معا (الجرد سيخرج سلبا خاطئا).")
-                : (rule, null);
+            // An existing article keeps its rule's target level and supplier; the row sets the minimum.
+            ReorderRule? prior = matching ? (allRules ??= [.. await tx.ListReorderRulesAsync(ct)]).FirstOrDefault(x => x.ProductId == productId) : null;
+            long minMilli = r.StockMinMilli.Value;
+            var input = new ReorderRuleInput(productId, prior?.Version ?? 0, minMilli, Math.Max(prior?.TargetMilli ?? 0, minMilli), prior?.SupplierId);
+            try { ReorderRules.Validate(input); }
+            catch (RuleException ex) { return (null, ex.Message); }
+            return (new ReorderRule(productId, input.MinMilli, input.TargetMilli, input.SupplierId, (prior?.Version ?? 0) + 1, cok.GetUtcNow(), scope.UserId), null);
         }
     }
 }

@@ -68,29 +68,59 @@ public sealed partial class Commerce
         return new BoClientsData(clients, history, tariffs, credit);
     }
 
-    /// <summary>Enregistre un client (fiche partenaire et tarif préféré).</summary>
+    /// <summary>Enregistre un client (fiche partenaire, tarif préféré et plafond de crédit).</summary>
     public System.Threading.Tasks.Task<Customer> SaveBoClientAsync(
         Scope scope, System.Guid commandId, SaveBoClient request, System.Threading.CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.Write, commandId, "customer.saved", request, async tx =>
         {
-            // The displayed tariff name is checked before the client details are normalized.
-            CatalogueRules.ClaimDisplay(request.Tariff, "Prix 1 à afficher");
-            var d = request.Details == null ? null
-                : PartnerDetailsRules.Normalize(request.Details with
+            if (request is null || request.Id == System.Guid.Empty)
+                throw new RuleException("INVALID_REQUEST", "Client invalide. / زبون غير صالح.", 422);
+            static string? Opt(string? v, string label, int max) => string.IsNullOrWhiteSpace(v) ? null : Rules.Text(v, label, max);
+            var d = PartnerDetailsRules.Normalize(new PartnerDetails(
+                Phone: BoClientRules.Phone(request.Phone), Address: Opt(request.Address, "Adresse", 240), Email: Opt(request.Email, "E-mail", 160),
+                Activity: Opt(request.Type, "Type", 40), RegistrationNumber: Opt(request.RegistrationNumber, "RC", 80),
+                TaxId: Opt(request.TaxId, "IF", 80), StatisticalId: Opt(request.StatisticalId, "NIS", 80), ArticleId: Opt(request.ArticleId, "Article", 80),
+                Kind: BoClientRules.Kind(request.Type ?? ""), Nin: Opt(request.Nin, "NIN", 80), Rib: Opt(request.Rib, "RIB", 80),
+                City: Opt(request.City, "Ville", 80), Contact: Opt(request.Contact, "Contact", 120), NameAr: Opt(request.NameAr, "Nom en arabe", 160),
+                Geo: Opt(request.Geo, "Position", 80)));
+            var tariff = Opt(request.Tariff, "Prix 1 à afficher", 80);
+            await tx.LockAsync("customer-details:" + request.Id, ct);
+            var current = await tx.CustomerAsync(request.Id, ct);
+            if ((current?.Version ?? 0) != request.ExpectedVersion)
+                throw new RuleException("VERSION_CONFLICT", "Le client a changé entre-temps. Rechargez la page. / تغير الزبون في الأثناء. أعد تحميل الصفحة.", 409);
+            Customer c;
+            if (current is null)
+            {
+                // A new client takes the next free "CL-0001" code.
+                await tx.LockAsync("customer-code", ct);
+                var used = (await tx.CustomersAsync(ct)).Select(x => Rules.Normalize(x.Code)).ToHashSet();
+                var next = used.Count + 1;
+                c = CustomerRules.Create(new NewCustomer(request.Id, PartnerNewCode("CL", ref next, used), request.Name))
+                    with { Details = d, PreferredTariffName = tariff };
+                await tx.AddCustomerAsync(c, ct);
+            }
+            else
+            {
+                if (WalkInRules.Is(current)) throw WalkInRules.ReadOnly();
+                c = current with { Name = Rules.Text(request.Name, "Nom client", 160), Details = d, PreferredTariffName = tariff,
+                    Version = checked(current.Version + 1) };
+                await tx.UpdateCustomerDetailsAsync(c, current.Version, ct);
+            }
+            // The credit ceiling is set as SetCreditLimitAsync sets it, against the version the screen read.
+            if (await tx.WholesaleReadyAsync(ct))
+            {
+                await tx.LockAsync("customer-receivables:" + c.Id, ct);
+                var limit = await tx.CreditLimitAsync(c.Id, ct);
+                if ((limit?.Version ?? 0) != request.LimitVersion)
+                    throw new RuleException("VERSION_CONFLICT", "Le plafond de crédit a changé. Rechargez la page. / تغير سقف الدين. أعد تحميل الصفحة.", 409);
+                if (limit?.LimitMinor != request.LimitMinor)
                 {
-                    NameAr = CatalogueRules.ClaimDisplay(request.Details.NameAr, "Nom en arabe"),
-                    Address = CatalogueRules.ClaimDisplay(request.Details.Address, "Adresse") ?? "",
-                    City = CatalogueRules.ClaimDisplay(request.Details.City, "Ville") ?? "",
-                    Phone = CatalogueRules.ClaimDisplay(request.Details.Phone, "Téléphone"),
-                    Email = CatalogueRules.ClaimDisplay(request.Details.Email, "E-mail"),
-                    TaxId = CatalogueRules.ClaimDisplay(request.Details.TaxId, "IF") ?? "",
-                    Notes = CatalogueRules.ClaimDisplay(request.Details.Notes, "Note"),
-                });
-            var c = await tx.SaveCustomerAsync(new SaveCustomer(request.CustomerId, request.Code,
-                    request.Name, PreferredTariffName: CatalogueRules.ClaimDisplay(request.Tariff, "Prix 1 à afficher") ?? "",
-                    Details: d, Archived: request.Archived, ExpectedVersion: request.ExpectedVersion),
-                cok.GetUtcNow(), request.CommandId, ct);
-            return (c, request.CommandId);
+                    scope.Demand(Permission.CustomerCreditSet);
+                    await tx.SaveCreditLimitAsync(new CreditLimit(c.Id, WholesaleRules.Limit(request.LimitMinor), (limit?.Version ?? 0) + 1,
+                        cok.GetUtcNow(), scope.UserId), limit?.Version ?? 0, ct);
+                }
+            }
+            return (c, c.Id);
         }, ct);
 
     // ——— Grossiste

@@ -136,17 +136,34 @@ public sealed partial class Commerce
         => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.order.cancelled", request, async tx =>
         {
             await RequireLogisticsAsync(tx, ct);
-            var o = CommerceRules.Require(await tx.CustomerOrderAsync(request.OrderId, true, ct));
-            // Only active, non-pro-forma sales with credit kind "out" count as wholesale orders
-            // that can be cancelled.
-            if (o.IsProForma || !o.IsActive || o.MovementType != MovementType.Sale || o.CreditKind != "out")
+            await tx.LockAsync($"gros-order:{request.OrderId}", ct);
+            var current = await tx.OrderLogisticsAsync(request.OrderId, true, ct)
+                ?? throw new RuleException("NOT_FOUND", "Commande introuvable. / الطلبية غير موجودة.", 404);
+            if (current.Version != request.ExpectedVersion)
+                throw new RuleException("VERSION_CONFLICT",
+                    "La commande a changé entre-temps. Rechargez la page. / تغيرت الطلبية في الأثناء. أعد تحميل الصفحة.", 409);
+            var o = await tx.CustomerOrderAsync(request.OrderId, true, ct)
+                ?? throw new RuleException("CUSTOMER_ORDER_NOT_FOUND", "Commande client introuvable. / طلبية الزبون غير موجودة.", 404);
+            // Only an open wholesale order that nothing has delivered or invoiced is cancelled here.
+            if (o.Status == "Closed" || current.Delivery != "wait"
+                || (await tx.CustomerDeliveriesAsync(o.Id, ct)).Count > 0 || (await tx.CustomerOrderInvoicesAsync(o.Id, ct)).Count > 0)
                 throw new RuleException(
                     "BO_ORDER_NOT_WHOLESALE",
                     "Cette commande n'est pas une commande gros en cours. / هذه الطلبية ليست طلبية جملة جارية.",
                     409);
-            await tx.CancelOrderAsync(request.OrderId, tx.Actor, ct);
-            // The returned row is patched in memory and carries no logistics or city.
-            return (new GrosOrderRow(o with { Status = "cancelled", CancelledBy = tx.Actor.Id }, null, null), request.OrderId);
+            // An order on a tour leaves it, while the tour is still being planned.
+            if (current.TourId is { } tourId && await tx.TourAsync(tourId, true, ct) is { } tour)
+            {
+                if (tour.Status != "planif")
+                    throw new RuleException("TOUR_LEFT", "Camion déjà parti. / غادرت الشاحنة مسبقا.", 409);
+                await tx.SaveTourAsync(tour with { Version = tour.Version + 1, Stops = tour.Stops.Where(x => x != o.Id).ToArray() }, tour.Version, ct);
+            }
+            var cancelled = o with { Status = "Closed", Version = o.Version + 1, CloseReason = "Annulée" };
+            await tx.UpdateCustomerOrderAsync(cancelled, o.Version, ct);
+            var next = current with { Version = current.Version + 1, TourId = null };
+            await tx.SaveOrderLogisticsAsync(next, current.Version, ct);
+            // The returned row carries no city or credit limit.
+            return (new GrosOrderRow(cancelled, next, "", null), request.OrderId);
         }, ct);
 
     private static async Task<Picker> PickerAsync(IUnitOfWork tx, Guid id, CancellationToken ct)
@@ -234,24 +251,53 @@ public sealed partial class Commerce
         => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.tour." + request.Action, request, async tx =>
         {
             await RequireLogisticsAsync(tx, ct);
-            var current = await tx.ToursAsync(ct: ct);
-            var tours = current.Where(t => t.Id == request.TourId).ToArray();
-            // Exactly one tour must match the id. Zero or several is a 404.
-            if (tours.Length != 1) throw new RuleException("NOT_FOUND", "Tournée introuvable. / الجولة غير موجودة.", 404);
-            var today = Today();
-            var logic = await tx.LogisticsAsync(ct: ct) ?? NoLogistics;
-            var tour = request.Action switch
+            await tx.LockAsync("gros-tours", ct);
+            var t = await tx.TourAsync(request.TourId, true, ct)
+                ?? throw new RuleException("NOT_FOUND", "Tournée introuvable. / الجولة غير موجودة.", 404);
+            if (t.Version != request.ExpectedVersion)
+                throw new RuleException("VERSION_CONFLICT", "La tournée a changé entre-temps. Rechargez la page. / تغيرت جولة التوزيع في الأثناء. أعد تحميل الصفحة.", 409);
+            var edit = new TourEdit { tx = tx, t = t, outer = new TourRequest { ct = ct, request = request, commerce = this } };
+            var now = cok.GetUtcNow();
+            DeliveryTour tour;
+            switch (request.Action)
             {
-                "load" => GrosLogisticsRules.LoadTour(tours[0], request.Expected, today, logic, tx.Actor.Id, request.At),
-                "depart" => GrosLogisticsRules.Depart(tours[0], today, logic, tx.Actor.Id, request.At),
-                "unload" => GrosLogisticsRules.Unload(tours[0], request.Stops!, request.Expected, today, logic, tx.Actor.Id, request.At),
-                _ => GrosLogisticsRules.Return(tours[0], request.Trays!.Value, request.Expected, today, logic, tx.Actor.Id, request.At)
-            };
-            // Leaving or returning with doubts needs the approval of the patron.
-            if (request.Doubts)
-                foreach (var q in GrosLogisticsRules.TourQuestions(tours[0], tour, logic, false))
-                    await tx.AddQuestionAsync(q, ct);
-            await tx.SaveToursAsync([tour], [request.Expected], ct);
+                case "remove":
+                {
+                    // Stops leave the tour only while it is planned; each removed order goes back to ready.
+                    edit.EnsurePlanned();
+                    var rm = new RemovedStops { rm = (request.Stops ?? []).ToArray() };
+                    foreach (var id in t.Stops.Where(x => !rm.IsKept(x))) await edit.ReleaseOrderAsync(id);
+                    tour = t with { Stops = t.Stops.Where(rm.IsKept).ToArray() };
+                    break;
+                }
+                case "depart":
+                {
+                    // The truck leaves with every stop loaded.
+                    edit.EnsurePlanned();
+                    if (t.Stops.Count == 0)
+                        throw new RuleException("TOUR_EMPTY", "Aucune commande dans cette tournée. / لا توجد طلبية في هذه الجولة.", 409);
+                    foreach (var id in t.Stops)
+                        if ((await edit.LockOrderAsync(id)).Prep != "loaded")
+                            throw new RuleException("TOUR_NOT_LOADED", "Toutes les commandes doivent être chargées avant le départ. / يجب شحن كل الطلبيات قبل الانطلاق.", 409);
+                    tour = t with { Status = "route", LeftAt = now };
+                    break;
+                }
+                case "close":
+                {
+                    // The tour closes once every stop is delivered or failed.
+                    if (t.Status != "route")
+                        throw new RuleException("TOUR_STATE", "La tournée n’est pas en route. / جولة التوزيع ليست في الطريق.", 409);
+                    foreach (var id in t.Stops)
+                        if ((await edit.LockOrderAsync(id)).Delivery == "wait")
+                            throw new RuleException("STOP_STATE", "Des arrêts restent à traiter. / بقيت توقفات لم تعالج.", 409);
+                    tour = t with { Status = "close", ClosedAt = now };
+                    break;
+                }
+                default:
+                    throw new RuleException("INVALID_ACTION", "Action inconnue. / إجراء غير معروف.", 422);
+            }
+            tour = tour with { Version = t.Version + 1 };
+            await tx.SaveTourAsync(tour, t.Version, ct);
             return (tour, tour.Id);
         }, ct);
 }

@@ -202,7 +202,7 @@ public sealed partial class Commerce
         var pricing = await EffectivePricingAsync(tx, ct);
         var final = pricing.Mode is "final" or "exempt";
         var data = J<PtProduct>(new PtProduct(p.Name, (await tx.WholesaleInfoAsync(p.Id, ct))?.NameAr ?? p.Name, ArticleOptionRules.Text(o, "paint", "brand"),
-            ArticleOptionRules.Num(o, "paint", "yield"), final ? p.PriceMinor : Commands.MakeWholesale(p.PriceMinor, 5, 25),
+            ArticleOptionRules.Num(o, "paint", "yield"), final ? p.PriceMinor : Rules.Round(p.PriceMinor * (decimal)(10000 + p.TaxBps) / 10000m),
             5000, 25000, false, p.Id));
         var kind = Td["pt.product"]; scope.Demand(kind.Write);
         var id = cur?.Id ?? Guid.NewGuid();

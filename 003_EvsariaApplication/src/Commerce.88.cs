@@ -210,6 +210,6 @@ public sealed partial class Commerce
 			voided = all.FirstOrDefault(x => x.Kind == "SettlementCancel" && x.ReversalOf == paymentId)?.Number;
 		}
 		else if (p.Kind == "SettlementCancel" && p.ReversalOf is { } original) voided = (await tx.FabWorkerPaymentAsync(original, ct))?.Number;
-		return new(p, w.Phone, lines, voided);
+		return new(p, w.Phone, lines, voided, w.Name);
 	}
 }

@@ -82,11 +82,10 @@ public sealed partial class Commerce
             CustomerOrderRules.Delivered(current, await tx.CustomerDeliveriesAsync(current.Id, ct)));
         // A fully delivered order gives 409 rather than an empty delivery.
         if (lines.Count == 0) throw new RuleException("NOTHING_TO_DELIVER", "Tout est déjà livré pour cette commande. / تم تسليم كل شيء لهذه الطلبية.", 409);
-        // A null reference is stored as an empty string. Container products are turned off for
-        // this call.
+        // A null reference is stored as an empty string; the delivery is not a driver's.
         return await DeliverCoreAsync(tx, scope, new DeliverCustomerOrder(current.Id, current.Version,
             reference is null ? "" : reference, lines, preferences, null), ct,
-            containerProducts: false, issue: issue, containerSource: containerSource, serials);
+            driver: false, issue: issue, containerSource: containerSource, serials);
     }
 
     public async Task<SalesDocumentList> SalesDocumentListAsync(Scope scope,

@@ -15,12 +15,12 @@ public sealed partial class Commerce
         // The lock is taken before loading so a concurrent receive of the same file waits, then
         // fails the version check.
         await tx.LockAsync("import:" + request.Id, ct);
-        ImpFile f = await ImpLoadAsync(tx, request.Id, track: true, ct);
+        ImpFile f = await ImpLoadAsync(tx, request.Id, locked: true, ct);
         if (f.Version != request.ExpectedVersion) throw new RuleException("VERSION_CONFLICT", "Le dossier a changé entre-temps. Rechargez la page. / تغير الملف في الأثناء. أعد تحميل الصفحة.", 409);
         ImpAnalysis an = await ImpAnalyzeAsync(tx, f, request, ct);
         if (!an.Ok) throw new RuleException("IMPORT_RECEIVE_BLOCKED", "L’entrée en stock est impossible : corrigez les points en rouge. / الإدخال إلى المخزون غير ممكن: صحح النقاط باللون الأحمر.", 409)
             { Details = an.Issues.Where(i => i.Level == "error").ToArray() };
-        ImpCostResult cost = f.Result;
+        ImpResult cost = f.Result!;
         DateTimeOffset now = cok.GetUtcNow();
         string by = await WhoAsync(tx, scope, ct);
 
@@ -48,7 +48,7 @@ public sealed partial class Commerce
         Dictionary<Guid, long> unitGoods = cost.Lines.ToDictionary(l => l.ProductId,
             l => l.QuantityMilli > 0 ? Rules.Round((decimal)l.ValueMinor * 1000 / l.QuantityMilli) : 0L);
         PurchaseOrder order = await BuildPurchaseOrderAsync(tx,
-            new(Guid.NewGuid(), target.Id, [.. cost.Lines.Select(l => new NewPurchaseOrderLine(l.ProductId, l.QuantityMilli, unitGoods[l.ProductId]))], null), ct);
+            new(Guid.NewGuid(), target.Id, [.. cost.Lines.Select(l => new NewPurchaseOrderLine(l.ProductId, l.QuantityMilli, unitGoods[l.ProductId], 0))], null), ct);
         PurchaseReceipt rec = await ReceiveCoreAsync(tx, new(order.Id, order.Version, f.Number,
             [.. cost.Lines.Select(l => new ReceiptLine(l.ProductId, l.QuantityMilli, l.UnitCostMinor))]), ct);
         // The order is re-read after the receipt so its version and status reflect the goods
@@ -74,7 +74,7 @@ public sealed partial class Commerce
             if (d.Key == "supplier")
             {
                 SupplierInvoiceLine[] goods = [.. cost.Lines.Select(l => new SupplierInvoiceLine(l.ProductId, l.QuantityMilli, unitGoods[l.ProductId], 0, l.ValueMinor, 0, l.ValueMinor))];
-                inv = new SupplierInvoice(Guid.NewGuid(), d.Number, s.Id, order.Id, Day(d.Day), Day(d.Due), "Unpaid", 1,
+                inv = new SupplierInvoice(Guid.NewGuid(), d.Number, s.Id, order.Id, DayStart(d.Day), DayStart(d.Due), "Unpaid", 1,
                     goods, goods.Sum(x => x.TotalMinor), 0, null, null, null, 0);
                 orderId = order.Id;
             }
@@ -89,16 +89,16 @@ public sealed partial class Commerce
                 if (lbl.Length > HaLinksMax) lbl = lbl[..HaLinksMax];
                 await tx.AddPurchaseOrderAsync(new PurchaseOrder(orderId, $"{doc}-{(d.Kind == "duties" ? "D" : "F" + charges)}",
                     s.Id, s.Name, now, "Received", 1, [new(ImpFeeProductId, "FRAIS-IMPORT", lbl, "forfait", 1000, d.NetMinor, d.TaxBps)], null), ct);
-                inv = new SupplierInvoice(Guid.NewGuid(), d.Number, s.Id, orderId, Day(d.Day), Day(d.Due), "Unpaid", 1,
+                inv = new SupplierInvoice(Guid.NewGuid(), d.Number, s.Id, orderId, DayStart(d.Day), DayStart(d.Due), "Unpaid", 1,
                     [new SupplierInvoiceLine(ImpFeeProductId, 1000, d.NetMinor, d.TaxBps, d.NetMinor, d.VatMinor, d.TotalMinor)], d.TotalMinor, 0, null, null, null, 0);
             }
-            inv = Finance(inv);
+            inv = ImportInvoiceWithRegime(inv, regime);
             await tx.AddSupplierInvoiceAsync(inv, ct);
             Guid? payId = null;
             // Only invoices marked paid with a positive total get a payment; the reference falls
             // back to the file number.
             if (d.Paid && d.TotalMinor > 0) payId = (await PaySupplierCoreAsync(tx, scope,
-                new(inv.Id, inv.Version, d.TotalMinor, d.Method, d.Reference ?? "Dossier " + f.Number), ct)).Id;
+                new(Guid.NewGuid(), inv.Id, d.TotalMinor, d.Method, d.Reference ?? "Dossier " + f.Number), ct)).Id;
             debts.Add(new(d.Key, s.Id, s.Name, orderId, inv.Id, inv.Number, inv.TotalMinor, payId));
         }
         Dictionary<Guid, Guid> suppliers = [];

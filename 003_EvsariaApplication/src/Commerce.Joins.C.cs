@@ -22,6 +22,8 @@ public sealed partial class Commerce
     private const string FabFamily = "Fabrication sur commande";
     // Trade-doc kind of the habillement POS records (their commands are "ha.pos*", Commerce.15).
     private const string HaPosKind = "ha.pos";
+    // The reason prefix of a habillement receipt's stock document (Commerce.37 writes it; Commerce.169 reserves it).
+    private const string HaReceiptReservedReason = "Réception prêt-à-porter / استلام الملابس · ";
 
     // The four-field key of Commerce.100's dx.jiu/jiv (an anonymous type once): compared by value.
     private sealed record da<TModel, TCi, TSize, TQ>(TModel Model, TCi Ci, TSize Size, TQ Q);
@@ -217,6 +219,9 @@ public sealed partial class Commerce
         }
         await tx.SaveTradeDocAsync(PsyMetaK, SingleId, st.MetaVer + 1, JsonSerializer.Serialize(new TdItem(SingleId, st.MetaVer + 1, TdEl(st.Meta)), Wire.Json), st.MetaVer, ct);
     }
+
+    // The model references of a habillement document state (Commerce.100's dx.jkp): the models its lines name.
+    private static IEnumerable<string> HaRefs(JsonElement state) => HaLines(state, true).Select(l => l.Model).Distinct();
 
     // A customer document's basket priced like Commerce.173's document pricing (Commerce.11/.22/.159,
     // commerce-orders): products read in id order (locked with forUpdate), the document regime, the

@@ -7,23 +7,6 @@ namespace Evsaria.Application;
 // Gaps of the named Commerce files (helper 003-D): helpers they call under a name nothing declared.
 public sealed partial class Commerce
 {
-    /// <summary>A trade-doc kind as the batched read accepts it: a lowercase prefix and dotted parts
-    /// ("sa.psyOps", "etiq.queue", "prod.of").</summary>
-    private static readonly Regex SafeFileKind = new(@"^[a-z]+(\.[A-Za-z0-9]+)+$", RegexOptions.CultureInvariant);
-
-    /// <summary>Splits a legacy psychotropic register (sa.psyMoves) into its monthly documents
-    /// before it is read, in a transaction of its own; a register already split is left alone.</summary>
-    private async Task PsyMigrateOnAccessAsync(Scope scope, CancellationToken ct)
-    {
-        await using var tx = await coj.BeginAsync(scope, ct);
-        if (!await tx.TradeDocsReadyAsync(ct)) return;
-        await TdLocksAsync(tx, [PsyMetaK], ct);
-        if (await DocAsync<TdItem>(tx, PsyMetaK, SingleId, false, ct) is not null
-            || await DocAsync<TdItem>(tx, PsyLegacyK, SingleId, false, ct) is null) return;
-        await PsyLoadAsync(tx, ct);
-        await tx.CommitAsync(ct);
-    }
-
     // Partner import (Commerce.cs.Core.cs), written like the product import's Refuse (Commerce.49).
     private static void Reject(PartnerImportRow r, string message, ref int errors, List<ImportLine> lines)
     {
@@ -90,4 +73,21 @@ public sealed partial class Commerce
         /// <summary>A product name as a message shows it: trimmed, inner runs of spaces made one.</summary>
         public static string Norm(string? text) => string.Join(' ', (text ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries));
     }
+
+    // Commerce.Documents' quote-to-document path: the order made from the quote goes on to what the
+    // request asks for (the order alone, its delivery, its invoice), like the checkout (Commerce.160).
+    private Task<SalesDocumentResult> ContinueAsync(IUnitOfWork tx, Scope scope, CustomerOrder order, string kind, bool deliver,
+        string? reference, long received, Guid? quoteId, CancellationToken ct, string? paymentMode = null) =>
+        CompleteSalesDocumentAsync(tx, scope, kind, order, quoteId, deliver, reference, null, null, null, null, received, paymentMode, ct);
+
+    // commerce-orders' invoice of a delivery note (deliveryId) or of a whole order (null): Commerce.176's posting.
+    private Task<Sale> PostInvoiceAsync(IUnitOfWork tx, Scope scope, CustomerOrder order, Guid? deliveryId,
+        IReadOnlyList<SaleLine> lines, Totals totals, long received, CancellationToken ct, string? paymentMode = null,
+        DocumentIssue? issue = null, bool serialsAtIssue = false) =>
+        InvoiceDeliveryAsync(tx, order, issue, lines, paymentMode, received, totals, deliveryId, serialsAtIssue, scope, ct);
+
+    // Commerce.67's TradeDocsAsync, before RequireTradeDocsAsync: the psy register and the PT sheets (with their
+    // REFERENCE → FICHE_PRODUIT link, PI-M26) are trade documents; a batch that reads the PT sheets is refused
+    // like RequireTradeDocsAsync (MODULE_NOT_INSTALLED, 409) while the table is not built.
+    private static Task PsyCheckAsync(IUnitOfWork tx, bool pt, CancellationToken ct) => pt ? RequireTradeDocsAsync(tx, ct) : Task.CompletedTask;
 }

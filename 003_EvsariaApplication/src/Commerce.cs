@@ -20,8 +20,7 @@ public sealed partial class Commerce {
             var price = CustomerInvoiceRules.Price(g.Order, d, Array.Empty<Sale>(), 0);
             changes.Add(new("Delivery", d.Id, d.Number, price.Totals.TotalMinor, 0, 0, 0, 0));
         }
-        var deliveryPlans = g.Deliveries.Select(d => new ChainDeliveryPlan(d.Id, Array.Empty<DeliveryQuantity>(),
-                d.Lines.Select(l => new DeliveryQuantity(l.ProductId, l.QuantityMilli)).ToArray()))
+        var deliveryPlans = g.Deliveries.Select(d => new ChainDeliveryPlan(d.Id, d.Number, Array.Empty<DeliveryQuantity>()))
             .ToArray();
         // The credit-limit override is forced off before hashing, so the choice to override does
         // not change the plan hash.
@@ -179,7 +178,7 @@ public sealed partial class Commerce {
                 var price = CustomerInvoiceRules.Price(order, d, sales, 0);
                 sales.Add(new Sale(delivery.Id, Guid.Empty, "", delivery.DeliveredAt, order.CustomerName, "Posted",
                     price.Lines, price.Totals, null, null, CustomerId: order.CustomerId,
-                    SourceCustomerOrderId: order.Id, SourceCustomerDeliveryId: delivery.Id));
+                    CustomerOrderId: order.Id, CustomerDeliveryId: delivery.Id));
                 closedRecaps.Add((delivery.Id, price.Lines));
             }
         }

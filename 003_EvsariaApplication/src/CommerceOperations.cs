@@ -30,7 +30,7 @@ public sealed partial class Commerce
         List<DocumentCorrectionLink> customerLinks = [];
         foreach (var plan in build.Scopes)
         {
-            var mainCredits = graph.Recaps.Where(r => r.Sale.Plan == plan.Plan)
+            var mainCredits = graph.Recaps.Where(r => r.Info.Deliveries.Any(d => d.OrderId == plan.Graph.Order.Id))
                 .SelectMany(r => credits.GetValueOrDefault(r.Sale.Id) ?? []).Select(c => new DocumentCreditRef(c.Id, c.Number, c.SaleId, c.TotalMinor)).ToArray();
             SalesChainCorrection actual = plan.Close
                 ? await CloseRecapScopeCoreAsync(tx, scope, Guid.NewGuid(), plan, mainCredits, ct)
@@ -48,7 +48,7 @@ public sealed partial class Commerce
             // total.
             Guid[] deliveries = [.. old.Info.Deliveries.Where(d => deliveryReplacements.ContainsKey(d.DeliveryId)).Select(d => deliveryReplacements[d.DeliveryId])];
             Sale? replacement = null;
-            var sourceChange = build.Plan.Changes.Single(x => x.Kind == "Invoice" && x.SourceId == old.Sale.Id);
+            var sourceChange = build.Plan.Changes.Single(x => x.Kind == "Invoice" && x.Id == old.Sale.Id);
             if (deliveries.Length > 0)
             {
                 List<DateOnly> days = [];
@@ -93,8 +93,9 @@ public sealed partial class Commerce
         // than one match throws.
         DocumentCorrectionLink main = customerLinks.SingleOrDefault(l => l.Kind == "Invoice")
             ?? customerLinks.SingleOrDefault(l => l.Kind is "InvoiceClosed" or "DeliveryClosed" or "None") ?? throw ChainChanged();
-        SalesChainCorrection mainScope = MainRecapScope(graph);
-        SalesChainCorrection source = scopeChanges.Single(x => x.ActualSourceId == mainScope.ActualSourceId);
+        ChainGraph mainScope = MainRecapScope(graph);
+        // scopeChanges follow build.Scopes one for one: the main scope's correction names the new order and quote.
+        SalesChainCorrection source = scopeChanges[build.Scopes.Select(s => s.Graph.Order.Id).ToList().IndexOf(mainScope.Order.Id)];
         string replacementKind = main.Kind == "InvoiceClosed" ? "Credit"
             : main.ReplacementId == Guid.Empty ? "None" : main.Kind == "DeliveryClosed" ? "Order" : graph.Kind;
         SalesChainCorrection result = new(commandId, graph.Kind, graph.SourceId, main.SourceNumber,

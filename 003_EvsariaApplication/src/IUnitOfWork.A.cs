@@ -26,3 +26,29 @@ public partial interface IUnitOfWork
     Task<(long changed, long archived)> MoveFamilyAsync(string fromKey, string toLabel, CancellationToken ct);
     Task UnregisterFamilyAsync(string key, CancellationToken ct);
 }
+
+// Fiscal numbering (Commerce.22): reserves an invoice/credit-note number; false when it is already taken.
+public partial interface IUnitOfWork
+{
+    Task<bool> ClaimFiscalNumberAsync(string kind, string number, CancellationToken ct);
+}
+
+// Commerce.26: the last purchase receipt of a product (when, and the VAT rate its line carried if any);
+// the hash of a document in the fiscal chain (null outside the chain).
+public partial interface IUnitOfWork
+{
+    Task<(DateTimeOffset At, int? TaxBps)?> LastReceiptOfAsync(Guid productId, CancellationToken ct);
+    Task<string?> FiscalFingerprintAsync(Guid docId, CancellationToken ct);
+}
+
+// Commerce.27's fiscal controls: the fiscal events of one code since a date, newest first, at most limit (PgUnit.9).
+public partial interface IUnitOfWork
+{
+    Task<IReadOnlyList<FiscalEvent>> FiscalEventsAsync(string code, DateTimeOffset from, int limit, CancellationToken ct);
+}
+
+// Commerce.27's fiscal controls: the invoice corrections since a date, newest first (PgUnit.11).
+public partial interface IUnitOfWork
+{
+    Task<IReadOnlyList<SaleCorrection>> SaleCorrectionListAsync(DateTimeOffset from, int max, CancellationToken ct);
+}

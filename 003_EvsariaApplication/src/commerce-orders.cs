@@ -146,8 +146,8 @@ public sealed partial class Commerce
         // priced or written.
         DiscountRules.AuthorizePrice(scope, draft.Lines);
         var priced = await OrderPriceAsync(tx, draft, forUpdate: true, ct, IssueDate(request.Issue));
-        IReadOnlyList<SaleLine> lines = priced.lines;
-        Totals total = priced.total;
+        IReadOnlyList<SaleLine> lines = priced.Lines;
+        Totals total = priced.Totals;
         DateTimeOffset at = IssueDate(request.Issue);
         // A supplied number is reused as is, and no new "CC" number is drawn.
         string number = reuseNumber ?? await IssueNumberAsync(tx, "CC", request.Issue,

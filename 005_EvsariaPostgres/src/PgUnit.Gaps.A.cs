@@ -111,4 +111,34 @@ internal sealed partial class PgUnit
     while (await r.ReadAsync(ct)) list.Add(new(r.GetGuid(0), r.GetFieldValue<DateTimeOffset>(1), r.GetGuid(2), r.GetString(3), r.GetString(4), r.GetInt64(5), r.GetString(6)));
     return list;
   }
+
+  // A fiscal number is free when no sale carries it and the fiscal_numbers registry (FiscalDocsSchema) takes it.
+  public async Task<bool> ClaimFiscalNumberAsync(string kind, string number, CancellationToken ct)
+  {
+    await using (var c = Cmd("SELECT EXISTS(SELECT 1 FROM evsaria_l0.sales WHERE tenant_id=@t AND site_id=@s AND number=@n)", ("n", number)))
+      if ((bool)(await c.ExecuteScalarAsync(ct))!) return false;
+    if (!await TableReadyAsync("fiscal_numbers", ct)) return true;
+    return await Exec("INSERT INTO evsaria_l0.fiscal_numbers(tenant_id,site_id,number,kind) VALUES(@t,@s,@n,@k) ON CONFLICT DO NOTHING", ct,
+      ("n", number), ("k", kind)) == 1;
+  }
+
+  // The newest purchase receipt carrying the product, and the rate its line recorded (none on plain receipt lines).
+  public async Task<(DateTimeOffset At, int? TaxBps)?> LastReceiptOfAsync(Guid productId, CancellationToken ct)
+  {
+    await using var c = Cmd("""
+      SELECT r.received_at,(l->>'taxBps')::int FROM evsaria_l0.purchase_receipts r CROSS JOIN LATERAL jsonb_array_elements(r.payload->'lines') l
+      WHERE r.tenant_id=@t AND r.site_id=@s AND (l->>'productId')::uuid=@p ORDER BY r.received_at DESC LIMIT 1
+      """, ("p", productId));
+    await using var r = await c.ExecuteReaderAsync(ct);
+    if (!await r.ReadAsync(ct)) return null;
+    return (r.GetFieldValue<DateTimeOffset>(0), r.IsDBNull(1) ? null : r.GetInt32(1));
+  }
+
+  // The hash of a document's link in the fiscal chain (FiscalControlsSchema), null when it is not chained.
+  public async Task<string?> FiscalFingerprintAsync(Guid docId, CancellationToken ct)
+  {
+    if (!await TableReadyAsync("fiscal_chain", ct)) return null;
+    await using var c = Cmd("SELECT hash FROM evsaria_l0.fiscal_chain WHERE tenant_id=@t AND site_id=@s AND doc_id=@doc ORDER BY seq DESC LIMIT 1", ("doc", docId));
+    return await c.ExecuteScalarAsync(ct) as string;
+  }
 }

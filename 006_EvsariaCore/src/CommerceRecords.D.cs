@@ -29,9 +29,9 @@ public sealed record DeleteFabPhoto(Guid OrderId, Guid PhotoId);
 public sealed record SaveFabWorker(Guid Id, int ExpectedVersion, string Name, string Phone, string Rhythm,
     bool Active = true, string? Note = null);
 
-/// <summary>Reçu d’un paiement d’ouvrier : le paiement, le téléphone, les tâches réglées et le numéro lié
-/// (règlement annulé ou annulation).</summary>
-public sealed record FabWorkerReceipt(FabWorkerPayment Payment, string Phone, IReadOnlyList<FabWorkerLine> Lines, string? Related);
+/// <summary>Reçu d’un paiement d’ouvrier : le paiement, le téléphone, les tâches réglées, le numéro lié
+/// (règlement annulé ou annulation) et le nom de l’ouvrière (de sa fiche).</summary>
+public sealed record FabWorkerReceipt(FabWorkerPayment Payment, string Phone, IReadOnlyList<FabWorkerLine> Lines, string? Related, string WorkerName);
 
 /// <summary>Bilan des ouvriers sur une période : par ouvrier, travaux comptés et payés (montants mineurs).</summary>
 public sealed record FabWorkersStats(DateOnly From, DateOnly To, IReadOnlyList<FabWorkerStatsRow> Workers,

@@ -44,4 +44,17 @@ public sealed partial class Commerce
             ? System.Text.Json.JsonDocument.Parse(prior.ResultJson).RootElement.Clone() : null;
         return new CommandStatus(true, result);
     }
+
+    // from Commerce.14:CreateProductAsync (its Operations.TmsgRules.EnforceProduct / IUnitOfWork.TmsgModuleAsync exist nowhere in any part; built copy stores through AddProductAsync):46
+    /// <summary>
+    /// Création d’un article du catalogue.
+    /// </summary>
+    public Task<EntityResult> CreateProductAsync(Scope scope, Guid commandId, NewProduct request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.EditCatalog, commandId, "product.created", request, async tx =>
+        {
+            var product = Rules.Product(request);
+            Operations.TmsgRules.EnforceProduct(product, await tx.TmsgModuleAsync(ct));
+            await tx.SaveProductAsync(product, ct);
+            return (new EntityResult(product.Id, product.Version), product.Id);
+        }, ct);
 }

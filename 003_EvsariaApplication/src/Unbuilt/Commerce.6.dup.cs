@@ -102,4 +102,50 @@ public sealed partial class Commerce
                 : GrosLogisticsRules.ApplyStability(line, request.Snapshot, sale.Lines.Count, GrosOperators(sale)).Line, 0, ct);
             return (new GrosOrderRow(sale, null, info?.City), sale.Id);
         }, ct);
+
+    // from Commerce.6:CancelGrosOrderAsync (another order model: IsProForma, MovementType, tx.Actor; rewritten on Core's CustomerOrder/OrderLogistics):134
+    public Task<GrosOrderRow> CancelGrosOrderAsync(
+        Scope scope, Guid commandId, GrosPrepAction request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.order.cancelled", request, async tx =>
+        {
+            await RequireLogisticsAsync(tx, ct);
+            var o = CommerceRules.Require(await tx.CustomerOrderAsync(request.OrderId, true, ct));
+            // Only active, non-pro-forma sales with credit kind "out" count as wholesale orders
+            // that can be cancelled.
+            if (o.IsProForma || !o.IsActive || o.MovementType != MovementType.Sale || o.CreditKind != "out")
+                throw new RuleException(
+                    "BO_ORDER_NOT_WHOLESALE",
+                    "Cette commande n'est pas une commande gros en cours. / هذه الطلبية ليست طلبية جملة جارية.",
+                    409);
+            await tx.CancelOrderAsync(request.OrderId, tx.Actor, ct);
+            // The returned row is patched in memory and carries no logistics or city.
+            return (new GrosOrderRow(o with { Status = "cancelled", CancelledBy = tx.Actor.Id }, null, null), request.OrderId);
+        }, ct);
+
+    // from Commerce.6:GrosTourActionAsync (another tour model: Expected/At/Trays/Doubts; rewritten on Core's GrosTourAction with Commerce.2.3's TourEdit):249
+    public Task<DeliveryTour> GrosTourActionAsync(
+        Scope scope, Guid commandId, GrosTourAction request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.tour." + request.Action, request, async tx =>
+        {
+            await RequireLogisticsAsync(tx, ct);
+            var current = await tx.ToursAsync(ct: ct);
+            var tours = current.Where(t => t.Id == request.TourId).ToArray();
+            // Exactly one tour must match the id. Zero or several is a 404.
+            if (tours.Length != 1) throw new RuleException("NOT_FOUND", "Tournée introuvable. / الجولة غير موجودة.", 404);
+            var today = Today();
+            var logic = await tx.LogisticsAsync(ct: ct) ?? NoLogistics;
+            var tour = request.Action switch
+            {
+                "load" => GrosLogisticsRules.LoadTour(tours[0], request.Expected, today, logic, tx.Actor.Id, request.At),
+                "depart" => GrosLogisticsRules.Depart(tours[0], today, logic, tx.Actor.Id, request.At),
+                "unload" => GrosLogisticsRules.Unload(tours[0], request.Stops!, request.Expected, today, logic, tx.Actor.Id, request.At),
+                _ => GrosLogisticsRules.Return(tours[0], request.Trays!.Value, request.Expected, today, logic, tx.Actor.Id, request.At)
+            };
+            // Leaving or returning with doubts needs the approval of the patron.
+            if (request.Doubts)
+                foreach (var q in GrosLogisticsRules.TourQuestions(tours[0], tour, logic, false))
+                    await tx.AddQuestionAsync(q, ct);
+            await tx.SaveToursAsync([tour], [request.Expected], ct);
+            return (tour, tour.Id);
+        }, ct);
 }

@@ -150,4 +150,14 @@ public sealed partial class Commerce
     // in every case.
     return touch ? 1 : 0;
   }
+
+    // from Commerce.8:SavePriceChangeAsync (Refresh model; replaced by Commerce.108's Core-shaped copy):182
+  public Task<PriceChange> SavePriceChangeAsync(Scope scope, Guid commandId, SavePriceChange request, CancellationToken ct = default)
+    => ExecuteAsync(scope, Permission.Prices, commandId, "price-change.saved", request, async tx =>
+    {
+      var change = Refresh(request);
+      var applied = await ApplyLinesAsync(tx, change, Today(), scope.Can(Permission.Commerce), ct, false);
+      // The Id is cleared when nothing was applied, so the caller can tell that no price moved.
+      return (change with { Id = applied == 0 ? null : change.Id }, change.Id ?? commandId);
+    }, ct);
 }

@@ -302,6 +302,24 @@ public static partial class RepriseAncien
         }
     }
 
+    // La reprise d'un dossier (POST /api/reprise, ?essai=true pour l'aperçu à blanc) : un dossier « export-xml »
+    // (export fait dans WinDev) se lit tel quel, une base de l'ancien Evsaria passe par l'exportateur ; puis
+    // RepriseWinDev l'importe. L'avancement se lit sur /api/reprise/progression pendant ce temps.
+    public static async Task<RepriseReport> RunAsync(IStore store, Scope scope, RepriseAncienRequest request, bool essai, CancellationToken ct)
+    {
+        RepriseProgress.Start("Reprise de l’ancien Evsaria");
+        try
+        {
+            var xml = Directory.Exists(request.Dossier) ? Directory.EnumerateFiles(request.Dossier, "*.xml").ToList() : [];
+            var export = xml.Count > 0 && !IsData(request.Dossier)
+                ? WinDevExport.Load(xml.Select(f => new RepriseFile(Path.GetFileName(f), File.ReadAllBytes(f))))
+                : await ExportAsync(request.Dossier, ct);
+            RepriseProgress.Step("3/3 · Reprise dans Evsaria NG");
+            return await new RepriseWinDev(store, TimeProvider.System).ImportAsync(export, scope, essai, ct);
+        }
+        finally { RepriseProgress.End(); }
+    }
+
     static bool Done(string report)
     {
         try

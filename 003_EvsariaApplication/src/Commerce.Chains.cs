@@ -1,4 +1,3 @@
-// Left out of the build (Compile Remove src/Unbuilt/**): the whole of Commerce.Chains.cs, moved unchanged. Nothing calls CancelDocumentChainCoreAsync; see /work/combo/003-left-out.md.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,9 +9,9 @@ using Evsaria.Core;
 namespace Evsaria.Application;
 public sealed partial class Commerce
 {
-    private async Task<SalesChainCorrection> CancelDocumentChainCoreAsync(
-        IUnitOfWork tx, Scope scope, Guid commandId, CancelDocumentChain request, CancellationToken ct,
-        Quote? linkedRecap = null)
+    private async Task<SalesChainCorrection> CorrectSalesChainCoreAsync(
+        IUnitOfWork tx, Scope scope, Guid commandId, SalesChainEdit request, CancellationToken ct,
+        bool linkedRecap = false)
     {
         if (!await tx.DocumentChainsReadyAsync(ct))
         {
@@ -23,6 +22,9 @@ public sealed partial class Commerce
         }
         var graph = await ChainGraphAsync(tx, scope, request.Kind, request.SourceId, ct, linkedRecap);
         var plan = await ChainPlanAsync(tx, scope, graph, request, ct);
+        // Each replacement is issued on the request's date; only the document being corrected takes its number.
+        DocumentIssue? CorrectionIssue(string kind) => request.Document.Issue is not { } issue ? null
+            : issue with { Number = kind == graph.Kind ? issue.Number : null };
         // The plan is rebuilt from current data and must hash to what the caller approved; any
         // drift since then aborts the whole correction.
         if (plan.PlanHash != request.PlanHash) throw ChainChanged();
@@ -47,8 +49,8 @@ public sealed partial class Commerce
             await tx.LockAsync("commercial-number:CC", ct);
             // Open deliveries are renumbered in delivery date order, then by id, so the freed
             // numbers follow a stable sequence across retries.
+            // The graph holds only the order's active deliveries (PgUnit's CustomerDeliveriesAsync).
             foreach (var delivery in graph.Deliveries
-                .Where(d => d.Status == "Open")
                 .OrderBy(d => d.DeliveredAt)
                 .ThenBy(d => d.Id))
             {
@@ -68,7 +70,7 @@ public sealed partial class Commerce
         foreach (var sale in graph.Invoices)
         {
             var credit = await PostCustomerCreditCoreAsync(tx, scope, new PostCustomerCredit(
-                sale.Id, Version: 0, sale.Number, Reason: reason,
+                sale.Id, ExpectedCreditedMinor: 0, sale.Number, Reason: reason,
                 Lines: sale.Lines
                     .GroupBy(l => l.ProductId)
                     .Select(l => new DeliveryQuantity(l.Key, l.Sum(x => x.QuantityMilli)))
@@ -130,10 +132,10 @@ public sealed partial class Commerce
                 Guid.NewGuid(), oldQuote.CustomerId, validUntil,
                 plan.OrderLines,
                 PaymentMode: request.Document.PaymentMode ?? oldQuote.PaymentMode,
-                ReplacesId: oldQuote.Id, ReplacesVersion: oldQuote.Version,
+                ReplacesQuoteId: oldQuote.Id, ReplacesVersion: oldQuote.Version,
                 Issue: CorrectionIssue("Quote"),
-                RebaseOnBarem: keep ? true : null,
-                CorrectionReason: keep ? reason : null), ct, repriced: oldQuote);
+                KeepNumber: keep ? true : null,
+                KeepNumberReason: keep ? reason : null), ct, authorizedPrevious: oldQuote);
             // The recreated quote is repriced, so its lines, totals and pricing mode are compared
             // with the plan's priced lines; a mismatch means prices moved since the plan was shown
             // and the chain is refused.
@@ -271,7 +273,7 @@ public sealed partial class Commerce
         foreach (var source in graph.Invoices)
         {
             var credit = credits[source.Id];
-            var change = plan.Changes.Single(c => c.SourceId == source.Id);
+            var change = plan.Changes.Single(c => c.Id == source.Id);
             // An invoice with money already paid on it is recreated with mixed payment so the
             // transferred payments fit.
             var payment = change.PaidMinor > 0 ? "Mixed" : request.Document.PaymentMode ?? source.PlannedPayment;
@@ -285,8 +287,8 @@ public sealed partial class Commerce
                 {
                     replacement = await InvoiceDeliveryCoreAsync(tx, scope,
                         new InvoiceCustomerDelivery(
-                            replacementDelivery.Id, Version: 0,
-                            PartialPayment: false, PaymentMode: payment), ct,
+                            replacementDelivery.Id, ReceivedMinor: 0,
+                            OverrideCreditLimit: false, PaymentMode: payment), ct,
                             graph.Kind == "Invoice" && graph.SourceId == source.Id ?
                             CorrectionIssue("Invoice") : CorrectionIssue(""));
                 }
@@ -298,7 +300,7 @@ public sealed partial class Commerce
                 replacement = await InvoiceOrderCoreAsync(tx, scope,
                     new InvoiceCustomerOrder(
                         replacementOrder.Id, replacementOrderLatest.Version, 0,
-                        PartialPayment: false, PaymentMode: payment), ct,
+                        OverrideCreditLimit: false, PaymentMode: payment), ct,
                         graph.Kind == "Invoice" && graph.SourceId == source.Id ?
                         CorrectionIssue("Invoice") : CorrectionIssue(""));
             }

@@ -1,3 +1,4 @@
+// Left out of the build (Compile Remove src/Unbuilt/**): the whole of CommerceRead.cs, moved unchanged. Nothing calls TdReadAsync(scope, kinds, ct); see /work/combo/003-left-out.md.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -37,4 +38,26 @@ public sealed partial class Commerce                                            
         }
         return files;
     }
+}
+
+// Helpers 003-D had written for TdReadAsync (not first-commit code), moved out with it.
+public sealed partial class Commerce
+{
+    /// <summary>A trade-doc kind as the batched read accepts it: a lowercase prefix and dotted parts
+    /// ("sa.psyOps", "etiq.queue", "prod.of").</summary>
+    private static readonly Regex SafeFileKind = new(@"^[a-z]+(\.[A-Za-z0-9]+)+$", RegexOptions.CultureInvariant);
+
+    /// <summary>Splits a legacy psychotropic register (sa.psyMoves) into its monthly documents
+    /// before it is read, in a transaction of its own; a register already split is left alone.</summary>
+    private async Task PsyMigrateOnAccessAsync(Scope scope, CancellationToken ct)
+    {
+        await using var tx = await coj.BeginAsync(scope, ct);
+        if (!await tx.TradeDocsReadyAsync(ct)) return;
+        await TdLocksAsync(tx, [PsyMetaK], ct);
+        if (await DocAsync<TdItem>(tx, PsyMetaK, SingleId, false, ct) is not null
+            || await DocAsync<TdItem>(tx, PsyLegacyK, SingleId, false, ct) is null) return;
+        await PsyLoadAsync(tx, ct);
+        await tx.CommitAsync(ct);
+    }
+
 }

@@ -7,10 +7,10 @@ public sealed partial class Commerce
     /// <summary>Makes a récapitulative : groups the delivery notes of one customer
     /// and period into one fiscal invoice, where the BL keeps its lines, its
     /// number and the stock effect of its delivery.</summary>
-    public Task<Sale> GenerateRecapAsync(IUnitOfWork tx, Scope scope, RecapRequest request, bool overrideCredit = false) => GenerateRecapAsync(
-        tx, scope, request, null, overrideCredit);
+    public Task<Sale> GenerateRecapAsync(IUnitOfWork tx, Scope scope, CreateRecap request, bool overrideCredit = false) => CreateRecapCoreAsync(
+        tx, scope, request, default, overrideCredit);
 
-    public async Task<Sale> GenerateRecapAsync(IUnitOfWork tx, Scope scope, RecapRequest request, DocumentIssue? issue, bool overrideCredit = false, bool checkCredit = true, CancellationToken ct = default)
+    private async Task<Sale> CreateRecapCoreAsync(IUnitOfWork tx, Scope scope, CreateRecap request, CancellationToken ct, bool overrideCredit = false, bool checkCredit = true, DocumentIssue? issue = null)
     {
         // A database without the documents feature refuses rather than failing
         // on the first dataset query.
@@ -33,7 +33,7 @@ public sealed partial class Commerce
         var authNumber = details?.RecapAuthNumber is { Length: > 0 } n && details.RecapAuthDate is not null ? n : null;
         var authDate = authNumber is null ? (DateOnly?)null : details!.RecapAuthDate;
         await RequireMentionsAsync(tx, customer.Id, ct);
-        var rows = await RecapRowsAsync(tx, customer.Id, request.From, request.To, includeEligibility: true, ct);
+        var rows = await RecapRowsAsync(tx, customer.Id, request.From, request.To, lockOrders: true, ct);
         // An explicit selection must name ordinary deliveries of this customer
         // in this period, and each one without exception : a mixed choice
         // refuses rather than quietly dropping a row.
@@ -70,7 +70,7 @@ public sealed partial class Commerce
         // 10 000 and gives 2 000 back, leaving 0 due.
         var applied = Math.Min(total, request.ReceivedMinor);
         var totals = new Totals(
-            SubtotalMinor: net,
+            NetMinor: net,
             TaxMinor: tax,
             TotalMinor: total,
             ReceivedMinor: request.ReceivedMinor,
@@ -78,19 +78,19 @@ public sealed partial class Commerce
             ChangeMinor: request.ReceivedMinor - applied,
             DueMinor: total - applied,
             DiscountMinor: 0,
-            TaxSummary: taxSummary);
+            Rates: taxSummary);
 
         var at = IssueDate(issue);
         await RequireIssueClockAsync(tx, at, issue, ct);
         // The invoice takes its number from the F series at the same issue instant checked by the
         // clock rule just above.
-        var documentNumber = await IssueNumberAsync(tx, "F", issue, () => Task.FromResult(at), ct);
+        var documentNumber = await IssueNumberAsync(tx, "F", issue, () => NextInvoiceNumberAsync(tx, at, ct), ct);
         var draft = new Draft(
             Id: Guid.NewGuid(),
-            DayNumber: 1,
-            Label: "Posted",
+            Version: 1,
+            Status: "Posted",
             CustomerName: customer.Name,
-            Items: [.. lineTotals.Select(l => new BasketLine(l.ProductId, l.QuantityMilli, 1))],
+            Lines: [.. lineTotals.Select(l => new BasketLine(l.ProductId, l.QuantityMilli, 1))],
             CustomerId: customer.Id);
         await tx.SaveDraftAsync(draft, ct);
 
@@ -111,7 +111,7 @@ public sealed partial class Commerce
         context = context with { FranchiseNote = franchised ? context.FranchiseNote : null };
         long stampDutyMinor = 0;
         bool stampDutyDue = false;
-        if (request.ReceivedMinor > 0 && (await StampPolicyAsync(tx, ct)).Enabled)
+        if (request.ReceivedMinor > 0 && (await StampPolicyAsync(tx, ct)).Switch)
         {
             stampDutyDue = true;
             // With stamp duty on, the applied amount, the stamp and the change come from
@@ -127,9 +127,9 @@ public sealed partial class Commerce
             Id: Guid.NewGuid(),
             DraftId: draft.Id,
             Number: documentNumber,
-            Issued: at,
+            PostedAt: at,
             CustomerName: customer.Name,
-            PaymentMode: "Posted",
+            Status: "Posted",
             Lines: lineTotals,
             Totals: totals,
             CustomerId: customer.Id,
@@ -141,7 +141,7 @@ public sealed partial class Commerce
         await ChainSaleAsync(tx, "recap", sale, ct);
         var recap = new RecapInfo(
             SaleId: sale.Id,
-            DocumentNumber: documentNumber,
+            Number: documentNumber,
             CustomerId: customer.Id,
             From: request.From,
             To: request.To,
@@ -150,8 +150,8 @@ public sealed partial class Commerce
             Deliveries: [.. selected.Select(r => new RecapDelivery(
                 r.Delivery.Id, r.Order.Id, r.Delivery.Number, r.Delivery.DeliveredAt,
                 r.Candidate.NetMinor, r.Candidate.TaxMinor, r.Candidate.TotalMinor))],
-            CreatedAt: at,
-            CreatedBy: scope.UserId);
+            At: at,
+            By: scope.UserId);
         await tx.AddRecapAsync(recap, ct);
         // Cash received settles the document at the moment it is issued.
         if (totals.AppliedMinor > 0)
