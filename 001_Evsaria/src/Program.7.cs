@@ -79,9 +79,9 @@ public partial class Program
             // Every check above runs before this point. The password-change check below runs after
             // it, so a PASSWORD_CHANGE_REQUIRED refusal leaves the caller with no session.
             sessions.Revoke(c.User);
-            // Enum.Parse throws on a role string that matches no Role member. The comparison is
-            // case-sensitive.
-            Role role = Enum.Parse<Role>(who.Role);
+            // Enum.Parse throws on a role string that matches no Role member. Commerce names the
+            // role "manager"/"seller", a user row "Manager"/"Seller": the case is ignored.
+            Role role = Enum.Parse<Role>(who.Role, ignoreCase: true);
             // This lookup passes no cancellation token, so it runs to the end even if the request
             // is aborted.
             var login = await UsersSchema.FindForLoginAsync(source, LabIds.Tenant, who.Username, default);

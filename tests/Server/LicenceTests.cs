@@ -70,7 +70,7 @@ public sealed class LicenceTests(ServerFixture fx)
         var manager = await server.SignInAsync(); // login stays open
         var st = await manager.GetJson("api/licence");
         Assert.Equal(("TrialExpired", "True"), (st.Str("state"), st.Str("readOnly")));
-        Assert.Equal(HttpStatusCode.OK, (await manager.GetJson("api/me")).Status);
+        Assert.Equal(HttpStatusCode.OK, (await manager.GetJson("api/users")).Status); // reads go on
         var write = await manager.PostJson("api/set-stock-pin", new { pin = "135792" });
         Assert.Equal(((HttpStatusCode)402, "LICENCE_REQUIRED"), Of(write));
         // Still open: activation (here refused for the wrong code, not by the barrier), the starting accounts,
@@ -79,6 +79,12 @@ public sealed class LicenceTests(ServerFixture fx)
         Assert.Equal(HttpStatusCode.OK, (await manager.PostJson("api/comptes-de-depart", new { password = "caisse42" })).Status);
         Assert.NotEqual((HttpStatusCode)402, (await manager.PostJson("api/pos-layout", new { })).Status);
         Assert.Equal(HttpStatusCode.OK, (await manager.PostJson("api/logout", null)).Status);
+        // A forgotten password is still reset on the server PC: the barrier must not lock the manager out.
+        var c = server.Client();
+        await LabServer.CsrfAsync(c);
+        var reset = await c.PostJson("api/recovery/reset", new { nouveau = "Oublie-2026", confirmation = "Oublie-2026", sansCode = true });
+        Assert.True(reset.Status == HttpStatusCode.OK, reset.ToString());
+        await server.SignInAsync("responsable", "Oublie-2026");
     }
 
     static (HttpStatusCode, string?) Of(Reply r) => (r.Status, r.Code);

@@ -102,14 +102,17 @@ public sealed class SignInTests(ServerFixture fx)
         Assert.Equal("PIN_TOO_SHORT", (await manager.PostJson("api/set-stock-pin", new { pin = "1357" })).Code);
         var set = await manager.PostJson("api/set-stock-pin", new { pin = "135792" });
         Assert.True(set.Status == HttpStatusCode.OK, set.ToString());
+        // On a till where the seller is signed in, the manager's code switches the session to him.
+        var till = await server.SignInAsync("vendeur");
+        Assert.Equal("PIN_INVALID", (await till.PostJson("api/login/pin", new { pin = "246810" })).Code);
+        var pin = await till.PostJson("api/login/pin", new { pin = "135792" });
+        Assert.True(pin.Status == HttpStatusCode.OK, pin.ToString());
+        Assert.Equal("manager", (await till.GetJson("api/me")).Str("role"));
+        // A kiosk with no session signs in by the code alone.
         var kiosk = server.Client();
         await LabServer.CsrfAsync(kiosk);
-        var bad = await kiosk.PostJson("api/login/pin", new { pin = "246810" });
-        Assert.True(bad.Code == "PIN_INVALID", bad.ToString());
-        var pin = await kiosk.PostJson("api/login/pin", new { pin = "135792" });
-        Assert.True(pin.Status == HttpStatusCode.OK, pin.ToString());
-        Assert.Equal("manager", pin.Str("role"));
-        Assert.Equal(HttpStatusCode.OK, (await kiosk.GetAsync("api/me")).StatusCode);
+        var alone = await kiosk.PostJson("api/login/pin", new { pin = "135792" });
+        Assert.True(alone.Status == HttpStatusCode.OK, alone.ToString());
     }
 
     static (HttpStatusCode, string?) Of(Reply r) => (r.Status, r.Code);

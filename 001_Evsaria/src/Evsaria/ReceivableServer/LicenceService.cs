@@ -261,7 +261,7 @@ public sealed class LicenceService
         p.StartsWithSegments("/api/incidents") ||      // diagnostic + copie du rapport : mode essai, fermeture, changement de licence, ville volé : s’expliquer et partager d’abord (By-9.23, By-9.56)
         p.StartsWithSegments("/api/changement-pc") ||  // changement de licence : remontée du nouveau code en mode essai ou verrouillé (By-9.56, By-9.71)
         (p == "/api/backups/run" && HttpMethods.IsPost(method)) ||  // sauvegarde juste avant de pousser une mise à jour (By-9.44)
-        p == "/api/recuperation" ||                    // secret de récupération : en mode essai comme fermé, c’est l’info la plus utile (By-9.60 ; réglé depuis l’intranet, By-9.66)
+        p == "/api/recuperation" || p == "/api/recovery/reset" ||                    // secret de récupération : en mode essai comme fermé, c’est l’info la plus utile (By-9.60 ; réglé depuis l’intranet, By-9.66)
         (p == "/api/users/password" && HttpMethods.IsPost(method));  // compte administrateur oublié, côté serveur, passage vérifié réservé aux admins plus bas dans le middleware (lockout réception, By-9.12)
 
     /// <summary>Configuration initiale passant avant la licence (dans l’ordre de Startup.tsx) : poste, adresse et
