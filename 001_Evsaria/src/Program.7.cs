@@ -24,7 +24,16 @@ public partial class Program
             if (c.Items.ContainsKey("distant"))
                 throw new RuleException("REMOTE_PIN",
                     "Le code de caisse ne sert que sur un poste du magasin. / رمز الصندوق لا يستعمل إلا على جهاز في المحل.", 403);
-            PinIdentity who = await svc.IdentifyByPinAsync(ApiScope(c), req?.Pin, ct);
+            // A kiosk with no session identifies the holder by the code alone, on the lab tenant and site; its
+            // wrong codes are counted against its station like any other.
+            Scope scope;
+            if (c.User.Identity?.IsAuthenticated == true) scope = ApiScope(c);
+            else
+            {
+                Commerce.CurrentPoste.Value = c.Request.Cookies["mcpreview_poste"];
+                scope = new Scope(LabIds.Tenant, LabIds.Site, Guid.Empty, LabIds.SeedDevice, Role.Seller, null);
+            }
+            PinIdentity who = await svc.IdentifyByPinAsync(scope, req?.Pin, ct);
             // The dossier is carried over from the current session only while the cabinet is
             // enabled. 0 means no dossier is kept.
             int keepDossier = cabinet.Enabled ? sessions.DossierOf(c.User) : 0;
@@ -170,8 +179,8 @@ public partial class Program
             return Results.Content(job.Html, "text/html; charset=utf-8");
         }
 
-        internal async Task<IResult> StyledPreview(string kind, string style, string color, string font, string paper,
-            string lang, string words, string nameAr, string recapTitle, HttpContext c, CancellationToken ct)
+        internal async Task<IResult> StyledPreview(string? kind, string? style, string? color, string? font, string? paper,
+            string? lang, string? words, string? nameAr, string? recapTitle, HttpContext c, CancellationToken ct)
         {
             // Missing query values fall back to style "classique", paper "a4", lang "fr-ar", words
             // "fr" and kind "facture". Color, font and the two titles pass through as given, null
@@ -182,37 +191,37 @@ public partial class Program
             return PageNoStore(c, html);
         }
 
-        internal async Task<IResult> ProformaHtml(Guid id, string paper, HttpContext c, CancellationToken ct)
+        internal async Task<IResult> ProformaHtml(Guid id, string? paper, HttpContext c, CancellationToken ct)
         {
             string html = await DocumentService().ProformaHtmlAsync(ApiScope(c), id, paper, ct);
             return PageNoStore(c, html);
         }
 
-        internal async Task<IResult> QuoteHtml(Guid id, string paper, HttpContext c, CancellationToken ct)
+        internal async Task<IResult> QuoteHtml(Guid id, string? paper, HttpContext c, CancellationToken ct)
         {
             string html = await DocumentService().QuoteHtmlAsync(ApiScope(c), id, paper, ct);
             return PageNoStore(c, html);
         }
 
-        internal async Task<IResult> DeliveryHtml(Guid id, string paper, HttpContext c, CancellationToken ct)
+        internal async Task<IResult> DeliveryHtml(Guid id, string? paper, HttpContext c, CancellationToken ct)
         {
             string html = await DocumentService().DeliveryHtmlAsync(ApiScope(c), id, paper, ct);
             return PageNoStore(c, html);
         }
 
-        internal async Task<IResult> TransferHtml(Guid id, string paper, HttpContext c, CancellationToken ct)
+        internal async Task<IResult> TransferHtml(Guid id, string? paper, HttpContext c, CancellationToken ct)
         {
             string html = await DocumentService().TransferHtmlAsync(ApiScope(c), id, paper, ct);
             return PageNoStore(c, html);
         }
 
-        internal async Task<IResult> CreditHtml(Guid saleId, Guid creditId, string paper, HttpContext c, CancellationToken ct)
+        internal async Task<IResult> CreditHtml(Guid saleId, Guid creditId, string? paper, HttpContext c, CancellationToken ct)
         {
             string html = await DocumentService().CreditHtmlAsync(ApiScope(c), saleId, creditId, paper, ct);
             return PageNoStore(c, html);
         }
 
-        internal async Task<IResult> TicketInvoiceHtml(Guid id, string paper, HttpContext c, CancellationToken ct)
+        internal async Task<IResult> TicketInvoiceHtml(Guid id, string? paper, HttpContext c, CancellationToken ct)
         {
             string html = await DocumentService().TicketInvoiceHtmlAsync(ApiScope(c), id, paper, ct);
             return PageNoStore(c, html);

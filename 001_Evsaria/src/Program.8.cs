@@ -102,6 +102,8 @@ public partial class Program {
 
         // Démarrage : dossiers, sauvegardes, licence, essai, accès distant, découverte, prix dus (Program.9).
         BuiltinBackup.StartupAsync().GetAwaiter().GetResult();
+        try { CabinetRegistry.PrepareAsync(master, CancellationToken.None).GetAwaiter().GetResult(); }
+        catch (Exception e) { Console.Error.WriteLine("Dossier 1 au démarrage : " + e.Message); }
         ctx.PrepareDossiersAsync().GetAwaiter().GetResult();
         _ = ctx.RunLicenceRefresh();
         ctx.trial.Start(app.Lifetime.ApplicationStopping);

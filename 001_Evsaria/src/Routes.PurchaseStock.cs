@@ -1,7 +1,7 @@
 using Evsaria.Application;
 using Evsaria.Core;
 
-// Achats, fournisseurs, dépôts et inventaires : les opérations de Commerce qu'aucun gestionnaire ne mappait.
+// Achats, fournisseurs, dépôts, inventaires et salariés : les opérations de Commerce qu'aucun gestionnaire ne mappait.
 public partial class Program
 {
     static partial void MapPurchaseStockRoutes(RouteGroupBuilder api)
@@ -20,5 +20,7 @@ public partial class Program
         api.MapPost("/start-stocktake", (Command<StartStocktake> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.StartStocktakeAsync(ApiScope(c), c.User.Identity?.Name ?? "", cmd.CommandId, cmd.Request, ct));
         api.MapPost("/count-stocktake", (Command<RecordStocktakeCount> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.CountStocktakeAsync(ApiScope(c), c.User.Identity?.Name ?? "", cmd.CommandId, cmd.Request, ct));
         api.MapPost("/validate-stocktake", (Command<CloseStocktake> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.ValidateStocktakeAsync(ApiScope(c), c.User.Identity?.Name ?? "", cmd.CommandId, cmd.Request, ct));
+        // Salariés (la paie ne se calcule que pour eux)
+        api.MapPost("/change-employee", (Command<ChangeEmployee> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.ChangeEmployeeAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
     }
 }

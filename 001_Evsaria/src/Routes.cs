@@ -254,7 +254,7 @@ public partial class Program
             Incidents.Record("signalement", "Signalement", r?.Ecran ?? "", r?.Texte ?? "", $"tel={r?.Telephone} langue={r?.Langue} compte={c.User.Identity?.Name}");
             return Results.NoContent();
         });
-        app.MapPost("/incidents/poste", (HttpContext c) => IncidentEventAsync(c, "poste")).AllowAnonymous();
+        app.MapPost("/incidents/poste", (Delegate)((HttpContext c) => IncidentEventAsync(c, "poste"))).AllowAnonymous(); // as a Delegate: a Task lambda binds as a RequestDelegate and drops the result
         // Sauvegardes : restauration, copie à la fermeture du poste
         api.MapPost("/backups/restore", (RestoreBackupRequest r, HttpContext c, BackupActions b) => { RequireLocalStation(c); return Results.Ok(b.Restore(ApiScope(c), r)); });
         api.MapPost("/backups/fermeture", () =>

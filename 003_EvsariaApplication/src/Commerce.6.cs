@@ -270,6 +270,26 @@ public sealed partial class Commerce
                     tour = t with { Stops = t.Stops.Where(rm.IsKept).ToArray() };
                     break;
                 }
+                case "add":
+                {
+                    // Orders join the tour while it is planned: waiting, due that day, on no other tour; the load fits the truck.
+                    edit.EnsurePlanned();
+                    var added = (request.Stops ?? []).Where(edit.IsNotStop).Distinct().ToArray();
+                    if (added.Length == 0) throw new RuleException("INVALID_REQUEST", "Cochez au moins une commande. / حدد طلبية واحدة على الأقل.", 422);
+                    foreach (var id in added)
+                    {
+                        var line = await edit.LockOrderAsync(id);
+                        if (line.Delivery != "wait" || line.TourId is not null || line.DeliveryDate != t.Date)
+                            throw new RuleException("STOP_STATE", "Commande déjà dans une tournée, traitée, ou prévue un autre jour. / الطلبية في جولة أخرى أو عولجت أو مبرمجة ليوم آخر.", 409);
+                        await tx.SaveOrderLogisticsAsync(line with { Version = line.Version + 1, TourId = t.Id }, line.Version, ct);
+                    }
+                    tour = t with { Stops = [.. t.Stops, .. added] };
+                    var (weight, volume) = await LoadOfAsync(tx, tour.Stops, ct);
+                    if ((await tx.LogisticsAsync(false, ct) ?? NoLogistics).Trucks.FirstOrDefault(edit.IsTourTruck) is { } truck
+                        && (weight > truck.PayloadKg * 1000L || volume > truck.VolumeDm3 * 1000L))
+                        throw new RuleException("TRUCK_OVERLOAD", "Chargement au-delà de la capacité du camion. / الحمولة تتجاوز سعة الشاحنة.", 409);
+                    break;
+                }
                 case "depart":
                 {
                     // The truck leaves with every stop loaded.

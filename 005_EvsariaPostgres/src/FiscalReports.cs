@@ -16,8 +16,8 @@ public static partial class FiscalReports
   static readonly System.Collections.Concurrent.ConcurrentDictionary<(int Dossier, Guid T, Guid S), DateTimeOffset> LastVerify = new();
   public static TimeSpan VerifyInterval = TimeSpan.FromSeconds(60);
 
-  static readonly string[] Note0Fr;
-  static readonly string[] Note0Ar;
+  static readonly string[] Note0Fr = ["État préparatoire calculé sur vos données : à vérifier avec votre comptable avant de le reporter sur le formulaire officiel."];
+  static readonly string[] Note0Ar = ["كشف تحضيري محسوب من بياناتك: يُراجع مع محاسبك قبل نقله إلى الاستمارة الرسمية."];
 
   /// <summary>The first instant of a local day, in UTC.</summary>
   static DateTimeOffset Start(DateOnly d) => new DateTimeOffset(d.ToDateTime(TimeOnly.MinValue), CashDayRules.Algiers).ToUniversalTime();

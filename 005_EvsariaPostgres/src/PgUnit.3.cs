@@ -296,7 +296,7 @@ WHERE tenant_id=@t AND id=@id AND (payload->>'version')::integer=@v
         // UNION removes exact duplicates only. Names that differ only by surrounding spaces are
         // merged by the trimmed SortedSet.
         await using var c = Cmd("""
-SELECT DISTINCT x->>'name' FROM evsaria_l0.products p,jsonb_array_elements(COALESCE(p.payload->'tariffs','[]'::jsonb)) x WHERE p.tenant_id=@t
+SELECT DISTINCT x->>'name' FROM evsaria_l0.products p,jsonb_array_elements(COALESCE(NULLIF(p.payload->'tariffs','null'::jsonb),'[]'::jsonb)) x WHERE p.tenant_id=@t
 UNION SELECT DISTINCT payload->>'preferredTariffName' FROM evsaria_l0.customers WHERE tenant_id=@t AND payload ? 'preferredTariffName'
 """);
         await using (var r = await c.ExecuteReaderAsync(ct))

@@ -1,3 +1,5 @@
+extern alias server;
+using LabAccounts = server::LabAccounts;
 using System.Net;
 using System.Text.Json;
 using Xunit;
@@ -95,7 +97,110 @@ public sealed class ManagementFiscalTests(ServerFixture fx)
         Assert.Equal("INVALID_PERIOD", (await c.GetJson("api/fiscal/g50?month=13&year=2025")).Code);
         var stamp = await c.PostJson("api/stamp-preview", new { totalMinor = 1_000_000, cashMinor = 1_000_000 });
         Assert.True(stamp.Status == HttpStatusCode.OK, stamp.ToString());
-        var ack = await c.PostJson("api/ack-clock", ManagementTreasuryTests.Cmd(new { reason = "Heure vérifiée avec le comptable" }));
-        Assert.True(ack.Status == HttpStatusCode.OK, ack.ToString());
+        // The clock agrees with the last document: there is nothing to acknowledge.
+        Assert.Equal("CB09_NOTHING", (await c.PostJson("api/ack-clock", ManagementTreasuryTests.Cmd(new { reason = "Heure vérifiée avec le comptable" }))).Code);
+    }
+}
+
+/// <summary>Job 18: wholesale orders, logistics (zones, trucks, drivers), preparation and delivery tours.</summary>
+[Collection(ServerCollection.Name)]
+public sealed class ManagementWholesaleTests(ServerFixture fx)
+{
+    [Fact]
+    public async Task Order_is_prepared_and_delivered_on_a_tour()
+    {
+        await using var server = await fx.StartServerAsync();
+        var c = await server.SignInAsync();
+        var product = Guid.NewGuid();
+        Assert.Equal(HttpStatusCode.OK, (await c.PostJson("api/create-product", ManagementTreasuryTests.Cmd(new { id = product, reference = "GR-1", name = "Sac de ciment", unit = "sac", trackStock = true, priceMinor = 80_000, costMinor = 60_000, taxBps = 1900, openingStockMilli = 100_000, identifiers = Array.Empty<object>() }))).Status);
+        var customer = Guid.NewGuid();
+        Assert.Equal(HttpStatusCode.OK, (await c.PostJson("api/customers", ManagementTreasuryTests.Cmd(new { id = customer, code = "GR-C1", name = "Quincaillerie Gros" }))).Status);
+        var data = await c.GetJson("api/gros-logistics");
+        Assert.True(data.Status == HttpStatusCode.OK && data.Str("installed") == "True", data.ToString());
+        var today = DateOnly.Parse(data.Str("today")!);
+        var (zone, truck, driver) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        object Logistics(int version) => ManagementTreasuryTests.Cmd(new
+        {
+            expectedVersion = version,
+            zones = new[] { new { id = zone, name = "Centre", nameAr = "الوسط", communes = new[] { "Alger" }, days = new[] { 0, 1, 2, 3, 4, 5, 6 } } },
+            trucks = new[] { new { id = truck, name = "Camion 1", plate = "12345-116-16", body = "Fourgon", payloadKg = 3500, volumeDm3 = 20000, inspectionDue = today.AddYears(1), active = true } },
+            drivers = new[] { new { id = driver, name = "Karim", phone = "0550000000", licenceCategory = "C", licenceNumber = "12345678", licenceExpiry = today.AddYears(2), active = true } },
+            pickers = new[] { new { id = Guid.NewGuid(), name = "Samir", phone = "0660000000", shift = "matin", aisles = "A", capacityLines = 50, active = true } },
+        });
+        var saved = await c.PostJson("api/save-logistics", Logistics(0));
+        Assert.True(saved.Status == HttpStatusCode.OK, saved.ToString());
+        Assert.Equal("VERSION_CONFLICT", (await c.PostJson("api/save-logistics", Logistics(0))).Code);
+        // The order: cash on delivery, one line; a past delivery date is refused.
+        var order = Guid.NewGuid();
+        object Order(DateOnly day) => ManagementTreasuryTests.Cmd(new { id = order, customerId = customer, deliveryDate = day, pay = "cod", lines = new[] { new { productId = product, quantityMilli = 10_000, productVersion = 1 } }, note = "", expectedLogisticsVersion = 0 });
+        Assert.Equal("INVALID_DATE", (await c.PostJson("api/save-gros-order", Order(today.AddDays(-1)))).Code);
+        var row = await c.PostJson("api/save-gros-order", Order(today));
+        Assert.True(row.Status == HttpStatusCode.OK, row.ToString());
+        // Preparation (picked quantities), a tour that takes the order, loading, departure, delivery paid in cash.
+        var orderVersion = row.Json.GetProperty("logistics").GetProperty("version").GetInt32();
+        async Task Prep(string action, object? picks = null)
+        {
+            var prep = await c.PostJson("api/gros-prep", ManagementTreasuryTests.Cmd(new { orderId = order, expectedVersion = orderVersion, action, picks }));
+            Assert.True(prep.Status == HttpStatusCode.OK, action + " : " + prep);
+            orderVersion = prep.Json.GetProperty("version").GetInt32();
+        }
+        await Prep("start");
+        Assert.Equal("PICK_MISSING", (await c.PostJson("api/gros-prep", ManagementTreasuryTests.Cmd(new { orderId = order, expectedVersion = orderVersion, action = "ready" }))).Code);
+        await Prep("ready", new[] { new { productId = product, pickedMilli = 10_000 } });
+        var tour = Guid.NewGuid();
+        var planned = await c.PostJson("api/save-gros-tour", ManagementTreasuryTests.Cmd(new { id = tour, expectedVersion = 0, date = today, zoneId = zone, truckId = truck, driverId = driver, helper = "", start = "08:00", note = "" }));
+        Assert.True(planned.Status == HttpStatusCode.OK, planned.ToString());
+        var version = planned.Json.GetProperty("version").GetInt32();
+        async Task Tour(string action, Guid[]? stops = null)
+        {
+            var step = await c.PostJson("api/gros-tour-action", ManagementTreasuryTests.Cmd(new { tourId = tour, expectedVersion = version, action, stops }));
+            Assert.True(step.Status == HttpStatusCode.OK, action + " : " + step);
+            version = step.Json.GetProperty("version").GetInt32();
+        }
+        await Tour("add", [order]);
+        Assert.Equal("TOUR_NOT_LOADED", (await c.PostJson("api/gros-tour-action", ManagementTreasuryTests.Cmd(new { tourId = tour, expectedVersion = version, action = "depart" }))).Code);
+        orderVersion++; // joining the tour moved the order on
+        await Prep("load");
+        await Tour("depart");
+        var delivered = await c.PostJson("api/gros-stop-delivered", ManagementTreasuryTests.Cmd(new { tourId = tour, orderId = order, expectedVersion = orderVersion, paidMinor = 952_000, method = "Cash" }));
+        Assert.True(delivered.Status == HttpStatusCode.OK, delivered.ToString());
+        Assert.NotEqual("wait", delivered.Str("delivery"));
+        // A delivered order can no longer be cancelled.
+        Assert.Equal("BO_ORDER_NOT_WHOLESALE", (await c.PostJson("api/cancel-gros-order", ManagementTreasuryTests.Cmd(new { orderId = order, expectedVersion = delivered.Json.GetProperty("version").GetInt32(), action = "cancel" }))).Code);
+    }
+}
+
+/// <summary>Job 30 (demo data and production start) and job 35 (reports: commercial statistics, stock value, net sales).</summary>
+[Collection(ServerCollection.Name)]
+public sealed class ManagementDemoAndReportsTests(ServerFixture fx)
+{
+    [Fact]
+    public async Task Demo_data_feeds_the_reports_and_production_start_erases_it()
+    {
+        await using var server = await fx.StartServerAsync(new Dictionary<string, string> { ["EVSARIA_RESET_BACKUP_DIR"] = Path.Combine(Path.GetTempPath(), "evsaria-tests-reset-" + Guid.NewGuid().ToString("N")[..8]) });
+        var c = await server.SignInAsync();
+        var seller = await server.SignInAsync("vendeur");
+        Assert.Equal(HttpStatusCode.Forbidden, (await seller.PostJson("api/demo/charger", null)).Status);
+        var seeded = await c.PostJson("api/demo/charger", null);
+        Assert.True(seeded.Status == HttpStatusCode.OK, seeded + "\n" + server.Output[^Math.Min(3000, server.Output.Length)..]);
+        var (from, to) = (DateTime.UtcNow.AddDays(-2).ToString("yyyy-MM-dd"), DateTime.UtcNow.AddDays(2).ToString("yyyy-MM-dd"));
+        async Task<(long Sales, long Stock, long Net)> Reports()
+        {
+            var stats = await c.GetJson($"api/commercial-statistics?from={from}&to={to}");
+            var stock = await c.GetJson("api/stock-value");
+            var net = await c.GetJson($"api/net-report?from={from}&to={to}");
+            foreach (var r in new[] { stats, stock, net }) Assert.True(r.Status == HttpStatusCode.OK, r.ToString());
+            return (stats.Json.GetProperty("sales").GetProperty("count").GetInt64(), stock.Json.GetProperty("totalValueMinor").GetInt64(),
+                net.Json.GetProperty("totals").GetProperty("netRevenueMinor").GetInt64());
+        }
+        var before = await Reports();
+        Assert.Equal(4, before.Sales);
+        Assert.True(before.Stock > 0 && before.Net > 0, before.ToString());
+        // Production start: the password is checked, then a copy is taken and the sample data is erased.
+        Assert.Equal("BAD_PASSWORD", (await c.PostJson("api/production/demarrer", new { motDePasse = "faux" })).Code);
+        var start = await c.PostJson("api/production/demarrer", new { motDePasse = LabAccounts.DefaultManager });
+        Assert.True(start.Status == HttpStatusCode.OK, start + "\n" + server.Output[^Math.Min(3000, server.Output.Length)..]);
+        Assert.NotEmpty(start.Json.GetProperty("copies").EnumerateArray());
+        Assert.Equal((0L, 0L, 0L), await Reports());
     }
 }

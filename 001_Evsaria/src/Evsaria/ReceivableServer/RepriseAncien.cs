@@ -144,6 +144,8 @@ public static partial class RepriseAncien
             "REPRISE_EXPORTER_MISSING",
             "L’exportateur de l’ancien Evsaria n’est pas installé sur ce PC : utilisez « Choisir le dossier export-xml » (export fait dans WinDev), ou installez le serveur Evsaria NG 1.8 ou plus récent. / أداة تصدير دوليسوفت القديم غير مثبتة في هذا الحاسوب: استعمل « اختيار مجلد export-xml » (تصدير تم في WinDev)، أو ثبّت خادم Evsaria NG 1.8 أو أحدث.",
             409);
+        // A folder found by Search holds its base in its Data subfolder.
+        if (Directory.Exists(Path.Combine(folder, "Data")) && !IsData(folder)) folder = Path.Combine(folder, "Data");
         if (!Directory.Exists(folder) || !IsData(folder))
         {
             throw new RuleException("REPRISE_FOLDER", "Ce dossier ne contient pas de base de l’ancien Evsaria (Produit.fic et Tiers.fic). / هذا المجلد لا يحتوي على قاعدة دوليسوفت القديم (Produit.fic وTiers.fic).", 422);
