@@ -3,7 +3,7 @@ using Evsaria.Core;
 public sealed record RemoteAuto(string Nom);
 public sealed record RemoteAccount(string Compte, bool Autorise);
 public sealed record LicencePosteRelease(string Id);
-public sealed record RepriseAncienRequest(string Dossier);
+public sealed record RepriseAncienRequest(string Dossier = "");
 
 internal static class LabIds
 {

@@ -199,7 +199,7 @@ public partial class Program {
         return svc.BoBadgesAsync(ApiScope(c), ct);
     }
 
-    static Task<IReadOnlyList<BoCatalogItem>> GetBoCatalog(string vente, HttpContext c, Commerce svc, CancellationToken ct) {
+    static Task<IReadOnlyList<BoCatalogItem>> GetBoCatalog(string? vente, HttpContext c, Commerce svc, CancellationToken ct) {
         // Only the exact string "1" turns the sales flag on; a missing, empty or any other value,
         // such as "true", reads as false.
         c.Response.Headers.CacheControl = "no-store";
@@ -239,7 +239,7 @@ public partial class Program {
         return svc.CatalogueBoardAsync(ApiScope(c), marginBps, ct);
     }
 
-    static Task<BoCatalogSearch> GetBoCatalogSearch(HttpContext c, Commerce svc, string q, string family, int? offset, int? limit,
+    static Task<BoCatalogSearch> GetBoCatalogSearch(HttpContext c, Commerce svc, string? q, string? family, int? offset, int? limit,
         CancellationToken ct) {
         c.Response.Headers.CacheControl = "no-store";
         return svc.BoCatalogSearchAsync(ApiScope(c), q, family, offset ?? 0, limit ?? 50, ct);
@@ -253,8 +253,8 @@ public partial class Program {
     static Task<Customer> PostSaveBoClient(Command<SaveBoClient> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
         svc.SaveBoClientAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
 
-    static Task<CatalogueListPage> GetCatalogueGrosList(HttpContext c, Commerce svc, string search, string family, string archived,
-        int? offset, int? limit, string state, int? marginBps, CancellationToken ct) {
+    static Task<CatalogueListPage> GetCatalogueGrosList(HttpContext c, Commerce svc, string? search, string? family, string? archived,
+        int? offset, int? limit, string? state, int? marginBps, CancellationToken ct) {
         // The sentinel "__none" means "articles without a family": the family filter becomes null
         // and the noFamily flag is set, so the literal text is never matched as a family name.
         c.Response.Headers.CacheControl = "no-store";

@@ -14,7 +14,7 @@ public partial class Program {
         /// Every handler resolves its Scope from the HttpContext before calling the service, so all
         /// reads and writes stay inside the caller's scope.
         /// </summary>
-        internal Task<FabBoard> Fabrication(string q, string filter, HttpContext c, Commerce svc, CancellationToken ct) {
+        internal Task<FabBoard> Fabrication(string? q, string? filter, HttpContext c, Commerce svc, CancellationToken ct) {
             return svc.FabricationAsync(ApiScope(c), q, filter, ct);
         }
 
@@ -89,7 +89,7 @@ public partial class Program {
         /// The receipt is loaded first, then the company and the document settings. All three are
         /// read under the same scope s.
         /// </summary>
-        internal async Task<IResult> FabricationReceiptSheet(Guid id, Guid paymentId, string lang, HttpContext c, Commerce svc, CancellationToken ct) {
+        internal async Task<IResult> FabricationReceiptSheet(Guid id, Guid paymentId, string? lang, HttpContext c, Commerce svc, CancellationToken ct) {
             Scope s = ApiScope(c);
             FabReceipt r = await svc.FabricationReceiptAsync(s, id, paymentId, ct);
             CompanyProfile co = await svc.CompanyAsync(s, ct);
@@ -166,7 +166,7 @@ public partial class Program {
         /// <summary>
         /// Same three reads as the order receipt, keyed only by the payment id.
         /// </summary>
-        internal async Task<IResult> WorkerReceiptSheet(Guid paymentId, string lang, HttpContext c, Commerce svc, CancellationToken ct) {
+        internal async Task<IResult> WorkerReceiptSheet(Guid paymentId, string? lang, HttpContext c, Commerce svc, CancellationToken ct) {
             Scope s = ApiScope(c);
             FabWorkerReceipt r = await svc.WorkerReceiptAsync(s, paymentId, ct);
             CompanyProfile co = await svc.CompanyAsync(s, ct);
@@ -234,7 +234,7 @@ public partial class Program {
         /// <summary>
         /// Builds the printable import sheet under one scope reused for all three reads.
         /// </summary>
-        internal async Task<IResult> ImportSheet(Guid id, string lang, HttpContext c, Commerce svc, CancellationToken ct) {
+        internal async Task<IResult> ImportSheet(Guid id, string? lang, HttpContext c, Commerce svc, CancellationToken ct) {
             Scope s = ApiScope(c);
             ImpFileView f = await svc.ImportAsync(s, id, ct);
             CompanyProfile co = await svc.CompanyAsync(s, ct);

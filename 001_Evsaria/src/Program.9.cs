@@ -100,7 +100,7 @@ public partial class Program
         });
 
     static (Func<Task> priceChanges, Func<Task> ticketStamp) DueJobs(Commerce due, Scope sys, WebApplication app) =>
-        (() => due.ApplyDuePriceChangesAsync(sys, app.Lifetime.ApplicationStopping),
+        (() => due.ApplyPriceChangesAsync(sys, app.Lifetime.ApplicationStopping),
          () => due.ApplyDueTicketStampAsync(sys, app.Lifetime.ApplicationStopping));
 }
 

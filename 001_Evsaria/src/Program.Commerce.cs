@@ -42,7 +42,7 @@ public partial class Program
         return svc.CancelTicketInvoiceAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
     }
 
-    private static Task<IReadOnlyList<TicketCandidate>> GetTicketCandidates(DateOnly from, DateOnly to, string q, Guid? customerId, HttpContext c, Commerce svc, CancellationToken ct) =>
+    private static Task<IReadOnlyList<TicketCandidate>> GetTicketCandidates(DateOnly from, DateOnly to, string? q, Guid? customerId, HttpContext c, Commerce svc, CancellationToken ct) =>
         svc.TicketCandidatesAsync(ApiScope(c), from, to, q, customerId, ct);
 
     private static Task<DocSettingsView> GetDocSettings(HttpContext c, Commerce svc, CancellationToken ct) =>
@@ -92,7 +92,7 @@ public partial class Program
         return svc.CreateRecapAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
     }
 
-    private static Task<RecapAlert> GetRecapAlert(string month, HttpContext c, Commerce svc, CancellationToken ct) =>
+    private static Task<RecapAlert> GetRecapAlert(string? month, HttpContext c, Commerce svc, CancellationToken ct) =>
         svc.RecapAlertAsync(ApiScope(c), month, ct);
 
     private static async Task<IResult> GetRecap(Guid saleId, HttpContext c, Commerce svc, CancellationToken ct) =>

@@ -123,10 +123,10 @@ public partial class Program
         api.MapPost("/set-reorder-rules", s.SetReorderRules); api.MapPost("/create-reorder-orders", s.CreateReorderOrders);
         api.MapGet("/lots-overview", s.LotsOverview);
         // Program.5.cs
-        api.MapPost("/premier-lancement", s.CompleteSetupAsync); api.MapPost("/pair", s.PairAsync).AllowAnonymous(); api.MapPost("/logout", s.LogoutAsync);
-        api.MapGet("/login/users", s.LoginUsersAsync).AllowAnonymous(); api.MapPost("/me/interface", s.SetOwnInterfaceAsync); api.MapGet("/interfaces", s.InterfacesAsync);
+        api.MapPost("/premier-lancement", s.CompleteSetupAsync); api.MapPost("/pair", s.PairAsync).AllowAnonymous(); api.MapPost("/logout", (Delegate)s.LogoutAsync);
+        api.MapGet("/login/users", (Delegate)s.LoginUsersAsync).AllowAnonymous(); api.MapPost("/me/interface", s.SetOwnInterfaceAsync); api.MapGet("/interfaces", s.InterfacesAsync);
         api.MapPost("/interfaces/user", s.SetUserInterfaceAsync); api.MapPost("/interfaces/default", s.SetDefaultInterfaceAsync);
-        api.MapGet("/stations", s.PosStationsAsync); api.MapGet("/network", s.Network); api.MapGet("/trusted-devices", s.TrustedDevicesAsync);
+        api.MapGet("/stations", s.PosStationsAsync); api.MapGet("/network", s.Network); api.MapGet("/trusted-devices", (Delegate)s.TrustedDevicesAsync);
         // Program.7.cs
         api.MapPost("/login/pin", s.LoginByPin).AllowAnonymous(); api.MapGet("/list-templates", s.ListTemplates); api.MapGet("/template-history/{id:guid}", s.TemplateHistory);
         api.MapPost("/save-template", s.SaveTemplate); api.MapPost("/preview-document", s.PreviewDocument); api.MapPost("/sale-preview", s.SalePreview);

@@ -257,7 +257,7 @@ public sealed partial class Commerce
     /// <summary>Remet le bon au livreur, acte l’avoir, ou le supprime (refusé pour un bon né des pertes
     /// du jour : annulez d’abord ces pertes).</summary>
     public Task<FreshReturn> FreshReturnActionAsync(Scope scope, Guid commandId, FreshReturnAction request, CancellationToken ct = default) =>
-        ExecuteAsync(scope, Permission.Stock, commandId, "fresh.return." + request.Action, request, async tx =>
+        ExecuteAsync(scope, Permission.Stock, commandId, "fresh.return." + request?.Action, request, async tx =>
         {
             await RequireSupBoAsync(tx, ct);
             var cur = await tx.FreshReturnAsync(request.Id, true, ct) ??

@@ -13,7 +13,6 @@ public sealed partial class Commerce
         // Permission is checked before the unit of work opens, so an unauthorised caller never
         // starts a transaction.
         scope.Demand(Permission.PayrollWrite);
-        ArgumentNullException.ThrowIfNull(request);
         return await ExecuteAsync(scope, Permission.PayrollWrite, commandId, "payroll.started", request, async tx =>
         {
         await RequirePayrollAsync(tx, ct);
@@ -46,7 +45,6 @@ public sealed partial class Commerce
     public async Task<PayrollRun> EditPayslipAsync(Scope scope, Guid commandId, EditPayslip request, CancellationToken ct = default)
     {
         scope.Demand(Permission.PayrollWrite);
-        ArgumentNullException.ThrowIfNull(request);
         return await ExecuteAsync(scope, Permission.PayrollWrite, commandId, "payroll.payslip.edited", request, async tx =>
         {
         await RequirePayrollAsync(tx, ct);
@@ -82,7 +80,6 @@ public sealed partial class Commerce
     public async Task<PayrollRun> ClosePayrollAsync(Scope scope, Guid commandId, ClosePayroll request, CancellationToken ct = default)
     {
         scope.Demand(Permission.PayrollWrite);
-        ArgumentNullException.ThrowIfNull(request);
         return await ExecuteAsync(scope, Permission.PayrollWrite, commandId, "payroll.changed", request, async tx =>
         {
         await RequirePayrollAsync(tx, ct);

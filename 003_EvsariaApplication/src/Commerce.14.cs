@@ -56,7 +56,7 @@ public sealed partial class Commerce
         }, ct);
 
     public Task<Draft> SaveDraftAsync(Scope scope, Guid commandId, SaveDraft request, CancellationToken ct = default) =>
-        ExecuteAsync(scope, Permission.CreateSale, commandId, "draft.saved", request with { ApprovalPin = null },
+        ExecuteAsync(scope, Permission.CreateSale, commandId, "draft.saved", request is null ? null! : request with { ApprovalPin = null },
             async tx => (await SaveDraftInTxAsync(tx, scope, request, ct), request.Id), ct);
 
     private async Task<Draft> SaveDraftInTxAsync(IUnitOfWork tx, Scope scope, SaveDraft request,
@@ -114,7 +114,7 @@ public sealed partial class Commerce
 
     public Task<Sale> CheckoutAsync(Scope scope, Guid commandId, Checkout request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.CreateSale, commandId, "sale.posted",
-            request with { StockPin = null, StockConfirm = false, StockApproval = null, ApprovalPin = null },
+            request is null ? null! : request with { StockPin = null, StockConfirm = false, StockApproval = null, ApprovalPin = null },
             async tx =>
             {
                 var sale = await CheckoutInTxAsync(tx, scope, request, ct);

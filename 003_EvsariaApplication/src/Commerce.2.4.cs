@@ -81,7 +81,7 @@ public sealed partial class Commerce
     public Task<Customer> ArchiveCustomerAsync(
         Scope scope, Guid commandId, ArchiveEntity request, CancellationToken ct = default)
         => ExecuteAsync(scope, Permission.CustomersWrite, commandId,
-            request.Archived ? "customer.archived" : "customer.reactivated", request, async tx =>
+            request?.Archived == true ? "customer.archived" : "customer.reactivated", request, async tx =>
         {
             await tx.LockAsync("customer-details:" + request.Id, ct);
             var current = await tx.CustomerAsync(request.Id, ct)
@@ -165,7 +165,7 @@ public sealed partial class Commerce
     public Task<EntityResult> ArchiveProductAsync(
         Scope scope, Guid commandId, ArchiveEntity request, CancellationToken ct = default)
         => ExecuteAsync(scope, Permission.ProductsWrite, commandId,
-            request.Archived ? "product.archived" : "product.reactivated", request, async tx =>
+            request?.Archived == true ? "product.archived" : "product.reactivated", request, async tx =>
         {
             var current = await tx.ProductAsync(request.Id, locked: true, ct)
                 ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);

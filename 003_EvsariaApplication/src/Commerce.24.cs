@@ -229,7 +229,7 @@ public sealed partial class Commerce
     // cash-desk code is given. back: a regression.
     public Task<FabOrder> FabStepAsync(Scope scope,
         Guid commandId, FabStepAction request, CancellationToken ct = default)
-        => ExecuteAsync(scope, Permission.OrderCreate, commandId, "fabrication.step." + request.Action, request, async tx =>
+        => ExecuteAsync(scope, Permission.OrderCreate, commandId, "fabrication.step." + request?.Action, request, async tx =>
         {
             await RequireFabricationAsync(tx, ct);
             var o = await FabLoadAsync(tx, request.Id, true, ct);

@@ -172,7 +172,7 @@ public sealed partial class Commerce
 
     public Task<OrderLogistics> GrosPrepAsync(
         Scope scope, Guid commandId, GrosPrepAction request, CancellationToken ct = default)
-        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.prep." + request.Action, request, tx => DoLogisticsResolveAsync(tx, request, ct), ct);
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.prep." + request?.Action, request, tx => DoLogisticsResolveAsync(tx, request, ct), ct);
 
     public Task<int> GrosAssignAsync(
         Scope scope, Guid commandId, GrosAssign request, CancellationToken ct = default)
@@ -248,7 +248,7 @@ public sealed partial class Commerce
 
     public Task<DeliveryTour> GrosTourActionAsync(
         Scope scope, Guid commandId, GrosTourAction request, CancellationToken ct = default)
-        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.tour." + request.Action, request, async tx =>
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.tour." + request?.Action, request, async tx =>
         {
             await RequireLogisticsAsync(tx, ct);
             await tx.LockAsync("gros-tours", ct);

@@ -115,7 +115,7 @@ public sealed partial class Commerce
             tx => new SpecialOrderSave { request = request, ct = ct, commerce = this, scope = scope }.SaveAsync(tx), ct);
 
     public Task<PcSpecial> PcSpecialActionAsync(Scope scope, Guid commandId, PcSpecialAction request, CancellationToken ct = default) =>
-        ExecuteAsync(scope, Permission.Write, commandId, "pc.special." + request.Action, request,
+        ExecuteAsync(scope, Permission.Write, commandId, "pc.special." + request?.Action, request,
             tx => ApplyPcSpecialActionAsync(tx, scope, request, ct), ct);
 
     private async Task<PcCores> CoresAsync(IUnitOfWork tx, CancellationToken ct)
@@ -156,7 +156,7 @@ public sealed partial class Commerce
         }, ct);
 
     public Task<PcConsigne> PcConsigneActionAsync(Scope scope, Guid commandId, PcConsigneAction request, CancellationToken ct = default) =>
-        ExecuteAsync(scope, Permission.Write, commandId, "pc.consigne." + request.Action, request, async tx =>
+        ExecuteAsync(scope, Permission.Write, commandId, "pc.consigne." + request?.Action, request, async tx =>
         {
             await RequireTradeDocsAsync(tx, ct);
             var today = Today();
@@ -238,7 +238,7 @@ public sealed partial class Commerce
     }
 
     public Task<PcWarranty> PcWarrantyActionAsync(Scope scope, Guid commandId, PcWarrantyAction request, CancellationToken ct = default) =>
-        ExecuteAsync(scope, Permission.Cashier, commandId, "pc.warranty." + request.Action, request,
+        ExecuteAsync(scope, Permission.Cashier, commandId, "pc.warranty." + request?.Action, request,
             tx => ApplyPcWarrantyActionAsync(tx, request.Id, request.ExpectedVersion, request.Action, ct), ct);
 
     public async Task<BoStockData> BoStockAsync(Scope scope, CancellationToken ct = default)

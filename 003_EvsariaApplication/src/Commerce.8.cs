@@ -165,7 +165,7 @@ public sealed partial class Commerce
     scope.Demand(Permission.Catalogue);
     // La façade de prix se met À JOUR AVANT d'être lue (ZIA77) : une page rechargée quatre fois le MÊME jour
     // qu'un prix tombe ne doit pas dire quatre fois le même retard — le jugement est fixé à l'état écrit.
-    await ApplyDuePriceChangesAsync(scope, ct);
+    await ApplyPriceChangesAsync(scope, ct);
     await using var tx = await Store.BeginReadAsync(scope, ct);
     var today = Today();
     // When the module is missing, the result is an empty answer with the flag false, not an error.

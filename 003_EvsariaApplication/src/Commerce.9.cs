@@ -10,7 +10,7 @@ public sealed partial class Commerce
         Scope scope, Guid commandId, PriceChangeAction request, CancellationToken ct = default)
     {
         return ExecuteAsync<PriceChange>(
-            scope, Permission.PrixEdit, commandId, "price-change." + request.Action, request,
+            scope, Permission.PrixEdit, commandId, "price-change." + request?.Action, request,
             async tx =>
             {
                 // Every branch requires the back-office feature to be ready before any read or

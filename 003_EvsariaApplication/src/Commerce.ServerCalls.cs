@@ -15,7 +15,7 @@ public sealed partial class Commerce
         UiCache.Clear();
     }
 
-    public Task<int> ApplyScheduledPricesAsync(Scope scope, CancellationToken ct = default) => ApplyDuePriceChangesAsync(scope, ct);
+    public Task<int> ApplyScheduledPricesAsync(Scope scope, CancellationToken ct = default) => ApplyPriceChangesAsync(scope, ct);
 
     public Task<int> StampScheduledTicketsAsync(Scope scope, CancellationToken ct = default) => ApplyDueTicketStampAsync(scope, ct);
 

@@ -204,3 +204,91 @@ public sealed class ManagementDemoAndReportsTests(ServerFixture fx)
         Assert.Equal((0L, 0L, 0L), await Reports());
     }
 }
+
+/// <summary>Job 21: document drafts kept in sync between postes; job 24: the recycle bin of drafts.</summary>
+[Collection(ServerCollection.Name)]
+public sealed class ManagementDraftsTests(ServerFixture fx)
+{
+    [Fact]
+    public async Task Draft_is_saved_versioned_and_retired()
+    {
+        var c = await fx.Server.SignInAsync();
+        var id = Guid.NewGuid();
+        var form = JsonDocument.Parse($$"""{"localId":"{{id}}","kind":"create","customerId":"","lines":[]}""").RootElement;
+        var saved = await c.PostJson("api/document-drafts/save", ManagementTreasuryTests.Cmd(new { id, expectedVersion = 0, title = "Devis en cours", form }));
+        Assert.True(saved.Status == HttpStatusCode.OK, saved.ToString());
+        Assert.Equal("1", saved.Str("version"));
+        // Another poste still holding version 0 does not overwrite it.
+        var stale = await c.PostJson("api/document-drafts/save", ManagementTreasuryTests.Cmd(new { id, expectedVersion = 0, title = "Autre poste", form }));
+        Assert.Equal("Devis en cours", (await c.GetJson($"api/document-drafts/{id}")).Str("title"));
+        Assert.Contains((await c.GetJson("api/document-drafts")).Json.EnumerateArray(), d => d.GetProperty("id").GetGuid() == id);
+        // Issuing needs a customer: the rejection is kept.
+        Assert.Equal("INVALID_REQUEST", (await c.PostJson("api/document-drafts/issue", new { id, expectedVersion = 1 })).Code);
+        var retired = await c.PostJson("api/document-drafts/retire", ManagementTreasuryTests.Cmd(new { id, expectedVersion = 1 }));
+        Assert.True(retired.Status == HttpStatusCode.OK, retired.ToString() + " / " + stale);
+        Assert.DoesNotContain((await c.GetJson("api/document-drafts")).Json.EnumerateArray(), d => d.GetProperty("id").GetGuid() == id && !d.GetProperty("deleted").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Recycle_bin_keeps_restores_and_deletes_drafts()
+    {
+        var c = await fx.Server.SignInAsync();
+        var (kept, dropped) = (Guid.NewGuid(), Guid.NewGuid());
+        object Put(Guid id, string type) => ManagementTreasuryTests.Cmd(new { id, space = "ventes", type, label = "Brouillon " + type, tiers = "Client A", totalMinor = 12_500, lines = 1, data = new { lignes = new[] { new { code = "A1", qty = 2 } } } });
+        Assert.Equal(HttpStatusCode.OK, (await c.PostJson("api/corbeille", Put(kept, "devis"))).Status);
+        Assert.Equal(HttpStatusCode.OK, (await c.PostJson("api/corbeille", Put(dropped, "commande"))).Status);
+        Assert.Equal("INVALID_KIND", (await c.PostJson("api/corbeille", ManagementTreasuryTests.Cmd(new { id = Guid.NewGuid(), space = "ventes", type = "inconnu", totalMinor = 0, lines = 0, data = new { } }))).Code);
+        var items = (await c.GetJson("api/corbeille")).Json.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("id").GetGuid()).ToList();
+        Assert.Contains(kept, items);
+        var restored = await c.PostJson("api/corbeille/restaurer", ManagementTreasuryTests.Cmd(new { id = kept }));
+        Assert.True(restored.Status == HttpStatusCode.OK, restored.ToString());
+        Assert.Equal("A1", restored.Json.GetProperty("data").GetProperty("lignes")[0].GetProperty("code").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await c.PostJson("api/corbeille/supprimer", ManagementTreasuryTests.Cmd(new { id = dropped }))).Status);
+        items = (await c.GetJson("api/corbeille")).Json.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("id").GetGuid()).ToList();
+        Assert.DoesNotContain(kept, items);
+        Assert.DoesNotContain(dropped, items);
+    }
+}
+
+/// <summary>Job 25: the multi-company cabinet (activate, create, open, modify, dashboard, close, access).</summary>
+[Collection(ServerCollection.Name)]
+public sealed class ManagementCabinetTests(ServerFixture fx)
+{
+    [Fact]
+    public async Task Cabinet_creates_opens_and_archives_a_dossier()
+    {
+        await using var server = await fx.StartServerAsync();
+        var c = await server.SignInAsync();
+        var seller = await server.SignInAsync("vendeur");
+        Assert.Equal("False", (await c.GetJson("api/dossiers")).Str("enabled"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await seller.PostJson("api/dossiers/activer", new { nom = "Magasin" })).Status);
+        Assert.Equal("CABINET_OFF", (await c.PostJson("api/dossiers/ouvrir", new { numero = 1 })).Code);
+        var on = await c.PostJson("api/dossiers/activer", new { nom = "Cabinet Central", nif = "000016001234567", ville = "Alger" });
+        Assert.True(on.Status == HttpStatusCode.OK, on + "\n" + server.Output[^Math.Min(3000, server.Output.Length)..]);
+        // A second dossier: created in the background (a database of its own), then opened.
+        var created = await c.PostJson("api/dossiers/creer", new { nom = "Client Oran", ville = "Oran" });
+        Assert.True(created.Status == HttpStatusCode.OK, created.ToString());
+        var numero = int.Parse(created.Str("numero")!);
+        var until = DateTime.UtcNow.AddMinutes(4);
+        Reply progress;
+        do { await Task.Delay(500); progress = await c.GetJson("api/dossiers/creation"); }
+        while (progress.Str("enCours") == "True" && DateTime.UtcNow < until);
+        Assert.True(progress.Str("erreur") is null && progress.Str("enCours") == "False", progress + "\n" + server.Output[^Math.Min(3000, server.Output.Length)..]);
+        var opened = await c.PostJson("api/dossiers/ouvrir", new { numero });
+        Assert.True(opened.Status == HttpStatusCode.OK, opened.ToString());
+        // Data stays in its dossier: a customer made in the new one is not seen in dossier 1.
+        var customer = Guid.NewGuid();
+        Assert.Equal(HttpStatusCode.OK, (await c.PostJson("api/customers", ManagementTreasuryTests.Cmd(new { id = customer, code = "OR-1", name = "Client d’Oran" }))).Status);
+        Assert.Contains((await c.GetJson("api/customers")).Json.EnumerateArray(), x => x.GetProperty("id").GetGuid() == customer);
+        Assert.Equal(HttpStatusCode.OK, (await c.GetJson("api/dossiers/tableau")).Status);
+        Assert.Equal(HttpStatusCode.OK, (await c.PostJson("api/dossiers/fermer", null)).Status);
+        Assert.DoesNotContain((await c.GetJson("api/customers")).Json.EnumerateArray(), x => x.GetProperty("id").GetGuid() == customer);
+        // Renamed then archived: an archived dossier does not open.
+        Assert.Equal(HttpStatusCode.OK, (await c.PostJson($"api/dossiers/{numero}/modifier", new { nom = "Client Oran SARL" })).Status);
+        Assert.Equal(HttpStatusCode.OK, (await c.PostJson($"api/dossiers/{numero}/modifier", new { archive = true })).Status);
+        var list = await c.GetJson("api/dossiers");
+        var mine = list.Json.GetProperty("dossiers").EnumerateArray().Single(d => d.GetProperty("numero").GetInt32() == numero);
+        Assert.Equal(("Client Oran SARL", true), (mine.GetProperty("nom").GetString(), mine.GetProperty("archive").GetBoolean()));
+        Assert.Equal("DOSSIER_ARCHIVED", (await c.PostJson("api/dossiers/ouvrir", new { numero })).Code);
+    }
+}

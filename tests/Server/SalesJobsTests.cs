@@ -183,6 +183,31 @@ public sealed class SalesCatalogueTests(ServerFixture fx)
         var label = sup.GetProperty("labels").EnumerateArray().Single(l => l.GetProperty("productId").GetGuid() == id);
         Assert.Equal((150_000, 160_000, 2), (label.SalesLong("oldMinor"), label.SalesLong("newMinor"), label.GetProperty("copies").GetInt32()));
         Assert.Equal(160_000, sup.GetProperty("products").EnumerateArray().Single(x => x.GetProperty("id").GetGuid() == id).SalesLong("priceMinor"));
+
+        // Photo, through the product sheet: only a small JPEG is taken, then served back as is.
+        var jpeg = Convert.FromHexString("FFD8FFC0000B080001000101011100FFDA0008010100003F0000FFD9");
+        var current = (await m.GetJson($"api/product/{id}")).Json;
+        object Sheet(byte[] photo) => SalesSteps.Cmd(new
+        {
+            sheet = new
+            {
+                id, expectedVersion = current.GetProperty("version").GetInt32(), reference = current.GetProperty("reference").GetString(), name = "Marteau 500g",
+                priceMinor = 160_000, costMinor = 90_000, taxBps = 1900, identifiers = new[] { new { kind = "barcode", value = barcode } },
+                classification = new { family = "Outillage" }, tariffs = Array.Empty<object>(), photo = new { base64 = Convert.ToBase64String(photo) },
+            },
+            info = new { }, infoVersion = 0,
+        });
+        Assert.Equal("INVALID_PRODUCT_PHOTO", (await m.PostJson("api/save-catalogue-gros", Sheet([1, 2, 3]))).Code);
+        SalesSteps.Ok(await m.PostJson("api/save-catalogue-gros", Sheet(jpeg)));
+        Assert.Equal(jpeg, await seller.GetByteArrayAsync($"api/product-photo/{id}"));
+
+        // Archiving (api/archive-product): refused while stock remains; a service is archived, once.
+        var version = (await m.GetJson($"api/product/{id}")).Json.GetProperty("version").GetInt32();
+        Assert.Equal("PRODUCT_IN_USE", (await m.PostJson("api/archive-product", SalesSteps.Cmd(new { id, expectedVersion = version, archived = true }))).Code);
+        var service = await SalesSteps.ProductAsync(m, "Pose", 20_000, stockMilli: 0);
+        SalesSteps.Ok(await m.PostJson("api/archive-product", SalesSteps.Cmd(new { id = service, expectedVersion = 1, archived = true })));
+        Assert.Equal("True", (await m.GetJson($"api/product/{service}")).Str("archived"));
+        Assert.Equal("VERSION_CONFLICT", (await m.PostJson("api/archive-product", SalesSteps.Cmd(new { id = service, expectedVersion = 1, archived = false }))).Code);
     }
 }
 
@@ -217,6 +242,7 @@ public sealed class SalesTillTests(ServerFixture fx)
         SalesSteps.Ok(ret);
         Assert.Equal("DUPLICATE_POS_RETURN", (await seller.PostJson("api/receive-pos-return", Return(1_000))).Code);
         Assert.Equal(8_000, await SalesSteps.StockAsync(m, p));
+        Assert.Equal("RET-1", (await seller.GetJson($"api/pos-returns/{saleId}")).Json.EnumerateArray().Single().GetProperty("reference").GetString());
         // Its reversal needs the receivables right: refused to the seller, done by the manager, stock goes out again.
         object Reverse() => SalesSteps.Cmd(new { saleId, returnId = ret.Json.GetProperty("id").GetGuid(), reason = "Erreur de saisie" });
         Assert.Equal("FORBIDDEN", (await seller.PostJson("api/reverse-pos-return", Reverse())).Code);
@@ -307,6 +333,10 @@ public sealed class SalesReceivablesTests(ServerFixture fx)
         var statement = (await m.GetJson($"api/customers/{customer}/statement")).Json;
         Assert.Equal(sale, statement.GetProperty("invoices")[0].GetProperty("sale").GetProperty("id").GetGuid());
         Assert.Equal("INVALID_REQUEST", (await m.GetJson($"api/customers/{customer}/statement?x=")).Code);
+        // Archiving (api/archive-customer): refused while the customer owes; a customer without debt is archived.
+        Assert.Equal("PARTNER_IN_USE", (await m.PostJson("api/archive-customer", SalesSteps.Cmd(new { id = customer, expectedVersion = 1, archived = true }))).Code);
+        var quiet = await SalesSteps.CustomerAsync(m, "Client sans dette");
+        Assert.Equal("True", (await m.PostJson("api/archive-customer", SalesSteps.Cmd(new { id = quiet, expectedVersion = 0, archived = true }))).Str("archived"));
     }
 
     [Fact]

@@ -287,6 +287,7 @@ public sealed class CabinetRegistry(DossierHub hub)
     /// <summary>Affecte les dossiers d'un compte non chef (null = tous).</summary>
     public async Task SetAccessAsync(Guid userId, IReadOnlyCollection<int>? numeros, string compte, CancellationToken ct)
     {
+        if (!Enabled) return; // mode Lab : pas de registre, chacun voit tout
         await using var c = new NpgsqlConnection(RegistryConnection);
         await c.OpenAsync(ct);
         await using var tx = await c.BeginTransactionAsync(ct);
@@ -315,6 +316,7 @@ public sealed class CabinetRegistry(DossierHub hub)
     {
         // le dossier n° 1 ne s'archive pas
         if (archive == true && numero == 1) throw new RuleException("DOSSIER_MAIN", "Le dossier n° 1 (celui du cabinet) ne s’archive pas. / الملف رقم 1 (ملف المكتب) لا يؤرشف.", 409);
+        if (!Enabled) throw Unknown(); // mode Lab : aucun dossier au registre
         await using var c = new NpgsqlConnection(RegistryConnection);
         await c.OpenAsync(ct);
         // A null nom keeps the old name. For nif and ville, a null argument means "unchanged",

@@ -35,7 +35,7 @@ internal static class ScanRelayEndpoints
         // Phone (owner) side — long-polled so the phone learns its waiting
         // scanner channels.
         api.MapGet("/scan-relay/listen", async (
-            HttpContext c, string id, string label, long? after, string? kind,
+            HttpContext c, string? id, string? label, long? after, string? kind,
             CancellationToken ct) =>
             Results.Ok(new
             {
