@@ -158,4 +158,155 @@ public sealed partial class Commerce {
             return (result, result.OrderDocumentId);
         }, ct);
     }
+
+    /// <summary>
+    /// Cancels the active receipt of a clothing order. It issues the received pieces back out of
+    /// their warehouse, marks the receipt cancelled, returns the order to "envoye", and adds the
+    /// cancellation to the receipt ledger. All of this runs in one unit of work.
+    /// </summary>
+    internal Task<HabillementReceiptCancellationResult> CancelHabillementReceiptInternallyAsync(
+        Scope scope, Guid commandId, CancelHabillementReceipt request, CancellationToken ct = default)
+    {
+        HaReceiptRight(scope);
+        return ExecuteAsync(scope, Permission.TradeMutation, commandId, "ha.stock.receipt-cancelled.internal", request, async tx =>
+        {
+            using var context = TdBegin(scope, false);
+            HaReceiptRequire(request is not null && request.OrderDocumentId != Guid.Empty &&
+                             request.ReceiptStockDocumentId != Guid.Empty && request.ExpectedOrderVersion > 0 &&
+                             request.ExpectedLedgerVersion > 0,
+                "Rechargez le bon et sa réception avant annulation.",
+                "أعد تحميل الوصل واستلامه قبل الإلغاء.", "HA_RECEIPT_INVALID", 422);
+            var reason = AnnulationAchatsRules.Reason(request!.Reason);
+            await RequireTradeDocsAsync(tx, ct);
+            // The order lock is taken before the ledger is read, so the version checks below
+            // cannot race with another receipt or cancellation.
+            await TdLocksAsync(tx, "ha.orders", ct);
+            var ledger = await HaReceiptLedgerReadAsync(tx, request.OrderDocumentId, ct);
+            HaReceiptTraceCheck(ledger.Document is not null && ledger.Cycles.Count > 0);
+            HaReceiptRequire(ledger.Document.Version == request.ExpectedLedgerVersion,
+                "L'historique a changé. Rechargez la réception.", "تغير السجل. أعد تحميل الاستلام.", "VERSION_CONFLICT", 409);
+            // Only the most recent cycle can be cancelled. An earlier receipt, or one that is
+            // already cancelled, is reported as closed.
+            var cycle = ledger.Cycles[^1];
+            var receipt = cycle.Receipt;
+            HaReceiptRequire(cycle.Cancellation is null && receipt.StockDocumentId == request.ReceiptStockDocumentId,
+                "Cette réception n'est plus la réception active du bon.",
+                "لم يعد هذا الاستلام هو الاستلام النشط للوصل.", "HA_RECEIPT_CLOSED", 409);
+            var order = await DocAsync<TdItem>(tx, "ha.orders", request.OrderDocumentId, true, ct)
+                        ?? throw HaReceiptError(
+                            "HA_RECEIPT_CLOSED", "Le bon de réception n'existe plus.", "وصل الاستلام لم يعد موجودا.", 409);
+            HaReceiptRequire(order.Version == request.ExpectedOrderVersion,
+                "Le bon a changé. Rechargez-le.", "تغير الوصل. أعد تحميله.", "VERSION_CONFLICT", 409);
+            // The current order version may be higher than the one recorded at receipt, but its
+            // status must still be "recu".
+            HaReceiptRequire(order.Version >= receipt.OrderVersion && HaS(order.Data, "status") == "recu",
+                "Le bon n'est plus dans l'état de cette réception.",
+                "الطلبية لم تعد في حالة هذا الاستلام.", "HA_RECEIPT_CLOSED", 409);
+            var recorded = HaS(order.Data, "rec");
+            var day = CashDayRules.Day(receipt.At).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            HaReceiptTraceCheck(recorded == day &&
+                                (receipt.ReceivedOrderSha256 is null ||
+                                 receipt.ReceivedOrderSha256 == HaReceiptOrderHash(order.Data)));
+            // A lock specific to this stock document is taken before re-reading it, so that two
+            // cancellations of the same receipt are serialized.
+            await tx.LockAsync($"stock-cancel:{receipt.StockDocumentId}", ct);
+            var original = await Pcu(tx).StockDocumentAsync(receipt.StockDocumentId, true, ct);
+            HaReceiptTraceCheck(original is not null && original.Cancel is null && original.ReversalOf is null &&
+                                original.Kind == "Receipt");
+            await tx.LockAsync("stock-settings", ct);
+            await tx.LockAsync("warehouses", ct);
+            HaReceiptRequire(await tx.WarehousesReadyAsync(ct),
+                "La gestion des dépôts n'est pas disponible.", "إدارة المستودعات غير متاحة.", "HA_RECEIPT_INCOMPATIBLE", 409);
+            if (receipt.WarehouseId != Guid.Empty)
+            {
+                var original_warehouse = await tx.WarehouseAsync(receipt.WarehouseId, ct);
+                HaReceiptRequire(original_warehouse is not null && original_warehouse.Active,
+                    "Le dépôt d'origine est absent ou archivé.", "المستودع الأصلي مفقود أو مؤرشف.", "HA_RECEIPT_INCOMPATIBLE", 409);
+            }
+            var lines = new List<StockDocumentLine>();
+            var secondaryAfter = new Dictionary<Guid, long>();
+            var lots = await tx.LotsReadyAsync(ct);
+            foreach (var received in original.Lines.OrderBy(x => x.ProductId))
+            {
+                var product = await tx.ProductAsync(received.ProductId, true, ct);
+                HaReceiptRequire(product is not null && !product.Archived && product.TrackStock &&
+                                 product.Unit == "pièce",
+                    "Un article reçu est absent, archivé ou incompatible.",
+                    "إحدى المواد المستلمة مفقودة أو مؤرشفة أو غير متوافقة.", "HA_RECEIPT_INCOMPATIBLE", 409);
+                // Lot-tracked products are refused whenever lots are enabled, because this path
+                // has no per-lot reversal.
+                if (lots && await tx.LotTrackedAsync(received.ProductId, ct))
+                    throw HaReceiptError("LOT_REQUIRED",
+                        "Cette réception nécessite une annulation par lots, non prise en charge par ce moteur préparatoire.",
+                        "يتطلب هذا الاستلام إلغاء حسب الحصص، وهو غير مدعوم في هذا المحرك التحضيري.", 409);
+                var balance = await tx.StockBalanceAsync(received.ProductId, ct);
+                var secondary = await tx.SecondaryWarehouseQuantityAsync(received.ProductId, ct);
+                var received_here = receipt.WarehouseId == Guid.Empty
+                    ? balance.QuantityMilli - secondary
+                    : await tx.WarehouseQuantityAsync(receipt.WarehouseId, received.ProductId, ct);
+                HaReceiptRequire(coy(balance.QuantityMilli) &&
+                                 coy(secondary) &&
+                                 coy(received_here) &&
+                                 secondary <= balance.QuantityMilli &&
+                                 received_here <= balance.QuantityMilli &&
+                                 (receipt.WarehouseId == Guid.Empty || received_here <= secondary) &&
+                                 balance.Revision is >= 0 and < 9_000_000_000_000_000,
+                                 "Les soldes contrôlés contiennent une fraction ou une valeur incompatible.",
+                                 "الأرصدة المراقبة تحتوي على جزء أو قيمة غير متوافقة.", "HA_RECEIPT_INCOMPATIBLE", 409);
+                // Cancellation is refused when any received pieces have already left the original
+                // warehouse. This keeps the issue from taking stock out of another warehouse.
+                HaReceiptRequire(received_here >= received.DeltaMilli,
+                    "Les pièces reçues ne sont plus toutes disponibles dans le dépôt d'origine.",
+                    "القطع المستلمة لم تعد متاحة كلها في المستودع الأصلي.",
+                    "HA_RECEIPT_CONSUMED", 409);
+                // The new balance is the current balance minus the received delta, not the stored
+                // AfterMilli. Movements made after the receipt therefore remain.
+                lines.Add(StockRules.Line(product, balance, checked(balance.QuantityMilli - received.DeltaMilli)));
+                if (receipt.WarehouseId != Guid.Empty)
+                    secondaryAfter.Add(received.ProductId, checked(received_here - received.DeltaMilli));
+            }
+            var at = cok.GetUtcNow();
+            var cancellation = new DocCancel(at, scope.UserId, null, reason, commandId, null);
+            var reversal = new StockDocument(commandId, "Issue", at, scope.UserId, scope.DeviceId,
+                "Annulation réception prêt-à-porter / إلغاء استلام الملابس · " + receipt.OrderKey,
+                lines, null, original.Id, null);
+            // Warehouse quantities are written in ProductId order, matching the loop above, so
+            // writes happen in a fixed order.
+            foreach (var (productId, quantity) in secondaryAfter.OrderBy(x => x.Key))
+                await tx.SetWarehouseQuantityAsync(receipt.WarehouseId, productId, quantity, ct);
+            _faults.Hit("after-ha-receipt-cancel-secondary");
+            await WriteStockDocumentAsync(tx, reversal, ct);
+            _faults.Hit("after-ha-receipt-cancel-stock");
+            // The original receipt is marked cancelled only after the reversal issue is written.
+            // The validator expects both to exist together.
+            await Pcu(tx).MarkCancelledAsync("stock_documents", original.Id, cancellation, ct);
+            var object_data = JsonNode.Parse(order.Data.GetRawText())!.AsObject();
+            // The order goes back to "envoye", and "rec" is removed, because the validator expects
+            // "rec" to equal the receipt day while the status is "recu".
+            object_data["status"] = "envoye";
+            object_data.Remove("rec");
+            // The order version goes up by one. The save passes the old version, so a concurrent
+            // change makes it fail.
+            var next_order = new TdItem(order.Id, checked(order.Version + 1), JsonSerializer.SerializeToElement(object_data, Wire.Json));
+            await tx.SaveTradeDocAsync("ha.orders", next_order.Id, next_order.Version,
+                JsonSerializer.Serialize(next_order, Wire.Json), order.Version, ct);
+            var next_version = checked(ledger.Document.Version + 1);
+            // The hash is taken over the new order data, after the status change. The validator
+            // checks it as SentOrderSha256.
+            var hash = HaReceiptOrderHash(next_order.Data);
+            var additional = new HaReceiptCancellationEvent(commandId, next_order.Version, next_version, cancellation, hash);
+            // Only the last cycle gets the cancellation. Earlier cycles are copied unchanged.
+            var cycles = ledger.Cycles.Take(ledger.Cycles.Count - 1).Append(cycle with { Cancellation = additional }).ToArray();
+            // Writing the ledger always moves it to format version 2, even if it was read in an
+            // older format.
+            var next_trace = ledger.Root with { LedgerFormatVersion = 2, Cycles = cycles };
+            await tx.SaveTradeDocAsync(HaReceiptTraceKind, order.Id, next_version,
+                JsonSerializer.Serialize(new TdItem(order.Id, next_version, J(next_trace)), Wire.Json),
+                ledger.Document.Version, ct);
+            _faults.Hit("after-ha-receipt-cancel-documents");
+            return (new HabillementReceiptCancellationResult(order.Id, next_order.Version, next_version,
+                receipt.WarehouseId, original.Id, reversal, cancellation) { SentOrderSha256 = hash },
+                order.Id);
+        }, ct);
+    }
 }

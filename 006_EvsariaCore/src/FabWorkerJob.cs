@@ -58,7 +58,7 @@ using System.Text.Json.Serialization;
 /// </param>
 /// <param name="CancelReason">The reason given when cancelled, or nil.</param>
 /// <param name="CancelledByName">The user who cancelled it, kept on the job.</param>
-public sealed record FabWorkerJob(
+public sealed partial record FabWorkerJob(
     Guid Id,
     int Version,
     Guid WorkerId,

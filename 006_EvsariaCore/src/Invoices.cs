@@ -21,7 +21,7 @@ public sealed record SupplierInvoice(
     int Version,
     IReadOnlyList<SupplierInvoiceLine> Lines,
     long TotalMinor,         // lignes + timbre fiscal
-    long PaidMinor,
+    long PaidMinor = 0,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? FiscalRegime = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     IReadOnlyList<TaxRateTotal>? Deductible = null,

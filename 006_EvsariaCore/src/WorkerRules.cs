@@ -3,7 +3,7 @@ namespace Evsaria.Core;
 /// <summary>Ouvrières de l’atelier : paiement à la pièce et à la tâche (hors paie). Travaux comptés
 /// sur des tarifs, avances déduites au règlement suivant, règlements par période (PaidThrough) avec
 /// report des avances en trop (CarryMinor ≤ 0). Montants en unités mineures ; aucune E/S.</summary>
-public static class WorkerRules
+public static partial class WorkerRules
 {
     /// <summary>Rythmes de règlement d’une ouvrière.</summary>
     public static readonly string[] Rhythms = ["Daily", "Weekly", "Monthly", "Free"];

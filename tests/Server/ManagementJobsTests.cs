@@ -279,10 +279,10 @@ public sealed class ManagementCabinetTests(ServerFixture fx)
         // Data stays in its dossier: a customer made in the new one is not seen in dossier 1.
         var customer = Guid.NewGuid();
         Assert.Equal(HttpStatusCode.OK, (await c.PostJson("api/customers", ManagementTreasuryTests.Cmd(new { id = customer, code = "OR-1", name = "Client d’Oran" }))).Status);
-        Assert.Contains((await c.GetJson("api/customers")).Json.EnumerateArray(), x => x.GetProperty("id").GetGuid() == customer);
+        Assert.Contains(customer.ToString(), (await c.GetJson("api/customers")).Json.GetRawText());
         Assert.Equal(HttpStatusCode.OK, (await c.GetJson("api/dossiers/tableau")).Status);
         Assert.Equal(HttpStatusCode.OK, (await c.PostJson("api/dossiers/fermer", null)).Status);
-        Assert.DoesNotContain((await c.GetJson("api/customers")).Json.EnumerateArray(), x => x.GetProperty("id").GetGuid() == customer);
+        Assert.DoesNotContain(customer.ToString(), (await c.GetJson("api/customers")).Json.GetRawText());
         // Renamed then archived: an archived dossier does not open.
         Assert.Equal(HttpStatusCode.OK, (await c.PostJson($"api/dossiers/{numero}/modifier", new { nom = "Client Oran SARL" })).Status);
         Assert.Equal(HttpStatusCode.OK, (await c.PostJson($"api/dossiers/{numero}/modifier", new { archive = true })).Status);
@@ -290,5 +290,10 @@ public sealed class ManagementCabinetTests(ServerFixture fx)
         var mine = list.Json.GetProperty("dossiers").EnumerateArray().Single(d => d.GetProperty("numero").GetInt32() == numero);
         Assert.Equal(("Client Oran SARL", true), (mine.GetProperty("nom").GetString(), mine.GetProperty("archive").GetBoolean()));
         Assert.Equal("DOSSIER_ARCHIVED", (await c.PostJson("api/dossiers/ouvrir", new { numero })).Code);
+        // The dossier's own databases go with the test server.
+        await using var admin = new Npgsql.NpgsqlConnection(fx.AdminConnection);
+        await admin.OpenAsync();
+        foreach (var db in new[] { $"{server.Database}_d{numero:0000}", $"{server.Database}_d{numero:0000}_docs" })
+            await new Npgsql.NpgsqlCommand($"DROP DATABASE IF EXISTS \"{db}\" WITH (FORCE)", admin).ExecuteNonQueryAsync();
     }
 }

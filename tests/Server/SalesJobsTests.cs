@@ -75,9 +75,12 @@ public sealed class SalesCompanySettingsTests(ServerFixture fx)
         Assert.Equal("VERSION_CONFLICT", (await m.PostJson("api/company", SalesSteps.Profile(0))).Code);
         var png = Convert.FromHexString("89504E470D0A1A0A0000000D4948445200000001000000010806000000");
         SalesSteps.Ok(await m.PostJson("api/company/logo", SalesSteps.Cmd(new { expectedVersion = 1, contentType = "image/png", base64 = Convert.ToBase64String(png) })));
+        var jpeg = Convert.FromHexString("FFD8FFC0000B080001000101011100FFDA0008010100003F0000FFD9");
+        SalesSteps.Ok(await m.PostJson("api/company/stamp", SalesSteps.Cmd(new { expectedVersion = 2, contentType = "image/jpeg", base64 = Convert.ToBase64String(jpeg) })));
         var company = (await m.GetJson("api/company")).Json.GetProperty("company");
-        Assert.Equal(("Quincaillerie Atlas · SARL", 2), (company.GetProperty("legalName").GetString(), company.GetProperty("version").GetInt32()));
+        Assert.Equal(("Quincaillerie Atlas · SARL", 3), (company.GetProperty("legalName").GetString(), company.GetProperty("version").GetInt32()));
         Assert.Equal(png, await m.GetByteArrayAsync("api/company/logo"));
+        Assert.Equal(jpeg, await m.GetByteArrayAsync("api/company/stamp"));
         Assert.Equal("True", (await m.GetJson("api/mentions-check")).Str("ok"));
 
         // Document settings and numbering.
@@ -162,9 +165,11 @@ public sealed class SalesCatalogueTests(ServerFixture fx)
         Assert.Equal("VERSION_CONFLICT", (await m.PostJson("api/products/classification", SalesSteps.Cmd(new { id, expectedVersion = 1, classification = new { family = "Outillage" } }))).Code);
         SalesSteps.Ok(await m.PostJson("api/products/classification", SalesSteps.Cmd(new { id, expectedVersion = 2, classification = new { family = "Outillage", spec1 = "500 g" } })));
         Assert.Contains((await m.GetJson("api/family-list")).Json.GetProperty("items").EnumerateArray(), f => f.GetProperty("label").GetString() == "Outillage");
+        Assert.Equal("INVALID_ACTION", (await m.PostJson("api/change-family", SalesSteps.Cmd(new { action = "Renommer", family = "Outillage", name = "Outils" }))).Code);
+        Assert.Equal(1, (await m.PostJson("api/change-family", SalesSteps.Cmd(new { action = "Rename", family = "Outillage", name = "Outils" }))).Json.SalesLong("moved"));
         var article = (await m.GetJson($"api/unified-article/{id}")).Json.GetProperty("products")[0];
         Assert.Equal(130_000, article.GetProperty("tariffs")[0].SalesLong("priceMinor"));
-        Assert.Equal("Outillage", article.GetProperty("classification").GetProperty("family").GetString());
+        Assert.Equal("Outils", article.GetProperty("classification").GetProperty("family").GetString());
         var till = (await seller.GetJson($"api/caisse-product/{id}")).Json;
         Assert.Contains(barcode, till.GetProperty("codes").EnumerateArray().Select(x => x.GetString()));
 
@@ -193,7 +198,7 @@ public sealed class SalesCatalogueTests(ServerFixture fx)
             {
                 id, expectedVersion = current.GetProperty("version").GetInt32(), reference = current.GetProperty("reference").GetString(), name = "Marteau 500g",
                 priceMinor = 160_000, costMinor = 90_000, taxBps = 1900, identifiers = new[] { new { kind = "barcode", value = barcode } },
-                classification = new { family = "Outillage" }, tariffs = Array.Empty<object>(), photo = new { base64 = Convert.ToBase64String(photo) },
+                classification = new { family = "Outils" }, tariffs = Array.Empty<object>(), photo = new { base64 = Convert.ToBase64String(photo) },
             },
             info = new { }, infoVersion = 0,
         });
@@ -227,7 +232,16 @@ public sealed class SalesTillTests(ServerFixture fx)
         Assert.Equal(10_000, (await seller.GetJson($"api/caisse-product/{p}")).Json.SalesLong("stockMilli"));
         var priced = await seller.PostJson("api/caisse-price", new { lines = new[] { new { productId = p, quantityMilli = 3_000, productVersion = 1 } } });
         Assert.Equal(178_500, priced.Json.GetProperty("totals").SalesLong("totalMinor"));
+        // A line discount is priced for anyone, but a seller's basket holding one needs the manager.
+        var discounted = new[] { new { productId = p, quantityMilli = 1_000, productVersion = 1, discountBps = 1000, discountReason = "Fidèle" } };
+        Assert.Equal(53_550, (await seller.PostJson("api/caisse-price", new { lines = discounted })).Json.GetProperty("totals").SalesLong("totalMinor"));
+        Assert.Equal("DISCOUNT_FORBIDDEN", (await seller.PostJson("api/save-draft", SalesSteps.Cmd(new { id = Guid.NewGuid(), expectedVersion = 0, customerName = "", lines = discounted }))).Code);
 
+        // Checkout refusals: a stale basket version, and an unpaid rest without a customer.
+        var unpaid = Guid.NewGuid();
+        SalesSteps.Ok(await seller.PostJson("api/save-draft", SalesSteps.Cmd(new { id = unpaid, expectedVersion = 0, customerName = "", lines = new[] { new { productId = p, quantityMilli = 1_000, productVersion = 1 } } })));
+        Assert.Equal("VERSION_CONFLICT", (await seller.PostJson("api/checkout", SalesSteps.Cmd(new { draftId = unpaid, expectedVersion = 2, receivedMinor = 59_500 }))).Code);
+        Assert.Equal("CUSTOMER_REQUIRED", (await seller.PostJson("api/checkout", SalesSteps.Cmd(new { draftId = unpaid, expectedVersion = 1, receivedMinor = 100 }))).Code);
         var sale = await SalesSteps.SellAsync(seller, p, 3_000, 200_000, method: "Cash");
         var totals = sale.Json.GetProperty("totals");
         Assert.Equal((178_500, 21_500, 0), (totals.SalesLong("totalMinor"), totals.SalesLong("changeMinor"), totals.SalesLong("dueMinor")));

@@ -527,6 +527,8 @@ internal sealed class PcChange
 
     private async Task<Summary> SummarizeAsync(string path, string lieu, CancellationToken ct)
     {
+        // Each listed file's id (its path) is what Restore accepts.
+        lock (found) found[path] = path;
         try
         {
             // Only the manifest is read. An unreadable file becomes a Summary with Erreur set, not
