@@ -28,6 +28,8 @@ public partial class Program
         api.MapGet("/fiscal/tva", (int year, HttpContext c, CancellationToken ct) => FiscalReports.TvaAsync(s.CurrentSource(), year, ApiScope(c), ct));
         api.MapGet("/fiscal/sales-journal", (DateOnly from, DateOnly to, HttpContext c, CancellationToken ct) => FiscalReports.SalesJournalAsync(s.CurrentSource(), ApiScope(c), from, to, ct));
         api.MapGet("/fiscal/purchases-journal", (DateOnly from, DateOnly to, HttpContext c, CancellationToken ct) => FiscalReports.PurchasesJournalAsync(s.CurrentSource(), ApiScope(c), from, to, ct));
+        // Documents métier (restauration, pharmacie, SAV…) : lecture d'un lot de journaux.
+        api.MapGet("/trade-docs", (string kinds, HttpContext c, Commerce svc, CancellationToken ct) => svc.TradeDocsAsync(ApiScope(c), kinds, ct));
         // Jeu de démonstration : articles, clients, tarifs et ventes d'exemple.
         api.MapPost("/demo/charger", async (HttpContext c, Commerce svc) =>
         {
