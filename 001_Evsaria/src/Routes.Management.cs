@@ -30,6 +30,10 @@ public partial class Program
         api.MapGet("/fiscal/purchases-journal", (DateOnly from, DateOnly to, HttpContext c, CancellationToken ct) => FiscalReports.PurchasesJournalAsync(s.CurrentSource(), ApiScope(c), from, to, ct));
         // Documents métier (restauration, pharmacie, SAV…) : lecture d'un lot de journaux.
         api.MapGet("/trade-docs", (string kinds, HttpContext c, Commerce svc, CancellationToken ct) => svc.TradeDocsAsync(ApiScope(c), kinds, ct));
+        // Habillement : un modèle et ses variantes (taille, couleur…), puis sa grille ; le droit est celui de
+        // l'autre copie de la création (Unbuilt/Commerce.83.dup.cs, ManageCatalog).
+        api.MapPost("/create-product-model", async (Command<CreateProductModel> cmd, HttpContext c, Commerce svc, CancellationToken ct) => { var scope = ApiScope(c); scope.Demand(Permission.ManageCatalog); return (await svc.CreateModelAndVariantsAsync(scope, cmd.Request, ct)).Item1; });
+        api.MapGet("/product-model/{id:guid}", (Guid id, HttpContext c, Commerce svc, CancellationToken ct) => svc.ProductModelAsync(ApiScope(c), id, ct));
         // Jeu de démonstration : articles, clients, tarifs et ventes d'exemple.
         api.MapPost("/demo/charger", async (HttpContext c, Commerce svc) =>
         {

@@ -253,4 +253,14 @@ public sealed partial class Commerce
             .Take(25).Select(s => new BoTicketRef(s.Id, s.Number, s.Totals.TotalMinor, s.PostedAt, s.CustomerName)).ToArray();
         return new BoReturnsData(avoirs.OrderBy(a => a.At).ToArray(), sales30, tickets);
     }
+
+    public async Task<BoTicket> BoTicketAsync(Scope scope, string number, CancellationToken ct = default)
+    {
+        scope.Demand(Permission.AgendaRead); scope.Demand(Permission.CaisseRead);
+        var normalized = Rules.Normalize(Rules.Text(number, "Numéro de ticket", 80));
+        await using var tx = await coj.BeginReadAsync(scope, ct);
+        var sale = (await tx.PosSalesAsync(normalized, ct)).FirstOrDefault()
+            ?? throw new RuleException("TICKET_NOT_FOUND", "Ticket introuvable. / التذكرة غير موجودة.", 404);
+        return await BoTicketOfAsync(tx, sale, ct);
+    }
 }

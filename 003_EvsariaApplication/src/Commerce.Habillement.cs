@@ -21,7 +21,7 @@ public sealed partial class Commerce
 
     private sealed record HaLocalState(TdItem Document, HaLocalLedger Ledger);
 
-    private sealed class HaPosContext
+    private sealed partial class HaPosContext
     {
         public IUnitOfWork Transaction { get; }
         public Scope Scope { get; }

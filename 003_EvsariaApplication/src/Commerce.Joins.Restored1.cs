@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace Evsaria.Application;
 
 // Names that entries brought back from Unbuilt/ (README entries 1-26) use, joined to what the built code has.
@@ -10,4 +12,50 @@ public sealed partial class Commerce
     // .14 AbandonCommandAsync: the marker stored as a command's hash when its id is given up (never a 64-hex SHA-256,
     // so ExecuteAsync refuses the id as IDEMPOTENCY_CONFLICT and no result is replayed).
     private const string CommandAbandoned = "abandoned";
+    // .46 ImportPartnersAsync: a planned opening balance is written by .148's PostOpeningBalanceAsync.
+    private Task AddOpeningAsync(IUnitOfWork tx, bool customers, OpeningPlan op, CancellationToken ct) => PostOpeningBalanceAsync(tx, customers, op, ct);
+    // .32 CheckoutHabillementInternallyAsync: the POS context opened on a checkout (request) or on an existing ticket (its state).
+    private sealed partial class HaPosContext
+    {
+        public HaPosContext(IUnitOfWork transaction, Scope scope, Guid commandId, CheckoutHabillement? checkoutRequest, HaPosState? state = null)
+        {
+            Transaction = transaction; Scope = scope; CommandId = commandId; CheckoutRequest = checkoutRequest!; State = state!;
+        }
+    }
+    // .32: the POS ledger append is .169's HaPosCommitAsync (same arguments, the native result first).
+    private Task<HabillementPosResult<TNative>> HaPosAppendAsync<TNative>(IUnitOfWork tx, Scope scope, HaPosContext ha, string action, TNative native, Guid? source, string kind, CancellationToken ct) =>
+        HaPosCommitAsync(tx, scope, ha, action, source, kind, native, ct);
+    // .29 CheckoutHabillementV2InternallyAsync: the plain trade-document context (no context takes suppliers apart; only false is passed).
+    private IDisposable TdBegin(Scope scope, bool includeSuppliers, bool import = false) => TdBegin(scope, import);
+    // .29: a local-stock grant as HaLocalIssueGrantAsync saves it (TdItem under HaLocalGrantKind), with its version;
+    // Commerce.30 consumes it against that version.
+    private static async Task<(HaLocalGrant Grant, int Version)> HaLocalReadGrantAsync(IUnitOfWork tx, Guid id, bool locked, CancellationToken ct)
+    {
+        var row = await tx.TradeDocAsync(HaLocalGrantKind, id, locked, ct);
+        HaPosRequire(row.HasValue, "Accord local introuvable. Demandez un nouvel accord.", "الموافقة المحلية غير موجودة. اطلب موافقة جديدة.", "HA_LOCAL_STOCK_GRANT_INVALID", 409);
+        var item = JsonSerializer.Deserialize<TdItem>(row.Value.Json, Wire.Json);
+        HaPosCheck(item is not null && item.Id == id && item.Version == row.Value.Version && item.Version > 0);
+        var grant = JsonSerializer.Deserialize<HaLocalGrant>(item.Data, Wire.Json);
+        HaPosCheck(grant is not null && grant.Id == id && grant.Review is not null);
+        return (grant, item.Version);
+    }
+    // .4 BoTicketAsync: a ticket as the back office's return screen takes it: its pay code (VoucherRules.SalePay on what was
+    // paid, the largest payment's kind, as PgUnit's BoSalesAsync), what active credits and active returns already took per product,
+    // what was paid and the cash part a refund may still take (as TicketRefundBalanceAsync).
+    private static async Task<BoTicket> BoTicketOfAsync(IUnitOfWork tx, Sale sale, CancellationToken ct)
+    {
+        var payments = await tx.PaymentsAsync(sale.Id, ct);
+        var credits = await tx.ActiveCustomerCreditsAsync(sale.Id, ct);
+        var returns = PosReturnReversalRules.Active(sale, await tx.PosReturnsAsync(sale.Id, ct), await tx.PosReturnReversalsAsync(sale.Id, ct));
+        var paid = payments.Sum(p => p.AmountMinor);
+        // The pay code reads the payments taken at the till (up to a minute after posting), as BoSalesAsync does.
+        var atTill = payments.Where(p => p.AmountMinor > 0 && p.At <= sale.PostedAt.AddMinutes(1)).ToArray();
+        var main = atTill.Where(p => p.Kind is "Cash" or "Transfer" or "Cheque" or "CreditTransfer").OrderByDescending(p => p.AmountMinor).FirstOrDefault()?.Kind;
+        var pay = VoucherRules.SalePay(atTill.Where(p => p.Kind is "Cash" or "Transfer" or "Cheque" or "Voucher" or "Advance" or "CreditTransfer").Sum(p => p.AmountMinor),
+            sale.Totals.TotalMinor, main, sale.VoucherMinor);
+        return new BoTicket(sale, pay, credits.Sum(c => c.TotalMinor),
+            credits.SelectMany(c => c.Lines).GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.QuantityMilli)),
+            returns.SelectMany(r => r.Lines).GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.QuantityMilli)),
+            paid, VoucherRules.CashRefundable(payments, await tx.CustomerRefundsAsync(sale.Id, ct)));
+    }
 }

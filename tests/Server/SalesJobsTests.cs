@@ -206,6 +206,11 @@ public sealed class SalesCatalogueTests(ServerFixture fx)
         SalesSteps.Ok(await m.PostJson("api/save-catalogue-gros", Sheet(jpeg)));
         Assert.Equal(jpeg, await seller.GetByteArrayAsync($"api/product-photo/{id}"));
 
+        // Regulated price (supplier price screen): a ceiling under the sheet's price is refused; the till gets the ceiling.
+        Assert.Equal("REGULATED_PRICE", (await m.PostJson("api/save-sup-product-flag", SalesSteps.Cmd(new { productId = id, regulated = true, ceilingMinor = 180_000, reason = "Arrêté" }))).Code);
+        SalesSteps.Ok(await m.PostJson("api/save-sup-product-flag", SalesSteps.Cmd(new { productId = id, regulated = true, ceilingMinor = 200_000, reason = "Arrêté" })));
+        Assert.Equal(200_000, (await seller.GetJson($"api/caisse-product/{id}")).Json.SalesLong("ceilingMinor"));
+
         // Archiving (api/archive-product): refused while stock remains; a service is archived, once.
         var version = (await m.GetJson($"api/product/{id}")).Json.GetProperty("version").GetInt32();
         Assert.Equal("PRODUCT_IN_USE", (await m.PostJson("api/archive-product", SalesSteps.Cmd(new { id, expectedVersion = version, archived = true }))).Code);
@@ -270,7 +275,11 @@ public sealed class SalesTillTests(ServerFixture fx)
     {
         await using var server = await fx.StartServerAsync();
         var m = await server.SignInAsync();
-        var seller = await server.SignInAsync("vendeur");
+        // The seller's till is the poste "CAISSE1" (its cookie, as the till page keeps it).
+        var jar = new CookieContainer();
+        jar.Add(server.BaseAddress, new Cookie("mcpreview_poste", "CAISSE1"));
+        var seller = new HttpClient(new HttpClientHandler { CookieContainer = jar }) { BaseAddress = server.BaseAddress };
+        SalesSteps.Ok(await LabServer.LoginAsync(seller, "vendeur", "0000"));
         // The seller opens his till with a float, then takes cash out: never more than the drawer holds.
         var session = await seller.PostJson("api/open-cash-session", SalesSteps.Cmd(new { id = Guid.NewGuid(), openingFloatMinor = 1_000_000 }));
         SalesSteps.Ok(session);
@@ -283,9 +292,12 @@ public sealed class SalesTillTests(ServerFixture fx)
         var summary = (await seller.GetJson("api/caisse-init")).Json.GetProperty("session").GetProperty("summary");
         Assert.Equal((300_000, 700_000), (summary.SalesLong("withdrawalsMinor"), summary.SalesLong("expectedCashMinor")));
 
-        // Poste code: set by the manager only.
-        Assert.Equal("FORBIDDEN", (await seller.PostJson("api/poste-code", new { poste = "Caisse 1", code = "C1" })).Code);
-        Assert.Equal("C1", (await m.PostJson("api/poste-code", new { poste = "Caisse 1", code = "C1" })).Str("poste"));
+        // Poste code: set by the manager only; the tickets of that poste's open till then carry it.
+        Assert.Equal("FORBIDDEN", (await seller.PostJson("api/poste-code", new { poste = "CAISSE1", code = "K7" })).Code);
+        Assert.Equal("POSTE_CODE", (await m.PostJson("api/poste-code", new { poste = "CAISSE1", code = "K-7" })).Code);
+        Assert.Equal("K7", (await m.PostJson("api/poste-code", new { poste = "CAISSE1", code = "k7" })).Str("poste"));
+        var p = await SalesSteps.ProductAsync(m, "Pile", 10_000);
+        Assert.Equal("T-K7-000001", (await SalesSteps.SellAsync(seller, p, 1_000, 20_000)).Str("number"));
         // Ticket stamp (once the company is set up): the till is told to print the stamp duty on tickets.
         SalesSteps.Ok(await m.PostJson("api/company", SalesSteps.Profile(0)));
         Assert.Equal("False", (await seller.GetJson("api/caisse-init")).Str("stampOnTickets"));

@@ -5,66 +5,6 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
 
-    // from dead code: nothing calls it; needs names that exist nowhere (see 003-left-out.md):205
-    internal async Task<HabillementPosResult<Sale>> CheckoutHabillementInternallyAsync(
-        Scope scope,
-        Guid commandId,
-        CheckoutHabillement request,
-        CancellationToken ct = default)
-    {
-        HaPosRight(scope, Permission.SaleCreate);
-        // Copy Models and Lines into fresh arrays so that validation and the later checkout read
-        // the same snapshot, even if the caller changes its lists during the await.
-        var stable = request is null ? null : request with
-        {
-            Models = request.Models?.ToArray(),
-            Lines = request.Lines?.ToArray()
-        };
-        // Les deux preuves HA collectées sappliquent à l'unité native gouvernée
-        // par commandId. Elles ne sont jamais sérialisées pour un nouvel essai.
-        var nativeRequest = stable is not null && stable.Checkout is not null
-            ? stable with { Checkout = stable.Checkout with { StockPin = null, StockConfirm = false,
-                StockApproval = null, ApprovalPin = null } }
-            : stable;
-        return await ExecuteAsync(
-            scope,
-            Permission.SaleCreate,
-            commandId,
-            "sale.posted",
-            nativeRequest,
-            async tx =>
-            {
-                using var _ = TdBegin(scope);
-                // Models must hold between 1 and HaLinksMax entries with distinct DocumentIds, and
-                // Lines between 1 and 100 with distinct LineIds. Each line quantity must be in
-                // 1..1,000,000. Any breach is rejected with 422 before any lock is taken.
-                HaPosRequire(stable is { Checkout.DraftId: not Guid.Empty, Checkout.ExpectedVersion: > 0,
-                    ShopDocumentId: not Guid.Empty, ExpectedConfigurationVersion: > 0, Models.Count: > 0 and <= HaLinksMax } &&
-                    stable.Models!.All(x => x is not null && x.DocumentId != Guid.Empty && x.Version > 0) &&
-                    stable.Models!.Select(x => x.DocumentId).Distinct().Count() == stable.Models!.Count &&
-                    stable.Lines is { Count: > 0 and <= 100 } &&
-                    stable.Lines!.All(x => x is not null && x.LineId != Guid.Empty && x.ModelDocumentId != Guid.Empty &&
-                        x.ColorIndex >= 0 && !string.IsNullOrWhiteSpace(x.Size) && x.Quantity is > 0 and <= 1_000_000) &&
-                    stable.Lines!.Select(x => x.LineId).Distinct().Count() == stable.Lines!.Count,
-                    "Rechargez le panier, ses variantes et la boutique avant encaissement.", "أعد تحميل السلة ومتغيراتها والمحل قبل التحصيل.");
-                await RequireTradeDocsAsync(tx, ct);
-                // Take the grid, model and shop locks together, before reading, so that the
-                // configuration and model versions checked during checkout cannot change
-                // underneath it.
-                await TdLocksAsync(tx, ["ha.grids", "ha.models", "ha.shops"], ct);
-                // A commandId that already maps to a sale, a POS trade doc or any movement is
-                // refused outright rather than adopted. A reused id can never attach this basket
-                // to an earlier ticket.
-                if ((await tx.SaleAsync(commandId, false, ct)) is not null ||
-                    (await tx.TradeDocAsync(HaPosKind, commandId, false, ct)).HasValue ||
-                    (await tx.MovementsAsync(commandId, ct)).Count != 0)
-                    throw HaPosError("HA_POS_STALE", "Ce numéro de demande désigne déjà une vente. Aucun ancien ticket ne peut être adopté.", "يشير رقم الطلب هذا إلى بيع موجود. لا تعتمد تذكرة قديمة.", 409);
-                var ha = new HaPosContext(tx, scope, commandId, stable);
-                var sale = await CheckoutInTxAsync(tx, scope, stable!.Checkout!, ct, ha);
-                return (await HaPosAppendAsync(tx, scope, ha, "checkout", sale, sale.Id, "Sale", ct), sale.Id);
-            }, ct);
-    }
-
     // from dead code: nothing calls it; needs names that exist nowhere (see 003-left-out.md):36
     /// <summary>
     /// Decides one open local regularisation of a ticket. KeepReception removes the entry because a

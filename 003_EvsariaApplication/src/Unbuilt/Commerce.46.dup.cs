@@ -21,35 +21,4 @@ public sealed partial class Commerce
             return (next, next.Id);
         }, ct);
 
-    // from dead code: nothing calls it (missing: AddOpeningAsync):224
-    public Task<ImportResult> ImportPartnersAsync(Scope scope, Guid commandId, ImportPartners request, CancellationToken ct = default)
-        => ExecuteAsync(scope, PartnerPermission(request), commandId, "partners.imported", request, async tx =>
-        {
-            PartnerImportRules.Check(request);
-            DemandOpening(scope, request);
-            // Real imports refuse dry runs, so a trial never leaves a stored command behind.
-            if (request.DryRun) throw new RuleException("INVALID_REQUEST", "Utilisez la vérification pour un essai. / استعمل التحقق للتجربة.", 422);
-            // One global lock serialises all partner imports, so two batches cannot both plan the
-            // same new partner.
-            await tx.LockAsync("partner-import", ct);
-            PartnerPlan plan = await PlanPartnersAsync(tx, request, PromotionRules.Today(cok.GetUtcNow()), ct);
-            // The import is all or nothing: a single bad row aborts the whole batch before
-            // anything is written.
-            if (plan.Result.Errors > 0)
-                throw new RuleException("IMPORT_INVALID", $"{plan.Result.Errors} ligne(s) en erreur : rien n’a été importé. Relancez « Vérifier » pour voir le détail. / {plan.Result.Errors} سطر فيه خطأ: لم يستورد أي شيء. أعد « تحقق » لرؤية التفاصيل.", 409);
-            // Partners are written before openings, because an opening refers to a partner that
-            // may have been created in this same batch.
-            foreach (Customer customer in plan.NewCustomers) await tx.AddCustomerAsync(customer, ct);
-            foreach ((Customer prev, Customer updated) in plan.CustomerUpdates)
-                await tx.UpdateCustomerDetailsAsync(updated, prev.Version, ct);
-            foreach (Supplier supplier in plan.NewSuppliers) await tx.AddSupplierAsync(supplier, ct);
-            foreach ((Supplier prev, Supplier updated) in plan.SupplierUpdates)
-                await tx.UpdateSupplierDetailsAsync(updated, prev.Version, ct);
-            foreach (OpeningPlan op in plan.Openings)
-                await AddOpeningAsync(tx, request.Kind == "Clients", op, ct);
-            _faults.Hit("after-partner-import");
-            // The stored result reports DryRun false even though the plan was built from the
-            // request as sent.
-            return (plan.Result with { DryRun = false }, commandId);
-        }, ct);
 }
