@@ -10,22 +10,10 @@ Usage: acces-distant.py --port N --registre FILE [--service-port 5171]"""
 import argparse, base64, json, os, re, secrets, socket, sys, threading, unicodedata, uuid
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from standin_http import read_body
 
 lock = threading.Lock()
 DOMAIN = "acces.evsaria.localhost"
-
-
-def read_body(h):
-    """The request body, whether sent with Content-Length or chunked (.NET's PostAsJsonAsync)."""
-    if "chunked" in (h.headers.get("Transfer-Encoding") or "").lower():
-        data = b""
-        while size := int(h.rfile.readline().split(b";")[0].strip() or b"0", 16):
-            data += h.rfile.read(size)
-            h.rfile.readline()
-        while h.rfile.readline() not in (b"\r\n", b"\n", b""):
-            pass
-        return data
-    return h.rfile.read(int(h.headers.get("Content-Length") or 0))
 
 
 def b64url(data):

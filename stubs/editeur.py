@@ -10,23 +10,11 @@ Usage: editeur.py --port N --journal FILE"""
 import argparse, json, os, sys, threading
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from standin_http import read_body
 
 REFUSAL = ("Ce service de licences de démonstration ne délivre aucune clé : activez par téléphone avec le code "
            "d’installation. / خدمة الرخص التجريبية هذه لا تمنح أي مفتاح: فعّل عبر الهاتف برمز التثبيت.")
 lock = threading.Lock()
-
-
-def read_body(h):
-    """The request body, whether sent with Content-Length or chunked (.NET's PostAsJsonAsync)."""
-    if "chunked" in (h.headers.get("Transfer-Encoding") or "").lower():
-        data = b""
-        while size := int(h.rfile.readline().split(b";")[0].strip() or b"0", 16):
-            data += h.rfile.read(size)
-            h.rfile.readline()
-        while h.rfile.readline() not in (b"\r\n", b"\n", b""):
-            pass
-        return data
-    return h.rfile.read(int(h.headers.get("Content-Length") or 0))
 
 
 def trial_path():
