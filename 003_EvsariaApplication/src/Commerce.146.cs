@@ -10,14 +10,14 @@ public sealed partial class Commerce
     /// be open at a time.
     /// </summary>
     private async Task<(RestaurantOrderView View, Guid PartId)> SplitRestaurantOrderInTxAsync(
-        IUnitOfWork tx, AccessScope scope, RestaurantSplitRequest request, CancellationToken ct)
+        IUnitOfWork tx, AccessScope scope, PrepareRestaurantPart request, CancellationToken ct)
     {
         await RequireTradeDocsAsync(tx, ct);
         // The global restaurant lock comes before the per-order draft lock. Callers that lock in
         // the same order cannot deadlock against this one.
         await tx.LockAsync("restaurant-orders", ct);
         await tx.LockAsync("draft:" + request.Id, ct);
-        var order = await DocAsync<RestaurantOrder>(tx, RestaurantOrderKind, request.Id, loadLines: false, ct);
+        var order = await DocAsync<RestaurantOrder>(tx, RestaurantOrderKind, request.Id, false, ct);
         if (order is null)
         {
             throw new RuleException("NOT_FOUND", "Commande introuvable. / الطلب غير موجود.", 404);
@@ -45,7 +45,7 @@ public sealed partial class Commerce
                 throw new RuleException("RESTAURANT_PART_QUANTITY", "Quantité ou ligne indisponible. / الكمية أو السطر غير متاح.", 409);
             }
         }
-        var source = await tx.DraftAsync(order.Id, lockRow: true, ct)
+        var source = await tx.DraftAsync(order.Id, locked: true, ct)
             ?? throw RestaurantPartLocked();
         if (source.Status != "Draft" || source.Version != order.DraftVersion)
         {
@@ -55,7 +55,7 @@ public sealed partial class Commerce
         // concurrent splits.
         foreach (var productId in order.Lines.Select(l => l.ProductId).Distinct().Order())
         {
-            var product = await tx.ProductAsync(productId, lockRow: true, ct)
+            var product = await tx.ProductAsync(productId, locked: true, ct)
                 ?? throw RestaurantPartLocked();
             if (order.Bill is not null)
             {
@@ -105,6 +105,7 @@ public sealed partial class Commerce
             foreach (var row in order.Lines)
             {
                 var full = priced.Lines.Single(l => l.ProductId == row.ProductId);
+                long ProRateDiscount(long value, long from, long quantity, long to) => PortionDelta(value, from, to, full.QuantityMilli);
                 var before = rowsOrdered.GetValueOrDefault(row.ProductId);
                 var after = before + row.QuantityMilli;
                 rowsOrdered[row.ProductId] = after;
@@ -145,12 +146,12 @@ public sealed partial class Commerce
             {
                 continue;
             }
-            var product = await tx.ProductAsync(line.ProductId, lockRow: false, ct)
+            var product = await tx.ProductAsync(line.ProductId, locked: false, ct)
                 ?? throw RestaurantPartLocked();
             basket.Add(new BasketLine(product.Id, selection.QuantityMilli, product.Version));
         }
         var pricedDraft = await SaveDraftInTxAsync(tx, scope, new SaveDraft(
-            newPartId, 0, null, basket, order.CustomerId, 0, 0, null, pricing.Version), ct, skipRestaurantLock: true);
+            newPartId, 0, null, basket, order.CustomerId, 0, 0, null, pricing.Version), ct, restaurant: true);
         var part = new RestaurantPart(
             newPartId, order.Id, 1, pricedDraft.Version, "Prepared",
             [.. order.Lines.Where(x => request.Lines.Any(q => q.LineId == x.Id)).Select(x => request.Lines.Single(q => q.LineId == x.Id))],
