@@ -24,7 +24,7 @@ internal sealed record HabillementLocalStockResolution(
     public string TransitionSha256 { get; init; } = "";
 }
 
-internal sealed record HaCheckoutExpectedModel(Guid DocumentId, int Version);
+internal sealed partial record HaCheckoutExpectedModel(Guid DocumentId, int Version);
 /// <summary>
 /// ColorIndex and Size pick the variant within the model document.
 /// </summary>
