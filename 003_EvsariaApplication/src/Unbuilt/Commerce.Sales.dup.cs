@@ -313,7 +313,7 @@ public sealed partial class Commerce
         return output;
     }
 
-    // from Commerce.Sales.cs (no built copy: uncalled, see 003-left-out.md):97
+    // from Commerce.Sales.cs (uncalled; written on another draft model, see Unbuilt/README.md; the part release built is RestaurantCancelPartAsync in Commerce.147.cs):97
     /// <summary>
     /// Releases a part: the draft's document is replaced by the cancel request itself.
     /// </summary>
@@ -330,7 +330,7 @@ public sealed partial class Commerce
         return (order, order.Id);
     }, ct);
 
-    // from Commerce.Sales.cs (no built copy: uncalled, see 003-left-out.md):73
+    // from Commerce.Sales.cs (uncalled; written on another draft/view model, see Unbuilt/README.md; the part flow built is SplitRestaurantOrderInTxAsync (Commerce.146.cs) and PreviewRestaurantPartAsync (Commerce.Sales.cs)):73
     /// <summary>
     /// Validates a prepared part against the current order and returns the order view with the cash
     /// stamp preview.
