@@ -55,7 +55,11 @@ public sealed record EditProductModel(
     Guid Id, int ExpectedVersion, string Name,
     IReadOnlyList<string> AxisNames,
     IReadOnlyList<ValueChange> Renames,
-    IReadOnlyList<ValueChange> Removals);
+    IReadOnlyList<ValueChange> Removals)
+{
+    /// <summary>Retire the model's variants with the edit (Commerce.83): the unused ones are deleted, the others archived.</summary>
+    public bool? ArchiveVariants { get; init; }
+}
 
 /// <summary>
 /// Deleting a model (TDD §7.4.7): its variants go with it. Deleting the last model of a product leaves the product

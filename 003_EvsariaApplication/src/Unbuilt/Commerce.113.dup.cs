@@ -24,26 +24,4 @@ public sealed partial class Commerce
             return (user, user.Id);
         }, ct);
     }
-
-    // from Commerce.113 ExtendModelAsync (uncalled):38
-    public async System.Threading.Tasks.Task<System.ValueTuple<Evsaria.Core.ProductModelView, System.Guid>> ExtendModelAsync(Evsaria.Core.Scope scope, Evsaria.Core.ExtendProductModel request, CancellationToken ct)
-    {
-        return await InTransactionAsync(scope, async tx =>
-        {
-            RequireVariants(await tx.VariantsReadyAsync(ct));
-            var model = await tx.LoadProductModelAsync(scope, request.Id, ct);
-            if (model is null) throw new Evsaria.Core.RuleException("NOT_FOUND", "Modèle introuvable. / الموديل غير موجود.", 404);
-            var axes = Evsaria.Core.VariantRules.Extend(model.Axes, request.Axes);
-            var combos = Evsaria.Core.VariantRules.Combinations(axes);
-            var seeds = Evsaria.Core.VariantRules.Seeds(request.Seeds, combos, allowIndependentNewAxes: true);
-            // Price, cost and tax are passed as given; new variants
-            // are tagged with the current revision.
-            var created = await CreateVariantsAsync(tx, scope, model.Prefix, model.Name, model.Unit, request.PriceMinor, request.CostMinor, request.TaxBps, combos, seeds, model.Revision, ct);
-            var extended = new Evsaria.Core.ProductModel(model.Id, model.Prefix, model.Name, model.Unit, model.Revision + 1, axes, created, cok.GetUtcNow());
-            // Saves against model.Revision as the expected revision and stores Revision + 1, so a
-            // model extended concurrently since it was loaded is not silently overwritten.
-            await tx.SaveProductModelAsync(extended, model.Revision, ct);
-            return (await ModelViewAsync(tx, extended, ct), extended.Id);
-        }, ct);
-    }
 }

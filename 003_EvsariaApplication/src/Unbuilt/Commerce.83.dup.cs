@@ -57,36 +57,6 @@ public sealed partial class Commerce
             },
             ct);
 
-    // from EditProductModelAsync: uncalled, left out (see 003-left-out.md):369
-    public Task<ModelChangeResult> EditProductModelAsync(Scope scope, Guid commandId, EditProductModel request, CancellationToken ct = default) =>
-        ExecuteAsync(scope, Permission.ManageCatalog, commandId, "variants.model.edited", request, async tx =>
-        {
-            RequireVariants(await tx.VariantsReadyAsync(ct));
-            var model = await tx.ProductModelAsync(request.Id, true, ct)
-                ?? throw new RuleException("MODEL_NOT_FOUND", "Modèle introuvable. / الموديل غير موجود.", 404);
-            if (model.Version != request.ExpectedVersion)
-            {
-                throw new RuleException("VERSION_CONFLICT", "Le modèle a changé entre-temps. Rechargez-le. / تغير الموديل في الأثناء. أعد تحميله.", 409);
-            }
-            var name = request.Name is null ? model.Name : Rules.Text(request.Name, "Nom du modèle");
-            // The version is bumped even when the name is unchanged, so every edit invalidates the
-            // caller's ExpectedVersion.
-            await tx.UpdateProductModelAsync(model with { Name = name, Version = model.Version + 1 }, request.ExpectedVersion, ct);
-            if (name != model.Name)
-            {
-                await tx.PropagateModelNameAsync(model.Id, name, ct); // renommage seul : prix intacts
-            }
-            (int deleted, int archived) = (0, 0);
-            if (request.ArchiveVariants == true)
-            {
-                (deleted, archived) = await RetireVariantsAsync(tx, model.Variants, ct);
-            }
-            var fresh = await tx.ProductModelAsync(model.Id, false, ct);
-            // The last count is the number of variants kept. It is 0 when retirement was
-            // requested, because any blocked stock throws instead of returning.
-            return (new ModelChangeResult((await ModelViewAsync(tx, fresh!, ct)), model.Variants.Count, deleted, archived, request.ArchiveVariants == true ? 0 : model.Variants.Count), model.Id);
-        }, ct);
-
     // from second copy of ExtendModelAsync (.113 built, Core ProductModel/ExtendProductModel):279
     public Task<ProductModelView> ExtendProductModelAsync(Scope scope, Guid commandId, ExtendProductModel request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.ManageCatalog, commandId, "variants.model.extended", request, async tx =>

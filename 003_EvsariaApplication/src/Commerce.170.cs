@@ -65,13 +65,13 @@ public sealed partial class Commerce
                     throw new RuleException("TRANSFER_CLOSED",
                         "Transfert reçu : seul le traitement de l’écart peut encore changer. / التحويل مستلم: لا يتغير إلا معالجة الفارق.", 409);
                 // In transit, a transfer may not be deleted or sent back to "envoye". Only the
-                // reception fields and status may change, and lines must keep the same Var, Qty, G
-                // and C in the same order; extra line fields are ignored.
+                // reception fields and status may change, and lines must keep the same model, quantity,
+                // colour and size in the same order; extra line fields are ignored.
                 if (ost == "transit" && (nst is null or "envoye" ||
                     HaStrip(c.Before!.Value, "id", "status", "lines", "recBy", "recNote", "rec", "by", "dep", "seal") !=
                     HaStrip(c.After!.Value, "id", "status", "lines", "recBy", "recNote", "rec", "by", "dep", "seal") ||
-                    JsonSerializer.Serialize(HaLines(c.Before, true).Select(l => new { l.Var, l.Qty, l.G, l.C })) !=
-                        JsonSerializer.Serialize(HaLines(c.After, true).Select(l => new { l.Var, l.Qty, l.G, l.C }))))
+                    JsonSerializer.Serialize(HaLines(c.Before, true).Select(l => new { l.Model, l.Q, l.Ci, l.Size })) !=
+                        JsonSerializer.Serialize(HaLines(c.After, true).Select(l => new { l.Model, l.Q, l.Ci, l.Size }))))
                     throw new RuleException("TRANSFER_LOCKED",
                         "Transfert en route : seule la réception (ou l’annulation) est possible. / التحويل في الطريق: الممكن فقط هو الاستلام (أو الإلغاء).", 409);
                 HaExpectTransfer(c.Before, -1, grids, models, expected); HaExpectTransfer(c.After, 1, grids, models, expected);
@@ -104,9 +104,9 @@ public sealed partial class Commerce
             foreach (var k in b0.Keys.Union(a0.Keys))
             {
                 int d = a0.GetValueOrDefault(k) - b0.GetValueOrDefault(k);
-                if (d is not 0) deltas[(shop, k.Var, k.G, k.C)] = d;
+                if (d is not 0) deltas[(shop, k.color, k.row, k.col)] = d;
             }
-            int sa = HaSold(c.After.Value), sb = HaSold(c.Before.Value);
+            int sa = Sold(c.After.Value), sb = Sold(c.Before.Value);
             if (sa != sb) sold[shop] = sa - sb;
         }
 

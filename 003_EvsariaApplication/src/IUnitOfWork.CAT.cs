@@ -1,0 +1,10 @@
+using Evsaria.Core;
+
+namespace Evsaria.Application;
+
+// IUnitOfWork members the catalogue pieces brought back from Unbuilt call (helper catalogue); PgUnit.Gaps.CAT.cs implements them.
+public partial interface IUnitOfWork
+{
+    /// <summary>Renames every variant product of a model after the model's new name; prices and the rest stay (Commerce.83 EditProductModelAsync).</summary>
+    Task PropagateModelNameAsync(Guid modelId, string name, CancellationToken ct);
+}
