@@ -132,4 +132,49 @@ public sealed partial class Commerce
         return out2;
     }
 
+    public async Task<CatalogueListPage> CatalogueQueryAsync(Scope scope, CatalogueQuery query, CancellationToken ct)
+    {
+        scope.Demand(Permission.ManageCatalogue);
+        (IReadOnlyList<Product> Rows, long Total) page;
+        var items = new List<ProductView>();
+        long count;
+        await using (var tx = await _uow.BeginReadAsync(scope, ct))
+        {
+            page = await tx.CataloguePageAsync(query, ct);
+            PosPricing pricing = await EffectivePricingAsync(tx, ct);
+            foreach (Guid id in page.Rows.Select(r => r.Id))
+            {
+                Product? product = await tx.ProductAsync(id, false, ct);
+                if (product is null || product.Archived)
+                {
+                    continue;
+                }
+                Product? effective = pricing.Apply(product);
+                items.Add(new ProductView(
+                    product.Id,
+                    product.Reference,
+                    product.Name,
+                    product.Unit,
+                    product.TrackStock,
+                    product.PriceMinor,
+                    product.TaxBps,
+                    product.Version,
+                    product.Identifiers,
+                    0,
+                    CostMinor: product.CostMinor,
+                    Classification: product.Classification,
+                    Tariffs: product.Tariffs,
+                    PriceBreaks: product.PriceBreaks,
+                    Packagings: PackagingRules.ForView(product.Packagings, true))
+                {
+                    EffectivePriceMinor = effective?.PriceMinor,
+                    EffectiveTaxBps = effective?.TaxBps,
+                });
+            }
+        }
+        // Archived or missing products are skipped above, so a page can hold fewer items than the
+        // limit while the total still counts them.
+        return new CatalogueListPage(items, page.Total, query.Offset, query.Limit, []);
+    }
+
 }

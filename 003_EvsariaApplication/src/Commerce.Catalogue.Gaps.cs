@@ -24,4 +24,8 @@ public sealed partial class Commerce
         foreach (var ((model, shop, g, c), q) in byModel)
             expected[(shop, model, g, c)] = expected.GetValueOrDefault((shop, model, g, c)) + q;
     }
+
+    // Commerce.118: a corbeille row, the author's name filled from the users when the entry has none.
+    private static CorbeilleView BuildCorbeille(CorbeilleEntry e, DateTimeOffset now, Scope scope, IReadOnlyDictionary<Guid, string> users) =>
+        CorbeilleRules.View(e, now, scope.UserId) with { DeletedByName = e.DeletedByName ?? users.GetValueOrDefault(e.DeletedBy) };
 }

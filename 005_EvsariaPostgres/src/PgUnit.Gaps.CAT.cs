@@ -19,4 +19,11 @@ internal sealed partial class PgUnit
                 await UpdateProductAsync(product with { Name = renamed, Version = product.Version + 1 }, product.Version, ct);
         }
     }
+
+    public async Task EnsureCorbeilleMigratedAsync(Scope scope, DateTimeOffset now, CancellationToken ct)
+    {
+        // The corbeille lives in the trade documents; before their migration is applied there is nothing to list.
+        if (!await TradeDocsReadyAsync(ct))
+            throw new RuleException("CORBEILLE_NOT_INSTALLED", "Corbeille non installée : appliquez la mise à jour de la base. / سلة المحذوفات غير مثبتة: طبّق تحديث قاعدة البيانات.", 409);
+    }
 }

@@ -59,6 +59,14 @@ public sealed record ProductView(
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? TaxCode { get; init; } = TaxCode;
 
+    /// The price under the till's pricing mode (Commerce.156 CatalogueQueryAsync) — omitted when unset.
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public long? EffectivePriceMinor { get; init; }
+
+    /// The VAT rate under the till's pricing mode (Commerce.156 CatalogueQueryAsync) — omitted when unset.
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public int? EffectiveTaxBps { get; init; }
+
     /// The reversed-charge (autoliquidation) reference — omitted when unset.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? TaxRef { get; init; } = TaxRef;
