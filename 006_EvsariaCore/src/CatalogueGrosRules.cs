@@ -6,7 +6,7 @@ namespace Evsaria.Core;
 /// - la fiche gros : nom arabe, marque, frais d'approche, arrondi, tarif, fournisseur ;
 /// - la grille des coefficients par niveau de prix.
 /// </summary>
-public static class CatalogueGrosRules
+public static partial class CatalogueGrosRules
 {
     /// <summary>Préfixe interne.</summary>
     public const string InternalPrefix = "290";

@@ -107,7 +107,7 @@ public enum HaTransferGapDecision { EnAttente, Retour }
 
 public enum HaTransferGapReason { Disparu, Casse, Comptage, Preparation }
 
-public enum HaLocalStockDecision { KeepReception }
+public enum HaLocalStockDecision { KeepReception, Keep, Close }
 
 /// <summary>A checkout result that carries a platform-specific payload.</summary>
 public interface IHabillementPosNativeResult

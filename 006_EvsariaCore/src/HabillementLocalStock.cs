@@ -15,7 +15,9 @@ internal sealed record HaLocalStockLine(
     long HaveMilli,
     long NeedMilli,
     long MissingMilli,
-    bool Free);
+    bool Free,
+    Guid LineId = default,
+    bool ApprovalRequired = false);
 
 /// <summary>
 /// Review of one store's stock for an order; Sha256 is the fingerprint a later grant request must

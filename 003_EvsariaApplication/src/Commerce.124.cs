@@ -40,7 +40,7 @@ public sealed partial class Commerce
         {
             // This second unit of work is opened and disposed alongside tx; its lifetime ends when
             // RunAsync returns.
-            using var trUow = owner.TdBegin(scope, serializable: false);
+            using var trUow = owner.TdBegin(scope);
             // Every structural precondition is checked before any lock or lookup. Lines are capped
             // at 100, quantities are 1 to 1,000,000, and line and model ids must be unique, so a
             // duplicate line is rejected rather than merged.
