@@ -20,6 +20,9 @@ public sealed partial class Commerce
         public HaPosContext(IUnitOfWork transaction, Scope scope, Guid commandId, CheckoutHabillement? checkoutRequest, HaPosState? state = null)
         {
             Transaction = transaction; Scope = scope; CommandId = commandId; CheckoutRequest = checkoutRequest!; State = state!;
+            // An existing ticket's context starts from its ledger (Commerce.32 HaPosExistingAsync): its origin and, for a
+            // v2 sale, its local ledger, so later events keep the v2 proof and a cancellation can close the open entries.
+            if (state is not null) { Origin = state.Ledger.Origin; Local = state.Local is null ? null! : new HaLocalContext(null!, state.Local); }
         }
     }
     // .32: the POS ledger append is .169's HaPosCommitAsync (same arguments, the native result first).
