@@ -12,7 +12,7 @@ public sealed record HrOverview(
 /// Algérie : règles RH (matricules, identité, contrats, absences,
 /// congés annuels). Texte pur.
 /// </summary>
-public static class HrRules
+public static partial class HrRules
 {
     public static readonly string[] ContractKinds =
         ["CDI", "CDD", "Essai", "Stage", "Saisonnier"];

@@ -15,7 +15,10 @@ public sealed record EmploymentContract(
     long MonthlyBaseMinor,
     string Status,
     DateTimeOffset CreatedAt,
-    IReadOnlyList<HrEvent> History);
+    IReadOnlyList<HrEvent> History,
+    string? Number = null,
+    int? AnnualLeaveDays = null,
+    DateOnly? TerminatedDate = null);
 
 /// <summary>
 /// Changes a contract. <paramref name="Action"/> selects the change.
@@ -30,4 +33,7 @@ public sealed record ChangeContract(
     DateOnly? StartDate = null,
     DateOnly? EndDate = null,
     long? MonthlyBaseMinor = null,
-    string? Reason = null);
+    string? Reason = null,
+    string? ExpectedNumber = null,
+    int? AnnualLeaveDays = null,
+    DateOnly? TerminatedDate = null);
