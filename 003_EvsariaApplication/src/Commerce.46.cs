@@ -81,6 +81,20 @@ public sealed partial class Commerce
         // Only the first refusal message is returned; later refusals only raise the kept count.
         return new OpeningUndoResult(cancelled, kept, refused);
     }
+    public Task<CustomerOrder> EditCustomerOrderAsync(Scope scope, Guid commandId, EditCustomerOrder request, CancellationToken ct = default)
+        => ExecuteAsync(scope, Permission.CustomerOrdersWrite, commandId, "customer.order.edited", request, async tx =>
+        {
+            // Opening with the expected version stops the edit from overwriting changes made since
+            // the client loaded the order.
+            CustomerOrder order = await OpenOrderAsync(tx, request.Id, request.ExpectedVersion, ct);
+            (Customer customer, List<SaleLine> lines) = await BuildCustomerOrderLinesAsync(tx,
+                new NewCustomerOrder(order.Id, order.CustomerId, request.Lines, null), custom: false, ct);
+            // The version goes up by one and the update is conditioned on the old one, so two
+            // concurrent edits cannot both succeed. The totals follow the new lines.
+            CustomerOrder next = order with { Lines = lines, Totals = new QuoteTotals(lines.Sum(l => l.NetMinor), lines.Sum(l => l.TaxMinor), lines.Sum(l => l.TotalMinor), TaxSummary.Rates(lines)), Version = order.Version + 1 };
+            await tx.UpdateCustomerOrderAsync(next, order.Version, ct);
+            return (next, next.Id);
+        }, ct);
 
     public Task<PurchaseOrder> EditPurchaseOrderAsync(Scope scope, Guid commandId, EditPurchaseOrder request, CancellationToken ct = default)
         => ExecuteAsync(scope, Permission.PurchasesWrite, commandId, "purchase.edited", request, async tx =>
