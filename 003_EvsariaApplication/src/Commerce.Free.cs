@@ -4,6 +4,74 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
+    public async Task<Product> CreateFreeLineAsync(NewFreeLine request, Scope scope, CancellationToken ct = default)
+    {
+        scope.Demand(Permission.CreateProducts);
+        // The CreateProducts permission alone is not enough. The account must also be able to
+        // create or manage sales or purchases.
+        if (!scope.Can(Permission.CreateSales) && !scope.Can(Permission.ManageSales)
+            && !scope.Can(Permission.CreatePurchases) && !scope.Can(Permission.ManagePurchases))
+        {
+            throw new RuleException(
+                "FORBIDDEN",
+                "Les lignes libres sont réservées aux comptes qui font les devis, les factures ou les achats. / الأسطر الحرة مخصصة للحسابات التي تنجز عروض الأسعار أو الفواتير أو المشتريات.",
+                403
+            );
+        }
+        if (request is null)
+        {
+            throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 422);
+        }
+        var name = Rules.Text(request.Name, "Désignation", 160);
+        var unit = string.IsNullOrWhiteSpace(request.Unit) ? "forfait" : Rules.Text(request.Unit, "Unité", ArchivePageSize);
+        Rules.Money(request.PriceMinor);
+        // Rates are in basis points, so only 0 %, 9 % and 19 % are accepted.
+        if (request.TaxBps is not (0 or 900 or 1900))
+        {
+            throw new RuleException("INVALID_TAX", "Choisissez un taux de TVA de 0 %, 9 % ou 19 %. / اختر نسبة رسم على القيمة المضافة: 0 % أو 9 % أو 19 %.", 422);
+        }
+
+        await using var tx = await _store.BeginAsync(scope, ct);
+        // The lock serialises free-line creation, so two concurrent requests cannot both miss the
+        // lookup below and insert the same line twice.
+        await tx.LockAsync("free-lines", ct);
+        // L'idempotence passe par un nom canonique : recréer la même ligne libre pendant une
+        // saisie lente ne doit pas doubler le catalogue.
+        var existing = (await tx.ProductsAsync(Rules.Normalize(name), ct)).FirstOrDefault(item =>
+            !item.Archived
+            && Rules.Normalize(item.Name) == Rules.Normalize(name)
+            && item.Unit == unit
+            && item.PriceMinor == request.PriceMinor
+            && item.CostMinor == request.PriceMinor
+            && item.TaxBps == request.TaxBps
+            && item.Classification?.Family == FreeLineFamily);
+        if (existing is not null)
+        {
+            return existing;
+        }
+
+        // Cost equals price, matching the lookup above, so the next
+        // identical request reuses this line. The code is "LIB-" plus the first 8 hex digits of a
+        // new Guid in upper case, for example "LIB-3F2A9C1B".
+        var product = new Product(
+            Guid.NewGuid(),
+            "LIB-" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant(),
+            name,
+            unit,
+            false,
+            request.PriceMinor,
+            request.PriceMinor,
+            request.TaxBps,
+            Version: 1,
+            Identifiers: [],
+            Classification: new ProductClassification(FreeLineFamily)
+        );
+        await tx.AddProductAsync(product, ct);
+        await tx.AuditAsync("product.free-line", product.Id, ct);
+        await tx.CommitAsync(ct);
+        return product;
+    }
+
 
     /// <summary>Figée une seule fois à la validation, jamais lue avec la version courante du produit.</summary>
     private async Task<Sale> FreezeFiscalNaturesAsync(IUnitOfWork tx, Sale sale, CancellationToken ct)
