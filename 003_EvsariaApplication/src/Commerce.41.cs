@@ -239,7 +239,7 @@ public sealed partial class Commerce
             await tx.LockAsync(LedgerKeys.Contracts, ct);
             var prior = await tx.ContractAsync(request.Id, ct);
             if ((prior?.Version ?? 0) != request.ExpectedVersion) throw new RuleException("VERSION_CONFLICT", "Le contrat a changé. Rechargez-le. / تغير العقد. أعد تحميله.", 409);
-            var employee = await tx.EmployeeAsync(request.EmployeeId ?? Guid.Empty, ct) ?? throw new RuleException("NOT_FOUND", "Salarié introuvable. / الموظف غير موجود.", 404);
+            var employee = await tx.EmployeeAsync(request.EmployeeId ?? prior?.EmployeeId ?? Guid.Empty, ct) ?? throw new RuleException("NOT_FOUND", "Salarié introuvable. / الموظف غير موجود.", 404);
             var at = cok.GetUtcNow();
             var reason = HrRules.Optional(request.Reason, "Motif", 240);
             // Le numéro attendu ne doit pas déjà appartenir à un autre contrat.
@@ -285,7 +285,7 @@ public sealed partial class Commerce
                     if (prior is null) throw new RuleException("NOT_FOUND", "Contrat introuvable. / العقد غير موجود.", 404);
                     if (prior.Status != HrRules.StatusActive) throw new RuleException("ALREADY_TERMINATED", "Ce contrat est déjà clôturé. / هذا العقد مختوم مسبقا.");
                     reason = Rules.Text(request.Reason, "Motif de clôture", 240);
-                    next = prior with { Version = prior.Version + 1, Status = "Terminated", TerminatedDate = HrRules.Date(request.TerminatedDate, "Date de clôture") };
+                    next = prior with { Version = prior.Version + 1, Status = "Terminated", EndDate = HrRules.Date(request.EndDate, "Date de clôture") };
                     break;
                 default:
                     throw new RuleException("CONTRACT_TRANSITION", "Action inconnue. / إجراء غير معروف.");

@@ -17,8 +17,7 @@ public sealed record EmploymentContract(
     DateTimeOffset CreatedAt,
     IReadOnlyList<HrEvent> History,
     string? Number = null,
-    int? AnnualLeaveDays = null,
-    DateOnly? TerminatedDate = null);
+    int? AnnualLeaveDays = null);
 
 /// <summary>
 /// Changes a contract. <paramref name="Action"/> selects the change.
@@ -35,5 +34,4 @@ public sealed record ChangeContract(
     long? MonthlyBaseMinor = null,
     string? Reason = null,
     string? ExpectedNumber = null,
-    int? AnnualLeaveDays = null,
-    DateOnly? TerminatedDate = null);
+    int? AnnualLeaveDays = null);
