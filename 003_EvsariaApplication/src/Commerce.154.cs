@@ -30,7 +30,7 @@ public sealed partial class Commerce
         // therefore share a single total.
         var creditedByLine = sale.Lines.Select(l => l.ProductId).Distinct().ToDictionary(
             id => id,
-            id => credits.Where(c => c.ProductId == id).Sum(c => c.Quantity));
+            id => credits.SelectMany(c => c.Lines).Where(l => l.ProductId == id).Sum(l => l.QuantityMilli));
         IReadOnlyList<Core.PosReturn> allReturns = await tx.PosReturnsAsync(sale.Id, ct);
         IReadOnlyList<Core.PosReturnReversal> reversals = await tx.PosReturnReversalsAsync(sale.Id, ct);
         // With no reversals every return is active, so the reversal rules are skipped.
@@ -39,7 +39,7 @@ public sealed partial class Commerce
             : Core.PosReturnReversalRules.Active(sale, allReturns, reversals);
         var returnedByLine = sale.Lines.Select(l => l.ProductId).Distinct().ToDictionary(
             id => id,
-            id => activeReturns.Where(r => r.ProductId == id).Sum(r => r.Quantity));
+            id => activeReturns.SelectMany(r => r.Lines).Where(l => l.ProductId == id).Sum(l => l.QuantityMilli));
         // This total sums every payment, including negative and reversal entries.
         var ticket = new BoTicket(sale, salePay, credits.Sum(c => c.TotalMinor),
             creditedByLine, returnedByLine, payments.Sum(p => p.AmountMinor),

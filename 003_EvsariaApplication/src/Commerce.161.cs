@@ -23,7 +23,7 @@ public sealed partial class Commerce
         ArchivingRules.RequireActive(customer);
         var previous = authorizedPrevious ?? await ReplacedQuoteAsync(tx, scope, request, customer, ct);
         var name = WalkInRules.Is(customer) ? WalkInRules.DocumentName(request.WalkInName, request.WalkInPhone) : customer.Name;
-        var draft = Rules.Draft(new SaveDraft(request.Id, 0, name, request.Lines, customer.Id));
+        var draft = Rules.Draft(new SaveDraft(request.Id, 0, name, request.Lines, customer.Id), null);
         DiscountRules.AuthorizePrice(scope, draft.Lines);
         var prods = new Dictionary<Guid, Product>();
         // Products are loaded in sorted id order so that concurrent quotes touch the same rows in
@@ -61,7 +61,7 @@ public sealed partial class Commerce
             await tx.UpdateQuoteAsync(freed, previous!.Version, ct);
             await tx.AuditAsync($"document.number.freed:DV:{previous!.Number}->{slot} | {reason}", request.Id, ct);
         }
-        else number = await IssueNumberAsync(tx, "DV", request.Issue, async () => await tx.NextQuoteNumberAsync(at, ct), ct);
+        else number = await IssueNumberAsync(tx, "DV", request.Issue, async () => DocumentNumbers.Format("DV", AlgYear(at), await tx.NextQuoteNumberAsync(AlgYear(at), ct)), ct);
         var quote = new Quote(
             request.Id, number, 1, "Issued", customer.Id, name, at, request.ValidUntil,
             draft.Lines, lines,
@@ -70,7 +70,7 @@ public sealed partial class Commerce
             DocMode(pos), tax.Regime,
             PaymentModes.Check(request.PaymentMode),
             previous?.Id, freed?.Number ?? previous?.Number,
-            Revision: keep ? QuoteReplace.NextRevision(previous) : 0);
+            NumberRevision: keep ? QuoteReplace.NextRevision(previous) : 0);
         await tx.AddQuoteAsync(quote, ct);
         // This fault point sits between storing the new quote and cancelling the old one.
         _faults.Hit("after-quote-created");

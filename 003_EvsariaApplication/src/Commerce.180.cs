@@ -66,7 +66,7 @@ public sealed partial class Commerce
             }
         }
         var stats = groups.Values.OrderBy(g => g.Article.Name, StringComparer.Ordinal).ThenBy(g => g.Article.Id).Select(g =>
-            new ProductionArchiveStat(g.Article, g.Declarations, g.Good, g.Scrap, g.Lots.Count, g.Complete && g.Lots.Count > 0 ? g.Value / g.Good : null)).ToArray();
+            new ProductionArchiveStat(g.Article.Id, g.Article, g.Good, g.Scrap, g.Good + g.Scrap > 0 ? g.Scrap / (g.Good + g.Scrap) : 0, g.Lots.Count, g.Declarations, g.Complete && g.Lots.Count > 0 ? g.Value / g.Good : null, g.Complete)).ToArray();
         // Newest rows come first; the remaining keys keep the order stable across pages.
         var rows = lots.OrderByDescending(l => l.Date, StringComparer.Ordinal).ThenByDescending(l => l.O.Num, StringComparer.Ordinal)
           .ThenBy(l => l.Lot, StringComparer.Ordinal).ThenBy(l => l.Art).ThenBy(l => l.Kind, StringComparer.Ordinal).ToArray();

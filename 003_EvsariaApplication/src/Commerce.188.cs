@@ -1,3 +1,6 @@
+// The credit note that reverses a customer return is Core's CustomerReturnReversal (Id, Number, At).
+using CreditNote = Evsaria.Core.CustomerReturnReversal;
+
 namespace Evsaria.Application;
 
 public sealed partial class Commerce
