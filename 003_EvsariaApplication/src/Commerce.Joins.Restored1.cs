@@ -39,23 +39,6 @@ public sealed partial class Commerce
         HaPosCheck(grant is not null && grant.Id == id && grant.Review is not null);
         return (grant, item.Version);
     }
-    // .4 BoTicketAsync: a ticket as the back office's return screen takes it: its pay code (VoucherRules.SalePay on what was
-    // paid, the largest payment's kind, as PgUnit's BoSalesAsync), what active credits and active returns already took per product,
-    // what was paid and the cash part a refund may still take (as TicketRefundBalanceAsync).
-    private static async Task<BoTicket> BoTicketOfAsync(IUnitOfWork tx, Sale sale, CancellationToken ct)
-    {
-        var payments = await tx.PaymentsAsync(sale.Id, ct);
-        var credits = await tx.ActiveCustomerCreditsAsync(sale.Id, ct);
-        var returns = PosReturnReversalRules.Active(sale, await tx.PosReturnsAsync(sale.Id, ct), await tx.PosReturnReversalsAsync(sale.Id, ct));
-        var paid = payments.Sum(p => p.AmountMinor);
-        // The pay code reads the payments taken at the till (up to a minute after posting), as BoSalesAsync does.
-        var atTill = payments.Where(p => p.AmountMinor > 0 && p.At <= sale.PostedAt.AddMinutes(1)).ToArray();
-        var main = atTill.Where(p => p.Kind is "Cash" or "Transfer" or "Cheque" or "CreditTransfer").OrderByDescending(p => p.AmountMinor).FirstOrDefault()?.Kind;
-        var pay = VoucherRules.SalePay(atTill.Where(p => p.Kind is "Cash" or "Transfer" or "Cheque" or "Voucher" or "Advance" or "CreditTransfer").Sum(p => p.AmountMinor),
-            sale.Totals.TotalMinor, main, sale.VoucherMinor);
-        return new BoTicket(sale, pay, credits.Sum(c => c.TotalMinor),
-            credits.SelectMany(c => c.Lines).GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.QuantityMilli)),
-            returns.SelectMany(r => r.Lines).GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.QuantityMilli)),
-            paid, VoucherRules.CashRefundable(payments, await tx.CustomerRefundsAsync(sale.Id, ct)));
-    }
+    // .4 BoTicketAsync: a ticket as the back office's return screen takes it is Commerce.154's TicketReturnAsync.
+    private static Task<BoTicket> BoTicketOfAsync(IUnitOfWork tx, Sale sale, CancellationToken ct) => TicketReturnAsync(tx, sale, ct);
 }
