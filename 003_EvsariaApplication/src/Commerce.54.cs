@@ -203,4 +203,61 @@ public sealed partial class Commerce
         return (supplier, lines);
     }
 
+    public Task<PurchaseReceipt> ReceivePurchaseAsync(Scope scope, Guid commandId, PostPurchaseReceipt request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.HrManage, commandId, "purchase.received", request, async tx =>
+        {
+            if (request.Id == Guid.Empty) throw new RuleException("INVALID_ID", "Identifiant requis. / المعرف مطلوب.", 422);
+            if (request.PurchaseOrderId == Guid.Empty) throw new RuleException("INVALID_ID", "Commande fournisseur requise. / مطلوب أمر شراء.", 422);
+            await tx.LockAsync($"purchase-order:{request.PurchaseOrderId}", ct);
+            var order = await tx.PurchaseOrderAsync(request.PurchaseOrderId, false, ct) ?? throw new RuleException("NOT_FOUND", "Commande fournisseur introuvable. / أمر الشراء غير موجود.", 404);
+            if (order.Version != request.ExpectedOrderVersion) throw new RuleException("VERSION_CONFLICT", "La commande fournisseur a changé. Rechargez-la. / تغير أمر الشراء. أعد تحميله.", 409);
+            var at = cok.GetUtcNow();
+            // Several input lines for the same order line are summed. For example, 2000 and 3000
+            // milli become one receipt of 5000.
+            var quantities = request.Lines.GroupBy(x => x.ProductId).Select(g => new OrderedQuantity(g.Key, g.Sum(x => x.ReceivedMilli))).ToArray();
+            // Quantities already received per product, from the order's earlier receipts.
+            var received = (await tx.PurchaseReceiptsAsync(order.Id, ct)).SelectMany(x => x.Lines).GroupBy(x => x.ProductId).ToDictionary(g => g.Key, g => g.Sum(x => x.ReceivedMilli));
+            var quantity = new PartialQuantityRules(v => new RuleException("QUANTITY_INVALID", v == "integer" ? "Quantité entière requise. / مطلوب عدد صحيح." : "Le nombre de décimales dépasse la règle. / عدد الخانات العشرية يتجاوز القاعدة.", 422));
+            PurchaseRules.Receive(order, request.Lines, quantity);
+            var ids = order.Lines.Select(x => x.ProductId).OrderBy(x => x).ToArray();
+            var products = await tx.ProductsAsync(ids, true, ct);
+            // Valider avant de produire la moindre écriture (atomicité : tout ou rien).
+            foreach (var line in quantities)
+            {
+                var source = order.Lines.Single(x => x.ProductId == line.OrderLineId);
+                // Only products from the Api source are checked against the remaining quantity
+                // here. The others are posted through PostAsync below.
+                if (products[source.ProductId].Source != ProductSource.Api) continue;
+                var remaining = source.OrderedMilli - received.GetValueOrDefault(source.ProductId);
+                if (line.QuantityMilli > remaining) throw new RuleException("OVER_RECEIVE", "Quantité à recevoir supérieure à la quantité restante. / كمية الاستلام أكثر من الكمية المتبقية.", 422);
+            }
+            var postings = new List<InventoryPosting>();
+            foreach (var line in quantities)
+            {
+                var source = order.Lines.Single(x => x.ProductId == line.OrderLineId);
+                var product = products[source.ProductId];
+                if (product.Source == ProductSource.Api)
+                {
+                    // Integer division. For example, receiving 6000 milli against 2000 still open
+                    // gives 3, so the valued amount is three times the unit cost. Any fraction of
+                    // a multiple is dropped.
+                    var copies = line.QuantityMilli / (source.OrderedMilli - received.GetValueOrDefault(source.ProductId));
+                    await tx.AddInventoryAsync(new InventoryCommand(request.Id, scope.TenantId, request.FinancialYearId, "CreateApiReceiptLines", null, at, cok.GetUtcNow(), [new InventoryLine(source.ProductId, request.WarehouseId, DocumentType.PurchaseOrder, order.Id, line.QuantityMilli, Mad: source.UnitCostMinor * copies, SourceLineId: source.ProductId)]), ct);
+                }
+                else
+                {
+                    // The idempotency key pairs the receipt id with the order line id. A replay of
+                    // the same receipt can then be matched line by line.
+                    var posting = await "purchase".PostAsync(new PostInventory(DocumentType.PurchaseOrder, order.Id, request.FinancialYearId, [new InventoryLineInput(source.ProductId, request.WarehouseId, line.QuantityMilli, IdempotencyKey: $"{request.Id}:{line.OrderLineId}", SourceLineId: source.ProductId)]), tx, ct);
+                    // PostAsync may return null. Such lines add nothing to the returned receipt
+                    // lines.
+                    if (posting is not null) postings.Add(posting);
+                }
+            }
+            // The order's version goes up on every receipt, so a second receipt made from the same
+            // loaded version fails with a conflict.
+            var next = order with { Version = order.Version + 1 };
+            await tx.UpdatePurchaseOrderAsync(next, order.Version, ct);
+            return (new PurchaseReceipt(request.Id, request.PurchaseOrderId, order.SupplierId, at, request.Reference, postings.SelectMany(x => x.Lines).ToArray()), next.Id);
+        }, ct);
 }

@@ -18,7 +18,12 @@ public sealed record Product(
     string? TaxCode = null,
     string? TaxRef = null,
     string? FiscalNature = null,
-    bool AllowSale = false);
+    bool AllowSale = false)
+{
+    /// <summary>Where the article comes from (<see cref="ProductSource"/>); left out of the JSON when Local.</summary>
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)]
+    public ProductSource Source { get; init; }
+}
 
 /// <summary>A receipt of a made-to-order job: deposit, balance, refund, reversal or cancel (negative).</summary>
 public sealed record FabPayment(

@@ -22,4 +22,10 @@ public sealed record PurchaseReceipt(
     IReadOnlyList<ReceiptLine> Lines,
     [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     IReadOnlyList<CostChange>? Costs = null);
-public sealed record PostPurchaseReceipt(Guid PurchaseOrderId, int ExpectedOrderVersion, string? Reference, IReadOnlyList<ReceiptLine> Lines);
+public sealed record PostPurchaseReceipt(Guid PurchaseOrderId, int ExpectedOrderVersion, string? Reference, IReadOnlyList<ReceiptLine> Lines)
+{
+    /// <summary>Receipt id, warehouse and financial year of the inventory posting (Commerce.ReceivePurchaseAsync); left out of the JSON when unset.</summary>
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)] public Guid Id { get; init; }
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)] public Guid WarehouseId { get; init; }
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)] public Guid FinancialYearId { get; init; }
+}

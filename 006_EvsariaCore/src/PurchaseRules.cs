@@ -1,6 +1,6 @@
 namespace Evsaria.Core;
 
-public static class PurchaseRules
+public static partial class PurchaseRules
 {
     public static Supplier Supplier(NewSupplier r) { if (r.Id == Guid.Empty) throw new RuleException("INVALID_ID", "Identifiant fournisseur requis. / معرف المورد مطلوب."); return new Supplier(r.Id, Rules.Text(r.Code,"Code fournisseur",40), Rules.Text(r.Name,"Nom fournisseur",180), OptionalText(r.TaxId,60), OptionalText(r.Phone,40), OptionalText(r.Address,240), 1, true); }
     /// <summary>

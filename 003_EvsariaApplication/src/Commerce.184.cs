@@ -66,7 +66,7 @@ public sealed partial class Commerce
                 // Counts only lot-in movements sourced from this receipt, so quantities a lot
                 // gained from other documents are left out of the reversal.
                 var created = (await tx.LotMovementsAsync(lotId, ct))
-                    .Where(m => m.Type == StockType.LotIn && m.SourceType == NumberingEntities.PurchaseReceipt && m.SourceId == r.Id)
+                    .Where(m => m.QuantityMilli > 0 && m.Kind == "PurchaseReceipt" && m.SourceId == r.Id)
                     .Sum(m => m.QuantityMilli);
                 // Lots with no positive quantity from this receipt are not listed for reversal.
                 if (created > 0)
