@@ -78,48 +78,62 @@ public sealed partial class Commerce
     public Task<Lot> AssignLotAsync(Scope scope, Guid commandId, AssignLot request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.Inventory, commandId, "lot.assigned", request, async tx =>
         {
-            await RequireLotsAsync(tx, ct);
-            if (request.Id == Guid.Empty)
-                throw new RuleException("INVALID_ID", "Identifiant de lot requis. / معرف الحصة مطلوب.", 422);
-            var product = await tx.ProductAsync(request.ProductId, true, ct)
-                          ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
-            if (!await tx.LotTrackedAsync(product.Id, ct))
-                throw new RuleException("LOT_TRACKING_OFF", "Activez d’abord le suivi par lot pour cet article. / فعّل أولا المتابعة بالحصص لهذه المادة.", 409);
-            if (await tx.LotAsync(request.Id, ct) is not null)
-                throw new RuleException("LOT_EXISTS", "Ce lot existe déjà. / هذه الحصة موجودة مسبقا.", 409);
-            Rules.Quantity(request.QuantityMilli);
-            var total = (await tx.StockBalanceAsync(product.Id, ct)).QuantityMilli;
-            var existing = await tx.LotsAsync(product.Id, ct);
-            var claimed = existing.Sum(l => l.RemainingMilli);
-            var map = await tx.WarehouseIdentityMapAsync(product.Id, ct);
-            var secondary = await tx.WarehousesReadyAsync(ct)
-                ? await tx.SecondaryWarehouseQuantityAsync(product.Id, ct) : 0;
-            // With stock in secondary warehouses the split can only be computed once the identity
-            // map is established, so assignment is refused until then.
-            if (secondary > 0 && !map.Established) throw IdentityDistribution();
-            // Stock not yet in any lot. Secondary-warehouse stock is excluded, claimed lot
-            // quantities are subtracted, and quantities already mapped to lots in the identity map
-            // are added back. Example: 10 000 total, 2 000 secondary, 7 000 claimed, 1 000 mapped
-            // gives 2 000 assignable.
-            var unassigned = total - secondary - claimed + map.Lots.Sum(l => l.QuantityMilli);
-            if (request.QuantityMilli > unassigned)
-                throw new RuleException("INSUFFICIENT_UNASSIGNED",
-                    $"Seulement {WarehouseRules.FormatMilli(unassigned)} {product.Unit} en stock ne sont pas encore affectés à un lot. Réceptionnez d’abord la marchandise. / فقط {WarehouseRules.FormatMilli(unassigned)} {product.Unit} من المخزون غير مخصصة بعد لحصة. استلم البضاعة أولا.", 409);
-            // The number is normalised before the duplicate check, so numbers that only differ in
-            // ways the normalisation removes still clash.
-            var number = LotRules.Number(request.Number);
-            if (existing.Any(l => l.Number == number))
-                throw new RuleException("DUPLICATE_LOT", "Ce numéro de lot existe déjà pour cet article. / رقم الحصة هذا موجود مسبقا لهذه المادة.", 409);
-            var at = cok.GetUtcNow();
-            var lot = new Lot(request.Id, product.Id, number, LotRules.Expiry(request.ExpiryDate),
-                request.QuantityMilli, request.QuantityMilli, HrRules.Optional(request.Note, "Note", 240),
-                at, scope.UserId, 1, [new HrEvent("Assign", scope.UserId, at, null)]);
-            await tx.SaveLotAsync(lot, ct);
-            // JAMAIS un mouvement de stock : le lot ne déplace rien
-            await tx.AddLotMovementAsync(new LotMovement(Guid.NewGuid(), lot.Id, product.Id, lot.Id,
-                "Assign", request.QuantityMilli, at), ct);
+            var lot = await AssignLotAsync(tx, request, scope.UserId, ct);
             return (lot, lot.Id);
         }, ct);
+
+    /// <summary>A lot opened on a product's unassigned stock, in the caller's transaction, by userId.</summary>
+    private async Task<Lot> AssignLotAsync(IUnitOfWork tx, AssignLot request, Guid userId, CancellationToken ct)
+    {
+        await RequireLotsAsync(tx, ct);
+        if (request.Id == Guid.Empty)
+            throw new RuleException("INVALID_ID", "Identifiant de lot requis. / معرف الحصة مطلوب.", 422);
+        var product = await tx.ProductAsync(request.ProductId, true, ct)
+                      ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
+        if (!await tx.LotTrackedAsync(product.Id, ct))
+            throw new RuleException("LOT_TRACKING_OFF", "Activez d’abord le suivi par lot pour cet article. / فعّل أولا المتابعة بالحصص لهذه المادة.", 409);
+        if (await tx.LotAsync(request.Id, ct) is not null)
+            throw new RuleException("LOT_EXISTS", "Ce lot existe déjà. / هذه الحصة موجودة مسبقا.", 409);
+        Rules.Quantity(request.QuantityMilli);
+        var total = (await tx.StockBalanceAsync(product.Id, ct)).QuantityMilli;
+        var existing = await tx.LotsAsync(product.Id, ct);
+        var claimed = existing.Sum(l => l.RemainingMilli);
+        var map = await tx.WarehouseIdentityMapAsync(product.Id, ct);
+        var secondary = await tx.WarehousesReadyAsync(ct)
+            ? await tx.SecondaryWarehouseQuantityAsync(product.Id, ct) : 0;
+        // With stock in secondary warehouses the split can only be computed once the identity
+        // map is established, so assignment is refused until then.
+        if (secondary > 0 && !map.Established) throw IdentityDistribution();
+        // Stock not yet in any lot. Secondary-warehouse stock is excluded, claimed lot
+        // quantities are subtracted, and quantities already mapped to lots in the identity map
+        // are added back. Example: 10 000 total, 2 000 secondary, 7 000 claimed, 1 000 mapped
+        // gives 2 000 assignable.
+        var unassigned = total - secondary - claimed + map.Lots.Sum(l => l.QuantityMilli);
+        if (request.QuantityMilli > unassigned)
+            throw new RuleException("INSUFFICIENT_UNASSIGNED",
+                $"Seulement {WarehouseRules.FormatMilli(unassigned)} {product.Unit} en stock ne sont pas encore affectés à un lot. Réceptionnez d’abord la marchandise. / فقط {WarehouseRules.FormatMilli(unassigned)} {product.Unit} من المخزون غير مخصصة بعد لحصة. استلم البضاعة أولا.", 409);
+        // The number is normalised before the duplicate check, so numbers that only differ in
+        // ways the normalisation removes still clash.
+        var number = LotRules.Number(request.Number);
+        if (existing.Any(l => l.Number == number))
+            throw new RuleException("DUPLICATE_LOT", "Ce numéro de lot existe déjà pour cet article. / رقم الحصة هذا موجود مسبقا لهذه المادة.", 409);
+        var at = cok.GetUtcNow();
+        var lot = new Lot(request.Id, product.Id, number, LotRules.Expiry(request.ExpiryDate),
+            request.QuantityMilli, request.QuantityMilli, HrRules.Optional(request.Note, "Note", 240),
+            at, userId, 1, [new HrEvent("Assign", userId, at, null)]);
+        await tx.SaveLotAsync(lot, ct);
+        // JAMAIS un mouvement de stock : le lot ne déplace rien
+        await tx.AddLotMovementAsync(new LotMovement(Guid.NewGuid(), lot.Id, product.Id, lot.Id,
+            "Assign", request.QuantityMilli, at), ct);
+        return lot;
+    }
+
+    /// <summary>
+    /// A lot brought by a receipt (ReceivePurchaseWithLotsAsync), opened like any assigned lot inside
+    /// the receipt's transaction; commandId is the one derived for it from the receipt's command.
+    /// </summary>
+    private Task<Lot> AssignLotAsync(IUnitOfWork tx, Guid commandId, ReceiptLot lot, Guid userId, CancellationToken ct) =>
+        AssignLotAsync(tx, new AssignLot(lot.Id, lot.ProductId, lot.Number, lot.ExpiryDate, lot.QuantityMilli, lot.Note ?? ""), userId, ct);
 
 
     public Task<Lot> WriteOffLotAsync(Scope scope, Guid commandId, WriteOffLot request,
@@ -202,4 +216,33 @@ public sealed partial class Commerce
             throw new RuleException("LOTS_NOT_INSTALLED", "Module Lots non installé sur cette base : lancer le serveur une fois avec --init-lots après sauvegarde. / وحدة الحصص غير مثبتة في هذه القاعدة: شغّل الخادم مرة واحدة مع --init-lots بعد النسخ الاحتياطي.", 409);
     }
 
+    // Réception + lots dans UNE transaction : sinon un crash entre les deux
+    // laisserait une réception non rejouable par l’outbox (numéros libérés).
+    public Task<ReceiptWithLots> ReceivePurchaseWithLotsAsync(Scope scope, Guid commandId,
+        ReceivePurchaseWithLots request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.PurchaseReceive, commandId, "purchase.received", request, async tx =>
+        {
+            // The module is required only when something is actually received, so a receipt with
+            // only zero quantities works without lots.
+            if (request.Receipt.Lines.Any(l => l.ReceivedMilli > 0))
+                await RequireLotsAsync(tx, ct);
+            var receipt = await ReceiveCoreAsync(tx, request.Receipt, ct);
+            var result = new List<Lot>();
+            if (request.Lots.Count > 0)
+            {
+                var products = new HashSet<Guid>();
+                foreach (var lot in request.Lots)
+                {
+                    // Each lot command id is derived from the receipt command and the lot id, so
+                    // replaying the receipt yields the same ids.
+                    result.Add(await AssignLotAsync(tx, CommandIds.Derive(commandId, "lot", lot.Id), lot, scope.UserId, ct));
+                    products.Add(lot.ProductId);
+                }
+                // Coverage is checked per product after all lots are created, so that several lots
+                // for one product are summed together.
+                foreach (var product in products) await RequireLotCoverageAsync(tx, request.Receipt with { Lines = [.. request.Receipt.Lines.Where(l => l.ProductId == product)] }, request.Lots, ct);
+            }
+            else await RequireLotCoverageAsync(tx, request.Receipt, [], ct);
+            return (new ReceiptWithLots(receipt.Id, receipt, result), receipt.Id);
+        }, ct);
 }

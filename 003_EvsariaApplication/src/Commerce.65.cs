@@ -247,6 +247,19 @@ public sealed partial class Commerce
 
     async Task<SupplierReturn> SupplierReturnCoreAsync(IUnitOfWork tx, PostSupplierReturn request, CancellationToken ct)
     {
+        var ret = await PostSupplierReturnCoreAsync(tx, request, Guid.Empty, cok.GetUtcNow(), ct);
+        // The return is recorded after the stock moves, inside the same unit of work.
+        await tx.AddSupplierReturnAsync(ret, ct);
+        _faults.Hit("after-supplier-return-stock");
+        return ret;
+    }
+
+    /// <summary>
+    /// Builds a supplier return on its receipt and takes its quantities out of stock; the caller
+    /// records it (AddSupplierReturnAsync). The user is the caller's; the return does not name one.
+    /// </summary>
+    async Task<SupplierReturn> PostSupplierReturnCoreAsync(IUnitOfWork tx, PostSupplierReturn request, Guid userId, DateTimeOffset at, CancellationToken ct)
+    {
         await tx.LockAsync("purchase-receipt:" + request.PurchaseReceiptId, ct);
         var receipt = await tx.PurchaseReceiptAsync(request.PurchaseReceiptId, true, ct)
             ?? throw new RuleException("RECEIPT_NOT_FOUND", "Réception fournisseur introuvable. / استلام المورد غير موجود.", 404);
@@ -257,7 +270,7 @@ public sealed partial class Commerce
             .SelectMany(x => x.Lines)
             .GroupBy(x => x.ProductId)
             .ToDictionary(g => g.Key, g => g.Sum(x => x.QuantityMilli));
-        var ret = SupplierReturnRules.Return(Guid.NewGuid(), request, receipt, alreadyReturned, cok.GetUtcNow());
+        var ret = SupplierReturnRules.Return(Guid.NewGuid(), request, receipt, alreadyReturned, at);
         // Products are walked in identifier order so that concurrent returns adjust stock rows in
         // the same sequence.
         foreach (var line in ret.Lines.OrderBy(x => x.ProductId))
@@ -268,10 +281,7 @@ public sealed partial class Commerce
             await tx.AdjustStockAsync(new Movement(Guid.NewGuid(), line.ProductId, ret.Id, "SupplierReturn",
                 -line.QuantityMilli, ret.At, null), ct);
         }
-        // The return is recorded after the stock moves, inside the same unit of work.
-        await tx.AddSupplierReturnAsync(ret, ct);
-        _faults.Hit("after-supplier-return-stock");
-        return ret;
+        return ret with { StockMovementsEnabled = true };
     }
 
     /// <summary>

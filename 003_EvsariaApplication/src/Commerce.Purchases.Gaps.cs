@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using Evsaria.Core;
 
 namespace Evsaria.Application;
@@ -49,5 +51,54 @@ static class PurchaseInventoryPostings
         await tx.AdjustStockAsync(new Movement(Guid.NewGuid(), productId, sourceId, kind, quantityMilli, at ?? tx.Now), ct);
         if (warehouseId != Guid.Empty)
             await tx.SetWarehouseQuantityAsync(warehouseId, productId, checked(await tx.WarehouseQuantityAsync(warehouseId, productId, ct) + quantityMilli), ct);
+    }
+}
+
+/// <summary>Counter keys (IUnitOfWork.NextDocCounterAsync) of supplier returns and of their lot allocations.</summary>
+static class SequenceKinds
+{
+    public const string SupplierReturn = "supplier-return";
+    public const string LotAllocationSupplierReturn = "lot-allocation:supplier-return";
+}
+
+/// <summary>What a document takes out of lots: its movement kind and the numbered record of its portions.</summary>
+static class LotAllocationRules
+{
+    /// <summary>Kind of the lot movements of a supplier return (the one its cancellation puts back).</summary>
+    public const string SupplierReturnKind = "SupplierReturn";
+
+    /// <summary>Records the portions a document took out of its lots, numbered in the given sequence.</summary>
+    public static async Task Retrieve(IUnitOfWork tx, Guid sourceId, string sequence, string kind,
+        IReadOnlyList<RetentionPortion> portions, Guid userId, DateTimeOffset at, CancellationToken ct)
+    {
+        var number = await tx.NextDocCounterAsync(sequence, 0, ct);
+        await tx.AddLotAllocationAsync(new LotAllocation(Guid.NewGuid(), sourceId, kind, number, userId, at, [.. portions]), ct);
+    }
+
+    /// <summary>The value under key, first added from make when missing.</summary>
+    public static TValue GetOrAdd<TKey, TValue>(this Dictionary<TKey, TValue> map, TKey key, Func<TValue> make) where TKey : notnull
+    {
+        if (!map.TryGetValue(key, out var value)) map[key] = value = make();
+        return value;
+    }
+}
+
+public sealed partial class Commerce
+{
+    /// <summary>Removes the repeated lot movements of a supplier return (same lot and quantity), keeping one.</summary>
+    private static Task DedupeSupplierReturnLotMovementsAsync(IUnitOfWork tx, Guid returnId, CancellationToken ct) =>
+        tx.DedupeLotMovementsAsync(returnId, LotAllocationRules.SupplierReturnKind, ct);
+}
+
+/// <summary>Command ids derived from a command: the same command, purpose and id always give the same id.</summary>
+static class CommandIds
+{
+    /// <summary>A name-based GUID (version 5 layout) from the SHA-256 of the command id, the purpose and the id.</summary>
+    public static Guid Derive(Guid commandId, string purpose, Guid id)
+    {
+        var hash = SHA256.HashData([.. commandId.ToByteArray(), .. Encoding.UTF8.GetBytes(purpose), .. id.ToByteArray()]);
+        hash[7] = (byte)((hash[7] & 0x0F) | 0x50);
+        hash[8] = (byte)((hash[8] & 0x3F) | 0x80);
+        return new Guid(hash.AsSpan(0, 16));
     }
 }

@@ -7,7 +7,7 @@ namespace Evsaria.Core;
 
 public sealed record LotSource(Guid SourceId, IReadOnlyList<Guid> LotIds);
 
-public static class LotRules
+public static partial class LotRules
 {
     public const int AlertDays = 30;
     public static readonly string[] SaleKinds = ["Sale", "CustomerDelivery"];

@@ -36,9 +36,13 @@ public static class SupplierCreditRules
     }
 }
 
-public sealed record SupplierReturnLine(Guid ProductId,long QuantityMilli);
+public sealed record SupplierReturnLine(Guid ProductId,long QuantityMilli,[property: JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingDefault)] long RetentionAllocatedMilli=0);
 /// <summary>
 /// Cancel and ReversalOf are omitted from JSON when null.
 /// </summary>
-public sealed record SupplierReturn(Guid Id,Guid SupplierId,Guid PurchaseReceiptId,string Reference,DateTimeOffset At,string Reason,IReadOnlyList<SupplierReturnLine> Lines,[property: JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)] DocCancel? Cancel=null,[property: JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)] Guid? ReversalOf=null);
+public sealed record SupplierReturn(Guid Id,Guid SupplierId,Guid PurchaseReceiptId,string Reference,DateTimeOffset At,string Reason,IReadOnlyList<SupplierReturnLine> Lines,[property: JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)] DocCancel? Cancel=null,[property: JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)] Guid? ReversalOf=null)
+{
+    /// <summary>Set once the return's quantities have left the stock, while it is being posted; not stored.</summary>
+    [JsonIgnore] public bool StockMovementsEnabled { get; init; }
+}
 public sealed record PostSupplierReturn(Guid PurchaseReceiptId,string Reference,string Reason,IReadOnlyList<SupplierReturnLine> Lines);

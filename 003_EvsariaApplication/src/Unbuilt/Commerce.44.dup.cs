@@ -5,37 +5,6 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
 
-    // from dead code: nothing calls it; needs names that exist nowhere (see 003-left-out.md):239
-    // Réception + lots dans UNE transaction : sinon un crash entre les deux
-    // laisserait une réception non rejouable par l’outbox (numéros libérés).
-    public Task<ReceiptWithLots> ReceivePurchaseWithLotsAsync(Scope scope, Guid commandId,
-        ReceivePurchaseWithLots request, CancellationToken ct = default) =>
-        ExecuteAsync(scope, Permission.PurchaseReceive, commandId, "purchase.received", request, async tx =>
-        {
-            // The module is required only when something is actually received, so a receipt with
-            // only zero quantities works without lots.
-            if (request.Purchase.Lines.Any(l => l.ReceivedMilli > 0))
-                await RequireLotsAsync(tx, ct);
-            var receipt = await ReceivePurchaseAsync(tx, commandId, request.Purchase, scope.UserId, ct);
-            var result = new List<Lot>();
-            if (request.Lots.Count > 0)
-            {
-                var products = new HashSet<Guid>();
-                foreach (var lot in request.Lots)
-                {
-                    // Each lot command id is derived from the receipt command and the lot id, so
-                    // replaying the receipt yields the same ids.
-                    result.Add(await AssignLotAsync(tx, CommandIds.Derive(commandId, "lot", lot.Id), lot, scope.UserId, ct));
-                    products.Add(lot.ProductId);
-                }
-                // Coverage is checked per product after all lots are created, so that several lots
-                // for one product are summed together.
-                foreach (var product in products) await EnsureLotCoverageAsync(tx, product, ct);
-            }
-            else await RequireLotCoverageAsync(tx, receipt, [], ct);
-            return (new ReceiptWithLots(receipt, result), receipt.Id);
-        }, ct);
-
     // from second copy, written on another UpdateLot model; Commerce.135's UpdateLotAsync(Scope, UpdateLot, ct) is the Core-shaped copy:124
     public Task<Lot> UpdateLotAsync(Scope scope, Guid commandId, UpdateLot request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.Inventory, commandId, "lot.updated", request, async tx =>
