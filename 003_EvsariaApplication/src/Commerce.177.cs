@@ -21,12 +21,12 @@ public sealed partial class Commerce
         IReadOnlyList<CustomerCredit> credits = await work.ActiveCustomerCreditsAsync(sale.Id, ct);
         IReadOnlyList<Payment> payments = await work.PaymentsAsync(sale.Id, ct);
         IReadOnlyList<CustomerRefund> refunds = await work.CustomerRefundsAsync(sale.Id, ct);
-        long paid = payments.Sum(item => item.AmountCents), creditRefunds = credits.Sum(item => item.TotalTtcCents);
+        long paid = payments.Sum(item => item.AmountMinor), creditRefunds = credits.Sum(item => item.TotalMinor);
         long refundable = CustomerCreditRules.Refundable(sale, paid, creditRefunds);
-        long refundableCash = VoucherRules.CashRefundable(payments, refunds);
+        long? refundableCash = VoucherRules.CashRefundable(payments, refunds);
         CreditAvailable[] available = sale.Lines.GroupBy(line => line.ProductId).Select(CreditAvailable).ToArray();
-        IReadOnlyList<DeliveryQuantity> selected = request.Lines ?? available.Where(item => item.AvailableMilli > 0)
-            .Select(item => new DeliveryQuantity(item.ProductId, item.AvailableMilli, [])).ToArray();
+        IReadOnlyList<DeliveryQuantity> selected = request.Lines ?? available.Where(item => item.QuantityMilli > 0)
+            .Select(item => new DeliveryQuantity(item.ProductId, item.QuantityMilli)).ToArray();
         List<SaleLine> full;
         if (request.Lines == null)
         {
@@ -43,11 +43,11 @@ public sealed partial class Commerce
             {
                 // Take(100) reads the dictionary while it is not being changed. Removals happen
                 // only after the batch is built, so the loop ends once every quantity is used up.
-                DeliveryQuantity[] batch = [.. remainingBySale.Take(100).Select(item => new DeliveryQuantity(item.Key, item.Value, []))];
+                DeliveryQuantity[] batch = [.. remainingBySale.Take(100).Select(item => new DeliveryQuantity(item.Key, item.Value))];
                 IReadOnlyList<SaleLine> priced = CustomerCreditRules.Price(sale, new PostCustomerCredit(sale.Id, cumulated, "Aperçu",
                     "Préparation avoir", batch, false), prior);
                 full.AddRange(priced);
-                long totalTtcCents = priced.Sum(item => item.TotalTtcCents);
+                long totalTtcCents = priced.Sum(item => item.TotalMinor);
                 prior.Add(new CustomerCredit(Guid.NewGuid(), sale.Id, sale.CustomerId, "APERÇU", "APERÇU", "Préparation",
                     clock.GetUtcNow(), scope.UserId, priced, totalTtcCents));
                 // Checked addition makes an overflowing running total throw instead of wrapping.
@@ -67,9 +67,9 @@ public sealed partial class Commerce
             full = [.. CustomerCreditRules.Price(sale, new PostCustomerCredit(sale.Id, creditRefunds, "Aperçu",
                 "Préparation avoir", selected, false), credits)];
         }
-        long creditTotal = full.Sum(item => item.TotalHtCents);
-        long creditTotalTtc = full.Sum(item => item.TotalTtcCents);
-        long creditTaxTotal = full.Sum(item => item.TaxCents);
+        long creditTotal = full.Sum(item => item.NetMinor);
+        long creditTotalTtc = full.Sum(item => item.TotalMinor);
+        long creditTaxTotal = full.Sum(item => item.TaxMinor);
         // Refundable after is fed the HT total, while line 22 sums earlier credits as TTC.
         long refundableAfter = CustomerCreditRules.Refundable(sale, paid, checked(creditRefunds + creditTotal));
         // Tells whether the client may offer restocking, which is separate from whether this
@@ -87,7 +87,7 @@ public sealed partial class Commerce
             IReadOnlyList<CustomerReturn> active = CustomerReturnReversalRules.Active(delivery, priorReturns, reversals);
             // Links each active credit to the non-reversed returns made under it.
             foreach (CustomerCredit entry in credits)
-                foreach (CustomerReturn ret in active.Where(item => item.CustomerCreditId == entry.Id))
+                foreach (CustomerReturn ret in active.Where(item => item.Reference == entry.Number))
                     returnLinks.Add(new CreditReturnLink(entry.Id, ret.Number, ret.Lines, ret.Identification));
             if (scope.Can(Permission.CustomerReturnsWrite))
             {
@@ -98,7 +98,7 @@ public sealed partial class Commerce
                 if (await work.SalesCancellationAsync("Delivery", deliveryId, ct) != null) throw SalesCancellationRules.Cancelled(delivery.Number);
                 // Repeated products in the request are merged and zero totals are dropped, so
                 // Receive sees one positive quantity per product.
-                DeliveryQuantity[] requested = [.. selected.GroupBy(item => item.ProductId).Select(group => new DeliveryQuantity(group.Key, group.Sum(item => item.QuantityMilli), []))
+                DeliveryQuantity[] requested = [.. selected.GroupBy(item => item.ProductId).Select(group => new DeliveryQuantity(group.Key, group.Sum(item => item.QuantityMilli)))
                     .Where(requested => requested.QuantityMilli > 0)];
                 if (requested.Length > 0)
                 {
@@ -111,7 +111,7 @@ public sealed partial class Commerce
                         if (product.Unit != item.Unit || product.TrackStock != item.TrackStock) throw new RuleException("ORDER_PRODUCT_CHANGED", "Nature ou unité modifiée. / تغيرت طبيعة المادة أو وحدتها.", 409);
                     }
                 }
-                bool traceable = identities.Any(value => value.IsNotServiceUnit);
+                bool traceable = identities.Any(value => value.LegacyReturn || value.SerialTracked || value.LotTracked);
                 // Identification is needed only when some traceable unit is involved. When it is
                 // missing, the preview reports itself incomplete instead of throwing.
                 identityComplete = !traceable || request.Identification != null;
@@ -134,7 +134,7 @@ public sealed partial class Commerce
                  row.Source == StampDutySource.CustomerRefundPhysicalCorrection) &&
                 (row.Debit ? row.DocumentId : row.ReferenceId) is Guid refundId && refundIds.Contains(refundId))
             .GroupBy(row => row.Debit ? row.DocumentId!.Value : row.ReferenceId!.Value)
-            .ToDictionary(group => group.Key, group => group.Sum(row => row.Debit ? row.AmountCents : -row.AmountCents));
+            .ToDictionary(group => group.Key, group => group.Sum(row => row.Debit ? row.AmountMinor : -row.AmountMinor));
         CustomerCreditPreview preview = new(sale.Id, sale.Number, sale.CustomerId, sale.CustomerName, sale.PricingMode ?? "ht", available, full,
             new(creditTotalTtc, creditTaxTotal, creditTotal, 0, 0, 0, creditTotal, 0),
             paid, creditRefunds, CustomerCreditRules.Due(sale, paid, creditRefunds), CustomerCreditRules.Due(sale, paid, checked(creditRefunds + creditTotal)), refundableAfter, refundableCash, restockRequested, stock, credits, refunds, returnLinks,
@@ -143,7 +143,14 @@ public sealed partial class Commerce
         // The sale number is cut to 60 characters. The suffix counts all credits for the sale, not
         // only active ones, plus one: with 2 existing credits it reads "/ avoir 3".
         string reference = $"{sale.Number[..Math.Min(60, sale.Number.Length)]} / avoir {(await work.CustomerCreditsAsync(sale.Id, ct)).Count + 1}";
-        preview.SuggestedReference = reference;
+        preview = preview with { SuggestedReference = reference };
         return preview;
+
+        // One product of the sale: what it sold less what the active credits already took back,
+        // and whether its lines were sold at more than one price.
+        CreditAvailable CreditAvailable(IGrouping<Guid, SaleLine> group) => new(group.Key, group.First().Reference,
+            group.First().Name, group.First().Unit,
+            group.Sum(line => line.QuantityMilli) - credits.SelectMany(credit => credit.Lines).Where(line => line.ProductId == group.Key).Sum(line => line.QuantityMilli),
+            group.First().TrackStock, group.Select(line => (line.PriceMinor, line.TaxBps, line.DiscountBps)).Distinct().Count() > 1);
     }
 }

@@ -80,7 +80,7 @@ public sealed partial class Commerce
             if (!map.Established && mainWarehouse > 0)
                 throw new RuleException("SERIAL_LOCATION_UNKNOWN",
                     "Le dépôt de cet appareil reste à vérifier. / يجب التحقق من مستودع هذا الجهاز.", 409);
-            if (map.Serials.Any(x => x.Serial == s.Serial && x.Warehouse == 2))
+            if (map.Serials.Any(x => x.SerialId == s.Id))
                 throw new RuleException("SERIAL_OTHER_WAREHOUSE",
                     "Transférez cet appareil au dépôt principal avant la livraison. / حوّل هذا الجهاز إلى المستودع الرئيسي قبل التسليم.", 409);
             serials.Add(s);
@@ -107,7 +107,7 @@ public sealed partial class Commerce
         var end = to.AddDays(1);
         var localEnd = new DateTimeOffset(end.ToDateTime(TimeOnly.MinValue),
             TimeSpan.FromHours(1));
-        var rows = await tx.StampDutiesBetweenAsync(
+        var rows = await tx.StampDutyProfilesBetweenAsync(
             local.ToUniversalTime(), localEnd.ToUniversalTime(), ct);
         var groups = rows.GroupBy(r => (r.TaxProfileId, r.Jurisdiction))
             .OrderBy(g => g.Key.TaxProfileId).ThenBy(g => g.Key.Jurisdiction)

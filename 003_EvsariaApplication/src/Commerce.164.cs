@@ -22,7 +22,7 @@ public sealed partial class Commerce
         Dictionary<Guid, string> users = await BoUsersAsync(tx, ct);
         // Falls back to SvWho when the id is not among the back-office users, so the name is
         // filled from it in that case.
-        hit.CancelledByName = users.GetValueOrDefault(ovl.CancelledBy) ?? SvWho(ovl.CancelledBy);
+        hit = hit with { CancelledByName = users.GetValueOrDefault(ovl.CancelledBy) ?? SvWho(ovl.CancelledBy) };
         return hit;
     }
 
@@ -60,7 +60,7 @@ public sealed partial class Commerce
             int comboAt = 0;
             foreach (Permission p in scope.Grants ?? Array.Empty<Permission>()) comboCopy[comboAt++] = p;
             comboCopy[comboAt] = Permission.Discount;
-            comboGranted.Grants = new ReadOnlyArray<Permission>(comboCopy);
+            comboGranted = comboGranted with { Grants = Array.AsReadOnly(comboCopy) };
             return comboGranted;
         }
 
@@ -82,7 +82,7 @@ public sealed partial class Commerce
         int at = 0;
         foreach (Permission p in scope.Grants ?? Array.Empty<Permission>()) copy[at++] = p;
         copy[at] = Permission.Discount;
-        granted.Grants = new ReadOnlyArray<Permission>(copy);
+        granted = granted with { Grants = Array.AsReadOnly(copy) };
         return granted;
     }
 
