@@ -41,14 +41,57 @@ public sealed partial class Commerce
     }
 
     /// <summary>
-    /// Every issue takes the shared clock lock first, so two concurrent writers are serialised.
-    /// Core's DocumentIssue carries only a date (checked by IssueDate), a number and a reason: no
-    /// historical book, registration or operation date to check against archived pages.
+    /// Every issue takes the shared clock lock first. Only then are the dates checked against pages
+    /// already issued, so two concurrent writers cannot slip past each other's checks.
     /// </summary>
     private static async Task RequireIssueClockAsync(IUnitOfWork tx, DateTimeOffset at,
         DocumentIssue issue, CancellationToken ct)
     {
+        // Une date future bloquée à la création pouvait être atteinte par correction :
+        // chaque émission crée donc un petit point d'horloge partagé avec l'import des archives.
         await tx.LockAsync("documents:historical-clock:v1", ct);
+        // An issue given without details (recaps, invoices of an order) is a current entry.
+        issue ??= new DocumentIssue();
+        // Tout point d'horloge est réservé et serialise l'écriture : un acte de l'ancienne
+        // horloge ne peut passer après une date antérieure à elle que l'instance aurait
+        // considérée possible.
+        if (issue.History)
+        {
+            // For a historical entry, the registration date may not be later than the issue time,
+            // and the operation date may not be later than the registration date.
+            if (issue.RegisteredAt is { } registration
+                && !BusinessClock.AcceptsNotAfter(registration, at))
+                throw new RuleException("TIME_GO_BACK",
+                    "Une date d’enregistrement ne peut remonter sous une opération déjà réservée ou horodatée. / لا يمكن خفض تاريخ القيد تحت عملية محجوزة أو مؤرخة.");
+            if (issue.PerformedAt is { } performed
+                && !BusinessClock.AcceptsNotAfter(performed, issue.RegisteredAt))
+                throw new RuleException("TIME_GO_BACK",
+                    "La date d’opération ne peut dépasser l’enregistrement ou remonter sous une opération déjà réservée ou horodatée. / لا يمكن لتاريخ العملية أن يتجاوز القيد أو ينخفض تحت عملية محجوزة أو مؤرخة.");
+            var book = new HistoricalBook(issue.Book);
+            if (await tx.HistoricalPageIssuedAfterAsync(book.Fiscal, at, ct))
+                throw new RuleException("TIME_GO_BACK",
+                    "Une date d’enregistrement ne peut remonter sous une opération déjà réservée ou horodatée. / لا يمكن خفض تاريخ القيد تحت عملية محجوزة أو مؤرخة.");
+            if (book.Restrictive && await tx.BarredPageIssuedAfterAsync(at, ct))
+                throw new RuleException("TIME_GO_BACK",
+                    "Une date d’émission ne peut dépasser ou remonter sous une opération journal déjà réservée ou horodatée. / لا يمكن لتاريخ الإصدار أن يتجاوز أو ينخفض تحت عملية يومية محجوزة أو مؤرخة.");
+        }
+        else
+        {
+            // For a current entry, a missing operation date defaults to the issue time. A date
+            // more than MaxFutureSkew after the issue time is refused with 422.
+            var performedAt = issue.PerformedAt is { } dated ? BusinessClock.Normalize(dated) : at;
+            if (performedAt > at + BusinessClock.MaxFutureSkew)
+                throw new RuleException("TIME_TOO_FAR",
+                    "Saisie archivée : la date mentionnée est trop tardive. Opérations courantes : aujourd’hui.", 422);
+        }
+        // The page checks also run for current entries, not only for historical ones.
+        var pageBook = new HistoricalBook(issue.Book);
+        if (await tx.HistoricalPageIssuedAfterAsync(pageBook.Fiscal, at, ct))
+            throw new RuleException("TIME_GO_BACK",
+                "Une date d’enregistrement ne peut remonter sous une opération déjà réservée ou horodatée. / لا يمكن خفض تاريخ القيد تحت عملية محجوزة أو مؤرخة.");
+        if (pageBook.Restrictive && await tx.BarredPageIssuedAfterAsync(at, ct))
+            throw new RuleException("TIME_GO_BACK",
+                "Une date d’émission ne peut dépasser ou remonter sous une opération journal déjà réservée ou horodatée. / لا يمكن لتاريخ الإصدار أن يتجاوز أو ينخفض تحت عملية يومية محجوزة أو مؤرخة.");
     }
 
     public async Task<IReadOnlyList<DocumentCorrectionLink>> DocumentCorrectionsAsync(Scope scope,

@@ -11,3 +11,14 @@ public partial interface IUnitOfWork
     Task<IReadOnlyList<(StampDuty Stamp, Guid? TaxProfileId, string? Jurisdiction)>> StampDutyProfilesBetweenAsync(
         DateTimeOffset from, DateTimeOffset to, CancellationToken ct);
 }
+
+public partial interface IUnitOfWork
+{
+    /// <summary>Whether a page of the given historical book was issued after at (Commerce.22
+    /// RequireIssueClockAsync); false while the page register is not built.</summary>
+    Task<bool> HistoricalPageIssuedAfterAsync(string book, DateTimeOffset at, CancellationToken ct);
+
+    /// <summary>Whether a barred page, of any book, was issued after at (Commerce.22
+    /// RequireIssueClockAsync); false while the page register is not built.</summary>
+    Task<bool> BarredPageIssuedAfterAsync(DateTimeOffset at, CancellationToken ct);
+}

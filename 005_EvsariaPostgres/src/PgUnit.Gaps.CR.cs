@@ -20,4 +20,26 @@ internal sealed partial class PgUnit
                 !r.IsDBNull(1) && Guid.TryParse(r.GetString(1), out var p) ? p : null, r.IsDBNull(2) ? null : r.GetString(2)));
         return list;
     }
+
+    private async Task<bool> HistoricalPagesReadyAsync(CancellationToken ct)
+    {
+        await using var c = Cmd("SELECT to_regclass('evsaria_l0.historical_pages') IS NOT NULL");
+        return (bool)(await c.ExecuteScalarAsync(ct))!;
+    }
+
+    public async Task<bool> HistoricalPageIssuedAfterAsync(string book, DateTimeOffset at, CancellationToken ct)
+    {
+        if (!await HistoricalPagesReadyAsync(ct)) return false;
+        await using var c = Cmd("SELECT EXISTS(SELECT 1 FROM evsaria_l0.historical_pages WHERE tenant_id=@t AND site_id=@s AND book=@b AND issued_at>@at)",
+            ("b", book), ("at", at.UtcDateTime));
+        return (bool)(await c.ExecuteScalarAsync(ct))!;
+    }
+
+    public async Task<bool> BarredPageIssuedAfterAsync(DateTimeOffset at, CancellationToken ct)
+    {
+        if (!await HistoricalPagesReadyAsync(ct)) return false;
+        await using var c = Cmd("SELECT EXISTS(SELECT 1 FROM evsaria_l0.historical_pages WHERE tenant_id=@t AND site_id=@s AND barred AND issued_at>@at)",
+            ("at", at.UtcDateTime));
+        return (bool)(await c.ExecuteScalarAsync(ct))!;
+    }
 }

@@ -139,3 +139,7 @@ CREATE TABLE evsaria_l0.production_batches(tenant_id uuid NOT NULL,site_id uuid 
   created_at timestamptz NOT NULL,payload jsonb NOT NULL,PRIMARY KEY(tenant_id,site_id,id));
 CREATE TABLE evsaria_l0.production_reversals(tenant_id uuid NOT NULL,site_id uuid NOT NULL,id uuid NOT NULL,batch_id uuid NOT NULL,number text NOT NULL,
   at timestamptz NOT NULL,payload jsonb NOT NULL,PRIMARY KEY(tenant_id,site_id,id));
+
+-- credit: the register of archived pages that issued documents are dated against (Commerce.22 RequireIssueClockAsync).
+CREATE TABLE IF NOT EXISTS evsaria_l0.historical_pages(tenant_id uuid NOT NULL,site_id uuid NOT NULL,id uuid NOT NULL,book text NOT NULL,
+  issued_at timestamptz NOT NULL,barred boolean NOT NULL DEFAULT false,PRIMARY KEY(tenant_id,site_id,id));
