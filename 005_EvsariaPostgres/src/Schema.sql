@@ -147,3 +147,7 @@ CREATE TABLE IF NOT EXISTS evsaria_l0.hr_contract_counters(tenant_id uuid NOT NU
 -- purchases: numbered records of the lot portions a document (a supplier return) took out of its lots.
 CREATE TABLE IF NOT EXISTS evsaria_l0.lot_allocations(tenant_id uuid NOT NULL,site_id uuid NOT NULL,id uuid NOT NULL,source_id uuid NOT NULL,kind text NOT NULL,
   number bigint NOT NULL,at timestamptz NOT NULL,payload jsonb NOT NULL,PRIMARY KEY(tenant_id,site_id,id));
+
+-- credit: the register of archived pages that issued documents are dated against (Commerce.22 RequireIssueClockAsync).
+CREATE TABLE IF NOT EXISTS evsaria_l0.historical_pages(tenant_id uuid NOT NULL,site_id uuid NOT NULL,id uuid NOT NULL,book text NOT NULL,
+  issued_at timestamptz NOT NULL,barred boolean NOT NULL DEFAULT false,PRIMARY KEY(tenant_id,site_id,id));
