@@ -136,7 +136,7 @@ public sealed partial class Commerce
     async Task ApplyReturnIdentificationAsync(IUnitOfWork tx, Scope scope, CustomerReturn ret, CancellationToken ct) =>
         await ApplySourceReturnIdentificationAsync(tx, scope, new(ret.Id, ret.Number, ret.Reason, ret.At, ret.Lines, ret.Identification), "CustomerReturn", await tx.CustomerDeliveryAsync(ret.DeliveryId, ct) ?? throw DeliverySerialChanged(), ct);
     async Task ReverseReturnIdentificationAsync(IUnitOfWork tx, Scope scope, CustomerReturn target, CustomerReturnReversal reversal, CancellationToken ct) =>
-        await ReverseSourceReturnIdentificationAsync(tx, scope, new(target.Id, target.Number, target.Reason, target.At, target.Lines, target.Identification), new(reversal.Id, reversal.Number, reversal.At), "CustomerReturnReversal", await tx.CustomerDeliveryAsync(target.DeliveryId, ct) ?? throw DeliverySerialChanged(), ct);
+        await ReverseReturnIdentitiesAsync(tx, scope, await tx.CustomerDeliveryAsync(target.DeliveryId, ct) ?? throw DeliverySerialChanged(), target, reversal, "CustomerReturnReversal", ct);
 
     // The serial/lot identity of returns, on Core's ReturnIdentification (the built copies of .187, .197, .151).
     static Task<IReadOnlyList<ReturnProductIdentity>> ReturnSourceIdentityOptionsAsync(IUnitOfWork tx, Sale? sale, Guid sourceId, string sourceKind, IReadOnlyList<CustomerDeliveryLine> sourceLines, IReadOnlyList<ReturnIdentityReceipt> active, CustomerDelivery? delivery = null, CancellationToken ct = default) =>
