@@ -1,4 +1,3 @@
-// Left out of the build (Compile Remove src/Unbuilt/**): the whole of Commerce.Planning.cs, moved unchanged. Second copy of ProductionPlanningAsync (variant form (query, scope, ct)); the built copy is ProductionPlanningAsync(scope, query, ct) in Commerce.52.cs.
 using System.Text.Json.Nodes;
 using Evsaria.Core;
 
@@ -62,9 +61,9 @@ public sealed partial class Commerce
         var ed = to.ToString("yyyy-MM-dd");
         // These counters ignore the mode filter, so they describe every matching order and not
         // only the rows shown.
-        var elapsed = shown.Count(r => r.DueDate == td);
+        var elapsed = shown.Count(r => r.Day == td);
         // Ordinal comparison is valid because the dates are formatted as yyyy-MM-dd.
-        var after = shown.Count(r => string.CompareOrdinal(r.DueDate, td) > 0);
+        var after = shown.Count(r => string.CompareOrdinal(r.Day, td) > 0);
         var late0 = shown.Count(r => r.Late);
         var rows = shown
             .Where(r => query.Mode != "late" || r.Late)
@@ -134,15 +133,7 @@ public sealed partial class Commerce
             // Its valid operations have still been loaded.
             if (odd) capped++;
         }
-        var stations = station.Select(s => new ProductionPlanningStation(
-            s.Key, S(s.Value, "code"), PlanningName(s.Value),
-            Enumerable.Range(0, 7).Select(i =>
-            {
-                var day = from.AddDays(i);
-                return new ProductionPlanningDay(
-                    day.ToString("yyyy-MM-dd"), day < today,
-                    H(load[s.Key][i]), WorkGoal($"wc-{s.Key}:idle"), 8M);
-            }).ToArray())).OrderBy(s => s.Name, StringComparer.Ordinal).ThenBy(s => s.Id).ToArray();
+        var stations = station.Select(s => Station(s, from, load)).OrderBy(s => s.Name, StringComparer.Ordinal).ThenBy(s => s.Id).ToArray();
         var (page, pages) = ArchivePaging(rows.Length, query.Page);
         return new ProductionPlanningPage(
             td, fd, ed, query.Mode, rows.Skip(page * ArchivePageSize)
