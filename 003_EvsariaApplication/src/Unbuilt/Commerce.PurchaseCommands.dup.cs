@@ -1,5 +1,7 @@
 // Left out of the build (Compile Remove src/Unbuilt/**): the whole of Commerce.PurchaseCommands.cs, moved unchanged.
-// Built copies: ChangeSerialAsync in Commerce.59.cs; RegisterSerialsAsync in Commerce.Documents.cs (canonical forms 001 calls).
+// RegisterSerialsAsync(scope, request, ct): second copy; built: RegisterSerialsAsync(scope, commandId, request, ct) in
+// Commerce.Documents.cs over the same RegisterSerialsInTxAsync (Commerce.Serial.cs). ChangeSerialAsync(scope, request, ct)
+// is no copy (it replaces a serial number); it stays out for the reason in README.md.
 using Evsaria.Core;
 
 namespace Evsaria.Application;
