@@ -133,38 +133,7 @@ public sealed partial class Commerce
 
     public Task<GrosOrderRow> CancelGrosOrderAsync(
         Scope scope, Guid commandId, GrosPrepAction request, CancellationToken ct = default)
-        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.order.cancelled", request, async tx =>
-        {
-            await RequireLogisticsAsync(tx, ct);
-            await tx.LockAsync($"gros-order:{request.OrderId}", ct);
-            var current = await tx.OrderLogisticsAsync(request.OrderId, true, ct)
-                ?? throw new RuleException("NOT_FOUND", "Commande introuvable. / الطلبية غير موجودة.", 404);
-            if (current.Version != request.ExpectedVersion)
-                throw new RuleException("VERSION_CONFLICT",
-                    "La commande a changé entre-temps. Rechargez la page. / تغيرت الطلبية في الأثناء. أعد تحميل الصفحة.", 409);
-            var o = await tx.CustomerOrderAsync(request.OrderId, true, ct)
-                ?? throw new RuleException("CUSTOMER_ORDER_NOT_FOUND", "Commande client introuvable. / طلبية الزبون غير موجودة.", 404);
-            // Only an open wholesale order that nothing has delivered or invoiced is cancelled here.
-            if (o.Status == "Closed" || current.Delivery != "wait"
-                || (await tx.CustomerDeliveriesAsync(o.Id, ct)).Count > 0 || (await tx.CustomerOrderInvoicesAsync(o.Id, ct)).Count > 0)
-                throw new RuleException(
-                    "BO_ORDER_NOT_WHOLESALE",
-                    "Cette commande n'est pas une commande gros en cours. / هذه الطلبية ليست طلبية جملة جارية.",
-                    409);
-            // An order on a tour leaves it, while the tour is still being planned.
-            if (current.TourId is { } tourId && await tx.TourAsync(tourId, true, ct) is { } tour)
-            {
-                if (tour.Status != "planif")
-                    throw new RuleException("TOUR_LEFT", "Camion déjà parti. / غادرت الشاحنة مسبقا.", 409);
-                await tx.SaveTourAsync(tour with { Version = tour.Version + 1, Stops = tour.Stops.Where(x => x != o.Id).ToArray() }, tour.Version, ct);
-            }
-            var cancelled = o with { Status = "Closed", Version = o.Version + 1, CloseReason = "Annulée" };
-            await tx.UpdateCustomerOrderAsync(cancelled, o.Version, ct);
-            var next = current with { Version = current.Version + 1, TourId = null };
-            await tx.SaveOrderLogisticsAsync(next, current.Version, ct);
-            // The returned row carries no city or credit limit.
-            return (new GrosOrderRow(cancelled, next, "", null), request.OrderId);
-        }, ct);
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.order.cancelled", request, tx => CancelAsync(tx, request, ct), ct);
 
     private static async Task<Picker> PickerAsync(IUnitOfWork tx, Guid id, CancellationToken ct)
         => (await tx.LogisticsAsync(false, ct) ?? NoLogistics).Pickers.FirstOrDefault(p => p.Id == id)

@@ -166,7 +166,7 @@ public sealed class ManagementWholesaleTests(ServerFixture fx)
         Assert.True(delivered.Status == HttpStatusCode.OK, delivered.ToString());
         Assert.NotEqual("wait", delivered.Str("delivery"));
         // A delivered order can no longer be cancelled.
-        Assert.Equal("BO_ORDER_NOT_WHOLESALE", (await c.PostJson("api/cancel-gros-order", ManagementTreasuryTests.Cmd(new { orderId = order, expectedVersion = delivered.Json.GetProperty("version").GetInt32(), action = "cancel" }))).Code);
+        Assert.Equal("ORDER_NOT_CANCELLABLE", (await c.PostJson("api/cancel-gros-order", ManagementTreasuryTests.Cmd(new { orderId = order, expectedVersion = delivered.Json.GetProperty("version").GetInt32(), action = "cancel" }))).Code);
     }
 }
 

@@ -15,11 +15,10 @@ public sealed partial class Commerce
     /// <c>ORDER_NOT_CANCELLABLE</c> (409) si elle est prête ou chargée,
     /// <c>TOUR_LEFT</c> (409) si le camion est déjà parti.
     /// </summary>
-    public async Task<(GrosOrderRow Row, Guid CustomerOrderId)> CancelAsync(GrosPrepAction request, CancellationToken ct)
+    private async Task<(GrosOrderRow Row, Guid CustomerOrderId)> CancelAsync(IUnitOfWork tx, GrosPrepAction request, CancellationToken ct)
     {
         // Everything runs in one unit of work, so any thrown rule error leaves the customer order,
         // the tour and the logistics row unchanged.
-        return await uow.ExecuteAsync(async tx =>
         {
             await RequireLogisticsAsync(tx, ct);
             // The per-order lock serialises concurrent actions on this order before its version is
@@ -67,6 +66,6 @@ public sealed partial class Commerce
             var cancelled = logistics with { Version = logistics.Version + 1, Delivery = "cancel", TourId = null };
             await tx.SaveOrderLogisticsAsync(cancelled, logistics.Version, ct);
             return (new GrosOrderRow(customerOrder, cancelled, null, null), customerOrder.Id);
-        }, ct);
+        }
     }
 }
