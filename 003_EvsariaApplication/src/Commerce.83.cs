@@ -74,25 +74,7 @@ public sealed partial class Commerce
     // evsaria:244 — création du premier responsable. Sur une base déjà dotée, seul un responsable
     // existant peut ajouter un compte.
     public Task<AppUser> CreateSetupManagerAsync(Scope scope, Guid commandId, NewAppUser request, CancellationToken ct = default)
-    {
-        return ExecuteAsync(scope, Permission.ManageUsers, commandId, "user.created.setup", Redacted(request),
-            async tx =>
-            {
-                await Ready(tx, ct);
-                await tx.LockAsync("users", ct);
-                // When no user exists yet, the ManageUsers demand here is skipped. Once any
-                // account exists, the caller must hold it.
-                if (await tx.AppUsersCountAsync(ct) > 0)
-                {
-                    scope.Demand(Permission.ManageUsers);
-                }
-                var u = request!;
-                // UserRules.Create checks the name, password and role and normalises the permissions.
-                var user = UserRules.Create(u, cok.GetUtcNow());
-                await tx.AddAppUserAsync(user, PasswordHasher.Hash(u.Password), ct);
-                return (user, user.Id);
-            }, ct);
-    }
+        => ExecuteAsync(scope, Permission.ManageUsers, commandId, "user.created.setup", Redacted(request), tx => SaveUserAsync(tx, request, ct), ct);
 
     // Le rejeu rend la même réponse ; on garde une empreinte salée par la commande plutôt que le clair —
     // même commande, même entrée ⇒ même empreinte.
