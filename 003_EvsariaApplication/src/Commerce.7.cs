@@ -206,36 +206,7 @@ public sealed partial class Commerce
         ExecuteAsync(scope, Permission.Cashier, commandId, "pc.cores.returned", request, tx => ReturnCoresAsync(tx, request, ct), ct);
 
     public Task<PcWarranty> SavePcWarrantyAsync(Scope scope, Guid commandId, PcWarranty request, CancellationToken ct = default) =>
-        ExecuteAsync(scope, Permission.Cashier, commandId, "pc.warranty.saved", request, tx => SavePcWarrantyInTxAsync(tx, request, ct), ct);
-
-    // The warranty return on Core's PcWarranty: version 0 creates it with the next "RG" number; the
-    // status stays "refuse" outside the warranty period; a credit is kept only once accepted.
-    private async Task<(PcWarranty Doc, Guid Id)> SavePcWarrantyInTxAsync(IUnitOfWork tx, PcWarranty p, CancellationToken ct)
-    {
-        await RequireTradeDocsAsync(tx, ct);
-        var today = Today();
-        var prior = p.Version == 0 ? null : await DocAsync<PcWarranty>(tx, PcWar, p.Id, true, ct) ?? throw new RuleException("NOT_FOUND", "Retour introuvable. / الإرجاع غير موجود.", 404);
-        if ((prior?.Version ?? 0) != p.Version) throw new RuleException("VERSION_CONFLICT", "Ce retour a été modifié entre-temps. Rechargez la page. / عدل هذا الإرجاع في الأثناء. أعد تحميل الصفحة.", 409);
-        var product = await tx.ProductAsync(p.ProductId, false, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
-        if (p.Sold > today) throw new RuleException("INVALID_DATE", "Date de vente dans le futur. / تاريخ البيع في المستقبل.", 422);
-        if (p.Date < p.Sold) throw new RuleException("INVALID_DATE", "Retour avant la vente. / الإرجاع قبل البيع.", 422);
-        if (p.Status is not ("ouvert" or "envoye" or "accepte" or "refuse")) throw new RuleException("INVALID_STATUS", "Statut inconnu. / حالة غير معروفة.", 422);
-        var extra = (await DocsAsync<PcArticleExtra>(tx, PcArt, ct)).FirstOrDefault(e => e.Id == product.Id);
-        if (!PcRules.InWarranty(PcRules.MonthsOf(extra?.WarrantyMonths, product.Classification?.Family, product.Name), p.Sold, p.Date) && p.Status != "refuse")
-            throw new RuleException("OUT_OF_WARRANTY", "Hors garantie : seul le statut « Refusé » est possible. / خارج الضمان: الحالة الممكنة الوحيدة هي « مرفوض ».", 409);
-        var defect = Rules.Text(p.Reason, "Défaut constaté", 240);
-        if (defect.Length < 8) throw new RuleException("INVALID_REASON", "Décrivez le défaut (8 caractères au moins). / صف العيب (8 أحرف على الأقل).", 422);
-        var next = p with
-        {
-            Version = p.Version + 1, Number = prior?.Number ?? await NextNumberAsync(tx, PcWar, "RG", ct),
-            Client = Rules.Text(p.Client, "Client", 80), Phone = string.IsNullOrWhiteSpace(p.Phone) ? null : PcRules.Phone(p.Phone), Reason = defect,
-            CreditMinor = p.Status == "accepte" ? p.CreditMinor ?? product.CostMinor : null,
-            Serial = string.IsNullOrWhiteSpace(p.Serial) ? null : Rules.Text(p.Serial, "N° de série", 40),
-            Note = string.IsNullOrWhiteSpace(p.Note) ? null : Rules.Text(p.Note, "Remarque", 240),
-        };
-        await SaveDocAsync(tx, PcWar, next.Id, next.Version, next, p.Version, ct);
-        return (next, next.Id);
-    }
+        ExecuteAsync(scope, Permission.Cashier, commandId, "pc.warranty.saved", request, tx => SaveWarrantyAsync(tx, request, ct), ct);
 
     public Task<PcWarranty> PcWarrantyActionAsync(Scope scope, Guid commandId, PcWarrantyAction request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.Cashier, commandId, "pc.warranty." + request?.Action, request,
