@@ -103,7 +103,7 @@ public sealed partial class Commerce
             return (new GrosOrderRow(sale, null, info?.City), sale.Id);
         }, ct);
 
-    // from Commerce.6:CancelGrosOrderAsync (another order model: IsProForma, MovementType, tx.Actor; rewritten on Core's CustomerOrder/OrderLogistics):134
+    // from Commerce.6:CancelGrosOrderAsync (another order model: IsProForma, MovementType, tx.Actor; built copy: Commerce.127.cs CancelAsync, first-commit, on Core's CustomerOrder):134
     public Task<GrosOrderRow> CancelGrosOrderAsync(
         Scope scope, Guid commandId, GrosPrepAction request, CancellationToken ct = default)
         => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.order.cancelled", request, async tx =>

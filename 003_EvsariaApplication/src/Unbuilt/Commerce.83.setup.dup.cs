@@ -4,7 +4,7 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-// from Commerce.83.cs (body an earlier session wrote in place of .83's first-commit one; built copy: SaveUserAsync in Commerce.113.cs):76
+// from Commerce.83.cs (first-commit body; built copy: SaveUserAsync in Commerce.113.cs, the first-run manager save):76
     public Task<AppUser> CreateSetupManagerAsync(Scope scope, Guid commandId, NewAppUser request, CancellationToken ct = default)
     {
         return ExecuteAsync(scope, Permission.ManageUsers, commandId, "user.created.setup", Redacted(request),
@@ -19,9 +19,15 @@ public sealed partial class Commerce
                     scope.Demand(Permission.ManageUsers);
                 }
                 var u = request!;
-                // UserRules.Create checks the name, password and role and normalises the permissions.
-                var user = UserRules.Create(u, cok.GetUtcNow());
-                await tx.AddAppUserAsync(user, PasswordHasher.Hash(u.Password), ct);
+                // A scope without a tenant falls back to "local".
+                var cmd = new NewUser(u.Id, u.Username, u.DisplayName, Rules.Text(u.Role, "Rôle", 60), u.Password, scope.Tenant ?? "local", u.Permissions);
+                UserRules.New(cmd);
+                // Null permissions take the defaults, while an empty list is passed through to
+                // UserRules.Permissions.
+                var picked = u.Permissions == null ? UserRules.DefaultPermissions : UserRules.Permissions(u.Permissions);
+                var user = new AppUser(cmd.Id, cmd.Username, cmd.DisplayName, cmd.Role, cmd.Tenant, true, cok.GetUtcNow(), Version: 1, Permissions: picked);
+                await tx.AddAppUserAsync(user, ct);
+                await tx.SetAppUserSecretAsync(user.Id, PasswordHasher.Hash(cmd.Password), ct);
                 return (user, user.Id);
             }, ct);
     }

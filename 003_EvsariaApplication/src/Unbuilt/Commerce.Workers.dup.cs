@@ -192,4 +192,18 @@ public sealed partial class Commerce
         }
         return (job, job.Id);
     }, ct);
+
+    // from Commerce.Workers.cs:62; built: SaveWorkerRateAsync -> Commerce.115's first-commit SaveFabWorkerRateAsync body (WorkerRules.SaveRate on Core's SaveFabWorkerRate); this one reads FromDate/RatePerHourMilli, an hourly rate Core's record does not hold
+    public Task<FabWorkerRate> SaveWorkerRateAsync(Scope scope, Guid commandId,
+        SaveFabWorkerRate request, CancellationToken ct = default) => ExecuteAsync(scope,
+        Permission.ContactsManage, commandId, "workers.rate", request, async tx =>
+    {
+        await RequireWorkersAsync(tx, ct);
+        // The new dated rate is checked against the whole existing rate list, and the result is
+        // only ever appended. Earlier rates are never edited.
+        var rate = WorkerRules.ChangeRate(request.FromDate, request.RatePerHourMilli,
+            await tx.FabWorkerRatesAsync(ct), cok.GetUtcNow(), scope.UserId);
+        await tx.AppendFabWorkerRateAsync(rate, ct);
+        return (rate, rate.Id);
+    }, ct);
 }
