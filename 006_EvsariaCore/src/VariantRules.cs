@@ -5,7 +5,7 @@ namespace Evsaria.Core;
 /// the axes of a model, the combinations of their values in axis order, and the reference, name
 /// and product of each variant.
 /// </summary>
-public static class VariantRules
+public static partial class VariantRules
 {
     private static RuleException Invalid(string fr, string ar) => new("INVALID_AXES", $"{fr} / {ar}", 422);
 
