@@ -140,10 +140,6 @@ CREATE TABLE evsaria_l0.production_batches(tenant_id uuid NOT NULL,site_id uuid 
 CREATE TABLE evsaria_l0.production_reversals(tenant_id uuid NOT NULL,site_id uuid NOT NULL,id uuid NOT NULL,batch_id uuid NOT NULL,number text NOT NULL,
   at timestamptz NOT NULL,payload jsonb NOT NULL,PRIMARY KEY(tenant_id,site_id,id));
 
--- hr: yearly counter of employment contract numbers (IUnitOfWork.NextContractNumberAsync)
-CREATE TABLE IF NOT EXISTS evsaria_l0.hr_contract_counters(tenant_id uuid NOT NULL,site_id uuid NOT NULL,year integer NOT NULL,last_number bigint NOT NULL,
-  PRIMARY KEY(tenant_id,site_id,year));
-
 -- purchases: numbered records of the lot portions a document (a supplier return) took out of its lots.
 CREATE TABLE IF NOT EXISTS evsaria_l0.lot_allocations(tenant_id uuid NOT NULL,site_id uuid NOT NULL,id uuid NOT NULL,source_id uuid NOT NULL,kind text NOT NULL,
   number bigint NOT NULL,at timestamptz NOT NULL,payload jsonb NOT NULL,PRIMARY KEY(tenant_id,site_id,id));
