@@ -4,7 +4,7 @@ using Evsaria.Core;
 // Achats, fournisseurs, dépôts, inventaires et salariés : les opérations de Commerce qu'aucun gestionnaire ne mappait.
 public partial class Program
 {
-    static partial void MapPurchaseStockRoutes(RouteGroupBuilder api)
+    static partial void MapPurchaseStockRoutes(RouteGroupBuilder api, ServerContext s)
     {
         // Fournisseurs : liste, création, vue financière, factures et règlements
         api.MapGet("/suppliers", (HttpContext c, Commerce svc, CancellationToken ct) => svc.SuppliersAsync(ApiScope(c), ct));

@@ -5,7 +5,7 @@ public partial class Program
 {
     // Job operations that no handler maps: module settings (the path LicenceService.SetupPath names), user rights,
     // archiving of products and customers, the till's basket draft and its checkout, POS returns, cash moves of the open till.
-    static partial void MapSalesRoutes(RouteGroupBuilder api)
+    static partial void MapSalesRoutes(RouteGroupBuilder api, ServerContext s)
     {
         api.MapPost("/modules", (Command<ChangeModuleSettings> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
             svc.ChangeModulesAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));

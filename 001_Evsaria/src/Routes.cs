@@ -10,14 +10,15 @@ using Microsoft.AspNetCore.Authentication;
 public partial class Program
 {
     // Routes of job operations that no handler of the Program partials maps, by area (Routes.*.cs).
-    static partial void MapSalesRoutes(RouteGroupBuilder api);
-    static partial void MapPurchaseStockRoutes(RouteGroupBuilder api);
+    static partial void MapSalesRoutes(RouteGroupBuilder api, ServerContext s);
+    static partial void MapCatalogueRoutes(RouteGroupBuilder api, ServerContext s);
+    static partial void MapPurchaseStockRoutes(RouteGroupBuilder api, ServerContext s);
     static partial void MapManagementRoutes(RouteGroupBuilder api, ServerContext s);
     static partial void MapServiceRoutes(WebApplication app, RouteGroupBuilder api, ServerContext s);
 
     private static void MapRoutes(WebApplication app, RouteGroupBuilder api, ServerContext s, ScanRelay relay)
     {
-        MapSalesRoutes(api); MapPurchaseStockRoutes(api); MapManagementRoutes(api, s); MapServiceRoutes(app, api, s);
+        MapSalesRoutes(api, s); MapCatalogueRoutes(api, s); MapPurchaseStockRoutes(api, s); MapManagementRoutes(api, s); MapServiceRoutes(app, api, s);
         api.MapCustomerEndpoints(); api.MapOrderEndpoints(); api.MapCorbeilleEndpoints(); api.MapDraftSyncEndpoints();
         api.MapVentesAnnulationEndpoints(); api.MapVentesCorrectionEndpoints(); api.MapQuoteEndpoints(s.mailService.WasSent);
         api.MapCabinetEndpoints(s.hub, s.cabinet, s.sessions, s.licence);
