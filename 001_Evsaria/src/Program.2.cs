@@ -152,7 +152,7 @@ public partial class Program {
         svc.EveningUnsoldAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
 
     static Task<FreshReturn> PostSaveFreshReturn(Command<SaveFreshReturn> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
-        svc.SaveFreshReturnAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
+        svc.SaveFreshReturnSlipAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
 
     static Task<FreshReturn> PostFreshReturnAction(Command<FreshReturnAction> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
         svc.FreshReturnActionAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);

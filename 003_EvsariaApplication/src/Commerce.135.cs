@@ -10,6 +10,7 @@ public sealed partial class Commerce
     {
         await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
         ReceiptWithLots receipt = await ReceiveWithLotsCoreAsync(tx, scope, request, ct);
+        await tx.CommitAsync(ct);
         return (receipt, receipt.Id);
     }
 
@@ -48,6 +49,7 @@ public sealed partial class Commerce
             History = [.. lot.History, new("Update", scope.UserId, now, reason + $" (avant : {lot.Number}, {lot.ExpiryDate?.ToString("dd/MM/yyyy") ?? "sans date"})")]
         };
         await tx.SaveLotAsync(edited, ct);
+        await tx.CommitAsync(ct);
         return (edited, edited.Id);
     }
 }

@@ -22,7 +22,7 @@ public sealed partial class Commerce
             // Example: 1000 at 1900 bps gives 190.
             return new PurchaseReceiptView(rev.Receipt, rev.OrderNumber, oo?.Status ?? "", rev.SupplierName, ol, rev.Lots, ol.Sum(x => x.ValueMinor), ol.Sum(x => x.ValueMinor + Rules.Round((decimal)x.ValueMinor * x.TaxBps / 10000m)), ["Réception déjà annulée. / الاستلام ملغى مسبقا."], installed, rev);
         }
-        var (payload, order, lines, reversedLots, warnings) = await ReceiptStateAsync(tx, receiptId, false, ct);
+        var (payload, order, lines, reversedLots, warnings) = await ReverseReceiptAsync(tx, receiptId, false, ct);
         // When the module is not installed, the view still opens, but with this notice first.
         if (!installed) warnings.Insert(0, "L’annulation des réceptions s’installe avec la mise à jour. / إلغاء الاستلامات يُثبّت مع التحديث.");
         return new PurchaseReceiptView(payload, order.Number, order.Status, order.SupplierName, lines, reversedLots, lines.Sum(x => x.ValueMinor), lines.Sum(x => x.ValueMinor + Rules.Round((decimal)x.ValueMinor * x.TaxBps / 10000m)), warnings, installed, null);
@@ -61,7 +61,7 @@ public sealed partial class Commerce
         // corrections on the same order cannot both compute status and stock from the same
         // remaining receipts.
         await tx.LockAsync($"purchase:{receipt.PurchaseOrderId}", ct);
-        var (payload, order, lines, lots, warnings) = await ReceiptStateAsync(tx, request.ReceiptId, true, ct);
+        var (payload, order, lines, lots, warnings) = await ReverseReceiptAsync(tx, request.ReceiptId, true, ct);
         // Any warning from the locked read blocks the reversal. The French and Arabic halves are
         // joined separately so the message keeps the "fr / ar" shape of other messages.
         if (warnings.Count > 0) throw new RuleException("RECEIPT_LOCKED", string.Join(" ", warnings.Select(Bilingue.Fr)) + " / " + string.Join(" ", warnings.Select(Bilingue.Ar)), 409);

@@ -69,8 +69,8 @@ internal sealed partial class PgUnit
       // Two forms of the id: a uuid for column matches, and a string for jsonb containment,
       // because payload ids are stored as text.
       await using var c=Cmd(sql,("p",productId),("ps",productId.ToString()));
-      // A null scalar counts as zero.
-      return (long)(await c.ExecuteScalarAsync(ct) ?? 0L);
+      // A null scalar counts as zero; sum() of a bigint column comes back as numeric.
+      return Convert.ToInt64(await c.ExecuteScalarAsync(ct) ?? 0L);
     }
     async Task<bool> TableExistsAsync(string table)
     {
