@@ -70,8 +70,8 @@ public sealed partial class Commerce
         long creditTotal = full.Sum(item => item.NetMinor);
         long creditTotalTtc = full.Sum(item => item.TotalMinor);
         long creditTaxTotal = full.Sum(item => item.TaxMinor);
-        // Refundable after is fed the HT total, while line 22 sums earlier credits as TTC.
-        long refundableAfter = CustomerCreditRules.Refundable(sale, paid, checked(creditRefunds + creditTotal));
+        // Earlier credits count at their TTC total (line 22), and so does this one.
+        long refundableAfter = CustomerCreditRules.Refundable(sale, paid, checked(creditRefunds + creditTotalTtc));
         // Tells whether the client may offer restocking, which is separate from whether this
         // request asked for it.
         bool restockRequested = sale.CustomerDeliveryId != null && scope.Can(Permission.CustomerReturnsWrite);
@@ -136,8 +136,8 @@ public sealed partial class Commerce
             .GroupBy(row => row.Debit ? row.DocumentId!.Value : row.ReferenceId!.Value)
             .ToDictionary(group => group.Key, group => group.Sum(row => row.Debit ? row.AmountMinor : -row.AmountMinor));
         CustomerCreditPreview preview = new(sale.Id, sale.Number, sale.CustomerId, sale.CustomerName, sale.PricingMode ?? "ht", available, full,
-            new(creditTotalTtc, creditTaxTotal, creditTotal, 0, 0, 0, creditTotal, 0),
-            paid, creditRefunds, CustomerCreditRules.Due(sale, paid, creditRefunds), CustomerCreditRules.Due(sale, paid, checked(creditRefunds + creditTotal)), refundableAfter, refundableCash, restockRequested, stock, credits, refunds, returnLinks,
+            new(creditTotal, creditTaxTotal, creditTotalTtc, 0, 0, 0, creditTotalTtc, 0),
+            paid, creditRefunds, CustomerCreditRules.Due(sale, paid, creditRefunds), CustomerCreditRules.Due(sale, paid, checked(creditRefunds + creditTotalTtc)), refundableAfter, refundableCash, restockRequested, stock, credits, refunds, returnLinks,
             new RefundBalanceExpectation(paid, creditRefunds, refundable, refundableCash))
         { ReturnIdentities = identities, ReturnIdentificationComplete = identityComplete, RefundStampAdjustments = refundDeficits };
         // The sale number is cut to 60 characters. The suffix counts all credits for the sale, not

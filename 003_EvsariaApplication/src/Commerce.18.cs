@@ -193,6 +193,9 @@ public sealed partial class Commerce
         await tx.LockAsync("customer-delivery-return:" + request.DeliveryId, ct);
         var delivery = await tx.CustomerDeliveryAsync(request.DeliveryId, ct)
             ?? throw new RuleException("CUSTOMER_DELIVERY_NOT_FOUND", "Bon de livraison introuvable. / وصل التسليم غير موجود.", 404);
+        // A return that names its delivery's serials or lots takes the identified path (Commerce.82).
+        if (request.Identification?.DeliveryId is not null)
+            return originatingSaleId is null ? await ReceiveUninvoicedReturnInTxAsync(tx, scope, request, delivery, ct) : throw UninvoicedReturnSourceChanged();
         var order = await tx.CustomerOrderAsync(delivery.OrderId, true, ct);
         if (order is null)
         {

@@ -49,6 +49,20 @@ public sealed partial class Commerce
 
 
 
+    /// <summary>Opens or changes an order (RestaurantOrderSave, Commerce.143), prepares a payment part of it
+    /// (SplitRestaurantOrderInTxAsync, Commerce.146) and releases that part (RestaurantCancelPartAsync, Commerce.147).</summary>
+    public Task<RestaurantOrder> SaveRestaurantOrderAsync(Scope scope, Guid commandId, SaveRestaurantOrder request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.Sales, commandId, "restaurant.order.saved", request,
+            tx => new RestaurantOrderSave { request = request, ct = ct, commerce = this, scope = scope }.SaveAsync(tx), ct);
+
+    public Task<RestaurantOrderView> PrepareRestaurantPartAsync(Scope scope, Guid commandId, PrepareRestaurantPart request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.SalesWrite, commandId, "restaurant.part.prepared", request,
+            tx => SplitRestaurantOrderInTxAsync(tx, scope, request, ct), ct);
+
+    public Task<RestaurantOrder> CancelRestaurantPartAsync(Scope scope, Guid commandId, RestaurantAction request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.SalesWrite, commandId, "restaurant.part.released", request,
+            tx => RestaurantCancelPartAsync(tx, request, ct), ct);
+
     public Task<RestaurantOrder> CancelRestaurantOrderAsync(Scope scope, Guid commandId, RestaurantAction request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.Sales, commandId, "restaurant.order.cancelled", request, async tx =>
         {

@@ -27,7 +27,7 @@ public sealed partial class Commerce
         Customer customer = await tx.CustomerAsync(request.CustomerId, ct)
             ?? throw new RuleException("CUSTOMER_NOT_FOUND", "Client introuvable. / الزبون غير موجود.", 404);
         ArchivingRules.RequireActive(customer);
-        var basket = custom ? request.Lines : request.Lines.Select(l => l with { PriceMinor = 0, TaxCode = null }).ToArray();
+        var basket = custom ? request.Lines : request.Lines.Select(l => l with { PriceMinor = null, TaxCode = null }).ToArray();
         Draft draft = Rules.Draft(new SaveDraft(request.Id, 0, customer.Name, basket, customer.Id), previous: null);
         var priced = await OrderPriceAsync(tx, draft, forUpdate: true, ct, IssueDate(request.Issue));
         return (customer, priced.Lines.ToList());
