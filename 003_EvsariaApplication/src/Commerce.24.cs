@@ -280,7 +280,7 @@ public sealed partial class Commerce
                             await tx.AuditAsync("fabrication.deposit-override", deposit.Value, ct);
                         // Runs after Next so the worker bookkeeping sees the planned order, and
                         // its returned plan replaces the one written below.
-                        plan = await WorkerStepDoneAsync(tx, plan, worker, request.Worker, now, scope.UserId, who, ct);
+                        plan = await ResolveLegacyFabStepAsync(plan, now, worker, request.Worker, tx, scope.UserId, who, ct);
                         // Written against the version loaded above; a concurrent move makes this
                         // save fail instead of overwriting it.
                         await tx.UpdateFabOrderAsync(plan.Order, o.Version, ct);

@@ -77,9 +77,9 @@ public sealed partial class Commerce
         // culture.
         return result.OrderBy(s => s.Code, StringComparer.Ordinal).ToArray();
 
-        // Jours ouvrés d’absence posés dans les bornes.
+        // Jours ouvrés des absences non annulées posés dans les bornes.
         static int CountOf(IReadOnlyList<Absence> all, Guid employee, string kind, DateOnly from, DateOnly to)
-            => all.Where(a => a.EmployeeId == employee && a.Kind == kind && a.StartDate <= to && a.EndDate >= from).Sum(a =>
+            => all.Where(a => a.EmployeeId == employee && a.Kind == kind && a.Status != HrRules.StatusCancelled && a.StartDate <= to && a.EndDate >= from).Sum(a =>
             {
                 // The absence is cut to the window before its working days are counted, so an
                 // absence that spills over the month counts only its part inside.

@@ -34,7 +34,7 @@ public sealed partial class Commerce
     // JSON node readers of the production orders (Commerce.51): text, number, milli-units.
     private static string S(JsonObject o, string k) => o[k] is JsonValue v
         ? (v.TryGetValue<string>(out var s) ? s : v.ToJsonString()) : "";
-    private static decimal N(JsonObject o, string k) => o[k] is JsonValue v
+    private static decimal N(JsonObject? o, string k) => o?[k] is JsonValue v
         ? (v.TryGetValue<decimal>(out var d) ? d : decimal.TryParse(v.TryGetValue<string>(out var s) ? s : null,
             System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var p) ? p : 0m) : 0m;
     private static long Milli(decimal q) => (long)Math.Round(q * 1000m, MidpointRounding.AwayFromZero);

@@ -26,7 +26,7 @@ internal sealed partial class PgUnit
     /// Sessions that overlap [from, to): opened before to, and still open or closed at or after from.
     /// </summary>
     public Task<IReadOnlyList<CashSession>> CashSessionsAsync(DateTimeOffset from, DateTimeOffset to, CancellationToken ct) =>
-        Many<CashSession>("SELECT payload::text FROM evsaria_l0.cash_sessions WHERE tenant_id=@t AND site_id=@s AND opened_at<@to AND (status='Open' OR (payload->>'closedAt')::timestamptz>=@from) ORDER BY opened_at,id", ct, ("from", from), ("to", to));
+        Many<CashSession>("SELECT payload::text FROM evsaria_l0.cash_sessions WHERE tenant_id=@t AND site_id=@s AND opened_at<@to AND (status='Open' OR (payload->>'closedAt')::timestamptz>=@from) ORDER BY opened_at,id", ct, ("from", from.UtcDateTime), ("to", to.UtcDateTime));
     public async Task<int> CashSessionCountAsync(int year, CancellationToken ct)
     {
         await using var c = Cmd("SELECT count(*)::int FROM evsaria_l0.cash_sessions WHERE tenant_id=@t AND site_id=@s AND number LIKE @prefix", ("prefix", $"ZC-{year}-%"));

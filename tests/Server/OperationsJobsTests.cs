@@ -244,14 +244,8 @@ public sealed class OperationsPayrollTests(ServerFixture fx)
         var employee = Guid.NewGuid();
         await c.OpOk("api/change-employee", new { id = employee, expectedVersion = 0, action = "Create", code = "M001", firstName = "Samir", lastName = "Haddad",
             hireDate = new DateOnly(2025, 6, 1), annualLeaveDays = 30 });
-        // No route creates a contract (Commerce has no built ChangeContractAsync): the contract row is laid as PgUnit saves it.
-        await using (var db = Npgsql.NpgsqlDataSource.Create(server.Connection))
-            await db.CreateCommand($"""
-                INSERT INTO evsaria_l0.hr_contracts(tenant_id,site_id,id,employee_id,payload)
-                SELECT tenant_id,site_id,'{Guid.NewGuid()}','{employee}',CAST('{JsonSerializer.Serialize(new { id = Guid.NewGuid(), version = 1, employeeId = employee,
-                    kind = "CDI", position = "Vendeur", startDate = "2025-06-01", endDate = (string?)null, monthlyBaseMinor = 6_000_000, status = "Active",
-                    createdAt = DateTimeOffset.UtcNow, history = Array.Empty<object>() })}' AS jsonb) FROM evsaria_l0.hr_employees WHERE id='{employee}'
-                """).ExecuteNonQueryAsync();
+        await c.OpOk("api/change-contract", new { id = Guid.NewGuid(), expectedVersion = 0, action = "Create", employeeId = employee, kind = "CDI", position = "Vendeur",
+            startDate = new DateOnly(2025, 6, 1), endDate = new DateOnly(2027, 5, 31), monthlyBaseMinor = 6_000_000 });
         var runId = Guid.NewGuid();
         var run = (await c.OpOk("api/start-payroll", new { id = runId, year = 2026, month = 1 })).Json;
         Assert.Equal("PAYROLL_EXISTS", (await c.OpCmd("api/start-payroll", new { id = Guid.NewGuid(), year = 2026, month = 1 })).Code);
