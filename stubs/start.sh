@@ -46,6 +46,7 @@ start editeur "$editeur" python3 "$here/editeur.py" --port "$editeur" --journal 
 start acces-distant "$distant" python3 "$here/acces-distant.py" --port "$distant" --registre "$run/tunnels.json" --service-port "$remote"
 start flux-maj "$flux" python3 "$here/flux-maj.py" --port "$flux" --dossier "$run/flux-maj"
 start smtp "$smtp" python3 "$here/smtp.py" --port "$smtp" --dossier "$run/courriels"
+start dolibarr "${EVSARIA_STUB_DOLIBARR_PORT:-55444}" python3 "$here/dolibarr.py" --port "${EVSARIA_STUB_DOLIBARR_PORT:-55444}" --etat "$run/dolibarr.json"
 
 
 echo "export EVSARIA_LICENCE_URL='http://127.0.0.1:$editeur'"
@@ -60,4 +61,5 @@ echo "export EVSARIA_REPRISE_EXPORTER='$here/exportateur-windev/ExportEvsariaNG.
 echo "export EVSARIA_REPRISE_RECHERCHE='$here/ancien'"
 echo "export EVSARIA_REPRISE_TRAVAIL='$run/reprise'"
 echo "export EVSARIA_STUB_SMTP_PORT=$smtp"
+echo "export EVSARIA_DOLIBARR_URL='http://127.0.0.1:${EVSARIA_STUB_DOLIBARR_PORT:-55444}'"
 echo "# E-mail: POST /api/email/reglages {\"host\":\"127.0.0.1\",\"port\":$smtp,\"ssl\":false,\"from\":\"magasin@evsaria.localhost\"}; messages land in $run/courriels"

@@ -68,7 +68,7 @@ public partial class Program {
         builder.Services.AddAuthentication("LabCookie").AddCookie("LabCookie", ctx.ConfigureCookie);
         builder.Services.AddAuthorization();
         builder.Services.AddAntiforgery(o => { o.HeaderName = "X-CSRF"; o.Cookie.Name = "EvsariaNG.Csrf"; o.Cookie.SameSite = SameSiteMode.Strict; });
-        builder.Services.AddSingleton(new Commerce(routed, DemoClock.Instance, null));
+        builder.Services.AddSingleton(new Commerce(routed, DemoClock.Instance, null, new DolibarrHabillement(Env("EVSARIA_DOLIBARR_URL", ""))));
         builder.Services.AddScoped(ctx.DraftSync);
         builder.Services.AddSingleton<BuiltinBackup>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<BuiltinBackup>());

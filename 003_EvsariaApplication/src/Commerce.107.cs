@@ -4,6 +4,10 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
+    /// <summary>A promotion saved as a command (route /save-promotion), with the right of DeletePromotionAsync.</summary>
+    public Task<Promotion> SavePromotionAsync(Scope scope, Guid commandId, SavePromotion request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.ManageFormation, commandId, "promotion.saved", request, tx => SavePromotionAsync(tx, request, scope, ct), ct);
+
     /// <summary>Save a promotion under its lock: version check, article check, price
     /// ceiling for price/lot kinds, code numbering and overlap refusal. /
     /// حفظ عرض ترويجي: التحقق من النسخة والمواد والسعر والتداخل.</summary>

@@ -4,6 +4,10 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
+    /// <summary>The model edit as a command (route /change-product-model), with the right of EditProductModelAsync.</summary>
+    public Task<ModelChangeResult> ChangeModelAsync(Scope scope, Guid commandId, EditProductModel request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.ManageCatalog, commandId, "variants.model.changed", request, tx => ChangeModelAsync(tx, request, ct), ct);
+
     public async Task<(ModelChangeResult Result, Guid Id)> ChangeModelAsync(IUnitOfWork tx, EditProductModel request, CancellationToken ct)
     {
         RequireVariants(await tx.VariantsReadyAsync(ct));

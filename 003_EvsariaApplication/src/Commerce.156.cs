@@ -140,7 +140,7 @@ public sealed partial class Commerce
         long count;
         await using (var tx = await _uow.BeginReadAsync(scope, ct))
         {
-            page = await tx.CataloguePageAsync(query, ct);
+            page = await tx.CataloguePageAsync(CatalogueQueryRules.Normalize(query), ct);
             PosPricing pricing = await EffectivePricingAsync(tx, ct);
             foreach (Guid id in page.Rows.Select(r => r.Id))
             {

@@ -23,7 +23,7 @@ internal interface IDolibarrProvider
 
 /// <summary>
 /// The habillement draft service over the Dolibarr provider (the <c>_hab</c> field of Commerce.92):
-/// web drafts, sale intents and orders. Nothing in this project implements it.
+/// web drafts, sale intents and orders. The server implements it over HTTP (DolibarrHabillement).
 /// </summary>
 internal abstract class HabillementDraftService
 {
@@ -41,6 +41,9 @@ internal abstract class HabillementDraftService
 
 public sealed partial class Commerce
 {
+    /// <summary>The canonical constructor with the habillement draft service (the server's, Program.8).</summary>
+    internal Commerce(IStore store, TimeProvider clock, IFaultProbe? faults, HabillementDraftService hab) : this(store, clock, faults) => _hab = hab;
+
     // Commerce.92's projection reads the provider's resolution tables under these names.
     private IReadOnlyList<BlobResolution> BlobResolutions => _hab.BlobResolutions;
     private IReadOnlyList<RibbonResolution> RibbonResolutions => _hab.RibbonResolutions;

@@ -13,7 +13,8 @@ namespace Evsaria.Application;
 /// </summary>
 public sealed partial class Commerce
 {
-    // The Dolibarr habillement provider: no constructor of this project sets these two fields.
+    // The Dolibarr habillement provider: _hab is set by the constructor of Commerce.92.Gaps.cs; _provider, read only
+    // by the private projection below that nothing calls, by none.
     private readonly HabillementDraftService _hab;
     private readonly IDolibarrProvider _provider;
 
@@ -26,7 +27,7 @@ public sealed partial class Commerce
     {
         // Zero and negative prices are refused before any provider call, so no draft is created
         // for them.
-        if (unitPriceTtc <= 0m) throw new InvalidOperationException("Le prix de vente doit être strictement positif.");
+        if (unitPriceTtc <= 0m) throw new RuleException("INVALID_PRICE", "Le prix de vente doit être strictement positif. / يجب أن يكون سعر البيع موجبا.", 422);
         string normalizedProductRef = checked(productRef.Trim());
         // Only the identity is upper-cased: "abc-1 " and "ABC-1" share one model line, while the
         // trimmed ref keeps its case for the provider. The price is left out, so re-saving a new

@@ -18,8 +18,9 @@ internal sealed partial class PgUnit
     // Finds every column named product_id, and every jsonb payload column, in the schema, so
     // tables added later get checked without changing this code.
     await using var c = Cmd("SELECT table_name,column_name FROM information_schema.columns WHERE table_schema='evsaria_l0' AND (column_name='product_id' OR (column_name='payload' AND data_type='jsonb')) ORDER BY 1,2");
-    await using var r = await c.ExecuteReaderAsync(ct);
-    while(await r.ReadAsync(ct))columns.Add((r.GetString(0),r.GetString(1)));
+    // The reader is closed before the probes below run on the same connection.
+    await using (var r = await c.ExecuteReaderAsync(ct))
+      while(await r.ReadAsync(ct))columns.Add((r.GetString(0),r.GetString(1)));
     var used=new SortedSet<string>(StringComparer.Ordinal);
     foreach(var (table,column) in columns)
     {
