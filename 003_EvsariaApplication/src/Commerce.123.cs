@@ -143,14 +143,9 @@ public sealed partial class Commerce
                 PaymentModes.Check(request.PaymentMode));
             await tx.AddTicketInvoiceAsync(invoice, ct);
             await tx.AuditAsync("ticket.invoiced", invoice.Id, ct);
-            // The chain label shows a single TVA rate only when all lines share it.
+            // The chain entry holds Core's content of a ticket invoice (one part per rate), with the customer's NIF.
             await ChainAsync(tx, "facture-tickets", invoice.Id, invoice.Number, invoice.At,
-                // Tickets invoiced at two different rates (frames + lenses): one rate per line,
-                // no single headline — same convention as a mixed-rate invoice.
-                total => invoice.Lines.Select(l => l.TaxBps).Distinct().Count() > 1
-                    ? total
-                    : $"{total} · TVA {invoice.Lines.Max(l => l.TaxBps) / 100m:0.##}%",
-                customerId: invoice.CustomerId, ct: ct);
+                nif => FiscalChain.OfTicketInvoice(invoice, nif), customerId: invoice.CustomerId, ct: ct);
             return (invoice, invoice.Id);
         }, ct);
     }

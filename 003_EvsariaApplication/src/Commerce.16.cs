@@ -85,9 +85,9 @@ public sealed partial class Commerce
         if (all.Any(x => CorbeilleRules.Expired(x.E, now)))
             try { await ExecuteAsync(scope, Permission.PosSell, Guid.NewGuid(), "corbeille.purged", new { now },
                 async tx => (await CorbeillePurgeAsync(tx, now, ct), Guid.Empty), ct); } catch (RuleException) { }
-        // The view is capped at 500 newest entries. The third field counts the hidden rest: for
-        // example, 620 live entries give 500 shown and 120 hidden.
-        var live = all.Where(x => !CorbeilleRules.Expired(x.E, now)).OrderByDescending(x => x.E.DeletedAt).ToList();
+        // Only the entries the caller may see (CorbeilleRules.Visible). The view is capped at 500 newest
+        // entries. The third field counts the hidden rest: for example, 620 live entries give 500 shown and 120 hidden.
+        var live = all.Where(x => !CorbeilleRules.Expired(x.E, now) && CorbeilleRules.Visible(x.E, scope)).OrderByDescending(x => x.E.DeletedAt).ToList();
         return new CorbeilleList(30,
             live.Take(500).Select(x => CorbeilleRules.View(x.E, now, scope.UserId)).ToArray(),
             Math.Max(0, live.Count - 500));

@@ -84,7 +84,7 @@ public sealed partial class Commerce
         await RequireIssueClockAsync(tx, at, issue, ct);
         // The invoice takes its number from the F series at the same issue instant checked by the
         // clock rule just above.
-        var documentNumber = await IssueNumberAsync(tx, "F", issue, () => NextInvoiceNumberAsync(tx, at, ct), ct);
+        var documentNumber = await IssueNumberAsync(tx, "F", issue, () => NumberAsync(tx, "F", at, () => NextInvoiceNumberAsync(tx, at, ct), ct), ct);
         var draft = new Draft(
             Id: Guid.NewGuid(),
             Version: 1,

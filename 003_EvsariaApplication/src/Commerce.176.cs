@@ -23,7 +23,7 @@ public sealed partial class Commerce
         await RequireIssueClockAsync(tx, at, issue, ct);
         // Prefix "F" numbers the document as an invoice; the number is drawn only through the
         // callback passed in here.
-        string number = await IssueNumberAsync(tx, "F", issue, () => NextInvoiceNumberAsync(tx, at, ct), ct);
+        string number = await IssueNumberAsync(tx, "F", issue, () => NumberAsync(tx, "F", at, () => NextInvoiceNumberAsync(tx, at, ct), ct), ct);
         var draft = new Draft(Guid.NewGuid(), 1, "Posted", order.CustomerName,
             lines.Select(l => new BasketLine(l.ProductId, l.QuantityMilli, 1, null, 0, null, 0L, null, null, null)).ToArray(),
             order.CustomerId, null, 0, 0L, null, 0);

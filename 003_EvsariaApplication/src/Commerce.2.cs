@@ -31,10 +31,9 @@
     if(paid.Any(x=>x.ReversalOf==original.Id)) throw new RuleException("FAB_PAYMENT_REVERSED","Cet acompte est déjà rectifié. / هذا التسبيق صُحّح سابقاً.",409);
     if(back.Length==0) throw new RuleException("FAB_REVERSAL_REASON_REQUIRED","Indiquer le motif de la rectification. / اذكر سبب التصحيح.",422);
     var number=await FabReceiptNumberAsync(tx,cok.GetUtcNow(),ct);
-    // The reversal is a new "Cancel" entry with the negated amount and the same method. The
-    // original deposit is left untouched, and its receipt number is written into the note so the
-    // pair can be traced.
-    var payment=new FabPayment(Guid.NewGuid(),o.Id,number,cok.GetUtcNow(),-original.AmountMinor,original.Method,"Cancel",scope.UserId,await WhoAsync(tx,scope,ct),null,null,original.Id,$"{back} (annule {original.Number})",false,false);
+    // The reversal is Core's new "Reversal" entry with the negated amount, the same method and account,
+    // linked to the original deposit, which is left untouched.
+    var payment=FabricationRules.Reverse(o,original,paid,back,number,cok.GetUtcNow(),scope.UserId,await WhoAsync(tx,scope,ct));
     await tx.AddFabPaymentAsync(payment,ct);
     var next=await FabRecountAsync(tx,o with{Version=o.Version+1},ct); await tx.UpdateFabOrderAsync(next,o.Version,ct);
     return (new FabPaymentResult(FabHide(scope,next),payment),o.Id);},ct);

@@ -235,9 +235,9 @@ public sealed partial class Commerce
         var submitted = await tx.CustomerReturnsAsync(d.Id, ct);
         var reversals = await tx.CustomerReturnReversalsAsync(d.Id, ct);
         var active = CustomerReturnReversalRules.Active(d, submitted, reversals);
-        // An active return must point to this delivery and carry no sale in its identification;
-        // anything else is treated as corrupted origin data.
-        foreach (var x in active.Where(r => r.Identification.DeliveryId != d.Id || r.Identification.SaleId is not null))
+        // An identified active return must point to this delivery and carry no sale in its
+        // identification; anything else is treated as corrupted origin data.
+        foreach (var x in active.Where(r => r.Identification is { } i && (i.DeliveryId != d.Id || i.SaleId is not null)))
             throw ReturnIdentityError("RETURN_INTEGRITY", "Origine du retour incohérente.", "مصدر الإرجاع غير متناسق.");
         // A return with no sale is an uninvoiced physical return and blocks invoicing of the
         // delivery.

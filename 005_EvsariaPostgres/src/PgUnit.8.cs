@@ -198,7 +198,7 @@ internal sealed partial class PgUnit
         await using var c = Cmd("SELECT d.payload::text,s.number,s.payload->>'register',(s.payload->>'userId')\r\n"
             + "FROM evsaria_l0.stamp_duties d LEFT JOIN evsaria_l0.sales s ON s.tenant_id=d.tenant_id AND s.site_id=d.site_id AND s.id=d.sale_id\r\n"
             + "WHERE d.tenant_id=@t AND d.site_id=@s AND d.at>=@f AND d.at<@to ORDER BY d.at,d.id",
-            ("f", from), ("to", to));
+            ("f", from.UtcDateTime), ("to", to.UtcDateTime));
         await using var r = await c.ExecuteReaderAsync(ct);
         var list = new List<(StampDuty, string, string?, Guid?)>();
         while (await r.ReadAsync(ct))
