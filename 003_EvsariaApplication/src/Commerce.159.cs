@@ -13,7 +13,7 @@ public sealed partial class Commerce
         if (request.Document.ContainerPreferences is { Count: > 0 }) throw ContainerRules.PreferenceInvalid();
         SalesCancellationRules.Reason(request.Reason);
         DiscountRules.AuthorizePrice(scope, request.Document.Lines);
-        await RequireCorrectionContextAsync(tx, chain.Order.Lines, chain.Order.PricingMode, chain.Order.CustomerId, ct);
+        await RequireCorrectionContextAsync(tx, chain.Order.Lines, chain.Order.PricingMode, chain.Order.CustomerId, ct, forUpdate: false);
         // The stamp schedule at each invoice's posting date must hash the same as at the new issue
         // date; a change refuses the whole preview.
         foreach (var invoice in chain.Invoices)
@@ -96,9 +96,9 @@ public sealed partial class Commerce
             if (request.OverrideDeliveries.Count != chain.Deliveries.Length || request.OverrideDeliveries.Select(p => p.SourceId).Distinct().Count() != request.OverrideDeliveries.Count || request.OverrideDeliveries.Any(p => chain.Deliveries.All(d => d.Id != p.SourceId))) throw ChainChanged();
             plans = chain.Deliveries.Select(d => request.OverrideDeliveries.Single(p => p.SourceId == d.Id)).ToArray();
         }
-        // Keeps only the stored lines whose product the plan still gives a positive quantity for
-        // that delivery.
-        CustomerDelivery ReplacementDelivery(CustomerDelivery d) => d with { Lines = d.Lines.Where(l => plans.Any(p => p.SourceId == d.Id && p.Lines.Any(x => x.ProductId == l.ProductId && x.QuantityMilli > 0))).ToArray() };
+        // Each delivery takes the plan's positive quantities for it, on the lines of the repriced
+        // order (a product the order does not hold keeps only its id, which the delivery check refuses).
+        CustomerDelivery ReplacementDelivery(CustomerDelivery d) => d with { Lines = plans.Single(p => p.SourceId == d.Id).Lines.Where(x => x.QuantityMilli > 0).Select(x => order.Lines.FirstOrDefault(l => l.ProductId == x.ProductId) is { } l ? new CustomerDeliveryLine(l.ProductId, l.Reference, l.Name, l.Unit, x.QuantityMilli, l.TrackStock) : new CustomerDeliveryLine(x.ProductId, null, "", "", x.QuantityMilli, false)).ToArray() };
         CustomerOrderRules.Delivered(order, chain.Deliveries.Select(ReplacementDelivery).Where(d => d.Lines.Count > 0).ToArray());
         var containerPlans = new List<ContainerMovement>();
         foreach (var delivery in chain.Deliveries)

@@ -106,7 +106,10 @@ public sealed partial class Commerce
     /// <summary>Move stock between two warehouses. The source's stock must cover every line. The global
     /// stock does not move; only the quantities of warehouses other than the principal are rewritten.</summary>
     public Task<WarehouseDocument> TransferStockAsync(Scope scope, Guid commandId, TransferStock request, CancellationToken ct = default) =>
-        ExecuteAsync(scope, Permission.StockWrite, commandId, "warehouse.transferred", request, async tx =>
+        ExecuteAsync(scope, Permission.StockWrite, commandId, "warehouse.transferred", request, async tx => { var doc = await TransferStockCoreAsync(tx, scope, request, null, ct); return (doc, doc.Id); }, ct);
+
+    /// <summary>The transfer inside the caller's transaction; a cancellation passes the transfer it reverses.</summary>
+    private async Task<WarehouseDocument> TransferStockCoreAsync(IUnitOfWork tx, Scope scope, TransferStock request, Guid? reversalOf, CancellationToken ct)
         {
             await RequireWarehousesAsync(tx, ct);
             WarehouseRules.Transfer(request);
@@ -154,10 +157,24 @@ public sealed partial class Commerce
             // consumes a sequence number.
             var sequence = await tx.NextWarehouseNumberAsync("TR", year, ct);
             var number = WarehouseRules.Number("TR", year, sequence);
-            var doc = new WarehouseDocument(request.Id, number, "Transfer", at, scope.UserId, from, to, Rules.Text(request.Reason, "Motif du transfert", 240), lines, null, null, null);
+            var doc = new WarehouseDocument(request.Id, number, "Transfer", at, scope.UserId, from, to, Rules.Text(request.Reason, "Motif du transfert", 240), lines, null, reversalOf, null);
             await tx.AddWarehouseDocumentAsync(doc, ct);
-            return (doc, doc.Id);
-        }, ct);
+            return doc;
+        }
+
+    /// <summary>Cancels a transfer made without identities: the same quantities go back from the arrival depot to the
+    /// departure depot by a transfer that names it, under the same stock checks as a new one; a reversal, or a ready-to-wear transfer's movement, is not cancelled here.</summary>
+    private async Task<PurchaseStockCancellation> CancelTransferAsync(IUnitOfWork tx, Scope scope, WarehouseDocument doc, DocCancel cancel, CancellationToken ct)
+    {
+        if (doc.Cancel is not null) throw AnnulationAchatsRules.Already(doc.Number);
+        if (doc.ReversalOf is not null) throw AnnulationAchatsRules.IsReversal(doc.Number);
+        await RejectHaTransferMovementAsync(doc.Id, tx, ct);
+        var reason = "Annulation de " + doc.Number + " : " + cancel.Reason;
+        var reversal = await TransferStockCoreAsync(tx, scope, new TransferStock(Guid.NewGuid(), doc.ToWarehouseId, doc.FromWarehouseId, reason.Length > 240 ? reason[..240] : reason, [.. doc.Lines.Select(l => new WarehouseLineRequest(l.ProductId, l.DeltaMilli))]), doc.Id, ct);
+        var marked = cancel with { ReversalId = reversal.Id, ReversalNumber = reversal.Number };
+        await Pcu(tx).MarkCancelledAsync("warehouse_documents", doc.Id, marked, ct);
+        return new("Transfer", doc.Id, doc.Number, marked, "Transfert annulé : les quantités reviennent au dépôt de départ.", "ألغي التحويل: تعود الكميات إلى مستودع الانطلاق.");
+    }
 
     /// <summary>Set a warehouse's stock from a physical count. Each changed line rewrites the warehouse's
     /// quantity (the principal aside) and posts one <c>WarehouseCount</c> movement of the difference.

@@ -110,7 +110,9 @@ public sealed partial class Commerce
             var notFound = new RuleException("NOT_FOUND", "Document introuvable. / الوثيقة غير موجودة.", 404);
             var result = kind switch
             {
-                "Transfer" => await CancelIdentifiedTransferAsync(tx, scope, await Pcu(tx).WarehouseDocumentLockedAsync(request.Id, ct) ?? throw notFound, cancel, ct),
+                // A transfer made without identities (/warehouses/transfer) has its own cancellation.
+                "Transfer" => await Pcu(tx).WarehouseDocumentLockedAsync(request.Id, ct) is not { } doc ? throw notFound
+                    : doc.Identities is null ? await CancelTransferAsync(tx, scope, doc, cancel, ct) : await CancelIdentifiedTransferAsync(tx, scope, doc, cancel, ct),
                 "Adjustment" => await ReverseIdentifiedIssueAsync(tx, scope, await Pcu(tx).StockDocumentAsync(request.Id, true, ct) ?? throw notFound, cancel, ct),
                 "SupplierPayment" => await CancelSupplierPaymentAsync(tx, scope, request.Id, cancel, ct),
                 "SupplierInvoice" => await CancelSupplierInvoiceAsync(tx, request.Id, cancel, ct),

@@ -74,10 +74,11 @@ public sealed record VoucherView(
 /// <summary>Settling a supplier invoice.</summary>
 public sealed record PaySupplierInvoice(Guid Id, Guid InvoiceId, long AmountMinor, string Method, string? Reference = null);
 
-/// <summary>A payment of a supplier invoice; a reversal carries the cancel record and the payment it reverses.</summary>
+/// <summary>A payment of a supplier invoice; a reversal carries the cancel record and the payment it reverses. An unset
+/// cancel record is left out of the stored JSON, as on the other cancellable documents (MarkCancelledAsync).</summary>
 public sealed record SupplierPayment(
     Guid Id, Guid SupplierId, Guid InvoiceId, DateTimeOffset At, long AmountMinor, string Method, string? Reference,
-    DocCancel? Cancel = null, Guid? ReversalOf = null);
+    [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] DocCancel? Cancel = null, Guid? ReversalOf = null);
 
 /// <summary>Direction of a stock movement.</summary>
 public enum StockDirection { Receipt, Issue }
