@@ -244,6 +244,7 @@ public partial class Program
         api.MapGet("/mises-a-jour", (HttpContext c) => { RequireAdmin(ApiScope(c)); return Results.Ok(s.updater.View()); });
         api.MapPost("/mises-a-jour/source", (UpdateFeed r, HttpContext c) => { RequireAdmin(ApiScope(c)); s.updater.SetFeed(r?.Url); return Results.Ok(s.updater.View()); });
         api.MapPost("/mises-a-jour/verifier", async (HttpContext c, CancellationToken ct) => { RequireAdmin(ApiScope(c)); return Results.Ok(await s.updater.CheckAsync(ct)); });
+        api.MapPost("/mises-a-jour/telecharger", async (HttpContext c, CancellationToken ct) => { RequireAdmin(ApiScope(c)); return Results.Ok(await s.updater.DownloadAsync(ct)); });
         app.MapGet("/mises-a-jour/etat", () => Results.Ok(new { version = Updater.CurrentVersion, enCours = s.updater.InProgress })).AllowAnonymous();
         app.MapGet("/mises-a-jour/poste.json", () => s.updater.PosteOffer() is { } o ? Results.Ok(o) : Results.NotFound()).AllowAnonymous();
         app.MapGet("/mises-a-jour/poste.exe", () => s.updater.PosteFile() is { } f ? Results.File(f, "application/octet-stream", Path.GetFileName(f)) : Results.NotFound()).AllowAnonymous();
@@ -265,7 +266,9 @@ public partial class Program
         }).AllowAnonymous();
         // Production : passage des données d'exemple au vrai magasin
         api.MapPost("/production/demarrer", s.StartProductionAsync);
-        // Écran client du poste
+        // Page de caisse que le poste ouvre, et écran client du poste
+        app.MapGet("/", () => s.webRoot.GetFileInfo("index.html") is { Exists: true } f
+            ? Results.Stream(f.CreateReadStream(), "text/html; charset=utf-8") : Results.NotFound()).AllowAnonymous();
         app.MapGet("/pos/afficheur.html", (HttpContext c) => s.webRoot.GetFileInfo("pos/afficheur.html") is { Exists: true } f
             ? Results.Stream(f.CreateReadStream(), "text/html; charset=utf-8") : Results.NotFound()).AllowAnonymous();
         app.MapGet("/certificat-evsaria.cer", () => AuthorityCertificatePath() is { } p && File.Exists(p) ? Results.File(p, "application/pkix-cert", "certificat-evsaria.cer") : Results.NotFound()).AllowAnonymous();

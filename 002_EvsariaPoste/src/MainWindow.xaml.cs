@@ -90,6 +90,8 @@ public sealed partial class MainWindow : Window
 	{
 		this.server = server;
 		origin = new Uri(server.Url);
+		// L'offre vue avant un redémarrage du poste, pour reprendre l'attente d'une mise à jour du serveur.
+		seen = MiseAJourServeur.Load(server);
 		Title = "Evsaria NG";
 		Width = 1280;
 		Height = 800;

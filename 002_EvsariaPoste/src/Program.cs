@@ -29,7 +29,7 @@ public static class Program
         {
             ServerChoice? server = args.Contains("--choisir") ? null : ServerChoice.Load();
             // Without a saved choice, a server running on this machine is used before asking.
-            if (server is null && await ServerChoice.LocalAsync()) server = new("Ce poste", LocalUrl);
+            if (server is null && !args.Contains("--choisir") && await ServerChoice.LocalAsync()) server = new("Ce poste", LocalUrl);
             if (server is null && !args.Contains("--choisir")) {
                 var local = MiseAJourServeur.Local();
                 // A local server install that has not been abandoned also counts as this machine,
