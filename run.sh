@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the Evsaria server on this machine: the PostgreSQL stand-in and the outside-service stand-ins
 # (stubs/), the two lab databases of dossier 1, their schema through the server's own --init-* flags
-# (Installation.Inits, run once), then the server on http://127.0.0.1:${EVSARIA_LOCAL_PORT:-5163}.
+# (Installation.Inits, run once), then the server on http://127.0.0.1:${EVSARIA_LOCAL_PORT:-5163},
+# with what an installed server has: the built-in backup, its copies in .run/sauvegardes.
 set -euo pipefail
 cd "$(dirname "$0")"
 eval "$(stubs/pg/start.sh)"
@@ -10,6 +11,7 @@ db=evsaria_ng_lab_l1d_draftsync_magasin
 base="Host=127.0.0.1;Port=$EVSARIA_PG_PORT;Username=postgres;Password=${EVSARIA_PG_SUPERPASS:-evsaria}"
 export EVSARIA_CONNECTION="$base;Database=$db" EVSARIA_DOCUMENTS_CONNECTION="$base;Database=${db}_docs"
 export EVSARIA_KEY_DIRECTORY=${EVSARIA_KEY_DIRECTORY:-$PWD/.run/cles}
+export EVSARIA_BACKUP_BUILTIN=${EVSARIA_BACKUP_BUILTIN:-1} EVSARIA_BACKUP_DIR=${EVSARIA_BACKUP_DIR:-$PWD/.run/sauvegardes}
 mkdir -p "$EVSARIA_KEY_DIRECTORY"
 for d in "$db" "${db}_docs"; do
   PGPASSWORD=${EVSARIA_PG_SUPERPASS:-evsaria} psql -qAt -h 127.0.0.1 -p "$EVSARIA_PG_PORT" -U postgres -d postgres \

@@ -2,7 +2,8 @@
 """Stand-in (stubs/): the editor's online service on loopback, at the address the server reads as its
 licence-service URL (EVSARIA_LICENCE_URL, or the one set by POST /api/licence/url).
 - POST /activation (LicenceService.AskAsync): ALWAYS refuses, 403 {"activation": null, "message": ...};
-  no activation code is ever made. Each request is noted in the journal.
+  no activation code is ever made. Each request is noted in the journal, with the server's recovery_secret
+  (what the editor keeps to compute a recovery unlock code for that installation).
 - POST $EVSARIA_TRIAL_PATH (default /essai; TrialRegistrar.TickAsync) and POST /incidents (Incidents,
   EVSARIA_INCIDENTS_URL): accept a JSON object and keep it (one line appended to the journal), answer
   200 {"ok": true, ...}; anything else than a JSON object is refused (4xx, which stops the trial sender).
@@ -45,7 +46,7 @@ class Handler(BaseHTTPRequestHandler):
         except ValueError:
             return self.reply(400, {"message": "Corps JSON attendu. / يلزم محتوى JSON."})
         if path == "/activation":
-            self.keep(path, {k: v for k, v in (body or {}).items() if k != "recovery_secret"} if isinstance(body, dict) else body)
+            self.keep(path, body)
             return self.reply(403, {"activation": None, "message": REFUSAL})
         if path in (trial_path(), "/incidents"):
             if not isinstance(body, dict):

@@ -24,10 +24,15 @@ if [ "${1:-}" = stop ]; then
   exit 0
 fi
 
-# start NAME PORT COMMAND...: once (kept while its pid is alive), waits until the port answers.
+# start NAME PORT COMMAND...: once (kept while its pid is alive, restarted if its command changed, e.g. the
+# remote-access stand-in for another EVSARIA_REMOTE_PORT), waits until the port answers.
 start() {
-  local name=$1 port=$2; shift 2
-  if [ -f "$run/$name.pid" ] && kill -0 "$(cat "$run/$name.pid")" 2>/dev/null; then return; fi
+  local name=$1 port=$2 pid; shift 2
+  if [ -f "$run/$name.pid" ] && pid=$(cat "$run/$name.pid") && kill -0 "$pid" 2>/dev/null; then
+    [ "$(cat "$run/$name.cmd" 2>/dev/null)" = "$*" ] && return
+    kill "$pid"; for _ in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
+  fi
+  echo "$*" > "$run/$name.cmd"
   setsid "$@" </dev/null >>"$run/$name.log" 2>&1 &
   echo $! > "$run/$name.pid"
   for _ in $(seq 50); do

@@ -102,19 +102,27 @@ public static class DataReset
     /// <summary>
     /// Returns the number of tables truncated across both databases, not a row count. The store is
     /// emptied first, so a failure on the documents database leaves the store already erased.
+    /// With <paramref name="keepConfig"/> the configuration stays (KeepConfig, its documents of
+    /// trade_docs and the document templates); otherwise only the licence is spared (Keep).
     /// </summary>
     public static async Task<int> EraseAsync(NpgsqlDataSource store, string? documents,
-        CancellationToken ct)
+        CancellationToken ct, bool keepConfig = false)
     {
         int n = 0;
         await using (var c = await store.OpenConnectionAsync(ct))
-            n += await TruncateAsync(c, "evsaria_l0", Keep, ct);
+        {
+            n += await TruncateAsync(c, "evsaria_l0", keepConfig ? KeepConfig : Keep, ct);
+            // trade_docs is kept with the configuration: only its business documents go.
+            if (keepConfig)
+                await using (var q = new NpgsqlCommand("DELETE FROM evsaria_l0.trade_docs WHERE NOT (" + KeepDocsSql + ")", c))
+                    await q.ExecuteNonQueryAsync(ct);
+        }
         if (!string.IsNullOrEmpty(documents)) // ض6.8: the documents volume too
         {
             await using var c = new NpgsqlConnection(documents);
             await c.OpenAsync(ct);
-            // In the documents database only "meta" is kept.
-            n += await TruncateAsync(c, "evsaria_documents", new[] { "meta" }, ct);
+            // In the documents database only "meta" is kept, and the templates with the configuration.
+            n += await TruncateAsync(c, "evsaria_documents", keepConfig ? KeepDocumentsDb : new[] { "meta" }, ct);
         }
         return n;
     }
@@ -138,8 +146,8 @@ public static class DataReset
     }
 
     /// <summary>
-    /// Tables preserved as licence, users and setup data. EraseAsync truncates with the shorter
-    /// Keep list instead.
+    /// Tables preserved as licence, users and setup data when EraseAsync keeps the configuration
+    /// (production start, data reset); a full erase uses the shorter Keep list.
     /// </summary>
     public static readonly string[] KeepConfig =
     {
@@ -201,7 +209,7 @@ public static class DataReset
     }
 
     /// <summary>
-    /// The only store tables EraseAsync spares: licence, schema version and trial registration.
+    /// The only store tables a full EraseAsync spares: licence, schema version and trial registration.
     /// </summary>
     static readonly string[] Keep =
         { "licence_state", "licence_postes", "schema_version", "trial_registration" };

@@ -103,6 +103,8 @@ public partial class Program
                     SellerDefault.ExpireNow(Environment.GetEnvironmentVariable("EVSARIA_KEY_DIRECTORY"), DateTimeOffset.UtcNow);
                     sessions.RevokeUser(LabIds.Seller);
                 }
+                // The setup ends here: the 7-day trial counts from now (once, before any activation).
+                if (await LicenceStore.StartTrialAfterSetupAsync(source, DateTimeOffset.UtcNow, ct)) await licence.StatusAsync(true, ct);
                 return Results.Ok(new
                 {
                     ok = true,

@@ -79,6 +79,7 @@ public partial class Program {
         ctx.app = app;
         var dp = app.Services.GetRequiredService<IDataProtectionProvider>();
         var recovery = ctx.recovery = new Recovery(keyDirectory, dp);
+        licence.RecoverySecret = recovery.SecretBase64;
         if (remotePort > 0 && keyDirectory is not null) ctx.remote = new RemoteAccess(remotePort, keyDirectory, dp, Environment.GetEnvironmentVariable("EVSARIA_CLOUDFLARED") is { Length: > 0 } cf ? cf : null);
         else ctx.remoteIssue = "L’accès à distance n’est pas prévu sur cette installation (version de laboratoire).";
         ctx.mailService = new MailService(keyDirectory ?? Path.Combine(Path.GetTempPath(), "evsaria-ng"), dp.CreateProtector("Evsaria.Courriel"), ctx.ShopAsync, ctx.InstallAsync);
@@ -107,6 +108,7 @@ public partial class Program {
         ctx.PrepareDossiersAsync().GetAwaiter().GetResult();
         _ = ctx.RunLicenceRefresh();
         ctx.trial.Start(app.Lifetime.ApplicationStopping);
+        _ = Incidents.RunAsync(app.Lifetime.ApplicationStopping);
         ctx.remote?.Start(app.Lifetime.ApplicationStopping);
         if (Env("EVSARIA_DISCOVERY", "0") == "1")
             Discovery.Start(lanPort, AuthorityCertificatePath, app.Lifetime.ApplicationStopping);
@@ -160,9 +162,9 @@ public partial class Program {
             if (!accounts.CanChange)
                 throw new RuleException("RECOVERY_UNAVAILABLE", "Le mot de passe du responsable se règle dans la configuration de ce serveur. / كلمة سر المسؤول تضبط في إعدادات هذا الخادم.", 409);
             var unlicensed = req?.SansCode == true;
-            // The no-code path needs both the unlicensed state and a loopback connection. Either
-            // check alone is rejected with RECOVERY_CODE_REQUIRED.
-            if (unlicensed && (!LocalRecovery.Unlicensed(row.ActivationCode, row.OnlineKey) || !IsLocalRequest(c)))
+            // The no-code path needs both the unlicensed state and a request from the server PC itself
+            // (LocalRecovery.OnServerPc). Either check alone is rejected with RECOVERY_CODE_REQUIRED.
+            if (unlicensed && (!LocalRecovery.Unlicensed(row.ActivationCode, row.OnlineKey) || !OnServerPc(c)))
                 throw new RuleException("RECOVERY_CODE_REQUIRED", "Ici, il faut un code de déblocage : sans code, le mot de passe se change seulement sur le PC du serveur, tant qu’aucune licence n’est activée. / هنا يلزم رمز فك الحظر: بدون رمز، تغيَّر كلمة السر على جهاز الخادم فقط، ما دامت لا توجد رخصة مفعّلة.", 403);
             // au nom d'UN compte : « responsable » sans autre — un compte nommé se change par Réglages
             var owner = await UsersSchema.FindForLoginAsync(source, LabIds.Tenant, "responsable");

@@ -38,10 +38,41 @@ public partial class Program
             LoginBackoff.Succeeded(key);
             sessions.Revoke(c.User);
             var ip = c.Connection.RemoteIpAddress;
+            // « Rester connecté » : the browser keeps a random token (cookie), the base only its hash.
+            Guid? trust = null;
+            if (req?.Remember == true)
+            {
+                var token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+                trust = await TrustedDevices.AddAsync(source, LabIds.Tenant, TrustedDevices.Hash(token), userId, name,
+                    LabSessions.Describe(c.Request.Headers.UserAgent.ToString()), DateTimeOffset.UtcNow, DevicePosteCookie(c), ct);
+                if (trust is not null) c.Response.Cookies.Append(TrustCookie.Name, token, TrustCookie.Options(c, DateTimeOffset.UtcNow + TrustedDevices.Lifetime));
+            }
             var principal = sessions.Create(name, userId, role, ip is null ? "" : (ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip).ToString(),
-                LabSessions.Describe(c.Request.Headers.UserAgent.ToString()), grants, c.Items.ContainsKey("distant"), null, mustChange);
+                LabSessions.Describe(c.Request.Headers.UserAgent.ToString()), grants, c.Items.ContainsKey("distant"), trust, mustChange);
             await c.SignInAsync("LabCookie", principal);
             return Results.Ok(new LoginResult<bool, string, string, string, bool>(true, name, found?.Item1.DisplayName ?? name, role.ToString().ToLowerInvariant(), mustChange));
+        }
+
+        /// <summary>A browser without a session but with its « Rester connecté » cookie is signed in again as the device's
+        /// account (same rules as the password sign-in); the requests of one instant share the new session (TrustReuse).</summary>
+        internal async Task TrustSignInAsync(HttpContext c)
+        {
+            if (c.User.Identity?.IsAuthenticated == true || !c.Request.Cookies.TryGetValue(TrustCookie.Name, out var token) || token.Length == 0) return;
+            var (hash, now, ct) = (TrustedDevices.Hash(token), DateTimeOffset.UtcNow, c.RequestAborted);
+            if (TrustReuse.Get(hash, now) is { } reused && sessions.IsActive(reused)) { await c.SignInAsync("LabCookie", reused); c.User = reused; return; }
+            if (await TrustedDevices.FindAsync(source, LabIds.Tenant, hash, now, ct) is not { } d) return;
+            var found = await UsersSchema.FindForLoginAsync(source, LabIds.Tenant, d.Username, ct);
+            Role? role = found is { } f ? (f.Item1.Id == d.UserId && f.Item1.Active ? Enum.Parse<Role>(f.Item1.Role) : null)
+                : d.UserId == LabIds.Manager ? Role.Manager : d.UserId == LabIds.Seller && !await SellerUsesDefaultPassword() ? Role.Seller : null;
+            if (role is null || c.Items.ContainsKey("distant") && (remote is null || !remote.Allowed(d.Username))) return;
+            var ip = c.Connection.RemoteIpAddress;
+            var principal = sessions.Create(d.Username, d.UserId, role.Value, ip is null ? "" : (ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip).ToString(),
+                LabSessions.Describe(c.Request.Headers.UserAgent.ToString()), found is { } g ? PermissionRules.Parse(g.Item1.Permissions ?? Array.Empty<string>()) : null,
+                c.Items.ContainsKey("distant"), d.Id, found?.Item1.MustChangePassword == true);
+            await c.SignInAsync("LabCookie", principal);
+            c.Response.Cookies.Append(TrustCookie.Name, token, TrustCookie.Options(c, await TrustedDevices.TouchAsync(source, LabIds.Tenant, d, now, ct)));
+            TrustReuse.Put(hash, principal, now);
+            c.User = principal;
         }
 
         /// <summary>Mon mot de passe : compte nommé (Commerce) ou compte de départ (fichier des comptes).</summary>
@@ -102,19 +133,32 @@ public partial class Program
             return Results.Ok(new { token, expires });
         }
 
-        /// <summary>Passage en production : copie, puis effacement des données d'exemple des deux bases.</summary>
+        /// <summary>Passage en production : copie, puis effacement des données d'exemple des deux bases. Mode « garder » :
+        /// les données de l'essai restent (rien n'est effacé). La configuration reste, sauf Reglages « effacer », qui
+        /// emporte aussi ce qui a été ajouté depuis l'installation (à confirmer : ConfirmationAjouts).</summary>
         internal async Task<IResult> StartProductionAsync(ProductionStart req, HttpContext c, CancellationToken ct)
         {
             RequireAdmin(ApiScope(c), "Le passage en production se fait par le responsable. / الانتقال إلى الإنتاج يقوم به المسؤول.");
             RequireLocalStation(c);
-            if (accounts.Verify("responsable", req?.MotDePasse ?? "") is null
-                && !(await UsersSchema.FindForLoginAsync(source, LabIds.Tenant, c.User.Identity?.Name ?? "", ct) is { } u && PasswordHasher.Verify(req?.MotDePasse ?? "", u.Item2)))
-                throw new RuleException("BAD_PASSWORD", "Mot de passe incorrect. / كلمة السر غير صحيحة.", 403);
+            await RequirePasswordAsync(req?.MotDePasse, c, ct);
+            if (req!.Mode == "garder") return Results.Ok(new { ok = true, copies = Array.Empty<string>(), tables = 0 });
+            RequireEraseConfirmation(req.Confirmation);
+            var keepConfig = req.Reglages != "effacer";
+            if (!keepConfig && req.ConfirmationAjouts != true)
+                throw new RuleException("CONFIRM_ADDITIONS", "Les réglages effacés emportent aussi ce qui a été ajouté depuis l’installation (profil de l’entreprise, comptes nommés) : confirmez-le. / مسح الإعدادات يحذف أيضا ما أضيف منذ التثبيت (بطاقة المؤسسة، الحسابات المسماة): أكّد ذلك.", 422);
             var d = hub.Current;
             var copies = await DataReset.BackupAsync(Environment.GetEnvironmentVariable("EVSARIA_INSTALL_ROOT") ?? Installation.DefaultRoot, d.Connection, d.DocumentConnection, ct, "avant-production");
-            var tables = await DataReset.EraseAsync(d.Source, d.DocumentConnection, ct);
+            var tables = await DataReset.EraseAsync(d.Source, d.DocumentConnection, ct, keepConfig);
             Commerce.ForgetCaches();
             return Results.Ok(new { ok = true, copies, tables });
+        }
+
+        /// <summary>Before an erase: the password of the signed-in account, or of the built-in manager.</summary>
+        internal async Task RequirePasswordAsync(string? password, HttpContext c, CancellationToken ct)
+        {
+            if (accounts.Verify("responsable", password ?? "") is null
+                && !(await UsersSchema.FindForLoginAsync(source, LabIds.Tenant, c.User.Identity?.Name ?? "", ct) is { } u && PasswordHasher.Verify(password ?? "", u.Item2)))
+                throw new RuleException("BAD_PASSWORD", "Mot de passe incorrect. / كلمة السر غير صحيحة.", 403);
         }
     }
 }

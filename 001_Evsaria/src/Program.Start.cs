@@ -122,6 +122,7 @@ public partial class Program
             await next(c);
         });
         app.UseAuthentication();
+        app.Use(async (c, next) => { await s.TrustSignInAsync(c); await next(c); });
         app.Use(async (c, next) =>
         {
             // Le dossier de la session ; la licence compte les postes qui travaillent.

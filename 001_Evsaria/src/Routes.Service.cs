@@ -1,14 +1,55 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using Evsaria.Application;
 using Evsaria.Core;
 using Evsaria.Postgres;
 
 // Routes of the service jobs that no lab handler maps: the automatic remote access (Program.6's
-// /api/securite/acces-distant/auto, on the lab's /acces-distant paths), through EVSARIA_REMOTE_SERVICE.
+// /api/securite/acces-distant/auto, on the lab's /acces-distant paths), through EVSARIA_REMOTE_SERVICE;
+// the data reset (/api/reinitialisation, the path RemoteAccess keeps off the tunnel).
 public partial class Program
 {
+    /// <summary>A request made on the server PC itself (LocalRecovery.OnServerPc: loopback, the local port, no relay).</summary>
+    internal static bool OnServerPc(HttpContext c) => LocalRecovery.OnServerPc(c.Items.ContainsKey("distant"), c.Connection.RemoteIpAddress,
+        c.Connection.LocalIpAddress, c.Connection.LocalPort, c.Request.Host.Host, c.Request.Host.Port, server.labPort, c.Request.Headers.Keys);
+
+    /// <summary>An erase is confirmed by typing EFFACER, as the backups' SUPPRIMER and RESTAURER.</summary>
+    internal static void RequireEraseConfirmation(string? word)
+    {
+        if ((word ?? "").Trim().ToUpperInvariant() != "EFFACER")
+            throw new RuleException("CONFIRM_ERASE", "Tapez EFFACER pour confirmer : les données seront effacées, après une copie de sécurité. / اكتب EFFACER للتأكيد: ستحذف البيانات بعد نسخة احتياطية.", 422);
+    }
+
     static partial void MapServiceRoutes(WebApplication app, RouteGroupBuilder api, ServerContext s)
     {
+        // Data reset: the manager, on the server PC; GET counts what would go, POST takes the "avant-reinitialisation"
+        // copy first, then erases keeping the configuration, put back as it was (DemoSeeding.Snapshot/Restore), while
+        // no sample data can be written (DemoSeeding.Open/Close).
+        void ResetAllowed(HttpContext c)
+        {
+            RequireAdmin(ApiScope(c), "La réinitialisation des données se fait par le responsable. / إعادة ضبط البيانات يقوم بها المسؤول.");
+            if (!OnServerPc(c))
+                throw new RuleException("SERVER_PC_ONLY", "La réinitialisation des données se fait sur le PC du serveur lui-même. / إعادة ضبط البيانات تتم على حاسوب الخادم نفسه.", 403);
+        }
+        api.MapGet("/reinitialisation", async (HttpContext c, CancellationToken ct) => { ResetAllowed(c); return Results.Ok(await DataReset.CountsAsync(s.hub.Current.Source, ct)); });
+        api.MapPost("/reinitialisation", async (ResetRequest r, HttpContext c, CancellationToken ct) =>
+        {
+            ResetAllowed(c);
+            await s.RequirePasswordAsync(r?.MotDePasse, c, ct);
+            RequireEraseConfirmation(r!.Confirmation);
+            DemoSeeding.Open(s.sessions.PublicOf(c.User) ?? "", null);
+            try
+            {
+                var d = s.hub.Current;
+                var copies = await DataReset.BackupAsync(Environment.GetEnvironmentVariable("EVSARIA_INSTALL_ROOT") ?? Installation.DefaultRoot, d.Connection, d.DocumentConnection, ct);
+                var configuration = await DemoSeeding.SnapshotAsync(d.Source, ct);
+                var tables = await DataReset.EraseAsync(d.Source, d.DocumentConnection, ct, keepConfig: true);
+                await DemoSeeding.RestoreAsync(d.Source, configuration, new HashSet<string>(), ct);
+                Commerce.ForgetCaches();
+                return Results.Ok(new { ok = true, copies, tables, restes = await DataReset.CountsAsync(d.Source, ct) });
+            }
+            finally { DemoSeeding.Close(); }
+        });
         api.MapPost("/acces-distant/auto", async (RemoteAuto r, HttpContext c, CancellationToken ct) =>
         {
             RequireAdmin(ApiScope(c), "L’accès à distance se règle par le responsable. / الوصول عن بعد يضبطه المسؤول.");

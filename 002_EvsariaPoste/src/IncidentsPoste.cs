@@ -108,7 +108,7 @@ public static class IncidentsPoste
                     code = it.Code,
                     lieu = it.Lieu,
                     message = $"{it.Message} (vu {it.Nombre} fois sur ce poste, dernière fois {it.Derniere:yyyy-MM-dd HH:mm} UTC)",
-                    post = $"Windows {Environment.OSVersion.Version} · Evsaria {MiseAJour.Current}",
+                    detail = $"Windows {Environment.OSVersion.Version} · Evsaria {MiseAJour.Current}",
                 });
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");
                 // The address is relative, so it depends on the client's BaseAddress.

@@ -198,7 +198,7 @@ public sealed class ManagementDemoAndReportsTests(ServerFixture fx)
         Assert.True(before.Stock > 0 && before.Net > 0, before.ToString());
         // Production start: the password is checked, then a copy is taken and the sample data is erased.
         Assert.Equal("BAD_PASSWORD", (await c.PostJson("api/production/demarrer", new { motDePasse = "faux" })).Code);
-        var start = await c.PostJson("api/production/demarrer", new { motDePasse = LabAccounts.DefaultManager });
+        var start = await c.PostJson("api/production/demarrer", new { motDePasse = LabAccounts.DefaultManager, confirmation = "EFFACER" });
         Assert.True(start.Status == HttpStatusCode.OK, start + "\n" + server.Output[^Math.Min(3000, server.Output.Length)..]);
         Assert.NotEmpty(start.Json.GetProperty("copies").EnumerateArray());
         Assert.Equal((0L, 0L, 0L), await Reports());

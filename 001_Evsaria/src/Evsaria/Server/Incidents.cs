@@ -17,6 +17,7 @@ public static class Incidents
     static readonly List<Report> reports = new();
     static readonly ConcurrentDictionary<string, Queue<DateTimeOffset>> windows = new();
     static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(15) };
+    static readonly SemaphoreSlim recorded = new(0);
     static string? file;
     static Func<CancellationToken, Task<Context?>>? context;
 
@@ -63,6 +64,7 @@ public static class Incidents
             if (reports.Count > 500) reports.RemoveRange(0, reports.Count - 500);
         }
         Flush();
+        recorded.Release();
     }
 
     public static void Record(string type, string code, Exception e) =>
@@ -83,6 +85,18 @@ public static class Incidents
             if (file is null) return;
             try { File.WriteAllText(file, JsonSerializer.Serialize(reports)); }
             catch (IOException) { }
+        }
+    }
+
+    /// <summary>Envoi par le serveur en marche : au démarrage, à chaque incident noté, et toutes les 10 minutes
+    /// pour ceux qui ne sont pas partis (service injoignable).</summary>
+    public static async Task RunAsync(CancellationToken stop)
+    {
+        while (!stop.IsCancellationRequested)
+        {
+            try { await SendAsync(stop); }
+            catch (Exception e) when (e is not OperationCanceledException) { Console.Error.WriteLine("Incidents : envoi impossible (" + e.Message + ")."); }
+            await recorded.WaitAsync(TimeSpan.FromMinutes(10), stop);
         }
     }
 
