@@ -27,15 +27,7 @@ public static class Program
         };
         app.Startup += async (_, _) =>
         {
-            ServerChoice? server = args.Contains("--choisir") ? null : ServerChoice.Load();
-            // Without a saved choice, a server running on this machine is used before asking.
-            if (server is null && !args.Contains("--choisir") && await ServerChoice.LocalAsync()) server = new("Ce poste", LocalUrl);
-            if (server is null && !args.Contains("--choisir")) {
-                var local = MiseAJourServeur.Local();
-                // A local server install that has not been abandoned also counts as this machine,
-                // even if not yet answering.
-                if (local is not null && !MiseAJourServeur.Abandoned(local)) server = new("Ce poste", LocalUrl);
-            }
+            ServerChoice? server = await ServerChoice.AtStartAsync(args);
             if (server is null)
             {
                 var dialog = new ChooseWindow(!args.Contains("--choisir"));

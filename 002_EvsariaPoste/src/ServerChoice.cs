@@ -37,6 +37,22 @@ public sealed record ServerChoice(string Name, string Url, string? Authority = n
         try { File.Delete(FilePath); } catch (IOException) { }
     }
 
+    /// <summary>Le serveur ouvert au démarrage, sans rien demander ; null : le choix du serveur s'ouvre (toujours avec --choisir).</summary>
+    public static async Task<ServerChoice?> AtStartAsync(string[] args)
+    {
+        if (args.Contains("--choisir")) return null;
+        ServerChoice? server = Load();
+        // Without a saved choice, a server running on this machine is used before asking.
+        if (server is null && await LocalAsync()) server = new("Ce poste", LocalUrl);
+        if (server is null) {
+            var local = MiseAJourServeur.Local();
+            // A local server install that has not been abandoned also counts as this machine,
+            // even if not yet answering.
+            if (local is not null && !MiseAJourServeur.Abandoned(local)) server = new("Ce poste", LocalUrl);
+        }
+        return server;
+    }
+
     /// <summary>Le serveur que ce même poste fait tourner est-il lui-même joignable ?</summary>
     public static async Task<bool> LocalAsync()
     {

@@ -28,6 +28,18 @@ public class ServerTests
     });
 
     [Fact]
+    public async Task Changing_server_opens_the_picker_even_when_this_pc_runs_a_server()
+    {
+        // This PC's own server answers (a listener in its place; one already running answers as well).
+        using var local = new HttpListener();
+        local.Prefixes.Add(ServerChoice.LocalUrl);
+        try { local.Start(); } catch (HttpListenerException) { }
+        _ = Task.Run(async () => { while (local.IsListening) { var c = await local.GetContextAsync(); c.Response.StatusCode = 200; c.Response.Close(); } });
+        Assert.True(await ServerChoice.LocalAsync());
+        Assert.Null(await ServerChoice.AtStartAsync(["--choisir"]));
+    }
+
+    [Fact]
     public async Task Discovery_finds_the_server_that_answers_on_loopback()
     {
         var ca = Authority("Evsaria").RawData;
