@@ -10,7 +10,7 @@ Usage: acces-distant.py --port N --registre FILE [--service-port 5171]"""
 import argparse, base64, json, os, re, secrets, socket, sys, threading, unicodedata, uuid
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from standin_http import read_body
+from standin_http import read_body, reply_json
 
 lock = threading.Lock()
 DOMAIN = "acces.evsaria.localhost"
@@ -47,13 +47,7 @@ def save(path, reg):
 
 
 class Handler(BaseHTTPRequestHandler):
-    def reply(self, status, body):
-        data = json.dumps(body, ensure_ascii=False).encode()
-        self.send_response(status)
-        self.send_header("Content-Type", "application/json; charset=utf-8")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
+    reply = reply_json
 
     def do_POST(self):
         try:

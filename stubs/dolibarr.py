@@ -12,7 +12,7 @@ JSON file (--etat) and answers from it:
 Refusals are {code, message}. Usage: dolibarr.py --port N --etat FILE"""
 import argparse, json, os, sys, threading, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from standin_http import read_body
+from standin_http import read_body, reply_json
 
 lock = threading.Lock()
 
@@ -71,13 +71,7 @@ ROUTES = {"/mono-model": mono_model, "/sale-orders": sale_order, "/sale-intents"
 
 
 class Handler(BaseHTTPRequestHandler):
-    def reply(self, status, body):
-        data = json.dumps(body, ensure_ascii=False).encode()
-        self.send_response(status)
-        self.send_header("Content-Type", "application/json; charset=utf-8")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
+    reply = reply_json
 
     def do_POST(self):
         route = ROUTES.get(self.path.split("?", 1)[0].rstrip("/"))

@@ -11,7 +11,7 @@ Usage: editeur.py --port N --journal FILE"""
 import argparse, json, os, sys, threading
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from standin_http import read_body
+from standin_http import read_body, reply_json
 
 REFUSAL = ("Ce service de licences de démonstration ne délivre aucune clé : activez par téléphone avec le code "
            "d’installation. / خدمة الرخص التجريبية هذه لا تمنح أي مفتاح: فعّل عبر الهاتف برمز التثبيت.")
@@ -24,13 +24,7 @@ def trial_path():
 
 
 class Handler(BaseHTTPRequestHandler):
-    def reply(self, status, body):
-        data = json.dumps(body, ensure_ascii=False).encode()
-        self.send_response(status)
-        self.send_header("Content-Type", "application/json; charset=utf-8")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
+    reply = reply_json
 
     def keep(self, route, body):
         line = json.dumps({"recuLe": datetime.now(timezone.utc).isoformat(), "route": route,

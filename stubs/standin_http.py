@@ -1,4 +1,5 @@
-"""Stand-in (stubs/): what the HTTP stand-ins share — reading a request body as .NET sends it."""
+"""Stand-in (stubs/): what the HTTP stand-ins share — reading a request body as .NET sends it, answering JSON."""
+import json
 
 
 def read_body(h):
@@ -12,3 +13,13 @@ def read_body(h):
             pass
         return data
     return h.rfile.read(int(h.headers.get("Content-Length") or 0))
+
+
+def reply_json(h, status, body):
+    """Answers BODY as JSON with STATUS (a request handler's method: reply = reply_json)."""
+    data = json.dumps(body, ensure_ascii=False).encode()
+    h.send_response(status)
+    h.send_header("Content-Type", "application/json; charset=utf-8")
+    h.send_header("Content-Length", str(len(data)))
+    h.end_headers()
+    h.wfile.write(data)
