@@ -93,6 +93,7 @@ public partial class Program
         api.MapPost("/demo/charger", async (HttpContext c, Commerce svc) =>
         {
             RequireAdmin(ApiScope(c), "Le jeu de démonstration se règle par le responsable. / مجموعة العرض يضبطها المسؤول.");
+            if (DemoSeeding.Running) throw new RuleException("DEMO_SEEDING", "Une création ou un effacement des données est déjà en cours. / إنشاء أو حذف البيانات جار بالفعل.", 409);
             await DemoSeed.SeedAsync(svc);
             await DemoSeed.SeedCustomersAsync(svc);
             return Results.Ok(new { ok = true });
