@@ -83,7 +83,7 @@ public partial class Program
     }
 
     /// <summary>
-    /// Erreurs métier en JSON, maintenance, marque « distant » (port de l'accès à distance), dossier
+    /// Erreurs métier en JSON, maintenance, marque « distant » (port de l'accès à distance), fichiers de wwwroot, dossier
     /// de la session, postes de la licence, authentification, anti-falsification et barrière de la licence.
     /// </summary>
     private static void ConfigurePipeline(WebApplication app, ServerContext s)
@@ -121,6 +121,7 @@ public partial class Program
             }
             await next(c);
         });
+        app.UseStaticFiles(new StaticFileOptions { FileProvider = s.webRoot, ContentTypeProvider = s.contentTypes });
         app.UseAuthentication();
         app.Use(async (c, next) => { await s.TrustSignInAsync(c); await next(c); });
         app.Use(async (c, next) =>

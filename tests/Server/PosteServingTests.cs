@@ -27,6 +27,20 @@ public sealed class PosteServingTests(ServerFixture fx)
     }
 
     [Fact]
+    public async Task The_tickets_arabic_fonts_are_served_as_the_packages_files()
+    {
+        // The ticket HTML loads /fonts/cairo-arabic-{400,700}-normal.woff2 (@fontsource/cairo 5.3.0); the poste's renderer fails without them.
+        var poste = fx.Server.Client();
+        foreach (var (weight, sha) in new[] { ("400", "1b36945f5f6a3d1fed3783999b887d0c56cfd66a41a04212a28aa79abbdff0e1"), ("700", "673212b4908a9a6366ad6beb8a8a58c91bc3cb7e6cc4802b315a240c2dd80eb9") })
+        {
+            var font = await poste.GetAsync($"fonts/cairo-arabic-{weight}-normal.woff2");
+            Assert.True(font.StatusCode == HttpStatusCode.OK, weight + " " + font.StatusCode);
+            Assert.Equal("font/woff2", font.Content.Headers.ContentType?.MediaType);
+            Assert.Equal(sha, Convert.ToHexString(SHA256.HashData(await font.Content.ReadAsByteArrayAsync())).ToLowerInvariant());
+        }
+    }
+
+    [Fact]
     public async Task The_download_step_publishes_the_postes_offer_and_the_installers_state_is_the_servers()
     {
         var feedDir = Wait.Temp("flux-maj");
