@@ -89,4 +89,13 @@ public class ServerTests
         Assert.False(MiseAJourServeur.IsThisPc(new Uri("https://192.0.2.1:5443/")));
         Assert.False(MiseAJourServeur.IsThisPc(new Uri("https://serveur-du-magasin.invalid:5443/")));
     }
+
+    [Fact]
+    public void An_update_offer_above_the_products_version_is_taken_and_one_at_it_is_not()
+    {
+        // MiseAJour.cs:76: the offer (poste.json, the feed's version) against the poste's assembly version, the product's (Updater.CurrentVersion 0.37.0-…).
+        static bool Taken(string offer) => Version.TryParse(offer, out var v) && !(v <= MiseAJour.Current);
+        Assert.True(Taken("0.38.0"), MiseAJour.Current.ToString());
+        Assert.False(Taken("0.37.0"));
+    }
 }
