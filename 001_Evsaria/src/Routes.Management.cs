@@ -55,6 +55,8 @@ public partial class Program
         api.MapPost("/post-production-batch", (Command<PostProductionBatch> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.PostProductionBatchAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapPost("/reverse-production-batch", (Command<ReverseProductionBatch> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.ReverseProductionBatchAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapGet("/production-batch-reversals/{id:guid}", (Guid id, HttpContext c, Commerce svc, CancellationToken ct) => svc.ProductionBatchReversalsAsync(ApiScope(c), id, ct));
+        // Ordres de fabrication (prod.of) : plan, launch, consume, declare, finish, cancel sur le document (ProdOfCommand).
+        api.MapPost("/production-order", (Command<ProdOfCommand> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.ProdOfAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapGet("/production-planning", ([AsParameters] ProductionPlanningQuery q, HttpContext c, Commerce svc, CancellationToken ct) => svc.ProductionPlanningAsync(q, ApiScope(c), ct));
         api.MapGet("/production-archive", ([AsParameters] ProductionArchiveQuery q, HttpContext c, Commerce svc, CancellationToken ct) => svc.ProductionArchive(ApiScope(c), q, ct));
         api.MapGet("/production-archive/order/{id:guid}", (Guid id, HttpContext c, Commerce svc, CancellationToken ct) => svc.ProductionArchiveOrderAsync(ApiScope(c), id, ct));

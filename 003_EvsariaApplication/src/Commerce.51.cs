@@ -156,9 +156,9 @@ async Task<OfCost> OfCostAsync(IUnitOfWork tx, System.Text.Json.Nodes.JsonObject
     async Task<decimal> lastBuy(Guid a) => buy.TryGetValue(a, out decimal v) ? v : buy[a] = await tx.LastUnitCostAsync(a, ct);
     var lines = (snap["lines"] as System.Text.Json.Nodes.JsonArray ?? []).OfType<System.Text.Json.Nodes.JsonObject>().ToArray();
     var ops = (snap["ops"] as System.Text.Json.Nodes.JsonArray ?? []).OfType<System.Text.Json.Nodes.JsonObject>().ToArray();
-    // Operation duration is in minutes, divided by 60 to apply the hourly workstation cost;
-    // unknown workstations cost zero.
-    decimal moBatch = ops.Sum(o2 => N(o2, "dur") / 60m * byId.GetValueOrDefault(S(o2, "post")));
+    // Operation minutes per batch ("min" on workstation "wc", as the bill stores them) are divided by 60
+    // to apply the hourly workstation cost; unknown workstations cost zero.
+    decimal moBatch = ops.Sum(o2 => N(o2, "min") / 60m * byId.GetValueOrDefault(S(o2, "wc")));
     decimal matBatch = 0;
     // آخر سعر شراء وحده (عرض)، وكلفة الحركات (قيد الدفتر).
     var matEntry = 0m;
