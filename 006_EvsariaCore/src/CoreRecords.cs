@@ -69,7 +69,7 @@ public sealed record CorbeilleEntry(
 /// <summary>A purchase voucher (bon d'achat) with its derived balance ("ouvert", "utilise", "annule").</summary>
 public sealed record VoucherView(
     string? Number, Guid CreditId, Guid SaleId, string? SaleNumber, Guid? CustomerId, string? CustomerName,
-    long TotalMinor, long UsedMinor, long BalanceMinor, string Status, DateTimeOffset At);
+    long TotalMinor, long BalanceMinor, long UsedMinor, string Status, DateTimeOffset At);
 
 /// <summary>Settling a supplier invoice.</summary>
 public sealed record PaySupplierInvoice(Guid Id, Guid InvoiceId, long AmountMinor, string Method, string? Reference = null);
