@@ -390,21 +390,23 @@ public sealed partial class Commerce
         // No product is treated as regulated in this pricing.
         IReadOnlySet<Guid> regulated = NoReg;
 
-        // The promotions read here are not passed to the pricing.
+        // Promotions, then tier breaks, as checkout applies them, deposits left untouched.
+        long UnitPrice(BasketLine l) => ProductTariffRules.Resolve(products[l.ProductId], l.TariffName)?.PriceMinor ?? products[l.ProductId].PriceMinor;
+        bool IsDeposit(Guid id) => DepositRules.IsDeposit(products[id]);
         if (await tx.SuperetteReadyAsync(ct))
         {
             var promotions = await tx.PromotionsAsync(ct);
             draft = draft with
             {
-                Lines = DepositRules.Around(draft.Lines, regulated.Contains, PackagingRules.Strip),
+                Lines = DepositRules.Around(draft.Lines, IsDeposit,
+                    items => PromotionRules.Apply(items, UnitPrice, promotions, CashDayRules.Day(clock.GetUtcNow()), draft.CustomerId is not null)),
             };
         }
 
-        // The tier breaks read here are not passed to the pricing.
         var breaks = await TierBreaksAsync(tx, ct);
         draft = draft with
         {
-            Lines = DepositRules.Around(draft.Lines, regulated.Contains, PackagingRules.Strip),
+            Lines = DepositRules.Around(draft.Lines, IsDeposit, items => PackagingRules.Apply(items, UnitPrice, products, breaks)),
         };
 
         // The price callback comes from the same effective pricing that built the product list,
