@@ -84,9 +84,9 @@ public partial class Program {
     static Task<PcSpecial> PostPcSpecialAction(Command<PcSpecialAction> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
         svc.PcSpecialActionAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
 
-    // A new deposit (version 0) goes through PcSaveAsync (checks, CG number, cash deposit); SavePcConsigneAsync only edits.
+    // New deposits and edits go through PcSaveAsync (version, checks, CG number, cores stock, cash deposit).
     static async Task<PcConsigne> PostSavePcConsigne(Command<PcConsigne> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
-        cmd.Request is { Version: 0 } n ? (await svc.PcSaveAsync(ApiScope(c), n, ct)).Item1 : await svc.SavePcConsigneAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
+        (await svc.PcSaveAsync(ApiScope(c), cmd.Request, ct)).Item1;
 
     static Task<PcConsigne> PostPcConsigneAction(Command<PcConsigneAction> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
         svc.PcConsigneActionAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct);
