@@ -9,11 +9,11 @@ public static class ProviderResults
     /// <summary>Mono-model web draft prepared from one Dolibarr product.</summary>
     public sealed record HabillementMonoModelPlan(Guid SaleId);
 
-    /// <summary>Sale draft planned for a POS sale intent.</summary>
-    public sealed record HabillementSaleDraftPlan;
+    /// <summary>Sale draft planned for a POS sale intent: its number in the ERP.</summary>
+    public sealed record HabillementSaleDraftPlan(string Number);
 
-    /// <summary>Dolibarr order created for a reserved delivery.</summary>
-    public sealed record HabillementSaleOrderResult;
+    /// <summary>Dolibarr order created for a reserved delivery: its number and the client reference it carries.</summary>
+    public sealed record HabillementSaleOrderResult(string Number, string? ClientReference);
 
     public enum HabillementSaleDraftPostStatus { Posted, RetryableFailure }
 
