@@ -150,6 +150,8 @@ public partial class Program
             var copies = await DataReset.BackupAsync(Environment.GetEnvironmentVariable("EVSARIA_INSTALL_ROOT") ?? Installation.DefaultRoot, d.Connection, d.DocumentConnection, ct, "avant-production");
             var tables = await DataReset.EraseAsync(d.Source, d.DocumentConnection, ct, keepConfig);
             Commerce.ForgetCaches();
+            // The default templates are laid again, as at start and after a restore.
+            await CabinetRegistry.PrepareAsync(d, ct);
             return Results.Ok(new { ok = true, copies, tables });
         }
 
