@@ -375,7 +375,7 @@ public sealed partial class Commerce
             var document = new SalesDocumentResult(request.Kind, order?.ReplacementId ?? chain.OrderId, order?.ReplacementNumber ?? "",
                 delivery?.ReplacementId, delivery?.ReplacementNumber, invoice?.Kind == "Invoice" ? invoice.ReplacementId : null,
                 invoice?.Kind == "Invoice" ? invoice.ReplacementNumber : null, Link("Quote")?.ReplacementId ?? chain.QuoteId);
-            return (new SalesDocumentCorrection(document, request.SourceId, own?.SourceNumber ?? chain.SourceNumber, own?.CreditId, own?.CreditNumber,
+            return (new SalesDocumentCorrection(document, request.SourceId, own?.SourceNumber ?? chain.SourceNumber, invoice?.CreditId, invoice?.CreditNumber,
                 own?.ReallocatedMinor ?? source.ReallocatedMinor, own?.RemainingCreditMinor ?? 0), chain.Id);
         }, ct);
     }
