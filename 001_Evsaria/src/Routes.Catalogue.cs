@@ -1,7 +1,7 @@
 using Evsaria.Application;
 using Evsaria.Core;
 
-// Catalogue operations that no handler maps: catalogue edits and queries, product models and variants, promotions,
+// Catalogue operations that no handler maps: catalogue edits and queries, product models and variants, wholesale tiers, promotions,
 // loyalty, deposits and customer schedules, free lines, vouchers, PIN identification, a user's password reset, and
 // the habillement drafts that Commerce.92 hands to the Dolibarr ERP (EVSARIA_DOLIBARR_URL).
 public partial class Program
@@ -31,6 +31,20 @@ public partial class Program
             svc.ChangeModelAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapPost("/delete-product-model", (Command<DeleteProductModel> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
             svc.DeleteProductModelAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
+        api.MapPost("/extend-product-model", async (Command<ExtendProductModel> cmd, HttpContext c, Commerce svc, CancellationToken ct) => { var scope = ApiScope(c); scope.Demand(Permission.ManageCatalog); return (await svc.ExtendModelAsync(scope, cmd.Request, ct)).Item1; });
+        // Wholesale price tiers (bo.html « grilles »): the grid, a product's tier price, a tier saved, deleted or
+        // recalculated, the quantity breaks.
+        api.MapGet("/gros-grilles", (HttpContext c, Commerce svc, CancellationToken ct) => svc.GrosGrillesAsync(ApiScope(c), ct));
+        api.MapPost("/set-gros-price", (Command<SetGrosPrice> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
+            svc.SetGrosPriceAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
+        api.MapPost("/save-gros-tier", (Command<SaveGrosTier> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
+            svc.SaveGrosTierAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
+        api.MapPost("/delete-gros-tier", (Command<DeleteGrosTier> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
+            svc.DeleteGrosTierAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
+        api.MapPost("/recalc-gros-tier", (Command<RecalcGrosTier> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
+            svc.RecalcGrosTierAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
+        api.MapPost("/save-gros-breaks", (Command<SaveGrosBreaks> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
+            svc.SaveGrosBreaksAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         // Promotions (page promotions.html), loyalty cards, container deposits.
         api.MapGet("/promotions", (bool? running, HttpContext c, Commerce svc, CancellationToken ct) =>
             svc.PromotionsListAsync(ApiScope(c), running == true, ct));

@@ -42,13 +42,16 @@ public sealed partial class Commerce
             RequireVariants(await tx.VariantsReadyAsync(ct));
             var model = await tx.ProductModelAsync(request.Id, true, ct);
             if (model is null) throw new Evsaria.Core.RuleException("NOT_FOUND", "Modèle introuvable. / الموديل غير موجود.", 404);
+            if (model.Version != request.ExpectedVersion) throw new Evsaria.Core.RuleException("VERSION_CONFLICT", "Le modèle a changé entre-temps. Rechargez-le. / تغير الموديل في الأثناء. أعد تحميله.", 409);
             var axes = Evsaria.Core.VariantRules.Extend(model.Axes, request.Axes);
-            var combos = Evsaria.Core.VariantRules.Combinations(axes);
+            // Only the combinations the model does not hold yet are created; the variants it had stay.
+            var held = model.Variants.Select(v => Evsaria.Core.VariantRules.Key(v.Values)).ToHashSet(StringComparer.Ordinal);
+            var combos = Evsaria.Core.VariantRules.Combinations(axes).Where(c => !held.Contains(Evsaria.Core.VariantRules.Key(c))).ToArray();
             var seeds = Evsaria.Core.VariantRules.Seeds(request.Seeds, combos, allowIndependentNewAxes: true);
             // Price, cost and tax are passed as given; new variants
-            // are tagged with the current revision.
-            var created = await CreateVariantsAsync(tx, scope, model.Reference, model.Name, model.Unit, request.PriceMinor, request.CostMinor, request.TaxBps, combos, seeds, model.Version, ct);
-            var extended = new Evsaria.Core.ProductModel(model.Id, model.Reference, model.Name, model.Unit, model.Version + 1, axes, created, cok.GetUtcNow());
+            // are numbered after the existing ones.
+            var created = await CreateVariantsAsync(tx, scope, model.Reference, model.Name, model.Unit, request.PriceMinor, request.CostMinor, request.TaxBps, combos, seeds, model.Variants.Count, ct);
+            var extended = new Evsaria.Core.ProductModel(model.Id, model.Reference, model.Name, model.Unit, model.Version + 1, axes, [.. model.Variants, .. created], cok.GetUtcNow());
             // Saves against model.Revision as the expected revision and stores Revision + 1, so a
             // model extended concurrently since it was loaded is not silently overwritten.
             await tx.SaveProductModelAsync(extended, model.Version, ct);
