@@ -47,9 +47,10 @@ public partial class Program
         api.MapPost("/save-bo-purchase", (Command<SaveBoPurchaseDraft> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.SaveBoPurchaseAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapPost("/delete-bo-purchase-draft", (Command<DeleteBoPurchaseDraft> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.DeleteBoPurchaseDraftAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapGet("/bo-movements", (int days, Guid? productId, HttpContext c, Commerce svc, CancellationToken ct) => svc.BoMovementsAsync(ApiScope(c), days, productId, ct));
-        // Lots : suivi par article, traçabilité, mise au rebut, correction de fiche (droit de l'autre copie,
+        // Lots : suivi par article, lot ouvert sur le stock déjà là, traçabilité, mise au rebut, correction de fiche (droit de l'autre copie,
         // Unbuilt/Commerce.44.dup.cs, Inventory), lots d'une pièce source
         api.MapPost("/set-lot-tracking", (Command<SetLotTracking> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.SetLotTrackingAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
+        api.MapPost("/assign-lot", (Command<AssignLot> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.AssignLotAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapGet("/lot-trace/{id:guid}", (Guid id, HttpContext c, Commerce svc, CancellationToken ct) => svc.LotTraceAsync(ApiScope(c), id, ct));
         api.MapPost("/write-off-lot", (Command<WriteOffLot> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.WriteOffLotAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapPost("/update-lot", async (Command<UpdateLot> cmd, HttpContext c, Commerce svc, CancellationToken ct) => { var scope = ApiScope(c); scope.Demand(Permission.Inventory); return (await svc.UpdateLotAsync(scope, cmd.Request, ct)).Lot; });

@@ -107,7 +107,7 @@ public partial class Program
             svc.DiagnoseRepairAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapPost("/deliver-repair", (Command<DeliverRepair> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
             svc.DeliverRepairAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
-        // Restaurant: tables, orders of the day, one order, saving and cancelling it, a payment part, its preview and its release.
+        // Restaurant: tables, orders of the day, one order, saving and cancelling it, a payment part, its preview and its release, the kitchen send.
         api.MapPost("/add-restaurant-table", (Command<AddRestaurantTable> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
             svc.AddRestaurantTableAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapGet("/restaurant-orders", (DateOnly? day, int? offset, HttpContext c, Commerce svc, CancellationToken ct) =>
@@ -121,6 +121,8 @@ public partial class Program
             svc.PrepareRestaurantPartAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapPost("/cancel-restaurant-part", (Command<RestaurantAction> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
             svc.CancelRestaurantPartAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
+        api.MapPost("/send-restaurant-kitchen", (Command<RestaurantAction> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
+            svc.SendRestaurantToKitchenAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapGet("/restaurant-orders/{id:guid}/part-preview", (Guid id, int expectedVersion, Guid draftId, int draftVersion, HttpContext c, Commerce svc, CancellationToken ct) =>
             svc.PreviewRestaurantPartAsync(ApiScope(c), id, expectedVersion, draftId, draftVersion, ct));
     }

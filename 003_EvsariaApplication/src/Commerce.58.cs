@@ -63,6 +63,11 @@ public sealed partial class Commerce
         ExecuteAsync(scope, Permission.SalesWrite, commandId, "restaurant.part.released", request,
             tx => RestaurantCancelPartAsync(tx, request, ct), ct);
 
+    /// <summary>Sends what the order holds beyond what the kitchen already has (SendRestaurantToKitchenAsync, Commerce.145).</summary>
+    public Task<RestaurantOrder> SendRestaurantToKitchenAsync(Scope scope, Guid commandId, RestaurantAction request, CancellationToken ct = default) =>
+        ExecuteAsync(scope, Permission.Sales, commandId, "restaurant.kitchen.sent", request,
+            tx => SendRestaurantToKitchenAsync(tx, scope, request.Id, request.ExpectedVersion, commandId, ct), ct);
+
     public Task<RestaurantOrder> CancelRestaurantOrderAsync(Scope scope, Guid commandId, RestaurantAction request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.Sales, commandId, "restaurant.order.cancelled", request, async tx =>
         {
