@@ -169,10 +169,15 @@ public sealed class CatalogueReachedTests(ServerFixture fx)
             var line = JsonDocument.Parse(File.ReadAllText(state)).RootElement.GetProperty("drafts").GetProperty(sale).GetProperty("lines").EnumerateObject().Single();
             Assert.Equal(("ROBE-12", 4_900m), (line.Value.GetProperty("productRef").GetString(), line.Value.GetProperty("unitPriceTtc").GetDecimal()));
             // A delivery's order is made once per reservation; the same reservation with another token is refused.
-            SalesSteps.Ok(await c.PostJson("api/reserve-delivery", Cmd(new { reservationId = "R-1", reservationToken = "t1", clientReference = "Mme Haddad" })));
+            // The routes answer what the ERP answered (issue 19, item 4).
+            var order = await c.PostJson("api/reserve-delivery", Cmd(new { reservationId = "R-1", reservationToken = "t1", clientReference = "Mme Haddad" }));
+            SalesSteps.Ok(order);
+            Assert.Equal(("CO0001", "Mme Haddad"), (order.Str("number"), order.Str("clientReference")));
             SalesSteps.Ok(await c.PostJson("api/reserve-delivery", Cmd(new { reservationId = "R-1", reservationToken = "t1", clientReference = "Mme Haddad" })));
             Assert.Equal(HttpStatusCode.Conflict, (await c.PostJson("api/reserve-delivery", Cmd(new { reservationId = "R-1", reservationToken = "t2", clientReference = "Mme Haddad" }))).Status);
-            SalesSteps.Ok(await c.PostJson("api/prepare-sale-intent", Cmd(new { saleId = sale, intentSha256 = new string('a', 64) })));
+            var intent = await c.PostJson("api/prepare-sale-intent", Cmd(new { saleId = sale, intentSha256 = new string('a', 64) }));
+            SalesSteps.Ok(intent);
+            Assert.Equal("BR0001", intent.Str("number"));
             var erpState = JsonDocument.Parse(File.ReadAllText(state)).RootElement;
             Assert.Equal(("CO0001", "BR0001"), (erpState.GetProperty("orders").GetProperty("R-1").GetProperty("number").GetString(), erpState.GetProperty("intents").GetProperty(sale).GetProperty("number").GetString()));
         }

@@ -1,8 +1,5 @@
 extern alias server;
 using LabAccounts = server::LabAccounts;
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Xunit;
 
@@ -64,33 +61,6 @@ public sealed class ThirdRunFaultsTests(ServerFixture fx)
         await c.OpOk("api/save-pc-consigne", Deposit(0, "bat", "due"));
         Assert.Equal("INVALID_TYPE", (await c.OpCmd("api/save-pc-consigne", Deposit(1, "zzz", "due"))).Code);
         Assert.Equal("STATUS_BY_ACTION", (await c.OpCmd("api/save-pc-consigne", Deposit(1, "bat", "rendue"))).Code);
-    }
-
-    [Fact]
-    public async Task Erp_order_and_draft_numbers_are_answered()
-    {
-        var port = ServerFixture.FreePort();
-        var state = Path.Combine(Path.GetTempPath(), $"dolibarr-{Guid.NewGuid():N}.json");
-        var psi = new ProcessStartInfo("python3") { UseShellExecute = false, RedirectStandardError = true };
-        foreach (var a in new[] { Path.Combine(ServerFixture.Repo, "stubs", "dolibarr.py"), "--port", port.ToString(), "--etat", state }) psi.ArgumentList.Add(a);
-        using var erp = Process.Start(psi)!;
-        erp.ErrorDataReceived += (_, _) => { };
-        erp.BeginErrorReadLine();
-        try
-        {
-            for (var i = 0; i < 100 && !erp.HasExited; i++)
-                try { using var t = new TcpClient(); t.Connect(IPAddress.Loopback, port); break; } catch (SocketException) { await Task.Delay(100); }
-            await using var server = await fx.StartServerAsync(new Dictionary<string, string> { ["EVSARIA_DOLIBARR_URL"] = $"http://127.0.0.1:{port}" });
-            var c = await server.SignInAsync();
-            var order = await c.OpOk("api/reserve-delivery", new { reservationId = "R-1", reservationToken = "t1", clientReference = "Mme Haddad" });
-            Assert.Equal(("CO0001", "Mme Haddad"), (order.Str("number"), order.Str("clientReference")));
-            Assert.Equal("BR0001", (await c.OpOk("api/prepare-sale-intent", new { saleId = Guid.NewGuid().ToString(), intentSha256 = new string('a', 64) })).Str("number"));
-        }
-        finally
-        {
-            if (!erp.HasExited) erp.Kill();
-            File.Delete(state);
-        }
     }
 
     [Fact]
