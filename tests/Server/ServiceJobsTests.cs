@@ -89,14 +89,10 @@ public sealed class ServiceBackupTests(ServerFixture fx)
         Assert.True(view.Json.GetProperty("available").GetBoolean(), view.ToString());
         Assert.Equal("integree", view.Str("mode"));
 
-        // Settings and schedule.
+        // Settings; the schedule comes last, as a time already passed today starts an automatic copy at once.
         Assert.Equal("INVALID_TIME", (await m.PostJson("api/backups/reglages", new { heure = "25:00" })).Code);
         Assert.Equal("INVALID_KEEP", (await m.PostJson("api/backups/reglages", new { garder = 0 })).Code);
         Assert.Equal(HttpStatusCode.OK, (await m.PostJson("api/backups/reglages", new { garder = 5 })).Status);
-        Assert.Equal(HttpStatusCode.OK, (await m.PostSized("api/backups/schedule", new { heure = "07:30" })).Status);
-        view = await m.GetJson("api/backups/actions");
-        Assert.Equal(("True", "07:30", "5"), (view.Str("scheduled"), view.Str("scheduleTime"), view.Str("keep")));
-        Assert.NotNull(view.Str("nextRun"));
 
         // Run now, then the copy is listed once the job ends.
         var started = await m.PostJson("api/backups/run", null);
@@ -131,6 +127,11 @@ public sealed class ServiceBackupTests(ServerFixture fx)
         Assert.True(dropped.Status == HttpStatusCode.OK, dropped.ToString());
         view = await m.GetJson("api/backups/actions");
         Assert.DoesNotContain(view.Json.GetProperty("oldDatabases").EnumerateArray(), o => o.GetProperty("name").GetString() == name);
+
+        Assert.Equal(HttpStatusCode.OK, (await m.PostSized("api/backups/schedule", new { heure = "07:30" })).Status);
+        view = await m.GetJson("api/backups/actions");
+        Assert.Equal(("True", "07:30", "5"), (view.Str("scheduled"), view.Str("scheduleTime"), view.Str("keep")));
+        Assert.NotNull(view.Str("nextRun"));
     }
 
     /// <summary>The poste's close: GET api/csrf then POST api/backups/fermeture without a session (MainWindow).</summary>

@@ -1,6 +1,7 @@
 extern alias server;
 using LabAccounts = server::LabAccounts;
 using System.Text.Json;
+using Npgsql;
 using Xunit;
 
 namespace Evsaria.Tests.Server;
@@ -80,11 +81,17 @@ public sealed class ThirdRunFaultsTests(ServerFixture fx)
         await using var server = await fx.StartServerAsync(Installed());
         var m = await server.SignInAsync();
         SalesSteps.Ok(await m.PostJson("api/company", SalesSteps.Profile(0)));
+        // The erase waits behind a read lock held here, so the demo load is asked while the reset is surely running.
+        await using var hold = new NpgsqlConnection(server.Connection);
+        await hold.OpenAsync();
+        await using var tx = await hold.BeginTransactionAsync();
+        await new NpgsqlCommand("LOCK TABLE evsaria_l0.products IN ACCESS SHARE MODE", hold, tx).ExecuteNonQueryAsync();
         var reset = m.PostJson("api/reinitialisation", new { confirmation = "EFFACER", motDePasse = LabAccounts.DefaultManager });
-        var codes = new List<string?>();
-        while (!reset.IsCompleted) codes.Add((await m.PostJson("api/demo/charger", null)).Code);
+        await Wait.ForAsync(async () => await new NpgsqlCommand("SELECT count(*) FROM pg_locks WHERE NOT granted AND relation = 'evsaria_l0.products'::regclass", hold, tx).ExecuteScalarAsync(),
+            waiting => (long)waiting! > 0 || reset.IsCompleted, 120);
+        Assert.Equal("DEMO_SEEDING", (await m.PostJson("api/demo/charger", null)).Code);
+        await tx.RollbackAsync();
         SalesSteps.Ok(await reset);
-        Assert.Contains("DEMO_SEEDING", codes);
     }
 
     [Fact]
