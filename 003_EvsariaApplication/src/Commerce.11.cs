@@ -390,24 +390,8 @@ public sealed partial class Commerce
         // No product is treated as regulated in this pricing.
         IReadOnlySet<Guid> regulated = NoReg;
 
-        // Promotions, then tier breaks, as checkout applies them, deposits left untouched.
-        long UnitPrice(BasketLine l) => ProductTariffRules.Resolve(products[l.ProductId], l.TariffName)?.PriceMinor ?? products[l.ProductId].PriceMinor;
-        bool IsDeposit(Guid id) => DepositRules.IsDeposit(products[id]);
-        if (await tx.SuperetteReadyAsync(ct))
-        {
-            var promotions = await tx.PromotionsAsync(ct);
-            draft = draft with
-            {
-                Lines = DepositRules.Around(draft.Lines, IsDeposit,
-                    items => PromotionRules.Apply(items, UnitPrice, promotions, CashDayRules.Day(clock.GetUtcNow()), draft.CustomerId is not null)),
-            };
-        }
-
-        var breaks = await TierBreaksAsync(tx, ct);
-        draft = draft with
-        {
-            Lines = DepositRules.Around(draft.Lines, IsDeposit, items => PackagingRules.Apply(items, UnitPrice, products, breaks)),
-        };
+        // Promotions, then tier breaks, as checkout applies them.
+        draft = await WithOffersAsync(tx, draft, products, await tx.SuperetteReadyAsync(ct), ct);
 
         // The price callback comes from the same effective pricing that built the product list,
         // and pricing.Version is stamped on the draft, so the till and this computation agree on

@@ -114,39 +114,18 @@ public sealed partial class Commerce
             products = ApplyFiscal(products, fiscal, draft.CustomerId);
         // Only a quote recorded without rates is priced untaxed.
         var taxed = quote is null || quote.Totals.Rates != null;
-        // A line's list price (its tariff's, else the product's) and whether a priced line is a deposit.
-        long UnitPrice(BasketLine l) => ProductTariffRules.Resolve(products[l.ProductId], l.TariffName)?.PriceMinor ?? products[l.ProductId].PriceMinor;
+        // Whether a priced line is a deposit.
         bool Dispenses(SaleLine l) => products.TryGetValue(l.ProductId, out var p) && DepositRules.IsDeposit(p);
         if (!envelopeEligible)
             draft = draft with { Lines = PackagingRules.Strip(draft.Lines) };
         var noReg = NoReg;
-        if (await tx.SuperetteReadyAsync(ct))
-        {
-            if ((await tx.SuperetteSettingsAsync(ct)).RequireCashSession
-                && await tx.OpenCashSessionForAsync(scope.UserId, ct: ct) is null)
-                throw new RuleException("CASH_SESSION_REQUIRED",
-                    "Ouvrez d’abord votre caisse (fond de caisse) : menu Ventes › Ma caisse. / افتح صندوقك أولا (رصيد الافتتاح): قائمة المبيعات › صندوقي.", 409);
-            if (!envelopeEligible)
-            {
-                var promotions = await tx.PromotionsAsync(ct);
-                draft = draft with
-                {
-                    Lines = DepositRules.Around(draft.Lines,
-                        id => DepositRules.IsDeposit(products[id]),
-                        items => PromotionRules.Apply(items, UnitPrice, promotions, CashDayRules.Day(clock.GetUtcNow()), draft.CustomerId is not null))
-                };
-            }
-        }
+        var superetteReady = await tx.SuperetteReadyAsync(ct);
+        if (superetteReady && (await tx.SuperetteSettingsAsync(ct)).RequireCashSession
+            && await tx.OpenCashSessionForAsync(scope.UserId, ct: ct) is null)
+            throw new RuleException("CASH_SESSION_REQUIRED",
+                "Ouvrez d’abord votre caisse (fond de caisse) : menu Ventes › Ma caisse. / افتح صندوقك أولا (رصيد الافتتاح): قائمة المبيعات › صندوقي.", 409);
         if (!envelopeEligible)
-        {
-            var tierBreaks = await TierBreaksAsync(tx, ct);
-            draft = draft with
-            {
-                Lines = DepositRules.Around(draft.Lines,
-                    id => DepositRules.IsDeposit(products[id]),
-                    items => PackagingRules.Apply(items, UnitPrice, products, tierBreaks))
-            };
-        }
+            draft = await WithOffersAsync(tx, draft, products, superetteReady, ct);
         var paymentMethod = request.PaymentMethod ?? "Cash";
         if (paymentMethod is not ("Cash" or "Transfer" or "Cheque"))
             throw new RuleException("INVALID_PAYMENT_METHOD",
@@ -409,5 +388,28 @@ public sealed partial class Commerce
         if (restaurant is not null)
             await StockRestaurantPartCreditNotesAsync(restaurant, sale, tx, ct);
         return sale;
+    }
+
+    /// <summary>
+    /// The till's offers on a basket, deposits left untouched: the promotions (only where the superette module
+    /// is installed), then the tier breaks, each line at its tariff's price, else the product's. Checkout and
+    /// the till's price preview (/caisse-price) both price through here.
+    /// </summary>
+    private async System.Threading.Tasks.Task<Draft> WithOffersAsync(IUnitOfWork tx, Draft draft,
+        IReadOnlyDictionary<Guid, Product> products, bool superette, CancellationToken ct)
+    {
+        long UnitPrice(BasketLine l) => ProductTariffRules.Resolve(products[l.ProductId], l.TariffName)?.PriceMinor ?? products[l.ProductId].PriceMinor;
+        bool IsDeposit(Guid id) => DepositRules.IsDeposit(products[id]);
+        if (superette)
+        {
+            var promotions = await tx.PromotionsAsync(ct);
+            draft = draft with
+            {
+                Lines = DepositRules.Around(draft.Lines, IsDeposit,
+                    items => PromotionRules.Apply(items, UnitPrice, promotions, CashDayRules.Day(clock.GetUtcNow()), draft.CustomerId is not null))
+            };
+        }
+        var tierBreaks = await TierBreaksAsync(tx, ct);
+        return draft with { Lines = DepositRules.Around(draft.Lines, IsDeposit, items => PackagingRules.Apply(items, UnitPrice, products, tierBreaks)) };
     }
 }
