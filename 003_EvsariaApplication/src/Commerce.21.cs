@@ -372,11 +372,12 @@ public sealed partial class Commerce
             var delivery = chain.Links.FirstOrDefault(l => l.Kind == "Delivery" && (request.Kind != "Delivery" || l.SourceId == request.SourceId));
             var invoice = chain.Links.FirstOrDefault(l => l.Kind is "Invoice" or "InvoiceClosed" && (request.Kind != "Invoice" || l.SourceId == request.SourceId));
             var own = chain.Links.FirstOrDefault(l => l.SourceId == request.SourceId);
+            // The credit note, the reallocated amount and the remaining credit are read from the invoice's link together.
             var document = new SalesDocumentResult(request.Kind, order?.ReplacementId ?? chain.OrderId, order?.ReplacementNumber ?? "",
                 delivery?.ReplacementId, delivery?.ReplacementNumber, invoice?.Kind == "Invoice" ? invoice.ReplacementId : null,
                 invoice?.Kind == "Invoice" ? invoice.ReplacementNumber : null, Link("Quote")?.ReplacementId ?? chain.QuoteId);
             return (new SalesDocumentCorrection(document, request.SourceId, own?.SourceNumber ?? chain.SourceNumber, invoice?.CreditId, invoice?.CreditNumber,
-                own?.ReallocatedMinor ?? source.ReallocatedMinor, own?.RemainingCreditMinor ?? 0), chain.Id);
+                (invoice ?? own)?.ReallocatedMinor ?? source.ReallocatedMinor, (invoice ?? own)?.RemainingCreditMinor ?? 0), chain.Id);
         }, ct);
     }
 

@@ -99,12 +99,15 @@ public sealed class ThirdRunFaultsTests(ServerFixture fx)
     {
         var c = await fx.Server.SignInAsync();
         var (p, customer) = (await SalesSteps.ProductAsync(c, "Vis", 100_000), await SalesSteps.CustomerAsync(c, "Client avoir"));
-        object Document() => new { id = Guid.NewGuid(), kind = "Invoice", customerId = customer, deliver = true, lines = new[] { new { productId = p, quantityMilli = 1000, productVersion = 1 } } };
+        object Document(long quantityMilli = 1000) => new { id = Guid.NewGuid(), kind = "Invoice", customerId = customer, deliver = true, lines = new[] { new { productId = p, quantityMilli, productVersion = 1 } } };
         var sold = (await c.OpOk("api/sales-documents", Document())).Json;
+        await c.OpOk("api/customer-payments", new { saleId = sold.OpStr("invoiceId"), amountMinor = 119_000, method = "Transfer" });
         var version = (await c.OpGet($"api/customer-orders/{sold.OpStr("orderId")}")).Json.GetProperty("order").OpInt("version");
-        var corrected = await c.OpOk("api/sales-documents/correct", new { sourceId = sold.OpStr("orderId"), kind = "Order", expectedVersion = version, reason = "Erreur", document = Document() });
+        var corrected = await c.OpOk("api/sales-documents/correct", new { sourceId = sold.OpStr("orderId"), kind = "Order", expectedVersion = version, reason = "Erreur", document = Document(500) });
         var credits = (await c.OpGet($"api/customer-credits/{sold.OpStr("invoiceId")}")).Json;
         Assert.StartsWith("AC-", corrected.Str("creditNumber"));
         Assert.Contains(credits.EnumerateArray(), x => x.OpStr("number") == corrected.Str("creditNumber") && x.OpStr("id") == corrected.Str("creditId"));
+        // The paid 1 190.00 goes to the new invoice of 595.00; what remains stays as credit.
+        Assert.Equal(("59500", "59500"), (corrected.Str("reallocatedMinor"), corrected.Str("remainingCreditMinor")));
     }
 }
