@@ -209,6 +209,10 @@ public static partial class RepriseAncien
             psi.ArgumentList.Add("/sortie=" + outDir);
             using var process = System.Diagnostics.Process.Start(psi)
                 ?? throw new RuleException("REPRISE_EXPORTER_FAILED", "Impossible de lancer l’exportateur de l’ancien Evsaria. / تعذر تشغيل أداة تصدير دوليسوفت القديم.", 500);
+            using var killOnCancel = ct.Register(() =>
+            {
+                try { if (!process.HasExited) process.Kill(entireProcessTree: true); } catch { }
+            });
             var stdoutReader = process.StandardOutput.ReadToEndAsync(ct);
             var stderrReader = process.StandardError.ReadToEndAsync(ct);
             var report = Path.Combine(outDir, "rapport.txt");
