@@ -280,9 +280,9 @@ public sealed class BackupActions
             }
         }
         catch { }
-        // A marker file with no readable time still reports a time, "12:30", so the page never
-        // shows a scheduled backup with no hour.
-        return TaskTime() ?? "12:30";
+        // A marker file with no readable time still reports a time, DefaultTime ("21:00"), so the
+        // page never shows a scheduled backup with no hour.
+        return TaskTime() ?? DefaultTime;
     }
 
     /// <summary>L’heure de la tâche planifiée Windows de sauvegarde quotidienne, ou null si elle n’existe pas
@@ -308,9 +308,9 @@ public sealed class BackupActions
                 p?.WaitForExit(5000);
                 var m = Regex.Match(xml, @"<StartBoundary>[^<]*T(\d{2}:\d{2})");
                 // A zero exit code means the task exists. If no StartBoundary time can be read,
-                // "12:30" is reported rather than null, so the task still counts as scheduled.
+                // DefaultTime is reported rather than null, so the task still counts as scheduled.
                 if (p is not null && p.ExitCode == 0)
-                    heure = m.Success ? m.Groups[1].Value : "12:30";     // la tâche existe, heure non lue
+                    heure = m.Success ? m.Groups[1].Value : DefaultTime;     // la tâche existe, heure non lue
             }
             catch { }
             taskCache = (DateTime.UtcNow, heure);
