@@ -120,7 +120,7 @@ public sealed class DemoClock : TimeProvider
     /// <summary>A successful seeding write proves the episode is alive: reset its expiry.</summary>
     public void Touch()
     {
-        lock (gate) if (seeding) lastActivity = DateTimeOffset.UtcNow;
+        lock (gate) if (seeding && DateTimeOffset.UtcNow - lastActivity <= Expiry) lastActivity = DateTimeOffset.UtcNow;
     }
 
     /// <summary>
