@@ -113,9 +113,15 @@ public sealed class DossierHub : IAsyncDisposable
         if (number is < 1 or > MaxNumber)
             throw new RuleException("DOSSIER_UNKNOWN", "Dossier inconnu. / ملف غير معروف.", 404);
 
-        // If Open throws, the Lazy stays in the map and caches that exception, so later calls for
-        // the same number throw it again.
-        return opened.GetOrAdd(number, n => new Lazy<Dossier>(() => Open(n))).Value;
+        // If Open throws, that Lazy is taken out of the map, so a later call for the same number
+        // tries Open again.
+        var lazy = opened.GetOrAdd(number, n => new Lazy<Dossier>(() => Open(n)));
+        try { return lazy.Value; }
+        catch
+        {
+            opened.TryRemove(new KeyValuePair<int, Lazy<Dossier>>(number, lazy));
+            throw;
+        }
     }
 
     public IEnumerable<int> Opened => opened.Keys.OrderBy(n => n);
