@@ -73,10 +73,11 @@ internal sealed class LabAccounts
             var hash = Derive(password, salt);
 
             Dictionary<string, Stored> stored = new();
-            // An unreadable existing file is treated as empty, so the other account's stored
-            // override is dropped from the rewritten file.
+            // A file that cannot be read stops the change, so the other account's stored override
+            // is never dropped from the rewritten file. A corrupt file, already ignored at start,
+            // is treated as empty.
             try { if (File.Exists(_overridePath)) stored = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, Stored>>(File.ReadAllText(_overridePath)) ?? new(); }
-            catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException) { }
+            catch (System.Text.Json.JsonException) { }
             stored[name] = new Stored(Convert.ToBase64String(salt), Convert.ToBase64String(hash), DateTimeOffset.Now.ToString("O"));
 
             Directory.CreateDirectory(Path.GetDirectoryName(_overridePath)!);
