@@ -57,7 +57,9 @@ public static class Discovery
         {
             while (true)
             {
-                var packet = await udp.ReceiveAsync(cts.Token);
+                UdpReceiveResult packet;
+                try { packet = await udp.ReceiveAsync(cts.Token); }
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { continue; }
                 try
                 {
                     using var doc = JsonDocument.Parse(packet.Buffer);
