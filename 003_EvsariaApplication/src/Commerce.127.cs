@@ -44,12 +44,16 @@ public sealed partial class Commerce
             // Orders in any other status keep their status; only an open order is closed, and its
             // version goes up by one, e.g. 3 becomes 4.
             if (customerOrder.Status is "Ordered" or "PartiallyDelivered")
-                await tx.UpdateCustomerOrderAsync(customerOrder with
+            {
+                var closedOrder = customerOrder with
                 {
                     Status = "Closed",
                     Version = customerOrder.Version + 1,
                     CloseReason = "Annulée avant livraison"
-                }, customerOrder.Version, ct);
+                };
+                await tx.UpdateCustomerOrderAsync(closedOrder, customerOrder.Version, ct);
+                customerOrder = closedOrder;
+            }
 
             // The tour is read again here with the locking flag set before its stops are
             // rewritten, and this order's id is dropped from them.
