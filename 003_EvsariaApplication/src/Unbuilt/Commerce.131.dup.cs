@@ -167,6 +167,8 @@ public sealed partial class Commerce
                 return (tour, request.Id);
             }
             if (current.Status != "Planned") throw new RuleException("GROS_TOUR_STATUS", "Seule une tournée planifiée peut être modifiée. / لا يمكن تعديل إلا رحلة مخططة.", 409);
+            var currentTrailer = (await tx.DeliveryZonesAsync(ct)).FirstOrDefault(z => z.Id == current.ZoneId)?.Trailer;
+            if (zone.Trailer != currentTrailer && (await tx.GrosReservationsAsync(ct)).Any(r => r.Date == date && r.TrailerId == zone.Trailer)) throw new RuleException("GROS_TRAILER_RESERVED", "Cette remorque est déjà réservée ce jour. / هذا المطورة محجوز اليوم.", 409);
             if (peers.Any(t => t.TruckId == truck.Id)) throw new RuleException("GROS_TRUCK_ASSIGNED", "Ce camion est déjà affecté ce jour. / هذه الشاحنة مخصصة اليوم.", 409);
             if (peers.Any(t => t.DriverId == driver.Id)) throw new RuleException("GROS_DRIVER_ASSIGNED", "Ce chauffeur est déjà affecté ce jour. / هذا السائق مخصص اليوم.", 409);
             // The departure id is a V5 UUID derived from the tenant and the tour id. The same tour
@@ -186,7 +188,7 @@ public sealed partial class Commerce
             // under way. From then on it can no longer be replaced or cancelled.
             if (verifiedDeparture.Status == "Sent" || verifiedDeparture.Status == "Validated" || verifiedDeparture.Payment == "Paid" || verifiedDeparture.Payment == "Partial") throw new RuleException("TOUR_IN_PROGRESS", "Cette tournée est déjà en cours : elle ne peut plus être modifiée. / هذه الرحلة قيد التنفيذ: لم يعد ممكنا تعديلها.", 409, "tour_locked", "tour", current.Id.ToString("N"));
             var replacement = TourRules.Replace(verifiedDeparture, zone, truck, driver, at, scope.UserId);
-            var nextTour = current with { Version = current.Version + 1, UpdatedAt = at, UpdatedBy = scope.UserId };
+            var nextTour = current with { Version = current.Version + 1, TruckId = truck.Id, DriverId = driver.Id, ZoneId = zone.Id, UpdatedAt = at, UpdatedBy = scope.UserId };
             try
             {
                 // The previous departure version is passed so the ERP replaces exactly the
