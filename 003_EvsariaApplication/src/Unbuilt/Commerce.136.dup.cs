@@ -16,7 +16,7 @@ using Evsaria.Core;
 namespace Evsaria.Application;
 
 
-public sealed class Commerce
+public sealed partial class Commerce
 {
     public async Task<(SupplierReturn Value, Guid Version)> CreateSupplierReturnFromLotsAsync(CreateSupplierReturnFromLots request, CancellationToken ct)
     {
