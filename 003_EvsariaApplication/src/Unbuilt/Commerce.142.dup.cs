@@ -48,8 +48,8 @@ public sealed partial class Commerce
                 var article = new PcArticleExtra(
                     Guid.NewGuid(), next.CustomerName, next.Machine is not { } machine ? "" : Display("Fabricant", machine.Make) + " · " + Display("Modèle", machine.Model) + (machine.GpuModel == default ? "" : " · " + Display("GPU", machine.GpuModel)) + (machine.Year == 0 ? "" : " · " + machine.Year),
                     next.CpuOem, today, chosen.SupplierId, "en ligne", chosen.CenteBase / 100m, false,
-                    next.Machine!.Make, next.Machine.Model, next.Machine.System, next.Machine.Year,
-                    next.Machine.Cores, next.Machine.Gpu, next.CustomerName, PcRules.ExtractCode([next.Notes])
+                    next.Machine?.Make ?? default, next.Machine?.Model ?? default, next.Machine?.System ?? default, next.Machine?.Year ?? default,
+                    next.Machine?.Cores ?? default, next.Machine?.Gpu ?? default, next.CustomerName, PcRules.ExtractCode([next.Notes])
                 );
                 await tx.ImportPcArticlesAsync([article], ct);
                 await tx.UpsertPcEquivsAsync([new PcEquiv(article.Id, product.Id, oem, "", "OEM", "", "")], ct);
