@@ -25,7 +25,7 @@ public sealed partial class Commerce
         // The bill stays only while the order still holds parts; otherwise it is cleared.
         var n = o with { Version = o.Version + 1, ActivePartId = null, Bill = o.Parts?.Count > 0 ? o.Bill : null, UpdatedAt = clock.GetUtcNow() };
         await RestaurantStoreAsync(tx, n, o.Version, ct);
-        // The returned id is the order's, not the cancelled part's.
-        return (n, n.Id);
+        // The returned id is the cancelled part's.
+        return (n, p.Id);
     }
 }
