@@ -265,7 +265,7 @@ public sealed partial class Commerce
                         titleAr: CorrectionText(x, true)))]));
             }
         }
-        var controls = await reader.FiscalControlSettingsAsync(ct);
+        var controls = settings;
         var creditRegimeCode = regimeToday?.Regime;
         var creditRegimeLabel = Evsaria.Core.FiscalRules.Label(regimeToday?.Regime);
         var creditAlerts = alerts;
