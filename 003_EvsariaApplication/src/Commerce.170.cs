@@ -22,7 +22,7 @@ public sealed partial class Commerce
             .Select(m => m.Data).ToDictionary(j => HaS(j, "id"), j => j);
         // Models deleted in this same batch are added back from their prior state so old order or
         // transfer lines can still be resolved; TryAdd keeps the stored copy when both exist.
-        foreach (var m in changes.Where(c2 => c2.Kind == "ha.models"))
+        foreach (var m in changes.Where(c2 => c2.Kind == "ha.models" && c2.Before.HasValue))
             models.TryAdd(HaS(m.Before!.Value, "id"), m.Before.Value);
         var expected = new Dictionary<(string Shop, string Model, int G, int C), int>();
 
