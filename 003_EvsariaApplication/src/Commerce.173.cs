@@ -62,10 +62,10 @@ public sealed partial class Commerce
             : new CompanyProfile("", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", true, null, null, 0, null, null, true, 0, null, null, false, null);
         var customer = customerId is { } id ? await tx.CustomerAsync(id, ct) : null;
         var details = customer?.Details;
-        // These lists leave out identifier mentions, while sellerMissing and customerMissing
+        // These lists keep only identifier mentions, while sellerMissing and customerMissing
         // further down keep the full lists.
-        var sellerMisses = MentionRules.SellerMissing(company).Where(x => !IdentifierMention(x));
-        var buyerMisses = MentionRules.CustomerMissing(details).Where(x => !IdentifierMention(x));
+        var sellerMisses = MentionRules.SellerMissing(company).Where(x => IdentifierMention(x));
+        var buyerMisses = MentionRules.CustomerMissing(details).Where(x => IdentifierMention(x));
         return new
         {
             ok = true,
