@@ -210,11 +210,23 @@ public sealed partial class Commerce
         var ordersByProduct = request.Lines.GroupBy(line => line.ProductId).ToDictionary(g => g.Key, _ => System.Guid.NewGuid());
         var number = await CustomerNumberAsync(tx, "RC", cok.GetUtcNow(), ct);
         // The return is checked against the returns still active (not reversed) on the delivery.
-        var lines = CustomerReturnRules.Receive(request, delivery, CustomerReturnReversalRules.Active(delivery,
-            await tx.CustomerReturnsAsync(request.DeliveryId, ct), await tx.CustomerReturnReversalsAsync(request.DeliveryId, ct)));
+        var active = CustomerReturnReversalRules.Active(delivery,
+            await tx.CustomerReturnsAsync(request.DeliveryId, ct), await tx.CustomerReturnReversalsAsync(request.DeliveryId, ct));
+        var lines = CustomerReturnRules.Receive(request, delivery, active);
+        // An identified return of an invoiced delivery is checked against the sale's serials and
+        // lots under the serial locks, and stores the frozen selection.
+        IReadOnlyList<ReturnProductIdentity> identities = [];
+        if (request.Identification is not null)
+        {
+            await tx.LockAsync("serials:sale:" + request.Identification.SaleId, ct);
+            await tx.LockAsync("serials:imei", ct);
+            var sale = originatingSaleId is { } saleId ? await tx.SaleAsync(saleId, false, ct) : null;
+            identities = await ReturnIdentityOptionsAsync(tx, sale, delivery, active, ct);
+            await ValidateReturnIdentificationAsync(tx, sale, lines, identities, request.Identification, true, ct);
+        }
         var value = new CustomerReturn(System.Guid.NewGuid(), delivery.Id, delivery.OrderId, delivery.CustomerId, delivery.CustomerName, number,
             Rules.Text(request.Reference, "Référence du retour", 80), Rules.Text(request.Reason, "Motif du retour", 240),
-            cok.GetUtcNow(), scope.UserId, lines, request.Identification);
+            cok.GetUtcNow(), scope.UserId, lines, FreezeReturnIdentification(request.Identification, identities));
         foreach (var line in value.Lines.OrderBy(x => x.ProductId))
         {
             var product = await tx.ProductAsync(line.ProductId, true, ct)
@@ -225,7 +237,10 @@ public sealed partial class Commerce
         await tx.AddCustomerReturnAsync(value, ct);
         // This check runs after the return row is added, but a throw still rejects the whole
         // command, since it runs inside the same transaction.
-        foreach (var line in value.Lines) await RequireUnidentifiedReturnAsync(tx, line.ProductId, ct);
+        if (request.Identification is null)
+            foreach (var line in value.Lines) await RequireUnidentifiedReturnAsync(tx, line.ProductId, ct);
+        else
+            await ApplyReturnIdentificationAsync(tx, scope, value, ct);
         foreach (var line in value.Lines.OrderBy(x => x.ProductId))
         {
             await tx.AdjustStockAsync(new(System.Guid.NewGuid(), line.ProductId, value.Id,
