@@ -38,13 +38,13 @@ public sealed partial class Commerce
             if (line.QuantityMilli <= 0 || line.QuantityMilli % 1000 != 0)
                 throw new RuleException("SERIAL_QUANTITY",
                     "Les appareils exigent une quantité entière positive. / تتطلب الأجهزة كمية صحيحة موجبة.", 409);
-            required[line.ProductId] = line.QuantityMilli / 1000;
+            required[line.ProductId] = required.GetValueOrDefault(line.ProductId) + line.QuantityMilli / 1000;
         }
         // Every choice must belong to a tracked product on the delivery, and the total required
         // across lines is capped at 500.
         if (required.Values.Sum() > 500
             || choices.Any(x => !required.TryGetValue(x.ProductId, out var expected) || expected <= 0)
-            || required.Any(x => choices.Count(c => c.ProductId == x.Key && c.SerialId is not null) > x.Value))
+            || required.Any(x => choices.Count(c => c.ProductId == x.Key && c.SerialId is not null) != x.Value))
             throw new RuleException("SERIAL_SELECTION_INCOMPLETE",
                 "Choisissez les numéros de chaque appareil livré. Rien n’est livré ni encaissé. / اختر أرقام كل جهاز مسلّم. لم يسجل تسليم أو تحصيل.", 409);
         // Each choice needs a non-empty serial id and a non-negative expected version, and no
