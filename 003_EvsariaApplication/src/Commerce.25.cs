@@ -338,7 +338,7 @@ public sealed partial class Commerce
         var current = await FiscalContextAsync(tx, cok.GetUtcNow(), null, ct);
         // Without a sale, the cash amount is the base when it is given. Otherwise the base is the
         // total minus the second payment, never below zero.
-        long duty = StampDutyRules.Compute(
+        long duty = !(policy.Item2 || policy.Item1) ? 0 : StampDutyRules.Compute(
             request.CashMinor > 0 ? request.CashMinor : Math.Max(0, request.TotalMinor - request.SecondMinor), current.Stamp);
         return new
         {
