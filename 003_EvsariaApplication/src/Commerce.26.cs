@@ -89,9 +89,8 @@ public sealed partial class Commerce
         // Des rectificatifs fiscaux publiés plus tard peuvent inverser le droit actif d’une date déjà atteinte.
         // La décision se prend sur la chaîne complète, comme pour les autres réglages de caisse : compacter des
         // rectificatifs intermédiaires masquerait une substitution antérieure à la date du jour.
-        var live = await tx.FiscalReadyAsync(ct)
-            ? LivePlanned(items, await tx.FiscalRegimesAsync(ct))
-            : [];
+        if (!await tx.FiscalReadyAsync(ct)) return 0;
+        var live = LivePlanned(items, await tx.FiscalRegimesAsync(ct));
         int applied = 0;
         var due = DuePlanned(live, today);
         if (due is not null && await tx.CompanyReadyAsync(ct))
