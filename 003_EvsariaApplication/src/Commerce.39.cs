@@ -77,9 +77,9 @@ public sealed partial class Commerce
 
 	private static IReadOnlyDictionary<Guid, long> HaTransferQuantities(IReadOnlyList<HaTransferLineResult> lines, Func<HaTransferLineResult, int> select)
 	{
-		// Sums the selected quantity per model document in long so that many lines cannot overflow
-		// an int.
-		return lines.GroupBy((HaTransferLineResult x) => x.ModelDocumentId).ToDictionary((IGrouping<Guid, HaTransferLineResult> x) => x.Key, (IGrouping<Guid, HaTransferLineResult> x) => x.Sum((HaTransferLineResult y) => (long)select(y)));
+		// Sums the selected piece count per product in thousandths, like stock quantities, in
+		// long so that many lines cannot overflow an int.
+		return lines.GroupBy((HaTransferLineResult x) => x.ProductId).ToDictionary((IGrouping<Guid, HaTransferLineResult> x) => x.Key, (IGrouping<Guid, HaTransferLineResult> x) => x.Sum((HaTransferLineResult y) => (long)select(y) * 1000));
 	}
 
 	private static void HaTransferRight(Scope scope)
