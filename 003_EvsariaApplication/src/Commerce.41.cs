@@ -245,10 +245,9 @@ public sealed partial class Commerce
             // Le numéro attendu ne doit pas déjà appartenir à un autre contrat.
             if (request.ExpectedNumber is not null)
             {
-                // On a create, no other contract is looked up by number, and prior is null at this
-                // point. So the number is checked for uniqueness only when a contract is updated
-                // or terminated.
-                var recorded = request.Action switch { "Create" => prior, _ => await tx.ContractNumberAsync(request.ExpectedNumber, ct) };
+                // The contract holding the number is looked up on every action. On a create, prior
+                // is null at this point, so any contract already holding the number is refused.
+                var recorded = await tx.ContractNumberAsync(request.ExpectedNumber, ct);
                 if (recorded is not null && recorded.Id != prior?.Id) throw new RuleException("CONTRACT_NUMBER_CLAIMED", $"Le contrat n°{request.ExpectedNumber} porte déjà le n°{recorded.Number}. / العقد رقم {request.ExpectedNumber} يحمل رقم {recorded.Number}.");
             }
             EmploymentContract next;
