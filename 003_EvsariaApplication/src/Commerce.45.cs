@@ -216,7 +216,8 @@ public sealed partial class Commerce
                     // allocated to retentions. Example: 5000 returned with 2000 allocated leaves
                     // 3000.
                     if (!returned.TryGetValue(r.ProductId, out var qty)
-                        || r.QuantityMilli > qty - line.RetentionAllocatedMilli)
+                        || request.Lots.Where(x => x.ProductId == r.ProductId)
+                            .Sum(x => x.QuantityMilli) > qty - line.RetentionAllocatedMilli)
                         throw new RuleException("RETENTIONS_EXCEED_RETURN",
                             "Rétention de lot supérieure au reliquat non rétenu du retour. / الاستبقاء أكبر من الباقي غير المحتجز للمرتجع.");
                     var lot = await tx.LotAsync(r.LotId, ct)
@@ -251,9 +252,9 @@ public sealed partial class Commerce
                     // may be stale.
                     var lot = await tx.LotAsync(r.LotId, ct)
                         ?? throw new RuleException("NOT_FOUND", "Lot inconnu. / حصة غير معروفة.", 404);
-                    // Stock is the lot's remaining quantity plus its signed movements. checked
+                    // Stock is the sum of the lot's signed movements. checked
                     // turns an overflow into an exception instead of a wrapped value.
-                    var stock = lot.RemainingMilli;
+                    var stock = 0L;
                     if (movesByLot.TryGetValue(lot.Id, out var moves))
                         foreach (var m in moves)
                             stock = checked(stock + m.QuantityMilli);
