@@ -293,7 +293,7 @@ public sealed partial class Commerce
         Scope scope, System.Guid commandId, DeleteGrosTier request, System.Threading.CancellationToken ct = default) =>
         ExecuteAsync<GrosPricesChanged>(scope, Permission.Pricing, commandId, "tier.deleted", request, async tx =>
         {
-            await RequireLogisticsAsync(tx, ct);
+            await RequireCatalogueGrosAsync(tx, ct);
             await tx.LockAsync("catalogue-settings", ct);
             var cur = await GrosSettingsAsync(tx, ct);
             if (!cur.Coefficients.Any(t => Rules.Normalize(t.Tariff) == Rules.Normalize(request.Tariff)))
