@@ -38,14 +38,14 @@ public sealed partial class Commerce
     {
         // Without the optional table the catalog and free sales are unrestricted (PDV-07).
         if (!await tx.SupBoReadyAsync(ct)) return new Dictionary<Guid, SupProductFlag>();
-        // Only flags marked regulated are kept, so a product whose rows are all unregulated never
-        // appears in the result.
+        // Only products whose last flag is marked regulated are kept, so a product whose latest
+        // row is unregulated never appears in the result.
         var rows = (await tx.SupFlagsAsync("product", ct))
-            .Select(x => JsonSerializer.Deserialize<SupProductFlag>(x.Json, Wire.Json)!)
-            .Where(f => f.Regulated);
+            .Select(x => JsonSerializer.Deserialize<SupProductFlag>(x.Json, Wire.Json)!);
         // Several flag rows for one product collapse to the last one read, so the order in which
         // the rows arrive decides which flag applies.
-        return rows.GroupBy(f => f.ProductId).ToDictionary(g => g.Key, g => g.Last());
+        return rows.GroupBy(f => f.ProductId).Select(g => g.Last()).Where(f => f.Regulated)
+            .ToDictionary(f => f.ProductId);
     }
 
     /// Regulated catalogue ceilings {ceiling, ref} for the given products (packaging rule + check).
