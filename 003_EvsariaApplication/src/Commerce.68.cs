@@ -119,7 +119,7 @@ public sealed partial class Commerce
             throw new RuleException("EMPTY", "Ajoutez au moins une pièce. / أضف غرفة واحدة على الأقل.");
         // The client total is only accepted if it matches the server recalculation after rounding
         // to whole units. Otherwise the draft changed and the caller must reload.
-        if (Math.Round(request.Total) != (decimal)deterministicTotal)
+        if (Math.Round(request.Total) != Math.Round((decimal)deterministicTotal))
             throw new RuleException("TOTAL_CHANGED", $"Le chantier a changé entre-temps (total recalculé : {deterministicTotal:0} DA) : rechargez la page puis recommencez. / تغيرت الورشة (المجموع المعاد حسابه: {deterministicTotal:0} دج): أعد تحميل الصفحة ثم أعد المحاولة.", 409);
         // Holding the lock while reading existing quotes and taking max + 1 keeps two conversions
         // from getting the same number.
