@@ -95,20 +95,21 @@ public sealed partial class Commerce
                 var it = byId[l.Id];
                 var med = HaS(it.Data, "med");
                 var want = (decimal)l.Take;
-                var st = LotStock(it);
+                var st = left.TryGetValue(HaS(it.Data, "id"), out var rest) ? rest : LotStock(it);
                 // Each requested lot is drawn first up to its own stock; whatever it cannot cover
                 // spills into "don" lots of the same medicine, earliest "exp" first by ordinal
                 // string order. Example: a take of 10 against a lot holding 6 takes 6 there and
                 // seeks 4 among the "don" lots.
                 var take = Math.Min(st, want);
-                // The remaining-stock map is written but never read when later takes are computed,
-                // so two requests naming the same lot each see its full stored stock.
+                // The remaining-stock map is read when later takes are computed, so a lot drawn
+                // more than once sees only what earlier takes left.
                 if (take > 0) { left[HaS(it.Data, "id")] = st - take; takes.Add((it, take)); want -= take; }
                 foreach (var e in lots.Where(x => HaS(x.Data, "med") == med
-                    && (x.Data.TryGetProperty("kind", out var k) && k.GetString() == "don"))
+                    && (x.Data.TryGetProperty("kind", out var k) && k.GetString() == "don")
+                    && InvalidLot(x) == null)
                     .OrderBy(x => HaS(x.Data, "exp"), StringComparer.Ordinal))
                 {
-                    var est = LotStock(e);
+                    var est = left.TryGetValue(HaS(e.Data, "id"), out var erest) ? erest : LotStock(e);
                     var et = Math.Min(est, want);
                     if (et > 0) { left[HaS(e.Data, "id")] = est - et; takes.Add((e, et)); want -= et; }
                 }
