@@ -43,8 +43,8 @@ public sealed partial class Commerce
             if (cur.Used.Count > 0 && c.Pkg != cur.Pkg) throw new RuleException("PACKAGE_LOCKED", "Formule verrouillée : séances déjà consommées. / الباقة مقفلة: جلسات مستهلكة مسبقا.", 409);
             var added = used.Skip(cur.Used.Count).ToList();
             // History may only grow by appending; the kept prefix must match the stored sessions
-            // entry for entry. A list one shorter than stored is let through here.
-            if (used.Count < cur.Used.Count - 1 || used.Take(Math.Min(used.Count, cur.Used.Count)).Where((u, i) => { return u != cur.Used[i]; }).Any()) throw new RuleException("INVALID_REQUEST", "Historique des séances modifié. / سجل الجلسات معدل.", 422);
+            // entry for entry. A list shorter than stored is refused here.
+            if (used.Count < cur.Used.Count || used.Take(Math.Min(used.Count, cur.Used.Count)).Where((u, i) => { return u != cur.Used[i]; }).Any()) throw new RuleException("INVALID_REQUEST", "Historique des séances modifié. / سجل الجلسات معدل.", 422);
             if (added.Count > 1) throw new RuleException("INVALID_REQUEST", "Une séance à la fois. / جلسة واحدة في كل مرة.", 422);
             if (added.Count == 1)
             {
