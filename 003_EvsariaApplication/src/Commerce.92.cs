@@ -288,7 +288,7 @@ public sealed partial class Commerce
             origin.SaleId,
             origin.DraftId,
             orders.Length == 1 ? orders[0].Number : $"BR{origin.DraftId:D}",
-            orders.Length == 1 ? DateTimeOffset.UnixEpoch : draftHeader.PostedAt,
+            draftHeader.PostedAt,
             orders.Length == 1 ? orders[0].SaleOrderId : null,
             null,
             sold.OrderBy(s => s.ProductId).ToArray());
