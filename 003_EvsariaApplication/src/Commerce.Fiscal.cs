@@ -83,8 +83,10 @@ public sealed partial class Commerce
                         ? new RuleException("FISCAL_SAME_REGIME", $"Ce régime est déjà en vigueur depuis le {last.EffectiveFrom:dd/MM/yyyy} : rien n’a été ajouté. / هذا النظام ساري منذ {last.EffectiveFrom:dd/MM/yyyy}: لم يضف شيء.", 409)
                         : new RuleException("FISCAL_SAME_REGIME", $"Ce changement est déjà prévu le {last.EffectiveFrom:dd/MM/yyyy} : rien n’a été ajouté. / هذا التغيير مبرمج في {last.EffectiveFrom:dd/MM/yyyy}: لم يضف شيء.", 409);
             }
-            if (current != null && current.Status == "a_confirmer")
-                await tx.SaveFiscalRegimeAsync(current with { Status = "remplace" }, ct);
+            // A later entry follows the candidate, which keeps its own period; one that takes its
+            // date or starts before it replaces it.
+            if (rewindsCandidate || current is { Status: "a_confirmer" } && entry.EffectiveFrom < current.EffectiveFrom)
+                await tx.SaveFiscalRegimeAsync(current! with { Status = "remplace" }, ct);
             await tx.AddFiscalRegimeAsync(entry, ct);
             var initialPricing = await tx.PosPricingAsync(ct);
             // Regimes without VAT force "exempt"; leaving exempt falls back to "final"; any other
