@@ -22,7 +22,7 @@ public sealed partial class Commerce
             // A "used" order stays only if one of its use lines names this item and lot, matched
             // case-insensitively like the lot numbers below.
             var found = uses.Where(u => u.Line.ProductId == art &&
-                string.Equals(u.Line.Number, lot, StringComparison.OrdinalIgnoreCase)).Select(u => u.SourceId).ToHashSet();
+                string.Equals(u.Line.Number, lot.Trim(), StringComparison.OrdinalIgnoreCase)).Select(u => u.SourceId).ToHashSet();
             all = all.Where(d => found.Contains(d.Id)).ToList();
         }
         // Sorts on the raw "start" string with ordinal comparison, so newest-first holds only if
@@ -47,7 +47,7 @@ public sealed partial class Commerce
         // the list stays empty.
         if (scope.Can(Permission.LotRead) && await tx.LotsReadyAsync(ct))
             foreach (var group in uses.Select(u => (ProdId: u.Line.ProductId, Number: u.Line.Number))
-                .Append((ProdId: art, Number: lot)).GroupBy(x => x.ProdId))
+                .Append((ProdId: art, Number: lot.Trim())).GroupBy(x => x.ProdId))
             {
                 var lots = await tx.LotsAsync(group.Key, ct);
                 var numbers = group.Select(x => x.Number).ToHashSet(StringComparer.OrdinalIgnoreCase);
