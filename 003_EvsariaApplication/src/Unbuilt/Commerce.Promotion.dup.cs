@@ -136,13 +136,13 @@ public sealed partial class Commerce
                 request.GiftRule?.GiftChoices.Select(x => x.ProductId).ToArray() ?? [], maximum, perClient, combinable,
                 clientScope, request.EligibilityCustomerId);
             await tx.UpsertPromotionAsync(rule, ct);
-            // The global discount type is stamped onto every grant. The value is kept only for
-            // PercentOff, so AmountOff grants store a null value.
+            // Each grant keeps its own validated discount type and value. Manual gifts keep
+            // neither.
             await tx.SetPromotionProductGrantsAsync(rule.RuleKey, request.ProductRestrictions.Select(x => x with
             {
                 RuleKey = rule.RuleKey,
-                DiscountType = type,
-                DiscountValueMinor = type == "PercentOff" ? value : null
+                DiscountType = x.DiscountType,
+                DiscountValueMinor = x.DiscountValueMinor
             }), ct);
             // Passing no gift rule removes any existing one, so replacing a promotion can drop its
             // gift.
