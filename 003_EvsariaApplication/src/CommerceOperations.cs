@@ -89,9 +89,10 @@ public sealed partial class Commerce
         // A source mapped to two different replacements means the chain is inconsistent, so
         // nothing is recorded.
         if (customerLinks.GroupBy(l => (l.Kind, l.SourceId)).Any(g => g.Select(l => l.ReplacementId).Distinct().Count() > 1)) throw ChainChanged();
-        // Prefers the single issued invoice as the headline link, otherwise a closing link; more
-        // than one match throws.
-        DocumentCorrectionLink main = customerLinks.SingleOrDefault(l => l.Kind == "Invoice")
+        // Prefers the targeted recap's own link (reissued or closed) as the headline link, otherwise
+        // the first issued invoice, otherwise a closing link; more than one closing match throws.
+        DocumentCorrectionLink main = customerLinks.FirstOrDefault(l => l.Kind is "Invoice" or "InvoiceClosed" && l.SourceId == graph.SourceId)
+            ?? customerLinks.FirstOrDefault(l => l.Kind == "Invoice")
             ?? customerLinks.SingleOrDefault(l => l.Kind is "InvoiceClosed" or "DeliveryClosed" or "None") ?? throw ChainChanged();
         ChainGraph mainScope = MainRecapScope(graph);
         // scopeChanges follow build.Scopes one for one: the main scope's correction names the new order and quote.
