@@ -10,7 +10,7 @@ CREATE TABLE IF NOT EXISTS evsaria_l0.product_families(
  PRIMARY KEY(tenant_id,key));
 INSERT INTO evsaria_l0.product_families(tenant_id,key,label)
  SELECT tenant_id,upper(btrim(normalize(payload->'classification'->>'family',NFKC)) COLLATE "pg_c_utf8"),min(btrim(payload->'classification'->>'family') COLLATE "C")
- FROM evsaria_l0.products WHERE COALESCE(payload->'classification'->>'family','')<>''
+ FROM evsaria_l0.products WHERE COALESCE(btrim(normalize(payload->'classification'->>'family',NFKC)),'')<>''
  GROUP BY tenant_id,upper(btrim(normalize(payload->'classification'->>'family',NFKC)) COLLATE "pg_c_utf8")
  ON CONFLICT DO NOTHING;
 """;
