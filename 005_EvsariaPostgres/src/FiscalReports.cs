@@ -48,9 +48,8 @@ public static partial class FiscalReports
   /// other granting permission.</summary>
   public static void Demand(Scope s)
   {
-    // The message and Details name other permissions; the test itself admits only CompanyAdmin or
-    // CashDayClose.
-    if (!s.Can(Permission.CompanyAdmin) && !s.Can(Permission.CashDayClose))
+    // The test admits CompanyAdmin or ReadCosts, the permission named in Details.
+    if (!s.Can(Permission.CompanyAdmin) && !s.Can(Permission.ReadCosts))
       throw new RuleException("FORBIDDEN", "Les déclarations fiscales sont réservées au responsable, ou à un compte qui a le droit « Voir les coûts d’achat » ou « Fiscalité ». / مخصص للمسؤول.", 403)
         { Details = new { Needed = nameof(Permission.ReadCosts) } };
   }
