@@ -17,11 +17,12 @@ public static class CompanySchema {
  }
  /// <summary>Returns the display name and email of the first profile, or null when there is none.</summary>
  public static async Task<(string?Name,string?Email)?> ReadProfileAsync(NpgsqlDataSource source,CancellationToken ct=default){
-  // to_regclass returns null for a missing table, so the query yields null instead of failing;
+  // The table name is resolved when the query is parsed, so a missing table raises 42P01, read as null;
   // ORDER BY on the key makes the same profile come back each time.
   await using var c=source.CreateCommand("SELECT CASE WHEN to_regclass('evsaria_l0.company_profile') IS NULL THEN NULL ELSE (SELECT payload::text FROM evsaria_l0.company_profile ORDER BY tenant_id,site_id LIMIT 1) END");
   // A null result or a missing row gives null, not a tuple of nulls.
-  if(await c.ExecuteScalarAsync(ct)is not string json)return null;
+  object? r;try{r=await c.ExecuteScalarAsync(ct);}catch(PostgresException ex)when(ex.SqlState=="42P01"){return null;}
+  if(r is not string json)return null;
   // Only non-empty JSON strings count; numbers, nulls and "" are read as absent.
   using var d=JsonDocument.Parse(json);static string?Read(string k,JsonDocument d)=>d.RootElement.TryGetProperty(k,out var v)&&v.ValueKind==JsonValueKind.String&&v.GetString() is {Length:>0}s?s:null;
   // The display name falls back to legalName when name is absent or empty.
