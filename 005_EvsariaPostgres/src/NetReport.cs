@@ -231,7 +231,7 @@ public static class NetReport
         string priceHt = va ? "(CASE WHEN tax>0 THEN round(price::numeric*10000/(10000+tax)) ELSE price END)::bigint" : "price";
         const string facts =
             """
-            SELECT p.id,p.payload->>'reference' AS ref,p.payload->>'name' AS name,p.payload->>'unit' AS unit,s.quantity_milli AS qty,
+            SELECT p.id,coalesce(p.payload->>'reference','?') AS ref,p.payload->>'name' AS name,coalesce(p.payload->>'unit','') AS unit,s.quantity_milli AS qty,
                    coalesce((p.payload->>'costMinor')::bigint,0) AS cost,coalesce((p.payload->>'priceMinor')::bigint,0) AS price,coalesce((p.payload->>'taxBps')::int,0) AS tax,
                    coalesce(nullif(p.payload->'classification'->>'family',''),'Sans famille') AS fam
             FROM evsaria_l0.stocks s JOIN evsaria_l0.products p ON p.tenant_id=s.tenant_id AND p.id=s.product_id
@@ -258,7 +258,7 @@ public static class NetReport
         // 3001 rows are read and only 3000 kept. The extra row marks truncation. Ordering by
         // reference after value keeps equal values in a stable order.
         await using (var c = Cmd($"SELECT id,ref,name,unit,qty,cost,round(qty::numeric*cost/1000)::bigint AS v,fam,price,tax,{rowHt},{priceHt} FROM ({facts}) b ORDER BY v DESC,ref LIMIT 3001"))
-        { await using var r = await c.ExecuteReaderAsync(ct); while (await r.ReadAsync(ct)) rows.Add(new(r.GetGuid(0), r.GetString(1), r.GetString(2), r.GetString(3), r.GetInt64(4), r.GetInt64(5), r.GetInt64(6), r.GetString(7), r.GetInt64(8), r.GetInt32(9), r.GetInt64(10), r.GetInt64(11))); }
+        { await using var r = await c.ExecuteReaderAsync(ct); while (await r.ReadAsync(ct)) rows.Add(new(r.GetGuid(0), r.GetString(1), r.IsDBNull(2) ? null : r.GetString(2), r.GetString(3), r.GetInt64(4), r.GetInt64(5), r.GetInt64(6), r.GetString(7), r.GetInt64(8), r.GetInt32(9), r.GetInt64(10), r.GetInt64(11))); }
 
         // Multi-dépôts : ventilation par dépôt, quand la table des stocks par dépôt existe.
         var byWarehouse = new List<StockValueByWarehouse>();
