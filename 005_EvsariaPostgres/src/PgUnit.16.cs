@@ -48,7 +48,7 @@ internal sealed partial class PgUnit
             " WHERE d.tenant_id=@t AND d.site_id=@s\n" +
             " UNION ALL\n" +
             " SELECT 'Invoice',x.id,x.number,x.posted_at,x.customer_id,x.payload->>'customerName',(x.payload->'totals'->>'totalMinor')::bigint,\n" +
-            "        x.payload->>'status',x.customer_order_id,o.number,NULL,coalesce(p.paid,0),coalesce(c.credited,0),0,x.customer_delivery_id IS NULL,x.customer_delivery_id,0,NULL\n" +
+            "        coalesce(x.payload->>'status','Posted'),x.customer_order_id,o.number,NULL,coalesce(p.paid,0),coalesce(c.credited,0),0,x.customer_delivery_id IS NULL,x.customer_delivery_id,0,NULL\n" +
             " FROM evsaria_l0.sales x LEFT JOIN evsaria_l0.customer_orders o ON (o.tenant_id,o.site_id,o.id)=(x.tenant_id,x.site_id,x.customer_order_id)\n" +
             " LEFT JOIN pay p ON p.sale_id=x.id LEFT JOIN cred c ON c.sale_id=x.id\n" +
             " WHERE x.tenant_id=@t AND x.site_id=@s AND (x.customer_order_id IS NOT NULL OR x.payload->>'fabOrderNumber' IS NOT NULL{{RECAPSALES}}){{TICKETINV}})\n" +
