@@ -41,6 +41,6 @@ internal sealed partial class PgUnit
         // for it.
         await using var cmd = Cmd("SELECT stamp,stamp_type FROM evsaria_l0.company_profile WHERE tenant_id=@t AND site_id=@s AND stamp IS NOT NULL");
         await using var r = await cmd.ExecuteReaderAsync(ct);
-        return await r.ReadAsync(ct) ? ((byte[])r[0], r.GetString(1)) : null;
+        return await r.ReadAsync(ct) ? ((byte[])r[0], r.IsDBNull(1) ? null : r.GetString(1)) : null;
     }
 }
