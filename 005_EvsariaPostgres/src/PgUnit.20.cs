@@ -143,10 +143,10 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit
     {
         try
         {
-            // A conflict on id updates only the payload; the code column keeps its first value.
+            // A conflict on id updates both the code column and the payload.
             // Any other unique violation, such as a duplicate code, surfaces as 23505 and is
             // turned into the rule error below.
-            await Exec("INSERT INTO evsaria_l0.warehouses(tenant_id,site_id,id,code,payload) VALUES(@t,@s,@id,@code,CAST(@json AS jsonb))\nON CONFLICT(tenant_id,site_id,id) DO UPDATE SET payload=excluded.payload", ct, ("id", value.Id), ("code", value.Code), ("json", JsonSerializer.Serialize(value, Wire.Json)));
+            await Exec("INSERT INTO evsaria_l0.warehouses(tenant_id,site_id,id,code,payload) VALUES(@t,@s,@id,@code,CAST(@json AS jsonb))\nON CONFLICT(tenant_id,site_id,id) DO UPDATE SET code=excluded.code,payload=excluded.payload", ct, ("id", value.Id), ("code", value.Code), ("json", JsonSerializer.Serialize(value, Wire.Json)));
         }
         catch (PostgresException ex) when (ex.SqlState == "23505")
         {
