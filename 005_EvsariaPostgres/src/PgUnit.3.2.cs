@@ -35,8 +35,8 @@ sealed partial class PgUnit
         => One<Employee>("SELECT payload::text FROM evsaria_l0.hr_employees WHERE tenant_id=@t AND site_id=@s AND id=@id", ct, [("id", id)]);
 
     /// <summary>
-    /// An upsert by id updates only the payload; the code column keeps its first value even if
-    /// value.Code changes.
+    /// An upsert by id updates the payload and the code column, so the code column follows
+    /// value.Code.
     /// </summary>
     public async Task SaveEmployeeAsync(Employee value, CancellationToken ct)
     {
@@ -44,7 +44,7 @@ sealed partial class PgUnit
         {
             await Exec("""
                 INSERT INTO evsaria_l0.hr_employees(tenant_id,site_id,id,code,payload) VALUES(@t,@s,@id,@code,CAST(@json AS jsonb))
-                ON CONFLICT(tenant_id,site_id,id) DO UPDATE SET payload=excluded.payload
+                ON CONFLICT(tenant_id,site_id,id) DO UPDATE SET code=excluded.code,payload=excluded.payload
                 """, ct, ("id", value.Id), ("code", value.Code), ("json", JsonSerializer.Serialize(value, Wire.Json)));
         }
         catch (PostgresException ex) when (ex.SqlState == "23505")
