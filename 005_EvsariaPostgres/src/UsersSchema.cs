@@ -122,10 +122,10 @@ public static class UsersSchema
             // A mirror row whose id is gone from the primary is kept but gets active=false. Its
             // payload is not copied.
             await using var q = rows.TryGetValue(id, out var v)
-                ? new NpgsqlCommand("UPDATE evsaria_l0.app_users SET payload=@p::jsonb,secret='!' WHERE tenant_id=@t AND id=@id", t)
+                ? new NpgsqlCommand("UPDATE evsaria_l0.app_users SET username_norm=@u,payload=@p::jsonb,secret='!' WHERE tenant_id=@t AND id=@id", t)
                 : new NpgsqlCommand("UPDATE evsaria_l0.app_users SET payload=jsonb_set(payload,'{active}','false'),secret='!' WHERE tenant_id=@t AND id=@id", t);
             q.Parameters.AddWithValue("t", tenant); q.Parameters.AddWithValue("id", id);
-            if (rows.ContainsKey(id)) q.Parameters.AddWithValue("p", v.Payload);
+            if (rows.ContainsKey(id)) { q.Parameters.AddWithValue("p", v.Payload); q.Parameters.AddWithValue("u", v.Normalised); }
             // Each update runs on its own, with no transaction, so a failure partway leaves
             // earlier rows already synced.
             await q.ExecuteNonQueryAsync(ct);
