@@ -56,7 +56,7 @@ public static class WarehouseSchema
         CREATE INDEX IF NOT EXISTS container_movement_source ON evsaria_l0.container_movements(tenant_id,site_id,source_id,product_id);
         DO $$BEGIN
           IF NOT EXISTS(SELECT 1 FROM pg_constraint WHERE conname='movements_kind_check' AND conrelid='evsaria_l0.movements'::regclass
-                        AND pg_get_constraintdef(oid) LIKE '%WarehouseCount%') THEN
+                        AND pg_get_constraintdef(oid) LIKE '%WarehouseCount%' AND pg_get_constraintdef(oid) LIKE '%LotWriteOff%') THEN
             ALTER TABLE evsaria_l0.movements DROP CONSTRAINT IF EXISTS movements_kind_check;
             ALTER TABLE evsaria_l0.movements ADD CONSTRAINT movements_kind_check CHECK(kind IN ('Opening','Sale','Cancellation','Receipt','Issue','Inventory','PurchaseReceipt','SupplierReturn','CustomerDelivery','CustomerReturn','PosReturn','PosReturnReversal','CustomerReturnReversal','ProductionConsumption','ProductionOutput','ProductionReversalConsumption','ProductionReversalOutput','WarehouseCount','LotWriteOff'));
           END IF;
