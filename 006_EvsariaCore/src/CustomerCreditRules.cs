@@ -78,6 +78,7 @@ public static class CustomerCreditRules
         }
         for (var i = 0; i < original.Count; i++)
         {
+            if (original[i].QuantityMilli == 0) continue;
             // Replaying the history must reproduce the cumulative rounding per line. For example,
             // a net of 1000 over 3000 milli with 1000 credited must sum to exactly 333.
             if (net[i] != Round(original[i].NetMinor, credited[i], original[i].QuantityMilli)
