@@ -46,7 +46,7 @@ public static class ElRules
     public const int MaxPerSlot = 3;
 
     // garde les seuls chiffres : « 358 721 098 417 933 » → « 358721098417933 »
-    public static string Digits(string? s) => new((s ?? "").Where(char.IsDigit).ToArray());
+    public static string Digits(string? s) => new((s ?? "").Where(char.IsDigit).Select(c => (char)('0' + (int)char.GetNumericValue(c))).ToArray());
 
     // mobile saisi à la main ou collé depuis un agenda : espaces ôtés,
     // le reste strict — l’atelier et le centre recevront un numéro en l’air sinon
@@ -62,7 +62,7 @@ public static class ElRules
     {
         // Only a full 15-digit IMEI passes; callers strip separators with Digits first, so a
         // spaced or dashed input reaches here as plain digits.
-        if (s is null || s.Length != 15 || !s.All(char.IsDigit)) return false;
+        if (s is null || s.Length != 15 || !s.All(char.IsAsciiDigit)) return false;
         int sum = 0;
         for (int i = 0; i < 15; i++)
         {
