@@ -192,7 +192,7 @@ public static class PartnerDetailsRules
         Check(c.Id, c.Version, r);
         // Keep runs before Normalize because it tests for the literal "" that Normalize would
         // collapse to null.
-        var details = Normalize(Keep(c.Details, r.Details));
+        var details = Normalize(Keep(c.Details, r.Details)) with { SystemTag = c.Details?.SystemTag };
         // An edit whose cleaned details equal the stored ones is refused rather than bumping the
         // version.
         IdFormats.RequireChanged("Fiche client", c.Details, details);
@@ -231,7 +231,7 @@ public static class PartnerDetailsRules
         Check(s.Id, s.Version, r);
         // Unlike the customer path, no Keep merge runs here, so supplier edits replace franchise
         // and recap fields with whatever the request carries.
-        var details = Normalize(r.Details);
+        var details = Normalize(r.Details) with { SystemTag = s.Details?.SystemTag };
         IdFormats.RequireChanged("Fiche fournisseur", s.Details, details);
         // Phone, Address and TaxId are copied out of the normalised details so the record's own
         // columns always match Details after an edit.
