@@ -474,6 +474,27 @@ public static class Rules
         }
         var out_ = new List<SaleLine>(lines.Count);
         long used = 0;
+        var parts = new long[lines.Count];
+        for (var i = 0; i < lines.Count; i++)
+        {
+            if (deposit[i])
+            {
+                continue;
+            }
+            var share = i == last ? loyaltyMinor - used : payable == 0 ? 0 : (long)((decimal)loyaltyMinor * lines[i].TotalMinor / payable);
+            parts[i] = Math.Min(share, lines[i].TotalMinor);
+            used += parts[i];
+        }
+        for (var i = 0; i < lines.Count && used < loyaltyMinor; i++)
+        {
+            if (deposit[i])
+            {
+                continue;
+            }
+            var extra = Math.Min(lines[i].TotalMinor - parts[i], loyaltyMinor - used);
+            parts[i] += extra;
+            used += extra;
+        }
         for (var i = 0; i < lines.Count; i++)
         {
             var l = lines[i];
@@ -484,11 +505,9 @@ public static class Rules
                 continue;
             }
             // The last non-excluded line takes whatever is left, so the shares add up to
-            // loyaltyMinor exactly; the check against payable above keeps that remainder within
-            // what can be covered.
-            var part = i == last ? loyaltyMinor - used : payable == 0 ? 0 : (long)((decimal)loyaltyMinor * l.TotalMinor / payable);
-            part = Math.Min(part, l.TotalMinor);
-            used += part;
+            // loyaltyMinor exactly; any part above a line's total is carried onto the other
+            // non-excluded lines, which the check against payable above keeps within reach.
+            var part = parts[i];
             // The part paid with points is split back into net at the line's rate; net paid is
             // capped at the line's net.
             var netPaid = Math.Min(l.NetMinor, Round(part * 10000m / (10000 + l.TaxBps)));
