@@ -93,7 +93,7 @@ public static partial class UserRules
             Version: 1,
             CreatedAt: now,
             MustChangePassword: false,
-            LastLoginAt: now,
+            LastLoginAt: null,
             // A Seller's assignable permissions: validated (assignable ones only), sorted, unique. A Manager keeps none —
             // the role carries everything.
             Permissions: PermissionRules.Normalize(r.Permissions, role));
