@@ -88,8 +88,7 @@ public sealed partial class Commerce
   private async Task<IReadOnlyList<SupProduct>> SupProductsAsync(IUnitOfWork tx, bool costs, CancellationToken ct, bool extras = false)
   {
     var stats = await tx.SupStatsAsync(ct);
-    var reg = (await tx.SupFlagsAsync("product", ct)).Select(x => JsonSerializer.Deserialize<SupProductFlag>(x.Json, Wire.Json)!)
-      .Where(f => f.Regulated).Select(f => f.ProductId).ToHashSet();
+    var reg = await RegulatedAsync(tx, ct);
     return (await tx.BoGrosProductsAsync(ct)).Select(g =>
     {
       var p = g.Product;
@@ -234,11 +233,7 @@ public sealed partial class Commerce
                     // Regulated products, read from the supplement flags: a list in
                     // which one of them appears is refused, unless it is a return to
                     // the old prices.
-                    var reg = (await tx.SupFlagsAsync("product", ct))
-                        .Select(x => JsonSerializer.Deserialize<SupProductFlag>(x.Json, Wire.Json)!)
-                        .Where(f => f.Regulated)
-                        .Select(f => f.ProductId)
-                        .ToHashSet();
+                    var reg = await RegulatedAsync(tx, ct);
                     // The exemption holds only for this exact rule text; any other wording, even a
                     // close one, is refused as soon as one line names a regulated product.
                     if (valid.Rule != "retour aux anciens prix"

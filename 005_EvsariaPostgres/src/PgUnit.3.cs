@@ -170,10 +170,10 @@ WHERE p.tenant_id=@t AND p.site_id=@s AND p.at>=@a AND p.at<@b AND p.at<=s.poste
         if (await SupBoReadyAsync(ct))
         {
             var flags = await SupFlagsAsync("product", ct);
-            // When several regulated flags name the same product, the last one returned wins.
+            // When several flags name the same product, the last one returned wins.
             var row = flags.Select(x => (x.Id, Flag: JsonSerializer.Deserialize<SupProductFlag>(x.Json, Wire.Json)!))
-                .LastOrDefault(f => f.Flag.ProductId == product.Id && f.Flag.Regulated);
-            if (row.Flag is { } flag)
+                .LastOrDefault(f => f.Flag.ProductId == product.Id);
+            if (row.Flag is { Regulated: true } flag)
             {
                 var mode = (await PosPricingAsync(ct)).Mode;
                 Product? before = null;
