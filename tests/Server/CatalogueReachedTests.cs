@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Evsaria.Tests.Server;
 
-/// <summary>Issue 12, catalogue side: the Commerce operations that Routes.Catalogue.cs (and /save-pc-consigne) now reach.</summary>
+/// <summary>Catalogue side: the Commerce operations that Routes.Catalogue.cs (and /save-pc-consigne) now reach.</summary>
 [Collection(ServerCollection.Name)]
 public sealed class CatalogueReachedTests(ServerFixture fx)
 {
@@ -169,7 +169,7 @@ public sealed class CatalogueReachedTests(ServerFixture fx)
             var line = JsonDocument.Parse(File.ReadAllText(state)).RootElement.GetProperty("drafts").GetProperty(sale).GetProperty("lines").EnumerateObject().Single();
             Assert.Equal(("ROBE-12", 4_900m), (line.Value.GetProperty("productRef").GetString(), line.Value.GetProperty("unitPriceTtc").GetDecimal()));
             // A delivery's order is made once per reservation; the same reservation with another token is refused.
-            // The routes answer what the ERP answered (issue 19, item 4).
+            // The routes answer what the ERP answered.
             var order = await c.PostJson("api/reserve-delivery", Cmd(new { reservationId = "R-1", reservationToken = "t1", clientReference = "Mme Haddad" }));
             SalesSteps.Ok(order);
             Assert.Equal(("CO0001", "Mme Haddad"), (order.Str("number"), order.Str("clientReference")));

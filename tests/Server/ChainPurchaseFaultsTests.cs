@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Evsaria.Tests.Server;
 
-/// <summary>Issue 14, items 3, 4, 8 and 9: the sales chain preview and a quantity correction of a delivered and
+/// <summary>The sales chain preview and a quantity correction of a delivered and
 /// invoiced chain; the cancellation of a supplier payment and of a plain transfer.</summary>
 [Collection(ServerCollection.Name)]
 public sealed class ChainPurchaseFaultsTests(ServerFixture fx)

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Evsaria.Tests.Server;
 
-/// <summary>Issue 14: faults seen when the jobs were run on good input (items 1, 2, 5, 6, 7, 10).</summary>
+/// <summary>Faults seen when the jobs were run on good input.</summary>
 [Collection(ServerCollection.Name)]
 public sealed class JobFaultsTests(ServerFixture fx)
 {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Evsaria.Tests.Server;
 
-/// <summary>Issue 13, management side: the Commerce operations reached by Routes.Management.cs, one test per area.</summary>
+/// <summary>Management side: the Commerce operations reached by Routes.Management.cs, one test per area.</summary>
 [Collection(ServerCollection.Name)]
 public sealed class ManagementReachedTests(ServerFixture fx)
 {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Evsaria.Tests.Server;
 
-/// <summary>Issue 21: a production order (prod.of) made from a bill of materials, planned, launched, fed, declared
+/// <summary>A production order (prod.of) made from a bill of materials, planned, launched, fed, declared
 /// and finished through /api/production-order, then shown by the planning and the archive.</summary>
 [Collection(ServerCollection.Name)]
 public sealed class ProductionOrderTests(ServerFixture fx)

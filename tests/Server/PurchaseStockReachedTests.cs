@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Evsaria.Tests.Server;
 
-/// <summary>Issue 13, purchases and stock: the Commerce operations reached by Routes.PurchaseStock.cs.</summary>
+/// <summary>Purchases and stock: the Commerce operations reached by Routes.PurchaseStock.cs.</summary>
 [Collection(ServerCollection.Name)]
 public sealed class PurchaseStockReachedTests(ServerFixture fx)
 {

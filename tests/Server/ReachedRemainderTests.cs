@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Evsaria.Tests.Server;
 
-/// <summary>Issue 20: wholesale price tiers, a model extended, a lot opened on held stock, the restaurant's kitchen send.</summary>
+/// <summary>Wholesale price tiers, a model extended, a lot opened on held stock, the restaurant's kitchen send.</summary>
 [Collection(ServerCollection.Name)]
 public sealed class ReachedRemainderTests(ServerFixture fx)
 {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Evsaria.Tests.Server;
 
-/// <summary>Issue 15 and issue 14 items 11-12: recovery, remembered devices, the trial, incidents, production start and the
+/// <summary>Recovery, remembered devices, the trial, incidents, production start and the
 /// data reset, joined where their names and callers say.</summary>
 [Collection(ServerCollection.Name)]
 public sealed class ServiceJoinsTests(ServerFixture fx)

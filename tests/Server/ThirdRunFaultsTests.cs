@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Evsaria.Tests.Server;
 
-/// <summary>Issue 19: faults seen in the third run (vouchers, till price, core deposits, ERP answers, erase and reset joins, correction's credit).</summary>
+/// <summary>Faults seen when the jobs were run (vouchers, till price, core deposits, ERP answers, erase and reset joins, correction's credit).</summary>
 [Collection(ServerCollection.Name)]
 public sealed class ThirdRunFaultsTests(ServerFixture fx)
 {
