@@ -139,7 +139,7 @@ public partial class Program
     MailService mailService = new(() => new NpgsqlConnection(connection), App, IpDolibar);
     builder.Services.AddSingleton(mailService);
     builder.Services.AddSingleton(printerStore);
-    // L'intégration matériel (Dolible · G9B) : la vie des pilotes vivants (imprimante fiscale,
+    // L'intégration matériel (Dolible) : la vie des pilotes vivants (imprimante fiscale,
     // tiroir, balance) ; SYNTHÉTIQUE par défaut — aucun port n'est ouvert sans réglage.
     DeviceManager devices = new();
     builder.Services.AddSingleton(devices);
@@ -644,7 +644,7 @@ public partial class Program
         "application/pdf", MailService.FileName(r.FileName) + ".pdf");
     });
 
-    // ACCÈS À DISTANCE : canal SORTANT (aucun port ne s'ouvre chez le client — G4).
+    // ACCÈS À DISTANCE : canal SORTANT (aucun port ne s'ouvre chez le client).
     // État (lecture — affichable aussi au lieu isolé d'urgence).
     app.MapGet("/api/securite/acces-distant", async (HttpContext c) =>
     {

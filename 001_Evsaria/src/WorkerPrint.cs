@@ -32,7 +32,7 @@ public static class WorkerPrint
         h.Append("</style></head><body><main>");
         h.Append(ServerPrintPresentation.Header(c, lang, L(title, titleAr), b.Number, b.At.ToOffset(CashDayRules.Algiers).ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture)));
         h.Append($"<p><b>{E(L("Ouvrière", "العاملة"))} :</b> {E(r.WorkerName)}{(r.Phone is { Length: > 0 } ? " · <bdi>" + E(r.Phone) + "</bdi>" : "")}</p>");
-        // C3 : un règlement annulé le dit sur chacun de ses documents — il ne vaut plus
+        // Un règlement annulé le dit sur chacun de ses documents — il ne vaut plus
         // tant qu'un reçu d'annulation n'est pas signé. Silence = document bon à remettre.
         if (b.Kind == "Settlement" && r.Related is { Length: > 0 })
             h.Append($"<p class=\"neg\" data-cancelled><b>{E(L("Règlement annulé", "تسديد ملغى"))}</b> : {E(L("voir le reçu d’annulation", "انظر وصل الإلغاء"))} <bdi>{E(r.Related)}</bdi></p>");
@@ -43,7 +43,7 @@ public static class WorkerPrint
             h.Append($"<tr><td>{E(L("Période rouverte", "الفترة المعاد فتحها"))}</td><td class=\"n\"><bdi>{b.From:dd/MM/yyyy}</bdi> → <bdi>{b.To:dd/MM/yyyy}</bdi></td></tr>");
             // Le sens se dit en clair : sur le même principe qu'un ticket de caisse, le montant
             // de la contrepassation est l'exact opposé de celui du règlement, signé.
-            // Silencieux à 0 : le règlement ne rembourse rien (M3).
+            // Silencieux à 0 : le règlement ne rembourse rien.
             if (b.AmountMinor != 0)
             {
                 h.Append($"<tr><td>{E(L("Mode de paiement", "طريقة الدفع"))}</td><td class=\"n\">{E(ar ? srcAr : src)}</td></tr>");
@@ -68,7 +68,7 @@ public static class WorkerPrint
             h.Append($"<tr><td>{E(L("Travaux de la période", "أعمال الفترة"))} ({r.Lines.Sum(l => l.Quantity)})</td><td class=\"n\">{M(jobsMinor)} {E(DA())}</td></tr>");
             if (heldMinor != 0) h.Append($"<tr><td>{E(L("Avances déduites et report de la période précédente", "التسبيقات المخصومة والترحيل من الفترة السابقة"))}</td><td class=\"n neg\">−{M(heldMinor)} {E(DA())}</td></tr>");
             h.Append($"<tr class=\"tot\"><td>{E(L("Montant payé", "المبلغ المدفوع"))}</td><td class=\"n\">{M(b.AmountMinor)} {E(DA())}</td></tr>");
-            // M3 : un règlement neutralisé sort à 0 DA — « Payé … » est alors
+            // Un règlement neutralisé sort à 0 DA — « Payé … » est alors
             // faux sur le reçu. Le silence vaut pour tous : ligne absente.
             if (b.AmountMinor > 0) h.Append($"<tr><td>{E(L("Mode de paiement", "طريقة الدفع"))}</td><td class=\"n\">{E(ar ? srcAr : src)}</td></tr>");
         }

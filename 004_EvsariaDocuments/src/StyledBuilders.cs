@@ -452,7 +452,7 @@ public static class StyledBuilders
             VoucherMinor = s.VoucherMinor,
             VoucherLeftMinor = s.VoucherLeftMinor,
             Rates = noVat ? Array.Empty<TaxRateTotal>() : RatesOf(s),
-            ReceivedMinor = s.Totals.ReceivedMinor - s.SecondMinor - s.VoucherMinor, // § D.5
+            ReceivedMinor = s.Totals.ReceivedMinor - s.SecondMinor - s.VoucherMinor,
             SecondMinor = s.SecondMinor,
             SecondLabel = s.SecondMethod == "Cheque" ? V("Chèque", "صك") : V("Carte / virement", "بطاقة / تحويل"),
             ChangeMinor = s.Totals.ChangeMinor,

@@ -59,7 +59,7 @@ public sealed class BuiltinBackup : BackgroundService
 
     /// <summary>
     /// Le dossier du numéro désigné, ou la sauvegarde de l'instance active pour le
-    /// dossier 1. Une sauvegarde est propre à une base (L10), elle a donc son propre
+    /// dossier 1. Une sauvegarde est propre à une base, elle a donc son propre
     /// dossier, ses copies, son journal et son état.
     /// </summary>
     public static BuiltinBackup? For(int number)

@@ -68,7 +68,7 @@ public sealed class CabinetRegistry(DossierHub hub)
         // Strict on the hub follows the mode: the register is authoritative only in cabinet mode.
         hub.Strict = Enabled;
 
-        // Orphelins (FR-DOS-2) : en mode Lab, des bases de dossiers sans registre.
+        // Orphelins : en mode Lab, des bases de dossiers sans registre.
         if (Enabled) return;
         try
         {
@@ -142,7 +142,7 @@ public sealed class CabinetRegistry(DossierHub hub)
         return identite;
     }
 
-    /// <summary>Lit l'identité d'une base de dossier — null si la table manque ou est vide (NORM §18.7).</summary>
+    /// <summary>Lit l'identité d'une base de dossier — null si la table manque ou est vide.</summary>
     public static async Task<(Guid Identite, int Numero)?> ReadIdentityAsync(NpgsqlDataSource source, CancellationToken ct)
     {
         await using var c = await source.OpenConnectionAsync(ct);
@@ -225,7 +225,7 @@ public sealed class CabinetRegistry(DossierHub hub)
         // account's last company therefore widens its view instead of hiding every company.
         return s.Count == 0 ? null : s;   // aucune affectation = pas de confinement
     }
-    /// <summary>Dossiers visibles du scope : NULL = tous (manager du lab ou compte non confiné) — NORM §18.6.</summary>
+    /// <summary>Dossiers visibles du scope : NULL = tous (manager du lab ou compte non confiné).</summary>
     public async Task<IReadOnlySet<int>?> AccessOfAsync(Scope s, CancellationToken ct) =>
         s.UserId == LabIds.Manager ? null : await AccessAsync(s.UserId, ct);
 
@@ -361,7 +361,7 @@ public sealed class CabinetRegistry(DossierHub hub)
             // can be used again.
             if (all.Any(d => string.Equals(d.Nom, nom, StringComparison.OrdinalIgnoreCase) && !d.Archive))
                 throw new RuleException("DOSSIER_EXISTS", "Un dossier porte déjà ce nom. / يوجد ملف بهذا الاسم.", 409);
-            // FR-DOS-1 : le quota de la licence bloque la création, pas l'affectation.
+            // Le quota de la licence bloque la création, pas l'affectation.
             if (maxDossiers is int max && max > 0 && all.Count(d => !d.Archive) >= max)
                 throw new RuleException("LICENCE_DOSSIERS", $"Votre licence couvre {max} dossier(s). Archivez un dossier ou demandez une licence avec plus de dossiers. / رخصتك تغطي {max} ملف(ات). أرشف ملفا أو اطلب رخصة بملفات أكثر.", 402);
             // New numbers continue after the highest existing one, archived companies included, so
@@ -369,7 +369,7 @@ public sealed class CabinetRegistry(DossierHub hub)
             // gives 2, because number 1 is the lab itself.
             numero = all.Count == 0 ? 2 : Math.Max(2, all.Max(d => d.Numero) + 1);
             if (numero > 9999) throw new RuleException("DOSSIER_FULL", "Nombre maximal de dossiers atteint. / تم بلوغ العدد الأقصى للملفات.", 409);
-            // le n° 1 est le dossier du lab : la numérotation reprend à 2 (NORM §18.5)
+            // le n° 1 est le dossier du lab : la numérotation reprend à 2
             Creation.EnCours = true; Creation.Numero = numero; Creation.Nom = nom; Creation.Etape = 0;
             // Two database steps, one per init module, and one for the register row, matching the
             // increments in CreateAsync.
@@ -393,7 +393,7 @@ public sealed class CabinetRegistry(DossierHub hub)
         return numero;
     }
 
-    /// <summary>Crée les bases du dossier, initialise leurs schémas (FR-ETAT-1), puis l'entrée du registre
+    /// <summary>Crée les bases du dossier, initialise leurs schémas, puis l'entrée du registre
     /// en dernier : en cas d'échec, l'entrée n'existe pas et le nom est repris.</summary>
     private async Task CreateAsync(int numero, string nom, string? nif, string? ville, string compte, CancellationToken ct)
     {
@@ -418,7 +418,7 @@ public sealed class CabinetRegistry(DossierHub hub)
         Creation.Etape++;
     }
 
-    /// <summary>Docs + semence (NORM §18.5) + les couches du dossier au niveau lab — FR-ETAT-1.</summary>
+    /// <summary>Docs + semence + les couches du dossier au niveau lab.</summary>
     public static async Task PrepareAsync(Dossier d, CancellationToken ct)
     {
         await d.Docs.EnsureReadyAsync(ct);
