@@ -55,7 +55,7 @@ internal static class TrustReuse
     /// A hit lasts 10 s. The cached identity is cloned on each read, so callers cannot change the
     /// stored copy.
     /// </summary>
-    public static System.Security.Claims.ClaimsPrincipal? Get(string hash, System.DateTimeOffset now) => Items.TryGetValue(hash, out var v) && now - v.At < System.TimeSpan.FromSeconds(10) ? new System.Security.Claims.ClaimsPrincipal((System.Security.Principal.IIdentity)v.Id.Clone()) : null;
+    public static System.Security.Claims.ClaimsPrincipal? Get(string hash, System.DateTimeOffset now) => Items.TryGetValue(hash, out var v) && now - v.At < System.TimeSpan.FromSeconds(10) ? new System.Security.Claims.ClaimsPrincipal(v.Id.Clone()) : null;
     public static void Put(string hash, System.Security.Claims.ClaimsPrincipal p, System.DateTimeOffset now)
     {
         // Each Put first drops entries older than one minute, which keeps the cache bounded by

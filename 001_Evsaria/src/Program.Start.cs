@@ -95,7 +95,7 @@ public partial class Program
             {
                 var (code, message, status, details) = e is RuleException r ? (r.Code, r.Message, r.Status, r.Details)
                     : FiscalStorageRejection(e) is { } f ? (f.Code, f.Message, 409, null)
-                    : ("INVALID_REQUEST", "Demande illisible. / الطلب غير مقروء.", 400, (object?)null);
+                    : ("INVALID_REQUEST", "Demande illisible. / الطلب غير مقروء.", 400, null);
                 c.Response.StatusCode = status;
                 await c.Response.WriteAsJsonAsync(new { code, message, details, actions = ActionHints.For(code, details) });
             }

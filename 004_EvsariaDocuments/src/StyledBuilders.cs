@@ -928,7 +928,7 @@ public static class StyledBuilders
         return new Sale(Guid.Empty, Guid.Empty, kind == "ticket" ? "T-01-000087" : "F-2026-000124",
             new DateTimeOffset(2026, 10, 5, 9, 30, 0, TimeSpan.Zero), "Client fictif", "Posted",
             lines, new Totals(net, tax, total, total + stamp, total, 0, 0, 0, rates),
-            null, null, null, null, kind == "ticket" ? (Guid?)null : Guid.Empty, null, null, null,
+            null, null, null, null, kind == "ticket" ? null : Guid.Empty, null, null, null,
             stamp, null, 0, 0, 0, 0, 0, regime, null, null,
             "Caisse 1", null, null, 0, null, null, 0, 0, null, 0, null, 0, null, false);
     }

@@ -26,11 +26,11 @@ public static class StyledDocs
 
     /// <summary>Montant en unités mineures, formaté avec deux décimales.</summary>
     public static string Money(long m)
-        => ((decimal)m / 100m).ToString("N2", Fr).Replace('\u202F', ' ').Replace('\u00A0', ' ');
+        => (m / 100m).ToString("N2", Fr).Replace('\u202F', ' ').Replace('\u00A0', ' ');
 
     /// <summary>Quantité en millièmes.</summary>
     public static string Qty(long milli)
-        => ((decimal)milli / 1000m).ToString("0.###", Fr);
+        => (milli / 1000m).ToString("0.###", Fr);
 
     /// <summary>Ramène un style aux valeurs connues (style, couleur, police, format, langues).</summary>
     public static DocStyle Normalize(DocStyle? s)

@@ -85,7 +85,7 @@ public class PurchaseStockTests(LabCommerce lab) : IClassFixture<LabCommerce>
         await svc.CountStocktakeAsync(lab.Manager, "responsable", Guid.NewGuid(), new RecordStocktakeCount(id, p.Id, "Set", 4200));
         var view = await svc.StocktakeAsync(lab.Manager, id, default);
         var line = Assert.Single(view.Lines, l => l.ProductId == p.Id);
-        Assert.Equal(((long?)4200, (long?)5000), (line.CountedMilli, line.ExpectedMilli));
+        Assert.Equal((4200, 5000), (line.CountedMilli, line.ExpectedMilli));
         Assert.Equal(5000, await lab.StockAsync(p.Id));
 
         var closed = await svc.ValidateStocktakeAsync(lab.Manager, "responsable", Guid.NewGuid(), new CloseStocktake(id, view.Stocktake.Version));
