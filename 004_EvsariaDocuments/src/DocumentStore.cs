@@ -29,8 +29,8 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
        var id=Guid.NewGuid(); var at=time.GetUtcNow();
        var identity=await pos.PrintIdentityAsync(s,sale.CustomerId,null,ct);
        var terms=await pos.QuoteTermsAsync(s,sale.CustomerId,ct);
-       var html=PrintParts.Ed(10,()=>CreditRenderer.Render(sale,credit,template,id,at,identity,terms));
-       var printed=new CreditPrintJob(id,sale,credit,template,at,s.UserId,html,TemplateRules.Hash(html),identity,terms,10);
+       var html=PrintParts.Ed(PrintParts.CurrentEdition,()=>CreditRenderer.Render(sale,credit,template,id,at,identity,terms));
+       var printed=new CreditPrintJob(id,sale,credit,template,at,s.UserId,html,TemplateRules.Hash(html),identity,terms,PrintParts.CurrentEdition);
        await using var image=Q(c,tx,s,"INSERT INTO evsaria_documents.credit_jobs VALUES(@tenant,@site,@id,@sale,@credit,@at,@data::jsonb)",("id",id),("sale",sale.Id),("credit",credit.Id),("at",at),("data",Json(printed)));await image.ExecuteNonQueryAsync(ct);return printed;
       },ct),ct);
   // Verify runs on fresh results and on replayed ones alike, so a stored command result that no
@@ -45,7 +45,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
    if(reversed)throw new RuleException("CREDIT_REVERSED","Cet avoir est extourné. Consultez ses éditions archivées. / هذا الإشعار الدائن ملغى. راجع نسخه المؤرشفة.");
    await using var c=await this.s.OpenConnectionAsync(ct);var template=await Version(c,null,s,request.TemplateId,request.TemplateVersion,ct);
    var identity=await pos.PrintIdentityAsync(s,sale.CustomerId,ct:ct);var terms=await pos.QuoteTermsAsync(s,sale.CustomerId,ct);
-   return PrintParts.Ed(10,()=>CreditRenderer.Render(sale,credit,template,Guid.Empty,time.GetUtcNow(),identity,terms,true));
+   return PrintParts.Ed(PrintParts.CurrentEdition,()=>CreditRenderer.Render(sale,credit,template,Guid.Empty,time.GetUtcNow(),identity,terms,true));
   },ct);
  }
  public async Task<CreditPrintJob> CreditJobAsync(Scope s,Guid id,CancellationToken ct=default)
@@ -194,7 +194,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
   var serials=layout.ShowSerial?await pos.LineSerialsAsync(s,sale,ct):null;
   var details=await pos.LineDetailsAsync(s,sale.Lines.Select(l=>l.ProductId),layout.ShowWeight,layout.ShowVariant,ct,layout.Language!="fr");
   var shopDoc=await pos.DocSettingsAsync(s,ct);string? shopAr=shopDoc.Settings.NameAr;
-  return PrintParts.Ed(10,()=>ReceiptRenderer.Render(sale,new TemplateVersion(Guid.Empty,0,layout,time.GetUtcNow(),s.UserId),Guid.Empty,time.GetUtcNow(),true,origin.Order,origin.Delivery,identity,false,terms,packs.Count>0?packs:null,lots is not null&&lots.Count>0?lots:null,serials is not null&&serials.Count>0?serials:null,details.Count>0?details:null,shopAr));
+  return PrintParts.Ed(PrintParts.CurrentEdition,()=>ReceiptRenderer.Render(sale,new TemplateVersion(Guid.Empty,0,layout,time.GetUtcNow(),s.UserId),Guid.Empty,time.GetUtcNow(),true,origin.Order,origin.Delivery,identity,false,terms,packs.Count>0?packs:null,lots is not null&&lots.Count>0?lots:null,serials is not null&&serials.Count>0?serials:null,details.Count>0?details:null,shopAr));
  }
  public Task<PrintJob> IssueAsync(Scope s,Guid key,IssueDocument request,CancellationToken ct=default)
  {
@@ -256,7 +256,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
    // The ticket invoice number is taken only when this sale has a link. A missing link leaves it
    // null.
    var backs=await pos.TicketInvoiceLinksAsync(s,new[]{sale.Id},ct);var inv=backs.TryGetValue(sale.Id,out var link)?link.Item2:null;
-   var html0=new PrintJob(id,sale.Id,sale.Number,sale.Status,template.Id,template.Version,template.Layout,at,s.UserId,"","",sale,origin.Order,origin.Delivery,identity,duplicate,terms,packsOut,lotsOut,ser,detailsOut,10,Style:style,Extras:extras,Recap:recapInfo,
+   var html0=new PrintJob(id,sale.Id,sale.Number,sale.Status,template.Id,template.Version,template.Layout,at,s.UserId,"","",sale,origin.Order,origin.Delivery,identity,duplicate,terms,packsOut,lotsOut,ser,detailsOut,PrintParts.CurrentEdition,Style:style,Extras:extras,Recap:recapInfo,
    Cashier:paper is "ticket80" or "ticket58"?await pos.SaleCashierAsync(s,sale.Id,ct):null,InvoicedBy:inv,
    Fingerprint:await pos.FingerprintAsync(s,sale.Id,ct));
    // Payments are added only on page formats, and only for sales tied to a recap, order, delivery
@@ -273,8 +273,8 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
   {var found=await pos.LineSerialsAsync(s,sale,ct);if(found is not null&&found.Count>0){serialsOut=found;template=template with{Layout=template.Layout with{ShowSerial=true}};}}
   // An Arabic shop name that is empty or null is passed as null, not as an empty string.
   var nameAr=(await pos.DocSettingsAsync(s,ct)).Settings.NameAr;var shopAr=nameAr is { Length:>0 }?nameAr.Trim():null;
-  var html=PrintParts.Ed(10,()=>ReceiptRenderer.Render(sale,template,id,at,preview,origin.Order,origin.Delivery,identity,duplicate,terms,packsOut,lotsOut,serialsOut,detailsOut,shopAr));
-  return new PrintJob(id,sale.Id,sale.Number,sale.Status,template.Id,template.Version,template.Layout,at,s.UserId,html,TemplateRules.Hash(html),sale,origin.Order,origin.Delivery,identity,duplicate,terms,packsOut,lotsOut,serialsOut,detailsOut,10,null,null,null,null,null,null,null,null,shopAr);
+  var html=PrintParts.Ed(PrintParts.CurrentEdition,()=>ReceiptRenderer.Render(sale,template,id,at,preview,origin.Order,origin.Delivery,identity,duplicate,terms,packsOut,lotsOut,serialsOut,detailsOut,shopAr));
+  return new PrintJob(id,sale.Id,sale.Number,sale.Status,template.Id,template.Version,template.Layout,at,s.UserId,html,TemplateRules.Hash(html),sale,origin.Order,origin.Delivery,identity,duplicate,terms,packsOut,lotsOut,serialsOut,detailsOut,PrintParts.CurrentEdition,null,null,null,null,null,null,null,null,shopAr);
  }
  public async Task<PrintJob> JobAsync(Scope s,Guid id,CancellationToken ct=default)
  {
@@ -336,8 +336,8 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
    var packsOut=packs.Count>0?packs:null;
    var detailsOut=details.Count>0?details:null;
    // Rendered once at issuance, then reprinted from the archive.
-   var html=PrintParts.Ed(10,()=>QuoteRenderer.Render(quote,template,id,at,identity,terms,packsOut,detailsOut));
-   var printed=new QuotePrintJob(id,quote,template,at,s.UserId,html,TemplateRules.Hash(html),identity,terms,packsOut,detailsOut,10);
+   var html=PrintParts.Ed(PrintParts.CurrentEdition,()=>QuoteRenderer.Render(quote,template,id,at,identity,terms,packsOut,detailsOut));
+   var printed=new QuotePrintJob(id,quote,template,at,s.UserId,html,TemplateRules.Hash(html),identity,terms,packsOut,detailsOut,PrintParts.CurrentEdition);
    await using var image=Q(c,tx,s,"INSERT INTO evsaria_documents.quote_jobs VALUES(@tenant,@site,@id,@quote,@at,@data::jsonb)",
     ("id",id),("quote",quote.Id),("at",at),("data",Json(printed)));await image.ExecuteNonQueryAsync(ct);
    return printed;
@@ -355,7 +355,7 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
   var terms=await pos.QuoteTermsAsync(s,quote.CustomerId,ct);
   var packs=await pos.PackHintsAsync(s,quote.Lines.Select(l=>l.ProductId),ct);
   var details0=await pos.LineDetailsAsync(s,quote.Lines.Select(l=>l.ProductId),template.Layout.ShowWeight,template.Layout.ShowVariant,ct);
-  return PrintParts.Ed(10,()=>QuoteRenderer.Render(quote,template,Guid.Empty,at,identity,terms,packs.Count>0?packs:null,details0.Count>0?details0:null,true));
+  return PrintParts.Ed(PrintParts.CurrentEdition,()=>QuoteRenderer.Render(quote,template,Guid.Empty,at,identity,terms,packs.Count>0?packs:null,details0.Count>0?details0:null,true));
  }
  public async Task<QuotePrintJob> QuoteJobAsync(Scope s,Guid id,CancellationToken ct=default)
  {
@@ -395,9 +395,9 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
      // A sale origin gives the customer from the sale. Otherwise it comes from the delivery, and
      // it may be null if neither is present.
      var identity=await pos.PrintIdentityAsync(s,origin.Sale?.CustomerId??origin.Delivery?.CustomerId,ct:ct);
-     var html=PrintParts.Ed(10,()=>ReturnRenderer.Render(origin,template,id,at,identity));
+     var html=PrintParts.Ed(PrintParts.CurrentEdition,()=>ReturnRenderer.Render(origin,template,id,at,identity));
      var printed=new ReturnPrintJob(id,origin,template,at,s.UserId,html,TemplateRules.Hash(html),
-      identity,10);
+      identity,PrintParts.CurrentEdition);
      await using var image=Q(c,tx,s,
       "INSERT INTO evsaria_documents.return_jobs VALUES(@tenant,@site,@id,@kind,@origin,@receipt,@at,@data::jsonb)",
       ("id",id),("kind",request.Kind),("origin",request.OriginId),("receipt",request.ReturnId),

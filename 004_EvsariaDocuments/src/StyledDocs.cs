@@ -22,7 +22,7 @@ public static class StyledDocs
     private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
 
     private static string E(string? s)
-        => WebUtility.HtmlEncode(PrintParts.Edition < 9 ? s ?? "" : PrintPresentation.Digits(s ?? ""));
+        => WebUtility.HtmlEncode(PrintParts.Edition < PrintParts.UniformDocuments ? s ?? "" : PrintPresentation.Digits(s ?? ""));
 
     /// <summary>Montant en unités mineures, formaté avec deux décimales.</summary>
     public static string Money(long m)
@@ -264,7 +264,7 @@ public static class StyledDocs
         }
 
         css.Append(Compact(o));
-        if (PrintParts.Edition >= 9)
+        if (PrintParts.Edition >= PrintParts.UniformDocuments)
         {
             css.Append("""
 
@@ -379,7 +379,7 @@ public static class StyledDocs
     /* ------------------------------------------------------------------ */
 
     /// <summary>Document stylé (A4/A5) rendu dans l'édition demandée.</summary>
-    public static string Render(DocModel m, DocStyle style, bool toolbar = true, int edition = 10)
+    public static string Render(DocModel m, DocStyle style, bool toolbar = true, int edition = PrintParts.CurrentEdition)
         => PrintParts.Ed(edition, () => RenderCore(m, style, toolbar));
 
     private static string RenderCore(DocModel m, DocStyle style, bool toolbar)
@@ -399,7 +399,7 @@ public static class StyledDocs
         /* En-tête */
         h.Append("<header class=\"hd\"><div class=\"co\">");
         if (m.LogoUri != null) h.Append($"<img src=\"{m.LogoUri}\" alt=\"\" style=\"max-height:16mm;max-width:40mm;display:block;margin-bottom:4px\">");
-        if (PrintParts.Edition >= 9) h.Append("<div class=\"co-info\">");
+        if (PrintParts.Edition >= PrintParts.UniformDocuments) h.Append("<div class=\"co-info\">");
         h.Append($"<h1 dir=\"auto\">{E(c?.Name is { Length: > 0 } cn ? cn : (rtl ? "مؤسستي" : "Mon entreprise"))}</h1>");
         if (!string.IsNullOrWhiteSpace(m.CompanyNameAr)) h.Append($"<div class=\"ar ar-name\" dir=\"rtl\">{E(m.CompanyNameAr)}</div>");
         if (c != null)
@@ -413,7 +413,7 @@ public static class StyledDocs
             if (line.Length > 0) idl.Add(line);
             foreach (var l in idl) h.Append($"<div class=\"l\" dir=\"auto\">{E(l)}</div>");
         }
-        if (PrintParts.Edition >= 9) h.Append("</div>");
+        if (PrintParts.Edition >= PrintParts.UniformDocuments) h.Append("</div>");
         var tStyle = m.TitleFr.Length > 18 ? " style=\"font-size:" + (o.Paper == "a5" ? "11pt" : "14pt") + "!important;overflow-wrap:normal;word-break:normal;hyphens:none\"" : "";
         h.Append($"</div><div class=\"ttl\"><h2{tStyle}>{(o.Lang == "ar" ? "<span dir=\"rtl\">" + E(m.TitleAr) + "</span>" : E(m.TitleFr))}{(o.Lang == "fr-ar" ? "<span class=\"t-ar\" dir=\"rtl\">" + E(m.TitleAr) + "</span>" : "")}</h2>" +
                  (o.Lang == "fr-ar"
@@ -583,7 +583,7 @@ public static class StyledDocs
     }
 
     /// <summary>Ticket de caisse (80 ou 58 mm) rendu dans l'édition demandée.</summary>
-    public static string RenderTicket(TicketModel t, DocStyle style, bool toolbar = true, bool localizedFooter = false, int edition = 10)
+    public static string RenderTicket(TicketModel t, DocStyle style, bool toolbar = true, bool localizedFooter = false, int edition = PrintParts.CurrentEdition)
         => PrintParts.Ed(edition, () => RenderTicketCore(t, style, toolbar, localizedFooter));
 
     private static string RenderTicketCore(TicketModel t, DocStyle style, bool toolbar, bool localizedFooter)
@@ -627,7 +627,7 @@ public static class StyledDocs
             h.Append(".c{text-align:start}.sep{border-top:1px solid #999}" +
                      ".net{border-top:1px solid #000;border-bottom:1px solid #000}");
         }
-        if (PrintParts.Edition >= 9)
+        if (PrintParts.Edition >= PrintParts.UniformDocuments)
             h.Append(".tk .sep{border-color:#000}" +
                      ".tk [style*=\"color\"]{color:#000!important}" +
                      ".tk td:not(:first-child){text-align:right}.tk .r>:last-child{text-align:right}" +
@@ -635,7 +635,7 @@ public static class StyledDocs
         h.Append("</style><script type=\"module\" src=\"/print-action.mjs\"></script></head><body>");
 
         var rtl = o.Lang == "ar";
-        bool iso = rtl && !(PrintParts.Edition < 10);
+        bool iso = rtl && !(PrintParts.Edition < PrintParts.ArabicTicketNumbers);
         if (toolbar) h.Append($"<div class=\"toolbar\"><button id=\"print-document\">{L("Imprimer","طباعة")}</button></div>");
         h.Append($"<main dir=\"{(rtl ? "rtl" : "ltr")}\" class=\"tk st-{tstyle}\" data-style=\"{tstyle}\" data-paper=\"{o.Paper}\"><div class=\"hdr c\"><div class=\"b\" style=\"font-size:1.3em\" dir=\"auto\">{E(t.Shop)}</div>");
         if (!string.IsNullOrWhiteSpace(t.ShopAr))

@@ -26,7 +26,7 @@ public static class StyledPrint
         {
             // From edition 8 onward a ticket is rendered as archived and its archive line is left
             // out.
-            var archived = j.Edition >= 8;
+            var archived = j.Edition >= PrintParts.TicketWithoutArchiveFooter;
             // A null archive tells the ticket builder to print no archive line.
             var archive = archived ? null : Archive(j);
             var ticket = StyledBuilders.Ticket(s, j.Identity, j.Cashier, j.InvoicedBy, j.Duplicate, archive, j.Style.Lang, j.Details, j.Style.NameAr, j.Serials);
