@@ -1545,7 +1545,7 @@ public sealed partial class MainWindow : Window
 			sendAttempted = true;
 			var sent = await Task.Run(() => RawTicketPrinter.Send(printer.Name, raw));
 			var printed = new { type, id, ok = sent.Ok, mayHavePrinted = sent.MayHavePrinted, error = sent.Error,
-				jobId = sent.JobId, heightMm = Math.Round(raster.Height * 25.4 / 203, 1) };
+				jobId = sent.JobId, heightMm = Math.Round(raster.Height * 25.4 / TicketPrintSettings.Dpi, 1) };
 			Remember(printed);
 			Reply2(printed);
 		}

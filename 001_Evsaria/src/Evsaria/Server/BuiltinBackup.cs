@@ -1567,7 +1567,7 @@ public sealed class BuiltinBackup : BackgroundService
         {
             var name = Path.GetFileName(dir);
             if (int.TryParse(name["dossier-".Length..], NumberStyles.None, CultureInfo.InvariantCulture, out var n)
-                && n > 1 && n <= 9999)
+                && n > 1 && n <= DossierHub.MaxNumber)
             {
                 try
                 {

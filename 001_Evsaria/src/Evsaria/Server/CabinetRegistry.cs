@@ -368,7 +368,7 @@ public sealed class CabinetRegistry(DossierHub hub)
             // a number is never reused. Example: companies 1, 2 and 7 give 8. An empty register
             // gives 2, because number 1 is the lab itself.
             numero = all.Count == 0 ? 2 : Math.Max(2, all.Max(d => d.Numero) + 1);
-            if (numero > 9999) throw new RuleException("DOSSIER_FULL", "Nombre maximal de dossiers atteint. / تم بلوغ العدد الأقصى للملفات.", 409);
+            if (numero > DossierHub.MaxNumber) throw new RuleException("DOSSIER_FULL", "Nombre maximal de dossiers atteint. / تم بلوغ العدد الأقصى للملفات.", 409);
             // le n° 1 est le dossier du lab : la numérotation reprend à 2
             Creation.EnCours = true; Creation.Numero = numero; Creation.Nom = nom; Creation.Etape = 0;
             // Two database steps, one per init module, and one for the register row, matching the

@@ -14,7 +14,7 @@ static class Discovery
         Task.Run(async () =>
         {
             UdpClient udp;
-            try { udp = new UdpClient(new IPEndPoint(IPAddress.Any, 5165)) { EnableBroadcast = true }; }
+            try { udp = new UdpClient(new IPEndPoint(IPAddress.Any, Installation.DiscoveryPort)) { EnableBroadcast = true }; }
             catch (SocketException ex) { Console.WriteLine("Découverte réseau indisponible : " + ex.Message); return; }
             using (udp)
                 while (!stop.IsCancellationRequested)

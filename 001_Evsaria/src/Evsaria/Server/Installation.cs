@@ -740,7 +740,7 @@ static class Installation
         Environment.SetEnvironmentVariable("EVSARIA_INSTALL_ROOT", root);
         // 5171 is set only when EVSARIA_REMOTE_PORT is not already present in the environment.
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("EVSARIA_REMOTE_PORT")))
-            Environment.SetEnvironmentVariable("EVSARIA_REMOTE_PORT", 5171.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            Environment.SetEnvironmentVariable("EVSARIA_REMOTE_PORT", RemoteAccess.DefaultPort.ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
 
     /// Sauvegarde intégrée si elle est disponible, sinon pg_dump direct ; puis les autres dossiers.

@@ -831,7 +831,7 @@ internal sealed class PcChange
                 var n = (int?)d["numero"] ?? -1;
                 // Numbers outside 2..9999 are skipped. Dossier 1 goes through RestoreImportedAsync
                 // below.
-                if (n is < 2 or > 9999) continue;
+                if (n is < 2 or > DossierHub.MaxNumber) continue;
                 j.Texte = Bi($"Dossier n° {n} ({(string?)d["nom"]})…", $"الملف رقم {n}…");
                 var mag = DossierHub.DatabaseName(main, n);
                 foreach (var (targetDb, key) in new[] { (mag, $"d{n:0000}-magasin.dump"), (mag + "_docs", $"d{n:0000}-documents.dump") })
