@@ -195,10 +195,10 @@ internal static class OldPages
             return "/gestion/#pilotage";
         }
 
-        if (!Pages.TryGetValue(path, out var dest2)) return null;
+        if (!Pages.TryGetValue(path, out var target)) return null;
         // Only the mapped pages are redirected. The parameters carried over are written after the
         // screen path, so "/sales.html?order=<guid>" gives "/gestion/#ventes?doc=O:<guid>".
-        return dest2 + Carry(path, r.Query);
+        return target + Carry(path, r.Query);
     }
 
     private const string G = "/gestion/#";

@@ -280,14 +280,14 @@ public static partial class RepriseAncien
                 throw new RuleException("REPRISE_EXPORT_FAILED", $"L’exportateur n’a pas pu lire cette base de l’ancien Evsaria : {why}. Vérifiez que l’ancien Evsaria est fermé, puis réessayez ; sinon, faites l’export dans WinDev et choisissez le dossier « export-xml » (autre méthode). / لم تتمكن أداة التصدير من قراءة قاعدة دوليسوفت القديم هذه: {why}. تحقق من أن دوليسوفت القديم مغلق ثم أعد المحاولة؛ وإلا قم بالتصدير في WinDev واختر مجلد « export-xml » (طريقة أخرى).", 422);
             }
             var files = Directory.EnumerateFiles(outDir, "*.xml").Select(f => new RepriseFile(Path.GetFileName(f), File.ReadAllBytes(f))).ToList();
-            var imx = WinDevExport.Load(files);
+            var export = WinDevExport.Load(files);
             // The report is read as Latin-1. Each line containing "ERREUR" becomes a problem on
             // the result, and the other tables are still returned.
             foreach (var log in File.ReadAllLines(report, System.Text.Encoding.Latin1).Where(l => l.Contains("ERREUR")))
             {
-                imx.Problems.Add("Table non lue par l’exportateur : " + log.Replace('\t', ' ').Trim());
+                export.Problems.Add("Table non lue par l’exportateur : " + log.Replace('\t', ' ').Trim());
             }
-            return imx;
+            return export;
         }
         finally
         {

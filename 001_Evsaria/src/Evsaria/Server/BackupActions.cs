@@ -74,9 +74,9 @@ public sealed class BackupActions
         if (!string.IsNullOrEmpty(py)) { python = py; return; }
         // The Python search order is: EVSARIA_BACKUP_PYTHON, then a bundled env (pythonw before
         // python), then the "py -3" launcher on Windows, then python3.
-        var env3 = Path.Combine(Path.GetDirectoryName(appRoot)!, "tools", "python-test-env", "Scripts");
+        var bundledEnv = Path.Combine(Path.GetDirectoryName(appRoot)!, "tools", "python-test-env", "Scripts");
         foreach (var exe in new[] { "pythonw.exe", "python.exe" })                    // pas de fenêtre
-            if (File.Exists(Path.Combine(env3, exe))) { python = Path.Combine(env3, exe); return; }
+            if (File.Exists(Path.Combine(bundledEnv, exe))) { python = Path.Combine(bundledEnv, exe); return; }
         if (OperatingSystem.IsWindows()) { python = "py"; pythonArg = "-3"; return; }
         python = "python3";
     }

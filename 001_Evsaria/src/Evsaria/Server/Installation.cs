@@ -451,11 +451,11 @@ static class Installation
                 await ServiceDiagnosticsAsync(config, root);
                 throw new InstallFailure($"Le serveur Evsaria ne démarre pas. Redémarrez l'ordinateur puis relancez l'installeur (vos données sont gardées). Si cela recommence, appelez le 0000 00 00 00. Journal : {Path.Combine(root, "journaux")} / خادم نوفيكس لا يشتغل. أعد تشغيل الحاسوب ثم أعد تشغيل برنامج التثبيت (بياناتك محفوظة). إذا تكرر ذلك، اتصل بالرقم 0000 00 00 00.");
             }
-            var other2 = await AppVersionAsync(config.LocalPort);
+            var runningVersion = await AppVersionAsync(config.LocalPort);
             // A reply alone is not enough. A server of another version on this port would mean the
             // new one never took over.
-            if (other2 != Updater.CurrentVersion)
-                throw new InstallFailure($"Un autre serveur Evsaria répond sur le port {config.LocalPort} (version {other2 ?? "ancienne"}, au lieu de {Updater.CurrentVersion}). " +
+            if (runningVersion != Updater.CurrentVersion)
+                throw new InstallFailure($"Un autre serveur Evsaria répond sur le port {config.LocalPort} (version {runningVersion ?? "ancienne"}, au lieu de {Updater.CurrentVersion}). " +
                                          "Fermez l’ancien serveur (fenêtre noire de test), puis relancez l’installeur.");
             Say("Serveur Evsaria en marche.");
         }

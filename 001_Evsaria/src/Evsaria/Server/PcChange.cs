@@ -293,8 +293,8 @@ internal sealed class PcChange
         };
         // stamp[..13] keeps "yyyyMMdd-HHmm", for example "20240315-1432" from "20240315-143207".
         // Two preparations in the same minute therefore overwrite each other.
-        var name_ = $"Evsaria-changement-PC-{stamp[..13]}{Extension}";
-        var final = Path.Combine(dir, name_);
+        var fileName = $"Evsaria-changement-PC-{stamp[..13]}{Extension}";
+        var final = Path.Combine(dir, fileName);
         // The archive is built under .tmp and only renamed once verified and flushed. A crash
         // never leaves a half-written .evsaria that FindAsync would list.
         var tmp = final + ".tmp";
@@ -305,8 +305,8 @@ internal sealed class PcChange
             {
                 // The manifest is the first entry, so ReadManifestAsync can read it without
                 // touching the large dumps.
-                var man_ = zip.CreateEntry(ManifestEntry, CompressionLevel.Optimal);
-                await using (var w = man_.Open()) await w.WriteAsync(System.Text.Encoding.UTF8.GetBytes(man.ToJsonString(Json)), ct);
+                var manifestEntry = zip.CreateEntry(ManifestEntry, CompressionLevel.Optimal);
+                await using (var w = manifestEntry.Open()) await w.WriteAsync(System.Text.Encoding.UTF8.GetBytes(man.ToJsonString(Json)), ct);
                 foreach (var (nameEntry, path) in entries)
                     zip.CreateEntryFromFile(path, nameEntry, CompressionLevel.NoCompression);
             }
@@ -351,12 +351,12 @@ internal sealed class PcChange
         h = await Sha256FileAsync(final, ct);
         var notice = new JsonObject
         {
-            ["le"] = DateTimeOffset.Now, ["fichier"] = name_, ["taille"] = size, ["sha256"] = h,
+            ["le"] = DateTimeOffset.Now, ["fichier"] = fileName, ["taille"] = size, ["sha256"] = h,
             ["par"] = by, ["dossiers"] = numbers.Count,
         };
         await WriteJsonAsync(PreparedPath, notice, ct);
-        BuiltinBackup.Instance!.Note($"Changement de PC : fichier {name_} préparé ({size / 1048576.0:0.0} Mo, {numbers.Count} dossier(s)) par {by}.");
-        return new { fichier = name_, taille = size, dossiers = numbers.Count, le = DateTimeOffset.Now };
+        BuiltinBackup.Instance!.Note($"Changement de PC : fichier {fileName} préparé ({size / 1048576.0:0.0} Mo, {numbers.Count} dossier(s)) par {by}.");
+        return new { fichier = fileName, taille = size, dossiers = numbers.Count, le = DateTimeOffset.Now };
     }
 
     private JsonObject? Prepared()
@@ -905,16 +905,16 @@ internal sealed class PcChange
                         (bool?)s["programmee"], (string?)s["heure"], (int?)s["garder"], null,
                         (bool?)s["fermeture"]));
                 }
-                catch (RuleException exGuillemet)
+                catch (RuleException ex)
                 {
-                    b.Note("Changement de PC : réglages des sauvegardes non repris : " + exGuillemet.Message);
+                    b.Note("Changement de PC : réglages des sauvegardes non repris : " + ex.Message);
                 }
             var dist = reglages?["accesDistant"] as JsonObject;
             if (remote is not null)
             {
-                var comptes_ = dist?["comptes"] as JsonArray;
-                if (comptes_ is not null)
-                    foreach (var c in comptes_.Select(x => (string?)x).Where(x => x is { Length: > 0 and <= 64 }))
+                var comptes = dist?["comptes"] as JsonArray;
+                if (comptes is not null)
+                    foreach (var c in comptes.Select(x => (string?)x).Where(x => x is { Length: > 0 and <= 64 }))
                         remote.SetAccount(c!, true);
             }
             // Licence : relue, puis remise au jour en ligne.
@@ -922,14 +922,14 @@ internal sealed class PcChange
             // The online licence refresh gets at most 25 seconds, and any failure just leaves
             // online=false. The status is read again afterwards for the label.
             var online = false; try { using var lc = CancellationTokenSource.CreateLinkedTokenSource(ct); lc.CancelAfter(TimeSpan.FromSeconds(25)); online = await licence.RefreshOnlineAsync(lc.Token); } catch { }
-            var lm = await licence.StatusAsync(true, ct);
+            var licenceStatus = await licence.StatusAsync(true, ct);
 
             // Nombre de comptes de la base restaurée.
             var users = 0;
             try
             {
-                await using var c6 = ds.CreateCommand("SELECT count(*) FROM evsaria_l0.app_users");
-                users = Convert.ToInt32(await c6.ExecuteScalarAsync(ct));
+                await using var cmd = ds.CreateCommand("SELECT count(*) FROM evsaria_l0.app_users");
+                users = Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
             }
             catch (PostgresException) { }
 
@@ -940,7 +940,7 @@ internal sealed class PcChange
                 ["dossiers"] = JsonSerializer.SerializeToNode(restored),
                 ["comptes"] = users, ["comptesDeDepart"] = imported, ["postesLiberes"] = freed, ["appareilsRevoques"] = revoked,
                 ["cleRecuperation"] = rotation,
-                ["licence"] = lm.Label, ["licenceEnLigne"] = online,
+                ["licence"] = licenceStatus.Label, ["licenceEnLigne"] = online,
                 ["accesDistantActif"] = dist?["actif"]?.GetValue<bool>() ?? false,
                 ["adresseDistante"] = (string?)dist?["adresse"],
                 ["courriel"] = reglages?["courriel"]?.GetValue<bool>() ?? false,
