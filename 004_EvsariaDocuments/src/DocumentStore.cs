@@ -256,16 +256,16 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
    // The ticket invoice number is taken only when this sale has a link. A missing link leaves it
    // null.
    var backs=await pos.TicketInvoiceLinksAsync(s,new[]{sale.Id},ct);var inv=backs.TryGetValue(sale.Id,out var link)?link.Item2:null;
-   var html0=new PrintJob(id,sale.Id,sale.Number,sale.Status,template.Id,template.Version,template.Layout,at,s.UserId,"","",sale,origin.Order,origin.Delivery,identity,duplicate,terms,packsOut,lotsOut,ser,detailsOut,PrintParts.CurrentEdition,Style:style,Extras:extras,Recap:recapInfo,
+   var job=new PrintJob(id,sale.Id,sale.Number,sale.Status,template.Id,template.Version,template.Layout,at,s.UserId,"","",sale,origin.Order,origin.Delivery,identity,duplicate,terms,packsOut,lotsOut,ser,detailsOut,PrintParts.CurrentEdition,Style:style,Extras:extras,Recap:recapInfo,
    Cashier:paper is "ticket80" or "ticket58"?await pos.SaleCashierAsync(s,sale.Id,ct):null,InvoicedBy:inv,
    Fingerprint:await pos.FingerprintAsync(s,sale.Id,ct));
    // Payments are added only on page formats, and only for sales tied to a recap, order, delivery
    // or production order. An empty payment list leaves the job unchanged.
    if(paper is not ("ticket80" or "ticket58")&&(recap is not null||sale.CustomerOrderId is not null||sale.CustomerDeliveryId is not null||sale.FabOrderNumber is not null))
-   {var (pays,rest)=await pos.SalePrintPaymentsAsync(s,sale,ct);if(pays.Count>0)html0=html0 with{Payments=pays,PaymentsRest=rest};}
+   {var (pays,rest)=await pos.SalePrintPaymentsAsync(s,sale,ct);if(pays.Count>0)job=job with{Payments=pays,PaymentsRest=rest};}
    // The hash is computed over the final HTML, after the payments are merged in. Reprints verify
    // against exactly this HTML.
-   var rendered=StyledPrint.Html(html0);html0=html0 with{Html=rendered,Sha256=TemplateRules.Hash(rendered)};return html0;
+   var rendered=StyledPrint.Html(job);job=job with{Html=rendered,Sha256=TemplateRules.Hash(rendered)};return job;
   }
   // In the classic path, a layout that hides serials is switched on when the sale actually has
   // serials. The archived job then stores the layout as it was used.
@@ -354,8 +354,8 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
   var identity=await pos.PrintIdentityAsync(s,quote.CustomerId,ct:ct);
   var terms=await pos.QuoteTermsAsync(s,quote.CustomerId,ct);
   var packs=await pos.PackHintsAsync(s,quote.Lines.Select(l=>l.ProductId),ct);
-  var details0=await pos.LineDetailsAsync(s,quote.Lines.Select(l=>l.ProductId),template.Layout.ShowWeight,template.Layout.ShowVariant,ct);
-  return PrintParts.Ed(PrintParts.CurrentEdition,()=>QuoteRenderer.Render(quote,template,Guid.Empty,at,identity,terms,packs.Count>0?packs:null,details0.Count>0?details0:null,true));
+  var details=await pos.LineDetailsAsync(s,quote.Lines.Select(l=>l.ProductId),template.Layout.ShowWeight,template.Layout.ShowVariant,ct);
+  return PrintParts.Ed(PrintParts.CurrentEdition,()=>QuoteRenderer.Render(quote,template,Guid.Empty,at,identity,terms,packs.Count>0?packs:null,details.Count>0?details:null,true));
  }
  public async Task<QuotePrintJob> QuoteJobAsync(Scope s,Guid id,CancellationToken ct=default)
  {
@@ -667,8 +667,8 @@ public sealed class DocumentStore(NpgsqlDataSource source,Commerce commerce,Time
    var ticket=StyledBuilders.Ticket(c,id,o.Lang=="ar"?"أمين صندوق تجريبي":"Caissier fictif",null,false,o.Lang=="ar"?"معاينة — غير مؤرشفة":"Aperçu — non archivé",o.Lang);
    // The copy of o keeps the caller's style unchanged. A paper that is not a ticket size falls
    // back to ticket80.
-   var paper=o.Paper is "ticket58" or "ticket80"?o.Paper:"ticket80";var o80=o with{Paper=paper};
-   return StyledDocs.RenderTicket(ticket,o80);
+   var paper=o.Paper is "ticket58" or "ticket80"?o.Paper:"ticket80";var ticketStyle=o with{Paper=paper};
+   return StyledDocs.RenderTicket(ticket,ticketStyle);
   }
   if(kind=="recapitulative")
   {

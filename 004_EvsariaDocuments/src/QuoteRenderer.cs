@@ -23,7 +23,7 @@ public static class QuoteRenderer
         var layout = TemplateRules.Validate(template.Layout);
         var trial = PrintParts.Trial(identity);
         var hasTerms = terms is not null;
-        var v2 = PrintParts.Edition >= 4
+        var noVat = PrintParts.Edition >= 4
             && (FiscalRules.NoVat(q.FiscalRegime)
                 || (q.Lines.Count > 0
                     && q.Lines.All(l => l.TaxCode == "NON_APPLICABLE")));
@@ -75,8 +75,8 @@ public static class QuoteRenderer
             : PrintParts.Party(L("Client", "الزبون"), q.CustomerName, identity.Party, L("Client comptoir", "زبون عابر"),
                 shown: identity?.Company?.PartyIds, lang: layout.Language));
         b.Append(!layout.PackColumns
-            ? $"<table><colgroup><col style=\"width:35%\"><col style=\"width:14%\"><col style=\"width:19%\">{(v2 ? "" : "<col style=\"width:12%\">")}<col style=\"width:20%\"></colgroup><thead><tr><th>{E(L("Article", "المنتج"))}</th><th>{E(L("Quantité", "الكمية"))}</th><th>{E(v2 ? L("Prix", "السعر") : (q.PricingMode == "final" ? L("Prix TTC", "السعر بالرسوم") : L("Prix HT", "السعر دون رسوم")))}</th>{(v2 ? "" : "<th>" + E(L("TVA", "الرسم")) + "</th>")}<th>{E(v2 ? L("Total", "المجموع") : L("Total TTC", "المجموع"))}</th></tr></thead><tbody>"
-            : $"<table><colgroup><col style=\"width:24%\"><col style=\"width:14%\"><col style=\"width:15%\"><col style=\"width:11%\"><col style=\"width:13%\">{(v2 ? "" : "<col style=\"width:7%\">")}<col style=\"width:16%\"></colgroup><thead><tr><th>{E(L("Article", "المنتج"))}</th><th>{E(L("Colis", "الطرود"))}</th><th>{E(L("Contenance", "السعة"))}</th><th>{E(L("Quantité", "الكمية"))}</th><th>{E(v2 ? L("Prix", "السعر") : (q.PricingMode == "final" ? L("Prix TTC", "السعر بالرسوم") : L("Prix HT", "السعر دون رسوم")))}</th>{(v2 ? "" : "<th>" + E(L("TVA", "الرسم")) + "</th>")}<th>{E(v2 ? L("Total", "المجموع") : L("Total TTC", "المجموع"))}</th></tr></thead><tbody>");
+            ? $"<table><colgroup><col style=\"width:35%\"><col style=\"width:14%\"><col style=\"width:19%\">{(noVat ? "" : "<col style=\"width:12%\">")}<col style=\"width:20%\"></colgroup><thead><tr><th>{E(L("Article", "المنتج"))}</th><th>{E(L("Quantité", "الكمية"))}</th><th>{E(noVat ? L("Prix", "السعر") : (q.PricingMode == "final" ? L("Prix TTC", "السعر بالرسوم") : L("Prix HT", "السعر دون رسوم")))}</th>{(noVat ? "" : "<th>" + E(L("TVA", "الرسم")) + "</th>")}<th>{E(noVat ? L("Total", "المجموع") : L("Total TTC", "المجموع"))}</th></tr></thead><tbody>"
+            : $"<table><colgroup><col style=\"width:24%\"><col style=\"width:14%\"><col style=\"width:15%\"><col style=\"width:11%\"><col style=\"width:13%\">{(noVat ? "" : "<col style=\"width:7%\">")}<col style=\"width:16%\"></colgroup><thead><tr><th>{E(L("Article", "المنتج"))}</th><th>{E(L("Colis", "الطرود"))}</th><th>{E(L("Contenance", "السعة"))}</th><th>{E(L("Quantité", "الكمية"))}</th><th>{E(noVat ? L("Prix", "السعر") : (q.PricingMode == "final" ? L("Prix TTC", "السعر بالرسوم") : L("Prix HT", "السعر دون رسوم")))}</th>{(noVat ? "" : "<th>" + E(L("TVA", "الرسم")) + "</th>")}<th>{E(noVat ? L("Total", "المجموع") : L("Total TTC", "المجموع"))}</th></tr></thead><tbody>");
         var weightLines = layout.ShowWeight ? LineExtras.TotalGrams(q.Lines.Select(l => (l.ProductId, l.QuantityMilli, l.Unit)), details) : null;
         var totalWeight = weightLines is null ? "" : $"<div class=\"amount\"><span>{E(L("Poids total", "الوزن الإجمالي"))}</span><b>{LineExtras.Weight(weightLines.Value)}</b></div>";
         foreach (var line in q.Lines)
@@ -85,20 +85,20 @@ public static class QuoteRenderer
             {
                 var (full, rest) = LineExtras.PackCells(packs, line.ProductId,
                     line.QuantityMilli, line.Unit);
-                b.Append($"<tr><td><span dir=\"auto\">{E(LineName(line))}</span>{VariantLine(line)}{TariffMarkup.Render(line.TariffName, layout.Language)}{DiscountMarkup.Render(line.DiscountBps, layout.Language)}{(layout.ShowReference ? "<div class=\"small\"><bdi>" + E(line.Reference) + "</bdi></div>" : "")}</td><td><bdi>{E(full)}</bdi></td><td><bdi>{E(rest)}</bdi></td><td><bdi>{(line.QuantityMilli / 1000m).ToString("0.###", Fr)}</bdi>{(layout.ShowUnit ? " <bdi>" + E(line.Unit) + "</bdi>" : "")}</td><td class=\"number\">{Money(line.PriceMinor)}</td>{(v2 ? "" : "<td class=\"number\">" + (line.TaxBps / 100m).ToString("0.##", Fr) + " %</td>")}<td class=\"number\">{Money(line.TotalMinor)}</td></tr>");
+                b.Append($"<tr><td><span dir=\"auto\">{E(LineName(line))}</span>{VariantLine(line)}{TariffMarkup.Render(line.TariffName, layout.Language)}{DiscountMarkup.Render(line.DiscountBps, layout.Language)}{(layout.ShowReference ? "<div class=\"small\"><bdi>" + E(line.Reference) + "</bdi></div>" : "")}</td><td><bdi>{E(full)}</bdi></td><td><bdi>{E(rest)}</bdi></td><td><bdi>{(line.QuantityMilli / 1000m).ToString("0.###", Fr)}</bdi>{(layout.ShowUnit ? " <bdi>" + E(line.Unit) + "</bdi>" : "")}</td><td class=\"number\">{Money(line.PriceMinor)}</td>{(noVat ? "" : "<td class=\"number\">" + (line.TaxBps / 100m).ToString("0.##", Fr) + " %</td>")}<td class=\"number\">{Money(line.TotalMinor)}</td></tr>");
             }
             else
             {
-                b.Append($"<tr><td><span dir=\"auto\">{E(LineName(line))}</span>{VariantLine(line)}{TariffMarkup.Render(line.TariffName, layout.Language)}{DiscountMarkup.Render(line.DiscountBps, layout.Language)}{(layout.ShowReference ? "<div class=\"small\"><bdi>" + E(line.Reference) + "</bdi></div>" : "")}</td><td>{PackQty(packs, line.ProductId, line.QuantityMilli, line.Unit, layout.ShowUnit)}</td><td class=\"number\">{Money(line.PriceMinor)}</td>{(v2 ? "" : "<td class=\"number\">" + (line.TaxBps / 100m).ToString("0.##", Fr) + " %</td>")}<td class=\"number\">{Money(line.TotalMinor)}</td></tr>");
+                b.Append($"<tr><td><span dir=\"auto\">{E(LineName(line))}</span>{VariantLine(line)}{TariffMarkup.Render(line.TariffName, layout.Language)}{DiscountMarkup.Render(line.DiscountBps, layout.Language)}{(layout.ShowReference ? "<div class=\"small\"><bdi>" + E(line.Reference) + "</bdi></div>" : "")}</td><td>{PackQty(packs, line.ProductId, line.QuantityMilli, line.Unit, layout.ShowUnit)}</td><td class=\"number\">{Money(line.PriceMinor)}</td>{(noVat ? "" : "<td class=\"number\">" + (line.TaxBps / 100m).ToString("0.##", Fr) + " %</td>")}<td class=\"number\">{Money(line.TotalMinor)}</td></tr>");
             }
         }
         b.Append($"</tbody></table><section class=\"totals\">{totalWeight}"
-            + (v2
+            + (noVat
                 ? $"<div class=\"amount grand\"><b>{E(L("Total", "المجموع"))}</b><bdi>{Money(q.Totals.TotalMinor)}</bdi></div><p class=\"mention\" style=\"font-weight:600\">{E(L(mention, mentionAr))}</p>"
                 : $"<div class=\"amount\"><span>{E(L("Total HT", "المجموع دون رسوم"))}</span><bdi>{Money(q.Totals.NetMinor)}</bdi></div><div class=\"amount\"><span>{E(L("Total TVA", "مجموع الرسوم"))}</span><bdi>{Money(q.Totals.TaxMinor)}</bdi></div><div class=\"amount grand\"><b>{E(L("Total TTC", "المجموع بالرسوم"))}</b><bdi>{Money(q.Totals.TotalMinor)}</bdi></div>")
             + "</section>"
             + (hasTerms
-                ? QuoteV2(q, terms!, layout, L, v2)
+                ? QuoteV2(q, terms!, layout, L, noVat)
                 : $"<div class=\"signatures\"><div>{E(L("Accord du client · date et signature", "موافقة الزبون · التاريخ والتوقيع"))}</div><div>{E(L("Signature de l’entreprise", "توقيع المؤسسة"))}</div></div>" + (layout.Language != "ar" ? PrintParts.AmountWords(q.Totals.TotalMinor, "le présent document") : ""))
             + (hasTerms ? PrintParts.Footer2(identity, layout) : PrintParts.Footer(identity, layout))
             + $"<div class=\"archive\">{E(L("Copie historique : vérifier l’état actuel du devis avant acceptation.", "نسخة تاريخية: تحقق من الحالة الحالية لعرض السعر قبل القبول."))}<br>{E(L("Édité le", "تاريخ الطباعة"))} <bdi>{PrintParts.DtSec(at)}</bdi> · {E(L("Version du devis", "نسخة عرض السعر"))} {q.Version}<br>{E(layout.Name)} · v{template.Version} · <bdi>{id:D}</bdi></div>");
@@ -112,14 +112,14 @@ public static class QuoteRenderer
     // Payment layout for quotes with terms: offer validity in days, payment conditions,
     // the price basis line, the amount in words and the signature boxes.
     private static string QuoteV2(Quote q, PrintTerms t, Layout layout,
-        Func<string, string, string> L, bool nv = false)
+        Func<string, string, string> L, bool noVat = false)
     {
         var days = (int)Math.Round((q.ValidUntil - q.IssuedAt).TotalDays);
         var b = new StringBuilder("<div class=\"terms\">");
         b.Append($"<div>{E(L("Validité de l’offre", "صلاحية العرض"))} : <b>{days} {E(L("jours", "يوما"))}</b>, {E(L("jusqu’au", "حتى"))} <bdi>{q.ValidUntil.UtcDateTime:dd/MM/yyyy}</bdi></div>");
         if (!string.IsNullOrWhiteSpace(t.Conditions))
             b.Append($"<div dir=\"auto\">{E(L("Conditions de règlement", "شروط الدفع"))} : {E(t.Conditions)}</div>");
-        b.Append(nv
+        b.Append(noVat
             ? "<div>" + E(L("Prix exprimés en dinars algériens, sans TVA.", "الأسعار بالدينار الجزائري، دون رسم على القيمة المضافة.")) + "</div></div>"
             : "<div>" + E(L("Prix exprimés en dinars algériens ; TVA au taux en vigueur à la date de facturation.", "الأسعار بالدينار الجزائري؛ الرسم حسب النسبة السارية عند الفوترة.")) + "</div></div>");
         if (layout.Language != "ar" || PrintParts.Edition >= 1)

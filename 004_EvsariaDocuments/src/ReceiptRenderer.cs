@@ -145,8 +145,8 @@ public static class ReceiptRenderer
         var stamp = terms?.StampDutyMinor ?? 0;
 
         // The basket-level discounts, already out of the VAT bases above.
-        var ba = tv ? s.Lines.Where(l=>l.QuantityMilli>0).Sum(l=>l.BasketDiscountMinor) : 0;
-        if (ba>0) Amt(franchise?"Remise globale (déjà déduite)":"Remise globale HT (déjà déduite)",franchise?"تخفيض إجمالي (مخصوم)":"تخفيض إجمالي دون رسوم (مخصوم)",-ba);
+        var basketDiscount = tv ? s.Lines.Where(l=>l.QuantityMilli>0).Sum(l=>l.BasketDiscountMinor) : 0;
+        if (basketDiscount>0) Amt(franchise?"Remise globale (déjà déduite)":"Remise globale HT (déjà déduite)",franchise?"تخفيض إجمالي (مخصوم)":"تخفيض إجمالي دون رسوم (مخصوم)",-basketDiscount);
         if (franchise) {
             Amt("Total","المجموع",s.Totals.TotalMinor);
             if (stamp > 0) Amt(ticket && !invoiceCard ? "Droit de timbre" : "Droit de timbre (règlement en espèces)", ticket && !invoiceCard ? "حق الطابع" : "حق الطابع (دفع نقدي)", stamp);

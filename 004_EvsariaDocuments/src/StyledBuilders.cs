@@ -688,22 +688,22 @@ public static class StyledBuilders
             i++;
             // Order lines are matched by product only; with the same product on several order
             // lines the first one is used.
-            var o2 = order.Lines.FirstOrDefault(x => x.ProductId == l.ProductId);
-            var unitHt = o2 is null ? 0 : UnitHt(o2, final);
+            var orderLine = order.Lines.FirstOrDefault(x => x.ProductId == l.ProductId);
+            var unitHt = orderLine is null ? 0 : UnitHt(orderLine, final);
             // part de la remise de ligne dans la livraison partielle au prorata des quantités
-            var lineNet = o2 is null || o2.QuantityMilli == 0 ? 0
-                : Rules.Round((decimal)o2.NetMinor * l.QuantityMilli / o2.QuantityMilli);
-            var lineTax = o2 is null || o2.QuantityMilli == 0 ? 0
-                : Rules.Round((decimal)o2.TaxMinor * l.QuantityMilli / o2.QuantityMilli);
+            var lineNet = orderLine is null || orderLine.QuantityMilli == 0 ? 0
+                : Rules.Round((decimal)orderLine.NetMinor * l.QuantityMilli / orderLine.QuantityMilli);
+            var lineTax = orderLine is null || orderLine.QuantityMilli == 0 ? 0
+                : Rules.Round((decimal)orderLine.TaxMinor * l.QuantityMilli / orderLine.QuantityMilli);
             net += lineNet; tax += lineTax;
-            if (o2 is not null)
+            if (orderLine is not null)
             {
                 // Totals are grouped by order rate so the totals block can show VAT per rate.
-                var (en, et) = byRate.TryGetValue(o2.TaxBps, out var x) ? x : (0L, 0L);
-                byRate[o2.TaxBps] = (en + lineNet, et + lineTax);
+                var (en, et) = byRate.TryGetValue(orderLine.TaxBps, out var x) ? x : (0L, 0L);
+                byRate[orderLine.TaxBps] = (en + lineNet, et + lineTax);
             }
             var c = new List<string> { i.ToString(), l.Name,
-                o2 is null ? "—" : Q(o2.QuantityMilli), Q(l.QuantityMilli), l.Unit };
+                orderLine is null ? "—" : Q(orderLine.QuantityMilli), Q(l.QuantityMilli), l.Unit };
             if (gros)
             {
                 var hint = packs!.FirstOrDefault(h => h.ProductId == l.ProductId);

@@ -404,14 +404,14 @@ public static class StyledDocs
         if (!string.IsNullOrWhiteSpace(m.CompanyNameAr)) h.Append($"<div class=\"ar ar-name\" dir=\"rtl\">{E(m.CompanyNameAr)}</div>");
         if (c != null)
         {
-            var idl = new List<string>();
-            if (c.LegalForm.Length > 0 || c.Capital.Length > 0) idl.Add(string.Join(" ", new[] { c.LegalForm,
+            var idLines = new List<string>();
+            if (c.LegalForm.Length > 0 || c.Capital.Length > 0) idLines.Add(string.Join(" ", new[] { c.LegalForm,
                 c.Capital.Length > 0 ? (rtl ? "برأس مال " : "au capital de ") + c.Capital : "" }.Where(x => x.Length > 0)));
-            if (c.Activity.Length > 0) idl.Add(c.Activity);
-            if (c.Address.Length > 0) idl.Add(c.Address);
+            if (c.Activity.Length > 0) idLines.Add(c.Activity);
+            if (c.Address.Length > 0) idLines.Add(c.Address);
             var line = string.Join(" · ", new[] { c.Phone.Length > 0 ? (rtl ? "الهاتف " : "Tél. ") + c.Phone : "", c.Email, c.Website }.Where(x => x.Length > 0));
-            if (line.Length > 0) idl.Add(line);
-            foreach (var l in idl) h.Append($"<div class=\"l\" dir=\"auto\">{E(l)}</div>");
+            if (line.Length > 0) idLines.Add(line);
+            foreach (var l in idLines) h.Append($"<div class=\"l\" dir=\"auto\">{E(l)}</div>");
         }
         if (PrintParts.Edition >= PrintParts.UniformDocuments) h.Append("</div>");
         var tStyle = m.TitleFr.Length > 18 ? " style=\"font-size:" + (o.Paper == "a5" ? "11pt" : "14pt") + "!important;overflow-wrap:normal;word-break:normal;hyphens:none\"" : "";
