@@ -7,7 +7,7 @@ using Npgsql;
 namespace Evsaria.Server;
 
 /// <summary>
-/// Le registre des dossiers (L3) — la base <db>_registre, à côté de la L0 : quelle entreprise n° N existe,
+/// Le registre des dossiers — la base <db>_registre, à côté de la L0 : quelle entreprise n° N existe,
 /// et « qui voit quoi » (le chef voit tout ; les autres, les entreprises pointées).
 /// Base absente = mode Lab.
 /// </summary>
@@ -53,7 +53,7 @@ public sealed class CabinetRegistry(DossierHub hub)
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
-        // Base du L3 : absente en mode Lab (tout passe), présente en mode Cabinet (elle fait foi).
+        // Base du registre : absente en mode Lab (tout passe), présente en mode Cabinet (elle fait foi).
         try
         {
             await using var c = new NpgsqlConnection(RegistryConnection);
@@ -86,7 +86,7 @@ public sealed class CabinetRegistry(DossierHub hub)
     }
 
     /// <summary>
-    /// Mode Cabinet : crée la base du L3 (comme le L0, côté superutilisateur), le schéma, et le
+    /// Mode Cabinet : crée la base du registre (comme le L0, côté superutilisateur), le schéma, et le
     /// dossier n° 1 = le lab lui-même.
     /// </summary>
     public async Task EnableAsync(string? nom, string? nif, string? ville, string compte, CancellationToken ct)

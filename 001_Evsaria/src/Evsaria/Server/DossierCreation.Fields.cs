@@ -1,6 +1,6 @@
 namespace Evsaria.Server;
 
-/// <summary>Création d'un dossier : la progression lue par le tableau de bord (L3).</summary>
+/// <summary>Création d'un dossier : la progression lue par le tableau de bord.</summary>
 public sealed class DossierCreation
 {
     /// <summary>
