@@ -52,7 +52,7 @@ public partial class Program {
             source = source, documentSource = documentSource, hub = hub, cabinet = cabinet, routed = routed, sessions = sessions, accounts = accounts,
             licence = licence, trial = new TrialRegistrar(source, licence), connection = connection, labPort = labPort, remotePort = remotePort,
             lanMode = lanMode, lanAny = lanAny, lanPort = lanPort, lanAddress = lanAny ? System.Net.IPAddress.Any : System.Net.IPAddress.Parse(bind),
-            pairings = new Pairings(), Lot1Trades = Array.Empty<string>(),
+            pairings = new Pairings(), trades = Array.Empty<string>(),
             updater = new Updater(Env("EVSARIA_INSTALL_ROOT", Installation.DefaultRoot)),
             webRoot = new PhysicalFileProvider(Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "wwwroot")).FullName),
             contentTypes = new Microsoft.AspNetCore.StaticFiles.FileExtensionContentTypeProvider(),

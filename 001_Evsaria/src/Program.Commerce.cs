@@ -234,7 +234,7 @@ public partial class Program
         public MailService mailService = null!;
         public string? remoteIssue;
         public string? remoteService;
-        public string[] Lot1Trades = null!;
+        public string[] trades = null!;
 
         internal async Task<Incidents.Context?> IncidentContextAsync(CancellationToken ct)
         {
