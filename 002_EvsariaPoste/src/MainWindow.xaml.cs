@@ -1110,7 +1110,7 @@ public sealed partial class MainWindow : Window
 		var ownsPrint = false;
 		var sendAttempted = false;
 
-		void Reply2(object result)
+		void ReplyToAsker(object result)
 		{
 			// Source is read again at send time: the page may have left the server origin during
 			// the await.
@@ -1171,15 +1171,15 @@ public sealed partial class MainWindow : Window
 			// Un envoi déjà traité n'est jamais rejoué : la même demande reçoit la même réponse.
 			if ((printing || installing) && ticketResults.TryGetValue(key, out var déjàTraité))
 			{
-				if (déjàTraité.Fingerprint == fingerprint) Reply2(déjàTraité.Result);
-				else Reply2(new { type, id, ok = false, mayHavePrinted = true,
+				if (déjàTraité.Fingerprint == fingerprint) ReplyToAsker(déjàTraité.Result);
+				else ReplyToAsker(new { type, id, ok = false, mayHavePrinted = true,
 					error = "Cet envoi a déjà été traité. Vérifiez l’imprimante avant un nouvel essai. / تمت معالجة هذا الإرسال. تحقق من الطابعة قبل تجربة جديدة." });
 				return;
 			}
 
 			if (type == "ticket-state")
 			{
-				Reply2(BuildState());
+				ReplyToAsker(BuildState());
 				return;
 			}
 			if (type is "ticket-network-cancel" or "ticket-setup-cancel")
@@ -1187,7 +1187,7 @@ public sealed partial class MainWindow : Window
 				if (message.TryGetProperty("scanId", out var cancelScan)
 					&& cancelScan.ValueKind == JsonValueKind.String
 					&& cancelScan.GetString() == networkCheckId) CancelNetworkPrinterCheck();
-				Reply2(new { type, id, ok = true });
+				ReplyToAsker(new { type, id, ok = true });
 				return;
 			}
 			if (type == "ticket-network-search")
@@ -1196,14 +1196,14 @@ public sealed partial class MainWindow : Window
 				// nextNetworkSearch waits one second between searches.
 				if (usbBusy || ticketBusy || DateTimeOffset.UtcNow < nextNetworkSearch)
 				{
-					Reply2(new { type, id, ok = false, error = "busy" });
+					ReplyToAsker(new { type, id, ok = false, error = "busy" });
 					return;
 				}
 				var scan = message.TryGetProperty("scanId", out var scanElement)
 					&& scanElement.ValueKind == JsonValueKind.String ? scanElement.GetString() ?? "" : "";
 				if (scan.Length is > 80 or 0 || scan.Any(char.IsControl))
 				{
-					Reply2(new { type, id, ok = false, error = "check" });
+					ReplyToAsker(new { type, id, ok = false, error = "check" });
 					return;
 				}
 				// La recherche réseau interdit les autres actions locales jusqu'à sa fin ou son annulation.
@@ -1218,16 +1218,16 @@ public sealed partial class MainWindow : Window
 					// so partial results are not shown as complete.
 					if (cancellation.IsCancellationRequested)
 					{
-						Reply2(new { type, id, ok = false, error = "cancelled" });
+						ReplyToAsker(new { type, id, ok = false, error = "cancelled" });
 						return;
 					}
-					Reply2(new { type, id, ok = true, found.Addresses, found.Ranges, found.Limited, found.Candidates,
+					ReplyToAsker(new { type, id, ok = true, found.Addresses, found.Ranges, found.Limited, found.Candidates,
 						found.InventoryUnavailable });
 					return;
 				}
 				catch (OperationCanceledException)
 				{
-					Reply2(new { type, id, ok = false, error = "cancelled" });
+					ReplyToAsker(new { type, id, ok = false, error = "cancelled" });
 					return;
 				}
 				finally
@@ -1243,7 +1243,7 @@ public sealed partial class MainWindow : Window
 			{
 				if (usbBusy || DateTimeOffset.UtcNow < nextNetworkCheck)
 				{
-					Reply2(new { type, id, ok = false, error = "busy" });
+					ReplyToAsker(new { type, id, ok = false, error = "busy" });
 					return;
 				}
 				var address = message.TryGetProperty("address", out var addressElement)
@@ -1252,7 +1252,7 @@ public sealed partial class MainWindow : Window
 					&& scanElement.ValueKind == JsonValueKind.String ? scanElement.GetString() ?? "" : "";
 				if (!NetworkPrinterRules.ValidAddress(address) || scan.Length is > 80 or 0 || scan.Any(char.IsControl))
 				{
-					Reply2(new { type, id, ok = false, error = "address" });
+					ReplyToAsker(new { type, id, ok = false, error = "address" });
 					return;
 				}
 				usbBusy = true;
@@ -1269,15 +1269,15 @@ public sealed partial class MainWindow : Window
 					if (closed || epoch != navigationEpoch || !Same(core.Source)) return;
 					if (cancellation.IsCancellationRequested)
 					{
-						Reply2(new { type, id, ok = false, error = "cancelled" });
+						ReplyToAsker(new { type, id, ok = false, error = "cancelled" });
 						return;
 					}
-					Reply2(new { type, id, ok = true, candidate = networkSetup.Set(check, DateTimeOffset.UtcNow) });
+					ReplyToAsker(new { type, id, ok = true, candidate = networkSetup.Set(check, DateTimeOffset.UtcNow) });
 					return;
 				}
 				catch (OperationCanceledException)
 				{
-					Reply2(new { type, id, ok = false, error = "cancelled" });
+					ReplyToAsker(new { type, id, ok = false, error = "cancelled" });
 					return;
 				}
 				finally { networkCheckCancellation = null; networkCheckId = null; usbBusy = false; }
@@ -1286,7 +1286,7 @@ public sealed partial class MainWindow : Window
 			{
 				if (usbBusy || ticketBusy)
 				{
-					Reply2(new { type, id, ok = false, error = "busy" });
+					ReplyToAsker(new { type, id, ok = false, error = "busy" });
 					return;
 				}
 				var token = message.TryGetProperty("token", out var tokenElement)
@@ -1296,7 +1296,7 @@ public sealed partial class MainWindow : Window
 				var plan = token.Length == 32 ? networkSetup.Get(token, DateTimeOffset.UtcNow) : null;
 				if (plan is null)
 				{
-					Reply2(new { type, id, ok = false, error = "expired" });
+					ReplyToAsker(new { type, id, ok = false, error = "expired" });
 					return;
 				}
 				// ownsPrint makes the finally release ticketBusy only for the job that took it.
@@ -1310,19 +1310,19 @@ public sealed partial class MainWindow : Window
 					if (closed || epoch != navigationEpoch || !Same(core.Source)) return;
 					if (cancellation.IsCancellationRequested)
 					{
-						Reply2(new { type, id, ok = false, error = "cancelled" });
+						ReplyToAsker(new { type, id, ok = false, error = "cancelled" });
 						return;
 					}
 					// The printer is checked again before install: a different device at the same
 					// address gives "changed".
 					if (!check.Reachable || !NetworkPrinterRules.Matches(plan, check.Snapshot, DateTimeOffset.UtcNow))
 					{
-						Reply2(new { type, id, ok = false, error = check.Reachable ? "changed" : "unreachable" });
+						ReplyToAsker(new { type, id, ok = false, error = check.Reachable ? "changed" : "unreachable" });
 						return;
 					}
 					if (!NetworkPrinterPlatform.ConfirmInstall(this, plan))
 					{
-						Reply2(new { type, id, ok = false, error = "cancelled" });
+						ReplyToAsker(new { type, id, ok = false, error = "cancelled" });
 						return;
 					}
 					// The token is used up only after confirmation; a cancel leaves it valid for a
@@ -1338,12 +1338,12 @@ public sealed partial class MainWindow : Window
 					// The result is stored so that a repeat of the message returns it without
 					// installing again.
 					Remember(network);
-					Reply2(network);
+					ReplyToAsker(network);
 					return;
 				}
 				catch (OperationCanceledException)
 				{
-					Reply2(new { type, id, ok = false, error = "cancelled" });
+					ReplyToAsker(new { type, id, ok = false, error = "cancelled" });
 					return;
 				}
 				finally
@@ -1357,7 +1357,7 @@ public sealed partial class MainWindow : Window
 			{
 				if (usbBusy)
 				{
-					Reply2(new { type, id, ok = false,
+					ReplyToAsker(new { type, id, ok = false,
 						message = "Détection ou installation en cours / الكشف أو التثبيت جار" });
 					return;
 				}
@@ -1366,7 +1366,7 @@ public sealed partial class MainWindow : Window
 				{
 					var snapshot = await UsbPrinterPlatform.ScanAsync();
 					if (closed || epoch != navigationEpoch || !Same(core.Source)) return;
-					Reply2(new
+					ReplyToAsker(new
 					{
 						type,
 						id,
@@ -1384,7 +1384,7 @@ public sealed partial class MainWindow : Window
 			{
 				if (usbBusy || ticketBusy)
 				{
-					Reply2(new { type, id, ok = false, error = "busy" });
+					ReplyToAsker(new { type, id, ok = false, error = "busy" });
 					return;
 				}
 				var token = message.TryGetProperty("token", out var tokenElement)
@@ -1392,7 +1392,7 @@ public sealed partial class MainWindow : Window
 				var plan = token.Length == 32 ? usbSetup.Get(token, DateTimeOffset.UtcNow) : null;
 				if (plan is null)
 				{
-					Reply2(new { type, id, ok = false, error = "expired" });
+					ReplyToAsker(new { type, id, ok = false, error = "expired" });
 					return;
 				}
 				ownsPrint = ticketBusy = usbBusy = true;
@@ -1405,12 +1405,12 @@ public sealed partial class MainWindow : Window
 					if (closed || epoch != navigationEpoch || !Same(core.Source)) return;
 					if (cancellation.IsCancellationRequested)
 					{
-						Reply2(new { type, id, ok = false, error = "cancelled" });
+						ReplyToAsker(new { type, id, ok = false, error = "cancelled" });
 						return;
 					}
 					if (!PrinterSetupRules.Matches(plan, snapshot, DateTimeOffset.UtcNow))
 					{
-						Reply2(new { type, id, ok = false, error = "changed" });
+						ReplyToAsker(new { type, id, ok = false, error = "changed" });
 						return;
 					}
 					// Single cannot fail here, since Matches has just confirmed the planned device
@@ -1419,7 +1419,7 @@ public sealed partial class MainWindow : Window
 						d.InstanceId.Equals(plan.InstanceId, StringComparison.OrdinalIgnoreCase)).Label;
 					if (!UsbPrinterPlatform.ConfirmInstall(this, plan, displayedPrinter))
 					{
-						Reply2(new { type, id, ok = false, error = "cancelled" });
+						ReplyToAsker(new { type, id, ok = false, error = "cancelled" });
 						return;
 					}
 					usbSetup.Consume(token);
@@ -1429,7 +1429,7 @@ public sealed partial class MainWindow : Window
 					var usb = new { type, id, ok = result.Ok, printer = result.Printer, code = result.Code,
 						warning = result.Warning, settings = result.Ok ? BuildState() : null };
 					Remember(usb);
-					Reply2(usb);
+					ReplyToAsker(usb);
 					return;
 				}
 				finally
@@ -1443,7 +1443,7 @@ public sealed partial class MainWindow : Window
 			{
 				if (ticketBusy)
 				{
-					Reply2(new { type, id, ok = false, message = "Impression en cours / الطباعة جارية" });
+					ReplyToAsker(new { type, id, ok = false, message = "Impression en cours / الطباعة جارية" });
 					return;
 				}
 				var settings = JsonSerializer.Deserialize<TicketPrintSettings>(message.GetProperty("settings"),
@@ -1453,7 +1453,7 @@ public sealed partial class MainWindow : Window
 				// Hors mode Windows, l'imprimante choisie doit exister sur ce poste.
 				if (settings.Mode != "Windows" && !RawTicketPrinter.Printers().Any(p => p.Name == settings.Printer))
 				{
-					Reply2(new { type, id, ok = false,
+					ReplyToAsker(new { type, id, ok = false,
 						message = "Choisissez une imprimante présente sur ce poste / اختر طابعة موجودة على هذا الجهاز" });
 					return;
 				}
@@ -1463,7 +1463,7 @@ public sealed partial class MainWindow : Window
 				var onCash = message.TryGetProperty("onCash", out var cashElement)
 					? cashElement.ValueKind == JsonValueKind.True : current.OuvrirEnEspeces;
 				new PeripheriquesReglages(settings.Printer ?? current.Imprimante, onCash).Enregistrer();
-				Reply2(BuildState());
+				ReplyToAsker(BuildState());
 				return;
 			}
 			if (type == "ticket-probe")
@@ -1477,7 +1477,7 @@ public sealed partial class MainWindow : Window
 				var target = RawTicketPrinter.Printers().FirstOrDefault(p => p.Name == chosen.Printer);
 				if (target is null || TicketPrinterDetection.LooksNonThermal(target.Driver))
 				{
-					Reply2(new { type, id, ok = false, mayHavePrinted = false,
+					ReplyToAsker(new { type, id, ok = false, mayHavePrinted = false,
 						error = "Choisissez une imprimante de tickets présente sur ce poste / اختر طابعة تذاكر موجودة على هذا الجهاز" });
 					return;
 				}
@@ -1487,7 +1487,7 @@ public sealed partial class MainWindow : Window
 					&& (!message.TryGetProperty("confirmThermal", out var confirmation)
 						|| confirmation.ValueKind != JsonValueKind.True))
 				{
-					Reply2(new { type, id, ok = false, mayHavePrinted = false,
+					ReplyToAsker(new { type, id, ok = false, mayHavePrinted = false,
 						error = "Confirmez qu’il s’agit d’une imprimante de tickets avant l’essai. / أكد أنها طابعة تذاكر قبل التجربة." });
 					return;
 				}
@@ -1495,7 +1495,7 @@ public sealed partial class MainWindow : Window
 				{
 					// mayHavePrinted is true only when the running job is this same request, for
 					// example a repeated click before the answer.
-					Reply2(new { type, id, ok = false, mayHavePrinted = activeTicketKey == key,
+					ReplyToAsker(new { type, id, ok = false, mayHavePrinted = activeTicketKey == key,
 						error = "Impression en cours / الطباعة جارية" });
 					return;
 				}
@@ -1510,13 +1510,13 @@ public sealed partial class MainWindow : Window
 				var completed = new { type, id, ok = result.Ok, mayHavePrinted = result.MayHavePrinted,
 					error = result.Error, mode = number };
 				Remember(completed);
-				Reply2(completed);
+				ReplyToAsker(completed);
 				return;
 			}
 			if (type != "ticket-print") return;
 			if (ticketBusy)
 			{
-				Reply2(new { type, id, ok = false, mayHavePrinted = activeTicketKey == key,
+				ReplyToAsker(new { type, id, ok = false, mayHavePrinted = activeTicketKey == key,
 					error = "Une impression est déjà en cours. Attendez avant de réessayer. / الطباعة جارية. انتظر قبل إعادة المحاولة." });
 				return;
 			}
@@ -1531,7 +1531,7 @@ public sealed partial class MainWindow : Window
 			if (printMode == "Windows")
 			{
 				// The reply is not stored, so a repeat sends the page back to its own printing.
-				Reply2(new { type, id, ok = true, useBrowser = true });
+				ReplyToAsker(new { type, id, ok = true, useBrowser = true });
 				return;
 			}
 			if (printer is null)
@@ -1547,7 +1547,7 @@ public sealed partial class MainWindow : Window
 			var printed = new { type, id, ok = sent.Ok, mayHavePrinted = sent.MayHavePrinted, error = sent.Error,
 				jobId = sent.JobId, heightMm = Math.Round(raster.Height * 25.4 / TicketPrintSettings.Dpi, 1) };
 			Remember(printed);
-			Reply2(printed);
+			ReplyToAsker(printed);
 		}
 		catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
 		{
@@ -1577,7 +1577,7 @@ public sealed partial class MainWindow : Window
 			// Only a job that held the lock stores its failure; a refused request leaves the key
 			// free for a true retry.
 			if (ownsPrint) Remember(failed);
-			Reply2(failed);
+			ReplyToAsker(failed);
 			IncidentsPoste.Record("TicketPrint", "impression directe", ex.GetType().Name);
 		}
 		finally
