@@ -67,7 +67,7 @@ public sealed partial class Commerce
         // shelf fails without taking part of it.
         if (lots.Sum(l => l.RemainingMilli) < r.QuantityMilli) throw new RuleException("INSUFFICIENT_STOCK",
             "Quantité supérieure au stock en rayon. / الكمية أكبر من المخزون في الرف.", 409);
-        var today = Today(); var at = cok.GetUtcNow();
+        var today = Today(); var at = _timeProvider.GetUtcNow();
         Guid? returnId = null;
         if (r.Returned)
         {
@@ -172,7 +172,7 @@ public sealed partial class Commerce
             if (w.Date != Today()) throw new RuleException("WASTE_CLOSED",
                 "Seules les pertes du jour sont modifiables. / لا تعدل إلا خسائر اليوم.", 409);
             await tx.ProductAsync(w.ProductId, true, ct);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             if (w.ReturnId is Guid rid && await tx.FreshReturnAsync(rid, true, ct) is { } ret)
             {
                 // Once the slip has left "attente", the waste is locked to it and cannot be

@@ -25,7 +25,7 @@ private async Task<(ContainerChangeResult Result, Guid ProductId)> AdjustContain
     if(request.Mode=="Count") StockRules.Count(balance.QuantityMilli+delta);
     // Once opened a container stays opened, and OpenedAt keeps its first value; it is only set
     // when the new remainder falls below capacity.
-    var now=cok.GetUtcNow(); var after=before with {RemainingMilli=request.RemainingMilli,Version=before.Version+1,Opened=before.Opened||request.RemainingMilli<before.CapacityMilli,OpenedAt=before.OpenedAt??(request.RemainingMilli<before.CapacityMilli?now:null)};
+    var now=_timeProvider.GetUtcNow(); var after=before with {RemainingMilli=request.RemainingMilli,Version=before.Version+1,Opened=before.Opened||request.RemainingMilli<before.CapacityMilli,OpenedAt=before.OpenedAt??(request.RemainingMilli<before.CapacityMilli?now:null)};
     // The save is conditioned on the version read earlier, so a concurrent edit fails here instead
     // of being overwritten.
     await tx.SaveStockContainerAsync(after,before.Version,ct);

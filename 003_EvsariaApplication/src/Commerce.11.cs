@@ -20,7 +20,7 @@ public sealed partial class Commerce
 
         // One database snapshot for the package.
         CaisseInit init;
-        await using (var tx = await coj.BeginReadAsync(scope, ct))
+        await using (var tx = await _dataStore.BeginReadAsync(scope, ct))
         {
             // An unset company still opens the till, with empty text fields, so the shop block is
             // never null.
@@ -148,7 +148,7 @@ public sealed partial class Commerce
 
             // Promotions are filtered by today's date from the clock, so the day boundary comes
             // from PromotionRules.Today.
-            var day = PromotionRules.Today(cok.GetUtcNow());
+            var day = PromotionRules.Today(_timeProvider.GetUtcNow());
             // A promotion reaches the till only while running on today's date (PromotionRules.Running).
             var promotions =
                 superette
@@ -228,7 +228,7 @@ public sealed partial class Commerce
         if (init.Scale?.LoyaltyEnabled == true)
         {
             // Loyalty balances come from their own read, outside the catalogue snapshot.
-            await using var loyalty = await coj.BeginReadAsync(scope, ct);
+            await using var loyalty = await _dataStore.BeginReadAsync(scope, ct);
             points = await loyalty.LoyaltyBalancesAsync(ct);
         }
 
@@ -275,7 +275,7 @@ public sealed partial class Commerce
                 "Ticket invalide. / تذكرة غير صالحة.",
                 400
             );
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await CaissePriceInTxAsync(tx, scope, request, ct);
     }
 
@@ -328,7 +328,7 @@ public sealed partial class Commerce
             // franchise note.
             var previewFiscal = await FiscalContextAsync(
                 tx,
-                cok.GetUtcNow(),
+                _timeProvider.GetUtcNow(),
                 request.CustomerId,
                 ct
             );
@@ -364,7 +364,7 @@ public sealed partial class Commerce
         // The fiscal context of the named customer applies to the products.
         var fiscal = await FiscalContextAsync(
             tx,
-            cok.GetUtcNow(),
+            _timeProvider.GetUtcNow(),
             request.CustomerId,
             ct
         );
@@ -491,12 +491,12 @@ public sealed partial class Commerce
 
         // Its own folk see only their own sales unless they may read anyone's.
         var mine = !all || !scope.Can(Permission.SalesRead);
-        var now = cok.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         var day = PromotionRules.Today(now);
         // Midnight of today at UTC+1: for a day D, the window runs from D 00:00+01:00, that is D-1
         // 23:00 UTC, to one day later.
         var from = new DateTimeOffset(day.ToDateTime(TimeOnly.MinValue), TimeSpan.FromHours(1));
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var sales = (await tx.BoSalesAsync(from, from.AddDays(1), ct))
             .Where(s => !mine || s.UserId == scope.UserId)
             .ToArray();

@@ -27,7 +27,7 @@ public sealed partial class Commerce
             var combos = Evsaria.Core.VariantRules.Combinations(axes);
             var seeds = Evsaria.Core.VariantRules.Seeds(request.Seeds, combos);
             var variants = await CreateVariantsAsync(tx, scope, prefix, name, unit, request.PriceMinor, request.CostMinor, request.TaxBps, combos, seeds, 0, ct);
-            var model = new Evsaria.Core.ProductModel(request.Id, prefix, name, unit, 1, axes, variants, cok.GetUtcNow());
+            var model = new Evsaria.Core.ProductModel(request.Id, prefix, name, unit, 1, axes, variants, _timeProvider.GetUtcNow());
             // Expected revision 0 matches a model that has never been saved, with the new model
             // starting at revision 1.
             await tx.SaveProductModelAsync(model, 0, ct);
@@ -51,7 +51,7 @@ public sealed partial class Commerce
             // Price, cost and tax are passed as given; new variants
             // are numbered after the existing ones.
             var created = await CreateVariantsAsync(tx, scope, model.Reference, model.Name, model.Unit, request.PriceMinor, request.CostMinor, request.TaxBps, combos, seeds, model.Variants.Count, ct);
-            var extended = new Evsaria.Core.ProductModel(model.Id, model.Reference, model.Name, model.Unit, model.Version + 1, axes, [.. model.Variants, .. created], cok.GetUtcNow());
+            var extended = new Evsaria.Core.ProductModel(model.Id, model.Reference, model.Name, model.Unit, model.Version + 1, axes, [.. model.Variants, .. created], _timeProvider.GetUtcNow());
             // Saves against model.Revision as the expected revision and stores Revision + 1, so a
             // model extended concurrently since it was loaded is not silently overwritten.
             await tx.SaveProductModelAsync(extended, model.Version, ct);
@@ -70,7 +70,7 @@ public sealed partial class Commerce
             await tx.LockAsync("users", ct);
             // The role is forced to "Manager" whatever the request carries, and the `with` copy
             // keeps the change to MustChangePassword off the value UserRules returned.
-            var user = Evsaria.Core.UserRules.Create(request with { Role = "Manager" }, cok.GetUtcNow()) with { MustChangePassword = false };
+            var user = Evsaria.Core.UserRules.Create(request with { Role = "Manager" }, _timeProvider.GetUtcNow()) with { MustChangePassword = false };
             // The duplicate check runs after UserRules.Create, so the lookup uses the username as
             // Create produced it, and a clash fails with 409 before any row or password hash is
             // written.

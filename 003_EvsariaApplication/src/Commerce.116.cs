@@ -34,7 +34,7 @@ public sealed partial class Commerce
             var job = WorkerRules.Manual(
                 request, worker, rate, order,
                 kno.WorkerToday(),
-                kno.cok.GetUtcNow(),
+                kno._timeProvider.GetUtcNow(),
                 scope.UserId,
                 await kno.WhoAsync(tx, scope, ct));
 
@@ -74,7 +74,7 @@ public sealed partial class Commerce
             await RequireWorkersAsync(tx, ct);
 
             var worker = await WorkerLoadAsync(tx, request.WorkerId, true, ct);
-            var at = knx.cok.GetUtcNow();
+            var at = knx._timeProvider.GetUtcNow();
             var day = knx.WorkerToday();
             var method = WorkerRules.Method(request.Method);
             var account = await knx.FabAccountAsync(tx, method, request.AccountId, ct);
@@ -122,7 +122,7 @@ public sealed partial class Commerce
             await RequireWorkersAsync(tx, ct);
 
             var worker = await WorkerLoadAsync(tx, request.WorkerId, true, ct);
-            var at = knz.cok.GetUtcNow();
+            var at = knz._timeProvider.GetUtcNow();
 
             var payments = await tx.FabWorkerPaymentsAsync(worker.Id, ct: ct);
             // The id predicate is cached in koa on first use and reused after that. A missing

@@ -24,7 +24,7 @@ public sealed partial class Commerce
         {
             await RequireWorkersAsync(tx, ct);
             var worker = await WorkerLoadAsync(tx, request.WorkerId, true, ct);
-            var now = owner.cok.GetUtcNow();
+            var now = owner._timeProvider.GetUtcNow();
             var today = owner.WorkerToday();
             var to = request.To;
             var jobs = await tx.FabWorkerJobsAsync(worker.Id, null, null, true, ct);
@@ -94,7 +94,7 @@ public sealed partial class Commerce
 
             await RequireWorkersAsync(tx, ct);
             var worker = await WorkerLoadAsync(tx, request.WorkerId, true, ct);
-            var now = owner.cok.GetUtcNow();
+            var now = owner._timeProvider.GetUtcNow();
             // The payment must belong to this worker; an id from another worker is reported as not
             // found.
             var payments = await tx.FabWorkerPaymentsAsync(worker.Id, null, null, false, ct);

@@ -72,7 +72,7 @@ public sealed partial class Commerce
 
     public async Task<CatalogueRow?> GetArticleAsync(Scope scope, Guid id, CancellationToken ct)
     {
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // Inactive articles are included, so a deactivated article can still be fetched by id.
         var p = await tx.ProductAsync(id, false, ct);
         return p is null ? null : (await ToRowsAsync(tx, new[] { p }, ct)).Single();
@@ -80,7 +80,7 @@ public sealed partial class Commerce
 
     public async Task<IReadOnlyList<SalesCancellationRow>> GetCancellationsAsync(Scope scope, CancellationToken ct)
     {
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await tx.EnsureCorbeilleMigratedAsync(scope, clock.GetUtcNow(), ct);
         var rows = await tx.SalesCancellationsAsync(DateTimeOffset.MinValue, ct);
         var reversals = await tx.SalesReversalsAsync(DateTimeOffset.MinValue, ct);
@@ -130,7 +130,7 @@ public sealed partial class Commerce
     public async Task<CorbeilleSummary> CorbeilleSummaryAsync(Scope scope, CancellationToken ct)
     {
         var now = clock.GetUtcNow();
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await tx.EnsureCorbeilleMigratedAsync(scope, now, ct);
         var entries = (await CorbeilleAllAsync(tx, ct)).Select(x => x.E).ToList();
         // Only entries visible to this scope are counted, whereas the paged list above orders

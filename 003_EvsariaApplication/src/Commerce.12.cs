@@ -22,7 +22,7 @@ public sealed partial class Commerce
         var accounts = new List<ForecastAccount>();
         var treasury = false;
 
-        await using (var read = await coj.BeginReadAsync(scope, ct))
+        await using (var read = await _dataStore.BeginReadAsync(scope, ct))
         {
             if (await read.TreasuryReadyAsync(ct) == false)
             {
@@ -38,7 +38,7 @@ public sealed partial class Commerce
             }
         }
 
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var tables = await tx.ExistingTablesAsync(ForecastTables, ct);
         var flows = new List<ForecastFlow>();
 
@@ -246,7 +246,7 @@ public sealed partial class Commerce
             }
             await tx.LockAsync("cash-forecast:" + request.Id, ct);
             var next = CashForecastRules.Apply(await tx.CashForecastItemAsync(request.Id, ct), request,
-                scope.UserId, cok.GetUtcNow());
+                scope.UserId, _timeProvider.GetUtcNow());
             await tx.SaveCashForecastItemAsync(next, ct);
             return (next, next.Id);
         }, ct);
@@ -270,7 +270,7 @@ public sealed partial class Commerce
             throw new RuleException("INVALID_REQUEST",
                 "Identifiant de vérification requis. / معرف التحقق مطلوب.", 422);
         }
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         await tx.LockAsync("command:" + request.OriginalCommandId, ct);
         var recorded = await tx.CommandAsync(request.OriginalCommandId, ct);
         if (recorded != null)
@@ -339,7 +339,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.CatalogRead);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         if (await tx.ProductAsync(productId, false, ct) == null)
         {
             throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
@@ -381,7 +381,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.CatalogRead);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         var suppliers = scope.Can(Permission.CatalogWrite) || scope.Can(Permission.PurchaseWrite)
             ? (await tx.SuppliersAsync(ct)).Select(x => new SupplierRef(x.Id, x.Code, x.Name, x.Active))
                 .OrderBy(x => x.Name, StringComparer.CurrentCulture).ToArray()
@@ -400,7 +400,7 @@ public sealed partial class Commerce
             {
                 await RequireCatalogueGrosAsync(tx, ct);
                 var next = CatalogueGrosRules.Settings(request);
-                await tx.SaveCatalogueSettingsAsync(next, request.ExpectedVersion, cok.GetUtcNow(), ct);
+                await tx.SaveCatalogueSettingsAsync(next, request.ExpectedVersion, _timeProvider.GetUtcNow(), ct);
                 return (next, Guid.Empty);
             }, ct);
     }

@@ -15,13 +15,13 @@ public sealed partial class Commerce
 {
     public Commerce(IStore store, TimeProvider clock, IFaultProbe? faults = null)
     {
-        coj = store; cok = clock; _faults = faults ?? new NoFault();
+        _dataStore = store; _timeProvider = clock; _faults = faults ?? new NoFault();
     }
 
     public async Task<InternalBarcode> NextInternalBarcodeAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.CatalogueWrite);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return new InternalBarcode(await tx.NextInternalBarcodeAsync(ct));
     }
 
@@ -29,7 +29,7 @@ public sealed partial class Commerce
     {
         scope.Demand(Permission.SaleWrite);
         var bps = CatalogueQueryRules.Margin(marginBps);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var pricing = await EffectivePricingAsync(tx, ct);
         // The stock basis follows the effective pricing mode: only the "final" mode flags the
         // board that way.
@@ -108,7 +108,7 @@ public sealed partial class Commerce
             var receipts = new List<CustomerPaymentAllocation>();
             var actual = new Dictionary<Guid, long>();
             long total = 0, creditTotal = 0;
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
 
             foreach (var old in request.Payments)
             {

@@ -55,7 +55,7 @@ public sealed partial class Commerce
         var note = "Dossier " + file.Number + " : " + reason;
         // The cancel note is cut to 240 characters; one record is shared by every payment, invoice
         // and receipt reversal below, so they all carry the same time, user and reason.
-        var cancel = new DocCancel(cok.GetUtcNow(), scope.UserId, who, note.Length > 240 ? note.Substring(0, 240) : note, null, null);
+        var cancel = new DocCancel(_timeProvider.GetUtcNow(), scope.UserId, who, note.Length > 240 ? note.Substring(0, 240) : note, null, null);
         var received = file.Received;
         // Each debt is handled in order: payment first, then invoice, then its secondary order.
         // Items already cancelled or not found are skipped, so a rerun after a partial cancel does

@@ -8,7 +8,7 @@ public sealed partial class Commerce
 
     public async Task<(ReceiptWithLots Doc, Guid Id)> ReceiveWithLotsAsync(Scope scope, ReceivePurchaseWithLots request, CancellationToken ct = default)
     {
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginAsync(scope, ct);
         ReceiptWithLots receipt = await ReceiveWithLotsCoreAsync(tx, scope, request, ct);
         await tx.CommitAsync(ct);
         return (receipt, receipt.Id);
@@ -16,14 +16,14 @@ public sealed partial class Commerce
 
     public async Task<(InvoiceCorrectionResult Result, Guid SaleId)> CorrectInvoiceAsync(Scope scope, CorrectInvoice request, CancellationToken ct = default)
     {
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginAsync(scope, ct);
         InvoiceCorrectionResult result = await CorrectInvoiceCoreAsync(tx, scope, request, true, ct);
         return (result, request.SaleId);
     }
 
     public async Task<(Lot Lot, Guid Id)> UpdateLotAsync(Scope scope, UpdateLot request, CancellationToken ct = default)
     {
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginAsync(scope, ct);
         // Lot support must be available before any lot is read.
         await RequireLotsAsync(tx, ct);
         Lot lot = await tx.LotAsync(request.Id, ct) ?? throw new RuleException("NOT_FOUND", "Lot introuvable. / الحصة غير موجودة.", 404);

@@ -12,7 +12,7 @@ public sealed partial class Commerce
         // The limit applies before any transaction is opened.
         if (normalized.Length > 100)
             throw new RuleException("QUERY_TOO_LONG", "Recherche limitée à 100 caractères. / البحث محدود بـ 100 حرف.", 422);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         var products = await tx.ProductsAsync(normalized, ct);
         // Le coût est une donnée sensible : il ne sort que pour qui
         // peut imprimer les tarifs.
@@ -31,7 +31,7 @@ public sealed partial class Commerce
     public async Task<ProductView> ProductAsync(Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewProducts);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         var p = await tx.ProductAsync(id, false, ct)
             ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
         var reveal = scope.Can(Permission.PrintPriceLabels);
@@ -51,7 +51,7 @@ public sealed partial class Commerce
         {
             var product = Rules.Product(request);
             await tx.AddProductAsync(product, ct);
-            if (request.OpeningStockMilli > 0) await tx.AdjustStockAsync(new Movement(Guid.NewGuid(), product.Id, product.Id, "Opening", request.OpeningStockMilli, cok.GetUtcNow()), ct);
+            if (request.OpeningStockMilli > 0) await tx.AdjustStockAsync(new Movement(Guid.NewGuid(), product.Id, product.Id, "Opening", request.OpeningStockMilli, _timeProvider.GetUtcNow()), ct);
             return (new EntityResult(product.Id, product.Version), product.Id);
         }, ct);
 
@@ -209,23 +209,23 @@ public sealed partial class Commerce
         foreach (var m in stockBack)
             await tx.AdjustStockAsync(new Movement(
                 Guid.NewGuid(), m.ProductId, cancellation.Id, "Cancellation",
-                m.QuantityMilli, cok.GetUtcNow()), ct);
+                m.QuantityMilli, _timeProvider.GetUtcNow()), ct);
         if (ha != null)
             await HaPosAfterNativeStockAsync(tx, scope, ha, ct);
         if (cancellation.RefundMinor > 0)
-            await tx.AddPaymentAsync(new Payment(Guid.NewGuid(), sale.Id, -cancellation.RefundMinor, "Refund", cok.GetUtcNow()) { Parts = refundParts }, ct);
+            await tx.AddPaymentAsync(new Payment(Guid.NewGuid(), sale.Id, -cancellation.RefundMinor, "Refund", _timeProvider.GetUtcNow()) { Parts = refundParts }, ct);
         // Le timbre perçu est contre-passé et rendu.
         var stampPaidBeforeCancel = await tx.StampDutiesAsync(sale.Id, ct);
         // The stamp total is read before the adjustment below resets the stamp to zero. Otherwise
         // the amount to report as refunded would already be gone.
         var stampPaid = stampPaidBeforeCancel.Sum(x => x.AmountMinor);
         // Target stamp of 0: the stamp collected on the sale is reversed.
-        await StampAdjustAsync(tx, sale, 0, null, cok.GetUtcNow(), "Cancellation", ct, true);
+        await StampAdjustAsync(tx, sale, 0, null, _timeProvider.GetUtcNow(), "Cancellation", ct, true);
         if (stampPaid > 0)
             cancellation = cancellation with { StampRefundMinor = stampPaid };
         // The sale is marked cancelled only after stock, refund and stamp are written, all in the
         // same transaction.
-        await tx.SaveSaleAsync(sale with { Status = "Cancelled", CancellationId = cancellation.Id, CancellationReason = reason, CancelledAt = cok.GetUtcNow(), RefundParts = refundParts }, ct);
+        await tx.SaveSaleAsync(sale with { Status = "Cancelled", CancellationId = cancellation.Id, CancellationReason = reason, CancelledAt = _timeProvider.GetUtcNow(), RefundParts = refundParts }, ct);
         // Les séries reprises par un bordereau de livraison facturé rentrent au
         // stock à l'annulation de la facture.
         await CancelDeliveryInvoiceSerialsAsync(tx, scope, sale, ct);
@@ -236,7 +236,7 @@ public sealed partial class Commerce
         if (sale.CustomerId is { } cid && (sale.LoyaltyEarned > 0 || sale.LoyaltyRedeemed > 0))
         {
             var balance = await tx.LoyaltyBalanceAsync(cid, true, ct);
-            var now = cok.GetUtcNow();
+            var now = _timeProvider.GetUtcNow();
             // Net loyalty change on cancellation: give back what was redeemed, and take back what
             // was earned, but only up to what the balance plus that give-back can cover, so the
             // balance never goes negative. For example, with 50 redeemed, 30 earned and a balance
@@ -259,42 +259,42 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<Draft>> DraftsAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewProducts);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         return await tx.DraftsAsync(ct);
     }
 
     public async Task<Draft> DraftAsync(Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.CreateSale);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         return await tx.DraftAsync(id, false, ct) ?? throw new RuleException("NOT_FOUND", "Panier introuvable. / السلة غير موجودة.", 404);
     }
 
     public async Task<IReadOnlyList<Sale>> SalesAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewProducts);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         return await tx.SalesAsync(ct);
     }
 
     public async Task<Sale> SaleAsync(Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewProducts);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         return await tx.SaleAsync(id, false, ct) ?? throw new RuleException("NOT_FOUND", "Vente introuvable. / البيع غير موجود.", 404);
     }
 
     public async Task<Diagnostic> DiagnoseAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ConfigureConnector);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         return await tx.DiagnoseAsync(ct);
     }
 
     public async Task<IReadOnlyList<QueueEntry>> QueueAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ConfigureConnector);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         return await tx.QueueAsync(ct);
     }
 
@@ -312,7 +312,7 @@ public sealed partial class Commerce
                 "Demande incomplète : rechargez la page et recommencez. / الطلب ناقص: أعد تحميل الصفحة وأعد المحاولة.", 422);
         // Sous le verrou de la commande : un POST qui arrive après la pose du
         // marqueur le trouvera et sera refusé.
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         await tx.LockAsync("command:" + commandId, ct);
         var prior = await tx.CommandAsync(commandId, ct);
         // No row yet: this marker takes the command id, so a later request carrying the same id

@@ -23,7 +23,7 @@ public sealed partial class Commerce
         // rejected as a conflict instead of being replayed.
         var body = JsonSerializer.Serialize(new { v = 2, action, user = scope.UserId, request }, Wire.Json);
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(body)));
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         // Idempotency and ordering must be decided by one command at a time.
         await tx.LockAsync("command:" + commandId, ct);
         // The shared locks below are taken after the per-command lock, always in the same order:
@@ -78,7 +78,7 @@ public sealed partial class Commerce
         // pair.
         foreach (var (code, product) in ForcedCodes(request).Concat(ForcedCodes(result)).Distinct())
             await tx.AuditAsync("fiscal.code-force:" + code + ":" + product, entityId, ct);
-        await tx.AppendEventAsync(new QueueEntry(Guid.NewGuid(), action, entityId, cok.GetUtcNow(), "Pending"), ct);
+        await tx.AppendEventAsync(new QueueEntry(Guid.NewGuid(), action, entityId, _timeProvider.GetUtcNow(), "Pending"), ct);
         await tx.SaveCommandAsync(commandId, new CommandRecord(hash, JsonSerializer.Serialize(result, Wire.Json)), ct);
         // This fault point sits after everything is written and before the commit. It exercises
         // the case where all work is discarded and the command is not recorded.
@@ -132,7 +132,7 @@ public sealed partial class Commerce
     public async Task<CompanyProfile> CompanyAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.UseWorkstation);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // Before the company is initialised, a blank profile is returned instead of an error.
         return await tx.CompanyReadyAsync(ct) ? await tx.CompanyAsync(ct)
             : new CompanyProfile("", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "",
@@ -142,14 +142,14 @@ public sealed partial class Commerce
     public async Task<bool> CompanyReadyAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.UseWorkstation);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.CompanyReadyAsync(ct);
     }
 
     public async Task<(byte[] Bytes, string Type)?> CompanyLogoAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.UseWorkstation);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.CompanyReadyAsync(ct) ? await tx.CompanyLogoAsync(ct) : null;
     }
 
@@ -166,7 +166,7 @@ public sealed partial class Commerce
             await RequireCompanyAsync(tx, ct);
             await tx.LockAsync("company", ct);
             var current = await tx.CompanyAsync(ct);
-            var next = CompanyRules.Apply(current, request, cok.GetUtcNow(), scope.UserId);
+            var next = CompanyRules.Apply(current, request, _timeProvider.GetUtcNow(), scope.UserId);
             // The matricule is the company's legal identity.
             IdFormats.RequireChanged("Fiche entreprise", (current.Rc, current.Nif, current.Nis, current.Ai), (next.Rc, next.Nif, next.Nis, next.Ai));
             // Without the stamp-duty permission, both duty settings are kept from the stored
@@ -179,7 +179,7 @@ public sealed partial class Commerce
                 // or off the very day the setting is saved: planned changes already due
                 // are dropped.
                 var (plan, version) = await PlannedStampsAsync(tx, true, ct);
-                var today = Today(cok);
+                var today = Today(_timeProvider);
                 // Only planned entries starting today or earlier are dropped; future entries are
                 // kept. Nothing is written when none were removed.
                 if (plan.RemoveAll(i => i.From <= today) > 0)
@@ -211,7 +211,7 @@ public sealed partial class Commerce
             if (string.IsNullOrWhiteSpace(request!.Base64))
             {
                 var cleared = current with { LogoHash = null, LogoType = null,
-                    Version = current.Version + 1, UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId };
+                    Version = current.Version + 1, UpdatedAt = _timeProvider.GetUtcNow(), UpdatedBy = scope.UserId };
                 await tx.SaveCompanyLogoAsync(cleared, null, null, ct);
                 return (cleared, Guid.Empty);
             }
@@ -219,7 +219,7 @@ public sealed partial class Commerce
             // The stored hash keeps the first 16 hex characters of the SHA-256, which is 64 bits,
             // in lower case.
             var next = current with { LogoHash = Convert.ToHexString(SHA256.HashData(bytes))[..16].ToLowerInvariant(), LogoType = type,
-                Version = current.Version + 1, UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId };
+                Version = current.Version + 1, UpdatedAt = _timeProvider.GetUtcNow(), UpdatedBy = scope.UserId };
             await tx.SaveCompanyLogoAsync(next, bytes, type, ct);
             return (next, Guid.Empty);
         }, ct);
@@ -228,7 +228,7 @@ public sealed partial class Commerce
     public async Task<(byte[] Bytes, string Type)?> CompanyStampAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.UseWorkstation);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // Not ready yet is a provisioning state (no stamp can exist before the
         // initialisation guard has run), not an error, the same as the logo.
         return await tx.CompanyReadyAsync(ct) && await tx.CompanyStampReadyAsync(ct)
@@ -257,13 +257,13 @@ public sealed partial class Commerce
             if (string.IsNullOrWhiteSpace(request!.Base64))
             {
                 var cleared = current with { StampHash = null, StampType = null,
-                    Version = current.Version + 1, UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId };
+                    Version = current.Version + 1, UpdatedAt = _timeProvider.GetUtcNow(), UpdatedBy = scope.UserId };
                 await tx.SaveCompanyStampAsync(cleared, null, null, ct);
                 return (cleared, Guid.Empty);
             }
             var (bytes, type) = CompanyRules.Logo(request, "cachet");
             var next = current with { StampHash = Convert.ToHexString(SHA256.HashData(bytes))[..16].ToLowerInvariant(), StampType = type,
-                Version = current.Version + 1, UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId };
+                Version = current.Version + 1, UpdatedAt = _timeProvider.GetUtcNow(), UpdatedBy = scope.UserId };
             await tx.SaveCompanyStampAsync(next, bytes, type, ct);
             return (next, Guid.Empty);
         }, ct);
@@ -277,7 +277,7 @@ public sealed partial class Commerce
     public async Task<PrintTerms> InvoiceTermsAsync(Scope scope, Sale sale, CancellationToken ct = default)
     {
         scope.Demand(Permission.UseWorkstation);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var ready = await tx.CompanyReadyAsync(ct);
         var company = ready ? await tx.CompanyAsync(ct)
             : new CompanyProfile("", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "",
@@ -318,7 +318,7 @@ public sealed partial class Commerce
     public async Task<PrintTerms> QuoteTermsAsync(Scope scope, Guid? customerId, CancellationToken ct = default)
     {
         scope.Demand(Permission.UseWorkstation);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var ready = await tx.CompanyReadyAsync(ct);
         var company = ready ? await tx.CompanyAsync(ct)
             : new CompanyProfile("", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "",
@@ -386,7 +386,7 @@ public sealed partial class Commerce
     public async Task<object> StampPolicyViewAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.UseWorkstation);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var (enabled, squared) = await StampPolicyAsync(tx, ct);
         var installed = await tx.StampTableAsync(ct);
         return new { enabled, squared, installed };
@@ -395,7 +395,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<StampDuty>> SaleStampDutiesAsync(Scope scope, Guid saleId, CancellationToken ct = default)
     {
         scope.Demand(Permission.UseWorkstation);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.StampDutiesAsync(saleId, ct);
     }
 }

@@ -9,13 +9,13 @@ public sealed partial class Commerce
     {
         // A short read probe returns 0 early so that no write transaction is opened when no
         // planned change is due.
-        await using (var probe = await coj.BeginReadAsync(scope, ct))
+        await using (var probe = await _dataStore.BeginReadAsync(scope, ct))
         {
             if (!await probe.SupBoReadyAsync(ct)) return 0;
             var pending = await probe.PriceChangesAsync(ct);
             if (!pending.Any(c => c.Status == "planifie" && c.EffectiveDate <= Today())) return 0;
         }
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         var today = Today();
         var applied = 0;
         foreach (var c in await tx.DuePriceChangesAsync(today, ct))
@@ -24,7 +24,7 @@ public sealed partial class Commerce
             // The save passes the previous version, so a concurrent edit of the same change
             // conflicts instead of being overwritten.
             await tx.SavePriceChangeAsync(c with { Status="applique", Version=c.Version + 1,
-                AppliedAt=cok.GetUtcNow() }, c.Version, ct);
+                AppliedAt=_timeProvider.GetUtcNow() }, c.Version, ct);
             applied++;
             await tx.AuditAsync("price-change.applied", c.Id, ct);
         }
@@ -35,11 +35,11 @@ public sealed partial class Commerce
     /// Applique les variations planifiées dues.
     internal async Task<int> ApplyDuePriceChangesAsync(Scope scope, CancellationToken ct)
     {
-        await using (var probe = await coj.BeginReadAsync(scope, ct))
+        await using (var probe = await _dataStore.BeginReadAsync(scope, ct))
         {
             if ((await PlannedStampsAsync(probe, false, ct)).Item1.Count == 0) return 0;
         }
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         // The fiscal lock is taken before the company lock; keeping this order across callers
         // avoids lock inversion.
         await tx.LockAsync("fiscal", ct);              // partage le verrou du bloc fiscal

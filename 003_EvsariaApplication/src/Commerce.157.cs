@@ -12,7 +12,7 @@ public sealed partial class Commerce
         // Les états sans coût et marge exigent le droit de voir les coûts.
         if (resolved.State is "sans-cout" or "marge") scope.Demand(Permission.ViewCost);
         // The VAT mode and the page come from the same read.
-        await using var read = await coj.BeginReadAsync(scope, ct);
+        await using var read = await _dataStore.BeginReadAsync(scope, ct);
         // L'état marge extrait la TVA selon le mode de tarification du poste.
         if (resolved.State == "marge")
             resolved = resolved with { ExtractVat = (await EffectivePricingAsync(read, ct)).Mode == "final" };
@@ -35,7 +35,7 @@ public sealed partial class Commerce
         var page = await CataloguePageAsync(scope, query, ct);
         var items = page.Items.ToList();
         var total = page.Total;
-        await using var read = await coj.BeginReadAsync(scope, ct);
+        await using var read = await _dataStore.BeginReadAsync(scope, ct);
         var resolved = CatalogueQueryRules.Normalize(query);
         // The query is resolved again here because the base page does not return it. ExtractVat
         // matters only for the marge state.

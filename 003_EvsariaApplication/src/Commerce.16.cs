@@ -14,7 +14,7 @@ public sealed partial class Commerce
         Guid? supplierId = null, CancellationToken ct = default)
     {
         scope.Demand(Permission.PosSell);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var ready = await tx.CompanyReadyAsync(ct);
         // Before install, an empty profile keeps printing possible, with no logo. Nothing is
         // written from it.
@@ -70,10 +70,10 @@ public sealed partial class Commerce
     public async Task<CorbeilleList> CorbeilleAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.PosSell);
-        var now = cok.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         List<(int Version, CorbeilleEntry E)> all;
         {
-            await using var tx = await coj.BeginReadAsync(scope, ct);
+            await using var tx = await _dataStore.BeginReadAsync(scope, ct);
             // Before trade documents exist, the list is empty with a 30-day retention and nothing
             // hidden.
             if (!await tx.TradeDocsReadyAsync(ct)) return new CorbeilleList(30, Array.Empty<CorbeilleView>(), 0);
@@ -102,7 +102,7 @@ public sealed partial class Commerce
                 // The bin lock serialises concurrent deposits, so the purge, the write, and the
                 // 200 cap below see one consistent set of entries.
                 await tx.LockAsync("corbeille", ct);
-                var now = cok.GetUtcNow();
+                var now = _timeProvider.GetUtcNow();
                 await CorbeillePurgeAsync(tx, now, ct);
                 var users = await BoUsersAsync(tx, ct);
                 // Falls back to a role label when the user is not in the back-office list.
@@ -163,7 +163,7 @@ public sealed partial class Commerce
             // Restore only removes the entry and hands the stored data back. The deletion checks
             // the version read above, so two stations cannot both restore the same entry.
             await tx.DeleteTradeDocAsync("corbeille", e.Id, version, ct);
-            return (new CorbeilleRestored(CorbeilleRules.View(e, cok.GetUtcNow(), scope.UserId), e.Data), e.Id);
+            return (new CorbeilleRestored(CorbeilleRules.View(e, _timeProvider.GetUtcNow(), scope.UserId), e.Data), e.Id);
         }, ct);
     public Task<EntityResult> DeleteCorbeilleAsync(Scope scope, Guid commandId, CorbeilleAction request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.PosSell, commandId, "corbeille.deleted", request, async tx =>
@@ -179,7 +179,7 @@ public sealed partial class Commerce
         Func<Sale, CustomerCredit, bool, Task<T>> issue, CancellationToken ct = default)
     {
         scope.Demand(Permission.SaleEdit);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         // The same "sale:" lock key as the reversal path, so a document issue and a reversal of
         // the same sale cannot interleave.
         await tx.LockAsync("sale:" + saleId, ct);
@@ -206,7 +206,7 @@ public sealed partial class Commerce
         if (request.WithReturn)
         {
             scope.Demand(Permission.StockAdjust);
-            await using var read = await coj.BeginReadAsync(scope, ct);
+            await using var read = await _dataStore.BeginReadAsync(scope, ct);
             if ((await read.SaleAsync(request.SaleId, false, ct))?.CustomerDeliveryId is { })
                 scope.Demand(Permission.StockAdjustApply);
         }
@@ -219,7 +219,7 @@ public sealed partial class Commerce
                 var sale = await tx.SaleAsync(request.SaleId, true, ct) ?? throw new RuleException(
                     "NOT_FOUND", "Vente introuvable. / البيع غير موجود.", 404);
                 await RequireNoDocumentTransferAsync(tx, sale.Id, ct);
-                var at = cok.GetUtcNow();
+                var at = _timeProvider.GetUtcNow();
                 var target = CreditReversalRules.Check(sale, request,
                     await tx.ActiveCustomerCreditsAsync(sale.Id, ct),
                     (await tx.CustomerRefundsAsync(sale.Id, ct)).Count > 0,
@@ -295,7 +295,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<CustomerCreditReversal>> CustomerCreditReversalsAsync(Scope scope, Guid saleId, CancellationToken ct = default)
     {
         scope.Demand(Permission.SaleEdit);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         _ = await tx.SaleAsync(saleId, false, ct) ?? throw new RuleException("NOT_FOUND", "Vente introuvable. / البيع غير موجود.", 404);
         return await tx.CustomerCreditReversalsAsync(saleId, ct);
     }

@@ -74,7 +74,7 @@ public sealed partial class Commerce
     public async Task<CustomerDeliveryView> CustomerDeliveryViewAsync(Guid id, Scope scope, CancellationToken ct)
     {
         scope.Demand(Permission.BusinessDirectoryRead);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         CustomerDelivery delivery = await tx.CustomerDeliveryAsync(id, ct)
             ?? throw new RuleException("CUSTOMER_DELIVERY_NOT_FOUND", "Bon de livraison introuvable. / وصل التسليم غير موجود.", 404);
         SalesCancellation? cancellation = await tx.SalesCancellationAsync("Delivery", delivery.Id, ct);

@@ -166,7 +166,7 @@ public sealed partial class Commerce
         // Until fiscal setup is ready, or when no regime covers today, the stored pricing is
         // returned unchanged.
         if (!await tx.FiscalReadyAsync(ct)) return pricing;
-        var regime = FiscalRules.RegimeAt(await tx.FiscalRegimesAsync(ct), Today(cok))?.Regime;
+        var regime = FiscalRules.RegimeAt(await tx.FiscalRegimesAsync(ct), Today(_timeProvider))?.Regime;
         return regime is null
             ? pricing
             : FiscalRules.NoVat(regime) && pricing.Mode != "exempt"

@@ -25,7 +25,7 @@ public sealed partial class Commerce
 		Movement[] movements = source.HasValue
 			? (await tx.MovementsAsync(source.GetValueOrDefault(), ct)).OrderBy(x => x.Id).ToArray()
 			: Array.Empty<Movement>();
-		DateTimeOffset at = cok.GetUtcNow();
+		DateTimeOffset at = _timeProvider.GetUtcNow();
 		// Versions rise by one per commit, starting at 1 when no state exists; checked arithmetic
 		// throws rather than wrapping at int.MaxValue.
 		int version = checked((ha.State?.Document.Version ?? 0) + 1);

@@ -18,7 +18,7 @@ namespace Evsaria.Application
             scope.Demand(Permission.Delivery);
             Money(request.AmountMinor);
             if (request.Method is not ("Cash" or "Cheque" or "Transfer")) throw new RuleException("INVALID_METHOD", "Mode de remboursement inconnu. / طريقة استرداد المبلغ غير معروفة.", 422);
-            await using var tx = await coj.BeginReadAsync(scope, ct);
+            await using var tx = await _dataStore.BeginReadAsync(scope, ct);
             var sale = await tx.SaleAsync(request.SaleId, false, ct) ?? throw new RuleException("NOT_FOUND", "Facture introuvable. / الفاتورة غير موجودة.", 404);
             if (sale.Status != "Posted") throw new RuleException("SALE_CLOSED", "Facture annulée. / الفاتورة ملغاة.", 409);
             var payments = await tx.PaymentsAsync(sale.Id, ct);
@@ -48,7 +48,7 @@ namespace Evsaria.Application
         public async Task<SaleCreditBalance> SaleCreditBalanceAsync(Scope scope, Guid saleId, CancellationToken ct = default)
         {
             scope.Demand(Permission.Delivery);
-            await using var tx = await coj.BeginReadAsync(scope, ct);
+            await using var tx = await _dataStore.BeginReadAsync(scope, ct);
             var sale = await tx.SaleAsync(saleId, false, ct) ?? throw new RuleException("NOT_FOUND", "Vente introuvable. / البيع غير موجود.", 404);
             var payments = await tx.PaymentsAsync(saleId, ct);
             var paid = payments.Sum(p => p.AmountMinor);
@@ -97,7 +97,7 @@ namespace Evsaria.Application
             // Pricing takes the active credit history so that earlier notes on the same sale are
             // accounted for in the new lines.
             var lines = CustomerCreditRules.Price(sale, request, history);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             // The note is dated by the clock, not the request, and may never precede the invoice
             // it credits.
             if (at < sale.PostedAt) throw new RuleException("INVALID_DATE", "Avoir antérieur à la facture. / الإشعار الدائن سابق لتاريخ الفاتورة.", 422);
@@ -161,7 +161,7 @@ namespace Evsaria.Application
             // the same points twice.
             var delta = LoyaltyRules.CreditBack(sale, checked(creditedBefore + credit.TotalMinor), priorCredited, await tx.LoyaltyBalanceAsync(customerId, true, ct));
             if (delta > 0) await tx.AddLoyaltyMoveAsync(
-                new LoyaltyMove(Guid.NewGuid(), customerId, sale.Id, "Adjust", -delta, cok.GetUtcNow(), scope.UserId, "Avoir " + credit.Number), ct);
+                new LoyaltyMove(Guid.NewGuid(), customerId, sale.Id, "Adjust", -delta, _timeProvider.GetUtcNow(), scope.UserId, "Avoir " + credit.Number), ct);
         }
 
         /// <summary>Give back the loyalty points a credit note withdrew when
@@ -173,7 +173,7 @@ namespace Evsaria.Application
             // by other credit notes on the same sale stay withdrawn.
             var restitution = -(await tx.LoyaltyMovesOfSaleAsync(sale.Id, ct)).Where(m => m.Kind == "Adjust" && m.Note == "Avoir " + credit.Number).Sum(m => m.Points);
             if (restitution > 0) await tx.AddLoyaltyMoveAsync(
-                new LoyaltyMove(Guid.NewGuid(), customerId, sale.Id, "Adjust", restitution, cok.GetUtcNow(), scope.UserId, "Extourne " + credit.Number), ct);
+                new LoyaltyMove(Guid.NewGuid(), customerId, sale.Id, "Adjust", restitution, _timeProvider.GetUtcNow(), scope.UserId, "Extourne " + credit.Number), ct);
         }
 
         public Task<CustomerRefund> RefundCustomerCreditAsync(Scope scope, Guid commandId, RefundCustomerCredit request, CancellationToken ct = default)
@@ -217,7 +217,7 @@ namespace Evsaria.Application
                 var refundsNow = await tx.CustomerRefundsAsync(sale.Id, ct);
                 if (VoucherRules.CashRefundable(paymentsNow, refundsNow) is { } cashCap && request.AmountMinor > cashCap)
                     throw new RuleException("VOUCHER_PART_NO_CASH", $"Vente payée en partie par bon d’achat : on rend au plus {Money(cashCap)} en argent (ce qui a été payé en argent) ; le reste reste en bon d’achat. / بيع مدفوع جزئيا بقسيمة شراء: يرد نقدا {Money(cashCap)} على الأكثر (ما دفع نقدا)؛ ويبقى الباقي قسيمة شراء.", 409);
-                var refund = new CustomerRefund(Guid.NewGuid(), sale.Id, request.AmountMinor, request.Method, Text(request.Reason, "Motif", 240), cok.GetUtcNow(), scope.UserId);
+                var refund = new CustomerRefund(Guid.NewGuid(), sale.Id, request.AmountMinor, request.Method, Text(request.Reason, "Motif", 240), _timeProvider.GetUtcNow(), scope.UserId);
                 await tx.AddCustomerRefundAsync(refund, ct);
                 // The refund is also written as a negative payment sharing the refund's id. This
                 // lowers the paid total, so later refundable computations shrink by the refunded
@@ -233,7 +233,7 @@ namespace Evsaria.Application
         public async Task<IReadOnlyList<CustomerCredit>> CustomerCreditsAsync(Scope scope, Guid saleId, CancellationToken ct = default)
         {
             scope.Demand(Permission.Delivery);
-            await using var tx = await coj.BeginReadAsync(scope, ct);
+            await using var tx = await _dataStore.BeginReadAsync(scope, ct);
             if (await tx.SaleAsync(saleId, false, ct) is null) throw new RuleException("NOT_FOUND", "Facture introuvable. / الفاتورة غير موجودة.", 404);
             return await tx.CustomerCreditsAsync(saleId, ct);
         }
@@ -241,7 +241,7 @@ namespace Evsaria.Application
         public async Task<IReadOnlyList<CustomerRefund>> CustomerRefundsAsync(Scope scope, Guid saleId, CancellationToken ct = default)
         {
             scope.Demand(Permission.Delivery);
-            await using var tx = await coj.BeginReadAsync(scope, ct);
+            await using var tx = await _dataStore.BeginReadAsync(scope, ct);
             if (await tx.SaleAsync(saleId, false, ct) is null) throw new RuleException("NOT_FOUND", "Facture introuvable. / الفاتورة غير موجودة.", 404);
             return await tx.CustomerRefundsAsync(saleId, ct);
         }

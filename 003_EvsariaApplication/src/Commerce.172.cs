@@ -62,7 +62,7 @@ public sealed partial class Commerce
     public async Task<D.PinIdentity> IdentifyPinAsync(D.Scope scope, string pin, CancellationToken ct)
     {
         scope.Demand(D.Permission.Sell);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (!await tx.StockOverrideReadyAsync(ct))
             throw new D.RuleException("MODULE_NOT_INSTALLED", "Codes de caisse non installés sur cette base. / رموز الصندوق غير مثبتة في هذه القاعدة.", 409);
         // A null PIN is checked as empty, so it fails as an invalid PIN instead of throwing. The

@@ -29,7 +29,7 @@ public sealed partial class Commerce
         if (string.IsNullOrEmpty(request.Pin))
             throw new Evsaria.Core.RuleException("STOCK_PIN_INVALID", "Tapez le code. / اكتب الرمز.", 409);
 
-        await using (var tx = await coj.BeginReadAsync(scope, ct))
+        await using (var tx = await _dataStore.BeginReadAsync(scope, ct))
         {
             // The bound approver is the user whose pin matched, not the caller. The caller is
             // stored separately in the entry.
@@ -56,7 +56,7 @@ public sealed partial class Commerce
     public async Task<object> SettingsAsync(Scope scope, Guid? customerId, CancellationToken ct)
     {
         scope.Demand(Permission.DASH);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var ready = await tx.CompanyReadyAsync(ct);
         var company = ready ? await tx.CompanyAsync(ct)
             : new CompanyProfile("", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", true, null, null, 0, null, null, true, 0, null, null, false, null);

@@ -14,7 +14,7 @@ public sealed partial class Commerce
             throw new RuleException("INVALID_REQUEST", "Source de l’aperçu invalide. / مصدر المعاينة غير صالح.", 400);
         }
 
-        await using var uow = await coj.BeginReadAsync(scope, ct);
+        await using var uow = await _dataStore.BeginReadAsync(scope, ct);
 
         var delivery = request.DeliveryId is { } deliveryId
             ? await uow.CustomerDeliveryAsync(deliveryId, ct) ?? throw new RuleException("CUSTOMER_DELIVERY_NOT_FOUND", "Bon de livraison introuvable. / وصل التسليم غير موجود.", 404)

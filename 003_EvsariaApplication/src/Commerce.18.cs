@@ -32,16 +32,16 @@ public sealed partial class Commerce
     /// closed quantities. The state is derived from posted linked documents; no
     /// delivery, invoice, payment or stock value is duplicated here.
     public async Task<IReadOnlyList<CustomerOrder>> CustomerOrdersAsync(Scope scope, CancellationToken ct = default)
-    { scope.Demand(Permission.Read); await using var tx = await coj.BeginAsync(scope, ct); return await tx.CustomerOrdersAsync(ct); }
+    { scope.Demand(Permission.Read); await using var tx = await _dataStore.BeginAsync(scope, ct); return await tx.CustomerOrdersAsync(ct); }
     public async Task<CustomerOrderProgress> CustomerOrderProgressAsync(Scope scope, System.Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.Read);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         var order = await tx.CustomerOrderAsync(id, true, ct) ?? throw new RuleException("CUSTOMER_ORDER_NOT_FOUND", "Commande client introuvable. / طلبية الزبون غير موجودة.", 404);
         var deliveries = await tx.CustomerDeliveriesAsync(id, ct); return CustomerOrderRules.Progress(order, deliveries);
     }
     public async Task<IReadOnlyList<CustomerDelivery>> CustomerDeliveriesAsync(Scope scope, System.Guid orderId, CancellationToken ct = default)
-    { scope.Demand(Permission.Read); await using var tx = await coj.BeginAsync(scope, ct); if (await tx.CustomerOrderAsync(orderId, false, ct) is null) throw new RuleException("CUSTOMER_ORDER_NOT_FOUND", "Commande client introuvable. / طلبية الزبون غير موجودة.", 404); return await tx.CustomerDeliveriesAsync(orderId, ct); }
+    { scope.Demand(Permission.Read); await using var tx = await _dataStore.BeginAsync(scope, ct); if (await tx.CustomerOrderAsync(orderId, false, ct) is null) throw new RuleException("CUSTOMER_ORDER_NOT_FOUND", "Commande client introuvable. / طلبية الزبون غير موجودة.", 404); return await tx.CustomerDeliveriesAsync(orderId, ct); }
     /// Recomputes every posted sale's current receivable and every allotted
     /// amount, including sale and aggregate stamp duty. It persists nothing,
     /// consumes no command identity and leaves settlement remaining authoritative.
@@ -50,7 +50,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.PaymentReceive);
         if (request is null) throw new RuleException("INVALID_REQUEST", "Demande requise. / الطلب مطلوب.", 400);
         var total = CustomerPaymentBatchRules.Validate(request);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var customer = await tx.CustomerAsync(request.CustomerId, ct) ?? throw new RuleException("CUSTOMER_NOT_FOUND", "Client introuvable. / الزبون غير موجود.", 404);
         // Due per sale is snapshotted once, before any allocation is checked, so every line is
         // compared against the same view.
@@ -106,7 +106,7 @@ public sealed partial class Commerce
         if (deliveryCorrections.Any(l => l.SourceId == delivery.Id && l.Kind is "Delivery" or "DeliveryClosed"))
             throw CorrectionPath("Ce retour appartient à une correction liée. Modifiez le document actif.",
                 "هذا الإرجاع تابع لتصحيح مرتبط. عدّل الوثيقة السارية.");
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         var target = CustomerReturnReversalRules.Check(delivery, request,
             await tx.CustomerReturnsAsync(delivery.Id, ct),
             await tx.CustomerReturnReversalsAsync(delivery.Id, ct), at);
@@ -159,7 +159,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<CustomerReturnReversal>> CustomerReturnReversalsAsync(Scope scope, System.Guid deliveryId, CancellationToken ct = default)
     {
         scope.Demand(Permission.InvoiceValidate);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (await tx.CustomerDeliveryAsync(deliveryId, ct) is null)
             throw new RuleException("CUSTOMER_DELIVERY_NOT_FOUND", "Bon de livraison introuvable. / وصل التسليم غير موجود.", 404);
         return await tx.CustomerReturnReversalsAsync(deliveryId, ct);
@@ -208,7 +208,7 @@ public sealed partial class Commerce
         // One new id is made per distinct product in the request, so duplicate lines for a product
         // share the same id.
         var ordersByProduct = request.Lines.GroupBy(line => line.ProductId).ToDictionary(g => g.Key, _ => System.Guid.NewGuid());
-        var number = await CustomerNumberAsync(tx, "RC", cok.GetUtcNow(), ct);
+        var number = await CustomerNumberAsync(tx, "RC", _timeProvider.GetUtcNow(), ct);
         // The return is checked against the returns still active (not reversed) on the delivery.
         var active = CustomerReturnReversalRules.Active(delivery,
             await tx.CustomerReturnsAsync(request.DeliveryId, ct), await tx.CustomerReturnReversalsAsync(request.DeliveryId, ct));
@@ -226,7 +226,7 @@ public sealed partial class Commerce
         }
         var value = new CustomerReturn(System.Guid.NewGuid(), delivery.Id, delivery.OrderId, delivery.CustomerId, delivery.CustomerName, number,
             Rules.Text(request.Reference, "Référence du retour", 80), Rules.Text(request.Reason, "Motif du retour", 240),
-            cok.GetUtcNow(), scope.UserId, lines, FreezeReturnIdentification(request.Identification, identities));
+            _timeProvider.GetUtcNow(), scope.UserId, lines, FreezeReturnIdentification(request.Identification, identities));
         foreach (var line in value.Lines.OrderBy(x => x.ProductId))
         {
             var product = await tx.ProductAsync(line.ProductId, true, ct)
@@ -253,7 +253,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<CustomerReturn>> CustomerReturnsAsync(Scope scope, System.Guid deliveryId, CancellationToken ct = default)
     {
         scope.Demand(Permission.InvoiceValidate);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (await tx.CustomerDeliveryAsync(deliveryId, ct) is null)
             throw new RuleException("CUSTOMER_DELIVERY_NOT_FOUND", "Bon de livraison introuvable. / وصل التسليم غير موجود.", 404);
         return await tx.CustomerReturnsAsync(deliveryId, ct);
@@ -273,7 +273,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<Customer>> CustomersAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.Read);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         return await tx.CustomersAsync(ct);
     }
 
@@ -300,7 +300,7 @@ public sealed partial class Commerce
             if (request.AmountMinor > CustomerCreditRules.Due(sale, paid, activeCredits))
                 throw new RuleException("OVERPAYMENT", "Le règlement dépasse le reste dû après avoirs. / التسديد يتجاوز المبلغ المتبقي بعد الإشعارات الدائنة.", 409);
             var payment = new Payment(System.Guid.NewGuid(), sale.Id, request.AmountMinor,
-                request.Method, cok.GetUtcNow());
+                request.Method, _timeProvider.GetUtcNow());
             await tx.AddPaymentAsync(payment, ct);
             // Issue the payment receipt inside the settlement transaction so a rolled
             // back cash receipt cannot consume its supplementary document ceiling.

@@ -13,7 +13,7 @@ public sealed partial class Commerce
         var end = scope.To ?? clock.GetUtcNow().AddDays(1);
         var start = scope.From ?? end.AddYears(-50);
         if (start >= end) throw new RuleException("INVALID_PERIOD", "Période invalide. / الفترة غير صالحة.", 422);
-        await using var uow = await coj.BeginReadAsync(scope, ct);
+        await using var uow = await _dataStore.BeginReadAsync(scope, ct);
 
         var suppliers = (await uow.SuppliersAsync(ct)).ToDictionary(s => s.Id, s => s.Name);
         // Orders are loaded only from start; the end bound is applied to every row later.

@@ -88,7 +88,7 @@ public sealed partial class Commerce
 
                 // One timestamp is shared by the batch, every payment and every stamp record, so
                 // they sort and group together.
-                DateTimeOffset at = cok.GetUtcNow();
+                DateTimeOffset at = _timeProvider.GetUtcNow();
                 var allocations = new List<CustomerPaymentAllocation>();
                 foreach (CustomerPaymentAllocationRequest item in request.Allocations)
                 {
@@ -227,7 +227,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.SalesPosting);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         Sale sale = await tx.SaleAsync(saleId, false, ct)
             ?? throw new RuleException("NOT_FOUND", "Vente introuvable. / البيع غير موجود.", 404);
         IReadOnlyList<Payment> pays = await tx.PaymentsAsync(sale.Id, ct);
@@ -268,7 +268,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.SalesPosting);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.CustomerPaymentBatchAsync(id, ct)
             ?? throw new RuleException("NOT_FOUND", "Bon de versement introuvable. / وصل التسديد غير موجود.", 404);
     }
@@ -278,7 +278,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.SalesPosting);
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginAsync(scope, ct);
         // Checked first so an unknown sale gives 404 instead of an empty payment list.
         if (await tx.SaleAsync(id, false, ct) is not { } sale)
             throw new RuleException("NOT_FOUND", "Vente introuvable. / البيع غير موجود.", 404);
@@ -305,7 +305,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.SalesPosting);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         Customer customer = await tx.CustomerAsync(id, ct)
             ?? throw new RuleException("CUSTOMER_NOT_FOUND", "Client introuvable. / الزبون غير موجود.", 404);
         var rows = new List<Receivable>();
@@ -348,7 +348,7 @@ public sealed partial class Commerce
                     throw new RuleException("SCHEDULE_EXISTS",
                         "Un échéancier existe déjà pour cette facture. / يوجد جدول استحقاقات مسبقا لهذه الفاتورة.", 409);
                 long paid = (await tx.PaymentsAsync(sale.Id, ct)).Sum(p => p.AmountMinor);
-                DateTimeOffset now = cok.GetUtcNow();
+                DateTimeOffset now = _timeProvider.GetUtcNow();
                 IReadOnlyList<CustomerCredit> credits = await tx.ActiveCustomerCreditsAsync(sale.Id, ct);
                 // Uses the same paid and active-credit inputs as the payment path, so the schedule
                 // is built on the identical remaining due.

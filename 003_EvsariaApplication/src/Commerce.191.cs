@@ -97,7 +97,7 @@ public sealed partial class Commerce
         if (to < from || to.DayNumber - from.DayNumber > 400)
             throw new RuleException("INVALID_PERIOD",
                 "Période invalide (400 jours au plus). / فترة غير صالحة (400 يوم على الأكثر).", 422);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // Day bounds use a fixed +01:00 offset, so local midnight at the start of the period is
         // 23:00 UTC on the previous day.
         var local = new DateTimeOffset(from.ToDateTime(TimeOnly.MinValue),

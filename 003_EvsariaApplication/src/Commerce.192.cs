@@ -3,7 +3,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
     public async Task<StockIssueContext> GetStockIssueContextAsync(Scope scope,Guid productId,Guid warehouseId,CancellationToken ct){
-        scope.Demand(Permission.StockMove);var tx=await coj.BeginReadAsync(scope,ct);
+        scope.Demand(Permission.StockMove);var tx=await _dataStore.BeginReadAsync(scope,ct);
         try
         {
             if(await tx.WarehouseIdentitiesReadyAsync(ct))

@@ -10,7 +10,7 @@ public sealed partial class Commerce
     public async Task<UnifiedArticleView> GetArticleAsync(Guid id, Scope scope, CancellationToken ct)
     {
         scope.Demand(Permission.ProductRead);
-        await using var uow = await coj.BeginReadAsync(scope, ct);
+        await using var uow = await _dataStore.BeginReadAsync(scope, ct);
         var p = await uow.ProductAsync(id, false, ct)
             ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
         var ready = await uow.VariantsReadyAsync(ct);

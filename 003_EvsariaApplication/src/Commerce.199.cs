@@ -244,7 +244,7 @@ public sealed partial class Commerce
         {
             throw SalesCancellationRules.HasReturn(delivery.Number);
         }
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         var id = Guid.NewGuid();
         // The container check runs before any stock or lot change so a refusal leaves nothing half
         // done.
@@ -339,7 +339,7 @@ public sealed partial class Commerce
             {
                 throw SalesCancellationRules.OrderInvoiced(order.Number, invoices[0].Number);
             }
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             await tx.UpdateCustomerOrderAsync(
                 order with { Status = "Closed", Version = order.Version + 1, CloseReason = reason },
                 order.Version, ct);
@@ -357,7 +357,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<SalesCancellationRow>> SalesCancellationListAsync(Scope scope, DateTimeOffset from, CancellationToken ct = default)
     {
         scope.Demand(Permission.StockRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var names = await BoUsersAsync(tx, ct);
         string Person(Guid u) => names.GetValueOrDefault(u) ?? SvWho(u) ?? "";
         var rows = (await tx.SalesCancellationsAsync(from, ct))

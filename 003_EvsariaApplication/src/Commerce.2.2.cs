@@ -14,7 +14,7 @@ public sealed partial class Commerce
     public async Task<WholesaleCustomer> WholesaleCustomerAsync(Scope scope, Guid customerId, CancellationToken ct = default)
     {
         scope.Demand(Permission.SaleCreate);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (await tx.CustomerAsync(customerId, ct) is null) throw new RuleException("CUSTOMER_NOT_FOUND", "Client introuvable. / الزبون غير موجود.", 404);
         var credit = await tx.CreditLimitAsync(customerId, ct);
         var rows = new List<Receivable>();
@@ -40,7 +40,7 @@ public sealed partial class Commerce
         // every row, so a negative due lowers it.
         var open = rows.Where(r => r.DueMinor > 0).OrderBy(r => r.PostedAt).ToArray(); // oldest due first
         return new WholesaleCustomer(customerId, credit?.LimitMinor, rows.Sum(r => r.DueMinor),
-            WholesaleRules.Aging(open, cok.GetUtcNow()), open, record, credit?.Version ?? 0);
+            WholesaleRules.Aging(open, _timeProvider.GetUtcNow()), open, record, credit?.Version ?? 0);
     }
 
     /// <summary>Set or clear a customer's credit ceiling. Optimistic on the row's version, under the
@@ -58,7 +58,7 @@ public sealed partial class Commerce
             // between a sale's check and its insert.
             await tx.LockAsync("customer-receivables:" + request.CustomerId, ct);
             var current = await tx.CreditLimitAsync(request.CustomerId, ct);
-            var next = new CreditLimit(request.CustomerId, WholesaleRules.Limit(request.LimitMinor), (current?.Version ?? 0) + 1, cok.GetUtcNow(), scope.UserId);
+            var next = new CreditLimit(request.CustomerId, WholesaleRules.Limit(request.LimitMinor), (current?.Version ?? 0) + 1, _timeProvider.GetUtcNow(), scope.UserId);
             // The save is conditioned on the version that was read. The first ceiling for a
             // customer is saved against version 0 and becomes version 1.
             await tx.SaveCreditLimitAsync(next, current?.Version ?? 0, ct);
@@ -70,7 +70,7 @@ public sealed partial class Commerce
     public async Task<PosLayoutView> PosLayoutAsync(Scope scope, string poste, CancellationToken ct = default)
     {
         scope.Demand(Permission.SaleCreate);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var activity = CaisseRules.DefaultLayout((await tx.ModuleSettingsAsync(ct)).Activity);
         var saved = (await tx.PosLayoutsAsync(ct)).ToDictionary(x => x.Key, x => WholesaleRules.Read(x.Value));
         // The store default is kept under the key "*".

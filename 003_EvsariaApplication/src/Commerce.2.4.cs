@@ -11,7 +11,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.CashRead);
-        var tx = await coj.BeginReadAsync(scope, ct);
+        var tx = await _dataStore.BeginReadAsync(scope, ct);
         await using var _ = tx;
         var wanted = new List<(Guid SaleId, Guid PaymentId)>();
         // A batch id wins over the sale and payment pair. If the batch id is given but no batch is

@@ -2,7 +2,7 @@
   public sealed partial class Commerce {
   #region Fabrication — acomptes, prix arrêté, livraison, annulation ; croquis (1.10.64) ; bons à entrer (1.10.65)
   public Task<FabPaymentResult> FabDepositAsync(Scope scope, Guid commandId, FabDepositRequest request, CancellationToken ct = default)=>ExecuteAsync(scope,Permission.OperateSales,commandId,"fabrication.deposit",request,async tx=>{await RequireFabricationAsync(tx,ct);var o=await FabLoadAsync(tx,request.OrderId,true,ct); FabricationRules.RequireDeposit(o,request);
-    var method=FabricationRules.Method(request.Method); var at=cok.GetUtcNow(); Guid? account=await FabAccountAsync(tx,method,request.AccountId,ct);
+    var method=FabricationRules.Method(request.Method); var at=_timeProvider.GetUtcNow(); Guid? account=await FabAccountAsync(tx,method,request.AccountId,ct);
     var reference=string.IsNullOrWhiteSpace(request.Reference)?null:Rules.Text(request.Reference,"Référence",80);
     var number=await FabReceiptNumberAsync(tx,at,ct); var drawer=method=="Cash"&&await FabDrawerAsync(tx,scope,"Deposit",request.AmountMinor,$"Acompte {o.Number} — {o.CustomerName}",ct);
     // 1.10.79 — plafond de caisse aussi pour un acompte en espèces.
@@ -30,10 +30,10 @@
     if(original.Kind!="Deposit") throw new RuleException("FAB_PAYMENT_NOT_DEPOSIT","Seul un acompte se rectifie ainsi (un paiement de la facture relève de la vente). / تصحيح الدفعة هكذا يخص التسبيق (دفعة الفاتورة تخص البيع).",409);
     if(paid.Any(x=>x.ReversalOf==original.Id)) throw new RuleException("FAB_PAYMENT_REVERSED","Cet acompte est déjà rectifié. / هذا التسبيق صُحّح سابقاً.",409);
     if(back.Length==0) throw new RuleException("FAB_REVERSAL_REASON_REQUIRED","Indiquer le motif de la rectification. / اذكر سبب التصحيح.",422);
-    var number=await FabReceiptNumberAsync(tx,cok.GetUtcNow(),ct);
+    var number=await FabReceiptNumberAsync(tx,_timeProvider.GetUtcNow(),ct);
     // The reversal is Core's new "Reversal" entry with the negated amount, the same method and account,
     // linked to the original deposit, which is left untouched.
-    var payment=FabricationRules.Reverse(o,original,paid,back,number,cok.GetUtcNow(),scope.UserId,await WhoAsync(tx,scope,ct));
+    var payment=FabricationRules.Reverse(o,original,paid,back,number,_timeProvider.GetUtcNow(),scope.UserId,await WhoAsync(tx,scope,ct));
     await tx.AddFabPaymentAsync(payment,ct);
     var next=await FabRecountAsync(tx,o with{Version=o.Version+1},ct); await tx.UpdateFabOrderAsync(next,o.Version,ct);
     return (new FabPaymentResult(FabHide(scope,next),payment),o.Id);},ct);
@@ -55,7 +55,7 @@
     var customer=await tx.CustomerAsync(o.CustomerId,ct)??throw new RuleException("CUSTOMER_NOT_FOUND","Client introuvable. / الزبون غير موجود.",404);
     o=await FabRecountAsync(tx,o,ct);
     // The invoice line name is capped at 160 characters.
-    var now=cok.GetUtcNow(); var name=$"{o.Product} ({o.Number})";if(name.Length>160)name=name[..160];
+    var now=_timeProvider.GetUtcNow(); var name=$"{o.Product} ({o.Number})";if(name.Length>160)name=name[..160];
     // The invoice cost is materials plus labour stored on the order, plus the workers' recorded
     // labour.
     var cost=o.CostMaterialsMinor+o.CostLabourMinor+await WorkerLabourAsync(tx,o.Id,ct);
@@ -70,7 +70,7 @@
   // Lecture des mesures pour reprendre un modèle.
   public async Task<FabMeasures> FabricationMeasuresAsync(Scope scope,Guid customerId,CancellationToken ct=default){
     scope.Demand(Permission.ReadCore);
-    await using var tx=await coj.BeginReadAsync(scope,ct);
+    await using var tx=await _dataStore.BeginReadAsync(scope,ct);
     await RequireFabricationAsync(tx,ct); // 1.10.65
     var customer=await tx.CustomerAsync(customerId,ct)??throw new RuleException("CUSTOMER_NOT_FOUND","Client introuvable. / الزبون غير موجود.",404);
     // Measures are never taken over from earlier orders of the walk-in customer. It always starts
@@ -89,7 +89,7 @@
     var o=await FabLoadAsync(tx,request.OrderId,true,ct);
     // The current photo count is passed in so the rules can limit how many photos an order holds.
     var (mime,name,data)=FabricationRules.Photo(o,request,(await tx.FabPhotosAsync(o.Id,ct)).Count);
-    var photo=new FabPhoto(request.PhotoId,o.Id,mime,name,data.Length,cok.GetUtcNow(),scope.UserId,await WhoAsync(tx,scope,ct));
+    var photo=new FabPhoto(request.PhotoId,o.Id,mime,name,data.Length,_timeProvider.GetUtcNow(),scope.UserId,await WhoAsync(tx,scope,ct));
     await tx.AddFabPhotoAsync(photo,data,ct);
     return (photo,o.Id);},ct);
 
@@ -99,7 +99,7 @@
     await tx.DeleteFabPhotoAsync(request.OrderId,request.PhotoId,ct);return (data.Item1,request.OrderId);},ct);
 
   public async Task<(FabPhoto photo,byte[] data)?> FabricationPhotoAsync(Scope scope,Guid orderId,Guid photoId,CancellationToken ct=default){scope.Demand(Permission.ReadCore);
-    await using var tx=await coj.BeginReadAsync(scope,ct);
+    await using var tx=await _dataStore.BeginReadAsync(scope,ct);
     await RequireFabPhotosAsync(tx,ct);
     return await tx.FabPhotoAsync(orderId,photoId,ct);}
   #endregion
@@ -112,7 +112,7 @@
     if(!await tx.TradeDocsReadyAsync(ct)) return (new FabMigration(0,0,0,Array.Empty<string>(),0,null,0),scope.SiteId); // (audit bénin : rejoué tant que la boîte n'est pas posée)
     await tx.LockAsync("fabrication-migration",ct); // un seul rechargement à la fois (V-03)
     var docs=await tx.TradeDocsAsync("sp.furniture",ct);
-    var now=cok.GetUtcNow(); var who=await WhoAsync(tx,scope,ct);
+    var now=_timeProvider.GetUtcNow(); var who=await WhoAsync(tx,scope,ct);
     int imported=0,skipped=0,adjusted=0; var numbers=new List<string>();
     // Doublons listés au lieu d'écraser.
     var dups=new List<string>(); Customer? walkIn=null;
@@ -198,7 +198,7 @@
   #endregion
   #region TSF Module 3 — changement de famille (2026/06/25)
   public async Task<FamilyList> FamilyListAsync(Scope scope,CancellationToken ct=default){scope.Demand(Permission.ReadCore);
-    await using var tx=await coj.BeginReadAsync(scope,ct);
+    await using var tx=await _dataStore.BeginReadAsync(scope,ct);
     var ready=await tx.FamiliesReadyAsync(ct);
     // Le drapeau 'system' est calculé ici, jamais en SQL.
     var rows=(await tx.FamilyRowsAsync(ct)).Select(r=>r with{System=FamilyRules.IsSystem(r.Label)}).ToArray();

@@ -62,7 +62,7 @@ public sealed partial class Commerce
                             $"Remboursement supérieur aux espèces attendues dans le tiroir ({Money(summary.ExpectedCashMinor)}). / المبلغ المسترد أكبر من النقود المنتظرة في الدرج ({Money(summary.ExpectedCashMinor)}).",
                             409);
                     await tx.AddCashSessionMoveAsync(new CashSessionMove(Guid.NewGuid(),
-                        session.Id, "Withdrawal", null, "Cash", amount, cok.GetUtcNow(),
+                        session.Id, "Withdrawal", null, "Cash", amount, _timeProvider.GetUtcNow(),
                         reason, scope.UserId), ct);
                 }
                 // The second tuple item is the site id the command is recorded against.
@@ -154,7 +154,7 @@ public sealed partial class Commerce
         Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.ArchiveRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var recapGraph = await RecapChainGraphAsync(tx, scope, kind, id, ct);
         if (recapGraph is not null) return RecapChainView(recapGraph);
         var g = await ChainGraphAsync(tx, scope, kind, id, ct);
@@ -185,7 +185,7 @@ public sealed partial class Commerce
         // A null request is reported as a changed chain rather than a separate error.
         if (request is null) throw ChainChanged();
         ChainRights(scope, request);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var recapGraph = await RecapChainGraphAsync(tx, scope, request.Kind, request.SourceId, ct);
         if (recapGraph is not null)
         {
@@ -229,13 +229,13 @@ public sealed partial class Commerce
         await tx.LockAsync("treasury", ct);
         var mappings = await tx.MethodMappingsAsync(ct);
         var original = ChequeAccountFor(CashDayRules.Day(payment.At), mappings);
-        var current = ChequeAccountFor(CashDayRules.Day(cok.GetUtcNow()), mappings);
+        var current = ChequeAccountFor(CashDayRules.Day(_timeProvider.GetUtcNow()), mappings);
         // The account mapped on the receipt day must match today's mapping and, when given, the
         // expected account; any difference refuses the operation.
         if (original != current || expected is { } wanted && original != wanted)
             throw ChequeAccountChanged();
         if (original is { } account)
-            await OpenAccountForEntryAsync(tx, account, CashDayRules.Day(cok.GetUtcNow()), ct);
+            await OpenAccountForEntryAsync(tx, account, CashDayRules.Day(_timeProvider.GetUtcNow()), ct);
         return original;
     }
 

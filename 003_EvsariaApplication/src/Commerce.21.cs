@@ -111,7 +111,7 @@ public sealed partial class Commerce
             // The reversal line names the cheque as its single source for exactly the amount still
             // outstanding on this edge.
             var used = new SettlementPart[] { new(payment.Id, "Cheque", amount) };
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var reversal = new DocumentPaymentTransferReversal(
                 Guid.NewGuid(), edge.Id, payment.Id, Guid.NewGuid(), Guid.NewGuid(),
                 amount, used, at, scope.UserId, Text(reason, "Motif", 240));
@@ -229,7 +229,7 @@ public sealed partial class Commerce
         Scope scope, Guid saleId, Guid paymentId, CancellationToken ct = default)
     {
         scope.Demand(Permission.PaymentEdit);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await ChequePaymentSuccessorsCoreAsync(tx, saleId, paymentId, ct);
     }
 
@@ -270,7 +270,7 @@ public sealed partial class Commerce
     }
     DateTimeOffset IssueDate(DocumentIssue? issue)
     {
-        var now = cok.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         var date = issue?.Date ?? now;
         // Dates more than one minute ahead of now, or before the year 2000, are refused.
         if (date > now.AddMinutes(1) || date.Year < 2000)

@@ -98,7 +98,7 @@ public sealed partial class Commerce
         Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.ManageCatalog);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.DocumentCorrectionsAsync(id, ct);
     }
 
@@ -246,8 +246,8 @@ public sealed partial class Commerce
     public async Task<DocumentNumberingView> DocumentNumberingAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ManageCatalog);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
-        return await ViewAsync(tx, AlgYear(cok.GetUtcNow()), ct, scope.Role == Role.Manager);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
+        return await ViewAsync(tx, AlgYear(_timeProvider.GetUtcNow()), ct, scope.Role == Role.Manager);
     }
 
     private static async Task<DocumentNumberingView> ViewAsync(IUnitOfWork tx, int year, CancellationToken ct, bool manager = true)
@@ -318,7 +318,7 @@ public sealed partial class Commerce
             throw new RuleException("SETTLEMENT_INTEGRITY", "Solde des règlements incohérent. / رصيد التسديدات غير متناسق.", 409);
         var parts = DocumentPaymentRules.Take(available, amount);
         var transfer = new DocumentPaymentTransfer(Guid.NewGuid(), source.Id, target.Id,
-            Guid.NewGuid(), Guid.NewGuid(), amount, parts, cok.GetUtcNow(), scope.UserId);
+            Guid.NewGuid(), Guid.NewGuid(), amount, parts, _timeProvider.GetUtcNow(), scope.UserId);
         await tx.AddDocumentTransferAsync(transfer, ct);
         // The outgoing and incoming payments carry the same amount with opposite signs, so the
         // balance across both invoices does not change.

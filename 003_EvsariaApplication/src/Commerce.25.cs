@@ -56,7 +56,7 @@ public sealed partial class Commerce
     {
         scope.Demand(Permission.Read);
         var normalized = FamilyQueryRules.Normalize(query);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.FamiliesAsync(normalized, ct);
     }
 
@@ -159,7 +159,7 @@ public sealed partial class Commerce
             if (order.Status is not ("Ordered" or "PartiallyDelivered"))
                 throw new RuleException("ORDER_NOT_EDITABLE",
                     "Commande clôturée ou entièrement livrée : rien à recalculer. / الطلبية مقفلة أو مسلمة بالكامل: لا شيء لإعادة الحساب.", 409);
-            if (!(await FiscalContextAsync(tx, cok.GetUtcNow(), null, ct)).Ifu)
+            if (!(await FiscalContextAsync(tx, _timeProvider.GetUtcNow(), null, ct)).Ifu)
                 throw new RuleException("FISCAL_NOT_NOVAT",
                     "Votre régime fiscal porte la TVA : la commande n’a pas à être recalculée. / نظامك الجبائي يتضمن الرسم على القيمة المضافة: لا داعي لإعادة حساب الطلبية.", 409);
             // Once any invoice exists, the order is left as it was. Correcting it then goes
@@ -190,7 +190,7 @@ public sealed partial class Commerce
     internal async Task<(bool Real, bool Confirmed)> RealRegimeAsync(IUnitOfWork tx, CancellationToken ct)
     {
         if (!await tx.FiscalReadyAsync(ct)) return (false, false);
-        var row = FiscalRules.RegimeAt(await tx.FiscalRegimesAsync(ct), Today(cok));
+        var row = FiscalRules.RegimeAt(await tx.FiscalRegimesAsync(ct), Today(_timeProvider));
         return (FiscalRules.IsReal(row?.Regime), row?.Status == "confirme");
     }
 
@@ -296,15 +296,15 @@ public sealed partial class Commerce
     public async Task<FiscalContext> FiscalAtAsync(Scope scope, DateTimeOffset at, CancellationToken ct = default)
     {
         scope.Demand(Permission.Read);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await FiscalContextAsync(tx, at, null, ct);
     }
 
     public async Task<StampScale> StampScaleAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.Read);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
-        var ctx = await FiscalContextAsync(tx, cok.GetUtcNow(), null, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
+        var ctx = await FiscalContextAsync(tx, _timeProvider.GetUtcNow(), null, ct);
         return ctx.Stamp;
     }
 
@@ -318,7 +318,7 @@ public sealed partial class Commerce
         Rules.Money(Math.Max(0, request.CashMinor));
         Rules.Money(Math.Max(0, request.TotalMinor));
         Rules.Money(Math.Max(0, request.SecondMinor));
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var policy = await StampPolicyAsync(tx, ct);
         if (request.SaleId is Guid saleId)
         {
@@ -335,7 +335,7 @@ public sealed partial class Commerce
             long stamp = applies && cash > 0 ? Math.Max(0, StampDutyRules.Compute(before + cash, ctx.Stamp) - paid) : 0;
             return new { StampMinor = stamp, TotalMinor = cash + stamp, BaseBefore = before, StampPaid = paid, Scale = ctx.StampVersion, Applies = applies };
         }
-        var current = await FiscalContextAsync(tx, cok.GetUtcNow(), null, ct);
+        var current = await FiscalContextAsync(tx, _timeProvider.GetUtcNow(), null, ct);
         // Without a sale, the cash amount is the base when it is given. Otherwise the base is the
         // total minus the second payment, never below zero.
         long duty = !(policy.Item2 || policy.Item1) ? 0 : StampDutyRules.Compute(

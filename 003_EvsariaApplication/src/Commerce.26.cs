@@ -50,7 +50,7 @@ public sealed partial class Commerce
         CancellationToken ct)
     {
         var (items, _) = await PlannedStampsAsync(tx, false, ct);
-        var today = Today(cok);
+        var today = Today(_timeProvider);
         // This check returns early when nothing is due yet or fiscal data is absent. In either
         // case the company flag is returned with no switch date, and the regime history is never
         // read.
@@ -74,7 +74,7 @@ public sealed partial class Commerce
     {
         // Applying the switch and pruning the plan happen in one transaction. Both take effect
         // together or neither does.
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         var done = await ApplyDuePlannedAsync(tx, scope, ct);
         await tx.CommitAsync(ct); return done;
     }
@@ -85,7 +85,7 @@ public sealed partial class Commerce
         // version read here.
         var (items, ver) = await PlannedStampsAsync(tx, writable: true, ct);
         if (items.Count == 0) return 0;
-        var today = Today(cok);
+        var today = Today(_timeProvider);
         // Des rectificatifs fiscaux publiés plus tard peuvent inverser le droit actif d’une date déjà atteinte.
         // La décision se prend sur la chaîne complète, comme pour les autres réglages de caisse : compacter des
         // rectificatifs intermédiaires masquerait une substitution antérieure à la date du jour.
@@ -105,7 +105,7 @@ public sealed partial class Commerce
                 await tx.SaveCompanyAsync(cur with
                 {
                     StampDutyOnTickets = due.On, Version = cur.Version + 1,
-                    UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId,
+                    UpdatedAt = _timeProvider.GetUtcNow(), UpdatedBy = scope.UserId,
                 }, ct);
                 await tx.AuditAsync(due.On ? "fiscal.stamp-tickets" : "fiscal.stamp-tickets.off", due.RegimeId, ct);
                 applied = 1;
@@ -128,7 +128,7 @@ public sealed partial class Commerce
     {
         // The report is restricted to administrators. Read access alone is not enough.
         scope.Demand(Permission.Admin);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // The duty lines of the period, from the first to the last day inclusive: those that levied an
         // amount, and the cash collections the scale exempted (base recorded, nothing levied).
         var rows = (await tx.StampDutiesBetweenAsync(DayStart(from), DayStart(to.AddDays(1)), ct))
@@ -137,7 +137,7 @@ public sealed partial class Commerce
             levies = rows.Where(r => r.duty.AmountMinor != 0).ToArray(),
             exemptions = rows.Where(r => r.duty.AmountMinor == 0).ToArray(),
             params_ = FiscalParamsIn(await tx.FiscalParamsAsync(ct), "timbre.", from, to),
-            from, to, group, at = cok.GetUtcNow(),
+            from, to, group, at = _timeProvider.GetUtcNow(),
         };
     }
 
@@ -185,7 +185,7 @@ public sealed partial class Commerce
             // cannot both act on the same floor.
             await tx.LockAsync("fiscal-settings", ct);
             var cur = await tx.FiscalControlSettingsAsync(ct);
-            var now = cok.GetUtcNow();
+            var now = _timeProvider.GetUtcNow();
             var last = await tx.LastFiscalAtAsync(now, cur.ClockFloorAt, cur.ClockIgnoreUpTo, ct);
             // This is the exact mirror of the CB-09 test. It only acknowledges a situation in
             // which the clock check would currently fail.
@@ -217,7 +217,7 @@ public sealed partial class Commerce
         // A zero or negative cash amount never reaches the ceiling lookup. Neither does any
         // payment when fiscal data is absent.
         if (cashMinor <= 0 || !await tx.FiscalReadyAsync(ct)) return;
-        var p = FiscalRules.At(await tx.FiscalParamsAsync(ct), "ESPECES.plafond_transaction", Today(cok));
+        var p = FiscalRules.At(await tx.FiscalParamsAsync(ct), "ESPECES.plafond_transaction", Today(_timeProvider));
         if (p is null) return;
         // The parameter is scaled by 100 into minor units and truncated by the cast. For example,
         // 1 000 000 becomes 100 000 000.
@@ -231,7 +231,7 @@ public sealed partial class Commerce
             throw new RuleException("CB-11",
                 $"Paiement en espèces de {Money(cashMinor)} : au-dessus du plafond de {Money(ceiling)} par opération (valeur à faire valider par votre comptable). Préférez un chèque ou un virement, ou confirmez pour enregistrer ce paiement en espèces. / دفع نقدي بمبلغ {Money(cashMinor)}: يتجاوز السقف {Money(ceiling)} للعملية الواحدة. يفضل الصك أو التحويل، أو أكد لتسجيل هذا الدفع نقدا.",
                 409) { Details = new { amount = cashMinor, ceiling, confirmHeader = "X-Evsaria-Cash-Confirm" } };
-        await tx.AddFiscalEventAsync(new FiscalEvent(Guid.NewGuid(), "CB-11", cok.GetUtcNow(), cashMinor,
+        await tx.AddFiscalEventAsync(new FiscalEvent(Guid.NewGuid(), "CB-11", _timeProvider.GetUtcNow(), cashMinor,
             number, party, what, scope.UserId, ceiling, null), ct);
         // The audit key uses the document number when there is one, otherwise the description.
         await tx.AuditAsync("fiscal.cash-ceiling:" + (number ?? what), Guid.Empty, ct);
@@ -250,7 +250,7 @@ public sealed partial class Commerce
         var products = new Dictionary<Guid, Product>();
         foreach (var id in lines.Select(l => l.ProductId).Distinct())
             if (await tx.ProductAsync(id, false, ct) is { } p) products[id] = p;
-        var today = Today(cok);
+        var today = Today(_timeProvider);
         // Franchise : le dernier coût d’achat antérieur à l’effet de la décision du VCI — mais la TVA non
         // remboursable de l’achat n’est pas « un article acheté entré en comptabilité avant cette date », et la
         // grille de l’administration du groupe (CTCA 169 bis) se lit TTC. Hors champ, le prix payé TTC ne compte
@@ -279,7 +279,7 @@ public sealed partial class Commerce
         var unitFr = noVat ? "prix payé" : "HT";
         var costFr = noVat ? "prix de revient TTC" : "prix de revient";
         if (record) foreach (var h in hits)
-            await tx.AddFiscalEventAsync(new FiscalEvent(Guid.NewGuid(), "CB-10", cok.GetUtcNow(),
+            await tx.AddFiscalEventAsync(new FiscalEvent(Guid.NewGuid(), "CB-10", _timeProvider.GetUtcNow(),
                 Rules.Round((decimal)(h.CostMinor - h.UnitNetMinor) * h.QuantityMilli / 1000m), number, party,
                 $"{h.Reference} — {h.Name} : vendu {Money(h.UnitNetMinor)} l’unité ({unitFr}), {costFr} {Money(h.CostMinor)}",
                 scope.UserId, h.CostMinor,
@@ -337,7 +337,7 @@ public sealed partial class Commerce
     public async Task<(IReadOnlyList<PrintPayment> items, long dueMinor)> SalePrintPaymentsAsync(Scope scope, Sale sale, CancellationToken ct = default)
     {
         scope.Demand(Permission.Read);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var pays = await tx.PaymentsAsync(sale.Id, ct);
         var stamps = await tx.StampDutiesAsync(sale.Id, ct);
         var list = pays.OrderBy(p => p.At).Select(p => new PrintPayment(p.At,
@@ -387,7 +387,7 @@ public sealed partial class Commerce
     public async Task<string?> FingerprintAsync(Scope scope, Guid docId, CancellationToken ct = default)
     {
         scope.Demand(Permission.Read);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var e = await tx.FiscalFingerprintAsync(docId, ct);
         return e is null ? null : FiscalChain.Short(e);
     }

@@ -14,7 +14,7 @@ public sealed partial class Commerce
         if (!await tx.FiscalReadyAsync(ct))
             return null;
 
-        var today = Today(cok);
+        var today = Today(_timeProvider);
         var regimes = await tx.FiscalRegimesAsync(ct);
         var regime = FiscalRules.RegimeAt(regimes, today)?.Regime;
         var (from, to) = YearRange(today.Year);
@@ -41,7 +41,7 @@ public sealed partial class Commerce
     public async Task<object?> IfuTileAsync(Scope scope, CancellationToken ct = default)
     {
         RequireFiscalReader(scope);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await IfuTileCoreAsync(tx, ct);
     }
 
@@ -58,7 +58,7 @@ public sealed partial class Commerce
     public async Task<FiscalControlsView> FiscalControlsAsync(Scope scope, CancellationToken ct = default)
     {
         RequireFiscalReader(scope);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await FiscalControlsReadAsync(scope, tx, ct);
     }
 
@@ -94,7 +94,7 @@ public sealed partial class Commerce
         if (!scope.Can(Permission.ViewCosts) && !scope.Can(Permission.ManageFiscalControls))
             return new { count = 0, color = "none" };
         var key = (DossierContext.Current, scope.TenantId, scope.SiteId);
-        var now = cok.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         // A cached badge is reused only if it is under 60 s old and not stamped later than now. If
         // the clock moves back, the entry is rebuilt rather than kept alive.
         if (BadgeCache.TryGetValue(key, out var hit) && now - hit.Item1 < TimeSpan.FromSeconds(60) && now >= hit.Item1)
@@ -129,7 +129,7 @@ public sealed partial class Commerce
                 throw new RuleException("INVALID_REQUEST", "Choisissez « Avertir » ou « Ne rien dire ». / اختر « تنبيه » أو « عدم التنبيه ».", 422) };
             // The version goes up by one on each save. A client must send that new version as
             // ExpectedVersion next time.
-            var next = current with { BelowCost = below, Version = current.Version + 1, UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId };
+            var next = current with { BelowCost = below, Version = current.Version + 1, UpdatedAt = _timeProvider.GetUtcNow(), UpdatedBy = scope.UserId };
             await tx.SaveFiscalControlSettingsAsync(next, ct);
             // The new setting is recorded in the audit text itself.
             await tx.AuditAsync("fiscal.controls.below-cost:" + below, Guid.Empty, ct);
@@ -144,16 +144,16 @@ public sealed partial class Commerce
         scope.Demand(Permission.ReadSelf);
         if (!scope.Can(Permission.ViewCosts) && !scope.Can(Permission.ManageFiscalControls))
             return Array.Empty<Echeance>();
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (!await tx.FiscalReadyAsync(ct))
             return Array.Empty<Echeance>();
-        var today = Today(cok);
+        var today = Today(_timeProvider);
         var regimes = await tx.FiscalRegimesAsync(ct);
         var regime = FiscalRules.RegimeAt(regimes, today)?.Regime;
         // First day of the previous month. Stamp duties from that local day up to now decide
         // whether stamp-duty filings are due.
         var prevMonth = new DateOnly(today.Year, today.Month, 1).AddMonths(-1);
-        var rows = await tx.StampDutiesBetweenAsync(new DateTimeOffset(prevMonth.ToDateTime(TimeOnly.MinValue), CashDayRules.Algiers).ToUniversalTime(), cok.GetUtcNow(), ct);
+        var rows = await tx.StampDutiesBetweenAsync(new DateTimeOffset(prevMonth.ToDateTime(TimeOnly.MinValue), CashDayRules.Algiers).ToUniversalTime(), _timeProvider.GetUtcNow(), ct);
         // Only rows with a positive amount count as stamped.
         var stamped = rows.Any(x => x.Item1.AmountMinor > 0);
         var receiptDay = today;
@@ -189,7 +189,7 @@ public sealed partial class Commerce
             throw new RuleException("POSTE_CODE", "Code caisse : 2 lettres ou chiffres (par exemple 01). / رمز الصندوق: حرفان أو رقمان.", 422);
         if (string.IsNullOrWhiteSpace(poste))
             throw new RuleException("POSTE_REQUIRED", "Poste inconnu. / الجهاز غير معروف.", 422);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         // Code assignments are serialized under one lock across all postes.
         await tx.LockAsync("poste-codes", ct);
         await tx.SetPosteCodeAsync(poste, c, ct);
@@ -205,7 +205,7 @@ public sealed partial class Commerce
     public async Task<DocSettingsView> DocSettingsAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ReadSelf);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var ready = await tx.FiscalDocsReadyAsync(ct);
         // The defaults are used both when the module is missing and when no settings row exists
         // yet. They have version 0.
@@ -226,7 +226,7 @@ public sealed partial class Commerce
                     409);
             await tx.LockAsync("doc-settings", ct);
             var current = await tx.DocSettingsAsync(ct) ?? new DocSettings(0, "classique", null, null, "a4", "fr-ar", "fr", null, "auto", null, null, "recapitulative");
-            var next = DocSettingsRules.Validate(request, current, cok.GetUtcNow(), scope.UserId);
+            var next = DocSettingsRules.Validate(request, current, _timeProvider.GetUtcNow(), scope.UserId);
             // The version read under the lock is passed along so the store can refuse an overwrite
             // based on stale data.
             await tx.SaveDocSettingsAsync(next, current.Version, ct);
@@ -277,7 +277,7 @@ public sealed partial class Commerce
     public async Task<object> CustomerIdAlertsAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ReadSelf);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var customers = await tx.CustomersAsync(ct);
         var missingTaxId = customers
             .Where(c => !c.Archived && MentionRules.Professional(c.Details) && string.IsNullOrWhiteSpace(c.Details.TaxId))
@@ -316,7 +316,7 @@ public sealed partial class Commerce
             // was already issued and still matches it.
             if (quote.Status == "Cancelled")
                 throw new RuleException("QUOTE_CANCELLED", "Devis annulé : pas de facture proforma. / عرض السعر ملغى: لا فاتورة شكلية.", 409);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var year = AlgYear(at);
             var counter = await tx.NextDocCounterAsync("PF", year, ct);
             // The counter is padded to five digits. For example, counter 42 gives PF-<year>-00042.
@@ -330,7 +330,7 @@ public sealed partial class Commerce
     public async Task<Proforma?> ProformaAsync(Scope scope, Guid quoteId, CancellationToken ct = default)
     {
         scope.Demand(Permission.ReadSelf);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.ProformaAsync(quoteId, ct);
     }
 }

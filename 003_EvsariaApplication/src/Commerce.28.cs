@@ -13,7 +13,7 @@ public sealed partial class Commerce
         Scope scope, Guid customerId, DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewSales);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var customer = await tx.CustomerAsync(customerId, ct)
             ?? throw new RuleException("CUSTOMER_NOT_FOUND", "Client introuvable. / الزبون غير موجود.", 404);
         var rows = await RecapRowsAsync(tx, customerId, from, to, false, ct);
@@ -195,7 +195,7 @@ public sealed partial class Commerce
     public async Task<RecapInfo?> RecapAsync(Scope scope, Guid saleId, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewSales);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.RecapAsync(saleId, ct);
     }
 
@@ -206,8 +206,8 @@ public sealed partial class Commerce
     public async Task<RecapAlert> RecapAlertAsync(Scope scope, string? month, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewSales);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
-        var today = CashDayRules.Day(cok.GetUtcNow());
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
+        var today = CashDayRules.Day(_timeProvider.GetUtcNow());
         // À partir du 25 : le mois en cours ; jusqu'au 5 : le mois précédent ; sinon rien.
         DateOnly first;
         // A month given as yyyy-MM overrides the date window; any other text falls back to today's
@@ -252,7 +252,7 @@ public sealed partial class Commerce
         string? q, Guid? customerId, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewSales);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // The period may span at most 370 days after its start, which also allows a full leap
         // year.
         if (to < from || to > from.AddDays(370))
@@ -303,7 +303,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewSales);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.TicketInvoiceAsync(id, ct)
             ?? throw new RuleException("NOT_FOUND", "Facture introuvable. / الفاتورة غير موجودة.", 404);
     }
@@ -313,7 +313,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewSales);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.TicketInvoicesAsync(customerId, ct);
     }
 
@@ -347,7 +347,7 @@ public sealed partial class Commerce
                 throw new RuleException("ALREADY_CANCELLED", "Cette facture est déjà annulée. / هذه الفاتورة ملغاة مسبقا.", 409);
             // Le NUMÉRO ne s'annule pas : ce qui est libéré, ce sont les TICKETS — une facture
             // annulée les rend à nouveau facturables.
-            var next = inv with { Status = "Cancelled", CancelledAt = cok.GetUtcNow(),
+            var next = inv with { Status = "Cancelled", CancelledAt = _timeProvider.GetUtcNow(),
                 CancelReason = reason, CancelledBy = scope.UserId };
             // No journal entry is reversed here; only the status changes and the audit line is
             // written.

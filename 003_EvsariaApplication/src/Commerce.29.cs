@@ -7,7 +7,7 @@ public sealed partial class Commerce
         Scope scope, IReadOnlyCollection<Guid> ids, CancellationToken ct = default)
     {
         scope.Demand(Permission.CommerceRead);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.TicketInvoiceLinksAsync(ids, ct);
     }
 
@@ -18,7 +18,7 @@ public sealed partial class Commerce
         Scope scope, Guid orderId, Guid deliveryId, CancellationToken ct = default)
     {
         scope.Demand(Permission.CommerceRead);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         // Returns null when the order has no recap link for this delivery, and also when the
         // linked recap itself cannot be read.
         if (!(await tx.RecapDeliveryLinksAsync([orderId], ct)).TryGetValue(deliveryId, out Guid documentId))
@@ -35,7 +35,7 @@ public sealed partial class Commerce
         Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.CommerceRead);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         WarehouseDocument doc = await tx.WarehouseDocumentAsync(id, ct) ??
             throw new RuleException(
                 "NOT_FOUND",
@@ -67,7 +67,7 @@ public sealed partial class Commerce
         Scope scope, Guid deliveryId, CancellationToken ct = default)
     {
         scope.Demand(Permission.CommerceRead);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         CustomerDelivery delivery = await tx.CustomerDeliveryAsync(deliveryId, ct) ??
             throw new RuleException(
                 "CUSTOMER_DELIVERY_NOT_FOUND",
@@ -89,7 +89,7 @@ public sealed partial class Commerce
         Scope scope, Guid saleId, Guid creditId, CancellationToken ct = default)
     {
         scope.Demand(Permission.CommerceRead);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         Sale sale = await tx.SaleAsync(saleId, false, ct) ??
             throw new RuleException(
                 "NOT_FOUND",
@@ -111,7 +111,7 @@ public sealed partial class Commerce
         Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.CommerceRead);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.QuoteAsync(id, false, ct) ??
             throw new RuleException(
                 "QUOTE_NOT_FOUND",
@@ -124,7 +124,7 @@ public sealed partial class Commerce
         Scope scope, Guid saleId, CancellationToken ct = default)
     {
         scope.Demand(Permission.CommerceRead);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         // Null when no sale.posted audit entry names a user. The name is also null when the user
         // is missing from the name map.
         if (await tx.AuditUserAsync("sale.posted", saleId, ct) is not { } id) return null;
@@ -247,7 +247,7 @@ public sealed partial class Commerce
         // an unused grant.
         HaPosRequire(plan.Review.OverrideMode == "Approval" && plan.Review.Lines.Any(x => x.MissingMilli > 0 && !x.Free),
             "Ce relevé ne demande pas d'accord manuel.", "لا يتطلب هذا الكشف موافقة يدوية.", "HA_LOCAL_STOCK_GRANT_UNNECESSARY", 409);
-        DateTimeOffset now = cok.GetUtcNow();
+        DateTimeOffset now = _timeProvider.GetUtcNow();
         // The grant lives for two minutes from issue and carries the full review and material it
         // was checked against.
         HaLocalGrant value = new(2, Guid.NewGuid(), plan.Review, plan.Material,
@@ -268,7 +268,7 @@ public sealed partial class Commerce
         HaPosRequire(request is not null && !string.IsNullOrEmpty(request!.Pin), "Le code saisi par le responsable est requis.",
             "رمز المسؤول المدخل مطلوب.", "HA_POS_INVALID", 422);
         HaLocalInput(request!.Checkout, request.TargetCommandId);
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginAsync(scope, ct);
         using IDisposable td = TdBegin(scope, false);
         await RequireTradeDocsAsync(tx, ct);
         await tx.LockAsync(HaLinksGate, ct);
@@ -289,7 +289,7 @@ public sealed partial class Commerce
         HaPosRequire(request is not null && request!.CashierId != Guid.Empty, "Caissier et relevé requis.",
             "الصراف والكشف مطلوبان.", "HA_POS_INVALID", 422);
         HaLocalInput(request!.Checkout, request.TargetCommandId);
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginAsync(scope, ct);
         using IDisposable td = TdBegin(scope, false);
         await RequireTradeDocsAsync(tx, ct);
         await tx.LockAsync(HaLinksGate, ct);
@@ -310,7 +310,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.CommerceSell);
         HaPosRequire(request is not null, "Demande de relevé requise.", "طلب كشف مطلوب.", "HA_POS_INVALID", 422);
         HaLocalInput(request!.Checkout, request.TargetCommandId);
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginAsync(scope, ct);
         using IDisposable td = TdBegin(scope, false);
         await RequireTradeDocsAsync(tx, ct);
         // HaLinksGate is taken before users. The other entry points here take the same two locks

@@ -18,7 +18,7 @@ public sealed partial class Commerce
                 "Période invalide (400 jours au plus). / فترة غير صالحة (400 يوم على الأكثر).", 422);
         }
         var costs = scope.Can(Permission.Finance);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         var sales = await tx.BoSalesAsync(from, to, ct);
         // Line costs are zeroed before the owner filter, so a seller without Finance never
         // receives another user's sale or any cost figure.
@@ -89,7 +89,7 @@ public sealed partial class Commerce
         {
             long amount = 0;
             // Le jour de référence est celui d'Alger (UTC+1), pas l'UTC du serveur.
-            var day = DateOnly.FromDateTime(cok.GetUtcNow().UtcDateTime.AddHours(1));
+            var day = DateOnly.FromDateTime(_timeProvider.GetUtcNow().UtcDateTime.AddHours(1));
             var customersAll = await tx.CustomersAsync(ct);
             foreach (var c in customersAll)
             {
@@ -123,7 +123,7 @@ public sealed partial class Commerce
         {
             // BO : la plus ancienne caisse encore ouverte, visible d'un coup d'œil.
             foreach (var s in await tx.CashSessionsAsync(
-                cok.GetUtcNow().AddDays(-7), cok.GetUtcNow().AddDays(1), ct))
+                _timeProvider.GetUtcNow().AddDays(-7), _timeProvider.GetUtcNow().AddDays(1), ct))
             {
                 if (s.Status != nameof(CashSessionStatus.Open))
                 {
@@ -152,12 +152,12 @@ public sealed partial class Commerce
     public async Task<BackupsView> BackupsAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.EditCatalog);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var installed = await tx.BackupsReadyAsync(ct);
         // Before backup tracking is installed the view is built from an empty run list and is not
         // an error.
         return BackupRules.View(installed,
-            installed ? await tx.BackupRunsAsync(ct) : [], cok.GetUtcNow());
+            installed ? await tx.BackupRunsAsync(ct) : [], _timeProvider.GetUtcNow());
     }
 
     /// <summary>Le serveur déclare une sauvegarde accomplie — ou ratée. Un doublon est refusé.</summary>
@@ -170,7 +170,7 @@ public sealed partial class Commerce
                 throw new RuleException("BACKUPS_NOT_INSTALLED",
                     "Suivi des sauvegardes non installé : lancer le serveur une fois avec --init-backups. / متابعة النسخ الاحتياطي غير مثبتة: شغّل الخادم مرة واحدة مع --init-backups.", 409);
             }
-            var run = BackupRules.Validate(request, cok.GetUtcNow());
+            var run = BackupRules.Validate(request, _timeProvider.GetUtcNow());
             // The run id comes from the validated report, so reporting the same run twice hits
             // this check and returns 409. The check runs inside the same unit of work as the save.
             if (await tx.BackupRunExistsAsync(run.Id, ct))
@@ -225,7 +225,7 @@ public sealed partial class Commerce
     public async Task<BoCashData> BoCashAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.Cash);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var users = await BoUsersAsync(tx, ct);
         // With no user entry the label falls back to a role name.
         var meName = users.GetValueOrDefault(scope.UserId)
@@ -236,7 +236,7 @@ public sealed partial class Commerce
             return new(false, scope.UserId, meName, manager,
                 Array.Empty<BoCashSession>(), Array.Empty<CashSession>(), null);
         }
-        var now = cok.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         var open = new List<BoCashSession>();
         var closed = new List<CashSession>();
         // Only sessions from the last 45 days are loaded. A non-manager sees only their own.
@@ -270,7 +270,7 @@ public sealed partial class Commerce
     public async Task<BoCashSession> BoCashSessionAsync(Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.Cash);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var s = await tx.CashSessionAsync(id, false, ct)
             ?? throw new RuleException("CASH_SESSION_NOT_FOUND", "Caisse introuvable. / الصندوق غير موجود.", 404);
         // Only an Admin may open another user's session; anyone else gets 403 even with the Cash
@@ -288,7 +288,7 @@ public sealed partial class Commerce
         DateOnly? from = null, DateOnly? to = null)
     {
         scope.Demand(Permission.RecordExpense);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var open = await tx.SuperetteReadyAsync(ct)
             && await tx.OpenCashSessionForAsync(scope.UserId, false, ct) is not null;
         // The range check applies only when both dates are given. With only one date it is skipped

@@ -26,7 +26,7 @@ public sealed partial class Commerce
         // HaPosCheck then throws the corrupt-trace error and no stock is touched.
         HaPosCheck(ha.Local is not null && ha.Local.State is not null && ha.State is not null && ha.Origin is not null && ha.Prepared && ha.Local.Changes.Count == 0);
         HaLocalState state = ha.Local!.State!;
-        DateTimeOffset at = cok.GetUtcNow();
+        DateTimeOffset at = _timeProvider.GetUtcNow();
         List<HaLocalChange> changes = [];
         foreach (StockRegularization expected in HaLocalCurrent(state.Ledger).Values.Where(x => x.Status == "Open").OrderBy(x => x.ProductId))
             changes.Add(await HaLocalRemoveAsync(tx, scope, ha.Origin!.WarehouseId, expected, "Cancel", "Vente annulée", " — vente annulée, entrée retirée", at, ct));
@@ -80,7 +80,7 @@ public sealed partial class Commerce
                 HaPosRequire(expected!.Version == request.ExpectedRegularizationVersion && expected.Status == "Open",
                     "Cette régularisation a déjà été traitée. Rechargez la page.", "تمت معالجة هذه التسوية مسبقا. أعد تحميل الصفحة.", "VERSION_CONFLICT", 409);
                 string? note = string.IsNullOrWhiteSpace(request.Note) ? null : Rules.Text(request.Note, "Remarque", 240);
-                DateTimeOffset at = cok.GetUtcNow();
+                DateTimeOffset at = _timeProvider.GetUtcNow();
                 Guid warehouse = local.Ledger.Origin.WarehouseId;
                 string decision = request.Decision == HaLocalStockDecision.KeepReception ? "Reverse" : request.Decision.ToString();
                 // Stock settings and warehouses are locked after the sale and regularisation

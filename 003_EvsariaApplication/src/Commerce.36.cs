@@ -265,7 +265,7 @@ public sealed partial class Commerce {
                 if (receipt.WarehouseId != Guid.Empty)
                     secondaryAfter.Add(received.ProductId, checked(received_here - received.DeltaMilli));
             }
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var cancellation = new DocCancel(at, scope.UserId, null, reason, commandId, null);
             var reversal = new StockDocument(commandId, "Issue", at, scope.UserId, scope.DeviceId,
                 "Annulation réception prêt-à-porter / إلغاء استلام الملابس · " + receipt.OrderKey,

@@ -156,7 +156,7 @@ public sealed partial class Commerce
         if (!ReferenceEquals(plan.Transaction, tx) || plan.CommandId != commandId || plan.Scope.TenantId != scope.TenantId
             || plan.Scope.SiteId != scope.SiteId || plan.Scope.UserId != scope.UserId || plan.Scope.DeviceId != scope.DeviceId)
             throw new InvalidOperationException("Receipt plan context mismatch");
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         var orderKey = HaS(plan.Order.Data, "id");
         var stock = new StockDocument(commandId, "Receipt", at, scope.UserId, scope.DeviceId,
             $"Réception prêt-à-porter / استلام الملابس · {orderKey} · {plan.Order.Id} · {plan.WarehouseCode}", plan.StockLines);
@@ -234,7 +234,7 @@ public sealed partial class Commerce
     public async Task<HabillementStockConfiguration> HabillementStockLinksAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.HabillementStockLinks);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // Before the trade document store is ready, the read returns an empty configuration at
         // version 0 rather than failing.
         if (!await tx.TradeDocsReadyAsync(ct)) return new(0, []);

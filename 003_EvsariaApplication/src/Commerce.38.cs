@@ -22,7 +22,7 @@ public sealed partial class Commerce
             // The selection is resolved and validated inside the lock. Its signature is stored on
             // the link, and later comparisons use it to detect changed dimensions.
             HaSelectionState state = await HaSelectionAsync(tx, request.Selection, true, ct);
-            HabillementStockLink link = new(request.Id, "Observation", request.Selection, state.ModelKey, HaS(state.Model.Data, "ref"), HaS(state.Model.Data, "name"), state.ShopKey, HaS(state.Shop.Data, "name"), state.Signature, cok.GetUtcNow(), scope.UserId) { WarehouseCode = state.WarehouseCode, WarehouseName = state.WarehouseName };
+            HabillementStockLink link = new(request.Id, "Observation", request.Selection, state.ModelKey, HaS(state.Model.Data, "ref"), HaS(state.Model.Data, "name"), state.ShopKey, HaS(state.Shop.Data, "name"), state.Signature, _timeProvider.GetUtcNow(), scope.UserId) { WarehouseCode = state.WarehouseCode, WarehouseName = state.WarehouseName };
             HaStoredLink? previous = current.Links.Links.FirstOrDefault(x => x.Link.Id == request.Id);
             // An existing link id cannot be moved to another model or shop. It has to be removed
             // and created again.
@@ -36,7 +36,7 @@ public sealed partial class Commerce
             HaStoredLinks data = new([.. existing, stored]);
             // History is written before the new state, and both writes happen in the same
             // transaction.
-            await HaLinksHistoryAsync(tx, commandId, new { Type = "Saved", At = cok.GetUtcNow(), AuditActorUserId = scope.UserId, Previous = previous, Link = stored }, ct);
+            await HaLinksHistoryAsync(tx, commandId, new { Type = "Saved", At = _timeProvider.GetUtcNow(), AuditActorUserId = scope.UserId, Previous = previous, Link = stored }, ct);
             await HaLinksPutAsync(tx, current.Version, data, ct);
             // The returned version must match what HaLinksPutAsync stored.
             return (HaLinksPublic(current.Version + 1, data), request.Id);
@@ -57,7 +57,7 @@ public sealed partial class Commerce
             // even when the link is already gone.
             HaStoredLink removed = current.Links.Links.FirstOrDefault(x => x.Link.Id == request.Id) ?? throw HaLinkError("HA_LINK_NOT_FOUND", "Repère introuvable.", "المطابقة غير موجودة.", 404);
             HaStoredLinks data = new([.. current.Links.Links.Where(x => x.Link.Id != request.Id)]);
-            await HaLinksHistoryAsync(tx, commandId, new { Type = "Removed", At = cok.GetUtcNow(), AuditActorUserId = scope.UserId, Link = removed }, ct);
+            await HaLinksHistoryAsync(tx, commandId, new { Type = "Removed", At = _timeProvider.GetUtcNow(), AuditActorUserId = scope.UserId, Link = removed }, ct);
             await HaLinksPutAsync(tx, current.Version, data, ct);
             return (HaLinksPublic(current.Version + 1, data), request.Id);
         }, ct);
@@ -82,7 +82,7 @@ public sealed partial class Commerce
     public async Task<HabillementStockComparison> HabillementStockComparisonAsync(Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.TradeWrite);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireTradeDocsAsync(tx, ct);
         var config = await HaLinksReadAsync(tx, false, ct);
         HaStoredLink saved = config.Links.Links.FirstOrDefault(x => x.Link.Id == id) ?? throw HaLinkError("HA_LINK_NOT_FOUND", "Repère introuvable.", "المطابقة غير موجودة.", 404);
@@ -96,7 +96,7 @@ public sealed partial class Commerce
         HabillementStockLink response = saved.Link with { HaModelReference = HaS(state.Model.Data, "ref"), HaModelName = HaS(state.Model.Data, "name"), HaShopName = HaS(state.Shop.Data, "name"), WarehouseCode = state.WarehouseCode, WarehouseName = state.WarehouseName };
         // The delta is central minus shop. For example, a shop total of 5000 and a core total of
         // 3000 give -2000, meaning two pieces fewer centrally.
-        return new HabillementStockComparison(config.Version, response, cok.GetUtcNow(), rows, new HabillementStockTotals(ha, core, core - ha, match, rows.Count - match), state.WarehouseCode, state.WarehouseName);
+        return new HabillementStockComparison(config.Version, response, _timeProvider.GetUtcNow(), rows, new HabillementStockTotals(ha, core, core - ha, match, rows.Count - match), state.WarehouseCode, state.WarehouseName);
     }
 
 

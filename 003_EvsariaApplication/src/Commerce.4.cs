@@ -58,7 +58,7 @@ public sealed partial class Commerce
         CustomerCreditRules.Price(sale,
             new PostCustomerCredit(sale.Id, request.ExpectedCreditedMinor, "Préparation", reason, request.Lines),
             await tx.ActiveCustomerCreditsAsync(sale.Id, ct));
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         // The clock must not be earlier than the posting time, or the return would predate its
         // sale.
         if (at < sale.PostedAt) throw new RuleException("INVALID_DATE", "Le retour ne peut pas précéder la vente. / لا يمكن أن يسبق الإرجاع البيع.");
@@ -217,8 +217,8 @@ public sealed partial class Commerce
     public async Task<BoReturnsData> BoReturnsAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.AgendaRead); scope.Demand(Permission.CaisseRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
-        var now = cok.GetUtcNow();
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
+        var now = _timeProvider.GetUtcNow();
         // The window ends a day ahead of now so credits stamped slightly ahead of this clock are
         // still listed.
         var credits = await tx.BoCreditsAsync(now.AddDays(-120), now.AddDays(1), ct);
@@ -258,7 +258,7 @@ public sealed partial class Commerce
     {
         scope.Demand(Permission.AgendaRead); scope.Demand(Permission.CaisseRead);
         var normalized = Rules.Normalize(Rules.Text(number, "Numéro de ticket", 80));
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var sale = (await tx.PosSalesAsync(normalized, ct)).FirstOrDefault()
             ?? throw new RuleException("TICKET_NOT_FOUND", "Ticket introuvable. / التذكرة غير موجودة.", 404);
         return await BoTicketOfAsync(tx, sale, ct);

@@ -50,7 +50,7 @@ public sealed partial class Commerce
                 "جهز وصلا جديدا بمحلاته وموديلاته وكمياته الصحيحة.", "HA_TRANSFER_INVALID", 422);
             var code = Rules.Text(q.Code, "Code du transfert", 40);
             HaTransferRequire(TdIdRx.IsMatch(code), "Code du transfert : lettres, chiffres et tirets seulement.", "رمز التحويل: حروف وأرقام وشرطات فقط.", "HA_TRANSFER_INVALID", 422);
-            var at = cok.GetUtcNow(); var carrier = HaTransferOptional(q.Carrier, 120); var note = HaTransferOptional(q.Note, 240);
+            var at = _timeProvider.GetUtcNow(); var carrier = HaTransferOptional(q.Carrier, 120); var note = HaTransferOptional(q.Note, 240);
             await RequireTradeDocsAsync(tx, ct);
             // These trade-document locks are taken before any of the documents are read, so grids,
             // models, shops and transfers cannot change between the checks below and the write.

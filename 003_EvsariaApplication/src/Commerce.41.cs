@@ -129,9 +129,9 @@ public sealed partial class Commerce
         scope.Demand(Permission.HrManage);
         // With no year given, the current UTC year is used. Only years from 2000 to 2100 are
         // accepted.
-        var y = year ?? cok.GetUtcNow().Year;
+        var y = year ?? _timeProvider.GetUtcNow().Year;
         if (y < 2000 || y > 2100) throw new RuleException("INVALID_YEAR", "Année invalide. / سنة غير صالحة.");
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireHrAsync(tx, ct);
         var employees = await tx.EmployeesAsync(ct);
         var contracts = await tx.ContractsAsync(null, ct);
@@ -163,7 +163,7 @@ public sealed partial class Commerce
             var prior = await tx.EmployeeAsync(request.Id, ct);
             // A missing employee counts as version 0, so a create must send ExpectedVersion 0.
             if ((prior?.Version ?? 0) != request.ExpectedVersion) throw new RuleException("VERSION_CONFLICT", "La fiche a changé. Rechargez-la. / تغيرت البطاقة. أعد تحميلها.", 409);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var reason = HrRules.Optional(request.Reason, "Motif", 240);
             Employee next;
             switch (request.Action)
@@ -240,7 +240,7 @@ public sealed partial class Commerce
             var prior = await tx.ContractAsync(request.Id, ct);
             if ((prior?.Version ?? 0) != request.ExpectedVersion) throw new RuleException("VERSION_CONFLICT", "Le contrat a changé. Rechargez-le. / تغير العقد. أعد تحميله.", 409);
             var employee = await tx.EmployeeAsync(request.EmployeeId ?? prior?.EmployeeId ?? Guid.Empty, ct) ?? throw new RuleException("NOT_FOUND", "Salarié introuvable. / الموظف غير موجود.", 404);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var reason = HrRules.Optional(request.Reason, "Motif", 240);
             // Le numéro attendu ne doit pas déjà appartenir à un autre contrat.
             if (request.ExpectedNumber is not null)
@@ -300,7 +300,7 @@ public sealed partial class Commerce
             await RequireHrAsync(tx, ct);
             await tx.LockAsync(LedgerKeys.Absences, ct);
             var employee = await tx.EmployeeAsync(request.EmployeeId ?? Guid.Empty, ct) ?? throw new RuleException("NOT_FOUND", "Salarié introuvable. / الموظف غير موجود.", 404);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var reason = HrRules.Optional(request.Reason, "Motif", 240);
             Absence next;
             switch (request.Action)

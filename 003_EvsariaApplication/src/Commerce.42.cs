@@ -56,7 +56,7 @@ public sealed partial class Commerce
     public async Task<ImpListView> ImportsAsync(Scope scope, DateOnly? from, DateOnly? to, CancellationToken ct = default)
     {
         DemandImports(scope);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         // A result of (false, false) means imports are not installed, and (true, false) means they
         // are installed but switched off. Both return no rows.
         if (!await tx.ImportsReadyAsync(ct)) return new(false, false, []);
@@ -71,7 +71,7 @@ public sealed partial class Commerce
     public async Task<ImpFileView> ImportAsync(Scope scope, Guid id, CancellationToken ct = default)
     {
         DemandImports(scope);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireImportsAsync(tx, ct);
         return await ImpViewAsync(tx, await ImpLoadAsync(tx, id, false, ct), ct);
     }
@@ -81,12 +81,12 @@ public sealed partial class Commerce
     public async Task<ImpResult> ImportPreviewAsync(Scope scope, SaveImpFile request, CancellationToken ct = default)
     {
         DemandImports(scope);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireImportsAsync(tx, ct);
-        DateOnly today = CashDayRules.Day(cok.GetUtcNow());
+        DateOnly today = CashDayRules.Day(_timeProvider.GetUtcNow());
         // The preview builds a throwaway file with version 0, no previous state and a fixed
         // placeholder number. Nothing is saved and no counter is consumed.
-        ImpFile f = ImpRules.Save(await ImpCatalogAsync(tx, request, ct) with { ExpectedVersion = 0 }, null, "IMP-APERCU", today, cok.GetUtcNow(), scope.UserId);
+        ImpFile f = ImpRules.Save(await ImpCatalogAsync(tx, request, ct) with { ExpectedVersion = 0 }, null, "IMP-APERCU", today, _timeProvider.GetUtcNow(), scope.UserId);
         return ImpRules.Compute(f, (await ImpVatAsync(tx, f.Day, ct)).NoVat);
     }
 
@@ -137,7 +137,7 @@ public sealed partial class Commerce
     {
         ImpResult r = f.Result ?? ImpRules.Compute(f, (await ImpVatAsync(tx, f.Day, ct)).NoVat);
         List<ImpIssue> issues = ImpReceiveRules.FileIssues(f, r);
-        (List<ImpDebtPlan> debts, List<ImpIssue> plan) = ImpReceiveRules.Plan(f, r, req, CashDayRules.Day(cok.GetUtcNow()));
+        (List<ImpDebtPlan> debts, List<ImpIssue> plan) = ImpReceiveRules.Plan(f, r, req, CashDayRules.Day(_timeProvider.GetUtcNow()));
         issues.AddRange(plan);
         void Block(string code, string fr, string ar) => issues.Add(new(code, "block", fr, ar, null, null));
         Dictionary<string, ImpLink> links = new(StringComparer.Ordinal);

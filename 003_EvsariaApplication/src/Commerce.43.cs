@@ -16,7 +16,7 @@ public sealed partial class Commerce
     internal async Task<CorrectionState> CorrectionStateAsync(IUnitOfWork tx, Scope scope, Sale sale, CancellationToken ct)
     {
         var day = Day(sale.PostedAt);
-        var today = Today(cok);
+        var today = Today(_timeProvider);
         var manager = scope.Role == Role.Manager;
         if (!await tx.InvoiceCorrectionsReadyAsync(ct))
         {
@@ -178,7 +178,7 @@ public sealed partial class Commerce
         {
             throw new RuleException("VERSION_CONFLICT", "Cette facture a été corrigée entre-temps. Rechargez-la. / تم تصحيح هذه الفاتورة في الأثناء. أعد تحميلها.", 409);
         }
-        var now = this.cok.GetUtcNow();
+        var now = this._timeProvider.GetUtcNow();
         var today = Day(now);
         var oldDay = Day(sale.PostedAt);
 
@@ -391,9 +391,9 @@ public sealed partial class Commerce
         // Empty GUIDs and duplicates are dropped and the list is capped at HaLinksMax. An absent
         // request gives an empty list.
         var ids = (request?.ProductIds ?? Array.Empty<Guid>()).Where(x => x != Guid.Empty).Distinct().Take(HaLinksMax).ToArray();
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // Only lines posted in the last 12 months count.
-        var since = cok.GetUtcNow().AddMonths(-12);
+        var since = _timeProvider.GetUtcNow().AddMonths(-12);
         var rows = await tx.CustomerSoldLinesAsync(customerId, ids, since, ct);
         // At most three lines per product, the newest first. Unit amounts are scaled by 1000
         // before dividing by quantity: Net 2500 with Quantity 2000 gives 1250.
@@ -404,5 +404,5 @@ public sealed partial class Commerce
         return new LastPrices(customerId, entries);
     }
 
-    private DateOnly LotToday() => DateOnly.FromDateTime(cok.GetUtcNow().UtcDateTime.AddHours(1));
+    private DateOnly LotToday() => DateOnly.FromDateTime(_timeProvider.GetUtcNow().UtcDateTime.AddHours(1));
 }

@@ -8,7 +8,7 @@ public sealed partial class Commerce
     public async Task<LotsOverview> LotsOverviewAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.Inventory);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireLotsAsync(tx, ct);
         var today = LotToday();
         var settings = await tx.StockSettingsAsync(ct);
@@ -47,7 +47,7 @@ public sealed partial class Commerce
     public async Task<LotTrace> LotTraceAsync(Scope scope, Guid lotId, CancellationToken ct = default)
     {
         scope.Demand(Permission.Inventory);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireLotsAsync(tx, ct);
         var lot = await tx.LotAsync(lotId, ct)
                   ?? throw new RuleException("NOT_FOUND", "Lot introuvable. / الحصة غير موجودة.", 404);
@@ -117,7 +117,7 @@ public sealed partial class Commerce
         var number = LotRules.Number(request.Number);
         if (existing.Any(l => l.Number == number))
             throw new RuleException("DUPLICATE_LOT", "Ce numéro de lot existe déjà pour cet article. / رقم الحصة هذا موجود مسبقا لهذه المادة.", 409);
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         var lot = new Lot(request.Id, product.Id, number, LotRules.Expiry(request.ExpiryDate),
             request.QuantityMilli, request.QuantityMilli, HrRules.Optional(request.Note, "Note", 240),
             at, userId, 1, [new HrEvent("Assign", userId, at, null)]);
@@ -166,7 +166,7 @@ public sealed partial class Commerce
             if (request.QuantityMilli > lot.RemainingMilli)
                 throw new RuleException("INSUFFICIENT_STOCK",
                     $"Le lot ne contient que {WarehouseRules.FormatMilli(lot.RemainingMilli)}. / الحصة لا تحتوي إلا على {WarehouseRules.FormatMilli(lot.RemainingMilli)}.", 409);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             // Each write-off is appended to the lot history with its reason, and the version is
             // bumped for optimistic concurrency.
             var next = lot with

@@ -80,7 +80,7 @@ public sealed partial class Commerce
         }
 
         // One timestamp is shared by every lot, history event and movement written in this call.
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         var saved = new List<Lot>();
         foreach (var (l, number) in normalized)
         {
@@ -161,7 +161,7 @@ public sealed partial class Commerce
     {
         // Read access to lot sources requires the same permission as changing products.
         scope.Demand(Permission.SaveProduct);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // A database without the lots tables yields an empty list rather than an error.
         if (!await tx.LotsReadyAsync(ct))
             return new LotSource(sourceId, []);
@@ -195,7 +195,7 @@ public sealed partial class Commerce
                 // The return is built before retentions are checked, but it is only stored by
                 // AddSupplierReturnAsync further down, after every retention has passed.
                 var ret = await PostSupplierReturnCoreAsync(tx, request.Return,
-                    scope.UserId, cok.GetUtcNow(), ct);
+                    scope.UserId, _timeProvider.GetUtcNow(), ct);
                 // Returned quantity per product is summed over all lines of the return.
                 var returned = ret.Lines
                     .GroupBy(l => l.ProductId)
@@ -277,7 +277,7 @@ public sealed partial class Commerce
                             RemainingMilli = newMilli,
                             Version = lot.Version + 1,
                             History = (lot.History ?? [])
-                                .Append(new HrEvent("Return", scope.UserId, cok.GetUtcNow(),
+                                .Append(new HrEvent("Return", scope.UserId, _timeProvider.GetUtcNow(),
                                     "Retenue sur retour fournisseur " + ret.Reference)).ToArray(),
                         }, ct);
                     portion.Add(new RetentionPortion(r.LotId, r.ProductId, r.QuantityMilli,
@@ -286,14 +286,14 @@ public sealed partial class Commerce
                     // lot documents.
                     await tx.AddLotMovementAsync(new LotMovement(Guid.NewGuid(), r.LotId,
                         r.ProductId, ret.Id, LotAllocationRules.SupplierReturnKind,
-                        -r.QuantityMilli, cok.GetUtcNow()), ct);
+                        -r.QuantityMilli, _timeProvider.GetUtcNow()), ct);
                 }
                 // The return is stored only after every retention has been processed.
                 await tx.AddSupplierReturnAsync(ret, ct);
 
                 await LotAllocationRules.Retrieve(tx, ret.Id, SequenceKinds.LotAllocationSupplierReturn,
                     LotAllocationRules.SupplierReturnKind,
-                    portion, scope.UserId, cok.GetUtcNow(), ct);
+                    portion, scope.UserId, _timeProvider.GetUtcNow(), ct);
                 // Duplicate lot movements for this return are removed after allocation, before the
                 // fault hook.
                 await DedupeSupplierReturnLotMovementsAsync(tx, ret.Id, ct);
@@ -304,7 +304,7 @@ public sealed partial class Commerce
     public async Task<ModulesView> ModulesAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ManageSettings);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var settings = await tx.ModuleSettingsAsync(ct);
         var installed = await tx.ModulesReadyAsync(ct);
         return View(installed, settings, await SetupTradeAsync(tx, settings, ct));
@@ -414,7 +414,7 @@ public sealed partial class Commerce
                 throw new RuleException("VERSION_CONFLICT",
                     "Les modules ont été modifiés entre-temps. Rechargez la page. / تم تعديل الوحدات في الأثناء. أعد تحميل الصفحة.",
                     409);
-            var next = Modules.Validate(request, current, current.Version + 1, cok.GetUtcNow(),
+            var next = Modules.Validate(request, current, current.Version + 1, _timeProvider.GetUtcNow(),
                 scope.UserId);
             // ADR-007 — au commit même : inclus dans la licence (patch du front compris).
             var allowed = LicencePolicy.LicensedModules();
@@ -443,7 +443,7 @@ public sealed partial class Commerce
         ModuleSettings current, ModuleSettings next, CancellationToken ct)
     {
         // A single "now" is shared by every pending-work query.
-        var now = cok.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         // Caisses ouvertes : on bloque à l’origine, sans coût quand le module reste actif.
         if (Lost(current, next, "superette") && await tx.SuperetteReadyAsync(ct)
             && (await tx.CashSessionsAsync(now, now.AddMinutes(1), ct))

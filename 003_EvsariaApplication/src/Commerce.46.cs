@@ -33,7 +33,7 @@ public sealed partial class Commerce
                     // The lookup runs in its own read unit that is disposed before any write, so
                     // the cancel below opens its own transaction instead of nesting inside this
                     // one.
-                    IUnitOfWork read = await coj.BeginReadAsync(scope, ct);
+                    IUnitOfWork read = await _dataStore.BeginReadAsync(scope, ct);
                     Sale sale;
                     long paid;
                     try
@@ -57,7 +57,7 @@ public sealed partial class Commerce
                 }
                 else
                 {
-                    IUnitOfWork read = await coj.BeginReadAsync(scope, ct);
+                    IUnitOfWork read = await _dataStore.BeginReadAsync(scope, ct);
                     SupplierInvoice? inv;
                     // A supplier's opening invoice is found under a stable id built from the
                     // partner id, so no search by date or number is needed.
@@ -225,11 +225,11 @@ public sealed partial class Commerce
         scope.Demand(PartnerPermission(request));
         PartnerImportRules.Check(request);
         DemandOpening(scope, request);
-        IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         try
         {
             // DryRun is forced on so planning cannot write even if the caller sent false.
-            PartnerPlan plan = await PlanPartnersAsync(tx, request with { DryRun = true }, PromotionRules.Today(cok.GetUtcNow()), ct);
+            PartnerPlan plan = await PlanPartnersAsync(tx, request with { DryRun = true }, PromotionRules.Today(_timeProvider.GetUtcNow()), ct);
             return plan.Result;
         }
         finally { if (tx is not null) await tx.DisposeAsync(); }
@@ -246,7 +246,7 @@ public sealed partial class Commerce
             // One global lock serialises all partner imports, so two batches cannot both plan the
             // same new partner.
             await tx.LockAsync("partner-import", ct);
-            PartnerPlan plan = await PlanPartnersAsync(tx, request, PromotionRules.Today(cok.GetUtcNow()), ct);
+            PartnerPlan plan = await PlanPartnersAsync(tx, request, PromotionRules.Today(_timeProvider.GetUtcNow()), ct);
             // The import is all or nothing: a single bad row aborts the whole batch before
             // anything is written.
             if (plan.Result.Errors > 0)

@@ -6,7 +6,7 @@ public sealed partial class Commerce
 {
     public async Task<PayrollRunView> PayrollRunAsync(Scope scope, Guid id, CancellationToken ct = default)
     {
-        scope.Demand(Permission.Achats); await using var tx = await coj.BeginReadAsync(scope, ct);
+        scope.Demand(Permission.Achats); await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequirePayrollAsync(tx, ct); var run = await tx.PayrollRunAsync(id, false, ct) ?? throw new RuleException("NOT_FOUND", "Paie introuvable. / كشف الأجور غير موجود.", 404);
         var treasury = await tx.TreasuryReadyAsync(ct);
         // Only active accounts are offered. The list is empty when treasury is not ready.
@@ -19,7 +19,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.Achats);
         // The year must be between 2020 and 2100, both included.
         if (year is < 2020 or > 2100) throw new RuleException("INVALID_PERIOD", "Année invalide. / السنة غير صالحة.", 422);
-        await using var tx = await coj.BeginReadAsync(scope, ct); await RequirePayrollAsync(tx, ct); return PayrollRules.Annual(year, await tx.PayrollRunsAsync(ct));
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct); await RequirePayrollAsync(tx, ct); return PayrollRules.Annual(year, await tx.PayrollRunsAsync(ct));
     }
 
     public Task<PayrollSettings> SavePayrollSettingsAsync(Scope scope, Guid commandId, SavePayrollSettings request, CancellationToken ct = default) => ExecuteAsync(scope, Permission.Achats, commandId, "payroll.settings.saved", request, async tx =>
@@ -28,7 +28,7 @@ public sealed partial class Commerce
         // conflict instead of overwriting each other.
         await RequirePayrollAsync(tx, ct); await tx.LockAsync("payroll-settings", ct); var current = await tx.PayrollSettingsAsync(ct);
         if (current.Version != request.ExpectedVersion) throw new RuleException("VERSION_CONFLICT", "Les taux ont changé. Rechargez la page. / تغيرت النسب. أعد تحميل الصفحة.", 409);
-        var next = PayrollRules.Settings(request, current) with { Version = current.Version + 1, UpdatedAt = cok.GetUtcNow() };
+        var next = PayrollRules.Settings(request, current) with { Version = current.Version + 1, UpdatedAt = _timeProvider.GetUtcNow() };
         await tx.SavePayrollSettingsAsync(next, ct); return (next, Guid.Empty);
     }, ct);
 
@@ -107,7 +107,7 @@ public sealed partial class Commerce
                 throw new RuleException("ENTRY_EXISTS", "Cette opération existe déjà. / هذه العملية موجودة مسبقا.", 409);
             var date = TreasuryRules.Date(request.Date, "Date");
             var account = await OpenAccountForEntryAsync(tx, request.AccountId, date, ct);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var entry = new TreasuryEntry(request.EntryId, account.Id, date, "Payroll", category,
                 $"{PayrollRules.PaymentLabel(request.Kind)} {run.Month:00}/{run.Year}", -amount, run.Id, "Active", at, [new HrEvent("Create", scope.UserId, at, null)]);
             await tx.SaveTreasuryEntryAsync(entry, ct);
@@ -128,7 +128,7 @@ public sealed partial class Commerce
             var payment = run.Payments?.LastOrDefault(p => p.Kind == request.Kind && p.Status == "Active")
                 ?? throw new RuleException("PAYROLL_NOT_PAID", "Aucun paiement actif. / لا يوجد دفع نشط.", 409);
             var reason = Rules.Text(request.Reason, "Motif de l’annulation", 240);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             if (await tx.TreasuryEntryAsync(payment.EntryId, ct) is { Status: "Active" } entry)
                 await tx.SaveTreasuryEntryAsync(entry with { Status = "Cancelled", History = [.. entry.History, new HrEvent("Cancel", scope.UserId, at, reason)] }, ct);
             var next = run with { Version = run.Version + 1, Payments = run.Payments!.Select(p => p == payment ? p with { Status = "Cancelled", CancelReason = reason } : p).ToArray() };
@@ -150,7 +150,7 @@ public sealed partial class Commerce
     public async Task<PosPricing> PosPricingAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.Caisse);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await EffectivePricingAsync(tx, ct);
     }
 
@@ -176,7 +176,7 @@ public sealed partial class Commerce
             if (request.Mode == "exempt" && await tx.FiscalReadyAsync(ct))
             {
                 var regimes = await tx.FiscalRegimesAsync(ct);
-                var active = FiscalRules.RegimeAt(regimes, CashDayRules.Day(cok.GetUtcNow()));
+                var active = FiscalRules.RegimeAt(regimes, CashDayRules.Day(_timeProvider.GetUtcNow()));
                 if (active is not null && !FiscalRules.NoVat(active.Regime))
                     throw new RuleException("FISCAL_VAT_PRICING", $"Votre régime fiscal ({FiscalRules.Label(active.Regime)}) porte la TVA : le mode « exonéré » ne s’applique pas. Choisissez prix HT ou TVA comprise ; une entreprise sans TVA se déclare dans Réglages › Fiscalité. / نظامك الجبائي ({FiscalRules.Label(active.Regime)}) خاضع للرسم على القيمة المضافة: وضع « معفى » لا ينطبق. اختر السعر خارج الرسم أو مع احتساب الرسم؛ المؤسسة غير الخاضعة للرسم تصرّح بذلك في الإعدادات › الجباية.", 409);
             }
@@ -184,7 +184,7 @@ public sealed partial class Commerce
             if (request.Mode != "exempt" && await tx.FiscalReadyAsync(ct))
             {
                 var regimes = await tx.FiscalRegimesAsync(ct);
-                var active = FiscalRules.RegimeAt(regimes, CashDayRules.Day(cok.GetUtcNow()));
+                var active = FiscalRules.RegimeAt(regimes, CashDayRules.Day(_timeProvider.GetUtcNow()));
                 // The other modes are refused only when the active no-VAT regime is confirmed. An
                 // unconfirmed no-VAT regime still accepts them.
                 if (active is not null && active.Status == "confirme" && FiscalRules.NoVat(active.Regime))
@@ -218,7 +218,7 @@ public sealed partial class Commerce
         // Returns that belong to a document correction must be changed through the active invoice,
         // not reversed here.
         if ((await tx.DocumentCorrectionsAsync(sale.Id, ct)).Any(c => c.SourceId == sale.Id)) throw CorrectionPath("Ce retour appartient à une correction. Modifiez la facture active.", "هذا الإرجاع تابع لتصحيح. عدّل الفاتورة السارية.");
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         var target = PosReturnReversalRules.Check(sale, request, await tx.PosReturnsAsync(sale.Id, ct), await tx.PosReturnReversalsAsync(sale.Id, ct), at);
         if (target.Identification is not null)
         {
@@ -263,7 +263,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<PosReturnReversal>> PosReturnReversalsAsync(Scope scope, Guid saleId, CancellationToken ct = default)
     {
         scope.Demand(Permission.Ventes);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (await tx.SaleAsync(saleId, false, ct) is null) throw new RuleException("NOT_FOUND", "Vente introuvable. / البيع غير موجود.", 404);
         return await tx.PosReturnReversalsAsync(saleId, ct);
     }

@@ -45,7 +45,7 @@ public sealed partial class Commerce
         {
             await HaPosPrepareExistingStockAsync(tx, scope, ha, ct);
         }
-        DateTimeOffset at = cok.GetUtcNow();
+        DateTimeOffset at = _timeProvider.GetUtcNow();
         // The return time comes from the clock, so a clock behind the posting time would produce a
         // return dated before its sale.
         if (at < sale.PostedAt)
@@ -101,7 +101,7 @@ public sealed partial class Commerce
     {
         scope.Demand(Permission.AcceptsReturns);
         string? normalized = number == null ? null : Rules.Normalize(Rules.Text(number, "Numéro de ticket", 80));
-        IUnitOfWork tx = await coj.BeginReadAsync(scope, ct); try
+        IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct); try
         {
             return await tx.PosSalesAsync(normalized, ct);
         } finally { await tx.DisposeAsync(); }
@@ -110,7 +110,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<PosReturn>> PosReturnsAsync(Scope scope, Guid saleId, CancellationToken ct = default)
     {
         scope.Demand(Permission.AcceptsReturns);
-        IUnitOfWork tx = await coj.BeginReadAsync(scope, ct); try
+        IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct); try
         {
             if (await tx.SaleAsync(saleId, false, ct) is null) throw new RuleException("NOT_FOUND", "Vente introuvable. / البيع غير موجود.", 404);
             return await tx.PosReturnsAsync(saleId, ct);
@@ -133,7 +133,7 @@ public sealed partial class Commerce
     {
         scope.Demand(Permission.Edit); ImportRules.CheckSize(request); request = HideCosts(scope, request);
         // The plan always runs as a dry run in a read transaction, so checking never writes.
-        IUnitOfWork tx = await coj.BeginReadAsync(scope, ct); try { var plan = await PlanImportAsync(tx, scope, request with { DryRun = true }, ct); return plan.Result; }
+        IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct); try { var plan = await PlanImportAsync(tx, scope, request with { DryRun = true }, ct); return plan.Result; }
         finally { await tx.DisposeAsync(); }
     }
 
@@ -149,7 +149,7 @@ public sealed partial class Commerce
             var plan = await PlanImportAsync(tx, scope, HideCosts(scope, request), ct);
             // Any erroneous line aborts the whole import, so nothing is partially written.
             if (plan.Result.Errors > 0) throw new RuleException("IMPORT_INVALID", $"{plan.Result.Errors} ligne(s) en erreur : rien n’a été importé. Relancez « Vérifier » pour voir le détail. / {plan.Result.Errors} سطر فيه خطأ: لم يستورد أي شيء. أعد « تحقق » لرؤية التفاصيل.", 409);
-            var now = cok.GetUtcNow();
+            var now = _timeProvider.GetUtcNow();
             foreach (var (product, stock) in plan.Creates)
             {
                 await tx.AddProductAsync(product, ct);

@@ -272,7 +272,7 @@ public sealed partial class Commerce
             var input = new ReorderRuleInput(productId, prior?.Version ?? 0, minMilli, Math.Max(prior?.TargetMilli ?? 0, minMilli), prior?.SupplierId);
             try { ReorderRules.Validate(input); }
             catch (RuleException ex) { return (null, ex.Message); }
-            return (new ReorderRule(productId, input.MinMilli, input.TargetMilli, input.SupplierId, (prior?.Version ?? 0) + 1, cok.GetUtcNow(), scope.UserId), null);
+            return (new ReorderRule(productId, input.MinMilli, input.TargetMilli, input.SupplierId, (prior?.Version ?? 0) + 1, _timeProvider.GetUtcNow(), scope.UserId), null);
         }
     }
 }

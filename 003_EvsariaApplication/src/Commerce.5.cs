@@ -9,10 +9,10 @@ public sealed partial class Commerce
     {
         scope.Demand(Permission.Read);
         var debts = scope.Can(Permission.DebtRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // The clock is read once, so every balance in this listing is computed against the same
         // day.
-        var now = cok.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         var day = PromotionRules.Today(now);
         var credit = await tx.WholesaleReadyAsync(ct);
         var first = await tx.BoFirstSalesAsync(ct);
@@ -117,7 +117,7 @@ public sealed partial class Commerce
                 {
                     scope.Demand(Permission.CustomerCreditSet);
                     await tx.SaveCreditLimitAsync(new CreditLimit(c.Id, WholesaleRules.Limit(request.LimitMinor), (limit?.Version ?? 0) + 1,
-                        cok.GetUtcNow(), scope.UserId), limit?.Version ?? 0, ct);
+                        _timeProvider.GetUtcNow(), scope.UserId), limit?.Version ?? 0, ct);
                 }
             }
             return (c, c.Id);
@@ -139,7 +139,7 @@ public sealed partial class Commerce
         // characters. An empty value is passed on as is.
         if (fam.Length > 80 || fam.Any(char.IsControl))
             throw new RuleException("INVALID_FILTER", "Filtre invalide. / مرشح غير صالح.", 422);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // Families are only requested for the first page (offset 0). On later pages the families
         // value comes back null from the method.
         var (rows, total, families) = await tx.BoCatalogSearchAsync(nq.Search ?? "", fam, nq.Offset, nq.Limit, offset == 0, ct);
@@ -161,7 +161,7 @@ public sealed partial class Commerce
     public async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<BoCatalogItem>> BoCatalogAsync(Scope scope, System.Threading.CancellationToken ct = default, bool vente = false)
     {
         scope.Demand(Permission.Read);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var rows = await tx.BoCatalogAsync(ct);
         // Only the sales view under the "exempt" pricing mode gets a zero tax rate. The stored
         // rates stay as they are.
@@ -181,7 +181,7 @@ public sealed partial class Commerce
     public async System.Threading.Tasks.Task<GrosGrillesData> GrosGrillesAsync(Scope scope, System.Threading.CancellationToken ct = default)
     {
         scope.Demand(Permission.Read);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireCatalogueGrosAsync(tx, ct);
         var costs = scope.Can(Permission.Margins);
         var settings = await GrosSettingsAsync(tx, ct);
@@ -228,7 +228,7 @@ public sealed partial class Commerce
         ExecuteAsync<Product>(scope, Permission.Pricing, commandId, "product.tier.price", request, async tx =>
         {
             var (next, _) = await tx.SetTierPriceAsync(request.ProductId, request.Tariff, request.PriceMinor,
-                request.ExpectedVersion, cok.GetUtcNow(), commandId, ct);
+                request.ExpectedVersion, _timeProvider.GetUtcNow(), commandId, ct);
             return (next, commandId);
         }, ct);
 
@@ -279,7 +279,7 @@ public sealed partial class Commerce
                 request.Create ? cur.Coefficients.Append(tier).ToArray()
                     : cur.Coefficients.Select(t => Rules.Normalize(t.Tariff) == Rules.Normalize(name)
                         ? tier with { Tariff = t.Tariff } : t).ToArray(),
-                cur.Breaks, request.ExpectedVersion, cok.GetUtcNow(), ct);
+                cur.Breaks, request.ExpectedVersion, _timeProvider.GetUtcNow(), ct);
             // The count is the number of regenerated prices. It stays 0 when regeneration is not
             // asked for.
             var count = request.Regenerate
@@ -301,7 +301,7 @@ public sealed partial class Commerce
             var next = CatalogueGrosRules.Settings(new SaveCatalogueSettings(
                 cur.Coefficients.Where(t => Rules.Normalize(t.Tariff) != Rules.Normalize(request.Tariff)).ToArray(),
                 cur.RoundingMinor, cur.LandingBps, request.ExpectedVersion, cur.Breaks));
-            await tx.SaveCatalogueSettingsAsync(next, request.ExpectedVersion, cok.GetUtcNow(), ct);
+            await tx.SaveCatalogueSettingsAsync(next, request.ExpectedVersion, _timeProvider.GetUtcNow(), ct);
             // The settings are saved before the tier's prices are deleted, both inside the same
             // transaction.
             await tx.DeleteGrosTierAsync(request.Tariff, ct);
@@ -338,7 +338,7 @@ public sealed partial class Commerce
             // current settings.
             var next = CatalogueGrosRules.Settings(new SaveCatalogueSettings(cur.Coefficients,
                 cur.RoundingMinor, cur.LandingBps, request.ExpectedVersion, request.Breaks));
-            await tx.SaveCatalogueSettingsAsync(next, request.ExpectedVersion, cok.GetUtcNow(), ct);
+            await tx.SaveCatalogueSettingsAsync(next, request.ExpectedVersion, _timeProvider.GetUtcNow(), ct);
             return (new GrosPricesChanged(next, 0), System.Guid.Empty);
         }, ct);
 

@@ -29,7 +29,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<ProductionRecipe>> ProductionRecipesAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewProducts);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.ProductionRecipesAsync(ct);
     }
 
@@ -42,7 +42,7 @@ public sealed partial class Commerce
             var recipe = await tx.ProductionRecipeAsync(request.RecipeId, false, ct) ?? throw new RuleException("RECIPE_NOT_FOUND", "Recette introuvable. / الوصفة غير موجودة.", 404);
             if (recipe.Archived)
                 throw new RuleException("RECIPE_ARCHIVED", "Cette recette est archivée : réactivez-la pour fabriquer. / هذه الوصفة مؤرشفة: أعد تفعيلها للتصنيع.", 409);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var number = await NumberAsync(tx, "FAB", at, async () =>
             {
                 var year = AlgYear(at);
@@ -59,14 +59,14 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<ProductionBatch>> ProductionBatchesAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewProducts);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.ProductionBatchesAsync(ct);
     }
 
     public async Task<IReadOnlyList<ProductionBatchReversal>> ProductionBatchReversalsAsync(Scope scope, Guid batchId, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewProducts);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (await tx.ProductionBatchAsync(batchId, false, ct) is null)
             throw new RuleException("BATCH_NOT_FOUND", "Lot de fabrication introuvable. / دفعة التصنيع غير موجودة.", 404);
         return await tx.ProductionBatchReversalsAsync(batchId, ct);
@@ -81,7 +81,7 @@ public sealed partial class Commerce
             var batch = await tx.ProductionBatchAsync(request.BatchId, true, ct) ?? throw new RuleException("BATCH_NOT_FOUND", "Lot de fabrication introuvable. / دفعة التصنيع غير موجودة.", 404);
             await tx.LockAsync($"production-recipe:{batch.RecipeId}", ct);
             var recipe = await tx.ProductionRecipeAsync(batch.RecipeId, false, ct) ?? throw new RuleException("RECIPE_NOT_FOUND", "Recette introuvable. / الوصفة غير موجودة.", 404);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var posted = ProductionRules.Post(batch, recipe, at);
             var products = new Dictionary<Guid, Product>();
             // Every product touched by the batch is row-locked in ascending id order before any
@@ -131,7 +131,7 @@ public sealed partial class Commerce
             // on top of it.
             if (existing.Sum(x => x.QuantityMilli) != batch.ReversedMilli)
                 throw new RuleException("BATCH_REVERSAL_INTEGRITY", "L’historique des corrections ne correspond pas au lot. / سجل التصحيحات لا يطابق الحصة.", 409);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             // The reversal number appends a three-digit sequence to the batch number, so the third
             // reversal of batch FAB-x gets COR-FAB-x-003. This assumes the existing list is
             // complete, which the integrity check above enforces.
@@ -233,7 +233,7 @@ public sealed partial class Commerce
     public async Task<TdItem> ProductionArchiveOrderAsync(Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewProducts);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var item = await DocAsync<TdItem>(tx, "prod.of", id, false, ct) ?? throw new RuleException("NOT_FOUND", "Fabrication introuvable. / التصنيع غير موجود.", 404);
         return ProdHideCosts(scope, "prod.of", item);
     }

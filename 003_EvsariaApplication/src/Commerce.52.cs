@@ -83,7 +83,7 @@ public sealed partial class Commerce
     public async Task<ProductPhoto> ReadProductPhotoAsync(Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.Sell);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var product = await tx.ProductAsync(id, false, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
         // A product that exists but has no photo gives PHOTO_NOT_FOUND, distinct from a missing
         // article.
@@ -103,7 +103,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<LineLot>> LineLotsAsync(Scope scope, Sale sale, CancellationToken ct = default)
     {
         scope.Demand(Permission.Sell);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var ids = new List<Guid> { sale.Id };
         if (sale.CustomerDeliveryId is { } d) ids.Add(d);
         // For a quote not linked to an order or delivery, the lots of every delivery listed in its
@@ -120,7 +120,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<LineSerial>> LineSerialsAsync(Scope scope, Sale sale, CancellationToken ct = default)
     {
         scope.Demand(Permission.Sell);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // Serials are taken from the linked delivery only when it has serials and belongs to the
         // same order and customer as the sale; otherwise the sale's own serials are read.
         if (sale.SerialsAtCheckout
@@ -137,7 +137,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<LineLot>> LineLotsBySourceAsync(Scope scope, Guid sourceId, CancellationToken ct = default)
     {
         scope.Demand(Permission.Sell);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.LineLotsAsync([sourceId], ct);
     }
 
@@ -148,7 +148,7 @@ public sealed partial class Commerce
         var ids = productIds.Distinct().ToArray();
         // Nothing is read when there are no ids or no detail was asked for.
         if (ids.Length == 0 || (!weight && !variant && !arabic)) return Array.Empty<LineDetail>();
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var infos = weight ? (await tx.WholesaleInfosAsync(ids, ct)).ToDictionary(i => i.ProductId) : new Dictionary<Guid, WholesaleInfo>();
         var ready = variant && await tx.VariantsReadyAsync(ct);
         var list = new List<LineDetail>();
@@ -175,7 +175,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<PackHint>> PackHintsAsync(Scope scope, IEnumerable<Guid> productIds, CancellationToken ct = default)
     {
         scope.Demand(Permission.Sell);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var list = new List<PackHint>();
         foreach (var id in productIds.Distinct())
             if (await tx.ProductAsync(id, false, ct) is { Packagings: { Count: > 0 } packs })

@@ -4,8 +4,8 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    private IStore _store => coj;
-    private TimeProvider _time => cok;
+    private IStore _store => _dataStore;
+    private TimeProvider _time => _timeProvider;
     private readonly IFaultProbe _faults;
 
     // The purchase "saisie unifiée" (commande · bon de livraison · facture | أمر شراء · سند تسليم · فاتورة): ONE write under

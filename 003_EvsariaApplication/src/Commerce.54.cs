@@ -20,7 +20,7 @@ public sealed partial class Commerce
             // A create must send ExpectedVersion 0, because a missing request counts as version 0.
             // Any other action must send the current version, or the call fails with 409.
             if ((prior?.Version ?? 0) != request.ExpectedVersion) throw new RuleException("VERSION_CONFLICT", "La demande a changé. Rechargez-la. / تغير الطلب. أعد تحميله.", 409);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             PurchaseRequest next;
             if (request.Action == "Create")
             {
@@ -94,7 +94,7 @@ public sealed partial class Commerce
 
     // Ajoute une ligne au journal, signée par l'utilisateur donné, et passe à la version suivante.
     private PurchaseRequest Log(PurchaseRequest r, string action, Guid user, string reason) =>
-        r with { Version = r.Version + 1, History = [.. r.History, new ExpenseEvent(action, user, cok.GetUtcNow(), reason, null, null)] };
+        r with { Version = r.Version + 1, History = [.. r.History, new ExpenseEvent(action, user, _timeProvider.GetUtcNow(), reason, null, null)] };
 
     // Les fournisseurs choisis reçoivent une demande de prix.
     // Rien n'engage encore : la commande viendra avec OrderFromQuotesAsync.
@@ -113,7 +113,7 @@ public sealed partial class Commerce
             // new ids makes 11 and is rejected as a whole.
             if (quotes.Count + ids.Count > 10) throw new RuleException("TOO_MANY_SUPPLIERS",
                 "10 fournisseurs consultés au plus par demande. / 10 موردين على الأكثر لكل طلب.", 422);
-            var at = cok.GetUtcNow(); var names = new List<string>();
+            var at = _timeProvider.GetUtcNow(); var names = new List<string>();
             foreach (var id in ids)
             {
                 // One already consulted supplier rejects the whole call. Because the throw happens
@@ -173,7 +173,7 @@ public sealed partial class Commerce
     private async Task<PurchaseOrder> BuildPurchaseOrderAsync(IUnitOfWork tx, NewPurchaseOrder request, CancellationToken ct)
     {
         var (supplier, lines) = await BuildPurchaseLinesAsync(tx, request, ct);
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         // When NumberAsync needs a fallback number, it is "CF-", the order day as yyyyMMdd, "-"
         // and the first 8 hex digits of the order id in upper case.
         var order = new PurchaseOrder(request.Id, await NumberAsync(tx, "CF", at, () => Task.FromResult($"CF-{at:yyyyMMdd}-{request.Id.ToString("N")[..8].ToUpperInvariant()}"), ct), supplier.Id, supplier.Name, at, "Ordered", 1, [.. lines], request.ExpectedOn);
@@ -211,7 +211,7 @@ public sealed partial class Commerce
             await tx.LockAsync($"purchase-order:{request.PurchaseOrderId}", ct);
             var order = await tx.PurchaseOrderAsync(request.PurchaseOrderId, false, ct) ?? throw new RuleException("NOT_FOUND", "Commande fournisseur introuvable. / أمر الشراء غير موجود.", 404);
             if (order.Version != request.ExpectedOrderVersion) throw new RuleException("VERSION_CONFLICT", "La commande fournisseur a changé. Rechargez-la. / تغير أمر الشراء. أعد تحميله.", 409);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             // Several input lines for the same order line are summed. For example, 2000 and 3000
             // milli become one receipt of 5000.
             var quantities = request.Lines.GroupBy(x => x.ProductId).Select(g => new OrderedQuantity(g.Key, g.Sum(x => x.ReceivedMilli))).ToArray();
@@ -242,7 +242,7 @@ public sealed partial class Commerce
                     // gives 3, so the valued amount is three times the unit cost. Any fraction of
                     // a multiple is dropped.
                     var copies = line.QuantityMilli / (source.OrderedMilli - received.GetValueOrDefault(source.ProductId));
-                    await tx.AddInventoryAsync(new InventoryCommand(request.Id, scope.TenantId, request.FinancialYearId, "CreateApiReceiptLines", null, at, cok.GetUtcNow(), [new InventoryLine(source.ProductId, request.WarehouseId, DocumentType.PurchaseOrder, order.Id, line.QuantityMilli, Mad: source.UnitCostMinor * copies, SourceLineId: source.ProductId)]), ct);
+                    await tx.AddInventoryAsync(new InventoryCommand(request.Id, scope.TenantId, request.FinancialYearId, "CreateApiReceiptLines", null, at, _timeProvider.GetUtcNow(), [new InventoryLine(source.ProductId, request.WarehouseId, DocumentType.PurchaseOrder, order.Id, line.QuantityMilli, Mad: source.UnitCostMinor * copies, SourceLineId: source.ProductId)]), ct);
                 }
                 else
                 {

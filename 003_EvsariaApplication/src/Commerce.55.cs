@@ -5,7 +5,7 @@ public sealed partial class Commerce
 {
     public async Task<PurchaseReceiptView> PurchaseReceiptViewAsync(Scope scope, Guid receiptId, CancellationToken ct = default)
     {
-        scope.Demand(Permission.PurchaseWrite); await using var tx = await coj.BeginReadAsync(scope, ct);
+        scope.Demand(Permission.PurchaseWrite); await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var installed = await tx.ReceiptReversalsReadyAsync(ct);
         var receipt = await tx.PurchaseReceiptAsync(receiptId, false, ct);
         if (receipt is null)
@@ -65,7 +65,7 @@ public sealed partial class Commerce
         // Any warning from the locked read blocks the reversal. The French and Arabic halves are
         // joined separately so the message keeps the "fr / ar" shape of other messages.
         if (warnings.Count > 0) throw new RuleException("RECEIPT_LOCKED", string.Join(" ", warnings.Select(Bilingue.Fr)) + " / " + string.Join(" ", warnings.Select(Bilingue.Ar)), 409);
-        var at = cok.GetUtcNow(); var id = Guid.NewGuid();
+        var at = _timeProvider.GetUtcNow(); var id = Guid.NewGuid();
         var costs = new List<CostChange>();
         var method = (await tx.StockSettingsAsync(ct)).CostMethod;
         // Products are handled in ascending id order, so concurrent operations take product rows
@@ -111,16 +111,16 @@ public sealed partial class Commerce
     }
     public async Task<IReadOnlyList<PurchaseReceiptReversal>> ReceiptReversalsAsync(Scope scope, CancellationToken ct = default)
     {
-        scope.Demand(Permission.PurchaseWrite); await using var tx = await coj.BeginReadAsync(scope, ct);
+        scope.Demand(Permission.PurchaseWrite); await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // Only reversals from the last 366 days are listed, at most 40. The list is empty when the
         // module is missing.
-        return await tx.ReceiptReversalsReadyAsync(ct) ? await tx.ReceiptReversalsAsync(cok.GetUtcNow().AddDays(-366), 40, ct) : [];
+        return await tx.ReceiptReversalsReadyAsync(ct) ? await tx.ReceiptReversalsAsync(_timeProvider.GetUtcNow().AddDays(-366), 40, ct) : [];
     }
     async Task<CustomerStatement> ReadCustomerStatementAsync(IUnitOfWork tx, Customer customer, CancellationToken ct)
     {
         var rows = new List<CustomerStatementSource>();
         foreach (var sale in await tx.CustomerSalesAsync(customer.Id, ct)) rows.Add(new(sale, await tx.PaymentsAsync(sale.Id, ct), await tx.CustomerCreditsAsync(sale.Id, ct), await tx.CustomerCreditReversalsAsync(sale.Id, ct), await tx.CustomerPaymentReversalsAsync(sale.Id, ct)));
-        return CustomerStatementRules.Build(customer, rows, cok.GetUtcNow());
+        return CustomerStatementRules.Build(customer, rows, _timeProvider.GetUtcNow());
     }
     async Task<InvoiceReceivableContext> ReadInvoiceReceivableAsync(IUnitOfWork tx, Sale sale, long paid, long credited, DateOnly today, Customer? customer, CompanyProfile company, CancellationToken ct)
     {
@@ -137,25 +137,25 @@ public sealed partial class Commerce
     }
     public async Task<InvoiceReceivableContext> InvoiceReceivableContextAsync(Scope scope, Guid saleId, CancellationToken ct = default)
     {
-        scope.Demand(Permission.SaleRead); await using var tx = await coj.BeginReadAsync(scope, ct);
+        scope.Demand(Permission.SaleRead); await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var sale = await tx.SaleAsync(saleId, false, ct) ?? throw new RuleException("NOT_FOUND", "Facture introuvable. / الفاتورة غير موجودة.", 404);
         var customer = sale.CustomerId is { } cid ? await tx.CustomerAsync(cid, ct) : null;
-        return await ReadInvoiceReceivableAsync(tx, sale, (await tx.PaymentsAsync(sale.Id, ct)).Sum(p => p.AmountMinor), (await tx.ActiveCustomerCreditsAsync(sale.Id, ct)).Sum(c => c.TotalMinor), PromotionRules.Today(cok.GetUtcNow()), customer, await tx.CompanyAsync(ct), ct);
+        return await ReadInvoiceReceivableAsync(tx, sale, (await tx.PaymentsAsync(sale.Id, ct)).Sum(p => p.AmountMinor), (await tx.ActiveCustomerCreditsAsync(sale.Id, ct)).Sum(c => c.TotalMinor), PromotionRules.Today(_timeProvider.GetUtcNow()), customer, await tx.CompanyAsync(ct), ct);
     }
     public async Task<CustomerReceivableContext> CustomerReceivableContextAsync(Scope scope, Guid customerId, CancellationToken ct = default)
     {
-        scope.Demand(Permission.SaleRead); await using var tx = await coj.BeginReadAsync(scope, ct);
+        scope.Demand(Permission.SaleRead); await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var customer = await tx.CustomerAsync(customerId, ct) ?? throw new RuleException("CUSTOMER_NOT_FOUND", "Client introuvable. / الزبون غير موجود.", 404);
         var statement = await ReadCustomerStatementAsync(tx, customer, ct);
         var company = await tx.CompanyAsync(ct);
-        var today = PromotionRules.Today(cok.GetUtcNow());
+        var today = PromotionRules.Today(_timeProvider.GetUtcNow());
         var balances = new List<InvoiceReceivableContext>();
         foreach (var invoice in statement.Invoices) balances.Add(await ReadInvoiceReceivableAsync(tx, invoice.Sale, invoice.PaidMinor, invoice.CreditedMinor, today, customer, company, ct));
         return new(statement, balances);
     }
     public async Task<ReceivableReport> ReceivablesAsync(Scope scope, DateOnly evaluationOn, CancellationToken ct = default)
     {
-        scope.Demand(Permission.SaleRead); await using var tx = await coj.BeginReadAsync(scope, ct);
+        scope.Demand(Permission.SaleRead); await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // The customer list is read once as a snapshot. Customers added later in the same run are
         // not in the report.
         var customers = await tx.CustomersAsync(ct); _faults.Hit("after-receivables-snapshot");

@@ -12,7 +12,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<Guid>> RegulatedIdsAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.DocumentsRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var r = await RegulatedAsync(tx, ct);
         // The ids are sorted so that repeated calls give the same order.
         return r.Order().ToArray();
@@ -26,7 +26,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.DocumentsRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var f = await RegFlagsAsync(tx, ct);
         var c = await CeilingsAsync(tx, f.Keys, ct);
         return c.Select(x => (object)new { productId = x.Key, reference = x.Value.Ref, ceiling = x.Value.Ceiling }).ToArray();
@@ -133,7 +133,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.ReorderManage);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireReorderAsync(tx, ct);
         var settings = await tx.StockSettingsAsync(ct);
         var win = ReorderRules.Window(windowDays, settings.ReorderWindowDays);
@@ -142,7 +142,7 @@ public sealed partial class Commerce
         var sec = settings.ReorderBasis == "Principal"
             ? await tx.SecondaryStocksAsync(ct)
             : new Dictionary<Guid, long>() as IReadOnlyDictionary<Guid, long>;
-        var now = cok.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         // The display date is the UTC instant shifted by a fixed one hour. A sale at 23:30 UTC
         // therefore falls on the next calendar day.
         var today = DateOnly.FromDateTime(now.UtcDateTime.AddHours(1));
@@ -188,7 +188,7 @@ public sealed partial class Commerce
                     request.Rules.Select(b => b.ProductId).Distinct().Count() != request.Rules.Count)
                     throw new RuleException("INVALID_LINES",
                         "Entre 1 et 500 articles distincts par enregistrement. / بين 1 و500 مادة مختلفة في كل حفظ.", 422);
-                var at = cok.GetUtcNow();
+                var at = _timeProvider.GetUtcNow();
                 var saved = new List<ReorderRule>();
                 var removed = 0;
                 // Rules are handled in product-id order, so a batch with several conflicts always

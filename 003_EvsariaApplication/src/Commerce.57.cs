@@ -11,9 +11,9 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.SaleCreate);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         RequireRepairs(await tx.RepairsReadyAsync(ct));
-        DateTimeOffset nowR = cok.GetUtcNow();
+        DateTimeOffset nowR = _timeProvider.GetUtcNow();
         // Only dossiers received in the last 60 days are listed; the same window is applied to the
         // serial-based searches below.
         IReadOnlyList<RepairOrder> items = await tx.RepairsAsync((query ?? "").Trim(), nowR.AddDays(-60), ct);
@@ -49,7 +49,7 @@ public sealed partial class Commerce
     public async Task<RepairOrder> RepairAsync(Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.SaleCreate);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         RequireRepairs(await tx.RepairsReadyAsync(ct));
         return await tx.RepairAsync(id, false, ct)
             ?? throw new RuleException("REPAIR_NOT_FOUND", "Dossier introuvable. / الملف غير موجود.", 404);
@@ -75,7 +75,7 @@ public sealed partial class Commerce
                 previous = await tx.RepairAsync(of, false, ct)
                     ?? throw new RuleException("REPAIR_NOT_FOUND",
                         "Dossier d’origine introuvable. / الملف الأصلي غير موجود.", 404);
-            DateTimeOffset at = cok.GetUtcNow();
+            DateTimeOffset at = _timeProvider.GetUtcNow();
             DateOnly local = PromotionRules.Today(at);
             string number = await NumberAsync(tx, "SAV", at, async () =>
                 $"SAV-{local.Year}-{await tx.RepairCountAsync(local.Year, ct) + 1:000000}", ct);
@@ -93,7 +93,7 @@ public sealed partial class Commerce
             RequireRepairs(await tx.RepairsReadyAsync(ct));
             RepairOrder cur = await tx.RepairAsync(request.Id, true, ct)
                 ?? throw new RuleException("REPAIR_NOT_FOUND", "Dossier introuvable. / الملف غير موجود.", 404);
-            RepairOrder next = RepairRules.Step(cur, request, cok.GetUtcNow(), scope.UserId,
+            RepairOrder next = RepairRules.Step(cur, request, _timeProvider.GetUtcNow(), scope.UserId,
                 await WhoAsync(tx, scope, ct));
             await tx.UpdateRepairAsync(next, cur.Version, ct);
             return (next, next.Id);
@@ -107,7 +107,7 @@ public sealed partial class Commerce
             RepairOrder cur = await tx.RepairAsync(request.Id, true, ct)
                 ?? throw new RuleException("REPAIR_NOT_FOUND", "Dossier introuvable. / الملف غير موجود.", 404);
             RepairRules.Require(cur, request.ExpectedVersion, "Ready", "Refused");
-            DateTimeOffset at = cok.GetUtcNow();
+            DateTimeOffset at = _timeProvider.GetUtcNow();
             Sale? invoice = null;
             // A dossier refused by the customer, or ready with no lines, is handed back without
             // touching stock or issuing an invoice.
@@ -183,7 +183,7 @@ public sealed partial class Commerce
             // Active credits stay active and shift together with the receivable.
             IReadOnlyList<CustomerCredit> reserved = await tx.ActiveCustomerCreditsAsync(sale.Id, ct);
             CustomerScheduleRevision revision = RescheduleRules.Revise(sale, paid, previous, request,
-                scope.UserId, cok.GetUtcNow(),
+                scope.UserId, _timeProvider.GetUtcNow(),
                 credited: reserved.Sum(c => c.TotalMinor));
             await tx.ReviseCustomerScheduleAsync(revision, request.ExpectedVersion, ct);
             // Fault injection point hit after the revision is written but before the command
@@ -198,7 +198,7 @@ public sealed partial class Commerce
         Guid saleId, CancellationToken ct = default)
     {
         scope.Demand(Permission.SaleSchedule);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         _ = await tx.SaleAsync(saleId, false, ct)
             ?? throw new RuleException("NOT_FOUND",
                 "Facture introuvable. / الفاتورة غير موجودة.", 404);
@@ -248,7 +248,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.SaleCreate);
         // A writable transaction is opened because the read takes the "restaurant-orders" lock, so
         // the listing is not interleaved with order writes.
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginAsync(scope, ct);
         await RequireTradeDocsAsync(tx, ct);
         await tx.LockAsync("restaurant-orders", ct);
         // Offsets are limited to 0 through 1,000,000.

@@ -20,7 +20,7 @@ public sealed partial class Commerce
     public async Task<RestaurantOrderView> RestaurantOrderAsync(Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.Sales);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         await RequireTradeDocsAsync(tx, ct);
         // Every restaurant command takes "restaurant-orders" before "draft:<id>". Keeping this
         // order the same everywhere stops two commands from each holding the lock the other needs.
@@ -90,7 +90,7 @@ public sealed partial class Commerce
             if (draft.Status != "Draft" || draft.Version != order.DraftVersion)
                 throw RestaurantLocked();
             await tx.SaveDraftAsync(draft with { Version = draft.Version + 1, Status = "Cancelled" }, ct);
-            var next = order with { Version = order.Version + 1, UpdatedAt = cok.GetUtcNow(), Status = "Cancelled", CancelReason = reason };
+            var next = order with { Version = order.Version + 1, UpdatedAt = _timeProvider.GetUtcNow(), Status = "Cancelled", CancelReason = reason };
             await RestaurantStoreAsync(tx, next, order.Version, ct);
             return (next, next.Id);
         }, ct);

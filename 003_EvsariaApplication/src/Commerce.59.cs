@@ -12,7 +12,7 @@ public sealed partial class Commerce
     public async Task<StockSnapshot> PhysicalStockAsync(Scope s, Guid id, CancellationToken ct = default)
     {
         s.Demand(Permission.ManageCatalog);
-        await using var tx = await coj.BeginAsync(s, ct);
+        await using var tx = await _dataStore.BeginAsync(s, ct);
         var product = await tx.ProductAsync(id, true, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
         if (!product.TrackStock) throw new RuleException("SERVICE_STOCK", "Une prestation ne possède pas de stock. / الخدمة ليس لها مخزون.", 422);
         // Read-only: the transaction is disposed without a commit.
@@ -21,7 +21,7 @@ public sealed partial class Commerce
     public async Task<StockLedger> PhysicalHistoryAsync(Scope s, Guid id, CancellationToken ct = default)
     {
         s.Demand(Permission.ManageCatalog);
-        await using var tx = await coj.BeginAsync(s, ct);
+        await using var tx = await _dataStore.BeginAsync(s, ct);
         var product = await tx.ProductAsync(id, true, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
         if (!product.TrackStock) throw new RuleException("SERVICE_STOCK", "Une prestation ne possède pas de stock. / الخدمة ليس لها مخزون.", 422);
         var balance = StockRules.Snapshot(product, await tx.StockBalanceAsync(id, ct));
@@ -33,7 +33,7 @@ public sealed partial class Commerce
     public async Task<StockDocuments> PhysicalDocumentsAsync(Scope s, CancellationToken ct = default)
     {
         s.Demand(Permission.ManageCatalog);
-        await using var tx = await coj.BeginAsync(s, ct);
+        await using var tx = await _dataStore.BeginAsync(s, ct);
         var rows = await tx.StockDocumentsAsync(ct);
         // Returns at most 50 documents, using the same truncation flag rule as the ledger.
         return new(rows.Take(50).ToArray(), rows.Count > 50);
@@ -49,7 +49,7 @@ public sealed partial class Commerce
             // Each planned line is guarded here and checked again inside WriteStockDocumentAsync.
             // The second check covers writes that reach that method by other paths.
             foreach (var line in plan.Lines) await GuardGenericStockChangeAsync(tx, line.ProductId, line.DeltaMilli, line.AfterMilli, ct);
-            var document = new StockDocument(key, plan.Kind, cok.GetUtcNow(), s.UserId, s.DeviceId, plan.Reason, plan.Lines);
+            var document = new StockDocument(key, plan.Kind, _timeProvider.GetUtcNow(), s.UserId, s.DeviceId, plan.Reason, plan.Lines);
             await WriteStockDocumentAsync(tx, document, ct);
             // The stored result kind "stock.operation.v1" and the user id are what
             // ResolvePhysicalAsync later checks on a replay.
@@ -89,7 +89,7 @@ public sealed partial class Commerce
             }
             var plan = StockPlanner.Inventory(states, request);
             foreach (var line in plan.Lines) await GuardGenericStockChangeAsync(tx, line.ProductId, line.DeltaMilli, line.AfterMilli, ct);
-            var document = new StockDocument(key, plan.Kind, cok.GetUtcNow(), s.UserId, s.DeviceId, plan.Reason, plan.Lines);
+            var document = new StockDocument(key, plan.Kind, _timeProvider.GetUtcNow(), s.UserId, s.DeviceId, plan.Reason, plan.Lines);
             await WriteStockDocumentAsync(tx, document, ct);
             return (new StockCommandResult("stock.operation.v1", s.UserId, true, document), document.Id);
         }, ct)).Document ?? throw new InvalidOperationException("Inventory document missing");
@@ -97,7 +97,7 @@ public sealed partial class Commerce
     {
         s.Demand(Permission.ManageCatalog);
         if (request is null || request.OriginalCommandId == Guid.Empty) throw new RuleException("INVALID_REQUEST", "Clé d’opération requise. / مفتاح العملية مطلوب.", 422);
-        await using var tx = await coj.BeginAsync(s, ct);
+        await using var tx = await _dataStore.BeginAsync(s, ct);
         // Locks the command key before reading it, so a resolve cannot run at the same time as the
         // original command with that id.
         await tx.LockAsync("command:" + request.OriginalCommandId, ct);
@@ -182,7 +182,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<Guid>> ContainerProductIdsAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.Sell);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.ContainerProductIdsAsync(ct);
     }
 }

@@ -32,12 +32,12 @@ public sealed partial class Commerce
         return [.. clients.OrderBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase)];
     }
 
-    private DateOnly Today() => PromotionRules.Today(cok.GetUtcNow());
+    private DateOnly Today() => PromotionRules.Today(_timeProvider.GetUtcNow());
 
     public async Task<GrosLogisticsData> GrosLogisticsAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.CatalogView);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var today = Today();
         // Without logistics, empty lists come back with the flag off instead of an error.
         if (!await tx.LogisticsReadyAsync(ct))
@@ -213,7 +213,7 @@ public sealed partial class Commerce
 
     public Task<DeliveryTour> SaveGrosTourAsync(
         Scope scope, Guid commandId, SaveGrosTour request, CancellationToken ct = default)
-        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.tour.saved", request, tx => SaveTourAsync(tx, cok, request, ct), ct);
+        => ExecuteAsync(scope, Permission.CommerceWrite, commandId, "gros.tour.saved", request, tx => SaveTourAsync(tx, _timeProvider, request, ct), ct);
 
     public Task<DeliveryTour> GrosTourActionAsync(
         Scope scope, Guid commandId, GrosTourAction request, CancellationToken ct = default)
@@ -226,7 +226,7 @@ public sealed partial class Commerce
             if (t.Version != request.ExpectedVersion)
                 throw new RuleException("VERSION_CONFLICT", "La tournée a changé entre-temps. Rechargez la page. / تغيرت جولة التوزيع في الأثناء. أعد تحميل الصفحة.", 409);
             var edit = new TourEdit { tx = tx, t = t, outer = new TourRequest { ct = ct, request = request, commerce = this } };
-            var now = cok.GetUtcNow();
+            var now = _timeProvider.GetUtcNow();
             DeliveryTour tour;
             switch (request.Action)
             {

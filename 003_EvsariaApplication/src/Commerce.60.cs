@@ -10,7 +10,7 @@ public sealed partial class Commerce
     // Pages stop at offset 10000 and 100 rows, and search text is capped at 100 characters, which
     // bounds the in-memory filtering below.
     if (offset<0 || offset>10000 || limit<1 || limit>100 || search?.Length>100 || status is not (null or ""or "all"or"opened"or"sealed"or"empty")) throw ContainerRules.Invalid();
-    await using var tx=await coj.BeginReadAsync(scope,ct);
+    await using var tx=await _dataStore.BeginReadAsync(scope,ct);
     var (product,balance,containers,free)=await ContainerStateAsync(tx,productId,false,ct);
     var q=Rules.Normalize(search??"");
     // Status filter: empty means nothing remains, opened and sealed both require a positive
@@ -28,7 +28,7 @@ public sealed partial class Commerce
   {
     scope.Demand(Permission.SaleRead);
     Rules.Quantity(quantityMilli);
-    await using var tx=await coj.BeginReadAsync(scope,ct);
+    await using var tx=await _dataStore.BeginReadAsync(scope,ct);
     var (product,balance,containers,_)=await ContainerStateAsync(tx,productId,false,ct);
     return ContainerRules.Plan(product,containers,quantityMilli,preference);
   }
@@ -37,7 +37,7 @@ public sealed partial class Commerce
   {
     scope.Demand(Permission.SaleRead);
     if (offset<0 || offset>1000000 || limit<1 || limit>50) throw ContainerRules.Invalid();
-    await using var tx=await coj.BeginReadAsync(scope,ct);
+    await using var tx=await _dataStore.BeginReadAsync(scope,ct);
     // Called only for its checks on the product; the state it returns is not used.
     await ContainerStateAsync(tx,productId,false,ct);
     return await tx.ContainerHistoryAsync(productId,offset,limit,ct);
@@ -46,7 +46,7 @@ public sealed partial class Commerce
   public async Task<IReadOnlyList<ContainerMovement>> SaleContainersAsync(Scope scope, Guid saleId, CancellationToken ct=default)
   {
     scope.Demand(Permission.SaleRead);
-    await using var tx=await coj.BeginReadAsync(scope,ct);
+    await using var tx=await _dataStore.BeginReadAsync(scope,ct);
     var sale=await tx.SaleAsync(saleId,false,ct)??throw new RuleException("NOT_FOUND","Vente introuvable. / البيع غير موجود.",404);
     return await SaleContainerSourcesAsync(tx,sale,ct);
   }
@@ -73,7 +73,7 @@ public sealed partial class Commerce
   {
     scope.Demand(Permission.SaleRead);
     if (id==Guid.Empty || kind is not("Sale"or"Delivery")) throw new RuleException("INVALID_REQUEST","Document de vente ou livraison requis. / مطلوب وثيقة بيع أو تسليم.",400);
-    await using var tx=await coj.BeginReadAsync(scope,ct);
+    await using var tx=await _dataStore.BeginReadAsync(scope,ct);
     if (kind=="Sale")
     {
       var sale=await tx.SaleAsync(id,false,ct)??throw new RuleException("NOT_FOUND","Vente introuvable. / البيع غير موجود.",404);
@@ -108,7 +108,7 @@ public sealed partial class Commerce
     // must match exactly, the new remainders must fit in it, and a product may hold at most 10000
     // containers.
     if (free!=request.ExpectedUnassignedMilli || request.Items.Sum(x=>x.RemainingMilli)>free || all.Count+request.Items.Count>10000) throw ContainerRules.Changed();
-    var at=cok.GetUtcNow();
+    var at=_timeProvider.GetUtcNow();
     var created=new List<StockContainer>();
     foreach (var item in request.Items){
       // A container declared with less than its capacity counts as opened even if the caller did
@@ -133,7 +133,7 @@ public sealed partial class Commerce
   {
     scope.Demand(Permission.StockAdjust);
     if(offset<0||offset>1000000||limit<1||limit>50)throw new RuleException("INVALID_REQUEST","Pagination invalide. / ترقيم الصفحات غير صالح.",400);
-    await using var tx=await coj.BeginReadAsync(scope,ct);
+    await using var tx=await _dataStore.BeginReadAsync(scope,ct);
     if(await tx.ProductAsync(productId,false,ct)is null)throw new RuleException("ARTICLE_NOT_FOUND","Article introuvable. / المادة غير موجودة.",404);
     var(items,total)=await tx.StockIssueHistoryAsync(productId,offset,limit,ct);
     return new(items,total,offset,limit);
@@ -142,7 +142,7 @@ public sealed partial class Commerce
   public async Task<StockIssueReversalContext> StockIssueReversalContextAsync(Scope scope,Guid id,CancellationToken ct=default)
   {
     scope.Demand(Permission.StockAdjust);
-    await using var tx=await coj.BeginReadAsync(scope,ct);
+    await using var tx=await _dataStore.BeginReadAsync(scope,ct);
     var doc=await Pcu(tx).StockDocumentAsync(id,false,ct)??throw new RuleException("NOT_FOUND","Sortie introuvable. / الإخراج غير موجود.",404);
     var plan=await StockIssueRestorePlanAsync(tx,doc,false,ct);
     return plan.View;

@@ -149,7 +149,7 @@ public sealed partial class Commerce
             throw StockIdentityRequired();
         }
 
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         var identities = new StockIssueIdentities(selected.Select(s =>
             new ReturnSerialOption(s.Id, s.Serial, s.Serial2, s.Version)).ToArray(), labels, warehouse,
             prefix == "Inventaire : " ? "Inventory" : null);
@@ -302,7 +302,7 @@ public sealed partial class Commerce
     public async Task<StockPinStatus> StockPinStatusAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ManageCommerce);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // When overrides are not available, the status reports the Forbid mode and no PIN.
         if (!await tx.StockOverrideReadyAsync(ct)) return new StockPinStatus(false, false, false, null, "Forbid", false, false);
         var (pins, perDossier) = await PinsAsync(tx, ct);

@@ -9,7 +9,7 @@ public sealed partial class Commerce
     public async Task<PinUser> ApproveDiscountPinAsync(Scope scope, string pin, CancellationToken ct = default)
     {
         scope.Demand(Permission.Discount);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (!await tx.StockOverrideReadyAsync(ct))
             throw new RuleException("MODULE_NOT_INSTALLED", "Codes de caisse non installés sur cette base. / رموز الصندوق غير مثبتة في هذه القاعدة.", 409);
         var id = await VerifyPinAsync(tx, scope, pin ?? "", CanDiscountPinAsync, "DISCOUNT_PIN_INVALID", ct);
@@ -23,7 +23,7 @@ public sealed partial class Commerce
     /// the kiosk never learns *why* a code failed.</summary>
     public async Task<PinIdentity> IdentifyByPinAsync(Scope scope, string pin, CancellationToken ct = default)
     {
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (!await tx.StockOverrideReadyAsync(ct)) throw new RuleException("MODULE_NOT_INSTALLED", "Codes de caisse non installés sur cette base. / رموز الصندوق غير مثبتة في هذه القاعدة.", 409);
         try
         {
@@ -85,7 +85,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<PinUser>> PinUsersAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.Sale);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (!await tx.StockOverrideReadyAsync(ct)) return [];
         var names = await OverrideUserNamesAsync(tx, ct);
         var result = new List<PinUser>();
@@ -115,12 +115,12 @@ public sealed partial class Commerce
     public async Task<StockPinStatus> SetStockPinAsync(Scope scope, SetStockPin request, CancellationToken ct = default)
     {
         scope.Demand(Permission.Sale);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         if (!await tx.StockOverrideReadyAsync(ct)) throw new RuleException("MODULE_NOT_INSTALLED", "Vente sans stock non installée sur cette base : lancer le serveur une fois avec --init-stock-override après sauvegarde. / البيع بدون مخزون غير مثبت في هذه القاعدة: شغّل الخادم مرة واحدة مع --init-stock-override بعد النسخ الاحتياطي.", 409);
         // The stock-pins lock serializes code changes, so two users cannot both pass the duplicate
         // check with the same new code.
         await tx.LockAsync("stock-pins", ct);
-        var now = cok.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
 
         // A null or empty code clears the stored hash without touching the change throttle.
         if (string.IsNullOrEmpty(request?.Pin)) await tx.SetStockPinAsync(scope.UserId, null, now, ct);
@@ -170,7 +170,7 @@ public sealed partial class Commerce
     /// refuses at once, and every miss is counted on every key.</summary>
     private async Task<Guid> VerifyPinAsync(IUnitOfWork tx, Scope scope, string pin, Func<IUnitOfWork, Guid, CancellationToken, Task<bool>> allowed, string code, CancellationToken ct)
     {
-        var now = cok.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         var keys = GuardKeys(scope);
         // The lock check runs before the code is even parsed, so a locked kiosk is refused without
         // any hashing; the wait is the latest block among all guard keys, and the message rounds
@@ -246,7 +246,7 @@ public sealed partial class Commerce
     public async Task<StockRegularizationsView> StockRegularizationsAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.Stock);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (!await tx.StockOverrideReadyAsync(ct)) return new(false, 0, [], StockOverrideSettings.Default, []);
         var names = await OverrideUserNamesAsync(tx, ct);
         var items = (await tx.StockRegularizationsAsync(ct)).Select(r => new StockRegularizationRow(r, names.GetValueOrDefault(r.CashierId, r.CashierId.ToString("N")), r.ApproverId is { } a ? names.GetValueOrDefault(a, a.ToString("N")) : "", r.ResolvedBy is { } b ? names.GetValueOrDefault(b, b.ToString("N")) : "")).ToArray();
@@ -293,7 +293,7 @@ public sealed partial class Commerce
             return;
         }
         if (!await tx.StockOverrideReadyAsync(ct)) return;
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         // Rows are handled in product order, so concurrent cancellations take product locks in the
         // same order.
         var open = (await tx.StockRegularizationsAsync(ct)).Where(x => x.SaleId == saleId && x.Status == "Open").OrderBy(x => x.ProductId).ToArray();
@@ -329,7 +329,7 @@ public sealed partial class Commerce
     {
         // Reading settings does not need the settings document permission.
         scope.Demand(Permission.Sale);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var stored = await tx.StockSettingsAsync(ct);
         // Stored settings are returned alongside the defaults and the install flags, whether or
         // not the stock modules are ready.

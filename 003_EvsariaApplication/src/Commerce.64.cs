@@ -13,7 +13,7 @@ public sealed partial class Commerce {
 			var current = await tx.StockSettingsAsync(ct);
 			if (current.Version != request.ExpectedVersion)
 				throw new RuleException("VERSION_CONFLICT", "Les réglages ont été modifiés entre-temps. Rechargez la page. / تم تعديل الإعدادات في الأثناء. أعد تحميل الصفحة.", 409);
-			var next = StockSettingsRules.Validate(request, current.Version + 1, cok.GetUtcNow(), scope.UserId);
+			var next = StockSettingsRules.Validate(request, current.Version + 1, _timeProvider.GetUtcNow(), scope.UserId);
 			// The expected version is passed to the save as well, so the store can refuse a write
 			// that raced past the lock.
 			await tx.SaveStockSettingsAsync(next, request.ExpectedVersion, ct);
@@ -118,7 +118,7 @@ public sealed partial class Commerce {
 			// The line is recorded as a "Set" of the counted quantity, and the prepared count and
 			// reconciliation snapshot are kept with it so confirmation can check the identities
 			// again. Stock itself is not touched.
-			var next = StocktakeRules.Apply(line, new RecordStocktakeCount(campaign.Id, count.ProductId, "Set", count.CountedMilli), state.AvailableMilli, cok.GetUtcNow(), scope.UserId, who) with { PreparedCount = count, PreparedSnapshot = reconciliation.Snapshot };
+			var next = StocktakeRules.Apply(line, new RecordStocktakeCount(campaign.Id, count.ProductId, "Set", count.CountedMilli), state.AvailableMilli, _timeProvider.GetUtcNow(), scope.UserId, who) with { PreparedCount = count, PreparedSnapshot = reconciliation.Snapshot };
 			await tx.SaveStocktakeLinesAsync(campaign.Id, [next], ct);
 			// Fault hook placed after the line is saved, so behaviour can be exercised between the
 			// save and the response.
@@ -151,7 +151,7 @@ public sealed partial class Commerce {
 			// bring a campaign under it.
 			if (lines.Length > KioskMax)
 				throw new RuleException("STOCKTAKE_TOO_LARGE", $"{lines.Length} articles : {KioskMax} au plus par inventaire. Choisissez une famille ou « seulement les articles en stock ». / {lines.Length} مادة: {KioskMax} على الأكثر لكل جرد. اختر عائلة أو « المواد الموجودة في المخزون فقط ».", 409);
-			var stamp = cok.GetUtcNow();
+			var stamp = _timeProvider.GetUtcNow();
 			var stocktake = new Stocktake(start.Id, 1, start.Name, warehouse, warehouseName, start.Family, start.OnlyInStock, start.Blind, "Open", stamp, scope.UserId, who, null, null, null, null, null, null, false, null, null);
 			await tx.SaveStocktakeAsync(stocktake, ct);
 			await tx.SaveStocktakeLinesAsync(stocktake.Id, lines, ct);
@@ -183,7 +183,7 @@ public sealed partial class Commerce {
 			}
 			// An item no longer found as a stock candidate is expected at zero.
 			long available = found.Count > 0 ? found[0].theoretical : 0;
-			var next = StocktakeRules.Apply(line, request, available, cok.GetUtcNow(), scope.UserId, who);
+			var next = StocktakeRules.Apply(line, request, available, _timeProvider.GetUtcNow(), scope.UserId, who);
 			await tx.SaveStocktakeLinesAsync(campaign.Id, [next], ct);
 			bool manager = scope.Can(Permission.ManageStock), full = scope.Can(Permission.ManageUsers), showExpected = full || !campaign.Blind;
 			var barcodes = await tx.BarcodesAsync([next.ProductId], ct);

@@ -9,7 +9,7 @@ public sealed partial class Commerce
         Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.SellAtCounter);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var session = await tx.CashSessionAsync(id, false, ct)
             ?? throw new RuleException("CASH_SESSION_NOT_FOUND", "Caisse introuvable. / الصندوق غير موجود.", 404);
         // Only the owner of a session or a manager may view it; everyone else gets 403.
@@ -33,7 +33,7 @@ public sealed partial class Commerce
             if (await tx.OpenCashSessionForAsync(scope.UserId, true, ct) is not null)
                 throw new RuleException("CASH_SESSION_OPEN", "Vous avez déjà une caisse ouverte : fermez-la avant d’en ouvrir une autre. / لديك صندوق مفتوح مسبقا: أغلقه قبل فتح صندوق آخر.", 409);
 
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var cashier = scope.Role == Role.Manager ? "Responsable" : "Vendeur";
             // If the users are not set up or the user is missing, the role label stays as the
             // cashier name.
@@ -60,9 +60,9 @@ public sealed partial class Commerce
         Scope scope, bool runningOnly, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewCatalog);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var all = await tx.PromotionsAsync(ct);
-        var day = PromotionRules.Today(cok.GetUtcNow());
+        var day = PromotionRules.Today(_timeProvider.GetUtcNow());
         // "Running" is judged against the shop's current day, not the raw UTC instant.
         return runningOnly ? all.Where(p => PromotionRules.Running(p, day)).ToArray() : all;
     }
@@ -97,7 +97,7 @@ public sealed partial class Commerce
             // Earlier credits are summed before the new one is built, so the rules can compare the
             // new amount against what is still open on this invoice.
             var prior = (await tx.SupplierCreditsAsync(invoice.SupplierId, ct)).Where(x => x.InvoiceId == invoice.Id).Sum(x => x.AmountMinor);
-            var credit = SupplierCreditRules.Credit(Guid.NewGuid(), request, invoice, cok.GetUtcNow(), prior);
+            var credit = SupplierCreditRules.Credit(Guid.NewGuid(), request, invoice, _timeProvider.GetUtcNow(), prior);
             await tx.AddSupplierCreditAsync(credit, ct);
 
             // Using checked makes an overflow of the accumulated credits throw instead of wrapping
@@ -121,7 +121,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.ManageSupplierInvoices);
         // The balance combines invoices, payments and credits, so what remains to pay already has
         // credits deducted.
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         _ = await tx.SupplierAsync(supplierId, false, ct)
             ?? throw new RuleException("SUPPLIER_NOT_FOUND", "Fournisseur introuvable. / المورد غير موجود.", 404);
         return SupplierCreditRules.Balance(supplierId, await tx.SupplierInvoicesAsync(supplierId, ct),
@@ -153,7 +153,7 @@ public sealed partial class Commerce
         Scope scope, Guid supplierId, CancellationToken ct = default)
     {
         scope.Demand(Permission.ManageSupplierInvoices);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await OpeningViewAsync(tx, supplierId, ct);
     }
 
@@ -194,7 +194,7 @@ public sealed partial class Commerce
                 throw new RuleException("OPENING_PAID",
                     "Ce solde initial a déjà reçu un règlement : il ne peut plus être modifié. Enregistrez plutôt un avoir ou une facture du fournisseur. / تلقى هذا الرصيد الافتتاحي تسديدا مسبقا: لم يعد تعديله ممكنا. سجّل بالأحرى إشعارا دائنا أو فاتورة من المورد.", 409);
 
-            var day = request.Date ?? DateOnly.FromDateTime(cok.GetUtcNow().UtcDateTime);
+            var day = request.Date ?? DateOnly.FromDateTime(_timeProvider.GetUtcNow().UtcDateTime);
             // The chosen day is stored as midnight UTC, and the invoice and due dates both use
             // that instant.
             var at = new DateTimeOffset(day.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero);
@@ -247,7 +247,7 @@ public sealed partial class Commerce
 
     async Task<SupplierReturn> SupplierReturnCoreAsync(IUnitOfWork tx, PostSupplierReturn request, CancellationToken ct)
     {
-        var ret = await PostSupplierReturnCoreAsync(tx, request, Guid.Empty, cok.GetUtcNow(), ct);
+        var ret = await PostSupplierReturnCoreAsync(tx, request, Guid.Empty, _timeProvider.GetUtcNow(), ct);
         // The return is recorded after the stock moves, inside the same unit of work.
         await tx.AddSupplierReturnAsync(ret, ct);
         _faults.Hit("after-supplier-return-stock");

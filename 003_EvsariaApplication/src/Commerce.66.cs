@@ -101,7 +101,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.BoEkam);
         scope.Demand(Permission.PosUse);
         // The transaction is read-only, so nothing computed here is saved.
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var sale = await tx.SaleAsync(request.SaleId, false, ct) ??
                    throw new RuleException("NOT_FOUND", "Ticket introuvable. / التذكرة غير موجودة.", 404);
         TicketReturnMode(sale, request.Mode, request.Method);

@@ -128,7 +128,7 @@ public sealed partial class Commerce
         Scope scope, string kinds, CancellationToken ct = default)
     {
         using var _rd = TdBegin(scope, true);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // The product-sheet check is required only when the requested batch includes pt.product.
         await PsyCheckAsync(tx, pt: kinds.Split(',').Contains("pt.product"), ct: ct); // PI-M26 : REFERENCE → FICHE_PRODUIT — exigé seulement si le lot lit les fiches PT
         await RequireTradeDocsAsync(tx, ct); // PI-M6 : trade_doc bâti — l'atelier entier, lecture comprise

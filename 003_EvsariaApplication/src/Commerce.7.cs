@@ -31,7 +31,7 @@ public sealed partial class Commerce
             int used = grid.Select(t => t.Product.Reference).Where(r => r.StartsWith("CP-"))
                 .Select(r => int.TryParse(r[3..], out var s) ? s : 0).DefaultIfEmpty(0).Max();
             int upd = 0, cre = 0, eqn = 0, skip = 0, nMatch = 0, nEquiv = 0, sheets = 0;
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             foreach (var row in rows)
             {
                 // A price of zero or below skips the row without an error. Positive prices still
@@ -215,8 +215,8 @@ public sealed partial class Commerce
     public async Task<BoStockData> BoStockAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.StockRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
-        var now = cok.GetUtcNow();
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
+        var now = _timeProvider.GetUtcNow();
         var suppliers = await tx.AllSuppliersAsync(ct);
         var orders = await tx.PurchaseOrdersAsync(ct);
         var receipts = await tx.BoReceiptsAsync(now.AddDays(-90), KioskMax, ct);

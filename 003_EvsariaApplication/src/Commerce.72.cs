@@ -180,7 +180,7 @@ public sealed partial class Commerce
         // The previous context is kept so that disposing the returned object restores it, which
         // lets contexts nest.
         var prev = TdCx.Value;
-        TdCx.Value = new() { Import = import, Scope = scope, Now = cok.GetUtcNow() };
+        TdCx.Value = new() { Import = import, Scope = scope, Now = _timeProvider.GetUtcNow() };
         return new TdEnd(prev);
     }
 

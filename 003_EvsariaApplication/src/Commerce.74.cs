@@ -134,7 +134,7 @@ public sealed partial class Commerce
         if (request.DryRun)
         {
             scope.Demand(Permission.Write);
-            await using var tx = await coj.BeginReadAsync(scope, ct);
+            await using var tx = await _dataStore.BeginReadAsync(scope, ct);
             using (TdBegin(scope, false))
             {
                 if (!await tx.TradeDocsReadyAsync(ct))

@@ -281,7 +281,7 @@ TdItem>(tx, "rs.kiosk", SingleId, consume, ct);
       return false;
     if (consume) {
       order["discUsed"]=true;
-      order["discAt"]=IsoNorm (cok .GetUtcNow());
+      order["discAt"]=IsoNorm (_timeProvider .GetUtcNow());
       await TdPutAsync(tx, "rs.kiosk", row , root, ct);
     }
     return true;

@@ -6,8 +6,8 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-  private IStore Store => coj;
-  private TimeProvider Clock => cok;
+  private IStore Store => _dataStore;
+  private TimeProvider Clock => _timeProvider;
   /// <summary>Brouillon simple ou COMMANDE directement — sans stock en aucun cas (métabox PR natif).
   /// "Confirmée" n'existe pas en Dolibarr : le statut de la COMMANDE = brouillon (validated=0) — on n'en valide
   /// JAMAIS une, ON réceptionne (un bon natif). DatecmdMax = "Prévue le" (le rouge + le tri le lisent là).</summary>
@@ -277,7 +277,7 @@ public sealed partial class Commerce
                     // the same count and both take the same number, for example a count of 41
                     // giving CP-0042 twice.
                     var number = $"CP-{await tx.PriceChangeCountAsync(ct) + 1:0000}";
-                    var cur = new PriceChange(id, number, 1, valid.EffectiveDate, cok.GetUtcNow(),
+                    var cur = new PriceChange(id, number, 1, valid.EffectiveDate, _timeProvider.GetUtcNow(),
                                               valid.Label, valid.Rule, "planifie", await WhoAsync(tx, scope, ct), lines);
                     // A date of today or earlier is applied inside the same transaction, so the
                     // change is saved already marked applied and is never seen as planned.
@@ -288,7 +288,7 @@ public sealed partial class Commerce
                         await ApplyLinesAsync(tx, cur, today, true, ct, final);
                         // The applied time is read after the lines are booked, so it is never
                         // earlier than the booking.
-                        cur = cur with { Status = "applique", AppliedAt = cok.GetUtcNow() };
+                        cur = cur with { Status = "applique", AppliedAt = _timeProvider.GetUtcNow() };
                     }
                     await tx.SavePriceChangeAsync(cur, valid.ExpectedVersion, ct);
                     return (cur, cur.Id);
@@ -342,7 +342,7 @@ public sealed partial class Commerce
                     if (cur.EffectiveDate <= today)
                     {
                         await ApplyLinesAsync(tx, cur, today, true, ct, final);
-                        cur = cur with { Status = "applique", AppliedAt = cok.GetUtcNow() };
+                        cur = cur with { Status = "applique", AppliedAt = _timeProvider.GetUtcNow() };
                     }
                     // The expected version passed is the one read, not the bumped one, so the
                     // store can reject a concurrent save between the read and this write.

@@ -105,7 +105,7 @@ public sealed partial class Commerce
                 .ToDictionary(x => x.Item2.Customer, x => x.Item2);
             // One timestamp for the whole batch, so every log entry written by this request
             // carries the same preparation time.
-            var now = cok.GetUtcNow();
+            var now = _timeProvider.GetUtcNow();
             foreach (var line in request.Lines)
             {
                 var item = await DocAsync<TdItem>(tx, "sv.appt", line.Appt, true, ct)
@@ -147,14 +147,14 @@ public sealed partial class Commerce
     /// "Today" for treasury is the UTC date shifted forward one hour, so from 23:00 UTC on it
     /// already reads as the next day. Balances are taken as of this date.
     /// </summary>
-    DateOnly TreasuryToday() => DateOnly.FromDateTime(cok.GetUtcNow().UtcDateTime.AddHours(1));
+    DateOnly TreasuryToday() => DateOnly.FromDateTime(_timeProvider.GetUtcNow().UtcDateTime.AddHours(1));
 
     /// <summary>Treasury accounts with their book balance, last reconciled statement,
     /// method mappings, unassigned flows and all reconciliations.</summary>
     public async Task<TreasuryOverview> TreasuryOverviewAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.Treasury);
-        var tx = await coj.BeginReadAsync(scope, ct);
+        var tx = await _dataStore.BeginReadAsync(scope, ct);
         try
         {
             await RequireTreasuryAsync(tx, ct);

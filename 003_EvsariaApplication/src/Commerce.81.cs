@@ -66,7 +66,7 @@ public sealed partial class Commerce
             var gap = request.StatementBalanceMinor - (previous + total);
             if (gap != 0)
                 throw new RuleException("RECONCILIATION_GAP", $"Écart de {(decimal)gap / 100m:N2} DA entre le relevé et les opérations cochées : le rapprochement n’est pas équilibré. / فارق {(decimal)gap / 100m:N2} دج بين الكشف والعمليات المؤشر عليها: المطابقة غير متوازنة.", 409);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var year = statement.Year;
             // Numbering runs per statement year, not per closing date, so a statement dated in an
             // earlier year takes that year's next number.
@@ -174,7 +174,7 @@ public sealed partial class Commerce
                 throw new RuleException("DUPLICATE_LOT", "Numéro de lot répété pour cet article ou cette variante. / رقم الحصة مكرر لهذه المادة أو المتغير.", 422);
             if (requireDate && expiry is null)
                 throw new RuleException("OPENING_LOT_DATE", "Indiquez la date limite de chaque lot. / أدخل تاريخ انتهاء كل حصة.", 422);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var lot = new Lot(row.Id, target.ProductId, number, expiry, row.QuantityMilli, row.QuantityMilli, null, at, scope.UserId, 1, [new HrEvent("Assign", scope.UserId, at, null)]);
             await tx.SaveLotAsync(lot, ct);
             await tx.AddLotMovementAsync(new LotMovement(Guid.NewGuid(), lot.Id, target.ProductId, lot.Id, "Assign", row.QuantityMilli, at), ct);

@@ -155,7 +155,7 @@ public sealed partial class Commerce
     {
         scope.Demand(Permission.SalesWrite);
         scope.Demand(Permission.CustomersWrite);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var d = await tx.CustomerDeliveryAsync(request.DeliveryId, ct) ??
             throw new RuleException("CUSTOMER_DELIVERY_NOT_FOUND",
                 "Bon de livraison introuvable. / وصل التسليم غير موجود.", 404);
@@ -218,7 +218,7 @@ public sealed partial class Commerce
                 "Les retours de ce BL ont changé. Actualisez avant de valider.",
                 "تغيرت إرجاعات الوصل. حدّث قبل التأكيد.");
         var lines = CustomerReturnRules.Receive(request, d, activeReturns);
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         // The return time comes from the clock and may not fall before the delivery time.
         if (at < d.DeliveredAt)
             throw new RuleException("INVALID_DATE",
@@ -293,7 +293,7 @@ public sealed partial class Commerce
     public async Task<UsersView> UsersAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.UsersWrite);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var ready = await tx.UsersReadyAsync(ct);
         // Before the users store is ready, the user list is empty, while roles, grantable
         // permissions and profiles are still returned.
@@ -311,7 +311,7 @@ public sealed partial class Commerce
             // The users lock serializes creations, so two requests for the same username cannot
             // both pass the duplicate check.
             await tx.LockAsync("users", ct);
-            var user = UserRules.Create(request, cok.GetUtcNow());
+            var user = UserRules.Create(request, _timeProvider.GetUtcNow());
             if (await tx.AppUserByNameAsync(user.Username, ct) is not null)
                 throw new RuleException("DUPLICATE_USER", "Cet identifiant est déjà utilisé. / هذا المعرف مستعمل مسبقا.", 409);
             await tx.AddAppUserAsync(user, PasswordHasher.Hash(request.Password), ct);

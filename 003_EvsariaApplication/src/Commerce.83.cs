@@ -28,7 +28,7 @@ public sealed partial class Commerce
                 UserRules.Password(request.Password, user.Username);
                 // MustChangePassword is cleared by this reset, and the version is bumped for
                 // optimistic concurrency against ExpectedVersion.
-                var next = user with { Version = user.Version + 1, MustChangePassword = false, PasswordChangedAt = cok.GetUtcNow() };
+                var next = user with { Version = user.Version + 1, MustChangePassword = false, PasswordChangedAt = _timeProvider.GetUtcNow() };
                 await tx.UpdateAppUserAsync(next, user.Version, ct);
                 await tx.SetAppUserSecretAsync(user.Id, PasswordHasher.Hash(request.Password), ct);
                 return (next, next.Id);
@@ -40,7 +40,7 @@ public sealed partial class Commerce
     public async Task<AppUser> ChangeOwnPasswordAsync(Scope scope, ChangeOwnPassword request, CancellationToken ct = default)
     {
         scope.Demand(Permission.ReadCatalog);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         // Indisponible tant que les comptes nommés ne sont pas installés.
         if (!await tx.UsersReadyAsync(ct))
         {
@@ -63,7 +63,7 @@ public sealed partial class Commerce
         {
             throw new RuleException("WEAK_PASSWORD", "Choisissez un mot de passe différent de l’actuel. / اختر كلمة سر مختلفة عن الحالية.", 422);
         }
-        var nextUser = user with { Version = user.Version + 1, MustChangePassword = false, PasswordChangedAt = cok.GetUtcNow() };
+        var nextUser = user with { Version = user.Version + 1, MustChangePassword = false, PasswordChangedAt = _timeProvider.GetUtcNow() };
         await tx.UpdateAppUserAsync(nextUser, user.Version, ct);
         await tx.SetAppUserSecretAsync(user.Id, PasswordHasher.Hash(request.Next), ct);
         await tx.AuditAsync("user.password.changed", user.Id, ct);
@@ -150,7 +150,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<ProductModelView>> ProductModelsAsync(Scope scope, string? query, CancellationToken ct = default)
     {
         scope.Demand(Permission.ReadCatalog);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         RequireVariants(await tx.VariantsReadyAsync(ct));
         var result = new List<ProductModelView>();
         foreach (var m in await tx.ProductModelsAsync((query ?? "").Trim(), ct))
@@ -163,7 +163,7 @@ public sealed partial class Commerce
     public async Task<ProductModelView> ProductModelAsync(Scope scope, Guid id, CancellationToken ct = default)
     {
         scope.Demand(Permission.ReadCatalog);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         RequireVariants(await tx.VariantsReadyAsync(ct));
         var model = await tx.ProductModelAsync(id, false, ct)
             ?? throw new RuleException("MODEL_NOT_FOUND", "Modèle introuvable. / الموديل غير موجود.", 404);
@@ -173,7 +173,7 @@ public sealed partial class Commerce
     public async Task<ProductModelView?> ProductModelOfAsync(Scope scope, Guid productId, CancellationToken ct = default)
     {
         scope.Demand(Permission.ReadCatalog);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (!await tx.VariantsReadyAsync(ct))
         {
             // With the variants module missing, this returns null rather than throwing, unlike the
@@ -188,7 +188,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<VariantIndexEntry>> VariantIndexAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ReadCatalog);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await tx.VariantsReadyAsync(ct) ? await tx.VariantIndexAsync(ct) : [];
     }
 
@@ -199,7 +199,7 @@ public sealed partial class Commerce
         IReadOnlyList<IReadOnlyList<string>> combos, IReadOnlyDictionary<string, VariantSeed> seeds, int offset, CancellationToken ct)
     {
         var created = new List<ModelVariant>();
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         for (var i = 0; i < combos.Count; i++)
         {
             var combo = combos[i];
@@ -342,7 +342,7 @@ public sealed partial class Commerce
     {
         scope.Demand(Permission.ReadSales);
         var n = VoucherRules.Normalize(number);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var credit = await tx.CustomerCreditByNumberAsync(n, ct)
             ?? throw VoucherNotFound(n);
         var sale = await tx.SaleAsync(credit.SaleId, false, ct)
@@ -416,7 +416,7 @@ public sealed partial class Commerce
     public async Task<WalkInCustomer> WalkInCustomerAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ReadCatalog);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var walkIn = await FindWalkInAsync(tx, ct);
         return new WalkInCustomer(walkIn?.Id, "Client de passage", "زبون عابر");
     }

@@ -61,7 +61,7 @@ public sealed partial class Commerce
         if ((view.SerialTracked || view.LotTracked) &&
             !(await tx.WarehouseIdentityMapAsync(view.Product.Id, ct)).Established)
             await tx.EstablishWarehouseIdentitiesAsync(view.Product.Id, ct);
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         var why = "Inventaire : " + reason;
         // The document number comes from a per-year INV sequence.
         var year = AlgYear(at); var number = WarehouseRules.Number("INV", year, await tx.NextWarehouseNumberAsync("INV", AlgYear(at), ct));
@@ -103,7 +103,7 @@ public sealed partial class Commerce
         IUnitOfWork? tx = null;
         try
         {
-            tx = await coj.BeginReadAsync(scope, ct);
+            tx = await _dataStore.BeginReadAsync(scope, ct);
             return await WarehouseIdentityViewAsync(tx, productId, warehouseId, false, ct);
         }
         finally { if (tx is not null) await tx.DisposeAsync(); }

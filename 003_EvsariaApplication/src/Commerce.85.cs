@@ -54,7 +54,7 @@ public sealed partial class Commerce
         // 100 characters; anything else is a 422.
         if (offset is < 0 or > 1000000 || limit is < 1 or > 100 || (search?.Length ?? 0) > 100)
             throw new RuleException("INVALID_REQUEST", "Filtres invalides. / المرشحات غير صالحة.", 422);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var state = await ReconciliationStateAsync(tx, productId, false, ct);
         var query = Rules.Normalize(search ?? "");
         // Serial then id ordering keeps pages stable when serials repeat.

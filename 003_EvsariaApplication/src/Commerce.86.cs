@@ -66,7 +66,7 @@ public sealed partial class Commerce
             // remaining quantity; per-warehouse checks alone would not catch this.
             if (request.Lots.GroupBy(l => l.LotId).Any(g => g.Sum(l => l.QuantityMilli) > batches[g.Key].RemainingMilli))
                 throw ReconciliationSelection();
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var after = new WarehouseIdentityMap(true,
                 request.Lots.OrderBy(x => x.WarehouseId).ThenBy(x => x.LotId).ToArray(),
                 request.Serials.Where(x => x.WarehouseId != Guid.Empty)
@@ -142,7 +142,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.Stock);
         if (offset is < 0 or > 1000000 || limit is < 1 or > 50)
             throw new RuleException("INVALID_REQUEST", "Pagination invalide. / ترقيم الصفحات غير صالح.", 422);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (await tx.ProductAsync(productId, false, ct) is null)
             throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
         if (!await tx.WarehouseReconciliationReadyAsync(ct))
@@ -156,7 +156,7 @@ public sealed partial class Commerce
         Scope scope, string query, CancellationToken ct = default, int? limit = null)
     {
         scope.Demand(Permission.Stock);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireWarehousesAsync(tx, ct);
         var warehouses = await tx.WarehousesAsync(ct);
         // Without a limit the default is used, and the result stays between 1 and the kiosk
@@ -180,7 +180,7 @@ public sealed partial class Commerce
         // Out-of-range pages are clamped instead of refused; page 3 reads from offset 50 with a
         // fixed size of 25.
         page = Math.Clamp(page, 1, 100000);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireWarehousesAsync(tx, ct);
         var (items, total) = await tx.WarehouseDocumentsAsync(
             string.IsNullOrEmpty(kind) ? null : kind, (page - 1) * 25, 25, ct);

@@ -30,7 +30,7 @@ public sealed partial class Commerce
             // every later change must send the stored version.
             if ((prior?.Version ?? 0) != request.ExpectedVersion)
                 throw new RuleException("VERSION_CONFLICT", "Le dépôt a changé. Rechargez-le. / تغير المستودع. أعد تحميله.", 409);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             // An empty or blank reason becomes null; only Archive makes a reason mandatory,
             // further down.
             var reason = string.IsNullOrWhiteSpace(request.Reason) ? null : Rules.Text(request.Reason!, "Motif", 240);
@@ -98,7 +98,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<WarehouseStockLine>> WarehouseStockAsync(Scope scope, Guid warehouseId, CancellationToken ct = default)
     {
         scope.Demand(Permission.StockWrite);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireWarehousesAsync(tx, ct);
         return await tx.WarehouseStockAsync(warehouseId, ct);
     }
@@ -151,7 +151,7 @@ public sealed partial class Commerce
                 // 5000 milli available, 2000 moved, 3000 left.
                 lines.Add(new(product.Id, product.Reference, product.Name, product.Unit, available, available - line.QuantityMilli, line.QuantityMilli, null));
             }
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var year = AlgYear(at);
             // The number is drawn only after every line has validated, so a refused transfer never
             // consumes a sequence number.
@@ -189,7 +189,7 @@ public sealed partial class Commerce
                 throw new RuleException("DOCUMENT_EXISTS", "Cet inventaire existe déjà. / هذا الجرد موجود مسبقا.", 409);
             var warehouse = await ActiveWarehouseAsync(tx, request.WarehouseId, "Dépôt compté", ct);
             var reason = Rules.Text(request.Reason, "Motif de l’inventaire", 240);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var year = AlgYear(at);
             // Unlike a transfer, a count draws its number before the lines, so a later line
             // failure rolls the number back with the transaction.

@@ -7,7 +7,7 @@ public sealed partial class Commerce
 	public async Task<IReadOnlyList<PosStation>> PosStationsAsync(Scope scope, IEnumerable<(string Id, string Label, DateTimeOffset SeenAt)> postes, CancellationToken ct = default)
 	{
 		scope.Demand(Permission.PosLayout);
-		await using var tx = await this.coj.BeginReadAsync(scope, ct);
+		await using var tx = await this._dataStore.BeginReadAsync(scope, ct);
 		IReadOnlyDictionary<string, string> map = (await tx.PosLayoutsAsync(ct));
 		// Stored values are decoded before lookup, so stations get the readable layout.
 		map = map.ToDictionary(x => x.Key, x => WholesaleRules.Read(x.Value));
@@ -26,12 +26,12 @@ public sealed partial class Commerce
 		// An empty layout clears the choice for a single poste, but the "*" entry always receives
 		// a layout value.
 		string? layout = string.IsNullOrWhiteSpace(request.Layout) && poste != "*" ? null : WholesaleRules.Layout(request.Layout);
-		await using var tx = await this.coj.BeginAsync(scope, ct);
+		await using var tx = await this._dataStore.BeginAsync(scope, ct);
 		// Installation portée par la mise à jour : son absence se dit, jamais une erreur muette.
 		if (!await tx.WholesaleReadyAsync(ct)) throw new RuleException("MODULE_NOT_INSTALLED", "Choix de caisse non installé sur ce serveur. / اختيار الصندوق غير مثبت على هذا الخادم.", 409);
 		// A null layout is saved as null, which removes the stored choice rather than writing an
 		// empty one.
-		await tx.SavePosLayoutAsync(poste, layout is null ? null : WholesaleRules.Stored(poste, layout), this.cok.GetUtcNow(), ct);
+		await tx.SavePosLayoutAsync(poste, layout is null ? null : WholesaleRules.Stored(poste, layout), this._timeProvider.GetUtcNow(), ct);
 		// The audit entry has no target object, so it uses the empty identifier.
 		await tx.AuditAsync("pos.layout", Guid.Empty, ct);
 		await tx.CommitAsync(ct);
@@ -65,7 +65,7 @@ public sealed partial class Commerce
 	private static async Task<FabWorker> WorkerLoadAsync(IUnitOfWork tx, Guid id, bool locked, CancellationToken ct) =>
 		await tx.FabWorkerAsync(id, locked, ct) ?? throw WorkerNotFound();
 
-	private DateOnly WorkerToday() => CashDayRules.Day(this.cok.GetUtcNow());
+	private DateOnly WorkerToday() => CashDayRules.Day(this._timeProvider.GetUtcNow());
 
 	private static async Task<string> WorkerNumberAsync(IUnitOfWork tx, string prefix, DateTimeOffset at, CancellationToken ct)
 	{
@@ -104,7 +104,7 @@ public sealed partial class Commerce
 	public async Task<WorkersView> WorkersAsync(Scope scope, CancellationToken ct = default)
 	{
 		scope.Demand(Permission.WorkersUse);
-		await using var tx = await this.coj.BeginReadAsync(scope, ct);
+		await using var tx = await this._dataStore.BeginReadAsync(scope, ct);
 		bool fab = await tx.FabricationReadyAsync(ct);
 		// Steps fall back to the defaults when fabrication is not installed or has no saved
 		// settings.
@@ -151,7 +151,7 @@ public sealed partial class Commerce
 	public async Task<IReadOnlyList<FabWorkerJob>> WorkerJobsAsync(Scope scope, Guid? workerId, DateOnly? from, DateOnly? to, CancellationToken ct = default)
 	{
 		scope.Demand(Permission.WorkersUse);
-		await using var tx = await this.coj.BeginReadAsync(scope, ct);
+		await using var tx = await this._dataStore.BeginReadAsync(scope, ct);
 		await RequireWorkersAsync(tx, ct);
 		DateOnly until = to ?? this.WorkerToday();
 		DateOnly since = from ?? until.AddDays(-31);
@@ -165,7 +165,7 @@ public sealed partial class Commerce
 	public async Task<FabWorkerStatement> WorkerStatementAsync(Scope scope, Guid workerId, DateOnly? to, CancellationToken ct = default)
 	{
 		scope.Demand(Permission.WorkersPay);
-		await using var tx = await this.coj.BeginReadAsync(scope, ct);
+		await using var tx = await this._dataStore.BeginReadAsync(scope, ct);
 		await RequireWorkersAsync(tx, ct);
 		FabWorker w = await WorkerLoadAsync(tx, workerId, false, ct);
 		DateOnly today = this.WorkerToday();
@@ -182,7 +182,7 @@ public sealed partial class Commerce
 	public async Task<IReadOnlyList<FabWorkerPayment>> WorkerPaymentsAsync(Scope scope, Guid workerId, CancellationToken ct = default)
 	{
 		scope.Demand(Permission.WorkersPay);
-		await using var tx = await this.coj.BeginReadAsync(scope, ct);
+		await using var tx = await this._dataStore.BeginReadAsync(scope, ct);
 		await RequireWorkersAsync(tx, ct);
 		return await tx.FabWorkerPaymentsAsync(workerId, null, null, false, ct);
 	}
@@ -190,7 +190,7 @@ public sealed partial class Commerce
 	public async Task<FabWorkerReceipt> WorkerReceiptAsync(Scope scope, Guid paymentId, CancellationToken ct = default)
 	{
 		scope.Demand(Permission.WorkersPay);
-		await using var tx = await this.coj.BeginReadAsync(scope, ct);
+		await using var tx = await this._dataStore.BeginReadAsync(scope, ct);
 		// Installation requise ici aussi, jamais un 404 muet.
 		await RequireWorkersInstalledAsync(tx, ct);
 		FabWorkerPayment p = await tx.FabWorkerPaymentAsync(paymentId, ct) ?? throw new RuleException("WORKER_PAYMENT_NOT_FOUND", "Reçu introuvable. / الوصل غير موجود.", 404);

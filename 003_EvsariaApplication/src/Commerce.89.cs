@@ -172,7 +172,7 @@ public sealed partial class Commerce
             RequireWorkshop(await tx.WorkshopReadyAsync(ct));
             WorkOrder order = await tx.WorkOrderAsync(request.Id, true, ct)
                 ?? throw new RuleException("WORK_ORDER_NOT_FOUND", "Ordre de fabrication introuvable. / أمر التصنيع غير موجود.", 404);
-            DateTimeOffset at = cok.GetUtcNow();
+            DateTimeOffset at = _timeProvider.GetUtcNow();
             WorkOrder next = WorkshopRules.Step(order, request, at, await WhoAsync(tx, scope, ct));
             // Same versioned write as for completion: a step built from a stale order cannot
             // overwrite a newer one.
@@ -210,7 +210,7 @@ public sealed partial class Commerce
                 throw new RuleException("PRODUCTION_SERVICE", "Un article de l’ordre n’est plus un article stocké. / إحدى مواد الأمر لم تعد مادة مخزنة.", 409);
             }
 
-            DateTimeOffset at = cok.GetUtcNow();
+            DateTimeOffset at = _timeProvider.GetUtcNow();
             WorkOrder done = WorkshopRules.Complete(order, request, products, at, await WhoAsync(tx, scope, ct));
 
             // Every material is checked before any movement is written, so one short material
@@ -265,7 +265,7 @@ public sealed partial class Commerce
             RequireWorkshop(await tx.WorkshopReadyAsync(ct));
             WorkOrder order = await tx.WorkOrderAsync(request.Id, true, ct)
                 ?? throw new RuleException("WORK_ORDER_NOT_FOUND", "Ordre de fabrication introuvable. / أمر التصنيع غير موجود.", 404);
-            DateTimeOffset at = cok.GetUtcNow();
+            DateTimeOffset at = _timeProvider.GetUtcNow();
             WorkOrder cancelled = WorkshopRules.Cancel(order, request, at, await WhoAsync(tx, scope, ct));
             // Cancellation writes no stock movement; it only changes the order through its
             // versioned update.

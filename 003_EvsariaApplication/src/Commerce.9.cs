@@ -40,7 +40,7 @@ public sealed partial class Commerce
                         var applied = cur with
                         {
                             Status = "applique", EffectiveDate = today,
-                            AppliedAt = cok.GetUtcNow(), Version = cur.Version + 1
+                            AppliedAt = _timeProvider.GetUtcNow(), Version = cur.Version + 1
                         };
                         await tx.SavePriceChangeAsync(applied, cur.Version, ct);
                         return (applied, applied.Id);
@@ -103,11 +103,11 @@ public sealed partial class Commerce
                         // the original through cur.Id; the original stays "applique" and is not
                         // modified here.
                         var revert = new PriceChange(
-                            id, $"CP-{nextNumber:0000}", 1, today, cok.GetUtcNow(),
+                            id, $"CP-{nextNumber:0000}", 1, today, _timeProvider.GetUtcNow(),
                             "Rétablissement de " + cur.Number, "retour aux anciens prix",
                             "applique",
                             await WhoAsync(tx, scope, ct), lines,
-                            cok.GetUtcNow(), cur.Id);
+                            _timeProvider.GetUtcNow(), cur.Id);
                         // Unlike "now", this passes no pricing-mode flag, so the default is used
                         // for a revert.
                         await ApplyLinesAsync(tx, revert, today, false, ct, false);
@@ -221,7 +221,7 @@ public sealed partial class Commerce
     public async Task<SupFraisData> SupFraisAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.PrixView);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var today = Today();
         if (!await tx.SupBoReadyAsync(ct) || !await tx.LotsReadyAsync(ct))
             return new SupFraisData(false, today, [], [], [], [], [], false);
@@ -230,7 +230,7 @@ public sealed partial class Commerce
         var products = await SupProductsAsync(tx, costs, ct, false);
         var fresh = products.Where(p => p.Fresh).Select(p => p.Id).ToHashSet();
         var lots = (await tx.LotsAsync(null, ct))
-            .Where(l => fresh.Contains(l.ProductId) && (l.RemainingMilli > 0 || l.CreatedAt > cok.GetUtcNow().AddDays(-30)))
+            .Where(l => fresh.Contains(l.ProductId) && (l.RemainingMilli > 0 || l.CreatedAt > _timeProvider.GetUtcNow().AddDays(-30)))
             .Select(l =>
             {
                 meta.TryGetValue(l.Id, out var m);
@@ -276,7 +276,7 @@ public sealed partial class Commerce
                 // them.
                 if ((await tx.LotsAsync(p.Id, ct)).Any(l => l.Number == number))
                     throw new RuleException("DUPLICATE_LOT", "Ce lot existe déjà pour ce produit. / هذه الحصة موجودة مسبقا لهذا المنتج.", 409);
-                var at = cok.GetUtcNow();
+                var at = _timeProvider.GetUtcNow();
                 // Stock is raised first, then the lot and its assignment movement record the same
                 // quantity, so lot totals match the receipt.
                 await tx.AdjustStockAsync(new Movement(Guid.NewGuid(), p.Id, request.Id, "Receipt",
@@ -313,7 +313,7 @@ public sealed partial class Commerce
                 // Old meta may be missing; the markdown then counts as 0 and the receipt day stays
                 // null.
                 meta.TryGetValue(lot.Id, out var old);
-                var at = cok.GetUtcNow();
+                var at = _timeProvider.GetUtcNow();
                 var next = lot with
                 {
                     Number = number,

@@ -108,7 +108,7 @@ public sealed partial class Commerce
             HaTransferRequire(state.Document.Version == version && state.LedgerDocument.Version == ledgerVersion, "Le transfert a changé. Rechargez-le.", "تغير التحويل. أعد تحميله.", "VERSION_CONFLICT", 409);
             // The history is capped at 1000 events, and no old event is dropped to make room.
             HaTransferRequire(state.Ledger.Events.Count < 1_000, "L'historique du transfert a atteint sa limite. Aucun événement n'est effacé.", "بلغ سجل التحويل حده. لا يحذف أي حدث.", "HA_TRANSFER_HISTORY_LIMIT", 409);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var operation = build(state, at);
             // Only reopen and cancel set a reversed command: reopen points at the settling event,
             // and cancel points at the first event, which is the dispatch.

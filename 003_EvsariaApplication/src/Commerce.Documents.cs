@@ -94,13 +94,13 @@ public sealed partial class Commerce
         scope.Demand(Permission.SalesView);
         // With no end date given, the window runs to one day after now, so documents stamped later
         // today are still included.
-        var end = to ?? cok.GetUtcNow().AddDays(1);
+        var end = to ?? _timeProvider.GetUtcNow().AddDays(1);
         // With no start date given, the window goes back 50 years. For example, an end of 2 March
         // gives a start of 2 March fifty years earlier.
         var start = from ?? end.AddYears(-50);
         // An empty or reversed period is refused before any read.
         if (start >= end) throw new RuleException("INVALID_PERIOD", "Période invalide. / الفترة غير صالحة.");
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // One row more than the page size is fetched. It is never shown; it only tells whether the
         // list was cut.
         var all = await tx.SalesDocumentRowsAsync(start, end, 1001, ct);
@@ -113,7 +113,7 @@ public sealed partial class Commerce
     }
 
     // Numéros de série / IMEI : lectures, réglages du suivi et saisie des numéros.
-    private DateOnly SerialToday() => DateOnly.FromDateTime(cok.GetUtcNow().UtcDateTime.AddHours(1)); // fuseau org
+    private DateOnly SerialToday() => DateOnly.FromDateTime(_timeProvider.GetUtcNow().UtcDateTime.AddHours(1)); // fuseau org
 
     private static async Task RequireSerialsAsync(IUnitOfWork tx, CancellationToken ct)
     {
@@ -141,7 +141,7 @@ public sealed partial class Commerce
     public async Task<SerialsOverview> SerialsOverviewAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ArticlesView);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // Unlike the other serial reads, the overview does not fail when serials are not
         // installed. It returns an empty view flagged as not ready.
         if (!await tx.SerialsReadyAsync(ct))
@@ -177,7 +177,7 @@ public sealed partial class Commerce
         // before the database is opened.
         if (status is not (null or "" or "InStock" or "Sold" or "Out"))
             throw new RuleException("INVALID_FILTER", "État inconnu. / حالة غير معروفة.");
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireSerialsAsync(tx, ct);
         // The list is capped at 2000 numbers.
         return await tx.SerialNumbersAsync(productId, string.IsNullOrEmpty(status) ? null : status, 2000, ct);
@@ -189,7 +189,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.ArticlesView);
         // The key is normalised so that the search matches whatever case the user typed.
         var key = SerialRules.Normalize(serial);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireSerialsAsync(tx, ct);
         var result = new List<SerialTrace>();
         var today = SerialToday();
@@ -222,7 +222,7 @@ public sealed partial class Commerce
     public async Task<SerialSale> SaleSerialsAsync(Scope scope, Guid saleId, CancellationToken ct = default)
     {
         scope.Demand(Permission.ArticlesView);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireSerialsAsync(tx, ct);
         var sale = await tx.SaleAsync(saleId, false, ct) ?? throw new RuleException("NOT_FOUND", "Vente introuvable. / البيع غير موجود.", 404);
         var toComplete = await tx.SalesToCompleteAsync(sale.Id, ct);

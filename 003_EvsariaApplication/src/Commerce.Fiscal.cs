@@ -16,7 +16,7 @@ public sealed partial class Commerce
             await tx.LockAsync("fiscal", ct);
             var regimes = await tx.FiscalRegimesAsync(ct);
             var parameters = await tx.FiscalParamsAsync(ct);
-            var today = Today(cok);
+            var today = Today(_timeProvider);
             var current = regimes.Where(FiscalRules.Active).OrderByDescending(x => x.EffectiveFrom).ThenByDescending(x => x.At).FirstOrDefault();
             var lastSaleDay = await tx.LastSaleDayAsync(ct);
             if (request.InitialRegimeId is { } initialId)
@@ -64,7 +64,7 @@ public sealed partial class Commerce
                 declared,
                 FiscalRules.Excluded(FiscalRules.At(parameters, "IFU.activites_exclues", initialDate)),
                 rewindsCandidate ? null : lastSaleDay,
-                today, scope.UserId, await WhoAsync(tx, scope, ct), cok.GetUtcNow(),
+                today, scope.UserId, await WhoAsync(tx, scope, ct), _timeProvider.GetUtcNow(),
                 company.LegalForm);
             if (request.InitialRegimeId is not null) entry = entry with { Origin = "initial_unified_160" };
             // A future change cannot be scheduled on top of an unconfirmed regime that is already
@@ -134,12 +134,12 @@ public sealed partial class Commerce
                     {
                         // Confirming the initial default clears both stamp duty flags, whatever
                         // newTimbre says.
-                        await tx.SaveCompanyAsync(pendingCompany with { StampDuty = false, StampDutyOnTickets = false, Version = pendingCompany.Version + 1, UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId }, ct);
+                        await tx.SaveCompanyAsync(pendingCompany with { StampDuty = false, StampDutyOnTickets = false, Version = pendingCompany.Version + 1, UpdatedAt = _timeProvider.GetUtcNow(), UpdatedBy = scope.UserId }, ct);
                         await tx.AuditAsync("fiscal.initial-defaults", entry.Id, ct);
                     }
                     else if (newTimbre is { } stamp && pendingCompany.StampDutyOnTickets != stamp)
                     {
-                        await tx.SaveCompanyAsync(pendingCompany with { StampDutyOnTickets = stamp, Version = pendingCompany.Version + 1, UpdatedAt = cok.GetUtcNow(), UpdatedBy = scope.UserId }, ct);
+                        await tx.SaveCompanyAsync(pendingCompany with { StampDutyOnTickets = stamp, Version = pendingCompany.Version + 1, UpdatedAt = _timeProvider.GetUtcNow(), UpdatedBy = scope.UserId }, ct);
                         await tx.AuditAsync(stamp ? "fiscal.stamp-tickets" : "fiscal.stamp-tickets.off", entry.Id, ct);
                     }
                 }
@@ -162,9 +162,9 @@ public sealed partial class Commerce
     public async Task<FiscalView> FiscalAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ViewCosts);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (!await tx.FiscalReadyAsync(ct)) return new FiscalView(false, null, [], [], [], [], null, false, false, false, false, "", false);
-        var today = Today(cok);
+        var today = Today(_timeProvider);
         var regimes = await tx.FiscalRegimesAsync(ct);
         var parameters = await tx.FiscalParamsAsync(ct);
         var lastSaleDay = await tx.LastSaleDayAsync(ct);
@@ -209,12 +209,12 @@ public sealed partial class Commerce
     private async Task<FiscalParam> NewFiscalParamAsync(IUnitOfWork tx, Scope scope, string code, JsonElement value, DateOnly? from, string? source, CancellationToken ct)
     {
         var json = FiscalRules.Validate(code, value);
-        var effective = from ?? Today(cok);
+        var effective = from ?? Today(_timeProvider);
         if (await tx.LastSaleDayAsync(ct) is { } last && effective <= last)
             throw new RuleException("FISCAL_RETRO", $"Pas de changement rétroactif : le dernier document date du {last:dd/MM/yyyy}. La valeur peut prendre effet à partir du {last.AddDays(1):dd/MM/yyyy}. / لا تغيير بأثر رجعي: آخر وثيقة بتاريخ {last:dd/MM/yyyy}.", 422);
         var src = string.IsNullOrWhiteSpace(source) ? "saisie" : source.Trim();
         if (src.Length > 120) throw new RuleException("INVALID_TEXT", "Source : texte trop long. / المصدر: نص طويل جدا.", 422);
-        return new FiscalParam(Guid.NewGuid(), code, json, effective, src, scope.UserId, await WhoAsync(tx, scope, ct), cok.GetUtcNow());
+        return new FiscalParam(Guid.NewGuid(), code, json, effective, src, scope.UserId, await WhoAsync(tx, scope, ct), _timeProvider.GetUtcNow());
     }
 
     /// <summary>
@@ -244,7 +244,7 @@ public sealed partial class Commerce
             lines.Add(new FiscalImportLine(p.Code, FiscalRules.ParamLabel(p.Code), current?.ValueJson ?? "", p.ValueJson, isChanged));
             if (isChanged) changed.Add(p);
         }
-        var effective = from ?? Today(cok);
+        var effective = from ?? Today(_timeProvider);
         if (!request.DryRun)
             foreach (var p in changed)
             {
@@ -257,7 +257,7 @@ public sealed partial class Commerce
     public async Task<FiscalImportResult> CheckFiscalImportAsync(Scope scope, ImportFiscalParams request, CancellationToken ct = default)
     {
         scope.Demand(Permission.ManageFiscal);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         return await FiscalImportCoreAsync(tx, scope, request with { DryRun = true }, ct);
     }
 
@@ -271,10 +271,10 @@ public sealed partial class Commerce
     /// <summary>What the sales screens need of the fiscal state: the regime in force, VAT or not, prices and stamps.</summary>
     public async Task<object> FiscalFrontContextAsync(Scope scope, CancellationToken ct = default)
     {
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var pricing = await tx.PosPricingAsync(ct);
         var company = await tx.CompanyReadyAsync(ct) ? await tx.CompanyAsync(ct) : null;
-        var current = await tx.FiscalReadyAsync(ct) ? FiscalRules.RegimeAt(await tx.FiscalRegimesAsync(ct), Today(cok)) : null;
+        var current = await tx.FiscalReadyAsync(ct) ? FiscalRules.RegimeAt(await tx.FiscalRegimesAsync(ct), Today(_timeProvider)) : null;
         return new
         {
             installed = current is not null,
@@ -294,7 +294,7 @@ public sealed partial class Commerce
         {
             if (!await tx.FiscalReadyAsync(ct)) throw FiscalNotInstalled();
             await tx.LockAsync("fiscal", ct);
-            var today = Today(cok);
+            var today = Today(_timeProvider);
             var duplicates = FiscalRules.PendingDuplicates(await tx.FiscalRegimesAsync(ct), today);
             var (planned, version) = await PlannedStampsAsync(tx, true, ct);
             foreach (var entry in duplicates)

@@ -21,7 +21,7 @@ public sealed partial class Commerce
         if (!an.Ok) throw new RuleException("IMPORT_RECEIVE_BLOCKED", "L’entrée en stock est impossible : corrigez les points en rouge. / الإدخال إلى المخزون غير ممكن: صحح النقاط باللون الأحمر.", 409)
             { Details = an.Issues.Where(i => i.Level == "error").ToArray() };
         ImpResult cost = f.Result!;
-        DateTimeOffset now = cok.GetUtcNow();
+        DateTimeOffset now = _timeProvider.GetUtcNow();
         string by = await WhoAsync(tx, scope, ct);
 
         Dictionary<string, Supplier> created = new(StringComparer.Ordinal);

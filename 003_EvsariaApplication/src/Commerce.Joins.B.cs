@@ -153,7 +153,7 @@ public sealed partial class Commerce
                 throw new RuleException("QUOTE_ALREADY_RECORDED", "Cette réponse est déjà enregistrée. / تم تسجيل هذا الرد مسبقا.", 409);
             quotes[i] = quotes[i] with
             {
-                Status = request.Declined ? SupplierQuoteRules.Declined : SupplierQuoteRules.Received, AnsweredAt = cok.GetUtcNow(),
+                Status = request.Declined ? SupplierQuoteRules.Declined : SupplierQuoteRules.Received, AnsweredAt = _timeProvider.GetUtcNow(),
                 Reference = string.IsNullOrWhiteSpace(request.Reference) ? null : Rules.Text(request.Reference, "Référence", 80),
                 ValidUntil = request.ValidUntil, DelayDays = request.DelayDays,
                 Note = string.IsNullOrWhiteSpace(request.Note) ? null : Rules.Text(request.Note, "Note", 500),

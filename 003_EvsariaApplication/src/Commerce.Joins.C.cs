@@ -233,7 +233,7 @@ public sealed partial class Commerce
         foreach (var id in draft.Lines.Select(l => l.ProductId).Distinct().Order())
             products[id] = await tx.ProductAsync(id, forUpdate, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404);
         var pricing = await DocPricingAsync(tx, ct);
-        var fiscal = await FiscalContextAsync(tx, documentAt ?? cok.GetUtcNow(), draft.CustomerId, ct);
+        var fiscal = await FiscalContextAsync(tx, documentAt ?? _timeProvider.GetUtcNow(), draft.CustomerId, ct);
         products = ApplyFiscal(DocProducts(pricing, products), fiscal, draft.CustomerId);
         var priced = Rules.Price(draft with { Lines = await DocumentLinesAsync(tx, draft.Lines, products, NoReg, ct) }, products, 0, 0, false, NoReg, pricing.FinalPrice, true, fiscal);
         RequireNoVat(fiscal, priced.Lines);

@@ -6,16 +6,16 @@ namespace Evsaria.Application;
 /// </summary>
 public sealed partial class Commerce
 {
-    readonly IStore coj;
-    readonly TimeProvider cok;
+    readonly IStore _dataStore;
+    readonly TimeProvider _timeProvider;
 
-    IStore store => coj;
-    IStore db => coj;
-    IStore database => coj;
-    IStore uow => coj;
-    IStore _uow => coj;
-    TimeProvider clock => cok;
-    TimeProvider _clock => cok;
+    IStore store => _dataStore;
+    IStore db => _dataStore;
+    IStore database => _dataStore;
+    IStore uow => _dataStore;
+    IStore _uow => _dataStore;
+    TimeProvider clock => _timeProvider;
+    TimeProvider _clock => _timeProvider;
 
     /// <summary>The unit of work seen through its purchase-cancellation side (PgUnit is both).</summary>
     static IPurchaseCancellationUnit Pcu(IUnitOfWork tx) => (IPurchaseCancellationUnit)tx;
@@ -27,7 +27,7 @@ public sealed partial class Commerce
     /// </summary>
     async Task<T> InTransactionAsync<T>(Scope scope, Func<IUnitOfWork, Task<T>> work, CancellationToken ct)
     {
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         var result = await work(tx);
         _faults.Hit("before-commit");
         await tx.CommitAsync(ct);
@@ -241,8 +241,8 @@ public sealed partial class Commerce
     private async Task<FiscalControlsView> FiscalControlsReadAsync(Scope scope, IUnitOfWork tx, CancellationToken ct)
     {
         var alerts = new List<FiscalAlert>();
-        var now = cok.GetUtcNow();
-        var today = Today(cok);
+        var now = _timeProvider.GetUtcNow();
+        var today = Today(_timeProvider);
         var ready = await tx.FiscalControlsReadyAsync(ct);
         var fiscal = await tx.FiscalReadyAsync(ct);
         var parameters = fiscal ? await tx.FiscalParamsAsync(ct) : [];

@@ -97,7 +97,7 @@ public sealed partial class Commerce
                     invoice.Id,
                     paid,
                     "Cheque",
-                    cok.GetUtcNow(),
+                    _timeProvider.GetUtcNow(),
                     null,
                     0,
                     null),
@@ -236,7 +236,7 @@ public sealed partial class Commerce
             null,
             "Cash",
             amount,
-            cok.GetUtcNow(),
+            _timeProvider.GetUtcNow(),
             Rules.Text(reason, "Motif", 160),
             scope.UserId),
             ct);

@@ -26,7 +26,7 @@ public sealed partial class Commerce
                 "Choisissez une autre semaine. / اختر أسبوعا آخر.", 422);
         var to = from.AddDays(6);
         var other = query.Q.Trim();
-        await using var db = await coj.BeginReadAsync(scope, ct);
+        await using var db = await _dataStore.BeginReadAsync(scope, ct);
         var orders = new List<TdItem>();
         if (await db.TradeDocsReadyAsync(ct))
             foreach (var status in OfOpen)

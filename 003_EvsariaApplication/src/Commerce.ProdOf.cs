@@ -34,7 +34,7 @@ public sealed partial class Commerce
             string[] from = request.Action switch { "plan" => cur is null ? [""] : OfOpen, "launch" => ["planifie"], "cancel" => OfOpen, _ => ["lance", "encours"] };
             if (!from.Contains(status)) throw new RuleException("OF_STATE", "Action impossible dans l'état de l'OF. / الإجراء غير ممكن في حالة أمر التصنيع.", 409);
             var d = request.Data;
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var who = await WhoAsync(tx, scope, ct);
             switch (request.Action)
             {

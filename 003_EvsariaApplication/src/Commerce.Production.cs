@@ -13,7 +13,7 @@ public sealed partial class Commerce
             kind is not ("produced" or "used")) throw new RuleException("INVALID_HISTORY_QUERY", "Lot ou page invalide. / الحصة أو الصفحة غير صالحة.", 422);
         // Pages run from 0 to 1,000,000; ArchivePaging then fixes the page actually returned.
         if (page < 0 || page > 1_000_000) throw new RuleException("INVALID_HISTORY_QUERY", "Lot ou page invalide. / الحصة أو الصفحة غير صالحة.", 422);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var query = new ProductionArchiveQuery("route", null, null, art, "", kind, lot.Trim());
         var all = await ArchiveDocs(tx, query, ct);
         var uses = kind == "used" ? await ArchiveUses(tx, all.Select(d => d.Id), ct) : [];

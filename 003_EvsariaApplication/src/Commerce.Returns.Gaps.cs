@@ -4,7 +4,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
     // .180 ProductionArchive reads through the local store, the one the constructor sets.
-    IStore OpenLocal => coj;
+    IStore OpenLocal => _dataStore;
 
     // .188: the uninvoiced (delivery) serials of a reversed customer return are restored by .189.
     Task ReverseUninvoicedSerialsAsync(IUnitOfWork tx, Scope scope, CustomerReturn target, CustomerReturnReversal reversal, CustomerDelivery delivery, CancellationToken ct) =>

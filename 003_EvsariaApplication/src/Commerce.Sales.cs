@@ -64,7 +64,7 @@ public sealed partial class Commerce
     private async Task<CaissePriced> RestaurantPartPriceInTxAsync(IUnitOfWork tx, RestaurantOrder order, RestaurantPart part, CancellationToken ct)
     {
         CaissePriced price = RestaurantPartPrice(order, part.Lines);
-        var context = await FiscalContextAsync(tx, cok.GetUtcNow(), order.CustomerId, ct);
+        var context = await FiscalContextAsync(tx, _timeProvider.GetUtcNow(), order.CustomerId, ct);
         RequireNoVat(context, price.Lines);
         // The stamp policy is tested against a posted sale built in memory with the part id and a
         // "Cash" payment. When the policy does not apply, the stamp is 0.
@@ -79,7 +79,7 @@ public sealed partial class Commerce
     public async Task<RestaurantPartPreview> PreviewRestaurantPartAsync(Scope scope, Guid orderId, int expectedVersion, Guid draftId, int draftVersion, CancellationToken ct = default)
     {
         scope.Demand(Permission.SalesWrite);
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginAsync(scope, ct);
         await RequireTradeDocsAsync(tx, ct);
         await tx.LockAsync("restaurant-orders", ct);
         RestaurantOrder order = await DocAsync<RestaurantOrder>(tx, RestaurantOrderKind, orderId, false, ct) ?? throw RestaurantPartLocked();
@@ -103,7 +103,7 @@ public sealed partial class Commerce
         scope.Demand(Permission.ReturnsWrite);
         // Only "Pos" and "Delivery" origins are accepted, and both ids must be set.
         if (kind is not ("Pos" or "Delivery") || originId == Guid.Empty || returnId == Guid.Empty) throw new RuleException("DOCUMENT_INVALID", "Origine et retour obligatoires. / الأصل والإرجاع إلزاميان.", 422);
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginAsync(scope, ct);
         // The lock key is per origin document, so returns and reversals on the same sale or
         // delivery run one after another.
         await tx.LockAsync((kind == "Pos" ? "sale:" : "customer-delivery-return:") + originId, ct);

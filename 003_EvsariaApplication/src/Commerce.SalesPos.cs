@@ -25,7 +25,7 @@ public sealed partial class Commerce
         // validation and the final status both build on these.
         var totals = receipts.SelectMany(x=>x.Lines).GroupBy(x=>x.ProductId).ToDictionary(g=>g.Key,g=>g.Sum(x=>x.ReceivedMilli));
         PurchaseRules.ValidateReceipt(request, order, totals);
-        var at=cok.GetUtcNow(); var id=Guid.NewGuid();
+        var at=_timeProvider.GetUtcNow(); var id=Guid.NewGuid();
         string reference;
         if (string.IsNullOrWhiteSpace(request.Reference))
         {
@@ -95,7 +95,7 @@ public sealed partial class Commerce
     public async Task<QuoteCounterPreview> QuoteCounterPreviewAsync(Scope scope, QuoteCounterPreviewRequest request, CancellationToken ct = default)
     {
         scope.Demand(Permission.PosSell);
-        await using var tx=await coj.BeginReadAsync(scope,ct);
+        await using var tx=await _dataStore.BeginReadAsync(scope,ct);
         var draft=await tx.DraftAsync(request.DraftId,false,ct)??throw new RuleException("NOT_FOUND","Panier introuvable. / السلة غير موجودة.",404);
         if(draft.Status!="Draft") throw new RuleException("DRAFT_CLOSED","Ce panier a déjà été validé. / تم تأكيد هذه السلة مسبقا.",409);
         if(draft.Version!=request.ExpectedVersion) throw new RuleException("VERSION_CONFLICT","Le panier a changé. / تغيرت السلة.",409);
@@ -115,7 +115,7 @@ public sealed partial class Commerce
             // is the check meant to hold that.
             var line=quote.Lines.First(l=>l.ProductId==p.Key);
             return p.Value with{TaxBps=line.TaxBps,TaxCode=line.TaxCode,TaxRef=line.TaxRef};});
-        var fiscal=await FiscalContextAsync(tx,cok.GetUtcNow(),draft.CustomerId,ct);
+        var fiscal=await FiscalContextAsync(tx,_timeProvider.GetUtcNow(),draft.CustomerId,ct);
         // The pricing mode defaults to "ht" when the quote has none; rate handling follows whether
         // the quote's totals stored rates.
         var (lines,totals)=Rules.Price(draft,products,0,0,true,NoReg,PosPricing.Included(quote.PricingMode??"ht"),
@@ -206,7 +206,7 @@ public sealed partial class Commerce
         foreach (var id in request.Lines.Select(l => l.ProductId).Distinct())
             products[id] = await tx.ProductAsync(id, false, ct)
                 ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404) { Details = new { ProductIds = new[] { id } } };
-        var now = cok.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         var fiscal = await FiscalContextAsync(tx, now, customer.Id, ct);
         var pricing = await EffectivePricingAsync(tx, ct);
         // A throwaway draft, only so the quote is priced the same way as a basket at the till.
@@ -245,7 +245,7 @@ public sealed partial class Commerce
         {
             var quote = await tx.QuoteAsync(request.QuoteId, true, ct) ?? throw new RuleException("QUOTE_NOT_FOUND", "Devis introuvable. / عرض السعر غير موجود.", 404);
             QuoteRules.RequireIssued(quote, request.ExpectedVersion);
-            QuoteRules.RequireValid(quote.ValidUntil, cok.GetUtcNow());
+            QuoteRules.RequireValid(quote.ValidUntil, _timeProvider.GetUtcNow());
             var draft = new Draft(Guid.NewGuid(), 1, "Draft", quote.CustomerName, quote.BasketLines, quote.CustomerId, quote.Id);
             await tx.SaveDraftAsync(draft, ct);
             await tx.UpdateQuoteAsync(quote with { Status="Accepted", Version=quote.Version+1, DraftId=draft.Id }, quote.Version, ct);
@@ -268,13 +268,13 @@ public sealed partial class Commerce
     {
         scope.Demand(Permission.ReportsRead);
         // Read access only needs ReportsRead.
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         return await tx.QuoteAsync(id, false, ct) ?? throw new RuleException("QUOTE_NOT_FOUND", "Devis introuvable. / عرض السعر غير موجود.", 404);
     }
     public async Task<IReadOnlyList<Quote>> QuotesAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ReportsRead);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         return await tx.QuotesAsync(ct);
     }
 }

@@ -106,7 +106,7 @@ public sealed partial class Commerce
                 await CheckImeiFreeAsync(tx, second, null, true, ct);
             }
         }
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         // Les deux IMEI sont DANS le numéro.
         var created = items
             .Select((n, i) => new SerialNumber(Guid.NewGuid(), product.Id, n, "InStock", at, origin,
@@ -182,7 +182,7 @@ public sealed partial class Commerce
         // The IMEI lock is taken after the sale lock, the reverse of registration. It is held
         // before any IMEI lookup or creation in the loop.
         await tx.LockAsync("serials:imei", ct);
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         var changed = new List<SerialNumber>();
         foreach (var group in wanted.GroupBy(x => x.ProductId))
         {
@@ -340,7 +340,7 @@ public sealed partial class Commerce
                 // Passing this serial's own Id lets its current values pass the free-IMEI check.
                 await CheckImeiFreeAsync(tx, im2, serial.Id, true, ct);
             }
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var next = serial with
             {
                 Serial2 = im2,

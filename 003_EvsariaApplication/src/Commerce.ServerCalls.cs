@@ -106,7 +106,7 @@ public sealed partial class Commerce
         return ExecuteAsync(scope, AnnulationAchatsRules.PermissionFor(kind), commandId, "purchase-stock.cancelled." + kind, request, async tx =>
         {
             await tx.LockAsync("stock-cancel:" + request.Id, ct);
-            var cancel = new DocCancel(cok.GetUtcNow(), scope.UserId, who ?? await WhoAsync(tx, scope, ct), reason);
+            var cancel = new DocCancel(_timeProvider.GetUtcNow(), scope.UserId, who ?? await WhoAsync(tx, scope, ct), reason);
             var notFound = new RuleException("NOT_FOUND", "Document introuvable. / الوثيقة غير موجودة.", 404);
             var result = kind switch
             {
@@ -139,14 +139,14 @@ public sealed partial class Commerce
     public async Task<InvoiceCorrectionResult> PreviewInvoiceCorrectionAsync(Scope scope, CorrectInvoice request, CancellationToken ct = default)
     {
         scope.Demand(Permission.SaleWrite);
-        await using var tx = await coj.BeginAsync(scope, ct);
+        await using var tx = await _dataStore.BeginAsync(scope, ct);
         return await CorrectInvoiceCoreAsync(tx, scope, request, false, ct);
     }
 
     public async Task<InvoiceCorrectionInfo> InvoiceCorrectionInfoAsync(Scope scope, Guid saleId, CancellationToken ct = default)
     {
         scope.Demand(Permission.SalesRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var sale = await tx.SaleAsync(saleId, false, ct) ?? throw new RuleException("NOT_FOUND", "Facture introuvable. / الفاتورة غير موجودة.", 404);
         return new(await CorrectionStateAsync(tx, scope, sale, ct), await tx.SaleCorrectionsAsync(sale.Id, ct));
     }
@@ -157,7 +157,7 @@ public sealed partial class Commerce
     public async Task<ImpReceivePreview> ImportReceivePreviewAsync(Scope scope, ReceiveImport request, CancellationToken ct = default)
     {
         DemandImports(scope);
-        await using IUnitOfWork tx = await coj.BeginReadAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireImportsAsync(tx, ct);
         if (!await tx.ImportsStockReadyAsync(ct)) return new(false, false, [], [], [], []);
         var analysis = await ImpAnalyzeAsync(tx, await ImpLoadAsync(tx, request.Id, false, ct), request, ct);
@@ -183,11 +183,11 @@ public sealed partial class Commerce
     {
         scope.Demand(Permission.UsersWrite);
         var key = (DossierContext.Current, scope.TenantId, scope.SiteId);
-        if (UiCache.TryGetValue(key, out var hit) && hit.Until > cok.GetUtcNow())
+        if (UiCache.TryGetValue(key, out var hit) && hit.Until > _timeProvider.GetUtcNow())
             return new(hit.Doc.Def, hit.Doc.Users, hit.Doc.Active);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var (doc, version) = await UiReadAsync(tx, false, ct);
-        UiCache[key] = new((doc.Def, doc.Users, version), cok.GetUtcNow() + UiTtl);
+        UiCache[key] = new((doc.Def, doc.Users, version), _timeProvider.GetUtcNow() + UiTtl);
         return new(doc.Def, doc.Users, version);
     }
 

@@ -81,7 +81,7 @@ public sealed partial class Commerce
                 throw new RuleException("NOTHING_COUNTED", "Aucun article n’a encore été compté. / لم تُعد أي مادة بعد.", 409);
 
             var mainWarehouse = await ActiveWarehouseAsync(tx, stocktake.WarehouseId, "Dépôt inventorié", ct);
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             var documentId = Guid.NewGuid();
             int year = AlgYear(at);
             // The number sequence and the document year both come from the same instant, so a
@@ -197,7 +197,7 @@ public sealed partial class Commerce
             // Cancelling reads no lines and writes no movement; only the campaign state changes.
             var saved = stocktake with
             {
-                Version = stocktake.Version + 1, Status = "Cancelled", ClosedAt = cok.GetUtcNow(), ClosedBy = scope.UserId,
+                Version = stocktake.Version + 1, Status = "Cancelled", ClosedAt = _timeProvider.GetUtcNow(), ClosedBy = scope.UserId,
                 ClosedByName = who
             };
             await tx.SaveStocktakeAsync(saved, ct);
@@ -208,7 +208,7 @@ public sealed partial class Commerce
     public async Task<SuperetteView> SuperetteAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.Read);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         bool ready = await tx.SuperetteReadyAsync(ct);
         var superette = await tx.SuperetteSettingsAsync(ct);
         return new SuperetteView(ready, superette, SuperetteSettings.Default, (await tx.PosPricingAsync(ct)).Mode);
@@ -229,7 +229,7 @@ public sealed partial class Commerce
             // editors cannot both succeed.
             if (current.Version != request.ExpectedVersion) throw new RuleException(
                 "VERSION_CONFLICT", "Les réglages ont été modifiés entre-temps. Rechargez la page. / تم تعديل الإعدادات في الأثناء. أعد تحميل الصفحة.", 409);
-            var next = ScaleRules.Validate(request, current.Version + 1, cok.GetUtcNow(), scope.UserId, current);
+            var next = ScaleRules.Validate(request, current.Version + 1, _timeProvider.GetUtcNow(), scope.UserId, current);
             await tx.SaveSuperetteSettingsAsync(next, request.ExpectedVersion, ct);
             var pricing = await tx.PosPricingAsync(ct);
             return (new SuperetteView(true, next, SuperetteSettings.Default, pricing.Mode), scope.SiteId);
@@ -240,7 +240,7 @@ public sealed partial class Commerce
         Scope scope, Guid customerId, CancellationToken ct = default)
     {
         scope.Demand(Permission.Sale);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var settings = await tx.SuperetteSettingsAsync(ct);
         var balance = await tx.LoyaltyBalanceAsync(customerId, locked: false, ct);
         // A negative balance is valued as zero. Redeeming is offered only when the programme is
@@ -277,7 +277,7 @@ public sealed partial class Commerce
                     "LOYALTY_BALANCE", $"Ce client n'a que {balance} points. / لهذا الزبون {balance} نقطة فقط.", 409);
             await tx.AddLoyaltyMoveAsync(new LoyaltyMove(
                 Guid.NewGuid(), request.CustomerId, null, "Adjust", request.Points,
-                cok.GetUtcNow(), scope.UserId, reason), ct);
+                _timeProvider.GetUtcNow(), scope.UserId, reason), ct);
             var settings = await tx.SuperetteSettingsAsync(ct);
             long updated = balance + request.Points;
             // The checkout panel shows this balance without a second request: send it back with the adjustment.
@@ -295,7 +295,7 @@ public sealed partial class Commerce
         Scope scope, string code, CancellationToken ct = default)
     {
         scope.Demand(Permission.Sale);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var settings = await tx.SuperetteSettingsAsync(ct);
         if (!settings.ScaleEnabled) throw new RuleException(
             "SCALE_DISABLED",
@@ -334,7 +334,7 @@ public sealed partial class Commerce
     public async Task<string> ScaleExportAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.CatalogWrite);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var pricing = await EffectivePricingAsync(tx, ct);
         var lines = new System.Text.StringBuilder("PLU;Reference;Nom;Prix;Unite\r\n");
         foreach (var product in await tx.ScaleProductsAsync(ct))
@@ -371,7 +371,7 @@ public sealed partial class Commerce
         Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.CatalogWrite);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var pricing = await EffectivePricingAsync(tx, ct);
         var rows = new List<(int Plu, string Name, long Price)>();
         var skipped = new List<ScaleAclasSkip>();
@@ -413,7 +413,7 @@ public sealed partial class Commerce
     public async Task<CashSessionState> CashSessionStateAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.Sale);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // Returning not-installed instead of throwing keeps the checkout usable on bases without
         // the module.
         if (!await tx.SuperetteReadyAsync(ct)) return new CashSessionState(false, false, null);

@@ -19,7 +19,7 @@ public sealed partial class Commerce
             throw new RuleException("INVALID_PERIOD", "Choisissez une période de 1 à 367 jours. / اختر فترة من 1 إلى 367 يوما.", 422);
         }
 
-        await using var tx = await this.coj.BeginReadAsync(scope, ct);
+        await using var tx = await this._dataStore.BeginReadAsync(scope, ct);
         await RequireTreasuryAsync(tx, ct);
         var account = await tx.TreasuryAccountAsync(accountId, ct) ?? throw new RuleException("ACCOUNT_NOT_FOUND", "Compte introuvable. / الحساب غير موجود.", 404);
 
@@ -48,7 +48,7 @@ public sealed partial class Commerce
     public async Task<ReconciliationCandidates> ReconciliationCandidatesAsync(Scope scope, Guid accountId, DateOnly statementDate, CancellationToken ct = default)
     {
         scope.Demand(Permission.StockMove);
-        await using var tx = await this.coj.BeginReadAsync(scope, ct);
+        await using var tx = await this._dataStore.BeginReadAsync(scope, ct);
         await RequireTreasuryAsync(tx, ct);
         var account = await tx.TreasuryAccountAsync(accountId, ct) ?? throw new RuleException("ACCOUNT_NOT_FOUND", "Compte introuvable. / الحساب غير موجود.", 404);
         var existing = await tx.ReconciliationsAsync(account.Id, ct);
@@ -88,7 +88,7 @@ public sealed partial class Commerce
                 throw new RuleException("VERSION_CONFLICT", "Le compte a changé. Rechargez-le. / تغير الحساب. أعد تحميله.", 409);
             }
 
-            var at = this.cok.GetUtcNow();
+            var at = this._timeProvider.GetUtcNow();
             // Reason is optional for most actions. Archive replaces it with a required text
             // further down.
             var reason = HrRules.Optional(request.Reason, "Motif", 240);
@@ -216,7 +216,7 @@ public sealed partial class Commerce
                 throw new RuleException("MAPPING_LOCKED", $"La période jusqu’au {lastStatement.Value:dd/MM/yyyy} est rapprochée : choisissez une date d’effet postérieure. / الفترة حتى {lastStatement.Value:dd/MM/yyyy} مطابقة: اختر تاريخ سريان لاحقا.", 409);
             }
 
-            var at = this.cok.GetUtcNow();
+            var at = this._timeProvider.GetUtcNow();
             var result = new List<MethodMapping>();
             // All three methods are always written together with the same effective date. A
             // failure on any one of them throws, so the transaction saves none of them.
@@ -296,7 +296,7 @@ public sealed partial class Commerce
             var entry = new TreasuryEntry(
                 request.Id, account.Id, date, "Operation", TreasuryRules.Category(request.Category),
                 Rules.Text(request.Label, "Libellé", 160), TreasuryRules.Amount(request.AmountMinor, signed: true),
-                null, "Active", this.cok.GetUtcNow(), [new HrEvent("Create", scope.UserId, this.cok.GetUtcNow(), null)]);
+                null, "Active", this._timeProvider.GetUtcNow(), [new HrEvent("Create", scope.UserId, this._timeProvider.GetUtcNow(), null)]);
             await tx.SaveTreasuryEntryAsync(entry, ct);
             return (entry, entry.Id);
         }, ct);
@@ -335,7 +335,7 @@ public sealed partial class Commerce
         var from = await this.OpenAccountForEntryAsync(tx, request.FromAccountId, date, ct);
         var to = await this.OpenAccountForEntryAsync(tx, request.ToAccountId, date, ct);
         var label = Rules.Text(request.Label, "Libellé", 160);
-        var at = this.cok.GetUtcNow();
+        var at = this._timeProvider.GetUtcNow();
         var signature = new HrEvent("Create", scope.UserId, at, null);
         // Cash to Bank is a Remise and Bank to Cash is a Retrait. Every other pair, including Cash
         // to Cash and Bank to Bank, is a Virement.
@@ -401,7 +401,7 @@ public sealed partial class Commerce
                 }
             }
 
-            var at = this.cok.GetUtcNow();
+            var at = this._timeProvider.GetUtcNow();
             // For a transfer, every leg returned by the group is cancelled, including the one
             // requested. Otherwise only the requested entry is cancelled.
             List<TreasuryEntry> targets = group is null ? [entry] : group;

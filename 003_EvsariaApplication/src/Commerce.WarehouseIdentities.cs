@@ -30,7 +30,7 @@ public sealed partial class Commerce
   if(c.LotTracked){if(request.Lots.Any(l=>l.QuantityMilli<=0||l.QuantityMilli>1000000000)||request.Lots.Sum(l=>l.QuantityMilli)!=request.QuantityMilli||request.Lots.Select(l=>l.Id).Distinct().Count()!=request.Lots.Count)throw StockIdentityRequired();foreach(var choice in request.Lots){var o=c.Lots.SingleOrDefault(l=>l.Id==choice.Id);if(o is null||o.Version!=choice.Version||o.AvailableMilli!=choice.ExpectedAvailableMilli||choice.QuantityMilli>o.AvailableMilli)throw new RuleException("STOCK_LOT_CHANGED","La quantité d’un lot dans ce dépôt a changé. / تغيرت كمية حصة في هذا المستودع.",409);labels.Add(new StockIssueLotLabel(o.Id,o.Number,o.ExpiryDate,choice.QuantityMilli));if(choice.Id is Guid x)lots.Add((await tx.LotAsync(x,ct),choice.QuantityMilli));}}
   else if(request.Lots.Count!=0)throw StockIdentityRequired();
   if(c.SerialTracked||c.LotTracked)await tx.EstablishWarehouseIdentitiesAsync(request.ProductId,ct);
-  var from=request.FromWarehouseId;var to=request.ToWarehouseId;var now=cok.GetUtcNow();
+  var from=request.FromWarehouseId;var to=request.ToWarehouseId;var now=_timeProvider.GetUtcNow();
   // Lot balances are written as absolute values, computed from the identity map read before
   // EstablishWarehouseIdentitiesAsync; the rows are recorded as one out and one in movement under
   // the same request id. For example, 3000 at the source moving 1200 leaves 1800, and 500 at the

@@ -13,7 +13,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.ContactsManage);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         await RequireWorkersAsync(tx, ct);
         var end = to ?? WorkerToday();
         var start = from ?? end.AddDays(-30);
@@ -52,7 +52,7 @@ public sealed partial class Commerce
         // The current row is read under lock. A null result here means creation, and its Version
         // then guards the optimistic update.
         var old = await tx.FabWorkerAsync(request.Id, true, ct);
-        var next = WorkerRules.Save(request, old, cok.GetUtcNow(), scope.UserId);
+        var next = WorkerRules.Save(request, old, _timeProvider.GetUtcNow(), scope.UserId);
         if (old is null) await tx.AddFabWorkerAsync(next, ct);
         else await tx.UpdateFabWorkerAsync(next, old.Version, ct);
         return (next, next.Id);
@@ -69,7 +69,7 @@ public sealed partial class Commerce
         await tx.LockAsync("worker-rates", ct);
         var rates = await tx.FabWorkerRatesAsync(ct);
         var stored = rates.FirstOrDefault(r => r.Id == request.Id);
-        var rate = WorkerRules.SaveRate(request, stored, rates, cok.GetUtcNow(), scope.UserId);
+        var rate = WorkerRules.SaveRate(request, stored, rates, _timeProvider.GetUtcNow(), scope.UserId);
         await tx.SaveFabWorkerRateAsync(rate, stored?.Version ?? 0, ct);
         return (rate, rate.Id);
     }, ct);
@@ -102,7 +102,7 @@ public sealed partial class Commerce
         // the caller's own user id to decide.
         var next = WorkerRules.Cancel(job, worker, request.ExpectedVersion, request.Reason,
             scope.Can(Permission.ContactsManage), scope.UserId, await WhoAsync(tx, scope, ct),
-            cok.GetUtcNow(), WorkerToday(), order);
+            _timeProvider.GetUtcNow(), WorkerToday(), order);
         await tx.UpdateFabWorkerJobAsync(next, job.Version, ct);
         // The returned job goes through JobHide for the caller's scope before it is sent back.
         return (JobHide(scope, next), next.Id);

@@ -30,7 +30,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.Read);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         RequireWorkshop(await tx.WorkshopReadyAsync(ct));
         // ToDictionary throws if two routings share a RecipeId, so the storage must hold at most
         // one routing per recipe.
@@ -62,7 +62,7 @@ public sealed partial class Commerce
             throw new RuleException("VERSION_CONFLICT",
                 "La gamme a changé entre-temps. Rechargez-la. / تغير مسار التصنيع في الأثناء. أعد تحميله.", 409);
         // Versions climb by exactly one per save. For example, expecting 3 stores 4.
-        var next = WorkshopRules.Routing(request, request.ExpectedVersion + 1, cok.GetUtcNow());
+        var next = WorkshopRules.Routing(request, request.ExpectedVersion + 1, _timeProvider.GetUtcNow());
         await tx.SaveWorkshopRoutingAsync(next, request.ExpectedVersion, ct);
         return (next, next.RecipeId);
     }, ct);
@@ -71,9 +71,9 @@ public sealed partial class Commerce
     public async Task<WorkshopBoard> WorkOrdersAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.Read);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         RequireWorkshop(await tx.WorkshopReadyAsync(ct));
-        var now = cok.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         // Fenêtre bornée aux soixante derniers jours.
         var items = await tx.WorkOrdersAsync(now.AddDays(-60), ct);
         var stock = new Dictionary<Guid, long>();
@@ -96,7 +96,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.Read);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         RequireWorkshop(await tx.WorkshopReadyAsync(ct));
         return await tx.WorkOrderAsync(id, false, ct)
             ?? throw new RuleException("WORK_ORDER_NOT_FOUND",
@@ -121,7 +121,7 @@ public sealed partial class Commerce
             products[id] = await tx.ProductAsync(id, false, ct)
                 ?? throw new RuleException("ARTICLE_NOT_FOUND",
                     "Un article de la nomenclature est introuvable. / إحدى مواد التركيبة غير موجودة.", 404);
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         var local = PromotionRules.Today(at);
         var number = await NumberAsync(tx, "OF", at,
             async () => $"OF-{local.Year}-{await tx.WorkOrderCountAsync(local.Year, ct) + 1:000000}", ct);

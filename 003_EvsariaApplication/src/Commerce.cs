@@ -41,7 +41,7 @@ public sealed partial class Commerce {
         if (graph.Snapshot != plan.Graph.Snapshot) throw ChainChanged();
         ChainRights(scope, graph.Quote?.Id);
         var reason = SalesCancellationRules.Reason(plan.Request.Reason);
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         var links = new List<DocumentCorrectionLink>();
         foreach (var d in graph.Deliveries) {
             // Stock already invoiced is taken back as a customer return and its regularizations

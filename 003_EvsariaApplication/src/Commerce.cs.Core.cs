@@ -193,7 +193,7 @@ public sealed partial class Commerce
             await RecallChequeAllocationsAsync(tx, scope, sale, observed, request.Reason, ct);
         }
         else await RequireNoDocumentTransferAsync(tx, sale.Id, ct);
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         // Truncate to whole microseconds (10 ticks). For example, ticks ending …4567 become …4560,
         // so the stamp survives storage at microsecond precision and later equality checks against
         // stored reversals still match.
@@ -223,7 +223,7 @@ public sealed partial class Commerce
     public async Task<IReadOnlyList<CustomerPaymentReversal>> CustomerPaymentReversalsAsync(Scope scope, Guid saleId, CancellationToken ct = default)
     {
         scope.Demand(Permission.PosSell);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (await tx.SaleAsync(saleId, false, ct) is null) throw new RuleException("NOT_FOUND", "Facture introuvable. / الفاتورة غير موجودة.", 404);
         return await tx.CustomerPaymentReversalsAsync(saleId, ct);
     }
@@ -236,7 +236,7 @@ public sealed partial class Commerce
     public async Task<PayrollOverview> PayrollOverviewAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.HrPayroll);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var hr = await tx.HrReadyAsync(ct);
         // Without payroll installed, default settings are returned with no runs, so the overview
         // still loads and shows whether HR is ready.

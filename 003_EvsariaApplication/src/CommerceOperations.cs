@@ -19,7 +19,7 @@ public sealed partial class Commerce
         // the whole correction is refused rather than applied to different data.
         if (build.Plan.PlanHash != request.PlanHash) throw ChainChanged();
         string reason = SalesCancellationRules.Reason(request.Reason);
-        DateTimeOffset at = cok.GetUtcNow();
+        DateTimeOffset at = _timeProvider.GetUtcNow();
         Dictionary<Guid, IReadOnlyList<CustomerCredit>> credits = [];
         // Every old recap is credited in full before any scope is touched, so the later invoice
         // loop can assume a credit list exists for each recap.

@@ -9,7 +9,7 @@ public sealed partial class Commerce
     public async Task<CustomerScheduleBalance> CustomerScheduleBalanceAsync(Scope scope, Guid saleId, DateOnly evaluationOn, CancellationToken ct = default)
     {
         scope.Demand(Permission.SalesRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var sale = await tx.SaleAsync(saleId, false, ct) ?? throw new RuleException("NOT_FOUND", "Facture introuvable. / الفاتورة غير موجودة.", 404);
         var paid = (await tx.PaymentsAsync(saleId, ct)).Sum(p => p.AmountMinor);
         var schedule = await tx.CustomerScheduleAsync(saleId, ct);
@@ -23,7 +23,7 @@ public sealed partial class Commerce
     public async Task<CustomerStatement> CustomerStatementAsync(Scope scope, Guid customerId, CancellationToken ct = default)
     {
         scope.Demand(Permission.SalesRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         var customer = await tx.CustomerAsync(customerId, ct) ?? throw new RuleException("CUSTOMER_NOT_FOUND", "Client introuvable. / الزبون غير موجود.", 404);
         return await ReadCustomerStatementAsync(tx, customer, ct);
     }
@@ -116,7 +116,7 @@ public sealed partial class Commerce
     {
         // With nothing selected, no save and no stock check take place.
         if (selected.Count == 0) return;
-        var at = cok.GetUtcNow();
+        var at = _timeProvider.GetUtcNow();
         await tx.SaveSerialNumbersAsync(selected.Select(s => s with {
             Status = "Out", SaleId = null, SaleNumber = null, Customer = delivery.CustomerName, SoldAt = null, WarrantyUntil = null,
             DeliveryId = delivery.Id, DeliveryNumber = delivery.Number, DeliveryVersion = NextDeliverySerialVersion(s.Version), Version = NextDeliverySerialVersion(s.Version),
@@ -156,7 +156,7 @@ public sealed partial class Commerce
         var rows = (await DeliveryOutDevicesAsync(tx, delivery, ct)).Select(s => s with {
             Status = "InStock", SaleId = null, SaleNumber = null, Customer = null, SoldAt = null, WarrantyUntil = null,
             DeliveryId = null, DeliveryNumber = null, DeliveryVersion = null, Version = NextDeliverySerialVersion(s.Version),
-            History = [.. s.History, SerialRules.Event("CancelDelivery", scope.UserId, cok.GetUtcNow(), delivery.Id.ToString("D"))] }).ToArray();
+            History = [.. s.History, SerialRules.Event("CancelDelivery", scope.UserId, _timeProvider.GetUtcNow(), delivery.Id.ToString("D"))] }).ToArray();
         await tx.SaveSerialNumbersAsync(rows, ct);
         _faults.Hit("after-delivery-serials-restored");
     }
@@ -187,7 +187,7 @@ public sealed partial class Commerce
     public async Task<DepositsView> DepositsAsync(Scope scope, CancellationToken ct = default)
     {
         scope.Demand(Permission.ProductsRead);
-        await using var tx = await coj.BeginReadAsync(scope, ct);
+        await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         if (!await tx.SuperetteReadyAsync(ct)) return new DepositsView(false, 0, []);
         var settings = await tx.SuperetteSettingsAsync(ct);
         var version = settings.Version;
@@ -236,7 +236,7 @@ public sealed partial class Commerce
             foreach (var id in ids)
             { var p = await tx.ProductAsync(id, false, ct) ?? throw new RuleException("ARTICLE_NOT_FOUND", "Article introuvable. / المادة غير موجودة.", 404); if (DepositRules.IsDeposit(p)) throw new RuleException("INVALID_REQUEST", "Une consigne ne peut pas entraîner une autre consigne. / رهن لا يمكن أن يستتبع ضمانا آخر.", 422); }
             var types = (s.Deposits ?? []).ToList();
-            var at = cok.GetUtcNow();
+            var at = _timeProvider.GetUtcNow();
             Product article;
             if (request.ProductId is { } pid)
             {

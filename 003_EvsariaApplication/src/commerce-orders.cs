@@ -100,7 +100,7 @@ public sealed partial class Commerce
         CancellationToken ct = default)
     {
         scope.Demand(Permission.Read);
-        await using IUnitOfWork tx = await coj.BeginAsync(scope, ct);
+        await using IUnitOfWork tx = await _dataStore.BeginAsync(scope, ct);
         // Existence check: an unknown order is an error, not an empty history.
         if (await tx.CustomerOrderAsync(orderId, false, ct) is null)
             throw new RuleException("CUSTOMER_ORDER_NOT_FOUND", "Commande client introuvable. / طلبية الزبون غير موجودة.", 404);
@@ -189,7 +189,7 @@ public sealed partial class Commerce
             ?? throw new RuleException("QUOTE_NOT_FOUND", "Devis introuvable. / عرض السعر غير موجود.", 404);
         // The quote must be issued and still at the version the caller saw.
         QuoteRules.RequireIssued(quote, request.ExpectedQuoteVersion);
-        DateTimeOffset now = cok.GetUtcNow();
+        DateTimeOffset now = _timeProvider.GetUtcNow();
         // The expiry is checked against the clock reading taken just above, and the same instant
         // becomes the order's date.
         QuoteRules.RequireValid(quote.ValidUntil, now);
