@@ -110,7 +110,7 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit
     public async Task AppendEventAsync(QueueEntry q, CancellationToken ct)
     { await Exec("INSERT INTO evsaria_l0.outbox(tenant_id,site_id,id,kind,entity_id,at,state) VALUES(@t,@s,@id,@kind,@entity,@at,@state)", ct, ("id", q.Id), ("kind", q.Kind), ("entity", q.EntityId), ("at", q.At), ("state", q.State)); }
     public async Task AuditAsync(string action, Guid entityId, CancellationToken ct)
-    { await Exec("INSERT INTO evsaria_l0.audit(tenant_id,site_id,id,user_id,device_id,action,entity_id) VALUES(@t,@s,@id,@user,@device,@action,@entity)", ct, ("id", Guid.NewGuid()), ("user", adc.UserId), ("device", adc.DeviceId), ("action", action), ("entity", entityId)); }
+    { await Exec("INSERT INTO evsaria_l0.audit(tenant_id,site_id,id,user_id,device_id,action,entity_id) VALUES(@t,@s,@id,@user,@device,@action,@entity)", ct, ("id", Guid.NewGuid()), ("user", scope.UserId), ("device", scope.DeviceId), ("action", action), ("entity", entityId)); }
     public async Task<Diagnostic> DiagnoseAsync(CancellationToken ct)
     {
         await using var c = Cmd("SELECT\r\n(SELECT COUNT(*)::integer FROM evsaria_l0.products WHERE tenant_id=@t),\r\n(SELECT COUNT(*)::integer FROM evsaria_l0.drafts WHERE tenant_id=@t AND site_id=@s AND payload->>'status'='Draft'),\r\n(SELECT COUNT(*)::integer FROM evsaria_l0.sales WHERE tenant_id=@t AND site_id=@s),\r\n(SELECT COUNT(*)::integer FROM evsaria_l0.movements WHERE tenant_id=@t AND site_id=@s),\r\n(SELECT COUNT(*)::integer FROM evsaria_l0.payments WHERE tenant_id=@t AND site_id=@s),\r\n(SELECT COUNT(*)::integer FROM evsaria_l0.outbox WHERE tenant_id=@t AND site_id=@s AND state='Pending')");
@@ -123,13 +123,13 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit
         // Commit is refused while container corrections are pending or any preferred container
         // quantity is still unassigned, so stock and containers cannot be committed out of step.
         if (_containerCorrections.Count > 0 || _containerPreferences.Values.Any(x => x.Remaining != 0)) throw ContainerRules.Changed();
-        return adb.CommitAsync(ct);
+        return transaction.CommitAsync(ct);
     }
     /// <summary>
     /// The inner dispose runs in a finally so the second resource is released even if the first
     /// dispose throws.
     /// </summary>
-    public async ValueTask DisposeAsync() { try { await adb.DisposeAsync(); } finally { await ada.DisposeAsync(); } }
+    public async ValueTask DisposeAsync() { try { await transaction.DisposeAsync(); } finally { await connection.DisposeAsync(); } }
     public Task<Product?> ProductByReferenceAsync(string reference, CancellationToken ct) => One<Product>("SELECT payload::text FROM evsaria_l0.products WHERE tenant_id=@t AND reference_norm=@r", ct, ("r", Rules.Normalize(reference)));
     public Task<IReadOnlyList<Supplier>> AllSuppliersAsync(CancellationToken ct) => Many<Supplier>("SELECT payload::text FROM evsaria_l0.suppliers WHERE tenant_id=@t ORDER BY code_norm,id", ct);
     public async Task<Guid?> BarcodeOwnerAsync(string value, CancellationToken ct) { await using var c = Cmd("SELECT product_id FROM evsaria_l0.identifiers WHERE tenant_id=@t AND kind='barcode' AND value_norm=@v LIMIT 1", ("v", Rules.Normalize(value))); return await c.ExecuteScalarAsync(ct) is Guid id ? id : null; }

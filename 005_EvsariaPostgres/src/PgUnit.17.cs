@@ -128,7 +128,7 @@ WHERE m.tenant_id=@t AND m.site_id=@s AND m.product_id=@id ORDER BY m.at DESC,m.
   /// The movement's TraceId is preferred over SourceId as the source; remaining before is taken
   /// from the container and remaining after is the given value.
   /// </summary>
-  private ContainerMovement Log(StockContainer c, Product p, Movement m, long after, Guid? original = null) => new(Guid.NewGuid(), c.Id, p.Id, m.Id, m.TraceId ?? m.SourceId, original, m.Kind, m.At, adc.UserId, p.Reference, p.Name, c.Label, c.Kind, c.Unit, c.CapacityMilli, c.RemainingMilli, after, null, null);
+  private ContainerMovement Log(StockContainer c, Product p, Movement m, long after, Guid? original = null) => new(Guid.NewGuid(), c.Id, p.Id, m.Id, m.TraceId ?? m.SourceId, original, m.Kind, m.At, scope.UserId, p.Reference, p.Name, c.Label, c.Kind, c.Unit, c.CapacityMilli, c.RemainingMilli, after, null, null);
 
   public async Task<bool> StockOverrideReadyAsync(CancellationToken ct) {
     if (_stockOverrideReady is { } known) return known;

@@ -62,7 +62,7 @@ internal sealed partial class PgUnit
         // Every new schedule gets revision 1, which gives ReviseCustomerScheduleAsync a starting
         // maximum version to compare against.
         var revision = new CustomerScheduleRevision(1, "Création de l’échéancier",
-            schedule.CreatedAt, adc.UserId, schedule);
+            schedule.CreatedAt, scope.UserId, schedule);
         await Exec("INSERT INTO evsaria_l0.customer_schedule_revisions(tenant_id,site_id,payload) VALUES(@t,@s,CAST(@json AS jsonb))",
             ct, ("json", JsonSerializer.Serialize(revision, Wire.Json)));
     }

@@ -62,7 +62,7 @@ internal sealed partial class PgUnit
         // The tenant id and resource name are hashed so that every tenant/resource pair maps to a
         // stable 64-bit advisory key; the first 8 bytes of the SHA-256 digest are read big-endian
         // as a signed long, as pg_advisory_xact_lock takes bigint.
-        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(adc.TenantId.ToString("N") + "/*/" + resource));
+        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(scope.TenantId.ToString("N") + "/*/" + resource));
         await Exec("SELECT pg_advisory_xact_lock(@key)", ct, ("key", System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(hash.AsSpan(0, 8))));
     }
 

@@ -43,7 +43,7 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit
             : [];
 
     public Task<(long Gross, long Tax)> RevenueAsync(DateTimeOffset from, DateTimeOffset to, CancellationToken ct) =>
-        FiscalRevenue.NetAsync(ada, adb, adc.TenantId, adc.SiteId, from, to, ct);
+        FiscalRevenue.NetAsync(connection, transaction, scope.TenantId, scope.SiteId, from, to, ct);
 
     public async Task<DateTimeOffset?> LastFiscalAtAsync(DateTimeOffset now, DateTimeOffset? floor, DateTimeOffset? ignoreUpTo, CancellationToken ct)
     {

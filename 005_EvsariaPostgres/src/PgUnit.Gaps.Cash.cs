@@ -42,8 +42,8 @@ internal sealed partial class PgUnit
     /// </summary>
     async Task SessionMoveAsync(string kind, Guid refId, string method, long amountMinor, DateTimeOffset at, CancellationToken ct)
     {
-        if (await OpenCashSessionForAsync(adc.UserId, false, ct) is not { } session) return;
-        await AddCashSessionMoveAsync(new CashSessionMove(Guid.NewGuid(), session.Id, kind, refId, method, amountMinor, at, null, adc.UserId), ct);
+        if (await OpenCashSessionForAsync(scope.UserId, false, ct) is not { } session) return;
+        await AddCashSessionMoveAsync(new CashSessionMove(Guid.NewGuid(), session.Id, kind, refId, method, amountMinor, at, null, scope.UserId), ct);
     }
     public Task<Promotion?> PromotionAsync(Guid id, bool required, CancellationToken ct) =>
         One<Promotion>("SELECT payload::text FROM evsaria_l0.promotions WHERE tenant_id=@t AND site_id=@s AND id=@id" + (required ? " FOR UPDATE" : ""), ct, ("id", id));
