@@ -7,14 +7,14 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    private sealed partial class qx
+    private sealed partial class CountWorkerJobWork
     {
         public CancellationToken ct;
         public CountFabWorkerJob request = default!;
-        public Commerce kno = default!;
+        public Commerce commerce = default!;
         public Scope scope = default!;
 
-        internal async System.Threading.Tasks.Task<(FabWorkerJob job, Guid id)> knq(IUnitOfWork tx)
+        internal async System.Threading.Tasks.Task<(FabWorkerJob job, Guid id)> RunAsync(IUnitOfWork tx)
         {
             await RequireWorkersAsync(tx, ct);
 
@@ -33,17 +33,17 @@ public sealed partial class Commerce
 
             var job = WorkerRules.Manual(
                 request, worker, rate, order,
-                kno.WorkerToday(),
-                kno._timeProvider.GetUtcNow(),
+                commerce.WorkerToday(),
+                commerce._timeProvider.GetUtcNow(),
                 scope.UserId,
-                await kno.WhoAsync(tx, scope, ct));
+                await commerce.WhoAsync(tx, scope, ct));
 
             await tx.AddFabWorkerJobAsync(job, ct);
             return (JobHide(scope, job), job.Id);
         }
     }
 
-    private sealed class qz
+    private sealed class WorkerStepMatch
     {
         public (FabOrder order, FabStepLog log) r;
         public DateTimeOffset at;
@@ -53,45 +53,45 @@ public sealed partial class Commerce
         /// <summary>
         /// Matches the step by key and by the exact completion time held in at.
         /// </summary>
-        internal bool knu(FabOrderStep s) => s.Key == r.log.StepKey && s.DoneAt == at;
+        internal bool MatchesStep(FabOrderStep s) => s.Key == r.log.StepKey && s.DoneAt == at;
 
         /// <summary>
         /// Counts only live jobs that came from steps with the same step key. Cancelled jobs are
         /// skipped.
         /// </summary>
-        internal bool knv(FabWorkerJob j) => j.Source == "step" && j.StepKey == log.StepKey && !j.Cancelled;
+        internal bool IsLiveStepJob(FabWorkerJob j) => j.Source == "step" && j.StepKey == log.StepKey && !j.Cancelled;
     }
 
-    private sealed class rc
+    private sealed class WorkerAdvanceWork
     {
         public CancellationToken ct;
         public FabWorkerAdvance request;
-        public Commerce knx;
+        public Commerce commerce;
         public Evsaria.Core.Scope scope;
 
-        internal async System.Threading.Tasks.Task<(WorkerPaymentResult result, Guid id)> kny(IUnitOfWork tx)
+        internal async System.Threading.Tasks.Task<(WorkerPaymentResult result, Guid id)> RunAsync(IUnitOfWork tx)
         {
             await RequireWorkersAsync(tx, ct);
 
             var worker = await WorkerLoadAsync(tx, request.WorkerId, true, ct);
-            var at = knx._timeProvider.GetUtcNow();
-            var day = knx.WorkerToday();
+            var at = commerce._timeProvider.GetUtcNow();
+            var day = commerce.WorkerToday();
             var method = WorkerRules.Method(request.Method);
-            var account = await knx.FabAccountAsync(tx, method, request.AccountId, ct);
+            var account = await commerce.FabAccountAsync(tx, method, request.AccountId, ct);
 
             var payment = WorkerRules.Advance(
                 worker, request,
                 await WorkerNumberAsync(tx, "AVO", at, ct),
                 account, day, at,
                 scope.UserId,
-                await knx.WhoAsync(tx, scope, ct));
+                await commerce.WhoAsync(tx, scope, ct));
 
             // Only cash advances touch the drawer. The withdrawal is for the payment's own amount,
             // and the drawer result is stored on the payment before it is saved.
             if (method == "Cash")
                 payment = payment with
                 {
-                    InDrawer = await knx.FabDrawerAsync(tx, scope, "Withdrawal",
+                    InDrawer = await commerce.FabDrawerAsync(tx, scope, "Withdrawal",
                         payment.AmountMinor,
                         WorkerDrawerReason("Avance ouvrière", "تسبيق عاملة", payment.Number, worker.Name), ct)
                 };
@@ -101,15 +101,15 @@ public sealed partial class Commerce
         }
     }
 
-    private sealed class rd
+    private sealed class ReverseWorkerAdvanceWork
     {
         public Scope scope;
         public CancellationToken ct;
         public ReverseFabWorkerAdvance request;
-        public Commerce knz;
-        public Func<FabWorkerPayment, bool> koa;
+        public Commerce commerce;
+        public Func<FabWorkerPayment, bool> paymentMatch;
 
-        internal async System.Threading.Tasks.Task<(WorkerPaymentResult result, Guid id)> kob(IUnitOfWork tx)
+        internal async System.Threading.Tasks.Task<(WorkerPaymentResult result, Guid id)> RunAsync(IUnitOfWork tx)
         {
             // Only an Admin may reverse an advance. The role check runs before any load, so other
             // roles fail with 403 without reading data.
@@ -122,12 +122,12 @@ public sealed partial class Commerce
             await RequireWorkersAsync(tx, ct);
 
             var worker = await WorkerLoadAsync(tx, request.WorkerId, true, ct);
-            var at = knz._timeProvider.GetUtcNow();
+            var at = commerce._timeProvider.GetUtcNow();
 
             var payments = await tx.FabWorkerPaymentsAsync(worker.Id, ct: ct);
-            // The id predicate is cached in koa on first use and reused after that. A missing
+            // The id predicate is cached in paymentMatch on first use and reused after that. A missing
             // payment gives a 404.
-            var advance = payments.FirstOrDefault(koa ??= koc)
+            var advance = payments.FirstOrDefault(paymentMatch ??= IsRequestedPayment)
                           ?? throw new RuleException("WORKER_PAYMENT_NOT_FOUND", "Avance introuvable. / التسبيق غير موجود.", 404);
 
             // The full payment list is passed along with the advance, so the reversal rules can
@@ -137,15 +137,15 @@ public sealed partial class Commerce
                 payments,
                 request.Reason,
                 await WorkerNumberAsync(tx, "AVO", at, ct),
-                knz.WorkerToday(),
+                commerce.WorkerToday(),
                 at,
                 scope.UserId,
-                await knz.WhoAsync(tx, scope, ct));
+                await commerce.WhoAsync(tx, scope, ct));
 
             // The account check comes after the reversal is built, because the reversal supplies
             // the account to check. Its failure throws before the drawer is touched or anything is
             // added.
-            await knz.FabAccountStillOpenAsync(tx, reversal.AccountId, ct, "de cette avance d’ouvrière", "لتسبيق العاملة هذا");
+            await commerce.FabAccountStillOpenAsync(tx, reversal.AccountId, ct, "de cette avance d’ouvrière", "لتسبيق العاملة هذا");
 
             // The reversal is built with a negated amount, so the drawer call is a "Deposit" of
             // -AmountMinor: the cash taken out by the advance goes back in. For example, a
@@ -153,7 +153,7 @@ public sealed partial class Commerce
             if (reversal.Method == "Cash")
                 reversal = reversal with
                 {
-                    InDrawer = await knz.FabDrawerAsync(tx, scope, "Deposit", -reversal.AmountMinor,
+                    InDrawer = await commerce.FabDrawerAsync(tx, scope, "Deposit", -reversal.AmountMinor,
                         WorkerDrawerReason("Contre-passation avance", "قيد عكسي لتسبيق", advance.Number, worker.Name), ct)
                 };
 
@@ -161,6 +161,6 @@ public sealed partial class Commerce
             return (new WorkerPaymentResult(worker, reversal), worker.Id);
         }
 
-        internal bool koc(FabWorkerPayment p) => p.Id == request.PaymentId;
+        internal bool IsRequestedPayment(FabWorkerPayment p) => p.Id == request.PaymentId;
     }
 }

@@ -78,7 +78,7 @@ public sealed partial class Commerce
     public Task<FabWorkerJob> CountWorkerJobAsync(Scope scope, Guid commandId,
         CountFabWorkerJob request, CancellationToken ct = default) => ExecuteAsync(scope,
         Permission.CommercialDocumentsCreate, commandId, "workers.job", request,
-        new qx { ct = ct, request = request, kno = this, scope = scope }.knq, ct);
+        new CountWorkerJobWork { ct = ct, request = request, commerce = this, scope = scope }.RunAsync, ct);
 
     /// <summary>Annule un travail (ouvrier ou gérant).</summary>
     public Task<FabWorkerJob> CancelWorkerJobAsync(Scope scope, Guid commandId,
@@ -135,8 +135,8 @@ public sealed partial class Commerce
         string byName, CancellationToken ct)
     {
         if (w is null) return r;
-        var q = new qz { r = r, at = at };
-        var steps = r.Item1.Steps.Select(s => q.knu(s) ? s with { Worker = w.Name, WorkerId = w.Id } : s).ToArray();
+        var q = new WorkerStepMatch { r = r, at = at };
+        var steps = r.Item1.Steps.Select(s => q.MatchesStep(s) ? s with { Worker = w.Name, WorkerId = w.Id } : s).ToArray();
         var order = r.Item1 with { Steps = steps };
         var log = r.Item2 with { Worker = w.Name, WorkerId = w.Id };
         var rate = WorkerRules.TaskRate(await tx.FabWorkerRatesAsync(ct), log.StepKey, order.Product);
@@ -191,13 +191,13 @@ public sealed partial class Commerce
     public Task<WorkerPaymentResult> WorkerAdvanceAsync(Scope scope, Guid commandId,
         FabWorkerAdvance request, CancellationToken ct = default) => ExecuteAsync(scope,
         Permission.ContactsManage, commandId, "workers.advance", request,
-        new rc { ct = ct, request = request, knx = this, scope = scope }.kny, ct);
+        new WorkerAdvanceWork { ct = ct, request = request, commerce = this, scope = scope }.RunAsync, ct);
 
     /// <summary>Contre-passe une avance ouvrier (mouvement opposé, l’original reste).</summary>
     public Task<WorkerPaymentResult> ReverseWorkerAdvanceAsync(Scope scope, Guid commandId,
         ReverseFabWorkerAdvance request, CancellationToken ct = default) => ExecuteAsync(scope,
         Permission.ContactsManage, commandId, "workers.advance.reversed", request,
-        new rd { ct = ct, request = request, knz = this, scope = scope }.kob, ct);
+        new ReverseWorkerAdvanceWork { ct = ct, request = request, commerce = this, scope = scope }.RunAsync, ct);
 
     /// <summary>Règle la paie d’un ouvrier jusqu’au jour demandé.</summary>
     public Task<WorkerPaymentResult> SettleWorkerAsync(Scope scope, Guid commandId,
