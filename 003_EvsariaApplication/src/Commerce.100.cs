@@ -656,10 +656,10 @@ public sealed partial class Commerce
             TdChange c)=>c.Kind=="ha.models"&&c.Before!=null&&
                                              c.After==null;
 
-                internal da<string, int, string, int> jiu(
+                internal HaLineKey<string, int, string, int> jiu(
             HaLine l) =>new(l.Model,l.Ci,l.Size,l.Q);
 
-                internal da<string, int, string, int> jiv(
+                internal HaLineKey<string, int, string, int> jiv(
             HaLine l) =>new(l.Model,l.Ci,l.Size,l.Q);
 
                 /// <summary>

@@ -22,7 +22,7 @@ public sealed partial class Commerce
 		// compared.
 		string item = ((!jsonElement.HasValue) ? "" : TdCanon(jsonElement.GetValueOrDefault()));
 		jsonElement = Jr.Get(data, "archived");
-		return JsonSerializer.Serialize(new co<string, string, string, bool>(id, text, item, jsonElement.HasValue && jsonElement.GetValueOrDefault().ValueKind == JsonValueKind.True), Wire.Json);
+		return JsonSerializer.Serialize(new HaModelIdentity<string, string, string, bool>(id, text, item, jsonElement.HasValue && jsonElement.GetValueOrDefault().ValueKind == JsonValueKind.True), Wire.Json);
 	}
 
 	private static RuleException HaTransferError(string code, string fr, string ar, int status = 409)

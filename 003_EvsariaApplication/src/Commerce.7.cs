@@ -70,7 +70,7 @@ public sealed partial class Commerce
                     var name = Rules.Text(row.Name, "Désignation", 120);
                     // When no OEM is supplied, the value derived from the supplier reference by
                     // Con takes its place.
-                    var oem = string.IsNullOrWhiteSpace(row.Oem) ? Con(row.SupplierRef) : row.Oem.Trim();
+                    var oem = string.IsNullOrWhiteSpace(row.Oem) ? RefWithoutBrand(row.SupplierRef) : row.Oem.Trim();
                     // An OEM that already exists in the article extras is skipped rather than
                     // created twice. The extras list grows during the loop, so duplicates within
                     // the same import are caught as well.
@@ -93,10 +93,10 @@ public sealed partial class Commerce
                     await SaveDocAsync(tx, PcArt, pid, 1, currentExtra, 0, ct); extras.Add(currentExtra); sheets++;
                 }
                 // équivalent : référence fournisseur distincte de l'OEM deviendra équiv. commercial
-                if (!equivs.Any(u => PcRules.Norm(u.Ref) == PcRules.Norm(Con(row.SupplierRef)) || PcRules.Norm(u.Ref) == PcRules.Norm(row.SupplierRef))
+                if (!equivs.Any(u => PcRules.Norm(u.Ref) == PcRules.Norm(RefWithoutBrand(row.SupplierRef)) || PcRules.Norm(u.Ref) == PcRules.Norm(row.SupplierRef))
                     && PcRules.Norm(row.SupplierRef) != PcRules.Norm(currentExtra.Oem))
                 {
-                    var e = new PcEquiv(Guid.NewGuid(), 1, currentExtra.Oem, brand, Con(row.SupplierRef),
+                    var e = new PcEquiv(Guid.NewGuid(), 1, currentExtra.Oem, brand, RefWithoutBrand(row.SupplierRef),
                         Regex.IsMatch(brand, @"Valeo|Bosch|NGK|KYB|Gates|SNVI") ? "pm" : "adapt", null);
                     await SaveDocAsync(tx, PcEq, e.Id, 1, e, 0, ct); equivs.Add(e); eqn++;
                 }

@@ -10,7 +10,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
     /// <summary>Plan de salle : racine obligatoire, zones et tables dans les limites du plan (24×14),
-    /// numéros bien formés, uniques, sans table en chevauchement (<see cref="cpu"/>).</summary>
+    /// numéros bien formés, uniques, sans table en chevauchement (<see cref="RectanglesOverlap"/>).</summary>
     private static void RsPlan(JsonElement p)
     {
         Jr.Obj(p, "Plan");
@@ -52,8 +52,8 @@ public sealed partial class Commerce
             var (n, zone, x, y, w, h) = tables[i];
             // Each pair of tables is compared once, and only within the same zone; fixed features
             // of the table's own zone are checked too.
-            if (zones[zone].Any(f => cpu(x, y, w, h, f.X, f.Y, f.W, f.H)) || // zone-fixture overlap
-                tables.Skip(i + 1).Any(b => b.Zone == zone && cpu(x, y, w, h, b.X, b.Y, b.W, b.H))) throw new RuleException("TABLE_OVERLAP", $"Table {n} en chevauchement — corrigez avant d’enregistrer. / الطاولة {n} متداخلة مع أخرى — صحح قبل الحفظ.", 409); // Table / الطاولة
+            if (zones[zone].Any(f => RectanglesOverlap(x, y, w, h, f.X, f.Y, f.W, f.H)) || // zone-fixture overlap
+                tables.Skip(i + 1).Any(b => b.Zone == zone && RectanglesOverlap(x, y, w, h, b.X, b.Y, b.W, b.H))) throw new RuleException("TABLE_OVERLAP", $"Table {n} en chevauchement — corrigez avant d’enregistrer. / الطاولة {n} متداخلة مع أخرى — صحح قبل الحفظ.", 409); // Table / الطاولة
         }
     }
 

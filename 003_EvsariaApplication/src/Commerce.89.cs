@@ -274,7 +274,7 @@ public sealed partial class Commerce
         }, ct);
     }
 
-    private static string statutCol(Guid id, ref ys r)
+    private static string statutCol(Guid id, ref StatusBalances r)
     {
         string status = CollectionExtensions.GetValueOrDefault(r.status, id, "utilise");
         // An id with no balance counts as zero. Once the balance is zero or less, a recorded
@@ -287,7 +287,7 @@ public sealed partial class Commerce
         return "ouvert";
     }
 
-    private static string Credit(string reference, ref amn c)
+    private static string ReferenceBrand(string reference, ref BrandSource c)
     {
         string text = reference.ToUpperInvariant();
         string brand2;
@@ -349,7 +349,7 @@ public sealed partial class Commerce
         return p.Status == "planifie" && p.EffectiveDate <= Today();
     }
 
-    private static Guid? mappingAccount(DateOnly day, ref wr s)
+    private static Guid? mappingAccount(DateOnly day, ref ChequeMappings s)
     {
         // Picks the most recent cheque mapping already in force on the given day. It returns null
         // when every mapping starts after that day.
@@ -360,7 +360,7 @@ public sealed partial class Commerce
     }
 
     private static void noteBandeau(string fr, string ar, IEnumerable<string> missing,
-        IEnumerable<string> format, ref xh s)
+        IEnumerable<string> format, ref NoteList s)
     {
         // Only missing identifiers accepted by IdentifierMention are reported, and each is listed
         // once. A note is added only when its list is non-empty.
@@ -447,7 +447,7 @@ public sealed partial class Commerce
         return n >= 0 && n <= 1_000_000_000 && n % 1_000 == 0;
     }
 
-    private static long leg(Guid warehouse, ref afp o, ref afq l)
+    private static long leg(Guid warehouse, ref TransferOriginHolder o, ref TransferProductHolder l)
     {
         // When the warehouse has its transfer reservation, the transit leg is used. Otherwise the
         // from leg applies only when the warehouse is the origin, and every other warehouse gets
@@ -462,18 +462,18 @@ public sealed partial class Commerce
     }
 
     /// <summary>L'état uniforme d'une garde de correction. / الحالة الموحدة لحارس تصحيح.</summary>
-    private static CorrectionState guard(string code, string fr, string ar, ref ahf t)
+    private static CorrectionState guard(string code, string fr, string ar, ref CorrectionGuardContext t)
     {
         return new CorrectionState(false, code, $"{fr} / {ar}", t.manager, true, null, true, null, t.day, t.day, t.done,
             Array.Empty<Guid>());
     }
 
-    private static bool turnedOff(string k, ref ahw s)
+    private static bool turnedOff(string k, ref OptionsChange s)
     {
         return s.current.Enabled.Contains(k) && !s.next.Enabled.Contains(k);
     }
 
-    private static string serial(ref aih s)
+    private static string serial(ref SerialCounter s)
     {
         string res;
         // Increments the counter until the candidate is not already used, then records it so the

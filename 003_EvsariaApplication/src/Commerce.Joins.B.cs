@@ -48,15 +48,15 @@ public sealed partial class Commerce
     private static string FieldValue(JsonElement e, string k) => Jr.Get(e, k) is { } v ? Lit(v).Trim() : "";
 
     // Closure structs of the decompiled local functions of Commerce.89.
-    private struct ys { public Dictionary<Guid, string> status; public Dictionary<Guid, long> balances; }
-    private struct amn { public Supplier sup; }
-    private struct wr { public IEnumerable<MethodMapping> mappings; }
-    private struct xh { public List<string> notes; }
-    private struct afp { public HaTransferOrigin origin; }
-    private struct afq { public HaTransferProduct s; }
-    private struct ahf { public bool manager; public DateOnly day; public int done; }
-    private struct ahw { public ArticleOptions current; public ArticleOptions next; }
-    private struct aih { public string prefix; public int next; public HashSet<string> used; }
+    private struct StatusBalances { public Dictionary<Guid, string> status; public Dictionary<Guid, long> balances; }
+    private struct BrandSource { public Supplier sup; }
+    private struct ChequeMappings { public IEnumerable<MethodMapping> mappings; }
+    private struct NoteList { public List<string> notes; }
+    private struct TransferOriginHolder { public HaTransferOrigin origin; }
+    private struct TransferProductHolder { public HaTransferProduct s; }
+    private struct CorrectionGuardContext { public bool manager; public DateOnly day; public int done; }
+    private struct OptionsChange { public ArticleOptions current; public ArticleOptions next; }
+    private struct SerialCounter { public string prefix; public int next; public HashSet<string> used; }
 
     // Trade-doc kinds table, built once per Commerce (Commerce.66: Td => _td ??= TdBuild()).
     private Dictionary<string, TdKind>? _td;
@@ -104,7 +104,7 @@ public sealed partial class Commerce
     }
 
     // Two plan rectangles (column, row, width, height) overlap (Commerce.72 table plan).
-    private static bool cpu(decimal x, decimal y, decimal w, decimal h, decimal x2, decimal y2, decimal w2, decimal h2)
+    private static bool RectanglesOverlap(decimal x, decimal y, decimal w, decimal h, decimal x2, decimal y2, decimal w2, decimal h2)
         => x < x2 + w2 && x2 < x + w && y < y2 + h2 && y2 < y + h;
 
     // A register entry must carry a readable yyyy-MM-dd date (Commerce.73 gold register).

@@ -26,7 +26,7 @@ public sealed partial class Commerce
     private const string HaReceiptReservedReason = "Réception prêt-à-porter / استلام الملابس · ";
 
     // The four-field key of Commerce.100's dx.jiu/jiv (an anonymous type once): compared by value.
-    private sealed record da<TModel, TCi, TSize, TQ>(TModel Model, TCi Ci, TSize Size, TQ Q);
+    private sealed record HaLineKey<TModel, TCi, TSize, TQ>(TModel Model, TCi Ci, TSize Size, TQ Q);
 
     // Sets the single identifier of one kind on a sheet (Commerce.152: OEM, PLU): a blank value
     // drops it, any other replaces it; label names the field in the length error.

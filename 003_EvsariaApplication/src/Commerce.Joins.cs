@@ -41,9 +41,9 @@ public sealed partial class Commerce
     private const string DrawerKind = "drawer";
 
     // Auto-parts price import (Commerce.7): the brand of a supplier reference, the reference without
-    // its brand prefix and the family of a part name are Commerce.89's Credit, stripRef and pieceCat.
-    private static string Brand(string reference, Supplier sup) { var c = new amn { sup = sup }; return Credit(reference, ref c); }
-    private static string Con(string reference) => stripRef(reference);
+    // its brand prefix and the family of a part name are Commerce.89's ReferenceBrand, stripRef and pieceCat.
+    private static string Brand(string reference, Supplier sup) { var c = new BrandSource { sup = sup }; return ReferenceBrand(reference, ref c); }
+    private static string RefWithoutBrand(string reference) => stripRef(reference);
     private static string Fam(string name) => pieceCat(name);
 
     // The supplier card the import duties are booked to, matched by name (Commerce.42; ImpReceiveRules' "Douanes" debt).
@@ -61,7 +61,7 @@ public sealed partial class Commerce
     private const string HaLocalReservedReason = "Réserve locale habillement · ";
 
     // The identity of a habillement model (Commerce.39's HaIdentity): an anonymous type once, compared as JSON.
-    private sealed record co<TId, TGrid, TColors, TArchived>(TId id, TGrid grid, TColors colors, TArchived archived);
+    private sealed record HaModelIdentity<TId, TGrid, TColors, TArchived>(TId id, TGrid grid, TColors colors, TArchived archived);
 
     /// <summary>A sale whose stock the habillement POS ledger keeps (a "ha.pos" trade doc under the sale id) is changed
     /// only through the habillement POS: the native cancel, return and correction paths refuse it.</summary>
