@@ -25,12 +25,12 @@ public sealed partial class Commerce
     /// outside the window.
     /// </summary>
     private static bool InPlanningRange(ProductionPlanningRow r, string fd, string ed, DateOnly from, DateOnly to, DateOnly today)
-        => cph(r, fd, ed) || r.Late && from <= today && to >= today;
+        => SpanMeets(r, fd, ed) || r.Late && from <= today && to >= today;
 
-    private static bool IsDueToday(ProductionPlanningRow r, string td) => cph(r, td, td);
+    private static bool IsDueToday(ProductionPlanningRow r, string td) => SpanMeets(r, td, td);
 
     // The row's Start..End span ("yyyy-MM-dd") meets the window fd..ed.
-    private static bool cph(ProductionPlanningRow r, string fd, string ed)
+    private static bool SpanMeets(ProductionPlanningRow r, string fd, string ed)
         => string.CompareOrdinal(r.Start, ed) <= 0 && string.CompareOrdinal(r.End, fd) >= 0;
 
     /// <summary>

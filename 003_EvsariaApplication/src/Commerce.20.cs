@@ -116,13 +116,13 @@ public sealed partial class Commerce
         await HaPosGuardNativeMutationAsync(tx, s.Id, ct);
         await RequireNotInvoicedAsync(tx, s, "", ct);
         var payments = await tx.PaymentsAsync(s.Id, ct);
-        var epc = await tx.CustomerPaymentReversalsAsync(s.Id, ct);
+        var paymentReversals = await tx.CustomerPaymentReversalsAsync(s.Id, ct);
         var credits = await tx.CustomerCreditsAsync(s.Id, ct);
         var refunds = await tx.CustomerRefundsAsync(s.Id, ct);
         var schedule = await tx.CustomerScheduleAsync(s.Id, ct);
         // The ledger is validated before the refusal checks, so an inconsistent ledger fails
         // first.
-        PaymentReversalRules.ValidateLedger(s, payments, epc);
+        PaymentReversalRules.ValidateLedger(s, payments, paymentReversals);
         if (s.Status != "Posted" || s.CustomerId != customerId || credits.Count > 0 ||
             refunds.Count > 0 || schedule is not null ||
             payments.Any(p => p.Kind is "Refund" or "CreditRefund" or "Advance") ||
@@ -141,7 +141,7 @@ public sealed partial class Commerce
         {
             sale = s.Id,
             payments,
-            paymentReversals = epc,
+            paymentReversals,
             credits,
             refunds,
             schedule,

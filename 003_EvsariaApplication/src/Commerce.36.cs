@@ -244,9 +244,9 @@ public sealed partial class Commerce {
                 var received_here = receipt.WarehouseId == Guid.Empty
                     ? balance.QuantityMilli - secondary
                     : await tx.WarehouseQuantityAsync(receipt.WarehouseId, received.ProductId, ct);
-                HaReceiptRequire(coy(balance.QuantityMilli) &&
-                                 coy(secondary) &&
-                                 coy(received_here) &&
+                HaReceiptRequire(IsWholePieces(balance.QuantityMilli) &&
+                                 IsWholePieces(secondary) &&
+                                 IsWholePieces(received_here) &&
                                  secondary <= balance.QuantityMilli &&
                                  received_here <= balance.QuantityMilli &&
                                  (receipt.WarehouseId == Guid.Empty || received_here <= secondary) &&

@@ -40,21 +40,21 @@ public sealed partial class Commerce
 
     sealed partial record TdKind
     {
-        private Func<JsonElement, IUnitOfWork, DateOnly, Guid, Task<JsonElement>> dww = Validate;
-        private bool dwx = Single;
-        private Func<IUnitOfWork, TdItem, Task>? dwy = BeforeDelete;
-        private Permission? dwz = Read;
-        private Func<JsonElement, IUnitOfWork, DateOnly, Guid, Scope, Task<JsonElement>>? dxa = Scoped;
-        private string dxb = Key!;
+        private Func<JsonElement, IUnitOfWork, DateOnly, Guid, Task<JsonElement>> _validate = Validate;
+        private bool _single = Single;
+        private Func<IUnitOfWork, TdItem, Task>? _beforeDelete = BeforeDelete;
+        private Permission? _read = Read;
+        private Func<JsonElement, IUnitOfWork, DateOnly, Guid, Scope, Task<JsonElement>>? _scoped = Scoped;
+        private string _key = Key!;
         /// <summary>
         /// Validation returns the element to store, possibly rewritten.
         /// </summary>
-        public Func<JsonElement, IUnitOfWork, DateOnly, Guid, Task<JsonElement>> Validate { get => dww; init => dww = value; }
-        public bool Single { get => dwx; init => dwx = value; }
-        public Func<IUnitOfWork, TdItem, Task>? BeforeDelete { get => dwy; init => dwy = value; }
-        public Permission? Read { get => dwz; init => dwz = value; }
-        public Func<JsonElement, IUnitOfWork, DateOnly, Guid, Scope, Task<JsonElement>>? Scoped { get => dxa; init => dxa = value; }
-        public string Key { get => dxb; init => dxb = value; }
+        public Func<JsonElement, IUnitOfWork, DateOnly, Guid, Task<JsonElement>> Validate { get => _validate; init => _validate = value; }
+        public bool Single { get => _single; init => _single = value; }
+        public Func<IUnitOfWork, TdItem, Task>? BeforeDelete { get => _beforeDelete; init => _beforeDelete = value; }
+        public Permission? Read { get => _read; init => _read = value; }
+        public Func<JsonElement, IUnitOfWork, DateOnly, Guid, Scope, Task<JsonElement>>? Scoped { get => _scoped; init => _scoped = value; }
+        public string Key { get => _key; init => _key = value; }
     }
 
     sealed record PtPack(Dictionary<int, int> Combo, double Vol, double Cost);

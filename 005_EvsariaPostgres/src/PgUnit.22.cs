@@ -53,7 +53,7 @@ internal sealed partial class PgUnit
         /// Formats a thousandths amount in French style with up to three decimals, e.g. 1500 gives
         /// "1,5" and 2000 gives "2".
         /// </summary>
-        internal static string ade(long milli) =>
+        internal static string FormatMilli(long milli) =>
             (milli / 1000m).ToString("0.###", System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
 
         /// <summary>

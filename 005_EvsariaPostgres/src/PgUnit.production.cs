@@ -80,11 +80,11 @@ internal sealed partial class PgUnit
     }
     var b=new List<string>();
     var stock=await N("SELECT COALESCE(sum(quantity_milli),0) FROM evsaria_l0.stocks WHERE tenant_id=@t AND product_id=@p");
-    if(stock!=0) b.Add($"il reste {ade(stock)} en stock (mettez-le à zéro par un inventaire ou une sortie de stock) / بقي {ade(stock)} في المخزون (اجعله صفرا بجرد أو بإخراج من المخزون)");
+    if(stock!=0) b.Add($"il reste {FormatMilli(stock)} en stock (mettez-le à zéro par un inventaire ou une sortie de stock) / بقي {FormatMilli(stock)} في المخزون (اجعله صفرا بجرد أو بإخراج من المخزون)");
     // Optional modules: a table is queried only if it exists, so a schema without it adds no
     // blocker instead of failing.
     if(await TableExistsAsync("warehouse_stocks"))
-    { var warehouse=await N("SELECT COALESCE(sum(quantity_milli),0) FROM evsaria_l0.warehouse_stocks WHERE tenant_id=@t AND product_id=@p"); if(warehouse!=0) b.Add($"il reste {ade(warehouse)} dans les dépôts secondaires / بقي {ade(warehouse)} في المستودعات الثانوية"); }
+    { var warehouse=await N("SELECT COALESCE(sum(quantity_milli),0) FROM evsaria_l0.warehouse_stocks WHERE tenant_id=@t AND product_id=@p"); if(warehouse!=0) b.Add($"il reste {FormatMilli(warehouse)} dans les dépôts secondaires / بقي {FormatMilli(warehouse)} في المستودعات الثانوية"); }
     if(await TableExistsAsync("lot_products") && await N("SELECT count(*) FROM evsaria_l0.lot_products WHERE tenant_id=@t AND product_id=@p AND enabled")>0) b.Add("le suivi par lot est activé (désactivez-le dans Lots et péremption) / التتبع بالحصة مفعل (عطّله في الحصص وتاريخ انتهاء الصلاحية)");
     if(await TableExistsAsync("serial_products") && await N("SELECT count(*) FROM evsaria_l0.serial_products WHERE tenant_id=@t AND product_id=@p AND (payload->>'enabled')::boolean")>0) b.Add("le suivi par numéro de série est activé (désactivez-le dans Numéros de série) / التتبع بالرقم التسلسلي مفعل (عطّله في الأرقام التسلسلية)");
     // Containment matches any line whose productId equals the id, whatever the other line fields
