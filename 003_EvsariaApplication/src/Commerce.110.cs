@@ -27,7 +27,7 @@ public sealed partial class Commerce
             }
             // Falls back to the raw id when the dish is not on the menu at all.
             string Name() => menu.TryGetValue(id, out var d) ? HaS(d, "name") : id;
-            throw R3("KIOSK_LINES", $"Plat « {Name()} » retiré de la carte : transmission impossible — remettez-le à la carte ou annulez la commande (motif). / الطبق « {Name()} » سحب من قائمة الطعام: لا يمكن التحويل — أعده إلى القائمة أو ألغ الطلبية (مع السبب).", 409);
+            throw RuleError("KIOSK_LINES", $"Plat « {Name()} » retiré de la carte : transmission impossible — remettez-le à la carte ou annulez la commande (motif). / الطبق « {Name()} » سحب من قائمة الطعام: لا يمكن التحويل — أعده إلى القائمة أو ألغ الطلبية (مع السبب).", 409);
         }
     }
 
@@ -96,7 +96,7 @@ public sealed partial class Commerce
                 // later one are refused.
                 if (string.CompareOrdinal(request.Month, owner.Today().ToString("yyyy-MM", Inv)) >= 0)
                 {
-                    throw R3("PERIOD_OPEN", "Archivage : seulement un mois clos (antérieur au mois en cours). / الأرشفة: شهر مقفل فقط (قبل الشهر الجاري).", 409);
+                    throw RuleError("PERIOD_OPEN", "Archivage : seulement un mois clos (antérieur au mois en cours). / الأرشفة: شهر مقفل فقط (قبل الشهر الجاري).", 409);
                 }
                 var kiosk = await DocAsync<TdItem>(tx, "rs.kiosk", SingleId, true, ct)
                     ?? throw new RuleException("NOT_FOUND", "Borne non configurée. / جهاز الطلب الذاتي غير مضبوط.", 404);
@@ -106,20 +106,20 @@ public sealed partial class Commerce
                 var id = new Guid(MD5.HashData(Encoding.UTF8.GetBytes("rs.kioskArchive|" + request.Month)));
                 if (await DocAsync<TdItem>(tx, "rs.kioskArchive", id, true, ct) is not null)
                 {
-                    throw R3("ALREADY_ARCHIVED", "Mois déjà archivé. / الشهر مؤرشف مسبقا.", 409);
+                    throw RuleError("ALREADY_ARCHIVED", "Mois déjà archivé. / الشهر مؤرشف مسبقا.", 409);
                 }
                 var root = JsonNode.Parse(kiosk.Data.GetRawText())!.AsObject();
                 var orders = root["v"]?["orders"] as JsonArray ?? new JsonArray();
                 var picked = orders.OfType<JsonObject>().Where(InMonth).ToList();
                 if (picked.Count == 0)
                 {
-                    throw R3("NOTHING_TO_ARCHIVE", "Aucune commande de borne pour ce mois. / لا توجد أي طلبية من جهاز الطلب الذاتي لهذا الشهر.", 409);
+                    throw RuleError("NOTHING_TO_ARCHIVE", "Aucune commande de borne pour ce mois. / لا توجد أي طلبية من جهاز الطلب الذاتي لهذا الشهر.", 409);
                 }
                 // Every order of the month must be served or cancelled; one open order blocks the
                 // whole month, so nothing is half-archived.
                 if (picked.Any(o => Sn(o["status"]) is not ("servie" or "annulee")))
                 {
-                    throw R3("PERIOD_OPEN", "Archivage : des commandes de ce mois ne sont ni servies ni annulées. / الأرشفة: طلبيات هذا الشهر لم تقدم ولم تلغ.", 409);
+                    throw RuleError("PERIOD_OPEN", "Archivage : des commandes de ce mois ne sont ni servies ni annulées. / الأرشفة: طلبيات هذا الشهر لم تقدم ولم تلغ.", 409);
                 }
                 // Orders are removed from the kiosk copy and moved into the archive in one pass;
                 // the kiosk document is saved afterwards from the same edited tree, so both writes

@@ -23,7 +23,7 @@ public sealed partial class Commerce
             if (l.ValueKind != JsonValueKind.Array || l.GetArrayLength() < 2 || l[0].ValueKind != JsonValueKind.String
                 || l[1].ValueKind != JsonValueKind.Number || l[1].GetDecimal() < 1 || l[1].GetDecimal() > 999
                 || l[1].GetDecimal() != Math.Floor(l[1].GetDecimal()))
-                throw R3("INVALID_LINE", "Ligne d’ordonnancier : médicament et quantité entière (1 à 999). / سطر سجل الوصفات: دواء وكمية صحيحة (من 1 إلى 999).", 400);
+                throw RuleError("INVALID_LINE", "Ligne d’ordonnancier : médicament et quantité entière (1 à 999). / سطر سجل الوصفات: دواء وكمية صحيحة (من 1 إلى 999).", 400);
         var notes = Items(Jr.Get(e, "notes"));
         var el = JsonNode.Parse(e.GetRawText())!.AsObject();
         string user = await TdUserAsync(tx, scope);
@@ -33,12 +33,12 @@ public sealed partial class Commerce
             // Everything except "notes" must match the stored entry exactly, so a saved entry can
             // only change by appending annotations.
             if (HaStrip(found.Data, new[] { "notes" }) != HaStrip(e, new[] { "notes" }))
-                throw R3("ORDO_LOCKED", "Enregistrement d’ordonnancier verrouillé : seules les annotations sont permises. / تسجيل سجل الوصفات مقفل: تسمح الملاحظات فقط.", 409);
+                throw RuleError("ORDO_LOCKED", "Enregistrement d’ordonnancier verrouillé : seules les annotations sont permises. / تسجيل سجل الوصفات مقفل: تسمح الملاحظات فقط.", 409);
             var existNotes = Items(Jr.Get(found.Data, "notes"));
             // Existing notes must remain a prefix of the incoming list, in order and byte for
             // byte; removing, editing or reordering any of them is refused.
             if (notes.Count < existNotes.Count || existNotes.Where((x, i) => x.GetRawText() != notes[i].GetRawText()).Any())
-                throw R3("ORDO_LOCKED", "Ordonnancier : une annotation inscrite ne se modifie ni ne se supprime. / سجل الوصفات: الملاحظة المسجلة لا تعدل ولا تحذف.", 409);
+                throw RuleError("ORDO_LOCKED", "Ordonnancier : une annotation inscrite ne se modifie ni ne se supprime. / سجل الوصفات: الملاحظة المسجلة لا تعدل ولا تحذف.", 409);
             // Returning early when no annotation was added keeps the stored entry as it is, and an
             // import keeps its notes exactly as supplied without re-logging them.
             if (notes.Count == existNotes.Count || TdImport) return e;
@@ -59,7 +59,7 @@ public sealed partial class Commerce
         // drug flagged "psy"; other entries may leave it empty.
         if (lines.EnumerateArray().Any(x => psy.Contains(x[0].GetString()!))
             && !IdNoRx.IsMatch(HaS(e, "idNo").Replace(" ", "")))
-            throw R3("ID_REQUIRED", "Psychotrope : pièce d’identité du patient obligatoire (6 à 18 lettres ou chiffres). / مؤثر عقلي: وثيقة هوية المريض إجبارية (من 6 إلى 18 حرفا أو رقما).", 400);
+            throw RuleError("ID_REQUIRED", "Psychotrope : pièce d’identité du patient obligatoire (6 à 18 lettres ou chiffres). / مؤثر عقلي: وثيقة هوية المريض إجبارية (من 6 إلى 18 حرفا أو رقما).", 400);
         // An import keeps its own number and date, so nothing below, neither sequence, mapping nor
         // stamp, applies to it.
         if (TdImport) return e;

@@ -23,7 +23,7 @@ public sealed partial class Commerce
             var id = td.Single ? SingleId : op.Id;
             if (id == Guid.Empty) { throw new RuleException("INVALID_ID", "Identifiant requis. / المعرف مطلوب.", 422); }
             // En reprise, seules les créations de documents nouveaux sont admises.
-            if (TdImport && (op.Delete || op.Version != 0 || op.Kind == PsyOpsK)) { throw R3("IMPORT_CREATE_ONLY", "Reprise : création de documents nouveaux seulement (aucune modification ni suppression). / الاسترجاع: إنشاء وثائق جديدة فقط (بدون تعديل ولا حذف).", 409); }
+            if (TdImport && (op.Delete || op.Version != 0 || op.Kind == PsyOpsK)) { throw RuleError("IMPORT_CREATE_ONLY", "Reprise : création de documents nouveaux seulement (aucune modification ni suppression). / الاسترجاع: إنشاء وثائق جديدة فقط (بدون تعديل ولا حذف).", 409); }
 
             if (op.Kind == PsyOpsK)
             {
@@ -39,11 +39,11 @@ public sealed partial class Commerce
             }
             if (op.Kind == PsyLegacyK)
             {
-                if (op.Data is not { } psy) { throw R3("PSY_WIRE", "Registre des psychotropes : enregistrement par opérations — rechargez la page. / سجل المؤثرات العقلية: التسجيل يتم بالعمليات — أعد تحميل الصفحة.", 409); }
+                if (op.Data is not { } psy) { throw RuleError("PSY_WIRE", "Registre des psychotropes : enregistrement par opérations — rechargez la page. / سجل المؤثرات العقلية: التسجيل يتم بالعمليات — أعد تحميل الصفحة.", 409); }
                 if (TdImport) { await PsyImportAsync(tx, psy, ct); continue; }
                 // The old single-document register path is refused as soon as the register
                 // metadata exists or the old register already holds items.
-                if (await DocAsync<TdItem>(tx, PsyMetaK, SingleId, false, ct) is not null || Items(await SingleVAsync(tx, PsyLegacyK, ct)).Count > 0) { throw R3("PSY_WIRE", "Registre des psychotropes : enregistrement par opérations — rechargez la page. / سجل المؤثرات العقلية: التسجيل يتم بالعمليات — أعد تحميل الصفحة.", 409); }
+                if (await DocAsync<TdItem>(tx, PsyMetaK, SingleId, false, ct) is not null || Items(await SingleVAsync(tx, PsyLegacyK, ct)).Count > 0) { throw RuleError("PSY_WIRE", "Registre des psychotropes : enregistrement par opérations — rechargez la page. / سجل المؤثرات العقلية: التسجيل يتم بالعمليات — أعد تحميل الصفحة.", 409); }
                 if (psyDone) { continue; }
 
                 psyDone = true;
@@ -78,7 +78,7 @@ public sealed partial class Commerce
 
             var existing = await tx.TradeDocAsync(op.Kind, id, true, ct);
             // En reprise, une fiche déjà existante ne se réécrit pas.
-            if (TdImport && existing is not null) { throw R3("IMPORT_CREATE_ONLY", "Reprise : ce document existe déjà — il ne se réécrit pas par une reprise. / الاسترجاع: هذه الوثيقة موجودة مسبقا — لا يعاد كتابتها بالاسترجاع.", 409); }
+            if (TdImport && existing is not null) { throw RuleError("IMPORT_CREATE_ONLY", "Reprise : ce document existe déjà — il ne se réécrit pas par une reprise. / الاسترجاع: هذه الوثيقة موجودة مسبقا — لا يعاد كتابتها بالاسترجاع.", 409); }
             // A missing document counts as version 0, so a create must send version 0 and an
             // update must send the stored version. For example, stored 3 and sent 3 saves as 4.
             if (((int?)existing?.Item1 ?? 0) != op.Version)

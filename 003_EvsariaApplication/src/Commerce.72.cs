@@ -166,8 +166,8 @@ public sealed partial class Commerce
             ["rs.planSaved"] = RsSingle(Permission.KitchenPrep, v => { }),
             ["rs.closures"] = new(Permission.KitchenView, RsClosures, true, null, null, null, null),
             ["rs.kiosk"] = new(Permission.KitchenView, (e, _, _, _) => throw new InvalidOperationException(), true, null, null, RsKiosk, null),
-            ["rs.kioskArchive"] = new(Permission.ManageServers, (_, _, _, _) => throw R3("ARCHIVE_WIRE", "Archives de la borne : tenues par le serveur. / أرشيف جهاز الطلب الذاتي: يمسكه الخادم.", 409),
-                false, (_, _) => throw R3("ARCHIVE_WIRE", "Archives de la borne : elles ne se suppriment pas. / أرشيف جهاز الطلب الذاتي: لا يحذف.", 409), Permission.KitchenView, null, "m"),
+            ["rs.kioskArchive"] = new(Permission.ManageServers, (_, _, _, _) => throw RuleError("ARCHIVE_WIRE", "Archives de la borne : tenues par le serveur. / أرشيف جهاز الطلب الذاتي: يمسكه الخادم.", 409),
+                false, (_, _) => throw RuleError("ARCHIVE_WIRE", "Archives de la borne : elles ne se suppriment pas. / أرشيف جهاز الطلب الذاتي: لا يحذف.", 409), Permission.KitchenView, null, "m"),
             ["rs.avgTicket"] = RsSingle(Permission.KitchenPrep, v => { }),
         }; // value is taken verbatim / اتركها كما هي // Valeur prise telle quelle / قيمة مأخوذة كما هي
         return k;

@@ -19,15 +19,15 @@ public sealed partial class Commerce
         Iso(e, "date", "Date");
         Jr.Str(e, "name", "Vendeur", 80, true);
         if (!IdNoRx.IsMatch(HaS(e, "idNo").Replace(" ", "")))
-            throw R3("ID_REQUIRED", "N° de pièce d’identité du vendeur obligatoire (6 à 18 caractères) : registre anti-recel. / رقم وثيقة هوية البائع إجباري (من 6 إلى 18 حرفا): سجل مكافحة إخفاء المسروقات.");
+            throw RuleError("ID_REQUIRED", "N° de pièce d’identité du vendeur obligatoire (6 à 18 caractères) : registre anti-recel. / رقم وثيقة هوية البائع إجباري (من 6 إلى 18 حرفا): سجل مكافحة إخفاء المسروقات.");
         if (Jr.Get(e, "titre") is not { } ti || Array.IndexOf(GoldT, Lit(ti)) < 0)
-            throw R3("INVALID_VALUE", "Titre : 18, 21 ou 24 carats. / العيار: 18 أو 21 أو 24 قيراط.");
+            throw RuleError("INVALID_VALUE", "Titre : 18, 21 ou 24 carats. / العيار: 18 أو 21 أو 24 قيراط.");
         var weight = Money(e, "weight", "Poids", new decimal(0.01), 2000, true);
         var ppg = Money(e, "ppg", "Prix au gramme", 1, 1000000, true);
         // The total must equal weight × price per gram, rounded to the dinar with halves away from
         // zero. For example, 12.35 g × 8450 = 104357.5, so the total must be 104358.
         if (Money(e, "total", "Total", 0, 2000000000, true) != GoldTotal(weight, ppg))
-            throw R3("TOTAL_CHANGED", $"Total différent de poids × prix au gramme arrondi au dinar ({GoldTotal(weight, ppg).ToString("0", Inv)} DA). / المجموع مختلف عن الوزن × سعر الغرام مقربا إلى الدينار ({GoldTotal(weight, ppg).ToString("0", Inv)} دج).");
+            throw RuleError("TOTAL_CHANGED", $"Total différent de poids × prix au gramme arrondi au dinar ({GoldTotal(weight, ppg).ToString("0", Inv)} DA). / المجموع مختلف عن الوزن × سعر الغرام مقربا إلى الدينار ({GoldTotal(weight, ppg).ToString("0", Inv)} دج).");
 
         var node = JsonNode.Parse(e.GetRawText())!.AsObject();
 
@@ -41,7 +41,7 @@ public sealed partial class Commerce
                 return e; // استيراد دفعة
             }
             if (Has(e, "cancelled") || Items(Jr.Get(e, "rect")).Count > 0)
-                throw R3("REGISTER_LOCKED", "Nouvelle inscription : ni rectification ni annulation à la création. / تسجيل جديد: لا تصحيح ولا إلغاء عند الإنشاء.");
+                throw RuleError("REGISTER_LOCKED", "Nouvelle inscription : ni rectification ni annulation à la création. / تسجيل جديد: لا تصحيح ولا إلغاء عند الإنشاء.");
             var gh = await AllAsync(tx, "sp.goldRates");
             var day = d.ToString("yyyy-MM-dd", Inv);
             // This takes the latest rate dated on or before the day. Ordinal order is date order
@@ -52,7 +52,7 @@ public sealed partial class Commerce
             // a rate of 9000, 8550 to 9450 passes without a note. With no rate on record, r1 is 0
             // and the check is skipped.
             if (r1 > 0 && Math.Abs(ppg - r1) > r1 * new decimal(0.05) && HaS(e, "note").Trim().Length < 5)
-                throw R3("NOTE_REQUIRED", $"Prix au gramme écarté de plus de 5 % du cours du jour ({r1.ToString("0.##", Inv)} DA) : motif obligatoire (5 caractères au moins). / سعر الغرام يبتعد بأكثر من 5 % عن سعر اليوم ({r1.ToString("0.##", Inv)} دج): السبب إجباري (5 أحرف على الأقل).");
+                throw RuleError("NOTE_REQUIRED", $"Prix au gramme écarté de plus de 5 % du cours du jour ({r1.ToString("0.##", Inv)} DA) : motif obligatoire (5 caractères au moins). / سعر الغرام يبتعد بأكثر من 5 % عن سعر اليوم ({r1.ToString("0.##", Inv)} دج): السبب إجباري (5 أحرف على الأقل).");
             var user = await TdUserAsync(tx, scope);
             // This is null when the entry date is the day d. Otherwise the latest date already in
             // the register goes to TdBackdate.
@@ -69,18 +69,18 @@ public sealed partial class Commerce
         var cur = old.Data;
         CheckRegisterDate(HaS(cur, "date"));
         if (Has(cur, "cancelled"))
-            throw R3("REGISTER_LOCKED", "Inscription annulée : elle reste au registre telle quelle. / التسجيل الملغى: يبقى في السجل كما هو.", 409);
+            throw RuleError("REGISTER_LOCKED", "Inscription annulée : elle reste au registre telle quelle. / التسجيل الملغى: يبقى في السجل كما هو.", 409);
         foreach (var kk in new[] { "n", "date", "by", "at", "uid" })
             if (Cn(Jr.Get(cur, kk)) != Cn(Jr.Get(e, kk)))
-                throw R3("REGISTER_LOCKED", "Registre : n°, date et auteur d’une inscription ne se modifient pas. / السجل: رقم التسجيل وتاريخه وكاتبه لا تعدل.", 409);
+                throw RuleError("REGISTER_LOCKED", "Registre : n°, date et auteur d’une inscription ne se modifient pas. / السجل: رقم التسجيل وتاريخه وكاتبه لا تعدل.", 409);
 
         if (Has(e, "cancelled"))
         {
             if (Jr.Get(e, "cancelled") is not { } cn || HaS(cn, "motif").Trim().Length < 5)
-                throw R3("NOTE_REQUIRED", "Annulation : motif obligatoire (5 caractères au moins). / الإلغاء: السبب إجباري (5 أحرف على الأقل).");
+                throw RuleError("NOTE_REQUIRED", "Annulation : motif obligatoire (5 caractères au moins). / الإلغاء: السبب إجباري (5 أحرف على الأقل).");
             // A cancellation must leave every other field exactly as stored.
             if (HaStrip(cur, new[] { "cancelled" }) != HaStrip(e, new[] { "cancelled" }))
-                throw R3("REGISTER_LOCKED", "Annulation : l’inscription reste inchangée. / الإلغاء: يبقى التسجيل دون تغيير.", 409);
+                throw RuleError("REGISTER_LOCKED", "Annulation : l’inscription reste inchangée. / الإلغاء: يبقى التسجيل دون تغيير.", 409);
             if (!TdImport && node["cancelled"] is JsonObject jo) { TdStamp(jo, scope, await TdUserAsync(tx, scope)); return TdEl(node); }
             return e;
         }
@@ -91,29 +91,29 @@ public sealed partial class Commerce
         // Rectifications only append. Each stored entry must keep its ch, motif, by and at values
         // at the same index, and none may be dropped.
         if (newR.Count < oldR.Count || oldR.Where((r, i) => Cn(Jr.Get(newR[i], "ch")) != Cn(Jr.Get(r, "ch")) || Cn(Jr.Get(newR[i], "motif")) != Cn(Jr.Get(r, "motif")) || Cn(Jr.Get(newR[i], "by")) != Cn(Jr.Get(r, "by")) || Cn(Jr.Get(newR[i], "at")) != Cn(Jr.Get(r, "at"))).Any())
-            throw R3("REGISTER_LOCKED", "Registre : l’historique des rectifications ne se modifie pas. / السجل: تاريخ التصحيحات لا يعدل.", 409);
+            throw RuleError("REGISTER_LOCKED", "Registre : l’historique des rectifications ne se modifie pas. / السجل: تاريخ التصحيحات لا يعدل.", 409);
         if (chg.Count > 0)
         {
             // A save that changes any GoldK field adds exactly one rectification. Its ch must list
             // every changed field as [field, original value, ...].
             if (newR.Count != oldR.Count + 1)
-                throw R3("RECT_REQUIRED", "Rectification : chaque changement est tracé (motif, valeur d’origine). / التصحيح: كل تغيير متتبع (السبب، القيمة الأصلية).");
+                throw RuleError("RECT_REQUIRED", "Rectification : chaque changement est tracé (motif, valeur d’origine). / التصحيح: كل تغيير متتبع (السبب، القيمة الأصلية).");
             var last = newR[^1];
             if (last.ValueKind != JsonValueKind.Object || HaS(last, "motif").Trim().Length < 5)
-                throw R3("NOTE_REQUIRED", "Rectification : motif obligatoire. / التصحيح: السبب إجباري.");
+                throw RuleError("NOTE_REQUIRED", "Rectification : motif obligatoire. / التصحيح: السبب إجباري.");
             var ch = Items(Jr.Get(last, "ch")).Where(x => x.ValueKind == JsonValueKind.Array && x.GetArrayLength() >= 3).ToDictionary(x => Lit(x[0]), x => x);
             foreach (var f in chg)
                 if (!ch.TryGetValue(f, out var oj) || Lit(oj[1]).Trim() != FieldValue(cur, f))
-                    throw R3("RECT_REQUIRED", "Rectification : champ modifié sans trace de sa valeur d’origine. / التصحيح: حقل معدل بدون أثر لقيمته الأصلية.");
+                    throw RuleError("RECT_REQUIRED", "Rectification : champ modifié sans trace de sa valeur d’origine. / التصحيح: حقل معدل بدون أثر لقيمته الأصلية.");
         }
         else if (newR.Count != oldR.Count)
-            throw R3("RECT_REQUIRED", "Rectification sans changement. / تصحيح بدون تغيير.");
+            throw RuleError("RECT_REQUIRED", "Rectification sans changement. / تصحيح بدون تغيير.");
         // The total may differ only when some GoldK field also changed.
         if (Cn(Jr.Get(cur, "total")) != Cn(Jr.Get(e, "total")) && chg.Count == 0)
-            throw R3("REGISTER_LOCKED", "Total : il suit le poids et le prix au gramme (rectification tracée). / المجموع: يتبع الوزن وسعر الغرام (تصحيح متتبع).", 409);
+            throw RuleError("REGISTER_LOCKED", "Total : il suit le poids et le prix au gramme (rectification tracée). / المجموع: يتبع الوزن وسعر الغرام (تصحيح متتبع).", 409);
         // Once a photo is set, it stays.
         if (Tr(cur, "photo") && !Tr(e, "photo"))
-            throw R3("REGISTER_LOCKED", "Photo jointe : elle ne se retire pas. / الصورة المرفقة: لا تسحب.", 409);
+            throw RuleError("REGISTER_LOCKED", "Photo jointe : elle ne se retire pas. / الصورة المرفقة: لا تسحب.", 409);
 
         // Only the newly added rectification is stamped, and never on import.
         if (!TdImport && newR.Count == oldR.Count + 1 && node["rect"] is JsonArray ra && ra[^1] is JsonObject rj)
@@ -152,7 +152,7 @@ public sealed partial class Commerce
         if (cur == null)
         {
             if (!TdImport && st != "recue")
-                throw R3("ORDER_STATUS", "Nouvelle commande de liste : statut « reçue » (la préparation sort ensuite le stock). / طلبية قائمة جديدة: الحالة « مستلمة » (التحضير يخرج المخزون بعد ذلك).");
+                throw RuleError("ORDER_STATUS", "Nouvelle commande de liste : statut « reçue » (la préparation sort ensuite le stock). / طلبية قائمة جديدة: الحالة « مستلمة » (التحضير يخرج المخزون بعد ذلك).");
             node.Remove("taken");
             if (prep) node["taken"] = new JsonObject();
             return TdEl(node);
@@ -190,16 +190,16 @@ public sealed partial class Commerce
     {
         var n = (number ?? "").Trim();
         if (!SaleNoRx.IsMatch(n))
-            throw R3("INVALID_SALE", "Délivrance : n° de vente invalide. / الصرف: رقم البيع غير صالح.");
+            throw RuleError("INVALID_SALE", "Délivrance : n° de vente invalide. / الصرف: رقم البيع غير صالح.");
         Sale? s = null;
         // The number is upper-cased for the lookup. A store that throws NotSupportedException is
         // treated as having no sale, so it ends in a 404.
         try { s = (await tx.PosSalesAsync(n.ToUpperInvariant(), ct)).FirstOrDefault(); }
         catch (NotSupportedException) { }
         if (s == null)
-            throw R3("SALE_NOT_FOUND", "Délivrance : vente introuvable dans ce magasin. / الصرف: البيع غير موجود في هذا المحل.", 404);
+            throw RuleError("SALE_NOT_FOUND", "Délivrance : vente introuvable dans ce magasin. / الصرف: البيع غير موجود في هذا المحل.", 404);
         if (s.Status == "Cancelled")
-            throw R3("SALE_CANCELLED", "Délivrance : vente annulée. / الصرف: البيع ملغى.", 409);
+            throw RuleError("SALE_CANCELLED", "Délivrance : vente annulée. / الصرف: البيع ملغى.", 409);
         return s;
     }
 }

@@ -18,19 +18,19 @@ public sealed partial class Commerce
     private async Task<DispPlan> SaDispensePlanAsync(IUnitOfWork tx, SaDispense q, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(q.Patient) || q.Patient.Trim().Length > 80)
-            throw R3("INVALID_VALUE",
+            throw RuleError("INVALID_VALUE",
                 "Patient : nom obligatoire (80 caractères au plus). / المريض: الاسم إجباري (80 حرفا على الأكثر).", 400);
         if (q.Lines == null || q.Lines.Count is < 1 or > 40)
-            throw R3("INVALID_LINE",
+            throw RuleError("INVALID_LINE",
                 "Délivrance : 1 à 40 médicaments. / الصرف: من 1 إلى 40 دواء.", 400);
         var meds = (await AllAsync(tx, "sa.meds", ct)).GroupBy(x => HaS(x, "id"))
             .ToDictionary(g => g.Key, g => g.First());
         foreach (var l in q.Lines)
         {
             if (l == null || !meds.ContainsKey(l.Med ?? ""))
-                throw R3("UNKNOWN_MED", "Délivrance : médicament inconnu. / الصرف: دواء غير معروف.", 400);
+                throw RuleError("UNKNOWN_MED", "Délivrance : médicament inconnu. / الصرف: دواء غير معروف.", 400);
             if (l.Qty is < 1 or > 999)
-                throw R3("INVALID_QUANTITY",
+                throw RuleError("INVALID_QUANTITY",
                     "Délivrance : quantité entière de 1 à 999. / الصرف: كمية صحيحة من 1 إلى 999.", 400);
         }
         // Repeated lines for the same medicine are merged, so two lines of 2 and 3 give a need of
@@ -41,14 +41,14 @@ public sealed partial class Commerce
         // Spaces are removed before the pattern check, and the identity number is only enforced
         // when at least one line is psychotropic.
         if (psyLines.Count > 0 && !IdNoRx.IsMatch((q.IdNo ?? "").Replace(" ", "")))
-            throw R3("ID_REQUIRED",
+            throw RuleError("ID_REQUIRED",
                 "Psychotrope : pièce d’identité du patient obligatoire (6 à 18 lettres ou chiffres). / مؤثر عقلي: وثيقة هوية المريض إجبارية (من 6 إلى 18 حرفا أو رقما).", 400);
         var claim = q.Claim;
         // With a third-party claim, the organisation must be a known one, the total positive with
         // whole cents, and the rate between 0 and 100 inclusive.
         if (claim != null && (!SaOrgs.Contains(claim.Org) || claim.Total <= 0 || !Cents(claim.Total)
             || claim.Rate is < 0 or > 100))
-            throw R3("INVALID_AMOUNT",
+            throw RuleError("INVALID_AMOUNT",
                 "Tiers payant : organisme, montant ou taux invalide. / الطرف الدافع: الهيئة أو المبلغ أو النسبة غير صالحة.", 400);
         var takes = new List<(TdItem it, decimal qty)>();
         var shortL = new List<(string med, decimal miss)>();
@@ -76,19 +76,19 @@ public sealed partial class Commerce
             foreach (var l in q.Lots)
             {
                 if (l == null || !byId.TryGetValue(l.Id ?? "", out var it) || l.Take < 1)
-                    throw R3("UNKNOWN_LOT", "Délivrance : lot introuvable. / الصرف: الحصة غير موجودة.", 400);
+                    throw RuleError("UNKNOWN_LOT", "Délivrance : lot introuvable. / الصرف: الحصة غير موجودة.", 400);
                 if (!need.ContainsKey(HaS(it.Data, "med")))
-                    throw R3("UNKNOWN_LOT", "Délivrance : lot d’un autre médicament. / الصرف: حصة لدواء آخر.", 400);
+                    throw RuleError("UNKNOWN_LOT", "Délivrance : lot d’un autre médicament. / الصرف: حصة لدواء آخر.", 400);
                 var why = InvalidLot(it);
                 if (why != null)
-                    throw R3("LOT_INVALID",
+                    throw RuleError("LOT_INVALID",
                         $"Lot {HaS(it.Data, "lot")} : {why} — il ne se délivre pas. / الحصة {HaS(it.Data, "lot")}: {why} — لا تصرف.", 409);
             }
             // Per medicine, the lot takes must add up exactly to the dispensed quantity. Example:
             // 3 + 2 taken for a line of 5 passes; 3 + 3 fails with LOT_QTY.
             foreach (var g in q.Lots.GroupBy(l => HaS(byId[l.Id!].Data, "med")))
                 if (g.Sum(x => (decimal)x.Take) != need[g.Key])
-                    throw R3("LOT_QTY", $"{HaS(meds[g.Key], "name")} : les lots sortis ({g.Sum(x => x.Take)}) doivent faire la quantité délivrée ({need[g.Key]}). / {HaS(meds[g.Key], "name")}: الحصص الخارجة ({g.Sum(x => x.Take)}) يجب أن تساوي الكمية المصروفة ({need[g.Key]}).", 400);
+                    throw RuleError("LOT_QTY", $"{HaS(meds[g.Key], "name")} : les lots sortis ({g.Sum(x => x.Take)}) doivent faire la quantité délivrée ({need[g.Key]}). / {HaS(meds[g.Key], "name")}: الحصص الخارجة ({g.Sum(x => x.Take)}) يجب أن تساوي الكمية المصروفة ({need[g.Key]}).", 400);
             var left = new Dictionary<string, decimal>();
             foreach (var l in q.Lots)
             {
@@ -138,7 +138,7 @@ public sealed partial class Commerce
             using (TdBegin(scope, false))
             {
                 if (!await tx.TradeDocsReadyAsync(ct))
-                    throw R3("NOT_READY", "Base métier non installée. / قاعدة النشاط غير مثبتة.", 409);
+                    throw RuleError("NOT_READY", "Base métier non installée. / قاعدة النشاط غير مثبتة.", 409);
                 var pl = await SaDispensePlanAsync(tx, request, ct);
                 return new SaDispenseResult(0, null,
                     pl.Short.Select(x => HaS(pl.Meds[x.med], "name") + " : " + x.miss.ToString("0", Inv)).ToList(), true);
@@ -155,7 +155,7 @@ public sealed partial class Commerce
             var saleNo = sale.Number;
             // رقم البيع هوية سطر سجل الوصفات — لا سطران لبيع واحد.
             if ((await AllAsync(tx, "sa.ordo", ct)).Any(o => string.Equals(HaS(o, "vente"), saleNo, StringComparison.OrdinalIgnoreCase)))
-                throw R3("SALE_DISPENSED",
+                throw RuleError("SALE_DISPENSED",
                     $"Vente {saleNo} : délivrance déjà inscrite à l’ordonnancier. / البيع {saleNo}: الصرف مسجل مسبقا في سجل الوصفات.", 409);
             return (await SaDispenseCoreAsync(tx, scope, request, sale, ct), commandId);
         }, ct);

@@ -46,7 +46,7 @@ TdItem>(tx, "sa.pending", id, true, ct);
       ||
       request.Request.Lines is not {Count: >0
       and <=40 })
-        throw R3(
+        throw RuleError(
         "INVALID_REQUEST",
         "Délivrance en attente : patient et médicaments. / الصرف المعلق: المريض والأدوية.");
       JsonObject doc =new(){
@@ -88,7 +88,7 @@ TdItem>(tx, "sa.pending", id, true, ct);
     foreach (var (o, mm) in outs.NewOrdoPsy)
     foreach (var sku in mm.Keys)
       if (!outs.OutsDone.Contains(o + "|"+ sku))
-        throw R3(
+        throw RuleError(
         "PSY_OUT_REQUIRED",
         "Ordonnancier : un psychotrope délivré s’inscrit au registre des psychotropes dans la même opération (sortie liée à l’enregistrement). / سجل الوصفات: المؤثر العقلي المصروف يسجل في سجل المؤثرات العقلية في نفس العملية (خروج مرتبط بالتسجيل).",
         409);
@@ -108,7 +108,7 @@ TdItem>(tx, "sa.pending", id, true, ct);
       "Clôture à rouvrir manquante. / الإقفال المراد إعادة فتحه ناقص.",
       422);
     if ((request.Reason ?? "").Trim().Length <5)
-      throw R3(
+      throw RuleError(
       "NOTE_REQUIRED",
       "Réouverture : motif obligatoire (5 caractères au moins). / إعادة الفتح: السبب إجباري (5 أحرف على الأقل).");
     return ExecuteAsync(

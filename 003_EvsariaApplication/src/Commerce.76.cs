@@ -113,7 +113,7 @@ public sealed partial class Commerce
         }
     }
 
-    private static RuleException R3(string code, string msg, int status = 409) => new(code, msg, status);
+    private static RuleException RuleError(string code, string msg, int status = 409) => new(code, msg, status);
 
     /// <summary>
     /// The value must have no more than two decimals. 12.34 passes; 12.345 gives 1234.5 and fails.
@@ -124,7 +124,7 @@ public sealed partial class Commerce
     {
         var v = Jr.Num(e, k, label, min, max, req);
         if (!Cents(v))
-            throw R3("INVALID_AMOUNT", label + " : centimes au plus (deux décimales). / " + label + ": سنتيمات على الأكثر (رقمان بعد الفاصلة).", 400);
+            throw RuleError("INVALID_AMOUNT", label + " : centimes au plus (deux décimales). / " + label + ": سنتيمات على الأكثر (رقمان بعد الفاصلة).", 400);
         return v;
     }
 
@@ -132,7 +132,7 @@ public sealed partial class Commerce
     {
         var v = Jr.Num(e, k, label, min, max, req);
         if (v != Math.Floor(v))
-            throw R3("INVALID_VALUE", label + " : nombre entier attendu. / " + label + ": يجب إدخال عدد صحيح.", 400);
+            throw RuleError("INVALID_VALUE", label + " : nombre entier attendu. / " + label + ": يجب إدخال عدد صحيح.", 400);
         // The cast happens only after the integer check, so no fraction is dropped silently.
         return (int)v;
     }
@@ -179,7 +179,7 @@ public sealed partial class Commerce
     private static void Iso(JsonElement e, string k, string label)
     {
         if (!DateTimeOffset.TryParse(Jr.Str(e, k, label, 40, true), Inv, DateTimeStyles.AssumeUniversal, out _))
-            throw R3("INVALID_VALUE", label + " : date invalide. / " + label + ": تاريخ غير صالح.", 400);
+            throw RuleError("INVALID_VALUE", label + " : date invalide. / " + label + ": تاريخ غير صالح.", 400);
     }
 
     private static IEnumerable<TdChange> Of(List<TdChange> c, string kind) => c.Where(x => x.Kind == kind);
@@ -217,11 +217,11 @@ public sealed partial class Commerce
     private static void SaNote(JsonElement x)
     {
         if (x.ValueKind != JsonValueKind.Object)
-            throw R3("INVALID_NOTE", "Annotation : date, auteur et texte attendus. / الملاحظة: التاريخ والكاتب والنص مطلوبة.", 400);
+            throw RuleError("INVALID_NOTE", "Annotation : date, auteur et texte attendus. / الملاحظة: التاريخ والكاتب والنص مطلوبة.", 400);
         Jr.Str(x, "date", "Date de l’annotation", 40, true);
         Jr.Str(x, "by", "Auteur de l’annotation", 80, true);
         if (Jr.Str(x, "text", "Annotation", 800, true).Length < 5)
-            throw R3("INVALID_NOTE", "Annotation trop courte (5 caractères au moins). / الملاحظة قصيرة جدا (5 أحرف على الأقل).", 400);
+            throw RuleError("INVALID_NOTE", "Annotation trop courte (5 caractères au moins). / الملاحظة قصيرة جدا (5 أحرف على الأقل).", 400);
     }
 
     private static void SaMove(JsonElement m)
@@ -236,7 +236,7 @@ public sealed partial class Commerce
         // && binds tighter than ||. "in", "out" and "report" need a positive quantity. "adj" takes
         // a signed, non-zero quantity.
         if (directed && qty <= 0 || type == "adj" && qty == 0)
-            throw R3("INVALID_QUANTITY", "Mouvement : quantité entière non nulle (positive pour une entrée ou une sortie). / الحركة: كمية صحيحة غير معدومة (موجبة للدخول أو الخروج).", 400);
+            throw RuleError("INVALID_QUANTITY", "Mouvement : quantité entière non nulle (positive pour une entrée ou une sortie). / الحركة: كمية صحيحة غير معدومة (موجبة للدخول أو الخروج).", 400);
     }
 
     /// <summary>
@@ -257,7 +257,7 @@ public sealed partial class Commerce
             // Checks are append-only. Existing entries are compared by position with their
             // canonical form, so any reordering, edit or removal is refused.
             if (after.Count < before.Count || before.Where((x, i) => TdCanon(x) != TdCanon(after[i])).Any())
-                throw R3("PSY_CHECK_LOCKED", "Contrôles physiques : un contrôle inscrit ne se modifie ni ne se supprime. / المراقبة الفعلية: المراقبة المسجلة لا تعدل ولا تحذف.", 409);
+                throw RuleError("PSY_CHECK_LOCKED", "Contrôles physiques : un contrôle inscrit ne se modifie ni ne se supprime. / المراقبة الفعلية: المراقبة المسجلة لا تعدل ولا تحذف.", 409);
             // Only the entries appended beyond the previous count are validated.
             foreach (var f in after.Skip(before.Count))
             {
@@ -268,14 +268,14 @@ public sealed partial class Commerce
                 // A count that differs from the theoretical balance needs a note of at least 5
                 // non-blank characters.
                 if (Int(f, "counted", "Quantité comptée", 0, 100000) != theo && HaS(f, "note").Trim().Length < 5)
-                    throw R3("NOTE_REQUIRED", "Écart constaté : observation obligatoire. / فارق ملاحظ: الملاحظة إجبارية.", 400);
+                    throw RuleError("NOTE_REQUIRED", "Écart constaté : observation obligatoire. / فارق ملاحظ: الملاحظة إجبارية.", 400);
                 // The server ledger is loaded once per call, and only when there is at least one
                 // new check.
                 balance ??= await PsyBalanceAsync(tx, ct);
                 // Imports skip the ledger comparison. A product missing from the ledger compares
                 // against 0.
                 if (!TdImport && theo != balance.GetValueOrDefault(prod))
-                    throw R3("PSY_CHECK_THEO", "Contrôle : le solde théorique ne correspond pas au registre du serveur (autre poste entre-temps ?) — rechargez et recomptez. / المراقبة: الرصيد النظري لا يطابق سجل الخادم (جهاز آخر في الأثناء؟) — أعد التحميل وأعد العد.", 409);
+                    throw RuleError("PSY_CHECK_THEO", "Contrôle : le solde théorique ne correspond pas au registre du serveur (autre poste entre-temps ?) — rechargez et recomptez. / المراقبة: الرصيد النظري لا يطابق سجل الخادم (جهاز آخر في الأثناء؟) — أعد التحميل وأعد العد.", 409);
             }
         }
     }
@@ -293,7 +293,7 @@ public sealed partial class Commerce
         Jr.Str(e, "patient", "Assuré", 80, false);
         // A reason is required only for rejected claims, and whitespace alone does not count.
         if (status == "rejet" && HaS(e, "reason").Trim().Length == 0)
-            throw R3("INVALID_VALUE", "Rejet : motif obligatoire. / الرفض: السبب إجباري.", 400);
+            throw RuleError("INVALID_VALUE", "Rejet : motif obligatoire. / الرفض: السبب إجباري.", 400);
     }
 
     private static void SaCardShape(JsonElement e)
@@ -301,7 +301,7 @@ public sealed partial class Commerce
         // The check is 8 to 20 characters matched by \d. In .NET, \d also accepts non-ASCII
         // Unicode digits.
         if (!Regex.IsMatch(Jr.Str(e, "id", "N° Chifa", ArchivePageSize, true), "^\\d{8,20}$"))
-            throw R3("INVALID_VALUE", "N° Chifa : 8 à 20 chiffres. / رقم الشفاء: من 8 إلى 20 رقما.", 400);
+            throw RuleError("INVALID_VALUE", "N° Chifa : 8 à 20 chiffres. / رقم الشفاء: من 8 إلى 20 رقما.", 400);
         Jr.Str(e, "name", "Assuré", 80, true);
         Jr.Str(e, "ar", "Assuré", 80, false);
         Jr.In(e, "org", "Organisme", SaOrgs);
@@ -323,6 +323,6 @@ public sealed partial class Commerce
         // A payment date is required only for paid batches, and it may equal the send date but not
         // precede it.
         if (status == "paye" && Jr.Date(e, "paid", "Date de paiement", true) < sent)
-            throw R3("INVALID_DATE", "Paiement antérieur à l’envoi. / الدفع قبل الإرسال.", 400);
+            throw RuleError("INVALID_DATE", "Paiement antérieur à l’envoi. / الدفع قبل الإرسال.", 400);
     }
 }

@@ -34,7 +34,7 @@ public sealed partial class Commerce
             {
                 Jr.Str(fa, "id", "Lot de fonte", 20, true);
                 Jr.Date(fa, "date", "Date", true);
-                if (!GoldT.Contains(Gt(fa))) throw R3("INVALID_VALUE", "Titre : 18, 21 ou 24 carats. / العيار: 18 أو 21 أو 24 قيراط.", 400);
+                if (!GoldT.Contains(Gt(fa))) throw RuleError("INVALID_VALUE", "Titre : 18, 21 ou 24 carats. / العيار: 18 أو 21 أو 24 قيراط.", 400);
                 Money(fa, "weight", "Poids", new decimal(1, 0, 0, false, 2), new decimal(100000), true);
                 if (Has(fa, "status")) Jr.In(fa, "status", "Statut", ["envoye", "lingot"]);
             }
@@ -52,13 +52,13 @@ public sealed partial class Commerce
         if (sx == null)
         {
             if (purchAdjust || att.Values.Any(x => x != decimal.Zero))
-                throw R3("GOLD_STOCK", "Achat, rectification, annulation ou fonte : le stock d’or cassé doit être mis à jour dans la même opération. / الشراء أو التصحيح أو الإلغاء أو الصهر: يجب تحديث مخزون الذهب المكسور في نفس العملية.", 409);
+                throw RuleError("GOLD_STOCK", "Achat, rectification, annulation ou fonte : le stock d’or cassé doit être mis à jour dans la même opération. / الشراء أو التصحيح أو الإلغاء أو الصهر: يجب تحديث مخزون الذهب المكسور في نفس العملية.", 409);
             return;
         }
         var before = V(sx.Before);
         var after = V(sx.After);
         if (!after.HasValue || after.Value.ValueKind != JsonValueKind.Object)
-            throw R3("INVALID_VALUE", "Stock d’or illisible. / مخزون الذهب غير مقروء.", 400);
+            throw RuleError("INVALID_VALUE", "Stock d’or illisible. / مخزون الذهب غير مقروء.", 400);
         JsonElement prev;
         // With no prior stock object, an import only needs the Administration permission and skips
         // all checks; otherwise the stock starts from the serialized defaults of GoldStock.
@@ -70,7 +70,7 @@ public sealed partial class Commerce
         foreach (var t in GoldT)
         {
             var p = Jr.Get(baseEl, t);
-            var a = Jr.Get(after.Value, t) ?? throw R3("INVALID_VALUE", "Stock d’or : titre manquant. / مخزون الذهب: العيار ناقص.", 400);
+            var a = Jr.Get(after.Value, t) ?? throw RuleError("INVALID_VALUE", "Stock d’or : titre manquant. / مخزون الذهب: العيار ناقص.", 400);
             var n0 = Nz(p, "neuf"); var l0 = Nz(p, "casse");
             var n = Money(a, "neuf", "Or neuf", decimal.Zero, new decimal(1000000), true);
             var l = Money(a, "casse", "Or cassé", decimal.Zero, new decimal(1000000), true);
@@ -79,7 +79,7 @@ public sealed partial class Commerce
             // The log is append-only: every existing entry must stay identical, by canonical form,
             // at the same position.
             if (al.Count < pl.Count || pl.Where((y, i) => TdCanon(y) != TdCanon(al[i])).Any())
-                throw R3("GOLD_STOCK", "Stock d’or : le journal des ajustements ne se modifie pas. / مخزون الذهب: سجل التعديلات لا يعدل.", 409);
+                throw RuleError("GOLD_STOCK", "Stock d’or : le journal des ajustements ne se modifie pas. / مخزون الذهب: سجل التعديلات لا يعدل.", 409);
             // One new log entry marks a manual adjustment of this title; its amounts are not
             // matched against purchases or meltings, but it needs a reason of at least five
             // characters and the Administration permission.
@@ -87,24 +87,24 @@ public sealed partial class Commerce
             {
                 var last = al[^1];
                 if (HaS(last, "motif").Trim().Length < 5)
-                    throw R3("NOTE_REQUIRED", "Ajustement du stock d’or : motif obligatoire. / تعديل مخزون الذهب: السبب إجباري.", 400);
+                    throw RuleError("NOTE_REQUIRED", "Ajustement du stock d’or : motif obligatoire. / تعديل مخزون الذهب: السبب إجباري.", 400);
                 unchanged = true;
                 continue;
             }
             // Once the append-only check has passed, a log that grew by two or more entries fails
             // here.
             if (al.Count != pl.Count)
-                throw R3("GOLD_STOCK", "Stock d’or : un ajustement à la fois. / مخزون الذهب: تعديل واحد في كل مرة.", 409);
+                throw RuleError("GOLD_STOCK", "Stock d’or : un ajustement à la fois. / مخزون الذهب: تعديل واحد في كل مرة.", 409);
             // Sans ajustement, l’or cassé suit les achats et les fontes, et ne devient jamais négatif.
             var lAfter = l0 + att[t];
             // The 0.005 g tolerance absorbs rounding; anything lower would make the broken-gold
             // stock negative.
-            if (lAfter < -0.005m) throw R3("GOLD_STOCK_LOW",
+            if (lAfter < -0.005m) throw RuleError("GOLD_STOCK_LOW",
                 $"Or cassé {t} carats insuffisant ({l0.ToString("0.##", Inv)} g en stock) : une fonte ne dépasse pas le stock ; après une fonte, une annulation ou une rectification à la baisse passe d’abord par un ajustement motivé du stock (responsable). / الذهب المكسور {t} قيراط غير كاف ({l0.ToString("0.##", Inv)} غ في المخزون): الصهر لا يتجاوز المخزون؛ بعد الصهر، يمر الإلغاء أو التصحيح بالنقصان أولا بتعديل مبرر للمخزون (المسؤول).", 409);
             // New gold must not move without an adjustment, and broken gold may differ from the
             // computed value by at most 0.011 g.
             if (n != n0 || Math.Abs(l - lAfter) > 0.011m)
-                throw R3("GOLD_STOCK", "Le stock d’or ne change que par un achat, une rectification, une annulation, une fonte ou un ajustement motivé. / مخزون الذهب لا يتغير إلا بشراء أو تصحيح أو إلغاء أو صهر أو تعديل مبرر.", 409);
+                throw RuleError("GOLD_STOCK", "Le stock d’or ne change que par un achat, une rectification, une annulation, une fonte ou un ajustement motivé. / مخزون الذهب لا يتغير إلا بشراء أو تصحيح أو إلغاء أو صهر أو تعديل مبرر.", 409);
         }
         // The permission is checked once, after every title has been validated.
         if (unchanged) scope.Demand(Permission.Administration);
@@ -125,7 +125,7 @@ public sealed partial class Commerce
             if (line.ValueKind != JsonValueKind.Array || line.GetArrayLength() < 2
                 || line[1].ValueKind != JsonValueKind.Number || line[1].GetDecimal() <= decimal.Zero
                 || line[1].GetDecimal() > new decimal(1000000))
-                throw R3("INVALID_LINE", "Chargement : matériau et quantité positive. / التحميل: المادة الأولية وكمية موجبة.", 400);
+                throw RuleError("INVALID_LINE", "Chargement : matériau et quantité positive. / التحميل: المادة الأولية وكمية موجبة.", 400);
     }
 
     private static void SpArticleShape(JsonElement e)
@@ -153,7 +153,7 @@ public sealed partial class Commerce
         foreach (var m in Jr.Arr(e, "missing", "Manquants", 0, HaLinksMax).EnumerateArray())
             if (m.ValueKind != JsonValueKind.Array || m.GetArrayLength() < 2
                 || m[1].ValueKind != JsonValueKind.Number || m[1].GetDecimal() <= decimal.Zero)
-                throw R3("INVALID_LINE", "Manquants illisibles. / النواقص غير مقروءة.", 400);
+                throw RuleError("INVALID_LINE", "Manquants illisibles. / النواقص غير مقروءة.", 400);
     }
 
     /// <summary>
@@ -202,7 +202,7 @@ public sealed partial class Commerce
             {
                 // A collected order must stay byte-for-byte the same in canonical form; deleting
                 // it also fails.
-                if (c.After is not { } at0 || HaStrip(c.Before.Value, []) != HaStrip(at0, [])) throw R3("ORDER_CLOSED", "Commande retirée : elle ne se modifie plus. / الطلبية مسحوبة: لا تعدل بعد الآن.", 409);
+                if (c.After is not { } at0 || HaStrip(c.Before.Value, []) != HaStrip(at0, [])) throw RuleError("ORDER_CLOSED", "Commande retirée : elle ne se modifie plus. / الطلبية مسحوبة: لا تعدل بعد الآن.", 409);
             }
             if (c.Before is not { } b0) continue;
             // After preparation, list and kit count are fixed because the stock already taken
@@ -210,7 +210,7 @@ public sealed partial class Commerce
             if (Sx(c.Before, "status") is "prete" or "incomplete" or "retiree")
             {
                 if (c.After is { } af && (HaS(af, "list") != Sx(c.Before, "list") || Nz(af, "kits") != Nz(c.Before, "kits")))
-                    throw R3("ORDER_LOCKED", "Commande préparée : liste et nombre de kits figés. / الطلبية محضرة: القائمة وعدد الحزم مجمدة.", 409);
+                    throw RuleError("ORDER_LOCKED", "Commande préparée : liste et nombre de kits figés. / الطلبية محضرة: القائمة وعدد الحزم مجمدة.", 409);
             }
             // The deposit rule is skipped on import.
             if (c.After is { } af3 && !TdImport) DepositRule(scope, b0, af3, "Commande de liste");
@@ -232,7 +232,7 @@ public sealed partial class Commerce
         // Every article whose stock must move because of preparation has to appear in the same
         // batch.
         foreach (var q in d) if (q.Value != decimal.Zero && !touched.Contains(q.Key))
-            throw R3("STOCK_MISMATCH", "Préparation de liste : le stock des articles doit être mis à jour en même temps. / تحضير القائمة: يجب تحديث مخزون المواد في نفس الوقت.", 409);
+            throw RuleError("STOCK_MISMATCH", "Préparation de liste : le stock des articles doit être mis à jour en même temps. / تحضير القائمة: يجب تحديث مخزون المواد في نفس الوقت.", 409);
         foreach (var c in Of(ch, "sp.articles").Where(x => x.Before != null && x.After != null && HaStrip(x.Before.Value, ["stock"]) == HaStrip(x.After.Value, ["stock"])))
         {
             var id = Sx(c.After!.Value, "id");
@@ -240,7 +240,7 @@ public sealed partial class Commerce
             var ex = d.GetValueOrDefault(id);
             // Where an expected delta exists, the article change must match it exactly, with or
             // without the permission.
-            if (ex != decimal.Zero && delta != ex) throw R3("STOCK_MISMATCH", "Préparation de liste : quantité sortie différente du stock déduit. / تحضير القائمة: الكمية الخارجة مختلفة عن المخزون المخصوم.", 409);
+            if (ex != decimal.Zero && delta != ex) throw RuleError("STOCK_MISMATCH", "Préparation de liste : quantité sortie différente du stock déduit. / تحضير القائمة: الكمية الخارجة مختلفة عن المخزون المخصوم.", 409);
         }
         if (stock) scope.Demand(Permission.StockManagement);
     }
@@ -264,14 +264,14 @@ public sealed partial class Commerce
             // Negative amounts are reversals; zero is rejected, and reversals need a reason of at
             // least five characters.
             var amount = Money(pay, "amount", "Montant du paiement", new decimal(-100000000), new decimal(100000000), true);
-            if (amount == decimal.Zero) throw R3("INVALID_AMOUNT", "Paiement : montant non nul. / الدفع: مبلغ غير معدوم.", 400);
-            if (amount < decimal.Zero && HaS(pay, "motif").Trim().Length < 5) throw R3("NOTE_REQUIRED", "Contre-passation d’un paiement : motif obligatoire. / قيد عكسي لدفعة: السبب إجباري.", 400);
+            if (amount == decimal.Zero) throw RuleError("INVALID_AMOUNT", "Paiement : montant non nul. / الدفع: مبلغ غير معدوم.", 400);
+            if (amount < decimal.Zero && HaS(pay, "motif").Trim().Length < 5) throw RuleError("NOTE_REQUIRED", "Contre-passation d’un paiement : motif obligatoire. / قيد عكسي لدفعة: السبب إجباري.", 400);
             paid += amount;
         }
         // The running total is checked only at the end, so a reversal may follow the payment it
         // cancels in any order.
-        if (paid > price) throw R3("OVERPAID", "Les paiements dépassent le prix convenu. / الدفعات تتجاوز السعر المتفق عليه.", 400);
-        if (paid < 0) throw R3("INVALID_AMOUNT", "Contre-passation supérieure aux paiements encaissés. / القيد العكسي أكبر من الدفعات المحصلة.", 400);
+        if (paid > price) throw RuleError("OVERPAID", "Les paiements dépassent le prix convenu. / الدفعات تتجاوز السعر المتفق عليه.", 400);
+        if (paid < 0) throw RuleError("INVALID_AMOUNT", "Contre-passation supérieure aux paiements encaissés. / القيد العكسي أكبر من الدفعات المحصلة.", 400);
     }
 
     /// <summary>
@@ -290,11 +290,11 @@ public sealed partial class Commerce
                 {
                     // A delivered or cancelled order cannot be edited or deleted.
                     if (f1 == null || HaStrip(f0.Value, []) != HaStrip(f1.Value, []))
-                        throw R3("ORDER_CLOSED", "Commande livrée ou annulée : elle ne se modifie plus. / الطلبية مسلمة أو ملغاة: لا تعدل بعد الآن.", 409);
+                        throw RuleError("ORDER_CLOSED", "Commande livrée ou annulée : elle ne se modifie plus. / الطلبية مسلمة أو ملغاة: لا تعدل بعد الآن.", 409);
                 }
             }
             // Une commande avec acomptes encaissés s’annule, elle ne se supprime pas.
-            if (f1 == null) { if (Paid(f0) > decimal.Zero) throw R3("ORDER_PAID", "Acomptes encaissés : annulez la commande (elle reste au dossier), ne la supprimez pas. / تسبيقات محصلة: ألغ الطلبية (تبقى في الملف)، لا تحذفها.", 409); continue; }
+            if (f1 == null) { if (Paid(f0) > decimal.Zero) throw RuleError("ORDER_PAID", "Acomptes encaissés : annulez la commande (elle reste au dossier), ne la supprimez pas. / تسبيقات محصلة: ألغ الطلبية (تبقى في الملف)، لا تحذفها.", 409); continue; }
             var pats = Items(Jr.Get(f1.Value, "pays"));
             var patb = Items(f0.HasValue ? Jr.Get(f0.Value, "pays") : null);
             if (!TdImport)
@@ -302,31 +302,31 @@ public sealed partial class Commerce
                 // Payments already recorded are append-only; only new entries at the end are
                 // checked for date and role.
                 if (pats.Count < patb.Count || patb.Where((x, i) => TdCanon(x) != TdCanon(pats[i])).Any())
-                    throw R3("PAYMENT_LOCKED", "Paiement encaissé : il ne se modifie ni ne se supprime (contre-passation tracée par le responsable). / الدفعة المحصلة: لا تعدل ولا تحذف (قيد عكسي متتبع من طرف المسؤول).", 409);
+                    throw RuleError("PAYMENT_LOCKED", "Paiement encaissé : il ne se modifie ni ne se supprime (contre-passation tracée par le responsable). / الدفعة المحصلة: لا تعدل ولا تحذف (قيد عكسي متتبع من طرف المسؤول).", 409);
                 foreach (var np in pats.Skip(patb.Count))
                 {
                     var pd = Jr.Date(np, "date", "Date du paiement", true);
-                    if (pd > today) throw R3("INVALID_DATE", "Paiement daté dans le futur. / دفعة بتاريخ مستقبلي.", 400);
+                    if (pd > today) throw RuleError("INVALID_DATE", "Paiement daté dans le futur. / دفعة بتاريخ مستقبلي.", 400);
                     // Only the Admin role may add a reversal; this failure is raised as a
-                    // RuleException instead of through R3.
+                    // RuleException instead of through RuleError.
                     if (Nz(np, "amount") < 0 && scope.Role != Role.Admin)
                         throw new RuleException("FORBIDDEN", "Contre-passation d’un paiement : réservée au responsable. / قيد عكسي لدفعة: من صلاحية المسؤول.", 403);
                 }
                 // Toute création débute à l’étape « Dessin », ni livrée ni annulée.
                 if (f0 == null && (Nz(f1, "stage") != 0 || Tr(f1, "delivered") || Has(f1, "cancelled")))
-                    throw R3("ORDER_STATUS", "Nouvelle commande sur mesure : étape « Dessin », ni livrée ni annulée. / طلبية جديدة على المقاس: المرحلة « التصميم »، غير مسلمة وغير ملغاة.", 400);
+                    throw RuleError("ORDER_STATUS", "Nouvelle commande sur mesure : étape « Dessin », ni livrée ni annulée. / طلبية جديدة على المقاس: المرحلة « التصميم »، غير مسلمة وغير ملغاة.", 400);
             }
             // The remaining checks apply only to updates.
             if (f0 is not { } fx) continue;
             var price = Nz(f1, "price"); var sumAfter = Paid(f1);
             if (Tr(f1, "delivered"))
             {
-                if (sumAfter < price || Nz(f1, "stage") < 4) throw R3("ORDER_UNPAID", "Remise au client : solde encaissé et étape « Livraison » d’abord. / التسليم للزبون: الباقي محصل والمرحلة « التسليم » أولا.", 409);
+                if (sumAfter < price || Nz(f1, "stage") < 4) throw RuleError("ORDER_UNPAID", "Remise au client : solde encaissé et étape « Livraison » d’abord. / التسليم للزبون: الباقي محصل والمرحلة « التسليم » أولا.", 409);
             }
             // L’acompte est contrôlé sur la rectification, y compris pour un prix modifié.
             if (Nz(f1, "stage") > 0 && (Nz(f1, "stage") != Nz(f0, "stage") || Paid(f0) != sumAfter || Nz(f0, "price") != price))
             {
-                if (sumAfter < price * 0.3m - 0.005m) throw R3("DEPOSIT_REQUIRED", "Acompte inférieur à 30 % : la commande reste à l’étape « Dessin ». / التسبيق أقل من 30 %: تبقى الطلبية في مرحلة « التصميم ».", 409);
+                if (sumAfter < price * 0.3m - 0.005m) throw RuleError("DEPOSIT_REQUIRED", "Acompte inférieur à 30 % : la commande reste à l’étape « Dessin ». / التسبيق أقل من 30 %: تبقى الطلبية في مرحلة « التصميم ».", 409);
             }
         }
     }

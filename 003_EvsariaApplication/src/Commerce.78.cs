@@ -11,7 +11,7 @@ public sealed partial class Commerce
         // edit or a delete) is rejected, so only creations get through.
         foreach (var c in Of(ch, "rs.receptions").Concat(Of(ch, "rs.invHist")))
             if (c.Before != null)
-                throw R3("LOCKED", c.Kind == "rs.receptions" ? "Réception enregistrée : elle ne se modifie ni ne se supprime. / الاستلام مسجل: لا يعدل ولا يحذف." : "Inventaire validé : il ne se modifie ni ne se supprime. / الجرد مؤكد: لا يعدل ولا يحذف.", 409);
+                throw RuleError("LOCKED", c.Kind == "rs.receptions" ? "Réception enregistrée : elle ne se modifie ni ne se supprime. / الاستلام مسجل: لا يعدل ولا يحذف." : "Inventaire validé : il ne se modifie ni ne se supprime. / الجرد مؤكد: لا يعدل ولا يحذف.", 409);
         var recs = Of(ch, "rs.receptions").Where(c => c.After != null).Select(c => c.After!.Value).ToList();
         var inv = Of(ch, "rs.invHist").Any(c => c.After != null);
         var seen = new HashSet<string>();
@@ -23,7 +23,7 @@ public sealed partial class Commerce
                 // A new ingredient may carry purchases only if a reception for it is in the same
                 // batch. The opening quantity goes in "inv0" instead. Imports skip this check.
                 if (!TdImport && Nz(x, "buys") != 0 && !recs.Any(r => HaS(r, "g") == HaS(x, "id")))
-                    throw R3("STOCK_DIRECT_EDIT", "Nouvel ingrédient : les achats viennent des réceptions (stock de départ : champ « stock initial »). / مكوّن جديد: المشتريات تأتي من الاستلامات (المخزون الابتدائي: حقل « المخزون الأولي »).", 400);
+                    throw RuleError("STOCK_DIRECT_EDIT", "Nouvel ingrédient : les achats viennent des réceptions (stock de départ : champ « stock initial »). / مكوّن جديد: المشتريات تأتي من الاستلامات (المخزون الابتدائي: حقل « المخزون الأولي »).", 400);
             }
             if (c.Before is not { } b || c.After is not { } a) continue;
             // Record each updated ingredient id. The reception check at the end uses this set.
@@ -37,17 +37,17 @@ public sealed partial class Commerce
                 // "buys" must rise by the total received. For receptions of 5 and 2.5, "buys" must
                 // rise by 7.5, with a tolerance of 0.011 for rounding.
                 if (dInv != 0 || Math.Abs(dBuys - expQ) > 0.011m)
-                    throw R3("STOCK_DIRECT_EDIT", "Réception : les achats de l’ingrédient augmentent exactement de la quantité reçue. / الاستلام: مشتريات المكوّن تزيد بالضبط بالكمية المستلمة.", 409);
+                    throw RuleError("STOCK_DIRECT_EDIT", "Réception : les achats de l’ingrédient augmentent exactement de la quantité reçue. / الاستلام: مشتريات المكوّن تزيد بالضبط بالكمية المستلمة.", 409);
                 // A counted quantity, when one already exists, must rise by the same received
                 // total.
                 if (Has(b, "count") && Math.Abs(Nz(a, "count") - Nz(b, "count") - expQ) > 0.011m)
-                    throw R3("STOCK_DIRECT_EDIT", "Réception : la quantité comptée augmente de la quantité reçue. / الاستلام: الكمية المعدودة تزيد بالكمية المستلمة.", 409);
+                    throw RuleError("STOCK_DIRECT_EDIT", "Réception : la quantité comptée augmente de la quantité reçue. / الاستلام: الكمية المعدودة تزيد بالكمية المستلمة.", 409);
                 // The new average cost must lie between the lowest and highest of the old cost and
                 // the reception unit costs, widened by 1 on each side. For an old cost of 10 and a
                 // unit cost of 12, any value from 9 to 13 is accepted.
                 var lo = Math.Min(Nz(b, "cost"), rr.Min(r => Nz(r, "uc"))) - 1m; var hi = Math.Max(Nz(b, "cost"), rr.Max(r => Nz(r, "uc"))) + 1m;
                 if (Nz(a, "cost") < lo || Nz(a, "cost") > hi)
-                    throw R3("COST_CHANGED", "Réception : coût moyen pondéré incohérent. / الاستلام: التكلفة المتوسطة المرجحة غير متناسقة.", 409);
+                    throw RuleError("COST_CHANGED", "Réception : coût moyen pondéré incohérent. / الاستلام: التكلفة المتوسطة المرجحة غير متناسقة.", 409);
             }
             else if (dInv != 0 || dBuys != 0)
             {
@@ -55,13 +55,13 @@ public sealed partial class Commerce
                 // same batch. "inv0" becomes the counted quantity (within 0.005), "buys" resets to
                 // 0 and "count" is removed.
                 if (!(inv && Has(b, "count") && Math.Abs(Nz(a, "inv0") - Nz(b, "count")) <= 0.005m && Nz(a, "buys") == 0 && !Has(a, "count")))
-                    throw R3("STOCK_DIRECT_EDIT", "Le stock d’un ingrédient ne change que par une réception ou la validation de l’inventaire. / مخزون المكوّن لا يتغير إلا باستلام أو بتأكيد الجرد.", 409);
+                    throw RuleError("STOCK_DIRECT_EDIT", "Le stock d’un ingrédient ne change que par une réception ou la validation de l’inventaire. / مخزون المكوّن لا يتغير إلا باستلام أو بتأكيد الجرد.", 409);
             }
         }
         // Every reception must come with its ingredient in the same batch. The ingredient is found
         // either among the updates (seen) or among the creations.
         foreach (var r in recs) if (!seen.Contains(HaS(r, "g")) && !Of(ch, "rs.ingredients").Any(c => c.After is { } a && HaS(a, "id") == HaS(r, "g")))
-                throw R3("STOCK_DIRECT_EDIT", "Réception : l’ingrédient doit être mis à jour en même temps (achats = quantité reçue, coût moyen). / الاستلام: يجب تحديث المكوّن في نفس الوقت (المشتريات = الكمية المستلمة، التكلفة المتوسطة).", 409);
+                throw RuleError("STOCK_DIRECT_EDIT", "Réception : l’ingrédient doit être mis à jour en même temps (achats = quantité reçue, coût moyen). / الاستلام: يجب تحديث المكوّن في نفس الوقت (المشتريات = الكمية المستلمة، التكلفة المتوسطة).", 409);
     }
 
     static void RsPrepRules(List<TdChange> ch)
@@ -74,7 +74,7 @@ public sealed partial class Commerce
         {
             var t = Sx(c.After ?? c.Before, "prep");
             if (c.Before != null && c.After != null && Sx(c.Before, "prep") != Sx(c.After, "prep"))
-                throw R3("INVALID_VALUE", "Lot : la préparation ne change pas. / الحصة: التحضير لا يتغير.", 400);
+                throw RuleError("INVALID_VALUE", "Lot : la préparation ne change pas. / الحصة: التحضير لا يتغير.", 400);
             // Net change per preparation is the finished quantity after minus the finished
             // quantity before, summed over every lot change in the batch.
             net[t] = net.GetValueOrDefault(t) + Q(c.After) - Q(c.Before);
@@ -85,7 +85,7 @@ public sealed partial class Commerce
         {
             // A finished-lot change with no preparation stock update is rejected. A net change of
             // zero needs no update.
-            if (net.Any(x => x.Value != 0)) throw R3("PREP_STOCK", "Lot terminé : le stock de préparation doit être mis à jour en même temps. / حصة منتهية: يجب تحديث مخزون التحضير في نفس الوقت.", 409);
+            if (net.Any(x => x.Value != 0)) throw RuleError("PREP_STOCK", "Lot terminé : le stock de préparation doit être mis à jour en même temps. / حصة منتهية: يجب تحديث مخزون التحضير في نفس الوقت.", 409);
             return;
         }
         if (V(last.Before) is not { ValueKind: JsonValueKind.Object } before)
@@ -95,7 +95,7 @@ public sealed partial class Commerce
             if (!TdImport) before = JsonSerializer.SerializeToElement(new SvPreps());
             else return;
         }
-        if (V(last.After) is not { ValueKind: JsonValueKind.Object } after) throw R3("INVALID_VALUE", "Stock des préparations illisible. / مخزون التحضيرات غير مقروء.", 400);
+        if (V(last.After) is not { ValueKind: JsonValueKind.Object } after) throw RuleError("INVALID_VALUE", "Stock des préparations illisible. / مخزون التحضيرات غير مقروء.", 400);
         var deleted = Of(ch, "rs.preps").Where(c => c.After == null).Select(c => Sx(c.Before, "id")).ToHashSet();
         // The union of both key sets catches lines that were added as well as lines that were
         // removed.
@@ -104,9 +104,9 @@ public sealed partial class Commerce
             var was = before.TryGetProperty(id, out var b);
             if (after.TryGetProperty(id, out var a))
             {
-                if (a.ValueKind != JsonValueKind.Number || a.GetDecimal() < 0) throw R3("INVALID_VALUE", "Stock de préparation : quantité positive. / مخزون التحضير: كمية موجبة.", 400);
+                if (a.ValueKind != JsonValueKind.Number || a.GetDecimal() < 0) throw RuleError("INVALID_VALUE", "Stock de préparation : quantité positive. / مخزون التحضير: كمية موجبة.", 400);
             }
-            else if (!deleted.Contains(id)) throw R3("PREP_STOCK", "Stock de préparation : une ligne ne se retire qu’avec sa préparation. / مخزون التحضير: لا يسحب السطر إلا مع تحضيره.", 409);
+            else if (!deleted.Contains(id)) throw RuleError("PREP_STOCK", "Stock de préparation : une ligne ne se retire qu’avec sa préparation. / مخزون التحضير: لا يسحب السطر إلا مع تحضيره.", 409);
             else continue;
             // The expected quantity is the old quantity, or 0 for a new line, plus the net from
             // finished lots.
@@ -114,7 +114,7 @@ public sealed partial class Commerce
             // A negative expected quantity may be stored as 0. For example, an old stock of 2 with
             // a lot corrected by -3 expects -1, and 0 is accepted.
             if (Math.Abs(act - d) > 0.011m && !(act == 0 && d < 0))
-                throw R3("PREP_STOCK", "Le stock d’une préparation ne change que par un lot terminé (ou corrigé). / مخزون التحضير لا يتغير إلا بحصة منتهية (أو مصححة).", 409);
+                throw RuleError("PREP_STOCK", "Le stock d’une préparation ne change que par un lot terminé (ou corrigé). / مخزون التحضير لا يتغير إلا بحصة منتهية (أو مصححة).", 409);
         }
     }
 
@@ -122,7 +122,7 @@ public sealed partial class Commerce
     {
         Iso(e, "time", "Heure");
         foreach (var f in new[] { "total", "esp", "cb", "tip" })
-            if (Has(e, f) && !Cents(Nz(e, f))) throw R3("INVALID_AMOUNT", "Ticket : centimes au plus. / التذكرة: سنتيمات على الأكثر.", 400);
+            if (Has(e, f) && !Cents(Nz(e, f))) throw RuleError("INVALID_AMOUNT", "Ticket : centimes au plus. / التذكرة: سنتيمات على الأكثر.", 400);
     }
 
     static async Task<JsonElement> SvStaffValidate(JsonElement e, IUnitOfWork tx, DateOnly today, Guid id)

@@ -111,7 +111,7 @@ public sealed partial class Commerce
     private static void CheckRegisterDate(string date)
     {
         if (!DateOnly.TryParseExact(date, "yyyy-MM-dd", Inv, System.Globalization.DateTimeStyles.None, out _))
-            throw R3("INVALID_DATE", "Date du registre invalide. / تاريخ السجل غير صالح.", 400);
+            throw RuleError("INVALID_DATE", "Date du registre invalide. / تاريخ السجل غير صالح.", 400);
     }
 
     // Print-log entries sort by their timestamp, then id (Commerce.70).

@@ -32,9 +32,9 @@ public sealed partial class Commerce
     private static void SpRateShape(JsonElement e, DateOnly today)
     {
         if (Jr.Date(e, "date", "Date du cours", true) > today)
-            throw R3("INVALID_DATE", "Cours daté dans le futur. / سعر بتاريخ مستقبلي.", 400);
+            throw RuleError("INVALID_DATE", "Cours daté dans le futur. / سعر بتاريخ مستقبلي.", 400);
         if (!RsDay.IsMatch(HaS(e, "date")))
-            throw R3("INVALID_DATE", "Date du cours : AAAA-MM-JJ. / تاريخ السعر: AAAA-MM-JJ.", 400);
+            throw RuleError("INVALID_DATE", "Date du cours : AAAA-MM-JJ. / تاريخ السعر: AAAA-MM-JJ.", 400);
         foreach (var t in GoldT)
             Money(e, "k" + t, "Cours " + t + " carats", 1m, 1000000m, false);
     }
@@ -50,11 +50,11 @@ public sealed partial class Commerce
         {
             if (c.Before is { } b && Sx(b, "status") is "livre" or "annule"
                 && (c.After is not { } a0 || HaStrip(b, []) != HaStrip(a0, [])) && !TdImport)
-                throw R3("DELIVERY_CLOSED", "BL livré ou annulé : il ne se modifie plus. / وصل التسليم مسلم أو ملغى: لا يعدل بعد الآن.", 409);
+                throw RuleError("DELIVERY_CLOSED", "BL livré ou annulé : il ne se modifie plus. / وصل التسليم مسلم أو ملغى: لا يعدل بعد الآن.", 409);
             if (c.After is not { } a) continue;
             if (!trucks.Contains(HaS(a, "truck")) || !sites.Contains(HaS(a, "site"))
                 || Items(Jr.Get(a, "lines")).Any(l => !mats.Contains(Lit(l[0]))))
-                throw R3("UNKNOWN_REF", "BL : camion, chantier ou matériau inconnu — rechargez la page. / وصل التسليم: شاحنة أو ورشة أو مادة غير معروفة — أعد تحميل الصفحة.", 409);
+                throw RuleError("UNKNOWN_REF", "BL : camion, chantier ou matériau inconnu — rechargez la page. / وصل التسليم: شاحنة أو ورشة أو مادة غير معروفة — أعد تحميل الصفحة.", 409);
         }
     }
 
@@ -88,7 +88,7 @@ public sealed partial class Commerce
         Jr.Str(e, "why", "Motif", 40, true);
         foreach (var l in Jr.Arr(e, "lines", "Lots retournés", 1, HaLinksMax).EnumerateArray())
             if (l.ValueKind != JsonValueKind.Array || l.GetArrayLength() < 1 || l[0].ValueKind != JsonValueKind.String)
-                throw R3("INVALID_LINE", "Retour : lot illisible. / الإرجاع: حصة غير مقروءة.", 400);
+                throw RuleError("INVALID_LINE", "Retour : lot illisible. / الإرجاع: حصة غير مقروءة.", 400);
     }
 
     /// <summary>A preparation job: its promised date (TdMinimise reads its first 10 characters) and status.</summary>
@@ -97,7 +97,7 @@ public sealed partial class Commerce
         Jr.Str(e, "id", "N° de préparation", ArchivePageSize, true);
         Jr.Date(e, "promised", "Date promise", true);
         if (HaS(e, "promised").Length < 10)
-            throw R3("INVALID_DATE", "Date promise : AAAA-MM-JJ. / التاريخ الموعود: AAAA-MM-JJ.", 400);
+            throw RuleError("INVALID_DATE", "Date promise : AAAA-MM-JJ. / التاريخ الموعود: AAAA-MM-JJ.", 400);
         Jr.Str(e, "status", "Statut", 40, true);
     }
 
@@ -118,9 +118,9 @@ public sealed partial class Commerce
         {
             if (c.After is not null || c.Before is not { } b) continue;
             if (c.Kind == "sa.claims" && Sx(b, "status") != "a_envoyer")
-                throw R3("CLAIM_SENT", "Dossier envoyé à l’organisme : il ne se supprime pas. / الملف المرسل إلى الهيئة: لا يحذف.", 409);
+                throw RuleError("CLAIM_SENT", "Dossier envoyé à l’organisme : il ne se supprime pas. / الملف المرسل إلى الهيئة: لا يحذف.", 409);
             if (c.Kind == "sa.bords" && Sx(b, "status") == "paye")
-                throw R3("BORD_PAID", "Bordereau payé : il ne se supprime pas. / الكشف المدفوع: لا يحذف.", 409);
+                throw RuleError("BORD_PAID", "Bordereau payé : il ne se supprime pas. / الكشف المدفوع: لا يحذف.", 409);
         }
         return Task.CompletedTask;
     }
@@ -134,14 +134,14 @@ public sealed partial class Commerce
         foreach (var c in Of(ch, "sa.retours"))
         {
             if (c.Before is { } b && (c.After is not { } a0 || TdCanon(Jr.Get(b, "lines") ?? b) != TdCanon(Jr.Get(a0, "lines") ?? a0)))
-                throw R3("RETURN_LOCKED", "Retour inscrit : ses lots ne se modifient pas. / الإرجاع المسجل: حصصه لا تعدل.", 409);
+                throw RuleError("RETURN_LOCKED", "Retour inscrit : ses lots ne se modifient pas. / الإرجاع المسجل: حصصه لا تعدل.", 409);
             if (c.After is { } a && Items(Jr.Get(a, "lines")).Any(l => !lots.Contains(Lit(l[0]))))
-                throw R3("UNKNOWN_LOT", "Retour : lot introuvable. / الإرجاع: الحصة غير موجودة.", 409);
+                throw RuleError("UNKNOWN_LOT", "Retour : lot introuvable. / الإرجاع: الحصة غير موجودة.", 409);
         }
         foreach (var c in Of(ch, "sa.lots"))
             if (c.After is null && c.Before is { } b && (await AllAsync(tx, "sa.retours", ct))
                 .SelectMany(r => Items(Jr.Get(r, "lines"))).Any(l => Lit(l[0]) == HaS(b, "id")))
-                throw R3("LOT_RETURNED", "Lot retourné : il reste au dossier. / الحصة المرجعة: تبقى في الملف.", 409);
+                throw RuleError("LOT_RETURNED", "Lot retourné : il reste au dossier. / الحصة المرجعة: تبقى في الملف.", 409);
     }
 
     /// <summary>A finished or cancelled preparation is closed: it is neither changed nor deleted.</summary>
@@ -151,7 +151,7 @@ public sealed partial class Commerce
         foreach (var c in Of(ch, "sa.jobs"))
             if (c.Before is { } b && Sx(b, "status") is "finished" or "cancelled"
                 && (c.After is not { } a || HaStrip(b, []) != HaStrip(a, [])))
-                throw R3("JOB_CLOSED", "Préparation terminée ou annulée : elle ne se modifie plus. / التحضير منته أو ملغى: لا يعدل بعد الآن.", 409);
+                throw RuleError("JOB_CLOSED", "Préparation terminée ou annulée : elle ne se modifie plus. / التحضير منته أو ملغى: لا يعدل بعد الآن.", 409);
     }
 
     // ----- Restaurants -----
@@ -177,9 +177,9 @@ public sealed partial class Commerce
         if (cur is { ValueKind: JsonValueKind.Object } c0)
             foreach (var p in c0.EnumerateObject())
                 if (Jr.Get(v, p.Name) is not { } now || TdCanon(now) != TdCanon(p.Value))
-                    throw R3("CLOSURE_LOCKED", "Clôture enregistrée : elle ne se modifie pas (réouverture par le responsable). / الإقفال المسجل: لا يعدل (إعادة الفتح من طرف المسؤول).", 409);
+                    throw RuleError("CLOSURE_LOCKED", "Clôture enregistrée : elle ne se modifie pas (réouverture par le responsable). / الإقفال المسجل: لا يعدل (إعادة الفتح من طرف المسؤول).", 409);
         if (doc is not null && Cn(Jr.Get(doc.Data, "log")) != Cn(Jr.Get(e, "log")))
-            throw R3("CLOSURE_LOCKED", "Journal des réouvertures : tenu par le serveur. / سجل إعادة الفتح: يمسكه الخادم.", 409);
+            throw RuleError("CLOSURE_LOCKED", "Journal des réouvertures : tenu par le serveur. / سجل إعادة الفتح: يمسكه الخادم.", 409);
         return e;
     }
 
@@ -195,11 +195,11 @@ public sealed partial class Commerce
         {
             if ((c.Before is { } b && Closed(b) && (c.After is not { } a0 || HaStrip(b, []) != HaStrip(a0, [])))
                 || (c.Before is null && c.After is { } n && Closed(n)))
-                throw R3("SERVICE_CLOSED", "Service clôturé : ses tickets ne se modifient plus (un responsable rouvre la clôture). / الخدمة مقفلة: تذاكرها لا تعدل بعد الآن (يعيد المسؤول فتح الإقفال).", 409);
+                throw RuleError("SERVICE_CLOSED", "Service clôturé : ses tickets ne se modifient plus (un responsable rouvre la clôture). / الخدمة مقفلة: تذاكرها لا تعدل بعد الآن (يعيد المسؤول فتح الإقفال).", 409);
             if (c.After is not { } a) continue;
             var used = tickets.Where(t => t.Id != c.Id).SelectMany(t => SaleRefs(t.Data)).ToHashSet();
             if (SaleRefs(a).FirstOrDefault(used.Contains) is { } dup)
-                throw R3("SALE_USED", $"Vente {dup} déjà réglée sur un autre ticket. / البيع {dup} مسدد مسبقا في تذكرة أخرى.", 409);
+                throw RuleError("SALE_USED", $"Vente {dup} déjà réglée sur un autre ticket. / البيع {dup} مسدد مسبقا في تذكرة أخرى.", 409);
         }
     }
 
@@ -228,7 +228,7 @@ public sealed partial class Commerce
             var wasSt = was.ValueKind == JsonValueKind.Object ? HaS(was, "status") : "apayer";
             if ((HaS(o, "status") == "cuisine" && wasSt == "apayer")
                 || new[] { "ticket", "disc", "discUsed" }.Any(k => Cn(was.ValueKind == JsonValueKind.Object ? Jr.Get(was, k) : null) != Cn(Jr.Get(o, k))))
-                throw R3("KIOSK_WIRE", "Commande de borne : la transmission en cuisine passe par le serveur — rechargez la page. / طلبية جهاز الطلب الذاتي: التحويل إلى المطبخ يمر بالخادم — أعد تحميل الصفحة.", 409);
+                throw RuleError("KIOSK_WIRE", "Commande de borne : la transmission en cuisine passe par le serveur — rechargez la page. / طلبية جهاز الطلب الذاتي: التحويل إلى المطبخ يمر بالخادم — أعد تحميل الصفحة.", 409);
         }
         return e;
     }
@@ -253,7 +253,7 @@ public sealed partial class Commerce
         var orders = doc["v"]?["orders"] as JsonArray ?? throw new RuleException("NOT_FOUND", "Commande introuvable. / الطلبية غير موجودة.", 404);
         var o = orders.OfType<JsonObject>().FirstOrDefault(x => (x["no"]?.GetValue<decimal>() ?? 0) == request.No)
             ?? throw new RuleException("NOT_FOUND", "Commande introuvable : rechargez. / الطلبية غير موجودة: أعد التحميل.", 404);
-        if ((string?)o["status"] != "apayer") throw R3("KIOSK_STATUS", "Commande déjà transmise, servie ou annulée. / الطلبية محولة أو مقدمة أو ملغاة مسبقا.", 409);
+        if ((string?)o["status"] != "apayer") throw RuleError("KIOSK_STATUS", "Commande déjà transmise, servie ou annulée. / الطلبية محولة أو مقدمة أو ملغاة مسبقا.", 409);
         // Held before the existing tickets are read, so two handoffs running at once cannot
         // compute the same next number.
         await tx.LockAsync("tdkey:rs.tickets", ct);
@@ -275,7 +275,7 @@ public sealed partial class Commerce
         // document. If closures is not an object, every active server counts as open.
         var cur0 = servers.Where(s => Jr.Get(s, "active") is not JsonElement a || a.ValueKind != JsonValueKind.False).Select(s => HaS(s, "id"))
             .FirstOrDefault(x => closedV is not JsonElement cl || cl.ValueKind != JsonValueKind.Object || Jr.Get(cl, dayNow + "|" + svcNow + "|" + x) is null)
-            ?? throw R3("SERVICE_CLOSED", $"Service du {(svcNow == "midi" ? "midi" : "soir")} clôturé pour tous les serveurs : transmission impossible — un responsable rouvre une clôture, ou la commande est encaissée au service suivant. / خدمة {(svcNow == "midi" ? "الغداء" : "العشاء")} مقفلة لكل الندل: لا يمكن التحويل — يعيد المسؤول فتح إقفال، أو تحصل الطلبية في الخدمة الموالية.", 409);
+            ?? throw RuleError("SERVICE_CLOSED", $"Service du {(svcNow == "midi" ? "midi" : "soir")} clôturé pour tous les serveurs : transmission impossible — un responsable rouvre une clôture, ou la commande est encaissée au service suivant. / خدمة {(svcNow == "midi" ? "الغداء" : "العشاء")} مقفلة لكل الندل: لا يمكن التحويل — يعيد المسؤول فتح إقفال، أو تحصل الطلبية في الخدمة الموالية.", 409);
         var srv = cur0;
         var nowMs = Cx.Now.ToUnixTimeMilliseconds();
         var lines = new JsonArray();
@@ -310,7 +310,7 @@ public sealed partial class Commerce
             foreach (var s in (l["sups"] as JsonArray) ?? [])
             {
                 var ix = cats.IndexOf((string?)s ?? "");
-                if (ix < 0) throw R3("KIOSK_LINES", "Supplément retiré de la carte : transmission impossible — annulez la commande (motif). / إضافة سحبت من قائمة الطعام: لا يمكن التحويل — ألغ الطلبية (مع السبب).", 409);
+                if (ix < 0) throw RuleError("KIOSK_LINES", "Supplément retiré de la carte : transmission impossible — annulez la commande (motif). / إضافة سحبت من قائمة الطعام: لا يمكن التحويل — ألغ الطلبية (مع السبب).", 409);
                 med.Add(new JsonArray("su", ix));
             }
             lines.Add(Line(rid, q, med));
@@ -354,7 +354,7 @@ public sealed partial class Commerce
         return (new RsHandoffResult(request.No, tid), SingleId);
 
         JsonElement Item(string id) => menu.TryGetValue(id, out var it) ? it
-            : throw R3("KIOSK_LINES", $"Article « {id} » indisponible. Vérifiez avec le serveur. / صنف «{id}» غير متوفر. تأكد من النادلة.", 409);
+            : throw RuleError("KIOSK_LINES", $"Article « {id} » indisponible. Vérifiez avec le serveur. / صنف «{id}» غير متوفر. تأكد من النادلة.", 409);
 
         JsonObject Line(string rid, int q, JsonArray mods, string note = "") => new()
         { ["id"] = ++lid, ["iid"] = rid, ["q"] = q, ["mods"] = mods, ["note"] = note, ["course"] = 2, ["st"] = "sent", ["sentAt"] = nowMs, ["paid"] = 0 };

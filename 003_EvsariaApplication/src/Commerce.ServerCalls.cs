@@ -79,11 +79,11 @@ public sealed partial class Commerce
         => ExecuteAsync(scope, Permission.Setup, commandId, "sa.psy.unsplit", request, async tx =>
         {
             if ((request.Reason ?? "").Trim().Length < 5)
-                throw R3("NOTE_REQUIRED", "Motif obligatoire (5 caractères au moins). / السبب إجباري (5 أحرف على الأقل).", 400);
+                throw RuleError("NOTE_REQUIRED", "Motif obligatoire (5 caractères au moins). / السبب إجباري (5 أحرف على الأقل).", 400);
             await RequireTradeDocsAsync(tx, ct);
             await TdLocksAsync(tx, [PsyMetaK], ct);
             var meta = await DocAsync<TdItem>(tx, PsyMetaK, SingleId, true, ct)
-                ?? throw R3("PSY_NOT_SPLIT", "Le registre n’est pas réparti par mois. / السجل غير موزع حسب الأشهر.", 409);
+                ?? throw RuleError("PSY_NOT_SPLIT", "Le registre n’est pas réparti par mois. / السجل غير موزع حسب الأشهر.", 409);
             var moves = (await PsyReadAsync(tx, ct))[0].Data;
             var legacy = await DocAsync<TdItem>(tx, PsyLegacyK, SingleId, true, ct);
             var saved = new TdItem(SingleId, (legacy?.Version ?? 0) + 1, moves);

@@ -84,7 +84,7 @@ public sealed partial class Commerce
         {
             // A date that does not yield a seven-character AAAA-MM key cannot be placed in a
             // monthly document, so the whole build is rejected.
-            if (byMonth.Key.Length != 7) throw R3("PSY_MIGRATION", "Registre des psychotropes : mouvement sans date valide, répartition impossible. / سجل المؤثرات العقلية: حركة بدون تاريخ صالح، لا يمكن التوزيع.", 409);
+            if (byMonth.Key.Length != 7) throw RuleError("PSY_MIGRATION", "Registre des psychotropes : mouvement sans date valide, répartition impossible. / سجل المؤثرات العقلية: حركة بدون تاريخ صالح، لا يمكن التوزيع.", 409);
             // The opening balance is a deep copy of the running balance taken before this month's
             // moves are added, so later months do not share or mutate it.
             var arr = new JsonArray(); var open = JsonNode.Parse(bal.ToJsonString())!;
@@ -118,7 +118,7 @@ public sealed partial class Commerce
     {
         // Import is create-only: an existing meta document or a non-empty legacy list blocks it.
         if (await DocAsync<TdItem>(tx, PsyMetaK, SingleId, true, ct) is not null || Items(await SingleVAsync(tx, PsyLegacyK, ct)).Count > 0)
-            throw R3("IMPORT_CREATE_ONLY", "Reprise : le registre des psychotropes existe déjà — il ne se réécrit pas. / الاسترجاع: سجل المؤثرات العقلية موجود مسبقا — لا يعاد كتابته.", 409);
+            throw RuleError("IMPORT_CREATE_ONLY", "Reprise : le registre des psychotropes existe déjà — il ne se réécrit pas. / الاسترجاع: سجل المؤثرات العقلية موجود مسبقا — لا يعاد كتابته.", 409);
         var moves = Items(V(data));
         // Every move is validated before anything is written, so one bad move leaves the register
         // untouched.
@@ -135,7 +135,7 @@ public sealed partial class Commerce
         var d = await DocAsync<TdItem>(tx, PsyMonthK, PsyMonthId(m), true, ct);
         if (d is null)
         {
-            if (!create) throw R3("PSY_NOT_FOUND", "Registre : mouvement introuvable — rechargez la page. / السجل: الحركة غير موجودة — أعد تحميل الصفحة.", 404);
+            if (!create) throw RuleError("PSY_NOT_FOUND", "Registre : mouvement introuvable — rechargez la page. / السجل: الحركة غير موجودة — أعد تحميل الصفحة.", 404);
             // A newly created month opens at a copy of the current balance and is stored with
             // version 0, marking it as not yet saved.
             var doc = new JsonObject { ["m"] = m, ["open"] = JsonNode.Parse(st.Bal.ToJsonString())!, ["moves"] = new JsonArray() };
@@ -156,7 +156,7 @@ public sealed partial class Commerce
     {
         // A sid must be at least eight characters with '-' at index 6; anything else cannot name a
         // month and is reported as not found rather than scanned for.
-        if (sid.Length < 8 || sid[6] != '-') throw R3("PSY_NOT_FOUND", "Registre : mouvement introuvable — rechargez la page. / السجل: الحركة غير موجودة — أعد تحميل الصفحة.", 404);
+        if (sid.Length < 8 || sid[6] != '-') throw RuleError("PSY_NOT_FOUND", "Registre : mouvement introuvable — rechargez la page. / السجل: الحركة غير موجودة — أعد تحميل الصفحة.", 404);
         // The month key is rebuilt from the sid, e.g. "202403-…" gives "2024-03".
         string m = sid[..4] + "-" + sid.Substring(4, 2);
         // Each month's sid index is built once per state and reused; PsyAppend keeps it current
@@ -170,7 +170,7 @@ public sealed partial class Commerce
             st.Index[m] = ix;
         }
         return ix.TryGetValue(sid, out var mv) ? mv
-            : throw R3("PSY_NOT_FOUND", "Registre : mouvement introuvable — rechargez la page. / السجل: الحركة غير موجودة — أعد تحميل الصفحة.", 404);
+            : throw RuleError("PSY_NOT_FOUND", "Registre : mouvement introuvable — rechargez la page. / السجل: الحركة غير موجودة — أعد تحميل الصفحة.", 404);
     }
 
     private static void PsyAppend(PsyState st, JsonObject doc, JsonObject move)
@@ -201,20 +201,20 @@ public sealed partial class Commerce
         // A bare date (10 characters) is taken at noon, +01:00, so the day does not shift when
         // converted to UTC.
         if (!DateTimeOffset.TryParse(c.Length == 10 ? c + "T12:00:00+01:00" : c, Inv, DateTimeStyles.AssumeUniversal, out var n))
-            throw R3("INVALID_DATE", label + " : date invalide. / " + label + ": تاريخ غير صالح.", 400);
+            throw RuleError("INVALID_DATE", label + " : date invalide. / " + label + ": تاريخ غير صالح.", 400);
         // The future check runs before the role check, so a future date is refused as invalid for
         // every role.
-        if (string.CompareOrdinal(d, td) > 0) throw R3("INVALID_DATE", label + " : date future interdite. / " + label + ": التاريخ المستقبلي ممنوع.", 400);
-        if (scope.Role != Role.Responsable) throw R3("BACKDATE_FORBIDDEN", label + " : antidater un registre légal est réservé au responsable. / " + label + ": التسجيل بتاريخ سابق في سجل قانوني من صلاحية المسؤول.", 403);
+        if (string.CompareOrdinal(d, td) > 0) throw RuleError("INVALID_DATE", label + " : date future interdite. / " + label + ": التاريخ المستقبلي ممنوع.", 400);
+        if (scope.Role != Role.Responsable) throw RuleError("BACKDATE_FORBIDDEN", label + " : antidater un registre légal est réservé au responsable. / " + label + ": التسجيل بتاريخ سابق في سجل قانوني من صلاحية المسؤول.", 403);
         if (string.CompareOrdinal(d, today.AddDays(-7).ToString("yyyy-MM-dd", Inv)) < 0)
-            throw R3("BACKDATE_WINDOW", label + " : on n’antidate pas de plus de 7 jours. / " + label + ": لا يسجل بتاريخ سابق بأكثر من 7 أيام.", 400);
+            throw RuleError("BACKDATE_WINDOW", label + " : on n’antidate pas de plus de 7 jours. / " + label + ": لا يسجل بتاريخ سابق بأكثر من 7 أيام.", 400);
         string iso = IsoNorm(n);
         // Ordinal comparison works because both values use the same fixed UTC ISO format from
         // IsoNorm; an empty last means the register has no entry yet.
         if (!string.IsNullOrEmpty(last) && string.CompareOrdinal(iso, last) < 0)
-            throw R3("BACKDATE_ORDER", $"{label} : jamais avant la dernière inscription du registre ({last[..Math.Min(16, last.Length)].Replace('T', ' ')}). / {label}: لا يسبق أبدا آخر تسجيل في السجل ({last[..Math.Min(16, last.Length)].Replace('T', ' ')}).", 409);
+            throw RuleError("BACKDATE_ORDER", $"{label} : jamais avant la dernière inscription du registre ({last[..Math.Min(16, last.Length)].Replace('T', ' ')}). / {label}: لا يسبق أبدا آخر تسجيل في السجل ({last[..Math.Min(16, last.Length)].Replace('T', ' ')}).", 409);
         if ((motif ?? "").Trim().Length < 5)
-            throw R3("NOTE_REQUIRED", label + " antidaté : motif obligatoire (5 caractères au moins). / " + label + " بتاريخ سابق: السبب إجباري (5 أحرف على الأقل).", 400);
+            throw RuleError("NOTE_REQUIRED", label + " antidaté : motif obligatoire (5 caractères au moins). / " + label + " بتاريخ سابق: السبب إجباري (5 أحرف على الأقل).", 400);
         return iso;
     }
 }
