@@ -81,7 +81,7 @@ public sealed partial class Commerce
             if (TdImport && existing is not null) { throw RuleError("IMPORT_CREATE_ONLY", "Reprise : ce document existe déjà — il ne se réécrit pas par une reprise. / الاسترجاع: هذه الوثيقة موجودة مسبقا — لا يعاد كتابتها بالاسترجاع.", 409); }
             // A missing document counts as version 0, so a create must send version 0 and an
             // update must send the stored version. For example, stored 3 and sent 3 saves as 4.
-            if (((int?)existing?.Item1 ?? 0) != op.Version)
+            if ((existing?.Item1 ?? 0) != op.Version)
             {
                 throw new RuleException("VERSION_CONFLICT", "Données modifiées entre-temps sur un autre poste. / عدلت البيانات في الأثناء على جهاز آخر.", 409);
             }

@@ -140,7 +140,7 @@ public sealed partial class Commerce
             long ht = lines.Sum(l => l.NetMinor), tax = lines.Sum(l => l.TaxMinor);
             rows.Add((new RecapCandidate(d.Id, o.Id, d.Number, o.Number, d.DeliveredAt,
                     ht, tax, ht + tax, why is null, why),
-                o, d, (IReadOnlyList<SaleLine>)lines));
+                o, d, lines));
         }
         return rows;
     }

@@ -154,7 +154,7 @@ public sealed partial class Commerce
     var packs = p.Packagings?.Select(k =>
       { var x = ex.FirstOrDefault(e => e.Kind == "pack" && SameName(e.Name, k.Name)); return x is null ? k : k with { PriceMinor = x.NewMinor }; }).ToArray();
     // When the product has no tariff or pack list, the null list is kept as it is.
-    return p with { Tariffs = tariffs ?? (IReadOnlyList<ProductTariff>?)p.Tariffs, Packagings = packs ?? (IReadOnlyList<ProductPackaging>?)p.Packagings };
+    return p with { Tariffs = tariffs ?? p.Tariffs, Packagings = packs ?? p.Packagings };
   }
 
   /// <summary>Ce que la VENTE sait : les prix, la date (serveur), et les changements EN ATTENTE à plat — les deux

@@ -130,7 +130,7 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit
         // are not seen until a new unit is used.
         if (_warehouses is { } value) return value;
         await using var c = Cmd("SELECT to_regclass('evsaria_l0.warehouse_stocks') IS NOT NULL AND to_regclass('evsaria_l0.warehouse_documents') IS NOT NULL AND to_regclass('evsaria_l0.warehouse_counters') IS NOT NULL");
-        return (bool)((_warehouses = (bool)(await c.ExecuteScalarAsync(ct))!)!.Value);
+        return (_warehouses = (bool)(await c.ExecuteScalarAsync(ct))!)!.Value;
     }
 
     public Task<IReadOnlyList<Warehouse>> WarehousesAsync(CancellationToken ct)

@@ -161,7 +161,7 @@ internal sealed partial class PgUnit
         // seen by this instance.
         if (_fiscal is { } v) return v;
         await using var c = Cmd("SELECT to_regclass('evsaria_l0.fiscal_regimes') IS NOT NULL AND to_regclass('evsaria_l0.fiscal_params') IS NOT NULL");
-        return (_fiscal = (bool?)(bool)(await c.ExecuteScalarAsync(ct))!).Value;
+        return (_fiscal = (bool)(await c.ExecuteScalarAsync(ct))!).Value;
     }
 
     public async Task<IReadOnlyList<FiscalRegimeEntry>> FiscalRegimesAsync(CancellationToken ct) =>
@@ -239,7 +239,7 @@ internal sealed partial class PgUnit
     {
         if (_fiscalControls is { } v) return v;
         await using var c = Cmd("SELECT to_regclass('evsaria_l0.fiscal_chain') IS NOT NULL AND to_regclass('evsaria_l0.fiscal_events') IS NOT NULL");
-        return (_fiscalControls = (bool?)(bool)(await c.ExecuteScalarAsync(ct))!).Value;
+        return (_fiscalControls = (bool)(await c.ExecuteScalarAsync(ct))!).Value;
     }
 
     /// <summary>
