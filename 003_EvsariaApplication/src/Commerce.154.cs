@@ -41,7 +41,7 @@ public sealed partial class Commerce
             id => id,
             id => activeReturns.SelectMany(r => r.Lines).Where(l => l.ProductId == id).Sum(l => l.QuantityMilli));
         // This total sums every payment, including negative and reversal entries.
-        var ticket = new BoTicket(sale, salePay, credits.Sum(c => c.TotalMinor),
+        return new BoTicket(sale, salePay, credits.Sum(c => c.TotalMinor),
             creditedByLine, returnedByLine, payments.Sum(p => p.AmountMinor),
             Core.VoucherRules.CashRefundable(payments,
                 await tx.CustomerRefundsAsync(sale.Id, ct)))
@@ -49,6 +49,5 @@ public sealed partial class Commerce
             ReturnIdentities = await TicketReturnIdentityOptionsAsync(
                 tx, sale, activeReturns, ct),
         };
-        return ticket;
     }
 }

@@ -124,13 +124,12 @@ public sealed partial class Commerce
                 );
             case IHabillementPosNativeResult native:
             {
-                var inner = await DocumentPartyAsync(
+                return await DocumentPartyAsync(
                     tx,
                     native.NativeObject,
                     ct,
                     depth + 1
                 );
-                return inner;
             }
             // Fallback for unlisted wrapper types: probes the properties named below and returns
             // the first one that resolves. Limited to depth 2, so unknown wrappers nested deeper

@@ -34,8 +34,7 @@ public static class BoStockRules
         // Only the digits are kept and joined, so "30 jours FDM" gives 30, but "2 x 15" gives 215.
         // A sign is dropped, so a negative term reads as positive. A digit run too long for int
         // fails to parse and gives 0. Any parsed value is capped at 365.
-        int n=int.TryParse(new string(terms.Where(char.IsDigit).ToArray()),out var v)?Math.Min(v,365):0;
-        return n;
+        return int.TryParse(new string(terms.Where(char.IsDigit).ToArray()),out var v)?Math.Min(v,365):0;
     }
     /// <summary>
     /// WHAT: libellé canonique.
