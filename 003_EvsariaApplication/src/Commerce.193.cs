@@ -60,7 +60,7 @@ public sealed partial class Commerce
         var stock = await tx.StockBalanceAsync(product.Id, ct);
         // Written as a subtraction to avoid overflow; the restored balance stays at most
         // 1000000000 milli, and the revision is kept away from the long limit.
-        if (stock.QuantityMilli > 1000000000L - quantity || stock.Revision >= 9000000000000000L)
+        if (stock.QuantityMilli > 1000000000L - quantity || stock.Revision >= StockRules.MaxRevision)
         {
             throw StockIssueChanged("La remise en stock dépasserait les limites de stock.", "الإرجاع للمخزون يتجاوز حدود المخزون.");
         }

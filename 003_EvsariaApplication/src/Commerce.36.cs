@@ -250,7 +250,7 @@ public sealed partial class Commerce {
                                  secondary <= balance.QuantityMilli &&
                                  received_here <= balance.QuantityMilli &&
                                  (receipt.WarehouseId == Guid.Empty || received_here <= secondary) &&
-                                 balance.Revision is >= 0 and < 9_000_000_000_000_000,
+                                 balance.Revision is >= 0 and < StockRules.MaxRevision,
                                  "Les soldes contrôlés contiennent une fraction ou une valeur incompatible.",
                                  "الأرصدة المراقبة تحتوي على جزء أو قيمة غير متوافقة.", "HA_RECEIPT_INCOMPATIBLE", 409);
                 // Cancellation is refused when any received pieces have already left the original

@@ -25,7 +25,7 @@ public sealed partial class Commerce
             if (statement > TreasuryToday()) throw new RuleException("FUTURE_DATE", "Date de relevé future. / تاريخ الكشف في المستقبل.", 422);
             // Bounds the balance to plus or minus 100 billion minor units so the sum with the
             // previous balance and the line total stays well within long range.
-            if (request.StatementBalanceMinor < -100_000_000_000 || request.StatementBalanceMinor > 100_000_000_000)
+            if (request.StatementBalanceMinor < -TreasuryRules.MaxAmount || request.StatementBalanceMinor > TreasuryRules.MaxAmount)
                 throw new RuleException("INVALID_MONEY", "Solde du relevé hors limites. / رصيد الكشف خارج الحدود.", 422);
             var existing = await tx.ReconciliationsAsync(account.Id, ct);
             var last = existing.FirstOrDefault();

@@ -138,7 +138,7 @@ WHERE p.tenant_id=@t AND p.site_id=@s AND p.at>=@a AND p.at<@b AND p.at<=s.poste
         // A shared transaction-scoped lock lets concurrent sales of one site proceed together and
         // is released at commit or rollback. The key is a fixed number plus a hash of tenant and
         // site, so two sites whose hashes collide only share contention.
-        await using (var l = Cmd($"SELECT pg_advisory_xact_lock_shared({406100001},hashtext(@t::text||@s::text))"))
+        await using (var l = Cmd($"SELECT pg_advisory_xact_lock_shared({CashRegisterSchema.LockSpace},hashtext(@t::text||@s::text))"))
             await l.ExecuteNonQueryAsync(ct);
         // The closing is looked up by business day, as CashDayRules.Day computes it, not by the
         // raw timestamp.

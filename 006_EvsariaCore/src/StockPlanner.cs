@@ -12,7 +12,7 @@ public static class StockPlanner
         // Checks the stored product and balance look sane before they are compared with what the
         // caller expected.
         StockRules.Review(p.Id, p.Version, b.Revision); StockRules.Count(b.QuantityMilli);
-        if (b.Revision >= 9_000_000_000_000_000) throw new RuleException("STOCK_REVISION_LIMIT", "La limite de révision du stock est atteinte. / تم بلوغ حد مراجعات المخزون.", 422);
+        if (b.Revision >= StockRules.MaxRevision) throw new RuleException("STOCK_REVISION_LIMIT", "La limite de révision du stock est atteinte. / تم بلوغ حد مراجعات المخزون.", 422);
     }
     public static StockPlan Adjustment(Product p, StockBalance before, AdjustPhysicalStock request)
     {

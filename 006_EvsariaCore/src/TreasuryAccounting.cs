@@ -76,7 +76,7 @@ public static class TreasuryRules
     {
         var amount = value ?? 0;
         // Unlike Amount, zero is allowed here and a missing value becomes a zero opening balance.
-        return amount is < -100_000_000_000 or > MaxAmount
+        return amount is < -MaxAmount or > MaxAmount
             ? throw new RuleException("INVALID_MONEY", "Solde d’ouverture hors limites. / رصيد الافتتاح خارج الحدود.", 422)
             : amount;
     }
@@ -85,7 +85,7 @@ public static class TreasuryRules
     {
         // Zero is always rejected, even when signed; unsigned callers also reject negatives. Both
         // bounds are ±100,000,000,000 minor units.
-        if (value == 0 || value > MaxAmount || value < -100_000_000_000 || (!signed && value < 0))
+        if (value == 0 || value > MaxAmount || value < -MaxAmount || (!signed && value < 0))
         {
             throw new RuleException("INVALID_MONEY", "Montant requis, non nul et dans les limites. / المبلغ مطلوب، غير معدوم وفي الحدود.", 422);
         }
