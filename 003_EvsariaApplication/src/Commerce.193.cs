@@ -26,14 +26,14 @@ public sealed partial class Commerce
         // DeltaMilli is negative for an issue, so the restored quantity is its positive opposite.
         var quantity = -line.DeltaMilli;
         if (quantity <= 0
-            || quantity > 1000000000L
+            || quantity > Rules.MaxQuantity
             || line.AfterMilli != line.BeforeMilli - quantity
             || ids.Serials.Count > 500
             || ids.Lots.Count > 500
             || ids.Serials.Select(option => option.Id).Distinct().Count() != ids.Serials.Count
             || ids.Lots.Select(option => option.Id).Distinct().Count() != ids.Lots.Count
             || (ids.Serials.Count > 0 && (quantity % 1000L != 0 || ids.Serials.Count != quantity / 1000L))
-            || (ids.Lots.Count > 0 && (ids.Lots.Any(option => option.QuantityMilli <= 0 || option.QuantityMilli > 1000000000L) || ids.Lots.Sum(option => option.QuantityMilli) != quantity)))
+            || (ids.Lots.Count > 0 && (ids.Lots.Any(option => option.QuantityMilli <= 0 || option.QuantityMilli > Rules.MaxQuantity) || ids.Lots.Sum(option => option.QuantityMilli) != quantity)))
         {
             throw StockIssueChanged("Le plan d’origine de la sortie est incomplet.", "خطة الإخراج الأصلية غير مكتملة.");
         }
@@ -60,7 +60,7 @@ public sealed partial class Commerce
         var stock = await tx.StockBalanceAsync(product.Id, ct);
         // Written as a subtraction to avoid overflow; the restored balance stays at most
         // 1000000000 milli, and the revision is kept away from the long limit.
-        if (stock.QuantityMilli > 1000000000L - quantity || stock.Revision >= StockRules.MaxRevision)
+        if (stock.QuantityMilli > Rules.MaxQuantity - quantity || stock.Revision >= StockRules.MaxRevision)
         {
             throw StockIssueChanged("La remise en stock dépasserait les limites de stock.", "الإرجاع للمخزون يتجاوز حدود المخزون.");
         }
@@ -104,7 +104,7 @@ public sealed partial class Commerce
         var warehouseQuantity = warehouse == Guid.Empty
             ? stock.QuantityMilli - globalQuantity
             : await tx.WarehouseQuantityAsync(warehouse, product.Id, ct);
-        if (warehouseQuantity < 0 || warehouseQuantity > 1000000000L - quantity)
+        if (warehouseQuantity < 0 || warehouseQuantity > Rules.MaxQuantity - quantity)
         {
             throw StockIssueChanged("Le stock du dépôt ne permet pas cette remise en stock.", "مخزون المستودع لا يسمح بهذا الإرجاع.");
         }
@@ -176,7 +176,7 @@ public sealed partial class Commerce
                     && lot.ProductId == product.Id
                     && lot.Number == selected.Number
                     && lot.ExpiryDate == selected.ExpiryDate
-                    && lot.RemainingMilli <= 1000000000L - selected.QuantityMilli
+                    && lot.RemainingMilli <= Rules.MaxQuantity - selected.QuantityMilli
                     && lot.RemainingMilli + selected.QuantityMilli <= lot.InitialMilli)
                 {
                     var movements = await tx.LotMovementsAsync(lot.Id, ct);

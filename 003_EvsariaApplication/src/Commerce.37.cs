@@ -142,7 +142,7 @@ public sealed partial class Commerce
                 // The addition is checked so an overflow throws instead of wrapping. For example,
                 // 999_999_000 plus 2_000 gives 1_000_001_000, which is over the cap and rejected.
                 var after = checked(await tx.WarehouseQuantityAsync(warehouseId, line.ProductId, ct) + line.DeltaMilli);
-                HaReceiptRequire(after <= 1_000_000_000L, "La quantité du dépôt dépasse sa limite.", "كمية المستودع تتجاوز حدها.", "STOCK_LIMIT", 422);
+                HaReceiptRequire(after <= Rules.MaxQuantity, "La quantité du dépôt dépasse sa limite.", "كمية المستودع تتجاوز حدها.", "STOCK_LIMIT", 422);
                 secondaryAfter.Add(line.ProductId, after);
             }
         }

@@ -41,7 +41,7 @@ public sealed partial class Commerce
                 // source and destination stay consistent. The destination is capped at
                 // 1,000,000,000, in the same units used for "QuantityMilli".
                 HaTransferRequire(available >= quantity, "Le stock du dépôt d'origine a été consommé ou déplacé. L'opération est refusée.", "استهلك مخزون المستودع الأصلي أو نقل. رفضت العملية.", "HA_TRANSFER_CONSUMED", 409);
-                HaTransferRequire(destination + quantity <= 1_000_000_000L, "La quantité du dépôt d'arrivée dépasse sa limite.", "كمية مستودع الوصول تتجاوز حدها.", "STOCK_LIMIT", 409);
+                HaTransferRequire(destination + quantity <= Rules.MaxQuantity, "La quantité du dépôt d'arrivée dépasse sa limite.", "كمية مستودع الوصول تتجاوز حدها.", "STOCK_LIMIT", 409);
                 // An empty warehouse id is never written, even though a quantity was still read
                 // for it through Qty.
                 if (op.FromWarehouseId != Guid.Empty) await tx.SetWarehouseQuantityAsync(op.FromWarehouseId, productId, available - quantity, ct);
@@ -63,7 +63,7 @@ public sealed partial class Commerce
             {
                 // A restore raises both the balance and the transit quantity, so both are checked
                 // against the limit before anything is written.
-                HaTransferRequire(product.Balance.QuantityMilli + quantity <= 1_000_000_000L && product.Transit + quantity <= 1_000_000_000L, "La remise en transit dépasse la limite du stock.", "تتجاوز الإعادة إلى العبور حد المخزون.", "STOCK_LIMIT", 409);
+                HaTransferRequire(product.Balance.QuantityMilli + quantity <= Rules.MaxQuantity && product.Transit + quantity <= Rules.MaxQuantity, "La remise en transit dépasse la limite du stock.", "تتجاوز الإعادة إلى العبور حد المخزون.", "STOCK_LIMIT", 409);
                 stockLines.Add(StockRules.Line(product.Product, product.Balance, checked(product.Balance.QuantityMilli + quantity)));
             }
             else throw HaTransferCorrupt();

@@ -444,7 +444,7 @@ public sealed partial class Commerce
     {
         // For example 1500 (1.5 units) is refused and 2000 is accepted. The upper bound of
         // 1,000,000,000 milli-units is one million units.
-        return n >= 0 && n <= 1_000_000_000 && n % 1_000 == 0;
+        return n >= 0 && n <= Rules.MaxQuantity && n % 1_000 == 0;
     }
 
     private static long leg(Guid warehouse, ref TransferOriginHolder o, ref TransferProductHolder l)

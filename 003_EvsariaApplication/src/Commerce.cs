@@ -87,7 +87,7 @@ public sealed partial class Commerce {
         // credited.
         while (remaining.Any(p => p.Value > 0)) {
             var chunk = remaining.Where(p => p.Value > 0).OrderBy(p => p.Key).Take(100)
-                .Select(p => new DeliveryQuantity(p.Key, Math.Min(p.Value, 1000000000L)))
+                .Select(p => new DeliveryQuantity(p.Key, Math.Min(p.Value, Rules.MaxQuantity)))
                 .ToArray();
             // The first credit reuses the invoice number. Later ones truncate it to 65 characters
             // and add " / 2", " / 3" and so on.

@@ -229,7 +229,7 @@ public sealed partial class RepriseWinDev
 				{
 					// The opening quantity is capped at 1,000,000,000 thousandths, which is one
 					// million units.
-					await run.tx.AdjustStockAsync(new Movement(Id("stock", id), product.Id, product.Id, "Opening", Math.Min(qty, 1_000_000_000L), now, null), ct);
+					await run.tx.AdjustStockAsync(new Movement(Id("stock", id), product.Id, product.Id, "Opening", Math.Min(qty, Rules.MaxQuantity), now, null), ct);
 					// The value is in minor units. For example, 2500 thousandths at a cost of 400
 					// gives 2500 × 400 / 1000 = 1000. The multiplication is checked, so an
 					// overflow throws instead of wrapping around.

@@ -27,10 +27,10 @@ public static class CashDayRules
     public static (long ExpectedMinor, long? DifferenceMinor) Count(
         CashSummaryResult s, long floatMinor, long? counted)
     {
-        if (floatMinor < 0 || floatMinor > 1_000_000_000_000L)
+        if (floatMinor < 0 || floatMinor > Rules.MaxMoney)
             throw new RuleException("INVALID_MONEY", "Fond de caisse invalide. / رصيد الافتتاح غير صالح.", 422);
         // A null count passes this check and yields no difference.
-        if (counted is < 0 or > 1_000_000_000_000L)
+        if (counted is < 0 or > Rules.MaxMoney)
             throw new RuleException("INVALID_MONEY", "Montant compté invalide. / المبلغ المعدود غير صالح.", 422);
         // checked makes an overflowing sum throw instead of wrapping. The sum adds CashOutMinor,
         // so cash out must arrive as a negative amount; e.g. float 500000 + in 120000 + out -30000

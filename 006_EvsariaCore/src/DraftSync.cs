@@ -58,8 +58,8 @@ public static class DraftSyncRules
             Text(Required(line, "unit"), 160);
             Integer(Required(line, "version"), 1, int.MaxValue);
             Integer(Required(line, "taxBps"), 0, 10000);
-            Integer(Required(line, "priceMinor"), 0, 1_000_000_000_000);
-            if (line.TryGetProperty("standardPriceMinor", out var standardPrice)) Integer(standardPrice, 0, 1_000_000_000_000);
+            Integer(Required(line, "priceMinor"), 0, Rules.MaxMoney);
+            if (line.TryGetProperty("standardPriceMinor", out var standardPrice)) Integer(standardPrice, 0, Rules.MaxMoney);
             if (line.TryGetProperty("tariffName", out var tariff) && tariff.ValueKind != JsonValueKind.Null) Text(tariff, 160);
             var unavailable = Required(line, "tariffUnavailable");
             if (unavailable.ValueKind is not (JsonValueKind.True or JsonValueKind.False)) throw Invalid();
@@ -73,7 +73,7 @@ public static class DraftSyncRules
                 {
                     Object(option, "name", "priceMinor");
                     Text(Required(option, "name"), 160);
-                    Integer(Required(option, "priceMinor"), 0, 1_000_000_000_000);
+                    Integer(Required(option, "priceMinor"), 0, Rules.MaxMoney);
                 }
             }
         }

@@ -47,7 +47,7 @@ internal static class HabillementReceiptPlanner
             var next = checked(grouped.GetValueOrDefault(productId) + (long)line.Quantity * 1000L);
             // One product may be hit by several lines with the same key; their sum is capped at
             // 1,000,000 pieces (1000000000 milli) before any stock is read.
-            if (next > 1000000000L)
+            if (next > Rules.MaxQuantity)
                 throw Invalid("La quantité reçue dépasse la limite du stock.", "الكمية المستلمة تتجاوز حد المخزون.",
                     "STOCK_LIMIT", 422);
             grouped[productId] = next;
@@ -66,7 +66,7 @@ internal static class HabillementReceiptPlanner
             var balance = state.Balance;
             // Existing stock must be a whole, non-negative count within the same cap; a fractional
             // balance such as 2500 milli is refused.
-            if (balance.QuantityMilli < 0 || balance.QuantityMilli > 1000000000L ||
+            if (balance.QuantityMilli < 0 || balance.QuantityMilli > Rules.MaxQuantity ||
                 balance.QuantityMilli % 1000 != 0 || balance.Revision < 0 || balance.Revision >= 9000000000000000L)
                 throw Invalid("Le stock courant contient une fraction ou une valeur incompatible.",
                     "المخزون الحالي يحتوي على جزء من قطعة أو قيمة غير متوافقة.",
@@ -74,7 +74,7 @@ internal static class HabillementReceiptPlanner
             // The cap is checked again after adding current stock: 999,000 pieces on hand plus
             // 2,000 received gives 1,001,000 and fails.
             var after = checked(balance.QuantityMilli + pair.Value);
-            if (after > 1000000000L)
+            if (after > Rules.MaxQuantity)
                 throw Invalid("Le stock résultant dépasse sa limite.", "المخزون الناتج يتجاوز حده.",
                     "STOCK_LIMIT", 422);
             result.Add(StockRules.Line(state.Product, balance, after));

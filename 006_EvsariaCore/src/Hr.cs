@@ -133,7 +133,7 @@ public static partial class HrRules
         var v = value ?? 0;
         // The amount is in millimes, so the upper bound of 10¹² millimes is 10⁹ dinars, for
         // example 45 000 dinars is stored as 45 000 000.
-        if (v is < 0 or > 1_000_000_000_000)
+        if (v is < 0 or > Rules.MaxMoney)
             throw new RuleException("INVALID_MONEY",
                 "Salaire de base hors limites. / الأجر القاعدي خارج الحدود.", 422);
         return v;

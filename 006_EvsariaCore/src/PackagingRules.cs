@@ -53,7 +53,7 @@ public static class PackagingRules
             var name = Rules.Text(x.Name?.Normalize(NormalizationForm.FormKC), "Nom du conditionnement", 40);
             // QuantityMilli is in thousandths of the unit, so a packaging must hold more than one
             // unit (above 1000).
-            if (x.QuantityMilli <= 1000 || x.QuantityMilli > 1000000000L)
+            if (x.QuantityMilli <= 1000 || x.QuantityMilli > Rules.MaxQuantity)
                 throw new RuleException("INVALID_PACKAGING", $"« {name} » : indiquez combien d'unités il contient (plus d'une). / « {name} »: اذكر عدد الوحدات التي يحتويها (أكثر من واحدة).", 422);
             var barcode = string.IsNullOrWhiteSpace(x.Barcode) ? null : Rules.Text(x.Barcode, "Code-barres du conditionnement", 100);
             if (x.PriceMinor != null)

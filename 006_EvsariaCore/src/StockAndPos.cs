@@ -22,7 +22,7 @@ public static class StockRules
  /// <summary>
  /// Zero is allowed; the upper bound of 1_000_000_000 is inclusive.
  /// </summary>
- public static void Count(long value){if(value<0||value>1_000_000_000)throw new RuleException("INVALID_COUNT","Quantité comptée requise, positive ou nulle, dans les limites du laboratoire. / الكمية المعدودة مطلوبة، موجبة أو صفر، وفي الحدود المسموحة.", 422);}
+ public static void Count(long value){if(value<0||value>Rules.MaxQuantity)throw new RuleException("INVALID_COUNT","Quantité comptée requise, positive ou nulle, dans les limites du laboratoire. / الكمية المعدودة مطلوبة، موجبة أو صفر، وفي الحدود المسموحة.", 422);}
  /// <summary>
  /// Checks run in this order, so a service reports SERVICE_STOCK before any version check, and a
  /// changed product card is reported before a stock movement; a mismatch is never merged or

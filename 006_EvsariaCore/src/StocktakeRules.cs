@@ -39,9 +39,9 @@ public static class StocktakeRules
         if (!Modes.Contains(r.Mode)) throw new RuleException("INVALID_MODE", "Mode de comptage inconnu. / طريقة عد غير معروفة.", 422);
         // Set accepts zero to record an empty location; Add rejects zero because it would change
         // nothing but the pass count.
-        if (r.Mode == "Set" && (r.QuantityMilli < 0 || r.QuantityMilli > 1_000_000_000L))
+        if (r.Mode == "Set" && (r.QuantityMilli < 0 || r.QuantityMilli > Rules.MaxQuantity))
             throw new RuleException("INVALID_QUANTITY", "Quantité comptée invalide. / الكمية المعدودة غير صالحة.", 422);
-        if (r.Mode == "Add" && (r.QuantityMilli == 0 || Math.Abs(r.QuantityMilli) > 1_000_000_000L))
+        if (r.Mode == "Add" && (r.QuantityMilli == 0 || Math.Abs(r.QuantityMilli) > Rules.MaxQuantity))
             throw new RuleException("INVALID_QUANTITY", "Quantité à ajouter invalide. / الكمية المضافة غير صالحة.", 422);
     }
 
@@ -59,7 +59,7 @@ public static class StocktakeRules
         // below.
         long total = (line.CountedMilli ?? 0) + r.QuantityMilli;
         if (total < 0) throw new RuleException("INVALID_QUANTITY", "Le total compté ne peut pas devenir négatif. / لا يمكن أن يصبح المجموع المعدود سالبا.", 422);
-        if (total > 1_000_000_000L) throw new RuleException("INVALID_QUANTITY", "Quantité comptée hors limites. / الكمية المعدودة خارج الحدود.", 422);
+        if (total > Rules.MaxQuantity) throw new RuleException("INVALID_QUANTITY", "Quantité comptée hors limites. / الكمية المعدودة خارج الحدود.", 422);
         // Only the first Add on an uncounted line freezes the expected quantity; later Adds keep
         // the earlier snapshot so the gap stays relative to the first count.
         return line with { CountedMilli = total, ExpectedAtCountMilli = line.CountedMilli is null ? availableNow : line.ExpectedAtCountMilli, CountedAt = at, CountedBy = user, CountedByName = userName, Passes = line.Passes + 1 };
@@ -92,5 +92,5 @@ public static class StocktakeRules
 
     /// <summary>Quantité cible lors de l’application de l’inventaire à l’entrepôt.</summary>
     public static long Target(StocktakeLine l, long currentMilli, bool uncountedAsZero)
-        => l.CountedMilli is null ? (uncountedAsZero ? 0 : currentMilli) : Math.Clamp(currentMilli + Gap(l)!.Value, 0, 1_000_000_000L);
+        => l.CountedMilli is null ? (uncountedAsZero ? 0 : currentMilli) : Math.Clamp(currentMilli + Gap(l)!.Value, 0, Rules.MaxQuantity);
 }
