@@ -56,7 +56,7 @@ public static class SvRules
     public static SvStaff Staff(SvStaff s)
     {
         // The upper bound reports the same code and message as the SNMG floor.
-        if (s.Fixe < 20000m || s.Fixe > 10000000m)
+        if (s.Fixe < Snmg || s.Fixe > 10000000m)
         {
             throw new RuleException("BELOW_SNMG",
                 "Salaire inférieur au SNMG (20 000 DA). / الأجر أقل من الأجر الوطني الأدنى المضمون (20 000 دج).", 422);
