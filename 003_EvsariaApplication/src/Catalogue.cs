@@ -1,7 +1,7 @@
 using Evsaria.Core;
 namespace Evsaria.Application;
 
-/// <summary>An edit offered when a motif's content diverged from the catalogue (MOTIF-5, §9.20.20):
+/// <summary>An edit offered when a motif's content diverged from the catalogue:
 /// apply it to the catalogue, or ignore it.</summary>
 public sealed record ResolveCatalogueEdit(Guid OriginalCommandId, Guid ProductId);
 

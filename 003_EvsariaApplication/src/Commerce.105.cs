@@ -35,7 +35,7 @@ public sealed partial class Commerce
 
 	private static (int, int, DateTimeOffset, DateTimeOffset, DateTimeOffset) FirstFailure(DateTimeOffset now) => (1, 1, now, now, DateTimeOffset.MinValue);
 
-	// Lot 34 — échecs espacés d'au moins 15 min ; verrou horaire.
+	// Échecs espacés d'au moins 15 min ; verrou horaire.
 	private static (int, int, DateTimeOffset, DateTimeOffset, DateTimeOffset) NextFailure(string k, (int, int, DateTimeOffset, DateTimeOffset, DateTimeOffset) o, DateTimeOffset now)
 	{
 		// The consecutive count restarts at 1 only when no backoff is active and the previous

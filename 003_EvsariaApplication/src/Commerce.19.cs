@@ -121,7 +121,7 @@ public sealed partial class Commerce
                         .OrderBy(x => x.PostedAt).ThenBy(x => x.Number, StringComparer.Ordinal)
                         .ToArray());
 
-                // V15-B : droit de timbre sur chaque part (cumul des règlements
+                // Droit de timbre sur chaque part (cumul des règlements
                 // encaissés plus tôt sur la vente). Calculé AVANT les écritures.
                 (bool pm, bool tmp) policy = await StampPolicyAsync(tx, ct);
                 // Keyed by payment id, so a sale allocated twice receives one stamp entry per
@@ -169,7 +169,7 @@ public sealed partial class Commerce
                     await tx.AddPaymentAsync(new Payment(
                         allocation.PaymentId, allocation.SaleId, allocation.AmountMinor,
                         request.Method, at, commandId), ct);
-                    // Liste-témoin V15-B : le timbre part en recette du mois.
+                    // Le timbre part en recette du mois.
                     if (stamps.TryGetValue(allocation.PaymentId, out long t))
                         await tx.AddStampDutyAsync(new StampDuty(Guid.NewGuid(), allocation.SaleId,
                             allocation.PaymentId, at, allocation.AmountMinor, t, "Payment", stampScale[allocation.PaymentId]), ct);
@@ -283,7 +283,7 @@ public sealed partial class Commerce
         if (await tx.SaleAsync(id, false, ct) is not { } sale)
             throw new RuleException("NOT_FOUND", "Vente introuvable. / البيع غير موجود.", 404);
         IReadOnlyList<Payment> payments = await tx.PaymentsAsync(id, ct);
-        // V15-B.3 : part de droit de timbre de chaque règlement
+        // Part de droit de timbre de chaque règlement
         // (StampDuty porte le PaymentId).
         IReadOnlyList<StampDuty> stampDuties = await tx.StampDutiesAsync(id, ct);
         // Stamp rows with no payment or a zero amount are ignored; several rows for one payment

@@ -110,7 +110,7 @@
     // This returns an all-zero result before taking the lock, so it can be replayed harmlessly
     // until the documents are installed.
     if(!await tx.TradeDocsReadyAsync(ct)) return (new FabMigration(0,0,0,Array.Empty<string>(),0,null,0),scope.SiteId); // (audit bénin : rejoué tant que la boîte n'est pas posée)
-    await tx.LockAsync("fabrication-migration",ct); // un seul rechargement à la fois (V-03)
+    await tx.LockAsync("fabrication-migration",ct); // un seul rechargement à la fois
     var docs=await tx.TradeDocsAsync("sp.furniture",ct);
     var now=_timeProvider.GetUtcNow(); var who=await WhoAsync(tx,scope,ct);
     int imported=0,skipped=0,adjusted=0; var numbers=new List<string>();

@@ -141,7 +141,7 @@ public sealed partial class Commerce
         };
     }
 
-    // === CC-18 (Territorialiser) : contrôles d’horloge et de plafond espèces ===================================
+    // === Contrôles d’horloge et de plafond espèces ===================================
     private static string Local(DateTimeOffset at) =>
         at.ToOffset(CashDayRules.Algiers).ToString("dd/MM/yyyy HH:mm", FrC);
 
@@ -161,7 +161,7 @@ public sealed partial class Commerce
                 409) { Details = new { detail = l, got = at, ackUrl = "/api/fiscal/clock-ack" } };
     }
 
-    /// <summary>Acquitte une avance d’horloge signalée par CB-09 (tache-fiscale-finition.md). Le plancher est
+    /// <summary>Acquitte une avance d’horloge signalée par CB-09. Le plancher est
     /// remonté au moment du clic, ce qui rouvre les écritures ; le motif et l’amplitude
     /// tombent sur la chaîne juste avant leur relâchement (NF525 art. 8) — un acquittement qui se fondait dans le
     /// journal ne laisserait aucune trace de l’heure écartée.</summary>
@@ -207,7 +207,7 @@ public sealed partial class Commerce
         }, ct);
 
     /// <summary>CB-11 : règlement espèces au‑dessus du plafond. Franchissement
-    /// prévenu (ligne d’audit), inscrit au journal d’événements CC-18. Refusé sans confirmation explicite du poste :
+    /// prévenu (ligne d’audit), inscrit au journal d’événements. Refusé sans confirmation explicite du poste :
     /// c’est lui seul qui sait qu’un paiement à la banque est matériellement possible — le serveur n’apprend jamais
     /// d’une case à cocher qu’il l’a été. Le client qui confirme lève l’en-tête avant de rejouer (<c>ConvertAsync</c>),
     /// multipaiement (<c>RecordPaymentsAsync</c>) — attribut <see cref="CashConfirmed"/>.</summary>
@@ -238,8 +238,8 @@ public sealed partial class Commerce
     }
 
     /// <summary>
-    /// CB-10 : vente à perte (§28.7). Un article encaissé au‑dessous de son prix de revient : l’opération passe
-    /// mais l’écart est inscrit au journal d’événements CC-18 pour la justification du contrôle.
+    /// CB-10 : vente à perte. Un article encaissé au‑dessous de son prix de revient : l’opération passe
+    /// mais l’écart est inscrit au journal d’événements pour la justification du contrôle.
     /// Sans socle fiscal rien — comportement inchangé.
     /// </summary>
     internal async Task BelowCostAsync(IUnitOfWork tx, Scope scope, IReadOnlyList<SaleLine> lines, string? number,
@@ -293,9 +293,9 @@ public sealed partial class Commerce
     }
 
     /// <summary>
-    /// CC-20 / CB-02 : mode de paiement planifié et droit de timbre (comptant seul — l’art 50 CRODET porte sur
+    /// Mode de paiement planifié et droit de timbre (comptant seul — l’art 50 CRODET porte sur
     /// « les opérations de vente au comptant »). Un document négocié émis comptant prévient la perte de statut
-    /// émetteur (CC-20) ; les timbres en règlement mixte suivent chaque ligne payée.
+    /// émetteur ; les timbres en règlement mixte suivent chaque ligne payée.
     /// </summary>
     internal async Task<Sale> PlanPaymentAsync(IUnitOfWork tx, Sale s, string? mode, long received, FiscalContext fiscal,
         CancellationToken ct, bool explicitMode = true)
@@ -331,7 +331,7 @@ public sealed partial class Commerce
     }
 
     /// <summary>
-    /// Règlements d’une vente prêts à imprimer : les encaissements (espèces, chèque, virement — CRUD-AUDIT §4.9)
+    /// Règlements d’une vente prêts à imprimer : les encaissements (espèces, chèque, virement)
     /// et les timbres rattachés. Lus à part : ce ne sont pas des lignes de vente, elles ne le deviennent pas.
     /// </summary>
     public async Task<(IReadOnlyList<PrintPayment> items, long dueMinor)> SalePrintPaymentsAsync(Scope scope, Sale sale, CancellationToken ct = default)
@@ -360,7 +360,7 @@ public sealed partial class Commerce
         customerId is { } id && await tx.CustomerAsync(id, ct) is { Details.TaxId: { Length: > 0 } tax } ? tax.Trim() : null;
 
     /// <summary>Ajoute le document à la chaîne de sa série quand le contrôle fiscal est installé — dans la
-    /// transaction du document, donc au même coup d’horloge que lui (tache-fiscale-finition.md).</summary>
+    /// transaction du document, donc au même coup d’horloge que lui.</summary>
     internal static async Task ChainAsync(IUnitOfWork tx, string series, Guid docId, string number, DateTimeOffset at,
         Func<string, string> content, Guid? customerId, CancellationToken ct)
     {

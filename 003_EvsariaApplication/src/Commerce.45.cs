@@ -360,7 +360,7 @@ public sealed partial class Commerce
           Trades = Modules.EffectiveTrades(view.Settings, setupTrade) };
     }
 
-    /// <summary>ADR-007 — La licence borne ce que l’activité peut activer :
+    /// <summary>La licence borne ce que l’activité peut activer :
     /// les réglages ne gardent que les modules inclus dans la licence, et chaque
     /// module du catalogue est marqué <c>Licensed</c> selon la licence.
     /// Sans rapporteur de licence : identique à avant.</summary>
@@ -381,7 +381,7 @@ public sealed partial class Commerce
     /// rétrogradée APRÈS coup ne doit pas laisser actif un module qu’elle n’inclut plus.</summary>
     internal static ModuleSettings LicensedSettings(ModuleSettings s)
     {
-        // ADR-007 — bornage à l’entrée : le métier appliqué ne référence que des
+        // Bornage à l’entrée : le métier appliqué ne référence que des
         // modules inclus dans la licence (protège aussi les réglages importés).
         var allowed = LicencePolicy.LicensedModules();
         // The same null rule applies here: without a licence list, the settings are returned as
@@ -416,7 +416,7 @@ public sealed partial class Commerce
                     409);
             var next = Modules.Validate(request, current, current.Version + 1, _timeProvider.GetUtcNow(),
                 scope.UserId);
-            // ADR-007 — au commit même : inclus dans la licence (patch du front compris).
+            // Au commit même : inclus dans la licence (patch du front compris).
             var allowed = LicencePolicy.LicensedModules();
             if (allowed != null)
             {

@@ -36,7 +36,7 @@ public sealed partial class Commerce
     internal static async Task<IReadOnlyDictionary<Guid, SupProductFlag>> RegFlagsAsync(
         IUnitOfWork tx, CancellationToken ct)
     {
-        // Without the optional table the catalog and free sales are unrestricted (PDV-07).
+        // Without the optional table the catalog and free sales are unrestricted.
         if (!await tx.SupBoReadyAsync(ct)) return new Dictionary<Guid, SupProductFlag>();
         // Only products whose last flag is marked regulated are kept, so a product whose latest
         // row is unregulated never appears in the result.
@@ -68,20 +68,20 @@ public sealed partial class Commerce
         return res;
     }
 
-    /// Reject over-ceiling lines for regulated products (PDV-07).
+    /// Reject over-ceiling lines for regulated products.
     internal async Task CheckCeilingsAsync(IUnitOfWork tx, IReadOnlyList<SaleLine> lines,
         CancellationToken ct) =>
         RegulatedPriceRules.Check(lines,
             await CeilingsAsync(tx, lines.Select(l => l.ProductId), ct), null);
 
-    /// Frozen ceiling kept (no local mutation) → forced redo wording (PDV-07).
+    /// Frozen ceiling kept (no local mutation) → forced redo wording.
     internal async Task CheckFrozenCeilingsAsync(IUnitOfWork tx,
         IReadOnlyList<SaleLine> lines, CancellationToken ct) =>
         RegulatedPriceRules.Check(lines,
             await CeilingsAsync(tx, lines.Select(l => l.ProductId), ct),
             "Prix au-dessus du plafond réglementé actuel : refaites le devis.");
 
-    /// Reject a catalogue tax/TTC that exceeds a regulated UMR ceiling. PDV-07.
+    /// Reject a catalogue tax/TTC that exceeds a regulated UMR ceiling.
     internal async Task CheckCatalogueCeilingAsync(IUnitOfWork tx, Product p,
         CancellationToken ct)
     {
@@ -93,13 +93,13 @@ public sealed partial class Commerce
         if (f.CeilingMinor is long cap) RegulatedPriceRules.CheckCatalogue(p, cap, mode);
     }
 
-    // --- Documents (V1-G, decision #12): policy + one decomposition, server-side ---
+    // --- Documents: policy + one decomposition, server-side ---
 
-    /// <summary>The B2C regime of a new document (system default). Invoice/PO use <c>TaxDocPricing</c> (A-2).</summary>
+    /// <summary>The B2C regime of a new document (system default). Invoice/PO use <c>TaxDocPricing</c>.</summary>
     async Task<PosPricing> DocPricingAsync(IUnitOfWork tx, CancellationToken ct) =>
         await EffectivePricingAsync(tx, ct);
 
-    /// <summary>Products as priced by a document's decomposition ((-)-TVA removes tax, decision #12-C).</summary>
+    /// <summary>Products as priced by a document's decomposition ((-)-TVA removes tax).</summary>
     static Dictionary<Guid, Product> DocProducts(PosPricing pricing,
         Dictionary<Guid, Product> products) =>
         pricing.Mode == "exempt"
@@ -278,7 +278,7 @@ public sealed partial class Commerce
                 "Module réparations non installé sur cette base : lancer le serveur une fois avec --init-repairs après sauvegarde. / وحدة التصليح غير مثبتة في هذه القاعدة: شغّل الخادم مرة واحدة مع --init-repairs بعد النسخ الاحتياطي.", 409);
     }
 
-    /// <summary>Facture/BL "written by" line: display name (fallback role). V1-J.</summary>
+    /// <summary>Facture/BL "written by" line: display name (fallback role).</summary>
     async Task<string> WhoAsync(IUnitOfWork tx, Scope scope,
         CancellationToken ct) =>
         await tx.UsersReadyAsync(ct)

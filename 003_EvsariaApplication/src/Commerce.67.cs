@@ -9,7 +9,7 @@ public sealed partial class Commerce
     Dictionary<string, TdKind> TdBase() => new()
     {
         ["pt.colorant"] = new TdKind(Permission.partenaire_traiter, async (e, tx, d, id) =>
-        { // PI-M7 : archivage = retirer de la machine
+        { // Archivage = retirer de la machine
             var c = PtRules.Colorant(R<PtColorant>(e));
             // A colorant code must be unique among all stored colorants. The item being saved is
             // left out of the check by its id, so re-saving it is not a duplicate.
@@ -28,11 +28,11 @@ public sealed partial class Commerce
         }),
         ["pt.calib"] = new TdKind(Permission.partenaire_traiter, (e, tx, d, id) =>
             Task.FromResult(J(PtRules.Calib(R<PtCalib>(e), d))), false),
-        // PI-M31 : la machine (l'atelier) — un meta-item (savePtMachine).
+        // La machine (l'atelier) — un meta-item (savePtMachine).
         ["pt.machine"] = new TdKind(Permission.partenaire_traiter, (e, tx, d, id) =>
             Task.FromResult(J(PtRules.Machine(R<PtMachine>(e)))), true),
         ["pt.product"] = new TdKind(Permission.partenaire_commander, async (e, tx, d, id) =>
-        { // PI-M25 : le lien vers l'article du stock fiche_produit (PT_REFERENCE)
+        { // Le lien vers l'article du stock fiche_produit (PT_REFERENCE)
             var p = PtRules.Product(R<PtProduct>(e));
             var ex = await DocAsync<TdItem>(tx, "pt.product", id, false, default);
             if (ex != null)
@@ -50,7 +50,7 @@ public sealed partial class Commerce
             }
             return J(p);
         }),
-        // PI-M17 : une teinte se numérote (T-n) ; l'appariement c'est l'écran (pt.matchSave)
+        // Une teinte se numérote (T-n) ; l'appariement c'est l'écran (pt.matchSave)
         ["pt.tint"] = new TdKind(Permission.partenaire_total, async (e, tx, d, id) =>
         {
             var t = PtRules.Tint(R<PtTint>(e));
@@ -69,11 +69,11 @@ public sealed partial class Commerce
             }
             return J(t);
         }),
-        // PI-M19 : un devis est bâti par l'atelier (savePtQuote), pas saisi à part
+        // Un devis est bâti par l'atelier (savePtQuote), pas saisi à part
         ["pt.draft"] = new TdKind(Permission.partenaire_total, (e, tx, d, id) =>
-            Task.FromResult(J(PtRules.Draft(R<PtDraft>(e)))), true), // PI-M28
+            Task.FromResult(J(PtRules.Draft(R<PtDraft>(e)))), true),
         ["pt.quote"] = new TdKind(Permission.partenaire_total, async (e, tx, d, id) =>
-        { // PI-M20 : devis numéroté & verrouillé (numéro et total figés)
+        { // Devis numéroté & verrouillé (numéro et total figés)
             var q = PtRules.Quote(R<PtQuote>(e));
             // A quote can only be re-saved over an existing one, never created here. Its number,
             // total and text must stay as stored, with a null text counted the same as an empty
@@ -92,7 +92,7 @@ public sealed partial class Commerce
                 throw new RuleException("QUOTE_EXPIRED", "Devis expiré : prolongez la validité ou changez le statut. / انتهت صلاحية عرض السعر: مدد الصلاحية أو غير الحالة.", 422);
             return J(q);
         }),
-        // PI-M21 : remise fidélité par client — même sous-arbre que pt.product
+        // Remise fidélité par client — même sous-arbre que pt.product
         ["pt.cdisc"] = new TdKind(Permission.partenaire_total, (e, tx, d, id) =>
         {
             var c = R<PtClientDisc>(e);
@@ -106,7 +106,7 @@ public sealed partial class Commerce
     /// <summary>
     /// Lecture des documents d'un lot de journaux (kind, ou meta-item pour
     /// l'ancien psychromètre) sur UNE transaction — le lot profil se charge d'un coup
-    /// (PI-M10) au lieu d'un aller-retour par journal.
+    /// au lieu d'un aller-retour par journal.
     /// </summary>
     Task<IReadOnlyDictionary<string, IReadOnlyList<TdItem>>> TdReadAsync(
         IUnitOfWork tx, IEnumerable<string> kinds, CancellationToken ct)
@@ -130,8 +130,8 @@ public sealed partial class Commerce
         using var _rd = TdBegin(scope, true);
         await using var tx = await _dataStore.BeginReadAsync(scope, ct);
         // The product-sheet check is required only when the requested batch includes pt.product.
-        await PsyCheckAsync(tx, pt: kinds.Split(',').Contains("pt.product"), ct: ct); // PI-M26 : REFERENCE → FICHE_PRODUIT — exigé seulement si le lot lit les fiches PT
-        await RequireTradeDocsAsync(tx, ct); // PI-M6 : trade_doc bâti — l'atelier entier, lecture comprise
+        await PsyCheckAsync(tx, pt: kinds.Split(',').Contains("pt.product"), ct: ct); // REFERENCE → FICHE_PRODUIT — exigé seulement si le lot lit les fiches PT
+        await RequireTradeDocsAsync(tx, ct); // trade_doc bâti — l'atelier entier, lecture comprise
         return await TdReadCoreAsync(tx, kinds.Split(','), ct);
     }
 
@@ -142,11 +142,11 @@ public sealed partial class Commerce
             throw new RuleException("INVALID_KIND", "Type de document inconnu. / نوع وثيقة غير معروف.", 422);
         // For kinds where TdDeferDemand holds, writing needs partenaire_total instead of the
         // kind's own write permission.
-        return ExecuteAsync(scope, TdDeferDemand(request.Kind) ? Permission.partenaire_total : kind.Write, commandId, "td." + request.Kind, request, async tx => // PI-M22
+        return ExecuteAsync(scope, TdDeferDemand(request.Kind) ? Permission.partenaire_total : kind.Write, commandId, "td." + request.Kind, request, async tx =>
         {
             using var _td = TdBegin(scope);
             await RequireTradeDocsAsync(tx, ct);
-            await TdLocksAsync(tx, [request.Kind], ct); // PI-M26 : + FICHE_PRODUIT si fiche PT, sérialiser le rattrapage
+            await TdLocksAsync(tx, [request.Kind], ct); // + FICHE_PRODUIT si fiche PT, sérialiser le rattrapage
             // A single-record kind always saves under SingleId and ignores the id it is sent.
             var id = kind.Single ? SingleId : request.Id;
             if (id == Guid.Empty) throw new RuleException("INVALID_ID", "Identifiant requis. / المعرف مطلوب.", 422);
@@ -160,20 +160,20 @@ public sealed partial class Commerce
                 : await kind.Validate(request.Data, tx, Today(), id);
             // Keeps the previous body, or null for a new document, so that later steps can compare
             // the old and new data.
-            JsonElement? before = cur == null ? null : JsonSerializer.Deserialize<TdItem>(cur.Value.Json, Wire.Json)!.Data; // PI-M32 : l'historique
-            // PI-M26/M30 : le lien vers la fiche du stock est posé par le serveur (pas au front)
+            JsonElement? before = cur == null ? null : JsonSerializer.Deserialize<TdItem>(cur.Value.Json, Wire.Json)!.Data; // l'historique
+            // Le lien vers la fiche du stock est posé par le serveur (pas au front)
             if (request.Kind == "pt.product" && before is { } b0 && R<PtProduct>(b0).ProductId is { } pid
                 && R<PtProduct>(data) is { ProductId: { } np } && np != pid)
                 throw new RuleException("ARTICLE_LINK_CONFLICT", "Cette peinture est déjà liée à un article. / هذا الدهان مرتبط بمادة بالفعل.", 409);
             if (request.Kind == "pt.product" && before is { } b1 && R<PtProduct>(b1).ProductId is { } pid1)
                 data = J(R<PtProduct>(data) with { ProductId = pid1 });
             // The key check runs on the final data, after the article link has been restored.
-            await TdKeyCheckAsync(tx, request.Kind, kind, id, data, before, ct: ct); // DQ-M13 : même corps que `data`
+            await TdKeyCheckAsync(tx, request.Kind, kind, id, data, before, ct: ct); // même corps que `data`
             // The saved version is always the request version plus one, and the request version is
             // passed as the expected stored version.
             var next = new TdItem(id, request.Version + 1, data);
             await tx.SaveTradeDocAsync(request.Kind, id, next.Version, JsonSerializer.Serialize(next, Wire.Json), request.Version, ct);
-            await TdAfterAsync(tx, scope, [new TdChange(request.Kind, id, before, data)], ct); // PI-M26/M29 : rattrapage + coût-masqué
+            await TdAfterAsync(tx, scope, [new TdChange(request.Kind, id, before, data)], ct); // rattrapage + coût-masqué
             return (ProdHideCosts(scope, request.Kind, next), id);
         }, ct);
     }
@@ -216,7 +216,7 @@ public sealed partial class Commerce
         return item;
     }
 
-    // ========== PI-M31 : formats d'emballage & assemblage (miroir app.js ptPacks) ==========
+    // ========== Formats d'emballage & assemblage (miroir app.js ptPacks) ==========
     static PtPack PtPacks(double lv, PtProduct p)
     {
         // The 1-litre price is always present, so sz always holds at least one size and sz[0] and

@@ -162,7 +162,7 @@ public sealed partial class Commerce
   public async Task<SupPrixData> SupPrixAsync(Scope scope, CancellationToken ct = default)
   {
     scope.Demand(Permission.Catalogue);
-    // La façade de prix se met À JOUR AVANT d'être lue (ZIA77) : une page rechargée quatre fois le MÊME jour
+    // La façade de prix se met À JOUR AVANT d'être lue : une page rechargée quatre fois le MÊME jour
     // qu'un prix tombe ne doit pas dire quatre fois le même retard — le jugement est fixé à l'état écrit.
     await ApplyPriceChangesAsync(scope, ct);
     await using var tx = await Store.BeginReadAsync(scope, ct);

@@ -3,7 +3,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Helpers the catalogue pieces brought back from Unbuilt call (helper catalogue).
+// Helpers the catalogue pieces brought back from Unbuilt call.
 public sealed partial class Commerce
 {
     // Commerce.170: the stock an order (received) or a transfer moves, keyed by shop first as the shop

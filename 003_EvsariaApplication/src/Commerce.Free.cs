@@ -108,7 +108,7 @@ public sealed partial class Commerce
         // changes. Any other state fails the check instead of writing a second ledger.
         if (action == "checkout")
         {
-            // POS-LEDGER-2 : seul l'état absent convient.
+            // Seul l'état absent convient.
             HaPosCheck(local!.State is null && local.Request is not null && local.Origin is not null
                 && posLedgerVersion == 1 && local.Changes.Count == 0 && local.Origin.SaleId == ha.CommandId
                 && local.Origin.WarehouseId == ha.Origin!.WarehouseId

@@ -4,7 +4,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Gaps of Commerce.50-99 (helper 003-B): constants and small helpers these files call under a
+// Gaps of Commerce.50-99: constants and small helpers these files call under a
 // name nothing declared, plus the closure structs of Commerce.89's decompiled local functions.
 public sealed partial class Commerce
 {

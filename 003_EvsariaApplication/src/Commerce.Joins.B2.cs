@@ -6,7 +6,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Gaps of Commerce.50-99 (helper 003-B): the validators and batch rules of the trade-document kinds
+// Gaps of Commerce.50-99: the validators and batch rules of the trade-document kinds
 // that Commerce.71/.72/.76/.77/.80 name and nothing declared. Each shape checks the fields that the
 // readers of that kind rely on (Commerce.73/.74/.75/.110, CommerceRead).
 public sealed partial class Commerce

@@ -3,7 +3,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Gaps of Commerce.100-199 (helper 003-C): constants, adapters and small helpers these files call
+// Gaps of Commerce.100-199: constants, adapters and small helpers these files call
 // under a name nothing declared.
 public sealed partial class Commerce
 {

@@ -4,7 +4,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Gaps of the named Commerce files (helper 003-D): helpers they call under a name nothing declared.
+// Gaps of the named Commerce files: helpers they call under a name nothing declared.
 public sealed partial class Commerce
 {
     // Partner import (Commerce.cs.Core.cs), written like the product import's Refuse (Commerce.49).
@@ -87,7 +87,7 @@ public sealed partial class Commerce
         InvoiceDeliveryAsync(tx, order, issue, lines, paymentMode, received, totals, deliveryId, serialsAtIssue, scope, ct);
 
     // Commerce.67's TradeDocsAsync, before RequireTradeDocsAsync: the psy register and the PT sheets (with their
-    // REFERENCE → FICHE_PRODUIT link, PI-M26) are trade documents; a batch that reads the PT sheets is refused
+    // REFERENCE → FICHE_PRODUIT link) are trade documents; a batch that reads the PT sheets is refused
     // like RequireTradeDocsAsync (MODULE_NOT_INSTALLED, 409) while the table is not built.
     private static Task PsyCheckAsync(IUnitOfWork tx, bool pt, CancellationToken ct) => pt ? RequireTradeDocsAsync(tx, ct) : Task.CompletedTask;
 }

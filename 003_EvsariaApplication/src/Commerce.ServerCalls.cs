@@ -4,7 +4,7 @@ using Evsaria.Core;
 namespace Evsaria.Application;
 
 // Members the server (001) and the documents (004) call on Commerce under a name nothing declared:
-// each passes on to the operation that does the job (helper 003-D).
+// each passes on to the operation that does the job.
 public sealed partial class Commerce
 {
     /// <summary>Drops the per-dossier caches (fiscal badge, interface choices) after a licence

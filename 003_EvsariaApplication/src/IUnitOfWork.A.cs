@@ -2,7 +2,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Members of Commerce.0-49 (helper 003-A) that PgUnit adds (005_EvsariaPostgres/src/PgUnit.Gaps.A.cs).
+// Members of Commerce.0-49 that PgUnit adds (005_EvsariaPostgres/src/PgUnit.Gaps.A.cs).
 public partial interface IUnitOfWork
 {
     // Back-office stock screen (Commerce.7/8): every product with its stock, reorder rule and lot flag.

@@ -2,7 +2,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Members the Commerce.100-199 files call (helper 003-C); PgUnit implements them in PgUnit.Gaps.C.cs.
+// Members the Commerce.100-199 files call; PgUnit implements them in PgUnit.Gaps.C.cs.
 public partial interface IUnitOfWork
 {
     /// <summary>The core badge counters (Commerce.153): open cash sessions, purchase orders to receive,

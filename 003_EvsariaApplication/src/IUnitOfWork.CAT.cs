@@ -2,7 +2,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// IUnitOfWork members the catalogue pieces brought back from Unbuilt call (helper catalogue); PgUnit.Gaps.CAT.cs implements them.
+// IUnitOfWork members the catalogue pieces brought back from Unbuilt call; PgUnit.Gaps.CAT.cs implements them.
 public partial interface IUnitOfWork
 {
     /// <summary>Renames every variant product of a model after the model's new name; prices and the rest stay (Commerce.83 EditProductModelAsync).</summary>

@@ -2,7 +2,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// IUnitOfWork members the named Commerce files call (helper 003-D); PgUnit implements them
+// IUnitOfWork members the named Commerce files call; PgUnit implements them
 // (PgUnit.8: AddFiscalParamAsync; the others in PgUnit.Gaps.D.cs).
 public partial interface IUnitOfWork
 {
