@@ -1,6 +1,6 @@
 namespace Evsaria.Application;
 
-// Second copy of an operation whose canonical form is built (see /work/combo/003-joins.md); moved unchanged.
+// Second copy of an operation whose canonical form is built; moved unchanged.
 public sealed partial class Commerce
 {
     /// <summary>

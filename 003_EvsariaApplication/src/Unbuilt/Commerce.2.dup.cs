@@ -15,7 +15,7 @@ public sealed partial class Commerce
     var motif=request.Motif.Trim();
     var paid=o.PaidMinor; var drawer=false;
     if(paid>0){
-      // Filet A-04 : un acompte n'est pas une opinion du caissier — consentement explicite requis.
+      // Un acompte n'est pas une opinion du caissier — consentement explicite requis.
       if(!request.ConfirmPayments) throw new RuleException("FAB_CANCEL_PAYMENTS_CONFIRM","Cette commande porte des acomptes ("+FabricationRules.Money(paid)+") : le client est-il parti avec ? Cocher la confirmation d’un remboursement espèces s’il a repris son argent (une sortie de tiroir sera demandée), ou SANS argent s’il les a laissés (aucune écriture d’argent). / هذا الطلب عليه تسبيقات ("+FabricationRules.MoneyAr(paid)+"): هل خرج الزبون بها؟ التأكيد إن أخذ أمواله (سيُطلب خروج من الصندوق)، أو بلا مال إن تركها (بدون حركة مال).",409);
       if(request.Refund){
         var places=await tx.CashPlacesAsync(o.SiteId,cok.GetUtcNow(),ct);

@@ -5,7 +5,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
 
-    // from dead code: nothing calls it; needs names that exist nowhere (see 003-left-out.md):135
+    // from dead code: nothing calls it; needs names that exist nowhere:135
     public async Task<Product> FreeLineProductAsync(
         Scope scope, NewFreeLine request, CancellationToken ct = default)
     {

@@ -5,7 +5,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
 
-    // from dead code: nothing calls it; needs names that exist nowhere (see 003-left-out.md):311
+    // from dead code: nothing calls it; needs names that exist nowhere:311
     /// <summary>Le BI n'envoie pas de caisse : sans <c>cashSessionId</c> il prend la caisse ouverte
     /// du caissier connecté. La caisse indiquée reste prioritaire.</summary>
     public Task<Expense> BoCashExpenseAsync(Scope scope, Guid commandId, BoCashExpense request,

@@ -41,7 +41,7 @@ public sealed partial class Commerce
   {
     var products = await tx.BoProductsAsync(ct);
 
-    // Une chaîne de prix ne vise plus un nom (ZIA78) : elle remonte AU PRODUIT NOTÉ À SA CRÉATION.
+    // Une chaîne de prix ne vise plus un nom : elle remonte AU PRODUIT NOTÉ À SA CRÉATION.
     var det = ch.Detail != null ? System.Text.Json.JsonSerializer.Deserialize<ChainDetail>(ch.Detail, Wire.Json)! : null;
     var spec = (ch.Effective is null && ch.Id is not null)
       ? await tx.PriceChangeSpecAsync(ch.Id.Value, ct) : null;

@@ -1,4 +1,4 @@
-// Left out of the build (Compile Remove src/Unbuilt/**): the whole of CommerceRead.cs, moved unchanged. Nothing calls TdReadAsync(scope, kinds, ct); see /work/combo/003-left-out.md.
+// Left out of the build (Compile Remove src/Unbuilt/**): the whole of CommerceRead.cs, moved unchanged. Nothing calls TdReadAsync(scope, kinds, ct).
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
