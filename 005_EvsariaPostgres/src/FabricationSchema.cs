@@ -64,7 +64,7 @@ BEGIN
     ALTER TABLE evsaria_l0.payments VALIDATE CONSTRAINT payments_kind_check;
   END IF;
 END$$;
--- Relecture 1.10.50 (I2) : un devis transformé en commande de fabrication passe à « Ordered » sans commande client (order_id vide),
+-- Un devis transformé en commande de fabrication passe à « Ordered » sans commande client (order_id vide),
 -- avec le lien fabOrderId dans son contenu : contrôle des états du devis élargi à ce seul cas (les autres cas inchangés).
 DO $$
 DECLARE c record;

@@ -4,7 +4,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Postgres;
 
-/// <summary>Migration l2 → l3 : les comptes fiscaux des documents (US70).
+/// <summary>Migration l2 → l3 : les comptes fiscaux des documents.
 /// Idempotent, les tables sont neuves. Un site qui a déjà des ventes
 /// l'atteste : il a déjà vécu sous la forme actuelle, on ne lui impose
 /// pas la classique.</summary>
@@ -18,7 +18,7 @@ public static class FiscalDocsSchema
         "CREATE TABLE IF NOT EXISTS evsaria_l0.doc_settings(tenant_id uuid NOT NULL,site_id uuid NOT NULL,payload jsonb NOT NULL,PRIMARY KEY(tenant_id,site_id));\r\n" +
         "CREATE TABLE IF NOT EXISTS evsaria_l0.doc_counters(tenant_id uuid NOT NULL,site_id uuid NOT NULL,key text NOT NULL,year integer NOT NULL,last_number bigint NOT NULL CHECK(last_number>0),PRIMARY KEY(tenant_id,site_id,key,year));\r\n" +
         "CREATE TABLE IF NOT EXISTS evsaria_l0.proformas(tenant_id uuid NOT NULL,site_id uuid NOT NULL,quote_id uuid NOT NULL,number text NOT NULL,payload jsonb NOT NULL,PRIMARY KEY(tenant_id,site_id,quote_id),UNIQUE(tenant_id,site_id,number));\r\n" +
-        // US83 : le récapitulatif d'une commande (un par commande complète)
+        // Le récapitulatif d'une commande (un par commande complète)
         // et ses livraisons, pour le solde et la remise au client.
         "CREATE TABLE IF NOT EXISTS evsaria_l0.recaps(tenant_id uuid NOT NULL,site_id uuid NOT NULL,sale_id uuid NOT NULL,customer_id uuid NOT NULL,at timestamptz NOT NULL,payload jsonb NOT NULL,PRIMARY KEY(tenant_id,site_id,sale_id));\r\n" +
         "CREATE TABLE IF NOT EXISTS evsaria_l0.recap_deliveries(tenant_id uuid NOT NULL,site_id uuid NOT NULL,delivery_id uuid NOT NULL,sale_id uuid NOT NULL,order_id uuid NOT NULL,PRIMARY KEY(tenant_id,site_id,delivery_id));\r\n" +
@@ -32,7 +32,7 @@ public static class FiscalDocsSchema
     {
         await using var connection = await source.OpenConnectionAsync(ct);
         await using var tx = await connection.BeginTransactionAsync(ct);
-        // verrou de migration (§26 arch) : même famille que les autres
+        // verrou de migration : même famille que les autres
         // migrations ponctuelles.
         await using (var gate = new NpgsqlCommand("SELECT pg_advisory_xact_lock(406126000)", connection, tx))
             await gate.ExecuteNonQueryAsync(ct);
@@ -46,7 +46,7 @@ public static class FiscalDocsSchema
         if (!has)
         {
             // un site qui a déjà vendu a déjà sa mise en page : on le fige sur
-            // ce qu'il voit écrire, pas sur un style nouveau (US70 AC 9). La
+            // ce qu'il voit écrire, pas sur un style nouveau. La
             // table peut manquer chez un client resté au premier baseline.
             await using (var c = new NpgsqlCommand("SELECT CASE WHEN to_regclass('evsaria_l0.sales') IS NULL THEN false ELSE EXISTS(SELECT 1 FROM evsaria_l0.sales WHERE tenant_id=@t AND site_id=@s) END", connection, tx)) { P(c, tenant, site); var sales = (bool)(await c.ExecuteScalarAsync(ct))!;
                 // Written only when the site has no settings row, so a rerun never overwrites a
@@ -60,7 +60,7 @@ public static class FiscalDocsSchema
             }
         }
         // les plafonds des prix réglementés des fiches progressives
-        // existantes : fixés à leur prix en vigueur maintenant (US79 AC 9)
+        // existantes : fixés à leur prix en vigueur maintenant
         await using (var c = new NpgsqlCommand("SELECT to_regclass('evsaria_l0.sup_flags') IS NOT NULL", connection, tx)) { P(c, tenant, site);
             if ((bool)(await c.ExecuteScalarAsync(ct))!)
             {
@@ -89,7 +89,7 @@ public static class FiscalDocsSchema
                 if (todo.Count > 0) notes.Add($"{todo.Count} plafond(s) de prix réglementé figé(s) au prix actuel");
             }
         }
-        // un code par poste de la branche (US71) : les postes déjà vus
+        // un code par poste de la branche : les postes déjà vus
         // reçoivent le premier code libre, dans l'ordre où ils se sont
         // connus, pour une attribution déterministe.
         await using (var c = new NpgsqlCommand("SELECT to_regclass('evsaria_l0.licence_postes') IS NOT NULL", connection, tx)) { P(c, tenant, site);

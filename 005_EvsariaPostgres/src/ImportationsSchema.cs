@@ -23,7 +23,7 @@ public static class ImportationsSchema
          PRIMARY KEY(tenant_id,site_id,id));
         CREATE UNIQUE INDEX IF NOT EXISTS imp_files_number ON evsaria_l0.imp_files(tenant_id,site_id,number);
         CREATE INDEX IF NOT EXISTS imp_files_day ON evsaria_l0.imp_files(tenant_id,site_id,day);
-        -- Étape B (plan historique/PLAN-IMPORTATIONS-B.md) : état « received » (entré en stock). Contrainte refaite, rejouable.
+        -- État « received » (entré en stock). Contrainte refaite, rejouable.
         ALTER TABLE evsaria_l0.imp_files DROP CONSTRAINT IF EXISTS imp_files_state_check;
         ALTER TABLE evsaria_l0.imp_files ADD CONSTRAINT imp_files_state_check CHECK(state IN ('draft','computed','received','cancelled'));
         """;

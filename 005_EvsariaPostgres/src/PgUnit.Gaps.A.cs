@@ -4,7 +4,7 @@ using Evsaria.Application;
 using Evsaria.Core;
 using System.Text.Json;
 
-// Back-office reads of Commerce.0-49 (helper 003-A), on the products, stocks, identifiers, movements,
+// Back-office reads of Commerce.0-49, on the products, stocks, identifiers, movements,
 // sales and payments tables of the base schema.
 internal sealed partial class PgUnit
 {

@@ -4,7 +4,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Postgres;
 
-// IUnitOfWork members of IUnitOfWork.CR.cs (helper "credit").
+// IUnitOfWork members of IUnitOfWork.CR.cs.
 internal sealed partial class PgUnit
 {
     public async Task<IReadOnlyList<(StampDuty Stamp, Guid? TaxProfileId, string? Jurisdiction)>> StampDutyProfilesBetweenAsync(

@@ -4,7 +4,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Postgres;
 
-// IUnitOfWork members of IUnitOfWork.D.cs (the named Commerce files, helper 003-D).
+// IUnitOfWork members of IUnitOfWork.D.cs (the named Commerce files).
 internal sealed partial class PgUnit
 {
     public async Task UpdateCashSessionAsync(CashSession value, int expectedVersion, CancellationToken ct)

@@ -3,7 +3,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Postgres;
 
-// IUnitOfWork members of IUnitOfWork.HR.cs (helper "hr").
+// IUnitOfWork members of IUnitOfWork.HR.cs.
 internal sealed partial class PgUnit
 {
     public Task<EmploymentContract?> ContractNumberAsync(string number, CancellationToken ct)

@@ -2,7 +2,7 @@ using Npgsql;
 
 namespace Evsaria.Postgres;
 
-/// <summary>T18-U14 : tables des annulations de réception.</summary>
+/// <summary>Tables des annulations de réception.</summary>
 public static class ReceiptReversalsSchema
 {
     public const string Sql = """

@@ -2,7 +2,7 @@ using Npgsql;
 
 namespace Evsaria.Postgres;
 
-/// <summary>Remarque 20 chantier 3.4 : seuils de réapprovisionnement (min/max) par produit et site.</summary>
+/// <summary>Seuils de réapprovisionnement (min/max) par produit et site.</summary>
 public static class ReorderSchema
 {
     public const string Sql = """

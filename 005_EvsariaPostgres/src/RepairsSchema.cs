@@ -2,7 +2,6 @@ using Npgsql;
 
 namespace Evsaria.Postgres;
 
-/// <summary>Remarque 20, chantier 3.3 (T18-U17).</summary>
 public static class RepairsSchema
 {
     public const string Sql = """

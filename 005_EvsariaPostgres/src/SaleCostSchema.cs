@@ -2,7 +2,7 @@ using Npgsql;
 
 namespace Evsaria.Postgres;
 
-/// <summary>L25 : historisation des coûts figés de chaque vente.</summary>
+/// <summary>Historisation des coûts figés de chaque vente.</summary>
 public static class SaleCostSchema
 {
     public const string Sql = """

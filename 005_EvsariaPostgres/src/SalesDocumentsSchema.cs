@@ -2,7 +2,7 @@ using Npgsql;
 
 namespace Evsaria.Postgres;
 
-/// <summary>L31 : une vente peut deriver d'une commande client OU d'un bon de livraison.</summary>
+/// <summary>Une vente peut deriver d'une commande client OU d'un bon de livraison.</summary>
 public static class SalesDocumentsSchema
 {
     public const string Sql = """

@@ -21,7 +21,7 @@ CREATE INDEX IF NOT EXISTS serial_numbers_sale ON evsaria_l0.serial_numbers(tena
 CREATE TABLE IF NOT EXISTS evsaria_l0.serial_sale_links(
  tenant_id uuid NOT NULL,site_id uuid NOT NULL,sale_id uuid NOT NULL,serial_id uuid NOT NULL,product_id uuid NOT NULL,at timestamptz NOT NULL,
  PRIMARY KEY(tenant_id,site_id,sale_id,serial_id));
--- 1.10.44 (remarque 24) : IMEI 2 des téléphones double SIM (colonne facultative, recopiée du document ; vide pour les numéros existants).
+-- IMEI 2 des téléphones double SIM (colonne facultative, recopiée du document ; vide pour les numéros existants).
 -- Un IMEI 2 n'appartient qu'à un seul appareil (index unique) ; le croisement IMEI 1 / IMEI 2 est contrôlé par l'application.
 ALTER TABLE evsaria_l0.serial_numbers ADD COLUMN IF NOT EXISTS serial2 text;
 CREATE UNIQUE INDEX IF NOT EXISTS serial_numbers_serial2 ON evsaria_l0.serial_numbers(tenant_id,site_id,serial2) WHERE serial2 IS NOT NULL;

@@ -3,7 +3,7 @@ using Npgsql;
 namespace Evsaria.Postgres;
 
 /// <summary>
-/// Écart à l'enregistrement, contrôlé, tracé, réglable (T18-U15, remarques 16.3.5 et 16.3.6).
+/// Écart à l'enregistrement, contrôlé, tracé, réglable.
 /// Les réglages par site sont versionnés ; les régularisations forment un registre immuable pour les
 /// refus et une preuve qui ne change pas de sens ; le code confidentiel est toujours haché.
 /// </summary>

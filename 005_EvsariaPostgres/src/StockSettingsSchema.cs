@@ -2,7 +2,7 @@ using Npgsql;
 
 namespace Evsaria.Postgres;
 
-/// <summary>Alertes de seuil d'achat depuis le stock physique (T18-U15, remarque 24).</summary>
+/// <summary>Alertes de seuil d'achat depuis le stock physique.</summary>
 public static class StockSettingsSchema
 {
     public const string Sql = """

@@ -5,7 +5,7 @@ using Npgsql;
 
 namespace Evsaria.Postgres;
 
-/// <summary>Identifiants applicatifs d'un tenant (note 16 PHASES_SUITE §4 slice identity).
+/// <summary>Identifiants applicatifs d'un tenant.
 /// <c>secret</c> = hash de mot de passe NON chiffré, volontairement hors <c>payload</c> pour ne jamais
 /// traverser le chiffrement métier ni le journal d'historique — même périmètre que le séquenceur.</summary>
 public static class UsersSchema
@@ -23,7 +23,7 @@ public static class UsersSchema
     public static async Task InstallAsync(NpgsqlDataSource source, CancellationToken ct = default)
     {
         await using var connection = await source.OpenConnectionAsync(ct);
-        // Relecture 1.10.59 #56 : forme canonique (tenant,id)+UNIQUE(tenant,username_norm) ; réinstallation bénigne.
+        // Forme canonique (tenant,id)+UNIQUE(tenant,username_norm) ; réinstallation bénigne.
         await using var tx = await connection.BeginTransactionAsync(ct);
         // The transaction-scoped advisory lock serialises concurrent installers and is released at
         // commit or rollback. The key is only used by this installer here.
@@ -35,7 +35,7 @@ public static class UsersSchema
     }
 
     /// <summary>Recherche de connexion : <e>seul endroit</e> qui lit <c>secret</c>, jamais retourné hors
-    /// de l'appelant (note 18 PHASES_SUITE relecture #24). <c>&lt;null&gt;</c> = identifiant inconnu.</summary>
+    /// de l'appelant. <c>&lt;null&gt;</c> = identifiant inconnu.</summary>
     public static async Task<(AppUser User, string SecretB64)?> FindForLoginAsync(
         NpgsqlDataSource source, Guid tenant, string username, CancellationToken ct = default)
     {
@@ -57,7 +57,7 @@ public static class UsersSchema
         return (JsonSerializer.Deserialize<AppUser>(r.GetString(0), Wire.Json)!, r.GetString(1));
     }
 
-    /// <summary>Copie vers le pool réservé du miroir RO (relecture #27 : sinon la recherche de login reste
+    /// <summary>Copie vers le pool réservé du miroir RO (sinon la recherche de login reste
     /// verrouillée sur le primaire). <c>secret</c> n'y est jamais copié : il y est remplacé par <c>'!'</c>.</summary>
     public static async Task MirrorAsync(NpgsqlDataSource master, NpgsqlDataSource target, Guid tenant, Guid id,
         CancellationToken ct = default)
@@ -74,7 +74,7 @@ public static class UsersSchema
         // Nothing is deleted from the mirror when the id is absent on the primary.
         // SyncMirrorsAsync handles that case.
         if (payload is null) return;     // identifiant absent du primaire → rien à copier
-        // Relecture 1.10.71 #69 : on ne fusionne plus la ligne (sinon un rôle peut traîner), on EFFACE tout
+        // On ne fusionne plus la ligne (sinon un rôle peut traîner), on EFFACE tout
         // identifiant résiduel du miroir sous le même nom avant d'installer — l'état RO = copie ou absent.
         await using var t = await target.OpenConnectionAsync(ct);
         await using var tx = await t.BeginTransactionAsync(ct);
@@ -109,7 +109,7 @@ public static class UsersSchema
                 "SELECT id,username_norm,payload::text FROM evsaria_l0.app_users WHERE tenant_id=@t", c);
             q.Parameters.AddWithValue("t", tenant);
             await using var r = await q.ExecuteReaderAsync(ct);
-            while (await r.ReadAsync(ct)) rows[r.GetGuid(0)] = (r.GetString(1), r.GetString(2)); // relecture 1.10.47 #47 : état COMPLET
+            while (await r.ReadAsync(ct)) rows[r.GetGuid(0)] = (r.GetString(1), r.GetString(2)); // état COMPLET
         }
         await using var t = await target.OpenConnectionAsync(ct);
         var ids = new List<Guid>();
@@ -132,7 +132,7 @@ public static class UsersSchema
         }
     }
 
-    /// <summary>Relecture 1.10.50 #51 : persiste <c>LastLoginAt</c> sur la copie <c>payload</c> déjà stockée,
+    /// <summary>Persiste <c>LastLoginAt</c> sur la copie <c>payload</c> déjà stockée,
     /// sans retoucher <c>secret</c> — le secret ne quitte jamais la requête de recherche de login.</summary>
     public static async Task TouchLoginAsync(NpgsqlDataSource source, Guid tenant, Guid id, DateTimeOffset at,
         CancellationToken ct = default)

@@ -2,8 +2,8 @@ using Npgsql;
 
 namespace Evsaria.Postgres;
 
-/// <summary>Bon de valeur prépayé (relecture 1.10.43 §29 #81) — strictement ADDITIF : le kind 'Voucher' entre
-/// dans la contrainte de signe <e>liste autorisée</e> des règlements (CentralisationSchema §10.1.4), aucune
+/// <summary>Bon de valeur prépayé — strictement ADDITIF : le kind 'Voucher' entre
+/// dans la contrainte de signe <e>liste autorisée</e> des règlements, aucune
 /// colonne, aucune table. Un bon se pose sur une FACTURE (tresorerie, crédit signé au MOMENT du contrôle) et
 /// s'employe sur une RECETTE (tresorerie, crédit négatif) — jamais une banque, jamais une dépense.</summary>
 public static class VoucherSchema
@@ -23,7 +23,7 @@ public static class VoucherSchema
                      AND pg_get_constraintdef(oid) LIKE '%CreditRefund%' LOOP
               EXECUTE format('ALTER TABLE evsaria_l0.payments DROP CONSTRAINT %I',c.conname);
             END LOOP;
-            -- Relecture 1.10.44 : contrainte ajoutée NOT VALID puis validée à part (VALIDATE vérifie les lignes existantes sans bloquer les lectures).
+            -- Contrainte ajoutée NOT VALID puis validée à part (VALIDATE vérifie les lignes existantes sans bloquer les lectures).
             ALTER TABLE evsaria_l0.payments ADD CONSTRAINT payments_kind_check
               CHECK((kind IN ('Cash','Transfer','Cheque','Voucher') AND amount_minor>0) OR (kind IN ('Refund','CreditRefund','PaymentReversal') AND amount_minor<0) OR (kind='CreditTransfer' AND amount_minor<>0)) NOT VALID;
             ALTER TABLE evsaria_l0.payments VALIDATE CONSTRAINT payments_kind_check;
@@ -39,7 +39,7 @@ public static class VoucherSchema
         // Voucher constraint and skips the whole block.
         await using (var gate = new NpgsqlCommand("SELECT pg_advisory_xact_lock(406062644)", connection, tx))
             await gate.ExecuteNonQueryAsync(ct);
-        // Relfecture 1.10.42 : schéma installé par Phase 3, AVANT le câblage dans MigrateAsync — installé idempotemment
+        // Schéma installé AVANT le câblage dans MigrateAsync — installé idempotemment
         // ici sans toucher au reste (mêmes clauses que le script d'amorçage publié).
         await using var cmd = new NpgsqlCommand(Sql, connection, tx);
         // The drop, add and validate steps run inside this transaction, so a row that breaks the
