@@ -2,11 +2,11 @@ namespace Evsaria.Core;
 
 /// <summary>
 /// Pure financial rules for the Z-report (cash-day close). No IO
-/// (SPEC-V2-caisse-2: Algeria is UTC+1 with no DST).
+/// (Algeria is UTC+1 with no DST).
 /// </summary>
 public static class CashDayRules
 {
-    /// <summary>Fixed Algeria offset — intentional (SPEC-V2-caisse-2 decision).</summary>
+    /// <summary>Fixed Algeria offset — intentional.</summary>
     public static readonly TimeSpan Algiers = TimeSpan.FromHours(1);
 
     /// <summary>The calendar day (Algeria) an instant falls in.</summary>

@@ -33,7 +33,7 @@ public static class CatalogueQueryRules
         return r;
     }
 
-    /// <summary>Validation du filtre serveur (source de vérité, ADR-0005) ; erreur métier explicitée / التحقق من الفلتر في الخدمة مع خطأ مفسر.</summary>
+    /// <summary>Validation du filtre serveur (source de vérité) ; erreur métier explicitée / التحقق من الفلتر في الخدمة مع خطأ مفسر.</summary>
     public static CatalogueQuery Normalize(CatalogueQuery q)
     {
         if (q is null) throw new RuleException("INVALID_REQUEST", "Filtres requis. / عوامل التصفية مطلوبة.", 422);

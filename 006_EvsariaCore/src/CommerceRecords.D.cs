@@ -1,7 +1,7 @@
 namespace Evsaria.Core;
 
 // Requests and views that Commerce (003) takes or returns and the server (001) passes on: named in
-// their callers, declared nowhere (helper 003-D). Members read off their use in Commerce.
+// their callers, declared nowhere. Members read off their use in Commerce.
 
 /// <summary>Preview of the next sales document (delivery or invoice) from an order, or from one of its deliveries.</summary>
 public sealed record SalesContinuationPreviewRequest(string Kind, Guid? OrderId = null, Guid? DeliveryId = null,

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Evsaria.Core;
 
-/// <summary>ADR-26 — corbeille, règles pures (testables sans noyau).</summary>
+/// <summary>Corbeille, règles pures (testables sans noyau).</summary>
 public static class CorbeilleRules
 {
     public const string Kind = "corbeille";

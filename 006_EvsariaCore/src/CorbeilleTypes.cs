@@ -3,10 +3,10 @@ using System.Text.Json;
 namespace Evsaria.Core;
 
 /// <summary>Corbeille liste — une ligne par brouillon supprimé, celles du demandeur
-/// hors gestion, celles d’un type sans droit écartées (ADR-26). `Mine`
+/// hors gestion, celles d’un type sans droit écartées. `Mine`
 /// permet de n’afficher «&nbsp;Corbeille&nbsp;» qu’au seul demandeur ; `Hidden`
 /// est le compte des lignes du demandeur tronquées par la limite 500, qu’il
-/// revient au client d’afficher sans rien insinuer (ADR-26 §3).</summary>
+/// revient au client d’afficher sans rien insinuer.</summary>
 public sealed record CorbeilleView(
     Guid Id,
     string Space,

@@ -1,6 +1,6 @@
 namespace Evsaria.Core;
 
-// Répartition d'un montant impayé selon l'échéance (§11.6). Mêmes positions
+// Répartition d'un montant impayé selon l'échéance. Mêmes positions
 // que le cumul du fonds de roulement, ventilées poste par poste.
 public sealed record DebtAmounts(long DueMinor, long OverdueMinor, long DueTodayMinor, long FutureMinor, long UnscheduledMinor);
 

@@ -5,7 +5,7 @@ namespace Evsaria.Core;
 public static class ImpRules
 {
     // ---------------------------------------------------------------
-    // Dossier d’importation (doc.txt §6.51) — calcul des coûts complets
+    // Dossier d’importation — calcul des coûts complets
     //
     // Paquet de règles seul, pas d’accès aux données.
     // ---------------------------------------------------------------
@@ -14,8 +14,7 @@ public static class ImpRules
     public const int MaxLines = 500;
     public const int MaxCharges = 100;
 
-    // Incoterms courants et façon de répartir chaque nature de frais
-    // (doc.txt §6.51 "Les règles de répartition").
+    // Incoterms courants et façon de répartir chaque nature de frais.
     public static readonly string[] Incoterms = ["EXW", "FOB", "CFR", "CIF"];
     public static readonly string[] Splits = ["value", "weight", "quantity", "line"];
     public static readonly IReadOnlyList<(string Code, string Split, string Fr, string Ar)> Natures =
@@ -148,7 +147,7 @@ public static class ImpRules
     }
 
     // ---------------------------------------------------------------
-    // Répartition entière — rend toujours un total EXACT (doc.txt §6.51)
+    // Répartition entière — rend toujours un total EXACT
     //
     // Chaque part est tronquée à l’unité la plus petite ; les restes sont distribués un par
     // un aux parts dont la fraction perdue est la plus grande. La somme des parts est donc
@@ -194,7 +193,7 @@ public static class ImpRules
     static long Minor(decimal v) => Rules.Round(v * MaxCharges);
 
     // ---------------------------------------------------------------
-    // Calcul complet (doc.txt §6.51 + §"Les règles de répartition")
+    // Calcul complet
     //
     // PUR et DÉTERMINISTE : mêmes données, mêmes chiffres. L’état posé (computed)
     // est ce fichier tel que calculé, figé.
@@ -239,7 +238,7 @@ public static class ImpRules
             if (c.Included)
             {
                 // déjà dans le prix facturé par le fournisseur : le mettre dans la base répartie
-                // doublerait l’article (doc.txt §"Aucun montant n’est compté deux fois")
+                // doublerait l’article (aucun montant n’est compté deux fois)
                 costs.Add(new ImpChargeCost(c.Id, amountMinor, vatMinor, 0, false, c.Split));
                 continue;
             }

@@ -24,7 +24,7 @@ public sealed record UpdateLot(
 
 /// Décote manuelle d'un lot (casse, oubli, péremption tardive). Émet
 /// `LotWrittenOff` ET `StockMovementRecorded(LotWriteOff)` atomiquement
-/// dans le même append (decisions.md §0.13.7). Le projector
+/// dans le même append. Le projector
 /// `LotBalanceProjector` décremente alors le `LotBalance` du lot.
 public sealed record WriteOffLot(
     Guid Id,

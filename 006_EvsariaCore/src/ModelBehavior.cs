@@ -13,7 +13,7 @@ namespace Evsaria.Core;
 public sealed record ProductModelView(
     ProductModel Model, IReadOnlyList<VariantCell> Cells, long TotalStockMilli);
 
-/// <summary>The value a model's variant links to (TDD §7.5) — which catalog product, and which of its models.</summary>
+/// <summary>The value a model's variant links to — which catalog product, and which of its models.</summary>
 /// <param name="ProductId">The linked catalog product. It shares the referential mutual exclusion with the linking model.</param>
 /// <param name="ModelId">The model of that product the row describes.</param>
 public sealed record VariantIndexEntry(Guid ProductId, Guid ModelId);
@@ -24,12 +24,12 @@ public sealed record VariantIndexEntry(Guid ProductId, Guid ModelId);
 /// <param name="To">
 /// Its value after (the empty string for a removal). The rename is keyed off this, not off "From exists": a plan that
 /// renames a->b and introduces a fresh value a renames the first to b and keeps the second at a, where From-only will
-/// wrongly fold that fresh a back into b and lose it (TDD §7.4.7).
+/// wrongly fold that fresh a back into b and lose it.
 /// </param>
 public sealed record ValueChange(int Axis, string From, string? To = null);
 
 /// <summary>
-/// The move a model edit makes (TDD §7.4.7): the axis names' new list and the token's value brought to where each
+/// The move a model edit makes: the axis names' new list and the token's value brought to where each
 /// changed axis now sits. Carrying the axis NAMES is what lets an edit ADD, DROP or REORDER axes; carrying the change
 /// lists is what lets one restructure rename the value an existing variant took, or remove the ones a dropped value
 /// leaves holding nothing.
@@ -44,7 +44,7 @@ public sealed record ValueChange(int Axis, string From, string? To = null);
 /// <param name="Renames">
 /// What an existing variant's value under a changed axis becomes one position at a time, carrying the axis the move
 /// starts on with the destination — axis-keyed so pairing several new axes onto the same two old names cannot fold a
-/// rename into a kept value and leave it the neighbour's token (TDD §7.4.7).
+/// rename into a kept value and leave it the neighbour's token.
 /// </param>
 /// <param name="Removals">
 /// What an existing variant's value becomes when there is NOTHING to rename it to — a dropped axis or a dropped value.
@@ -62,13 +62,13 @@ public sealed record EditProductModel(
 }
 
 /// <summary>
-/// Deleting a model (TDD §7.4.7): its variants go with it. Deleting the last model of a product leaves the product
-/// with no models at all (§9) until the caller declares a new one — the model-less state the invariant allows.
+/// Deleting a model: its variants go with it. Deleting the last model of a product leaves the product
+/// with no models at all until the caller declares a new one — the model-less state the invariant allows.
 /// </summary>
 /// <param name="Id">The model.</param>
 /// <param name="ExpectedVersion">The version the caller's view carried.</param>
 /// <param name="ArchiveVariants">
-/// Archive instead of delete the variants that carry stock (§14). They leave everything active, so they take their
+/// Archive instead of delete the variants that carry stock. They leave everything active, so they take their
 /// slot in the product's total with them through the stock command's overload; the ones nothing holds are deleted. An
 /// archived variant carries a frozen stock copy the live document no longer moves — reactivating it starts again.
 /// </param>
@@ -83,14 +83,14 @@ public sealed record DeleteProductModel(Guid Id, int ExpectedVersion, bool Archi
 /// <param name="Renamed">The stock documents whose variant index the edit rewrote.</param>
 /// <param name="Deleted">Stock documents removed for variants the edit dropped and nothing held.</param>
 /// <param name="Kept">
-/// Variants with no listing for them that kept their old shape instead of being deleted (§14.2.5): a write that lost
+/// Variants with no listing for them that kept their old shape instead of being deleted: a write that lost
 /// the closed-grid read race records while cells were still being pulled off disk, and stripping it on the next open
 /// is exactly how the model would shrink back.
 /// </param>
 public sealed record ModelChangeResult(
     ProductModelView View, int Renamed, int Deleted, int Archived, int Kept);
 
-/// <summary>What one model edit is computed as: the next shape and what became of the stock the old one held (TDD §7.4.7).</summary>
+/// <summary>What one model edit is computed as: the next shape and what became of the stock the old one held.</summary>
 /// <param name="Next">The structure to store.</param>
 /// <param name="Removed">Variants with stock the restructure dropped.</param>
 /// <param name="Names">

@@ -1,6 +1,6 @@
 namespace Evsaria.Core;
 
-/// <summary>Grantable permissions a manager assigns to a seller (PRD §8).</summary>
+/// <summary>Grantable permissions a manager assigns to a seller.</summary>
 public static class PermissionRules
 {
     /// <summary>The permissions a manager may assign to a seller; anything else stays reserved to managers.</summary>

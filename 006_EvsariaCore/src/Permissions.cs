@@ -29,7 +29,7 @@ public static class RoleAliases
 }
 
 /// <summary>
-/// Rights (PRD §8). Everything up to <see cref="StockConfirm"/> is granted to every session; the rights of
+/// Rights. Everything up to <see cref="StockConfirm"/> is granted to every session; the rights of
 /// <see cref="PermissionRules.Grantable"/> follow, then the rights kept to the manager alone. The parts name one right
 /// under several names: those stand as aliases of the same value (<see cref="PermissionAliases"/>), so that each
 /// value keeps one name for <c>ToString()</c>, <c>Enum.Parse</c> and the stored grants.

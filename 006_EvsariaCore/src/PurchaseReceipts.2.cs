@@ -12,13 +12,13 @@ public sealed record PurchaseReceiptView(
 	IReadOnlyList<ReceiptLineView> Lines, IReadOnlyList<ReversedLot> Lots,
 	long ValueMinor, long ValueTtcMinor, IReadOnlyList<string> Blockers, bool Installed,
 	// Présent quand la réception a déjà été annulée : l'état est alors complet,
-	// y compris sur les lignes et les lots (§1 CRITERE_BON_ENTREE.md).
+	// y compris sur les lignes et les lots.
 	[property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
 	PurchaseReceiptReversal Reversal = null);
 
 public static class ReceiptReversalRules
 {
-	// Coût unitaire avant la réception, d'après FIFO.md §8 et §17.5. Stock
+	// Coût unitaire avant la réception. Stock
 	// restant nul ou négatif, ou résultat nul ou négatif : le coût actuel est conservé.
 	public static long CostBefore(long stockMilli, long currentCost, long receivedMilli, long unitCost)
 	{

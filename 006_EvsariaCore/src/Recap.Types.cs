@@ -2,8 +2,8 @@ using System.Text.Json.Serialization;
 
 namespace Evsaria.Core;
 
-// Modèles du Récapitulatif (résumé mensuel) — spec v0.124.0 §5.43, BAC Bloc 22.1/22.3.
-// Atténuation D1 : le client ayant des suspensions (D4), la période peut couvrir plusieurs dates
+// Modèles du Récapitulatif (résumé mensuel).
+// Le client ayant des suspensions, la période peut couvrir plusieurs dates
 // de début de cycle → l'endpoint reçoit From/To explicites.
 public sealed record RecapInfo(
     Guid SaleId, string Number, Guid CustomerId, DateOnly From, DateOnly To,

@@ -1,9 +1,9 @@
 namespace Evsaria.Core;
 
-/// <summary>Request to reopen a Z-report (SPEC-V2-caisse-2 R5).</summary>
+/// <summary>Request to reopen a Z-report.</summary>
 public sealed record ReopenCashDay(Guid Id, int ExpectedVersion, string Reason);
 
-/// <summary>One TSA withholding line of a sale (SPEC-V2-caisse-2 R5/§4).</summary>
+/// <summary>One TSA withholding line of a sale.</summary>
 public sealed record StampDuty(
     Guid Id,
     Guid SaleId,

@@ -39,7 +39,7 @@ public sealed record Sale
         // "france" (timbre 1,80 € unique récapitulatif) ou "af2026" (1 € par paiement partiel) —
         // fixé à l'encaissement, ne change pas au retour sous une autre règle (ARTICLE 294 A).
         string? StampScale = null,
-        // Caisse (QF3) sur laquelle l'encaissement est tiré – null pour les ventes sans caisse (e-commerce).
+        // Caisse sur laquelle l'encaissement est tiré – null pour les ventes sans caisse (e-commerce).
         string? Register = null,
         DateTimeOffset? CancelledAt = null,
         // Moyen global du plan de commande (celui des acomptes, en banque) – null hors plan.
@@ -48,33 +48,33 @@ public sealed record Sale
         // les factures ; un dépliement en cours de route emporte son timbre hors facture.
         long PlannedStampMinor = 0,
         // Ventilation d'un retrait d'argent sur factures : une entrée par facture retirée — ses lignes
-        // sont des inversées séparées, liées chacune par Reversal à sa propre facture (OPERATIONS §33).
+        // sont des inversées séparées, liées chacune par Reversal à sa propre facture.
         IReadOnlyList<RefundPart>? RefundParts = null,
-        // SR12 : l'avoir NF ("AV-…", EN16931 381 — 7311 G-1) qu'une facture portant AVOIR a émis pour
-        // la part non prélevée sur les cartes prépayées amorcées par des lignes SF2 (OPERATIONS §28c).
+        // L'avoir NF ("AV-…", EN16931 381 — 7311 G-1) qu'une facture portant AVOIR a émis pour
+        // la part non prélevée sur les cartes prépayées amorcées par des lignes SF2.
         // Null tant qu'aucun avoir n'a été émis.
         string? VoucherNumber = null,
         long VoucherMinor = 0,
-        // Reliquat des cartes de la vente au fil des POSTs de remboursement (OPERATIONS §33) — la SF
+        // Reliquat des cartes de la vente au fil des POSTs de remboursement — la SF
         // d'une carte sans remboursement fait toujours foi. 0 = inconnu : l'origine fait foi.
         long VoucherLeftMinor = 0,
-        // Rmq919 : la commande fabricant ("CMD…", bon d'un acompte F9b, BOUTIQUE.md §27j) qu'une
+        // La commande fabricant ("CMD…", bon d'un acompte F9b) qu'une
         // livraison (MODE=1) déduit de sa facture — que son SF13 parte en 7220 ou en 7221.
         string? FabOrderNumber = null,
-        // F9c : la quote-part de l'acompte (SF9b) qu'une facture du plan a prélevée — l'acompte vit
+        // La quote-part de l'acompte qu'une facture du plan a prélevée — l'acompte vit
         // dans la commande client, ses 7006 n'étant pas appariés en compta.
         long AdvanceMinor = 0,
-        // DA916 : la ligne « Mentions de commande »/« Mentions de facture » du devis (SF21) retrouvée
-        // par le compte de travail (OPERATIONS §39 : une ligne libre sur un remplacement).
+        // La ligne « Mentions de commande »/« Mentions de facture » du devis retrouvée
+        // par le compte de travail (une ligne libre sur un remplacement).
         string? Mentions = null,
-        // QF5 : le nombre de corrections (Rectify) — chaque MARQUEUR d'une facture V (SF33).
+        // Le nombre de corrections (Rectify) — chaque MARQUEUR d'une facture V.
         int Corrections = 0,
-        // QF5 : la date d'édition de la dernière correction — le « comme corrigé le d/m/y », dans le
-        // temps ; la facture, elle, se lit comme elle est maintenant (OPERATIONS §40a).
+        // La date d'édition de la dernière correction — le « comme corrigé le d/m/y », dans le
+        // temps ; la facture, elle, se lit comme elle est maintenant.
         DateTimeOffset? CorrectedAt = null,
-        // QF5 : les neuves ont saisi leur(s) N° de série au passage en caisse (mode 3 de la saisie,
-        // QF10 — les N° naissent à l'encaissement, pas à l'envoi en caisse) ; l'origine refuse alors
-        // de les re-sélectionner (OPERATIONS §40 #1e).
+        // Les neuves ont saisi leur(s) N° de série au passage en caisse (mode 3 de la saisie,
+        // les N° naissent à l'encaissement, pas à l'envoi en caisse) ; l'origine refuse alors
+        // de les re-sélectionner.
         bool SerialsAtCheckout = false)
     {
         // Parameters share their names with the properties, so "this." is what sends each value to
@@ -143,9 +143,9 @@ public sealed record Sale
     /// </summary>
     public Guid? CancellationId { get; init; }
     public string? CancellationReason { get; init; }
-    // Fiche client (PHASE5.md §3) – null hors caisse ou s'il manque un en-tête.
+    // Fiche client – null hors caisse ou s'il manque un en-tête.
     public Guid? CustomerId { get; init; }
-    // REPERTOIRE #963 : l'emprunt aux 3 documents – null hors vente issue de devis/commande/livraison.
+    // L'emprunt aux 3 documents – null hors vente issue de devis/commande/livraison.
     public Guid? QuoteId { get; init; }
     /// <summary>
     /// Like QuoteId, this is null unless the sale came from that document, and it is always
@@ -153,17 +153,17 @@ public sealed record Sale
     /// </summary>
     public Guid? CustomerOrderId { get; init; }
     public Guid? CustomerDeliveryId { get; init; }
-    // Standard / Tiers Payant / Produit Énergétique – au moment de l'encaissement (PLAN.md phase E.2).
+    // Standard / Tiers Payant / Produit Énergétique – au moment de l'encaissement.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? PricingMode { get; init; }
     // Moyen de paiement unique, enregistré au moment de l'encaissement.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? PaymentMethod { get; init; }
-    // Droits de timbre réglés à part, ligne spécifique sur l'incrément fiscal (PLAN.md phase E.3) —
+    // Droits de timbre réglés à part, ligne spécifique sur l'incrément fiscal —
     // hors (sous) TotalAmount. 0 hors mode France.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public long StampDutyMinor { get; init; }
-    // Paiement mixte (QF2) : le SECOND moyen de l'encaissement et la part portée dessus ; null/0 sur
+    // Paiement mixte : le SECOND moyen de l'encaissement et la part portée dessus ; null/0 sur
     // un paiement unique. PaymentMethod/PaymentMethodCode ne nomment jamais que celui du principal.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? SecondMethod { get; init; }
@@ -173,7 +173,7 @@ public sealed record Sale
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public long SecondMinor { get; init; }
-    // Points Fidélité utilisés / montant de la remise accordée (PLAN.md phase E.4) — remise implicite,
+    // Points Fidélité utilisés / montant de la remise accordée — remise implicite,
     // hors montant du paiement. 0 si le client n'a pas voulu les utiliser.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public long LoyaltyRedeemed { get; init; }
@@ -184,17 +184,17 @@ public sealed record Sale
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public long LoyaltyRedeemMinor { get; init; }
     // Points Fidélité gagnés avec cette vente (10 % du TTC initial du panier, règle actuelle) — journal
-    // de points (PHASE9.md N°901 §4).
+    // de points.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public long LoyaltyEarned { get; init; }
-    // Acompte encaissé sur une facture de plan d'échéancier (Section 17), en deux temps : ticket
+    // Acompte encaissé sur une facture de plan d'échéancier, en deux temps : ticket
     // non-fiscal, ici, puis remise de l'espèce = autre entrée de caisse – somme des moyens sur le
-    // ticket = TotalAmount + tout ça (ventilation tenu à part) (OPERATIONS.md §17).
+    // ticket = TotalAmount + tout ça (ventilation tenu à part).
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public long DepositMinor { get; init; }
-    // Ravitaillement (PHASE9.md §D) — copie au closing du devis après l'encaissement.
+    // Ravitaillement — copie au closing du devis après l'encaissement.
     // Pas d'encaissement source (commande livrée par simple signature) : fiscalité écrite à ISSUE, pas
-    // découverte ici au closing (PHASE9.md §G).
+    // découverte ici au closing.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? FiscalRegime { get; init; }
     /// <summary>
@@ -202,17 +202,17 @@ public sealed record Sale
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? FiscalNote { get; init; }
-    // Bareme du timbre (BOUTIQUE.md §38 SF17/SF19) — fixé à l'encaissement, restitué à l'origin au
+    // Bareme du timbre — fixé à l'encaissement, restitué à l'origin au
     // retour quel que soit le barème d'aujourd'hui : "france" timbre 1,80 € unique récapitulatif
     // (TotalAmount > 50 € ou un paiement en espèces, le timbre ≤ 25 € au mois civil précédent
     // EXONERE : ARTICLE 1635 Q Q via 7311 G-1), "af2026" : 1 € par paiement partiel bancaire
     // résiduel > 125 € (Code général des impôts art. 1635-3, via 7311 G-1); l'ancien timbre ≥ 51 €
     // (DGFiP 98) n'est plus perçu depuis le 2025-01-01 — les factures dessus le restent.
-    // Point : le paiement reste le client ; le timbre se verse au crédit du GL (VENTE.md §39).
+    // Point : le paiement reste le client ; le timbre se verse au crédit du GL.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? StampScale { get; init; }
-    // Caisse (QF3) sur laquelle l'encaissement est tiré — porte aussi le montant déclaré aux Z :
-    // cloture (BOUTIQUE.md §24).
+    // Caisse sur laquelle l'encaissement est tiré — porte aussi le montant déclaré aux Z :
+    // cloture.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? Register { get; init; }
     /// <summary>
@@ -221,8 +221,8 @@ public sealed record Sale
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public DateTimeOffset? CancelledAt { get; init; }
-    // MODE plan de commande (QF4) : le moyen global retenu (acomptes = banque ; le Complement du Z
-    // fait le reste, #47) et la quote-part en espèces chez Fab. à déclarer au Z.
+    // MODE plan de commande : le moyen global retenu (acomptes = banque ; le Complement du Z
+    // fait le reste) et la quote-part en espèces chez Fab. à déclarer au Z.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? PlannedPayment { get; init; }
     // Quote-part des 1,80 € de commande payée en espèces chez Fab. (part physique) – ventilée sur
@@ -230,11 +230,11 @@ public sealed record Sale
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public long PlannedStampMinor { get; init; }
     // Ventilation d'un retrait d'argent sur factures : une entrée par facture retirée — ses lignes
-    // sont des inversées séparées, liées chacune par Reversal à sa propre facture (OPERATIONS §33).
+    // sont des inversées séparées, liées chacune par Reversal à sa propre facture.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<RefundPart>? RefundParts { get; init; }
-    // SR12 : l'avoir NF ("AV-…", EN16931 381 — 7311 G-1) qu'une facture portant AVOIR a émis pour
-    // la part non prélevée sur les cartes prépayées amorcées par des lignes SF2 (OPERATIONS §28c).
+    // L'avoir NF ("AV-…", EN16931 381 — 7311 G-1) qu'une facture portant AVOIR a émis pour
+    // la part non prélevée sur les cartes prépayées amorcées par des lignes SF2.
     // Null tant qu'aucun avoir n'a été émis.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? VoucherNumber { get; init; }
@@ -244,32 +244,32 @@ public sealed record Sale
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public long VoucherMinor { get; init; }
-    // Reliquat des cartes de la vente au fil des POSTs de remboursement (OPERATIONS §33) — la SF
+    // Reliquat des cartes de la vente au fil des POSTs de remboursement — la SF
     // d'une carte sans remboursement fait toujours foi. 0 = inconnu : l'origine fait foi.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public long VoucherLeftMinor { get; init; }
-    // Rmq919 : la commande fabricant ("CMD…", bon d'un acompte F9b, BOUTIQUE.md §27j) qu'une
+    // La commande fabricant ("CMD…", bon d'un acompte F9b) qu'une
     // livraison (MODE=1) déduit de sa facture — que son SF13 parte en 7220 ou en 7221.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? FabOrderNumber { get; init; }
-    // F9c : la quote-part de l'acompte (SF9b) qu'une facture du plan a prélevée — l'acompte vit
+    // La quote-part de l'acompte qu'une facture du plan a prélevée — l'acompte vit
     // dans la commande client, ses 7006 n'étant pas appariés en compta.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public long AdvanceMinor { get; init; }
-    // DA916 : la ligne « Mentions de commande »/« Mentions de facture » du devis (SF21) retrouvée
-    // par le compte de travail (OPERATIONS §39 : une ligne libre sur un remplacement).
+    // La ligne « Mentions de commande »/« Mentions de facture » du devis retrouvée
+    // par le compte de travail (une ligne libre sur un remplacement).
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? Mentions { get; init; }
-    // QF5 : le nombre de corrections (Rectify) — chaque MARQUEUR d'une facture V (SF33).
+    // Le nombre de corrections (Rectify) — chaque MARQUEUR d'une facture V.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public int Corrections { get; init; }
-    // QF5 : la date d'édition de la dernière correction — le « comme corrigé le d/m/y », dans le
-    // temps ; la facture, elle, se lit comme elle est maintenant (OPERATIONS §40a).
+    // La date d'édition de la dernière correction — le « comme corrigé le d/m/y », dans le
+    // temps ; la facture, elle, se lit comme elle est maintenant.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public DateTimeOffset? CorrectedAt { get; init; }
-    // QF5 : les neuves ont saisi leur(s) N° de série au passage en caisse (mode 3 de la saisie,
-    // QF10 — les N° naissent à l'encaissement, pas à l'envoi en caisse) ; l'origine refuse alors
-    // de les re-sélectionner (OPERATIONS §40 #1e).
+    // Les neuves ont saisi leur(s) N° de série au passage en caisse (mode 3 de la saisie,
+    // les N° naissent à l'encaissement, pas à l'envoi en caisse) ; l'origine refuse alors
+    // de les re-sélectionner.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool SerialsAtCheckout { get; init; }
 

@@ -1,6 +1,6 @@
 namespace Evsaria.Core;
 
-/// <summary>One supplier link of a product (SPEC-V2-fournisseur-3).</summary>
+/// <summary>One supplier link of a product.</summary>
 public sealed record ProductSupplierLink(
     Guid SupplierId,
     [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] string? Reference = null,
@@ -10,7 +10,7 @@ public sealed record ProductSupplierLink(
 
 /// <summary>
 /// Editable wholesale fields of one product — the web "product information"
-/// block (SPEC-WEB / SPEC-V2-fournisseur).
+/// block.
 /// </summary>
 public sealed record WholesaleInfoInput(
     string? NameAr = null,
