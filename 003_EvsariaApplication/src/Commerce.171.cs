@@ -143,8 +143,8 @@ public sealed partial class Commerce
             // The axis values a cell implies are rebuilt from the colour and size links and must
             // equal the linked variant's values in axis order.
             var values = new string[axis.Axes.Count];
-            if (s.ColorAxis is int cj) values[cj] = colorByIndex[l.HaColorIndex];
-            if (s.SizeAxis is int zj) values[zj] = sizeByCode[l.HaSize];
+            if (s.ColorAxis is int colorAxis) values[colorAxis] = colorByIndex[l.HaColorIndex];
+            if (s.SizeAxis is int sizeAxis) values[sizeAxis] = sizeByCode[l.HaSize];
             HaLinkRequire(values.SequenceEqual(byProduct[l.ProductId].Values, StringComparer.Ordinal),
                 "L'article ne correspond pas à la taille et à la couleur choisies.",
                 "المادة لا تطابق المقاس واللون المحددين.", "HA_LINK_INVALID", 422);

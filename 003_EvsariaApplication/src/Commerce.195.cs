@@ -13,7 +13,7 @@ public sealed partial class Commerce
         // existence and version checks below see a state no other batch can change midway.
         await TdLocksAsync(tx, ops.Select(o => o.Kind), ct);
         var changes = new List<TdChange>();
-        var kch = new Dictionary<string, Dictionary<string, Guid>>();
+        var keyCache = new Dictionary<string, Dictionary<string, Guid>>();
 
         var writes = ops.Where(o => !o.Delete && o.Kind == PsyOpsK).ToList();
         var psyDone = false;
@@ -65,7 +65,7 @@ public sealed partial class Commerce
                 changes.Add(new TdChange(op.Kind, id, doc.Data, null));
                 // Unique-key entries already recorded in this batch for the deleted id are
                 // dropped, so a later operation in the same batch may reuse that key.
-                if (td.Key is not null && kch.TryGetValue(op.Kind, out var removed))
+                if (td.Key is not null && keyCache.TryGetValue(op.Kind, out var removed))
                 {
                     // Copie des clés avant suppression : jamais une mutation pendant l'énumération.
                     foreach (var stale in removed.Where(kv => kv.Value == id).Select(kv => kv.Key).ToList())
@@ -93,7 +93,7 @@ public sealed partial class Commerce
             System.Text.Json.JsonElement? before = existing is null ? null : System.Text.Json.JsonSerializer.Deserialize<TdItem>(existing.Value.Item2, Wire.Json)!.Data;
             // The key check receives the previous data and the keys seen so far in this batch, so
             // duplicates are caught both against stored documents and within one batch.
-            await TdKeyCheckAsync(tx, op.Kind, td, id, canonical, before, kch, ct);
+            await TdKeyCheckAsync(tx, op.Kind, td, id, canonical, before, keyCache, ct);
             var saved = new TdItem(id, op.Version + 1, canonical);
             await tx.SaveTradeDocAsync(op.Kind, id, saved.Version, System.Text.Json.JsonSerializer.Serialize(saved, Wire.Json), op.Version, ct);
             changes.Add(new TdChange(op.Kind, id, before, canonical));
