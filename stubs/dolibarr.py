@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in (stubs/): the Dolibarr ERP's habillement service on loopback, at the address the server reads as
-EVSARIA_DOLIBARR_URL (001 DolibarrHabillement, the draft service of Commerce.92). It keeps what it is given in a
+EVSARIA_DOLIBARR_URL (001 DolibarrHabillement, the draft service of Commerce.HaSaleIntents). It keeps what it is given in a
 JSON file (--etat) and answers from it:
 - POST /mono-model {saleId, shopCode, productRef, unitPriceTtc, identity}: the mono-model web draft of a sale
   (a new sale id when saleId is blank); one model line per identity, its ref and price replaced on each save;

@@ -3,7 +3,7 @@ using Evsaria.Core;
 
 // Catalogue operations that no handler maps: catalogue edits and queries, product models and variants, wholesale tiers, promotions,
 // loyalty, deposits and customer schedules, free lines, vouchers, PIN identification, a user's password reset, and
-// the habillement drafts that Commerce.92 hands to the Dolibarr ERP (EVSARIA_DOLIBARR_URL).
+// the habillement drafts that Commerce.HaSaleIntents hands to the Dolibarr ERP (EVSARIA_DOLIBARR_URL).
 public partial class Program
 {
     static partial void MapCatalogueRoutes(RouteGroupBuilder api, ServerContext s)
@@ -75,7 +75,7 @@ public partial class Program
         api.MapPost("/identify-pin", (PinRequest r, HttpContext c, Commerce svc, CancellationToken ct) => svc.IdentifyPinAsync(ApiScope(c), r?.Pin, ct));
         api.MapPost("/users/password", (Command<ResetAppUserPassword> cmd, HttpContext c, Commerce svc, CancellationToken ct) =>
             svc.ResetUserPasswordAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
-        // Habillement drafts in the Dolibarr ERP (Commerce.92, through DolibarrHabillement).
+        // Habillement drafts in the Dolibarr ERP (Commerce.HaSaleIntents, through DolibarrHabillement).
         api.MapPost("/prepare-mono-model", async (Command<MonoModelDraft> cmd, Commerce svc, CancellationToken ct) =>
             new { saleId = await svc.PrepareMonoModelAsync(cmd.Request.SaleId ?? "", cmd.Request.ShopCode, cmd.Request.ProductRef, cmd.Request.UnitPriceTtc, ct) });
         api.MapPost("/reserve-delivery", (Command<DeliveryReservation> cmd, Commerce svc, CancellationToken ct) =>

@@ -31,10 +31,10 @@ public partial class Program
         // Documents métier (restauration, pharmacie, SAV…) : lecture d'un lot de journaux.
         api.MapGet("/trade-docs", (string kinds, HttpContext c, Commerce svc, CancellationToken ct) => svc.TradeDocsAsync(ApiScope(c), kinds, ct));
         // Habillement : un modèle et ses variantes (taille, couleur…), puis sa grille ; le droit est celui de
-        // l'autre copie de la création (Unbuilt/Commerce.83.dup.cs, ManageCatalog).
+        // l'autre copie de la création (Unbuilt/Commerce.ProductModelVariants.dup.cs, ManageCatalog).
         api.MapPost("/create-product-model", async (Command<CreateProductModel> cmd, HttpContext c, Commerce svc, CancellationToken ct) => { var scope = ApiScope(c); scope.Demand(Permission.ManageCatalog); return (await svc.CreateModelAndVariantsAsync(scope, cmd.Request, ct)).Item1; });
         api.MapGet("/product-model/{id:guid}", (Guid id, HttpContext c, Commerce svc, CancellationToken ct) => svc.ProductModelAsync(ApiScope(c), id, ct));
-        // Trésorerie : virement interne (le chemin que nomment les opérations en attente, Commerce.89 PendPaths),
+        // Trésorerie : virement interne (le chemin que nomment les opérations en attente, Commerce.WorkOrderCompletion PendPaths),
         // annulation d'une ligne, rapprochement bancaire, affectation des modes de règlement.
         api.MapPost("/treasury/transfers", (Command<AddInternalTransfer> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.AddInternalTransferAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapPost("/cancel-treasury-entry", (Command<CancelTreasuryEntry> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.CancelTreasuryEntryAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));

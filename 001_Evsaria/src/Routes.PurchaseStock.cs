@@ -30,7 +30,7 @@ public partial class Program
         api.MapPost("/supplier-credits", (Command<PostSupplierCredit> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.PostSupplierCreditAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapPost("/supplier-returns", (Command<PostSupplierReturn> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.PostSupplierReturnAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         // Commandes fournisseur : liste, vue, création, modification, annulation, réception (avec ses lots) ; le droit de
-        // la réception est celui de l'autre copie (Commerce.44 ReceivePurchaseWithLotsAsync, PurchaseReceive)
+        // la réception est celui de l'autre copie (Commerce.LotTracking ReceivePurchaseWithLotsAsync, PurchaseReceive)
         api.MapGet("/purchase-orders", (HttpContext c, Commerce svc, CancellationToken ct) => svc.PurchaseOrdersAsync(ApiScope(c), ct));
         api.MapGet("/purchase-orders/{id:guid}", (Guid id, HttpContext c, Commerce svc, CancellationToken ct) => svc.PurchaseOrderViewAsync(ApiScope(c), id, ct));
         api.MapPost("/purchase-orders", (Command<NewPurchaseOrder> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.CreatePurchaseOrderAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
@@ -48,7 +48,7 @@ public partial class Program
         api.MapPost("/delete-bo-purchase-draft", (Command<DeleteBoPurchaseDraft> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.DeleteBoPurchaseDraftAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapGet("/bo-movements", (int days, Guid? productId, HttpContext c, Commerce svc, CancellationToken ct) => svc.BoMovementsAsync(ApiScope(c), days, productId, ct));
         // Lots : suivi par article, lot ouvert sur le stock déjà là, traçabilité, mise au rebut, correction de fiche (droit de l'autre copie,
-        // Unbuilt/Commerce.44.dup.cs, Inventory), lots d'une pièce source
+        // Unbuilt/Commerce.LotTracking.dup.cs, Inventory), lots d'une pièce source
         api.MapPost("/set-lot-tracking", (Command<SetLotTracking> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.SetLotTrackingAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapPost("/assign-lot", (Command<AssignLot> cmd, HttpContext c, Commerce svc, CancellationToken ct) => svc.AssignLotAsync(ApiScope(c), cmd.CommandId, cmd.Request, ct));
         api.MapGet("/lot-trace/{id:guid}", (Guid id, HttpContext c, Commerce svc, CancellationToken ct) => svc.LotTraceAsync(ApiScope(c), id, ct));

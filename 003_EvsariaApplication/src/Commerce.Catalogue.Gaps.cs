@@ -6,8 +6,8 @@ namespace Evsaria.Application;
 // Helpers the catalogue pieces brought back from Unbuilt call.
 public sealed partial class Commerce
 {
-    // Commerce.170: the stock an order (received) or a transfer moves, keyed by shop first as the shop
-    // documents hold it; the moves themselves are Commerce.90's ExpectReceipt / ExpectTransfer.
+    // Commerce.HabillementChangeChecks: the stock an order (received) or a transfer moves, keyed by shop first as the shop
+    // documents hold it; the moves themselves are Commerce.HaExpectedStock's ExpectReceipt / ExpectTransfer.
     static void HaExpectOrder(JsonElement? d, int sign, IReadOnlyDictionary<string, string[]> grids,
         IReadOnlyDictionary<string, JsonElement> models, Dictionary<(string Shop, string Model, int G, int C), int> expected) =>
         HaExpectByShop(expected, byModel => ExpectReceipt(d, sign, models, grids, byModel));
@@ -25,7 +25,7 @@ public sealed partial class Commerce
             expected[(shop, model, g, c)] = expected.GetValueOrDefault((shop, model, g, c)) + q;
     }
 
-    // Commerce.118: a corbeille row, the author's name filled from the users when the entry has none.
+    // Commerce.ArticlesAndCorbeille: a corbeille row, the author's name filled from the users when the entry has none.
     private static CorbeilleView BuildCorbeille(CorbeilleEntry e, DateTimeOffset now, Scope scope, IReadOnlyDictionary<Guid, string> users) =>
         CorbeilleRules.View(e, now, scope.UserId) with { DeletedByName = e.DeletedByName ?? users.GetValueOrDefault(e.DeletedBy) };
 }

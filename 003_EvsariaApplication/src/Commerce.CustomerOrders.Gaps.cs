@@ -2,7 +2,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Helpers of Commerce.46 EditCustomerOrderAsync.
+// Helpers of Commerce.PartnerImportEdits EditCustomerOrderAsync.
 public sealed partial class Commerce
 {
     /// <summary>La commande ouverte (commandée ou partiellement livrée), verrouillée, à la version attendue.</summary>

@@ -2,7 +2,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Names the habillement POS readers (Commerce.31 HaLocalReadAsync, Commerce.35 HaPosCorroborateNativeAsync) use,
+// Names the habillement POS readers (Commerce.HaLocalLedgerRead HaLocalReadAsync, Commerce.HaReceiptLedger HaPosCorroborateNativeAsync) use,
 // joined to what the built writers record.
 public sealed partial class Commerce
 {
@@ -11,7 +11,7 @@ public sealed partial class Commerce
     private const string HaLocalDecisionKeep = "Cancel";
     private const string HaLocalStatusCancelled = "Cancelled";
 
-    // A POS return event checked against the stored return: Commerce.125's PosReturnCheck.
+    // A POS return event checked against the stored return: Commerce.HabillementPosSteps's PosReturnCheck.
     private static Task HaPosReturnEvidence(IUnitOfWork tx, HaPosEvent e, Guid saleId, HashSet<Guid> returnIds, PosReturn receipt, CancellationToken ct) =>
         new PosReturnCheck { tx = tx, e = e, saleId = saleId, returnIds = returnIds, ct = ct }.Verify(receipt);
 }

@@ -4,11 +4,11 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Gaps of Commerce.50-99: constants and small helpers these files call under a
-// name nothing declared, plus the closure structs of Commerce.89's decompiled local functions.
+// Gaps of Commerce.ProductionBatches-99: constants and small helpers these files call under a
+// name nothing declared, plus the closure structs of Commerce.WorkOrderCompletion's decompiled local functions.
 public sealed partial class Commerce
 {
-    // Page size of the archive lists: 50 rows (Commerce.50.cs: "with a page size of 50").
+    // Page size of the archive lists: 50 rows (Commerce.ProductionBatches.cs: "with a page size of 50").
     private const int ArchivePageSize = 50;
     // Cap of the loaded worker/treasury sets: the worker reads stop at LIMIT 20000 (PgUnit.21).
     private const int PsyOpMax = 20000;
@@ -31,7 +31,7 @@ public sealed partial class Commerce
     private const string RestaurantOrderKind = "restaurant.common-order";
     private const string RestaurantPartKind = "restaurant.common-part";
 
-    // JSON node readers of the production orders (Commerce.51): text, number, milli-units.
+    // JSON node readers of the production orders (Commerce.OfNeedsConsumption): text, number, milli-units.
     private static string S(JsonObject o, string k) => o[k] is JsonValue v
         ? (v.TryGetValue<string>(out var s) ? s : v.ToJsonString()) : "";
     private static decimal N(JsonObject? o, string k) => o?[k] is JsonValue v
@@ -47,7 +47,7 @@ public sealed partial class Commerce
     // The stored value of a register field, as compared with the rectification trace.
     private static string FieldValue(JsonElement e, string k) => Jr.Get(e, k) is { } v ? Lit(v).Trim() : "";
 
-    // Closure structs of the decompiled local functions of Commerce.89.
+    // Closure structs of the decompiled local functions of Commerce.WorkOrderCompletion.
     private struct StatusBalances { public Dictionary<Guid, string> status; public Dictionary<Guid, long> balances; }
     private struct BrandSource { public Supplier sup; }
     private struct ChequeMappings { public IEnumerable<MethodMapping> mappings; }
@@ -58,7 +58,7 @@ public sealed partial class Commerce
     private struct OptionsChange { public ArticleOptions current; public ArticleOptions next; }
     private struct SerialCounter { public string prefix; public int next; public HashSet<string> used; }
 
-    // Trade-doc kinds table, built once per Commerce (Commerce.66: Td => _td ??= TdBuild()).
+    // Trade-doc kinds table, built once per Commerce (Commerce.PosReturnPreview: Td => _td ??= TdBuild()).
     private Dictionary<string, TdKind>? _td;
 
     // ISO timestamp of the production order events, the format of TdContext.NowIso.
@@ -86,12 +86,12 @@ public sealed partial class Commerce
         => RegularizeStockShortagesAsync(tx, scope, lines, docKind, docId, docNumber, at, confirm, pin, driver, ct);
 
     // Posting a stored draft as a sale inside the caller's unit of work: the private CheckoutAsync
-    // of Commerce.175.cs, with the frozen prices before the token.
+    // of Commerce.BasketCheckout.cs, with the frozen prices before the token.
     private Task<Sale> PostDraftAsync(IUnitOfWork tx, Scope scope, Checkout request, IReadOnlyDictionary<Guid, (long Price, int Tax)>? frozen,
         CancellationToken ct, string? frozenMode = null, HaPosContext? ha = null)
         => CheckoutAsync(tx, scope, request, ct, frozen, frozenMode, ha);
 
-    // Default broken-gold stock of the jeweller (Commerce.77): every title empty, no log.
+    // Default broken-gold stock of the jeweller (Commerce.SpecialtyShopRules): every title empty, no log.
     private sealed class GoldStock
     {
         public sealed record Title(decimal neuf = 0, decimal casse = 0, IReadOnlyList<JsonElement>? log = null)
@@ -103,29 +103,29 @@ public sealed partial class Commerce
         [System.Text.Json.Serialization.JsonPropertyName("24")] public Title T24 { get; init; } = new();
     }
 
-    // Two plan rectangles (column, row, width, height) overlap (Commerce.72 table plan).
+    // Two plan rectangles (column, row, width, height) overlap (Commerce.RestoKitchenKinds table plan).
     private static bool RectanglesOverlap(decimal x, decimal y, decimal w, decimal h, decimal x2, decimal y2, decimal w2, decimal h2)
         => x < x2 + w2 && x2 < x + w && y < y2 + h2 && y2 < y + h;
 
-    // A register entry must carry a readable yyyy-MM-dd date (Commerce.73 gold register).
+    // A register entry must carry a readable yyyy-MM-dd date (Commerce.GoldBuyValidation gold register).
     private static void CheckRegisterDate(string date)
     {
         if (!DateOnly.TryParseExact(date, "yyyy-MM-dd", Inv, System.Globalization.DateTimeStyles.None, out _))
             throw RuleError("INVALID_DATE", "Date du registre invalide. / تاريخ السجل غير صالح.", 400);
     }
 
-    // Print-log entries sort by their timestamp, then id (Commerce.70).
+    // Print-log entries sort by their timestamp, then id (Commerce.TreasuryAndLabels).
     private static string LogSortKey(TdItem x) => HaS(x.Data, "at") + "|" + x.Id.ToString("N");
 
-    // Empty preparation stock of the services vertical: serialises as {} (Commerce.78).
+    // Empty preparation stock of the services vertical: serialises as {} (Commerce.SalonRestoRules).
     private sealed class SvPreps { }
 
-    // Restaurant collections and single documents are the generic ones (Commerce.69 GColl/GSingle).
+    // Restaurant collections and single documents are the generic ones (Commerce.ApplianceAfterSales GColl/GSingle).
     private static TdKind RsColl(Permission p, string key, Action<JsonElement> check) => GColl(p, key, check);
     private static TdKind RsSingle(Permission p, Action<JsonElement> check) => GSingle(p, check);
 
     // The identified stock issue (route /stock/issue-identified) runs the Core-shaped issue of
-    // Commerce.62 in one command; Commerce.61's older body is in Unbuilt/Commerce.61.dup.cs.
+    // Commerce.IdentifiedStockIssue in one command; Commerce.IdentifiedIssueReversal's older body is in Unbuilt/Commerce.IdentifiedIssueReversal.dup.cs.
     public Task<StockDocument> IssueIdentifiedStockAsync(Scope scope, Guid commandId, StockIssueRequest request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.BackupManage, commandId, "serial.stock.issue", request, async tx =>
         {
@@ -134,13 +134,13 @@ public sealed partial class Commerce
         }, ct);
 
     // The identified warehouse count (route /warehouses/count-identified) runs the Core-shaped count
-    // of Commerce.84 in one command; Commerce.83's archive-based body is in Unbuilt/Commerce.83.dup.cs.
+    // of Commerce.IdentifiedWarehouseCount in one command; Commerce.ProductModelVariants's archive-based body is in Unbuilt/Commerce.ProductModelVariants.dup.cs.
     public Task<IdentifiedWarehouseCountResult> CountIdentifiedWarehouseAsync(Scope scope, Guid commandId, CountIdentifiedWarehouse request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.AdjustStock, commandId, "warehouse.identified.counted", request,
             tx => CountIdentifiedWarehouseAtomicAsync(tx, scope, commandId, request, ct), ct);
 
     // A supplier's answer to a price request, as Core's RecordQuote carries it (typed in, or a
-    // decline): SupplierQuoteRules checks the lines. Commerce.54's PDF-reading copy is in Unbuilt.
+    // decline): SupplierQuoteRules checks the lines. Commerce.PurchaseRequestQuotes's PDF-reading copy is in Unbuilt.
     public Task<PurchaseRequest> RecordQuoteAsync(Scope scope, Guid commandId, RecordQuote request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.HrManage, commandId, "purchase-request.quote-recorded", request, async tx =>
         {
@@ -164,8 +164,8 @@ public sealed partial class Commerce
             return (next, next.Id);
         }, ct);
 
-    // The serial change of route /change-serial runs Commerce.103's Core-shaped change in one
-    // command; Commerce.59's movement-based body is in Unbuilt/Commerce.59.dup.cs.
+    // The serial change of route /change-serial runs Commerce.SerialStatusChanges's Core-shaped change in one
+    // command; Commerce.PhysicalStockCounts's movement-based body is in Unbuilt/Commerce.PhysicalStockCounts.dup.cs.
     public Task<SerialNumber> ChangeSerialAsync(Scope scope, Guid commandId, ChangeSerial request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.Sell, commandId, "serial.changed", request, async tx =>
         {
@@ -174,35 +174,35 @@ public sealed partial class Commerce
         }, ct);
 
     // Route /stock/issues/reverse: the "Adjustment" cancellation (Commerce.ServerCalls) reverses an
-    // identified issue; Commerce.60's valued copy is in Unbuilt/Commerce.60.dup.cs.
+    // identified issue; Commerce.StockContainers's valued copy is in Unbuilt/Commerce.StockContainers.dup.cs.
     public Task<PurchaseStockCancellation> ReverseStockIssueAsync(Scope scope, Guid commandId, ReverseStockIssue request, string? who = null, CancellationToken ct = default) =>
         CancelPurchaseStockAsync(scope, commandId, request is null ? null! : new CancelPurchaseStockDocument("Adjustment", request.Id, request.Reason ?? ""), who, ct);
 
-    // What an identified issue took, read back for its reversal (Commerce.60/.61 name; Commerce.193 holds it).
+    // What an identified issue took, read back for its reversal (Commerce.StockContainers/.61 name; Commerce.StockIssueRestorePlan holds it).
     private static Task<StockIssueRestorePlan> StockIssueRestorePlanAsync(IUnitOfWork tx, StockDocument doc, bool locked, CancellationToken ct) =>
         ReadStockIssueRestorePlanAsync(tx, doc, locked, ct);
 
-    // Trade-document batch writer under the name Commerce.58/.74 call it (Commerce.195 TdApply).
+    // Trade-document batch writer under the name Commerce.RestaurantOrderFlow/.74 call it (Commerce.TradeDocApply TdApply).
     private Task<List<TdChange>> TdApplyAsync(IUnitOfWork tx, Scope scope, IReadOnlyList<TdOp> ops, CancellationToken ct) =>
         TdApply(tx, ops, ct, scope);
 
-    // Route of Program.4 IssueStockApproval: the pin approval of Commerce.173 (StockApprovalAsync);
-    // Commerce.63's line-based copy is in Unbuilt/Commerce.63.dup.cs.
+    // Route of Program.4 IssueStockApproval: the pin approval of Commerce.StockApprovalTokens (StockApprovalAsync);
+    // Commerce.StockPinApprovals's line-based copy is in Unbuilt/Commerce.StockPinApprovals.dup.cs.
     public async Task<StockApprovalToken> IssueStockApprovalAsync(Scope scope, StockApprovalRequest request, CancellationToken ct = default) =>
         (await StockApprovalAsync(scope, request, ct))!;
 
-    // Route of Program.3 PrepareProductionPurchasesAsync: the preparation of Commerce.139 in one
-    // command; Commerce.52's workflow-based copy is in Unbuilt/Commerce.52.dup.cs.
+    // Route of Program.3 PrepareProductionPurchasesAsync: the preparation of Commerce.ProductionPurchases in one
+    // command; Commerce.ProductSheetLines's workflow-based copy is in Unbuilt/Commerce.ProductSheetLines.dup.cs.
     public Task<ProductionPurchasesPrepared> PrepareProductionPurchasesAsync(Scope scope, Guid commandId, PrepareProductionPurchases request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.ProcurementCreate, commandId, "production.purchases.prepared", request,
             async tx => await PrepareProductionPurchasesCoreAsync(tx, commandId, request, scope, ct), ct);
 
-    // The product sheet write under the name Commerce.7/.52/.141/.149 call it (Commerce.151).
+    // The product sheet write under the name Commerce.PcImportCores/.52/.141/.149 call it (Commerce.ReturnIdentityApply).
     private Task<(Product Saved, Product? Previous)> ApplySheetAsync(IUnitOfWork tx, Scope scope, ProductSheet request, Action<Product, Product?>? check, CancellationToken ct) =>
         SaveProductSheetAsync(tx, request, scope, ct, check);
 
-    // Validators of the el.* trade documents (Commerce.69 ElKinds) under their TdKind shape; the
-    // bodies are Commerce.166 (SAV ticket, delivery) and Commerce.165 (contract).
+    // Validators of the el.* trade documents (Commerce.ApplianceAfterSales ElKinds) under their TdKind shape; the
+    // bodies are Commerce.DeliveriesAndAfterSales (SAV ticket, delivery) and Commerce.DocumentPartyLookup (contract).
     private static Task<JsonElement> ElTicketValidate(JsonElement e, IUnitOfWork tx, DateOnly today, Guid id) => CurSavAsync(tx, id, e, today);
     private static Task<JsonElement> ElDeliveryValidate(JsonElement e, IUnitOfWork tx, DateOnly today, Guid id) => CurDeliveryAsync(tx, id, e, today);
     private Task<JsonElement> ElContractValidate(JsonElement e, IUnitOfWork tx, DateOnly today, Guid id) => ElPreviewAsync(tx, e, id);
@@ -214,12 +214,12 @@ internal static class ChangedFieldsExtensions
     public static bool Is(this IReadOnlyList<string>? fields, string name) => fields?.Contains(name) == true;
 }
 
-// A trade document's optional property (Commerce.38/.58: doc.Data.Get("v")).
+// A trade document's optional property (Commerce.HaStockLinks/.58: doc.Data.Get("v")).
 internal static class JsonElementGet
 {
     public static JsonElement? Get(this JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) ? v : null;
 }
 
-// A new table on the restaurant plan (Commerce.58 AddRestaurantTableAsync): its number and seats.
+// A new table on the restaurant plan (Commerce.RestaurantOrderFlow AddRestaurantTableAsync): its number and seats.
 public sealed record AddRestaurantTable(string Label, int Seats);

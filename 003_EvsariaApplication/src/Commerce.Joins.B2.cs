@@ -6,9 +6,9 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Gaps of Commerce.50-99: the validators and batch rules of the trade-document kinds
-// that Commerce.71/.72/.76/.77/.80 name and nothing declared. Each shape checks the fields that the
-// readers of that kind rely on (Commerce.73/.74/.75/.110, CommerceRead).
+// Gaps of Commerce.ProductionBatches-99: the validators and batch rules of the trade-document kinds
+// that Commerce.VerticalDocKinds/.72/.76/.77/.80 name and nothing declared. Each shape checks the fields that the
+// readers of that kind rely on (Commerce.GoldBuyValidation/.74/.75/.110, CommerceRead).
 public sealed partial class Commerce
 {
     // ----- Étiquettes -----
@@ -239,7 +239,7 @@ public sealed partial class Commerce
     /// with 409 when the order has already left "apayer".
     /// </summary>
     // Moved from Commerce.109 (KioskHandoffAsync, which ran on an ambient InTxAsync): the transaction
-    // body of RsKioskHandoffAsync (Commerce.75), on the command's unit.
+    // body of RsKioskHandoffAsync (Commerce.PharmacyPsyRegister), on the command's unit.
     private async Task<(RsHandoffResult Result, Guid Id)> RsKioskHandoffTxAsync(IUnitOfWork tx, Scope scope, RsHandoff request, CancellationToken ct = default)
     {
         using var _ = TdBegin(scope, false);
@@ -360,7 +360,7 @@ public sealed partial class Commerce
         { ["id"] = ++lid, ["iid"] = rid, ["q"] = q, ["mods"] = mods, ["note"] = note, ["course"] = 2, ["st"] = "sent", ["sentAt"] = nowMs, ["paid"] = 0 };
     }
 
-    /// <summary>Archiving a closed month of kiosk orders (Commerce.110 KioskArchiveJob).</summary>
+    /// <summary>Archiving a closed month of kiosk orders (Commerce.TradeDocClosures KioskArchiveJob).</summary>
     private Task<(EntityResult, Guid)> RsKioskArchiveTxAsync(IUnitOfWork tx, Scope scope, RsKioskArchive request, CancellationToken ct) =>
         new KioskArchiveJob { scope = scope, owner = this, ct = ct, request = request }.ArchiveAsync(tx);
 
@@ -432,6 +432,6 @@ public sealed partial class Commerce
     // ----- Services -----
 
     /// <summary>Removing a staff member's schedule exception brings back the usual hours: refused while
-    /// appointments of that day would fall outside them (Commerce.101).</summary>
+    /// appointments of that day would fall outside them (Commerce.PredicatesAndSerials).</summary>
     private static Task SvOverrideDelete(IUnitOfWork tx, TdItem item) => ElApptsDansHoraireAsync(tx, item);
 }

@@ -3,11 +3,11 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Gaps of Commerce.100-199: constants, adapters and small helpers these files call
+// Gaps of Commerce.LambdaBodies-199: constants, adapters and small helpers these files call
 // under a name nothing declared.
 public sealed partial class Commerce
 {
-    // Trade-doc kinds of the auto-parts vertical (Commerce.7.cs stores "pc.special"/"pc.warranty";
+    // Trade-doc kinds of the auto-parts vertical (Commerce.PcImportCores.cs stores "pc.special"/"pc.warranty";
     // the others follow its event names "pc.consigne.*", "pc.vehicle.*", "pc.equiv.*", "pc.article.*", "pc.cores.*").
     private const string PcSpe = "pc.special";
     private const string PcWar = "pc.warranty";
@@ -20,15 +20,15 @@ public sealed partial class Commerce
 
     // The system family of made-to-order products (ChangeFamily.System: "Fabrication sur commande").
     private const string FabFamily = "Fabrication sur commande";
-    // Trade-doc kind of the habillement POS records (their commands are "ha.pos*", Commerce.15).
+    // Trade-doc kind of the habillement POS records (their commands are "ha.pos*", Commerce.CompanyProfile).
     private const string HaPosKind = "ha.pos";
-    // The reason prefix of a habillement receipt's stock document (Commerce.37 writes it; Commerce.169 reserves it).
+    // The reason prefix of a habillement receipt's stock document (Commerce.HaReceiptApply writes it; Commerce.HabillementPosCommit reserves it).
     private const string HaReceiptReservedReason = "Réception prêt-à-porter / استلام الملابس · ";
 
-    // The four-field key of Commerce.100's dx.jiu/jiv (an anonymous type once): compared by value.
+    // The four-field key of Commerce.LambdaBodies's dx.jiu/jiv (an anonymous type once): compared by value.
     private sealed record HaLineKey<TModel, TCi, TSize, TQ>(TModel Model, TCi Ci, TSize Size, TQ Q);
 
-    // Sets the single identifier of one kind on a sheet (Commerce.152: OEM, PLU): a blank value
+    // Sets the single identifier of one kind on a sheet (Commerce.GrosCatalogueOptions: OEM, PLU): a blank value
     // drops it, any other replaces it; label names the field in the length error.
     private static void UpsertIdentifier(List<Identifier> identifiers, string kind, string? value, string label)
     {
@@ -36,13 +36,13 @@ public sealed partial class Commerce
         if (!string.IsNullOrWhiteSpace(value)) identifiers.Add(new Identifier(kind, Rules.Text(value, label, 60)));
     }
 
-    // Row predicates of Commerce.107's ToSupProduct: the main supplier link, the barcode, a packaging with its own price.
+    // Row predicates of Commerce.PromotionSave's ToSupProduct: the main supplier link, the barcode, a packaging with its own price.
     private static bool PreferredSupplierLink(ProductSupplierLink link) => link.Main;
     private static bool PrimaryIdentifier(Identifier identifier) => identifier.Kind == "barcode";
     private static bool PricedPackaging(ProductPackaging packaging) => packaging.PriceMinor is not null;
 
-    // The planned ticket-stamp withdrawals: one trade doc (PlannedStampId, Commerce.89) that
-    // SavePlannedStampsAsync (Commerce.26) writes; read here with its version (0 when none).
+    // The planned ticket-stamp withdrawals: one trade doc (PlannedStampId, Commerce.WorkOrderCompletion) that
+    // SavePlannedStampsAsync (Commerce.TicketStampControls) writes; read here with its version (0 when none).
     private const string PlannedStampKind = "fiscal.planned-stamps";
     private static async Task<(List<PlannedTicketStamp> Items, int Version)> PlannedStampsAsync(IUnitOfWork tx, bool writable, CancellationToken ct)
     {
@@ -52,18 +52,18 @@ public sealed partial class Commerce
             : ([], 0);
     }
 
-    // Staff working hours ["HH:mm", "HH:mm"] of one day (Commerce.101): is a time inside them?
+    // Staff working hours ["HH:mm", "HH:mm"] of one day (Commerce.PredicatesAndSerials): is a time inside them?
     private static class Plages
     {
         public static bool Contenu(IReadOnlyList<string> hours, string time) =>
             hours.Count == 2 && SvRules.Min(time) >= SvRules.Min(hours[0]) && SvRules.Min(time) < SvRules.Min(hours[1]);
     }
 
-    // The "sa.ordo" kind's scoped validator (Commerce.71) is Commerce.190's SaOrdoSaveAsync, in TdKind.Scoped's order.
+    // The "sa.ordo" kind's scoped validator (Commerce.VerticalDocKinds) is Commerce.PrescriptionRegister's SaOrdoSaveAsync, in TdKind.Scoped's order.
     private static Task<JsonElement> SaOrdoScoped(JsonElement e, IUnitOfWork tx, DateOnly d, Guid id, Scope scope) =>
         SaOrdoSaveAsync(e, tx, scope, id, d);
 
-    // A prescription-register annotation as logged (Commerce.190): stamped with the server time it was recorded.
+    // A prescription-register annotation as logged (Commerce.PrescriptionRegister): stamped with the server time it was recorded.
     private static System.Text.Json.Nodes.JsonNode LogNote(JsonElement note)
     {
         var o = System.Text.Json.Nodes.JsonNode.Parse(note.GetRawText())!.AsObject();
@@ -71,7 +71,7 @@ public sealed partial class Commerce
         return o;
     }
 
-    // The scope that authorises a basket's discounts (Commerce.14, .175): the caller's own, or, when the caller
+    // The scope that authorises a basket's discounts (Commerce.SaleDraftsCheckout, .175): the caller's own, or, when the caller
     // may not discount and gives a manager's cash code, the caller with the discount right that manager lends.
     private async Task<Scope> DiscountScopeAsync(IUnitOfWork tx, Scope scope, string? pin, IReadOnlyList<BasketLine> lines,
         int basketBps, long basketMinor, CancellationToken ct, string? reason = null)
@@ -83,7 +83,7 @@ public sealed partial class Commerce
         return scope with { Grants = [.. scope.Grants ?? [], Permission.ApplyDiscount] };
     }
 
-    // Checkout's frozen prices (Commerce.175): a recorded price and tax rate replace the product's, under the
+    // Checkout's frozen prices (Commerce.BasketCheckout): a recorded price and tax rate replace the product's, under the
     // recorded pricing mode (exempt drops the rate); products without a record keep theirs.
     private static Product OverlayFrozen(Product product, IReadOnlyDictionary<Guid, (long Price, int Tax)> frozen, string? mode) =>
         new PosPricing(mode ?? "ht").ForSale(frozen.TryGetValue(product.Id, out var f) ? product with { PriceMinor = f.Price, TaxBps = f.Tax } : product);
@@ -95,13 +95,13 @@ public sealed partial class Commerce
     private static Product FreezeTax(Product product, IReadOnlyList<SaleLine> lines) =>
         lines.FirstOrDefault(l => l.ProductId == product.Id) is { } line ? product with { TaxBps = line.TaxBps } : product;
 
-    // The legacy yearly sale number (Commerce.175): V-year-counter, like RGL-year-counter.
+    // The legacy yearly sale number (Commerce.BasketCheckout): V-year-counter, like RGL-year-counter.
     private static class ReceiptNumber
     {
         public static string Format(DateTimeOffset at, long n) => $"V-{CashDayRules.Day(at).Year}-{n:D6}";
     }
 
-    // The recap walk of Commerce.182: a summary invoice joins the group once, and each order its
+    // The recap walk of Commerce.RecapChainGraph: a summary invoice joins the group once, and each order its
     // deliveries belong to is queued the first time it is seen.
     private static async Task CollectRecapAsync(IUnitOfWork tx, Guid saleId, HashSet<Guid> orderIds, Queue<Guid> todo,
         Dictionary<Guid, RecapInfo> recaps, CancellationToken ct)
@@ -119,18 +119,18 @@ public sealed partial class Commerce
     private static bool ChainHasQuote(ChainGraph g, Guid quoteId) => g.Quote?.Id == quoteId;
     private static bool InvoiceHasSale(RecapChainInvoice r, Guid saleId) => r.Sale.Id == saleId;
 
-    // The "prod.bom" kind's validator (Commerce.71) is Commerce.179's ProductionRecipeAsync (the day is not used).
+    // The "prod.bom" kind's validator (Commerce.VerticalDocKinds) is Commerce.ProductionRecipe's ProductionRecipeAsync (the day is not used).
     private Task<JsonElement> ProdBomValidate(JsonElement e, IUnitOfWork tx, DateOnly d, Guid id) => ProductionRecipeAsync(e, tx, id);
 
-    // A text cut to at most max characters (Commerce.121's measures).
+    // A text cut to at most max characters (Commerce.FabOrderCancel's measures).
     private static string Clip(string value, int max) => value.Length <= max ? value : value[..max];
 
-    // The fabrication invoice under the name Commerce.2/.121 call it: Commerce.167's InvoiceFabricationAsync.
+    // The fabrication invoice under the name Commerce.FabOrderPayments/.121 call it: Commerce.FabOrderInvoicing's InvoiceFabricationAsync.
     private Task<Sale> FabInvoiceAsync(IUnitOfWork tx, Scope scope, FabOrder o, Customer customer, string name, long price, long costMinor,
         long cashMinor, long otherMinor, string? otherMethod, bool overrideCredit, DateTimeOffset at, CancellationToken ct) =>
         InvoiceFabricationAsync(tx, scope, o, customer, name, price, costMinor, cashMinor, otherMinor, otherMethod!, overrideCredit, at, ct);
 
-    // Production purchasing (Commerce.139): a live recipe counts as a source of materials unless a bill
+    // Production purchasing (Commerce.ProductionPurchases): a live recipe counts as a source of materials unless a bill
     // of materials already makes its product; an open order's lines still to receive (ordered minus received).
     private static bool IsSourceRecipe(ProductionRecipe recipe, IReadOnlySet<Guid> bomOutputs) =>
         !recipe.Archived && !bomOutputs.Contains(recipe.ProductId);
@@ -138,7 +138,7 @@ public sealed partial class Commerce
         order.Lines.Select(l => (l.ProductId, Math.Max(0L, l.OrderedMilli - (received.TryGetValue(order.Id, out var got) ? got.GetValueOrDefault(l.ProductId) : 0L))))
             .Where(l => l.Item2 > 0);
 
-    // An order's invoices as they stand (Commerce.178, commerce-orders): an invoice replaced by a
+    // An order's invoices as they stand (Commerce.ContinuationPreview, commerce-orders): an invoice replaced by a
     // correction gives way to its replacement, which the same list already holds.
     private static async Task<IReadOnlyList<Sale>> AsIssuedAsync(IUnitOfWork tx, IReadOnlyList<Sale> invoices, CancellationToken ct)
     {
@@ -149,23 +149,23 @@ public sealed partial class Commerce
         return issued;
     }
 
-    // Commerce.195's batch order: the psychotropes register operations run after the batch's other
-    // documents (an ordonnancier entry numbers itself first, Commerce.190), in their own order otherwise.
+    // Commerce.TradeDocApply's batch order: the psychotropes register operations run after the batch's other
+    // documents (an ordonnancier entry numbers itself first, Commerce.PrescriptionRegister), in their own order otherwise.
     private static int PsyOrder(TdOp op) => op.Kind is PsyOpsK or PsyLegacyK ? 1 : 0;
 
-    // Repair tickets (Commerce.166): a status's rank in the workflow (ElRules.Ticket order), and an
+    // Repair tickets (Commerce.DeliveriesAndAfterSales): a status's rank in the workflow (ElRules.Ticket order), and an
     // amount in dinars as the history lines print it before " DA".
     private static int TicketStep(string status) => Array.IndexOf(ElRules.Ticket, status);
     private static string Amt(decimal amount) => amount.ToString("#,0.##", System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
 
-    // The recap chain edit (Commerce.155) under the names it calls: the per-order line scopes are
-    // Commerce.183's RevalidateRecapChainAsync, one order's plan is Commerce.159's PreviewSalesChainModificationAsync.
+    // The recap chain edit (Commerce.RecapChainBuild) under the names it calls: the per-order line scopes are
+    // Commerce.RecapChainRevalidation's RevalidateRecapChainAsync, one order's plan is Commerce.SalesChainPreview's PreviewSalesChainModificationAsync.
     private Task<Dictionary<Guid, RecapScopeEdit>> RecapLineScopesAsync(IUnitOfWork tx, Scope scope, RecapChainGraph g, SalesChainEdit request, CancellationToken ct) =>
         RevalidateRecapChainAsync(g, request, scope, tx, ct);
     private Task<SalesChainPlan> ChainPlanAsync(IUnitOfWork tx, Scope scope, ChainGraph g, SalesChainEdit request, CancellationToken ct) =>
         PreviewSalesChainModificationAsync(tx, scope, g, request, ct);
 
-    // The psychotropes register operations of one batch (Commerce.195), on the monthly state of
+    // The psychotropes register operations of one batch (Commerce.TradeDocApply), on the monthly state of
     // CommerceService.cs: "adds" appends moves (validated, dated as a legal register entry, stamped,
     // given a sid; an exit naming this batch's new ordonnancier entry takes its real number and
     // counts as that entry's exit); "notes" annotates a move found by its sid. Nothing else is
@@ -220,10 +220,10 @@ public sealed partial class Commerce
         await tx.SaveTradeDocAsync(PsyMetaK, SingleId, st.MetaVer + 1, JsonSerializer.Serialize(new TdItem(SingleId, st.MetaVer + 1, TdEl(st.Meta)), Wire.Json), st.MetaVer, ct);
     }
 
-    // The model references of a habillement document state (Commerce.100's dx.jkp): the models its lines name.
+    // The model references of a habillement document state (Commerce.LambdaBodies's dx.jkp): the models its lines name.
     private static IEnumerable<string> HaRefs(JsonElement state) => HaLines(state, true).Select(l => l.Model).Distinct();
 
-    // A customer document's basket priced like Commerce.173's document pricing (Commerce.11/.22/.159,
+    // A customer document's basket priced like Commerce.StockApprovalTokens's document pricing (Commerce.TillPricing/.22/.159,
     // commerce-orders): products read in id order (locked with forUpdate), the document regime, the
     // fiscal context at the document's date, packaging tiers, then the VAT and ceiling checks.
     private async Task<(IReadOnlyList<SaleLine> Lines, Totals Totals)> OrderPriceAsync(IUnitOfWork tx, Draft draft, bool forUpdate,
@@ -242,7 +242,7 @@ public sealed partial class Commerce
     }
 }
 
-/// <summary>The caller and the period of the unified purchase history (Commerce.181); To null means
+/// <summary>The caller and the period of the unified purchase history (Commerce.PurchaseHistory); To null means
 /// up to now, From null means from the start.</summary>
 public sealed record PurchaseWindow(Scope Scope, DateTimeOffset? From, DateTimeOffset? To)
 {

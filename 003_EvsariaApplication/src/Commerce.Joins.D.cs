@@ -7,7 +7,7 @@ namespace Evsaria.Application;
 // Gaps of the named Commerce files: helpers they call under a name nothing declared.
 public sealed partial class Commerce
 {
-    // Partner import (Commerce.cs.Core.cs), written like the product import's Refuse (Commerce.49).
+    // Partner import (Commerce.cs.Core.cs), written like the product import's Refuse (Commerce.ProductImportPlan).
     private static void Reject(PartnerImportRow r, string message, ref int errors, List<ImportLine> lines)
     {
         errors++;
@@ -75,18 +75,18 @@ public sealed partial class Commerce
     }
 
     // Commerce.Documents' quote-to-document path: the order made from the quote goes on to what the
-    // request asks for (the order alone, its delivery, its invoice), like the checkout (Commerce.160).
+    // request asks for (the order alone, its delivery, its invoice), like the checkout (Commerce.OrderCompletion).
     private Task<SalesDocumentResult> ContinueAsync(IUnitOfWork tx, Scope scope, CustomerOrder order, string kind, bool deliver,
         string? reference, long received, Guid? quoteId, CancellationToken ct, string? paymentMode = null) =>
         CompleteSalesDocumentAsync(tx, scope, kind, order, quoteId, deliver, reference, null, null, null, null, received, paymentMode, ct);
 
-    // commerce-orders' invoice of a delivery note (deliveryId) or of a whole order (null): Commerce.176's posting.
+    // commerce-orders' invoice of a delivery note (deliveryId) or of a whole order (null): Commerce.DeliveryInvoicing's posting.
     private Task<Sale> PostInvoiceAsync(IUnitOfWork tx, Scope scope, CustomerOrder order, Guid? deliveryId,
         IReadOnlyList<SaleLine> lines, Totals totals, long received, CancellationToken ct, string? paymentMode = null,
         DocumentIssue? issue = null, bool serialsAtIssue = false) =>
         InvoiceDeliveryAsync(tx, order, issue, lines, paymentMode, received, totals, deliveryId, serialsAtIssue, scope, ct);
 
-    // Commerce.67's TradeDocsAsync, before RequireTradeDocsAsync: the psy register and the PT sheets (with their
+    // Commerce.PaintTradeDocs's TradeDocsAsync, before RequireTradeDocsAsync: the psy register and the PT sheets (with their
     // REFERENCE → FICHE_PRODUIT link) are trade documents; a batch that reads the PT sheets is refused
     // like RequireTradeDocsAsync (MODULE_NOT_INSTALLED, 409) while the table is not built.
     private static Task PsyCheckAsync(IUnitOfWork tx, bool pt, CancellationToken ct) => pt ? RequireTradeDocsAsync(tx, ct) : Task.CompletedTask;

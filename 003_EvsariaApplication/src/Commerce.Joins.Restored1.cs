@@ -7,7 +7,7 @@ public sealed partial class Commerce
 {
     // .36 CancelHabillementReceiptInternallyAsync: whole-piece balance check = HaTransferWhole (as .31 checks the same balances).
     private static bool IsWholePieces(long q) => HaTransferWhole(q);
-    // .36: one trade-document kind locked as Commerce.72's TdLocksAsync locks a list.
+    // .36: one trade-document kind locked as Commerce.RestoKitchenKinds's TdLocksAsync locks a list.
     private static Task TdLocksAsync(IUnitOfWork tx, string kind, CancellationToken ct) => TdLocksAsync(tx, [kind], ct);
     // .14 AbandonCommandAsync: the marker stored as a command's hash when its id is given up (never a 64-hex SHA-256,
     // so ExecuteAsync refuses the id as IDEMPOTENCY_CONFLICT and no result is replayed).
@@ -20,7 +20,7 @@ public sealed partial class Commerce
         public HaPosContext(IUnitOfWork transaction, Scope scope, Guid commandId, CheckoutHabillement? checkoutRequest, HaPosState? state = null)
         {
             Transaction = transaction; Scope = scope; CommandId = commandId; CheckoutRequest = checkoutRequest!; State = state!;
-            // An existing ticket's context starts from its ledger (Commerce.32 HaPosExistingAsync): its origin and, for a
+            // An existing ticket's context starts from its ledger (Commerce.HaPosCheckout HaPosExistingAsync): its origin and, for a
             // v2 sale, its local ledger, so later events keep the v2 proof and a cancellation can close the open entries.
             if (state is not null) { Origin = state.Ledger.Origin; Local = state.Local is null ? null! : new HaLocalContext(null!, state.Local); }
         }
@@ -31,7 +31,7 @@ public sealed partial class Commerce
     // .29 CheckoutHabillementV2InternallyAsync: the plain trade-document context (no context takes suppliers apart; only false is passed).
     private IDisposable TdBegin(Scope scope, bool includeSuppliers, bool import = false) => TdBegin(scope, import);
     // .29: a local-stock grant as HaLocalIssueGrantAsync saves it (TdItem under HaLocalGrantKind), with its version;
-    // Commerce.30 consumes it against that version.
+    // Commerce.HaLocalReceipts consumes it against that version.
     private static async Task<(HaLocalGrant Grant, int Version)> HaLocalReadGrantAsync(IUnitOfWork tx, Guid id, bool locked, CancellationToken ct)
     {
         var row = await tx.TradeDocAsync(HaLocalGrantKind, id, locked, ct);
@@ -42,6 +42,6 @@ public sealed partial class Commerce
         HaPosCheck(grant is not null && grant.Id == id && grant.Review is not null);
         return (grant, item.Version);
     }
-    // .4 BoTicketAsync: a ticket as the back office's return screen takes it is Commerce.154's TicketReturnAsync.
+    // .4 BoTicketAsync: a ticket as the back office's return screen takes it is Commerce.BackOfficeTicketView's TicketReturnAsync.
     private static Task<BoTicket> BoTicketOfAsync(IUnitOfWork tx, Sale sale, CancellationToken ct) => TicketReturnAsync(tx, sale, ct);
 }

@@ -1,7 +1,7 @@
 namespace Evsaria.Application;
 
 /// <summary>
-/// The store, clock and fault probe that the constructor of Commerce.13.cs sets, and the other
+/// The store, clock and fault probe that the constructor of Commerce.ChequeRepresentation.cs sets, and the other
 /// names the Commerce files give them.
 /// </summary>
 public sealed partial class Commerce
@@ -37,30 +37,30 @@ public sealed partial class Commerce
 
 public sealed partial class Commerce
 {
-    /// <summary>The sup_flags kind under which drawer openings are kept (Commerce.23.cs).</summary>
+    /// <summary>The sup_flags kind under which drawer openings are kept (Commerce.DrawerExpensesFab.cs).</summary>
     private const string DrawerKind = "drawer";
 
-    // Auto-parts price import (Commerce.7): the brand of a supplier reference, the reference without
-    // its brand prefix and the family of a part name are Commerce.89's ReferenceBrand, stripRef and pieceCat.
+    // Auto-parts price import (Commerce.PcImportCores): the brand of a supplier reference, the reference without
+    // its brand prefix and the family of a part name are Commerce.WorkOrderCompletion's ReferenceBrand, stripRef and pieceCat.
     private static string Brand(string reference, Supplier sup) { var c = new BrandSource { sup = sup }; return ReferenceBrand(reference, ref c); }
     private static string RefWithoutBrand(string reference) => stripRef(reference);
     private static string Fam(string name) => pieceCat(name);
 
-    // The supplier card the import duties are booked to, matched by name (Commerce.42; ImpReceiveRules' "Douanes" debt).
+    // The supplier card the import duties are booked to, matched by name (Commerce.ImportDossiers; ImpReceiveRules' "Douanes" debt).
     private const string DutiesSupplierName = "Douanes";
 
-    // Trade-doc kinds of the habillement stock files (Commerce.29-41), read and written under these names.
+    // Trade-doc kinds of the habillement stock files (Commerce.HaLocalStockGrants-41), read and written under these names.
     private const string HaLinksKind = "ha.stockLinks";
     private const string HaLinksHistoryKind = "ha.stockLinksHistory";
     private const string HaLocalKind = "ha.localStock";
     private const string HaLocalGrantKind = "ha.localGrant";
     private const string HaReceiptTraceKind = "ha.receiptTrace";
-    // The transfer documents are the "ha.coreTransfers" kind that HaTransferReadAsync reads (Commerce.39).
+    // The transfer documents are the "ha.coreTransfers" kind that HaTransferReadAsync reads (Commerce.HaTransferGuards).
     private const string HaTransferKind = "ha.coreTransfers";
-    // Reason prefix of the stock issues that reserve a shop sale's local stock (Commerce.31), recognised by Commerce.32.
+    // Reason prefix of the stock issues that reserve a shop sale's local stock (Commerce.HaLocalLedgerRead), recognised by Commerce.HaPosCheckout.
     private const string HaLocalReservedReason = "Réserve locale habillement · ";
 
-    // The identity of a habillement model (Commerce.39's HaIdentity): an anonymous type once, compared as JSON.
+    // The identity of a habillement model (Commerce.HaTransferGuards's HaIdentity): an anonymous type once, compared as JSON.
     private sealed record HaModelIdentity<TId, TGrid, TColors, TArchived>(TId id, TGrid grid, TColors colors, TArchived archived);
 
     /// <summary>A sale whose stock the habillement POS ledger keeps (a "ha.pos" trade doc under the sale id) is changed
@@ -71,7 +71,7 @@ public sealed partial class Commerce
             throw HaPosError("HA_POS_NATIVE_REFUSED", "Ce ticket est suivi par la caisse habillement : modifiez-le depuis la caisse habillement.", "هذه التذكرة تتبعها صندوق الألبسة: عدّلها من صندوق الألبسة.", 409);
     }
 
-    // Status and movement-kind names the back-office files take with nameof(...) (Commerce.3, Commerce.10):
+    // Status and movement-kind names the back-office files take with nameof(...) (Commerce.BoSalesAndCash, Commerce.FreshWasteReturns):
     // only the names are used, as the stored strings.
     private enum SaleStatus { Posted, Cancelled }
     private enum CashSessionStatus { Open, Closed }
@@ -79,20 +79,20 @@ public sealed partial class Commerce
     private enum LotMovementKind { WriteOff, WriteOffCancel }
     private enum MovementKind { Receipt, LotWriteOff }
 
-    // Rules.Text as the Commerce files call it unqualified (Commerce.90's Text(JsonElement, key) hides it otherwise).
+    // Rules.Text as the Commerce files call it unqualified (Commerce.HaExpectedStock's Text(JsonElement, key) hides it otherwise).
     private static string Text(string value, string label, int max) => Rules.Text(value, label, max);
 
-    // The sync state Commerce.44 reports in EntityResult.Version for the lot-tracking switch.
+    // The sync state Commerce.LotTracking reports in EntityResult.Version for the lot-tracking switch.
     private static class Synced { public const int LocalOnly = 0; public const int Yes = 1; }
 
     // Marker put at the head of the note of a migrated furniture order whose price was raised to its deposits
-    // (Commerce.2's FabLegacy; the Arabic half of the note says the same: يرجى التحقق).
+    // (Commerce.FabOrderPayments's FabLegacy; the Arabic half of the note says the same: يرجى التحقق).
     private const string FabLegacyCheck = "À vérifier";
 }
 
 public sealed partial class Commerce
 {
-    /// <summary>Add, Rename, Merge or Delete of a catalogue family (Commerce.2's ChangeFamilyAsync): the carriers
+    /// <summary>Add, Rename, Merge or Delete of a catalogue family (Commerce.FabOrderPayments's ChangeFamilyAsync): the carriers
     /// of the old label move in one statement, the registry follows; system families are never touched.</summary>
     private async Task<(FamilyChangeResult, Guid)> ApplyFamilyChangeAsync(IUnitOfWork tx, ChangeFamily request, CancellationToken ct)
     {
@@ -152,13 +152,13 @@ public sealed partial class Commerce
 
 public sealed partial class Commerce
 {
-    // The system family of free lines (ChangeFamily.System: "Lignes libres"; Commerce.11, Commerce.Free).
+    // The system family of free lines (ChangeFamily.System: "Lignes libres"; Commerce.TillPricing, Commerce.Free).
     private const string FreeLineFamily = "Lignes libres";
 }
 
 public sealed partial class Commerce
 {
-    /// <summary>The treasury account the "Cheque" method is mapped to on a day (Commerce.20): the mapping in force
+    /// <summary>The treasury account the "Cheque" method is mapped to on a day (Commerce.SalesChainEdits): the mapping in force
     /// that day, the latest effective date then the latest set time winning, as Commerce+Fabrication reads them.</summary>
     private static Guid? ChequeAccountFor(DateOnly day, IReadOnlyList<MethodMapping> mappings) =>
         mappings.Where(m => m.Method == "Cheque" && m.EffectiveFrom <= day)
@@ -166,7 +166,7 @@ public sealed partial class Commerce
             .Select(m => (Guid?)m.AccountId).FirstOrDefault();
 
     /// <summary>A sale that is the source of a document correction is changed only through its active
-    /// correcting document, never again through the chain edit (Commerce.20), as the return paths refuse it.</summary>
+    /// correcting document, never again through the chain edit (Commerce.SalesChainEdits), as the return paths refuse it.</summary>
     private static async Task RequireLegacyCorrectionPathAsync(IUnitOfWork tx, Sale sale, CancellationToken ct)
     {
         if ((await tx.DocumentCorrectionsAsync(sale.Id, ct)).Any(c => c.SourceId == sale.Id))
@@ -177,7 +177,7 @@ public sealed partial class Commerce
 
 public sealed partial class Commerce
 {
-    /// <summary>An order line recalculated without VAT at the same TTC (Commerce.25's RecalcOrderNoVatAsync):
+    /// <summary>An order line recalculated without VAT at the same TTC (Commerce.FiscalContext's RecalcOrderNoVatAsync):
     /// the line total stays, all of it is net, the unit price becomes the final one and the code "non applicable".</summary>
     private static SaleLine NoVatLine(CustomerOrder order, SaleLine l) => l with
     {
@@ -189,7 +189,7 @@ public sealed partial class Commerce
 public sealed partial class Commerce
 {
     /// <summary>The fiscal parameters whose code starts with prefix (any case) in force during [from, to]: the
-    /// value in force on the first day, then every later one that took effect up to the last day (Commerce.26).</summary>
+    /// value in force on the first day, then every later one that took effect up to the last day (Commerce.TicketStampControls).</summary>
     private static IReadOnlyList<FiscalParam> FiscalParamsIn(IReadOnlyList<FiscalParam> all, string prefix, DateOnly from, DateOnly to) =>
         all.Where(p => p.Code.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).Select(p => p.Code).Distinct()
             .SelectMany(code => all.Where(p => p.Code == code && p.EffectiveFrom > from && p.EffectiveFrom <= to)
@@ -199,7 +199,7 @@ public sealed partial class Commerce
 
 public sealed partial class Commerce
 {
-    /// <summary>A product's quantity in one warehouse of a habillement transfer (Commerce.41), as
+    /// <summary>A product's quantity in one warehouse of a habillement transfer (Commerce.HrEmployeeRecords), as
     /// HaTransferProductsAsync read it: the transit warehouse, the departure or the arrival one.</summary>
     private static long Qty(Guid warehouseId, HaTransferOrigin origin, HaTransferProduct product) =>
         warehouseId == HabillementTransferTransit.WarehouseId ? product.Transit
@@ -210,7 +210,7 @@ public sealed partial class Commerce
 
 public sealed partial class Commerce
 {
-    /// <summary>The declaration calendar an invoice's correction is held to (Commerce.43): the regime in force on
+    /// <summary>The declaration calendar an invoice's correction is held to (Commerce.InvoiceCorrections): the regime in force on
     /// the invoice's day, the G50 day (1-28, default 20) and the G12 bis day/month (default 20/01), read as
     /// Echeances reads them; without the fiscal tables, no regime and the defaults.</summary>
     private static async Task<(string? Regime, int G50Day, (int Day, int Month) G12bis)> CorrectionPeriodAsync(IUnitOfWork tx, Sale sale, CancellationToken ct)
@@ -233,7 +233,7 @@ public sealed partial class Commerce
 public sealed partial class Commerce
 {
     /// <summary>
-    /// The fiscal controls panel (Commerce.27) on an open unit, written on Core's FiscalAlert after Commerce.168's
+    /// The fiscal controls panel (Commerce.FiscalAlerts) on an open unit, written on Core's FiscalAlert after Commerce.FiscalControlsPanel's
     /// copy: PC clock behind the last fiscal document (CB-09), IFU threshold (CB-02/CB-03) and excluded activity
     /// (CB-04), professional clients without mentions (CB-07), below-cost sales and cash over the ceiling (CB-10/CB-11),
     /// corrected invoices (FC).

@@ -1,6 +1,6 @@
 namespace Evsaria.Application;
 
-// Names that Commerce.180, .188 and .189 use, joined to what the built code has.
+// Names that Commerce.ProductionArchive, .188 and .189 use, joined to what the built code has.
 public sealed partial class Commerce
 {
     // .180 ProductionArchive reads through the local store, the one the constructor sets.

@@ -7,18 +7,18 @@ namespace Evsaria.Application;
 public partial interface IUnitOfWork
 {
     /// <summary>The stamp-duty rows of [from, to), each with the tax profile and jurisdiction its
-    /// row records (null when it records none) (Commerce.191 StampDutyReportAsync).</summary>
+    /// row records (null when it records none) (Commerce.DeliverySerialsAndStamps StampDutyReportAsync).</summary>
     Task<IReadOnlyList<(StampDuty Stamp, Guid? TaxProfileId, string? Jurisdiction)>> StampDutyProfilesBetweenAsync(
         DateTimeOffset from, DateTimeOffset to, CancellationToken ct);
 }
 
 public partial interface IUnitOfWork
 {
-    /// <summary>Whether a page of the given historical book was issued after at (Commerce.22
+    /// <summary>Whether a page of the given historical book was issued after at (Commerce.DocumentNumbering
     /// RequireIssueClockAsync); false while the page register is not built.</summary>
     Task<bool> HistoricalPageIssuedAfterAsync(string book, DateTimeOffset at, CancellationToken ct);
 
-    /// <summary>Whether a barred page, of any book, was issued after at (Commerce.22
+    /// <summary>Whether a barred page, of any book, was issued after at (Commerce.DocumentNumbering
     /// RequireIssueClockAsync); false while the page register is not built.</summary>
     Task<bool> BarredPageIssuedAfterAsync(DateTimeOffset at, CancellationToken ct);
 }

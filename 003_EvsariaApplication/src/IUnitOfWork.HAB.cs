@@ -2,7 +2,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// IUnitOfWork members the gros tier editing of Commerce.5 calls; PgUnit implements
+// IUnitOfWork members the gros tier editing of Commerce.BoClientsPricing calls; PgUnit implements
 // them in PgUnit.Gaps.HAB.cs.
 public partial interface IUnitOfWork
 {

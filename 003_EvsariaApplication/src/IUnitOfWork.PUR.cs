@@ -2,7 +2,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Members of the purchase pieces (Commerce.45 supplier return with lots) that PgUnit
+// Members of the purchase pieces (Commerce.LotReceiptReturns supplier return with lots) that PgUnit
 // adds (005_EvsariaPostgres/src/PgUnit.Gaps.PUR.cs).
 public partial interface IUnitOfWork
 {

@@ -3,7 +3,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Postgres;
 
-// IUnitOfWork members of IUnitOfWork.B.cs (the Commerce.50-99 files).
+// IUnitOfWork members of IUnitOfWork.B.cs (the Commerce.ProductionBatches-99 files).
 internal sealed partial class PgUnit
 {
     public async Task<decimal> LastUnitCostAsync(Guid productId, CancellationToken ct)

@@ -3,7 +3,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Postgres;
 
-// IUnitOfWork members of IUnitOfWork.C.cs (the Commerce.100-199 files).
+// IUnitOfWork members of IUnitOfWork.C.cs (the Commerce.LambdaBodies-199 files).
 internal sealed partial class PgUnit
 {
     public async Task<BoBadges> BoBadgesAsync(CancellationToken ct)

@@ -4,7 +4,7 @@ using Evsaria.Application;
 using Evsaria.Core;
 using System.Text.Json;
 
-// Lot reads and writes of the purchase pieces (Commerce.45 supplier return with lots),
+// Lot reads and writes of the purchase pieces (Commerce.LotReceiptReturns supplier return with lots),
 // on the lot_movements table of LotSchema and the lot_allocations table (Schema.sql, end block).
 internal sealed partial class PgUnit
 {

@@ -1,6 +1,6 @@
 namespace Evsaria.Core;
 
-/// <summary>The clock documents are issued against (Commerce.22 RequireIssueClockAsync).</summary>
+/// <summary>The clock documents are issued against (Commerce.DocumentNumbering RequireIssueClockAsync).</summary>
 public static class BusinessClock
 {
     /// <summary>How far past the issue instant an operation date may lie: the minute IssueDate allows.</summary>

@@ -6,9 +6,9 @@ namespace Evsaria.Core;
 
 public sealed partial record FabWorkerJob
 {
-    /// <summary>The order this job was counted for (Commerce.198 reads it as FabOrderId).</summary>
+    /// <summary>The order this job was counted for (Commerce.LegacyFabStep reads it as FabOrderId).</summary>
     [JsonIgnore] public Guid? FabOrderId => OrderId;
-    /// <summary>The step key of a step-paid job (Commerce.198 reads it as OrderStepKey).</summary>
+    /// <summary>The step key of a step-paid job (Commerce.LegacyFabStep reads it as OrderStepKey).</summary>
     [JsonIgnore] public string? OrderStepKey => StepKey;
 }
 

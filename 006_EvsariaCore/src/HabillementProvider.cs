@@ -1,7 +1,7 @@
 namespace Evsaria.Core;
 
 /// <summary>
-/// What the Dolibarr habillement provider hands back to Commerce.92 (read there through
+/// What the Dolibarr habillement provider hands back to Commerce.HaSaleIntents (read there through
 /// <c>using static</c>). The provider itself is an outside ERP server.
 /// </summary>
 public static class ProviderResults

@@ -57,7 +57,7 @@ public sealed record EditProductModel(
     IReadOnlyList<ValueChange> Renames,
     IReadOnlyList<ValueChange> Removals)
 {
-    /// <summary>Retire the model's variants with the edit (Commerce.83): the unused ones are deleted, the others archived.</summary>
+    /// <summary>Retire the model's variants with the edit (Commerce.ProductModelVariants): the unused ones are deleted, the others archived.</summary>
     public bool? ArchiveVariants { get; init; }
 }
 

@@ -59,11 +59,11 @@ public sealed record ProductView(
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? TaxCode { get; init; } = TaxCode;
 
-    /// The price under the till's pricing mode (Commerce.156 CatalogueQueryAsync) — omitted when unset.
+    /// The price under the till's pricing mode (Commerce.TillProductAndSessions CatalogueQueryAsync) — omitted when unset.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public long? EffectivePriceMinor { get; init; }
 
-    /// The VAT rate under the till's pricing mode (Commerce.156 CatalogueQueryAsync) — omitted when unset.
+    /// The VAT rate under the till's pricing mode (Commerce.TillProductAndSessions CatalogueQueryAsync) — omitted when unset.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public int? EffectiveTaxBps { get; init; }
 

@@ -3,7 +3,7 @@ namespace Evsaria.Core;
 public static partial class VariantRules
 {
     /// <summary>
-    /// One model edit (Commerce.114): the next structure, the variants it drops and the names its kept
+    /// One model edit (Commerce.ProductModelChange): the next structure, the variants it drops and the names its kept
     /// variants move between. An axis name equal to an existing axis's takes that axis (kept or reordered); another
     /// name renames the axis at its position when that axis is named nowhere else, or adds one, which every kept
     /// variant enters at the value of the change on its position with no old value. Value changes apply at once on

@@ -1,7 +1,7 @@
 namespace Evsaria.Core;
 
 /// <summary>
-/// Product models and their variants (written by 003-B from the callers in Commerce.81/.83/.101/.113):
+/// Product models and their variants (written by 003-B from the callers in Commerce.UnifiedArticles/.83/.101/.113):
 /// the axes of a model, the combinations of their values in axis order, and the reference, name
 /// and product of each variant.
 /// </summary>
@@ -9,7 +9,7 @@ public static partial class VariantRules
 {
     private static RuleException Invalid(string fr, string ar) => new("INVALID_AXES", $"{fr} / {ar}", 422);
 
-    /// <summary>The key of a combination: its values in axis order (Commerce.81 compares cells by it).</summary>
+    /// <summary>The key of a combination: its values in axis order (Commerce.UnifiedArticles compares cells by it).</summary>
     public static string Key(IReadOnlyList<string> values) => string.Join("\u001f", values ?? []);
 
     /// <summary>Axes trimmed and checked: 1 to 3 axes, names unique, each with 1 to 50 unique values.</summary>

@@ -33,7 +33,7 @@ public sealed class PurchaseStockReachedTests(ServerFixture fx)
             dueDate = DateTimeOffset.UtcNow, lines = new[] { new { productId = product, quantityMilli = milli, unitCostMinor = 20_500, taxBps = 1900 } } };
         Assert.Equal("OVER_INVOICED", (await c.OpCmd("api/supplier-invoices", Bill(6001))).Code);
         Assert.Equal(146_370, (await c.OpOk("api/supplier-invoices", Bill(6000))).Json.OpLong("totalMinor"));
-        // Once invoiced, the receipt no longer reverses (Commerce.184's check).
+        // Once invoiced, the receipt no longer reverses (Commerce.ReceiptReversalPreview's check).
         Assert.Equal("RECEIPT_LOCKED", (await c.OpCmd("api/purchase-receipts/reverse", new { receiptId = corrected.GetProperty("id").GetGuid(), reason = "x" })).Code);
         Assert.Equal(2, (await c.OpGet("api/purchase-receipts/reversals")).Json.EnumerateArray().Count(r => r.GetProperty("receipt").GetProperty("purchaseOrderId").GetGuid() == order));
     }

@@ -156,7 +156,7 @@ public sealed partial class Commerce
             return (items, p.Id);
         }, ct);
 
-    // from Commerce.Documents.cs (built: SetSerialTrackingAsync over SetSerialTrackingInTxAsync of Commerce.101.cs):234
+    // from Commerce.Documents.cs (built: SetSerialTrackingAsync over SetSerialTrackingInTxAsync of Commerce.PredicatesAndSerials.cs):234
     public Task<SerialProduct> SetSerialTrackingAsync(Scope scope, Guid commandId,
         SetSerialTracking request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.ArticlesManage, commandId, "serial.tracking.changed", request, async tx =>

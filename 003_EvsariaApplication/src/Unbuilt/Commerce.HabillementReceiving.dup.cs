@@ -5,7 +5,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
 
-    // from Commerce.HabillementReceiving.cs (built copy: HaLockedReceipt in Commerce.94.cs):21
+    // from Commerce.HabillementReceiving.cs (built copy: HaLockedReceipt in Commerce.HaReceiptRecords.cs):21
     /// <summary>
     /// A receipt held locked during posting: the open unit of work, order and models, warehouse,
     /// links, stock lines, secondary values after posting, and ledger state.

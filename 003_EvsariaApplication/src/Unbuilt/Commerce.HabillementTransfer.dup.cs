@@ -5,7 +5,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
 
-    // from Commerce.HabillementTransfer.cs (built copy: HaTransferOrigin in Commerce.95.cs):7
+    // from Commerce.HabillementTransfer.cs (built copy: HaTransferOrigin in Commerce.HaTransferRecords.cs):7
     /// <summary>
     /// Everything read from one transfer document between two shops: both shop and warehouse ids,
     /// the configuration version, and its links, expected models and cells.

@@ -5,7 +5,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
 
-    // from Commerce.Pc.cs (built: SavePcArticleAsync runs the in-transaction SavePcArticleAsync of Commerce.141.cs):369
+    // from Commerce.Pc.cs (built: SavePcArticleAsync runs the in-transaction SavePcArticleAsync of Commerce.PcArticleSave.cs):369
     public Task<PcArticleExtra> SavePcArticleAsync(Scope scope, Guid commandId, SavePcArticle request, CancellationToken ct = default)
         => ExecuteAsync(scope, Permission.Parameters, commandId, "pc.article.saved", request, async tx =>
         {
@@ -29,7 +29,7 @@ public sealed partial class Commerce
             return (next, next.Id);
         }, ct);
 
-    // from Commerce.Pc.cs (built copy: GetAsync in Commerce.174.cs; PcDataAsync forwards to it):246
+    // from Commerce.Pc.cs (built copy: GetAsync in Commerce.PcCatalogSnapshot.cs; PcDataAsync forwards to it):246
     /// <summary>
     /// The install check runs in its own read before the data read, so a missing module gives the
     /// explicit 409 message instead of a storage error.

@@ -1,4 +1,4 @@
-// Left out of the build (Compile Remove src/Unbuilt/**): the whole of Commerce.Promotion.cs, moved unchanged. Nothing calls this SavePromotionAsync(request, scope, ct) nor its two helpers (the in-transaction SavePromotionAsync of Commerce.107 stands); see /work/combo/003-left-out.md.
+// Left out of the build (Compile Remove src/Unbuilt/**): the whole of Commerce.Promotion.cs, moved unchanged. Nothing calls this SavePromotionAsync(request, scope, ct) nor its two helpers (the in-transaction SavePromotionAsync of Commerce.PromotionSave stands); see /work/combo/003-left-out.md.
 using System.Text.Json;
 using Evsaria.Core;
 

@@ -5,7 +5,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
 
-    // from Commerce.Sales.cs (built copy: CheckoutCoreAsync in Commerce.163.cs, CreateSalesDocumentCoreAsync now forwards to it):332
+    // from Commerce.Sales.cs (built copy: CheckoutCoreAsync in Commerce.SalesCheckoutCore.cs, CreateSalesDocumentCoreAsync now forwards to it):332
     /// <summary>
     /// Creates a document by container type. Credit and stamp checks only run when checkCredit is
     /// set.
@@ -216,7 +216,7 @@ public sealed partial class Commerce
         await tx.CompensateSerializedReturnAsync(new(original.DocumentLineId.Value, item.DocumentLineId!.Value, target.Id, item.ProductId, item.ModelId, item.TransitionId, acknowledgement.Hash, scope.UserId, NormalizedIdentitySnapshot(current.Item), false, !string.IsNullOrEmpty(reversal.Number), Fixing: false, stock), ct);
     }
 
-    // from Commerce.Sales.cs (built copy: ApplyReturnIdentitiesAsync in Commerce.151.cs):228
+    // from Commerce.Sales.cs (built copy: ApplyReturnIdentitiesAsync in Commerce.ReturnIdentityApply.cs):228
     /// <summary>
     /// Writes the serial effect of a recorded return once its proof event is confirmed. A return
     /// without identification does nothing.
@@ -257,7 +257,7 @@ public sealed partial class Commerce
         await tx.AppendIdentifierHistoryAsync(new(deliveryLineId, item.TransitionId, item.ProductId, item.ModelId, current.Item), scope.UserId, ct);
     }
 
-    // from Commerce.Sales.cs (built copy: ValidateReturnIdentityAsync in Commerce.197.cs):214
+    // from Commerce.Sales.cs (built copy: ValidateReturnIdentityAsync in Commerce.ReturnIdentityValidation.cs):214
     /// <summary>
     /// Checks a chosen identification against the sale and the optional source delivery. When
     /// asked, it locks each resulting serial per document line and key until the transaction ends.
@@ -271,7 +271,7 @@ public sealed partial class Commerce
         if (lockSerials) foreach (var item in result) await tx.LockIdentifierChangeAsync(item.DocumentLineId, item.Key, ct);
     }
 
-    // from Commerce.Sales.cs (built copy: CustomerReturnProductsAsync in Commerce.187.cs):174
+    // from Commerce.Sales.cs (built copy: CustomerReturnProductsAsync in Commerce.ReturnProductIdentities.cs):174
     /// <summary>
     /// Builds the serial options a delivery return can pick from. It validates past selections
     /// first and then lists the units per exact slot.
@@ -313,7 +313,7 @@ public sealed partial class Commerce
         return output;
     }
 
-    // from Commerce.Sales.cs (uncalled; written on another draft model, see Unbuilt/README.md; the part release built is RestaurantCancelPartAsync in Commerce.147.cs):97
+    // from Commerce.Sales.cs (uncalled; written on another draft model, see Unbuilt/README.md; the part release built is RestaurantCancelPartAsync in Commerce.RestaurantPartCancel.cs):97
     /// <summary>
     /// Releases a part: the draft's document is replaced by the cancel request itself.
     /// </summary>
@@ -330,7 +330,7 @@ public sealed partial class Commerce
         return (order, order.Id);
     }, ct);
 
-    // from Commerce.Sales.cs (uncalled; written on another draft/view model, see Unbuilt/README.md; the part flow built is SplitRestaurantOrderInTxAsync (Commerce.146.cs) and PreviewRestaurantPartAsync (Commerce.Sales.cs)):73
+    // from Commerce.Sales.cs (uncalled; written on another draft/view model, see Unbuilt/README.md; the part flow built is SplitRestaurantOrderInTxAsync (Commerce.RestaurantOrderSplit.cs) and PreviewRestaurantPartAsync (Commerce.Sales.cs)):73
     /// <summary>
     /// Validates a prepared part against the current order and returns the order view with the cash
     /// stamp preview.

@@ -5,7 +5,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
 
-    // from Commerce.Ticket.cs (built copy: StampAdjustmentPlan in Commerce.91.cs):5
+    // from Commerce.Ticket.cs (built copy: StampAdjustmentPlan in Commerce.RecapChainRecords.cs):5
     /// <summary>
     /// Pairs a base delta with an amount and a version string for one ticket stamp adjustment.
     /// </summary>

@@ -2,7 +2,7 @@
 // first bodies of these operations, moved here unchanged. They are written for another worker model (hourly
 // rates, FromDate/RatePerHourMilli, Start/End/Amount/Confirmed, a pending ledger: PostPendingAsync,
 // BalanceAsync, ReversePaymentAsync, FabRules, PaymentRules, FabWorkerSettlementRules exist nowhere). The
-// built copies in Commerce.Workers.cs run the Core-shaped cores of Commerce.116/.117 (qx, rc, rd,
+// built copies in Commerce.Workers.cs run the Core-shaped cores of Commerce.FabWorkerAdvances/.117 (qx, rc, rd,
 // SettleWorkerState, CancelSettlementState) and WorkerRules (006); WorkerStepDoneAsync is rewritten there.
 namespace Evsaria.Application;
 
@@ -193,7 +193,7 @@ public sealed partial class Commerce
         return (job, job.Id);
     }, ct);
 
-    // from Commerce.Workers.cs:62; built: SaveWorkerRateAsync -> Commerce.115's first-commit SaveFabWorkerRateAsync body (WorkerRules.SaveRate on Core's SaveFabWorkerRate); this one reads FromDate/RatePerHourMilli, an hourly rate Core's record does not hold
+    // from Commerce.Workers.cs:62; built: SaveWorkerRateAsync -> Commerce.FreshReturnSlips's first-commit SaveFabWorkerRateAsync body (WorkerRules.SaveRate on Core's SaveFabWorkerRate); this one reads FromDate/RatePerHourMilli, an hourly rate Core's record does not hold
     public Task<FabWorkerRate> SaveWorkerRateAsync(Scope scope, Guid commandId,
         SaveFabWorkerRate request, CancellationToken ct = default) => ExecuteAsync(scope,
         Permission.ContactsManage, commandId, "workers.rate", request, async tx =>

@@ -5,7 +5,7 @@ namespace Evsaria.Application;
 public sealed partial class Commerce
 {
 
-    // from CommerceSuperette.cs (built copy: CancelDeliveryInvoiceSerialsAsync in Commerce.156.cs):169
+    // from CommerceSuperette.cs (built copy: CancelDeliveryInvoiceSerialsAsync in Commerce.TillProductAndSessions.cs):169
     private async Task CancelDeliveryInvoiceSerialsAsync(IUnitOfWork tx, Scope scope, Sale sale, CancellationToken ct)
     {
         if (sale.CustomerDeliveryId is not Guid id) return;
@@ -18,7 +18,7 @@ public sealed partial class Commerce
         _faults.Hit("after-delivery-serials-out-again");
     }
 
-    // from CommerceSuperette.cs (built copy: InvoiceDeliverySerialsAsync(tx, scope, invoice, delivery, ct) in Commerce.172.cs):153
+    // from CommerceSuperette.cs (built copy: InvoiceDeliverySerialsAsync(tx, scope, invoice, delivery, ct) in Commerce.HaTransferMovementGate.cs):153
     private async Task InvoiceDeliverySerialsAsync(IUnitOfWork tx, Scope scope, CustomerDelivery delivery, Sale invoice, CancellationToken ct)
     {
         if (!HasDeliverySerials(delivery)) return;

@@ -7,10 +7,10 @@ using static Evsaria.Core.ProviderResults;
 namespace Evsaria.Server;
 
 /// <summary>
-/// The habillement draft service of Commerce.92 (its <c>_hab</c> field) over the Dolibarr ERP's HTTP address
+/// The habillement draft service of Commerce.HaSaleIntents (its <c>_hab</c> field) over the Dolibarr ERP's HTTP address
 /// (EVSARIA_DOLIBARR_URL): a mono-model web draft, a delivery's sale order, a POS sale intent, each one POST of JSON.
 /// The ERP's refusals come back as {code, message} with their status. The other members are read only by
-/// Commerce.92's private projection, which nothing calls.
+/// Commerce.HaSaleIntents's private projection, which nothing calls.
 /// </summary>
 sealed class DolibarrHabillement(string url) : HabillementDraftService
 {
@@ -30,7 +30,7 @@ sealed class DolibarrHabillement(string url) : HabillementDraftService
     public override IReadOnlyList<BlobResolution> BlobResolutions => throw Uncalled();
     public override IReadOnlyList<RibbonResolution> RibbonResolutions => throw Uncalled();
 
-    static NotSupportedException Uncalled() => new("Read only by Commerce.92's private projection, which nothing calls.");
+    static NotSupportedException Uncalled() => new("Read only by Commerce.HaSaleIntents's private projection, which nothing calls.");
 
     async Task<T> PostAsync<T>(string path, object body, CancellationToken ct)
     {

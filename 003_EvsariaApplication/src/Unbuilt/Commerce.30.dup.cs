@@ -1,4 +1,0 @@
-// Left out of the build (Evsaria.Application.csproj, Compile Remove src/Unbuilt/**).
-// Moved unchanged from the head of Commerce.30.cs: a using static of a class that exists nowhere
-// (Evsaria.Application.DataJson); Commerce.30 compiles without it.
-using static Evsaria.Application.DataJson;

@@ -1,6 +1,0 @@
-// Left out of the build (Evsaria.Application.csproj, Compile Remove src/Unbuilt/**).
-// Moved unchanged from the head of Commerce.37.cs: aliases of types that exist nowhere
-// (Evsaria.Core.IDocumentText, DocumentText, DocumentMetadata); nothing in Commerce.37 used them.
-using IMatter = Evsaria.Core.IDocumentText;
-using MHelpers = Evsaria.Core.DocumentText;
-using Matter = Evsaria.Core.DocumentMetadata;
