@@ -26,7 +26,7 @@ public partial class Program
         api.MapScanRelayEndpoints(relay, () => s.lanMode ? $"https://{s.lanAddress}:{s.lanPort}/api" : $"http://127.0.0.1:{s.labPort}/api");
         HabillementStockRoutes.Map(api, ApiScope);
         api.MapAnnulationsAchats(ApiScope, c => Task.FromResult(c.User.Identity?.Name ?? ""));
-        // Program.2.cs
+        // Program.ShopModuleHandlers.cs
         api.MapPost("/delete-trade-doc", PostDeleteTradeDoc); api.MapPost("/trade-docs-batch", PostTradeDocsBatch); api.MapPost("/sa-dispense", PostSaDispense);
         api.MapPost("/sa-pending", PostSaPending); api.MapPost("/sa-psy-unsplit", PostSaPsyUnsplit); api.MapPost("/rs-kiosk-archive", PostRsKioskArchive);
         api.MapPost("/rs-reopen", PostRsReopen); api.MapPost("/rs-handoff", PostRsHandoff); api.MapPost("/pt-refill", PostPtRefill);
@@ -90,7 +90,7 @@ public partial class Program
         api.MapGet("/search", SearchAsync); api.MapGet("/product/{id:guid}", ProductAsync); api.MapGet("/product-photo/{id:guid}", ProductPhotoAsync);
         api.MapPost("/create-product", CreateProductAsync); api.MapGet("/superette", SuperetteAsync);
         api.MapPost("/change-superette-settings", ChangeSuperetteSettingsAsync);
-        // Program.4.cs
+        // Program.FabricationAndStock.cs
         api.MapGet("/fabrication", s.Fabrication); api.MapGet("/fabrication-settings", s.FabricationSettings);
         api.MapPost("/change-fabrication-settings", s.ChangeFabricationSettings); api.MapGet("/fabrication-stats", s.FabricationStats);
         api.MapGet("/fabrication-order/{id:guid}", s.FabricationOrder); api.MapPost("/create-fab-order", s.CreateFabOrder);
@@ -123,12 +123,12 @@ public partial class Program
         api.MapPost("/change-stock-settings", s.ChangeStockSettings); api.MapGet("/reorder-overview", s.ReorderOverview);
         api.MapPost("/set-reorder-rules", s.SetReorderRules); api.MapPost("/create-reorder-orders", s.CreateReorderOrders);
         api.MapGet("/lots-overview", s.LotsOverview);
-        // Program.5.cs
+        // Program.SetupAndAccounts.cs
         api.MapPost("/premier-lancement", s.CompleteSetupAsync); api.MapPost("/pair", s.PairAsync).AllowAnonymous(); api.MapPost("/logout", (Delegate)s.LogoutAsync);
         api.MapGet("/login/users", (Delegate)s.LoginUsersAsync).AllowAnonymous(); api.MapPost("/me/interface", s.SetOwnInterfaceAsync); api.MapGet("/interfaces", s.InterfacesAsync);
         api.MapPost("/interfaces/user", s.SetUserInterfaceAsync); api.MapPost("/interfaces/default", s.SetDefaultInterfaceAsync);
         api.MapGet("/stations", s.PosStationsAsync); api.MapGet("/network", s.Network); api.MapGet("/trusted-devices", (Delegate)s.TrustedDevicesAsync);
-        // Program.7.cs
+        // Program.DocumentHandlers.cs
         api.MapPost("/login/pin", s.LoginByPin).AllowAnonymous(); api.MapGet("/list-templates", s.ListTemplates); api.MapGet("/template-history/{id:guid}", s.TemplateHistory);
         api.MapPost("/save-template", s.SaveTemplate); api.MapPost("/preview-document", s.PreviewDocument); api.MapPost("/sale-preview", s.SalePreview);
         api.MapGet("/sale-jobs/{id:guid}", s.SaleJobs); api.MapPost("/quote-preview", s.QuotePreview); api.MapPost("/credit-preview", s.CreditPreview);

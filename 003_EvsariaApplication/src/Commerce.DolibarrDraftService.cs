@@ -41,7 +41,7 @@ internal abstract class HabillementDraftService
 
 public sealed partial class Commerce
 {
-    /// <summary>The canonical constructor with the habillement draft service (the server's, Program.8).</summary>
+    /// <summary>The canonical constructor with the habillement draft service (the server's, Program.Main).</summary>
     internal Commerce(IStore store, TimeProvider clock, IFaultProbe? faults, HabillementDraftService hab) : this(store, clock, faults) => _hab = hab;
 
     // Commerce.HaSaleIntents's projection reads the provider's resolution tables under these names.

@@ -4,7 +4,7 @@ namespace Evsaria.Application;
 
 public sealed partial class Commerce
 {
-    /// <summary>The return slip of /save-fresh-return (Program.2.cs) saved whole: driver, note and value, in the right of SaveFreshReturnAsync.</summary>
+    /// <summary>The return slip of /save-fresh-return (Program.ShopModuleHandlers.cs) saved whole: driver, note and value, in the right of SaveFreshReturnAsync.</summary>
     public Task<FreshReturn> SaveFreshReturnSlipAsync(Scope scope, Guid commandId, SaveFreshReturn request, CancellationToken ct = default) =>
         ExecuteAsync(scope, Permission.Stock, commandId, "fresh.return.saved", request, tx => SaveFreshReturnCoreAsync(tx, scope, request, Today(), ct), ct);
 

@@ -10,9 +10,9 @@ public sealed partial class Commerce
 {
     // Page size of the archive lists: 50 rows (Commerce.ProductionBatches.cs: "with a page size of 50").
     private const int ArchivePageSize = 50;
-    // Cap of the loaded worker/treasury sets: the worker reads stop at LIMIT 20000 (PgUnit.21).
+    // Cap of the loaded worker/treasury sets: the worker reads stop at LIMIT 20000 (PgUnit.FabWorkers).
     private const int PsyOpMax = 20000;
-    // Cap of the kiosk/caisse catalogue read (PgUnit.2: LIMIT 5000) and of the bounded lists.
+    // Cap of the kiosk/caisse catalogue read (PgUnit.LogisticsAndSuperette: LIMIT 5000) and of the bounded lists.
     private const int KioskMax = 5000;
     // Cap of the habillement link/model lists and of the chain walks.
     private const int HaLinksMax = 200;
@@ -27,7 +27,7 @@ public sealed partial class Commerce
     private const string PsyMonthK = "sa.psyMonth";
     private const string PsyMetaK = "sa.psyMeta";
 
-    // Restaurant documents are stored as trade docs (PgUnit.15: kind 'restaurant.common-order').
+    // Restaurant documents are stored as trade docs (PgUnit.ReordersAndRepairs: kind 'restaurant.common-order').
     private const string RestaurantOrderKind = "restaurant.common-order";
     private const string RestaurantPartKind = "restaurant.common-part";
 
@@ -186,7 +186,7 @@ public sealed partial class Commerce
     private Task<List<TdChange>> TdApplyAsync(IUnitOfWork tx, Scope scope, IReadOnlyList<TdOp> ops, CancellationToken ct) =>
         TdApply(tx, ops, ct, scope);
 
-    // Route of Program.4 IssueStockApproval: the pin approval of Commerce.StockApprovalTokens (StockApprovalAsync);
+    // Route of Program.FabricationAndStock IssueStockApproval: the pin approval of Commerce.StockApprovalTokens (StockApprovalAsync);
     // Commerce.StockPinApprovals's line-based copy is in Unbuilt/Commerce.StockPinApprovals.dup.cs.
     public async Task<StockApprovalToken> IssueStockApprovalAsync(Scope scope, StockApprovalRequest request, CancellationToken ct = default) =>
         (await StockApprovalAsync(scope, request, ct))!;

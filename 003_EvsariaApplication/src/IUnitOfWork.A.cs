@@ -20,7 +20,7 @@ public partial interface IUnitOfWork
     Task<IReadOnlyList<BoCustomerPayment>> BoCustomerPaymentsAsync(DateTimeOffset from, CancellationToken ct);
 }
 
-// Family registry moves (Commerce.FabOrderPayments's ChangeFamilyAsync), as PgUnit.8 writes them.
+// Family registry moves (Commerce.FabOrderPayments's ChangeFamilyAsync), as PgUnit.FamiliesAndFiscal writes them.
 public partial interface IUnitOfWork
 {
     Task<(long changed, long archived)> MoveFamilyAsync(string fromKey, string toLabel, CancellationToken ct);
@@ -41,13 +41,13 @@ public partial interface IUnitOfWork
     Task<string?> FiscalFingerprintAsync(Guid docId, CancellationToken ct);
 }
 
-// Commerce.FiscalAlerts's fiscal controls: the fiscal events of one code since a date, newest first, at most limit (PgUnit.9).
+// Commerce.FiscalAlerts's fiscal controls: the fiscal events of one code since a date, newest first, at most limit (PgUnit.FiscalControlsAndDocs).
 public partial interface IUnitOfWork
 {
     Task<IReadOnlyList<FiscalEvent>> FiscalEventsAsync(string code, DateTimeOffset from, int limit, CancellationToken ct);
 }
 
-// Commerce.FiscalAlerts's fiscal controls: the invoice corrections since a date, newest first (PgUnit.11).
+// Commerce.FiscalAlerts's fiscal controls: the invoice corrections since a date, newest first (PgUnit.CorrectionsAndLots).
 public partial interface IUnitOfWork
 {
     Task<IReadOnlyList<SaleCorrection>> SaleCorrectionListAsync(DateTimeOffset from, int max, CancellationToken ct);

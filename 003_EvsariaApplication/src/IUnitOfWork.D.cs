@@ -3,7 +3,7 @@ using Evsaria.Core;
 namespace Evsaria.Application;
 
 // IUnitOfWork members the named Commerce files call; PgUnit implements them
-// (PgUnit.8: AddFiscalParamAsync; the others in PgUnit.Gaps.D.cs).
+// (PgUnit.FamiliesAndFiscal: AddFiscalParamAsync; the others in PgUnit.Gaps.D.cs).
 public partial interface IUnitOfWork
 {
     /// <summary>Adds one dated value of a fiscal parameter (Commerce.Fiscal).</summary>

@@ -2,7 +2,7 @@ using Evsaria.Core;
 
 namespace Evsaria.Application;
 
-// Members the workers module (Commerce.Workers) calls that PgUnit already has (PgUnit.21.cs).
+// Members the workers module (Commerce.Workers) calls that PgUnit already has (PgUnit.FabWorkers.cs).
 public partial interface IUnitOfWork
 {
     Task SaveFabWorkerRateAsync(FabWorkerRate r, int expectedVersion, CancellationToken ct);

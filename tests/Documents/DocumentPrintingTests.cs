@@ -17,7 +17,7 @@ namespace Evsaria.Tests.Documents;
 /// <summary>
 /// Job 20, documents and printing, through the running server (001) on its own databases: the shop's data is made
 /// through the API as a user makes it (product, customer, invoice with its order and delivery, quote, print templates,
-/// document settings), then every kind of document is fetched on the routes of Program.7.cs and checked for what it
+/// document settings), then every kind of document is fetched on the routes of Program.DocumentHandlers.cs and checked for what it
 /// must print. Credits, delivery returns and warehouse transfers have no route that creates them: those three are
 /// written by the same Commerce over PostgresStore, on the server's own database, then printed by the server.
 /// The basket is 2 × 1 250,50 DA at 19 % TVA: 2 501,00 HT + 475,19 TVA = 2 976,19 DA.

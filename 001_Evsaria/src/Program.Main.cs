@@ -101,7 +101,7 @@ public partial class Program {
         var relay = new ScanRelay();
         MapRoutes(app, app.MapGroup("/api").RequireAuthorization(), ctx, relay);
 
-        // Démarrage : dossiers, sauvegardes, licence, essai, accès distant, découverte, prix dus (Program.9).
+        // Démarrage : dossiers, sauvegardes, licence, essai, accès distant, découverte, prix dus (Program.LateChainAndRecords).
         BuiltinBackup.StartupAsync().GetAwaiter().GetResult();
         try { CabinetRegistry.PrepareAsync(master, CancellationToken.None).GetAwaiter().GetResult(); }
         catch (Exception e) { Console.Error.WriteLine("Dossier 1 au démarrage : " + e.Message); }
