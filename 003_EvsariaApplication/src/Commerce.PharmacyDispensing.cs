@@ -68,11 +68,12 @@ public sealed partial class Commerce
             var recalled = retours.Where(r => HaS(r, "why") == "rappel").SelectMany(r => Items(Jr.Get(r, "lines")))
                 .Where(l => l.ValueKind == JsonValueKind.Array && l.GetArrayLength() > 0).Select(l => Lit(l[0])).ToHashSet();
             // Why a lot cannot be dispensed (recalled, returned, expired), null when it can; its stock
-            // is the stored "qty".
+            // is what earlier takes of this dispense left, else the stored "qty".
             string? InvalidLot(TdItem it) => recalled.Contains(HaS(it.Data, "id")) ? "rappelé"
                 : returned.Contains(HaS(it.Data, "id")) ? "retourné"
                 : HaS(it.Data, "exp") is { Length: > 0 } exp && string.CompareOrdinal(exp, today) < 0 ? "périmé" : null;
-            decimal LotStock(TdItem it) => Nz(it.Data, "qty");
+            var left = new Dictionary<string, decimal>();
+            decimal LotStock(TdItem it) => left.TryGetValue(HaS(it.Data, "id"), out var rest) ? rest : Nz(it.Data, "qty");
             foreach (var l in q.Lots)
             {
                 if (l == null || !byId.TryGetValue(l.Id ?? "", out var it) || l.Take < 1)
@@ -89,13 +90,12 @@ public sealed partial class Commerce
             foreach (var g in q.Lots.GroupBy(l => HaS(byId[l.Id!].Data, "med")))
                 if (g.Sum(x => (decimal)x.Take) != need[g.Key])
                     throw RuleError("LOT_QTY", $"{HaS(meds[g.Key], "name")} : les lots sortis ({g.Sum(x => x.Take)}) doivent faire la quantité délivrée ({need[g.Key]}). / {HaS(meds[g.Key], "name")}: الحصص الخارجة ({g.Sum(x => x.Take)}) يجب أن تساوي الكمية المصروفة ({need[g.Key]}).", 400);
-            var left = new Dictionary<string, decimal>();
             foreach (var l in q.Lots)
             {
                 var it = byId[l.Id];
                 var med = HaS(it.Data, "med");
                 var want = (decimal)l.Take;
-                var st = left.TryGetValue(HaS(it.Data, "id"), out var rest) ? rest : LotStock(it);
+                var st = LotStock(it);
                 // Each requested lot is drawn first up to its own stock; whatever it cannot cover
                 // spills into "don" lots of the same medicine, earliest "exp" first by ordinal
                 // string order. Example: a take of 10 against a lot holding 6 takes 6 there and
@@ -109,7 +109,7 @@ public sealed partial class Commerce
                     && InvalidLot(x) == null)
                     .OrderBy(x => HaS(x.Data, "exp"), StringComparer.Ordinal))
                 {
-                    var est = left.TryGetValue(HaS(e.Data, "id"), out var erest) ? erest : LotStock(e);
+                    var est = LotStock(e);
                     var et = Math.Min(est, want);
                     if (et > 0) { left[HaS(e.Data, "id")] = est - et; takes.Add((e, et)); want -= et; }
                 }
