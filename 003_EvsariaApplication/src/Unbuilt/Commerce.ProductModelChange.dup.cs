@@ -37,7 +37,7 @@ public sealed partial class Commerce
     public async Task<(FreshReturn Value, Guid Id)> SaveFreshReturnAsync(SaveFreshReturn request, CancellationToken ct)
     {
         var customers = await _uow.SuppliersAsync(request.CustomerId, locked: true, ct);
-        var customer = customers.SingleOrDefault(s => s.Id == request.SupplierId)
+        var customer = customers.SingleOrDefault(s => s.Id == request.CustomerId)
             ?? throw new RuleException("RETURN_INVOICE_MISMATCH", "Client ou facture incohérent. / العميل أو الفاتورة غير متسقين.", 409);
         // A default date falls back to today before the date check.
         var day = request.Date == default ? FreshRules.Today() : request.Date;

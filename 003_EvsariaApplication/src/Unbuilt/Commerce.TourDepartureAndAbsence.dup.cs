@@ -235,27 +235,27 @@ public sealed partial class Commerce
             var stock = await tx.StockBalancesAsync(ct);
             if (erpDeparture is not null)
             {
-                var remainingStock = await tx.StockBalancesAsync(ct);
-                var expectedReleased = stock
-                    .Where(s => s.Tour == current.Id && s.Batch is { Length: > 0 })
-                    .Join(remainingStock, r => (r.Product, r.Site, r.Batch, s: "bc-" + current.Id.ToString("N")), s => (s.Product, s.Site, s.Batch, s: s.Site), (r, s) => new { r.Product, r.Site, r.Batch, Quantity = s.Quantity - r.Quantity })
-                    .Where(s => s.Quantity > 0)
-                    .Distinct()
-                    .ToArray();
-                // Each release id is a V5 UUID built from the tour, product, site, batch and
-                // quantity. Repeating the same cancellation produces the same release ids.
-                var observedReleased = expectedReleased.Select(_ => (OrderId: UuidGenerator.V5(Options.Tenant.TenantId, $"release:{current.Id:N}:{_.Product:N}:{_.Site}:{_.Batch}:{_.Quantity}"), _.Product, _.Site, Batch: (string?)_.Batch, _.Quantity)).ToArray();
-                // Releases are sent only when every computed release matches an untoured stock
-                // balance with the same quantity. Otherwise none are sent, and the tour is still
-                // cancelled.
-                var releases = remainingStock
-                    .Where(s => s.Tour is null && s.Quantity > 0 && s.Batch is { Length: > 0 })
-                    .ToDictionary(_ => (_.Product, _.Site, _.Batch, s: _.Site), _ => _.Quantity) is var expected
-                    && observedReleased.Length == expectedReleased.Length && observedReleased.All(_ => expected.GetValueOrDefault((_.Product, _.Site, _.Batch, s: _.Site)) == _.Quantity) ? observedReleased : [];
                 var cancellation = new DeliveryTourCancellationRequest(next.Id, next.Version, Rules.Text(request.Reason, "Motif d’annulation"), at, scope.UserId);
                 try
                 {
                     await tx.CancelTourAsync(cancellation, ct);
+                    var remainingStock = await tx.StockBalancesAsync(ct);
+                    var expectedReleased = stock
+                        .Where(s => s.Tour == current.Id && s.Batch is { Length: > 0 })
+                        .Join(remainingStock, r => (r.Product, r.Site, r.Batch, s: r.Site), s => (s.Product, s.Site, s.Batch, s: s.Site), (r, s) => new { r.Product, r.Site, r.Batch, Quantity = s.Quantity - r.Quantity })
+                        .Where(s => s.Quantity > 0)
+                        .Distinct()
+                        .ToArray();
+                    // Each release id is a V5 UUID built from the tour, product, site, batch and
+                    // quantity. Repeating the same cancellation produces the same release ids.
+                    var observedReleased = expectedReleased.Select(_ => (OrderId: UuidGenerator.V5(Options.Tenant.TenantId, $"release:{current.Id:N}:{_.Product:N}:{_.Site}:{_.Batch}:{_.Quantity}"), _.Product, _.Site, Batch: (string?)_.Batch, _.Quantity)).ToArray();
+                    // Releases are sent only when every computed release matches an untoured stock
+                    // balance with the same quantity. Otherwise none are sent, and the tour is still
+                    // cancelled.
+                    var releases = remainingStock
+                        .Where(s => s.Tour is null && s.Quantity > 0 && s.Batch is { Length: > 0 })
+                        .ToDictionary(_ => (_.Product, _.Site, _.Batch, s: _.Site), _ => _.Quantity) is var expected
+                        && observedReleased.Length == expectedReleased.Length && observedReleased.All(_ => expected.GetValueOrDefault((_.Product, _.Site, _.Batch, s: _.Site)) == _.Quantity) ? observedReleased : [];
                     // Stock releases follow the ERP cancellation and are skipped when the list is
                     // empty. A failure in either step aborts the whole transaction.
                     if (releases.Length != 0) await tx.SyncTourStockReleasesAsync(Options.Tenant.TenantId, at, releases, [], ct);
