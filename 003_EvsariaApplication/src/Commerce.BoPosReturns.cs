@@ -13,8 +13,8 @@ public sealed partial class Commerce
 
     public Task<BoPosReturnResult> BoPosReturnAsync(Scope scope, Guid commandId, BoPosReturn request, CancellationToken ct = default)
     {
-        scope.Demand(Permission.CaisseRead);
-        return ExecuteAsync(scope, Permission.AgendaRead, commandId, "pos.return.bo", request, async tx =>
+        scope.Demand(Permission.BoEkam);
+        return ExecuteAsync(scope, Permission.PosUse, commandId, "pos.return.bo", request, async tx =>
         {
             var result = await BoPosReturnInTxAsync(tx, scope, request, ct);
             // The return id identifies the command when stock was returned, otherwise the credit

@@ -127,7 +127,7 @@ public sealed partial class Commerce
     // The identified stock issue (route /stock/issue-identified) runs the Core-shaped issue of
     // Commerce.IdentifiedStockIssue in one command; Commerce.IdentifiedIssueReversal's older body is in Unbuilt/Commerce.IdentifiedIssueReversal.dup.cs.
     public Task<StockDocument> IssueIdentifiedStockAsync(Scope scope, Guid commandId, StockIssueRequest request, CancellationToken ct = default) =>
-        ExecuteAsync(scope, Permission.BackupManage, commandId, "serial.stock.issue", request, async tx =>
+        ExecuteAsync(scope, Permission.AdjustStock, commandId, "serial.stock.issue", request, async tx =>
         {
             var doc = await IssueIdentifiedStockInTxAsync(tx, scope, commandId, request, "", ct);
             return (doc, doc.Id);

@@ -8,7 +8,7 @@ public sealed partial class Commerce
     public async Task<ProductionPlanningPage> ProductionPlanningAsync(
         ProductionPlanningQuery query, Scope scope, CancellationToken ct)
     {
-        scope.Demand(Permission.None);
+        scope.Demand(Permission.ProductionRead);
         if (query.Mode is not ("today" or "week" or "late")
             || query.Page is < 0 or > 1_000_000
             || query.Q.Length > 120

@@ -6,7 +6,7 @@ public sealed partial class Commerce
 {
 
     // from second copy of IssueIdentifiedStockAsync (built: wrapper over IssueIdentifiedStockInTxAsync of .62, the copy that fits Core StockIssueRequest):98
-    public Task<StockDocument> IssueIdentifiedStockAsync(Scope scope, Guid commandId, StockIssueRequest request, CancellationToken ct = default) => ExecuteAsync(scope, Permission.BackupManage, commandId, "serial.stock.issue", request, async tx =>
+    public Task<StockDocument> IssueIdentifiedStockAsync(Scope scope, Guid commandId, StockIssueRequest request, CancellationToken ct = default) => ExecuteAsync(scope, Permission.AdjustStock, commandId, "serial.stock.issue", request, async tx =>
     {
         var p = await tx.ProductAsync(request.ProductId, false, ct) ?? throw new RuleException("PRODUCT_NOT_FOUND", "Produit introuvable / منتج غير موجود");
         if (!await tx.WarehouseMutationReadyAsync(ct)) throw new RuleException("SCHEMA_INCOMPLETE", "Le schéma des dépôts doit être complété avant de choisir des lots ou appareils ciblés. / يجب إكمال مخطط المستودعات قبل اختيار الحصص أو الأجهزة المحددة.");
@@ -82,7 +82,7 @@ public sealed partial class Commerce
         {
             if (invTrace && !LotRules.WarehousePreservesLotBalances(request.LotLines.Select(x => (x.LotId, x.QuantityMilli)), await tx.WarehouseLotBalancesAsync(doc.WarehouseId, await tx.PhysicalEvidenceReadyAsync(ct) ? p.Id : null, ct), doc.Lines.Select(x => (x.ProductId, x.DeltaMilli)))) throw LotRules.WarehouseBalanceMismatch();
             var targetWarehouse = doc.WarehouseId == Guid.Empty ? Guid.Empty : doc.WarehouseId;
-            if ((invTrace && targetWarehouse == Guid.Empty) || !await tx.WarehouseMutationReadyAsync(ct) || request.LotLines.Count > tx.MaxLots || await tx.ActiveWarehouseFlowLotsAsync(lid!, true, ct) != request.LotLines.Count) throw StockIdentityRequired();
+            if ((invTrace && targetWarehouse == Guid.Empty) || !await tx.WarehouseMutationReadyAsync(ct) || request.LotLines.Count > tx.MaxLots || (lid is not null && await tx.ActiveWarehouseFlowLotsAsync(lid, true, ct) != request.LotLines.Count)) throw StockIdentityRequired();
             var filteredLotLines = request.LotLines.ToList();
             if (targetWarehouse != Guid.Empty)
             {
