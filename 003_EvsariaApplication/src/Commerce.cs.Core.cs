@@ -80,9 +80,10 @@ public sealed partial class Commerce
                 {
                     if (name is null) { Reject(r, "Nom manquant pour une nouvelle fiche. / الاسم ناقص لبطاقة جديدة.", ref errors, lines); continue; }
                     // Codes taken from the file are also added to used, so later generated codes
-                    // skip them.
+                    // skip them; a generated code is also seen, so a later row giving it is refused.
                     var assigned = code ?? PartnerNewCode(prefix, ref next, used);
                     used.Add(Rules.Normalize(assigned));
+                    if (code is null) seenCodes[Rules.Normalize(assigned)] = r.Line;
                     var details = PartnerImportRules.Merge(null, r);
                     Guid id = Guid.NewGuid();
                     if (customers)

@@ -29,7 +29,8 @@ public static class PrintParts
     public const int TicketWithoutArchiveFooter = 8;
     public const int UniformDocuments = 9;
     public const int ArabicTicketNumbers = 10;
-    public const int CurrentEdition = 10;
+    public const int ReturnPaperFromTemplate = 11;
+    public const int CurrentEdition = 11;
 
     static string E(string s) =>
         WebUtility.HtmlEncode(s ?? "");

@@ -130,6 +130,21 @@ public sealed class DocumentPrintingTests(ServerFixture fx)
     }
 
     [Fact]
+    public async Task ReturnSlipOnAnA5TemplatePrintsOnA5()
+    {
+        var s = await ShopAsync();
+        var templateId = Guid.NewGuid();
+        await s.OkAsync("api/save-template", new { commandId = templateId, request = new SaveTemplate(templateId, 0, TemplateRules.Default("a5") with { Name = "Retour A5", Usage = "retour" }) });
+        await using var source = NpgsqlDataSource.Create(s.Server.Connection);
+        var back = await new Commerce(new PostgresStore(source), TimeProvider.System, null).ReceiveCustomerReturnAsync(new Scope(LabIds.Tenant, LabIds.Site, LabIds.Manager, LabIds.SeedDevice, Role.Manager), Guid.NewGuid(),
+            new ReceiveCustomerReturn(s.DeliveryId, "RET-CLIENT-A5", "Emballage ouvert", [new DeliveryQuantity(s.Return.Lines[0].ProductId, 1_000)]));
+        var job = await s.OkAsync("api/issue-return", new { commandId = Guid.NewGuid(), request = new IssueReturnDocument("Delivery", s.DeliveryId, back.Id, templateId, 1) });
+        var html = await s.HtmlAsync($"api/return-job-html/{job.Json.GetProperty("id").GetGuid()}", expectSha: true);
+        Assert.Contains("@page{size:A5;", html);
+        Assert.Contains(".paper{box-sizing:border-box;width:148mm;", html);
+    }
+
+    [Fact]
     public async Task DeliveryNotePrintsWhatLeftAndItsReprintIsTheArchivedCopyMarkedDuplicate()
     {
         var s = await ShopAsync();

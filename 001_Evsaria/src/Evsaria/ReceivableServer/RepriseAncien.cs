@@ -40,7 +40,7 @@ public static partial class RepriseAncien
         var skip = new[] { "windows", "program files", "program files (x86)", "programdata", "$recycle.bin", "system volume information", "recovery", "perflogs" };
         foreach (var root in Roots().Where(Directory.Exists))
         {
-            Scan(root, 0);
+            Scan(root, testRoots ? 0 : 2);
         }
         if (!testRoots)
         {
