@@ -86,9 +86,9 @@ public sealed partial class Commerce
             if (open is null)
             {
                 // Le bon naît de la première perte reprenable du jour.
-                var n = await tx.FreshReturnCountAsync(ct);
-                // The slip number comes from the count of existing slips plus one, padded to four
-                // digits: with 41 slips the next is RF-0042.
+                var n = rets.Select(x => int.TryParse(x.Number[3..], out var k) ? k : 0).DefaultIfEmpty(0).Max();
+                // The slip number is the highest existing one plus one, padded to four digits:
+                // after RF-0041 the next is RF-0042, even when an earlier slip was deleted.
                 var bon = "RF-" + (n + 1).ToString("0000", CultureInfo.InvariantCulture);
                 open = new FreshReturn(Guid.NewGuid(), bon, 1, today, pol.Id, "attente",
                     [new FreshReturnLine(p.Id, r.QuantityMilli)], 0);
@@ -241,15 +241,17 @@ public sealed partial class Commerce
             {
                 // An open slip for today has its lines replaced wholesale by this request, not
                 // merged.
-                await tx.SaveFreshReturnAsync(open with { Lines = resolved, Version = open.Version + 1 }, open.Version, ct);
-                return (open with { Lines = resolved, Version = open.Version + 1 }, open.Id);
+                // Its value is worked out again from the new lines, as for a new slip below.
+                var value = Rules.Round(lines.Sum(x => cost[x.ProductId] * x.QuantityMilli / 1000m));
+                await tx.SaveFreshReturnAsync(open with { Lines = resolved, Version = open.Version + 1, ValueMinor = value }, open.Version, ct);
+                return (open with { Lines = resolved, Version = open.Version + 1, ValueMinor = value }, open.Id);
             }
-            var n = await tx.FreshReturnCountAsync(ct);
+            var n = (await tx.FreshReturnsAsync(ct)).Select(x => int.TryParse(x.Number[3..], out var k) ? k : 0).DefaultIfEmpty(0).Max();
             var ret = new FreshReturn(request.Id, "RF-" + (n + 1).ToString("0000", CultureInfo.InvariantCulture),
                 1, today, request.SupplierId, "attente", resolved, 0);
             // The value of a new slip is the sum of cost times quantity in thousandths over the
             // submitted lines, rounded once.
-            await tx.SaveFreshReturnAsync(ret with { ValueMinor = Rules.Round(lines.Sum(x =>
+            await tx.SaveFreshReturnAsync(ret = ret with { ValueMinor = Rules.Round(lines.Sum(x =>
                 cost[x.ProductId] * x.QuantityMilli / 1000m)) }, 0, ct);
             return (ret, ret.Id);
         }, ct);

@@ -150,6 +150,10 @@ public sealed partial class Commerce
             var id = request.Id;
             var c = await DocAsync<PcConsigne>(tx, PcCons, id, true, ct) ?? throw new RuleException("NOT_FOUND", "Consigne introuvable. / الكفالة غير موجودة.", 404);
             if (c.Version != request.Version) throw new RuleException("VERSION_CONFLICT", "Cette consigne a été modifiée entre-temps. Rechargez la page. / عدلت هذه الكفالة في الأثناء. أعد تحميل الصفحة.", 409);
+            // The status moves only through PcConsigneActionAsync, so a refunded deposit cannot be
+            // set back to due and refunded again.
+            if (request.Status != c.Status) throw new RuleException("STATUS_BY_ACTION",
+                "Carcasse rendue ou consigne facturée : utilisez les boutons « Rendue » ou « Facturer ». / القطعة القديمة أعيدت أو الكفالة فوترت: استعمل زري « أعيدت » أو « فوترة ».", 409);
             var next = request with { Version = c.Version + 1 };
             await SaveDocAsync(tx, PcCons, id, next.Version, next, c.Version, ct);
             return (next, id);

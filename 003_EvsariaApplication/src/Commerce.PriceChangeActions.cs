@@ -93,12 +93,12 @@ public sealed partial class Commerce
                         if (lines.Count == 0)
                             throw new RuleException("NOTHING_TO_REVERT",
                                 "Prix déjà modifiés depuis — rien à rétablir. / الأسعار عدلت منذ ذلك — لا شيء للاسترجاع.", 409);
-                        // The table lock is taken before counting, so two concurrent reverts
-                        // cannot compute the same next CP-number; the count-plus-one numbering
-                        // relies on this lock.
+                        // The table lock is taken before reading the numbers, so two concurrent
+                        // reverts cannot compute the same next CP-number; the highest-number-plus-one
+                        // numbering relies on this lock.
                         await tx.LockAsync("price-changes", ct);
                         var id = Guid.NewGuid();
-                        var nextNumber = (await tx.PriceChangeCountAsync(ct)) + 1;
+                        var nextNumber = (await tx.PriceChangesAsync(ct)).Select(c => int.TryParse(c.Number[3..], out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1;
                         // The revert is a new change set, version 1, already "applique", linked to
                         // the original through cur.Id; the original stays "applique" and is not
                         // modified here.
@@ -325,7 +325,7 @@ public sealed partial class Commerce
                 await tx.SaveSupFlagAsync("lot", lot.Id, JsonSerializer.Serialize(new LotMeta(lot.Id, pct, old?.ReceivedOn), Wire.Json), ct);
                 // A markdown label is produced only when the percentage really changes.
                 if (pct != (old?.MarkdownPct ?? 0))
-                    await MarkdownLabelAsync(tx, lot, pct, ct);
+                    await MarkdownLabelAsync(tx, next, pct, ct);
                 return (new FreshLot(lot.Id, lot.ProductId, number, request.ExpiryDate, old?.ReceivedOn,
                     lot.RemainingMilli, pct, next.Version), lot.Id);
             }, ct);
