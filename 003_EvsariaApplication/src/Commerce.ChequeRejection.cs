@@ -81,7 +81,7 @@ public sealed partial class Commerce
             var original = edge.Parts.Where(p => p.Kind == "Cheque" && p.PaymentId == payment.Id)
                 .Sum(p => p.AmountMinor);
             var reversed = (await tx.DocumentTransferReversalsAsync(edge.TargetId, ct))
-                .Where(r => r.RootPaymentId == payment.Id)
+                .Where(r => r.TransferId == edge.Id && r.RootPaymentId == payment.Id)
                 .Sum(r => r.AmountMinor);
             // Whatever was already sent back for this cheque on this edge comes off first. If the
             // edge moved 5000 and 2000 was reversed earlier, 3000 remains to undo; a negative
