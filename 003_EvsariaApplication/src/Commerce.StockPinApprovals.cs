@@ -14,7 +14,7 @@ public sealed partial class Commerce
             throw new RuleException("MODULE_NOT_INSTALLED", "Codes de caisse non installés sur cette base. / رموز الصندوق غير مثبتة في هذه القاعدة.", 409);
         var id = await VerifyPinAsync(tx, scope, pin ?? "", CanDiscountPinAsync, "DISCOUNT_PIN_INVALID", ct);
         var names = await OverrideUserNamesAsync(tx, ct);
-        return new PinUser(id, names.GetValueOrDefault(id, "Responsable"), id == BuiltInManager ? "manager" : "seller");
+        return new PinUser(id, names.GetValueOrDefault(id, "Responsable"), await IsManagerAsync(tx, id, ct) ? "manager" : "seller");
     }
 
     /// <summary>Identifies the user behind a pin code <b>without any session</b> — used by a kiosk to log a
@@ -27,9 +27,9 @@ public sealed partial class Commerce
         if (!await tx.StockOverrideReadyAsync(ct)) throw new RuleException("MODULE_NOT_INSTALLED", "Codes de caisse non installés sur cette base. / رموز الصندوق غير مثبتة في هذه القاعدة.", 409);
         try
         {
-            // Any holder of a matching code is accepted here; the only restriction is the guarded
-            // verification itself.
-            var id = await VerifyPinAsync(tx, scope, pin ?? "", static (_, _, _) => Task.FromResult(true), "PIN_INVALID", ct);
+            // Any holder of a matching code is accepted here except a deactivated named account, whose
+            // code counts as a miss; the other restriction is the guarded verification itself.
+            var id = await VerifyPinAsync(tx, scope, pin ?? "", static async (t, u, c) => !await t.UsersReadyAsync(c) || await t.AppUserAsync(u, c) is not { Active: false }, "PIN_INVALID", ct);
             var role = await IsManagerAsync(tx, id, ct) ? "manager" : "seller";
             string label;
             var user = await tx.UsersReadyAsync(ct)
@@ -173,9 +173,9 @@ public sealed partial class Commerce
         var now = _timeProvider.GetUtcNow();
         var keys = GuardKeys(scope);
         // The lock check runs before the code is even parsed, so a locked kiosk is refused without
-        // any hashing; the wait is the latest block among all guard keys, and the message rounds
-        // up to at least one minute (e.g. 61 seconds left shows as 2 minutes).
-        var until = keys.Max(k => PinGuard.TryGetValue(k, out var g) && g.Blocked > now ? g.Blocked : now);
+        // any hashing; the wait is the latest block among all guard keys (NextAllowed), and the
+        // message rounds up to at least one minute (e.g. 61 seconds left shows as 2 minutes).
+        var until = keys.Max(k => NextAllowed(k, now));
         if (until > now) throw new RuleException("PIN_LOCKED",
             $"Trop de codes erronés : réessayez dans {Math.Max(1, (int)Math.Ceiling((until - now).TotalMinutes))} minute(s), ou le responsable se connecte sur cette caisse. / رموز خاطئة كثيرة: أعد المحاولة بعد {Math.Max(1, (int)Math.Ceiling((until - now).TotalMinutes))} دقيقة، أو يدخل المسؤول على هذا الصندوق.", 429);
 
@@ -192,7 +192,7 @@ public sealed partial class Commerce
             {
                 foreach (var p in pins)
                     if (PasswordHasher.Verify(pin, p.Hash) && await allowed(tx, p.UserId, ct))
-                        return await Attributed(p.UserId);
+                        return await AcceptApproverAsync(tx, pin, keys, now, p.UserId, ct);
             }
             else
             {
@@ -201,28 +201,24 @@ public sealed partial class Commerce
                 ambiguous = hits.Length > 1;
                 // A single distinct matching user still has to pass the allowed check; if it
                 // fails, the attempt counts as a miss.
-                if (hits.Length == 1 && await allowed(tx, hits[0], ct)) return await Attributed(hits[0]);
+                if (hits.Length == 1 && await allowed(tx, hits[0], ct)) return await AcceptApproverAsync(tx, pin, keys, now, hits[0], ct);
             }
         }
 
-        // Bound memory: drop stale windows whenever the map exceeds its cap.
+        // Bound memory: drop stale entries (no backoff, last miss over an hour old) whenever the
+        // map exceeds its cap.
         if (PinGuard.Count > KioskMax)
-            foreach (var stale in PinGuard.Where(x => x.Value.Since <= now.AddSeconds(-60)).Select(x => x.Key).ToArray())
+            foreach (var stale in PinGuard.Where(x => IsStaleGuard(x, now)).Select(x => x.Key).ToArray())
                 PinGuard.TryRemove(stale, out _);
-        // Every guard key of the request is charged for the miss; a window older than 60 seconds
-        // restarts at zero failures with one try rather than accumulating.
+        // Every guard key of the request is charged for the miss (NextFailure): once its consecutive
+        // misses reach the key's GuardLimit, the key is blocked for a backoff that the lock check
+        // above enforces.
         foreach (var key in keys)
-            PinGuard.AddOrUpdate(key, _ => (0, 1, now, default, now), (_, g) => g.Since > now.AddSeconds(-60)
-                ? (g.Fails + 1, g.Tries + 1, g.Since, g.Blocked, g.Clock) : (0, 1, now, default, now));
+            PinGuard.AddOrUpdate(key, _ => FirstFailure(now), (_, g) => NextFailure(key, g, now));
         // A code matching several users is not an invalid code, so it gets its own flat 409. Recording it
         // as a failed attempt is fine: it cannot be fixed by trying again with the same code.
         if (ambiguous) throw new RuleException("PIN_AMBIGUOUS", "Ce code ne peut pas servir dans ce dossier : choisissez un code propre à ce dossier (Réglages › Réglages de ce poste › Mon code de caisse). / هذا الرمز لا يصلح في هذا الملف: اختر رمزا خاصا بهذا الملف (الإعدادات › إعدادات هذا الجهاز › رمزي في الصندوق).", 409);
         throw new RuleException(code, "Code incorrect. / الرمز خاطئ.", 409);
-
-        // A matched code is reported as the built-in manager or seller only when it belongs to an
-        // active named account; otherwise the matched user's own id is returned.
-        async Task<Guid> Attributed(Guid id) => await OownerAsync(tx, id, ct) is { } owner && await IsActiveNamedAsync(tx, id, ct) ? owner : id;
-        async Task<Guid> OownerAsync(IUnitOfWork t, Guid id, CancellationToken c) => await IsManagerAsync(t, id, c) ? BuiltInManager : BuiltInSeller;
     }
 
     private static string ApprovalFingerprint(Scope scope, string docKind, IEnumerable<(Guid ManagementKey, long Milli)> lines)

@@ -1,0 +1,43 @@
+using System.Net;
+using Xunit;
+
+namespace Evsaria.Tests.Server;
+
+/// <summary>A kiosk with no session signs a cashier in by the till code alone (api/login/pin).</summary>
+[Collection(ServerCollection.Name)]
+public sealed class KioskIdentificationFaultsTests(ServerFixture fx)
+{
+    static async Task<HttpClient> KioskAsync(LabServer server)
+    {
+        var kiosk = server.Client();
+        await LabServer.CsrfAsync(kiosk);
+        return kiosk;
+    }
+
+    [Fact]
+    public async Task Named_account_code_signs_in_that_account_until_it_is_deactivated()
+    {
+        await using var server = await fx.StartServerAsync();
+        var m = await server.SignInAsync();
+        var id = Guid.NewGuid();
+        SalesSteps.Ok(await m.PostJson("api/users", SalesSteps.Cmd(new { id, username = "samia", displayName = "Samia", role = "Seller", password = "Caisse-2026" })));
+        SalesSteps.Ok(await (await server.SignInAsync("samia", "Caisse-2026")).PostJson("api/set-stock-pin", new { pin = "2468" }));
+        var signed = await (await KioskAsync(server)).PostJson("api/login/pin", new { pin = "2468" });
+        Assert.True(signed.Status == HttpStatusCode.OK, signed.ToString());
+        Assert.Equal("samia", signed.Str("username"));
+        SalesSteps.Ok(await m.PostJson("api/edit-user", SalesSteps.Cmd(new { id, expectedVersion = 1, displayName = "Samia", role = "Seller", active = false, permissions = Array.Empty<string>() })));
+        Assert.Equal("PIN_INVALID", (await (await KioskAsync(server)).PostJson("api/login/pin", new { pin = "2468" })).Code);
+    }
+
+    [Fact]
+    public async Task Repeated_wrong_codes_lock_the_kiosk()
+    {
+        await using var server = await fx.StartServerAsync();
+        SalesSteps.Ok(await (await server.SignInAsync()).PostJson("api/set-stock-pin", new { pin = "135792" }));
+        var kiosk = await KioskAsync(server);
+        for (var i = 0; i < 5; i++)
+            Assert.Equal("PIN_INVALID", (await kiosk.PostJson("api/login/pin", new { pin = "24681" + i })).Code);
+        var locked = await kiosk.PostJson("api/login/pin", new { pin = "135792" });
+        Assert.Equal(((HttpStatusCode)429, "PIN_LOCKED"), (locked.Status, locked.Code));
+    }
+}
