@@ -46,13 +46,13 @@ public sealed partial class Commerce
         FreshReturn next;
         if (existing is null)
         {
-            // The lock serialises numbering, so two new returns cannot read the same count and get
-            // the same RF number.
+            // The lock serialises numbering, so two new returns cannot read the same highest
+            // number and get the same RF number.
             await tx.LockAsync("fresh-returns", ct);
             var id = request.Id;
-            // The number is the stored count plus one, zero-padded to four digits: with 12 returns
-            // stored the next is RF-0013, and past 9999 it simply grows wider.
-            next = new FreshReturn(id, $"RF-{(await tx.FreshReturnCountAsync(ct) + 1):0000}", 1, request.Date, supplier.Id, "attente", lines, value, null, driver, note);
+            // The number is the highest stored one plus one, zero-padded to four digits: after
+            // RF-0012 the next is RF-0013, even when an earlier slip was deleted.
+            next = new FreshReturn(id, $"RF-{((await tx.FreshReturnsAsync(ct)).Select(x => int.TryParse(x.Number[3..], out var k) ? k : 0).DefaultIfEmpty(0).Max() + 1):0000}", 1, request.Date, supplier.Id, "attente", lines, value, null, driver, note);
         }
         else
         {

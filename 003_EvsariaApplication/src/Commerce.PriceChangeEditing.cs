@@ -272,11 +272,10 @@ public sealed partial class Commerce
                         throw new RuleException("NO_CHANGE", "Aucun prix ne change avec cette règle. / لا يتغير أي سعر بهذه القاعدة.", 409);
 
                     var id = valid.Id;
-                    // Numbering counts the changes already recorded, so the price-changes lock
-                    // taken above must come first: two concurrent creations would otherwise read
-                    // the same count and both take the same number, for example a count of 41
-                    // giving CP-0042 twice.
-                    var number = $"CP-{await tx.PriceChangeCountAsync(ct) + 1:0000}";
+                    // Numbering follows the highest number already recorded, so the price-changes
+                    // lock taken above must come first: two concurrent creations would otherwise
+                    // read the same number and both take the next, for example CP-0042 twice.
+                    var number = $"CP-{(await tx.PriceChangesAsync(ct)).Select(c => int.TryParse(c.Number[3..], out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1:0000}";
                     var cur = new PriceChange(id, number, 1, valid.EffectiveDate, _timeProvider.GetUtcNow(),
                                               valid.Label, valid.Rule, "planifie", await WhoAsync(tx, scope, ct), lines);
                     // A date of today or earlier is applied inside the same transaction, so the

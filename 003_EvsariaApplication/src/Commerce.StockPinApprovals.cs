@@ -54,15 +54,15 @@ public sealed partial class Commerce
         catch (RuleException ex) when (ex.Code == "PIN_AMBIGUOUS") { throw new RuleException("PIN_INVALID", "Code incorrect. / الرمز خاطئ.", 409); }
     }
 
-    /// <summary>True when the user is a manager: a named account's role decides, otherwise only the
-    /// built-in manager qualifies.</summary>
+    /// <summary>True when the user is a manager: an active named account's role decides, otherwise only
+    /// the built-in manager qualifies.</summary>
     private static async Task<bool> IsManagerAsync(IUnitOfWork tx, Guid userId, CancellationToken ct)
     {
         try
         {
             // A NotSupportedException from the user store is swallowed, so stores without named
             // accounts fall back to the built-in manager check.
-            if (await tx.UsersReadyAsync(ct) && await tx.AppUserAsync(userId, ct) is { } u) return u.Role is "Manager";
+            if (await tx.UsersReadyAsync(ct) && await tx.AppUserAsync(userId, ct) is { } u) return u.Active && u.Role is "Manager";
         }
         catch (NotSupportedException) { }
         return userId == BuiltInManager;

@@ -30,6 +30,21 @@ public sealed class KioskIdentificationFaultsTests(ServerFixture fx)
     }
 
     [Fact]
+    public async Task Deactivated_manager_code_no_longer_approves_a_seller_discount()
+    {
+        await using var server = await fx.StartServerAsync();
+        var m = await server.SignInAsync();
+        var id = Guid.NewGuid();
+        SalesSteps.Ok(await m.PostJson("api/users", SalesSteps.Cmd(new { id, username = "karim", displayName = "Karim", role = "Manager", password = "Gerant-2026" })));
+        SalesSteps.Ok(await (await server.SignInAsync("karim", "Gerant-2026")).PostJson("api/set-stock-pin", new { pin = "975310" }));
+        var seller = await server.SignInAsync("vendeur");
+        var lines = new[] { new { productId = await SalesSteps.ProductAsync(m, "Câble 3 m", 50_000), quantityMilli = 1_000, productVersion = 1, discountBps = 1000, discountReason = "Fidèle" } };
+        SalesSteps.Ok(await seller.PostJson("api/save-draft", SalesSteps.Cmd(new { id = Guid.NewGuid(), expectedVersion = 0, customerName = "", lines, approvalPin = "975310" })));
+        SalesSteps.Ok(await m.PostJson("api/edit-user", SalesSteps.Cmd(new { id, expectedVersion = 1, displayName = "Karim", role = "Manager", active = false, permissions = Array.Empty<string>() })));
+        Assert.Equal("APPROVAL_PIN_INVALID", (await seller.PostJson("api/save-draft", SalesSteps.Cmd(new { id = Guid.NewGuid(), expectedVersion = 0, customerName = "", lines, approvalPin = "975310" }))).Code);
+    }
+
+    [Fact]
     public async Task Repeated_wrong_codes_lock_the_kiosk()
     {
         await using var server = await fx.StartServerAsync();

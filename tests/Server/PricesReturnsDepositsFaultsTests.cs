@@ -27,6 +27,7 @@ public sealed class PricesReturnsDepositsFaultsTests(ServerFixture fx)
         var (purged, kept) = (await Plan(first), await Plan(second));
         await c.OpOk("api/price-change-action", new { id = purged, expectedVersion = 1, action = "cancel" });
         await c.OpOk("api/price-change-action", new { id = purged, expectedVersion = 2, action = "purge" });
+        await Plan(first);
         var applied = await c.OpOk("api/price-change-action", new { id = kept, expectedVersion = 1, action = "now" });
         var reverted = await c.OpOk("api/price-change-action", new { id = kept, expectedVersion = 2, action = "revert" });
         Assert.NotEqual(applied.Str("number"), reverted.Str("number"));
@@ -70,6 +71,7 @@ public sealed class PricesReturnsDepositsFaultsTests(ServerFixture fx)
         var slips = (await c.OpGet("api/sup-frais")).Json.GetProperty("returns").EnumerateArray().ToArray();
         var opened = slips.Single(s => s.GetProperty("supplierId").GetGuid() == three);
         Assert.NotEqual(kept.GetProperty("number").GetString(), opened.GetProperty("number").GetString());
+        Assert.NotEqual(opened.GetProperty("number").GetString(), (await Slip(one)).GetProperty("number").GetString());
     }
 
     /// <summary>A lot-tracked article, with its main supplier when one is given.</summary>
