@@ -52,7 +52,7 @@ public sealed partial class Commerce
             var id = request.Id;
             // The number is the highest stored one plus one, zero-padded to four digits: after
             // RF-0012 the next is RF-0013, even when an earlier slip was deleted.
-            next = new FreshReturn(id, $"RF-{((await tx.FreshReturnsAsync(ct)).Select(x => int.TryParse(x.Number[3..], out var k) ? k : 0).DefaultIfEmpty(0).Max() + 1):0000}", 1, request.Date, supplier.Id, "attente", lines, value, null, driver, note);
+            next = new FreshReturn(id, $"RF-{(await tx.FreshReturnLastNumberAsync(ct) + 1):0000}", 1, request.Date, supplier.Id, "attente", lines, value, null, driver, note);
         }
         else
         {

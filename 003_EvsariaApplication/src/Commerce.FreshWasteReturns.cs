@@ -86,7 +86,7 @@ public sealed partial class Commerce
             if (open is null)
             {
                 // Le bon naît de la première perte reprenable du jour.
-                var n = rets.Select(x => int.TryParse(x.Number[3..], out var k) ? k : 0).DefaultIfEmpty(0).Max();
+                var n = await tx.FreshReturnLastNumberAsync(ct);
                 // The slip number is the highest existing one plus one, padded to four digits:
                 // after RF-0041 the next is RF-0042, even when an earlier slip was deleted.
                 var bon = "RF-" + (n + 1).ToString("0000", CultureInfo.InvariantCulture);
@@ -237,22 +237,20 @@ public sealed partial class Commerce
             await tx.LockAsync("fresh-returns", ct);
             var today = Today();
             var open = (await tx.FreshReturnsAsync(ct)).FirstOrDefault(x => x.SupplierId == request.SupplierId && x.Status == "attente" && x.Date == today);
+            // The value of a slip is the sum of cost times quantity in thousandths over the
+            // submitted lines, rounded once.
+            var value = Rules.Round(lines.Sum(x => cost[x.ProductId] * x.QuantityMilli / 1000m));
             if (open is not null)
             {
                 // An open slip for today has its lines replaced wholesale by this request, not
-                // merged.
-                // Its value is worked out again from the new lines, as for a new slip below.
-                var value = Rules.Round(lines.Sum(x => cost[x.ProductId] * x.QuantityMilli / 1000m));
+                // merged, and takes the value of the new lines.
                 await tx.SaveFreshReturnAsync(open with { Lines = resolved, Version = open.Version + 1, ValueMinor = value }, open.Version, ct);
                 return (open with { Lines = resolved, Version = open.Version + 1, ValueMinor = value }, open.Id);
             }
-            var n = (await tx.FreshReturnsAsync(ct)).Select(x => int.TryParse(x.Number[3..], out var k) ? k : 0).DefaultIfEmpty(0).Max();
+            var n = await tx.FreshReturnLastNumberAsync(ct);
             var ret = new FreshReturn(request.Id, "RF-" + (n + 1).ToString("0000", CultureInfo.InvariantCulture),
-                1, today, request.SupplierId, "attente", resolved, 0);
-            // The value of a new slip is the sum of cost times quantity in thousandths over the
-            // submitted lines, rounded once.
-            await tx.SaveFreshReturnAsync(ret = ret with { ValueMinor = Rules.Round(lines.Sum(x =>
-                cost[x.ProductId] * x.QuantityMilli / 1000m)) }, 0, ct);
+                1, today, request.SupplierId, "attente", resolved, value);
+            await tx.SaveFreshReturnAsync(ret, 0, ct);
             return (ret, ret.Id);
         }, ct);
 

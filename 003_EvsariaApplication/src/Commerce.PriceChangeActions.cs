@@ -98,7 +98,7 @@ public sealed partial class Commerce
                         // numbering relies on this lock.
                         await tx.LockAsync("price-changes", ct);
                         var id = Guid.NewGuid();
-                        var nextNumber = (await tx.PriceChangesAsync(ct)).Select(c => int.TryParse(c.Number[3..], out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1;
+                        var nextNumber = (await tx.PriceChangeLastNumberAsync(ct)) + 1;
                         // The revert is a new change set, version 1, already "applique", linked to
                         // the original through cur.Id; the original stays "applique" and is not
                         // modified here.

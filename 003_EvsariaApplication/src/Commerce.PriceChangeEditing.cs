@@ -275,7 +275,7 @@ public sealed partial class Commerce
                     // Numbering follows the highest number already recorded, so the price-changes
                     // lock taken above must come first: two concurrent creations would otherwise
                     // read the same number and both take the next, for example CP-0042 twice.
-                    var number = $"CP-{(await tx.PriceChangesAsync(ct)).Select(c => int.TryParse(c.Number[3..], out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1:0000}";
+                    var number = $"CP-{await tx.PriceChangeLastNumberAsync(ct) + 1:0000}";
                     var cur = new PriceChange(id, number, 1, valid.EffectiveDate, _timeProvider.GetUtcNow(),
                                               valid.Label, valid.Rule, "planifie", await WhoAsync(tx, scope, ct), lines);
                     // A date of today or earlier is applied inside the same transaction, so the

@@ -184,7 +184,7 @@ public partial interface IUnitOfWork : IAsyncDisposable
     Task<IReadOnlyList<FiscalRegimeEntry>> FiscalRegimesAsync(CancellationToken ct);
     Task<IReadOnlyList<FreedNumber>> FreedNumbersAsync(CancellationToken ct);
     Task<FreshReturn?> FreshReturnAsync(Guid id, bool locked, CancellationToken ct);
-    Task<int> FreshReturnCountAsync(CancellationToken ct);
+    Task<int> FreshReturnLastNumberAsync(CancellationToken ct);
     Task<IReadOnlyList<FreshReturn>> FreshReturnsAsync(CancellationToken ct);
     Task<IReadOnlyList<FreshWaste>> FreshWasteAsync(DateOnly since, CancellationToken ct);
     Task<FreshWaste?> FreshWasteOneAsync(Guid id, CancellationToken ct);
@@ -242,7 +242,7 @@ public partial interface IUnitOfWork : IAsyncDisposable
     Task PrepareContainerCorrectionAsync(Guid sourceId, IReadOnlyList<DeliveryQuantity> quantities, string returnKind, CancellationToken ct);
     Task PrepareContainerPreferencesAsync(Guid sourceId,string kind,IReadOnlyList<ContainerPreference> preferences,IReadOnlyList<DeliveryQuantity> physical,CancellationToken ct);
     Task<PriceChange?> PriceChangeAsync(Guid id, bool locked, CancellationToken ct);
-    Task<int> PriceChangeCountAsync(CancellationToken ct);
+    Task<int> PriceChangeLastNumberAsync(CancellationToken ct);
     Task<IReadOnlyList<PriceChange>> PriceChangesAsync(CancellationToken ct);
     Task<Product?> ProductAsync(Guid id, bool locked, CancellationToken ct);
     Task<Product?> ProductByReferenceAsync(string reference, CancellationToken ct);

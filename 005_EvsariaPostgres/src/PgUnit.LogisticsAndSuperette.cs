@@ -158,9 +158,10 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit, IUnitOfWork, I
         var n = await Exec("DELETE FROM evsaria_l0.price_changes WHERE tenant_id=@t AND site_id=@s AND id=@id AND version=@old", ct, ("id", id), ("old", expectedVersion));
         if (n != 1) throw new RuleException("VERSION_CONFLICT", "Ce changement de prix a été modifié entre-temps. Rechargez la page. / تم تعديل تغيير السعر هذا في الأثناء. أعد تحميل الصفحة.", 409);
     }
-    public async Task<int> PriceChangeCountAsync(CancellationToken ct)
+    // The highest number taken (CP-0041 gives 41), 0 when there is none; a purged change keeps its number taken.
+    public async Task<int> PriceChangeLastNumberAsync(CancellationToken ct)
     {
-        await using var cmd = Cmd("SELECT count(*) FROM evsaria_l0.price_changes WHERE tenant_id=@t AND site_id=@s");
+        await using var cmd = Cmd("SELECT coalesce(max(substring(number from '^[A-Z]+-([0-9]+)$')::int),0) FROM evsaria_l0.price_changes WHERE tenant_id=@t AND site_id=@s");
         return Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
     }
 
@@ -219,9 +220,10 @@ internal sealed partial class PgUnit : IPurchaseCancellationUnit, IUnitOfWork, I
             ct, ("id", id), ("old", expectedVersion));
         if (n != 1) throw new RuleException("VERSION_CONFLICT", "Ce bon de retour a été modifié entre-temps. Rechargez la page. / تم تعديل وصل الإرجاع هذا في الأثناء. أعد تحميل الصفحة.", 409);
     }
-    public async Task<int> FreshReturnCountAsync(CancellationToken ct)
+    // The highest number taken (RF-0041 gives 41), 0 when there is none; a deleted slip keeps its number taken.
+    public async Task<int> FreshReturnLastNumberAsync(CancellationToken ct)
     {
-        await using var cmd = Cmd("SELECT count(*) FROM evsaria_l0.fresh_returns WHERE tenant_id=@t AND site_id=@s");
+        await using var cmd = Cmd("SELECT coalesce(max(substring(number from '^[A-Z]+-([0-9]+)$')::int),0) FROM evsaria_l0.fresh_returns WHERE tenant_id=@t AND site_id=@s");
         return Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
     }
 

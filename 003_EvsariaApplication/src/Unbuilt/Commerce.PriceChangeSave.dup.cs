@@ -121,7 +121,7 @@ public sealed partial class Commerce
                     // taken above must come first: two concurrent creations would otherwise read
                     // the same count and both take the same number, for example a count of 41
                     // giving CP-0042 twice.
-                    var number = $"CP-{await tx.PriceChangeCountAsync(ct) + 1:0000}";
+                    var number = $"CP-{await tx.PriceChangeLastNumberAsync(ct) + 1:0000}";
                     var cur = new PriceChange(id, number, 1, valid.EffectiveDate, Kernel.Clock.GetUtcNow(),
                                               valid.Label, valid.Rule, "planifie", await Kernel.WhoAsync(tx, scope, ct), lines);
                     // A date of today or earlier is applied inside the same transaction, so the
