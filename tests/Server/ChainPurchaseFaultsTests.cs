@@ -11,22 +11,12 @@ public sealed class ChainPurchaseFaultsTests(ServerFixture fx)
     public async Task Delivered_invoiced_chain_is_previewed_then_corrected_up_and_down()
     {
         var c = await fx.Server.SignInAsync();
-        var product = await c.OpProductAsync(10_000, priceMinor: 10_000);
-        var customer = await c.OpCustomerAsync();
-        var order = (await c.OpOk("api/customer-orders", new { id = Guid.NewGuid(), customerId = customer,
-            lines = new[] { new { productId = product, quantityMilli = 4000, productVersion = 1 } } })).Json.GetProperty("id").GetGuid();
-        await c.OpOk("api/customer-orders/deliver", new { orderId = order, expectedVersion = 1, reference = "BL-1", lines = new[] { new { productId = product, quantityMilli = 4000 } } });
-        await c.OpOk("api/customer-orders/invoice", new { orderId = order, expectedVersion = 2 });
+        var (product, customer, order) = await InvoicedOrderAsync(c);
         // Preview (read-only), then the correction that carries its plan hash; the replacement chain is corrected again.
         async Task<Guid> CorrectAsync(Guid source, long milli, long total)
         {
-            var snapshot = (await c.OpGet($"api/sales-chain/{source}?kind=Order")).Json.OpStr("snapshot");
-            var doc = new { id = Guid.NewGuid(), kind = "Order", customerId = customer, lines = new[] { new { productId = product, quantityMilli = milli, productVersion = 1 } } };
-            object Edit(string? planHash) => new { kind = "Order", sourceId = source, snapshot, quoteId = (Guid?)null, document = doc, reason = "Erreur de quantité", planHash };
-            var plan = await c.PostJson("api/preview-sales-chain", Edit(null));
-            SalesSteps.Ok(plan);
+            var (plan, next) = await CorrectOrderAsync(c, customer, product, source, milli);
             Assert.All(plan.Json.GetProperty("changes").EnumerateArray(), x => Assert.Equal((x.OpStr("kind"), total), (x.OpStr("kind"), x.OpLong("afterMinor"))));
-            var next = (await c.OpOk("api/correct-sales-chain", Edit(plan.Json.OpStr("planHash")))).Json.GetProperty("orderId").GetGuid();
             var chain = (await c.OpGet($"api/sales-chain/{next}?kind=Order")).Json;
             Assert.Equal(milli, chain.GetProperty("deliveries").EnumerateArray().Single().GetProperty("lines")[0].OpLong("quantityMilli"));
             var invoice = chain.GetProperty("invoices").EnumerateArray().Single();
@@ -35,6 +25,30 @@ public sealed class ChainPurchaseFaultsTests(ServerFixture fx)
             return next;
         }
         await CorrectAsync(await CorrectAsync(order, 6000, 71_400), 3000, 35_700);
+    }
+
+    /// <summary>A customer order of 4 units at 10 000 (VAT 19 %), delivered and invoiced.</summary>
+    internal static async Task<(Guid Product, Guid Customer, Guid Order)> InvoicedOrderAsync(HttpClient c)
+    {
+        var product = await c.OpProductAsync(10_000, priceMinor: 10_000);
+        var customer = await c.OpCustomerAsync();
+        var order = (await c.OpOk("api/customer-orders", new { id = Guid.NewGuid(), customerId = customer,
+            lines = new[] { new { productId = product, quantityMilli = 4000, productVersion = 1 } } })).Json.GetProperty("id").GetGuid();
+        await c.OpOk("api/customer-orders/deliver", new { orderId = order, expectedVersion = 1, reference = "BL-1", lines = new[] { new { productId = product, quantityMilli = 4000 } } });
+        await c.OpOk("api/customer-orders/invoice", new { orderId = order, expectedVersion = 2 });
+        return (product, customer, order);
+    }
+
+    /// <summary>Previews the order chain's quantity correction, then runs it with the plan hash; returns the preview and the
+    /// replacement order.</summary>
+    internal static async Task<(Reply Plan, Guid Next)> CorrectOrderAsync(HttpClient c, Guid customer, Guid product, Guid source, long milli)
+    {
+        var snapshot = (await c.OpGet($"api/sales-chain/{source}?kind=Order")).Json.OpStr("snapshot");
+        var doc = new { id = Guid.NewGuid(), kind = "Order", customerId = customer, lines = new[] { new { productId = product, quantityMilli = milli, productVersion = 1 } } };
+        object Edit(string? planHash) => new { kind = "Order", sourceId = source, snapshot, quoteId = (Guid?)null, document = doc, reason = "Erreur de quantité", planHash };
+        var plan = await c.PostJson("api/preview-sales-chain", Edit(null));
+        SalesSteps.Ok(plan);
+        return (plan, (await c.OpOk("api/correct-sales-chain", Edit(plan.Json.OpStr("planHash")))).Json.GetProperty("orderId").GetGuid());
     }
 
     [Fact]
